@@ -1,0 +1,13 @@
+namespace Dramenex.ControlPlane;
+
+public enum ModuleHealthStatus
+{
+    /// <summary>
+    /// Unknown is 0 and is therefore the default. Values follow declaration order.
+    /// </summary>
+    Unknown,
+    Healthy,
+    Warning,
+    Unhealthy,
+    NotInstalled
+}

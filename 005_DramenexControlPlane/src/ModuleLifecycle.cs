@@ -1,0 +1,16 @@
+namespace Dramenex.ControlPlane;
+
+public enum ModuleLifecycle
+{
+    /// <summary>
+    /// Unknown is 0 and is the default. Inserting a member renumbers every member after it.
+    /// </summary>
+    Unknown,
+    NotInstalled,
+    Installed,
+    NeedsSetup,
+    ReadyToStart,
+    Running,
+    Disabled,
+    NeedsAttention
+}

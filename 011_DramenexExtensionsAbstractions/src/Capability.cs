@@ -1,0 +1,4 @@
+namespace Dramenex.Extensions.Abstractions;
+
+/// <summary>Required or optional host capability.</summary>
+public sealed record Capability(string Name, bool Optional);

@@ -1,0 +1,1003 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using Dramenex.Cell.Db;
+using Dramenex.Cell.Db.Entities;
+using Dramenex.Contracts.Execution;
+using Microsoft.EntityFrameworkCore;
+
+namespace Dramenex.Code.Server;
+
+internal sealed partial class DurableExecutionStore
+{
+    /// <summary>
+    /// 86,400,000 ms is 24 hours, the upper timeout clamp for both the hash and the stored row.
+    /// </summary>
+    internal const int MaximumTimeoutMs = 86_400_000;
+    /// <summary>
+    /// 262,144 bytes is 256 KiB.
+    /// </summary>
+    public const int MaxStreamBytes = 262_144;
+    public const int MaxChunkChars = 8_192;
+
+    private readonly IDbContextFactory<CellDbContext> _contextFactory;
+    /// <summary>
+    /// There is one token source per execution id, compared ordinally. All waiters on that id share
+    /// it until ReleaseLiveWait removes and disposes it.
+    /// </summary>
+    private readonly ConcurrentDictionary<string, CancellationTokenSource> _live = new(StringComparer.Ordinal);
+    private readonly ControlEventPublisher? _controlEvents;
+
+    /// <summary>
+    /// Records an actor-authored cancellation only if this exact daemon still owns the unexpired claim.
+    /// A mismatched or expired claim returns null, so another controller cannot suppress it.
+    /// The live process is interrupted only after the durable request and its domain event commit.
+    /// </summary>
+    public async Task<DurableExecutionSnapshot?> RequestCancellationFromControllerAsync(
+        string accountId,
+        string executionId,
+        string controllerOwner,
+        CancellationToken cancellationToken = default)
+    {
+        long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        await using CellDbContext context = await _contextFactory.CreateDbContextAsync(cancellationToken);
+        await using var transaction = await context.Database.BeginTransactionAsync(cancellationToken);
+        CellCommandExecution? row = await context.CommandExecutions.SingleOrDefaultAsync(
+            item => item.AccountId == accountId && item.Id == executionId,
+            cancellationToken);
+        // Every failed check returns null without writing. The row must be queued, dispatched or
+        // running, and managed by "controller". It must be authorised for this owner, its
+        // cancellation lease must be the current claim, and that claim must be unexpired at now.
+        if (row is null
+            || (row.State != "queued" && row.State != "dispatched" && row.State != "running")
+            || row.RemoteManagementAuthority != "controller"
+            || !string.Equals(row.RemoteCancellationAuthority, controllerOwner, StringComparison.Ordinal)
+            || !string.Equals(row.RemoteCancellationLease, row.ClaimId, StringComparison.Ordinal)
+            || row.ClaimLeaseExpiresAt is null || row.ClaimLeaseExpiresAt.Value <= now)
+        {
+            return null;
+        }
+
+        // A repeat request writes nothing, stages no event and does not signal again. It returns
+        // the current snapshot, and the uncommitted transaction is discarded.
+        if (!row.CancelRequested)
+        {
+            row.CancelRequested = true;
+            row.UpdatedAt = now;
+            CellDomainEvent committed = await DomainEventStore.StageAsync(
+                context,
+                ExecutionEvent(row),
+                cancellationToken).ConfigureAwait(false);
+            await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+            await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+            // Publish and the local cancel follow the commit. A failed commit therefore never
+            // interrupts the process or announces a change that was not stored.
+            await PublishCommittedAsync(committed, cancellationToken).ConfigureAwait(false);
+            if (_live.TryGetValue(executionId, out CancellationTokenSource? source))
+            {
+                try
+                {
+                    // ReleaseLiveWait can dispose the source concurrently. A disposed source means
+                    // the wait already ended, so the exception is ignored.
+                    source.Cancel();
+                }
+                catch (ObjectDisposedException)
+                {
+                }
+            }
+        }
+
+        return Map(row);
+    }
+
+
+    public DurableExecutionStore(IDbContextFactory<CellDbContext> contextFactory, ControlEventPublisher? controlEvents = null)
+    {
+        _contextFactory = contextFactory;
+        _controlEvents = controlEvents;
+    }
+
+    public CancellationToken RegisterLiveWait(string executionId)
+    {
+        // Repeated registrations for one id return the same token, so a single Cancel reaches
+        // every waiter.
+        CancellationTokenSource source = _live.GetOrAdd(executionId, static _ => new CancellationTokenSource());
+        return source.Token;
+    }
+
+    public void ReleaseLiveWait(string executionId)
+    {
+        // Only the caller that removes the source disposes it.
+        if (_live.TryRemove(executionId, out CancellationTokenSource? source))
+        {
+            source.Dispose();
+        }
+    }
+
+    /// <summary>Legacy receive-to-run hash. Composition uses the full idempotency intent below.</summary>
+    public static string HashPayload(string command, string cwd, int timeoutMs)
+    {
+        // Fields are joined by newlines. For example, ("ls", ".", 1000) hashes the bytes
+        // "ls\n.\n1000" into 64 lowercase hex characters.
+        byte[] payload = Encoding.UTF8.GetBytes($"{command}\n{cwd}\n{timeoutMs}");
+        return Convert.ToHexString(SHA256.HashData(payload)).ToLowerInvariant();
+    }
+
+    /// <remarks>Binds account, machine, target, normalized command, argv, shell dialect, cwd, timeout, and root session/principal.</remarks>
+    internal static string HashPayload(DurableExecutionSubmit submit)
+    {
+        // The property order of this anonymous object fixes the serialized bytes. Renaming,
+        // reordering or adding a field changes every hash, and stored rows then stop matching on
+        // replay. A blank target becomes the machine id and a blank cwd becomes "". Command and
+        // cwd are trimmed, so "ls " and "ls" are one intent. The timeout is clamped to
+        // 1..86,400,000.
+        byte[] payload = JsonSerializer.SerializeToUtf8Bytes(new
+        {
+            accountId = submit.AccountId,
+            machineId = submit.MachineId,
+            targetId = string.IsNullOrWhiteSpace(submit.TargetId) ? submit.MachineId : submit.TargetId,
+            command = submit.Command.Trim(),
+            argv = submit.Argv,
+            shellDialect = submit.ShellDialect,
+            cwd = string.IsNullOrWhiteSpace(submit.Cwd) ? "." : submit.Cwd.Trim(),
+            timeoutMs = Math.Clamp(submit.TimeoutMs, 1, MaximumTimeoutMs),
+            sessionId = submit.SessionId,
+            principalId = submit.PrincipalId,
+        });
+        return Convert.ToHexString(SHA256.HashData(payload)).ToLowerInvariant();
+    }
+
+    public async Task<DurableExecutionSnapshot> SubmitAsync(DurableExecutionSubmit submit, CancellationToken cancellationToken = default)
+    {
+        await using CellDbContext context = await _contextFactory.CreateDbContextAsync(cancellationToken);
+        // Serializable makes the claimed hash the hash that is actually stored, including legacy rows.
+        await using var transaction = await context.Database.BeginTransactionAsync(
+            System.Data.IsolationLevel.Serializable, cancellationToken);
+        string hash = HashPayload(submit);
+        CellCommandExecution? existing = await context.CommandExecutions
+            .SingleOrDefaultAsync(item => item.AccountId == submit.AccountId
+                && item.IdempotencyKey == submit.OperationKey, cancellationToken);
+        if (existing is not null)
+        {
+            // The same operation key with a different intent is a conflict. The transaction is
+            // disposed without commit, so nothing is written.
+            if (existing.PayloadHash != hash)
+            {
+                throw new DurableExecutionIdempotencyConflictException(submit.OperationKey);
+            }
+            // An exact replay returns the stored row with no write and no event.
+            await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
+            return Map(existing);
+        }
+
+        // The parent must exist in the same account; otherwise the call throws with
+        // invalid_parent_execution.
+        bool parentExists = await context.CommandExecutions.AnyAsync(item =>
+            item.AccountId == submit.AccountId && item.Id == submit.ParentExecutionId, cancellationToken);
+        if (!parentExists)
+        {
+            throw new ArgumentOutOfRangeException(nameof(submit), "invalid_parent_execution");
+        }
+
+        // Cell persists argv[] and shellDialect without taking native
+        // ownership of quoting, escaping, or expansion.
+        CellCommandExecution row = new()
+        {
+            Id = submit.ExecutionId,
+            AccountId = submit.AccountId,
+            MachineId = submit.MachineId,
+            TargetId = string.IsNullOrWhiteSpace(submit.TargetId) ? submit.MachineId : submit.TargetId,
+            SessionId = submit.SessionId,
+            ParentExecutionId = submit.ParentExecutionId,
+            RootPrincipalId = submit.PrincipalId,
+            RequestedPrincipalId = submit.ActorScope is { RequestedPrincipalId: { } rp } && !string.IsNullOrWhiteSpace(rp)
+                ? rp
+                : submit.PrincipalId,
+            TransportPrincipalId = submit.ActorScope is { TransportPrincipalId: { } tp } && !string.IsNullOrWhiteSpace(tp)
+                ? tp
+                : submit.PrincipalId,
+            TransportSessionId = submit.ActorScope is { TransportSessionId: { } ts } && !string.IsNullOrWhiteSpace(ts)
+                ? ts
+                : submit.SessionId,
+            DeclaredOperation = submit.ActorScope is { DeclaredOperation: { } op } && !string.IsNullOrWhiteSpace(op)
+                ? Truncate(op.Trim(), CapabilityLimits.MaxOperationLength)
+                : "execution.start",
+            RequiredCapability = submit.ActorScope is { RequiredCapability: { } cap } && !string.IsNullOrWhiteSpace(cap)
+                ? Truncate(cap.Trim(), CapabilityLimits.MaxCapabilityLength)
+                : PackCapabilityIds.ExecutionStart,
+            ActorScopeHash = submit.ActorScope?.ScopeHash,
+            ActorScopeSchemaVersion = submit.ActorScope?.SchemaVersion ?? 0,
+            IdempotencyKey = submit.OperationKey,
+            RequestedOperationId = submit.RequestedOperationId,
+            TaskId = submit.TaskId,
+            HopCount = submit.HopCount,
+            CorrelationId = submit.CorrelationId,
+            CausationId = submit.CausationId,
+            Command = submit.Command.Trim(),
+            Argv = submit.Argv,
+            ShellDialect = submit.ShellDialect,
+            Cwd = string.IsNullOrWhiteSpace(submit.Cwd) ? "." : submit.Cwd.Trim(),
+            TimeoutMs = Math.Clamp(submit.TimeoutMs, 1000, MaximumTimeoutMs),
+            PayloadHash = hash,
+        };
+        // With no argv, an earlier row with the same execution id also counts as this submission.
+        // A matching hash replays it, and a different hash is a conflict.
+        if (row.Argv is not { Count: > 0 })
+        {
+            CellCommandExecution? legacy = await context.CommandExecutions.SingleOrDefaultAsync(item => item.AccountId == submit.AccountId
+                && item.Id == submit.ExecutionId, cancellationToken);
+            if (legacy is not null)
+            {
+                if (legacy.PayloadHash != hash)
+                {
+                    throw new DurableExecutionIdempotencyConflictException(submit.OperationKey);
+                }
+                await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
+                return Map(legacy);
+            }
+
+            context.CommandExecutions.Add(row);
+            CellDomainEvent committed = await DomainEventStore.StageAsync(
+                context, ExecutionEvent(row), ExecutionStateTransitionEvent(null, row), cancellationToken).ConfigureAwait(false);
+            await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+            await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+            await PublishCommittedAsync(committed, cancellationToken).ConfigureAwait(false);
+            return Map(row);
+        }
+
+        context.CommandExecutions.Add(row);
+        CellDomainEvent submitted = await DomainEventStore.StageAsync(
+            context, ExecutionEvent(row), ExecutionStateTransitionEvent(null, row), cancellationToken).ConfigureAwait(false);
+        await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+        await PublishCommittedAsync(submitted, cancellationToken).ConfigureAwait(false);
+        return Map(row);
+    }
+
+    public async Task<DurableExecutionSnapshot?> GetAsync(string accountId, string executionId, CancellationToken cancellationToken = default)
+    {
+        await using CellDbContext context = await _contextFactory.CreateDbContextAsync(cancellationToken);
+        // Read-only and untracked. SingleOrDefaultAsync throws if more than one row matches.
+        CellCommandExecution? row = await context.CommandExecutions.AsNoTracking()
+            .SingleOrDefaultAsync(item => item.AccountId == accountId && item.Id == executionId, cancellationToken);
+        return row is null ? null : Map(row);
+    }
+
+    public async Task<DurableExecutionSnapshot?> GetByIdempotencyAsync(string accountId, string operationKey, CancellationToken cancellationToken = default)
+    {
+        await using CellDbContext context = await _contextFactory.CreateDbContextAsync(cancellationToken);
+        // Also untracked, and it throws if an account has two rows with this operation key.
+        CellCommandExecution? row = await context.CommandExecutions.AsNoTracking()
+            .SingleOrDefaultAsync(item => item.AccountId == accountId && item.IdempotencyKey == operationKey, cancellationToken);
+        return row is null ? null : Map(row);
+    }
+
+    public async Task<DurableExecutionSnapshot?> RequestCancelAsync(string accountId, string executionId, CancellationToken cancellationToken = default)
+    {
+        await using CellDbContext context = await _contextFactory.CreateDbContextAsync(cancellationToken);
+        await using var transaction = await context.Database.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, cancellationToken);
+        CellCommandExecution? row = await context.CommandExecutions
+            .SingleOrDefaultAsync(item => item.AccountId == accountId && item.Id == executionId, cancellationToken);
+        // An active, controller-managed row not yet cancel-requested is returned unchanged. Those
+        // rows are cancelled through RequestCancellationFromControllerAsync, which checks the
+        // claim owner.
+        if (row is not null && !row.CancelRequested && (row.State is "queued" or "dispatched" or "running")
+            && row.RemoteManagementAuthority == "controller")
+        {
+            return Map(row);
+        }
+
+        // Missing and terminal rows are returned unchanged. The exception is a completed, failed
+        // or timed_out row whose error is remote_management_timeout, which can still take a
+        // cancellation. The `is` pattern binds before &&, so the ErrorCode test covers all three
+        // states.
+        if (row is null || (row.State is not ("queued" or "dispatched" or "running")
+            && !(row.State is "completed" or "failed" or "timed_out" && row.ErrorCode == "remote_management_timeout")))
+        {
+            return row is null ? null : Map(row);
+        }
+
+        // Captured before RequestCancellation, which can change State.
+        bool wasRunning = row.State == "running";
+        bool changed = row.RequestCancellation();
+        // A row cancelled before it ran gets a finish time, and ??= keeps one already set.
+        if (!wasRunning && row.State == "cancelled")
+        {
+            row.FinishedAt ??= row.UpdatedAt;
+        }
+        // The event is staged even when RequestCancellation reports no change.
+        CellDomainEvent committedCancellation = await DomainEventStore.StageAsync(
+            context,
+            ExecutionEvent(row),
+            ExecutionStateTransitionEvent(null, row),
+            cancellationToken).ConfigureAwait(false);
+        await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+        await PublishCommittedAsync(committedCancellation, cancellationToken).ConfigureAwait(false);
+
+        // Only a row that was running and actually changed signals the local token. A queued or
+        // dispatched row has no process to interrupt.
+        if (changed && wasRunning && _live.TryGetValue(executionId, out CancellationTokenSource? source))
+        {
+            // Native activity remains authoritative; the DB request records
+            // the cancellation intent for every daemon.
+            try { source.Cancel(); } catch (ObjectDisposedException) { }
+        }
+
+        return Map(row);
+    }
+
+
+    /// <summary>Leases the oldest queued execution.</summary>
+    public async Task<DurableExecutionSnapshot?> ClaimAsync(string accountId, string machineId, TimeSpan? lease = null, CancellationToken cancellationToken = default)
+    {
+        // This drops the claim id. Callers that renew, start or append need ClaimFencedAsync.
+        return (await ClaimFencedAsync(accountId, machineId, lease, cancellationToken).ConfigureAwait(false))?.Snapshot;
+    }
+
+    /// <summary>Leases the oldest queued execution and returns its fencing claim id.</summary>
+    public Task<DurableExecutionClaim?> ClaimFencedAsync(string accountId, string machineId, TimeSpan? lease = null, CancellationToken cancellationToken = default)
+        => ClaimFencedCoreAsync(accountId, machineId, executionId: null, lease, cancellationToken);
+
+    /// <summary>Leases a specific execution.</summary>
+    public Task<DurableExecutionClaim?> ClaimExecutionFencedAsync(string accountId, string machineId, string executionId, TimeSpan? lease = null, CancellationToken cancellationToken = default)
+    {
+        // A blank id must throw here, because ClaimFencedCoreAsync treats a blank id as "oldest
+        // queued".
+        ArgumentException.ThrowIfNullOrWhiteSpace(executionId);
+        return ClaimFencedCoreAsync(accountId, machineId, executionId, lease, cancellationToken);
+    }
+
+    private async Task<DurableExecutionClaim?> ClaimFencedCoreAsync(string accountId, string machineId, string? executionId, TimeSpan? lease, CancellationToken cancellationToken)
+    {
+        await using CellDbContext context = await _contextFactory.CreateDbContextAsync(cancellationToken);
+        // No retry: multi-statement provider transactions should never be
+        // transparently re-executed by the execution strategy.
+        await using var transaction = await context.Database.BeginTransactionAsync(
+            System.Data.IsolationLevel.Serializable, cancellationToken);
+        long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        // The lease is at least 1 ms, so TimeSpan.Zero or a negative lease gives now + 1. Without
+        // a lease, DefaultClaimLease applies.
+        long leaseExpiresAt = now + Math.Max(1L, (long)(lease ?? DefaultClaimLease).TotalMilliseconds);
+
+        // Lock-count budget gate before assigning an execution to this
+        // machine. Computed inside the same serializable transaction as the
+        // claim so no overlap can be missed by racing admissions.
+        // On PostgreSQL this is a server-side aggregate; SQLite sums
+        // nonnegative credits through the budget reader.
+        CellLockBudget? budget = await context.LockBudgets.AsNoTracking()
+            .SingleOrDefaultAsync(item => item.AccountId == accountId && item.MachineId == machineId, cancellationToken);
+        // The credit gate applies only when a budget row exists, MaxCredits is positive and the
+        // state is not draining. Otherwise credits do not limit claims.
+        if (budget is not null && budget.MaxCredits > 0
+            && !string.Equals(budget.State, CellDemandState.Draining, StringComparison.Ordinal))
+        {
+            long live, reservedRecall;
+            // A faulted budget counts all of MaxCredits as live and ignores recalls.
+            if (string.Equals(budget.State, CellDemandState.Faulted, StringComparison.Ordinal))
+            {
+                live = budget.MaxCredits;
+                reservedRecall = 0;
+            }
+            else
+            {
+                // Only dispatched or running executions with an unexpired lease hold credits, and
+                // DemandCredits below 1 counts as 0. Both provider branches must keep the same
+                // filter so SQLite and PostgreSQL admit the same claims.
+                live = !ControlContext.IsPostgreSql
+                    ? await LockBudgetReader.NonNegativeCreditsAsync(
+                        context.CommandExecutions.Where(execution => execution.AccountId == accountId
+                            && execution.MachineId == machineId
+                            && (execution.State == "dispatched" || execution.State == "running")
+                            && execution.ClaimLeaseExpiresAt != null
+                            && execution.ClaimLeaseExpiresAt > now),
+                        execution => execution.DemandCredits, cancellationToken).ConfigureAwait(false)
+                    : await context.CommandExecutions
+                        .Where(execution => execution.AccountId == accountId && execution.MachineId == machineId
+                            && (execution.State == "dispatched" || execution.State == "running")
+                            && execution.ClaimLeaseExpiresAt != null
+                            && execution.ClaimLeaseExpiresAt > now)
+                        .SumAsync(execution =>
+                            execution.DemandCredits < 1 ? 0L : execution.DemandCredits,
+                            cancellationToken).ConfigureAwait(false);
+                // A recall holds credits while it is resident or requested resident and is neither
+                // retired nor released. Credits below 1 count as 0.
+                reservedRecall = !ControlContext.IsPostgreSql
+                    ? await LockBudgetReader.NonNegativeCreditsAsync(
+                        context.SessionHarnessRecalls.Where(recall => recall.AccountId == accountId
+                            && recall.HarnessCellId == machineId && (recall.Resident || recall.RequestedResident)
+                            && recall.State != CellHarnessRecallStates.Retired
+                            && recall.State != CellHarnessRecallStates.Released),
+                        recall => recall.Credits, cancellationToken).ConfigureAwait(false)
+                    : await context.SessionHarnessRecalls
+                        .Where(recall => recall.AccountId == accountId && recall.HarnessCellId == machineId
+                            && (recall.Resident || recall.RequestedResident)
+                            && recall.State != CellHarnessRecallStates.Retired
+                            && recall.State != CellHarnessRecallStates.Released)
+                        .SumAsync(recall => recall.Credits < 1 ? 0L : recall.Credits, cancellationToken)
+                        .ConfigureAwait(false);
+            }
+
+            // Live credits come off MaxCredits first and recall credits off the remainder. If
+            // either subtraction is refused, the claim rolls back and returns null.
+            if (!LockBudgetReader.CanSubtract(budget.MaxCredits, live)
+                || !LockBudgetReader.CanSubtract(budget.MaxCredits - live, reservedRecall))
+            {
+                await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
+                return null;
+            }
+        }
+
+        IQueryable<CellCommandExecutionOutput> outputRows = context.CommandExecutionOutputs
+            .IgnoreQueryFilters()
+            .Where(chunk => chunk.AccountId == accountId && chunk.ExecutionId == executionId);
+        // The relational update is still the atomic lease fence.
+        IQueryable<CellCommandExecution> actorStore = ExecutionActorProjection.WithActorRows(
+            context.CommandExecutions.IgnoreQueryFilters(), outputRows);
+        // Besides queued rows, a dispatched row whose lease has lapsed is claimable again. This is
+        // how work from a holder that stopped renewing is picked up.
+        IQueryable<CellCommandExecution> candidates = actorStore
+            .Where(item => item.AccountId == accountId && item.MachineId == machineId
+                && (item.State == "queued"
+                    || (item.State == "dispatched" && item.ClaimLeaseExpiresAt != null && item.ClaimLeaseExpiresAt <= now)));
+        if (!string.IsNullOrWhiteSpace(executionId))
+        {
+            candidates = candidates.Where(item => item.Id == executionId);
+        }
+        // Rows whose actor chain has expired are never claimed.
+        candidates = candidates
+            .Where(item => ExecutionActorProjection.ActorChainNotExpired(item, actorStore, now))
+            .Where(item => item.AccountId == accountId && item.MachineId == machineId
+                && (item.State == "queued"
+                    || (item.State == "dispatched" && item.ClaimLeaseExpiresAt != null && item.ClaimLeaseExpiresAt <= now)));
+
+        // Execution still cannot progress without a live local session.
+        candidates = await WorkSessionGate.FilterAsync(context, accountId, candidates, cancellationToken).ConfigureAwait(false);
+
+        CellCommandExecution? row;
+        try
+        {
+            // Claim the execution's demand_credits slice, durably on the
+            // execution row, so a machine's budget is not overcommitted.
+            IQueryable<CellCommandExecution> persistedClaim =
+                ControlContext.ApplyExecutionSlotProjection(candidates);
+            IQueryable<CellCommandExecution> effectiveClaim =
+                ControlContext.ApplyPersistedScopeProjection(persistedClaim);
+            row = await effectiveClaim.FirstOrDefaultAsync(cancellationToken).ConfigureAwait(false);
+            // The relational fence below remains the only execution-row assignment.
+            if (row is not null)
+            {
+                ControlContext.ApplyExecutionSlotProjection(row);
+                await ControlContext.ApplyPersistedScopeProjectionAsync(context, row, cancellationToken)
+                    .ConfigureAwait(false);
+            }
+        }
+        catch (Exception exception) when (exception.GetType().Name.Contains("BusyException", StringComparison.Ordinal))
+        {
+            // Busy exceptions are matched by type name, so no provider type is referenced. This
+            // contention returns null like an empty queue.
+            await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
+            return null;
+        }
+        catch (DbUpdateException)
+        {
+            // A failed write during the slot or scope projections is also treated as contention.
+            await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
+            return null;
+        }
+        if (row is null)
+        {
+            await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
+            return null;
+        }
+
+        string accountKey = row.AccountId;
+        string executionKey = row.Id;
+        // A version-7 GUID in "N" form is 32 hex characters. The first 24 keep its 48-bit
+        // millisecond timestamp and 42 random bits.
+        string claimId = Guid.CreateVersion7().ToString("N")[..24];
+        // This bulk update repeats the candidate predicate and is the claim fence. It moves the
+        // row to dispatched only while it is still queued or holds a lapsed lease, so only one
+        // caller sees affected == 1. The claim id also becomes the execution lock owner, with the
+        // same expiry as the lease.
+        int affected = await actorStore
+            .Where(item => item.AccountId == accountKey && item.Id == executionKey && item.MachineId == machineId
+                && (item.State == "queued"
+                    || (item.State == "dispatched" && item.ClaimLeaseExpiresAt != null && item.ClaimLeaseExpiresAt <= now))
+                && ExecutionActorProjection.ActorChainNotExpired(item, actorStore, now))
+            .ExecuteUpdateAsync(setters => ExecutionActorProjection.AddActorUpdateAssignments(
+                setters
+                    .SetProperty(item => item.State, "dispatched")
+                    .SetProperty(item => item.ClaimId, claimId)
+                    .SetProperty(item => item.ClaimLeaseExpiresAt, leaseExpiresAt)
+                    .SetProperty(item => item.ExecutionLockOwner, claimId)
+                    .SetProperty(item => item.ExecutionLockOwnerExpiresAt, leaseExpiresAt)
+                    .SetProperty(item => item.UpdatedAt, now),
+                actorStore,
+                accountKey,
+                executionKey,
+                now),
+                cancellationToken)
+            // Startup recovery can transition the row between filter and
+            // UPDATE. The atomic affected row is the claim fence.
+            .ConfigureAwait(false);
+        // Zero rows means another claimer or startup recovery moved the row first. The caller gets
+        // null, the same as for an empty queue.
+        if (affected != 1)
+        {
+            await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
+            return null;
+        }
+
+        // ExecuteUpdateAsync bypasses the change tracker, so any tracked copy is stale. Clearing
+        // and reloading makes the staged event carry the values just written.
+        context.ChangeTracker.Clear();
+        row = await context.CommandExecutions.SingleAsync(
+            item => item.AccountId == accountKey && item.Id == executionKey, cancellationToken).ConfigureAwait(false);
+        CellDomainEvent committedClaim = await DomainEventStore.StageAsync(
+            context, ExecutionEvent(row), ExecutionStateTransitionEvent(null, row), cancellationToken).ConfigureAwait(false);
+        await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+        await PublishCommittedAsync(committedClaim, cancellationToken).ConfigureAwait(false);
+        return new DurableExecutionClaim(Map(row), claimId);
+    }
+
+    public async Task<DurableExecutionStartResult?> TryBeginAsync(string accountId, string executionId, string claimId, CancellationToken cancellationToken = default)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(claimId);
+        await using CellDbContext context = await _contextFactory.CreateDbContextAsync(cancellationToken);
+        // No transparent retry around native process launch/settlement statements.
+        await using var transaction = await context.Database.BeginTransactionAsync(cancellationToken);
+        long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        // Only a dispatched row with this claim, an unexpired lease and no pending cancel moves to
+        // running. StartedAt keeps its first value, so a retried start does not move the start
+        // time.
+        int changed = await context.CommandExecutions
+            .Where(item => item.AccountId == accountId && item.Id == executionId
+                && item.State == "dispatched" && item.ClaimId == claimId && item.ClaimLeaseExpiresAt != null
+                && item.ClaimLeaseExpiresAt > now
+                && !item.CancelRequested)
+            .ExecuteUpdateAsync(setters => setters
+                .SetProperty(item => item.State, "running")
+                .SetProperty(item => item.StartedAt, item => item.StartedAt ?? now)
+                .SetProperty(item => item.UpdatedAt, now),
+                cancellationToken).ConfigureAwait(false);
+
+        // Reload after clearing, because the bulk update bypassed tracked state.
+        context.ChangeTracker.Clear();
+        CellCommandExecution? row = await context.CommandExecutions.SingleOrDefaultAsync(
+            item => item.AccountId == accountId && item.Id == executionId, cancellationToken).ConfigureAwait(false);
+        if (row is null) { return null; }
+        // Zero changes on this claim with CancelRequested set means the cancel arrived before
+        // start. The row goes straight to cancelled and its claim is released without any launch.
+        if (changed == 0 && row.State == "dispatched" && row.ClaimId == claimId && row.CancelRequested)
+        {
+            // Atomic no-launch terminal handoff. A second node cannot start
+            // this command after CancelRequested, and no child is spawned
+            // merely to observe that cancellation arrived while queued.
+            changed = await context.CommandExecutions.Where(item => item.AccountId == accountId && item.Id == executionId
+                && item.State == "dispatched" && item.ClaimId == claimId && item.ClaimLeaseExpiresAt != null
+                && item.ClaimLeaseExpiresAt > now && item.CancelRequested)
+                .ExecuteUpdateAsync(setters => setters.SetProperty(item => item.State, "cancelled")
+                    .SetProperty(item => item.ErrorCode, "cancelled_before_start")
+                    .SetProperty(item => item.ClaimId, (string?)null)
+                    .SetProperty(item => item.ClaimLeaseExpiresAt, (long?)null)
+                    .SetProperty(item => item.UpdatedAt, now)
+                    .SetProperty(item => item.FinishedAt, (long?)now), cancellationToken)
+                .ConfigureAwait(false);
+            if (changed == 1)
+            {
+                context.ChangeTracker.Clear();
+                row = await context.CommandExecutions.SingleAsync(
+                    item => item.AccountId == accountId && item.Id == executionId, cancellationToken).ConfigureAwait(false);
+                CellDomainEvent committedTerminal = await DomainEventStore.StageAsync(
+                    context, ExecutionEvent(row), cancellationToken).ConfigureAwait(false);
+                await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+                await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+                await PublishCommittedAsync(committedTerminal, cancellationToken).ConfigureAwait(false);
+                return new DurableExecutionStartResult(Map(row), false);
+            }
+        }
+        // No transition happened, so no event is staged. Started is false and the caller must not
+        // launch.
+        if (changed == 0)
+        {
+            await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+            return new DurableExecutionStartResult(Map(row), false);
+        }
+
+        CellDomainEvent committed = await DomainEventStore.StageAsync(
+            context, ExecutionEvent(row), cancellationToken).ConfigureAwait(false);
+        await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+        await PublishCommittedAsync(committed, cancellationToken).ConfigureAwait(false);
+        // Started is true only when this call moved the row to running.
+        return new DurableExecutionStartResult(Map(row), true);
+    }
+
+    /// <summary>
+    /// Claim -> stable-pin revalidation -> launch guard -> running is one
+    /// atomic unit. The prelaunch enforcement decision and the mandatory
+    /// running transition share one transaction, so process spawn is
+    /// unreachable on persistence failure.
+    /// </summary>
+    public async Task<DurableExecutionPinnedStartResult> TryBeginWithPinAsync(
+        string accountId,
+        string executionId,
+        string claimId,
+        ExecutionNativeAtStartCleanupPin pin,
+        CancellationToken cancellationToken = default)
+    {
+        await using CellDbContext context = await _contextFactory.CreateDbContextAsync(cancellationToken);
+        await using var transaction = await context.Database.BeginTransactionAsync(
+            System.Data.IsolationLevel.Serializable, cancellationToken);
+        long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        CellCommandExecution? prelaunch = await context.CommandExecutions.SingleOrDefaultAsync(
+            item => item.AccountId == accountId
+                && item.Id == executionId
+                && item.State == "dispatched"
+                && item.ClaimId == claimId
+                && item.ClaimLeaseExpiresAt != null
+                && item.ClaimLeaseExpiresAt > now,
+            cancellationToken).ConfigureAwait(false);
+        // Any mismatch between the row, the caller and the stored pin is reported as contention,
+        // and nothing is written.
+        if (prelaunch is null
+            || !MatchesPinnedStartCommand(prelaunch, accountId, executionId, claimId, pin)
+            || !TryReadExactStoredPin(prelaunch, pin, out _))
+        {
+            await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+            return DurableExecutionPinnedStartResult.Contention();
+        }
+
+        // Prelaunch enforcement runs inside this transaction before the
+        // running write.
+        ExternalEnforcementAuthority enforcement = DefaultExternalEnforcementAuthority.Instance;
+        ExternalEnforcementLaunchGuardStatus prelaunchStatus =
+            ExternalEnforcementLaunchGuardStatus.MetadataUnavailable;
+        bool forwardedLaunchGuardConfigured = false;
+        IExecutionLaunchGuardEnforcementAuthority? forwardedAuthority =
+            enforcement as IExecutionLaunchGuardEnforcementAuthority;
+        if (forwardedAuthority is not null)
+        {
+            (ExternalEnforcementLaunchGuardConfigurationStatus configuration,
+                    ExternalEnforcementLaunchGuardStatus forwarded) =
+                forwardedAuthority.GetLaunchGuardConfigurationAndExternalEnforcementLaunchGuardStatus();
+            forwardedLaunchGuardConfigured =
+                configuration == ExternalEnforcementLaunchGuardConfigurationStatus.Configured;
+            prelaunchStatus = forwarded;
+        }
+
+        var approval = new ExecutionNativeCleanupApproval(
+            CredentialScope: 1,
+            RetentionWindow: 1,
+            RetentionContinuity: 1,
+            AtStartCleanup: 1,
+            GrantDigest: "prelaunch-before-ownership-claim");
+        var admission = new ExecutionNativeAdmission(
+            prelaunch.AccountId,
+            prelaunch.MachineId,
+            prelaunch.TargetId,
+            prelaunch.Id,
+            prelaunch.RootPrincipalId,
+            prelaunch.NativeAdmissionClaimId ?? claimId,
+            prelaunch.RequiredResourceSlotCount,
+            prelaunch.PayloadHash,
+            prelaunch.CanonicalWorkPlanDigest ?? string.Empty,
+            prelaunch.InvocationDigest ?? string.Empty,
+            approval);
+        bool denied;
+        // A forwarded authority that is present but not configured denies the launch as
+        // Unavailable, without asking for quote or evidence.
+        if (!ReferenceEquals(forwardedAuthority, null) && !forwardedLaunchGuardConfigured)
+        {
+            denied = true;
+            prelaunchStatus = ExternalEnforcementLaunchGuardStatus.Unavailable;
+        }
+        else
+        {
+            ExternalEnforcementQuoteStatus quoteStatus =
+                DefaultExternalEnforcementAuthority.GetExternalEnforcementQuoteStatus(enforcement, admission);
+            ExternalEnforcementPrelaunchEvidenceStatus evidenceStatus =
+                DefaultExternalEnforcementAuthority.GetExternalEnforcementPrelaunchEvidenceStatus(enforcement, admission);
+            // The launch guard is asked directly only when no configured forwarded guard supplied
+            // a status.
+            if (!forwardedLaunchGuardConfigured)
+            {
+                prelaunchStatus =
+                    DefaultExternalEnforcementAuthority.GetExternalEnforcementLaunchGuardStatus(enforcement, admission);
+            }
+
+            // Launch needs quote, evidence and launch guard all Available. Any other value denies.
+            denied = quoteStatus != ExternalEnforcementQuoteStatus.Available
+                || evidenceStatus != ExternalEnforcementPrelaunchEvidenceStatus.Available
+                || prelaunchStatus != ExternalEnforcementLaunchGuardStatus.Available;
+        }
+
+        // MetadataUnavailable gets its own error code. Every other denial uses the
+        // launch-guard-unavailable code.
+        string? prelaunchTerminalCode = denied
+            ? prelaunchStatus == ExternalEnforcementLaunchGuardStatus.MetadataUnavailable
+                ? ExecutionResourceAdmissionService.ExternalEnforcementMetadataUnavailableErrorCode
+                : ExecutionResourceAdmissionService.ExternalEnforcementLaunchGuardUnavailableErrorCode
+            : null;
+        if (denied)
+        {
+            // A denial becomes a cancelled terminal row. Claim and lock owner are cleared and
+            // StartResourceDispositionVersion goes up by one, so the row cannot be claimed or
+            // started again. The claim and !CancelRequested checks leave a row that was reclaimed
+            // or cancelled in the meantime untouched, and that case is reported as contention.
+            int changedDeniedToCancelled = await context.CommandExecutions
+                .Where(item => item.AccountId == accountId
+                    && item.Id == executionId
+                    && item.State == "dispatched"
+                    && item.ClaimId == claimId
+                    && item.ClaimLeaseExpiresAt != null
+                    && item.ClaimLeaseExpiresAt > now
+                    && !item.CancelRequested)
+                .ExecuteUpdateAsync(setters => setters
+                    .SetProperty(item => item.State, ExecutionResourceAdmissionService.CancelledTerminalState)
+                    .SetProperty(item => item.ErrorCode, prelaunchTerminalCode)
+                    .SetProperty(item => item.RemoteDispatchTerminalCode, LocalExecutionProtocol.CancelledCode)
+                    .SetProperty(item => item.StartResourceDisposition, StartResourceDisposition.Denied)
+                    .SetProperty(item => item.StartResourceDispositionVersion, item => item.StartResourceDispositionVersion + 1)
+                    .SetProperty(item => item.StartResourceTransitionAt, now)
+                    .SetProperty(item => item.ClaimId, (string?)null)
+                    .SetProperty(item => item.ClaimLeaseExpiresAt, (long?)null)
+                    .SetProperty(item => item.ExecutionLockOwner, (string?)null)
+                    .SetProperty(item => item.ExecutionLockOwnerExpiresAt, (long?)null)
+                    .SetProperty(item => item.UpdatedAt, now)
+                    .SetProperty(item => item.FinishedAt, (long?)now),
+                    cancellationToken).ConfigureAwait(false);
+            if (changedDeniedToCancelled == 1)
+            {
+                // SingleAsync throws unless the row shows exactly the denial just written.
+                CellCommandExecution? deniedTerminal = await context.CommandExecutions.SingleAsync(
+                    item => item.AccountId == accountId
+                        && item.Id == executionId
+                        && item.State == ExecutionResourceAdmissionService.CancelledTerminalState
+                        && item.ClaimId == null
+                        && item.ErrorCode == prelaunchTerminalCode
+                        && item.StartResourceDisposition == StartResourceDisposition.Denied,
+                    cancellationToken).ConfigureAwait(false);
+                CellDomainEvent committedDenial = await DomainEventStore.StageAsync(
+                    context,
+                    ExecutionEvent(deniedTerminal),
+                    ExecutionStateTransitionEvent(prelaunch.Clone(), deniedTerminal),
+                    cancellationToken).ConfigureAwait(false);
+                await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+                await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+                await PublishCommittedAsync(committedDenial, cancellationToken).ConfigureAwait(false);
+                return DurableExecutionPinnedStartResult.DeniedBeforeOperatingSystemLaunch();
+            }
+
+            await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+            return DurableExecutionPinnedStartResult.Contention();
+        }
+
+        // The running write re-checks the claim and also requires the stored pin JSON, digest,
+        // machine, target and StartedAt to equal the pin. AdmissionHeldAtStart must not be true;
+        // null passes. StartedAt is not written here, so it must already equal the pin's start
+        // time. An existing lock owner is kept, and its expiry follows the claim lease.
+        int changed = await context.CommandExecutions
+            .Where(item => item.AccountId == accountId && item.Id == executionId
+                && item.State == "dispatched" && item.ClaimId == claimId && item.ClaimLeaseExpiresAt != null
+                && item.ClaimLeaseExpiresAt > now
+                && !item.CancelRequested
+                && item.MachineId == pin.MachineId && item.TargetId == pin.TargetId
+                && item.AtStartCleanupPinJson == pin.CanonicalPinJson
+                && item.AtStartCleanupPinDigest == pin.PinDigest
+                && item.StartedAt == pin.StartedAtUnixMilliseconds
+                && item.AdmissionHeldAtStart != true)
+            .ExecuteUpdateAsync(setters => setters
+                .SetProperty(item => item.State, "running")
+                .SetProperty(item => item.UpdatedAt, now)
+                .SetProperty(item => item.ExecutionLockOwner, item => item.ExecutionLockOwner ?? claimId)
+                .SetProperty(item => item.ExecutionLockOwnerExpiresAt, item => item.ClaimLeaseExpiresAt),
+                cancellationToken).ConfigureAwait(false);
+        // Zero rows means the claim, lease, pin or admission flag changed after the prelaunch
+        // read.
+        if (changed == 0)
+        {
+            await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+            return DurableExecutionPinnedStartResult.Contention();
+        }
+
+        context.ChangeTracker.Clear();
+        CellCommandExecution? row = await context.CommandExecutions.SingleOrDefaultAsync(
+            item => item.AccountId == accountId && item.Id == executionId,
+            cancellationToken).ConfigureAwait(false);
+        // If the reloaded row lacks the running state, this claim, an unexpired lease or the exact
+        // pin, the rollback undoes the running write and the result is a pin conflict.
+        if (row is null
+            || row.State != "running"
+            || row.ClaimId != claimId
+            || row.ClaimLeaseExpiresAt is null
+            || row.ClaimLeaseExpiresAt.Value <= now
+            || !TryReadExactStoredPin(row, pin, out _)
+            || !ExecutionNativeAtStartCleanupPinProtocol.DurableStatusAllowsStart(
+                AtStartCleanupOutcome.Committed))
+        {
+            await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
+            return DurableExecutionPinnedStartResult.Failed(
+                ExecutionNativeAtStartCleanupPinProtocol.AtStartCleanupPinConflictCode);
+        }
+
+        CellDomainEvent committed = await DomainEventStore.StageAsync(
+            context,
+            ExecutionEvent(row),
+            ExecutionStateTransitionEvent(prelaunch.Clone(), row),
+            cancellationToken).ConfigureAwait(false);
+        await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+        await PublishCommittedAsync(committed, cancellationToken).ConfigureAwait(false);
+        return DurableExecutionPinnedStartResult.OnPrelaunchDenialWouldHaveRunning(new DurableExecutionStartResult(Map(row), true));
+    }
+
+    private static bool MatchesPinnedStartCommand(
+        CellCommandExecution row,
+        string accountId,
+        string executionId,
+        string claimId,
+        ExecutionNativeAtStartCleanupPin pin)
+    {
+        try
+        {
+            // RequirePin signals a pin that does not fit the row's account, machine and target by
+            // throwing ArgumentException, which counts as a mismatch.
+            ExecutionNativeAtStartCleanupPinProtocol.RequirePin(
+                pin, row.AccountId, row.MachineId, row.TargetId);
+        }
+        catch (ArgumentException)
+        {
+            return false;
+        }
+
+        // All comparisons are ordinal. The pin must name this account, execution and claim, and
+        // the row's native admission claim must be the same claim. The work identity digest is
+        // recomputed from the stored JSON, so a missing or empty WorkIdentityJson or admission
+        // lease id never matches.
+        return string.Equals(row.AccountId, accountId, StringComparison.Ordinal)
+            && string.Equals(row.Id, executionId, StringComparison.Ordinal)
+            && string.Equals(pin.AccountId, row.AccountId, StringComparison.Ordinal)
+            && string.Equals(pin.ExecutionId, row.Id, StringComparison.Ordinal)
+            && string.Equals(pin.ClaimId, claimId, StringComparison.Ordinal)
+            && string.Equals(row.ClaimId, claimId, StringComparison.Ordinal)
+            && string.Equals(row.NativeAdmissionClaimId, claimId, StringComparison.Ordinal)
+            && string.Equals(pin.AdmissionLeaseId, row.NativeAdmissionLeaseId, StringComparison.Ordinal)
+            && string.Equals(pin.PayloadHash, row.PayloadHash, StringComparison.Ordinal)
+            && string.Equals(pin.CanonicalWorkPlanDigest, row.CanonicalWorkPlanDigest, StringComparison.Ordinal)
+            && string.Equals(pin.InvocationDigest, row.InvocationDigest, StringComparison.Ordinal)
+            && row.WorkIdentityJson is not null
+            && row.WorkIdentityJson.Length > 0
+            && string.Equals(pin.WorkIdentityDigest, HashUtf8(row.WorkIdentityJson), StringComparison.Ordinal)
+            && row.NativeAdmissionLeaseId is not null
+            && row.NativeAdmissionLeaseId.Length > 0
+            && pin.StartedAtUnixMilliseconds > 0;
+    }
+
+    /// <remarks>The stored pin must parse for the row's account, machine and
+    /// target, match the row's start time, and produce both the stored and
+    /// the expected digest. Missing or tampered pins fail closed.</remarks>
+    private static bool TryReadExactStoredPin(
+        CellCommandExecution row,
+        ExecutionNativeAtStartCleanupPin expected,
+        out ExecutionNativeAtStartCleanupPin persisted)
+    {
+        // On failure persisted is null despite its non-nullable type, so read it only after a true
+        // return.
+        persisted = null!;
+        string? stored = row.AtStartCleanupPinJson;
+        string? digest = row.AtStartCleanupPinDigest;
+        // 71 characters is a "sha256:" prefix plus 64 hex characters, the form HashUtf8 produces.
+        // A row without a start time never matches a pin.
+        if (stored is null || stored.Length == 0 || digest is null || digest.Length != 71
+            || row.StartedAt is not { } startedAt)
+        {
+            return false;
+        }
+
+        try
+        {
+            ExecutionNativeAtStartCleanupPin topology =
+                ExecutionNativeAtStartCleanupPinProtocol.ParseCanonicalPin(
+                    stored, row.AccountId, row.MachineId, row.TargetId);
+            // The stored digest must equal both the digest of the parsed stored pin and that of
+            // the caller's pin. This way the stored JSON and the expected pin describe the same
+            // pin.
+            if (topology.StartedAtUnixMilliseconds != startedAt
+                || !string.Equals(digest, ExecutionNativeAtStartCleanupPinProtocol.ComputePinDigest(topology), StringComparison.Ordinal)
+                || !string.Equals(digest, ExecutionNativeAtStartCleanupPinProtocol.ComputePinDigest(expected), StringComparison.Ordinal))
+            {
+                return false;
+            }
+            persisted = topology;
+            return true;
+        }
+        catch (ArgumentException)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// The result is always 7 + 64 = 71 characters of lowercase hex after the prefix.
+    /// </summary>
+    private static string HashUtf8(string value)
+        => "sha256:" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(value))).ToLowerInvariant();
+
+    /// <summary>
+    /// Refreshes only a matching, unexpired dispatched/running lease. The
+    /// filtered bulk write is the whole check-and-set.
+    /// </summary>
+    public async Task<bool> RenewClaimAsync(string accountId, string executionId, string claimId, TimeSpan? lease = null, CancellationToken cancellationToken = default)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(claimId);
+        long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        long leaseExpiresAt = now + Math.Max(1L, (long)(lease ?? DefaultClaimLease).TotalMilliseconds);
+        await using CellDbContext context = await _contextFactory.CreateDbContextAsync(cancellationToken);
+        // This is a single filtered update with no explicit transaction. An expired lease is never
+        // revived, so the holder must claim again. The new expiry is now plus the lease, which
+        // means a shorter lease can bring it forward.
+        int affected = await context.CommandExecutions
+            .Where(item => item.AccountId == accountId && item.Id == executionId && item.ClaimId == claimId
+                && (item.State == "dispatched" || item.State == "running")
+                && item.ClaimLeaseExpiresAt != null && item.ClaimLeaseExpiresAt > now)
+            .ExecuteUpdateAsync(setters => setters
+                .SetProperty(item => item.ClaimLeaseExpiresAt, leaseExpiresAt)
+                .SetProperty(item => item.UpdatedAt, now),
+                cancellationToken).ConfigureAwait(false);
+        // False when the claim was lost or expired, or the row left dispatched/running.
+        return affected == 1;
+    }
+
+    /// <param name="stream">"stdout" or "stderr".</param>
+    public async Task<bool> AppendOutputFencedAsync(string accountId, string executionId, string claimId, string stream, string? text, bool truncated = false, CancellationToken cancellationToken = default)
+    {
+        // The stream name is checked before any database work.
+        if (stream is not ("stdout" or "stderr")) { throw new ArgumentOutOfRangeException(nameof(stream), "invalid_execution_stream"); }
+        ArgumentException.ThrowIfNullOrWhiteSpace(claimId);
+        await using CellDbContext context = await _contextFactory.CreateDbContextAsync(cancellationToken);
+        await using var transaction = await context.Database.BeginTransactionAsync(cancellationToken);
+        long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        // The atomic compare-and-update on the running claim is the append fence.
+        int gate = await context.CommandExecutions
+            .Where(item => item.AccountId == accountId && item.Id == executionId && item.ClaimId == claimId
+                && item.State == "running" && item.ClaimLeaseExpiresAt != null && item.ClaimLeaseExpiresAt > now)
+            .ExecuteUpdateAsync(setters => setters.SetProperty(item => item.UpdatedAt, now), cancellationToken).ConfigureAwait(false);
+        // Only a running row with this claim and a live lease passes the gate. Otherwise false is
+        // returned and the transaction is disposed uncommitted.
+        if (gate != 1) { return false; }
+
+        context.ChangeTracker.Clear();
+        CellCommandExecution? row = await context.CommandExecutions.SingleOrDefaultAsync(
+            item => item.AccountId == accountId && item.Id == executionId, cancellationToken).ConfigureAwait(false);
+        if (row is null) { return false; }
+        List<CellCommandExecutionOutput> existing = await context.CommandExecutionOutputs.Where(
+            chunk => chunk.AccountId == accountId && chunk.ExecutionId == executionId).ToListAsync(cancellationToken).ConfigureAwait(false);
+        // The sequence continues after the highest chunk across both streams. For example, chunks
+        // 0..4 give 5, and with no chunks it starts at 0.
+        int sequence = existing.Select(chunk => chunk.Sequence).DefaultIfEmpty(-1).Max() + 1;
+        if (!string.IsNullOrEmpty(text))
+        {
+            // OR-assignment makes truncation sticky: a later append never clears it.
+            row.OutputTruncated |= AppendChunks(context, row, stream, text, now, ref sequence);
+        }
+        // Null or empty text still records the caller's truncation flag, bumps UpdatedAt and emits
+        // an event.
+        row.OutputTruncated |= truncated;
+        row.UpdatedAt = now;
+        CellDomainEvent committed = await DomainEventStore.StageAsync(
+            context, ExecutionEvent(row), cancellationToken).ConfigureAwait(false);
+        await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+        await PublishCommittedAsync(committed, cancellationToken).ConfigureAwait(false);
+        return true;
+    }
+}

@@ -1,0 +1,5 @@
+namespace Dramenex.Code.Server;
+
+internal sealed partial class ProjectIntelligenceStore
+{
+}

@@ -1,0 +1,7 @@
+namespace Dramenex.LiteRt.Runtime;
+
+public enum LocalLiteRtBackend
+{
+    Cpu,
+    Gpu
+}

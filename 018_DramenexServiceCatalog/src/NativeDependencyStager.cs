@@ -1,0 +1,32 @@
+using Dramenex.Contracts;
+using Dramenex.ExtensionHost;
+using Dramenex.ExtensionHost.Install;
+using System.Formats.Tar;
+using System.IO.Compression;
+using System.Security.Cryptography;
+
+namespace Dramenex.ServiceCatalog;
+
+public readonly record struct NativeDependencyStagingRequest(string Rid, string SourceUrl, string? ExpectedDigest);
+
+/// <summary>
+/// Optional fields default to null, so a failure result needs only Succeeded, Code and Message.
+/// </summary>
+public sealed record NativeDependencyStagingResult(
+    bool Succeeded,
+    string Code,
+    string Message,
+    string? StagedDirectory = null,
+    string? ArtifactDigest = null,
+    string? ContentDigest = null,
+    NativeDependencyServiceDescriptor? ServiceDescriptor = null,
+    string? ExecutablePath = null);
+
+/// <summary>
+/// Carries a Code alongside the exception message.
+/// </summary>
+internal sealed class NativeDependencyStagingException : Exception
+{
+    public NativeDependencyStagingException(string code, string message) : base(message) => Code = code;
+    public string Code { get; }
+}

@@ -1,0 +1,29 @@
+using System.Text.Json.Serialization;
+
+namespace Dramenex.ServiceCatalog;
+
+/// <summary>
+/// The default body limit is 1 MiB minus 4 KiB (1,044,480 bytes). HostBootstrap is excluded from
+/// JSON, so the secret payload is never serialized.
+/// </summary>
+public sealed record NativeDependencySupervisorRequest(
+    string AccountId,
+    string ApplicationId,
+    string OwnerId,
+    string PackageId,
+    string GenerationId,
+    string MachineId,
+    string Rid,
+    string Version,
+    string ArtifactDigest,
+    string ServiceAbi,
+    string StagingRoot,
+    ModuleManifest ArtifactManifest,
+    IReadOnlySet<string> AllowedOperations,
+    int MaximumRequestBodyBytes = 1024 * 1024 - 4 * 1024,
+    TimeSpan? RequestTimeout = null,
+    long MemoryLimitBytes = 256L * 1024 * 1024,
+    int CpuRatePercent = 20,
+    int MaximumProcesses = 16,
+    string CredentialBindingId = "none",
+    [property: JsonIgnore] NativeDependencyHostBootstrap? HostBootstrap = null);

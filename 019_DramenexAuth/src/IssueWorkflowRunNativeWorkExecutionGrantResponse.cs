@@ -1,0 +1,15 @@
+using System.Collections.Immutable;
+using Dramenex.Contracts.Automation;
+using Dramenex.Contracts.Interfaces;
+
+namespace Dramenex.Auth;
+
+/// <summary>
+/// Result of issuing a native work execution grant, including its token and expiry.
+/// </summary>
+public sealed record IssueWorkflowRunNativeWorkExecutionGrantResponse(
+    string GrantId,
+    string GrantToken,
+    long ExpiresAtMs,
+    long WriterFencingToken,
+    string GrantGeneration);

@@ -1,0 +1,31 @@
+namespace Dramenex.Cell.Db;
+
+/// <summary>Immutable authority binding for an execution artifact collection receipt.</summary>
+public sealed record ExecutionArtifactCollectionReceiptExpectation(
+    string AccountId,
+    string ExecutionId,
+    string MachineId,
+    string TargetId,
+    string ClaimId,
+    string WorkId,
+    string RunId,
+    string NodeId,
+    string AttemptId,
+    int AttemptNumber,
+    string OperationKey,
+    string WorkIdentityDigest,
+    string InvocationDigest,
+    string GrantId,
+    string GrantGeneration,
+    long WriterFencingToken,
+    string NativeFence,
+    string RelativePath,
+    string Kind,
+    string MediaType,
+    string InputDigest,
+    long InputSizeBytes,
+    string ContentDigest,
+    long ContentSizeBytes,
+    string Disposition,
+    string? ReceiptId = null,
+    string? NativeIsolationEvidenceJson = null);

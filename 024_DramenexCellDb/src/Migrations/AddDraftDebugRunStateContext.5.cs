@@ -1,0 +1,8 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace Dramenex.Cell.Db.Migrations;
+
+public partial class AddDraftDebugRunStateContext : Migration
+{
+}

@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Dramenex.Cell.Db.Migrations
+{
+    public partial class AddProjectIntelligenceEnabled : Migration
+    {
+    }
+}

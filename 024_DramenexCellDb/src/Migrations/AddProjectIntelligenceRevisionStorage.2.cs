@@ -1,0 +1,9 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Dramenex.Cell.Db.Migrations;
+
+public partial class AddProjectIntelligenceRevisionStorage : Migration
+{
+}

@@ -1,0 +1,16 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace Dramenex.Cell.Db.Migrations
+{
+    public partial class AddProjectIntelligenceRevisionStorage : Migration
+    {
+        /// <summary>
+        /// Rolling back drops both tables, permanently deleting every stored revision and receipt.
+        /// </summary>
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropTable("project_intelligence_idempotency_receipts");
+            migrationBuilder.DropTable("project_intelligence_revisions");
+        }
+    }
+}

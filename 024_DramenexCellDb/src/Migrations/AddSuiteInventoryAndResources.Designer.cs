@@ -1,0 +1,13 @@
+using Dramenex.Cell.Db;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Dramenex.Cell.Db.Migrations
+{
+    public partial class AddSuiteInventoryAndResources : Migration
+    {
+    }
+}

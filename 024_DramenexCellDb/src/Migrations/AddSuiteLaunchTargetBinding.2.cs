@@ -1,0 +1,7 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace Dramenex.Cell.Db.Migrations;
+
+public partial class AddSuiteLaunchTargetBinding : Migration
+{
+}

@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Dramenex.Cell.Db.Migrations
+{
+    /// <inheritdoc />
+    public partial class AddUserMcpServers : Migration
+    {
+    }
+}

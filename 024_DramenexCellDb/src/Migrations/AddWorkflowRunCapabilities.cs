@@ -1,0 +1,15 @@
+using System.Text.Json;
+using Dramenex.Cell.Db;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Metadata;
+
+#nullable disable
+
+namespace Dramenex.Cell.Db.Migrations
+{
+    public partial class AddWorkflowRunCapabilities : Migration
+    {
+    }
+}

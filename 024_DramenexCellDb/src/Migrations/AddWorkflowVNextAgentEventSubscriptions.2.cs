@@ -1,0 +1,5 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace Dramenex.Cell.Db.Migrations;
+
+public sealed partial class AddWorkflowVNextAgentEventSubscriptions : Migration;

@@ -1,0 +1,13 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Metadata;
+
+#nullable disable
+
+namespace Dramenex.Cell.Db.Migrations
+{
+    public partial class AddWorkflowVNextExtensionNodeBindings : Migration
+    {
+    }
+}

@@ -1,0 +1,11 @@
+#nullable disable
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace Dramenex.Cell.Db.Migrations;
+
+[DbContext(typeof(CellDbContext))]
+[Migration("20261002160000_AddWorkflowVNextSchedules")]
+public partial class AddWorkflowVNextSchedules : Migration
+{
+}

@@ -1,0 +1,1 @@
+namespace Dramenex.Cell.Db.Migrations;

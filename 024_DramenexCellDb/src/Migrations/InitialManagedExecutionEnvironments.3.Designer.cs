@@ -1,0 +1,14 @@
+using Dramenex.Cell.Db;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+
+#nullable disable
+
+namespace Dramenex.Cell.Db.Migrations
+{
+    public partial class InitialManagedExecutionEnvironments : Migration
+    {
+    }
+}

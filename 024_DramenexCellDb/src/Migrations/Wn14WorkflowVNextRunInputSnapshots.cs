@@ -1,0 +1,40 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+#pragma warning disable CS8981
+
+namespace Dramenex.Cell.Db.Migrations
+{
+    /// <summary>
+    /// Migration registering the WN14 run input snapshot column on workflow_vnext_runs.
+    /// The column stores a serialized snapshot of the run's workflow inputs.
+    /// </summary>
+    [DbContext(typeof(CellDbContext))]
+    [Migration("20260923212215_Wn14WorkflowVNextRunInputSnapshots")]
+    public partial class Wn14WorkflowVNextRunInputSnapshots : Migration
+    {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // WN14 column — nullable, backward compatible for pre-WN14 rows.
+            migrationBuilder.AddColumn<string>(
+                name: "InstanceInputsSnapshotJson",
+                table: "workflow_vnext_runs",
+                type: "TEXT",
+                maxLength: 8000,
+                nullable: true);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            // Rolling back deletes every stored input snapshot along with the column. Re-applying
+            // Up brings the column back empty, so every existing run then reads null, just like
+            // runs created before this migration.
+            migrationBuilder.DropColumn(
+                name: "InstanceInputsSnapshotJson",
+                table: "workflow_vnext_runs");
+        }
+    }
+}
