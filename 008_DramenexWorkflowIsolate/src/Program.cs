@@ -21,7 +21,7 @@ internal class Program
             _ = JsonSerializer.Serialize(ResultPayload(readiness, readinessValue));
         }
         // The parent waits for this line, so it must be written and flushed before stdin is read.
-        Console.Out.WriteLine("\u001EGLIXO_WORKFLOW_ISOLATE_READY");
+        Console.Out.WriteLine(SandboxedTypeScript.IsolateReadyMarker);
         Console.Out.Flush();
         // Blocks until the parent closes stdin.
         using var input = JsonDocument.Parse(await Console.In.ReadToEndAsync());

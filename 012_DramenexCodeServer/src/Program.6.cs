@@ -57,7 +57,7 @@ internal static class Program
             case EntryMode.Cli:
                 return await CmdApplication.RunAsync(args).ConfigureAwait(false);
 
-            case EntryMode.CodeServer:
+            case EntryMode.Server:
             case EntryMode.Cell:
             {
                 var cellMode = mode == EntryMode.Cell;

@@ -385,7 +385,7 @@ internal sealed class SandboxedTypeScriptRuntime
                 // A trailing CR is dropped, so both LF and CRLF endings are accepted. The match is
                 // exact and ordinal.
                 var text = System.Text.Encoding.UTF8.GetString(line, 0, count).TrimEnd('\r');
-                return string.Equals(text, "\u001EGLIXO_WORKFLOW_ISOLATE_READY", StringComparison.Ordinal);
+                return string.Equals(text, IsolateReadyMarker, StringComparison.Ordinal);
             }
             line[count++] = singleByte[0];
         }
