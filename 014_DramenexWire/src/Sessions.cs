@@ -67,9 +67,9 @@ public static class SessionEnvelopeFactory
         SessionEvent ev,
         string? id = null,
         long? time = null,
-        string? turn = null,
+        string? turnId = null,
         string? subagent = null,
-        string? agent = null,
+        string? agentId = null,
         string? model = null,
         SessionEnvelopeA2UI? a2ui = null)
     {
@@ -81,9 +81,9 @@ public static class SessionEnvelopeFactory
             role,
             ev)
         {
-            Turn = turn,
+            Turn = turnId,
             Subagent = subagent,
-            Agent = agent,
+            Agent = agentId,
             Model = model,
             A2ui = a2ui,
         };
