@@ -10,5 +10,6 @@ public enum MachineDaemonStatus
     Starting,
     Online,
     Stale,
-    Unresponsive
+    Unresponsive,
+    Running = Online
 }

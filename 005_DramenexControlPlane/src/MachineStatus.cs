@@ -2,14 +2,14 @@ namespace Dramenex.ControlPlane;
 
 /// <summary>Local machine state.</summary>
 public sealed record MachineStatus(
-    string Id,
-    string Host,
+    string MachineId,
+    string MachineName,
     string OperatingSystem,
     MachineDaemonStatus DaemonStatus,
-    int? Pid,
-    int? Port,
+    int? DaemonProcessId,
+    int? DaemonPort,
     string CliVersion,
-    string? DesktopHostVersion,
+    string? CodingToolVersion,
     DateTimeOffset? StartedAt,
-    DateTimeOffset? LastHeartbeat,
-    string FriendlyStatus);
+    DateTimeOffset? LastSeenAt,
+    string ConnectionStatus);

@@ -9,5 +9,7 @@ public enum ModuleHealthStatus
     Healthy,
     Warning,
     Unhealthy,
-    NotInstalled
+    NotInstalled,
+    Online = Healthy,
+    Degraded = Warning
 }

@@ -12,5 +12,9 @@ public enum ModuleLifecycle
     ReadyToStart,
     Running,
     Disabled,
-    NeedsAttention
+    NeedsAttention,
+    Active = Running,
+    Stopped = ReadyToStart,
+    Degraded = NeedsAttention,
+    Error = NeedsAttention
 }

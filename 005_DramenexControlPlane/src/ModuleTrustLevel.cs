@@ -7,5 +7,7 @@ public enum ModuleTrustLevel
     /// </summary>
     BuiltIn,
     Trusted,
-    External
+    External,
+    FirstParty = BuiltIn,
+    Unsigned = External
 }

@@ -6,12 +6,12 @@ public sealed record ServiceModuleDescriptor(
     string Name,
     string Description,
     string Version,
-    string Source,
+    string SourceKind,
     ModuleTrustLevel TrustLevel,
     IReadOnlyList<string> Capabilities,
     ModuleHealth Health,
-    string UiSchema,
-    bool Installed,
+    string? PackageId,
+    bool Enabled,
     ModuleLifecycle Lifecycle = ModuleLifecycle.Unknown);
 
 /// <summary>Independent service health.</summary>
@@ -19,4 +19,4 @@ public sealed record ModuleHealth(
     ModuleHealthStatus Status,
     string FriendlyMessage,
     DateTimeOffset? LastChecked,
-    string? DiagnosticsSummary);
+    string? DiagnosticsSummary = null);

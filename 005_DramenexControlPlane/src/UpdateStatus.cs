@@ -1,14 +1,14 @@
 namespace Dramenex.ControlPlane;
 
 /// <summary>
-/// Record equality compares every field, so statuses that differ only in LastChecked or
-/// FriendlyMessage are unequal.
+/// Record equality compares every field, so statuses that differ only in LastCheckedAt or
+/// Message are unequal.
 /// </summary>
 public sealed record UpdateStatus(
     string CurrentVersion,
-    string LatestVersion,
+    string? AvailableVersion,
     UpdateChannel Channel,
-    bool UpdateAvailable,
-    DateTimeOffset? LastChecked,
-    string? Error,
-    string FriendlyMessage);
+    bool DownloadAvailable,
+    DateTimeOffset? LastCheckedAt,
+    string? ErrorMessage,
+    string Message);
