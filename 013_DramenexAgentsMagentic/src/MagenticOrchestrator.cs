@@ -3,6 +3,9 @@ using Dramenex.Agents.Magentic.Models;
 using Dramenex.Agents.Magentic.Utils;
 using Microsoft.Agents.AI.Workflows;
 using Microsoft.Extensions.AI;
+using MagenticPlanReviewRequest = Dramenex.Agents.Magentic.Models.MagenticPlanReviewRequest;
+using MagenticPlanReviewResponse = Dramenex.Agents.Magentic.Models.MagenticPlanReviewResponse;
+using MagenticProgressLedger = Dramenex.Agents.Magentic.Models.MagenticProgressLedger;
 
 namespace Dramenex.Agents.Magentic;
 
@@ -33,14 +36,31 @@ internal sealed class MagenticOrchestrator : ChatProtocolExecutor
     /// </summary>
     private List<ChatMessage>? _workflowConversation;
 
+    /// <summary>
+    /// The orchestrator sends each TurnToken itself, to the one participant that speaks next.
+    /// </summary>
+    public MagenticOrchestrator(
+        string id,
+        MagenticManagerBase manager,
+        IReadOnlyList<MagenticParticipantRegistration> participants,
+        bool requirePlanSignoff,
+        string? planReviewExecutorId)
+        : base(id, new ChatProtocolExecutorOptions { AutoSendTurnToken = false })
+    {
+        _manager = manager;
+        _participants = participants;
+        _requirePlanSignoff = requirePlanSignoff;
+        _planReviewExecutorId = planReviewExecutorId;
+    }
+
     protected override ProtocolBuilder ConfigureProtocol(ProtocolBuilder protocolBuilder)
     {
         return base.ConfigureProtocol(protocolBuilder)
-            .SendsMessageType<ChatMessage>()
-            .SendsMessageType<List<ChatMessage>>()
-            .SendsMessageType<ResetChatSignal>()
-            .SendsMessageType<MagenticPlanReviewRequest>()
-            .YieldsOutputType<List<ChatMessage>>()
+            .SendsMessage<ChatMessage>()
+            .SendsMessage<List<ChatMessage>>()
+            .SendsMessage<ResetChatSignal>()
+            .SendsMessage<MagenticPlanReviewRequest>()
+            .YieldsOutput<List<ChatMessage>>()
             .ConfigureRoutes(routeBuilder =>
             {
                 routeBuilder.AddHandler<MagenticPlanReviewResponse>(HandlePlanReviewResponseAsync);

@@ -24,7 +24,7 @@ internal static class ChatMessageUtilities
         };
     }
 
-    public static List<ChatMessage> CloneRange(IEnumerable<ChatMessage> messages)
+    public static List<ChatMessage> CloneRange(this IEnumerable<ChatMessage> messages)
     {
         return messages.Select(Clone).ToList();
     }
