@@ -14,7 +14,7 @@ public static class AnalyticsDatabaseBootstrap
 
     public static async Task EnsureAsync(AnalyticsDatabaseOptions options, CancellationToken cancellationToken = default)
     {
-        if (options.Provider == AnalyticsDatabaseProvider.Sqlite)
+        if (options.Provider == AnalyticsDatabaseProviderKind.Sqlite)
         {
             // The upgrade must run before the quarantine probe. The probe demands the full current
             // column set, so a version-3 file that still has only the legacy columns would be

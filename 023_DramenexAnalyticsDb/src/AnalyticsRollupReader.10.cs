@@ -16,7 +16,7 @@ public sealed partial class AnalyticsRollupReader
         string scopeId,
         CancellationToken ct)
     {
-        await using var db = await _dbContextFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
+        await using var db = await contextFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
 
         // A row with an unknown provider identity goes to "unknown" even if it names a provider,
         // and a null model joins "". Unknown-cost rows add 0 to the cost sum and are counted
@@ -38,29 +38,10 @@ public sealed partial class AnalyticsRollupReader
             .ToListAsync(ct).ConfigureAwait(false);
     }
 
-    /// <summary>
-    /// Turn-duration events by phase and outcome. Rows without a duration are skipped, and a null
-    /// phase or outcome joins "".
-    /// </summary>
-    public async Task<IReadOnlyList<TurnDurationBucket>> TurnDurationBucketsAsync(
+    public Task<IReadOnlyList<TurnDurationBucket>> TurnDurationBucketsAsync(
         string accountId,
         string scope,
         string scopeId,
         CancellationToken ct)
-    {
-        await using var db = await _dbContextFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
-
-        // Each duration is truncated to whole milliseconds before summing, so two rows of 1_999 µs
-        // sum to 2 ms, not 3.
-        return await Scoped(db.Events.Where(row => row.Kind == TurnDurationKind && row.DurationMicros.HasValue), accountId, scope, scopeId)
-            .GroupBy(row => new { Phase = row.Phase ?? "", Outcome = row.Outcome ?? "" })
-            .Select(g => new TurnDurationBucket(
-                g.Key.Phase,
-                g.Key.Outcome,
-                g.LongCount(),
-                g.Sum(r => r.DurationMicros!.Value / 1_000),
-                g.Min(r => r.DurationMicros!.Value / 1_000),
-                g.Max(r => r.DurationMicros!.Value / 1_000)))
-            .ToListAsync(ct).ConfigureAwait(false);
-    }
+        => GetTurnDurationBucketsAsync(accountId, scope, scopeId, ct);
 }

@@ -15,7 +15,7 @@ public sealed partial class AnalyticsRollupReader
 		string? scopeId,
 		CancellationToken ct)
 	{
-		await using var db = await _factory.CreateDbContextAsync(ct).ConfigureAwait(false);
+		await using var db = await contextFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
 
 		// Same shape for both scopes: group by the row's provider identity snapshot, only
 		// counting turn-end rows (of the turn message type, or with no message type).

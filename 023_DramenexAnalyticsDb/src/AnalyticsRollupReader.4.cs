@@ -5,8 +5,7 @@ namespace Dramenex.Analytics.Db;
 /// <summary>
 /// Read-only analytics rollups over the event log for dashboard and diagnostic callers.
 /// </summary>
-/// <param name="dbf">The database context factory served by the analytics database assembly.</param>
-public sealed partial class AnalyticsRollupReader(IDbContextFactory<AnalyticsDbContext> dbf)
+public sealed partial class AnalyticsRollupReader
 {
     /// <summary>
     /// Returns per-session-model-provider rows for all token-usage events in the account,
@@ -17,7 +16,7 @@ public sealed partial class AnalyticsRollupReader(IDbContextFactory<AnalyticsDbC
         string? workspaceId,
         CancellationToken ct)
     {
-        await using AnalyticsDbContext db = await dbf.CreateDbContextAsync(ct).ConfigureAwait(false);
+        await using AnalyticsDbContext db = await contextFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
 
         IQueryable<AnalyticsEventRow> query = db.Events
             .Where(row => row.AccountId == accountId && row.Kind == UsageKind);

@@ -2,11 +2,11 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Dramenex.Analytics.Db;
 
-public sealed partial class AnalyticsRollupReader(IDbContextFactory<AnalyticsDbContext> factory)
+public sealed partial class AnalyticsRollupReader
 {
     public async Task<IReadOnlyList<HeatDay>> HeatAsync(string accountId, int days = 366, CancellationToken ct = default)
     {
-        await using var db = await factory.CreateDbContextAsync(ct).ConfigureAwait(false);
+        await using var db = await contextFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
         // Clamped to at least one day back. The cutoff is a UTC "yyyy-MM-dd" string, so the string
         // comparison below orders like dates. The window spans days+1 calendar days: days = 30
         // keeps the cutoff day through today, 31 days.
@@ -16,8 +16,11 @@ public sealed partial class AnalyticsRollupReader(IDbContextFactory<AnalyticsDbC
             .Where(row => row.AccountId == accountId && row.Kind == UsageKind && string.Compare(row.Day, since) >= 0)
             .GroupBy(row => row.Day)
             .Select(g => new HeatDay(
+                "",
                 g.Key,
                 (long)g.Sum(r => r.TotalTokens),
+                (long)g.Sum(r => r.CostKnown ? r.CostMicros : 0),
+                (long)g.LongCount(r => r.CostKnown),
                 (long)g.LongCount(r => !r.CostKnown)))
             .ToListAsync(ct).ConfigureAwait(false);
 
@@ -29,7 +32,7 @@ public sealed partial class AnalyticsRollupReader(IDbContextFactory<AnalyticsDbC
 
     public async Task<IReadOnlyList<DailyTotal>> DailyTotalsAsync(string accountId, int days = 30, CancellationToken ct = default)
     {
-        await using var db = await factory.CreateDbContextAsync(ct).ConfigureAwait(false);
+        await using var db = await contextFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
         var since = DateTimeOffset.UtcNow.AddDays(-Math.Max(1, days)).ToString("yyyy-MM-dd");
         var usageRows = await db.Events
             .Where(row => row.AccountId == accountId && row.Kind == UsageKind && string.Compare(row.Day, since) >= 0)

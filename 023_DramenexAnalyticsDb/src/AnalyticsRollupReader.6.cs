@@ -18,7 +18,7 @@ public sealed partial class AnalyticsRollupReader
     public async Task<IReadOnlyList<HeatDay>> HeatmapAsync(
         string accountId, int days, CancellationToken ct)
     {
-        await using AnalyticsDbContext db = await _factory.CreateDbContextAsync(ct).ConfigureAwait(false);
+        await using AnalyticsDbContext db = await contextFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
         // Days below 1 count as 1. The bound is inclusive, so days = 7 covers today plus the seven
         // UTC days before it. The string comparison below relies on yyyy-MM-dd sorting in date
         // order.
@@ -38,36 +38,15 @@ public sealed partial class AnalyticsRollupReader
                 Day:           g.Key.Day,
                 TotalTokens:   g.Sum(r => r.TotalTokens),
                 CostMicros:    g.Sum(r => r.CostKnown ? r.CostMicros : 0L),
-                EventCount:    g.LongCount(r => r.CostKnown),
-                UnknownCount:  g.LongCount(r => !r.CostKnown)))
+                KnownCostCalls:   g.LongCount(r => r.CostKnown),
+                UnknownCostCalls: g.LongCount(r => !r.CostKnown)))
             .ToListAsync(ct)
             .ConfigureAwait(false);
 
         return rows;
     }
 
-    public async Task<IReadOnlyList<ModelDailyTotal>> ModelDailyAsync(
+    public Task<IReadOnlyList<ModelDailyTotal>> ModelDailyAsync(
         string accountId, int days, CancellationToken ct)
-    {
-        await using AnalyticsDbContext db = await _factory.CreateDbContextAsync(ct).ConfigureAwait(false);
-        string sinceDay = DateTimeOffset.UtcNow.AddDays(-Math.Max(1, days)).ToString("yyyy-MM-dd");
-
-        // Unknown-cost events add tokens but no cost.
-        var rows = await db.Events
-            .Where(row =>
-                row.AccountId == accountId &&
-                row.Kind      == UsageKind &&
-                row.Model     != null &&
-                string.Compare(row.Day, sinceDay) >= 0)
-            .GroupBy(row => new { row.Model, row.Day })
-            .Select(g => new ModelDailyTotal(
-                Model:        g.Key.Model!,
-                Day:          g.Key.Day,
-                TotalTokens:  g.Sum(r => r.TotalTokens),
-                CostMicros:   g.Sum(r => r.CostKnown ? r.CostMicros : 0L)))
-            .ToListAsync(ct)
-            .ConfigureAwait(false);
-
-        return rows;
-    }
+        => GetModelDailyTotalsAsync(accountId, days, ct);
 }

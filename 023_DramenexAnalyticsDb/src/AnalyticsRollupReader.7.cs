@@ -9,7 +9,7 @@ public sealed partial class AnalyticsRollupReader
         // Days below 1 count as 1. The zero-padded UTC yyyy-MM-dd cutoff lets a string comparison
         // order days by date; days 7 on the 10th keeps the 3rd onward.
         var sinceDay = (DateTimeOffset.UtcNow.AddDays(-Math.Max(1, days))).ToString("yyyy-MM-dd");
-        await using var db = await _dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
+        await using var db = await contextFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
         // Unverified providers group as "unknown"; unknown costs add zero but are counted
         // separately.
         return await db.Events

@@ -28,7 +28,7 @@ public sealed partial class AnalyticsRollupReader
 
         // One context serves every query. EF Core does not allow overlapping operations on a
         // single context, so the awaits must stay sequential.
-        await using var db = await _factory.CreateDbContextAsync(ct).ConfigureAwait(false);
+        await using var db = await contextFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
 
         // Only rows stamped later than now are dropped. There is no lower time bound, so totals
         // and the model, agent and work-item breakdowns cover all stored history, while only the
@@ -398,15 +398,35 @@ public sealed partial class AnalyticsRollupReader
             .ThenBy(row => row.WorkItemId, StringComparer.Ordinal)
             .ToArray();
 
-        // Features come only from the supplied pins, grouped per (FeatureId, Name) pair. One id
-        // pinned under two names gives two rows. With no pins the list is empty.
+        // Features come only from the supplied pins, grouped per (FeatureId, Name) pair, and sum
+        // the work items pinned to them. One id pinned under two names gives two rows. With no
+        // pins the list is empty.
         var pinRows = featureWorkPins ?? Array.Empty<ProjectAnalyticsFeatureWorkPin>();
+        var workItemsById = workItems.ToDictionary(row => row.WorkItemId, StringComparer.Ordinal);
         var features = pinRows
             .GroupBy(pin => (pin.FeatureId, pin.Name))
-            .Select(group => new ProjectAnalyticsFeature(
-                group.Key.FeatureId,
-                group.Key.Name,
-                group.Count()))
+            .Select(group =>
+            {
+                var ids = group.Select(pin => pin.WorkItemId).Distinct(StringComparer.Ordinal).ToArray();
+                var items = ids.Where(workItemsById.ContainsKey).Select(id => workItemsById[id]).ToArray();
+                return new ProjectAnalyticsFeature(
+                    group.Key.FeatureId,
+                    group.Key.Name,
+                    ids,
+                    items.Sum(item => item.ModelCalls),
+                    items.Sum(item => item.ToolCalls),
+                    items.Sum(item => item.PromptTokens),
+                    items.Sum(item => item.CompletionTokens),
+                    items.Sum(item => item.TotalTokens),
+                    items.All(item => item.ReasoningTokens.HasValue) ? items.Sum(item => item.ReasoningTokens) : null,
+                    items.Sum(item => item.CostMicros),
+                    items.Sum(item => item.KnownCostCalls),
+                    items.Sum(item => item.UnknownCostCalls),
+                    items.Any(item => item.AgentTurnDurationMs.HasValue) ? items.Sum(item => item.AgentTurnDurationMs) : null,
+                    items.Sum(item => item.AgentTurnDurationCalls),
+                    items.Any(item => item.ProviderDurationMs.HasValue) ? items.Sum(item => item.ProviderDurationMs) : null,
+                    items.Sum(item => item.ProviderDurationCalls));
+            })
             .OrderByDescending(row => row.ModelCalls + row.ToolCalls)
             .ThenBy(row => row.Name, StringComparer.Ordinal)
             .ThenBy(row => row.FeatureId, StringComparer.Ordinal)

@@ -8,7 +8,7 @@ namespace Dramenex.Analytics.Db;
 /// <summary>
 /// Admin read path over the stored analytics events — plain EF projection.
 /// </summary>
-public sealed partial class AnalyticsRollupReader(IDbContextFactory<AnalyticsDbContext> factory)
+public sealed partial class AnalyticsRollupReader
 {
     /// <summary>
     /// One session's totals, built from its usage events. Reasoning and cache-read totals are
@@ -17,7 +17,7 @@ public sealed partial class AnalyticsRollupReader(IDbContextFactory<AnalyticsDbC
     public async Task<SessionBreakdown> GetSessionBreakdownAsync(
         string accountId, string sessionId, CancellationToken ct)
     {
-        await using var db = await factory.CreateDbContextAsync(ct).ConfigureAwait(false);
+        await using var db = await contextFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
 
         // Grouping on a constant folds every matching row into one group, so all totals come back
         // from a single query; a session with no usage events yields no group and a null result.
