@@ -8,7 +8,7 @@ using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
 
 /// <summary>Native macOS launcher with a fixed standard-I/O contract and process-group termination.</summary>
-public sealed class NativeMacBoundedStdioProcess : IDisposable
+public sealed class NativeMacBoundedStdioProcess : INativeBoundedStdioProcess
 {
     /// <summary>
     /// Buffer size given to each pipe FileStream, 65,536 bytes.
