@@ -12,7 +12,7 @@ namespace Dramenex.NativeProcessIsolation;
 
 public static partial class NativeMxcLinuxSupervisor
 {
-    public static async Task<int> RunAsync(string[]? args, CancellationToken cancellationToken)
+    public static async Task<int> RunAsync(string[]? args, CancellationToken cancellationToken = default)
     {
         if (!OperatingSystem.IsLinux())
         {
