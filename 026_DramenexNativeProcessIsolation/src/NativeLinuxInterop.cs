@@ -46,13 +46,32 @@ internal static class NativeLinuxInterop
     internal const ulong O_NOCTTY   = 0x100;
     internal const ulong O_CLOEXEC  = 0x80000;
     internal const ulong O_PATH     = 0x200000;
+    internal const ulong O_WRONLY   = 0x01;
+    internal const ulong O_CREAT    = 0x40;
+    internal const ulong O_EXCL     = 0x80;
 
     internal const ulong RESOLVE_NO_XDEV       = 0x01;
     internal const ulong RESOLVE_NO_MAGICLINKS = 0x02;
     internal const ulong RESOLVE_NO_SYMLINKS   = 0x04;
     internal const ulong RESOLVE_BENEATH       = 0x08;
 
+    // The same values under the names the MXC supervisor and runtime measurement use.
+    internal const ulong ResolveNoXDev = RESOLVE_NO_XDEV;
+    internal const ulong ResolveNoXdev = RESOLVE_NO_XDEV;
+    internal const ulong ResolveNoMagicLinks = RESOLVE_NO_MAGICLINKS;
+    internal const ulong ResolveNoSymlinks = RESOLVE_NO_SYMLINKS;
+    internal const ulong ResolveBeneath = RESOLVE_BENEATH;
+    internal const int AtEmptyPath = AT_EMPTY_PATH;
+    internal const int AtSymlinkNoFollow = AT_SYMLINK_NOFOLLOW;
+    internal const ushort FileTypeMask = S_IFMT;
+    internal const ushort DirectoryMode = S_IFDIR;
+    internal const ushort DirectoryType = S_IFDIR;
+    internal const ushort RegularFileMode = S_IFREG;
+    internal const ushort RegularFileType = S_IFREG;
+    internal const ushort CharacterDeviceMode = S_IFCHR;
+
     internal const int EINTR = 4;
+    internal const int Eintr = EINTR;
     internal const int ENODEV = 19;
     internal const int ENOENT = 2;
     internal const int EACCES = 13;

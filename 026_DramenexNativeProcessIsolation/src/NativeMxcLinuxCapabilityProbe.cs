@@ -372,7 +372,7 @@ Path('termination-gate-opened').write_text('unexpected', encoding='utf-8')
             return new ExecutionWorkerIsolationCapability(
                 "linux-mxc-bwrap-v1",
                 mxcCapabilityDigest,
-                ClaimDigest: null,
+                ContainerImageDigest: null,
                 "mxc-bwrap",
                 ProcessLimit,
                 CpuLimitMillicores);

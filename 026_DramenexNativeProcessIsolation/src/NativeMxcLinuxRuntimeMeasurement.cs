@@ -113,7 +113,7 @@ public static partial class NativeMxcLinuxRuntimeMeasurement
 
             // Each directory must also open as an anchor that is unchanged now. The anchor is
             // disposed at once, so later lookups reopen the directory by path.
-            using var directoryAnchor = NativeLinuxDirectoryAnchor.Open(directory, createIfMissing: false);
+            using var directoryAnchor = NativeLinuxDirectoryAnchor.Open(directory);
             directoryAnchor.AssertUnchanged();
         }
     }
@@ -165,6 +165,36 @@ public static partial class NativeMxcLinuxRuntimeMeasurement
         return facts;
     }
 
+    /// <summary>
+    /// Resolves /usr/bin/python3 to the interpreter it names: the entry itself, or the versioned
+    /// python3.N beside it that its symlink names. Every directory on the way must be root-owned and
+    /// not group- or other-writable, and the interpreter a root-owned single-link ELF executable.
+    /// </summary>
+    internal static string ResolveTrustedBootstrapPythonExecutable()
+    {
+        string directory = Path.GetDirectoryName(TrustedBootstrapPythonPath)!;
+        RequireRootOwnedSystemDirectory("/");
+        RequireRootOwnedSystemDirectory("/usr");
+        using NativeLinuxDirectoryAnchor anchor = NativeLinuxDirectoryAnchor.Open(directory);
+        RequireRootOwnedSystemDirectory(anchor);
+        string name = Path.GetFileName(TrustedBootstrapPythonPath);
+        StatxBuffer entry = InspectAnchoredEntry(anchor, name);
+        if ((entry.Mode & NativeLinuxInterop.FileTypeMask) == NativeLinuxInterop.S_IFLNK)
+        {
+            string? target = new FileInfo(TrustedBootstrapPythonPath).LinkTarget;
+            if (target is null || !IsVersionedPythonExecutableName(target))
+            {
+                throw new InvalidOperationException("mxc_trusted_python3_link_untrusted");
+            }
+            name = target;
+            entry = InspectAnchoredEntry(anchor, name);
+        }
+        byte[] bytes = NativeLinuxFileSecurity.ReadRegularFile(anchor, name, MaximumFileBytes, out NativeLinuxFileIdentity identity);
+        RequireRootOwnedSafeExecutable(entry, identity, bytes, "mxc_trusted_python3_untrusted");
+        anchor.AssertUnchanged();
+        return Path.Combine(directory, name);
+    }
+
     private static bool IsVersionedPythonExecutableName(string fileName)
     {
         // Accepts names such as "python3.12" or "python3.12.1". It rejects "python3." (an empty
@@ -199,7 +229,7 @@ public static partial class NativeMxcLinuxRuntimeMeasurement
     private static void RequireRootOwnedSystemDirectory(string path)
     {
         using NativeLinuxDirectoryAnchor anchor =
-            NativeLinuxDirectoryAnchor.Open(path, createIfMissing: false);
+            NativeLinuxDirectoryAnchor.Open(path);
         RequireRootOwnedSystemDirectory(anchor);
     }
 
@@ -831,9 +861,7 @@ public static partial class NativeMxcLinuxRuntimeMeasurement
             throw new InvalidOperationException("mxc_measured_file_name_invalid");
         }
 
-        using NativeLinuxDirectoryAnchor anchor = NativeLinuxDirectoryAnchor.Open(
-            directory,
-            createIfMissing: false);
+        using NativeLinuxDirectoryAnchor anchor = NativeLinuxDirectoryAnchor.Open(directory);
         anchor.AssertUnchanged();
         byte[] nameBytes = NativeLinuxInterop.GetNullTerminatedUtf8(name);
         NativeLinuxFileIdentity openedIdentity;

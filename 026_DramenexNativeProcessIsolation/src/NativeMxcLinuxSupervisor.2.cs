@@ -389,8 +389,8 @@ public static partial class NativeMxcLinuxSupervisor
                 hostReadOnlyMounts.Add(mount.MountPoint);
                 continue;
             }
-            var synthetic = SyntheticMounts.FirstOrDefault(item => item.TargetPath == mount.MountPoint);
-            if (synthetic.TargetPath is not null)
+            var synthetic = SyntheticMounts.FirstOrDefault(item => item.Destination == mount.MountPoint);
+            if (synthetic.Destination is not null)
             {
                 if (!IsExpectedSyntheticMount(mount) || mount.ReadOnly)
                     throw new InvalidOperationException("mxc_synthetic_mount_topology_invalid: " + mount.MountPoint);
@@ -409,7 +409,7 @@ public static partial class NativeMxcLinuxSupervisor
                 exactSyntheticMounts.Add(mount.MountPoint);
                 continue;
             }
-            if (DeviceNodeMounts.Any(item => item.Path == mount.MountPoint))
+            if (DeviceNodeMounts.Any(item => item.Destination == mount.MountPoint))
             {
                 var hostStat = ReadStablePathIdentityAtRoot(hostRootFd, mount.MountPoint);
                 var workloadStat = ReadStablePathIdentityAtRoot(processRootFd, mount.MountPoint);

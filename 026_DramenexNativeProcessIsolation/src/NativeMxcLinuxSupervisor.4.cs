@@ -131,7 +131,7 @@ public static partial class NativeMxcLinuxSupervisor
         if (rootPath == "/proc" && !IsAllowedProcPseudoPath(relative))
             throw new InvalidOperationException("mxc_proc_pseudofile_not_allowlisted");
 
-        using var anchor = NativeLinuxDirectoryAnchor.Open(rootPath, requirePrivate: false);
+        using var anchor = NativeLinuxDirectoryAnchor.Open(rootPath, requirePrivateOwner: false);
         return ReadPseudoFile(anchor, relative, maxBytes);
     }
 

@@ -80,9 +80,7 @@ public static partial class NativeMxcLinuxSupervisor
                             "mxc_toolchain_roots_overlap");
                     }
 
-                    anchors.Add(NativeLinuxDirectoryAnchor.Open(
-                        path,
-                        requireWriteAccess: false));
+                    anchors.Add(NativeLinuxDirectoryAnchor.Open(path));
                 }
 
                 Anchors = anchors.ToArray();

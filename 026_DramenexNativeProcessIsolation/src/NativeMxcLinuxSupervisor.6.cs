@@ -299,7 +299,7 @@ public static partial class NativeMxcLinuxSupervisor
                     if (expectedUid == 0 || bootstrap.UserId != expectedUid) failedChecks.Add("user_id");
                     if (expectedGid == 0 || bootstrap.GroupId != expectedGid) failedChecks.Add("group_id");
                     if (bootstrap.MountNs == 0 || bootstrap.PidNs == 0 || bootstrap.UserNs == 0 || bootstrap.NetNs == 0) failedChecks.Add("namespace_identity");
-                    status = status.Value with { BootstrapCheckFailure = string.Join(',', failedChecks) };
+                    status = status! with { BootstrapCheckFailure = string.Join(',', failedChecks) };
                     throw new InvalidOperationException("mxc_bootstrap_security_check_failed");
                 }
 
@@ -347,30 +347,30 @@ public static partial class NativeMxcLinuxSupervisor
 
                 var startedAt = GetProcessStartTimeUtcMs(hostStartTicks);
                 var measurement = new ExecutionNativeStartedMxcScopeEvidence(
-                    RuntimeProvider: "mxc-bwrap",
+                    RuntimeId: "mxc-bwrap",
                     SdkVersion: "1.0.0",
                     RuntimeDigest: runtime.RuntimeDigest,
                     BridgeDigest: runtime.BridgeDigest,
                     UnitName: request.UnitName,
                     UnitInvocationId: invocationId,
-                    SystemdCgroupPath: actualCgroup,
-                    SystemdCgroupDeviceMajor: systemdCgroup.Identity.DeviceMajor,
-                    SystemdCgroupDeviceMinor: systemdCgroup.Identity.DeviceMinor,
-                    SystemdCgroupInode: systemdCgroup.Identity.Inode,
-                    HostChildPid: hostProcessId,
-                    ChildMntNs: bootstrap.MountNs,
-                    ChildPidNs: bootstrap.PidNs,
-                    ChildUserNs: bootstrap.UserNs,
-                    ChildNetNs: bootstrap.NetNs,
-                    UserNsVerified: bootstrap.UserNsVerified,
+                    ControlGroupPath: actualCgroup,
+                    CgroupDeviceMajor: systemdCgroup.Identity.DeviceMajor,
+                    CgroupDeviceMinor: systemdCgroup.Identity.DeviceMinor,
+                    CgroupInode: systemdCgroup.Identity.Inode,
+                    WorkloadHostProcessId: hostProcessId,
+                    MountNamespaceId: bootstrap.MountNs,
+                    PidNamespaceId: bootstrap.PidNs,
+                    UserNamespaceId: bootstrap.UserNs,
+                    NetworkNamespaceId: bootstrap.NetNs,
+                    UserNamespaceVerified: bootstrap.UserNsVerified,
                     ReadOnlyHostBaseline: bootstrap.ReadOnlyHostBaseline,
                     FilesystemGrantsVerified: bootstrap.FilesystemGrantsVerified,
-                    NoNewPrivs: bootstrap.NoNewPrivs,
-                    AllCapsDropped: bootstrap.AllCapsDropped,
+                    NoNewPrivileges: bootstrap.NoNewPrivs,
+                    AllCapabilitiesDropped: bootstrap.AllCapsDropped,
                     NetworkIsolated: bootstrap.NetworkIsolated,
-                    MemoryMaxBytes: request.Spec.MemoryLimitBytes,
-                    PidsMax: request.Spec.ProcessLimit,
-                    CpuMax: request.Spec.CpuLimitMillicores,
+                    MemoryLimitBytes: request.Spec.MemoryLimitBytes,
+                    ProcessLimit: request.Spec.ProcessLimit,
+                    CpuLimitMillicores: request.Spec.CpuLimitMillicores,
                     ConfigurationDigest: string.Empty);
                 // The digest is computed while ConfigurationDigest is still empty and is only then
                 // stored into the record. Anyone recomputing it must blank that field first, or
@@ -457,7 +457,7 @@ public static partial class NativeMxcLinuxSupervisor
                 // The writer was created with leaveOpen, so this explicit dispose is what closes
                 // the child's input. The child sees end of input after the single release line.
                 readinessStdout.Dispose();
-                status = status.Value with { State = "released" };
+                status = status! with { State = "released" };
                 RequireLeaseAndRequestPathsUnchanged(
                     operationDirectory,
                     leaseProgress,
@@ -504,7 +504,7 @@ public static partial class NativeMxcLinuxSupervisor
                 // supervisor's return value.
                 var state = exitCode == 0 ? "completed" : "failed";
                 var deniedCode = exitCode == 0 ? null : "nonzero_exit";
-                status = status.Value with
+                status = status! with
                 {
                     State = state,
                     ExitCode = exitCode,
@@ -539,7 +539,7 @@ public static partial class NativeMxcLinuxSupervisor
                 var denialCode = ex is OperationCanceledException ? "cancelled" : ex.Message ?? "supervisor_error";
                 if (status is not null)
                 {
-                    status = status.Value with
+                    status = status! with
                     {
                         State = "failed",
                         ExitCode = -1,

@@ -60,4 +60,16 @@ public sealed class NativeWindowsAppContainerIdentity : IDisposable
         // Frees only the native SID. The AppContainer profile itself is not deleted.
         if (_sid != IntPtr.Zero) { NativeMethods.FreeSid(_sid); _sid = IntPtr.Zero; }
     }
+
+    private static class NativeMethods
+    {
+        [System.Runtime.InteropServices.DllImport("userenv.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+        internal static extern int CreateAppContainerProfile(string appContainerName, string displayName, string description, IntPtr capabilities, uint capabilityCount, out IntPtr sid);
+
+        [System.Runtime.InteropServices.DllImport("userenv.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+        internal static extern int DeriveAppContainerSidFromAppContainerName(string appContainerName, out IntPtr sid);
+
+        [System.Runtime.InteropServices.DllImport("advapi32.dll")]
+        internal static extern IntPtr FreeSid(IntPtr sid);
+    }
 }
