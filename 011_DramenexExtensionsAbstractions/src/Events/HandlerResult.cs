@@ -8,5 +8,5 @@ public abstract record HandlerResult
     /// <summary>
     /// Holds an outcome outside the other three, by name and raw JSON.
     /// </summary>
-    public sealed record Unknown(string Name, string PayloadJson) : HandlerResult;
+    public sealed record Unknown(string Name, string? PayloadJson = null) : HandlerResult;
 }

@@ -35,5 +35,5 @@ public abstract record FinishReason
     public sealed record Cancelled : FinishReason;
     public sealed record ContentFilter : FinishReason;
     public sealed record Error : FinishReason;
-    public sealed record Unknown(string Name, string PayloadJson) : FinishReason;
+    public sealed record Unknown(string Name, string? PayloadJson = null) : FinishReason;
 }

@@ -65,7 +65,9 @@ public sealed class ContributionRegistry<T> : IContributionRegistry<T>, IAsyncDi
             // already holds. Locks are always taken child first, then parent, never the reverse.
             if (HasContribution(entry.ContributionId))
             {
-                throw new ContributionCollisionException(entry.ContributionId);
+                throw new ContributionCollisionException(
+                    entry.ContributionId,
+                    TryGetLiveUnlocked(entry.ContributionId, out var owner, out _, out _) ? owner.PackageId : string.Empty);
             }
             var incarnation = _incarnations.Next();
             _entries[entry.ContributionId] = new LiveRegistration(

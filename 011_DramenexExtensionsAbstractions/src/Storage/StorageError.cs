@@ -20,7 +20,7 @@ public abstract record StorageError {
     /// <summary>
     /// Nullable, so a throttle can arrive without a retry delay.
     /// </summary>
-    public sealed record Throttled(uint? RetryAfterMs) : StorageError;
+    public sealed record Throttled(uint? RetryAfterMs = null) : StorageError;
 
     public sealed record Integrity() : StorageError;
 
@@ -33,5 +33,5 @@ public abstract record StorageError {
     /// <summary>
     /// Failures with no case here carry a name and JSON text.
     /// </summary>
-    public sealed record Unknown(string Name, string PayloadJson) : StorageError;
+    public sealed record Unknown(string Name, string? PayloadJson = null) : StorageError;
 }
