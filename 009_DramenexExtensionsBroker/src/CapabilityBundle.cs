@@ -71,14 +71,14 @@ public sealed class CapabilityBundle
     /// <returns>A populated execution context.</returns>
     public Abstractions.Context.ExtensionExecutionContext ExecutionContext(string? invocationId = null) => new(
         AccountId: AccountId ?? "",
-        ExtensionId: null,
+        SessionId: null,
         InvocationId: invocationId,
         ResourceHandles: ResourceHandles,
         CallingApplicationId: CallingApplicationId,
         CallingPrincipalKind: CallingPrincipalKind,
         CallingPrincipalId: CallingPrincipalId,
         InvocationKind: InvocationKind,
-        CallerExtensionId: string.IsNullOrWhiteSpace(CallingApplicationId) ? null : "host");
+        IdentitySource: string.IsNullOrWhiteSpace(CallingApplicationId) ? null : Abstractions.Context.InvokeCallingIdentity.HostSource);
 
     /// <summary>
     /// Sets calling application and principal fields.
