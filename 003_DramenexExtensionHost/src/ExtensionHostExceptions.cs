@@ -85,6 +85,16 @@ internal static class ExtensionHostFailureCodes
 /// <summary>Tool invocation failure with a classified code and outcome.</summary>
 public sealed class ExtensionToolInvocationException : Exception
 {
+  public ExtensionToolInvocationException(
+    string? code, string? outcome, string? detail, Exception? innerException = null, string? source = null)
+    : base(SanitizeToolErrorCode(code), innerException)
+  {
+    Code = SanitizeToolErrorCode(code);
+    Outcome = outcome;
+    Detail = detail;
+    ErrorSource = source;
+  }
+
   /// <summary>Reduces an arbitrary host/tool code to the allowlist [a-z][a-z0-9_:.-]{0,63}; otherwise
   /// the neutral 'tool_failed', NEVER a leak of a value an untrusted handler supplied.</summary>
   private static string SanitizeToolErrorCode(string? code)

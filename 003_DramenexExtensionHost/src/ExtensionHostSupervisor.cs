@@ -49,19 +49,19 @@ public sealed class ExtensionHostSupervisor : IAsyncDisposable
     /// </summary>
     public int ConnectionGeneration { get { lock (_gate) { return _slots.Values.FirstOrDefault()?.Generation ?? 0; } } }
 
-    public async Task<ExtensionHostSession> GetSessionAsync(string account, string session, string packageId, string packageVersion, CancellationToken ct, CapabilityBundle? defaultBundle = null, InvokeContextMessage? defaultInvoke = null, int? inboxBound = null)
+    public async Task<ExtensionHostSession> GetSessionAsync(string account, string session, string packageId, string packageVersion, CancellationToken ct, CapabilityBundle? eventHostedGrantBundle = null, InvokeContextMessage? invocationIdentity = null, int? inboxBound = null)
     {
         var slot = GetOrCreateSlot(packageId, packageVersion);
         await EnsureStartedAsync(slot, ct).ConfigureAwait(false);
         // Digest precedence is the supervisor options, then the per-call invoke context, then the
         // default invoke context.
-        var grantDigest = _options.PackageDigest ?? defaultInvoke?.PackageDigest ?? _options.DefaultInvokeContext?.PackageDigest;
+        var grantDigest = _options.PackageDigest ?? invocationIdentity?.PackageDigest ?? _options.DefaultInvokeContext?.PackageDigest;
         slot.LastUsedUtc = DateTimeOffset.UtcNow;
         // Eviction is checked after the start, so an evicted account can still cause the runner to
         // launch.
         if (slot.IsEvicted(account)) throw InvokeContextIdentity.Evicted(account);
         if (slot.IsGrantEvicted(account, packageId, grantDigest)) throw InvokeContextIdentity.GrantRevoked(account, packageId, grantDigest);
-        var value = new ExtensionHostSession(slot, account, session, _options.Broker, defaultBundle ?? _options.DefaultBundle, defaultInvoke ?? _options.DefaultInvokeContext, _options.AllowRawProtocolReads, inboxBound, _options.ProcessStartAuthorization);
+        var value = new ExtensionHostSession(slot, account, session, _options.Broker, eventHostedGrantBundle ?? _options.DefaultBundle, invocationIdentity ?? _options.DefaultInvokeContext, _options.AllowRawProtocolReads, inboxBound, _options.ProcessStartAuthorization);
         slot.Attach(value);
         return value;
     }

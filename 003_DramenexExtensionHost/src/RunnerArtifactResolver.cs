@@ -130,13 +130,13 @@ public static class RunnerArtifactResolver
     {
         // Checked in order protocol, runner version, Wasmtime; the first mismatch names its field
         // in the message.
-        if (manifest.Protocol != ExtensionHostProtocol.Version)
+        if (manifest.Protocol != HostProtocol.Version)
         {
             throw new InvalidOperationException(
                 $"version-skew:manifest-protocol:{manifest.Protocol}");
         }
 
-        if (!string.Equals(manifest.Version, ExtensionHostProtocol.RunnerVersion, StringComparison.Ordinal))
+        if (!string.Equals(manifest.Version, HostProtocol.RunnerVersion, StringComparison.Ordinal))
         {
             throw new InvalidOperationException("version-skew:runner:" + manifest.Version);
         }
@@ -159,7 +159,7 @@ public static class RunnerArtifactResolver
 
         // An ack without a version skips this check; only a value that is present must equal
         // Version.
-        if (ack.Version.HasValue && (int?)ack.Version.Value != ExtensionHostProtocol.Version)
+        if (ack.Version.HasValue && (int?)ack.Version.Value != HostProtocol.Version)
         {
             throw new InvalidOperationException($"version-skew:{ack.Version}");
         }

@@ -2,7 +2,6 @@ using System.IO.Pipes;
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Dramenex.Extensions.Broker.Contracts;
 
 namespace Dramenex.ExtensionHost;
 

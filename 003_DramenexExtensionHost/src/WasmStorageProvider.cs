@@ -122,6 +122,28 @@ public sealed partial class WasmStorageProvider : IDramenexStorageProvider, IHos
         catch { /* bounded — teardown never hangs */ }
     }
 
+    /// <summary>
+    /// Awaits the chunk push and the put call together. When either fails first, the transfer token
+    /// is cancelled and the guest handle cancelled (bounded), so the other side stops instead of
+    /// waiting for chunks or a result that never come; the first failure is rethrown.
+    /// </summary>
+    private static async Task CompleteTransferAsync(
+        Task push,
+        Task<string> put,
+        CancellationTokenSource transfer,
+        Func<CancellationToken, Task> cancelGuest)
+    {
+        var first = await Task.WhenAny(push, put).ConfigureAwait(false);
+        if (first.IsFaulted || first.IsCanceled)
+        {
+            transfer.Cancel();
+            await BoundedAsync(cancelGuest).ConfigureAwait(false);
+            try { await Task.WhenAll(push, put).ConfigureAwait(false); } catch { /* the first failure wins */ }
+            await first.ConfigureAwait(false);
+        }
+        await Task.WhenAll(push, put).ConfigureAwait(false);
+    }
+
     private async Task<long> OpenUploadAsync(CancellationToken cancellationToken)
     {
         var raw = await InvokeAsync("open-upload", null, cancellationToken).ConfigureAwait(false);

@@ -26,4 +26,4 @@ public sealed record ListPage(
     IReadOnlyList<ObjectMeta> Items,
     string? NextCursor);
 
-public sealed record PublicUrl(string Url, ulong? ExpiresAt);
+public sealed record PublicUrl(string Url, ulong? ExpiresAt = null);
