@@ -2,6 +2,10 @@ using System.Diagnostics;
 
 namespace Dramenex.Contracts.Execution;
 
+public enum ExecutionParameterKind { String, Integer, Decimal, Boolean, Json, SecretHandle }
+
+public enum ExecutionEnvironmentEntryKind { Literal, SecretHandle }
+
 public sealed record ExecutionParameter(
     string Name,
     ExecutionParameterKind Kind,

@@ -545,6 +545,8 @@ public static class ExecutionNativeWorkProtocol
         new() { Code = code };
 }
 
+internal enum ExecutionNativeWorkEnvironmentKind { Literal, SecretHandle }
+
 internal sealed record ExecutionNativeWorkEnvironmentEntry(
     string Name,
     ExecutionNativeWorkEnvironmentKind Kind,

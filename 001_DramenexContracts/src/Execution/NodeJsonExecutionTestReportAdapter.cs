@@ -2,6 +2,13 @@ using System.Text.Json;
 
 namespace Dramenex.Contracts.Execution;
 
+/// <summary>Normalizes one raw test-report format into the shared structured report.</summary>
+public interface IExecutionTestReportAdapter
+{
+    string Format { get; }
+    ExecutionStructuredTestReport Normalize(JsonElement redactedReport);
+}
+
 /// <summary>
 /// Turns a node-test-json-v1 report into the shared summary. Every rejection is an
 /// ArgumentException whose message names the rule that was broken.
