@@ -374,6 +374,8 @@ public static class ExecutionNativeAtStartCleanupProtocol
 public sealed partial class ExecutionNativeAtStartCleanupContractException
     : ArgumentException
 {
+    public ExecutionNativeAtStartCleanupContractException(string code) : base(code) => Code = code;
+
     public string Code { get; }
 }
 

@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using Dramenex.Contracts.Observability;
 
 namespace Dramenex.Contracts.Execution;
 

@@ -337,5 +337,7 @@ public static class ExecutionNativeColdCleanupRecoveryDescriptorProtocol
 
 public sealed partial class ExecutionNativeColdCleanupRecoveryDescriptorProtocolException : ArgumentException
 {
+    public ExecutionNativeColdCleanupRecoveryDescriptorProtocolException(string code) : base(code) => Code = code;
+
     public string Code { get; }
 }
