@@ -1,5 +1,8 @@
 namespace Dramenex.Contracts.ProjectIntelligence;
 
+/// <summary>One finalized source revision pinned by a mapping run (wire form: PublicProjectIntelligenceSourceRevisionReferenceDto).</summary>
+public sealed record ProjectIntelligenceSourceRevisionReference(string SourceId, long Revision);
+
 /// <summary>One immutable revision of a bounded project-intelligence mapping run.</summary>
 public sealed record ProjectIntelligenceMappingRunRevision(
     string RunId,
