@@ -1804,7 +1804,7 @@ public static class ProjectIntelligenceValidation
     private static bool IsMaintenanceDisplayCode(string value)
     {
         if (!value.StartsWith("LANVEDOR-", StringComparison.Ordinal)) return false;
-        var sequence = value.AsSpan(4);
+        var sequence = value.AsSpan("LANVEDOR-".Length);
         if (sequence.IsEmpty || sequence[0] == '0') return false;
         foreach (var character in sequence)
             if (character is < '0' or > '9') return false;
