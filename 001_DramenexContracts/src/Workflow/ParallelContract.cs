@@ -6,7 +6,10 @@ using System.Text.Json;
 
 namespace Dramenex.Contracts.Workflow;
 
+// Another version of ParallelExecutionResult; the built copy is in WorkflowVNextParallel.cs.
+#if WORKFLOW_PARALLEL_RECORDS_V1
 public sealed record ParallelExecutionResult(string Outcome, JsonElement? Output, JsonElement? Error, IReadOnlyList<ParallelBranchEvalResultRow> Results, IReadOnlyList<JsonElement> ActiveNodes, int PeakActiveCount, int PeakBranchCount, IReadOnlyList<JsonElement> BranchAttempts, bool Admitted, string Reason);
+#endif
 public sealed record ParallelEffectClaim(string Status, bool Skipped, JsonElement? Output = null, string? FencingToken = null);
 
 public sealed class InMemoryParallelAttemptStore

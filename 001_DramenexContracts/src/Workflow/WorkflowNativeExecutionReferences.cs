@@ -8,6 +8,20 @@ public readonly record struct WorkflowNativeExecutionSourcePinReference(
     string RepositoryId,
     string CommitSha);
 
+/// <summary>Which producer attempt a consumer may read a result from.</summary>
+public enum WorkflowNativeExecutionProducerSelection
+{
+    LatestSucceeded,
+    PinnedAttempt
+}
+
+/// <summary>What the producer's test report must show before its result may be consumed.</summary>
+public enum WorkflowNativeExecutionRequiredTests
+{
+    None,
+    Passed
+}
+
 /// <summary>
 /// ContractName and CurrentContractVersion give the expected contract values, but the record does
 /// not check Contract or ContractVersion against them.

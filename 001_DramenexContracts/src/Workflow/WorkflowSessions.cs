@@ -5,6 +5,14 @@ using System.Text.Json.Serialization;
 
 namespace Dramenex.Contracts.Workflow;
 
+/// <summary>Why a workflow starts a session turn; on the wire "research" or "fix".</summary>
+[JsonConverter(typeof(WorkflowVNextSessionPurposeJsonConverter))]
+public enum WorkflowVNextSessionPurpose
+{
+    Research,
+    Fix
+}
+
 public sealed class WorkflowVNextSessionPurposeJsonConverter : JsonConverter<WorkflowVNextSessionPurpose>
 {
     /// <summary>

@@ -257,8 +257,8 @@ public static class WorkflowVNextLifecycle
             return Fail(command, desired, observed, AdmissionDenied, "run-now is not admitted in this lifecycle state.", "/desiredState");
         // Run-now leaves both desired and observed unchanged. It admits a run and does not move
         // the lifecycle.
-        return new WorkflowVNextLifecycleDecision(Allowed: true, Idempotent: false, command.Kind, desired, desired, observed, observed,
-            Effects: Array.Empty<WorkflowVNextLifecycleWorkEffect>(), Diagnostic: null);
+        return new WorkflowVNextLifecycleDecision(Ok: true, Idempotent: false, command.Kind, desired, desired, observed, observed,
+            Effects: Array.Empty<WorkflowVNextLifecycleWorkEffect>(), Error: null);
     }
 
     static WorkflowVNextLifecycleDecision EvaluateCancelRun(
@@ -313,8 +313,8 @@ public static class WorkflowVNextLifecycle
 
     static WorkflowVNextLifecycleDecision Ok(
         WorkflowVNextLifecycleCommand command, string fromDesired, string toDesired, string fromObserved, string toObserved, bool idempotent)
-        => new WorkflowVNextLifecycleDecision(Allowed: true, Idempotent: idempotent, command.Kind, fromDesired, toDesired, fromObserved, toObserved,
-            Effects: Array.Empty<WorkflowVNextLifecycleWorkEffect>(), Diagnostic: null);
+        => new WorkflowVNextLifecycleDecision(Ok: true, Idempotent: idempotent, command.Kind, fromDesired, toDesired, fromObserved, toObserved,
+            Effects: Array.Empty<WorkflowVNextLifecycleWorkEffect>(), Error: null);
 
     /// <summary>
     /// From and To are both the inputs, so a rejected decision reports no change. The states may be
@@ -322,8 +322,8 @@ public static class WorkflowVNextLifecycle
     /// </summary>
     static WorkflowVNextLifecycleDecision Fail(
         WorkflowVNextLifecycleCommand command, string? desired, string? observed, string code, string message, string path)
-        => new WorkflowVNextLifecycleDecision(Allowed: false, Idempotent: false, command.Kind, desired, desired, observed, observed,
-            Effects: Array.Empty<WorkflowVNextLifecycleWorkEffect>(), Diagnostic: Error(code, message, path));
+        => new WorkflowVNextLifecycleDecision(Ok: false, Idempotent: false, command.Kind, desired, desired, observed, observed,
+            Effects: Array.Empty<WorkflowVNextLifecycleWorkEffect>(), Error: Error(code, message, path));
 
     /// <summary>
     /// Pause work-item action planner. Schedule admission is held, event
@@ -347,13 +347,13 @@ public static class WorkflowVNextLifecycle
             if (item.WorkKind == ActiveNode && item.UnsafeInFlight) action = "drain-to-durable-boundary";
             else if (item.WorkKind == QueuedRun && item.State == "running" && item.UnsafeInFlight) action = "drain-to-durable-boundary";
             else if (item.WorkKind == ActiveNode && IsDurableBoundary(item.State)) action = "hold";
-            // Held is always true. PersistentHold is true only for cursors, services, waits and
-            // schedules, so queued runs, human tasks and active nodes are held without a
+            // PreserveIdentity is always true. PreserveCursor is true only for cursors, services,
+            // waits and schedules, so queued runs, human tasks and active nodes are held without a
             // persistent hold.
             effects.Add(new WorkflowVNextLifecycleWorkEffect(
                 item.WorkKind, item.WorkId, action,
-                PersistentHold: item.WorkKind is EventCursor or Service or Wait or Schedule,
-                Held: true,
+                PreserveCursor: item.WorkKind is EventCursor or Service or Wait or Schedule,
+                PreserveIdentity: true,
                 item.CursorJson, item.DueAt, item.State));
         }
         return effects;
@@ -387,8 +387,8 @@ public static class WorkflowVNextLifecycle
             // Every stop effect is persistent and held, including unknown work kinds.
             effects.Add(new WorkflowVNextLifecycleWorkEffect(
                 item.WorkKind, item.WorkId, action,
-                PersistentHold: true,
-                Held: true,
+                PreserveCursor: true,
+                PreserveIdentity: true,
                 item.CursorJson, item.DueAt, item.State));
         }
         return effects;
@@ -471,6 +471,9 @@ public static class WorkflowVNextLifecycle
         new WorkflowDiagnostic(code, message, "error", path);
 }
 
+// Another version of the lifecycle records; the built copy is in Dramenex.WorkflowRuntime.cs, whose
+// shape the supervisor store calls.
+#if WORKFLOW_LIFECYCLE_RECORDS_V2
 /// <summary>A lifecycle command bound to one workflow version.</summary>
 public sealed record WorkflowVNextLifecycleCommand(
     string Kind,
@@ -517,3 +520,4 @@ public sealed record WorkflowVNextLifecycleDecision(
     string? ToObserved,
     IReadOnlyList<WorkflowVNextLifecycleWorkEffect> Effects,
     WorkflowDiagnostic? Diagnostic);
+#endif

@@ -4,6 +4,12 @@ using System.Collections.Generic;
 namespace Dramenex.Contracts.Workflow;
 
 #region WorkflowVNext
+/// <summary>The typed error a legacy error code stands for, with its node outcome and HTTP status.</summary>
+public sealed record WorkflowLegacyErrorMapping(string Category, string Code, bool Retryable, string Source, string Redaction, string Outcome, int HttpStatus);
+
+/// <summary>The typed error and node outcome an HTTP status stands for.</summary>
+public sealed record WorkflowHttpStatusMapping(string Category, string Code, bool Retryable, string Outcome);
+
 
 /// <summary>
 /// Metadata for the vNext workflow contract: allowed kinds, identifiers,

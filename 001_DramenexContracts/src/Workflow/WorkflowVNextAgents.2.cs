@@ -6,6 +6,9 @@ using System.Text.Json.Nodes;
 
 namespace Dramenex.Contracts.Workflow;
 
+// Another version of the agent records; the built copies are in AgentCallContract.cs and
+// AgentExecuteBoundary.cs, whose shape the server calls.
+#if WORKFLOW_AGENT_RECORDS_V2
 public sealed record AgentPermission(string Name, string? Scope = null);
 
 public sealed record AgentCausation(
@@ -61,6 +64,8 @@ public sealed record AgentExecutionResult(
     JsonElement? AuthoritySnapshot = null,
     JsonElement? Progress = null,
     JsonElement? Causation = null);
+
+#endif
 
 public sealed class WorkflowVNextAgentStore
 {

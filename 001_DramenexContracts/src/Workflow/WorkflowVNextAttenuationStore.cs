@@ -1,4 +1,3 @@
-using Dramenex.Contracts.Models.Fuse.Agent;
 using System.Collections.Concurrent;
 using System.Text.Json;
 

@@ -313,7 +313,7 @@ public sealed class WorkflowVNextConcurrencyStore
         {
             // A null accountId is resolved as an empty string.
             var resolution = authority.Resolve(accountId ?? "", intentKind, policy.SingletonKey);
-            if (resolution.State == WorkflowVNextInputRefState.Accepted)
+            if (resolution.State == WorkflowVNextInputRefState.Authorized)
             {
                 return null;
             }

@@ -11,6 +11,26 @@ public sealed record WorkflowVNextInputEvaluation(
     string Redaction
 );
 
+/// <summary>
+/// How a referenced secret, provider or resource stands for the asking account. Active and
+/// CrossAccount are the names the server's secret authority uses for Authorized and Foreign.
+/// </summary>
+public enum WorkflowVNextInputRefState
+{
+    Missing,
+    Authorized,
+    Foreign,
+    Revoked,
+    Active = Authorized,
+    CrossAccount = Foreign
+}
+
+/// <summary>Answers whether an account may bind the referenced item (kind and id).</summary>
+public interface IWorkflowVNextInputAuthority
+{
+    WorkflowVNextInputRefResolution Resolve(string accountId, string kind, string id);
+}
+
 public sealed record WorkflowVNextInputRefResolution(
     WorkflowVNextInputRefState State,
     string AccountId

@@ -1454,7 +1454,7 @@ public static class WorkflowVNextInputs
         }
 
         var resolution = authority.Resolve(accountId, kind, id);
-        if (resolution.State == WorkflowVNextInputRefState.Available)
+        if (resolution.State == WorkflowVNextInputRefState.Authorized)
         {
             return;
         }
