@@ -3,10 +3,6 @@ using System.Net.Mail;
 using System.Reflection.Metadata;
 using System.Reflection.Metadata.Ecma335;
 using System.Reflection.PortableExecutable;
-using static Dramenex.Contracts.Extensions.DramenexExtHelpers;
-using static Dramenex.Contracts.Extensions.DramenexExtContracts;
-using static Dramenex.Contracts.Extensions.DramenexExtRuntime;
-using static Dramenex.Contracts.Extensions.DramenexExtSupport;
 
 namespace Dramenex.Contracts.Extensions
 {

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Dramenex.Contracts.Schemas;
-using Dramenex.Contracts.Supervision;
 
 namespace Dramenex.Contracts.Extensions
 {

@@ -1,5 +1,3 @@
-using Dramenex.Contracts.Command;
-using Dramenex.Contracts.Misc;
 using System.Text.Json.Nodes;
 
 namespace Dramenex.Contracts.Extensions;

@@ -1,8 +1,4 @@
 using System.Text.Json;
-using Dramenex.Contracts.Http;
-using Dramenex.Contracts.Json;
-using Dramenex.Contracts.Jsonify;
-using Dramenex.Contracts.Urls;
 
 namespace Dramenex.Contracts.Extensions;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Text.Json;
-using Dramenex.Contracts.Json;
 namespace Dramenex.Contracts.Extensions;
 public static class ExtensionPermissionPolicy
 {

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Dramenex.Contracts.Json;
 
 namespace Dramenex.Contracts.Extensions;
 

@@ -20,6 +20,29 @@ public sealed class ThemePackagedAsset
     [JsonPropertyName("bytes")] public long? Bytes { get; set; }
 }
 
+/// <summary>Which UI schema and token set a theme was written for; a theme needs no runtime.</summary>
+public sealed class ThemeCompatibility
+{
+    [JsonPropertyName("schema")] public long? Schema { get; set; }
+    [JsonPropertyName("tokenSet")] public long? TokenSet { get; set; }
+    [JsonPropertyName("requiresRuntime")] public bool? RequiresRuntime { get; set; }
+}
+
+/// <summary>One variant: a built-in or sibling variant it inherits from, and its token namespaces.</summary>
+public sealed class ThemeVariant
+{
+    [JsonPropertyName("inheritsFrom")] public string? InheritsFrom { get; set; }
+    [JsonPropertyName("tokens")] public required System.Text.Json.JsonElement Tokens { get; set; }
+}
+
+/// <summary>The light, dark and high-contrast variants of a theme.</summary>
+public sealed class ThemeVariants
+{
+    [JsonPropertyName("light")] public ThemeVariant? Light { get; set; }
+    [JsonPropertyName("dark")] public ThemeVariant? Dark { get; set; }
+    [JsonPropertyName("high-contrast")] public ThemeVariant? HighContrast { get; set; }
+}
+
 /// <summary>
 /// SchemaVersion is required, so a JSON document without it fails to deserialize rather than
 /// defaulting to 0.

@@ -3,7 +3,6 @@ namespace Dramenex.Contracts.Workflow;
 using System.Text.Json;
 
 using static WorkflowVNextModules;
-using static WorkflowVNextMutations;
 
 /// <summary>Immutable module packages, parent locks, and bounded reusable-sub-flow execution.</summary>
 public sealed class WorkflowVNextModuleStore
