@@ -6,9 +6,6 @@ namespace Dramenex.Cell.Db;
 /// <summary>Local Cell runtime data.</summary>
 public sealed partial class CellDbContext : DbContext
 {
-    /// <summary>Gets exact local execution environments.</summary>
-    public DbSet<CellExecutionEnvironment> ExecutionEnvironments => Set<CellExecutionEnvironment>();
-
     private static void ConfigureExecutionEnvironments(ModelBuilder modelBuilder)
     {
         modelBuilder.Entity<CellExecutionEnvironment>(entity =>

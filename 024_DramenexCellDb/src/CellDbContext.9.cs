@@ -4,7 +4,7 @@ using System;
 
 namespace Dramenex.Cell.Db;
 
-public sealed partial class CellDbContext(DbContextOptions<CellDbContext> options) : DbContext(options)
+public sealed partial class CellDbContext
 {
     /// <summary>
     /// Maps the workflow tables. Every key and foreign key includes AccountId so that rows of

@@ -1,5 +1,6 @@
 using Dramenex.Cell.Db.Entities;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using System.Data;
 using System.Globalization;
 

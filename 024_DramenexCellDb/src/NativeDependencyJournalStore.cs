@@ -1,4 +1,3 @@
-using Dramenex.Contracts.Dependencies;
 
 namespace Dramenex.Cell.Db;
 
@@ -21,4 +20,10 @@ public sealed class NativeDependencyFirstInsertException : InvalidOperationExcep
 {
     public const string Code = "native_dependency_first_insert_unresolved";
     public string Entity { get; }
+
+    public NativeDependencyFirstInsertException(string entity, Exception innerException)
+        : base($"{Code}: {entity}", innerException)
+    {
+        Entity = entity;
+    }
 }

@@ -1,0 +1,30 @@
+namespace Dramenex.Cell.Db.Entities;
+
+/// <summary>A row of memory_write_receipts.</summary>
+public sealed class CellMemoryWriteReceipt
+{
+    public string Id { get; set; } = string.Empty;
+    public string AccountId { get; set; } = string.Empty;
+    public string? ProjectId { get; set; }
+    public string Provider { get; set; } = string.Empty;
+    public string ProviderEventId { get; set; } = string.Empty;
+    public string SourceKind { get; set; } = string.Empty;
+    public string Status { get; set; } = string.Empty;
+    public string? ResourceUri { get; set; }
+    public string? ResponseJson { get; set; }
+    public int ReconcileAttempts { get; set; }
+    public long? LastReconciledAt { get; set; }
+    public string? ErrorJson { get; set; }
+    public long CreatedAt { get; set; }
+    public long UpdatedAt { get; set; }
+    public string EntityType { get; set; } = string.Empty;
+    public string? ClaimOwner { get; set; }
+    public string? OperationId { get; set; }
+    public long ClaimLeaseExpiresAt { get; set; }
+    public long? ResolvedAt { get; set; }
+    public string? ProviderMemoryId { get; set; }
+    public string? WorkspaceId { get; set; }
+    public long AttemptCount { get; set; }
+    public long? NextPollAt { get; set; }
+    public string? LastError { get; set; }
+}

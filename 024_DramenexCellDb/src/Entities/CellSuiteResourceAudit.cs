@@ -1,0 +1,14 @@
+namespace Dramenex.Cell.Db.Entities;
+
+/// <summary>A row of suite_resource_audit.</summary>
+public sealed class CellSuiteResourceAudit
+{
+    public string Id { get; set; } = string.Empty;
+    public string AccountId { get; set; } = string.Empty;
+    public string Action { get; set; } = string.Empty;
+    public long CreatedAt { get; set; }
+    public string ResourceId { get; set; } = string.Empty;
+    public string Kind { get; set; } = string.Empty;
+    public string? PrincipalId { get; set; }
+    public string? ApplicationId { get; set; }
+}

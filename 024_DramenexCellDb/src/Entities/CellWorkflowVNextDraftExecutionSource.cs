@@ -1,0 +1,42 @@
+namespace Dramenex.Cell.Db.Entities;
+
+/// <summary>A row of workflow_vnext_draft_execution_sources.</summary>
+public sealed class CellWorkflowVNextDraftExecutionSource
+{
+    public string Id { get; set; } = string.Empty;
+    public string AccountId { get; set; } = string.Empty;
+    public string DefinitionId { get; set; } = string.Empty;
+    public string DraftId { get; set; } = string.Empty;
+    public long DraftRevision { get; set; }
+    public string ContentHash { get; set; } = string.Empty;
+    public string GraphJson { get; set; } = string.Empty;
+    public string PermissionsJson { get; set; } = string.Empty;
+    public string ExtensionBindingsJson { get; set; } = string.Empty;
+    public string? RuntimeJson { get; set; }
+    public string? InstanceInputSchemaJson { get; set; }
+    public string? RunInputSchemaJson { get; set; }
+    public string? OutputSchemaJson { get; set; }
+    public string? StateSchemaJson { get; set; }
+    public string CreatedByPrincipalId { get; set; } = string.Empty;
+    public string CreatedByApplicationId { get; set; } = string.Empty;
+    public string AdmissionCommandId { get; set; } = string.Empty;
+    public string AdmissionFingerprint { get; set; } = string.Empty;
+    public long CreatedAt { get; set; }
+    public string InputDigest { get; set; } = string.Empty;
+    public string InputJson { get; set; } = string.Empty;
+    public string? SnapshotManifestJson { get; set; }
+    public string SnapshotSchemaJson { get; set; } = string.Empty;
+    public string? SnapshotStructuralJson { get; set; }
+    public string? SnapshotExecutionJson { get; set; }
+    public string? SnapshotLogicJsJson { get; set; }
+    public string? SnapshotLogicResourcesJson { get; set; }
+    public string SnapshotAuthoring { get; set; } = string.Empty;
+    public string OwnerResponsible { get; set; } = string.Empty;
+    public string ExpiresAt { get; set; } = string.Empty;
+    public string Status { get; set; } = string.Empty;
+    public long SequenceNumber { get; set; }
+    public string WorkspaceId { get; set; } = string.Empty;
+    public string ProjectId { get; set; } = string.Empty;
+
+    public ICollection<CellWorkflowVNextRun> Runs { get; set; } = [];
+}
