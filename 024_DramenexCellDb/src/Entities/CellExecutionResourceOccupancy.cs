@@ -19,6 +19,6 @@ public sealed class CellExecutionResourceOccupancy
     public long? AcquiredAt { get; set; }
     public long? ExpiresAt { get; set; }
     public long? CreatedAt { get; set; }
-    public string? ResourceIdentityDigest { get; set; }
     public long? ReleasedAt { get; set; }
+    public string? ResourceIdentityDigest { get; set; }
 }

@@ -4,6 +4,14 @@ namespace Dramenex.Cell.Db.Entities;
 public sealed class CellExecutionResultReference
 {
     public string AccountId { get; set; } = string.Empty;
+    public string? ConsumerGrantGeneration { get; set; }
+    public string? ProducerIntentId { get; set; }
+    public string? PublishedPermissionsDigest { get; set; }
+    public string? PublishedVersionId { get; set; }
+    public string? ReferenceIntentId { get; set; }
+    public string? RevokedByGrantGeneration { get; set; }
+    public string? RevokedByGrantId { get; set; }
+    public string? RevokedByIntentId { get; set; }
     public string ReferenceId { get; set; } = string.Empty;
     public string ProducerExecutionId { get; set; } = string.Empty;
     public string ResultId { get; set; } = string.Empty;
@@ -20,14 +28,6 @@ public sealed class CellExecutionResultReference
     public long CreatedAtUnixMilliseconds { get; set; }
     public long? RevokedAtUnixMilliseconds { get; set; }
     public string? RevokedByOperationKey { get; set; }
-    public string? ConsumerGrantGeneration { get; set; }
-    public string? ProducerIntentId { get; set; }
-    public string? PublishedPermissionsDigest { get; set; }
-    public string? PublishedVersionId { get; set; }
-    public string? ReferenceIntentId { get; set; }
-    public string? RevokedByGrantGeneration { get; set; }
-    public string? RevokedByGrantId { get; set; }
-    public string? RevokedByIntentId { get; set; }
     public string ConsumerOperationKey { get; set; } = string.Empty;
     public string ConsumerGrantId { get; set; } = string.Empty;
 }

@@ -12,22 +12,9 @@ public sealed class CellExecutionSourceClosure
     public string SubmodulePolicy { get; set; } = string.Empty;
     public string LfsPolicy { get; set; } = string.Empty;
     public long VerifiedAt { get; set; }
-    public string ExecutionSourceId { get; set; } = string.Empty;
-    public string WorkflowId { get; set; } = string.Empty;
-    public string ExecutionSourceKind { get; set; } = string.Empty;
-    public string SourceFormat { get; set; } = string.Empty;
-    public string ClosureDigest { get; set; } = string.Empty;
-    public string DigestAlgorithm { get; set; } = string.Empty;
-    public string MigrationStatus { get; set; } = string.Empty;
-    public string ClosureJson { get; set; } = string.Empty;
-    public string MigrationStateJson { get; set; } = string.Empty;
-    public string LastMigrationSchemaFingerprint { get; set; } = string.Empty;
-    public string? LastMigrationOperationKey { get; set; }
-    public string LastMigrationDigest { get; set; } = string.Empty;
-    public long CanonicalizationVersion { get; set; }
-    public string RepositoryUrl { get; set; } = string.Empty;
-    public long MaterializerContractVersion { get; set; }
     public string SubmodulesJson { get; set; } = string.Empty;
+    public long MaterializerContractVersion { get; set; }
+    public string RepositoryUrl { get; set; } = string.Empty;
     public string LfsObjectsJson { get; set; } = string.Empty;
     public long CredentialRevision { get; set; }
 }

@@ -15,11 +15,11 @@ public sealed class CellExecutionSourceRepository
     public string LedgerState { get; set; } = string.Empty;
     public long RepositoryCount { get; set; }
     public long CreatedAtUnixMilliseconds { get; set; }
-    public string? RepositoryId { get; set; }
-    public string State { get; set; } = string.Empty;
-    public string CanonicalRepositoryUrl { get; set; } = string.Empty;
-    public string? CredentialHandle { get; set; }
     public string? ProjectId { get; set; }
     public string CredentialMode { get; set; } = string.Empty;
+    public string? RepositoryId { get; set; }
+    public string CanonicalRepositoryUrl { get; set; } = string.Empty;
+    public string State { get; set; } = string.Empty;
+    public string? CredentialHandle { get; set; }
     public long? CredentialRevision { get; set; }
 }

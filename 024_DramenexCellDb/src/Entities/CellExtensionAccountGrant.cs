@@ -5,6 +5,15 @@ public sealed class CellExtensionAccountGrant
 {
     public string Id { get; set; } = string.Empty;
     public string AccountId { get; set; } = string.Empty;
+    public string? PublisherPackageId { get; set; }
+    public string? PublisherKinds { get; set; }
+    public string? ApplicationId { get; set; }
+    public long? GrantedAt { get; set; }
+    public string? GrantedBy { get; set; }
+    public string? RevocationReason { get; set; }
+    public long? RevokedAt { get; set; }
+    public string? RevokedBy { get; set; }
+    public string? ScopeJson { get; set; }
     public string PackageId { get; set; } = string.Empty;
     public string PackageDigest { get; set; } = string.Empty;
     public string Capability { get; set; } = string.Empty;
@@ -18,17 +27,8 @@ public sealed class CellExtensionAccountGrant
     public long? ExpiresAt { get; set; }
     public long CreatedAt { get; set; }
     public long UpdatedAt { get; set; }
-    public string? PublisherPackageId { get; set; }
-    public string? PublisherKinds { get; set; }
-    public string? ApplicationId { get; set; }
-    public long? GrantedAt { get; set; }
-    public string? GrantedBy { get; set; }
-    public string? RevocationReason { get; set; }
-    public long? RevokedAt { get; set; }
-    public string? RevokedBy { get; set; }
-    public string? ScopeJson { get; set; }
-    public string? ComponentId { get; set; }
     public bool Temporary { get; set; }
+    public string? ComponentId { get; set; }
 
     public CellAccount? Account { get; set; }
 }

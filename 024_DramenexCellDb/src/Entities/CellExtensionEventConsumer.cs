@@ -23,10 +23,10 @@ public sealed class CellExtensionEventConsumer
     public long UpdatedAt { get; set; }
     public string ComponentId { get; set; } = string.Empty;
     public string ExportIdentity { get; set; } = string.Empty;
-    public string SchemaVersions { get; set; } = string.Empty;
-    public string? PublisherPackageId { get; set; }
-    public string? PublisherKinds { get; set; }
     public string ApplicationId { get; set; } = string.Empty;
+    public string SchemaVersions { get; set; } = string.Empty;
+    public string? PublisherKinds { get; set; }
+    public string? PublisherPackageId { get; set; }
 
     public CellAccount? Account { get; set; }
 }

@@ -16,13 +16,6 @@ public sealed class CellExtensionEventDeadLetter
     public string ReasonCode { get; set; } = string.Empty;
     public string? Resolution { get; set; }
     public long? ResolvedAt { get; set; }
-    public string ProviderEventId { get; set; } = string.Empty;
-    public string EventType { get; set; } = string.Empty;
-    public string? BillingSourceId { get; set; }
-    public long EventOccurredAt { get; set; }
-    public string FailureClass { get; set; } = string.Empty;
-    public long? LeaseExpiresAt { get; set; }
-    public string? LeaseId { get; set; }
 
     public CellAccount? Account { get; set; }
     public CellExtensionEventConsumer? Consumer { get; set; }

@@ -19,9 +19,9 @@ public sealed class CellIntegrationAccount
     public string? TokenPayload { get; set; }
     public string? Transport { get; set; }
     public long UpdatedAt { get; set; }
+    public bool ScopesProviderObserved { get; set; }
     public string? ModelsJson { get; set; }
     public string? AuthMethodId { get; set; }
-    public bool ScopesProviderObserved { get; set; }
 
     public CellAccount? Account { get; set; }
     public CellMachineMembership? Machine { get; set; }

@@ -14,12 +14,6 @@ public sealed class CellMachineMembership
     public int? Priority { get; set; }
     public string ProjectRoot { get; set; } = string.Empty;
     public string? HostInstanceId { get; set; }
-    public string ProjectIdentity { get; set; } = string.Empty;
-    public string ProjectRootHash { get; set; } = string.Empty;
-    public string Status { get; set; } = string.Empty;
-    public DateTimeOffset CreatedAt { get; set; }
-    public DateTimeOffset? RevokedAt { get; set; }
-    public long FencingToken { get; set; }
     public string? Kind { get; set; }
 
     public CellAccount? Account { get; set; }

@@ -19,5 +19,4 @@ public sealed class CellMachinePairing
     public string SigningPublicKey { get; set; } = string.Empty;
     public string State { get; set; } = string.Empty;
     public string? HostInstanceId { get; set; }
-    public string ClaimTokenHash { get; set; } = string.Empty;
 }

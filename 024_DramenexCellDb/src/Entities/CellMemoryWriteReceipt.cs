@@ -17,14 +17,14 @@ public sealed class CellMemoryWriteReceipt
     public string? ErrorJson { get; set; }
     public long CreatedAt { get; set; }
     public long UpdatedAt { get; set; }
-    public string EntityType { get; set; } = string.Empty;
-    public string? ClaimOwner { get; set; }
     public string? OperationId { get; set; }
+    public string? ClaimOwner { get; set; }
+    public string? ProviderMemoryId { get; set; }
+    public string? LastError { get; set; }
     public long ClaimLeaseExpiresAt { get; set; }
     public long? ResolvedAt { get; set; }
-    public string? ProviderMemoryId { get; set; }
-    public string? WorkspaceId { get; set; }
+    public string EntityType { get; set; } = string.Empty;
     public long AttemptCount { get; set; }
+    public string? WorkspaceId { get; set; }
     public long? NextPollAt { get; set; }
-    public string? LastError { get; set; }
 }

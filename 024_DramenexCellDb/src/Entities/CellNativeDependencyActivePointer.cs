@@ -12,14 +12,6 @@ public sealed class CellNativeDependencyActivePointer
     public int Revision { get; set; }
     public long CreatedAt { get; set; }
     public long UpdatedAt { get; set; }
-    public string GenerationId { get; set; } = string.Empty;
-    public string RevisionId { get; set; } = string.Empty;
-    public long GenerationNumber { get; set; }
-    public long PublicationSequence { get; set; }
-    public long FencingToken { get; set; }
-    public long ActivatedAt { get; set; }
-    public string BindingId { get; set; } = string.Empty;
-    public string LockGeneration { get; set; } = string.Empty;
 
     public CellAccount? Account { get; set; }
     public CellNativeDependencyGraphGeneration? ActiveGeneration { get; set; }

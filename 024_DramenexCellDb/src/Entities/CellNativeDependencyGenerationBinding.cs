@@ -12,8 +12,6 @@ public sealed class CellNativeDependencyGenerationBinding
     public string BindingKind { get; set; } = string.Empty;
     public string? SourceSnapshotId { get; set; }
     public long BoundAt { get; set; }
-    public string DeploymentId { get; set; } = string.Empty;
-    public string? BoundBy { get; set; }
 
     public CellNativeDependencyGraphGeneration? Generation { get; set; }
     public CellNativeDependencyActivePointer? Pointer { get; set; }

@@ -6,15 +6,6 @@ public sealed class CellNativeDependencyGraphGeneration
     public string Id { get; set; } = string.Empty;
     public string AccountId { get; set; } = string.Empty;
     public string ApplicationId { get; set; } = string.Empty;
-    public long GenerationNumber { get; set; }
-    public string? PreviousGenerationId { get; set; }
-    public string RevisionId { get; set; } = string.Empty;
-    public long PublicationSequence { get; set; }
-    public string Digest { get; set; } = string.Empty;
-    public string ImmutableDocumentJson { get; set; } = string.Empty;
-    public long PublishedAt { get; set; }
-    public string PublisherNodeId { get; set; } = string.Empty;
-    public long FencingToken { get; set; }
     public string GraphDigest { get; set; } = string.Empty;
     public int ConsumesImportsEvaluated { get; set; }
     public long CreatedAt { get; set; }

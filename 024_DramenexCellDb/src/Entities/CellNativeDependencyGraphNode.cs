@@ -13,11 +13,6 @@ public sealed class CellNativeDependencyGraphNode
     public bool Required { get; set; }
     public string ServiceAbi { get; set; } = string.Empty;
     public string CapabilitiesJson { get; set; } = string.Empty;
-    public string RequestedVersion { get; set; } = string.Empty;
-    public string ResolvedVersion { get; set; } = string.Empty;
-    public string PackageDigest { get; set; } = string.Empty;
-    public int IsSafe { get; set; }
-    public string JobId { get; set; } = string.Empty;
 
     public CellNativeDependencyGraphGeneration? Generation { get; set; }
 }

@@ -4,11 +4,11 @@ namespace Dramenex.Cell.Db.Entities;
 public sealed class CellProductInstallOperation
 {
     public string Id { get; set; } = string.Empty;
-    public string State { get; set; } = string.Empty;
-    public long CreatedAt { get; set; }
     public string Operation { get; set; } = string.Empty;
-    public long UpdatedAt { get; set; }
-    public string? ReceiptId { get; set; }
-    public string ApplicationId { get; set; } = string.Empty;
     public string HostInstanceId { get; set; } = string.Empty;
+    public string ApplicationId { get; set; } = string.Empty;
+    public string? ReceiptId { get; set; }
+    public long UpdatedAt { get; set; }
+    public long CreatedAt { get; set; }
+    public string State { get; set; } = string.Empty;
 }

@@ -20,10 +20,10 @@ public sealed class CellProject
     public string? SystemPromptMode { get; set; }
     public string Title { get; set; } = string.Empty;
     public long UpdatedAt { get; set; }
-    public string? GitConnectionId { get; set; }
     public string? RepositoryDefaultBranch { get; set; }
-    public string? RepositoryUrl { get; set; }
+    public string? GitConnectionId { get; set; }
     public bool ProjectIntelligenceEnabled { get; set; }
+    public string? RepositoryUrl { get; set; }
 
     public CellAccount? Account { get; set; }
     public ICollection<CellSession> Sessions { get; set; } = [];

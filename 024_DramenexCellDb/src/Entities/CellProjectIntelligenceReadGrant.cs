@@ -5,20 +5,20 @@ public sealed class CellProjectIntelligenceReadGrant
 {
     public string Id { get; set; } = string.Empty;
     public string AccountId { get; set; } = string.Empty;
-    public string TokenHash { get; set; } = string.Empty;
-    public string SessionId { get; set; } = string.Empty;
-    public string? RevocationReason { get; set; }
-    public DateTimeOffset? RevokedAt { get; set; }
-    public string ExecutionEnvironmentId { get; set; } = string.Empty;
-    public string? ParentGrantId { get; set; }
     public DateTimeOffset IssuedAt { get; set; }
-    public string WorkspaceId { get; set; } = string.Empty;
-    public DateTimeOffset ExpiresAt { get; set; }
+    public string? ParentGrantId { get; set; }
     public string ClientPrincipalId { get; set; } = string.Empty;
-    public string ClientPrincipalKind { get; set; } = string.Empty;
+    public string ProjectId { get; set; } = string.Empty;
+    public string ExecutionEnvironmentId { get; set; } = string.Empty;
+    public DateTimeOffset ExpiresAt { get; set; }
+    public DateTimeOffset? RevokedAt { get; set; }
+    public string TokenHash { get; set; } = string.Empty;
+    public string WorkspaceId { get; set; } = string.Empty;
+    public string SessionId { get; set; } = string.Empty;
     public string? Kind { get; set; }
     public bool AllowsChildSessions { get; set; }
-    public string ProjectId { get; set; } = string.Empty;
+    public string? RevocationReason { get; set; }
+    public string ClientPrincipalKind { get; set; } = string.Empty;
 
     public CellAccount? Account { get; set; }
     public CellAuthPrincipal? ClientPrincipal { get; set; }

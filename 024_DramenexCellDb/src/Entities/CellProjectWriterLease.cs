@@ -10,9 +10,6 @@ public sealed class CellProjectWriterLease
     public long ExpiresAt { get; set; }
     public long FencingToken { get; set; }
     public long UpdatedAt { get; set; }
-    public string LeaseHolderId { get; set; } = string.Empty;
-    public DateTimeOffset AcquiredAt { get; set; }
-    public DateTimeOffset RenewedAt { get; set; }
 
     public CellAccount? Account { get; set; }
     public CellExecutionEnvironment? ExecutionEnvironment { get; set; }

@@ -5,7 +5,7 @@ public sealed class CellSuiteHostLease
 {
     public string Id { get; set; } = string.Empty;
     public long CreatedAt { get; set; }
-    public long UpdatedAt { get; set; }
     public string HostInstanceId { get; set; } = string.Empty;
+    public long UpdatedAt { get; set; }
     public string ProcessGraphId { get; set; } = string.Empty;
 }

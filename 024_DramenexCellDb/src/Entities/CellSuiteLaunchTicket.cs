@@ -15,13 +15,13 @@ public sealed class CellSuiteLaunchTicket
     public string? TargetOrigin { get; set; }
     public string? TargetPackageId { get; set; }
     public string? TargetProductVersion { get; set; }
-    public string Nonce { get; set; } = string.Empty;
-    public string Route { get; set; } = string.Empty;
-    public string ResourcesJson { get; set; } = string.Empty;
-    public string TargetApplicationId { get; set; } = string.Empty;
-    public string CallerApplicationId { get; set; } = string.Empty;
-    public string HostInstanceId { get; set; } = string.Empty;
     public string Action { get; set; } = string.Empty;
-    public long CreatedAt { get; set; }
+    public string TargetApplicationId { get; set; } = string.Empty;
+    public string Nonce { get; set; } = string.Empty;
     public string PrincipalId { get; set; } = string.Empty;
+    public string Route { get; set; } = string.Empty;
+    public string HostInstanceId { get; set; } = string.Empty;
+    public string CallerApplicationId { get; set; } = string.Empty;
+    public long CreatedAt { get; set; }
+    public string ResourcesJson { get; set; } = string.Empty;
 }

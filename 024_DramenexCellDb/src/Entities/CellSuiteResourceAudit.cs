@@ -6,9 +6,9 @@ public sealed class CellSuiteResourceAudit
     public string Id { get; set; } = string.Empty;
     public string AccountId { get; set; } = string.Empty;
     public string Action { get; set; } = string.Empty;
-    public long CreatedAt { get; set; }
     public string ResourceId { get; set; } = string.Empty;
+    public string? ApplicationId { get; set; }
     public string Kind { get; set; } = string.Empty;
     public string? PrincipalId { get; set; }
-    public string? ApplicationId { get; set; }
+    public long CreatedAt { get; set; }
 }

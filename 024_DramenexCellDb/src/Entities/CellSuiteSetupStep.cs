@@ -5,12 +5,12 @@ public sealed class CellSuiteSetupStep
 {
     public string Id { get; set; } = string.Empty;
     public string AccountId { get; set; } = string.Empty;
-    public string State { get; set; } = string.Empty;
-    public string StepId { get; set; } = string.Empty;
-    public string Scope { get; set; } = string.Empty;
+    public string? CompletionWorkspaceId { get; set; }
     public bool Required { get; set; }
     public bool Retryable { get; set; }
-    public string? CompletionWorkspaceId { get; set; }
+    public string Scope { get; set; } = string.Empty;
     public string? ApplicationId { get; set; }
     public string DependenciesJson { get; set; } = string.Empty;
+    public string StepId { get; set; } = string.Empty;
+    public string State { get; set; } = string.Empty;
 }

@@ -4,8 +4,8 @@ namespace Dramenex.Cell.Db.Entities;
 public sealed class CellSuiteSlot
 {
     public string Id { get; set; } = string.Empty;
-    public string SlotId { get; set; } = string.Empty;
     public string Owner { get; set; } = string.Empty;
     public string? ApplicationId { get; set; }
     public string HostInstanceId { get; set; } = string.Empty;
+    public string SlotId { get; set; } = string.Empty;
 }

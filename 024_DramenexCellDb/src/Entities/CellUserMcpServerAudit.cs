@@ -7,10 +7,10 @@ public sealed class CellUserMcpServerAudit
     public string AccountId { get; set; } = string.Empty;
     public string Action { get; set; } = string.Empty;
     public string? ProposalDigest { get; set; }
-    public string ServerName { get; set; } = string.Empty;
-    public string ActorPrincipalId { get; set; } = string.Empty;
-    public string? Detail { get; set; }
     public long At { get; set; }
+    public string ActorPrincipalId { get; set; } = string.Empty;
+    public string ServerName { get; set; } = string.Empty;
+    public string? Detail { get; set; }
     public string ServerId { get; set; } = string.Empty;
 
     public CellAccount? Account { get; set; }

@@ -5,6 +5,7 @@ public sealed class CellWorkflowCreatorActivation
 {
     public string Id { get; set; } = string.Empty;
     public string AccountId { get; set; } = string.Empty;
+    public long NonceExpiresAt { get; set; }
     public string ProfileRevisionId { get; set; } = string.Empty;
     public string PackageDigest { get; set; } = string.Empty;
     public string RuntimeDocumentSetHash { get; set; } = string.Empty;
@@ -21,16 +22,15 @@ public sealed class CellWorkflowCreatorActivation
     public long CreatedAt { get; set; }
     public long? CompletedAt { get; set; }
     public long? FailedAt { get; set; }
-    public long NonceExpiresAt { get; set; }
-    public string CodePrincipalId { get; set; } = string.Empty;
+    public string WorkflowDpopPublicKey { get; set; } = string.Empty;
+    public string WorkflowKeyExchangePublicKey { get; set; } = string.Empty;
+    public string ApplicationId { get; set; } = string.Empty;
+    public string? WorkflowDeviceId { get; set; }
+    public string? Parse { get; set; }
     public string? ToString { get; set; }
+    public string? CodeDeviceId { get; set; }
     public string WorkflowSigningPublicKey { get; set; } = string.Empty;
     public string LaunchTicketId { get; set; } = string.Empty;
-    public string WorkflowDpopPublicKey { get; set; } = string.Empty;
-    public string ApplicationId { get; set; } = string.Empty;
-    public string? CodeDeviceId { get; set; }
-    public string? Parse { get; set; }
-    public string WorkflowKeyExchangePublicKey { get; set; } = string.Empty;
-    public string? WorkflowDeviceId { get; set; }
+    public string CodePrincipalId { get; set; } = string.Empty;
     public bool HasValue { get; set; }
 }

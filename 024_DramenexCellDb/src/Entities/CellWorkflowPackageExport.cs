@@ -21,12 +21,6 @@ public sealed class CellWorkflowPackageExport
     public string PackageJson { get; set; } = string.Empty;
     public string ExportedAt { get; set; } = string.Empty;
     public string? RevokedAt { get; set; }
-    public string ExportId { get; set; } = string.Empty;
-    public string InterfaceId { get; set; } = string.Empty;
-    public string OutputType { get; set; } = string.Empty;
-    public string BundlePayloadUri { get; set; } = string.Empty;
-    public string EnvelopeJson { get; set; } = string.Empty;
-    public string? RevokedBy { get; set; }
     public long CreatedAt { get; set; }
     public string? SourceImportId { get; set; }
 }

@@ -21,21 +21,7 @@ public sealed class CellWorkflowPackageImport
     public string? ImportLog { get; set; }
     public DateTime StagedAt { get; set; }
     public DateTime? AppliedAt { get; set; }
-    public string ImportId { get; set; } = string.Empty;
-    public string SchemaIdsJson { get; set; } = string.Empty;
-    public string DigestAlgorithm { get; set; } = string.Empty;
-    public string Digest { get; set; } = string.Empty;
-    public string FileName { get; set; } = string.Empty;
-    public string ManifestJson { get; set; } = string.Empty;
-    public string EvidenceKind { get; set; } = string.Empty;
-    public int FormatVersion { get; set; }
-    public string InputRecipeId { get; set; } = string.Empty;
-    public string? EffectiveAssumptionProfileId { get; set; }
-    public string? WarningsJson { get; set; }
-    public string? DiagnosticsJson { get; set; }
-    public long SizeBytes { get; set; }
-    public long DuplicateCount { get; set; }
-    public long? CreatedAt { get; set; }
-    public long UpdatedAt { get; set; }
     public string ETag { get; set; } = string.Empty;
+    public long UpdatedAt { get; set; }
+    public long CreatedAt { get; set; }
 }

@@ -23,19 +23,6 @@ public sealed class CellWorkflowRun
     public string? ClaimId { get; set; }
     public long? ClaimLeaseExpiresAt { get; set; }
     public string? ClaimOwner { get; set; }
-    public Guid RunId { get; set; }
-    public Guid OrganizationId { get; set; }
-    public Guid? ProjectId { get; set; }
-    public string WorkflowRef { get; set; } = string.Empty;
-    public string? InputPayloadJson { get; set; }
-    public byte Priority { get; set; }
-    public string? CurrentStageId { get; set; }
-    public Guid? DispatcherAgentId { get; set; }
-    public string? CallerPrincipalId { get; set; }
-    public string IdempotencyKey { get; set; } = string.Empty;
-    public string? AcceptedEvidenceId { get; set; }
-    public string ResolvedBinding { get; set; } = string.Empty;
-    public string? Metadata { get; set; }
 
     public ICollection<CellWorkflowRunNode> Nodes { get; set; } = [];
     public ICollection<CellWorkflowActionReceipt> Receipts { get; set; } = [];

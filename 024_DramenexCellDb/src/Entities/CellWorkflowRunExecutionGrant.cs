@@ -28,31 +28,31 @@ public sealed class CellWorkflowRunExecutionGrant
     public string? ResultConsumptionPolicyDigest { get; set; }
     public string? ResultOperation { get; set; }
     public string? ResultOperationIntentId { get; set; }
-    public string? SessionId { get; set; }
-    public string AllowedRootsJson { get; set; } = string.Empty;
-    public string ExecutionOwner { get; set; } = string.Empty;
-    public string NodeId { get; set; } = string.Empty;
-    public string ExecutionEnvironmentId { get; set; } = string.Empty;
-    public string NonceHash { get; set; } = string.Empty;
-    public string? DeclaredWorkspaceRoot { get; set; }
-    public DateTimeOffset IssuedAt { get; set; }
-    public string? InstanceId { get; set; }
     public long WriterFencingToken { get; set; }
-    public string WorkflowId { get; set; } = string.Empty;
-    public string ExecutionSourceId { get; set; } = string.Empty;
-    public string WorkflowPrincipalId { get; set; } = string.Empty;
-    public string TokenHash { get; set; } = string.Empty;
-    public string WorkspaceRoot { get; set; } = string.Empty;
+    public DateTimeOffset IssuedAt { get; set; }
+    public string ExecutionSourceKind { get; set; } = string.Empty;
     public string? RevocationReason { get; set; }
-    public DateTimeOffset? RevokedAt { get; set; }
+    public string ProjectId { get; set; } = string.Empty;
+    public string? InstanceId { get; set; }
+    public DateTimeOffset ExpiresAt { get; set; }
+    public string? VersionId { get; set; }
+    public string? DeclaredWorkspaceRoot { get; set; }
+    public string WorkspaceId { get; set; } = string.Empty;
     public string MachineId { get; set; } = string.Empty;
+    public string WorkflowPrincipalId { get; set; } = string.Empty;
+    public string NonceHash { get; set; } = string.Empty;
+    public string AllowedRootsJson { get; set; } = string.Empty;
+    public string ExecutionSourceId { get; set; } = string.Empty;
+    public string NodeId { get; set; } = string.Empty;
+    public string WorkflowId { get; set; } = string.Empty;
+    public string ExecutionOwner { get; set; } = string.Empty;
+    public string ExecutionEnvironmentId { get; set; } = string.Empty;
+    public string WorkspaceRoot { get; set; } = string.Empty;
+    public string AllowedOperationsJson { get; set; } = string.Empty;
     public string OperationKey { get; set; } = string.Empty;
     public string ProviderLeaseIdsJson { get; set; } = string.Empty;
-    public string AllowedOperationsJson { get; set; } = string.Empty;
-    public string WorkspaceId { get; set; } = string.Empty;
-    public DateTimeOffset ExpiresAt { get; set; }
+    public DateTimeOffset? RevokedAt { get; set; }
+    public string TokenHash { get; set; } = string.Empty;
+    public string? SessionId { get; set; }
     public string RunId { get; set; } = string.Empty;
-    public string? VersionId { get; set; }
-    public string ProjectId { get; set; } = string.Empty;
-    public string ExecutionSourceKind { get; set; } = string.Empty;
 }

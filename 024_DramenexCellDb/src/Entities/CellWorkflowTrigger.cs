@@ -31,14 +31,11 @@ public sealed class CellWorkflowTrigger
     public string WorkflowId { get; set; } = string.Empty;
     public string WorkspaceId { get; set; } = string.Empty;
     public string? ConsentApplicationId { get; set; }
-    public long? ConsentedAt { get; set; }
-    public string? ConsentedByPrincipalId { get; set; }
-    public int? DeployedRevision { get; set; }
-    public string? PublisherEventType { get; set; }
     public string? PublisherPackageDigest { get; set; }
     public string? PublisherPackageId { get; set; }
-    public int? PublisherSchemaVersion { get; set; }
+    public string? PublisherEventType { get; set; }
     public string? PublisherScope { get; set; }
+    public string? ConsentedByPrincipalId { get; set; }
 
     public ICollection<CellWorkflowTriggerDelivery> Deliveries { get; set; } = [];
     public CellWorkflow? Workflow { get; set; }

@@ -13,8 +13,8 @@ public sealed class CellWorkflowVNextAgentEventDelivery
     public string? TurnId { get; set; }
     public long CreatedAt { get; set; }
     public long UpdatedAt { get; set; }
-    public string? MessageId { get; set; }
     public long? LastStatusAt { get; set; }
-    public long Sequence { get; set; }
     public string? LastError { get; set; }
+    public string? MessageId { get; set; }
+    public long Sequence { get; set; }
 }

@@ -18,25 +18,25 @@ public sealed class CellWorkflowVNextAgentEventSubscription
     public int LastDeliveredCursor { get; set; }
     public long CreatedAt { get; set; }
     public long UpdatedAt { get; set; }
-    public string SessionId { get; set; } = string.Empty;
     public long Cursor { get; set; }
-    public long? RevokedAt { get; set; }
-    public string MachineId { get; set; } = string.Empty;
     public string GrantPrincipalId { get; set; } = string.Empty;
     public long GrantedAt { get; set; }
-    public string ExecutionEnvironmentId { get; set; } = string.Empty;
-    public long SourceSchemaVersion { get; set; }
-    public string? LeaseOwner { get; set; }
-    public string TargetId { get; set; } = string.Empty;
-    public string AgentId { get; set; } = string.Empty;
-    public string InstructionTemplate { get; set; } = string.Empty;
-    public string GrantClientDeviceId { get; set; } = string.Empty;
-    public string WorkspaceId { get; set; } = string.Empty;
-    public string SourceDefinitionId { get; set; } = string.Empty;
     public string GrantApplicationId { get; set; } = string.Empty;
-    public string PayloadMappingJson { get; set; } = string.Empty;
     public string SourceEventType { get; set; } = string.Empty;
-    public string ProjectId { get; set; } = string.Empty;
-    public long? LeaseExpiresAt { get; set; }
+    public string SourceDefinitionId { get; set; } = string.Empty;
+    public string InstructionTemplate { get; set; } = string.Empty;
     public string SourceVersionId { get; set; } = string.Empty;
+    public long SourceSchemaVersion { get; set; }
+    public string ProjectId { get; set; } = string.Empty;
+    public string AgentId { get; set; } = string.Empty;
+    public string ExecutionEnvironmentId { get; set; } = string.Empty;
+    public string PayloadMappingJson { get; set; } = string.Empty;
+    public string GrantClientDeviceId { get; set; } = string.Empty;
+    public string TargetId { get; set; } = string.Empty;
+    public long? RevokedAt { get; set; }
+    public long? LeaseExpiresAt { get; set; }
+    public string WorkspaceId { get; set; } = string.Empty;
+    public string? LeaseOwner { get; set; }
+    public string MachineId { get; set; } = string.Empty;
+    public string SessionId { get; set; } = string.Empty;
 }

@@ -6,18 +6,18 @@ public sealed class CellWorkflowVNextDefinition
     public string Id { get; set; } = string.Empty;
     public string AccountId { get; set; } = string.Empty;
     public long LastDebugRunNumber { get; set; }
-    public string Slug { get; set; } = string.Empty;
-    public long UpdatedAt { get; set; }
-    public string? Description { get; set; }
+    public string? LegacyCatalogId { get; set; }
+    public long? ArchivedAt { get; set; }
     public long Revision { get; set; }
+    public string ProjectId { get; set; } = string.Empty;
     public string? TemplateId { get; set; }
+    public long UpdatedAt { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public string WorkspaceId { get; set; } = string.Empty;
+    public string Slug { get; set; } = string.Empty;
     public string LifecycleStatus { get; set; } = string.Empty;
     public long CreatedAt { get; set; }
-    public string WorkspaceId { get; set; } = string.Empty;
-    public long? ArchivedAt { get; set; }
-    public string ProjectId { get; set; } = string.Empty;
-    public string Name { get; set; } = string.Empty;
-    public string? LegacyCatalogId { get; set; }
+    public string? Description { get; set; }
 
     public CellAccount? Account { get; set; }
     public CellWorkspace? Workspace { get; set; }

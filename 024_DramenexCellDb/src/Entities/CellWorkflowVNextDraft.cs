@@ -5,13 +5,13 @@ public sealed class CellWorkflowVNextDraft
 {
     public string Id { get; set; } = string.Empty;
     public string AccountId { get; set; } = string.Empty;
-    public long Revision { get; set; }
+    public string ProjectId { get; set; } = string.Empty;
+    public string DefinitionId { get; set; } = string.Empty;
+    public long UpdatedAt { get; set; }
     public string GraphJson { get; set; } = string.Empty;
     public string WorkspaceId { get; set; } = string.Empty;
     public long CreatedAt { get; set; }
-    public long UpdatedAt { get; set; }
-    public string ProjectId { get; set; } = string.Empty;
-    public string DefinitionId { get; set; } = string.Empty;
+    public long Revision { get; set; }
 
     public CellWorkflowVNextDefinition? Definition { get; set; }
     public ICollection<CellWorkflowVNextDraftRevision> Revisions { get; set; } = [];

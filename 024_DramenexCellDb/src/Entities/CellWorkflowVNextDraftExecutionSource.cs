@@ -22,21 +22,8 @@ public sealed class CellWorkflowVNextDraftExecutionSource
     public string AdmissionCommandId { get; set; } = string.Empty;
     public string AdmissionFingerprint { get; set; } = string.Empty;
     public long CreatedAt { get; set; }
-    public string InputDigest { get; set; } = string.Empty;
-    public string InputJson { get; set; } = string.Empty;
-    public string? SnapshotManifestJson { get; set; }
-    public string SnapshotSchemaJson { get; set; } = string.Empty;
-    public string? SnapshotStructuralJson { get; set; }
-    public string? SnapshotExecutionJson { get; set; }
-    public string? SnapshotLogicJsJson { get; set; }
-    public string? SnapshotLogicResourcesJson { get; set; }
-    public string SnapshotAuthoring { get; set; } = string.Empty;
-    public string OwnerResponsible { get; set; } = string.Empty;
-    public string ExpiresAt { get; set; } = string.Empty;
-    public string Status { get; set; } = string.Empty;
-    public long SequenceNumber { get; set; }
-    public string WorkspaceId { get; set; } = string.Empty;
     public string ProjectId { get; set; } = string.Empty;
+    public string WorkspaceId { get; set; } = string.Empty;
 
     public ICollection<CellWorkflowVNextRun> Runs { get; set; } = [];
 }

@@ -5,11 +5,11 @@ public sealed class CellWorkflowVNextDraftRevision
 {
     public string Id { get; set; } = string.Empty;
     public string AccountId { get; set; } = string.Empty;
+    public string DefinitionId { get; set; } = string.Empty;
+    public string DraftId { get; set; } = string.Empty;
     public string GraphJson { get; set; } = string.Empty;
     public long CreatedAt { get; set; }
-    public string DraftId { get; set; } = string.Empty;
     public long Revision { get; set; }
-    public string DefinitionId { get; set; } = string.Empty;
 
     public CellWorkflowVNextDraft? Draft { get; set; }
 }

@@ -5,11 +5,11 @@ public sealed class CellWorkflowVNextDraftStateItem
 {
     public string Id { get; set; } = string.Empty;
     public string AccountId { get; set; } = string.Empty;
-    public string ValueJson { get; set; } = string.Empty;
-    public string Key { get; set; } = string.Empty;
-    public long UpdatedAt { get; set; }
-    public long Version { get; set; }
     public string NamespaceId { get; set; } = string.Empty;
+    public long Version { get; set; }
+    public long UpdatedAt { get; set; }
+    public string Key { get; set; } = string.Empty;
+    public string ValueJson { get; set; } = string.Empty;
 
     public CellWorkflowVNextDraftStateNamespace? Namespace { get; set; }
 }

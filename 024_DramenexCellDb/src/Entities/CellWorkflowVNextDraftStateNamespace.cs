@@ -10,8 +10,8 @@ public sealed class CellWorkflowVNextDraftStateNamespace
     public string ExecutionSourceId { get; set; } = string.Empty;
     public int SchemaVersion { get; set; }
     public DateTimeOffset MigratedAt { get; set; }
-    public string WorkspaceId { get; set; } = string.Empty;
     public string SchemaJson { get; set; } = string.Empty;
+    public string WorkspaceId { get; set; } = string.Empty;
 
     public ICollection<CellWorkflowVNextDraftStateItem> Items { get; set; } = [];
 }

@@ -10,5 +10,4 @@ public sealed class CellWorkflowVNextEventDelivery
     public string EventId { get; set; } = string.Empty;
     public string RunId { get; set; } = string.Empty;
     public long CreatedAt { get; set; }
-    public string EventKey { get; set; } = string.Empty;
 }

@@ -5,18 +5,18 @@ public sealed class CellWorkflowVNextExtensionNodeBinding
 {
     public string Id { get; set; } = string.Empty;
     public string AccountId { get; set; } = string.Empty;
-    public string ContributionId { get; set; } = string.Empty;
-    public string ConfigurationJson { get; set; } = string.Empty;
-    public long PackageVersion { get; set; }
     public string PackageDigest { get; set; } = string.Empty;
-    public string NodeId { get; set; } = string.Empty;
-    public long UpdatedAt { get; set; }
-    public string SecretSlotsJson { get; set; } = string.Empty;
-    public string DefinitionId { get; set; } = string.Empty;
-    public string ETag { get; set; } = string.Empty;
-    public long CreatedAt { get; set; }
-    public string OutputSchemaJson { get; set; } = string.Empty;
-    public string ProjectId { get; set; } = string.Empty;
     public string InputSchemaJson { get; set; } = string.Empty;
+    public string OutputSchemaJson { get; set; } = string.Empty;
+    public string NodeId { get; set; } = string.Empty;
+    public string ContributionId { get; set; } = string.Empty;
+    public string ProjectId { get; set; } = string.Empty;
+    public string DefinitionId { get; set; } = string.Empty;
+    public string SecretSlotsJson { get; set; } = string.Empty;
+    public string ETag { get; set; } = string.Empty;
     public string PackageId { get; set; } = string.Empty;
+    public long UpdatedAt { get; set; }
+    public long PackageVersion { get; set; }
+    public string ConfigurationJson { get; set; } = string.Empty;
+    public long CreatedAt { get; set; }
 }

@@ -17,8 +17,8 @@ public sealed class CellWorkflowVNextGraphWaitSet
     public long CreatedAt { get; set; }
     public long UpdatedAt { get; set; }
     public string? InstanceId { get; set; }
-    public string? VersionId { get; set; }
     public string ExecutionSourceId { get; set; } = string.Empty;
-    public long RetentionExpiresAt { get; set; }
+    public string? VersionId { get; set; }
     public string ExecutionSourceKind { get; set; } = string.Empty;
+    public long RetentionExpiresAt { get; set; }
 }

@@ -8,14 +8,14 @@ public sealed class CellWorkflowVNextHumanTask
     public string? ContinuationNodeId { get; set; }
     public string? ContinuationInputJson { get; set; }
     public int? ContinuationRunRevision { get; set; }
-    public string Status { get; set; } = string.Empty;
-    public string CreateKey { get; set; } = string.Empty;
-    public string NodeId { get; set; } = string.Empty;
-    public long UpdatedAt { get; set; }
-    public string RecordJson { get; set; } = string.Empty;
     public long Version { get; set; }
+    public string NodeId { get; set; } = string.Empty;
+    public string Status { get; set; } = string.Empty;
     public string InstanceId { get; set; } = string.Empty;
-    public long CreatedAt { get; set; }
     public long ExpiresAt { get; set; }
+    public string RecordJson { get; set; } = string.Empty;
+    public long UpdatedAt { get; set; }
+    public string CreateKey { get; set; } = string.Empty;
     public string RunId { get; set; } = string.Empty;
+    public long CreatedAt { get; set; }
 }

@@ -5,7 +5,7 @@ public sealed class CellWorkflowVNextHumanTaskAdmission
 {
     public string Id { get; set; } = string.Empty;
     public string AccountId { get; set; } = string.Empty;
+    public bool Paused { get; set; }
     public string? InstanceId { get; set; }
     public long UpdatedAt { get; set; }
-    public bool Paused { get; set; }
 }

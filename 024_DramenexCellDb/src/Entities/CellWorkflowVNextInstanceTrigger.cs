@@ -16,19 +16,19 @@ public sealed class CellWorkflowVNextInstanceTrigger
     public string? PublisherPackageId { get; set; }
     public int? PublisherSchemaVersion { get; set; }
     public string? PublisherScope { get; set; }
-    public string? Cron { get; set; }
-    public string? FilterJson { get; set; }
-    public string? ChangeKind { get; set; }
-    public long UpdatedAt { get; set; }
-    public string? Timezone { get; set; }
-    public string? Collection { get; set; }
-    public string InstanceId { get; set; } = string.Empty;
-    public long CreatedAt { get; set; }
-    public string? SourceKind { get; set; }
-    public string? Observation { get; set; }
-    public string Kind { get; set; } = string.Empty;
-    public string? SourceId { get; set; }
     public string? InputSchemaJson { get; set; }
+    public string? Observation { get; set; }
+    public string? Timezone { get; set; }
+    public string? FilterJson { get; set; }
+    public string? Collection { get; set; }
+    public string? Cron { get; set; }
+    public string? SourceId { get; set; }
+    public string InstanceId { get; set; } = string.Empty;
+    public long UpdatedAt { get; set; }
+    public string? ChangeKind { get; set; }
+    public string? SourceKind { get; set; }
+    public string Kind { get; set; } = string.Empty;
+    public long CreatedAt { get; set; }
 
     public CellWorkflowVNextInstance? Instance { get; set; }
 }

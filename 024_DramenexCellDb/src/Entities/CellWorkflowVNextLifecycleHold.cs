@@ -16,10 +16,10 @@ public sealed class CellWorkflowVNextLifecycleHold
     public string? Message { get; set; }
     public long CreatedAt { get; set; }
     public long UpdatedAt { get; set; }
-    public string Action { get; set; } = string.Empty;
     public string? CursorJson { get; set; }
-    public string? DetailsJson { get; set; }
+    public string Action { get; set; } = string.Empty;
     public long? DueAt { get; set; }
+    public string? DetailsJson { get; set; }
 
     public CellWorkflowVNextInstance? Instance { get; set; }
 }

@@ -19,12 +19,12 @@ public sealed class CellWorkflowVNextLifecycleTransition
     public string? ConfigurationEtag { get; set; }
     public string? Message { get; set; }
     public long CreatedAt { get; set; }
-    public string ToObserved { get; set; } = string.Empty;
-    public string WorkspaceId { get; set; } = string.Empty;
+    public string ProjectId { get; set; } = string.Empty;
     public string? Actor { get; set; }
     public string? WorkSnapshotJson { get; set; }
-    public string ProjectId { get; set; } = string.Empty;
     public string FromObserved { get; set; } = string.Empty;
+    public string WorkspaceId { get; set; } = string.Empty;
+    public string ToObserved { get; set; } = string.Empty;
 
     public CellWorkflowVNextInstance? Instance { get; set; }
 }

@@ -12,14 +12,14 @@ public sealed class CellWorkflowVNextNodeAttempt
     public string? OutputJson { get; set; }
     public string? RetryScheduleId { get; set; }
     public int? RetryIteration { get; set; }
-    public string? ErrorJson { get; set; }
     public long? FinishedAt { get; set; }
     public string NodeId { get; set; } = string.Empty;
-    public string? Outcome { get; set; }
     public string State { get; set; } = string.Empty;
-    public long CreatedAt { get; set; }
+    public string? Outcome { get; set; }
+    public string? ErrorJson { get; set; }
     public long AttemptNumber { get; set; }
     public string RunId { get; set; } = string.Empty;
+    public long CreatedAt { get; set; }
 
     public CellWorkflowVNextRun? Run { get; set; }
 }

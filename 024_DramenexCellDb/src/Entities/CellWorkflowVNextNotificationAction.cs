@@ -5,19 +5,19 @@ public sealed class CellWorkflowVNextNotificationAction
 {
     public string Id { get; set; } = string.Empty;
     public string AccountId { get; set; } = string.Empty;
-    public string TokenHash { get; set; } = string.Empty;
     public string IdempotencyKey { get; set; } = string.Empty;
-    public string SourceApplicationId { get; set; } = string.Empty;
-    public long? ResolvedAt { get; set; }
-    public string ChoiceId { get; set; } = string.Empty;
-    public long UpdatedAt { get; set; }
-    public string? DeepLink { get; set; }
-    public string TaskId { get; set; } = string.Empty;
-    public string SourcePrincipalId { get; set; } = string.Empty;
-    public string State { get; set; } = string.Empty;
-    public long CreatedAt { get; set; }
-    public long ExpiresAt { get; set; }
-    public long BindingVersion { get; set; }
-    public long TaskVersion { get; set; }
     public string NotificationId { get; set; } = string.Empty;
+    public string TaskId { get; set; } = string.Empty;
+    public string? DeepLink { get; set; }
+    public string State { get; set; } = string.Empty;
+    public long BindingVersion { get; set; }
+    public string SourceApplicationId { get; set; } = string.Empty;
+    public long TaskVersion { get; set; }
+    public long? ResolvedAt { get; set; }
+    public long ExpiresAt { get; set; }
+    public string SourcePrincipalId { get; set; } = string.Empty;
+    public long UpdatedAt { get; set; }
+    public string ChoiceId { get; set; } = string.Empty;
+    public string TokenHash { get; set; } = string.Empty;
+    public long CreatedAt { get; set; }
 }

@@ -5,15 +5,15 @@ public sealed class CellWorkflowVNextNotificationActionGrant
 {
     public string Id { get; set; } = string.Empty;
     public string AccountId { get; set; } = string.Empty;
-    public string TaskId { get; set; } = string.Empty;
-    public string TokenHash { get; set; } = string.Empty;
-    public long IssuedAt { get; set; }
-    public string State { get; set; } = string.Empty;
-    public long ExpiresAt { get; set; }
-    public long? RevokedAt { get; set; }
     public string ActionId { get; set; } = string.Empty;
-    public string ChoiceId { get; set; } = string.Empty;
-    public long UpdatedAt { get; set; }
     public long TaskVersion { get; set; }
+    public long ExpiresAt { get; set; }
+    public long IssuedAt { get; set; }
+    public long UpdatedAt { get; set; }
+    public string ChoiceId { get; set; } = string.Empty;
+    public long? RevokedAt { get; set; }
     public string NotificationId { get; set; } = string.Empty;
+    public string TokenHash { get; set; } = string.Empty;
+    public string TaskId { get; set; } = string.Empty;
+    public string State { get; set; } = string.Empty;
 }

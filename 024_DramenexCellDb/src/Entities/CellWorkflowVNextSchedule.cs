@@ -18,17 +18,10 @@ public sealed class CellWorkflowVNextSchedule
     public long? LeaseExpiresAt { get; set; }
     public long CreatedAt { get; set; }
     public long UpdatedAt { get; set; }
-    public string TriggerId { get; set; } = string.Empty;
-    public string Kind { get; set; } = string.Empty;
-    public string ScheduleJson { get; set; } = string.Empty;
-    public string Timezone { get; set; } = string.Empty;
-    public string MisfirePolicy { get; set; } = string.Empty;
-    public string? LastRunId { get; set; }
-    public long? LeasedUntil { get; set; }
-    public int FireCount { get; set; }
-    public string? LeaseOwner { get; set; }
-    public string WorkspaceId { get; set; } = string.Empty;
     public string ProjectId { get; set; } = string.Empty;
+    public string WorkspaceId { get; set; } = string.Empty;
+    public string? LeaseOwner { get; set; }
+    public string ScheduleJson { get; set; } = string.Empty;
 
     public CellWorkflowVNextInstance? Instance { get; set; }
 }

@@ -5,12 +5,12 @@ public sealed class CellWorkflowVNextServiceEvent
 {
     public string Id { get; set; } = string.Empty;
     public string AccountId { get; set; } = string.Empty;
-    public string EventType { get; set; } = string.Empty;
-    public string? CursorJson { get; set; }
-    public string InstanceId { get; set; } = string.Empty;
-    public string? DeliveryKey { get; set; }
     public string ActivationId { get; set; } = string.Empty;
+    public string? CursorJson { get; set; }
     public long CreatedAt { get; set; }
+    public string? DeliveryKey { get; set; }
+    public string EventType { get; set; } = string.Empty;
+    public string InstanceId { get; set; } = string.Empty;
     public string? HandlerRunId { get; set; }
     public string? PayloadJson { get; set; }
 

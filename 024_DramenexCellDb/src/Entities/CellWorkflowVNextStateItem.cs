@@ -4,11 +4,11 @@ namespace Dramenex.Cell.Db.Entities;
 public sealed class CellWorkflowVNextStateItem
 {
     public string Id { get; set; } = string.Empty;
-    public Guid AccountId { get; set; }
-    public Guid NamespaceId { get; set; }
-    public string Key { get; set; } = string.Empty;
-    public string ValueJson { get; set; } = string.Empty;
+    public string AccountId { get; set; } = string.Empty;
+    public string? NamespaceId { get; set; }
     public long UpdatedAt { get; set; }
+    public string? Key { get; set; }
+    public string ValueJson { get; set; } = string.Empty;
 
     public CellWorkflowVNextStateNamespace? Namespace { get; set; }
 }

@@ -18,9 +18,9 @@ public sealed class CellWorkflowVNextStateNamespace
     public int LastCommittedEventSequence { get; set; }
     public string CreatedAt { get; set; } = string.Empty;
     public string UpdatedAt { get; set; } = string.Empty;
-    public string WorkspaceId { get; set; } = string.Empty;
-    public long? MigratedAt { get; set; }
     public string SchemaJson { get; set; } = string.Empty;
+    public long? MigratedAt { get; set; }
+    public string WorkspaceId { get; set; } = string.Empty;
 
     public CellWorkflowVNextInstance? Instance { get; set; }
     public ICollection<CellWorkflowVNextStateItem> Items { get; set; } = [];

@@ -18,29 +18,29 @@ public sealed class CellWorkflowVNextWait
     public long CreatedAt { get; set; }
     public long? ResumedAt { get; set; }
     public string? DecisionJson { get; set; }
-    public string AttemptId { get; set; } = string.Empty;
-    public bool Released { get; set; }
-    public string NodeId { get; set; } = string.Empty;
-    public string? Signal { get; set; }
-    public long RetentionExpiresAt { get; set; }
-    public string? LeaseOwner { get; set; }
-    public string Timezone { get; set; } = string.Empty;
-    public string? InstanceId { get; set; }
-    public bool ConsumesConcurrencySlot { get; set; }
-    public string? GraphWaitSetId { get; set; }
-    public string ExecutionSourceId { get; set; } = string.Empty;
-    public string AuditJson { get; set; } = string.Empty;
-    public long? LeaseExpiresAt { get; set; }
-    public string ConcurrencyPolicy { get; set; } = string.Empty;
-    public string IdempotencyKey { get; set; } = string.Empty;
-    public string? ConditionJson { get; set; }
-    public long? DueMarkedAt { get; set; }
-    public string ResumeToken { get; set; } = string.Empty;
-    public string WorkspaceId { get; set; } = string.Empty;
     public long? CancelledAt { get; set; }
-    public string? VersionId { get; set; }
-    public string Clock { get; set; } = string.Empty;
-    public bool IsGraphWait { get; set; }
-    public string ProjectId { get; set; } = string.Empty;
+    public string Timezone { get; set; } = string.Empty;
     public string ExecutionSourceKind { get; set; } = string.Empty;
+    public long RetentionExpiresAt { get; set; }
+    public string ProjectId { get; set; } = string.Empty;
+    public bool ConsumesConcurrencySlot { get; set; }
+    public string? InstanceId { get; set; }
+    public string? GraphWaitSetId { get; set; }
+    public bool IsGraphWait { get; set; }
+    public long? LeaseExpiresAt { get; set; }
+    public string? VersionId { get; set; }
+    public string AuditJson { get; set; } = string.Empty;
+    public string WorkspaceId { get; set; } = string.Empty;
+    public string? LeaseOwner { get; set; }
+    public bool Released { get; set; }
+    public string? ConditionJson { get; set; }
+    public string IdempotencyKey { get; set; } = string.Empty;
+    public string ExecutionSourceId { get; set; } = string.Empty;
+    public string NodeId { get; set; } = string.Empty;
+    public string ResumeToken { get; set; } = string.Empty;
+    public long? DueMarkedAt { get; set; }
+    public string AttemptId { get; set; } = string.Empty;
+    public string Clock { get; set; } = string.Empty;
+    public string ConcurrencyPolicy { get; set; } = string.Empty;
+    public string? Signal { get; set; }
 }
