@@ -24,4 +24,5 @@ public sealed class CellSuiteLaunchTicket
     public string CallerApplicationId { get; set; } = string.Empty;
     public long CreatedAt { get; set; }
     public string ResourcesJson { get; set; } = string.Empty;
+    public long ExpiresAt { get; set; }
 }

@@ -8,4 +8,6 @@ public sealed class CellSuiteSlot
     public string? ApplicationId { get; set; }
     public string HostInstanceId { get; set; } = string.Empty;
     public string SlotId { get; set; } = string.Empty;
+    public long CreatedAt { get; set; }
+    public long UpdatedAt { get; set; }
 }

@@ -33,4 +33,7 @@ public sealed class CellWorkflowCreatorActivation
     public string LaunchTicketId { get; set; } = string.Empty;
     public string CodePrincipalId { get; set; } = string.Empty;
     public bool HasValue { get; set; }
+    public long LifecycleGeneration { get; set; }
+    public long? ConsumedAt { get; set; }
+    public long? RevokedAt { get; set; }
 }

@@ -34,4 +34,5 @@ public sealed class CellWorkflowRunProviderCredentialLease
     public string MachineId { get; set; } = string.Empty;
     public string RunId { get; set; } = string.Empty;
     public string? RevocationReason { get; set; }
+    public int AttemptNumber { get; set; }
 }

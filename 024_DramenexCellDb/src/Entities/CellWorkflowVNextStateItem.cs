@@ -11,4 +11,5 @@ public sealed class CellWorkflowVNextStateItem
     public string ValueJson { get; set; } = string.Empty;
 
     public CellWorkflowVNextStateNamespace? Namespace { get; set; }
+    public long Version { get; set; }
 }

@@ -24,4 +24,5 @@ public sealed class CellWorkflowVNextStateNamespace
 
     public CellWorkflowVNextInstance? Instance { get; set; }
     public ICollection<CellWorkflowVNextStateItem> Items { get; set; } = [];
+    public int SchemaVersion { get; set; }
 }
