@@ -22,4 +22,6 @@ public sealed class CellExecutionSourceRepository
     public string State { get; set; } = string.Empty;
     public string? CredentialHandle { get; set; }
     public long? CredentialRevision { get; set; }
+    public long CreatedAt { get; set; }
+    public long UpdatedAt { get; set; }
 }

@@ -23,4 +23,6 @@ public sealed class CellExtensionServiceOutbox
     public long CreatedAt { get; set; }
 
     public CellAccount? Account { get; set; }
+    public int SchemaVersion { get; set; }
+    public int Attempts { get; set; }
 }

@@ -11,4 +11,6 @@ public sealed class CellProductInstallOperation
     public long UpdatedAt { get; set; }
     public long CreatedAt { get; set; }
     public string State { get; set; } = string.Empty;
+    public long FromGeneration { get; set; }
+    public long ToGeneration { get; set; }
 }

@@ -8,4 +8,5 @@ public sealed class CellSuiteHostLease
     public string HostInstanceId { get; set; } = string.Empty;
     public long UpdatedAt { get; set; }
     public string ProcessGraphId { get; set; } = string.Empty;
+    public long Generation { get; set; }
 }

@@ -13,4 +13,5 @@ public sealed class CellSuiteResourceGrant
     public string Kind { get; set; } = string.Empty;
     public string PrincipalId { get; set; } = string.Empty;
     public long CreatedAt { get; set; }
+    public long Generation { get; set; }
 }

@@ -13,4 +13,8 @@ public sealed class CellSuiteSetupStep
     public string DependenciesJson { get; set; } = string.Empty;
     public string StepId { get; set; } = string.Empty;
     public string State { get; set; } = string.Empty;
+    public int Version { get; set; }
+    public long CompletionGeneration { get; set; }
+    public long CreatedAt { get; set; }
+    public long UpdatedAt { get; set; }
 }

@@ -25,4 +25,5 @@ public sealed class CellUserMcpServer
     public long ConsentedAt { get; set; }
 
     public CellAccount? Account { get; set; }
+    public int Revision { get; set; }
 }

@@ -55,4 +55,8 @@ public sealed class CellWorkflowRunExecutionGrant
     public string TokenHash { get; set; } = string.Empty;
     public string? SessionId { get; set; }
     public string RunId { get; set; } = string.Empty;
+    public int AttemptNumber { get; set; }
+    public int AccountSecurityVersion { get; set; }
+    public int PolicyVersion { get; set; }
+    public int MachineCredentialVersion { get; set; }
 }

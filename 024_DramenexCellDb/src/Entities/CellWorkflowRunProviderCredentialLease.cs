@@ -35,4 +35,7 @@ public sealed class CellWorkflowRunProviderCredentialLease
     public string RunId { get; set; } = string.Empty;
     public string? RevocationReason { get; set; }
     public int AttemptNumber { get; set; }
+    public int AccountSecurityVersion { get; set; }
+    public int PolicyVersion { get; set; }
+    public int MachineCredentialVersion { get; set; }
 }

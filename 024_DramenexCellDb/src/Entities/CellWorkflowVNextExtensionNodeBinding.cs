@@ -19,4 +19,5 @@ public sealed class CellWorkflowVNextExtensionNodeBinding
     public long PackageVersion { get; set; }
     public string ConfigurationJson { get; set; } = string.Empty;
     public long CreatedAt { get; set; }
+    public int Revision { get; set; }
 }

@@ -6,4 +6,5 @@ public sealed class CellWorkflowVNextLogWindow
     public string AccountId { get; set; } = string.Empty;
     public long WindowStart { get; set; }
     public string? RunId { get; set; }
+    public int Count { get; set; }
 }

@@ -30,4 +30,5 @@ public sealed class CellWorkflowVNextRetrySchedule
     public string RunId { get; set; } = string.Empty;
     public long AttemptNumber { get; set; }
     public long CreatedAt { get; set; }
+    public int MaxAttempts { get; set; }
 }

@@ -31,4 +31,6 @@ public sealed class CellWorkflowVNextServiceActivation
     public CellWorkflowVNextInstance? Instance { get; set; }
     public CellWorkflowVNextPublishedVersion? Version { get; set; }
     public ICollection<CellWorkflowVNextServiceEvent> Events { get; set; } = [];
+    public int ReconnectAttempt { get; set; }
+    public long EmittedEventCount { get; set; }
 }

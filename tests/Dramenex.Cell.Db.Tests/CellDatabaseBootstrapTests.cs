@@ -1,0 +1,47 @@
+using Dramenex.Cell.Db;
+using Microsoft.Data.Sqlite;
+using Xunit;
+
+public sealed class CellDatabaseBootstrapTests : IDisposable
+{
+    private readonly string _home = Path.Combine(Path.GetTempPath(), "cell-db-tests-" + Guid.NewGuid().ToString("N"));
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        if (Directory.Exists(_home)) Directory.Delete(_home, recursive: true);
+    }
+
+    private CellDatabaseOptions SqliteOptions() => new()
+    {
+        HomeDirectory = _home,
+        DatabasePath = Path.Combine(_home, "dramenex.db"),
+        Provider = CellDatabaseProviderKind.Sqlite,
+    };
+
+    private void Execute(CellDatabaseOptions options, string sql)
+    {
+        Directory.CreateDirectory(_home);
+        using var connection = new SqliteConnection("Data Source=" + options.DatabasePath);
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        command.ExecuteNonQuery();
+    }
+
+    [Theory]
+    [InlineData("CREATE TABLE \"__EFMigrationsHistory\" (\"MigrationId\" TEXT PRIMARY KEY, \"ProductVersion\" TEXT NOT NULL); "
+        + "INSERT INTO \"__EFMigrationsHistory\" VALUES ('20250101000000_SomethingOlder', '9.0.0');",
+        "predates managed execution environments")]
+    [InlineData("CREATE TABLE notes (id INTEGER PRIMARY KEY);", "no recognized schema baseline")]
+    public void Ensure_RefusesDatabasesOffTheMigrationPath(string existingSchema, string reason)
+    {
+        var options = SqliteOptions();
+        Execute(options, existingSchema);
+
+        var error = Assert.Throws<InvalidOperationException>(() => CellDatabaseBootstrap.Ensure(options));
+
+        Assert.StartsWith("cell_database_reset_required:", error.Message);
+        Assert.Contains(reason, error.Message);
+    }
+}
