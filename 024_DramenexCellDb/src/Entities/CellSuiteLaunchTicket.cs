@@ -25,4 +25,6 @@ public sealed class CellSuiteLaunchTicket
     public long CreatedAt { get; set; }
     public string ResourcesJson { get; set; } = string.Empty;
     public long ExpiresAt { get; set; }
+    public long? RedeemedAt { get; set; }
+    public long LifecycleGeneration { get; set; }
 }
