@@ -20,7 +20,7 @@ public sealed class CellWorkflowPackageExport
     public string DescriptorJson { get; set; } = string.Empty;
     public string PackageJson { get; set; } = string.Empty;
     public string ExportedAt { get; set; } = string.Empty;
-    public string? RevokedAt { get; set; }
+    public long? RevokedAt { get; set; }
     public long CreatedAt { get; set; }
     public string? SourceImportId { get; set; }
 }

@@ -5575,6 +5575,9 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasMaxLength(80)
                         .HasColumnType("TEXT");
 
+                    b.Property<long>("LifecycleGeneration")
+                        .HasColumnType("INTEGER");
+
                     b.Property<string>("Nonce")
                         .IsRequired()
                         .HasMaxLength(80)
@@ -5584,6 +5587,9 @@ namespace Dramenex.Cell.Db.Migrations
                         .IsRequired()
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
+
+                    b.Property<long?>("RedeemedAt")
+                        .HasColumnType("INTEGER");
 
                     b.Property<long?>("RejectedAt")
                         .HasColumnType("INTEGER");
@@ -6587,7 +6593,7 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
 
-                    b.Property<string>("RevokedAt")
+                    b.Property<long?>("RevokedAt")
                         .HasColumnType("BIGINT");
 
                     b.Property<string>("ScopeKey")
