@@ -37,7 +37,7 @@ public sealed class MacOsRollbackUpdateManager : UpdateManager
             var asset = feed.Assets.SingleOrDefault(a => a.Type == VelopackAssetType.Full && a.Version == CurrentVersion)
                         ?? throw new InvalidOperationException(
                             "The Mac feed must retain the installed full package for safe rollback.");
-            await DownloadUpdatesAsync(new UpdateInfo(asset, false)).ConfigureAwait(false);
+            await DownloadUpdatesAsync(new Velopack.UpdateInfo(asset, false)).ConfigureAwait(false);
             local = asset;
         }
         // This runs for both a downloaded and an already-present package, so a local copy is never
