@@ -141,7 +141,7 @@ internal sealed class ProductProtocolTransaction : IProductProtocolTransaction
         // The store applies the replacement only while the key still equals the prior read under
         // the lock.
         var result = store.CompareAndReplace(_scheme, _priorTree, _writtenTree);
-        if (result != UserProtocolReplaceResult.Applied)
+        if (result != ProtocolStoreResult.Applied)
         {
             throw new InvalidOperationException("product_protocol_registration_changed_concurrently");
         }
@@ -242,7 +242,7 @@ internal sealed class ProductProtocolTransaction : IProductProtocolTransaction
         // This is the reverse compare: the prior tree is restored only while the tree this
         // transaction wrote is still in place.
         var result = store.CompareAndReplace(_scheme, _writtenTree, _priorTree);
-        if (result == UserProtocolReplaceResult.Applied)
+        if (result == ProtocolStoreResult.Applied)
         {
             if (!ProtocolRegistryKey.AreEqual(store.Read(_scheme), _priorTree))
             {

@@ -534,6 +534,11 @@ public sealed class SystemdUserAutostartRegistrar : IDurableAutostartRegistrar
   // Test seam: force Linux vs not, since IsSupported otherwise reflects the host OS.
   private readonly bool? _isSupportedOverride;
 
+  public SystemdUserAutostartRegistrar()
+    : this(DefaultRunProcess)
+  {
+  }
+
   public SystemdUserAutostartRegistrar(
     Func<ProcessStartInfo, ProcessExecutionResult> runProcess,
     string? unitDirectoryOverride = null,
