@@ -125,7 +125,7 @@ public sealed class DramenexInstallPlanner
                 existing,
                 backupDirectory,
                 detectedAt,
-                ProductUpdatePin: pin);
+                UpdatePin: pin);
         }
 
         artifacts = new DramenexArtifactDiscovery(_fileSystem).Discover(request.SourceDirectory);
