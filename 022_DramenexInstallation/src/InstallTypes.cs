@@ -13,7 +13,14 @@ public sealed record InstallStep(
     bool IsRequired = false,
     bool IsReviewRequired = false,
     string? RollbackOnFailureHint = null,
-    InstallStepStatus Status = InstallStepStatus.Pending);
+    InstallStepStatus Status = InstallStepStatus.Pending)
+{
+    /// <summary>The CLI's name for IsRequired.</summary>
+    public bool Required => IsRequired;
+
+    /// <summary>Steps that need review before they run are the ones that remove files.</summary>
+    public bool Destructive => IsReviewRequired;
+}
 
 /// <summary>A binary the installer expects in the source folder.</summary>
 public sealed record ExpectedInstallArtifact(string Id, string DisplayName, string BinaryName, bool Required);

@@ -64,5 +64,27 @@ public sealed class InstallPlannerTests : IDisposable
         Assert.Equal(["detect-existing-install", "remove-install-files"], plan.Steps.Select(s => s.Id));
     }
 
+    [Fact]
+    public async Task Applied_plan_copies_the_binary_writes_state_and_seeds_the_home()
+    {
+        var home = Path.Combine(_root, "home");
+        Environment.SetEnvironmentVariable("DRAMENEX_HOME_DIR", home);
+        try
+        {
+            var install = Path.Combine(_root, "install");
+            var request = new InstallRequest(InstallMode.Install, Source(), install, DryRun: false, ServerUrl: "http://127.0.0.1:3005");
+            var result = await new DramenexInstallRunner().RunAsync(Plan(request));
+
+            Assert.True(result.Success, result.Error);
+            Assert.Equal("new", File.ReadAllText(Path.Combine(install, DramenexInstallPlanner.BinaryName("dramenex"))));
+            Assert.Contains("\"mode\": \"Install\"", File.ReadAllText(Path.Combine(install, "install-state.json")));
+            Assert.True(File.Exists(Path.Combine(home, "config.json")));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("DRAMENEX_HOME_DIR", null);
+        }
+    }
+
     public void Dispose() => Directory.Delete(_root, recursive: true);
 }
