@@ -6,7 +6,10 @@ internal sealed record ChatCompletionResult(
     FinishReason FinishReason,
     ChatCompletionUsage? Usage = null,
     string? ReasoningContent = null,
-    string? Model = null);
+    string? Model = null)
+{
+    public ChatCompletionResult() : this(string.Empty, [], FinishReason.Stop) { }
+}
 
 /// <summary>
 /// No values are explicit; members number from 0 in declaration order, so Stop is the default.

@@ -95,18 +95,18 @@ public sealed class CliProxyClient {
             // Only the first choice is read. A tool call with no id becomes "call_<position>", one
             // with no name becomes "unknown", and one with no arguments gets "{}".
             return new ChatCompletionResult {
-                Text = raw.Choices.Count > 0 ? raw.Choices[0].Message.Content : null,
+                Content = raw.Choices.Count > 0 ? raw.Choices[0].Message.Content : null,
                 ReasoningContent = raw.Choices.Count > 0 ? raw.Choices[0].Message.ReasoningContent : null,
                 ToolCalls = raw.Choices.Count > 0
                     ? raw.Choices[0].Message.ToolCalls?.Select((tc, idx) => new ChatToolCall(
                         tc.Id ?? $"call_{idx}",
                         tc.Function?.Name ?? "unknown",
                         tc.Function?.Arguments ?? "{}"))
-                      .ToList()
-                    : null,
+                      .ToList() ?? []
+                    : [],
                 FinishReason = raw.Choices.Count > 0 ? MapFinishReason(raw.Choices[0].FinishReason) : FinishReason.Unknown,
                 Usage = MapUsage(raw.Usage),
-                ModelId = raw.Model
+                Model = raw.Model
             };
             } catch (TaskCanceledException) when (!ct.IsCancellationRequested) {
                 // Some gateways close HTTP/2 streams early for huge reasoning bodies.
@@ -126,7 +126,7 @@ public sealed class CliProxyClient {
 
     internal async IAsyncEnumerable<ChatStreamEvent> ChatCompletionStreamAsync(ChatCompletionRequest request, [EnumeratorCancellation] CancellationToken ct = default) {
         using HttpRequestMessage? req = NewRequest(HttpMethod.Post, "chat/completions");
-        req.Content = CreateJsonContent(request);
+        req.Content = CreateJsonContent(request with { Stream = true, StreamOptions = new ChatStreamOptions(true) });
 
         using HttpResponseMessage resp = await _http
             .SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct)
@@ -199,12 +199,12 @@ public sealed class CliProxyClient {
 
                     if (delta.Content is { Length: > 0 } text) {
                         textBuffer.Append(text);
-                        yield return new ChatTextDelta(text);
+                        yield return new ChatStreamTextDelta(text);
                     }
 
                     if (delta.ReasoningContent is { Length: > 0 } reasoning) {
                         reasoningBuffer.Append(reasoning);
-                        yield return new ChatReasoningDelta(reasoning);
+                        yield return new ChatStreamReasoningDelta(reasoning);
                     }
 
                     if (delta.ToolCalls is not null) {
@@ -265,13 +265,13 @@ public sealed class CliProxyClient {
                 throw new HttpRequestException($"CLI proxy stream ended without [DONE] sentinel. Model: {modelId ?? request.Model}");
             }
 
-            yield return new ChatFinalResult(new ChatCompletionResult {
-                Text = textBuffer.Length > 0 ? textBuffer.ToString() : null,
+            yield return new ChatStreamFinal(new ChatCompletionResult {
+                Content = textBuffer.Length > 0 ? textBuffer.ToString() : null,
                 ReasoningContent = reasoningBuffer.Length > 0 ? reasoningBuffer.ToString() : null,
                 ToolCalls = toolCallList,
                 FinishReason = hasToolCalls ? FinishReason.ToolCalls : FinishReason.Stop,
                 Usage = MapUsage(usage),
-                ModelId = modelId
+                Model = modelId
             });
         }
     }
