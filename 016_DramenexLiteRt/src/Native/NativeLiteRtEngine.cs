@@ -198,7 +198,7 @@ public sealed class NativeLiteRtEngine : ILocalLiteRtEngine, ILocalLiteRtStructu
                 modelMetadata = new NativeLiteRtModelMetadata(
                     IsLanguageModel: modelType == LlmModelType,
                     MaximumContextTokens: maximumContextTokens,
-                    SupportsDynamicContext: api.LoadedFileIsDynamicContext(loadedFile.DangerousGetHandle()),
+                    IsDynamicContext: api.LoadedFileIsDynamicContext(loadedFile.DangerousGetHandle()),
                     SupportsFunctionCalling: api.LoadedFileSupportsFunctionCalling(loadedFile.DangerousGetHandle()));
             }
 
@@ -340,14 +340,14 @@ public sealed class NativeLiteRtEngine : ILocalLiteRtEngine, ILocalLiteRtStructu
                         break;
                     }
 
-                    yield return new LocalLiteRtToken(token, IncludesControlTrailer: false);
+                    yield return new LocalLiteRtToken(token, IsTruncated: false);
                 }
             }
             finally
             {
                 // The inner enumerator is disposed before the failure is rethrown.
                 // ExceptionDispatchInfo keeps the original stack trace.
-                await enumerator.DisposeAsync().ConfigureAwait(false);
+                await enumerator.DisposeAsync();
                 if (exception is not null)
                 {
                     System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(exception).Throw();
@@ -358,7 +358,7 @@ public sealed class NativeLiteRtEngine : ILocalLiteRtEngine, ILocalLiteRtStructu
             // adds one empty token marked as a control trailer.
             if (session.WasTruncated)
             {
-                yield return new LocalLiteRtToken(string.Empty, IncludesControlTrailer: true);
+                yield return new LocalLiteRtToken(string.Empty, IsTruncated: true);
             }
         }
         finally
@@ -432,7 +432,7 @@ public sealed class NativeLiteRtEngine : ILocalLiteRtEngine, ILocalLiteRtStructu
             }
             finally
             {
-                await enumerator.DisposeAsync().ConfigureAwait(false);
+                await enumerator.DisposeAsync();
                 if (exception is not null)
                 {
                     System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(exception).Throw();
