@@ -1,6 +1,5 @@
 namespace Dramenex.CodeAgent;
 
-using Dramenex.Contracts.Artifacts;
 using Dramenex.Contracts.ProjectIntelligence;
 using System.Buffers;
 using System.Security.Cryptography;

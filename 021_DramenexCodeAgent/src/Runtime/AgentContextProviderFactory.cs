@@ -1,7 +1,6 @@
 using System.Threading.Channels;
 using Microsoft.Extensions.Logging;
 using Microsoft.Agents.AI;
-using Dramenex.CodeAgent.Context;
 
 namespace Dramenex.CodeAgent.Runtime;
 

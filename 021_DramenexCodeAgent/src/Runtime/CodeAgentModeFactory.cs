@@ -1,5 +1,3 @@
-using Dramenex.CodeAgent.Abstractions;
-using Dramenex.CodeAgent.Observability;
 using Dramenex.CodeAgent.Tools;
 using Microsoft.Extensions.AI;
 using Microsoft.Extensions.Logging;

@@ -1,4 +1,3 @@
-using Dramenex.Contracts.Security;
 using Dramenex.Extensions.Abstractions.Llm;
 using Dramenex.Extensions.Abstractions.Middleware;
 using Microsoft.Extensions.AI;

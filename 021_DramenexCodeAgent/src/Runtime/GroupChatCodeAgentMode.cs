@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Channels;
-using Dramenex.CodeAgent.Session;
 using Dramenex.CodeAgent.Tools;
 using Dramenex.Wire;
 using Microsoft.Agents.AI;

@@ -1,4 +1,3 @@
-using Dramenex.CodeAgent.Instruments;
 using Microsoft.Extensions.AI;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;

@@ -1,17 +1,5 @@
 namespace Dramenex.CodeAgent.Runtime;
 
-public enum SemanticMemoryListStatus
-{
-    Hits,
-    /// <summary>
-    /// The backend answered with no items. BackendUnavailable and TimedOut mean no answer was
-    /// obtained, so they are not empty pages.
-    /// </summary>
-    Empty,
-    BackendUnavailable,
-    TimedOut
-}
-
 /// <summary>
 /// Bounded recency/filter outcome. Keeping the status and page cursor in this typed value lets callers page an exact result
 /// set and tell an intentional empty page apart from a backend/timeout failure without inspecting heterogeneous hit values.

@@ -1,7 +1,7 @@
 using System.Text.Json;
 using Microsoft.Extensions.AI;
 using Dramenex.CodeAgent.Tools;
-using CodeTool = Dramenex.CodeAgent.Runtime.ToolDefinition;
+using CodeTool = Dramenex.CodeAgent.ToolDefinition;
 
 namespace Dramenex.CodeAgent.Runtime;
 

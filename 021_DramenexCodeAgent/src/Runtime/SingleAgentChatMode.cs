@@ -1,16 +1,9 @@
 using System.Runtime.CompilerServices;
 using Dramenex.CodeAgent;
-using Dramenex.CodeAgent.Runtime.Agents;
 using Dramenex.CodeAgent.Runtime.Compaction;
-using Dramenex.CodeAgent.Runtime.Events;
-using Dramenex.CodeAgent.Runtime.Emulation;
-using Dramenex.CodeAgent.Runtime.PlanReviews;
-using Dramenex.CodeAgent.Runtime.Presentations;
-using Dramenex.CodeAgent.Runtime.Tools;
 using Dramenex.Contracts;
 using Dramenex.Extensions.Abstractions;
 using Dramenex.Wire;
-using Dramenex.Subagents;
 using Microsoft.Agents.AI;
 using Microsoft.Agents.AI.Workflows;
 using Microsoft.Extensions.AI;

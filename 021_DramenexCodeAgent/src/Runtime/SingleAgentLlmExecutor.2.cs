@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using Dramenex.Agents.Magentic.Integrations;
 using Dramenex.CodeAgent;
 using Dramenex.CodeAgent.Memory;
 using System.Net.Http.Json;

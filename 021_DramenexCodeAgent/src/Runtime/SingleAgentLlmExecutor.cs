@@ -1,9 +1,5 @@
 using Dramenex.Agents.Magentic;
-using Dramenex.EnvironmentAccess;
-using Dramenex.OutputEngine;
 using Dramenex.Wire;
-using Dramenex.CodeAgent.Services;
-using Dramenex.CodeAgent.Services.Semantic;
 using Microsoft.Agents.AI.Workflows;
 using Microsoft.Extensions.AI;
 using Microsoft.Extensions.Logging;

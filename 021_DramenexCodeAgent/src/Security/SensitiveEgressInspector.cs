@@ -2,7 +2,6 @@ using System.Buffers;
 using System.Collections;
 using System.Text;
 using System.Text.Json;
-using Dramenex.Agents.Magentic.Security;
 
 namespace Dramenex.CodeAgent.Security;
 

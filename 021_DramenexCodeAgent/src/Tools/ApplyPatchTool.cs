@@ -67,7 +67,7 @@ public static class ApplyPatchTool
                 ToolName = "code_apply_patch",
                 Description = $"Apply patch to {path}",
                 Input = JsonSchemas.ToDictionary(input),
-                Diff = new PermissionDiff(Original: original, Modified: next),
+                Diff = new PermissionDiff(Before: original, After: next),
                 AgentId = ctx.AgentId,
                 TurnId = ctx.TurnId,
                 IsOrchestrated = ctx.IsOrchestrated,

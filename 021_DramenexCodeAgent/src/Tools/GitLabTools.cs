@@ -424,7 +424,7 @@ public static class GitLabPipelineWatchTool
             var state = GitLabClient.MapState(pipeline.Status);
             // A pipeline in a terminal state is returned without a watch id. Every other mapped
             // state goes on to register a watch.
-            if (state is WatchState.Succeeded or WatchState.Failed or WatchState.Cancelled)
+            if (state is WatchState.Succeeded or WatchState.Failed or WatchState.Canceled)
                 return await GitLabToolSupport.BuildSnapshotJsonAsync(client, project, pipeline, ct)
                              .ConfigureAwait(false);
 

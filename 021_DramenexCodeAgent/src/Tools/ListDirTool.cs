@@ -1,6 +1,5 @@
 using System.Text;
 using System.Text.Json;
-using Dramenex.Contracts.Agent;
 
 namespace Dramenex.CodeAgent.Tools;
 

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Dramenex.CodeAgent.Runtime;
 
 namespace Dramenex.CodeAgent.Tools;

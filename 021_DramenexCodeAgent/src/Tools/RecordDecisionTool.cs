@@ -1,3 +1,4 @@
+using System.Text.Json;
 namespace Dramenex.CodeAgent.Tools;
 
 /// <summary>

@@ -1,3 +1,4 @@
+using System.Text.Json;
 namespace Dramenex.CodeAgent.Tools;
 
 /// <summary>Asks the user one structured question with labelled choices and waits for the answer.</summary>
