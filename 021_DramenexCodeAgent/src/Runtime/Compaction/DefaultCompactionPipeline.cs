@@ -23,10 +23,10 @@ public static class DefaultCompactionPipeline
         if (summarize is not null)
             strategies.Add(new SummarizationStrategy(summarize, 8, 2, null, null, true));
 
-        strategies.Add(new ToolResultCompactionStrategy(keepRecentGroups: 1));
-        strategies.Add(new SlidingWindowStrategy(maxGroups: 20, sparePinned: true, keepAtLeastOneGroup: true));
+        strategies.Add(new ToolResultCompactionStrategy(keepLastToolCallGroups: 1));
+        strategies.Add(new SlidingWindowStrategy(keepLastGroups: 20, preserveSystem: true, preserveFirstNonSystem: true));
 
-        return new TokenBudgetComposedStrategy(tokenBudget ?? DefaultTokenBudget, tokenizer, strategies, earlyExitWhenWithinBudget: true);
+        return new TokenBudgetComposedStrategy(tokenBudget ?? DefaultTokenBudget, tokenizer, strategies, earlyStop: true);
     }
 
     public static int ModelContextBudget(string? model, int? contextWindow = null, int? maxOutputTokens = null)

@@ -24,10 +24,9 @@ public sealed class ForcedSummaryCompactionStrategy : ICompactionStrategy
         _inner = new SummarizationStrategy(
             summarize,
             recentMessageTarget,
-            // Zero keeps all budget-derived room for the raw recent tail.
-            maxSummaryChars: 0,
-            logger: logger,
-            alwaysCompact: true);
+            // A zero threshold summarizes whenever more than the recent tail is present.
+            threshold: 0,
+            logger: logger);
     }
 
     public ValueTask<bool> ApplyAsync(

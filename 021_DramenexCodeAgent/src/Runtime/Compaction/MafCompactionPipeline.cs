@@ -84,7 +84,7 @@ public static class MafCompactionPipeline
             new CompactionStrategy[]
             {
                 messageQualityPressure,
-                new ToolResultCompactionStrategy(trigger, 1, target),
+                new Microsoft.Agents.AI.Compaction.ToolResultCompactionStrategy(trigger, 1, target),
                 new SlidingWindowCompactionStrategy(trigger, MessagesToKeepRecent, target),
             });
 
