@@ -1,0 +1,165 @@
+// Stand-in for an OpenAI-compatible LLM provider (POST {base}/chat/completions, plain and SSE
+// streaming). It is no model: the answer is computed from the request. When tools are offered and
+// the last message is the user's, it calls the first tool, filling each string parameter of its
+// schema with the last word of the user's message; after a tool result it answers
+// "Tool result: <content>"; otherwise it answers "You said: <text>". Usage counts words.
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace Dramenex.Stubs.Llm;
+
+public sealed class ChatCompletionsStandIn : IDisposable
+{
+    private readonly HttpListener _listener = new();
+    private readonly CancellationTokenSource _stop = new();
+    private readonly List<JsonObject> _requests = [];
+
+    public ChatCompletionsStandIn()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        BaseUrl = $"http://127.0.0.1:{port}/v1/";
+        _listener.Prefixes.Add(BaseUrl);
+        _listener.Start();
+        _ = Task.Run(ServeAsync);
+    }
+
+    /// <summary>The provider base URL to put in the settings.</summary>
+    public string BaseUrl { get; }
+
+    /// <summary>Request bodies received so far.</summary>
+    public IReadOnlyList<JsonObject> Requests { get { lock (_requests) return [.. _requests]; } }
+
+    private async Task ServeAsync()
+    {
+        while (!_stop.IsCancellationRequested)
+        {
+            HttpListenerContext context;
+            try { context = await _listener.GetContextAsync().ConfigureAwait(false); }
+            catch (Exception) when (_stop.IsCancellationRequested || !_listener.IsListening) { return; }
+            _ = Task.Run(() => HandleAsync(context));
+        }
+    }
+
+    private async Task HandleAsync(HttpListenerContext context)
+    {
+        var response = context.Response;
+        try
+        {
+            if (context.Request.HttpMethod != "POST" || !context.Request.Url!.AbsolutePath.EndsWith("/chat/completions", StringComparison.Ordinal))
+            {
+                response.StatusCode = 404;
+                return;
+            }
+            using var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8);
+            var body = JsonNode.Parse(await reader.ReadToEndAsync().ConfigureAwait(false))!.AsObject();
+            lock (_requests) _requests.Add(body);
+            var model = (string?)body["model"] ?? "stand-in";
+            var (text, toolCall) = Answer(body);
+            var promptTokens = CountWords(body["messages"]!.ToJsonString());
+            var completionTokens = CountWords(text ?? toolCall?.ToJsonString() ?? "");
+            var usage = new JsonObject { ["prompt_tokens"] = promptTokens, ["completion_tokens"] = completionTokens, ["total_tokens"] = promptTokens + completionTokens };
+            var finish = toolCall is null ? "stop" : "tool_calls";
+            if ((bool?)body["stream"] == true)
+            {
+                response.ContentType = "text/event-stream";
+                await using var output = new StreamWriter(response.OutputStream, new UTF8Encoding(false));
+                async Task Send(JsonObject chunk) => await output.WriteAsync($"data: {chunk.ToJsonString()}\n\n").ConfigureAwait(false);
+                JsonObject Chunk(JsonObject delta, string? reason) => new()
+                {
+                    ["model"] = model,
+                    ["choices"] = new JsonArray(new JsonObject { ["index"] = 0, ["delta"] = delta, ["finish_reason"] = reason })
+                };
+                if (toolCall is not null)
+                {
+                    var function = toolCall["function"]!.AsObject();
+                    await Send(Chunk(new JsonObject { ["tool_calls"] = new JsonArray(new JsonObject { ["index"] = 0, ["id"] = (string?)toolCall["id"], ["function"] = new JsonObject { ["name"] = (string?)function["name"], ["arguments"] = "" } }) }, null));
+                    await Send(Chunk(new JsonObject { ["tool_calls"] = new JsonArray(new JsonObject { ["index"] = 0, ["function"] = new JsonObject { ["arguments"] = (string?)function["arguments"] } }) }, null));
+                }
+                else
+                {
+                    foreach (var piece in SplitKeepingSpaces(text!))
+                        await Send(Chunk(new JsonObject { ["content"] = piece }, null));
+                }
+                await Send(Chunk(new JsonObject(), finish));
+                await Send(new JsonObject { ["model"] = model, ["choices"] = new JsonArray(), ["usage"] = usage });
+                await output.WriteAsync("data: [DONE]\n\n").ConfigureAwait(false);
+            }
+            else
+            {
+                var message = new JsonObject { ["role"] = "assistant", ["content"] = text };
+                if (toolCall is not null) message["tool_calls"] = new JsonArray(toolCall);
+                var json = new JsonObject
+                {
+                    ["model"] = model,
+                    ["choices"] = new JsonArray(new JsonObject { ["index"] = 0, ["message"] = message, ["finish_reason"] = finish }),
+                    ["usage"] = usage
+                };
+                response.ContentType = "application/json";
+                var bytes = Encoding.UTF8.GetBytes(json.ToJsonString());
+                await response.OutputStream.WriteAsync(bytes).ConfigureAwait(false);
+            }
+        }
+        catch (Exception)
+        {
+            response.StatusCode = 500;
+        }
+        finally
+        {
+            response.Close();
+        }
+    }
+
+    private static (string? Text, JsonObject? ToolCall) Answer(JsonObject body)
+    {
+        var messages = body["messages"]!.AsArray();
+        var last = messages[^1]!.AsObject();
+        if ((string?)last["role"] == "tool")
+            return ($"Tool result: {ContentText(last["content"])}", null);
+        var userText = ContentText(last["content"]);
+        if (body["tools"] is JsonArray { Count: > 0 } tools)
+        {
+            var function = tools[0]!["function"]!.AsObject();
+            var lastWord = userText.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).LastOrDefault() ?? "";
+            var arguments = new JsonObject();
+            if (function["parameters"]?["properties"] is JsonObject properties)
+                foreach (var (name, schema) in properties)
+                    if ((string?)schema?["type"] == "string") arguments[name] = lastWord;
+            return (null, new JsonObject
+            {
+                ["id"] = $"call_{messages.Count}",
+                ["type"] = "function",
+                ["function"] = new JsonObject { ["name"] = (string?)function["name"], ["arguments"] = arguments.ToJsonString() }
+            });
+        }
+        return ($"You said: {userText}", null);
+    }
+
+    private static string ContentText(JsonNode? content) => content switch
+    {
+        JsonValue value => value.ToString(),
+        JsonArray parts => string.Join(" ", parts.Select(part => (string?)part?["text"]).Where(text => text is not null)),
+        _ => ""
+    };
+
+    private static IEnumerable<string> SplitKeepingSpaces(string text)
+    {
+        var start = 0;
+        for (var i = 1; i < text.Length; i++)
+            if (text[i] == ' ') { yield return text[start..i]; start = i; }
+        yield return text[start..];
+    }
+
+    private static int CountWords(string text) => text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length;
+
+    public void Dispose()
+    {
+        _stop.Cancel();
+        _listener.Close();
+    }
+}
