@@ -352,6 +352,10 @@ internal sealed class GeminiOAuthTransportFactory : ILlmTransportFactory, ILlmAc
 /// </summary>
 public static class BuiltInLlmTransportCatalog
 {
+    /// <summary>The catalog with the local LiteRT transport on the given runtime.</summary>
+    public static IReadOnlyDictionary<string, ILlmTransportFactory> Create(ILocalLiteRtRuntime? runtime) =>
+        Create(androidLiteRtTokenReader: null, localLiteRtRuntime: runtime);
+
     public static IReadOnlyDictionary<string, ILlmTransportFactory> Create(
         Func<string?>? androidLiteRtTokenReader = null,
         ILocalLiteRtRuntime? localLiteRtRuntime = null)
