@@ -1,6 +1,5 @@
 namespace Dramenex.CodeAgent;
 
-using global::Dramenex.Agents.Magentic.Tools;
 using global::Dramenex.CodeAgent.Integrations;
 using global::Dramenex.CodeAgent.Memory;
 using global::Dramenex.CodeAgent.Runtime;
