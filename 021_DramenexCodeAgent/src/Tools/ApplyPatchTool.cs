@@ -75,7 +75,7 @@ public static class ApplyPatchTool
             ctx.CancellationToken).ConfigureAwait(false);
 
         // Any decision other than Deny or Cancel counts as approval.
-        if (permission.Decision is PermissionDecision.Deny or PermissionDecision.Cancel)
+        if (permission.Decision is PermissionDecision.Deny or PermissionDecision.Abort)
         {
             throw new InvalidOperationException(
                 $"apply_patch denied{(permission.Reason is null ? " by user" : $": {permission.Reason}")}");

@@ -114,8 +114,8 @@ public static class EditTool
             IsOrchestrated = ctx.IsOrchestrated
         }, ctx.CancellationToken).ConfigureAwait(false);
 
-        // Only Denied and Timeout stop the edit. Any other decision goes on to write the file.
-        if (decision.Decision is PermissionDecision.Denied or PermissionDecision.Timeout)
+        // Only Deny and Abort stop the edit. Any other decision goes on to write the file.
+        if (decision.Decision is PermissionDecision.Deny or PermissionDecision.Abort)
         {
             throw new InvalidOperationException(
                 "edit denied" + (decision.Reason == null ? " by user" : $": {decision.Reason}"));

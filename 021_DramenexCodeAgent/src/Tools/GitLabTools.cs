@@ -317,7 +317,7 @@ public static class GitLabPipelineTriggerTool
             IsOrchestrated = ctx.IsOrchestrated
         }, ct).ConfigureAwait(false);
         // Only Deny and CancelTurn stop the trigger. Any other decision lets it go ahead.
-        if (permission.Decision is PermissionDecision.Deny or PermissionDecision.CancelTurn)
+        if (permission.Decision is PermissionDecision.Deny or PermissionDecision.Abort)
         {
             ctx.ErrorSink.IsError = true;
             // The user's reason is appended only when one was given.

@@ -140,7 +140,7 @@ public static class BashTool
             var answer = await ctx.Session.WaitPermissionAsync(request, ctx.CancellationToken).ConfigureAwait(false);
             // Deny and Cancel both abort with an exception. Any other decision lets the command
             // run.
-            if (answer.Decision is PermissionDecision.Deny or PermissionDecision.Cancel)
+            if (answer.Decision is PermissionDecision.Deny or PermissionDecision.Abort)
             {
                 throw new InvalidOperationException($"Bash command denied by user{(answer.Reason is null ? string.Empty : $": {answer.Reason}")}");
             }
