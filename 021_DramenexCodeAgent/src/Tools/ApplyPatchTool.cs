@@ -67,7 +67,7 @@ public static class ApplyPatchTool
                 ToolName = "code_apply_patch",
                 Description = $"Apply patch to {path}",
                 Input = JsonSchemas.ToDictionary(input),
-                Diff = new PermissionDiff(Original: original, Modified: next),
+                Diff = new PermissionDiff(Before: original, After: next),
                 AgentId = ctx.AgentId,
                 TurnId = ctx.TurnId,
                 IsOrchestrated = ctx.IsOrchestrated,
@@ -75,7 +75,7 @@ public static class ApplyPatchTool
             ctx.CancellationToken).ConfigureAwait(false);
 
         // Any decision other than Deny or Cancel counts as approval.
-        if (permission.Decision is PermissionDecision.Deny or PermissionDecision.Cancel)
+        if (permission.Decision is PermissionDecision.Deny or PermissionDecision.Abort)
         {
             throw new InvalidOperationException(
                 $"apply_patch denied{(permission.Reason is null ? " by user" : $": {permission.Reason}")}");

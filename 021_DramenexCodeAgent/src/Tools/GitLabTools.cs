@@ -317,7 +317,7 @@ public static class GitLabPipelineTriggerTool
             IsOrchestrated = ctx.IsOrchestrated
         }, ct).ConfigureAwait(false);
         // Only Deny and CancelTurn stop the trigger. Any other decision lets it go ahead.
-        if (permission.Decision is PermissionDecision.Deny or PermissionDecision.CancelTurn)
+        if (permission.Decision is PermissionDecision.Deny or PermissionDecision.Abort)
         {
             ctx.ErrorSink.IsError = true;
             // The user's reason is appended only when one was given.
@@ -424,7 +424,7 @@ public static class GitLabPipelineWatchTool
             var state = GitLabClient.MapState(pipeline.Status);
             // A pipeline in a terminal state is returned without a watch id. Every other mapped
             // state goes on to register a watch.
-            if (state is WatchState.Succeeded or WatchState.Failed or WatchState.Cancelled)
+            if (state is WatchState.Succeeded or WatchState.Failed or WatchState.Canceled)
                 return await GitLabToolSupport.BuildSnapshotJsonAsync(client, project, pipeline, ct)
                              .ConfigureAwait(false);
 
