@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Security.Cryptography;
 using Dramenex.ControlPlane;
-using Dramenex.Crypto.State;
 using Dramenex.ExtensionHost;
 using Dramenex.Extensions.Broker;
 using Dramenex.Wire;

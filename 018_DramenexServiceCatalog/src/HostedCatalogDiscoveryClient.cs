@@ -4,8 +4,6 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using Dramenex.ControlPlane;
-using Dramenex.ControlPlane.Serialization;
-using Dramenex.ExtensionHost.Services;
 using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json;

@@ -2,7 +2,6 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Dramenex.ExtensionHost;
-using Dramenex.ExtensionHost.Wire;
 using Dramenex.ServiceCatalog;
 
 namespace Dramenex.ServiceCatalog;

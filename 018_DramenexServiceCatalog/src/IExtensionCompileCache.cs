@@ -1,6 +1,5 @@
 using System.Security.Principal;
 using Dramenex.ExtensionHost;
-using Dramenex.Wire.Wire;
 
 namespace Dramenex.ServiceCatalog;
 

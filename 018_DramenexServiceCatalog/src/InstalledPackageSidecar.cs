@@ -414,7 +414,7 @@ public static class InstalledPackageSidecar
         string cacheDirectory,
         TimeSpan? idleTimeout = null,
         INativeServiceBrokerDispatcher? nativeServiceDispatcher = null,
-        Func<CancellationToken, Task>? processStartAuthorization = null) => new()
+        Func<CancellationToken, Task>? startAuthorization = null) => new()
         {
             HostExecutable = hostExecutable,
             ComponentPath = launchComponentPath,
@@ -430,7 +430,7 @@ public static class InstalledPackageSidecar
             ConnectTimeout = TimeSpan.FromSeconds(60),
             MaxGlobalProcesses = 1,
             MaxProcessesPerPackage = 1,
-            ProcessStartAuthorization = processStartAuthorization,
+            ProcessStartAuthorization = startAuthorization,
         };
 
     /// <summary>

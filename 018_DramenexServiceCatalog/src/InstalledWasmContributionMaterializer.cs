@@ -665,7 +665,7 @@ public sealed class InstalledWasmContributionMaterializer : IInstalledWasmContri
                     verified.InstallDirectory,
                     verified.State,
                     _hostedAuthorityClient);
-                return InstalledPackageSidecar.OptionsFor(moduleId, version, packageDigest, componentPath, artifactDigest, hostExecutable, broker, sidecarCacheDirectory, nativeServiceDispatcher: dispatcher, authorizeProcessStart: authorize);
+                return InstalledPackageSidecar.OptionsFor(moduleId, version, packageDigest, componentPath, artifactDigest, hostExecutable, broker, sidecarCacheDirectory, nativeServiceDispatcher: dispatcher, startAuthorization: authorize);
             });
         lock (_gate)
         {

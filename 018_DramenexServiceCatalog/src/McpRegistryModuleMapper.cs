@@ -42,7 +42,7 @@ public static class McpRegistryModuleMapper
             return new McpRegistryMapResult(true, new McpRegistryMappedContribution(
                 contributionId, title, description, transport,
                 Command: null, Args: Array.Empty<string>(), Env: new Dictionary<string, string>(),
-                Url: remote.Url, Headers: values, EnvironmentSettings: Array.Empty<McpServerSetting>(), HeaderSettings: settings), null);
+                Url: remote.Url, Headers: values, Environment: Array.Empty<McpServerSetting>(), HeaderSettings: settings), null);
         }
 
         // Packages are checked in order. A container package rejects the whole server at once,

@@ -1,6 +1,5 @@
 using Dramenex.Contracts;
 using Dramenex.ExtensionHost;
-using Dramenex.ExtensionHost.Install;
 using System.Formats.Tar;
 using System.IO.Compression;
 using System.Security.Cryptography;

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Buffers;
 using System.Buffers.Binary;
-using Dramenex.Crypto.Messaging;
 using Dramenex.Extensions.Broker;
 using System.IO.Pipes;
 using System.Security.Cryptography;

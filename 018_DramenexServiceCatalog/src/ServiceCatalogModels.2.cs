@@ -87,12 +87,6 @@ internal interface INativeDependencySessionProcess : IDisposable
     Task WaitForExitAsync(CancellationToken cancellationToken);
 }
 
-public interface IWasmComponentHost
-{
-    Task<WasmComponentSession> StartAsync(WasmComponentStartRequest request, CancellationToken ct = default);
-    Task StopAsync(WasmComponentSession session, CancellationToken ct = default);
-}
-
 /// <summary>
 /// The converter writes each member by its name, so renaming one changes the stored JSON value
 /// while reordering members does not.

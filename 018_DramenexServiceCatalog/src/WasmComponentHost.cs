@@ -93,7 +93,7 @@ public sealed class ExtensionHostWasmComponentHost : IWasmComponentHost
         // this same key, so all three must stay in sync.
         var sidecarOwner = InstalledPackageSidecar.StartOwner(request.ComponentId);
         // A missing broker falls back to a new ExtensionCapabilityBroker. The package digest goes
-        // in as componentDigest and the component file digest as componentArtifactDigest.
+        // in as packageDigest and the component file digest as launchComponentDigest.
         var supervisor = _sidecars.Acquire(
             packageDigest,
             sidecarOwner,
@@ -102,13 +102,13 @@ public sealed class ExtensionHostWasmComponentHost : IWasmComponentHost
             () => InstalledPackageSidecar.OptionsFor(
                 packageId: request.PackageId,
                 packageVersion: request.PackageVersion,
-                componentDigest: packageDigest,
-                executablePath: request.ComponentPath,
-                componentArtifactDigest: request.ComponentDigest,
-                hostExecutablePath: _hostExecutable,
+                packageDigest: packageDigest,
+                launchComponentPath: request.ComponentPath,
+                launchComponentDigest: request.ComponentDigest,
+                hostExecutable: _hostExecutable,
                 broker: request.Broker ?? new ExtensionCapabilityBroker(),
                 cacheDirectory: request.CacheDirectory,
-                processStartAuthorization: request.ProcessStartAuthorization));
+                startAuthorization: request.ProcessStartAuthorization));
         // The session is disposed on return; the descriptor keeps only the process id, UTC start
         // ticks, endpoint and a release handle.
         using (var session = await supervisor.GetSessionAsync(

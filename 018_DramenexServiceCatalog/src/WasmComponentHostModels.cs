@@ -2,6 +2,12 @@ using Dramenex.Extensions.Broker;
 
 namespace Dramenex.ServiceCatalog;
 
+public interface IWasmComponentHost
+{
+    Task<WasmComponentSession> StartAsync(WasmComponentStartRequest request, CancellationToken ct = default);
+    Task StopAsync(WasmComponentSession session, CancellationToken ct = default);
+}
+
 /// <summary>Typed activation request for a single wasm-component package component.</summary>
 public sealed record WasmComponentStartRequest(
     string PackageId,
