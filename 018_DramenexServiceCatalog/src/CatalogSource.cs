@@ -35,7 +35,7 @@ public sealed record CatalogSource
     public DateTimeOffset? LastChecked { get; init; }
 
     [JsonPropertyName("status")]
-    public CatalogSourceStatus Status { get; init; } = CatalogSourceStatus.Pending;
+    public CatalogSourceStatus Status { get; init; } = CatalogSourceStatus.Unknown;
 
     [JsonPropertyName("statusMessage")]
     public string? StatusMessage { get; init; }

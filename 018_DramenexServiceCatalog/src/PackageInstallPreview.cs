@@ -292,9 +292,9 @@ public sealed class PackageInstallPreviewPlanner
         bool canPrepare,
         IReadOnlyList<ModuleComponentInstallPreview> componentPlans)
     {
-        // These steps can only run after every check passed, so they share one Planned/Blocked
+        // These steps can only run after every check passed, so they share one Pending/Blocked
         // status.
-        var plannedOrBlocked = canPrepare ? PackageInstallPreviewStepStatus.Planned : PackageInstallPreviewStepStatus.Blocked;
+        var plannedOrBlocked = canPrepare ? PackageInstallPreviewStepStatus.Pending : PackageInstallPreviewStepStatus.Blocked;
         var steps = new List<PackageInstallPreviewStep>
         {
             new(
@@ -308,7 +308,7 @@ public sealed class PackageInstallPreviewPlanner
             new(
                 "Verify SHA-256",
                 artifact is null ? "No artifact selected." : artifact.Sha256,
-                canPrepare ? PackageInstallPreviewStepStatus.Planned : PackageInstallPreviewStepStatus.Blocked),
+                canPrepare ? PackageInstallPreviewStepStatus.Pending : PackageInstallPreviewStepStatus.Blocked),
             new(
                 "Stage artifact",
                 stagingDirectory,

@@ -67,7 +67,7 @@ public sealed class ServiceCatalogScanner
                 // Stub entries count as healthy. Only Incompatible and Invalid packages mark the
                 // source as Invalid.
                 var needsAttention = sourcePackages.Count(package => package.Status is not (CatalogPackageStatus.Available or CatalogPackageStatus.Stub));
-                var status = needsAttention == 0 ? CatalogSourceStatus.Available : CatalogSourceStatus.Invalid;
+                var status = needsAttention == 0 ? CatalogSourceStatus.Ready : CatalogSourceStatus.Invalid;
                 var message = needsAttention == 0
                     ? checkout.FriendlyMessage
                     : $"{needsAttention} package manifest(s) need attention.";

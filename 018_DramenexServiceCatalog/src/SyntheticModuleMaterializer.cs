@@ -149,6 +149,9 @@ public sealed class SyntheticModuleMaterializer
                 SourceUrl = request.SourceUrl,
                 SourceKind = normalizedInstallSourceKind,
                 PackageDigest = packageDigest.Value,
+                ActiveDigest = null!,
+                ManifestDigest = "",
+                ManifestOrigin = ManifestOrigins.Unknown,
                 Artifact = new ModuleInstallStateArtifact
                 {
                     Rid = "any",
@@ -193,13 +196,13 @@ public sealed class SyntheticModuleMaterializer
             Directory.Move(stagingDir, finalInstallDir);
 
             return new SyntheticModuleInstallResult(
-                Success: true,
+                Succeeded: true,
                 ModuleId: manifest.Id,
                 Version: manifest.Version,
                 InstallDirectory: finalInstallDir,
-                StateFilePath: stateFilePath,
+                StatePath: stateFilePath,
                 ManifestPath: manifestPath,
-                FilesWritten: filesList,
+                InstalledFiles: filesList,
                 Errors: Array.Empty<string>());
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
