@@ -28,7 +28,12 @@ public sealed record HostedCatalogSnapshot(
     DateTimeOffset FetchedAtUtc,
     DateTimeOffset FreshUntilUtc,
     IReadOnlyList<HostedCatalogManifest> Manifests
-);
+)
+{
+    /// <summary>The names the catalog source materializer and the catalog endpoints read.</summary>
+    public string RootDirectory => SnapshotRoot;
+    public IReadOnlyList<HostedCatalogManifest> Entries => Manifests;
+}
 
 /// <summary>
 /// One manifest loadable from a validated hosted catalog snapshot.

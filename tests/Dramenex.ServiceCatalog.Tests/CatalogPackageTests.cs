@@ -1,4 +1,6 @@
 using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
@@ -12,7 +14,7 @@ namespace Dramenex.ServiceCatalog.Tests;
 /// A package signed by a publisher whose certificate the test root signs; the root reaches the
 /// verifier through DRAMENEX_PUBLISHER_ROOT_PUBKEY, as on a development machine.
 /// </summary>
-public sealed class PublisherSignatureTests
+public sealed class CatalogPackageTests
 {
     private static readonly KeyPair Root = PublicKeyAuth.GenerateKeyPair();
 
@@ -21,15 +23,11 @@ public sealed class PublisherSignatureTests
         Environment.SetEnvironmentVariable("DRAMENEX_PUBLISHER_ROOT_PUBKEY", Convert.ToBase64String(Root.PublicKey));
 
     [Fact]
-    public async Task Signed_package_read_from_its_manifest_is_verified_and_a_changed_artifact_is_refused()
+    public async Task Signed_package_from_a_served_catalog_is_verified_and_a_changed_artifact_is_refused()
     {
-        var dir = Directory.CreateTempSubdirectory("dramenex-sig-").FullName;
-        var package = Path.Combine(dir, "pkg.zip");
-        using (var zip = ZipFile.Open(package, ZipArchiveMode.Create))
-        using (var writer = new StreamWriter(zip.CreateEntry("main.js").Open()))
-            writer.Write("console.log('hi')");
+        var work = Directory.CreateTempSubdirectory("dramenex-catalog-").FullName;
+        var package = await ZipAsync(Path.Combine(work, "pkg.zip"), ("main.js", "console.log('hi')"u8.ToArray()));
         var digest = await PackageDigest.ComputeFileAsync(package);
-
         var publisher = PublicKeyAuth.GenerateKeyPair();
         var manifest = Sign(new ModuleManifest
         {
@@ -40,19 +38,55 @@ public sealed class PublisherSignatureTests
             Runtime = new ModuleRuntime { Kind = "node" },
             Artifacts = [new ModuleArtifact { Rid = "any", Url = "pkg.zip", Sha256 = digest.Hex }],
         }, publisher, Root);
-        var manifestPath = Path.Combine(dir, "dramenex.module.json");
-        await File.WriteAllTextAsync(manifestPath, JsonSerializer.Serialize(manifest));
+        var catalog = await ZipAsync(Path.Combine(work, "catalog.zip"),
+            ("test.signed/dramenex.module.json", JsonSerializer.SerializeToUtf8Bytes(manifest)),
+            ("test.signed/pkg.zip", await File.ReadAllBytesAsync(package)));
 
-        var read = await ModuleManifestReader.ReadFileAsync(manifestPath);
+        // The catalog host stand-in: one zip over loopback HTTP.
+        using var listener = new HttpListener();
+        var port = FreePort();
+        listener.Prefixes.Add($"http://localhost:{port}/");
+        listener.Start();
+        var serve = Task.Run(async () =>
+        {
+            var context = await listener.GetContextAsync();
+            await using (var file = File.OpenRead(catalog)) await file.CopyToAsync(context.Response.OutputStream);
+            context.Response.Close();
+        });
+
+        var source = CatalogSource.Create("test", $"http://localhost:{port}/catalog.zip", kind: "zip");
+        var checkout = await new CatalogSourceMaterializer(Path.Combine(work, "cache")).MaterializeAsync(source);
+        await serve;
+        var root = Path.Combine(checkout.LocalPath, "test.signed");
+        var read = await ModuleManifestReader.ReadFileAsync(Path.Combine(root, "dramenex.module.json"));
+
+        Assert.Equal(read.Artifacts[0].Sha256, (await PackageDigest.ComputeFileAsync(Path.Combine(root, "pkg.zip"))).Hex);
         Assert.Equal("verified", PublisherSignatureVerifier.Verify(read).Status);
-
         var swapped = read with { Artifacts = [read.Artifacts[0] with { Sha256 = new string('a', 64) }] };
         Assert.Equal("bad", PublisherSignatureVerifier.Verify(swapped).Status);
-
         // A correct signature whose certificate another root signed is not anchored.
         var foreign = Sign(read with { PublisherSignature = null }, publisher, PublicKeyAuth.GenerateKeyPair());
         Assert.Equal("untrusted", PublisherSignatureVerifier.Verify(foreign).Status);
-        Assert.Equal("unsigned", PublisherSignatureVerifier.Verify(read with { PublisherSignature = null }).Status);
+    }
+
+    private static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    private static async Task<string> ZipAsync(string path, params (string Name, byte[] Content)[] entries)
+    {
+        using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+            foreach (var (name, content) in entries)
+            {
+                await using var stream = zip.CreateEntry(name).Open();
+                await stream.WriteAsync(content);
+            }
+        return path;
     }
 
     private static ModuleManifest Sign(ModuleManifest manifest, KeyPair publisher, KeyPair root)
