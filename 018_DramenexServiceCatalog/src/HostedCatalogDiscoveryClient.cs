@@ -4,8 +4,6 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using Dramenex.ControlPlane;
-using Dramenex.ControlPlane.Serialization;
-using Dramenex.ExtensionHost.Services;
 using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json;
@@ -30,7 +28,12 @@ public sealed record HostedCatalogSnapshot(
     DateTimeOffset FetchedAtUtc,
     DateTimeOffset FreshUntilUtc,
     IReadOnlyList<HostedCatalogManifest> Manifests
-);
+)
+{
+    /// <summary>The names the catalog source materializer and the catalog endpoints read.</summary>
+    public string RootDirectory => SnapshotRoot;
+    public IReadOnlyList<HostedCatalogManifest> Entries => Manifests;
+}
 
 /// <summary>
 /// One manifest loadable from a validated hosted catalog snapshot.
