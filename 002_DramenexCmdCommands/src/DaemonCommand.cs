@@ -77,7 +77,7 @@ internal static class DaemonCommand
                 return snapshot.Kind switch
                 {
                     DaemonStatusKind.Running => 0,
-                    DaemonStatusKind.ProcessAliveButUnresponsive => 2,
+                    DaemonStatusKind.Unresponsive => 2,
                     DaemonStatusKind.Stale => 3,
                     _ => 1,
                 };
@@ -113,7 +113,7 @@ internal static class DaemonCommand
                 return;
 
             case DaemonStatusKind.Running:
-            case DaemonStatusKind.ProcessAliveButUnresponsive:
+            case DaemonStatusKind.Unresponsive:
                 Console.WriteLine(snapshot.Kind == DaemonStatusKind.Running
                     ? "  status:       running"
                     : "  status:       process alive but control plane unreachable");

@@ -73,7 +73,7 @@ internal static class InstallCommand
                 CoreRuntimeProfile.CoreMinimal,
                 serverUrl,
                 true,
-                InstallProduct.CoreRuntime,
+                InstallProduct.Dramenex,
                 null,
                 false,
                 null,

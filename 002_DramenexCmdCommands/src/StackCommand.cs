@@ -133,7 +133,7 @@ internal static class StackCommand
             {
                 // A healthy cell is reused as it is. Trace variables only reach a process launched
                 // here, so adopting a running cell while tracing is rejected.
-                case CellHealthProbeResult.Healthy:
+                case CellHealthProbeResult.DramenexHealthy:
                     if (acceptanceTraceEnabled)
                     {
                         throw new InvalidOperationException(
@@ -370,7 +370,7 @@ internal static class StackCommand
                 var health = await BundledProductStackStarter
                     .ProbeHealthyAsync(serverUrl, BundledProductStackStarter.DefaultProbeTimeout, cancellationToken)
                     .ConfigureAwait(false);
-                if (health == CellHealthProbeResult.Healthy)
+                if (health == CellHealthProbeResult.DramenexHealthy)
                 {
                     Console.WriteLine(
                         $"[dramenex-stack-start] stage=cell-health outcome=healthy attempts={attempts} elapsedMs={timer.ElapsedMilliseconds}");
@@ -556,7 +556,7 @@ internal static class StackCommand
 
         var declaresDramenex = manifest.Artifacts.Any(artifact =>
             string.Equals(artifact.Id, "dramenex", StringComparison.Ordinal)
-            && artifact.Kind == ProductArtifactKind.BundledExecutable
+            && artifact.Kind == ProductArtifactKind.Binary
             && artifact.Required);
         if (!declaresDramenex)
         {

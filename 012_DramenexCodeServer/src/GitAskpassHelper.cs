@@ -25,7 +25,7 @@ internal static class GitAskpassHelper
         }
 
         await using var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.In, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
-        await pipe.ConnectAsync(TimeSpan.FromSeconds(10)).ConfigureAwait(false);
+        await pipe.ConnectAsync(10_000).ConfigureAwait(false);
         using var reader = new StreamReader(pipe, new UTF8Encoding(false));
         var value = await reader.ReadLineAsync().ConfigureAwait(false) ?? string.Empty;
         Console.Out.Write(value + "\n");
