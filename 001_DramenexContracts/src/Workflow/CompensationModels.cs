@@ -9,22 +9,22 @@ namespace Dramenex.Contracts.Workflow;
 public sealed record CompensationExecutionResult(
     string Outcome,
     IReadOnlyList<JsonElement> Receipts,
-    IReadOnlyList<string> CompensationOrder,
-    bool Incomplete,
-    bool Unknown,
+    IReadOnlyList<string> CompensatedNodeIds,
+    bool CompensationComplete,
+    bool UnknownOutcome,
     bool NeedsIntervention,
     string Reason,
     JsonElement? Error = null,
     CompensationSemantics? Semantics = null);
 
 /// <summary>
-/// Omitted Audit stays null, not empty; Reused and Visible default to false.
+/// Omitted Audit stays null, not empty; Compensated and Visible default to false.
 /// </summary>
 public sealed record CompensationOperatorResult(
     string Outcome,
     string Reason,
     JsonElement? Receipt = null,
-    bool Reused = false,
+    bool Compensated = false,
     bool Visible = false,
     IReadOnlyList<JsonElement>? Audit = null,
     CompensationSemantics? Semantics = null);

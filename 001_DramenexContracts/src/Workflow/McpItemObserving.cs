@@ -94,23 +94,23 @@ public static class TriggerCatalogBuilder
             // these collections, and DefaultChangeKinds are only suggestions. Cursor fields go to
             // BindFields, and every other non-bind property goes to RequiredBindFields.
             collections.Add(new TriggerCollectionDescriptor(
-                CollectionId: tool.Name,
-                DisplayName: Humanize(tool.Name),
+                Id: tool.Name,
+                Label: Humanize(tool.Name),
                 Observation: hasCursor ? "cursor_delta" : "unsupported",
                 SupportedChangeKinds: [],
-                DefaultChangeKinds: [
+                SuggestedChangeKinds: [
                     "item_added",
                     "item_updated",
                     "item_removed",
                     "collection_changed"
                 ],
-                KeyFields: [],
-                BindFields: properties.Where(
+                IdentityFields: [],
+                BindProperties: properties.Where(
                     path => IsBindProperty(path) || IsCursorProperty(path)).ToArray(),
-                RequiredBindFields: properties.Where(
+                ItemProperties: properties.Where(
                     path => !IsBindProperty(path) && !IsCursorProperty(path)).ToArray(),
-                ToolName: tool.Name,
-                Notes: hasCursor
+                ListTool: tool.Name,
+                Limitations: hasCursor
                     ? "Tool accepts a cursor or watermark, but this MCP has not declared stable item identity or change kinds. Pages after the cursor are not selectable as item_added."
                     : "Inferred from tool names only. This MCP has not declared a change stream, stable item identity, or cursor. item_added is a suggestion, not a reliable trigger."));
         }
@@ -150,8 +150,8 @@ public static class TriggerCatalogBuilder
                     ["id", "number", "repository.name"],
                     parameters.Where(IsBindProperty).DefaultIfEmpty("repo").ToArray(),
                     ["id", "number", "title", "repository.name", "state"],
-                    ToolName: pullsTool?.Name ?? "list_pull_requests",
-                    Notes: "GitHub MCP does not expose a native pull-request change stream. New PRs are inferred from snapshot diffs when item identity (id/number) is stable. This is not a webhook.")
+                    ListTool: pullsTool?.Name ?? "list_pull_requests",
+                    Limitations: "GitHub MCP does not expose a native pull-request change stream. New PRs are inferred from snapshot diffs when item identity (id/number) is stable. This is not a webhook.")
             ],
             "github-pull-requests");
     }

@@ -17,4 +17,6 @@ public sealed record PreflightDecision(
     string? Fingerprint = null,
     JsonElement? Report = null,
     JsonElement? Simulation = null,
-    JsonElement? Error = null);
+    JsonElement? Error = null,
+    bool Fenced = false,
+    string? Mode = null);

@@ -34,4 +34,4 @@ public sealed record WorkflowVNextMcpObserveResult(
 	IReadOnlyList<WorkflowVNextMcpObservedEvent> Events,
 	JsonElement Checkpoint,
 	string Status,
-	string Reason);
+	string? Reason = null);

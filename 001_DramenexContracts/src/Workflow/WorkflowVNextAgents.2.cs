@@ -339,7 +339,7 @@ public sealed class WorkflowVNextAgentStore
 
         // The run id appears only in this result. The handle does not keep it.
         return new AgentExecutionResult(true, "sub-workflow", "success", "succeeded", handle.Completion,
-            HandleId: handleId, SubWorkflowRunId: runId, SubWorkflowVersionId: version?.Id, SubWorkflowInstanceId: instance?.Id, Output: output,
+            HandleId: handleId, ChildRunId: runId, VersionId: version?.Id, InstanceId: instance?.Id, Output: output,
             InputSnapshot: input, AuthoritySnapshot: handle.AuthoritySnapshot, Causation: causationSnapshot);
     }
 

@@ -99,7 +99,7 @@ public sealed class WorkflowVNextConcurrencyStore
                     slot,
                     now));
                 WriteAudit(now, "queued", null, owner, null, null, "overlap_queued", key);
-                return new ConcurrencyAdmitResult(false, "queued", "overlap_queued", "queued", Queue: queued);
+                return new ConcurrencyAdmitResult(false, "queued", "overlap_queued", "queued", Queued: queued);
             }
 
             // Ties on CreatedAt are broken by ordinal Id, so the same lease is always the one
@@ -220,7 +220,7 @@ public sealed class WorkflowVNextConcurrencyStore
                     return new ConcurrencyFenceResult(false, "stale_fencing_token");
                 }
 
-                return new ConcurrencyFenceResult(true, Lease: lease, Idempotent: true);
+                return new ConcurrencyFenceResult(true, Lease: lease, Reused: true);
             }
 
             _effects[key] = ("completed", fencingToken, now);
@@ -249,7 +249,7 @@ public sealed class WorkflowVNextConcurrencyStore
                     return new ConcurrencyFenceResult(false, "stale_fencing_token");
                 }
 
-                return new ConcurrencyFenceResult(true, Lease: lease, Idempotent: true);
+                return new ConcurrencyFenceResult(true, Lease: lease, Reused: true);
             }
 
             _acks[key] = (fencingToken, now);

@@ -182,7 +182,7 @@ public static class WorkflowVNextDebug
             "idempotent" => "Replay is classified idempotent and is still audited.",
             _ => "No side-effect replay is implied."
         };
-        return new WorkflowVNextIdempotencyAnalysis(classification, confirm, warning, token, Audited: confirm);
+        return new WorkflowVNextIdempotencyAnalysis(classification, confirm, warning, token, ReplaySilentForbidden: confirm);
     }
 
     public static WorkflowVNextDebugInspect InspectRedacted(
@@ -666,7 +666,7 @@ public static class WorkflowVNextDebug
                     true, Visible: session.InteractiveVisible, session.ObservationMode, session.PauseBeforeNodeIds,
                     Analysis: analysis, Inspect: null, Subscription: null,
                     Error(SideEffectConfirmationRequired, analysis.Warning, "/confirmSideEffects"),
-                    AuditedActionCode: null, PauseEffect: null);
+                    AuditEvent: null, PauseEffect: null);
             }
         }
 
@@ -824,7 +824,7 @@ public static class WorkflowVNextDebug
             Inspect: inspect,
             Subscription: subscription,
             Error: null,
-            AuditedActionCode: audit ? EventType : null,
+            AuditEvent: audit ? EventType : null,
             PauseEffect: pauseEffect);
 
     /// <summary>
@@ -843,7 +843,7 @@ public static class WorkflowVNextDebug
             Inspect: null,
             Subscription: null,
             Error(code, message, path),
-            AuditedActionCode: null,
+            AuditEvent: null,
             PauseEffect: null);
 
     private static WorkflowDiagnostic Error(string code, string message, string path) =>

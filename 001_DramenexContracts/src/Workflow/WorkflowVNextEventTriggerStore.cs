@@ -1086,7 +1086,7 @@ public sealed class WorkflowVNextEventTriggerStore
         // A client store is created on every call, and the instance must be visible through its
         // lookup for this account, application and profile.
         var runtime = WorkflowVNextClient.CreateStore(accountId, applicationId, profile, null, null, 2020000L);
-        var inspect = runtime("getWorkflowInstance", new JsonObject { ["instanceId"] = instanceId });
+        var inspect = runtime.Invoke("getWorkflowInstance", new JsonObject { ["instanceId"] = instanceId });
         if (!inspect.Ok)
         {
             // When the lookup gives no reason, "foreign_account" is reported.

@@ -449,7 +449,7 @@ public static class WorkflowVNextJoins
             var first = blocking[0];
             return new JoinExecutionResult(
                 OutcomeFor(first.Status),
-                Value: null,
+                Output: null,
                 Error: AggregateFailures(blocking, StringProp(config, "failureAggregation") ?? "first"),
                 partials,
                 Partial: true,
@@ -561,7 +561,7 @@ public static class WorkflowVNextJoins
                 Index: rowIndex,
                 Required: required,
                 Status: status,
-                Value: value,
+                Output: value,
                 Error: error,
                 SchemaType: schemaType));
             index++;
@@ -1225,7 +1225,7 @@ public static class WorkflowVNextJoins
     {
         return new JoinExecutionResult(
             "failed",
-            Value: null,
+            Output: null,
             TypedError("validation", reason),
             rows.Select(ToPartial).ToArray(),
             Partial: true,
@@ -1233,6 +1233,10 @@ public static class WorkflowVNextJoins
             schema.ValueType,
             schema.Cardinality);
     }
+
+    /// <summary>A branch as the join reports it: present when it delivered a value.</summary>
+    private static JoinPartialValue ToPartial(JoinRow row) =>
+        new(row.BranchId, row.Index, row.Value.HasValue, row.Status, row.Value, row.Error, row.NodeId);
 
     private sealed record JoinRow(
         string BranchId,

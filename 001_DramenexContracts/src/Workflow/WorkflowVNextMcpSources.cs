@@ -2245,7 +2245,7 @@ public static class WorkflowVNextMcpSources
                 _ => "changed-only",
             },
             observation == "native_event" ? "best-effort" : "at-least-once",
-            NativeOnly: observation == "native_event");
+            Native: observation == "native_event");
         return new WorkflowVNextMcpCollection(
             id, label, observation, bindingKind, bindingName,
             supported,
@@ -2313,7 +2313,7 @@ public static class WorkflowVNextMcpSources
                 new[] { "workspaceId", "slug", "revision" },
                 null,
                 DefaultPollingLimits(),
-                new WorkflowVNextMcpChangeGuarantee("stable", "added-updated", "at-least-once", NativeOnly: true),
+                new WorkflowVNextMcpChangeGuarantee("stable", "added-updated", "at-least-once", Native: true),
                 null,
                 "platform",
                 "dramenex.events",

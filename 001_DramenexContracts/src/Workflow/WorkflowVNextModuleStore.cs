@@ -433,7 +433,7 @@ public sealed class WorkflowVNextModuleStore
                 ParentRunId: request.ParentRunId,
                 ParentNodeId: request.ParentNodeId,
                 ParentVersionId: request.ParentVersionId,
-                Permissions: parentPermissions.Count > 0 ? parentPermissions : permissions,
+                ParentPermissions: parentPermissions.Count > 0 ? parentPermissions : permissions,
                 Input: child,
                 Causation: finalCausation,
                 Now: request.Now));
@@ -499,7 +499,7 @@ public sealed class WorkflowVNextModuleStore
             "success",
             "succeeded",
             HandleId: child2.HandleId,
-            ChildWorkflowRunId: child2.ChildRunId,
+            ChildRunId: child2.ChildRunId,
             ModuleVersionId: version.Id,
             Output: child2.Output ?? version.Output,
             InputSnapshot: child2.InputSnapshot,

@@ -103,7 +103,7 @@ public sealed class WorkflowVNextPortableStore
         // export yields an archive that passes that check.
         WorkflowVNextPortable.ValidatePortableArchive(archive, "/archive", packDiagnostics);
         if (packDiagnostics.Count > 0) return Problem(packDiagnostics[0]);
-        return new PortableDecision(true, "exported", "exported", "success", contentHash, signature, envelope, archive, null, payload.TryGetProperty("placeholders", out var p) ? p.Clone() : null, persistGeneration: _persistGeneration);
+        return new PortableDecision(true, "exported", "exported", "success", contentHash, signature, envelope, archive, null, payload.TryGetProperty("placeholders", out var p) ? p.Clone() : null, PersistGeneration: _persistGeneration);
     }
 
     private PortableDecision DoImport(JsonElement request)
@@ -148,11 +148,11 @@ public sealed class WorkflowVNextPortableStore
         {
             // Re-importing identical content succeeds without storing, bumping the generation or
             // issuing a new ETag.
-            if (existing.ContentHash == contentHash) return new PortableDecision(true, "already_imported", "already_imported", "success", contentHash, null, envelope.Clone(), persistGeneration: _persistGeneration);
+            if (existing.ContentHash == contentHash) return new PortableDecision(true, "already_imported", "already_imported", "success", contentHash, null, envelope.Clone(), PersistGeneration: _persistGeneration);
             var diffs = WorkflowVNextPortable.SemanticDiff(existing.Payload, payload);
             // A differing payload is a conflict unless resolve is "incoming"; the denial carries
             // the semantic diffs from the stored payload to the incoming one.
-            if (StringProp(request, "resolve") != "incoming") return new PortableDecision(false, "denied", "import_conflict", "denied", contentHash, null, null, null, SnapshotDiffs(diffs), null, WorkflowVNextPortable.TypedError("import_conflict"), persistGeneration: _persistGeneration);
+            if (StringProp(request, "resolve") != "incoming") return new PortableDecision(false, "denied", "import_conflict", "denied", contentHash, null, null, null, SnapshotDiffs(diffs), null, WorkflowVNextPortable.TypedError("import_conflict"), PersistGeneration: _persistGeneration);
             var etag = StringProp(request, "etag");
             // With resolve "incoming", a supplied ETag must equal the stored one, and an absent or
             // empty ETag is refused on the next line.
@@ -165,7 +165,7 @@ public sealed class WorkflowVNextPortableStore
         // 12 characters would throw here.
         var nextEtag = $@"W/""portable:{definitionId}:{contentHash[^12..]}""";
         _records[definitionId] = new PortableRecord(definitionId, StringProp(payload.GetProperty("definition"), "slug") ?? "", contentHash, nextEtag, payload.Clone());
-        return new PortableDecision(true, "imported", existing is null ? "imported" : "replaced", "success", contentHash, null, envelope.Clone(), persist: true, persistGeneration: _persistGeneration, etag: nextEtag);
+        return new PortableDecision(true, "imported", existing is null ? "imported" : "replaced", "success", contentHash, null, envelope.Clone(), Persisted: true, PersistGeneration: _persistGeneration, Etag: nextEtag);
     }
 
     private PortableDecision DoDiff(JsonElement request)
@@ -178,7 +178,7 @@ public sealed class WorkflowVNextPortableStore
         if ((WorkflowVNextPortable.ScanLeak(left, "/") ?? WorkflowVNextPortable.ScanLeak(right, "/")) is { } leak) return Problem(WorkflowVNextPortable.Error(leak.Code, leak.Message, leak.Path));
         var diffs = WorkflowVNextPortable.SemanticDiff(left, right);
         // The reported content hash is that of the right-hand side.
-        return new PortableDecision(true, "diffed", diffs.Count == 0 ? "identical" : "changed", "success", WorkflowVNextPortable.ContentHashOf(right), null, null, null, SnapshotDiffs(diffs), persistGeneration: _persistGeneration);
+        return new PortableDecision(true, "diffed", diffs.Count == 0 ? "identical" : "changed", "success", WorkflowVNextPortable.ContentHashOf(right), null, null, null, SnapshotDiffs(diffs), PersistGeneration: _persistGeneration);
     }
 
     private PortableDecision DoValidate(JsonElement request)
@@ -188,7 +188,7 @@ public sealed class WorkflowVNextPortableStore
         // request if there is none, is checked as an envelope.
         if (request.TryGetProperty("archive", out var archive) && archive.ValueKind == JsonValueKind.Object) WorkflowVNextPortable.ValidatePortableArchive(archive, "/archive", diagnostics);
         else WorkflowVNextPortable.ValidatePortableEnvelope(request.TryGetProperty("envelope", out var env) ? env : request, "/envelope", diagnostics);
-        return new PortableDecision(diagnostics.Count == 0, diagnostics.Count == 0 ? "allowed" : "denied", diagnostics.Count == 0 ? "valid" : diagnostics[0].Code, diagnostics.Count == 0 ? "success" : "denied", persistGeneration: _persistGeneration, error: diagnostics.Count > 0 ? WorkflowVNextPortable.TypedError(diagnostics[0].Code) : null);
+        return new PortableDecision(diagnostics.Count == 0, diagnostics.Count == 0 ? "allowed" : "denied", diagnostics.Count == 0 ? "valid" : diagnostics[0].Code, diagnostics.Count == 0 ? "success" : "denied", PersistGeneration: _persistGeneration, Error: diagnostics.Count > 0 ? WorkflowVNextPortable.TypedError(diagnostics[0].Code) : null);
     }
 
     private PortableDecision BuildPayload(JsonElement document, JsonElement repository)
@@ -231,7 +231,7 @@ public sealed class WorkflowVNextPortableStore
         if (diagnostics.Count > 0) return Problem(diagnostics[0]);
         if (WorkflowVNextPortable.ScanLeak(payload, "/") is { } leak) return Problem(WorkflowVNextPortable.Error(leak.Code, leak.Message, leak.Path));
         // The payload is wrapped as {"payload": ...} so DoExport can read it through Envelope.
-        return new PortableDecision(true, "allowed", "built", "success", envelope: Snapshot(writer => { writer.WriteStartObject(); writer.WritePropertyName("payload"); payload.WriteTo(writer); writer.WriteEndObject(); }));
+        return new PortableDecision(true, "allowed", "built", "success", Envelope: Snapshot(writer => { writer.WriteStartObject(); writer.WritePropertyName("payload"); payload.WriteTo(writer); writer.WriteEndObject(); }));
     }
 
     private PortableDecision Unpack(JsonElement archive)
@@ -254,7 +254,7 @@ public sealed class WorkflowVNextPortableStore
         // definition.json is optional, but when present it must canonically equal the envelope's
         // payload.definition.
         if (definitionFile is { ValueKind: JsonValueKind.Object } && envelopeFile.Value.TryGetProperty("payload", out var payload) && payload.TryGetProperty("definition", out var definition) && WorkflowVNextPortable.CanonicalJson(definitionFile.Value) != WorkflowVNextPortable.CanonicalJson(definition)) return Deny("malicious_archive");
-        return new PortableDecision(true, "unpacked", "unpacked", "success", envelope: envelopeFile);
+        return new PortableDecision(true, "unpacked", "unpacked", "success", Envelope: envelopeFile);
     }
 
     private static void RewritePlaceholders(JsonNode node)
@@ -303,8 +303,8 @@ public sealed class WorkflowVNextPortableStore
     /// Both denial helpers report the current generation, so callers always see an unchanged count
     /// on failure.
     /// </summary>
-    private PortableDecision Problem(WorkflowDiagnostic diagnostic) => new(false, "denied", diagnostic.Code, "denied", error: WorkflowVNextPortable.TypedError(diagnostic.Code), persistGeneration: _persistGeneration);
-    private PortableDecision Deny(string reason, bool persist = false) => new(false, "denied", reason, "denied", error: WorkflowVNextPortable.TypedError(reason), persist: persist, persistGeneration: _persistGeneration);
+    private PortableDecision Problem(WorkflowDiagnostic diagnostic) => new(false, "denied", diagnostic.Code, "denied", Error: WorkflowVNextPortable.TypedError(diagnostic.Code), PersistGeneration: _persistGeneration);
+    private PortableDecision Deny(string reason, bool persist = false) => new(false, "denied", reason, "denied", Error: WorkflowVNextPortable.TypedError(reason), Persisted: persist, PersistGeneration: _persistGeneration);
     private static JsonElement Normalize(JsonElement request) => request.ValueKind == JsonValueKind.Object ? request : Empty();
     /// <summary>
     /// Cloned so the element outlives the disposed document; ToElement below does the same.

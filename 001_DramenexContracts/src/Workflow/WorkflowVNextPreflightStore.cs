@@ -186,7 +186,7 @@ public sealed class WorkflowVNextPreflightStore
                 return new PreflightDecision(
                     Ok: false,
                     Decision: "denied",
-                    Code: firstCode,
+                    Reason: firstCode,
                     Outcome: "denied",
                     Fenced: false,
                     WouldSend: false,
@@ -203,7 +203,7 @@ public sealed class WorkflowVNextPreflightStore
                 return new PreflightDecision(
                     Ok: true,
                     Decision: "allowed",
-                    Code: "preflight_ok",
+                    Reason: "preflight_ok",
                     Outcome: "success",
                     Fenced: false,
                     WouldSend: false,
@@ -267,7 +267,7 @@ public sealed class WorkflowVNextPreflightStore
             var kind = WorkflowVNextPreflight.StringProp(node, "kind");
 
             JsonElement? produced = null;
-            string? source = declaration.Method;
+            string? source = declaration.Source;
             // Response precedence is recorded by node id, then fake by node id, then the node's
             // inline simulate.response, then a generated stub for kinds IsUnsafeNodeKind does not
             // flag. Recorded and fake replace the declared method as source. Inline and stub keep
@@ -442,7 +442,7 @@ public sealed class WorkflowVNextPreflightStore
         return new PreflightDecision(
             Ok: true,
             Decision: "simulated",
-            Code: "simulation_ok",
+            Reason: "simulation_ok",
             Outcome: "success",
             Fenced: false,
             WouldSend: false,

@@ -243,11 +243,11 @@ public static class WorkflowVNextRecovery
                 AffectedNodes: preview.AffectedNodes,
                 RerunNodeIds: preview.RerunNodeIds,
                 PreserveAttemptIds: preview.PreserveAttemptIds,
-                Attempts: ownStore.ListAttempts(),
-                Logs: ownStore.ListLogs(),
+                HistoryAttempts: ownStore.ListAttempts(),
+                HistoryLogs: ownStore.ListLogs(),
                 Risks: preview.Risks,
                 HistoryImmutable: true,
-                CommandId: null,
+                RecoveryCommandId: null,
                 Error: preview.Error);
         }
 
@@ -291,11 +291,11 @@ public static class WorkflowVNextRecovery
                     AffectedNodes: preview.AffectedNodes,
                     RerunNodeIds: preview.RerunNodeIds,
                     PreserveAttemptIds: preview.PreserveAttemptIds,
-                    Attempts: ownStore.ListAttempts(),
-                    Logs: ownStore.ListLogs(),
+                    HistoryAttempts: ownStore.ListAttempts(),
+                    HistoryLogs: ownStore.ListLogs(),
                     Risks: preview.Risks,
                     HistoryImmutable: true,
-                    CommandId: null,
+                    RecoveryCommandId: null,
                     Error: null);
                 ownStore.PutCommand(idempotencyKey, replayed);
                 return replayed;
@@ -357,11 +357,11 @@ public static class WorkflowVNextRecovery
             AffectedNodes: preview.AffectedNodes,
             RerunNodeIds: preview.RerunNodeIds,
             PreserveAttemptIds: preview.PreserveAttemptIds,
-            Attempts: ownStore.ListAttempts(),
-            Logs: ownStore.ListLogs(),
+            HistoryAttempts: ownStore.ListAttempts(),
+            HistoryLogs: ownStore.ListLogs(),
             Risks: preview.Risks,
             HistoryImmutable: true,
-            CommandId: commandId,
+            RecoveryCommandId: commandId,
             Error: null);
         // Only successful outcomes are stored. A failed preview is not cached, so the same key can
         // be retried after the history or command changes.

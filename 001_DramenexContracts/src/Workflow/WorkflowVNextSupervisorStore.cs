@@ -123,7 +123,7 @@ public sealed class WorkflowVNextSupervisorStore
             if (!decision.Ok) return Fail("rejected", decision.Error?.Code ?? "invalid_lifecycle_transition", activation, now);
             // The lease is keyed by instance id, and the account falls back to the activation's
             // own.
-            var admitted = _leases.Admit(activation.InstanceId, owner, activation.Policy, now, authority: authority, scope: "activation", ttlMs: activation.LeaseTtlMs, accountId: accountId ?? activation.AccountId);
+            var admitted = _leases.Admit(activation.InstanceId, owner, activation.Policy, now, authority: authority, slotKind: "activation", ttlMs: activation.LeaseTtlMs, accountId: accountId ?? activation.AccountId);
             if (!admitted.Admitted) return Fail(admitted.Action, admitted.Reason ?? "overlap_rejected", activation, now);
             activation.DesiredState = decision.ToDesired;
             activation.ObservedState = decision.ToObserved;
