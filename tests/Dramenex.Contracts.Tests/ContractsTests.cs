@@ -1,0 +1,142 @@
+using System.Text.Json;
+using Dramenex.Contracts;
+using Dramenex.Contracts.Execution;
+using Dramenex.Contracts.Extensions;
+using Dramenex.Contracts.ProjectIntelligence;
+using Dramenex.Contracts.Workflow;
+using Xunit;
+
+namespace Dramenex.Contracts.Tests;
+
+public class ContractsTests
+{
+    private static JsonElement Json(string text) => JsonDocument.Parse(text).RootElement.Clone();
+    private static readonly string D = "sha256:" + new string('a', 64);
+
+    private static ExecutionWorkIdentity Identity() => new()
+    {
+        ContractVersion = "dramenex.execution.v1", AccountId = "acct", WorkId = "work-1", SourceClosureDigest = D,
+        RecipeId = "build", RecipeVersion = "1", RecipeDigest = D, GraphInterfaceId = "iface", GraphInterfaceVersion = "1",
+        GraphInterfaceDigest = D, ParameterDigest = D, EnvironmentDigest = D, WorkerTargetId = "target-1", WorkerMachineId = "machine-1",
+        ToolchainId = "dotnet", ToolchainDigest = D, JobId = "job", StageId = "stage", AttemptId = "attempt-1", AttemptNumber = 1,
+        RunId = "run-1", NodeId = "node-1", OperationKey = "run-1:node-1:1:effect", ResultId = "result-1"
+    };
+
+    [Fact]
+    public void WorkIdentityPolicy_snapshots_a_valid_identity_and_refuses_a_bad_digest_or_attempt()
+    {
+        var identity = Identity();
+        var snapshot = ExecutionWorkIdentityPolicy.Require(identity);
+        identity.AccountId = "changed";
+        Assert.Equal("acct", snapshot.AccountId);
+        Assert.Equal(snapshot, ExecutionWorkIdentityPolicy.Require(snapshot));
+
+        var badDigest = Identity(); badDigest.RecipeDigest = "sha256:XYZ";
+        Assert.Equal("invalid_recipe_digest", Assert.Throws<ExecutionIdentityValidationException>(() => ExecutionWorkIdentityPolicy.Require(badDigest)).Code);
+        var selfRetry = Identity(); selfRetry.AttemptNumber = 2; selfRetry.PreviousAttemptId = "attempt-1";
+        Assert.Equal("invalid_previous_attempt_id", Assert.Throws<ExecutionIdentityValidationException>(() => ExecutionWorkIdentityPolicy.Require(selfRetry)).Code);
+    }
+
+    [Fact]
+    public void InvocationDigest_is_stable_and_refuses_plaintext_secrets()
+    {
+        var parameters = new[] { new ExecutionParameter("mode", ExecutionParameterKind.String, "\"release\"") };
+        var environment = new[] { ExecutionEnvironmentEntry.Literal("CONFIGURATION", "Release") };
+        var first = ExecutionInputPolicy.ComputeInvocationDigest(["build"], parameters, environment);
+        Assert.Equal(first, ExecutionInputPolicy.ComputeInvocationDigest(["build"], parameters, environment));
+        Assert.NotEqual(first, ExecutionInputPolicy.ComputeInvocationDigest(["bu", "ild"], parameters, environment));
+        Assert.True(ExecutionWorkIdentityPolicy.IsDigest(first));
+        var secret = new[] { new ExecutionParameter("apiToken", ExecutionParameterKind.String, "\"x\"") };
+        Assert.ThrowsAny<ArgumentException>(() => ExecutionInputPolicy.ComputeInvocationDigest(["build"], secret, environment));
+    }
+
+    [Fact]
+    public void SandboxedTypeScript_evaluates_an_expression_and_refuses_forbidden_code()
+    {
+        var result = SandboxedTypeScript.Evaluate(new SandboxedTypeScript.Request("return input.count + 1;", Json("""{"input":{"count":41}}""")));
+        Assert.True(result.Ok, result.Code);
+        Assert.Equal(42, result.Value!.Value.GetInt32());
+        Assert.Equal("forbidden_construct", SandboxedTypeScript.Evaluate(new SandboxedTypeScript.Request("require('fs')", Json("{}"))).Code);
+        Assert.Equal("unbounded_loop", SandboxedTypeScript.Evaluate(new SandboxedTypeScript.Request("while (true) {}", Json("{}"))).Code);
+    }
+
+    [Fact]
+    public void Outcomes_route_unhandled_failures_by_policy_and_map_http_statuses()
+    {
+        var graph = Json("""{"policies":{"unhandledFailurePolicy":"continue"}}""");
+        var node = Json("""{"id":"a"}""");
+        var noEdges = Json("[]");
+        var routing = WorkflowVNextOutcomes.ResolveFailureRouting(node, noEdges, graph, "failed");
+        Assert.Equal(("unhandled-policy", false, "continue"), (routing.Kind, routing.Handled, routing.Policy));
+        Assert.Equal("suppressed", WorkflowVNextOutcomes.ExpectedAttemptOutcome("failed", node, noEdges, graph));
+        var failurePort = Json("""[{"from":"a","to":"b","port":"failure"}]""");
+        Assert.Equal("failure-port", WorkflowVNextOutcomes.ResolveFailureRouting(node, failurePort, graph, "failed").Kind);
+        Assert.Equal("failed", WorkflowVNextOutcomes.ExpectedAttemptOutcome("failed", node, failurePort, graph));
+
+        var mapped = WorkflowVNextOutcomes.MapHttpStatus(504, retryAfter: 3);
+        Assert.Equal("timed-out", mapped.Outcome);
+        Assert.Equal("http_504", mapped.Error.GetProperty("code").GetString());
+        Assert.True(mapped.Error.GetProperty("retryable").GetBoolean());
+        Assert.Equal("[redacted]", WorkflowVNextOutcomes.SanitizeErrorMessage("token ghp_" + new string('A', 36)));
+    }
+
+    [Fact]
+    public void CronSchedule_finds_the_next_fire_and_refuses_a_malformed_expression()
+    {
+        var next = CronSchedule.NextUtc("30 9 * * *", "UTC", new DateTimeOffset(2026, 1, 1, 10, 0, 0, TimeSpan.Zero));
+        Assert.Equal(new DateTimeOffset(2026, 1, 2, 9, 30, 0, TimeSpan.Zero), next);
+        Assert.Throws<FormatException>(() => CronSchedule.NextUtc("30 9 * *", "UTC", DateTimeOffset.UnixEpoch));
+    }
+
+    [Fact]
+    public void ExtensionPermissionPolicy_allows_a_matching_grant_and_refuses_a_changed_digest()
+    {
+        const string declaration = """{"id":"net.http","digest":"sha256:1","scope":{"hosts":["api.example.com"]}}""";
+        static JsonElement Input(string grantDigest, string? host) => Json("{\"declaration\":" + declaration + ",\"grant\":{\"digest\":\"" + grantDigest + "\"}"
+            + (host is null ? "" : ",\"operation\":{\"host\":\"" + host + "\"}") + "}");
+        Assert.True(ExtensionPermissionPolicy.Evaluate(Input("sha256:1", "api.example.com")).Ok);
+        var changed = ExtensionPermissionPolicy.Evaluate(Input("sha256:2", null));
+        Assert.Equal((false, "changed_digest"), (changed.Ok, changed.Code));
+        var otherHost = ExtensionPermissionPolicy.Evaluate(Input("sha256:1", "evil.example.com"));
+        Assert.Equal("scope_mismatch", otherHost.Code);
+    }
+
+    [Fact]
+    public void ExtensionManifestV2_refuses_a_legacy_protocol_version_and_a_bad_id()
+    {
+        Assert.Equal("legacy_protocol_version", ExtensionContractValidation.ValidateManifestV2(Json("""{"schemaVersion":2,"id":"acme.tool","version":"1.0.0","protocolVersion":1}""")).Code);
+        Assert.Equal("invalid_id", ExtensionContractValidation.ValidateManifestV2(Json("""{"schemaVersion":2,"id":"Acme Tool","version":"1.0.0"}""")).Code);
+    }
+
+    [Fact]
+    public void MaintenanceRequestValidation_accepts_a_message_request_and_refuses_a_bad_operation_and_display_code()
+    {
+        var request = new ProjectIntelligenceMaintenanceOperationRequest("op-1", 0,
+            new ProjectIntelligenceMaintenanceSource("session-1", "message-1"),
+            new ProjectIntelligenceMaintenanceAction("work.create", Title: "Fix login"));
+        Assert.True(ProjectIntelligenceMaintenanceRequestValidation.Validate(request).IsValid);
+        Assert.True(ProjectIntelligenceMaintenanceRequestValidation.IsSourceBoundToSession(request, "session-1"));
+        Assert.Contains(ProjectIntelligenceMaintenanceRequestValidation.Validate(request with { OperationId = "op 1" }).Issues, issue => issue.Code == "invalid_operation_id");
+        Assert.True(ProjectIntelligenceMaintenanceRequestValidation.IsDisplayCode("LANVEDOR-12"));
+        Assert.False(ProjectIntelligenceMaintenanceRequestValidation.IsDisplayCode("LANVEDOR-012"));
+    }
+
+    [Fact]
+    public void HumanTaskStore_resolves_an_authorized_answer_once_and_refuses_a_stranger()
+    {
+        var task = new WorkflowVNextHumanTaskRecord("task-1", "inst", "run", "att", "node", "approval", "Ship it?",
+            WorkflowVNextHumanTasks.ApprovalChoices(), "{}",
+            new WorkflowVNextHumanAuthorization("acct", ["alice"], [], []), new WorkflowVNextHumanAssignment(null, null, null, null),
+            "pending", "waiting", "waiting", 1, "resume", "fail", null, "", "run:node:approval", false, "", true, false, 1,
+            null, null, null, null!, null!, 0, false, []);
+        var store = new WorkflowVNextHumanTaskStore([task]);
+        var stranger = store.Respond("task-1", new WorkflowVNextHumanPrincipal("acct", "mallory"), "approve", 1, "key-1", 2);
+        Assert.Equal((false, "wrong-user"), (stranger.Ok, stranger.Reason));
+        var alice = new WorkflowVNextHumanPrincipal("acct", "alice");
+        var answered = store.Respond("task-1", alice, "approve", 1, "key-2", 3);
+        Assert.True(answered.Ok);
+        Assert.Equal(("resolved", 2), (answered.Task.Status, answered.Task.Version));
+        Assert.True(store.Respond("task-1", alice, "approve", 1, "key-2", 4).Reused);
+        Assert.Equal("resolved", store.Respond("task-1", alice, "reject", 2, "key-3", 5).Reason);
+    }
+}
