@@ -48,4 +48,4 @@ public sealed record ReceiptObservation(bool Found, string Status, string? Exter
 public sealed record ProviderIdempotencySupport(
     bool Supported,
     string Reason,
-    string? Header);
+    string? Header = null);

@@ -561,7 +561,7 @@ public static class WorkflowVNextJoins
                 Index: rowIndex,
                 Required: required,
                 Status: status,
-                Output: value,
+                Value: value,
                 Error: error,
                 SchemaType: schemaType));
             index++;

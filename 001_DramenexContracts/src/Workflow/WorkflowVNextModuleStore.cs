@@ -500,7 +500,7 @@ public sealed class WorkflowVNextModuleStore
             "succeeded",
             HandleId: child2.HandleId,
             ChildRunId: child2.ChildRunId,
-            ModuleVersionId: version.Id,
+            VersionId: version.Id,
             Output: child2.Output ?? version.Output,
             InputSnapshot: child2.InputSnapshot,
             Causation: CausationJson(childCausation),

@@ -101,7 +101,7 @@ public sealed class WorkflowVNextReceiptStore
             // Generations below 1 are stored as 1; for example, 0 or -3 become 1. Calling this
             // again replaces the run's fence.
             _fences[runId] = (fencingToken, generation < 1 ? 1 : generation);
-            return WorkflowVNextReceipts.Decide("success", "success", true, outcome: "success");
+            return WorkflowVNextReceipts.Decide("success", "success", true, false, "success");
         }
     }
 
@@ -255,14 +255,18 @@ public sealed class WorkflowVNextReceiptStore
                 kind: kind,
                 phase: phase,
                 operationKey: operationKey,
-                providerIdempotencyKey: providerKey,
-                providerIdempotencySupported: providerIdempotency.Supported,
+                providerKey: providerKey,
+                providerSupports: providerIdempotency.Supported,
                 requestHash: requestHash,
                 status: "started",
+                outcome: null,
+                externalRef: null,
                 fencingToken: input.FencingToken,
                 fencingGeneration: input.FencingGeneration,
                 expiresAt: input.ExpiresAt,
-                createdAt: now,
+                startedAt: now,
+                sentAt: null,
+                acknowledgedAt: null,
                 incomplete: true,
                 unknown: false,
                 visible: true,
@@ -285,7 +289,7 @@ public sealed class WorkflowVNextReceiptStore
             AppendAudit(now, "started", receipt);
             // A new receipt starts as "started", and the retry verdict tells the caller to perform
             // the send.
-            return WorkflowVNextReceipts.Decide("retry", "crash-before-send", true, true, "retry", false, false, false, receipt, reason: operationKey);
+            return WorkflowVNextReceipts.Decide("retry", "crash-before-send", true, true, "retry", false, false, false, receipt, operationKey: operationKey);
         }
     }
 
@@ -322,7 +326,7 @@ public sealed class WorkflowVNextReceiptStore
             });
             _receipts[operationKey] = next;
             AppendAudit(stamp, "sent", next);
-            return WorkflowVNextReceipts.Decide("sent", "sent", true, false, "retry", false, true, false, next, reason: operationKey);
+            return WorkflowVNextReceipts.Decide("sent", "sent", true, false, "retry", false, true, false, next, operationKey: operationKey);
         }
     }
 
@@ -374,7 +378,7 @@ public sealed class WorkflowVNextReceiptStore
                 false,
                 next,
                 externalRef: externalRef ?? WorkflowVNextReceipts.StringProp(next, "externalRef"),
-                reason: operationKey);
+                operationKey: operationKey);
         }
     }
 
@@ -517,7 +521,7 @@ public sealed class WorkflowVNextReceiptStore
                 }
             }
 
-            return WorkflowVNextReceipts.Decide("success", "restored", true);
+            return WorkflowVNextReceipts.Decide("success", "restored", true, false, "success");
         }
     }
 

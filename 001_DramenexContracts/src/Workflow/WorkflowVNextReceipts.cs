@@ -209,6 +209,30 @@ public static partial class WorkflowVNextReceipts
     /// </summary>
     internal static ReceiptDecision Decide(string decision, string? reason, bool ok, bool wouldSend, string outcome, bool reused = false, bool visible = false, bool unknown = false, JsonElement? receipt = null, JsonElement? error = null, string? externalRef = null, string? operationKey = null, string? reconcileKind = null)
         => new(ok && decision != "denied" && decision != "outcome-unknown", decision, reason, outcome, wouldSend, reused, visible, unknown, receipt, error, externalRef, operationKey ?? StringProp(receipt, "operationKey"), reconcileKind ?? StringProp(receipt, "reconcileKind"));
+    /// <summary>
+    /// What a stored attempt means for the next try: no receipt, an expired one or a started one
+    /// whose lease ran out may send again; a completed, acknowledged or skipped one is reused; a
+    /// sent one may have taken effect and is outcome-unknown; a started one still leased is busy.
+    /// </summary>
+    internal static ReceiptDecision ResolveAttempt(JsonElement? receipt, long now)
+    {
+        if (receipt is not { ValueKind: JsonValueKind.Object } existing) return Decide("retry", "no_receipt", true, true, "retry");
+        switch (StringProp(existing, "status"))
+        {
+            case "completed" or "acknowledged" or "skipped":
+                return Decide("success", "reused", true, false, StringProp(existing, "outcome") ?? "success", reused: true, receipt: existing, externalRef: StringProp(existing, "externalRef"));
+            case "sent" or "outcome-unknown":
+                return Deny("outcome_unknown", existing);
+            case "expired":
+                return Decide("retry", "expired", true, true, "retry", receipt: existing);
+            case "started" or "claimed":
+                var leaseOver = existing.TryGetProperty("expiresAt", out var expiresAt) && expiresAt.ValueKind == JsonValueKind.Number && expiresAt.GetInt64() <= now;
+                return leaseOver ? Decide("retry", "lease_expired", true, true, "retry", receipt: existing) : Deny("in_progress", existing);
+            default:
+                return Deny("unknown_receipt_status", existing);
+        }
+    }
+
     internal static ReceiptDecision Deny(string? reason, JsonElement? receipt = null, bool visible = false)
     {
         // Only the reason "outcome_unknown" (underscore) maps to the outcome "outcome-unknown"
