@@ -782,7 +782,7 @@ public static class DramenexExtProfile
             JsonMode: state.Json,
             Pointer: null,
             Storage: store.Storage,
-            JsonValue: root);
+            Guest: root);
 
         return Seal(result, store);
     }
@@ -833,7 +833,7 @@ public static class DramenexExtProfile
                 JsonMode: jsonMode,
                 Pointer: pointer,
                 Storage: store.Storage,
-                JsonValue: root),
+                Guest: root),
             store);
     }
 
@@ -877,7 +877,7 @@ public static class DramenexExtProfile
                 JsonMode: result.JsonMode,
                 Pointer: "/argv",
                 Storage: store.Storage,
-                JsonValue: null);
+                Guest: null);
         }
 
         return result;

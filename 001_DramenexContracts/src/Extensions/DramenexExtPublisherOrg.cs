@@ -650,7 +650,7 @@ public static class DramenexExtPublisherOrg
         if (stdout.Length > 0 && !stdout.EndsWith('\n')) stdout += "\n";
         // Verbose detail goes to stderr in human mode only.
         var stderr = !jsonMode && !flags.Quiet && flags.Verbose ? $"dramenex-ext: verbose command={command} telemetry={(store.TelemetryOptIn ? "on" : "off")}\n" : "";
-        return Seal(new DramenexExtCliResult(true, "ok", null, 0, command, stdout, stderr, json, jsonMode, null, store.Storage, ParsedJson: json), store);
+        return Seal(new DramenexExtCliResult(true, "ok", null, 0, command, stdout, stderr, json, jsonMode, null, store.Storage, Guest: json), store);
     }
 
     private static DramenexExtCliResult Deny(DramenexExtPublisherOrgStore store, string code, string pointer, bool jsonMode, string? command = null, string? flag = null)
@@ -673,7 +673,7 @@ public static class DramenexExtPublisherOrg
             false, status, code, exitCode, command,
             jsonMode ? canonical + "\n" : "",
             jsonMode ? "" : "dramenex-ext: " + code + "\n",
-            json, jsonMode, pointer, store.Storage, ParsedJson: json), store);
+            json, jsonMode, pointer, store.Storage, Guest: json), store);
     }
 
     private static DramenexExtCliResult Seal(DramenexExtCliResult result, DramenexExtPublisherOrgStore store)

@@ -1634,7 +1634,7 @@ public static class DramenexExtSigning
             JsonMode: flagState.Json,
             Pointer: null,
             Storage: store.Storage,
-            PrequeueJson: element), store);
+            Guest: element), store);
     }
 
     private static DramenexExtCliResult Deny(
@@ -1683,7 +1683,7 @@ public static class DramenexExtSigning
             JsonMode: jsonMode,
             Pointer: pointer,
             Storage: store.Storage,
-            PrequeueJson: element), store);
+            Guest: element), store);
     }
 
     /// <summary>
@@ -1730,7 +1730,7 @@ public static class DramenexExtSigning
             var canonical = DramenexExtCli.CanonicalJson(blockedDoc);
             var element = JsonDocument.Parse(canonical).RootElement.Clone();
             // The replacement drops the command label, flag and original pointer, and sets
-            // PrequeueJson to null. It is returned directly, without going through Seal again.
+            // Guest to null. It is returned directly, without going through Seal again.
             return new DramenexExtCliResult(
                 Ok: false,
                 Status: "failed",
@@ -1743,7 +1743,7 @@ public static class DramenexExtSigning
                 JsonMode: result.JsonMode,
                 Pointer: "/argv",
                 Storage: store.Storage,
-                PrequeueJson: null);
+                Guest: null);
         }
 
         return result;

@@ -220,8 +220,12 @@ public static class DramenexExtTemplates
 
     // ---- public API ----
 
-    public static DramenexExtTemplateStore CreateStore(string? storage = null, bool cachePrepared = true)
-        => new(storage, cachePrepared);
+    public static DramenexExtTemplateStore CreateStore(string? storage = null, bool cachePrepared = true, bool? telemetryOptIn = null)
+    {
+        var store = new DramenexExtTemplateStore(storage, cachePrepared);
+        if (telemetryOptIn is { } optIn) store.TelemetryOptIn = optIn;
+        return store;
+    }
 
     public static string TemplateRoot(string id, string version = "1.0.0") => $"{Prefix}{id}/{version}/";
     public static string InstallRoot(string packageId) => InstallPrefix + packageId + "/";
@@ -1360,7 +1364,7 @@ public static class DramenexExtTemplates
             ? $"dramenex-ext: verbose command={command} telemetry={(store.TelemetryOptIn ? "on" : "off")} json={(flags.Json ? "true" : "false")}\n"
             : "";
         var result = new DramenexExtCliResult(true, "ok", null, 0, command, stdout, verbose, element, flags.Json,
-            Storage: store.Storage, Document: element);
+            Storage: store.Storage, Guest: element);
         return Seal(result, store);
     }
 
@@ -1392,7 +1396,7 @@ public static class DramenexExtTemplates
         var result = new DramenexExtCliResult(false, status, code, exit, command,
             jsonMode ? canonical + "\n" : "",
             jsonMode ? "" : $"dramenex-ext: {code}\n", bytes.RootElement.Clone(), jsonMode,
-            Pointer: pointer, Storage: store.Storage, Document: bytes.RootElement.Clone());
+            Pointer: pointer, Storage: store.Storage, Guest: bytes.RootElement.Clone());
         return Seal(result, store);
     }
 
