@@ -36,7 +36,7 @@ public sealed class WorkflowVNextRetentionStore
             }
 
             var diagnostics = new List<WorkflowDiagnostic>();
-            WorkflowVNextRetention.ValidatePolicy(policy, "/retention", diagnostics, requireAccountBounds: true);
+            WorkflowVNextRetention.ValidatePolicy(policy, "/retention", diagnostics, requireAllClasses: true);
             if (diagnostics.Count > 0)
             {
                 return WorkflowVNextRetention.Deny(diagnostics[0].Code, diagnostics[0].Path);
@@ -76,7 +76,7 @@ public sealed class WorkflowVNextRetentionStore
             }
 
             var diagnostics = new List<WorkflowDiagnostic>();
-            WorkflowVNextRetention.ValidatePolicy(policy, "/retention", diagnostics, requireAccountBounds: false);
+            WorkflowVNextRetention.ValidatePolicy(policy, "/retention", diagnostics, requireAllClasses: false);
             if (diagnostics.Count > 0)
             {
                 return WorkflowVNextRetention.Deny(diagnostics[0].Code, diagnostics[0].Path);
@@ -264,7 +264,7 @@ public sealed class WorkflowVNextRetentionStore
                 return WorkflowVNextRetention.Deny("secret_in_export", "/export");
             }
 
-            return WorkflowVNextRetention.Allow("exported", export: export);
+            return WorkflowVNextRetention.Allow("exported", artifact: export);
         }
     }
 
@@ -337,7 +337,7 @@ public sealed class WorkflowVNextRetentionStore
             // other status, including crashed, resumes from ProcessedIds.
             if (job.Status == "completed")
             {
-                return WorkflowVNextRetention.Allow("completed", job: ViewOf(job), complete: true);
+                return WorkflowVNextRetention.Allow("completed", job: ViewOf(job));
             }
             if (job.Status == "failed")
             {
@@ -377,7 +377,7 @@ public sealed class WorkflowVNextRetentionStore
                 }
 
                 job.Status = "completed";
-                return WorkflowVNextRetention.Allow("completed", job: ViewOf(job), export: job.Artifact);
+                return WorkflowVNextRetention.Allow("completed", job: ViewOf(job), artifact: job.Artifact);
             }
 
             if (job.Kind == "reconcile")
@@ -590,24 +590,24 @@ public sealed class WorkflowVNextRetentionStore
             // Archive and compact with no matches fall through and succeed with an empty id list.
             if (matches.Count == 0 && action == "delete")
             {
-                return WorkflowVNextRetention.Allow("already_deleted", affectedRecordIds: [], complete: true);
+                return WorkflowVNextRetention.Allow("already_deleted", deleted: []);
             }
             // Holds and active work are all-or-nothing: one held or active match blocks the action
             // for every match.
             if (matches.Any(IsHeld))
             {
-                return WorkflowVNextRetention.Deny("legal_hold", "/" + targetKind, target: targetKind);
+                return WorkflowVNextRetention.Deny("legal_hold", "/" + targetKind, targetKind: targetKind);
             }
             if (matches.Any(IsActive))
             {
-                return WorkflowVNextRetention.Deny("active_work_stranded", "/" + targetKind, target: targetKind);
+                return WorkflowVNextRetention.Deny("active_work_stranded", "/" + targetKind, targetKind: targetKind);
             }
             // A definition is deleted only if every one of its records is already purge-eligible,
             // by age or by MaxCount.
             if (action == "delete" && targetKind == "definition" &&
                 matches.Any(row => !EligibleFor("purge", row, req.Now)))
             {
-                return WorkflowVNextRetention.Deny("definition_has_protected_instances", "/definition", target: "definition");
+                return WorkflowVNextRetention.Deny("definition_has_protected_instances", "/definition", targetKind: "definition");
             }
 
             var affected = new List<string>();
@@ -636,7 +636,7 @@ public sealed class WorkflowVNextRetentionStore
             var ids = affected.Distinct(StringComparer.Ordinal).ToArray();
             return action switch
             {
-                "delete" => WorkflowVNextRetention.Allow("deleted", affectedRecordIds: ids),
+                "delete" => WorkflowVNextRetention.Allow("deleted", deleted: ids),
                 "archive" => WorkflowVNextRetention.Allow("archived", null, null, null, null, null, ids),
                 _ => WorkflowVNextRetention.Allow("compacted", null, null, null, null, null, null, ids),
             };
@@ -725,7 +725,7 @@ public sealed class WorkflowVNextRetentionStore
                 false);
         }
 
-        return WorkflowVNextRetention.Allow("reconciled", orphanIds: orphans.Select(row => row.Id).ToArray(), repaired: repaired);
+        return WorkflowVNextRetention.Allow("reconciled", orphans: orphans.Select(row => row.Id).ToArray(), repaired: repaired);
     }
 
     private RetentionDecision ExportRecordsUnlocked(string accountId)
