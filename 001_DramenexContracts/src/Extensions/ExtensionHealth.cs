@@ -601,6 +601,43 @@ public static partial class ExtensionHealth
             ("reused", false)));
     }
 
+    /// <summary>
+    /// Returns the subject to the digest and schema version recorded before a tamper or schema
+    /// report, and restarts it under a new generation. Nothing recorded means nothing to roll back.
+    /// </summary>
+    private static ExtensionHealthResult Rollback(
+        ExtensionHealthStore store,
+        JsonElement document,
+        HealthSubjectState subject,
+        int now)
+    {
+        if (subject.PreviousDigest is null && subject.PreviousSchemaVersion is null)
+        {
+            if (subject.LastCommand != "rollback")
+                return Blocked("precondition_failed", "/command", "Rollback requires a recorded last-good digest or schema version.");
+            Audit(store, subject, "rollback", document, now, true, reused: true);
+            Snapshot(store);
+            return Success(subject, "rolled-back", Obj(
+                ("rolledBack", true),
+                ("reused", true)));
+        }
+        if (subject.PreviousDigest is { } digest) subject.Digest = digest;
+        if (subject.PreviousSchemaVersion is { } schemaVersion) subject.SchemaVersion = schemaVersion;
+        subject.PreviousDigest = null!;
+        subject.PreviousSchemaVersion = null;
+        subject.Generation += 1;
+        subject.Running = false;
+        subject.Revision += 1;
+        subject.UpdatedAt = now;
+        subject.LastCommand = "rollback";
+        Audit(store, subject, "rollback", document, now, true);
+        Snapshot(store);
+        return Success(subject, "rolled-back", Obj(
+            ("rolledBack", true),
+            ("reused", false),
+            ("generation", subject.Generation)));
+    }
+
     private static ExtensionHealthResult RecoverCursor(
         ExtensionHealthStore store,
         JsonElement document,
@@ -1362,6 +1399,8 @@ public static partial class ExtensionHealth
     }
 
     private readonly record struct SecretHit(string Pointer);
+
+    private static bool ContainsHealthSecret(JsonElement value) => SecretIn(value, "/guest") is not null;
 
     private static SecretHit? SecretIn(JsonElement value, string pointer = "/value")
     {
