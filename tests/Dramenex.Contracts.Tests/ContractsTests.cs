@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Dramenex.Contracts;
 using Dramenex.Contracts.Execution;
 using Dramenex.Contracts.Extensions;
@@ -138,5 +139,14 @@ public class ContractsTests
         Assert.Equal(("resolved", 2), (answered.Task.Status, answered.Task.Version));
         Assert.True(store.Respond("task-1", alice, "approve", 1, "key-2", 4).Reused);
         Assert.Equal("resolved", store.Respond("task-1", alice, "reject", 2, "key-3", 5).Reason);
+    }
+
+    [Fact]
+    public void PermissionReconsent_accepts_a_narrower_scope_and_refuses_a_wider_one()
+    {
+        var declared = JsonNode.Parse("""{"hosts":["a.example","b.example"]}""")!.AsObject();
+        Assert.True(ExtensionPermissionReconsent.IsScopeWithin(JsonNode.Parse("""{"hosts":["a.example"]}""")!.AsObject(), declared));
+        Assert.False(ExtensionPermissionReconsent.IsScopeWithin(JsonNode.Parse("""{"hosts":["c.example"]}""")!.AsObject(), declared));
+        Assert.False(ExtensionPermissionReconsent.IsScopeWithin(JsonNode.Parse("""{"unknownKey":["x"]}""")!.AsObject(), declared));
     }
 }
