@@ -1364,7 +1364,7 @@ public static class DramenexExtTemplates
             ? $"dramenex-ext: verbose command={command} telemetry={(store.TelemetryOptIn ? "on" : "off")} json={(flags.Json ? "true" : "false")}\n"
             : "";
         var result = new DramenexExtCliResult(true, "ok", null, 0, command, stdout, verbose, element, flags.Json,
-            Storage: store.Storage, Guest: element);
+            Pointer: null, Storage: store.Storage, Guest: element);
         return Seal(result, store);
     }
 
