@@ -1071,7 +1071,7 @@ public static class DramenexExtPackageFormat
     private static ComposeResult ComposeDeclarative(DramenexExtPackageFormatStore store, FlagState flags)
     {
         // The template store is created once per package-format store and then reused.
-        store.Templates ??= DramenexExtTemplates.CreateStore(store.Storage, installed: true);
+        store.Templates ??= DramenexExtTemplates.CreateStore(store.Storage, cachePrepared: true);
         string id = flags.Id ?? DefaultTemplate;
         var result = DramenexExtTemplates.Run(store.Templates, new[] { "--json", "template", "pack-input", "--id", id });
         if (!result.Ok)
