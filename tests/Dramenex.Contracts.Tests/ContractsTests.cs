@@ -149,4 +149,13 @@ public class ContractsTests
         Assert.False(ExtensionPermissionReconsent.IsScopeWithin(JsonNode.Parse("""{"hosts":["c.example"]}""")!.AsObject(), declared));
         Assert.False(ExtensionPermissionReconsent.IsScopeWithin(JsonNode.Parse("""{"unknownKey":["x"]}""")!.AsObject(), declared));
     }
+
+    [Fact]
+    public void YamlMigrator_keeps_known_fields_and_parks_unknown_ones_under_extensions()
+    {
+        var migrated = WorkflowYamlMigrator.MigrateJson("""{"name":"Nightly","description":"d","legacyFlag":true}""", "nightly");
+        Assert.Equal(("nightly", "Nightly", "d"), ((string?)migrated["slug"], (string?)migrated["name"], (string?)migrated["description"]));
+        Assert.True((bool?)migrated["extensions"]!["legacyFlag"]);
+        Assert.Equal(WorkflowYamlMigrator.MigrationId, (string?)migrated["extensions"]!["migratedFrom"]);
+    }
 }
