@@ -2,9 +2,11 @@ using System.Diagnostics;
 
 namespace Dramenex.Contracts.Execution;
 
-public enum ExecutionParameterKind { String, Integer, Decimal, Boolean, Json, SecretHandle }
+/// <summary>Secret is the name the daemon's loopback routes use for SecretHandle.</summary>
+public enum ExecutionParameterKind { String, Integer, Decimal, Boolean, Json, SecretHandle, Secret = SecretHandle }
 
-public enum ExecutionEnvironmentEntryKind { Literal, SecretHandle }
+/// <summary>Value is the name the server's command planner uses for Literal.</summary>
+public enum ExecutionEnvironmentEntryKind { Literal, SecretHandle, Value = Literal }
 
 public sealed record ExecutionParameter(
     string Name,
