@@ -1,6 +1,6 @@
 using System.Text.RegularExpressions;
 
-namespace Dramenex.Contracts;
+namespace Dramenex.Contracts.Execution;
 
 /// <summary>Stable machine-readable reason why an execution work identity was refused.</summary>
 public sealed class ExecutionIdentityValidationException(string code) : ArgumentException(code)
