@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Dramenex.Cell.Db;
-using Dramenex.Contracts.ControlPlane;
 using Dramenex.Contracts.Workflow;
 using Microsoft.EntityFrameworkCore;
 

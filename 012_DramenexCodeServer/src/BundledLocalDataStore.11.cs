@@ -1,7 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Dramenex.Data.Models;
-using Dramenex.Data.Storage;
 
 using IOPath = System.IO.Path;
 

@@ -3,7 +3,6 @@ using System.Security.Claims;
 using System.Text.Json;
 using Dramenex.Auth;
 using Dramenex.CodeAgent;
-using Dramenex.Contracts.Auth;
 using Microsoft.AspNetCore.Http;
 
 namespace Dramenex.Code.Server;

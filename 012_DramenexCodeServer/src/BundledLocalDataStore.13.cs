@@ -1,8 +1,6 @@
 using System.Data.Common;
 using System.Text.Json.Serialization;
-using Dramenex.Code.Core;
 using Dramenex.Cell.Db;
-using Dramenex.Cell.Db.Persistence;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;

@@ -6,15 +6,8 @@ using Dramenex.Auth;
 using Dramenex.Cell.Db;
 using Dramenex.Cell.Db.Snapshot;
 using Dramenex.ServiceCatalog;
-using Dramenex.Code.Core.Options;
-using Dramenex.Code.Core.Services.Environments;
-using Dramenex.Contracts.Dto;
 using Dramenex.Extensions.Abstractions;
 using Dramenex.Extensions.Abstractions.Git;
-using Dramenex.Extensions.Abstractions.Secrets;
-using Dramenex.Master.Api;
-using Dramenex.Master.Api.Accounts;
-using Dramenex.Master.Api.Serialization;
 using Dramenex.Roaming;
 using Microsoft.AspNetCore.DataProtection;
 

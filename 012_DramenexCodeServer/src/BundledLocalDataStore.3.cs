@@ -4,16 +4,10 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Dramenex.Cell.Db.Snapshot;
-using Dramenex.Contracts.Cell;
 using Dramenex.ServiceCatalog;
 using Microsoft.Extensions.DependencyInjection;
-using Dramenex.Extensions.Abstractions.Cell;
-using Dramenex.Extensions.Abstractions.Connector;
-using Dramenex.Extensions.Abstractions.Diagnostics;
 using Dramenex.Extensions.Abstractions.Filesystem;
 using Dramenex.Extensions.Abstractions.Git;
-using Dramenex.Extensions.Abstractions.Space;
-using Dramenex.Extensions.Abstractions.Terminal;
 
 namespace Dramenex.Code.Server;
 

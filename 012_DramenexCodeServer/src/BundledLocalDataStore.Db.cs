@@ -2,7 +2,6 @@ using Dramenex.Auth;
 using Dramenex.Cell.Db.Snapshot;
 using Dramenex.Contracts;
 using Dramenex.Extensions.Abstractions;
-using Dramenex.Extensions.Abstractions.CodeAgents;
 using Dramenex.Extensions.Abstractions.Git;
 using Dramenex.NativeProcessIsolation;
 using Microsoft.EntityFrameworkCore;

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using Dramenex.Cell.Connector;
 using Dramenex.Cell.Db;
 using Dramenex.Cell.Db.Snapshot;
 using Dramenex.CodeAgent.Providers;

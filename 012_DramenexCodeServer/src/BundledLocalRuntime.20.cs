@@ -1,16 +1,10 @@
-using Dramenex.Code.Decode;
-using Dramenex.Daemon.Client;
 using Dramenex.Wire;
 using System.Collections.Concurrent;
 using System.Runtime.Loader;
 using System.Text.Json;
-using Dramenex.Code.CloudHost;
 using System.Threading.Channels;
-using Dramenex.Code.Auth.Abstractions;
 using Dramenex.Hosting.Abstractions;
-using Dramenex.Attention;
 using Dramenex.Contracts;
-using Dramenex.Contracts.Http;
 using Dramenex.Roaming;
 using Dramenex.Cell.Db;
 using Dramenex.NativeProcessIsolation;

@@ -16,7 +16,6 @@ using Dramenex.Daemon;
 using Dramenex.Daemon.Sessions;
 using Dramenex.Extensions.Abstractions;
 using Dramenex.Extensions.Broker;
-using Dramenex.ManagementApi;
 using Dramenex.Roaming;
 using Sodium;
 using ModelContextProtocol.AspNetCore.Authentication;

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Dramenex.Auth;
 using Dramenex.Cell.Db.Snapshot;
-using Dramenex.ExecutionEnvironment.Contract;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.DependencyInjection;

@@ -13,8 +13,6 @@ using System.Threading.Tasks;
 using Dramenex.Auth;
 using Dramenex.Cell.Db;
 using Dramenex.Cell.Db.Snapshot;
-using Dramenex.Contracts.Control;
-using Dramenex.Contracts.PairwiseChat;
 using Dramenex.Hosting.Abstractions;
 using Dramenex.Roaming;
 using Dramenex.Wire;

@@ -1,5 +1,4 @@
 using Dramenex.Auth;
-using Dramenex.Analytics.Db.Entities;
 using Dramenex.CodeAgent;
 using Dramenex.Daemon;
 using Dramenex.Daemon.Browser;

@@ -7,7 +7,6 @@ using Dramenex.ControlPlane;
 using Dramenex.Code.Server;
 using Dramenex.Code.Server.Git;
 using Dramenex.Code.Server.Push;
-using Dramenex.Contracts.Provider;
 using Dramenex.Daemon.Configuration;
 using Dramenex.Daemon.Hosting;
 using Dramenex.Extensions.Abstractions.Git;
@@ -312,6 +311,14 @@ public static class CellWebHost
         builder.Services.AddSingleton(_ => new ContributionValidationLeaseStore());
         builder.Services.AddSingleton<ContributionDialectMigrator>();
         builder.Services.AddSingleton<IInstalledPackageDirectory>(_ => new InstalledPackageDirectory(homeDir));
+        // Cell.Db cannot name this server-side store, so it is registered here with the broker,
+        // the subscription materializer and the sidecar manager its side effects use.
+        builder.Services.AddSingleton<IExtensionAccountGrantStore>(sp => new ExtensionAccountGrantStore(
+            sp.GetRequiredService<IDbContextFactory<CellDbContext>>(),
+            homeDir,
+            sp.GetRequiredService<IExtensionCapabilityBroker>(),
+            sp.GetRequiredService<ExtensionEventSubscriptionMaterializer>(),
+            sp.GetService<IExtensionSidecarProcessManager>()));
         builder.Services.AddSingleton(sp => new ExtensionCapabilityGrantService(
             sp.GetRequiredService<IInstalledPackageDirectory>(),
             sp.GetRequiredService<IExtensionAccountGrantStore>(),
@@ -332,6 +339,13 @@ public static class CellWebHost
         builder.Services.AddSingleton<ContributionConfigurationService>();
         builder.Services.AddHostedService<ContributionConfigurationMigrationRecoveryService>();
         builder.Services.AddSingleton<ContributionConfigurationLifecycleService>();
+        builder.Services.AddSingleton(sp => new ExtensionBrokerRehydrationService(
+            homeDir,
+            sp.GetRequiredService<IExtensionCapabilityBroker>(),
+            sp.GetRequiredService<IDbContextFactory<CellDbContext>>(),
+            sp.GetRequiredService<IExtensionAccountGrantStore>(),
+            sp.GetService<IExtensionSidecarProcessManager>(),
+            sp.GetService<ILogger<ExtensionBrokerRehydrationService>>()));
         builder.Services.AddHostedService(sp => sp.GetRequiredService<ExtensionBrokerRehydrationService>());
         builder.Services.AddSingleton<ExtensionEventDispatcher>();
         builder.Services.AddHostedService(sp => sp.GetRequiredService<ExtensionEventDispatcher>());

@@ -1,6 +1,5 @@
 using System;
 using System.Net.Http;
-using Dramenex.Contracts.LocalData;
 
 namespace Dramenex.Code.Server;
 

@@ -2,7 +2,6 @@ using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Dramenex.Contracts.DeepAgents;
 using Dramenex.Contracts.ProjectIntelligence;
 
 namespace Dramenex.Code.Server;

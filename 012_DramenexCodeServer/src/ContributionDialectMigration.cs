@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.Json.Nodes;
 using Dramenex.Contracts.Extensions;
 
-using Dramenex.Code.Contracts;
 
 namespace Dramenex.Code.Server;
 

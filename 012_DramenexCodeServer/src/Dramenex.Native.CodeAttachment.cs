@@ -3,8 +3,6 @@ using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using Dramenex.Cell.Db.Code;
-using Dramenex.Code.Server.Workflows;
 using Dramenex.NativeProcessIsolation;
 using Dramenex.Wire;
 

@@ -3,8 +3,6 @@ using System.Text;
 using Dramenex.Analytics.Db;
 using Dramenex.Cell.Db;
 using Dramenex.Cell.Db.Entities;
-using Dramenex.ControlPlane.Application;
-using Dramenex.ControlPlane.Domain;
 using Dramenex.Contracts.Execution;
 using Microsoft.EntityFrameworkCore;
 

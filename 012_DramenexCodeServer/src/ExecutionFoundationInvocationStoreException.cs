@@ -1,7 +1,6 @@
 using System.Data.Common;
 using System.Text.Json;
 using Npgsql;
-using Dramenex.ExtensionHost.Execution;
 
 namespace Dramenex.Code.Server;
 

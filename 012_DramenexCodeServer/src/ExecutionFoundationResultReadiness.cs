@@ -1,4 +1,3 @@
-using Dramenex.ExtensionHost.Execution;
 
 namespace Dramenex.Code.Server;
 

@@ -285,7 +285,7 @@ public sealed class ExecutionFoundationSourceHosting : IAsyncDisposable
         var currentPath = volumeRoot;
         using (var volumeAnchor = Dramenex.NativeProcessIsolation.NativeLinuxDirectoryAnchor.Open(
             volumeRoot,
-            writable: false))
+            requirePrivateOwner: false))
         {
             volumeAnchor.AssertUnchanged();
         }
@@ -308,7 +308,7 @@ public sealed class ExecutionFoundationSourceHosting : IAsyncDisposable
 
             using var parentAnchor = Dramenex.NativeProcessIsolation.NativeLinuxDirectoryAnchor.Open(
                 currentPath,
-                writable: false);
+                requirePrivateOwner: false);
             var candidatePath = Path.Combine(currentPath, segment);
             var createdByApplication = false;
             if (!TryGetAttributes(candidatePath, out var attributes))
@@ -371,7 +371,7 @@ public sealed class ExecutionFoundationSourceHosting : IAsyncDisposable
 
         using var finalAnchor = Dramenex.NativeProcessIsolation.NativeLinuxDirectoryAnchor.Open(
             fullPath,
-            writable: true);
+            requirePrivateOwner: true);
         finalAnchor.AssertUnchanged();
         return finalAnchor.FullPath;
     }

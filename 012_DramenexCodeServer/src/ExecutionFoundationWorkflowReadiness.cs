@@ -1,5 +1,4 @@
 using Dramenex.Contracts;
-using Dramenex.Daemon.Services.WorkflowControl;
 
 namespace Dramenex.Code.Server;
 

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Dramenex.Auth;
 using Dramenex.Cell;
-using Dramenex.Cell.Data;
 using Dramenex.Cell.Db;
 using Dramenex.Cell.Db.Entities;
 using Dramenex.Contracts.Execution;

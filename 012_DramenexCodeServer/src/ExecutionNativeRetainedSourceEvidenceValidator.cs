@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.Json;
 using Dramenex.Cell.Db;
 using Dramenex.Cell.Db.Entities;
-using Dramenex.Cell.Execution;
 using Dramenex.Contracts.Execution;
 using Dramenex.Contracts.Workflow;
 using Microsoft.EntityFrameworkCore;

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Dramenex.Contracts.Execution;
-using Dramenex.Contracts.Wire;
 using Dramenex.Daemon.Sessions.Isolation;
 
 namespace Dramenex.Code.Server

@@ -8,7 +8,6 @@ using Dramenex.Cell.Db;
 using Dramenex.Contracts;
 using Dramenex.Code.Server;
 using Dramenex.Daemon.Sessions.Isolation;
-using Dramenex.Daemon.Sessions.Native;
 
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;

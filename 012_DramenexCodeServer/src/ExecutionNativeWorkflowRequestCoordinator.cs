@@ -8,7 +8,6 @@ using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using Dramenex.Contracts.Execution;
-using Dramenex.Daemon.Sessions.Execution;
 using Dramenex.Daemon.Sessions.Isolation;
 
 namespace Dramenex.Code.Server;

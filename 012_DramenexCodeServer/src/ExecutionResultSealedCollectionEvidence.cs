@@ -5,7 +5,6 @@ using System.Text.Json;
 using Dramenex.Cell.Db;
 using Dramenex.Cell.Db.Entities;
 using Dramenex.Contracts.Execution;
-using Dramenex.Security;
 using Microsoft.EntityFrameworkCore;
 
 namespace Dramenex.Code.Server;

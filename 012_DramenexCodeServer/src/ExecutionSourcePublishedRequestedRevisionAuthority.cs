@@ -1,8 +1,6 @@
 using Dramenex.Cell.Db;
 using Dramenex.Cell.Db.Entities;
-using Dramenex.Code.Shared;
 using Dramenex.Contracts.Execution;
-using Dramenex.Contracts.Git;
 using Dramenex.Contracts.Workflow;
 using Dramenex.Wire;
 using Microsoft.EntityFrameworkCore;

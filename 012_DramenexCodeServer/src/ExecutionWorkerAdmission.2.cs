@@ -1,6 +1,5 @@
 using Dramenex.Cell.Db;
 using Dramenex.Cell.Db.Entities;
-using Dramenex.Cell.ExecutionTargets;
 using Dramenex.Contracts.Execution;
 
 namespace Dramenex.Code.Server;

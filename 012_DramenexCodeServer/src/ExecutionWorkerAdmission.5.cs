@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using Dramenex.Cell.Db;
 using Dramenex.Cell.Db.Entities;
-using Dramenex.Contracts.Code;
 using Microsoft.EntityFrameworkCore;
 
 namespace Dramenex.Code.Server;

@@ -3,9 +3,6 @@ using System.Text.Json;
 using Dramenex.Auth;
 using Dramenex.Daemon;
 using Dramenex.Cell.Db;
-using Dramenex.Cell.Models;
-using Dramenex.Daemon.Clients;
-using Dramenex.Daemon.HostFacadeClients;
 using Dramenex.ServiceCatalog;
 
 namespace Dramenex.Code.Server;

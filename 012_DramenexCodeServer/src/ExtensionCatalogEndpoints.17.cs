@@ -13,7 +13,6 @@ using Dramenex.Auth;
 using Dramenex.ExtensionHost;
 using Dramenex.Extensions.Abstractions;
 using Dramenex.Hosting.Abstractions;
-using Dramenex.Platform.Services.Extensions;
 using Dramenex.PlatformServices;
 using Dramenex.Roaming;
 using Dramenex.ServiceCatalog;

@@ -1,7 +1,6 @@
 using System.Net.Http.Headers;
 using System.Text.Json;
 using Dramenex.ControlPlane;
-using Dramenex.Daemon.Client;
 using Dramenex.NativeProcessIsolation;
 using Dramenex.ServiceCatalog;
 using Dramenex.Wire;

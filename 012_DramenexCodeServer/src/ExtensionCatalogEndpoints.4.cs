@@ -1,8 +1,6 @@
 using System.Net.Http.Headers;
 using System.Net.Http;
 using System.Text.Json;
-using Dramenex.Auth.Api;
-using Dramenex.Auth.Db;
 using Dramenex.ServiceCatalog;
 using Dramenex.ControlPlane;
 using Microsoft.AspNetCore.Authorization;

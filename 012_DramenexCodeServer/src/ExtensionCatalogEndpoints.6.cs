@@ -1,7 +1,5 @@
 using Dramenex.Auth;
-using Dramenex.Cell.Daemon;
 using Dramenex.ServiceCatalog;
-using Dramenex.Shared.Abstractions;
 using Microsoft.AspNetCore.Http.HttpResults;
 using System.Collections.Concurrent;
 using System.Net;

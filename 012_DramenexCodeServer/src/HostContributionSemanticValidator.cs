@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Dramenex.Contracts.Contributions;
 using Dramenex.Contracts.Extensions;
 
 namespace Dramenex.Code.Server;

@@ -5,7 +5,6 @@ using Dramenex.Cell.Db;
 using Dramenex.Cell.Db.Entities;
 using Dramenex.Contracts;
 using Dramenex.ExtensionHost;
-using Dramenex.ExtensionHost.Isolation;
 using Dramenex.Extensions.Abstractions.Context;
 using Dramenex.Extensions.Broker;
 using Dramenex.NativeProcessIsolation;

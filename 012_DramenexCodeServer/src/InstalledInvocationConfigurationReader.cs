@@ -1,4 +1,3 @@
-using Dramenex.Code.Contributions;
 using Dramenex.Extensions.Abstractions.Context;
 
 namespace Dramenex.Code.Server;

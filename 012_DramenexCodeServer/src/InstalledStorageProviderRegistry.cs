@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Dramenex.ServiceCatalog;
-using Dramenex.ControlPlane.IntegratedHost;
 
 namespace Dramenex.Code.Server;
 

@@ -3,7 +3,6 @@ using System.Text.Json;
 using Dramenex.Auth;
 using Dramenex.Cell.Db;
 using Dramenex.Code.Server.NativeServices;
-using Dramenex.CodeAgent.Agents;
 using Dramenex.CodeAgent.Providers;
 using Dramenex.ControlPlane;
 using Dramenex.Daemon.Hosting;
@@ -12,7 +11,6 @@ using Dramenex.Extensions.Abstractions.Context;
 using Dramenex.Extensions.Abstractions.Llm;
 using Dramenex.Extensions.Abstractions.Registry;
 using Dramenex.Extensions.Abstractions.Storage;
-using Dramenex.Extensions.Storage;
 using Dramenex.LiteRt;
 using Dramenex.LiteRt.Runtime;
 using Dramenex.NativeProcessIsolation;
@@ -56,7 +54,7 @@ internal static class InstalledWasmContributionComposition
         // LLM and storage contribution registries, each with the adapter registry
         // built over it.
         services.TryAddSingleton<IContributionRegistry<IDramenexLlmProvider>>(
-            sp => new BuiltInLlmContributionRegistry(BuiltInLlmTransportCatalog.Create(runtime: sp.GetRequiredService<ILocalLiteRtRuntime>())));
+            sp => new BuiltInLlmContributionRegistry(BuiltInLlmTransportCatalog.Create(localLiteRtRuntime: sp.GetRequiredService<ILocalLiteRtRuntime>())));
         services.TryAddSingleton(sp => new Dramenex.CodeAgent.Runtime.AdapterRegistry(
             sp.GetRequiredService<IContributionRegistry<IDramenexLlmProvider>>(),
             sp.GetRequiredService<Dramenex.Extensions.Abstractions.Middleware.IMessageMiddlewarePipelineFactory>()));

@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
-using Dramenex.CodeAgent.Abstractions.ControlPlane;
 using Dramenex.Extensions.Abstractions.Context;
 using Dramenex.Extensions.Abstractions.Git;
 

@@ -4,7 +4,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using Dramenex.PlatformServices;
-using Dramenex.PlatformServices.LanvedorCellCapabilities;
 using Npgsql;
 
 namespace Dramenex.Code.Server;

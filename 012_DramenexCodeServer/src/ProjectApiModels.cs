@@ -1,4 +1,3 @@
-using Dramenex.Cell.Db.Code;
 using Dramenex.Contracts.ProjectIntelligence;
 
 namespace Dramenex.Code.Server;

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Dramenex.Code.Server.Db;
 using Dramenex.Contracts.ProjectIntelligence;
 using Microsoft.EntityFrameworkCore;
 

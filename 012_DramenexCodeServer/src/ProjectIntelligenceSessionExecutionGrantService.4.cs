@@ -3,7 +3,6 @@ using System.Text.Json;
 using Dramenex.Auth;
 using Dramenex.Cell.Db;
 using Dramenex.Cell.Db.Entities;
-using Dramenex.Contracts.CodeAgent;
 using Dramenex.Contracts.ProjectIntelligence;
 using Microsoft.EntityFrameworkCore;
 

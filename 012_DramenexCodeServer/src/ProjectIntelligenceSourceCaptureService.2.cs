@@ -5,7 +5,6 @@ using System.Text.Json;
 using Dramenex.Auth;
 using Dramenex.Cell.Db;
 using Dramenex.Cell.Db.Entities;
-using Dramenex.Code.CellDomain;
 using Dramenex.CodeAgent;
 using Dramenex.Contracts.ProjectIntelligence;
 using Microsoft.EntityFrameworkCore;

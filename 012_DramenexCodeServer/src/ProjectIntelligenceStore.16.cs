@@ -1,8 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Dramenex.Cell.Db;
-using Dramenex.Code.Server.Abstractions;
-using Dramenex.Code.Server.Interfaces;
 using Dramenex.Contracts.ProjectIntelligence;
 using Dramenex.Contracts.Workflow;
 using Microsoft.EntityFrameworkCore;

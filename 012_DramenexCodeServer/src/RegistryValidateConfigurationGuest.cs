@@ -1,9 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Dramenex.Contracts.Contributions;
 using Dramenex.Contracts.Extensions;
 using Dramenex.Extensions.Abstractions;
-using Dramenex.Extensions.Abstractions.Common;
 using Dramenex.Extensions.Abstractions.Context;
 using Dramenex.Extensions.Abstractions.Llm;
 using Dramenex.Extensions.Abstractions.Registry;

@@ -1,9 +1,7 @@
 using System.Text.Json;
 using Dramenex.Auth;
 using Dramenex.Code.Server;
-using Dramenex.CodeAgent.Workflow;
 using Dramenex.Cell.Db;
-using Dramenex.Cell.Db.Entities.ProjectIntelligence;
 using Dramenex.Contracts;
 using Dramenex.Contracts.ProjectIntelligence;
 using Dramenex.Contracts.Workflow;

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Linq.Expressions;
 using System.Text.Json;
-using Dramenex.Analytics.Db.Entities;
 using Dramenex.Cell.Db;
 using Dramenex.Cell.Db.Entities;
 using Dramenex.Contracts.Workflow;

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
-using Dramenex.Code.Contracts;
 using Dramenex.Contracts.Workflow;
 
 namespace Dramenex.Code.Server;

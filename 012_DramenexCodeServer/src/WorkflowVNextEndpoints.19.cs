@@ -1,7 +1,5 @@
 using System.Text;
 using System.Text.Json;
-using Dramenex.Code.Sdk;
-using Dramenex.Code.Sdk.Workflow;
 using Dramenex.Contracts.Workflow;
 using Dramenex.Cell.Db.Entities;
 using Dramenex.ControlPlane;

@@ -5,7 +5,6 @@ using System.Text.Json.Nodes;
 using Dramenex.Contracts.Workflow;
 using Dramenex.Auth;
 using Dramenex.Cell.Db.Entities;
-using Dramenex.Extensions.Catalog;
 using Microsoft.AspNetCore.Mvc;
 using NetworkService = Dramenex.Contracts.Network.NetworkService;
 using NetworkSessionState = Dramenex.Contracts.Network.NetworkSessionState;

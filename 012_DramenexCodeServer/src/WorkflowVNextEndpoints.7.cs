@@ -1,16 +1,8 @@
 using System.Text.Json;
 using Dramenex.Contracts.Workflow;
-using Dramenex.Contracts.Workflow.Executors;
-using Dramenex.Code.Server.Services;
-using Dramenex.ControlPlane.Events;
 using Dramenex.Daemon;
-using Dramenex.Definition;
 using Dramenex.ExtensionHost;
-using Dramenex.ExtensionHost.Abstractions;
-using Dramenex.ExecutionExtensions;
 using Dramenex.LiteRt;
-using Dramenex.Runtime.Abstractions;
-using Dramenex.Workflow;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using System.Security.Cryptography;

@@ -3,7 +3,6 @@ using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Dramenex.Auth;
 using Dramenex.Cell.Db.Entities;
-using Dramenex.Code.Server.Features.Agentic;
 using Dramenex.Contracts.Workflow;
 using Dramenex.ServiceCatalog;
 using Microsoft.EntityFrameworkCore;

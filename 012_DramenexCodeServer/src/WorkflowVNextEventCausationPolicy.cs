@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text.Json;
-using Dramenex.Code.Contracts;
 
 namespace Dramenex.Code.Server;
 

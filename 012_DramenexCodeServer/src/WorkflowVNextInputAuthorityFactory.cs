@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Dramenex.Auth;
 using Dramenex.Cell.Db;
-using Dramenex.Contracts.Code;
 using Dramenex.Contracts.Workflow;
 using Dramenex.Extensions.Abstractions;
 using Dramenex.Extensions.Broker;

@@ -13,7 +13,6 @@ using Dramenex.Cell.Db;
 using Dramenex.Contracts.Workflow;
 using Dramenex.ExtensionHost;
 using Dramenex.Extensions.Broker;
-using Dramenex.ServiceCatalog.Client;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Agents.AI.Workflows;
 

@@ -3,7 +3,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using Dramenex.Analytics.Db;
 using Dramenex.Auth;
-using Dramenex.Auth.Abstractions;
 using Dramenex.Contracts.Workflow;
 using Dramenex.Daemon;
 using Dramenex.LiteRt;

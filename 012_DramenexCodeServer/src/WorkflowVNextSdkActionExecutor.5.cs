@@ -11,16 +11,9 @@ using Dramenex.Auth;
 using Dramenex.Cell;
 using Dramenex.Cell.Db;
 using Dramenex.Cell.Db.Entities;
-using Dramenex.Cell.Wire.Protocol;
-using Dramenex.Cell.Wire.Transport;
-using Dramenex.Contracts.Automation;
-using Dramenex.Contracts.Crew;
-using Dramenex.Contracts.CodeAgent;
 using Dramenex.Contracts.Execution;
-using Dramenex.Contracts.Jobs;
 using Dramenex.Contracts.ProjectIntelligence;
 using Dramenex.Contracts.Workflow;
-using Dramenex.Contracts.Workspace;
 using Microsoft.EntityFrameworkCore;
 
 namespace Dramenex.Code.Server;

@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Dramenex.Cell.Db;
 using Dramenex.Cell.Db.Entities;
-using Dramenex.Contracts.Modules.Drives;
 using Dramenex.Contracts.Workflow;
 using Microsoft.EntityFrameworkCore;
 using static Dramenex.Code.Server.WorkflowSystemSnapshotReads;

@@ -19,7 +19,6 @@ using Dramenex.Contracts.Workflow;
 using Dramenex.Extensions.Broker;
 using Dramenex.ExtensionHost;
 using Dramenex.PlatformServices;
-using Dramenex.Roaming.Contracts;
 using Dramenex.Wire;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;

@@ -1,6 +1,5 @@
 using System.Net.Sockets;
 using System.Security.Cryptography;
-using Dramenex.CodeAgent.WorkflowVNext;
 using Dramenex.Cell.Db;
 using Npgsql;
 

@@ -1,7 +1,6 @@
 using System.Buffers.Text;
 using System.Security.Cryptography;
 using Dramenex.ServiceCatalog;
-using Dramenex.ControlPlane.IntegratedHost;
 
 namespace Dramenex.Code.Server;
 

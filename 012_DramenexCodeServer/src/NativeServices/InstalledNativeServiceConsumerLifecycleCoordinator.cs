@@ -1,6 +1,3 @@
-using Dramenex.Code.NativeApp;
-using Dramenex.Code.Server.NativeServices.Managed;
-using Dramenex.Extensions.Abstractions.Native;
 using Dramenex.ServiceCatalog;
 using Microsoft.Extensions.Logging;
 namespace Dramenex.Code.Server.NativeServices;

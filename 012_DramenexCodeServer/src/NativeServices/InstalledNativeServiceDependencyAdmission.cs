@@ -1,10 +1,7 @@
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Security.Cryptography;
-using Dramenex.Code.NativeApp;
-using Dramenex.Code.Server.NativeServices.Managed;
 using Dramenex.Extensions.Abstractions.Context;
-using Dramenex.Extensions.Abstractions.Native;
 using Dramenex.NativeProcessIsolation;
 using Dramenex.ServiceCatalog;
 namespace Dramenex.Code.Server.NativeServices;

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
-using Dramenex.ExtensionHost.Runtime;
 using Dramenex.Extensions.Abstractions.Context;
 using Dramenex.ServiceCatalog;
 
