@@ -7,11 +7,11 @@ namespace Dramenex.Code.Server;
 internal static partial class WorkflowVNextEndpoints
 {
     /// <summary>
-    /// Registers every vNext workflow route. Reads check "workflows.read" and changes check
+    /// Registers the instance lifecycle routes. Reads check "workflows.read" and changes check
     /// "workflows.manage". Each route also requires an authenticated caller through
     /// RequireAuthorization.
     /// </summary>
-    internal static void Map(WebApplication app)
+    private static void MapLifecycleRoutes(WebApplication app)
     {
         app.MapPost("/api/workflow/vnext/instances/{instanceId}/run", async (HttpContext http, Dramenex.Auth.DeviceAuthService auth, [FromServices] WorkflowVNextStore store, string instanceId, CancellationToken cancellationToken) =>
         {
@@ -132,7 +132,14 @@ internal static partial class WorkflowVNextEndpoints
                 return Results.Json(snapshot, JsonOptions);
             });
         }).RequireAuthorization();
+    }
 
+    /// <summary>
+    /// Registers the run and instance log, inspection and slug routes, under the same rules as
+    /// MapLifecycleRoutes.
+    /// </summary>
+    private static void MapLogAndInspectionRoutes(WebApplication app)
+    {
         // The caller is only authenticated here, not authorized. The permission target is known
         // only after loading the run, because a draft-snapshot run is checked against its source.
         app.MapGet("/api/workflow/vnext/runs/{runId}/logs", async (HttpContext http, Dramenex.Auth.DeviceAuthService auth, [FromServices] WorkflowVNextStore store, string runId, CancellationToken cancellationToken) =>

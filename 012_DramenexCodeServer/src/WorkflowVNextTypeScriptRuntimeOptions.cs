@@ -421,7 +421,7 @@ internal sealed partial record WorkflowVNextTypeScriptRuntimeOptions(
                         linuxRoot,
                         relative,
                         Math.Max(1, checked((int)expected.Bytes)),
-                        ref mode);
+                        out mode);
                     if (!PosixModeMatchesDeclaredIntent(expected.Executable, mode)) return false;
                     length = contents.LongLength;
                     if (length != expected.Bytes ||
