@@ -146,7 +146,7 @@ public static class CellWebHost
                 sp.GetRequiredService<GitHubGitProvider>(),
                 sp.GetRequiredService<GitLabGitProvider>(),
             },
-            transportFactory: descriptor => sp.GetRequiredService<InstalledWasmGitProviderFactory>()
+            installedProviderFactory: descriptor => sp.GetRequiredService<InstalledWasmGitProviderFactory>()
                 .Create(descriptor)));
         builder.Services.AddSingleton(_ => new GitProviderAuthorizationRegistry()
             .Register(
