@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using Dramenex.Auth.ProtocolContracts;
 
 namespace Dramenex.Auth;
 

@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Security.Cryptography;
 using Dramenex.Cell.Db;
 using Dramenex.Cell.Db.Entities;
-using Dramenex.Cell.Db.Queries;
 using Microsoft.EntityFrameworkCore;
 
 namespace Dramenex.Auth;
