@@ -429,6 +429,22 @@ public sealed partial class DeviceAuthDatabase(IDbContextFactory<CellDbContext> 
         db.MachineMemberships.Include(m => m.Principal)
             .SingleOrDefaultAsync(m => m.AccountId == accountId && m.Id == machineId && m.Principal!.RevokedAt == null, cancellationToken);
 
+    /// <summary>The key-exchange public key of a live client device or machine of the account; null when there is none.</summary>
+    public async Task<string?> GetPeerExchangePublicKeyAsync(string accountId, string peerKind, string peerId, CancellationToken cancellationToken)
+    {
+        await using var db = await OpenAsync(cancellationToken);
+        return peerKind switch
+        {
+            DevicePrincipalKinds.Client => await db.ClientDevices
+                .Where(d => d.AccountId == accountId && d.Id == peerId && d.Principal!.RevokedAt == null)
+                .Select(d => d.Principal!.KeyExchangePublicKey).SingleOrDefaultAsync(cancellationToken),
+            DevicePrincipalKinds.Machine => await db.MachineMemberships
+                .Where(m => m.AccountId == accountId && m.Id == peerId && m.Principal!.RevokedAt == null)
+                .Select(m => m.Principal!.KeyExchangePublicKey).SingleOrDefaultAsync(cancellationToken),
+            _ => null,
+        };
+    }
+
     public async Task<bool> MachineBelongsToAccountAsync(string accountId, string machineId, CancellationToken cancellationToken)
     {
         await using var db = await OpenAsync(cancellationToken);
