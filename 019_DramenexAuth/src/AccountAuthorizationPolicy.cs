@@ -32,6 +32,7 @@ public static class AccountActions
         "machine.files.write",
         "machine.terminal.use",
         "machine.screen.use",
+        "machine.browser.use",
         "machine.media.use",
         "machine.network-proxy.use",
         "machine.provider-lease.claim",

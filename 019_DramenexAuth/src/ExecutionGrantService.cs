@@ -1,4 +1,3 @@
-using Dramenex.Contracts.Accounts;
 using Dramenex.Contracts.Execution;
 using Dramenex.Crypto;
 using System.Globalization;

@@ -1,6 +1,4 @@
 using System.Collections.Immutable;
-using Dramenex.Contracts.Automation;
-using Dramenex.Contracts.Interfaces;
 
 namespace Dramenex.Auth;
 

@@ -13,7 +13,7 @@ using Xunit;
 namespace Dramenex.Auth.Tests;
 
 /// <summary>Device sign-in, refresh and pairing through DeviceAuthService over a real SQLite cell database.</summary>
-public sealed class DeviceAuthServiceTests : IDisposable
+public sealed partial class DeviceAuthServiceTests : IDisposable
 {
     static readonly Uri RefreshUri = new("https://auth.test/v1/auth/refresh");
     readonly string _home = Directory.CreateTempSubdirectory("dramenex-auth-").FullName;
