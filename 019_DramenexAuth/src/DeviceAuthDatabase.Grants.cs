@@ -430,4 +430,51 @@ public sealed partial class DeviceAuthDatabase
         await db.SaveChangesAsync(cancellationToken);
         return true;
     }
+
+    // ---- execution targets -------------------------------------------------------------------
+
+    public sealed record ExecutionGrantIssueTarget(
+        string ProjectId, string WorkspaceId, string SessionId, string ExecutionEnvironmentId, string MachineId, string WorkspaceRoot, long WriterFencingToken);
+
+    /// <summary>
+    /// Where a client's session executes on <paramref name="machineId"/>: its project, workspace
+    /// root and environment, with the project's current writer fence there (0 when none is held).
+    /// </summary>
+    public async Task<ExecutionGrantIssueTarget?> GetExecutionGrantIssueTargetAsync(AuthorizedAccountContext client, string machineId, string sessionId, DateTimeOffset now, CancellationToken cancellationToken)
+    {
+        await using var db = await OpenAsync(cancellationToken);
+        var session = await db.Sessions.SingleOrDefaultAsync(s => s.AccountId == client.AccountId && s.Id == sessionId, cancellationToken);
+        if (session is not { ProjectId: { } projectId, WorkspaceId: { } workspaceId, ExecutionEnvironmentId: { } environmentId }) return null;
+        var machine = await FindEnvironmentMachineAsync(db, client.AccountId, environmentId, cancellationToken);
+        if (machine?.MachineId != machineId) return null;
+        var root = await db.Workspaces.Where(w => w.AccountId == client.AccountId && w.Id == workspaceId && w.ProjectId == projectId)
+            .Select(w => w.Cwd).SingleOrDefaultAsync(cancellationToken);
+        if (root is null) return null;
+        var nowMs = now.ToUnixTimeMilliseconds();
+        var fence = await db.ProjectWriterLeases
+            .Where(l => l.AccountId == client.AccountId && l.ProjectId == projectId && l.ExecutionEnvironmentId == environmentId && l.ExpiresAt > nowMs)
+            .Select(l => (long?)l.FencingToken).SingleOrDefaultAsync(cancellationToken);
+        return new ExecutionGrantIssueTarget(projectId, workspaceId, session.Id, environmentId, machineId, root, fence ?? 0);
+    }
+
+    public async Task<string?> GetMachineProjectRootAsync(string accountId, string machineId, CancellationToken cancellationToken)
+    {
+        await using var db = await OpenAsync(cancellationToken);
+        return await db.MachineMemberships
+            .Where(m => m.AccountId == accountId && m.Id == machineId && m.Principal!.RevokedAt == null)
+            .Select(m => m.ProjectRoot).SingleOrDefaultAsync(cancellationToken);
+    }
+
+    /// <summary>
+    /// The exchange key a git transport credential is sealed to: the machine behind the account's
+    /// environment, when the connection is the account's and not pinned to another machine.
+    /// </summary>
+    public async Task<string?> GetGitTransportMachineKeyAsync(AuthorizedAccountContext client, string machineId, string executionEnvironmentId, string connectionId, CancellationToken cancellationToken)
+    {
+        await using var db = await OpenAsync(cancellationToken);
+        var connection = await db.IntegrationAccounts.SingleOrDefaultAsync(c => c.AccountId == client.AccountId && c.Id == connectionId, cancellationToken);
+        if (connection is null || (connection.MachineId is { Length: > 0 } pinned && pinned != machineId)) return null;
+        var machine = await FindEnvironmentMachineAsync(db, client.AccountId, executionEnvironmentId, cancellationToken);
+        return machine?.MachineId == machineId ? await MachineExchangeKeyAsync(db, client.AccountId, machineId, cancellationToken) : null;
+    }
 }
