@@ -153,14 +153,34 @@ public sealed partial class DeviceAuthDatabase(IDbContextFactory<CellDbContext> 
             principal.Account.PolicyVersion == claims.PolicyVersion;
     }
 
-    /// <summary>True when a live Workflow Creator activation bound this DPoP key to the principal.</summary>
+    /// <summary>
+    /// True when a live Workflow Creator activation of the principal bound this DPoP key. The
+    /// activation stores the key as an Ed25519 JWK, whose x member is compared with the raw key.
+    /// </summary>
     public bool IsWorkflowDpopKeyBound(string accountId, string principalId, byte[] dpopPublicKey)
     {
-        var key = Base64Codec.Encode(dpopPublicKey);
+        var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         using var db = contexts.CreateDbContext();
-        return db.WorkflowCreatorActivations.Any(a =>
-            a.AccountId == accountId && a.WorkflowPrincipalId == principalId &&
-            a.WorkflowDpopPublicKey == key && a.RevokedAt == null);
+        var bound = db.WorkflowCreatorActivations
+            .Where(a => a.AccountId == accountId && a.WorkflowPrincipalId == principalId && a.RevokedAt == null && a.ExpiresAt > now)
+            .Select(a => a.WorkflowDpopPublicKey)
+            .ToList();
+        return bound.Any(jwk => JwkPublicKey(jwk) is { } key && CryptographicOperations.FixedTimeEquals(key, dpopPublicKey));
+    }
+
+    private static byte[]? JwkPublicKey(string jwk)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(jwk);
+            var x = document.RootElement.GetProperty("x").GetString() ?? string.Empty;
+            var standard = x.Replace('-', '+').Replace('_', '/').TrimEnd('=');
+            return Convert.FromBase64String(standard.PadRight(standard.Length + (4 - standard.Length % 4) % 4, '='));
+        }
+        catch (Exception ex) when (ex is JsonException or FormatException or KeyNotFoundException or InvalidOperationException)
+        {
+            return null;
+        }
     }
 
     public async Task StoreRefreshTokenAsync(string accountId, string principalId, string refreshToken, string dpopJkt, DateTimeOffset expiresAt, CancellationToken cancellationToken)
