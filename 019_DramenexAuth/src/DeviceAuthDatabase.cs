@@ -69,8 +69,8 @@ public sealed partial class DeviceAuthDatabase(IDbContextFactory<CellDbContext> 
     {
         var now = DateTimeOffset.UtcNow;
         var hash = Convert.ToBase64String(SHA256.HashData(signature));
-        var stale = (await db.AuthSignatureNonces.ToListAsync(cancellationToken)).Where(n => n.ExpiresAt <= now).ToList();
-        db.AuthSignatureNonces.RemoveRange(stale);
+        // Times are stored as fixed-width UTC round-trip text, so the text comparison orders them.
+        await db.AuthSignatureNonces.Where(n => n.ExpiresAt <= now).ExecuteDeleteAsync(cancellationToken);
         if (await db.AuthSignatureNonces.AnyAsync(n => n.SignatureHash == hash, cancellationToken)) return false;
         db.AuthSignatureNonces.Add(new CellAuthSignatureNonce
         {
