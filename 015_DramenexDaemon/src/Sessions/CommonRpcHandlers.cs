@@ -823,7 +823,7 @@ process.stdout.write(JSON.stringify({ status, numstat, branches, log, untrackedN
                 return Task.FromResult(new StatPathResponse(
                     Success: true,
                     Path: pathResult.ResolvedPath,
-                    Type: "directory",
+                    Kind: "directory",
                     Size: null,
                     ModifiedAt: new DateTimeOffset(dirInfo.LastWriteTimeUtc).ToUnixTimeMilliseconds()));
             }
@@ -833,7 +833,7 @@ process.stdout.write(JSON.stringify({ status, numstat, branches, log, untrackedN
                 return Task.FromResult(new StatPathResponse(
                     Success: true,
                     Path: pathResult.ResolvedPath,
-                    Type: "file",
+                    Kind: "file",
                     Size: fileInfo.Length,
                     ModifiedAt: new DateTimeOffset(fileInfo.LastWriteTimeUtc).ToUnixTimeMilliseconds()));
             }

@@ -4,50 +4,6 @@ using System.Text.Json.Serialization;
 namespace Dramenex.Daemon.Import.Distill;
 
 /// <summary>
-/// Serialized by member name, not number, so renaming a member changes the JSON and breaks values
-/// already stored or sent.
-/// </summary>
-[JsonConverter(typeof(JsonStringEnumConverter<DistillFactKind>))]
-public enum DistillFactKind
-{
-    Preference,
-    Convention,
-    Requirement,
-    ArchitectureDecision,
-    DesignTokenUsage,
-    Constraint,
-    UnfinishedWork,
-    Warning,
-}
-
-[JsonConverter(typeof(JsonStringEnumConverter<DistillFactConfidence>))]
-public enum DistillFactConfidence
-{
-    Low,
-    Medium,
-    High,
-}
-
-[JsonConverter(typeof(JsonStringEnumConverter<DistillFactStatus>))]
-public enum DistillFactStatus
-{
-    Proposed,
-    Accepted,
-    Rejected,
-    Superseded,
-}
-
-[JsonConverter(typeof(JsonStringEnumConverter<DistillMode>))]
-public enum DistillMode
-{
-    /// <summary>
-    /// Facts is zero, so both a default-valued mode and a request that omits Mode mean fact
-    /// distillation.
-    /// </summary>
-    Facts = 0,
-}
-
-/// <summary>
 /// One chat-tool source the operator picked for distillation.
 /// </summary>
 public sealed record DistillSourceRef(
