@@ -1,4 +1,3 @@
-using Dramenex.Daemon.Auth;
 using Dramenex.Daemon.Bootstrap;
 using Dramenex.Daemon.Configuration;
 using Dramenex.Daemon.Persistence;

@@ -46,21 +46,26 @@ namespace Dramenex.Daemon.Hosting;
 public static class DramenexDaemonServiceCollectionExtensions
 {
     /// <summary>
-    /// Registers the daemon's services. With startBackgroundServices false, nothing is added as a
+    /// Registers the daemon's services. With initializeNativeHost false, nothing is added as a
     /// hosted service, telemetry is skipped and the server-backed middleware pipeline factory is
-    /// left out, but the same singletons can still be resolved.
+    /// left out, but the same singletons can still be resolved. homeDir places the paths under a
+    /// given home when no paths are passed; hostHomeDirectory is the local model runtime's home.
     /// </summary>
     public static IServiceCollection AddDramenexDaemonCore(
         this IServiceCollection services,
         IConfiguration configuration,
         DramenexPaths? pathsOverride = null,
-        bool startBackgroundServices = true,
-        string? localLiteRtHostHomeDirectory = null)
+        bool initializeNativeHost = true,
+        string? hostHomeDirectory = null,
+        string? homeDir = null)
     {
         ArgumentNullException.ThrowIfNull(services);
         ArgumentNullException.ThrowIfNull(configuration);
 
-        var paths = pathsOverride ?? DramenexPaths.Resolve();
+        var startBackgroundServices = initializeNativeHost;
+        var localLiteRtHostHomeDirectory = hostHomeDirectory;
+        var paths = pathsOverride
+            ?? (string.IsNullOrWhiteSpace(homeDir) ? DramenexPaths.Resolve() : DramenexPaths.ForHomeDir(homeDir));
         // The environment variable is read only when the caller passed no directory and the
         // membership flag is exactly "1" (ordinal). Otherwise the model runtime falls back to
         // paths.HomeDir.

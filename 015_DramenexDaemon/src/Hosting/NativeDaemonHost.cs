@@ -5,7 +5,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Dramenex.CodeAgent;
 using Dramenex.Daemon.Api;
-using Dramenex.Daemon.Auth;
 using Dramenex.Daemon.Bootstrap;
 using Dramenex.Daemon.Configuration;
 using Dramenex.Daemon.Connect;
@@ -243,15 +242,15 @@ public sealed class NativeDaemonHost : IDaemonHost
             JsonSerializer.Serialize(new
             {
                 pid = Environment.ProcessId,
-                controlPort = controlServer.Port,
-                controlToken = controlServer.BearerToken,
-                loopbackApiPort = loopbackApi.Port,
-                loopbackApiToken = loopbackApi.BearerToken,
-                startedAt = startedAt.ToString("o"),
-                dramenexCmdVersion = MachineMetadata.Build(paths).DramenexCmdVersion,
+                httpPort = controlServer.Port,
+                controlServerBearerToken = controlServer.BearerToken,
+                daemonLoopbackApiPort = loopbackApi.Port,
+                daemonLoopbackApiBearerToken = loopbackApi.BearerToken,
+                startTime = startedAt.ToString("o"),
+                startedWithCliVersion = MachineMetadata.Build(paths).DramenexCmdVersion,
                 // Null when the screen server is not running — callers then
                 // treat screen/share as unavailable for this machine.
-                screenServerUrl = screenShareUrl,
+                screenUrl = screenShareUrl,
                 capabilities = BuildMachineCapabilityContract(
                     registration.Id,
                     paths,
@@ -266,13 +265,13 @@ public sealed class NativeDaemonHost : IDaemonHost
         // agree.
         State = new DaemonHostState(
             ProcessId: Environment.ProcessId,
-            ControlPort: controlServer.Port,
-            ControlBearerToken: controlServer.BearerToken,
-            LoopbackApiPort: loopbackApi.Port,
-            LoopbackApiBearerToken: loopbackApi.BearerToken,
-            StartedAtUtc: startedAt,
-            DramenexCmdVersion: MachineMetadata.Build(paths).DramenexCmdVersion,
-            ScreenServerUrl: screenShareUrl);
+            HttpPort: controlServer.Port,
+            ControlServerBearerToken: controlServer.BearerToken,
+            DaemonLoopbackApiPort: loopbackApi.Port,
+            DaemonLoopbackApiBearerToken: loopbackApi.BearerToken,
+            StartTime: startedAt,
+            CliVersion: MachineMetadata.Build(paths).DramenexCmdVersion,
+            ScreenUrl: screenShareUrl ?? "");
 
         await using var machineSocket = ActivatorUtilities.CreateInstance<MachineSocket>(
             sp, creds, registration);

@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Dramenex.Auth;
 using Dramenex.CodeAgent.Runtime;
-using Dramenex.CodeAgent.Workspace;
 using Dramenex.Daemon.Persistence;
 using Dramenex.Daemon.Resume;
 

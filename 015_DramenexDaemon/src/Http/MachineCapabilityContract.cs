@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using Dramenex.Daemon.Api;
-using Dramenex.Daemon.Audio;
 
 namespace Dramenex.Daemon.Http;
 

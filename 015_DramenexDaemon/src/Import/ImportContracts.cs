@@ -1,4 +1,3 @@
-using Dramenex.Contracts.Import;
 
 namespace Dramenex.Daemon.Import;
 

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Dramenex.Contracts;
-using Dramenex.Daemon.ModelProviders;
 using Dramenex.Extensions.Abstractions;
 using Microsoft.Agents.AI;
 using Microsoft.Extensions.AI;

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Dramenex.Auth;
-using Dramenex.Contracts.Mcp;
 using Dramenex.Contracts.Workflow;
 
 namespace Dramenex.Daemon.Mcp;

@@ -1,9 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Dramenex.ControlPlane.Browser;
 using Dramenex.Auth;
-using Dramenex.ControlPlane.Memory;
-using Dramenex.ControlPlane.Scheduler;
 using Dramenex.Daemon.BackgroundTasks;
 using Dramenex.Daemon.ControlPlane;
 using Dramenex.Wire;

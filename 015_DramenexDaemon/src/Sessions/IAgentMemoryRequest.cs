@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Dramenex.ControlPlane.Memory;
 using Sodium;
 
 namespace Dramenex.Daemon.Sessions;

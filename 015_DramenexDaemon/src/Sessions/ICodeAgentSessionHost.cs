@@ -1,5 +1,4 @@
 using Dramenex.CodeAgent;
-using Dramenex.Daemon.Security;
 using Dramenex.Wire;
 
 namespace Dramenex.Daemon.Sessions;

@@ -14,17 +14,14 @@ using System.Threading;
 
 using System.Threading.Tasks;
 
-using Dramenex.CodeAgent.Agents;
 
 using Dramenex.CodeAgent.Memory;
 
 using Dramenex.CodeAgent.Memory.Examples;
 
-using Dramenex.CodeAgent.Memory.Tools;
 
 using Dramenex.Daemon.Configuration;
 
-using Dramenex.Daemon.Natives;
 
 using Dramenex.Daemon.Rpc;
 

@@ -2,7 +2,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Dramenex.CodeAgent;
-using Dramenex.CodeAgent.Codex;
 using Dramenex.CodeAgent.Tools;
 using Dramenex.Contracts.Workflow;
 using Dramenex.Crypto;

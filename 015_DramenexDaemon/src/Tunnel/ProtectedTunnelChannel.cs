@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Sodium;
-using Dramenex.Daemon.CodeAgent;
 
 namespace Dramenex.Daemon.Tunnel;
 

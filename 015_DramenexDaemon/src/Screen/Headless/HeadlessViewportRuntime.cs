@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using System.Collections.Concurrent;
-using Dramenex.ControlPlane.Desktop;
 using Microsoft.Extensions.Hosting;
 
 namespace Dramenex.Daemon.Screen.Headless;

@@ -11,7 +11,6 @@ using Dramenex.Daemon.BackgroundTasks;
 using Dramenex.Daemon.Configuration;
 using Dramenex.Daemon.Rpc;
 using Dramenex.Daemon.Transport;
-using Dramenex.Protocol;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
