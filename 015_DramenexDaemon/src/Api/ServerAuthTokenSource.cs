@@ -1,3 +1,4 @@
+using Dramenex.Daemon.Auth;
 using Dramenex.Daemon.Bootstrap;
 using Dramenex.Daemon.Configuration;
 using Dramenex.Daemon.Persistence;

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using Dramenex.Daemon.Api;
+using Dramenex.Daemon.Auth;
 using Dramenex.Daemon.Configuration;
 using Dramenex.Daemon.Persistence;
 using Dramenex.Contracts;

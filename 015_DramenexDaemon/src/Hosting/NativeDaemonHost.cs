@@ -5,6 +5,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Dramenex.CodeAgent;
 using Dramenex.Daemon.Api;
+using Dramenex.Daemon.Auth;
 using Dramenex.Daemon.Bootstrap;
 using Dramenex.Daemon.Configuration;
 using Dramenex.Daemon.Connect;

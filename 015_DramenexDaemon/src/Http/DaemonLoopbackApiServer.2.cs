@@ -7,6 +7,7 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using Dramenex.Daemon.BackgroundTasks;
+using Dramenex.Daemon.Auth;
 using Dramenex.Daemon.Import;
 using Dramenex.Daemon.Import.Distill;
 using Dramenex.Daemon.ManagedDependencies;

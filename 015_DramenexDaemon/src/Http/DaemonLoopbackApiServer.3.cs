@@ -11,6 +11,7 @@ using Dramenex.CodeAgent.Memory.Workflows;
 using Dramenex.CodeAgent.Runtime;
 using Dramenex.CodeAgent.Tools;
 using Dramenex.Daemon.Configuration;
+using Dramenex.Daemon.Auth;
 using Dramenex.Daemon.Persistence;
 using Dramenex.Daemon.Sessions;
 using Microsoft.Extensions.AI;

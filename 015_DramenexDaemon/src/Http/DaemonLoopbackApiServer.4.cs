@@ -21,6 +21,7 @@ using System.Text.Encodings.Web;
 
 namespace Dramenex.Daemon.Http;
 
+using Dramenex.Daemon.Auth;
 public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
 {
     /// <summary>

@@ -26,6 +26,7 @@ using Dramenex.Daemon.Transport;
 using Dramenex.ControlPlane;
 using Dramenex.Daemon.Import;
 using Dramenex.Daemon.Import.Distill;
+using Dramenex.Daemon.Auth;
 using Dramenex.Daemon.Mcp;
 using Dramenex.Daemon.Sessions;
 using Dramenex.Daemon.Sessions.Isolation;

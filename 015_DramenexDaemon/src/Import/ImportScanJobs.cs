@@ -44,8 +44,8 @@ internal sealed class ImportScanJobs(
                     id,
                     "Scan session history",
                     "Checking Claude Code, Codex, and Cursor history.",
-                    correlationId: TaskId(id),
-                    cancellable: true).ConfigureAwait(false);
+                    id: TaskId(id),
+                    canCancel: true).ConfigureAwait(false);
         }
         catch
         {

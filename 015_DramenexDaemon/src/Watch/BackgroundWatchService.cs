@@ -165,7 +165,7 @@ public sealed class BackgroundWatchService(
                         taskId,
                         "interrupted",
                         "The schedule could not be saved for restart recovery.",
-                        error: "schedule_persistence_failed",
+                        errorCode: "schedule_persistence_failed",
                         cancellationToken: CancellationToken.None).ConfigureAwait(false);
                 }
                 throw;
@@ -235,7 +235,7 @@ public sealed class BackgroundWatchService(
                     persisted.TaskId,
                     "interrupted",
                     "The daemon restarted while the scheduled command was running.",
-                    error: "scheduled_command_interrupted",
+                    errorCode: "scheduled_command_interrupted",
                     cancellationToken: cancellationToken).ConfigureAwait(false);
                 _persistedWatches.TryRemove(persisted.Id, out _);
                 changed = true;
@@ -249,7 +249,7 @@ public sealed class BackgroundWatchService(
                     persisted.TaskId,
                     "interrupted",
                     "The saved schedule could not be restored.",
-                    error: "schedule_restore_failed",
+                    errorCode: "schedule_restore_failed",
                     cancellationToken: cancellationToken).ConfigureAwait(false);
                 _persistedWatches.TryRemove(persisted.Id, out _);
                 changed = true;
@@ -287,7 +287,7 @@ public sealed class BackgroundWatchService(
                     task.Id,
                     "interrupted",
                     "The saved schedule state is missing.",
-                    error: "schedule_resume_state_missing",
+                    errorCode: "schedule_resume_state_missing",
                     cancellationToken: cancellationToken).ConfigureAwait(false);
             }
         }
@@ -447,7 +447,7 @@ public sealed class BackgroundWatchService(
                             watch.TaskId,
                             "failed",
                             "The watch endpoint could not be reached.",
-                            error: "watch_unreachable",
+                            errorCode: "watch_unreachable",
                             cancellationToken: CancellationToken.None).ConfigureAwait(false);
                     }
 
@@ -531,7 +531,7 @@ public sealed class BackgroundWatchService(
                         watch.TaskId,
                         "interrupted",
                         "The watch window ended while work was still running.",
-                        error: "watch_timeout",
+                        errorCode: "watch_timeout",
                         cancellationToken: CancellationToken.None).ConfigureAwait(false);
                 }
 

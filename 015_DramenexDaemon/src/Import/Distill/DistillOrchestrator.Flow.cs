@@ -62,10 +62,10 @@ public sealed partial class DistillOrchestrator
                     "distillation.review",
                     runId,
                     "Distill imported sessions",
-                    progressMessage: $"Analyzing {request.Sources.Count} sessions.",
+                    summary: $"Analyzing {request.Sources.Count} sessions.",
                     projectId: request.ProjectId,
                     workspaceId: request.WorkspaceId,
-                    taskId: "task_distill_" + runId).ConfigureAwait(false);
+                    id: "task_distill_" + runId).ConfigureAwait(false);
             }
         }
         catch

@@ -6,6 +6,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Dramenex.Contracts.Execution;
 using Dramenex.Daemon.Api;
+using Dramenex.Daemon.Auth;
 using Dramenex.Daemon.Persistence;
 
 namespace Dramenex.Daemon.Sessions.Isolation;

@@ -1072,7 +1072,7 @@ public sealed class ManagedExecutionEnvironmentService : BackgroundService
             "destroying" => "Destroy",
             _ => "Update"
         };
-        return await _tasks.StartAsync("environment." + row.LifecycleState, row.Id, verb + " sandbox", verb + " " + row.Name + " on this machine.", row.Id, targetHref: "/machines/" + row.MachineId + "/overview", recoverableOnRestart: false, operationKey: row.OperationTaskId, cancel: false, cancellationToken: cancellationToken).ConfigureAwait(false);
+        return await _tasks.StartAsync("environment." + row.LifecycleState, row.Id, verb + " sandbox", verb + " " + row.Name + " on this machine.", row.Id, deepLink: "/machines/" + row.MachineId + "/overview", resumeAfterRestart: false, id: row.OperationTaskId, canCancel: false, cancellationToken: cancellationToken).ConfigureAwait(false);
     }
 
     private async Task<ManagedExecutionEnvironment> ProvisionAsync(
