@@ -205,8 +205,7 @@ public sealed class CursorParser : IImportSourceParser
             createdAt,
             updatedAt,
             messageCount,
-            SizeBytes: value.Length,
-            EmbeddedMessagesOnly: false);
+            ApproxBytes: value.Length);
     }
 
     private static void AppendBubbleMessages(

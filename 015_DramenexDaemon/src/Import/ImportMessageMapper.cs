@@ -60,12 +60,11 @@ public static class ImportMessageMapper
             {
                 return Envelope(
                     new SessionToolCallStartEvent(
-                        CallId: call.CallId,
-                        ToolName: call.Name,
+                        Call: call.CallId,
+                        Name: call.Name,
                         Title: call.Name,
-                        Kind: string.Empty,
-                        RawInput: call.Args,
-                        TimestampMs: null),
+                        Description: null,
+                        Args: call.Args),
                     msg.TimestampMs);
             }
             case NormalizedRole.ToolResult when msg.ToolResult is { } result:
@@ -73,9 +72,9 @@ public static class ImportMessageMapper
                 var body = Truncate(result.Text, caps.MaxToolResultChars);
                 return Envelope(
                     new SessionToolCallEndEvent(
-                        CallId: result.CallId,
-                        Permission: null,
-                        OutputText: body,
+                        Call: result.CallId,
+                        Permissions: null,
+                        Result: body,
                         IsError: result.IsError ? true : null),
                     msg.TimestampMs);
             }
@@ -86,7 +85,7 @@ public static class ImportMessageMapper
 
     private static JsonElement Envelope(SessionEvent ev, long timeMs)
     {
-        var msg = new SessionProtocolMessage(SessionEnvelopeFactory.Create(SessionRole.Sponge, ev, timeMs: timeMs))
+        var msg = new SessionProtocolMessage(SessionEnvelopeFactory.Create(SessionRole.Agent, ev, time: timeMs))
         {
             Meta = new MessageMeta { SentFrom = "import" },
         };

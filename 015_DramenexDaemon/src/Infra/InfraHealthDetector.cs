@@ -55,7 +55,7 @@ public sealed class InfraHealthDetector
         return new InfraHealth(
             Gateway: gatewayTask.Result,
             Ollama: ollamaTask.Result,
-            LastProbeAtUnixMs: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+            CheckedAt: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
     }
 
     internal async Task<GatewayHealth> ProbeGatewayAsync(string? url, CancellationToken ct)

@@ -126,8 +126,8 @@ public static class NetProxyService
                     StatusText: response.ReasonPhrase ?? string.Empty,
                     Headers: headers,
                     BodyEncoding: "base64",
-                    Body: Convert.ToBase64String(body),
-                    BodyTruncated: bodyTruncated);
+                    BodyData: Convert.ToBase64String(body),
+                    Truncated: bodyTruncated);
             }
 
             return Fail("upstream_error", "too many redirects");
@@ -435,7 +435,7 @@ public static class NetProxyService
     }
 
     private static NetProxyFetchResponse Fail(string code, string message) =>
-        new(Ok: false, Status: 0, StatusText: string.Empty, Headers: null, BodyEncoding: null, Body: null, BodyTruncated: false, Error: code, Message: message);
+        new(Ok: false, Status: 0, StatusText: string.Empty, Headers: null, BodyEncoding: null, BodyData: null, Truncated: false, ErrorCode: code, Error: message);
 
     private static int Clamp(int value, int min, int max) => Math.Max(min, Math.Min(max, value));
 
