@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using Dramenex.Daemon.Api;
+using Dramenex.Daemon.Audio;
 
 namespace Dramenex.Daemon.Http;
 
