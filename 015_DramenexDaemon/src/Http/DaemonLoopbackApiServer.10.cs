@@ -1,5 +1,6 @@
 using System.Threading.Channels;
 using Dramenex.CodeAgent.Memory.Workflows;
+using Dramenex.Daemon.ServerClient;
 
 namespace Dramenex.Daemon.Http;
 

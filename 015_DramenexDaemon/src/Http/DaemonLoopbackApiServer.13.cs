@@ -11,6 +11,7 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using Dramenex.Auth;
+using Dramenex.CodeAgent;
 using Dramenex.CodeAgent.Memory;
 using Dramenex.CodeAgent.Runtime;
 using Dramenex.CodeAgent.Tools;

@@ -30,6 +30,7 @@ using Dramenex.Daemon.Auth;
 using Dramenex.Daemon.Mcp;
 using Dramenex.Daemon.Sessions;
 using Dramenex.Daemon.Sessions.Isolation;
+using Dramenex.Daemon.ServerClient;
 using Dramenex.Hosting.Abstractions;
 using System.Threading.Channels;
 using Microsoft.Extensions.DependencyInjection;

@@ -11,6 +11,7 @@ using Dramenex.Daemon.Api;
 using Dramenex.Daemon.Configuration;
 using Dramenex.Daemon.Persistence;
 using Dramenex.Daemon.Rpc;
+using Dramenex.Daemon.Sessions;
 using Dramenex.CodeAgent;
 using Dramenex.Wire;
 using Microsoft.AspNetCore.SignalR.Client;
