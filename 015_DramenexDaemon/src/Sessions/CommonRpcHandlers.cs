@@ -97,7 +97,7 @@ process.stdout.write(JSON.stringify({ status, numstat, branches, log, untrackedN
         bool enforceBoundary = !allowOutsideWorkingDirectory;
         var fileWatchHub = new FileSystemWatchHub(workingDirectory, enforceBoundary, onFileSystemChange ?? (_ => { }), logger);
         var ptyHub = new PtyHub(logger, onPtyEvent ?? (_ => { }));
-        var shellCommandExecutor = sandbox ?? HostShellCommandExecutor.Instance;
+        var shellCommandExecutor = sandbox ?? (IShellCommandExecutor)HostShellCommandExecutor.Instance;
 
         rpc.RegisterHandler<BashRequest, BashResponse>(
             "bash",
@@ -348,7 +348,7 @@ process.stdout.write(JSON.stringify({ status, numstat, branches, log, untrackedN
             byte[] bytes = await File.ReadAllBytesAsync(resolved, ct).ConfigureAwait(false);
             return new ReadFileResponse(
                 Success: true,
-                ContentBase64: Convert.ToBase64String(bytes),
+                Content: Convert.ToBase64String(bytes),
                 Size: bytes.Length,
                 ModifiedAt: new DateTimeOffset(File.GetLastWriteTimeUtc(resolved)).ToUnixTimeMilliseconds());
         }
@@ -449,7 +449,7 @@ process.stdout.write(JSON.stringify({ status, numstat, branches, log, untrackedN
                     Path: entry,
                     Type: isDir ? "directory" : (info.Exists ? "file" : "other"),
                     Size: isDir ? null : info.Length,
-                    ModifiedAt: info.Exists ? new DateTimeOffset(info.LastWriteTimeUtc).ToUnixTimeMilliseconds() : null));
+                    Modified: info.Exists ? new DateTimeOffset(info.LastWriteTimeUtc).ToUnixTimeMilliseconds() : null));
             }
 
             entries.Sort((a, b) =>
@@ -528,7 +528,7 @@ process.stdout.write(JSON.stringify({ status, numstat, branches, log, untrackedN
             Path: path,
             Type: isDir ? "directory" : "file",
             Size: isDir ? null : ((FileInfo)info).Length,
-            ModifiedAt: modifiedAt,
+            Modified: modifiedAt,
             Children: null);
 
         if (!isDir || currentDepth >= maxDepth)
