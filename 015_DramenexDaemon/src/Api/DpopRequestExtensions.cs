@@ -4,7 +4,7 @@ using Sodium;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 
-namespace Dramenex.Daemon.Auth;
+namespace Dramenex.Daemon.Api;
 
 /// <summary>
 /// Puts the machine's access token on a server request as "Authorization: DPoP &lt;token&gt;"
