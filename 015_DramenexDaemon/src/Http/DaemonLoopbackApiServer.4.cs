@@ -8,36 +8,20 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using System.Threading.Channels;
-using Dramenex.CodeAgent.Engine;
-using Dramenex.CodeAgent.Execution;
-using Dramenex.CodeAgent.Extensions;
-using Dramenex.CodeAgent.Mcp;
-using Dramenex.CodeAgent.Mcp.Service;
 using Dramenex.CodeAgent.Memory;
-using Dramenex.CodeAgent.Memory.Authoring;
 using Dramenex.CodeAgent.Memory.Workflows;
-using Dramenex.CodeAgent.Memory.Synchronization;
-using Dramenex.CodeAgent.Permissions;
 using Dramenex.CodeAgent.Runtime;
 using Dramenex.Crypto;
-using Dramenex.Daemon.Account;
-using Dramenex.Daemon.Auth;
-using Dramenex.Daemon.Client;
 using Dramenex.Daemon.Configuration;
-using Dramenex.Daemon.Contracts;
-using Dramenex.Daemon.CodeAgent;
-using Dramenex.Daemon.Device;
 using Dramenex.Daemon.Hosting;
-using Dramenex.Daemon.Identity;
-using Dramenex.Daemon.Notifications;
 using Dramenex.Daemon.Persistence;
 using Dramenex.Daemon.Sessions;
-using Dramenex.Daemon.WebView;
 using Dramenex.Wire;
 using System.Text.Encodings.Web;
 
 namespace Dramenex.Daemon.Http;
 
+using Dramenex.Daemon.Auth;
 public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
 {
     /// <summary>

@@ -11,7 +11,6 @@ using Dramenex.Daemon.BackgroundTasks;
 using Dramenex.Daemon.Configuration;
 using Dramenex.Daemon.Rpc;
 using Dramenex.Daemon.Transport;
-using Dramenex.Protocol;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -1073,7 +1072,7 @@ public sealed class ManagedExecutionEnvironmentService : BackgroundService
             "destroying" => "Destroy",
             _ => "Update"
         };
-        return await _tasks.StartAsync("environment." + row.LifecycleState, row.Id, verb + " sandbox", verb + " " + row.Name + " on this machine.", row.Id, targetHref: "/machines/" + row.MachineId + "/overview", recoverableOnRestart: false, operationKey: row.OperationTaskId, cancel: false, cancellationToken: cancellationToken).ConfigureAwait(false);
+        return await _tasks.StartAsync("environment." + row.LifecycleState, row.Id, verb + " sandbox", verb + " " + row.Name + " on this machine.", row.Id, deepLink: "/machines/" + row.MachineId + "/overview", resumeAfterRestart: false, id: row.OperationTaskId, canCancel: false, cancellationToken: cancellationToken).ConfigureAwait(false);
     }
 
     private async Task<ManagedExecutionEnvironment> ProvisionAsync(
