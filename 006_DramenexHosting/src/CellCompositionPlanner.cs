@@ -165,7 +165,7 @@ public static class CellCompositionPlanner
             string.Equals(requirement, "relationalDb.module", StringComparison.OrdinalIgnoreCase)
             || string.Equals(requirement, "relationalDb", StringComparison.OrdinalIgnoreCase));
 
-        return needsDatabase ? new ModulePrivateDatabaseRequest(Required: true, Scope: "module") : null;
+        return needsDatabase ? new ModulePrivateDatabaseRequest(Requested: true, Scope: "module") : null;
     }
 
     private static IReadOnlyList<string> CollectEnvVarNames(
