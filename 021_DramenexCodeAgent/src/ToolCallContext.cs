@@ -113,7 +113,7 @@ public sealed record ToolCallContext
 
     /// <summary>Effective shell adapter for this tool invocation.</summary>
     public IShellCommandExecutor ShellCommandExecutor =>
-        Sandbox ?? HostShellCommandExecutor.Instance;
+        (IShellCommandExecutor?)Sandbox ?? HostShellCommandExecutor.Instance;
 
     /// <summary>Session-scoped resolver for declared integration credentials.</summary>
     public Func<string, IntegrationCredential>? ResolveIntegration { get; init; }

@@ -287,7 +287,7 @@ public sealed class AgentMemoryQueryService
             _bearerToken,
             _httpClient,
             _memoryPack,
-            approvalStateStore: null,
+            skillContext: null,
             _memoryOptions,
             _workspaceId);
 

@@ -80,7 +80,7 @@ public sealed class CodeAgentCheckpointRegistry
 
 public abstract record CodeAgentRuntimeEvent
 {
-    public required string AgentId { get; init; }
+    public string AgentId { get; init; } = "root";
 }
 
 public sealed record CodeAgentModelEvent(string Model) : CodeAgentRuntimeEvent;

@@ -183,7 +183,7 @@ public sealed class DramenexLlmProviderChatClient : IChatClient, IDisposable, IC
         Usage? completionUsage = null;
         // With a response-transform hook, nothing is yielded until the provider stream ends,
         // because the middleware needs the whole reply before any text can be rewritten.
-        var buffersResponses = _middleware?.HasHook(MessageMiddlewareOperation.AssistantResponseTransform) == true;
+        var buffersResponses = _middleware?.HasHook(MessageMiddlewareOperation.TransformAssistantResponse) == true;
         var responseBytes = 0;
         var forwardedResponseBytes = 0;
         var bufferedResponseTooLarge = false;
@@ -342,7 +342,7 @@ public sealed class DramenexLlmProviderChatClient : IChatClient, IDisposable, IC
             // Refresh runs before the hook check, so a hook that appears after refresh still
             // applies to this request.
             await _middleware.RefreshAsync(cancellationToken).ConfigureAwait(false);
-            if (!_middleware.HasHook(MessageMiddlewareOperation.ProviderRequestTransform))
+            if (!_middleware.HasHook(MessageMiddlewareOperation.BeforeProviderRequest))
             {
                 return original;
             }
@@ -647,8 +647,8 @@ public sealed class DramenexLlmProviderChatClient : IChatClient, IDisposable, IC
                         parts.Add(new MessageMiddlewarePart(
                             partId,
                             "attachment",
-                            MimeType: data.MediaType,
-                            SizeBytes: data.Data.Length));
+                            MediaType: data.MediaType,
+                            ApproximateBytes: data.Data.Length));
                         break;
                     case TextReasoningContent:
                         parts.Add(new MessageMiddlewarePart(partId, "reasoning"));
@@ -703,7 +703,7 @@ public sealed class DramenexLlmProviderChatClient : IChatClient, IDisposable, IC
                     parts.Add(new MessageMiddlewarePart($"p{parts.Count}", "tool-result"));
                     break;
                 case ContentPart.MediaRef media:
-                    parts.Add(new MessageMiddlewarePart($"p{parts.Count}", "attachment", MimeType: media.Value));
+                    parts.Add(new MessageMiddlewarePart($"p{parts.Count}", "attachment", MediaType: media.Value));
                     break;
                 case ContentPart.Reasoning:
                     parts.Add(new MessageMiddlewarePart($"p{parts.Count}", "reasoning"));

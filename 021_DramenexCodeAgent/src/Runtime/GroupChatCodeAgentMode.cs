@@ -78,7 +78,7 @@ public sealed class GroupChatCodeAgentMode : ICodeAgentMode, ICodeAgentCheckpoin
         _chatClient = chatClient ?? throw new ArgumentNullException(nameof(chatClient));
         _options = options;
         _toolProvider = toolProvider;
-        _memory = new ProjectMemoryStore(options.WorkingDirectory, options.DramenexServerUrl, options.DramenexServerToken, options.SharedMemoryHttpClient, options.MemoryPack, config: options.Memory, workspaceId: options.WorkspaceId, sessionId: options.SessionId, dramenexHomeDir: options.DramenexHomeDir);
+        _memory = new ProjectMemoryStore(options.WorkingDirectory, options.DramenexServerUrl, options.DramenexServerToken, options.SharedMemoryHttpClient, options.MemoryPack, memoryOptions: options.Memory, workspaceId: options.WorkspaceId, sessionId: options.SessionId, dramenexHomeDir: options.DramenexHomeDir);
         _checkpoints = new ProjectCheckpointStore(options.WorkingDirectory, options.SessionId);
         _loggerFactory = loggerFactory;
         _logger = loggerFactory?.CreateLogger<GroupChatCodeAgentMode>() ?? NullLogger<GroupChatCodeAgentMode>.Instance;

@@ -60,8 +60,8 @@ public static class ListDirTool
         var depth = JsonSchemas.GetInt(input, "depth") ?? 2;
         var maxEntries = JsonSchemas.GetInt(input, "max_entries") ?? 500;
 
-        var abs = Dramenex.CodeAgent.Tools.WorkingDirectoryGuard.Resolve(
-            ctx.WorkingDirectory, path, Dramenex.CodeAgent.Tools.WorkingDirectoryGuard.PermissionModeAllowsEscape(ctx.PermissionMode));
+        var abs = Dramenex.CodeAgent.WorkingDirectoryGuard.Resolve(
+            ctx.WorkingDirectory, path, Dramenex.CodeAgent.WorkingDirectoryGuard.PermissionModeAllowsEscape(ctx.PermissionMode));
         if (!Directory.Exists(abs))
             return Task.FromResult($"directory not found: {path} (use code_glob to locate it)");
 
