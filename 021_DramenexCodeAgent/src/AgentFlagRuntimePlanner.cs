@@ -256,19 +256,19 @@ public sealed partial class AgentFlagRuntimePlanner
         }
 
         var state = new AgentFlagRuntimeState(
-            LoopActive: hasLoop || hasGoalBeforeTurn,
-            GoalActive: hasGoalBeforeTurn,
-            Compact: hasCompact,
+            LoopRequested: hasLoop || hasGoalBeforeTurn,
+            GoalRequested: hasGoalBeforeTurn,
+            CompactRequested: hasCompact,
             ScheduleRequested: hasSchedule,
             SubagentRequested: hasSubagent,
             HandoffRequested: hasHandoff,
             BtwRequested: hasBtw,
-            GoalObjective: _activeGoal,
+            ActiveGoal: _activeGoal,
             ScheduleIntent: hasSchedule ? intentText : null,
             SubagentIntent: hasSubagent ? intentText : null,
             HandoffIntent: hasHandoff ? intentText : null,
             BtwIntent: hasBtw ? intentText : null,
-            MaxIterations: maxIterations);
+            LoopCount: maxIterations);
 
         var modelText = BuildModelText(taskText, dramenexFlags, providerFlags, maxIterations);
         return new AgentFlagRuntimePlan(

@@ -132,7 +132,7 @@ public sealed record ToolCallContext
 
     /// <summary>Compact durable memory pack prepared before the provider turn. Model-visible
     /// input enters through ordinary user messages; the pack is auditable runtime context.</summary>
-    public WorkspaceMemoryPack MemoryPack { get; init; } = WorkspaceMemoryPack.Empty;
+    public WorkspaceMemoryPack? MemoryPack { get; init; }
 
     /// <summary>Dramenex home directory.</summary>
     public string? DramenexHomeDir { get; init; }

@@ -223,7 +223,7 @@ public sealed class AgentMemoryQueryService
         var environment = _memoryPack.Environment;
         foreach (var section in status.Sections)
         {
-            if (section.State != MemoryPackSectionState.Present)
+            if (section.State != MemoryItemState.Present)
             {
                 continue;
             }
@@ -370,6 +370,7 @@ public sealed class AgentMemoryQueryService
                 _bearerToken,
                 _memoryOptions,
                 workspaceId: _workspaceId,
+                sessionId: string.Empty,
                 logger: NullLoggerInstance.Value);
 
             SemanticMemorySearchOutcome? searchOutcome = null;
@@ -389,7 +390,7 @@ public sealed class AgentMemoryQueryService
                 else
                 {
                     searchOutcome = await semanticClient
-                        .SearchWithOutcomeAsync(searchQuery, Math.Clamp(limit, 1, 100), ct: ct)
+                        .SearchWithOutcomeAsync(searchQuery, Math.Clamp(limit, 1, 100), minSimilarity: 0, ct: ct)
                         .ConfigureAwait(false);
                     hits = searchOutcome.Hits;
                 }

@@ -153,14 +153,14 @@ public sealed class WorkspaceMemoryPack
         return new MemoryPackStatus(
             Root: _root.Root,
             RootKind: _root.Kind,
-            RawConfig: _root.RawValue,
-            IsWritable: _root.IsWritable,
+            RootRawValue: _root.RawValue,
+            RootWritable: _root.IsWritable,
             Sections: sectionStatuses,
             Agents: agents,
             Workflows: workflows,
             Teams: teams,
             Skills: skills,
-            Values: values,
+            EnvironmentFile: values,
             UnresolvedReferences: unresolved.ToArray());
     }
 

@@ -62,7 +62,7 @@ public sealed class BuiltInLlmContributionRegistry
         // caller's context as given.
         var resolutionContext = ExtensionExecutionContext.BindHostIssued(
             hostContext,
-            accountId: identity.AccountId);
+            callerAccountId: identity.AccountId);
         var provider = _inner.Resolve(identity.RequireContributionId(), resolutionContext);
         // Native providers get the full binding (lease, HTTP factory, logger, identity). Other
         // host-bound providers get only the lease. Any other provider is returned unbound.
@@ -93,18 +93,18 @@ public sealed class BuiltInLlmContributionRegistry
         // Singleton scope means the factory's provider instance is reused rather than built per
         // resolve.
         _inner.Register(new RegistryEntry<IDramenexLlmProvider>(
-            implementationId: transport.ImplementationId,
-            contributionId: transport.ImplementationId,
-            displayName: null,
-            description: null,
-            iconKey: null,
-            version: "1.0.0",
-            origin: ContributionOrigin.BuiltIn,
-            installIdentity: $"builtin:{transport.ImplementationId}",
-            contractId: "dramenex.adapter.llm.v1",
-            scope: FactoryScope.Singleton,
-            initialHealth: HealthStatus.Unknown,
-            factory: context => new NativeChatClientLlmProvider(
+            ContributionId: transport.ImplementationId,
+            ImplementationId: transport.ImplementationId,
+            PackageId: $"builtin:{transport.ImplementationId}",
+            PackageVersion: "1.0.0",
+            Digest: string.Empty,
+            ProductVersion: "1.0.0",
+            Origin: ContributionOrigin.BuiltIn,
+            TrustSubject: $"builtin:{transport.ImplementationId}",
+            ContractVersion: "dramenex.adapter.llm.v1",
+            Scope: FactoryScope.Singleton,
+            Health: HealthStatus.Unknown,
+            Factory: context => new NativeChatClientLlmProvider(
                 descriptor,
                 transport.RequiredConfigKeys,
                 transport,

@@ -60,7 +60,7 @@ internal sealed class AndroidLiteRtTransportFactory : ILlmTransportFactory
             error = new TypedError(
                 "setup_required",
                 "The on-phone Gemma service is not attached to this local cell.",
-                false);
+                false, null);
             return false;
         }
 
@@ -104,7 +104,7 @@ internal sealed class OpenAiCompatibleTransportFactory : ILlmTransportFactory
         {
             error = new TypedError(
                 "invalid_configuration",
-                "baseUrl must be an HTTP(S) URL without credentials, query, or fragment.");
+                "baseUrl must be an HTTP(S) URL without credentials, query, or fragment.", false, null);
             return false;
         }
         // The TryGet result is ignored. A missing or blank key is passed on as null.
@@ -116,7 +116,7 @@ internal sealed class OpenAiCompatibleTransportFactory : ILlmTransportFactory
         {
             error = new TypedError(
                 "invalid_configuration",
-                "Enter a valid CLIProxy HTTP(S) URL without credentials, query, or fragment.");
+                "Enter a valid CLIProxy HTTP(S) URL without credentials, query, or fragment.", false, null);
             return false;
         }
         var proxy = new CliProxyClient(http.CreateClient("CliProxyClient"), endpoint.AbsoluteUri,
@@ -130,7 +130,7 @@ internal sealed class OpenAiCompatibleTransportFactory : ILlmTransportFactory
     }
 
     private static TypedError Missing(string key) =>
-        new("setup_required", $"Missing required field '{key}'.");
+        new("setup_required", $"Missing required field '{key}'.", false, null);
 }
 
 /// <summary>
@@ -156,7 +156,7 @@ internal sealed class OpenRouterApiKeyTransportFactory : ILlmTransportFactory
         client = null;
         if (!lease.TryGet("apiKey", out var apiKey))
         {
-            error = new TypedError("setup_required", "Missing required field 'apiKey'.");
+            error = new TypedError("setup_required", "Missing required field 'apiKey'.", false, null);
             return false;
         }
 
@@ -182,10 +182,10 @@ internal sealed class OpenAiTransportFactory : ILlmTransportFactory, ILlmAccount
         ILogger? logger, out IChatClient? client, out TypedError? error)
     {
         client = null;
-        if (!lease.TryGet("apiKey", out var apiKey)) { error = new("setup_required", "Missing required field 'apiKey'."); return false; }
+        if (!lease.TryGet("apiKey", out var apiKey)) { error = new("setup_required", "Missing required field 'apiKey'.", false, null); return false; }
         if (!TryResolveOpenAiResponsesEndpoint(lease, out var endpoint))
         {
-            error = new("invalid_configuration", "baseUrl must be an HTTP(S) URL without credentials, query, or fragment.");
+            error = new("invalid_configuration", "baseUrl must be an HTTP(S) URL without credentials, query, or fragment.", false, null);
             return false;
         }
         var resolved = http.CreateClient("OpenAIResponsesChatClient");
@@ -251,14 +251,14 @@ internal sealed class OpenAiOAuthTransportFactory : ILlmTransportFactory, ILlmAc
         var token = OAuthCredentialSecrets.TryResolveAccessToken(lease.Secrets);
         if (string.IsNullOrWhiteSpace(token))
         {
-            error = new TypedError("setup_required", "Missing required field 'oauth.access_token'.");
+            error = new TypedError("setup_required", "Missing required field 'oauth.access_token'.", false, null);
             return false;
         }
 
         var accountId = OAuthCredentialSecrets.TryResolveAccountId(lease.Secrets);
         if (string.IsNullOrWhiteSpace(accountId))
         {
-            error = new TypedError("setup_required", "Missing required field 'oauth.account_id'.");
+            error = new TypedError("setup_required", "Missing required field 'oauth.account_id'.", false, null);
             return false;
         }
 
@@ -284,7 +284,7 @@ internal sealed class AnthropicTransportFactory : ILlmTransportFactory, ILlmAcco
         ILogger? logger, out IChatClient? client, out TypedError? error)
     {
         client = null;
-        if (!lease.TryGet("apiKey", out var apiKey)) { error = new("setup_required", "Missing required field 'apiKey'."); return false; }
+        if (!lease.TryGet("apiKey", out var apiKey)) { error = new("setup_required", "Missing required field 'apiKey'.", false, null); return false; }
         var resolved = http.CreateClient("AnthropicChatClient");
         // The final argument is always null for this transport.
         client = new AnthropicChatClient(resolved, apiKey, identity.ModelId ?? Models[0], logger, null);
@@ -305,7 +305,7 @@ internal sealed class GeminiTransportFactory : ILlmTransportFactory, ILlmAccount
         ILogger? logger, out IChatClient? client, out TypedError? error)
     {
         client = null;
-        if (!lease.TryGet("apiKey", out var apiKey)) { error = new("setup_required", "Missing required field 'apiKey'."); return false; }
+        if (!lease.TryGet("apiKey", out var apiKey)) { error = new("setup_required", "Missing required field 'apiKey'.", false, null); return false; }
         var resolved = http.CreateClient("GeminiChatClient");
         // Key-based Gemini passes false and no project id. The OAuth variant passes true with a
         // project id.
@@ -330,13 +330,13 @@ internal sealed class GeminiOAuthTransportFactory : ILlmTransportFactory, ILlmAc
         var token = OAuthCredentialSecrets.TryResolveAccessToken(lease.Secrets);
         if (string.IsNullOrWhiteSpace(token))
         {
-            error = new TypedError("setup_required", "Missing required field 'oauth.access_token'.");
+            error = new TypedError("setup_required", "Missing required field 'oauth.access_token'.", false, null);
             return false;
         }
         // The project id is only required once a token has been found.
         if (!lease.TryGet("googleCloudProjectId", out var projectId))
         {
-            error = new TypedError("setup_required", "Missing required field 'googleCloudProjectId'.");
+            error = new TypedError("setup_required", "Missing required field 'googleCloudProjectId'.", false, null);
             return false;
         }
 

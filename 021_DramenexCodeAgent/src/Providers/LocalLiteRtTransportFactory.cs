@@ -52,7 +52,7 @@ public sealed class LocalLiteRtTransportFactory : ILlmTransportFactory
             // This text lists the ids by hand and has to match Models.
             error = new TypedError(
                 "invalid_configuration",
-                "The local LiteRT provider supports 'qwen3-0.6b', 'qwen3-1.7b', and 'gemma-4-e2b-it'.");
+                "The local LiteRT provider supports 'qwen3-0.6b', 'qwen3-1.7b', and 'gemma-4-e2b-it'.", false, null);
             return false;
         }
 

@@ -271,7 +271,7 @@ public sealed class NativeChatClientLlmProvider
         if (_transport is null || _http is null)
         {
             inner = null!;
-            error = new TypedError("setup_required", "Host secret lease and HTTP factory were not bound.");
+            error = new TypedError("setup_required", "Host secret lease and HTTP factory were not bound.", false, null);
             return false;
         }
         // Without a bound identity, the descriptor Id fills both id fields.
@@ -279,7 +279,7 @@ public sealed class NativeChatClientLlmProvider
         if (!_transport.TryCreate(identity, _lease, _http, _logger, out var created, out error) || created is null)
         {
             inner = null!;
-            error ??= new TypedError("setup_required", "Provider transport could not be constructed.");
+            error ??= new TypedError("setup_required", "Provider transport could not be constructed.", false, null);
             return false;
         }
         _inner = created; _ownsInner = true; inner = created;
@@ -689,21 +689,21 @@ public sealed class NativeChatClientLlmProvider
         // found in the message text are checked before the typed StatusCode, and 403 is recognised
         // only through StatusCode.
         if (failure is HttpRequestException { StatusCode: HttpStatusCode.NotFound } || failure.Message.Contains(" 404", StringComparison.Ordinal) || failure.Message.Contains("HTTP 404", StringComparison.OrdinalIgnoreCase))
-            return new TypedError("model_unavailable", "Provider returned HTTP 404. Check the selected model ID and provider endpoint, then choose a currently served model.");
+            return new TypedError("model_unavailable", "Provider returned HTTP 404. Check the selected model ID and provider endpoint, then choose a currently served model.", false, null);
         if (failure.Message.Contains("401", StringComparison.Ordinal) || failure.Message.Contains("Unauthorized", StringComparison.OrdinalIgnoreCase))
-            return new TypedError("auth", message);
+            return new TypedError("auth", message, false, null);
         if (failure.Message.Contains("429", StringComparison.Ordinal) || failure.Message.Contains("Too Many Requests", StringComparison.OrdinalIgnoreCase))
             return new TypedError("rate_limit", message, true, 1000);
         if (failure.Message.Contains("503", StringComparison.Ordinal) || failure.Message.Contains("502", StringComparison.Ordinal) || failure.Message.Contains("504", StringComparison.Ordinal))
             return new TypedError("retry", message, true, 1000);
         if (failure is HttpRequestException { StatusCode: { } status })
         {
-            if (status is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden) return new TypedError("auth", message);
+            if (status is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden) return new TypedError("auth", message, false, null);
             if (status is HttpStatusCode.TooManyRequests) return new TypedError("rate_limit", message, true, 1000);
             if ((int)status >= 500) return new TypedError("retry", message, true, 1000);
         }
 
-        return new TypedError("provider_error", message);
+        return new TypedError("provider_error", message, false, null);
     }
 
     private static ProviderEvent Event(

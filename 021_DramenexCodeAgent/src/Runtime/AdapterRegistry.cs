@@ -212,8 +212,7 @@ public sealed class AdapterRegistry
 
             var execution = ExtensionExecutionContext.BindHostIssued(hostContext,
                 profile.ClaimedAccountId, profile.ClaimedApplicationId,
-                profile.ClaimedPrincipalKind, profile.ClaimedPrincipalId,
-                contributionKind: null, protocol: null);
+                profile.ClaimedPrincipalKind, profile.ClaimedPrincipalId);
             if (entry.Origin == ContributionOrigin.Installed)
             {
                 // Validation runs before binding, so a profile that disagrees with the registry

@@ -69,7 +69,7 @@ public sealed class ChatClientAgentPilotMode : ICodeAgentMode
         // A tool is exposed only if it is read-only and also on the allow list. Allowed names that
         // the provider does not offer are simply absent.
         _tools = toolProvider.GetTools()
-            .Where(tool => tool.EffectiveEffect == ToolEffect.ReadOnly && PilotReadToolNames.Contains(tool.Name))
+            .Where(tool => tool.EffectiveEffect == ToolEffectKind.ReadOnly && PilotReadToolNames.Contains(tool.Name))
             .ToDictionary(tool => tool.Name, StringComparer.Ordinal);
 
         var aiTools = _tools.Values.Select(CreateExecutableTool).Cast<AITool>().ToArray();
@@ -240,7 +240,7 @@ public sealed class ChatClientAgentPilotMode : ICodeAgentMode
             tool.TitleFactory?.Invoke(argsElement) ?? tool.Name,
             tool.Description,
             argsMap,
-            null), correlationId: callId, turnId: turn.Id, agentId: _options.AgentId));
+            null), id: callId, turnId: turn.Id, agentId: _options.AgentId));
 
         var isError = false;
         string result;
@@ -289,7 +289,7 @@ public sealed class ChatClientAgentPilotMode : ICodeAgentMode
         }
 
         _session.SendEnvelope(SessionEnvelopeFactory.Create(SessionRole.Agent, new SessionToolCallEndEvent(callId, null, result, isError),
-            correlationId: callId, turnId: turn.Id, agentId: _options.AgentId));
+            id: callId, turnId: turn.Id, agentId: _options.AgentId));
         // Every start event gets a matching end event before cancellation propagates to the agent.
         if (isError && ct.IsCancellationRequested)
             throw new OperationCanceledException(ct);

@@ -233,10 +233,8 @@ public sealed class CodeAgentMafRuntime : ICodeAgentRuntime
             _session.SendEnvelope(Envelope(
                 SessionRole.Agent,
                 new SessionCommandRuntimeEvent(
-                    Loop: null,
+                    LoopActive: null,
                     LoopCount: null,
-                    LoopRemainingCount: null,
-                    LoopIntent: null,
                     GoalActive: false,
                     GoalText: null,
                     GoalStatus: "cancelled"),
@@ -288,8 +286,8 @@ public sealed class CodeAgentMafRuntime : ICodeAgentRuntime
                         var result = await ProjectIntelligenceStandingGoalWriter.PersistAsync(
                             _options,
                             item.Goal,
-                            projectId: null,
-                            state: "cancelled",
+                            deliveryStyle: string.Empty,
+                            executionStatus: "cancelled",
                             null,
                             CancellationToken.None).ConfigureAwait(false);
                         error = result.Error;
@@ -404,7 +402,7 @@ public sealed class CodeAgentMafRuntime : ICodeAgentRuntime
         {
             var result = await ProjectIntelligenceQuickWorkItemWriter
                 .PersistSelectedWorkItemStatusAsync(
-                    _options, workItemId, executionStatus, handoffMd: null, cancellationToken)
+                    _options, workItemId, executionStatus, blocker: null, cancellationToken)
                 .ConfigureAwait(false);
             if (result.AdmissionDenied)
             {
@@ -486,7 +484,7 @@ public sealed class CodeAgentMafRuntime : ICodeAgentRuntime
                 turn.WorkItemId,
                 out var grant,
                 out _,
-                strict: true)
+                executionBindingRequired: true)
             ? grant?.WorkItemId
             : null;
     }
@@ -601,23 +599,21 @@ public sealed class CodeAgentMafRuntime : ICodeAgentRuntime
             string.IsNullOrWhiteSpace(restoredGoal)
                 ? CodeAgentMafRuntime.ToWireCommandRuntimeEvent(null)
                 : new SessionCommandRuntimeEvent(
-                    Loop: false,
+                    LoopActive: false,
                     LoopCount: null,
-                    LoopRemainingCount: null,
-                    LoopIntent: null,
                     GoalActive: true,
                     GoalText: restoredGoal,
                     GoalStatus: "set",
                     ScheduleActive: false,
-                    ScheduleIntent: null,
+                    ScheduleText: null,
                     ScheduleStatus: null,
-                    CompactRequested: false,
+                    CompactActive: false,
                     SubagentActive: false,
-                    SubagentIntent: null,
+                    SubagentText: null,
                     HandoffActive: false,
-                    HandoffIntent: null,
+                    HandoffText: null,
                     BtwActive: false,
-                    BtwIntent: null,
+                    BtwText: null,
                     BtwStatus: null)));
         if (!string.IsNullOrWhiteSpace(restoredGoal))
         {
@@ -660,7 +656,7 @@ public sealed class CodeAgentMafRuntime : ICodeAgentRuntime
                         null,
                         out var selectedGrant,
                         out _,
-                        strict: true))
+                        executionBindingRequired: true))
                 {
                     selectedWorkItemId = selectedGrant?.WorkItemId;
                 }
@@ -1314,12 +1310,10 @@ public sealed class CodeAgentMafRuntime : ICodeAgentRuntime
             _session.SendEnvelope(Envelope(
                 SessionRole.Agent,
                 new SessionCommandRuntimeEvent(
-                    Loop: null,
+                    LoopActive: null,
                     LoopCount: null,
-                    LoopRemainingCount: null,
-                    LoopIntent: null,
                     ScheduleActive: true,
-                    ScheduleIntent: turn.AgentFlagState?.ScheduleIntent,
+                    ScheduleText: turn.AgentFlagState?.ScheduleIntent,
                     ScheduleStatus: "scheduled"),
                 turn.Id));
             _session.SendEnvelope(Envelope(SessionRole.Agent, SessionServiceEvent.Milestone(
@@ -1526,12 +1520,7 @@ public sealed class CodeAgentMafRuntime : ICodeAgentRuntime
                     turnId);
                 _session.SendEnvelope(Envelope(
                     SessionRole.Agent,
-                    new SessionToolCallStartEvent(toolStart.Call, toolStart.Name)
-                    {
-                        Title = toolStart.Title,
-                        Description = toolStart.Description,
-                        Args = toolStart.Args,
-                    },
+                    new SessionToolCallStartEvent(toolStart.Call, toolStart.Name, toolStart.Title, toolStart.Description, toolStart.Args),
                     turnId,
                     toolStart.AgentId));
                 // Stamped after the start envelope; a repeated call id overwrites the earlier
@@ -1572,7 +1561,7 @@ public sealed class CodeAgentMafRuntime : ICodeAgentRuntime
                     SessionRole.Agent,
                     new SessionToolCallEndEvent(result.ToolCallId)
                     {
-                        Content = result.Content,
+                        Result = result.Content,
                         IsError = result.IsError,
                     },
                     turnId,
@@ -1901,7 +1890,7 @@ public sealed class CodeAgentMafRuntime : ICodeAgentRuntime
                 SessionRole.Agent,
                 new SessionToolCallEndEvent(call)
                 {
-                    Content = reason,
+                    Result = reason,
                     IsError = true,
                 },
                 turnId));
@@ -1991,23 +1980,21 @@ public sealed class CodeAgentMafRuntime : ICodeAgentRuntime
             _session.SendEnvelope(Envelope(
                 SessionRole.Agent,
                 new SessionCommandRuntimeEvent(
-                    Loop: false,
+                    LoopActive: false,
                     LoopCount: null,
-                    LoopRemainingCount: null,
-                    LoopIntent: null,
                     GoalActive: hadActiveGoal && !string.IsNullOrWhiteSpace(activeGoal),
                     GoalText: string.IsNullOrWhiteSpace(activeGoal) ? null : activeGoal,
                     GoalStatus: string.IsNullOrWhiteSpace(activeGoal) ? null : "set",
                     ScheduleActive: false,
-                    ScheduleIntent: null,
+                    ScheduleText: null,
                     ScheduleStatus: null,
-                    CompactRequested: false,
+                    CompactActive: false,
                     SubagentActive: false,
-                    SubagentIntent: null,
+                    SubagentText: null,
                     HandoffActive: false,
-                    HandoffIntent: null,
+                    HandoffText: null,
                     BtwActive: false,
-                    BtwIntent: null,
+                    BtwText: null,
                     BtwStatus: null),
                 turnId));
         }
@@ -2050,46 +2037,42 @@ public sealed class CodeAgentMafRuntime : ICodeAgentRuntime
         if (state == null)
         {
             return new SessionCommandRuntimeEvent(
-                Loop: false,
+                LoopActive: false,
                 LoopCount: null,
-                LoopRemainingCount: null,
-                LoopIntent: null,
                 GoalActive: false,
                 GoalText: null,
                 GoalStatus: null,
                 ScheduleActive: false,
-                ScheduleIntent: null,
+                ScheduleText: null,
                 ScheduleStatus: null,
-                CompactRequested: false,
+                CompactActive: false,
                 SubagentActive: false,
-                SubagentIntent: null,
+                SubagentText: null,
                 HandoffActive: false,
-                HandoffIntent: null,
+                HandoffText: null,
                 BtwActive: false,
-                BtwIntent: null,
+                BtwText: null,
                 BtwStatus: null);
         }
 
         var activeGoal = state.ActiveGoal;
         var goalActive = !string.IsNullOrWhiteSpace(activeGoal);
         return new SessionCommandRuntimeEvent(
-            Loop: state.LoopRequested,
+            LoopActive: state.LoopRequested,
             LoopCount: state.LoopRequested ? state.LoopCount : null,
-            LoopRemainingCount: null,
-            LoopIntent: null,
             GoalActive: goalActive,
             GoalText: goalActive ? activeGoal : null,
             GoalStatus: goalActive ? state.GoalRequested ? "running" : "set" : null,
             ScheduleActive: state.ScheduleRequested,
-            ScheduleIntent: state.ScheduleRequested ? state.ScheduleIntent : null,
+            ScheduleText: state.ScheduleRequested ? state.ScheduleIntent : null,
             ScheduleStatus: state.ScheduleRequested ? "captured" : null,
-            CompactRequested: state.CompactRequested,
+            CompactActive: state.CompactRequested,
             SubagentActive: state.SubagentRequested,
-            SubagentIntent: state.SubagentRequested ? state.SubagentIntent : null,
+            SubagentText: state.SubagentRequested ? state.SubagentIntent : null,
             HandoffActive: state.HandoffRequested,
-            HandoffIntent: state.HandoffRequested ? state.HandoffIntent : null,
+            HandoffText: state.HandoffRequested ? state.HandoffIntent : null,
             BtwActive: state.BtwRequested,
-            BtwIntent: state.BtwRequested ? state.BtwIntent : null,
+            BtwText: state.BtwRequested ? state.BtwIntent : null,
             BtwStatus: state.BtwRequested ? "captured" : null);
     }
 

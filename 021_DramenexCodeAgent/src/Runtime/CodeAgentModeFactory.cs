@@ -95,11 +95,8 @@ public static class CodeAgentModeFactory
             {
                 yield return CodeAgentServiceEvent.Detail(
                     "Dramenex /subagent routing: using magentic multi-agent mode for this turn.",
-                    metadata: new Dictionary<string, object?>
-                    {
-                        ["routingAction"] = "Using Magentic orchestration"
-                    },
-                    eventType: "subagent.routed");
+                    "subagent.routed",
+                    "Using Magentic orchestration");
 
                 // await using disposes the inner enumerator even when the caller stops enumerating
                 // early or cancels.

@@ -119,11 +119,11 @@ public sealed class DetachedProjectCheckpointControl : ICodeAgentCheckpointContr
             label,
             new CodeAgentTurn("ui", "ui checkpoint"),
             ct,
-            history: CanPersistAgentState ? currentState?.History : null,
+            agentHistory: CanPersistAgentState ? currentState?.History : null,
             activeGoal: CanPersistAgentState ? currentState?.ActiveGoal : null,
             compactionProjection: CanPersistAgentState ? currentState?.CompactionProjection : null,
             conversationAnchor: conversationAnchor,
-            goalStillActive: CanPersistAgentState ? currentState?.GoalStillActive : null).ConfigureAwait(false);
+            goalStillActiveOverride: CanPersistAgentState ? currentState?.GoalStillActive : null).ConfigureAwait(false);
         // The capture can return null. The message then shows an empty id.
         return checkpoint?.HasAgentState == true
             ? $"saved agent state checkpoint `{checkpoint.Id}` from the latest durable session state"
@@ -233,11 +233,11 @@ public sealed class DetachedProjectCheckpointControl : ICodeAgentCheckpointContr
             label,
             new CodeAgentTurn(turnId, "checkpoint restore"),
             ct,
-            history: state.History,
+            agentHistory: state.History,
             activeGoal: null,
             compactionProjection: state.CompactionProjection,
             conversationAnchor: conversationAnchor,
-            goalStillActive: false).ConfigureAwait(false)
+            goalStillActiveOverride: false).ConfigureAwait(false)
             ?? throw new InvalidOperationException("failed to persist restored agent checkpoint");
     }
 

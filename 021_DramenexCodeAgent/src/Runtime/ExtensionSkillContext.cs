@@ -106,7 +106,7 @@ public sealed class ExtensionSkillContext
             var builder = new AgentSkillsProviderBuilder()
                 .UseLoggerFactory(_loggerFactory)
                 .UseFileScriptRunner(NoOpScriptRunner)
-                .UseScriptApproval(true);
+                .UseOptions(static options => options.DisableRunSkillScriptApproval = false);
             foreach (var source in _sources)
             {
                 // Each enabled directory is registered as its own root.
@@ -114,7 +114,7 @@ public sealed class ExtensionSkillContext
             }
 
             // Only file skills located under one of the enabled roots survive.
-            builder = builder.UseFilter(skill => IsFromEnabledExtension(skill, roots));
+            builder = builder.UseFilter((skill, _) => IsFromEnabledExtension(skill, roots));
 
             return builder.Build();
         }

@@ -25,10 +25,10 @@ namespace Dramenex.CodeAgent.Runtime;
 public sealed class GroupChatCodeAgentMode : ICodeAgentMode, ICodeAgentCheckpointControl
 {
     public CodeAgentCheckpointCapabilities Capabilities { get; } = new(
-        CanList: true,
         CanSave: true,
         CanRevertCode: false,
-        CanRevertAgentState: false);
+        CanRevertAgentState: false,
+        CanRevertBoth: false);
     private const string CoderOneAgentId = "agent_coder_1";
     private const string CoderTwoAgentId = "agent_coder_2";
     private const string ReviewerAgentId = "agent_reviewer";
@@ -513,7 +513,7 @@ public sealed class GroupChatCodeAgentMode : ICodeAgentMode, ICodeAgentCheckpoin
 
         var args = JsonSerializer.SerializeToElement(arguments.ToDictionary(pair => pair.Key, pair => pair.Value));
         var agentId = AgentIdForRole(agentRole);
-        sink.TryWrite(new CodeAgentToolStartEvent(callId, tool.Name, tool.TitleFactory?.Invoke(args) ?? tool.Name, agentRole + ": " + tool.Description, args.ToDictionary()) { AgentId = agentId });
+        sink.TryWrite(new CodeAgentToolStartEvent(callId, tool.Name, tool.TitleFactory?.Invoke(args) ?? tool.Name, agentRole + ": " + tool.Description, Dramenex.CodeAgent.Tools.JsonSchemas.ToDictionary(args)) { AgentId = agentId });
 
         var ctx = new ToolCallContext
         {

@@ -38,7 +38,7 @@ internal static class LlmChatRequestMapper
             ["model"] = options?.ModelId ?? defaultModel,
             ["messages"] = new JsonArray(all.Select(WriteMessage).ToArray()),
             ["tools"] = new JsonArray((options?.Tools ?? []).OfType<AIFunctionDeclaration>().Select(tool =>
-                JsonNode.Parse(WitMapper.Write(new ToolDefinition(tool.Name, tool.Description ?? "", ParametersSchema(tool).GetRawText()))))
+                JsonNode.Parse(WitMapper.Write(new Dramenex.Extensions.Abstractions.Llm.ToolDefinition(tool.Name, tool.Description ?? "", ParametersSchema(tool).GetRawText()))))
                 .ToArray())
         };
         // The sampling block is written only when at least one value is set; unset members

@@ -60,10 +60,10 @@ public sealed class MagenticCodeAgentMode : ICodeAgentMode, ICodeAgentCheckpoint
     private int _toolCallSequence;
 
     public CodeAgentCheckpointCapabilities Capabilities { get; } = new(
-        CanSaveCheckpoints: true,
-        CanRestoreCode: true,
-        CanRestoreAgentState: false,
-        CanBranchFromCheckpoints: false);
+        CanSave: true,
+        CanRevertCode: true,
+        CanRevertAgentState: false,
+        CanRevertBoth: false);
 
     public MagenticCodeAgentMode(ICodeAgentSession session, CodeAgentRunOptions options, IChatClient chatClient, ICodeAgentToolProvider toolProvider, ILoggerFactory? loggerFactory = null)
     {
@@ -947,10 +947,9 @@ public sealed class MagenticCodeAgentMode : ICodeAgentMode, ICodeAgentCheckpoint
                 (int)(usage.InputTokenCount ?? 0),
                 (int)(usage.OutputTokenCount ?? 0),
                 (int)(usage.TotalTokenCount ?? 0),
-                reasoningTokens: (int?)usage.ReasoningTokenCount,
-                cachedInputTokens: (int?)usage.CachedInputTokenCount,
-                cacheReadInputTokens: null,
-                cacheCreationInputTokens: AnthropicChatClient.ReadCacheCreationTokens(usage))
+                ReasoningTokens: (int?)usage.ReasoningTokenCount,
+                CachedPromptTokens: (int?)usage.CachedInputTokenCount,
+                CacheWriteTokens: AnthropicChatClient.ReadCacheCreationTokens(usage))
             {
                 AgentId = _agentId,
                 ProviderId = ProviderRoutingChatClient.ResolveProviderId(_inner, resolvedModel, options, _primaryProviderId)

@@ -406,7 +406,7 @@ internal sealed class PlanReviewResearcher
     /// </summary>
     private IReadOnlyList<ToolDefinition> AvailableTools()
         => _toolProvider.GetTools()
-            .Where(tool => tool.EffectiveEffect == ToolSideEffect.ReadOnly
+            .Where(tool => tool.EffectiveEffect == ToolEffectKind.ReadOnly
                 && AllowedToolNames.Contains(tool.Name))
             .ToArray();
 
@@ -422,7 +422,7 @@ internal sealed class PlanReviewResearcher
 
         try
         {
-            _session.EmitStreamDelta(turn.Id, status.Trim(), isThinking: false, turn.Model);
+            _session.EmitStreamDelta(turn.Id, status.Trim(), thinking: false, turn.Model);
         }
         catch
         {
@@ -552,7 +552,7 @@ internal sealed class PlanReviewResearcher
             {
                 // Deliver the question separately from the normal worker event stream.
                 _session.SendEnvelope(SessionEnvelopeFactory.Create(
-                    SessionRole.Worker,
+                    SessionRole.Agent,
                     new SessionToolCallStartEvent(
                         toolCallId!,
                         tool.Name,
@@ -562,7 +562,7 @@ internal sealed class PlanReviewResearcher
                     toolCallId,
                     DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
                     turn.Id,
-                    AgentId: _options.AgentId));
+                    agentId: _options.AgentId));
             }
 
             var toolContext = new ToolCallContext
@@ -591,16 +591,16 @@ internal sealed class PlanReviewResearcher
             if (ownsQuestionTransport)
             {
                 _session.SendEnvelope(SessionEnvelopeFactory.Create(
-                    SessionRole.Worker,
+                    SessionRole.Agent,
                     new SessionToolCallEndEvent(
                         toolCallId!,
-                        Permission: null,
+                        Permissions: null,
                         output,
                         toolContext.ErrorSink.IsError),
-                    CorrelationId: null,
+                    id: null,
                     DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
                     turn.Id,
-                    AgentId: _options.AgentId));
+                    agentId: _options.AgentId));
             }
 
             // A tool that reports an error through the sink yields no evidence, even if it
@@ -623,16 +623,16 @@ internal sealed class PlanReviewResearcher
                 && !string.IsNullOrWhiteSpace(toolCallId))
             {
                 _session.SendEnvelope(SessionEnvelopeFactory.Create(
-                    SessionRole.Worker,
+                    SessionRole.Agent,
                     new SessionToolCallEndEvent(
                         toolCallId!,
-                        Permission: null,
+                        Permissions: null,
                         "Error: " + ex.Message,
                         IsError: true),
-                    CorrelationId: null,
+                    id: null,
                     DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
                     turn.Id,
-                    AgentId: _options.AgentId));
+                    agentId: _options.AgentId));
             }
 
             _logger.LogDebug(ex, "Plan research tool failed: {Tool}.", toolName);
@@ -1198,7 +1198,7 @@ internal sealed class PlanReviewResearcher
     {
         try
         {
-            var resolved = WorkingDirectoryGuard.Resolve(_options.WorkingDirectory, candidate, allowMissing: false);
+            var resolved = WorkingDirectoryGuard.Resolve(_options.WorkingDirectory, candidate);
             if (!File.Exists(resolved))
             {
                 return null;

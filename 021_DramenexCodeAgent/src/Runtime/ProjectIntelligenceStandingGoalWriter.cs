@@ -18,10 +18,9 @@ internal static class ProjectIntelligenceStandingGoalWriter
             return ProjectIntelligenceWriteResult.Skipped;
         if (!ProjectIntelligenceSessionGrantAccess.TryGetExecutionGrant(
             options,
-            requiredCapability: null,
+            null,
             out var grant,
-            out var grantError,
-            refresh: true) || grant is null)
+            out var grantError) || grant is null)
         {
             return ProjectIntelligenceWriteResult.Failed(
                 "Project Intelligence did not save the standing goal because " +

@@ -318,10 +318,10 @@ public static partial class ProviderUsageLimitTelemetry
             violations.Add(new ProviderQuotaViolation(
                 Subject: ReadString(violation, "subject"),
                 Description: ReadString(violation, "description"),
-                QuotaMetric: ReadString(violation, "quotaMetric"),
-                QuotaId: ReadString(violation, "quotaId"),
-                QuotaValue: ReadString(violation, "quotaValue"),
-                QuotaDimensions: ReadStringMap(violation, "quotaDimensions")));
+                Metric: ReadString(violation, "quotaMetric"),
+                Id: ReadString(violation, "quotaId"),
+                Value: ReadString(violation, "quotaValue"),
+                Dimensions: ReadStringMap(violation, "quotaDimensions")));
         }
     }
 

@@ -38,9 +38,9 @@ public sealed class RuntimeTaskDelegator(
         await foreach (var ev in mode.RunTurnAsync(new CodeAgentTurn(
             $"delegate_{Guid.NewGuid():N}",
             request.Task,
-            Mode: "readOnly",
+            PermissionMode: "readOnly",
             Model: parentOptions.Model,
-            MaxIterations: options.MaxIterations), ct).ConfigureAwait(false))
+            MaxIterationsOverride: options.MaxIterations), ct).ConfigureAwait(false))
         {
             if (ev is CodeAgentTextEvent te && !string.IsNullOrWhiteSpace(te.Text))
                 text.Add(te.Text.Trim());

@@ -96,11 +96,11 @@ public sealed class SecretGuardChatClient(
                 {
                     TextContent text => SensitiveEgressInspector.FindKinds(text.Text),
                     FunctionCallContent call => SensitiveEgressInspector.FindKinds(
-                        [call.CallId, call.Name, call.Arguments, call.AdditionalProperties]),
+                        new object?[] { call.CallId, call.Name, call.Arguments, call.AdditionalProperties }),
                     FunctionResultContent result => SensitiveEgressInspector.FindKinds(
-                        [result.CallId, result.Result, result.AdditionalProperties]),
+                        new object?[] { result.CallId, result.Result, result.AdditionalProperties }),
                     UriContent uri => SensitiveEgressInspector.FindKinds(
-                        [uri.Uri.ToString(), uri.MediaType, uri.AdditionalProperties]),
+                        new object?[] { uri.Uri.ToString(), uri.MediaType, uri.AdditionalProperties }),
                     DataContent data when IsTextualMediaType(data.MediaType) => InspectTextData(data),
                     DataContent data when data.Data.Length > MaxBinaryDataBytes =>
                         ["inspection-budget-exceeded"],

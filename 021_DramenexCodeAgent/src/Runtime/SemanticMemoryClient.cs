@@ -324,9 +324,9 @@ public sealed class SemanticMemoryClient(
         // whitespace is rejected without a request.
         var trimmed = MemorySecretFilter.Scrub(text).Trim();
         if (string.IsNullOrWhiteSpace(trimmed))
-            return [new MemoryWriteResult(Success: false, Provider: "account", Id: null, Error: "empty note") { Status = "failed" }];
+            return [new MemoryWriteResult(Success: false, Provider: "account", EventId: null, Error: "empty note") { Status = "failed" }];
         if (_serverUrl is null || _bearerToken is null)
-            return [new MemoryWriteResult(Success: false, Provider: "account", Id: null, Error: "no Dramenex server connection") { Status = "failed" }];
+            return [new MemoryWriteResult(Success: false, Provider: "account", EventId: null, Error: "no Dramenex server connection") { Status = "failed" }];
 
         try
         {
@@ -348,7 +348,7 @@ public sealed class SemanticMemoryClient(
                 // A 408 or any 5xx may have been applied on the server, so the result is
                 // "outcome_unknown". Every other non-success code is a definite "failed".
                 var failureStatus = statusCode == 408 || statusCode >= 500 ? "outcome_unknown" : "failed";
-                return [new MemoryWriteResult(Success: false, Provider: "account", Id: null, Error: $"HTTP {(int)response.StatusCode}") { Status = failureStatus }];
+                return [new MemoryWriteResult(Success: false, Provider: "account", EventId: null, Error: $"HTTP {(int)response.StatusCode}") { Status = failureStatus }];
             }
 
             await using var stream = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
@@ -402,25 +402,25 @@ public sealed class SemanticMemoryClient(
             // Success false.
             ok = ok && status is "indexed" or "pending";
 
-            return [new MemoryWriteResult(Success: ok, Provider: provider, Id: id, Error: error) { Status = status }];
+            return [new MemoryWriteResult(Success: ok, Provider: provider, EventId: id, Error: error) { Status = status }];
         }
         catch (OperationCanceledException)
         {
             // Unlike search and list, cancellation is not rethrown here. The POST may already have
             // reached the server, so it is reported as an unknown outcome.
-            return [new MemoryWriteResult(Success: false, Provider: "account", Id: null, Error: "transport was interrupted; provider outcome is unknown") { Status = "outcome_unknown" }];
+            return [new MemoryWriteResult(Success: false, Provider: "account", EventId: null, Error: "transport was interrupted; provider outcome is unknown") { Status = "outcome_unknown" }];
         }
         catch (HttpRequestException ex)
         {
             _logger.LogDebug(ex, "Account memory note transport outcome is unknown.");
-            return [new MemoryWriteResult(Success: false, Provider: "account", Id: null, Error: "transport outcome is unknown") { Status = "outcome_unknown" }];
+            return [new MemoryWriteResult(Success: false, Provider: "account", EventId: null, Error: "transport outcome is unknown") { Status = "outcome_unknown" }];
         }
         catch (Exception ex)
         {
             _logger.LogDebug(ex, "Account memory note write failed.");
             // Only the exception type name is reported. Any other failure is also treated as an
             // unknown outcome.
-            return [new MemoryWriteResult(Success: false, Provider: "account", Id: null, Error: ex.GetType().Name) { Status = "outcome_unknown" }];
+            return [new MemoryWriteResult(Success: false, Provider: "account", EventId: null, Error: ex.GetType().Name) { Status = "outcome_unknown" }];
         }
     }
 
@@ -434,9 +434,9 @@ public sealed class SemanticMemoryClient(
     {
         var trimmed = MemorySecretFilter.Scrub(scrubbedText).Trim();
         if (string.IsNullOrWhiteSpace(trimmed))
-            return new MemoryWriteResult(Success: false, Provider: "account", Id: null, Error: "empty note") { Status = "failed" };
+            return new MemoryWriteResult(Success: false, Provider: "account", EventId: null, Error: "empty note") { Status = "failed" };
         if (_serverUrl is null || _bearerToken is null)
-            return new MemoryWriteResult(Success: false, Provider: "account", Id: null, Error: "no Dramenex server connection") { Status = "failed" };
+            return new MemoryWriteResult(Success: false, Provider: "account", EventId: null, Error: "no Dramenex server connection") { Status = "failed" };
 
         try
         {
@@ -457,7 +457,7 @@ public sealed class SemanticMemoryClient(
             {
                 var statusCode = (int)response.StatusCode;
                 var failureStatus = statusCode == 408 || statusCode >= 500 ? "outcome_unknown" : "failed";
-                return new MemoryWriteResult(Success: false, Provider: "account", Id: null, Error: $"HTTP {(int)response.StatusCode}") { Status = failureStatus };
+                return new MemoryWriteResult(Success: false, Provider: "account", EventId: null, Error: $"HTTP {(int)response.StatusCode}") { Status = failureStatus };
             }
 
             await using var stream = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
@@ -482,22 +482,22 @@ public sealed class SemanticMemoryClient(
 
             ok = ok && status is "indexed" or "pending";
 
-            return new MemoryWriteResult(Success: ok, Provider: provider, Id: providerId, Error: error)
+            return new MemoryWriteResult(Success: ok, Provider: provider, EventId: providerId, Error: error)
                 { Status = status };
         }
         catch (OperationCanceledException)
         {
-            return new MemoryWriteResult(Success: false, Provider: "account", Id: null, Error: "transport was interrupted; provider outcome is unknown") { Status = "outcome_unknown" };
+            return new MemoryWriteResult(Success: false, Provider: "account", EventId: null, Error: "transport was interrupted; provider outcome is unknown") { Status = "outcome_unknown" };
         }
         catch (HttpRequestException ex)
         {
             _logger.LogDebug(ex, "Session digest candidate accept transport outcome is unknown.");
-            return new MemoryWriteResult(Success: false, Provider: "account", Id: null, Error: "transport outcome is unknown") { Status = "outcome_unknown" };
+            return new MemoryWriteResult(Success: false, Provider: "account", EventId: null, Error: "transport outcome is unknown") { Status = "outcome_unknown" };
         }
         catch (Exception ex)
         {
             _logger.LogDebug(ex, "Session digest candidate accept failed.");
-            return new MemoryWriteResult(Success: false, Provider: "account", Id: null, Error: ex.GetType().Name) { Status = "outcome_unknown" };
+            return new MemoryWriteResult(Success: false, Provider: "account", EventId: null, Error: ex.GetType().Name) { Status = "outcome_unknown" };
         }
     }
 

@@ -33,7 +33,7 @@ internal sealed class SemanticMemoryContextProvider : MessageAIContextProvider
         if (string.IsNullOrWhiteSpace(query)) return [];
         try
         {
-            var memories = await _memory.SearchAsync(query, limit: 8, minScore: 0.45, cancellationToken).ConfigureAwait(false);
+            var memories = await _memory.SearchAsync(query, limit: 8, minSimilarity: 0.45, cancellationToken).ConfigureAwait(false);
             var content = SemanticMemoryClient.FormatInjection(memories);
             return string.IsNullOrWhiteSpace(content)
                 ? []

@@ -175,7 +175,7 @@ internal static class SingleAgentChatHelpers
     public static bool HasEffect(CodeTool tool, JsonElement args) =>
         tool.Name == "code_bash"
             ? !BashTool.IsReadOnly(JsonSchemas.GetString(args, "command") ?? string.Empty)
-            : tool.EffectiveEffect != CodeAgentToolEffect.None;
+            : tool.EffectiveEffect != ToolEffectKind.ReadOnly;
 
     public static bool IsTestCommand(CodeTool tool, JsonElement args)
     {

@@ -36,10 +36,10 @@ public sealed class SingleAgentChatMode : ICodeAgentMode, ICodeAgentCheckpointCo
     private bool _initialCheckpointLoaded;
 
     public CodeAgentCheckpointCapabilities Capabilities { get; } = new(
-        SupportsAgentState: true,
-        SupportsCodeRestore: true,
-        SupportsCombined: true,
-        SupportsRestore: true);
+        CanSave: true,
+        CanRevertCode: true,
+        CanRevertAgentState: true,
+        CanRevertBoth: true);
 
     public SingleAgentChatMode(
         ICodeAgentSession session,
@@ -150,13 +150,13 @@ public sealed class SingleAgentChatMode : ICodeAgentMode, ICodeAgentCheckpointCo
             {
                 await AddBtwSideContextAsync(turn, ct).ConfigureAwait(false);
                 yield return new CodeAgentCommandRuntimeEvent(new SessionCommandRuntimeEvent(
-                    BtwRequested: true,
-                    BtwIntent: flags.BtwIntent,
-                    CommandStatus: "saved"));
+                    BtwActive: true,
+                    BtwText: flags.BtwIntent,
+                    BtwStatus: "saved"));
                 yield return CodeAgentServiceEvent.Milestone(
                     "Dramenex /btw saved as side context for future turns.",
-                    DomainKind: "btw.saved",
-                    Title: "Side context saved");
+                    code: "btw.saved",
+                    summary: "Side context saved");
                 // The turn ends without a model call only when no other flag was raised alongside
                 // /btw.
                 if (IsOnlyBtwTurn(flags))
@@ -480,8 +480,8 @@ public sealed class SingleAgentChatMode : ICodeAgentMode, ICodeAgentCheckpointCo
                     {
                         var warning = CodeAgentServiceEvent.Warning(
                             "Plan review requested revision without guidance; waiting for a new instruction.",
-                            DomainKind: "plan.guidance-required",
-                            Title: "Plan revision needs guidance");
+                            code: "plan.guidance-required",
+                            summary: "Plan revision needs guidance");
                         collected.Add(warning);
                         yield return warning;
                         yield break;
@@ -491,8 +491,8 @@ public sealed class SingleAgentChatMode : ICodeAgentMode, ICodeAgentCheckpointCo
                 case PlanReviewDecision.Cancel:
                     var cancelled = CodeAgentServiceEvent.Milestone(
                         "Plan cancelled. No code changes were made.",
-                        DomainKind: "plan.cancelled",
-                        Title: "Plan cancelled");
+                        code: "plan.cancelled",
+                        summary: "Plan cancelled");
                     collected.Add(cancelled);
                     yield return cancelled;
                     yield break;
@@ -501,8 +501,8 @@ public sealed class SingleAgentChatMode : ICodeAgentMode, ICodeAgentCheckpointCo
 
         var stopped = CodeAgentServiceEvent.Warning(
             $"Stopped after {_options.MaxIterations} plan revisions.",
-            DomainKind: "plan.revision-limit",
-            Title: "Plan revision limit reached");
+            code: "plan.revision-limit",
+            summary: "Plan revision limit reached");
         collected.Add(stopped);
         yield return stopped;
     }
@@ -563,9 +563,9 @@ public sealed class SingleAgentChatMode : ICodeAgentMode, ICodeAgentCheckpointCo
                 label,
                 new CodeAgentTurn(Id: "ui", Text: "ui checkpoint"),
                 ct,
-                agentHistoryOverride: [.. _persistentHistory],
-                compactionProjectionOverride: _persistentCompactionProjection,
-                conversationAnchorOverride: conversationAnchor).ConfigureAwait(false);
+                agentHistory: [.. _persistentHistory],
+                compactionProjection: _persistentCompactionProjection,
+                conversationAnchor: conversationAnchor).ConfigureAwait(false);
             // A null capture result renders as an empty id.
             return $"saved agent state checkpoint `{checkpoint?.Id}`";
         }
@@ -600,10 +600,9 @@ public sealed class SingleAgentChatMode : ICodeAgentMode, ICodeAgentCheckpointCo
                         Id: $"checkpoint-restore:{checkpointId}",
                         Text: "checkpoint restore"),
                     ct,
-                    agentHistoryOverride: [.. _persistentHistory],
-                    compactionProjectionOverride: _persistentCompactionProjection,
-                    conversationAnchorOverride: sourceCheckpoint.ConversationAnchor,
-                    conversationAnchorProvided: false)
+                    agentHistory: [.. _persistentHistory],
+                    compactionProjection: _persistentCompactionProjection,
+                    conversationAnchor: sourceCheckpoint.ConversationAnchor)
                 .ConfigureAwait(false);
             // In-memory history is already replaced when this throws.
             if (restoredCheckpoint is null)

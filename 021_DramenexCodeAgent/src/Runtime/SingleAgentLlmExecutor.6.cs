@@ -96,7 +96,7 @@ public sealed partial class SingleAgentLlmExecutor : StatefulExecutor<SingleAgen
             // options.
             ChatOptions probeOptions = chatOptions.Clone();
             probeOptions.Tools = toolCount == 0 ? null : orderedTools.Take(toolCount).ToList();
-            return await budgetProvider.MeasureRequestAsync(messages, probeOptions, cancellationToken).ConfigureAwait(false);
+            return await budgetProvider.GetRequestBudgetAsync([.. messages], probeOptions, cancellationToken).ConfigureAwait(false);
         }
 
         ChatRequestBudget? initialBudget = await MeasureAsync(requestMessages, orderedTools.Count, true, false).ConfigureAwait(false);

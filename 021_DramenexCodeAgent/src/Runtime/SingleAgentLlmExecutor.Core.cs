@@ -92,7 +92,7 @@ public sealed partial class SingleAgentLlmExecutor : StatefulExecutor<SingleAgen
                 // An empty text continues the history as it stands (the approved-plan hand-off).
                 if (!string.IsNullOrWhiteSpace(request.Turn.Text))
                 {
-                    var user = new ChatMessage(ChatRole.User, request.Turn.Text);
+                    var user = ImageAttachmentResolver.BuildUserMessage(request.Turn.Text, _options.AttachmentAccountId);
                     history.Add(user);
                     fingerprint = user.Text;
                 }

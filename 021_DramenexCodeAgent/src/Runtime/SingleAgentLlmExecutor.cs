@@ -84,11 +84,11 @@ public sealed partial class SingleAgentLlmExecutor : StatefulExecutor<SingleAgen
         // stop carries no goal state.
         await context.AddEventAsync(new CodeAgentRuntimeEventEnvelope(
             new CodeAgentCommandRuntimeEvent(new SessionCommandRuntimeEvent(
-                Active: false,
-                Status: loopStatus,
+                LoopActive: false,
+                LoopStatus: loopStatus,
                 GoalActive: goalRequested && !string.IsNullOrWhiteSpace(goalText) ? true : null,
-                ActiveGoal: goalRequested && !string.IsNullOrWhiteSpace(goalText) ? goalText : null,
-                GoalState: goalRequested && !string.IsNullOrWhiteSpace(goalText) ? "stalled" : null))), cancellationToken).ConfigureAwait(false);
+                GoalText: goalRequested && !string.IsNullOrWhiteSpace(goalText) ? goalText : null,
+                GoalStatus: goalRequested && !string.IsNullOrWhiteSpace(goalText) ? "stalled" : null))), cancellationToken).ConfigureAwait(false);
         var summary = goalRequested ? "Dramenex /goal stopped" : loopRequested ? "Dramenex /loop stopped" : "Dramenex turn stopped";
         // A goal stop reuses the "goal.completed" kind with "warning" severity. Its collapse id is
         // built from the same kind, session and turn as the success notice in
@@ -152,10 +152,8 @@ public sealed partial class SingleAgentLlmExecutor : StatefulExecutor<SingleAgen
                         verification.PromptTokens,
                         verification.CompletionTokens,
                         verification.TotalTokens,
-                        EstimatedPromptTokens: null,
-                        EstimatedCompletionTokens: null,
-                        HistoryMessageCountAfter: history.Count,
-                        HistoryEstimatedTokensAfter: SingleAgentChatHelpers.EstimateHistoryTokens(history))
+                        HistoryMessageCount: history.Count,
+                        HistoryEstimatedTokens: SingleAgentChatHelpers.EstimateHistoryTokens(history))
                     { AgentId = "root" }), cancellationToken).ConfigureAwait(false);
                 }
                 // A null verdict (verifier failed) counts as not confirmed, so the loop keeps
@@ -166,7 +164,7 @@ public sealed partial class SingleAgentLlmExecutor : StatefulExecutor<SingleAgen
             if (confirmed)
             {
                 await context.AddEventAsync(new CodeAgentRuntimeEventEnvelope(
-                    new CodeAgentCommandRuntimeEvent(new SessionCommandRuntimeEvent(Active: false, MaxRounds: requestedRounds, Round: completedRounds, Status: "done"))), cancellationToken).ConfigureAwait(false);
+                    new CodeAgentCommandRuntimeEvent(new SessionCommandRuntimeEvent(LoopActive: false, LoopCount: requestedRounds, LoopRound: completedRounds, LoopStatus: "done"))), cancellationToken).ConfigureAwait(false);
                 return null;
             }
             await context.AddEventAsync(new CodeAgentRuntimeEventEnvelope(
@@ -182,7 +180,7 @@ public sealed partial class SingleAgentLlmExecutor : StatefulExecutor<SingleAgen
         if (completedRounds >= requestedRounds)
         {
             await context.AddEventAsync(new CodeAgentRuntimeEventEnvelope(
-                new CodeAgentCommandRuntimeEvent(new SessionCommandRuntimeEvent(Active: false, MaxRounds: requestedRounds, Round: requestedRounds, Status: "done"))), cancellationToken).ConfigureAwait(false);
+                new CodeAgentCommandRuntimeEvent(new SessionCommandRuntimeEvent(LoopActive: false, LoopCount: requestedRounds, LoopRound: requestedRounds, LoopStatus: "done"))), cancellationToken).ConfigureAwait(false);
             return null;
         }
 
@@ -190,7 +188,7 @@ public sealed partial class SingleAgentLlmExecutor : StatefulExecutor<SingleAgen
         await context.AddEventAsync(new CodeAgentRuntimeEventEnvelope(
             CodeAgentServiceEvent.Detail($"Dramenex /loop continuing: round {nextRound}/{requestedRounds}.", "loop.continuing", $"Loop round {nextRound}/{requestedRounds}")), cancellationToken).ConfigureAwait(false);
         await context.AddEventAsync(new CodeAgentRuntimeEventEnvelope(
-            new CodeAgentCommandRuntimeEvent(new SessionCommandRuntimeEvent(Active: true, MaxRounds: requestedRounds, Round: nextRound, Status: "running"))), cancellationToken).ConfigureAwait(false);
+            new CodeAgentCommandRuntimeEvent(new SessionCommandRuntimeEvent(LoopActive: true, LoopCount: requestedRounds, LoopRound: nextRound, LoopStatus: "running"))), cancellationToken).ConfigureAwait(false);
         // The continuation prompt goes in as a user message on the shared history list, which is
         // also handed on in the new state below.
         history.Add(new ChatMessage(ChatRole.User,
@@ -242,7 +240,7 @@ public sealed partial class SingleAgentLlmExecutor : StatefulExecutor<SingleAgen
             await context.AddEventAsync(new CodeAgentRuntimeEventEnvelope(
                 new CodeAgentCommandRuntimeEvent(new SessionCommandRuntimeEvent(
                     GoalActive: false,
-                    GoalState: "error"))), cancellationToken).ConfigureAwait(false);
+                    GoalStatus: "error"))), cancellationToken).ConfigureAwait(false);
             await context.AddEventAsync(new CodeAgentRuntimeEventEnvelope(
                 CodeAgentServiceEvent.Warning(
                     "Dramenex /goal evaluator returned an unreadable result; ending the turn instead of looping blindly.",
@@ -267,10 +265,8 @@ public sealed partial class SingleAgentLlmExecutor : StatefulExecutor<SingleAgen
                 goalEvaluation.PromptTokens,
                 goalEvaluation.CompletionTokens,
                 goalEvaluation.TotalTokens,
-                EstimatedPromptTokens: null,
-                EstimatedCompletionTokens: null,
-                HistoryMessageCountAfter: history.Count,
-                HistoryEstimatedTokensAfter: SingleAgentChatHelpers.EstimateHistoryTokens(history))
+                HistoryMessageCount: history.Count,
+                HistoryEstimatedTokens: SingleAgentChatHelpers.EstimateHistoryTokens(history))
             { AgentId = "root" }), cancellationToken).ConfigureAwait(false);
             state = state with { TurnTotalTokens = state.TurnTotalTokens + goalEvaluation.TotalTokens };
         }
@@ -281,7 +277,7 @@ public sealed partial class SingleAgentLlmExecutor : StatefulExecutor<SingleAgen
             await context.AddEventAsync(new CodeAgentRuntimeEventEnvelope(
                 new CodeAgentCommandRuntimeEvent(new SessionCommandRuntimeEvent(
                     GoalActive: false,
-                    GoalState: "complete"))), cancellationToken).ConfigureAwait(false);
+                    GoalStatus: "complete"))), cancellationToken).ConfigureAwait(false);
             await context.AddEventAsync(new CodeAgentRuntimeEventEnvelope(
                 CodeAgentServiceEvent.Milestone($"Dramenex /goal complete: {goalEvaluation.Reason}", "goal.completed", "Goal completed")), cancellationToken).ConfigureAwait(false);
             await context.AddEventAsync(new CodeAgentRuntimeEventEnvelope(new CodeAgentSessionNotificationEvent(
@@ -326,8 +322,8 @@ public sealed partial class SingleAgentLlmExecutor : StatefulExecutor<SingleAgen
         await context.AddEventAsync(new CodeAgentRuntimeEventEnvelope(
             new CodeAgentCommandRuntimeEvent(new SessionCommandRuntimeEvent(
                 GoalActive: true,
-                ActiveGoal: goal,
-                GoalState: "running"))), cancellationToken).ConfigureAwait(false);
+                GoalText: goal,
+                GoalStatus: "running"))), cancellationToken).ConfigureAwait(false);
         history.Add(new ChatMessage(ChatRole.User,
             $"""
             [Dramenex goal continuation]
@@ -384,9 +380,9 @@ public sealed partial class SingleAgentLlmExecutor : StatefulExecutor<SingleAgen
                 // The warning goes straight to the session, correlated by turn id, instead of
                 // through the workflow context.
                 _session.SendEnvelope(SessionEnvelopeFactory.Create(
-                    SessionRole.Code,
+                    SessionRole.Agent,
                     SessionServiceEvent.Warning(result.Error, "goal.project-intelligence-unconfirmed", "Goal progress was not saved"),
-                    correlationId: turn.Id));
+                    turnId: turn.Id));
                 return;
             }
 

@@ -70,7 +70,7 @@ public sealed class SingleAgentToolDispatchExecutor : Executor<SingleAgentToolDi
             await context.SendMessageAsync(
                 new SingleAgentToolDispatchResult(
                     request.ToolCallId, request.ToolName, unknown,
-                    Success: true, IsMutating: false, IsTestCommand: false),
+                    IsError: false, Mutating: false, TestCommand: false),
                 cancellationToken).ConfigureAwait(false);
             return;
         }
@@ -103,7 +103,7 @@ public sealed class SingleAgentToolDispatchExecutor : Executor<SingleAgentToolDi
                     "before-edits",
                     new CodeAgentTurn("ui", "ui checkpoint"),
                     cancellationToken,
-                    fullTranscript: request.HistorySnapshot?.ToArray() ?? [])
+                    agentHistory: request.HistorySnapshot?.ToArray() ?? [])
                     .ConfigureAwait(false);
             }
             catch (Exception ex)
@@ -300,7 +300,7 @@ public sealed class SingleAgentToolDispatchExecutor : Executor<SingleAgentToolDi
                 request.ToolCallId,
                 request.ToolName,
                 resultText,
-                effectiveSuccess,
+                !effectiveSuccess,
                 isMutating,
                 isTestCommand,
                 artifacts),

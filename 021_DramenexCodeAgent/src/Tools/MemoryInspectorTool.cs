@@ -99,7 +99,7 @@ public static class MemoryInspectorTool
             ctx.WorkingDirectory,
             ctx.MemoryPack,
             ctx.WorkspaceId,
-            sharedMemoryServerUrl: string.IsNullOrWhiteSpace(ctx.WorkspaceId) && scope != AgentMemoryScope.User ? null : ctx.SharedMemoryServerUrl,
+            serverUrl: string.IsNullOrWhiteSpace(ctx.WorkspaceId) && scope != AgentMemoryScope.User ? null : ctx.SharedMemoryServerUrl,
             ctx.SharedMemoryBearerToken,
             ctx.SharedMemoryHttpClient,
             ctx.Memory);
@@ -108,7 +108,7 @@ public static class MemoryInspectorTool
         var options = new AgentMemoryQuery(
             string.IsNullOrWhiteSpace(source) ? null : source,
             scope,
-            MinCreatedAt: null,
+            SinceUtc: null,
             Limit: limit,
             Cursor: cursor);
         // Whitespace-only queries count as absent and list instead of search. The same test picks

@@ -93,10 +93,10 @@ public static class NotifyTool
         var urgency = SessionNotificationSupport.UrgencyForPriority(priority);
 
         var notification = new SessionNotificationEvent(
-            EventType: "agent.contact",
+            Category: "agent.contact",
             Title: title,
             Body: body,
-            Severity: "info",
+            Kind: "info",
             Urgency: urgency,
             DeepLink: deepLink,
             CollapseId: collapseId,
@@ -108,7 +108,7 @@ public static class NotifyTool
         // over the connected user WS, so every client shows it immediately).
         // Cross-device push goes through the dramenex-server channel below.
         var envelope = SessionEnvelopeFactory.Create(
-            SessionRole.Assistant,
+            SessionRole.Agent,
             notification,
             null,
             null,

@@ -32,7 +32,7 @@ internal static class ProjectIntelligenceMarkdownArtifactReporting
         {
             var root = Path.GetFullPath(context.WorkingDirectory);
             // Re-check the live accepted path rather than trusting the write tool result.
-            WorkingDirectoryGuard.Resolve(root, absolutePath, allowMissing: false);
+            WorkingDirectoryGuard.Resolve(root, absolutePath);
             var fullPath = Path.GetFullPath(absolutePath);
             relativePath = Path.GetRelativePath(root, fullPath);
             // This rejects the root itself and anything escaping it, such as "../x.md". A rooted

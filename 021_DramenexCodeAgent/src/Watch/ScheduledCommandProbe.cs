@@ -47,7 +47,7 @@ public sealed class ScheduledCommandProbe : IWatchProbe
         }
 
         var run = await ProcessExec
-            .RunAsync(BuildShell(Command, WorkingDirectory), TimeoutMs, ct, maxCaptureChars: 4 * 1024 * 1024)
+            .RunAsync(BuildShell(Command, WorkingDirectory), TimeoutMs, ct, maxCapturedCharactersPerStream: 4 * 1024 * 1024)
             .ConfigureAwait(false);
         var summary = BuildSummary(run);
         // A timeout reports Failed whatever exit code the result carries.

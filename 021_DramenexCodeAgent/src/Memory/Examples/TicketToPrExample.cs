@@ -11,7 +11,7 @@ public static class TicketToPrExample
 
     public static ExampleSeed Seed { get; } = new(
         Slug: Slug,
-        DisplayName: "Ticket to PR",
+        Title: "Ticket to PR",
         Description: "Take an issue-tracker ticket from triage through review to a merged PR.",
         Agents: new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {

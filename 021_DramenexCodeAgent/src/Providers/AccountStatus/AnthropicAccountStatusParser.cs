@@ -164,8 +164,8 @@ public static class AnthropicAccountStatusParser
         var plan = ParsePlan(organization, account);
         // Only subscription snapshots carry the provider account id. The admin parsers use
         // Identity() without it.
-        var identity = new LlmAccountStatusIdentity(providerId, context.IntegrationAccountId, ProviderAccountId: profileId, MachineId: context.MachineId);
-        return new("ok", identity, fetchedAt, new LlmAccountStatusSource(sourceKind, ProviderResolution: "anthropic", Interface: SubscriptionInterface), plan, limits, moneyMeters);
+        var identity = new LlmAccountStatusIdentity(providerId, context.IntegrationAccountId, UpstreamAccountId: profileId, MachineId: context.MachineId);
+        return new("ok", identity, fetchedAt, new LlmAccountStatusSource(sourceKind, Provider: "anthropic", InterfaceVersion: SubscriptionInterface), plan, limits, moneyMeters);
     }
 
     /// <summary>
@@ -240,7 +240,7 @@ public static class AnthropicAccountStatusParser
         }
 
         return new("ok", Identity(context, providerId), fetchedAt,
-            new LlmAccountStatusSource("official", ProviderResolution: "anthropic", Interface: "2023-06-01"),
+            new LlmAccountStatusSource("official", Provider: "anthropic", InterfaceVersion: "2023-06-01"),
             Limits: limits,
             UnknownReason: "These are configured organization rate limits. They do not report current usage or remaining capacity.");
     }
@@ -326,7 +326,7 @@ public static class AnthropicAccountStatusParser
                 pair.Key.Currency))
             .ToArray();
         return new("ok", Identity(context, providerId), fetchedAt,
-            new LlmAccountStatusSource("official", ProviderResolution: "anthropic", Interface: "2023-06-01"),
+            new LlmAccountStatusSource("official", Provider: "anthropic", InterfaceVersion: "2023-06-01"),
             MoneyMeters: money,
             ProviderAsOf: providerAsOf,
             UnknownReason: "Cost report totals cover the requested reporting period and may be delayed; they are not a live balance or remaining subscription allowance.");
@@ -403,7 +403,7 @@ public static class AnthropicAccountStatusParser
                 pair.Value))
             .ToArray();
         return new("ok", Identity(context, providerId), fetchedAt,
-            new LlmAccountStatusSource("official", ProviderResolution: "anthropic", Interface: "2023-06-01"),
+            new LlmAccountStatusSource("official", Provider: "anthropic", InterfaceVersion: "2023-06-01"),
             Limits: limits,
             ProviderAsOf: providerAsOf,
             UnknownReason: "Usage report totals cover the requested reporting period and may be delayed; they are not live remaining quota.");
@@ -593,7 +593,7 @@ public static class AnthropicAccountStatusParser
         string sourceKind,
         string code,
         string message) =>
-        new("error", Identity(context, providerId), fetchedAt, new LlmAccountStatusSource(sourceKind,ProviderResolution:"anthropic",Interface:sourceKind=="proxy"?SubscriptionInterface:"2023-06-01"), Error: new(code, message));
+        new("error", Identity(context, providerId), fetchedAt, new LlmAccountStatusSource(sourceKind,Provider: "anthropic", InterfaceVersion: sourceKind=="proxy"?SubscriptionInterface:"2023-06-01"), Error: new(code, message));
 
     private static JsonElement? TryObjectProperty(JsonElement? source, string name) =>
         source is { ValueKind: JsonValueKind.Object } value &&

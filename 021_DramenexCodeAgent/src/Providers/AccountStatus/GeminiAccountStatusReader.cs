@@ -99,7 +99,7 @@ public sealed class GeminiAccountStatusReader : IDramenexLlmAccountStatusProvide
             Source: new LlmAccountStatusSource(sourceKind, AntigravitySource, AntigravityInterfaceVersion),
             Plan: plan,
             Limits: parsedLimits,
-            Warning: warning,
+            Detail: warning,
             Error: null);
     }
 
@@ -119,7 +119,7 @@ public sealed class GeminiAccountStatusReader : IDramenexLlmAccountStatusProvide
         Source: new LlmAccountStatusSource(sourceKind, AntigravitySource, AntigravityInterfaceVersion),
         Plan: null,
         Limits: null,
-        Warning: message,
+        Detail: message,
         Error: new LlmAccountStatusError(errorCode, message));
 
     private static bool TryParseLimits(

@@ -1,0 +1,84 @@
+using System.Text.Json;
+using Dramenex.CodeAgent.Cli;
+using Dramenex.CodeAgent.Runtime;
+using Dramenex.CodeAgent.Tools;
+using Dramenex.Stubs.Llm;
+using Dramenex.Wire;
+using Xunit;
+
+namespace Dramenex.CodeAgent.Tests;
+
+public sealed class SingleAgentTurnTests
+{
+    [Fact]
+    public async Task Single_agent_turn_from_the_mode_factory_runs_the_read_tool_and_answers()
+    {
+        using var provider = new ChatCompletionsStandIn();
+        var workspace = Directory.CreateTempSubdirectory("dramenex-single-").FullName;
+        try
+        {
+            await File.WriteAllTextAsync(Path.Combine(workspace, "notes.txt"), "alpha beta gamma");
+            using var http = new HttpClient();
+            var chatClient = new CliProxyChatClient(new CliProxyClient(http, provider.BaseUrl), "stand-in-model");
+            var options = new CodeAgentRunOptions { Model = "stand-in-model", WorkingDirectory = workspace, SessionId = "session-1" };
+            var mode = CodeAgentModeFactory.Create(new TestSession(), options, chatClient, [ReadFileTool.Build()]);
+
+            var events = new List<CodeAgentRuntimeEvent>();
+            await foreach (var evt in mode.RunTurnAsync(new CodeAgentTurn("turn-1", "Please read notes.txt"), CancellationToken.None))
+                events.Add(evt);
+
+            Assert.Equal("code_read_file", Assert.Single(events.OfType<CodeAgentToolStartEvent>()).Name);
+            Assert.Contains("alpha beta gamma", Assert.Single(events.OfType<CodeAgentToolResultEvent>()).Content);
+            Assert.Contains("alpha beta gamma", Assert.Single(events.OfType<CodeAgentTextEvent>()).Text);
+            Assert.Equal(2, provider.Requests.Count);
+        }
+        finally
+        {
+            Directory.Delete(workspace, recursive: true);
+        }
+    }
+
+    [Fact]
+    public async Task Shell_tool_runs_a_writing_command_only_after_permission()
+    {
+        var workspace = Directory.CreateTempSubdirectory("dramenex-bash-").FullName;
+        try
+        {
+            using var input = JsonDocument.Parse("""{"command":"echo done-$((20+22)) > out.txt && cat out.txt"}""");
+            var denying = new TestSession(PermissionDecision.Deny);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => BashTool.Build().Execute(input.RootElement, Context(workspace, denying)));
+            Assert.Single(denying.PermissionRequests);
+            Assert.False(File.Exists(Path.Combine(workspace, "out.txt")));
+
+            var allowing = new TestSession(PermissionDecision.Allow);
+            var output = await BashTool.Build().Execute(input.RootElement, Context(workspace, allowing));
+
+            Assert.Equal("code_bash", Assert.Single(allowing.PermissionRequests).ToolName);
+            Assert.Contains("done-42", output);
+            Assert.Equal("done-42", (await File.ReadAllTextAsync(Path.Combine(workspace, "out.txt"))).Trim());
+        }
+        finally
+        {
+            Directory.Delete(workspace, recursive: true);
+        }
+    }
+
+    private static ToolCallContext Context(string workspace, ICodeAgentSession session)
+        => new() { WorkingDirectory = workspace, Session = session, CancellationToken = CancellationToken.None };
+
+    private sealed class TestSession(PermissionDecision decision = PermissionDecision.Deny) : ICodeAgentSession
+    {
+        public List<PermissionRequest> PermissionRequests { get; } = [];
+        public CancellationToken CurrentTurnToken => CancellationToken.None;
+        public void SendEnvelope(SessionEnvelope envelope) { }
+        public Task<PermissionAnswer> WaitPermissionAsync(PermissionRequest request, CancellationToken ct)
+        {
+            PermissionRequests.Add(request);
+            return Task.FromResult(new PermissionAnswer(decision));
+        }
+        public Task<PlanReviewAnswer> WaitPlanReviewAsync(PlanReviewRequest request, CancellationToken ct) => throw new NotSupportedException();
+        public void SetTurnPermissionMode(string permissionMode) { }
+        public Task<CodeAgentUserTurn> NextUserTurnAsync(CancellationToken ct) => throw new NotSupportedException();
+        public CodeAgentTurnCancellationScope BeginTurn(CancellationToken hostToken) => new(CancellationTokenSource.CreateLinkedTokenSource(hostToken));
+    }
+}
