@@ -242,7 +242,7 @@ public static class AnthropicAccountStatusParser
         return new("ok", Identity(context, providerId), fetchedAt,
             new LlmAccountStatusSource("official", Provider: "anthropic", InterfaceVersion: "2023-06-01"),
             Limits: limits,
-            UnknownReason: "These are configured organization rate limits. They do not report current usage or remaining capacity.");
+            Detail: "These are configured organization rate limits. They do not report current usage or remaining capacity.");
     }
 
     /// <summary>
@@ -327,9 +327,9 @@ public static class AnthropicAccountStatusParser
             .ToArray();
         return new("ok", Identity(context, providerId), fetchedAt,
             new LlmAccountStatusSource("official", Provider: "anthropic", InterfaceVersion: "2023-06-01"),
-            MoneyMeters: money,
+            Money: money,
             ProviderAsOf: providerAsOf,
-            UnknownReason: "Cost report totals cover the requested reporting period and may be delayed; they are not a live balance or remaining subscription allowance.");
+            Detail: "Cost report totals cover the requested reporting period and may be delayed; they are not a live balance or remaining subscription allowance.");
     }
 
     internal static LlmAccountStatusSnapshot ParseMessagesUsageReport(
@@ -406,7 +406,7 @@ public static class AnthropicAccountStatusParser
             new LlmAccountStatusSource("official", Provider: "anthropic", InterfaceVersion: "2023-06-01"),
             Limits: limits,
             ProviderAsOf: providerAsOf,
-            UnknownReason: "Usage report totals cover the requested reporting period and may be delayed; they are not live remaining quota.");
+            Detail: "Usage report totals cover the requested reporting period and may be delayed; they are not live remaining quota.");
     }
 
     /// <summary>
