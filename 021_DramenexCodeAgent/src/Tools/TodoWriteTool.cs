@@ -27,10 +27,13 @@ public static class TodoWriteTool
                   "type": "array",
                   "items": {
                     "type": "object",
-                    "required": ["content", "status"],
+                    "required": ["id", "content", "status"],
                     "properties": {
-                      "content": { "type": "string" },
-                      "status":  { "type": "string", "enum": ["pending", "in_progress", "completed"] }
+                      "id":       { "type": "string", "description": "Stable step id; keep it across updates." },
+                      "content":  { "type": "string" },
+                      "status":   { "type": "string", "enum": ["pending", "in_progress", "completed"] },
+                      "revision": { "type": "integer", "description": "Step revision last returned for a selected work item." },
+                      "parentId": { "type": "string" }
                     }
                   }
                 }
