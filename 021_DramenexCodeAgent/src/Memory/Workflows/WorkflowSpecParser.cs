@@ -224,7 +224,7 @@ public static class WorkflowSpecParser
         };
     }
 
-    private static IReadOnlyList<string> ParseStringList(object? node)
+    internal static IReadOnlyList<string> ParseStringList(object? node)
     {
         if (node is List<object> list)
             return list.Select(item => item?.ToString()?.Trim() ?? string.Empty).Where(item => item.Length > 0).ToArray();
@@ -252,7 +252,7 @@ public static class WorkflowSpecParser
     /// <summary>
     /// A nested mapping or list under a scalar key is treated as absent rather than rejected.
     /// </summary>
-    private static string? GetScalar(Dictionary<string, object> map, string key)
+    internal static string? GetScalar(Dictionary<string, object> map, string key)
         => map.TryGetValue(key, out var node) && node is not Dictionary<string, object> && node is not List<object>
             ? node?.ToString()
             : null;
@@ -266,7 +266,7 @@ public static class WorkflowSpecParser
     /// nested mappings, block-style sequences of mappings, and scalars.
     /// Rejects everything else with a clear error.
     /// </summary>
-    private static Dictionary<string, object> ParseYaml(string text)
+    internal static Dictionary<string, object> ParseYaml(string text)
     {
         var lines = text.Replace("\r\n", "\n").Split('\n');
         var idx = 0;
