@@ -113,7 +113,7 @@ public sealed record ToolCallContext
 
     /// <summary>Effective shell adapter for this tool invocation.</summary>
     public IShellCommandExecutor ShellCommandExecutor =>
-        Sandbox ?? HostShellCommandExecutor.Instance;
+        (IShellCommandExecutor?)Sandbox ?? HostShellCommandExecutor.Instance;
 
     /// <summary>Session-scoped resolver for declared integration credentials.</summary>
     public Func<string, IntegrationCredential>? ResolveIntegration { get; init; }
@@ -132,7 +132,7 @@ public sealed record ToolCallContext
 
     /// <summary>Compact durable memory pack prepared before the provider turn. Model-visible
     /// input enters through ordinary user messages; the pack is auditable runtime context.</summary>
-    public WorkspaceMemoryPack MemoryPack { get; init; } = WorkspaceMemoryPack.Empty;
+    public WorkspaceMemoryPack? MemoryPack { get; init; }
 
     /// <summary>Dramenex home directory.</summary>
     public string? DramenexHomeDir { get; init; }

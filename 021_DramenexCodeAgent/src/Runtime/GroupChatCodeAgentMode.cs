@@ -25,10 +25,10 @@ namespace Dramenex.CodeAgent.Runtime;
 public sealed class GroupChatCodeAgentMode : ICodeAgentMode, ICodeAgentCheckpointControl
 {
     public CodeAgentCheckpointCapabilities Capabilities { get; } = new(
-        CanList: true,
         CanSave: true,
         CanRevertCode: false,
-        CanRevertAgentState: false);
+        CanRevertAgentState: false,
+        CanRevertBoth: false);
     private const string CoderOneAgentId = "agent_coder_1";
     private const string CoderTwoAgentId = "agent_coder_2";
     private const string ReviewerAgentId = "agent_reviewer";
@@ -78,7 +78,7 @@ public sealed class GroupChatCodeAgentMode : ICodeAgentMode, ICodeAgentCheckpoin
         _chatClient = chatClient ?? throw new ArgumentNullException(nameof(chatClient));
         _options = options;
         _toolProvider = toolProvider;
-        _memory = new ProjectMemoryStore(options.WorkingDirectory, options.DramenexServerUrl, options.DramenexServerToken, options.SharedMemoryHttpClient, options.MemoryPack, config: options.Memory, workspaceId: options.WorkspaceId, sessionId: options.SessionId, dramenexHomeDir: options.DramenexHomeDir);
+        _memory = new ProjectMemoryStore(options.WorkingDirectory, options.DramenexServerUrl, options.DramenexServerToken, options.SharedMemoryHttpClient, options.MemoryPack, memoryOptions: options.Memory, workspaceId: options.WorkspaceId, sessionId: options.SessionId, dramenexHomeDir: options.DramenexHomeDir);
         _checkpoints = new ProjectCheckpointStore(options.WorkingDirectory, options.SessionId);
         _loggerFactory = loggerFactory;
         _logger = loggerFactory?.CreateLogger<GroupChatCodeAgentMode>() ?? NullLogger<GroupChatCodeAgentMode>.Instance;
@@ -513,7 +513,7 @@ public sealed class GroupChatCodeAgentMode : ICodeAgentMode, ICodeAgentCheckpoin
 
         var args = JsonSerializer.SerializeToElement(arguments.ToDictionary(pair => pair.Key, pair => pair.Value));
         var agentId = AgentIdForRole(agentRole);
-        sink.TryWrite(new CodeAgentToolStartEvent(callId, tool.Name, tool.TitleFactory?.Invoke(args) ?? tool.Name, agentRole + ": " + tool.Description, args.ToDictionary()) { AgentId = agentId });
+        sink.TryWrite(new CodeAgentToolStartEvent(callId, tool.Name, tool.TitleFactory?.Invoke(args) ?? tool.Name, agentRole + ": " + tool.Description, Dramenex.CodeAgent.Tools.JsonSchemas.ToDictionary(args)) { AgentId = agentId });
 
         var ctx = new ToolCallContext
         {
