@@ -48,7 +48,7 @@ public sealed record ModuleInstallState
     [JsonPropertyName("previousPackageDigest")]
     public string? PreviousPackageDigest { get; init; }
     [JsonPropertyName("activeDigest")]
-    public required string ActiveDigest { get; init; } = "";
+    public string ActiveDigest { get; init; } = "";
     [JsonPropertyName("manifestDigest")]
     public required string ManifestDigest { get; init; } = "";
     [JsonPropertyName("manifestOrigin")]

@@ -15,7 +15,7 @@ public static class ExtensionCapabilityBrokers
         string homeDir) =>
         Brokers.GetOrAdd(Path.GetFullPath(homeDir), home =>
             new Dramenex.Extensions.Broker.ExtensionCapabilityBroker(
-                stateStore: new Dramenex.Extensions.Broker.ExtensionStateStore(
+                state: new Dramenex.Extensions.Broker.ExtensionStateStore(
                     Path.Combine(home, "extensions", "private-state"))));
 
     /// <summary>Drops a home's broker instance — the dispose/test-isolation seam.</summary>

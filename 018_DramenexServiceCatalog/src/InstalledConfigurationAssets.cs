@@ -23,6 +23,14 @@ public static partial class InstalledConfigurationAssets
     /// </summary>
     private const int MaxAssetBytes = 1048576;
 
+    /// <summary>Configuration assets are honoured only from a package whose publisher signature verified at install.</summary>
+    public static void VerifySignedPackage(VerifiedPackageAuthority authority)
+    {
+        ArgumentNullException.ThrowIfNull(authority);
+        if (!string.Equals(authority.State.Artifact.TrustStatus, "verified", StringComparison.Ordinal))
+            throw new InvalidOperationException("configuration-assets-unsigned-package");
+    }
+
     public static IReadOnlyList<InstalledConfigurationAsset> Read(VerifiedPackageAuthority authority)
     {
         ArgumentNullException.ThrowIfNull(authority);

@@ -323,7 +323,7 @@ public sealed class InstalledWasmContributionMaterializer : IInstalledWasmContri
             RetireHandles(previous);
             if (_options.Broker is ExtensionCapabilityBroker broker)
             {
-                broker.Secrets.RevokeMatching(moduleId: previous.ModuleId);
+                broker.Secrets.RevokeMatching(packageId: previous.ModuleId);
             }
         }
         else if (PackageDigest.TryParse(fallbackAuthorityDigest, out var authorityDigest))

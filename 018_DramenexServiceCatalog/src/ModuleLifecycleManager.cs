@@ -756,6 +756,49 @@ public sealed partial class ModuleLifecycleManager
     internal static Task<ModuleInstallRecoveryResult?> RecoverPendingUninstallUnderLocksAsync(string modulesRoot, ModulePendingOperation operation, CancellationToken ct = default)
         => new ModuleLifecycleManager(modulesRoot).RecoverPendingUninstallCoreAsync(operation, ct);
 
+    /// <summary>
+    /// Continues a journaled uninstall under both locks: the install directory that is still there
+    /// goes when the disposition deletes scoped data, else its state is marked uninstalled, then the audit is written and the
+    /// journal cleared. A failure marks the journal failed and is reported, never thrown.
+    /// </summary>
+    private async Task<ModuleInstallRecoveryResult?> RecoverPendingUninstallCoreAsync(ModulePendingOperation operation, CancellationToken ct)
+    {
+        var moduleRoot = string.IsNullOrWhiteSpace(operation.ModuleRoot)
+            ? ModuleInstallOperationStore.ModuleRootForModuleId(_modulesRoot, operation.ModuleId)
+            : operation.ModuleRoot;
+        var installDirectory = string.IsNullOrWhiteSpace(operation.PreviousInstallDirectory) ? operation.TargetInstallDirectory : operation.PreviousInstallDirectory;
+        ModuleInstallState? state = null;
+        if (!string.IsNullOrWhiteSpace(operation.StatePath) && File.Exists(operation.StatePath))
+        {
+            try { state = JsonSerializer.Deserialize<ModuleInstallState>(ModuleInstallStateFile.ReadAllText(operation.StatePath), ControlPlaneJson.Options); }
+            catch (JsonException) { state = null; }
+        }
+        state ??= new ModuleInstallState
+        {
+            ModuleId = operation.ModuleId, Version = operation.TargetVersion, PackageDigest = operation.PackageDigest,
+            Name = operation.PackageName, Description = "", Runtime = "", ManifestPath = "", SourceName = "", SourceUrl = "", SourceKind = "",
+            ManifestDigest = "", ManifestOrigin = "", InstalledAt = operation.StartedAt
+        };
+        var keepsData = !string.Equals(ModuleScopedDataDispositions.Normalize(operation.ScopedDataDisposition), ModuleScopedDataDispositions.Delete, StringComparison.Ordinal);
+        try
+        {
+            if (!keepsData && !string.IsNullOrWhiteSpace(installDirectory) && Directory.Exists(installDirectory) && !ModuleOwnedPathGuard.IsReparsePoint(installDirectory))
+                Directory.Delete(installDirectory, recursive: true);
+            else if (keepsData && File.Exists(operation.StatePath))
+                await ModuleInstallStateFile.WriteAsync(operation.StatePath, state with { Status = "uninstalled" }, ct).ConfigureAwait(false);
+            var completed = await CompleteUninstallAsync(moduleRoot, operation, state with { Status = "uninstalled" }, operation.StatePath, installDirectory,
+                "The interrupted uninstall was completed.", operation.ActorAccountId, keepsData, "recovered", ct).ConfigureAwait(false);
+            return new ModuleInstallRecoveryResult(operation.OperationId, operation.ModuleId, operation.TargetVersion, operation.Phase,
+                "completed-uninstall", completed.Message, installDirectory, operation.StagingDirectory, []);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            await FailUninstallJournalAsync(moduleRoot, operation, ex.Message, "recovery-failed", CancellationToken.None).ConfigureAwait(false);
+            return new ModuleInstallRecoveryResult(operation.OperationId, operation.ModuleId, operation.TargetVersion, operation.Phase,
+                "failed", ex.Message, installDirectory, operation.StagingDirectory, [ex.Message]);
+        }
+    }
+
     private async Task<ModulePendingOperation> SetUninstallPhaseAsync(
         string moduleRoot,
         ModulePendingOperation operation,
@@ -783,7 +826,9 @@ public sealed partial class ModuleLifecycleManager
             {
                 ModuleId = operation.ModuleId,
                 Version = operation.TargetVersion,
-                PackageDigest = operation.PackageDigest
+                PackageDigest = operation.PackageDigest,
+                Name = "", Description = "", Runtime = "", ManifestPath = "", SourceName = "", SourceUrl = "", SourceKind = "",
+                ManifestDigest = "", ManifestOrigin = "", InstalledAt = DateTimeOffset.UtcNow
             }, result, true, ct).ConfigureAwait(false);
             await _operationStore.ClearPendingOperationAsync(moduleRoot, operation.OperationId, ct).ConfigureAwait(false);
         }

@@ -122,7 +122,7 @@ public sealed record ModuleRuntimeState
 
 public sealed record ModuleStartPlanStep(string Name, string Detail, ModuleStartPlanStepStatus Status);
 
-public sealed record BoundComponent(string ComponentId, string World, string RelativePath, string AbsolutePath, string Digest);
+public sealed record BoundComponent(string Id, string World, string RelativePath, string AbsolutePath, string Digest);
 
 public sealed record HostedExtensionAuthorityRequest(
     string PackageId,

@@ -29,4 +29,4 @@ public sealed record WasmComponentSession(
     int? ProcessId,
     long? StartTimeUtcTicks,
     string? Endpoint,
-    IAsyncDisposable? Handle);
+    IAsyncDisposable? Handle = null);
