@@ -728,7 +728,7 @@ public sealed class ModuleInstallRunner
                 SourceUrl = request.SourceUrl,
                 SourceKind = sourceKind,
                 PackageDigest = packageDigest.Value,
-                ManifestDigest = persistedManifest.Digest,
+                ManifestDigest = persistedManifest.Digest ?? "",
                 ManifestOrigin = persistedManifest.Origin,
                 CompiledCacheDirectory = cacheDirectory,
                 CompiledCache = compile.Refs,
@@ -3209,7 +3209,7 @@ public sealed class ModuleInstallRunner
                     : ResolveInstallSourceKind(previous.SourceKind, request.SourceUrl))
                 : ResolveInstallSourceKind(request.SourceKind, request.SourceUrl),
             PackageDigest = packageDigest,
-            ManifestDigest = manifestDigest,
+            ManifestDigest = manifestDigest ?? "",
             ManifestOrigin = manifestOrigin,
             PreviousPackageDigest = string.IsNullOrWhiteSpace(previous?.PackageDigest) ? null : previous.PackageDigest,
             ActiveDigest = null,

@@ -16,7 +16,7 @@ namespace Dramenex.ServiceCatalog.Tests;
 /// </summary>
 public sealed class CatalogPackageTests
 {
-    private static readonly KeyPair Root = PublicKeyAuth.GenerateKeyPair();
+    internal static readonly KeyPair Root = PublicKeyAuth.GenerateKeyPair();
 
     [ModuleInitializer]
     internal static void SetRoot() =>
@@ -69,7 +69,7 @@ public sealed class CatalogPackageTests
         Assert.Equal("untrusted", PublisherSignatureVerifier.Verify(foreign).Status);
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -78,7 +78,7 @@ public sealed class CatalogPackageTests
         return port;
     }
 
-    private static async Task<string> ZipAsync(string path, params (string Name, byte[] Content)[] entries)
+    internal static async Task<string> ZipAsync(string path, params (string Name, byte[] Content)[] entries)
     {
         using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
             foreach (var (name, content) in entries)
@@ -89,7 +89,7 @@ public sealed class CatalogPackageTests
         return path;
     }
 
-    private static ModuleManifest Sign(ModuleManifest manifest, KeyPair publisher, KeyPair root)
+    internal static ModuleManifest Sign(ModuleManifest manifest, KeyPair publisher, KeyPair root)
     {
         var cert = new ModulePublisherCert
         {
