@@ -58,9 +58,10 @@ public sealed class ModuleInstallTests : IAsyncLifetime
     private string Modules => Path.Combine(_work, "modules");
 
     /// <summary>Publishes a package version on the stand-in host and materializes the catalog that lists it.</summary>
-    private async Task<string> PublishAsync(string version, Func<ModuleManifest, ModuleManifest>? tamper = null)
+    private async Task<string> PublishAsync(string version, Func<ModuleManifest, ModuleManifest>? tamper = null, string? v2Manifest = null)
     {
-        var package = await ZipAsync(Path.Combine(_work, $"pkg-{version}.zip"), ("main.js", System.Text.Encoding.UTF8.GetBytes("// " + version)));
+        var package = await ZipAsync(Path.Combine(_work, $"pkg-{version}.zip"), [("main.js", System.Text.Encoding.UTF8.GetBytes("// " + version)),
+            .. v2Manifest is null ? Array.Empty<(string, byte[])>() : [("dramenex.extension.json", System.Text.Encoding.UTF8.GetBytes(v2Manifest))]]);
         _files[$"pkg-{version}.zip"] = await File.ReadAllBytesAsync(package);
         var manifest = Sign(new ModuleManifest
         {
@@ -133,5 +134,22 @@ public sealed class ModuleInstallTests : IAsyncLifetime
         Assert.True(rolledBack.Errors.Count == 0, string.Join("; ", rolledBack.Errors));
         Assert.Equal("1.0.0", rolledBack.Version);
         Assert.Equal("configured", rolledBack.Status);
+    }
+
+    [Fact]
+    public async Task Shipped_v2_manifest_becomes_the_manifest_of_record_and_an_edit_after_install_blocks_activation()
+    {
+        var result = await InstallAsync(await PublishAsync("1.0.0", v2Manifest: """{"schemaVersion":2,"id":"test.signed","version":"1.0.0"}"""));
+        Assert.True(result.Succeeded, string.Join("; ", result.Errors));
+        var state = JsonSerializer.Deserialize<ModuleInstallState>(ModuleInstallStateFile.ReadAllText(result.StatePath))!;
+        Assert.Equal(ManifestOrigins.ShippedV2, state.ManifestOrigin);
+        Assert.False(InstalledManifestOfRecord.Inspect(state, result.InstallDirectory).Blocks);
+
+        await File.WriteAllTextAsync(Path.Combine(result.InstallDirectory, InstalledManifestOfRecord.FileName), """{"schemaVersion":2,"id":"test.signed","version":"1.0.0","permissions":{}}""");
+        Assert.Equal(ManifestAuthorityKind.Tampered, InstalledManifestOfRecord.Inspect(state, result.InstallDirectory).Kind);
+        var lifecycle = new ModuleLifecycleManager(Modules);
+        await lifecycle.AcceptRuntimePolicyAsync("test.signed", version: "1.0.0");
+        var refused = await lifecycle.ActivateAsync("test.signed", "1.0.0");
+        Assert.Contains(refused.Errors, error => error.StartsWith("manifest-of-record-tampered", StringComparison.Ordinal));
     }
 }
