@@ -1,6 +1,5 @@
 using System.Text.Json.Serialization;
 
-// Written in 018, its only caller (ModulePackageLifecycle.SubscriptionsIn), in the namespace that caller names; belongs with 001's extension contracts.
 namespace Dramenex.Contracts.Extensions;
 
 /// <summary>The part of a v2 extension manifest (dramenex.extension.json) that is read as a typed document: its event declarations.</summary>
