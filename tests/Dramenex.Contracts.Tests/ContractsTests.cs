@@ -158,4 +158,35 @@ public class ContractsTests
         Assert.True((bool?)migrated["extensions"]!["legacyFlag"]);
         Assert.Equal(WorkflowYamlMigrator.MigrationId, (string?)migrated["extensions"]!["migratedFrom"]);
     }
+
+    [Fact]
+    public void Dev_loop_drains_the_previous_version_and_refuses_an_unknown_project()
+    {
+        var store = DramenexExtDev.CreateStore();
+        var first = DramenexExtDev.Run(store, ["--json", "dev"]);
+        var second = DramenexExtDev.Run(store, ["--json", "dev", "--project", DramenexExtDev.ProjectRoot("dev.example.skill")]);
+        Assert.True(first.Ok && second.Ok);
+        Assert.Equal("dev-2", store.AuthoritativeVersion);
+        Assert.Equal(["dev-1"], store.Drained);
+        Assert.Equal("drained", store.Versions["dev-1"].Status);
+        Assert.False(second.Json.GetProperty("spawn").GetBoolean());
+
+        var unknown = DramenexExtDev.Run(store, ["--json", "dev", "--project", "dev.example.none"]);
+        Assert.Equal("unknown_project", unknown.Code);
+        Assert.Equal("dev-2", store.AuthoritativeVersion);
+    }
+
+    [Fact]
+    public void Ci_template_renders_the_gate_pipeline_and_refuses_an_unknown_target()
+    {
+        var store = DramenexExtCiTemplates.CreateStore();
+        var github = DramenexExtCiTemplates.Run(store, ["--json", "render", "--target", "github"]);
+        Assert.True(github.Ok);
+        var content = github.Json.GetProperty("content").GetString()!;
+        Assert.Contains("dramenex-ext gate matrix", content);
+        Assert.Equal(content, store.Files[github.Json.GetProperty("path").GetString()!]);
+
+        var unknown = DramenexExtCiTemplates.Run(store, ["--json", "render", "--target", "jenkins"]);
+        Assert.Equal("unknown_target", unknown.Code);
+    }
 }
