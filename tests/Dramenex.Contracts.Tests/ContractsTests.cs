@@ -189,4 +189,35 @@ public class ContractsTests
         var unknown = DramenexExtCiTemplates.Run(store, ["--json", "render", "--target", "jenkins"]);
         Assert.Equal("unknown_target", unknown.Code);
     }
+
+    [Fact]
+    public void Rbac_allows_a_bound_responder_and_refuses_the_publisher_and_an_unbound_principal()
+    {
+        var store = new WorkflowVNextRbacStore();
+        Assert.True(store.BindPolicy(new RbacBindRequest("ada", "operator", "acct", ProjectId: "proj", Now: 1)).Ok);
+        Assert.True(store.BindPolicy(new RbacBindRequest("bob", "operator", "acct", Now: 1)).Ok);
+
+        var allowed = store.Authorize(new RbacAuthorizeRequest("ada", "respond", AccountId: "acct", ProjectId: "proj", PublishedBy: "bob", Now: 2));
+        Assert.True(allowed.Ok);
+        Assert.Equal("authorized", allowed.Decision);
+
+        var publisher = store.Authorize(new RbacAuthorizeRequest("bob", "respond", AccountId: "acct", ProjectId: "proj", PublishedBy: "bob", Now: 2));
+        Assert.Equal("approval_separation", publisher.Reason);
+        Assert.Equal("insufficient_privilege", store.Authorize(new RbacAuthorizeRequest("eve", "respond", AccountId: "acct", Now: 2)).Reason);
+        Assert.Equal("foreign_project", store.Authorize(new RbacAuthorizeRequest("ada", "view", AccountId: "acct", ProjectId: "other", Now: 2)).Reason);
+        Assert.Equal(6, store.ListAudit().Count);
+    }
+
+    [Fact]
+    public void Rbac_delegated_grant_authorizes_its_recipient_until_revoked()
+    {
+        var store = new WorkflowVNextRbacStore();
+        store.BindPolicy(new RbacBindRequest("ada", "operator", "acct", Now: 1));
+        var grant = store.Delegate(new RbacDelegateRequest("ada", "cy", "acct", Now: 2)).Grant!;
+        Assert.Equal("delegated", store.Authorize(new RbacAuthorizeRequest("cy", "respond", AccountId: "acct", Token: grant.Token, Now: 3)).Decision);
+        Assert.Equal("sibling_escalation", store.Authorize(new RbacAuthorizeRequest("eve", "respond", AccountId: "acct", Token: grant.Token, Now: 3)).Reason);
+
+        store.RevokeGrant(grant.GrantId, "ada", 4);
+        Assert.Equal("revoked_grant", store.Authorize(new RbacAuthorizeRequest("cy", "respond", AccountId: "acct", Token: grant.Token, Now: 5)).Reason);
+    }
 }

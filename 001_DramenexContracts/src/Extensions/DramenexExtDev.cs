@@ -151,7 +151,7 @@ public static class DramenexExtDev
         using var parsed = JsonDocument.Parse(canon);
         var json = parsed.RootElement.Clone();
         var stdout = jsonMode ? canon + "\n" : quiet ? "" : human + "\n";
-        return new DramenexExtCliResult(true, "ok", "ok", 0, command, stdout, "", json, jsonMode, "", store.Storage, json);
+        return new DramenexExtCliResult(true, "ok", null!, 0, command, stdout, "", json, jsonMode, null!, store.Storage, json);
     }
 
     private static DramenexExtCliResult Deny(DramenexExtDevStore store, string code, string pointer, bool jsonMode, string? command)
