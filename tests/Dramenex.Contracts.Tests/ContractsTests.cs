@@ -220,4 +220,25 @@ public class ContractsTests
         store.RevokeGrant(grant.GrantId, "ada", 4);
         Assert.Equal("revoked_grant", store.Authorize(new RbacAuthorizeRequest("cy", "respond", AccountId: "acct", Token: grant.Token, Now: 5)).Reason);
     }
+
+    [Fact]
+    public void Webhook_endpoint_bound_accepts_a_signed_delivery_and_refuses_forged_and_retired_signatures()
+    {
+        var store = new WorkflowVNextWebhookStore();
+        var bound = store.BindEndpoint(new WebhookBindRequest("wwhk_orders", "acct", "inst", "hmac", "key-one", SecretHandle: "vault.orders", Now: 1_000));
+        Assert.True(bound.Ok);
+        const string body = "{\"order\":1}";
+        WebhookAcceptRequest Delivery(string key, string? idempotency = null) => new("wwhk_orders", "acct", "inst",
+            Signature: WorkflowVNextWebhooks.HmacSignature(key, 2_000, body), IdempotencyKey: idempotency, Timestamp: 2_000, Body: body, Now: 2_000);
+
+        var accepted = store.Accept(Delivery("key-one", "d1"));
+        Assert.True(accepted.Ok && accepted.Created);
+        Assert.Equal(accepted.RunId, store.Accept(Delivery("key-one", "d1")).RunId);
+        Assert.Single(store.ListRuns("wwhk_orders"));
+        Assert.Equal("forged", store.Accept(Delivery("key-two")).Reason);
+
+        Assert.True(store.Rotate("wwhk_orders", "key-two", 1_500).Ok);
+        Assert.Equal("unauthorized", store.Accept(Delivery("key-one")).Reason);
+        Assert.True(store.Accept(Delivery("key-two")).Ok);
+    }
 }

@@ -121,7 +121,8 @@ public sealed class WorkflowVNextWebhookStore
                 Generation: 1, ReplayWindowMs: input.ReplayWindowMs, MaxBodyBytes: input.MaxBodyBytes,
                 RateLimit: input.RateLimit, Schema: input.Schema,
                 IpAllowlist: input.IpAllowlist?.ToArray() ?? Array.Empty<string>(),
-                ResponseMode: mode, Status: "active", BoundAt: now, ExpiresAt: input.ExpiresAt);
+                ResponseMode: mode, Status: "active", CreatedAt: now, ExpiresAt: input.ExpiresAt,
+                DisabledAt: null, RevokedAt: null, RotatedAt: null);
             _endpoints[id] = endpoint;
             // The vault is keyed by credential handle, not endpoint id. Endpoints bound with the
             // same handle share one entry, and a later bind or rotation replaces it.
