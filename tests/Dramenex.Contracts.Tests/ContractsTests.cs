@@ -241,4 +241,21 @@ public class ContractsTests
         Assert.Equal("unauthorized", store.Accept(Delivery("key-one")).Reason);
         Assert.True(store.Accept(Delivery("key-two")).Ok);
     }
+
+    [Fact]
+    public void Client_package_creates_an_instance_once_per_idempotency_key_and_refuses_secrets_and_observers()
+    {
+        var store = new WorkflowClientPackageStore("acct", null, "workflow-designer", "brokered-memory", 255);
+        var create = Json("{\"definitionId\":\"wdef_amazing\",\"versionId\":\"wver_amazing1\",\"slug\":\"nightly\",\"idempotencyKey\":\"k1\"}");
+        var first = store.CreateInstance(create);
+        var again = store.CreateInstance(create);
+        Assert.True(first.Ok, first.Reason);
+        Assert.True(again.IdempotentReplay);
+        Assert.Equal(first.Body!.Value.GetProperty("id").GetString(), again.Body!.Value.GetProperty("id").GetString());
+        Assert.True(store.Catalogs().Ok);
+
+        Assert.Equal("secret_in_request", store.Save(Json("{\"definitionId\":\"wdef_amazing\",\"note\":\"ghp_abcdef123\"}")).Reason);
+        var observer = new WorkflowClientPackageStore("acct", "app.dramenex-notes", null, "brokered-memory", 1);
+        Assert.Equal("unauthorized_application_profile", observer.CreateInstance(create).Reason);
+    }
 }
