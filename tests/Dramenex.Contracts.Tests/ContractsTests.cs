@@ -258,4 +258,18 @@ public class ContractsTests
         var observer = new WorkflowClientPackageStore("acct", "app.dramenex-notes", null, "brokered-memory", 1);
         Assert.Equal("unauthorized_application_profile", observer.CreateInstance(create).Reason);
     }
+
+    [Fact]
+    public void Dependency_resolver_orders_activation_and_blocks_conflicts_and_cycles()
+    {
+        var ok = ExtensionDependencyResolver.Resolve(Json("""{"app":{"version":"1.0.0","requires":{"lib":"^1.2.0"},"optional":{"extra":"*"}},"lib":{"version":"1.4.1"}}"""));
+        Assert.True(ok.Ok);
+        Assert.Equal("""["lib","app"]""", ok.Activation!.Value.GetRawText());
+        Assert.Equal(1, ok.OptionalUnsatisfied!.Value.GetArrayLength());
+
+        var conflict = ExtensionDependencyResolver.Resolve(Json("""{"app":{"version":"1.0.0","requires":{"lib":"^2.0.0"}},"lib":{"version":"1.4.1"}}"""));
+        Assert.Equal(("package_conflict", "/dependencies/app/requires/lib"), (conflict.Code, conflict.Pointer));
+        var cycle = ExtensionDependencyResolver.Resolve(Json("""{"a":{"version":"1.0.0","requires":{"b":"*"}},"b":{"version":"1.0.0","requires":{"a":"*"}}}"""));
+        Assert.Equal("dependency_cycle", cycle.Code);
+    }
 }
