@@ -272,4 +272,19 @@ public class ContractsTests
         var cycle = ExtensionDependencyResolver.Resolve(Json("""{"a":{"version":"1.0.0","requires":{"b":"*"}},"b":{"version":"1.0.0","requires":{"a":"*"}}}"""));
         Assert.Equal("dependency_cycle", cycle.Code);
     }
+
+    [Fact]
+    public void Catalog_cli_publishes_only_after_login_and_installs_only_what_is_published()
+    {
+        var store = DramenexExtCatalogCli.CreateStore();
+        Assert.Equal("not_logged_in", DramenexExtCatalogCli.Run(store, ["--json", "publish"]).Code);
+        Assert.Equal("invalid_token_ref", DramenexExtCatalogCli.Run(store, ["--json", "login", "--token-ref", "plain"]).Code);
+        Assert.True(DramenexExtCatalogCli.Run(store, ["--json", "login", "--token-ref", "keychain:dev.example"]).Ok);
+        Assert.Equal("not_published", DramenexExtCatalogCli.Run(store, ["--json", "install"]).Code);
+
+        var published = DramenexExtCatalogCli.Run(store, ["--json", "publish"]);
+        Assert.True(published.Ok, published.Code);
+        Assert.StartsWith("sha256:", store.AuthoritativeDigest);
+        Assert.Single(store.Audit);
+    }
 }
