@@ -287,4 +287,24 @@ public class ContractsTests
         Assert.StartsWith("sha256:", store.AuthoritativeDigest);
         Assert.Single(store.Audit);
     }
+
+    [Fact]
+    public void Remote_target_placement_installs_after_verified_transfer_and_a_failed_step_changes_nothing()
+    {
+        var store = new ExtensionRemoteTargetStore();
+        var place = store.Apply(Json($$"""{"command":"place","accountId":"acct","applicationId":"app","packageId":"dev.example.notes","digest":"{{D}}","sourceMachineId":"m1","targetMachineId":"m2","targetCellId":"cell","bytesTotal":10}"""));
+        var ticket = place.TicketId;
+        Assert.Equal(("intended", "absent"), (place.Status, place.TargetTruth));
+        Assert.True(store.Apply(Json($$"""{"command":"transfer","ticketId":"{{ticket}}","bytes":10}""")).Ok);
+
+        var forged = store.Apply(Json($$"""{"command":"verify","ticketId":"{{ticket}}","checksum":"sha256:{{new string('b', 64)}}"}"""));
+        Assert.Equal("checksum_mismatch", forged.Code);
+        Assert.Equal("unverified", store.Apply(Json($$"""{"command":"ack","ticketId":"{{ticket}}"}""")).Code);
+        Assert.Equal("stale_generation", store.Apply(Json($$"""{"command":"verify","ticketId":"{{ticket}}","checksum":"{{D}}","generation":2}""")).Code);
+
+        Assert.True(store.Apply(Json($$"""{"command":"verify","ticketId":"{{ticket}}","checksum":"{{D}}"}""")).Ok);
+        var ack = store.Apply(Json($$"""{"command":"ack","ticketId":"{{ticket}}","generation":1}"""));
+        Assert.Equal(("installed", 1), (ack.TargetTruth, ack.SideEffects));
+        Assert.Equal(4, ack.Audit!.Value.GetArrayLength());
+    }
 }
