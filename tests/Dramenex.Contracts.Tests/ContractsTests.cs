@@ -307,4 +307,21 @@ public class ContractsTests
         Assert.Equal(("installed", 1), (ack.TargetTruth, ack.SideEffects));
         Assert.Equal(4, ack.Audit!.Value.GetArrayLength());
     }
+
+    [Fact]
+    public void Test_services_list_the_signed_fake_package_and_answer_fake_requests_without_the_network()
+    {
+        var store = DramenexExtTestServices.CreateStore();
+        var catalog = DramenexExtTestServices.Run(store, ["--json", "catalog"]);
+        Assert.True(catalog.Ok, catalog.Code + catalog.Pointer);
+        Assert.StartsWith("sha256:", catalog.Json.GetProperty("package").GetProperty("digest").GetString());
+        Assert.Contains("dev.example.fakes", store.Files[DramenexExtTestServices.CatalogPrefix + "dev.example.fakes/index.json"]);
+
+        var ok = DramenexExtTestServices.Run(store, ["--json", "request", "--path", "status"]);
+        Assert.Equal(200, ok.Json.GetProperty("responseStatus").GetInt32());
+        Assert.Equal(504, DramenexExtTestServices.Run(store, ["--json", "request", "--path", "slow", "--timeout", "5"]).Json.GetProperty("responseStatus").GetInt32());
+        Assert.Equal("fake_not_found", DramenexExtTestServices.Run(store, ["--json", "request", "--path", "missing"]).Code);
+        Assert.Equal(3, store.HttpCalls);
+        Assert.Equal("confirmation_required", DramenexExtTestServices.Run(store, ["--json", "reset"]).Code);
+    }
 }
