@@ -134,9 +134,6 @@ public static class WorkflowVNextRbac
         if (!entitlement.Commands.Contains(command)) return "insufficient_privilege";
         // Whoever published or submitted a task does not approve it.
         if (command == "respond" && (IsPublisherOrSubmitter(principalId, resource) || SoleResponderIsPublisher(resource))) return "approval_separation";
-        // A task that names its responders is answered by them or by a delegate of theirs.
-        if (command == "respond" && resource.Responders is { Count: > 0 } responders && !entitlement.ViaGrant && !responders.Contains(principalId))
-            return "not_responder";
         return null;
     }
 
