@@ -158,4 +158,170 @@ public class ContractsTests
         Assert.True((bool?)migrated["extensions"]!["legacyFlag"]);
         Assert.Equal(WorkflowYamlMigrator.MigrationId, (string?)migrated["extensions"]!["migratedFrom"]);
     }
+
+    [Fact]
+    public void Dev_loop_drains_the_previous_version_and_refuses_an_unknown_project()
+    {
+        var store = DramenexExtDev.CreateStore();
+        var first = DramenexExtDev.Run(store, ["--json", "dev"]);
+        var second = DramenexExtDev.Run(store, ["--json", "dev", "--project", DramenexExtDev.ProjectRoot("dev.example.skill")]);
+        Assert.True(first.Ok && second.Ok);
+        Assert.Equal("dev-2", store.AuthoritativeVersion);
+        Assert.Equal(["dev-1"], store.Drained);
+        Assert.Equal("drained", store.Versions["dev-1"].Status);
+        Assert.False(second.Json.GetProperty("spawn").GetBoolean());
+
+        var unknown = DramenexExtDev.Run(store, ["--json", "dev", "--project", "dev.example.none"]);
+        Assert.Equal("unknown_project", unknown.Code);
+        Assert.Equal("dev-2", store.AuthoritativeVersion);
+    }
+
+    [Fact]
+    public void Ci_template_renders_the_gate_pipeline_and_refuses_an_unknown_target()
+    {
+        var store = DramenexExtCiTemplates.CreateStore();
+        var github = DramenexExtCiTemplates.Run(store, ["--json", "render", "--target", "github"]);
+        Assert.True(github.Ok);
+        var content = github.Json.GetProperty("content").GetString()!;
+        Assert.Contains("dramenex-ext gate matrix", content);
+        Assert.Equal(content, store.Files[github.Json.GetProperty("path").GetString()!]);
+
+        var unknown = DramenexExtCiTemplates.Run(store, ["--json", "render", "--target", "jenkins"]);
+        Assert.Equal("unknown_target", unknown.Code);
+    }
+
+    [Fact]
+    public void Rbac_allows_a_bound_responder_and_refuses_the_publisher_and_an_unbound_principal()
+    {
+        var store = new WorkflowVNextRbacStore();
+        Assert.True(store.BindPolicy(new RbacBindRequest("ada", "operator", "acct", ProjectId: "proj", Now: 1)).Ok);
+        Assert.True(store.BindPolicy(new RbacBindRequest("bob", "operator", "acct", Now: 1)).Ok);
+
+        var allowed = store.Authorize(new RbacAuthorizeRequest("ada", "respond", AccountId: "acct", ProjectId: "proj", PublishedBy: "bob", Now: 2));
+        Assert.True(allowed.Ok);
+        Assert.Equal("authorized", allowed.Decision);
+
+        var publisher = store.Authorize(new RbacAuthorizeRequest("bob", "respond", AccountId: "acct", ProjectId: "proj", PublishedBy: "bob", Now: 2));
+        Assert.Equal("approval_separation", publisher.Reason);
+        Assert.Equal("insufficient_privilege", store.Authorize(new RbacAuthorizeRequest("eve", "respond", AccountId: "acct", Now: 2)).Reason);
+        Assert.Equal("foreign_project", store.Authorize(new RbacAuthorizeRequest("ada", "view", AccountId: "acct", ProjectId: "other", Now: 2)).Reason);
+        Assert.Equal(6, store.ListAudit().Count);
+    }
+
+    [Fact]
+    public void Rbac_delegated_grant_authorizes_its_recipient_until_revoked()
+    {
+        var store = new WorkflowVNextRbacStore();
+        store.BindPolicy(new RbacBindRequest("ada", "operator", "acct", Now: 1));
+        var grant = store.Delegate(new RbacDelegateRequest("ada", "cy", "acct", Now: 2)).Grant!;
+        Assert.Equal("delegated", store.Authorize(new RbacAuthorizeRequest("cy", "respond", AccountId: "acct", Token: grant.Token, Now: 3)).Decision);
+        Assert.Equal("sibling_escalation", store.Authorize(new RbacAuthorizeRequest("eve", "respond", AccountId: "acct", Token: grant.Token, Now: 3)).Reason);
+
+        store.RevokeGrant(grant.GrantId, "ada", 4);
+        Assert.Equal("revoked_grant", store.Authorize(new RbacAuthorizeRequest("cy", "respond", AccountId: "acct", Token: grant.Token, Now: 5)).Reason);
+    }
+
+    [Fact]
+    public void Webhook_endpoint_bound_accepts_a_signed_delivery_and_refuses_forged_and_retired_signatures()
+    {
+        var store = new WorkflowVNextWebhookStore();
+        var bound = store.BindEndpoint(new WebhookBindRequest("wwhk_orders", "acct", "inst", "hmac", "key-one", SecretHandle: "vault.orders", Now: 1_000));
+        Assert.True(bound.Ok);
+        const string body = "{\"order\":1}";
+        WebhookAcceptRequest Delivery(string key, string? idempotency = null) => new("wwhk_orders", "acct", "inst",
+            Signature: WorkflowVNextWebhooks.HmacSignature(key, 2_000, body), IdempotencyKey: idempotency, Timestamp: 2_000, Body: body, Now: 2_000);
+
+        var accepted = store.Accept(Delivery("key-one", "d1"));
+        Assert.True(accepted.Ok && accepted.Created);
+        Assert.Equal(accepted.RunId, store.Accept(Delivery("key-one", "d1")).RunId);
+        Assert.Single(store.ListRuns("wwhk_orders"));
+        Assert.Equal("forged", store.Accept(Delivery("key-two")).Reason);
+
+        Assert.True(store.Rotate("wwhk_orders", "key-two", 1_500).Ok);
+        Assert.Equal("unauthorized", store.Accept(Delivery("key-one")).Reason);
+        Assert.True(store.Accept(Delivery("key-two")).Ok);
+    }
+
+    [Fact]
+    public void Client_package_creates_an_instance_once_per_idempotency_key_and_refuses_secrets_and_observers()
+    {
+        var store = new WorkflowClientPackageStore("acct", null, "workflow-designer", "brokered-memory", 255);
+        var create = Json("{\"definitionId\":\"wdef_amazing\",\"versionId\":\"wver_amazing1\",\"slug\":\"nightly\",\"idempotencyKey\":\"k1\"}");
+        var first = store.CreateInstance(create);
+        var again = store.CreateInstance(create);
+        Assert.True(first.Ok, first.Reason);
+        Assert.True(again.IdempotentReplay);
+        Assert.Equal(first.Body!.Value.GetProperty("id").GetString(), again.Body!.Value.GetProperty("id").GetString());
+        Assert.True(store.Catalogs().Ok);
+
+        Assert.Equal("secret_in_request", store.Save(Json("{\"definitionId\":\"wdef_amazing\",\"note\":\"ghp_abcdef123\"}")).Reason);
+        var observer = new WorkflowClientPackageStore("acct", "app.dramenex-notes", null, "brokered-memory", 1);
+        Assert.Equal("unauthorized_application_profile", observer.CreateInstance(create).Reason);
+    }
+
+    [Fact]
+    public void Dependency_resolver_orders_activation_and_blocks_conflicts_and_cycles()
+    {
+        var ok = ExtensionDependencyResolver.Resolve(Json("""{"app":{"version":"1.0.0","requires":{"lib":"^1.2.0"},"optional":{"extra":"*"}},"lib":{"version":"1.4.1"}}"""));
+        Assert.True(ok.Ok);
+        Assert.Equal("""["lib","app"]""", ok.Activation!.Value.GetRawText());
+        Assert.Equal(1, ok.OptionalUnsatisfied!.Value.GetArrayLength());
+
+        var conflict = ExtensionDependencyResolver.Resolve(Json("""{"app":{"version":"1.0.0","requires":{"lib":"^2.0.0"}},"lib":{"version":"1.4.1"}}"""));
+        Assert.Equal(("package_conflict", "/dependencies/app/requires/lib"), (conflict.Code, conflict.Pointer));
+        var cycle = ExtensionDependencyResolver.Resolve(Json("""{"a":{"version":"1.0.0","requires":{"b":"*"}},"b":{"version":"1.0.0","requires":{"a":"*"}}}"""));
+        Assert.Equal("dependency_cycle", cycle.Code);
+    }
+
+    [Fact]
+    public void Catalog_cli_publishes_only_after_login_and_installs_only_what_is_published()
+    {
+        var store = DramenexExtCatalogCli.CreateStore();
+        Assert.Equal("not_logged_in", DramenexExtCatalogCli.Run(store, ["--json", "publish"]).Code);
+        Assert.Equal("invalid_token_ref", DramenexExtCatalogCli.Run(store, ["--json", "login", "--token-ref", "plain"]).Code);
+        Assert.True(DramenexExtCatalogCli.Run(store, ["--json", "login", "--token-ref", "keychain:dev.example"]).Ok);
+        Assert.Equal("not_published", DramenexExtCatalogCli.Run(store, ["--json", "install"]).Code);
+
+        var published = DramenexExtCatalogCli.Run(store, ["--json", "publish"]);
+        Assert.True(published.Ok, published.Code);
+        Assert.StartsWith("sha256:", store.AuthoritativeDigest);
+        Assert.Single(store.Audit);
+    }
+
+    [Fact]
+    public void Remote_target_placement_installs_after_verified_transfer_and_a_failed_step_changes_nothing()
+    {
+        var store = new ExtensionRemoteTargetStore();
+        var place = store.Apply(Json($$"""{"command":"place","accountId":"acct","applicationId":"app","packageId":"dev.example.notes","digest":"{{D}}","sourceMachineId":"m1","targetMachineId":"m2","targetCellId":"cell","bytesTotal":10}"""));
+        var ticket = place.TicketId;
+        Assert.Equal(("intended", "absent"), (place.Status, place.TargetTruth));
+        Assert.True(store.Apply(Json($$"""{"command":"transfer","ticketId":"{{ticket}}","bytes":10}""")).Ok);
+
+        var forged = store.Apply(Json($$"""{"command":"verify","ticketId":"{{ticket}}","checksum":"sha256:{{new string('b', 64)}}"}"""));
+        Assert.Equal("checksum_mismatch", forged.Code);
+        Assert.Equal("unverified", store.Apply(Json($$"""{"command":"ack","ticketId":"{{ticket}}"}""")).Code);
+        Assert.Equal("stale_generation", store.Apply(Json($$"""{"command":"verify","ticketId":"{{ticket}}","checksum":"{{D}}","generation":2}""")).Code);
+
+        Assert.True(store.Apply(Json($$"""{"command":"verify","ticketId":"{{ticket}}","checksum":"{{D}}"}""")).Ok);
+        var ack = store.Apply(Json($$"""{"command":"ack","ticketId":"{{ticket}}","generation":1}"""));
+        Assert.Equal(("installed", 1), (ack.TargetTruth, ack.SideEffects));
+        Assert.Equal(4, ack.Audit!.Value.GetArrayLength());
+    }
+
+    [Fact]
+    public void Test_services_list_the_signed_fake_package_and_answer_fake_requests_without_the_network()
+    {
+        var store = DramenexExtTestServices.CreateStore();
+        var catalog = DramenexExtTestServices.Run(store, ["--json", "catalog"]);
+        Assert.True(catalog.Ok, catalog.Code + catalog.Pointer);
+        Assert.StartsWith("sha256:", catalog.Json.GetProperty("package").GetProperty("digest").GetString());
+        Assert.Contains("dev.example.fakes", store.Files[DramenexExtTestServices.CatalogPrefix + "dev.example.fakes/index.json"]);
+
+        var ok = DramenexExtTestServices.Run(store, ["--json", "request", "--path", "status"]);
+        Assert.Equal(200, ok.Json.GetProperty("responseStatus").GetInt32());
+        Assert.Equal(504, DramenexExtTestServices.Run(store, ["--json", "request", "--path", "slow", "--timeout", "5"]).Json.GetProperty("responseStatus").GetInt32());
+        Assert.Equal("fake_not_found", DramenexExtTestServices.Run(store, ["--json", "request", "--path", "missing"]).Code);
+        Assert.Equal(3, store.HttpCalls);
+        Assert.Equal("confirmation_required", DramenexExtTestServices.Run(store, ["--json", "reset"]).Code);
+    }
 }
