@@ -6,12 +6,10 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Dramenex.Cell.Db.Migrations
 {
-    [DbContext(typeof(CellDbContext))]
-    [Migration("20260801020216_InitialManagedExecutionEnvironments")]
     public partial class InitialManagedExecutionEnvironments : Migration
     {
         /// <inheritdoc />
-        protected override void Up(MigrationBuilder migrationBuilder)
+        private static void CreateDevicePairings(MigrationBuilder migrationBuilder)
         {
             migrationBuilder.CreateTable(
                 name: "device_pairings",

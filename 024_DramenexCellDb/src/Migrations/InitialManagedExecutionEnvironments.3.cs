@@ -5,7 +5,7 @@ namespace Dramenex.Cell.Db.Migrations;
 
 public partial class InitialManagedExecutionEnvironments : Migration
 {
-    protected override void Up(MigrationBuilder migrationBuilder)
+    private static void CreateMachinePairings(MigrationBuilder migrationBuilder)
     {
         migrationBuilder.CreateTable(
             name: "machine_pairings",

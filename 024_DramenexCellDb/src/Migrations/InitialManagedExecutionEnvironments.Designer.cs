@@ -9,8 +9,6 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 
 namespace Dramenex.Cell.Db.Migrations
 {
-    [DbContext(typeof(CellDbContext))]
-    [Migration("20260801020216_InitialManagedExecutionEnvironments")]
     public partial class InitialManagedExecutionEnvironments : Migration
     {
         /// <inheritdoc />
