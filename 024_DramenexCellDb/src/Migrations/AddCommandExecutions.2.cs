@@ -7,8 +7,6 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 namespace Dramenex.Cell.Db.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(CellDbContext))]
-    [Migration("20260903074807_AddCommandExecutions")]
     public partial class AddCommandExecutions : Migration
     {
         /// <inheritdoc />

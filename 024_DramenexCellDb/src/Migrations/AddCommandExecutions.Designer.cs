@@ -9,8 +9,6 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 namespace Dramenex.Cell.Db.Migrations
 {
-    [DbContext(typeof(CellDbContext))]
-    [Migration("20260903074807_AddCommandExecutions")]
     public partial class AddCommandExecutions : Migration
     {
         /// <inheritdoc />

@@ -6,21 +6,12 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Dramenex.Cell.Db.Migrations;
 
 /// <summary>
-/// The baseline's Up: the tables of its target model (InitialManagedExecutionEnvironments.2.Designer.cs),
-/// written out from that model, with device_pairings (.2) and machine_pairings (.3) as their pieces
-/// create them, then the indexes and the foreign keys that close the cycles.
+/// The baseline's Up: the tables, indexes and foreign keys of its target model
+/// (InitialManagedExecutionEnvironments.2.Designer.cs), written out from that model.
 /// </summary>
 public partial class InitialManagedExecutionEnvironments
 {
     protected override void Up(MigrationBuilder migrationBuilder)
-    {
-        CreateBaselineTables(migrationBuilder);
-        CreateDevicePairings(migrationBuilder);
-        CreateMachinePairings(migrationBuilder);
-        CreateBaselineIndexes(migrationBuilder);
-    }
-
-    private static void CreateBaselineTables(MigrationBuilder migrationBuilder)
     {
         migrationBuilder.CreateTable(
             name: "auth_signature_nonces",
@@ -493,6 +484,53 @@ public partial class InitialManagedExecutionEnvironments
             });
 
         migrationBuilder.CreateTable(
+            name: "device_pairings",
+            columns: table => new
+            {
+                Id = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                AccountId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                ApprovingDeviceId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                ClaimSecretHash = table.Column<string>(type: "TEXT", maxLength: 128, nullable: false),
+                ConsumedAt = table.Column<string>(type: "TEXT", nullable: true),
+                CreatedAt = table.Column<string>(type: "TEXT", nullable: false),
+                EncryptedContentKey = table.Column<string>(type: "TEXT", maxLength: 5500, nullable: true),
+                EnrolledDeviceId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                ExpiresAt = table.Column<string>(type: "TEXT", nullable: false),
+                KeyExchangePublicKey = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                Label = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                Platform = table.Column<string>(type: "TEXT", maxLength: 80, nullable: true),
+                Product = table.Column<string>(type: "TEXT", maxLength: 80, nullable: true),
+                SigningPublicKey = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                State = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_device_pairings", x => x.Id);
+                table.CheckConstraint("CK_device_pairings_consumed", "\"ConsumedAt\" IS NULL OR \"ConsumedAt\" >= \"CreatedAt\"");
+                table.CheckConstraint("CK_device_pairings_content_key", "\"EncryptedContentKey\" IS NULL OR length(\"EncryptedContentKey\") BETWEEN 1 AND 5500");
+                table.CheckConstraint("CK_device_pairings_distinct_keys", "\"SigningPublicKey\" IS NULL OR \"KeyExchangePublicKey\" IS NULL OR \"SigningPublicKey\" <> \"KeyExchangePublicKey\"");
+                table.CheckConstraint("CK_device_pairings_expiry", "\"ExpiresAt\" > \"CreatedAt\"");
+                table.CheckConstraint("CK_device_pairings_hashes", "length(\"ClaimSecretHash\") = 44 AND (\"SigningPublicKey\" IS NULL OR length(\"SigningPublicKey\") = 44) AND (\"KeyExchangePublicKey\" IS NULL OR length(\"KeyExchangePublicKey\") = 44)");
+                table.CheckConstraint("CK_device_pairings_identity", "length(\"Id\") BETWEEN 6 AND 200 AND substr(\"Id\", 1, 5) = 'pair_' AND length(\"AccountId\") BETWEEN 5 AND 200 AND length(\"ApprovingDeviceId\") BETWEEN 5 AND 200");
+                table.CheckConstraint("CK_device_pairings_payload", "(\"State\" = 'waiting' AND \"SigningPublicKey\" IS NULL AND \"KeyExchangePublicKey\" IS NULL\r\n    AND \"Product\" IS NULL AND \"ConsumedAt\" IS NULL AND \"EnrolledDeviceId\" IS NULL\r\n    AND \"EncryptedContentKey\" IS NULL)\r\nOR (\"State\" = 'claimed' AND \"SigningPublicKey\" IS NOT NULL AND \"KeyExchangePublicKey\" IS NOT NULL\r\n    AND \"Product\" IS NOT NULL AND \"ConsumedAt\" IS NULL AND \"EnrolledDeviceId\" IS NULL\r\n    AND \"EncryptedContentKey\" IS NULL)\r\nOR (\"State\" = 'approved' AND \"SigningPublicKey\" IS NOT NULL AND \"KeyExchangePublicKey\" IS NOT NULL\r\n    AND \"Product\" IS NOT NULL AND \"ConsumedAt\" IS NOT NULL AND \"EnrolledDeviceId\" IS NOT NULL\r\n    AND \"EncryptedContentKey\" IS NOT NULL)\r\nOR (\"State\" IN ('cancelled', 'expired') AND \"ConsumedAt\" IS NOT NULL\r\n    AND \"EnrolledDeviceId\" IS NULL AND \"EncryptedContentKey\" IS NULL)");
+                table.CheckConstraint("CK_device_pairings_product", "\"Product\" IS NULL OR (length(\"Product\") > 0 AND lower(\"Product\") <> 'dramenex-daemon')");
+                table.CheckConstraint("CK_device_pairings_state", "\"State\" IN ('waiting', 'claimed', 'approved', 'cancelled', 'expired')");
+                table.CheckConstraint("CK_device_pairings_terminal_time", "(\"State\" IN ('approved', 'cancelled') AND \"ConsumedAt\" <= \"ExpiresAt\") OR (\"State\" = 'expired' AND \"ConsumedAt\" >= \"ExpiresAt\") OR \"State\" IN ('waiting', 'claimed')");
+                table.ForeignKey(
+                    name: "FK_device_pairing_approver",
+                    columns: x => new { x.AccountId, x.ApprovingDeviceId },
+                    principalTable: "client_devices",
+                    principalColumns: new[] { "AccountId", "Id" },
+                    onDelete: ReferentialAction.Cascade);
+                table.ForeignKey(
+                    name: "FK_device_pairing_enrolled_device",
+                    columns: x => new { x.AccountId, x.EnrolledDeviceId },
+                    principalTable: "client_devices",
+                    principalColumns: new[] { "AccountId", "Id" },
+                    onDelete: ReferentialAction.Restrict);
+            });
+
+        migrationBuilder.CreateTable(
             name: "execution_environments",
             columns: table => new
             {
@@ -589,6 +627,53 @@ public partial class InitialManagedExecutionEnvironments
                     principalTable: "accounts",
                     principalColumn: "Id",
                     onDelete: ReferentialAction.Cascade);
+            });
+
+        migrationBuilder.CreateTable(
+            name: "machine_pairings",
+            columns: table => new
+            {
+                Id = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                AccountId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                ApprovingDeviceId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                ClaimSecretHash = table.Column<string>(type: "TEXT", maxLength: 128, nullable: false),
+                ConsumedAt = table.Column<string>(type: "TEXT", nullable: true),
+                CreatedAt = table.Column<string>(type: "TEXT", nullable: false),
+                EncryptedContentKey = table.Column<string>(type: "TEXT", maxLength: 5500, nullable: true),
+                EnrolledMachineId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                ExpiresAt = table.Column<string>(type: "TEXT", nullable: false),
+                KeyExchangePublicKey = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                Label = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                Platform = table.Column<string>(type: "TEXT", maxLength: 80, nullable: true),
+                ProjectRoot = table.Column<string>(type: "TEXT", maxLength: 2000, nullable: false),
+                SigningPublicKey = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                State = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_machine_pairings", x => x.Id);
+                table.CheckConstraint("CK_machine_pairings_consumed", "\"ConsumedAt\" IS NULL OR \"ConsumedAt\" >= \"CreatedAt\"");
+                table.CheckConstraint("CK_machine_pairings_content_key", "\"EncryptedContentKey\" IS NULL OR length(\"EncryptedContentKey\") BETWEEN 1 AND 5500");
+                table.CheckConstraint("CK_machine_pairings_expiry", "\"ExpiresAt\" > \"CreatedAt\"");
+                table.CheckConstraint("CK_machine_pairings_identity", "length(\"Id\") BETWEEN 7 AND 200 AND substr(\"Id\", 1, 6) = 'mpair_'");
+                table.CheckConstraint("CK_machine_pairings_keys", "length(\"ClaimSecretHash\") = 44 AND length(\"SigningPublicKey\") = 44 AND length(\"KeyExchangePublicKey\") = 44 AND \"SigningPublicKey\" <> \"KeyExchangePublicKey\"");
+                table.CheckConstraint("CK_machine_pairings_owner", "(\"AccountId\" IS NULL AND \"ApprovingDeviceId\" IS NULL) OR (\"AccountId\" IS NOT NULL AND \"ApprovingDeviceId\" IS NOT NULL)");
+                table.CheckConstraint("CK_machine_pairings_payload", "(\"State\" = 'waiting' AND \"AccountId\" IS NULL AND \"ConsumedAt\" IS NULL\r\n    AND \"EnrolledMachineId\" IS NULL AND \"EncryptedContentKey\" IS NULL)\r\nOR (\"State\" = 'claimed' AND \"AccountId\" IS NOT NULL AND \"ConsumedAt\" IS NULL\r\n    AND \"EnrolledMachineId\" IS NULL AND \"EncryptedContentKey\" IS NULL)\r\nOR (\"State\" = 'approved' AND \"AccountId\" IS NOT NULL AND \"ConsumedAt\" IS NOT NULL\r\n    AND \"EnrolledMachineId\" IS NOT NULL AND \"EncryptedContentKey\" IS NOT NULL)\r\nOR (\"State\" IN ('cancelled', 'expired') AND \"ConsumedAt\" IS NOT NULL\r\n    AND \"EnrolledMachineId\" IS NULL AND \"EncryptedContentKey\" IS NULL)");
+                table.CheckConstraint("CK_machine_pairings_project_root", "length(\"ProjectRoot\") BETWEEN 1 AND 2000");
+                table.CheckConstraint("CK_machine_pairings_state", "\"State\" IN ('waiting', 'claimed', 'approved', 'cancelled', 'expired')");
+                table.CheckConstraint("CK_machine_pairings_terminal_time", "(\"State\" IN ('approved', 'cancelled') AND \"ConsumedAt\" <= \"ExpiresAt\") OR (\"State\" = 'expired' AND \"ConsumedAt\" >= \"ExpiresAt\") OR \"State\" IN ('waiting', 'claimed')");
+                table.ForeignKey(
+                    name: "FK_machine_pairing_approver",
+                    columns: x => new { x.AccountId, x.ApprovingDeviceId },
+                    principalTable: "client_devices",
+                    principalColumns: new[] { "AccountId", "Id" },
+                    onDelete: ReferentialAction.Cascade);
+                table.ForeignKey(
+                    name: "FK_machine_pairing_enrolled_machine",
+                    columns: x => new { x.AccountId, x.EnrolledMachineId },
+                    principalTable: "machine_memberships",
+                    principalColumns: new[] { "AccountId", "Id" },
+                    onDelete: ReferentialAction.Restrict);
             });
 
         migrationBuilder.CreateTable(
@@ -1040,10 +1125,7 @@ public partial class InitialManagedExecutionEnvironments
                     principalColumns: new[] { "AccountId", "Id" },
                     onDelete: ReferentialAction.Cascade);
             });
-    }
 
-    private static void CreateBaselineIndexes(MigrationBuilder migrationBuilder)
-    {
         migrationBuilder.CreateIndex(
             name: "IX_accounts_Id_DefaultProjectId",
             table: "accounts",
