@@ -6,7 +6,8 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Dramenex.Cell.Db.Migrations;
 
-/// <inheritdoc />
+[DbContext(typeof(CellDbContext))]
+[Migration("20260903120000_AddWorkflowCatalog")]
 public partial class AddWorkflowCatalog : global::Microsoft.EntityFrameworkCore.Migrations.Migration
 {
     /// <inheritdoc />

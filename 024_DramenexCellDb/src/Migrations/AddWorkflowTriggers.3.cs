@@ -7,7 +7,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Dramenex.Cell.Db.Migrations;
 
-[DbContext(typeof(CellDbContext))][Migration("20260903150000_AddWorkflowTriggers")]
 public partial class AddWorkflowTriggers : Migration
 {
 }
