@@ -14,8 +14,6 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata.Internal;
 namespace Dramenex.Cell.Db.Migrations;
 
 /// <inheritdoc />
-[Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(CellDbContext))]
-[Migration("20260912054747_AddExtensionEventConsumers")]
 public partial class AddExtensionEventConsumers : Migration
 {
 }
