@@ -223,6 +223,7 @@ public static class CellDbContextFactory
         }.ToString();
 
         builder.UseSqlite(connectionString);
+        builder.ReplaceService<Microsoft.EntityFrameworkCore.Migrations.IMigrationsSqlGenerator, CellSqliteMigrationsSqlGenerator>();
         // Runs after UseSqlite, so a hook can override these settings. It is never applied on the
         // Postgres path.
         TestSqliteConfiguration?.Invoke(builder);
