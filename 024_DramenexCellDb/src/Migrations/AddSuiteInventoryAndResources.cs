@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Dramenex.Cell.Db.Data;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Migrations;

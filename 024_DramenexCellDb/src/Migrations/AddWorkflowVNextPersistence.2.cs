@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Dramenex.Cell.Db.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(CellDbContext))]
-    [Migration("20260914213754_AddWorkflowVNextPersistence")]
     public partial class AddWorkflowVNextPersistence : Migration
     {
     }
