@@ -41,8 +41,19 @@ public sealed class CellSqliteMigrationsSqlGenerator : SqliteMigrationsSqlGenera
         var tables = new Dictionary<string, TableText>(StringComparer.Ordinal);
         var rewritten = new List<MigrationOperation>();
         var created = new Dictionary<string, CreateTableOperation>(StringComparer.Ordinal);
+        var droppedIndexes = new HashSet<string>(StringComparer.Ordinal);
         foreach (var operation in operations)
         {
+            // An index dropped earlier in this migration is not created again by a later rebuild.
+            if (operation is DropIndexOperation dropIndex)
+            {
+                droppedIndexes.Add(dropIndex.Name);
+                foreach (var tracked in tables.Values)
+                {
+                    tracked.Indexes.RemoveAll(sql => IndexName(sql) == dropIndex.Name);
+                }
+            }
+
             var table = TableOf(operation);
             if (table is null || model?.GetRelationalModel().FindTable(table, null) != null)
             {
@@ -67,7 +78,7 @@ public sealed class CellSqliteMigrationsSqlGenerator : SqliteMigrationsSqlGenera
             {
                 if (!tables.TryGetValue(table, out var tracked) && !created.ContainsKey(table))
                 {
-                    tracked = Read(table);
+                    tracked = Read(table, droppedIndexes);
                     if (tracked != null) tables[table] = tracked;
                 }
 
@@ -79,7 +90,7 @@ public sealed class CellSqliteMigrationsSqlGenerator : SqliteMigrationsSqlGenera
 
             if (!tables.TryGetValue(table, out var text))
             {
-                text = Read(table) ?? throw new InvalidOperationException(
+                text = Read(table, droppedIndexes) ?? throw new InvalidOperationException(
                     $"cell_schema_invalid: table {table} is not in the database, so it cannot be rebuilt.");
                 tables[table] = text;
             }
@@ -140,7 +151,7 @@ public sealed class CellSqliteMigrationsSqlGenerator : SqliteMigrationsSqlGenera
         public required HashSet<string> LiveColumns { get; init; }
     }
 
-    private TableText? Read(string table)
+    private TableText? Read(string table, HashSet<string> droppedIndexes)
     {
         _connection.Open();
         var sql = Query("SELECT sql FROM sqlite_master WHERE type = 'table' AND name = $name;", table).FirstOrDefault();
@@ -154,7 +165,8 @@ public sealed class CellSqliteMigrationsSqlGenerator : SqliteMigrationsSqlGenera
         {
             Name = table,
             Items = items,
-            Indexes = Query("SELECT sql FROM sqlite_master WHERE type = 'index' AND tbl_name = $name AND sql IS NOT NULL;", table),
+            Indexes = Query("SELECT sql FROM sqlite_master WHERE type = 'index' AND tbl_name = $name AND sql IS NOT NULL;", table)
+                .Where(sql => !droppedIndexes.Contains(IndexName(sql))).ToList(),
             LiveColumns = items.Select(ColumnName).OfType<string>().ToHashSet(StringComparer.Ordinal),
         };
     }
@@ -209,6 +221,12 @@ public sealed class CellSqliteMigrationsSqlGenerator : SqliteMigrationsSqlGenera
     private static string? ColumnName(string item) =>
         item.StartsWith('"') ? item[1..item.IndexOf('"', 1)] : null;
 
+    private static string IndexName(string sql)
+    {
+        var start = sql.IndexOf('"') + 1;
+        return sql[start..sql.IndexOf('"', start)];
+    }
+
     private static string? ConstraintName(string item) =>
         item.StartsWith("CONSTRAINT \"", StringComparison.OrdinalIgnoreCase)
             ? item[12..item.IndexOf('"', 12)]
@@ -234,10 +252,8 @@ public sealed class CellSqliteMigrationsSqlGenerator : SqliteMigrationsSqlGenera
 
                 break;
             case CreateIndexOperation createIndex:
+                text.Indexes.RemoveAll(sql => IndexName(sql) == createIndex.Name);
                 text.Indexes.Add(Fragment(b => Generate(createIndex, model, b, terminate: false)));
-                break;
-            case DropIndexOperation dropIndex:
-                text.Indexes.RemoveAll(sql => sql.Contains("\"" + dropIndex.Name + "\"", StringComparison.Ordinal));
                 break;
         }
     }
@@ -271,7 +287,9 @@ public sealed class CellSqliteMigrationsSqlGenerator : SqliteMigrationsSqlGenera
             case AlterColumnOperation alter:
                 var at = text.Items.FindIndex(item => ColumnName(item) == alter.Name);
                 var definition = Fragment(b => ColumnDefinition(alter.Schema, alter.Table, alter.Name, alter, model, b));
+                // A column the table does not hold yet ends as the operation defines it.
                 if (at >= 0) text.Items[at] = definition;
+                else text.Items.Add(definition);
                 break;
         }
     }

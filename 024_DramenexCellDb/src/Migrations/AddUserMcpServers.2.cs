@@ -1,10 +1,12 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable
 
 namespace Dramenex.Cell.Db.Migrations
 {
-    /// <inheritdoc />
+    [DbContext(typeof(CellDbContext))]
+    [Migration("20260921120000_AddUserMcpServers")]
     public partial class AddUserMcpServers : Migration
     {
     }

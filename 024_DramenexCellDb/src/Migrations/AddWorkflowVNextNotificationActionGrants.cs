@@ -8,7 +8,8 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 
 namespace Dramenex.Cell.Db.Migrations;
 
-/// <inheritdoc />
+[DbContext(typeof(CellDbContext))]
+[Migration("20260919200245_AddWorkflowVNextNotificationActionGrants")]
 public partial class AddWorkflowVNextNotificationActionGrants : Migration
 {
 }

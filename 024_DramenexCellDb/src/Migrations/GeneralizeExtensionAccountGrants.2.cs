@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Dramenex.Cell.Db.Migrations
 {
-    [DbContext(typeof(CellDbContext))]
-    [Migration("20260921085025_GeneralizeExtensionAccountGrants")]
     public partial class GeneralizeExtensionAccountGrants : Migration
     {
     }
