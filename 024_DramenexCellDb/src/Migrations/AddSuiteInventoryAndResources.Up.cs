@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Dramenex.Cell.Db.Migrations;
 
 /// <summary>
-/// The Up its Down implies: the six tables it drops, as the model holds them less the columns later migrations add.
+/// The Up its Down implies: the six tables it drops, as the model holds them less what later migrations add.
 /// </summary>
 public partial class AddSuiteInventoryAndResources
 {

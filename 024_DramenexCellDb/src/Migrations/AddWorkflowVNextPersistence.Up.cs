@@ -262,7 +262,6 @@ public partial class AddWorkflowVNextPersistence
                 ErrorJson = table.Column<string>(type: "TEXT", maxLength: 4000, nullable: true),
                 FinishedAt = table.Column<long>(type: "BIGINT", nullable: true),
                 InputSnapshotJson = table.Column<string>(type: "TEXT", maxLength: 8000, nullable: true),
-                InstanceInputsSnapshotJson = table.Column<string>(type: "TEXT", maxLength: 8000, nullable: true),
                 LegacyRunId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
                 Outcome = table.Column<string>(type: "TEXT", maxLength: 32, nullable: true),
                 ParentActivationId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),

@@ -4,8 +4,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Dramenex.Cell.Db.Migrations;
 
-[DbContext(typeof(CellDbContext))]
-[Migration("20260923175729_Wn14WorkflowExtensionEventConsent")]
 public partial class Wn14WorkflowExtensionEventConsent : Migration
 {
 }

@@ -6,8 +6,6 @@ namespace Dramenex.Cell.Db.Migrations
     using Microsoft.EntityFrameworkCore.Migrations;
 
     /// <inheritdoc />
-    [DbContext(typeof(CellDbContext))]
-    [Migration("20260923212215_Wn14WorkflowVNextRunInputSnapshots")]
     public partial class Wn14WorkflowVNextRunInputSnapshots : Migration
     {
     }
