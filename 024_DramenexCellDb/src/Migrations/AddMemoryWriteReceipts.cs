@@ -11,20 +11,21 @@ public partial class AddMemoryWriteReceipts : Migration
     {
         migrationBuilder.CreateTable(
             name: "memory_write_receipts",
+            // The columns MigrateMemoryWriteReceiptsToOperationIdentity copies from and restores.
             columns: table => new
             {
                 Id = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
                 AccountId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
-                ProjectId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                WorkspaceId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
                 Provider = table.Column<string>(type: "TEXT", maxLength: 80, nullable: false),
                 ProviderEventId = table.Column<string>(type: "TEXT", maxLength: 500, nullable: false),
                 SourceKind = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
                 Status = table.Column<string>(type: "TEXT", maxLength: 40, nullable: false),
-                ResourceUri = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
-                ResponseJson = table.Column<string>(type: "TEXT", maxLength: 2000, nullable: true),
-                ReconcileAttempts = table.Column<int>(type: "INTEGER", nullable: false),
-                LastReconciledAt = table.Column<long>(type: "BIGINT", nullable: true),
-                ErrorJson = table.Column<string>(type: "TEXT", maxLength: 2000, nullable: true),
+                SourceId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                                ReconcileAttempts = table.Column<int>(type: "INTEGER", nullable: false),
+                LastCheckedAt = table.Column<long>(type: "BIGINT", nullable: true),
+                Error = table.Column<string>(type: "TEXT", maxLength: 2000, nullable: true),
+                LastCheckError = table.Column<string>(type: "TEXT", maxLength: 2000, nullable: true),
                 CreatedAt = table.Column<long>(type: "BIGINT", nullable: false),
                 UpdatedAt = table.Column<long>(type: "BIGINT", nullable: false)
             },

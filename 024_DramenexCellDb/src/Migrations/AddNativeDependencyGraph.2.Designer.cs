@@ -8,8 +8,6 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 namespace Dramenex.Cell.Db.Migrations
 {
-    [DbContext(typeof(CellDbContext))]
-    [Migration("20260925050420_AddNativeDependencyGraph")]
     public partial class AddNativeDependencyGraph : Migration
     {
     }

@@ -8,8 +8,6 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 
 namespace Dramenex.Cell.Db.Migrations;
 
-[DbContext(typeof(CellDbContext))]
-[Migration("20260928215213_AddProjectIntelligenceReadGrants")]
 public partial class AddProjectIntelligenceReadGrants : Migration
 {
 }

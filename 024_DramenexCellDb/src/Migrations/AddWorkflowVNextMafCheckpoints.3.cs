@@ -7,9 +7,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Dramenex.Cell.Db.Migrations;
 
-[DbContext(typeof(CellDbContext))]
-[Migration("20260928170000_AddWorkflowVNextMafCheckpoints")]
-public class AddWorkflowVNextMafCheckpoints : Migration
+public partial class AddWorkflowVNextMafCheckpoints : Migration
 {
     protected override void Up(MigrationBuilder migrationBuilder)
     {

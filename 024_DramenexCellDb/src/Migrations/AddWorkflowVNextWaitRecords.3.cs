@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Dramenex.Cell.Db.Migrations;
 
 /// <inheritdoc />
-[DbContext(typeof(CellDbContext))]
-[Migration("20260927204753_AddWorkflowVNextWaitRecords")]
 public partial class AddWorkflowVNextWaitRecords : Migration
 {
 }

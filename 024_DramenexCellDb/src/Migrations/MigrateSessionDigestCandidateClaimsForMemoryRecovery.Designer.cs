@@ -8,8 +8,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Dramenex.Cell.Db.Migrations;
 
-[DbContext(typeof(CellDbContext))]
-[Migration("20260928180000_MigrateSessionDigestCandidateClaimsForMemoryRecovery")]
 public partial class MigrateSessionDigestCandidateClaimsForMemoryRecovery : Migration
 {
 }
