@@ -14,7 +14,7 @@ namespace Dramenex.Cell.Db.Migrations
     public partial class AddCommandExecutions : Migration
     {
         /// <inheritdoc />
-        protected override void Up(MigrationBuilder migrationBuilder)
+        private static void CreateCommandExecutions(MigrationBuilder migrationBuilder)
         {
 
             migrationBuilder.CreateTable(
@@ -65,7 +65,7 @@ namespace Dramenex.Cell.Db.Migrations
         }
 
         /// <inheritdoc />
-        protected override void Down(MigrationBuilder migrationBuilder)
+        private static void DropCommandExecutions(MigrationBuilder migrationBuilder)
         {
 
             migrationBuilder.DropTable(

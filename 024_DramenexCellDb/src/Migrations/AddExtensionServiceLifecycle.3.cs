@@ -10,8 +10,6 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 
 namespace Dramenex.Cell.Db.Migrations
 {
-    [DbContext(typeof(CellDbContext))]
-    [Migration("20261001113530_AddExtensionServiceLifecycle")]
     public partial class AddExtensionServiceLifecycle : Migration
     {
     }

@@ -5,8 +5,6 @@ using Microsoft.EntityFrameworkCore.Infrastructure;
 
 namespace Dramenex.Cell.Db.Migrations;
 
-[DbContext(typeof(CellDbContext))]
-[Migration("20261002163000_AddWorkflowVNextNodeOutputs")]
 public partial class AddWorkflowVNextNodeOutputs : Migration
 {
 }

@@ -6,12 +6,27 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Dramenex.Cell.Db.Migrations;
 
 /// <summary>
-/// The Up its Down implies: the eleven tables it drops, as the model holds them less what later migrations add. Pieces .4-.6 create three of them in another version, .3 creates another product's tables.
+/// The Up its Down implies: the eleven tables it drops, as the model holds them less what later migrations add, and the run-time workflow tables (service activations and events, log records and windows, retry schedules) that no checked-in migration creates and later ones alter. Pieces .4-.6 create three of the tables in another version, .3 creates another product's tables.
 /// </summary>
 public partial class AddWorkflowVNextPersistence
 {
     protected override void Up(MigrationBuilder migrationBuilder)
     {
+        migrationBuilder.CreateTable(
+            name: "workflow_vnext_log_windows",
+            columns: table => new
+            {
+                AccountId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                RunId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                WindowStart = table.Column<long>(type: "BIGINT", nullable: false),
+                Count = table.Column<int>(type: "INTEGER", nullable: false)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_workflow_vnext_log_windows", x => new { x.AccountId, x.RunId, x.WindowStart });
+                table.CheckConstraint("CK_workflow_vnext_log_windows_identity", "length(\"AccountId\") BETWEEN 5 AND 200 AND length(\"RunId\") BETWEEN 6 AND 200 AND substr(\"RunId\", 1, 5) = 'wrun_' AND \"WindowStart\" >= 0 AND \"Count\" >= 0");
+            });
+
         migrationBuilder.CreateTable(
             name: "workflow_vnext_definitions",
             columns: table => new
@@ -299,6 +314,54 @@ public partial class AddWorkflowVNextPersistence
             });
 
         migrationBuilder.CreateTable(
+            name: "workflow_vnext_service_activations",
+            columns: table => new
+            {
+                Id = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                AccountId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                InstanceId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                VersionId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                CheckpointJson = table.Column<string>(type: "TEXT", maxLength: 4000, nullable: true),
+                CreatedAt = table.Column<long>(type: "BIGINT", nullable: false),
+                CursorJson = table.Column<string>(type: "TEXT", maxLength: 2000, nullable: true),
+                DesiredState = table.Column<string>(type: "TEXT", maxLength: 32, nullable: false),
+                EmittedEventCount = table.Column<long>(type: "INTEGER", nullable: false),
+                Health = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
+                LastErrorJson = table.Column<string>(type: "TEXT", maxLength: 4000, nullable: true),
+                LastEventAt = table.Column<long>(type: "BIGINT", nullable: true),
+                LastEventId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                NextRetryAt = table.Column<long>(type: "BIGINT", nullable: true),
+                ObservedState = table.Column<string>(type: "TEXT", maxLength: 32, nullable: false),
+                ProcessOwner = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                ProjectId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                ReconnectAttempt = table.Column<int>(type: "INTEGER", nullable: false),
+                Revision = table.Column<long>(type: "INTEGER", nullable: false),
+                SessionId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                UpdatedAt = table.Column<long>(type: "BIGINT", nullable: false),
+                WorkspaceId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_workflow_vnext_service_activations", x => x.Id);
+                table.UniqueConstraint("AK_workflow_vnext_service_activations_AccountId_Id", x => new { x.AccountId, x.Id });
+                table.CheckConstraint("CK_workflow_vnext_service_activations_desired", "\"DesiredState\" IN ('configured', 'invalid', 'starting', 'running', 'paused', 'stopping', 'stopped', 'degraded', 'failed', 'awaiting-recovery')");
+                table.CheckConstraint("CK_workflow_vnext_service_activations_health", "\"Health\" IN ('ok', 'degraded', 'failed', 'unknown') AND \"Revision\" >= 1 AND \"ReconnectAttempt\" >= 0 AND \"EmittedEventCount\" >= 0 AND \"CreatedAt\" >= 0 AND \"UpdatedAt\" >= \"CreatedAt\"");
+                table.CheckConstraint("CK_workflow_vnext_service_activations_identity", "length(\"Id\") BETWEEN 7 AND 200 AND substr(\"Id\", 1, 6) = 'wsact_' AND length(\"AccountId\") BETWEEN 5 AND 200 AND length(\"InstanceId\") BETWEEN 7 AND 200 AND substr(\"InstanceId\", 1, 6) = 'winst_' AND length(\"VersionId\") BETWEEN 6 AND 200 AND substr(\"VersionId\", 1, 5) = 'wver_'");
+                table.ForeignKey(
+                    name: "FK_workflow_vnext_service_activations_instance",
+                    columns: x => new { x.AccountId, x.InstanceId },
+                    principalTable: "workflow_vnext_instances",
+                    principalColumns: new[] { "AccountId", "Id" },
+                    onDelete: ReferentialAction.Restrict);
+                table.ForeignKey(
+                    name: "FK_workflow_vnext_service_activations_version",
+                    columns: x => new { x.AccountId, x.VersionId },
+                    principalTable: "workflow_vnext_published_versions",
+                    principalColumns: new[] { "AccountId", "Id" },
+                    onDelete: ReferentialAction.Restrict);
+            });
+
+        migrationBuilder.CreateTable(
             name: "workflow_vnext_state_namespaces",
             columns: table => new
             {
@@ -336,6 +399,47 @@ public partial class AddWorkflowVNextPersistence
             });
 
         migrationBuilder.CreateTable(
+            name: "workflow_vnext_log_records",
+            columns: table => new
+            {
+                Id = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                AccountId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                ApplicationId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                AttemptId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                CausationId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                CorrelationId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                CreatedAt = table.Column<long>(type: "BIGINT", nullable: false),
+                DefinitionId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                DueAt = table.Column<long>(type: "BIGINT", nullable: true),
+                EventKind = table.Column<string>(type: "TEXT", maxLength: 40, nullable: false),
+                ExpiresAt = table.Column<long>(type: "BIGINT", nullable: false),
+                FieldsJson = table.Column<string>(type: "TEXT", maxLength: 4000, nullable: true),
+                InstanceId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                Level = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
+                Message = table.Column<string>(type: "TEXT", maxLength: 2000, nullable: false),
+                NodeId = table.Column<string>(type: "TEXT", maxLength: 80, nullable: true),
+                ProjectId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                Redaction = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
+                RunId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                Sequence = table.Column<long>(type: "INTEGER", nullable: false),
+                Source = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
+                VersionId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                WorkspaceId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_workflow_vnext_log_records", x => x.Id);
+                table.UniqueConstraint("AK_workflow_vnext_log_records_AccountId_Id", x => new { x.AccountId, x.Id });
+                table.CheckConstraint("CK_workflow_vnext_log_records_level", "\"Level\" IN ('trace', 'debug', 'information', 'warning', 'error') AND \"Source\" IN ('lifecycle', 'log-node') AND \"EventKind\" IN ('run-queued', 'run-started', 'run-completed', 'run-cancelled', 'node-queued', 'node-started', 'node-progress', 'node-completed', 'node-failed', 'node-cancelled', 'retry-scheduled', 'wait-scheduled', 'wait-due', 'human-pending', 'human-resolved', 'trigger-received', 'service-health', 'log-node') AND \"Sequence\" >= 1 AND length(\"Message\") BETWEEN 1 AND 2000 AND \"CreatedAt\" >= 0 AND \"ExpiresAt\" >= \"CreatedAt\"");
+                table.ForeignKey(
+                    name: "FK_workflow_vnext_log_records_run",
+                    columns: x => new { x.AccountId, x.RunId },
+                    principalTable: "workflow_vnext_runs",
+                    principalColumns: new[] { "AccountId", "Id" },
+                    onDelete: ReferentialAction.Cascade);
+            });
+
+        migrationBuilder.CreateTable(
             name: "workflow_vnext_node_attempts",
             columns: table => new
             {
@@ -361,6 +465,79 @@ public partial class AddWorkflowVNextPersistence
                     name: "FK_workflow_vnext_attempts_run",
                     columns: x => new { x.AccountId, x.RunId },
                     principalTable: "workflow_vnext_runs",
+                    principalColumns: new[] { "AccountId", "Id" },
+                    onDelete: ReferentialAction.Cascade);
+            });
+
+        migrationBuilder.CreateTable(
+            name: "workflow_vnext_retry_schedules",
+            columns: table => new
+            {
+                Id = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                AccountId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                AttemptId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                AttemptNumber = table.Column<long>(type: "INTEGER", nullable: false),
+                ClaimedAt = table.Column<long>(type: "BIGINT", nullable: true),
+                CompletedAt = table.Column<long>(type: "BIGINT", nullable: true),
+                CreatedAt = table.Column<long>(type: "BIGINT", nullable: false),
+                DeadlineAt = table.Column<long>(type: "BIGINT", nullable: false),
+                DueAt = table.Column<long>(type: "BIGINT", nullable: true),
+                EffectStatus = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
+                ErrorJson = table.Column<string>(type: "TEXT", maxLength: 4000, nullable: true),
+                FirstAttemptAt = table.Column<long>(type: "BIGINT", nullable: false),
+                IdempotencyKey = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                InstanceId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                MaxAttempts = table.Column<int>(type: "INTEGER", nullable: false),
+                NodeId = table.Column<string>(type: "TEXT", maxLength: 80, nullable: false),
+                PolicyJson = table.Column<string>(type: "TEXT", maxLength: 4000, nullable: true),
+                ProjectId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                Reason = table.Column<string>(type: "TEXT", maxLength: 80, nullable: true),
+                Released = table.Column<int>(type: "INTEGER", nullable: false),
+                RunId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                Status = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
+                TargetNodeId = table.Column<string>(type: "TEXT", maxLength: 80, nullable: false),
+                UpdatedAt = table.Column<long>(type: "BIGINT", nullable: false),
+                VersionId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                WorkspaceId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_workflow_vnext_retry_schedules", x => x.Id);
+                table.UniqueConstraint("AK_workflow_vnext_retry_schedules_AccountId_Id", x => new { x.AccountId, x.Id });
+                table.CheckConstraint("CK_workflow_vnext_retry_schedules_identity", "length(\"Id\") BETWEEN 8 AND 200 AND substr(\"Id\", 1, 7) = 'wretry_' AND length(\"AccountId\") BETWEEN 5 AND 200 AND length(\"RunId\") BETWEEN 6 AND 200 AND substr(\"RunId\", 1, 5) = 'wrun_' AND length(\"NodeId\") BETWEEN 1 AND 80 AND length(\"TargetNodeId\") BETWEEN 1 AND 80 AND length(\"IdempotencyKey\") BETWEEN 1 AND 200");
+                table.CheckConstraint("CK_workflow_vnext_retry_schedules_status", "\"Status\" IN ('scheduled', 'claimed', 'released', 'completed', 'cancelled', 'exhausted') AND \"EffectStatus\" IN ('none', 'claimed', 'completed', 'skipped') AND \"AttemptNumber\" >= 1 AND \"MaxAttempts\" >= 1 AND \"MaxAttempts\" <= 20 AND \"DueAt\" >= 0 AND \"FirstAttemptAt\" >= 0 AND \"CreatedAt\" >= 0 AND \"UpdatedAt\" >= \"CreatedAt\" AND \"Released\" IN (0, 1)");
+                table.ForeignKey(
+                    name: "FK_workflow_vnext_retry_schedules_run",
+                    columns: x => new { x.AccountId, x.RunId },
+                    principalTable: "workflow_vnext_runs",
+                    principalColumns: new[] { "AccountId", "Id" },
+                    onDelete: ReferentialAction.Cascade);
+            });
+
+        migrationBuilder.CreateTable(
+            name: "workflow_vnext_service_events",
+            columns: table => new
+            {
+                Id = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                AccountId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                ActivationId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                CreatedAt = table.Column<long>(type: "BIGINT", nullable: false),
+                CursorJson = table.Column<string>(type: "TEXT", maxLength: 2000, nullable: true),
+                DeliveryKey = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                EventType = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                HandlerRunId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                InstanceId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                PayloadJson = table.Column<string>(type: "TEXT", maxLength: 4000, nullable: true)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_workflow_vnext_service_events", x => x.Id);
+                table.UniqueConstraint("AK_workflow_vnext_service_events_AccountId_Id", x => new { x.AccountId, x.Id });
+                table.CheckConstraint("CK_workflow_vnext_service_events_identity", "length(\"Id\") BETWEEN 7 AND 200 AND substr(\"Id\", 1, 6) = 'wsevt_' AND length(\"AccountId\") BETWEEN 5 AND 200 AND length(\"ActivationId\") BETWEEN 7 AND 200 AND substr(\"ActivationId\", 1, 6) = 'wsact_' AND length(\"EventType\") BETWEEN 1 AND 200");
+                table.ForeignKey(
+                    name: "FK_workflow_vnext_service_events_activation",
+                    columns: x => new { x.AccountId, x.ActivationId },
+                    principalTable: "workflow_vnext_service_activations",
                     principalColumns: new[] { "AccountId", "Id" },
                     onDelete: ReferentialAction.Cascade);
             });
@@ -444,6 +621,27 @@ public partial class AddWorkflowVNextPersistence
             unique: true);
 
         migrationBuilder.CreateIndex(
+            name: "IX_workflow_vnext_log_records_AccountId_ExpiresAt",
+            table: "workflow_vnext_log_records",
+            columns: new[] { "AccountId", "ExpiresAt" });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_workflow_vnext_log_records_AccountId_InstanceId_CreatedAt",
+            table: "workflow_vnext_log_records",
+            columns: new[] { "AccountId", "InstanceId", "CreatedAt", "Id" });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_workflow_vnext_log_records_AccountId_Level_CreatedAt",
+            table: "workflow_vnext_log_records",
+            columns: new[] { "AccountId", "Level", "CreatedAt" });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_workflow_vnext_log_records_AccountId_RunId_Sequence",
+            table: "workflow_vnext_log_records",
+            columns: new[] { "AccountId", "RunId", "Sequence" },
+            unique: true);
+
+        migrationBuilder.CreateIndex(
             name: "IX_workflow_vnext_attempts_AccountId_RunId_NodeId_AttemptNumber",
             table: "workflow_vnext_node_attempts",
             columns: new[] { "AccountId", "RunId", "NodeId", "AttemptNumber" },
@@ -461,6 +659,23 @@ public partial class AddWorkflowVNextPersistence
             unique: true);
 
         migrationBuilder.CreateIndex(
+            name: "IX_workflow_vnext_retry_schedules_AccountId_IdempotencyKey",
+            table: "workflow_vnext_retry_schedules",
+            columns: new[] { "AccountId", "IdempotencyKey" },
+            unique: true);
+
+        migrationBuilder.CreateIndex(
+            name: "IX_workflow_vnext_retry_schedules_AccountId_RunId_NodeId_AttemptNumber",
+            table: "workflow_vnext_retry_schedules",
+            columns: new[] { "AccountId", "RunId", "NodeId", "AttemptNumber" },
+            unique: true);
+
+        migrationBuilder.CreateIndex(
+            name: "IX_workflow_vnext_retry_schedules_AccountId_Status_DueAt",
+            table: "workflow_vnext_retry_schedules",
+            columns: new[] { "AccountId", "Status", "DueAt" });
+
+        migrationBuilder.CreateIndex(
             name: "IX_workflow_vnext_runs_AccountId_InstanceId_UpdatedAt",
             table: "workflow_vnext_runs",
             columns: new[] { "AccountId", "InstanceId", "UpdatedAt" });
@@ -476,6 +691,29 @@ public partial class AddWorkflowVNextPersistence
             columns: new[] { "AccountId", "SubworkflowParentRunId", "SubworkflowParentNodeId", "SubworkflowParentAttemptNumber" },
             unique: true,
             filter: "\"SubworkflowParentRunId\" IS NOT NULL");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_workflow_vnext_service_activations_AccountId_InstanceId",
+            table: "workflow_vnext_service_activations",
+            columns: new[] { "AccountId", "InstanceId" },
+            unique: true);
+
+        migrationBuilder.CreateIndex(
+            name: "IX_workflow_vnext_service_activations_AccountId_VersionId",
+            table: "workflow_vnext_service_activations",
+            columns: new[] { "AccountId", "VersionId" });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_workflow_vnext_service_events_AccountId_ActivationId_CreatedAt",
+            table: "workflow_vnext_service_events",
+            columns: new[] { "AccountId", "ActivationId", "CreatedAt" });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_workflow_vnext_service_events_AccountId_ActivationId_DeliveryKey",
+            table: "workflow_vnext_service_events",
+            columns: new[] { "AccountId", "ActivationId", "DeliveryKey" },
+            unique: true,
+            filter: "\"DeliveryKey\" IS NOT NULL");
 
         migrationBuilder.CreateIndex(
             name: "IX_workflow_vnext_state_namespaces_AccountId_InstanceId",

@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Dramenex.Cell.Db.Migrations;
 
-[DbContext(typeof(CellDbContext))]
-[Migration("20261002165000_AllowWorkflowVNextEffectStartMarker")]
 public partial class AllowWorkflowVNextEffectStartMarker : Migration
 {
 }
