@@ -65,6 +65,9 @@ namespace Dramenex.Cell.Db.Migrations
                 constraints: table =>
                 {
                     table.PrimaryKey("PK_native_dependency_graph_generations", x => x.Id);
+                    // The keys the foreign keys of the pointer, node and binding tables name.
+                    table.UniqueConstraint("AK_native_dependency_graph_generations_AccountId_Id", x => new { x.AccountId, x.Id });
+                    table.UniqueConstraint("AK_native_dependency_graph_generations_AccountId_ApplicationId_Id", x => new { x.AccountId, x.ApplicationId, x.Id });
                     // 'ndgen' is 5 characters, so the minimum length of 7 requires at least two
                     // characters after the prefix.
                     table.CheckConstraint("CK_native_dependency_generation_identity", "length(\"Id\") BETWEEN 7 AND 200 AND substr(\"Id\", 1, 5) = 'ndgen' AND length(\"AccountId\") BETWEEN 5 AND 200 AND length(\"ApplicationId\") BETWEEN 1 AND 200 AND length(\"GraphDigest\") = 71 AND substr(\"GraphDigest\", 1, 7) = 'sha256:'");

@@ -4,8 +4,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Dramenex.Cell.Db.Migrations;
 
-[DbContext(typeof(CellDbContext))]
-[Migration("20261007153000_AddWorkflowVNextAgentEventSubscriptions")]
 public sealed partial class AddWorkflowVNextAgentEventSubscriptions : Migration
 {
 }

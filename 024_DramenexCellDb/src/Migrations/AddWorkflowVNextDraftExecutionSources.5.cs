@@ -4,11 +4,9 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 namespace Dramenex.Cell.Db.Migrations;
 
-[DbContext(typeof(CellDbContext))]
-[Migration("20261002169000_AddWorkflowVNextDraftExecutionSources")]
 public partial class AddWorkflowVNextDraftExecutionSources : Migration
 {
-   protected override void Up(MigrationBuilder migrationBuilder)
+   private static void CreateDraftExecutionSources(MigrationBuilder migrationBuilder)
    {
       migrationBuilder.CreateTable(
           name: "workflow_vnext_draft_execution_sources",
@@ -16,6 +14,9 @@ public partial class AddWorkflowVNextDraftExecutionSources : Migration
           {
              Id = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
              AccountId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+             // ExpandWorkflowVNextRuntimeMetadata copies these two from every snapshot.
+             ProjectId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+             WorkspaceId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
              DefinitionId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
              DraftId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
              DraftRevision = table.Column<long>(type: "INTEGER", nullable: false),
@@ -70,7 +71,7 @@ public partial class AddWorkflowVNextDraftExecutionSources : Migration
           });
    }
 
-   protected override void Down(MigrationBuilder migrationBuilder)
+   private static void DropDraftExecutionSources(MigrationBuilder migrationBuilder)
    {
       // Dropping the table discards every stored snapshot.
       migrationBuilder.DropTable(

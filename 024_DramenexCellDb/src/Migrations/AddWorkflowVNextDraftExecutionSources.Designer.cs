@@ -8,8 +8,6 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 namespace Dramenex.Cell.Db.Migrations
 {
-    [DbContext(typeof(CellDbContext))]
-    [Migration("20261002169000_AddWorkflowVNextDraftExecutionSources")]
     public partial class AddWorkflowVNextDraftExecutionSources : Migration
     {
     }

@@ -13,7 +13,7 @@ namespace Dramenex.Cell.Db.Migrations;
 /// </summary>
 [DbContext(typeof(CellDbContext))]
 [Migration("20261002169000_AddWorkflowVNextDraftExecutionSources")]
-public class AddWorkflowVNextDraftExecutionSources : Migration
+public partial class AddWorkflowVNextDraftExecutionSources : Migration
 {
     /// <inheritdoc />
     protected override void Up(MigrationBuilder migrationBuilder)
@@ -25,55 +25,8 @@ public class AddWorkflowVNextDraftExecutionSources : Migration
             table: "workflow_vnext_drafts",
             columns: new[] { "AccountId", "Id", "DefinitionId" });
 
-        migrationBuilder.CreateTable(
-            name: "workflow_vnext_draft_execution_sources",
-            columns: table => new
-            {
-                Id = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
-                AccountId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
-                DraftId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
-                DefinitionId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
-                CreatedByPrincipalId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
-                AdmissionCommandId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
-                DraftRevision = table.Column<int>(type: "INTEGER", nullable: false),
-                InputDigest = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
-                InputJson = table.Column<string>(type: "TEXT", maxLength: 262144, nullable: false),
-                SnapshotManifestJson = table.Column<string>(type: "TEXT", maxLength: 4000, nullable: true),
-                SnapshotSchemaJson = table.Column<string>(type: "TEXT", maxLength: 8000, nullable: false),
-                SnapshotStructuralJson = table.Column<string>(type: "TEXT", maxLength: 8000, nullable: true),
-                SnapshotExecutionJson = table.Column<string>(type: "TEXT", maxLength: 8000, nullable: true),
-                SnapshotLogicJsJson = table.Column<string>(type: "TEXT", maxLength: 8000, nullable: true),
-                SnapshotLogicResourcesJson = table.Column<string>(type: "TEXT", maxLength: 8000, nullable: true),
-                SnapshotAuthoring = table.Column<string>(type: "TEXT", maxLength: 2097152, nullable: false),
-                OwnerResponsible = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
-                CreatedAt = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
-                ExpiresAt = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
-                Status = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
-                SequenceNumber = table.Column<long>(type: "BIGINT", nullable: false)
-            },
-            constraints: table =>
-            {
-                table.PrimaryKey("PK_workflow_vnext_draft_execution_sources", x => new { x.AccountId, x.Id });
-                // This lets other tables reference a snapshot together with its definition.
-                table.UniqueConstraint("AK_workflow_vnext_draft_execution_sources_AccountId_Id_DefinitionId", x => new { x.AccountId, x.Id, x.DefinitionId });
-                // Each prefix is 5 characters, so a minimum length of 6 requires at least one
-                // character after it. Revisions start at 1.
-                table.CheckConstraint("CK_workflow_vnext_draft_execution_sources_identity", "length(\"Id\") BETWEEN 6 AND 200 AND substr(\"Id\", 1, 5) = 'wdse_' AND length(\"AccountId\") BETWEEN 5 AND 200 AND length(\"DraftId\") BETWEEN 6 AND 200 AND substr(\"DraftId\", 1, 5) = 'wvdr_' AND length(\"DefinitionId\") BETWEEN 6 AND 200 AND substr(\"DefinitionId\", 1, 5) = 'wvdf_' AND \"DraftRevision\" >= 1");
-                table.ForeignKey(
-                    name: "FK_workflow_vnext_draft_execution_sources_definition",
-                    columns: x => new { x.AccountId, x.DefinitionId },
-                    principalTable: "workflow_vnext_definitions",
-                    principalColumns: new[] { "AccountId", "Id" },
-                    onDelete: ReferentialAction.Cascade);
-                // Because DefinitionId is part of the key, a snapshot cannot point at a draft
-                // under a different definition. Deleting a draft cascades to its snapshots.
-                table.ForeignKey(
-                    name: "FK_workflow_vnext_draft_execution_sources_draft",
-                    columns: x => new { x.AccountId, x.DraftId, x.DefinitionId },
-                    principalTable: "workflow_vnext_drafts",
-                    principalColumns: new[] { "AccountId", "Id", "DefinitionId" },
-                    onDelete: ReferentialAction.Cascade);
-            });
+        // The snapshot table as piece .5 creates it; the one first written here is another version.
+        CreateDraftExecutionSources(migrationBuilder);
 
         // A second snapshot with the same account, principal and admission command is rejected.
         migrationBuilder.CreateIndex(

@@ -209,7 +209,6 @@ public partial class AddWorkflowVNextPersistence
                 Collection = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
                 CreatedAt = table.Column<long>(type: "BIGINT", nullable: false),
                 Cron = table.Column<string>(type: "TEXT", maxLength: 80, nullable: true),
-                FilterJson = table.Column<string>(type: "TEXT", maxLength: 4096, nullable: true),
                 InputSchemaJson = table.Column<string>(type: "TEXT", maxLength: 8000, nullable: true),
                 Kind = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
                 Observation = table.Column<string>(type: "TEXT", maxLength: 40, nullable: true),

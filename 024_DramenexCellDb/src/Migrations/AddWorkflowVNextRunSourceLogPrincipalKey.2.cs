@@ -7,8 +7,6 @@ using Dramenex.Cell.Db;
 
 namespace Dramenex.Cell.Db.Migrations
 {
-    [DbContext(typeof(CellDbContext))]
-    [Migration("20261005231623_AddWorkflowVNextRunSourceLogPrincipalKey")]
     public partial class AddWorkflowVNextRunSourceLogPrincipalKey : Migration
     {
     }

@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Dramenex.Cell.Db.Migrations;
 
-[DbContext(typeof(CellDbContext))]
-[Migration("20261007050000_ExpandWorkflowVNextRuntimeMetadata")]
 public partial class ExpandWorkflowVNextRuntimeMetadata : Migration
 {
 }
