@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Dramenex.Cell.Db.Migrations
 {
-        [DbContext(typeof(CellDbContext))]
-        [Migration("20261008160000_AddDraftDebugRunStateContext")]
     public partial class AddDraftDebugRunStateContext : Migration
     {
     }

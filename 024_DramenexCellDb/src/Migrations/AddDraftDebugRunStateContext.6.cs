@@ -8,13 +8,11 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Dramenex.Cell.Db.Migrations
 {
-    [DbContext(typeof(CellDbContext))]
-    [Migration("20261008160000_AddDraftDebugRunStateContext")]
     /// <inheritdoc />
     public partial class AddDraftDebugRunStateContext : Migration
     {
         /// <inheritdoc />
-        protected override void Up(MigrationBuilder migrationBuilder)
+        private static void CreateDraftStateNamespaces(MigrationBuilder migrationBuilder)
         {
             migrationBuilder.CreateTable(
                 name: "workflow_vnext_draft_state_namespaces",

@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Dramenex.Cell.Db.Migrations;
 
-[DbContext(typeof(CellDbContext))]
-[Migration("20261009035425_AddProductInstallAttestationProvenance")]
 public partial class AddProductInstallAttestationProvenance : Migration
 {
     /// <summary>

@@ -11,7 +11,7 @@ namespace Dramenex.Cell.Db.Migrations
     /// </summary>
     [DbContext(typeof(CellDbContext))]
     [Migration("20261009120000_AddWorkflowPackagePersistence")]
-    public sealed class AddWorkflowPackagePersistence : Migration
+    public sealed partial class AddWorkflowPackagePersistence : Migration
     {
         /// <summary>
         /// Both tables are created before any index, because each CreateIndex refers to a table by

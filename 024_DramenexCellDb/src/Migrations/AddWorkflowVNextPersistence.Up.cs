@@ -283,11 +283,6 @@ public partial class AddWorkflowVNextPersistence
                 ResultJson = table.Column<string>(type: "TEXT", maxLength: 8000, nullable: true),
                 Revision = table.Column<long>(type: "INTEGER", nullable: false),
                 State = table.Column<string>(type: "TEXT", maxLength: 32, nullable: false),
-                SubworkflowParentAttemptNumber = table.Column<long>(type: "INTEGER", nullable: true),
-                SubworkflowParentExecutionSourceId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
-                SubworkflowParentExecutionSourceKind = table.Column<string>(type: "TEXT", maxLength: 32, nullable: true),
-                SubworkflowParentNodeId = table.Column<string>(type: "TEXT", maxLength: 80, nullable: true),
-                SubworkflowParentRunId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
                 TriggerKind = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
                 UpdatedAt = table.Column<long>(type: "BIGINT", nullable: false),
                 WorkspaceId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false)
@@ -297,7 +292,6 @@ public partial class AddWorkflowVNextPersistence
                 table.PrimaryKey("PK_workflow_vnext_runs", x => x.Id);
                 table.UniqueConstraint("AK_workflow_vnext_runs_AccountId_Id", x => new { x.AccountId, x.Id });
                 table.CheckConstraint("CK_workflow_vnext_runs_state", "\"State\" IN ('queued', 'running', 'awaiting-human-input', 'waiting', 'retry-scheduled', 'succeeded', 'failed', 'cancelled', 'skipped', 'timed-out', 'denied', 'outcome-unknown')");
-                table.CheckConstraint("CK_workflow_vnext_runs_subworkflow_parent", "(\"SubworkflowParentRunId\" IS NULL AND \"SubworkflowParentNodeId\" IS NULL AND \"SubworkflowParentAttemptNumber\" IS NULL AND \"SubworkflowParentExecutionSourceKind\" IS NULL AND \"SubworkflowParentExecutionSourceId\" IS NULL) OR (\"TriggerKind\" = 'sub-workflow' AND \"SubworkflowParentRunId\" IS NOT NULL AND length(\"SubworkflowParentRunId\") BETWEEN 6 AND 200 AND substr(\"SubworkflowParentRunId\", 1, 5) = 'wrun_' AND \"SubworkflowParentNodeId\" IS NOT NULL AND length(\"SubworkflowParentNodeId\") BETWEEN 1 AND 80 AND \"SubworkflowParentAttemptNumber\" IS NOT NULL AND \"SubworkflowParentAttemptNumber\" >= 1 AND \"SubworkflowParentExecutionSourceKind\" IS NOT NULL AND \"SubworkflowParentExecutionSourceKind\" = 'published-version' AND \"SubworkflowParentExecutionSourceId\" IS NOT NULL AND length(\"SubworkflowParentExecutionSourceId\") BETWEEN 6 AND 200 AND substr(\"SubworkflowParentExecutionSourceId\", 1, 5) = 'wver_')");
                 table.ForeignKey(
                     name: "FK_workflow_vnext_runs_instance",
                     columns: x => new { x.AccountId, x.InstanceId },
@@ -683,13 +677,6 @@ public partial class AddWorkflowVNextPersistence
             name: "IX_workflow_vnext_runs_AccountId_VersionId",
             table: "workflow_vnext_runs",
             columns: new[] { "AccountId", "VersionId" });
-
-        migrationBuilder.CreateIndex(
-            name: "IX_workflow_vnext_runs_subworkflow_parent_attempt",
-            table: "workflow_vnext_runs",
-            columns: new[] { "AccountId", "SubworkflowParentRunId", "SubworkflowParentNodeId", "SubworkflowParentAttemptNumber" },
-            unique: true,
-            filter: "\"SubworkflowParentRunId\" IS NOT NULL");
 
         migrationBuilder.CreateIndex(
             name: "IX_workflow_vnext_service_activations_AccountId_InstanceId",
