@@ -5,8 +5,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Dramenex.Cell.Db.Migrations
 {
-    [DbContext(typeof(CellDbContext))]
-    [Migration("20261010074454_AddExecutionNativeAuthority")]
     public partial class AddExecutionNativeAuthority : Migration
     {
     }

@@ -2,8 +2,6 @@
 
 namespace Dramenex.Cell.Db.Migrations
 {
-    [global::Microsoft.EntityFrameworkCore.Infrastructure.DbContextAttribute(typeof(global::Dramenex.Cell.Db.CellDbContext))]
-    [global::Microsoft.EntityFrameworkCore.Migrations.MigrationAttribute("20261010074454_AddExecutionNativeAuthority")]
     partial class AddExecutionNativeAuthority
     {
     }

@@ -313,7 +313,9 @@ public partial class AddExecutionNativeAuthority : Migration
             },
             constraints: table =>
             {
-                table.CheckConstraint("CK_execution_source_repositories_shape", "length(\"ExecutionSourceId\") BETWEEN 5 AND 200 AND (\"ExecutionSourceKind\" IN ('published-version','draft-snapshot')) AND length(\"ClosureDigest\") = 71 AND length(\"RepositoriesJson\") BETWEEN 1 AND 2048 AND json_valid(\"RepositoriesJson\") AND \"RepositoryCount\" BETWEEN 0 AND 16 AND json_type(\"RepositoriesJson\") = 'array' AND json_array_length(\"RepositoriesJson\") = \"RepositoryCount\" AND CASE WHEN json_valid(\"RepositoriesJson\") THEN (SELECT COUNT(*) FROM json_each(\"RepositoriesJson\") WHERE json_type(value) <> 'text' OR length(value) NOT BETWEEN 3 AND 117 OR value NOT GLOB 'github:*/*' OR value GLOB '*[^-._:/A-Za-z0-9]*' OR lengk(value) > 0) = 0 ELSE 0 END AND length(\"LedgerDigest\") = 71");
+                // Neither SQLite nor PostgreSQL admits a subquery in a check, so the per-entry test of the
+                // repository list over json_each is not part of it.
+                table.CheckConstraint("CK_execution_source_repositories_shape", "length(\"ExecutionSourceId\") BETWEEN 5 AND 200 AND (\"ExecutionSourceKind\" IN ('published-version','draft-snapshot')) AND length(\"ClosureDigest\") = 71 AND length(\"RepositoriesJson\") BETWEEN 1 AND 2048 AND json_valid(\"RepositoriesJson\") AND \"RepositoryCount\" BETWEEN 0 AND 16 AND json_type(\"RepositoriesJson\") = 'array' AND json_array_length(\"RepositoriesJson\") = \"RepositoryCount\" AND length(\"LedgerDigest\") = 71");
             });
 
         // DigestAlgorithm accepts only 'SHA-256', and CanonicalizationVersion must be between 1

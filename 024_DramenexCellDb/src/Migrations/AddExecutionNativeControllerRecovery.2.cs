@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Dramenex.Cell.Db.Migrations;
 
-[DbContext(typeof(CellDbContext))]
-[Migration("20261010170000_AddExecutionNativeControllerRecovery")]
 public partial class AddExecutionNativeControllerRecovery : Migration
 {
     /// <summary>

@@ -10,7 +10,7 @@ namespace Dramenex.Cell.Db.Migrations;
 /// </summary>
 [DbContext(typeof(CellDbContext))]
 [Migration("20261010170000_AddExecutionNativeControllerRecovery")]
-public class AddExecutionNativeControllerRecovery : Migration
+public partial class AddExecutionNativeControllerRecovery : Migration
 {
     /// <summary>
     /// Adds the proof and evidence JSON columns with their constraints, then creates the challenge

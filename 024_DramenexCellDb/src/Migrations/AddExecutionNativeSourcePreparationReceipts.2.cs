@@ -5,8 +5,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Dramenex.Cell.Db.Migrations;
 
-[DbContext(typeof(CellDbContext))]
-[Migration("20261010130100_AddExecutionNativeSourcePreparationReceipts")]
 public partial class AddExecutionNativeSourcePreparationReceipts : Migration
 {
 }

@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Dramenex.Cell.Db.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(CellDbContext))]
-    [Migration("20261010043645_AddExecutionProductionComposition")]
     public partial class AddExecutionProductionComposition : Migration
     {
     }

@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Dramenex.Cell.Db.Migrations;
 
-[DbContext(typeof(CellDbContext))]
-[Migration("20261010130000_AddProjectGitConnection")]
 public sealed partial class AddProjectGitConnection : Migration
 {
 }

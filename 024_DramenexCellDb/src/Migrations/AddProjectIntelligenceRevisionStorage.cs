@@ -1,7 +1,10 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Dramenex.Cell.Db.Migrations
 {
+    [DbContext(typeof(CellDbContext))]
+    [Migration("20261001150000_AddProjectIntelligenceRevisionStorage")]
     public partial class AddProjectIntelligenceRevisionStorage : Migration
     {
         /// <summary>

@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Dramenex.Cell.Db.Migrations
 {
     /// <inheritdoc />
-    [Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(CellDbContext))]
-    [Migration("20261010130200_AddWorkflowResultConsumerCapabilities")]
     public partial class AddWorkflowResultConsumerCapabilities : Migration
     {
     }

@@ -312,5 +312,12 @@ public partial class AddWorkflowRunCapabilities
             table: "workflow_run_provider_credential_leases",
             column: "TokenHash",
             unique: true);
+
+        // AddWorkflowResultConsumerCapabilities replaces this index with one filtered on Purpose.
+        migrationBuilder.CreateIndex(
+            name: "IX_workflow_run_execution_grants_AccountId_RunId_OperationKey",
+            table: "workflow_run_execution_grants",
+            columns: new[] { "AccountId", "RunId", "OperationKey" },
+            unique: true);
     }
 }

@@ -5,8 +5,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Dramenex.Cell.Db.Migrations;
 
-[DbContext(typeof(CellDbContext))]
-[Migration("20261010140000_AllowGitProviderMcpSource")]
 public sealed partial class AllowGitProviderMcpSource : Migration
 {
     /// <summary>
