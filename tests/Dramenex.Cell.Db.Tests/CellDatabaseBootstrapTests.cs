@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using Dramenex.Cell.Db;
 using Microsoft.Data.Sqlite;
 using Xunit;
@@ -43,5 +44,42 @@ public sealed class CellDatabaseBootstrapTests : IDisposable
 
         Assert.StartsWith("cell_database_reset_required:", error.Message);
         Assert.Contains(reason, error.Message);
+    }
+}
+
+public sealed class CellDatabaseMigrationTests : IDisposable
+{
+    private readonly string _home = Path.Combine(Path.GetTempPath(), "cell-db-mig-" + Guid.NewGuid().ToString("N"));
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        if (Directory.Exists(_home)) Directory.Delete(_home, recursive: true);
+    }
+
+    // The checked-in chain applies on an empty SQLite file, baseline first, including the
+    // migrations whose table rebuilds SQLite performs from the live table; a second run has
+    // nothing left to apply.
+    [Fact]
+    public void Migrations_ApplyOnAnEmptySqliteFile_BaselineFirst_AndASecondRunHasNothingPending()
+    {
+        var options = CellDbContextFactory.CreateOptions(new CellDatabaseOptions
+        {
+            HomeDirectory = _home,
+            DatabasePath = Path.Combine(_home, "dramenex.db"),
+            Provider = CellDatabaseProviderKind.Sqlite,
+        });
+
+        using (var context = new CellDbContext(options))
+        {
+            context.Database.Migrate();
+            Assert.Equal("20260801020216_InitialManagedExecutionEnvironments", context.Database.GetAppliedMigrations().First());
+        }
+
+        using (var context = new CellDbContext(options))
+        {
+            Assert.Empty(context.Database.GetPendingMigrations());
+            context.Database.Migrate();
+        }
     }
 }
