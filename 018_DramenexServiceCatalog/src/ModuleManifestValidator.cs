@@ -12,6 +12,10 @@ public static class ModuleManifestReader
         return await JsonSerializer.DeserializeAsync<ModuleManifest>(stream, ControlPlaneJson.Options, ct).ConfigureAwait(false)
             ?? throw new JsonException("Manifest is empty.");
     }
+
+    public static ModuleManifest ReadJson(string json) =>
+        JsonSerializer.Deserialize<ModuleManifest>(json, ControlPlaneJson.Options)
+            ?? throw new JsonException("Manifest is empty.");
 }
 
 public static class ModuleManifestCompatibility
