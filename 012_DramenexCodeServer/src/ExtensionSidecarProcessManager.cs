@@ -14,7 +14,7 @@ internal sealed class ExtensionSidecarProcessManager(
     IExtensionCapabilityBroker broker,
     string? hostExecutable = null,
     TimeSpan? idleTimeout = null,
-    int globalCeiling = DefaultGlobalProcessCeiling,
+    int globalCeiling = ExtensionSidecarProcessManager.DefaultGlobalProcessCeiling,
     ExtensionSidecarRegistry? sidecars = null,
     SandboxBudgets? eventInvocationBudgets = null,
     string? modulesRoot = null,

@@ -1,0 +1,9 @@
+namespace Dramenex.Code.Server;
+
+internal enum ExecutionNativeControllerRecoveryOutcome
+{
+    NotEligible,
+    ProofUnavailable,
+    AdoptionDenied,
+    Adopted,
+}
