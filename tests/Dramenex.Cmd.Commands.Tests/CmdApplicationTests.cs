@@ -1,4 +1,7 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
 using Dramenex.Cmd;
+using Dramenex.Installation.Products;
 using Xunit;
 
 namespace Dramenex.Cmd.Commands.Tests;
@@ -14,17 +17,66 @@ public sealed class CmdApplicationTests
     [Fact]
     public async Task PlatformServiceStartRefusesAnUnknownModule()
     {
+        var (code, _, error) = await RunAsync("platform-service", "start", "-m", "no.such.module");
+        Assert.Equal(1, code);
+        Assert.Contains("Unknown platform service module: no.such.module", error);
+    }
+
+    [Fact]
+    public async Task StackStatusReportsTheProductManifestOfTheInstallFolder()
+    {
+        var installDir = TempDir();
+        File.WriteAllText(
+            Path.Combine(installDir, ProductInstallManifest.ManifestFileName),
+            JsonSerializer.Serialize(
+                ProductInstallManifest.DramenexCodeTemplate("1.2.3"),
+                new JsonSerializerOptions(JsonSerializerDefaults.Web) { Converters = { new JsonStringEnumConverter() } }));
+
+        var (code, output, _) = await RunAsync("stack", "status", "--install-dir", installDir);
+
+        Assert.Equal(0, code);
+        using var status = JsonDocument.Parse(output);
+        Assert.Equal("dramenex-code", status.RootElement.GetProperty("productId").GetString());
+        Assert.Equal("1.2.3", status.RootElement.GetProperty("version").GetString());
+    }
+
+    [Fact]
+    public async Task InstallWithoutApplyPlansAndChangesNothing()
+    {
+        var installDir = Path.Combine(TempDir(), "bin");
+
+        var (code, output, error) = await RunAsync("install", "--source", TempDir(), "--install-dir", installDir);
+
+        Assert.True(code == 0, output + error);
+        Assert.Contains("(dry run)", output);
+        Assert.Contains("OK  Dry run completed (no changes made).", output);
+        Assert.False(Directory.Exists(installDir));
+    }
+
+    private static string TempDir()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "dramenex-cmd-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    private static async Task<(int Code, string Output, string Error)> RunAsync(params string[] args)
+    {
+        Environment.SetEnvironmentVariable("DRAMENEX_HOME_DIR", TempDir());
+        var output = new StringWriter();
         var error = new StringWriter();
-        var previous = Console.Error;
+        var (previousOut, previousError) = (Console.Out, Console.Error);
+        Console.SetOut(output);
         Console.SetError(error);
         try
         {
-            Assert.Equal(1, await CmdApplication.RunAsync(["platform-service", "start", "-m", "no.such.module"]));
+            var code = await CmdApplication.RunAsync(args);
+            return (code, output.ToString(), error.ToString());
         }
         finally
         {
-            Console.SetError(previous);
+            Console.SetOut(previousOut);
+            Console.SetError(previousError);
         }
-        Assert.Contains("Unknown platform service module: no.such.module", error.ToString());
     }
 }
