@@ -13,6 +13,7 @@ public static class CmdApplication
     {
         ArgumentNullException.ThrowIfNull(args);
         var root = new RootCommand("Dramenex: the cell, its daemon and the machine tools.");
+        root.Subcommands.Add(EvidenceCommand.Build());
         root.Subcommands.Add(InstallCommand.Build());
         root.Subcommands.Add(PlatformServiceCommand.Build());
         root.Subcommands.Add(StackCommand.Build());

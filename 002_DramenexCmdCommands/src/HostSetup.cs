@@ -1,4 +1,6 @@
+using Dramenex.Daemon.Configuration;
 using Dramenex.Daemon.Hosting;
+using Dramenex.Daemon.Persistence;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -6,9 +8,9 @@ using Microsoft.Extensions.Hosting;
 namespace Dramenex.Cmd.Commands;
 
 /// <summary>
-/// The generic host the CLI verbs resolve their services from: the daemon's core registrations
-/// (paths, credentials, settings, options, status inspector, server API client) without its
-/// background services. `config`, when given, is layered over the default configuration sources.
+/// The generic host the CLI verbs resolve their services from: paths, credentials, settings,
+/// options and the status inspector, registered as the daemon core registers them, without any
+/// background service. `config`, when given, is layered over the default configuration sources.
 /// </summary>
 internal static class HostSetup
 {
@@ -19,8 +21,13 @@ internal static class HostSetup
         {
             builder.ConfigureAppConfiguration(configuration => configuration.AddConfiguration(config));
         }
-        // Positional: the third parameter switches the background services off.
         return builder.ConfigureServices((context, services) =>
-            services.AddDramenexDaemonCore(context.Configuration, null, false));
+        {
+            services.AddOptions<DramenexOptions>().Bind(context.Configuration.GetSection("Dramenex"));
+            services.AddSingleton(DramenexPaths.Resolve());
+            services.AddSingleton<SettingsStore>();
+            services.AddSingleton<CredentialsStore>();
+            services.AddHttpClient<DaemonStatusInspector>();
+        });
     }
 }

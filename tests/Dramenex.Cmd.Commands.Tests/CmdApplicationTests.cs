@@ -53,6 +53,28 @@ public sealed class CmdApplicationTests
         Assert.False(Directory.Exists(installDir));
     }
 
+    [Fact]
+    public async Task EvidenceReportsAnOfflineDaemonAndNoAccountAsNotReady()
+    {
+        Environment.SetEnvironmentVariable("Dramenex__DaemonLoopbackApiPort", "1");
+        Environment.SetEnvironmentVariable("Dramenex__ServerUrl", "http://127.0.0.1:1");
+        try
+        {
+            var (code, output, error) = await RunAsync("evidence");
+
+            Assert.True(code == 1, output + error);
+            using var evidence = JsonDocument.Parse(output);
+            Assert.False(evidence.RootElement.GetProperty("Ready").GetBoolean());
+            Assert.Equal("DaemonOffline", evidence.RootElement.GetProperty("Status").GetString());
+            Assert.False(evidence.RootElement.GetProperty("AccountLinked").GetBoolean());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("Dramenex__DaemonLoopbackApiPort", null);
+            Environment.SetEnvironmentVariable("Dramenex__ServerUrl", null);
+        }
+    }
+
     private static string TempDir()
     {
         var dir = Path.Combine(Path.GetTempPath(), "dramenex-cmd-" + Guid.NewGuid().ToString("N"));
