@@ -7,7 +7,14 @@ using System.Globalization;
 namespace Dramenex.Cell.Db;
 
 /// <summary>Representative transaction-scoped domain-event write.</summary>
-public sealed record DomainEventStageRequest(string AccountId, string Type, string SubjectKind, string SubjectId, string Producer, string DataJson, string? CorrelationId = null, string? CausationId = null, string? ProvenanceJson = null, string? IdempotencyKey = null, long? OccurredAt = null);
+public sealed record DomainEventStageRequest(string AccountId, string Type, string SubjectKind, string SubjectId, string Producer, string DataJson, string? CorrelationId = null, string? CausationId = null, string? ProvenanceJson = null, string? IdempotencyKey = null, long? OccurredAt = null)
+{
+    /// <summary>The form callers use with idempotencyKey: and occurredAt: named.</summary>
+    public DomainEventStageRequest(string accountId, string type, string subjectKind, string subjectId, string producer, string dataJson, string? correlationId, long? occurredAt, string? idempotencyKey = null)
+        : this(accountId, type, subjectKind, subjectId, producer, dataJson, correlationId, IdempotencyKey: idempotencyKey, OccurredAt: occurredAt)
+    {
+    }
+}
 
 /// <summary>Cursor and retention support for the account-partitioned domain-event outbox.</summary>
 public static class DomainEventOutbox
@@ -29,6 +36,35 @@ public static class DomainEventOutbox
         var row = new CellDomainEvent { Id = "evt_" + Guid.NewGuid().ToString("N"), AccountId = write.AccountId, Cursor = 0, Type = write.Type.Trim(), SchemaVersion = 1, OccurredAt = now, SubjectKind = write.SubjectKind, SubjectId = write.SubjectId, Producer = write.Producer, CorrelationId = write.CorrelationId, CausationId = write.CausationId, IdempotencyKey = write.IdempotencyKey, DataJson = write.DataJson, ProvenanceJson = write.ProvenanceJson, CreatedAt = now };
         context.DomainEvents.Add(row);
         return Task.FromResult(row);
+    }
+
+    /// <summary>
+    /// Deletes rows created before now less retention (Retention when null), only of the given
+    /// types when some are given, and raises each touched account's OldestCursor to its oldest
+    /// remaining cursor, or to NextCursor when none remains. Returns the number of rows deleted.
+    /// </summary>
+    public static async Task<int> PurgeExpiredAsync(CellDbContext context, DateTimeOffset? now = null, TimeSpan? retention = null, IReadOnlyCollection<string>? eventTypes = null, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(context);
+        var at = now ?? DateTimeOffset.UtcNow;
+        var cutoff = at.Subtract(retention ?? Retention).ToUnixTimeMilliseconds();
+        var expired = context.DomainEvents.Where(row => row.CreatedAt < cutoff);
+        if (eventTypes is { Count: > 0 }) { expired = expired.Where(row => eventTypes.Contains(row.Type)); }
+        await using var transaction = context.Database.CurrentTransaction is null ? await context.Database.BeginTransactionAsync(cancellationToken).ConfigureAwait(false) : null;
+        var accounts = await expired.Select(row => row.AccountId).Distinct().ToListAsync(cancellationToken).ConfigureAwait(false);
+        var deleted = await expired.ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
+        var updatedAt = at.ToUnixTimeMilliseconds();
+        foreach (var accountId in accounts)
+        {
+            var oldest = await context.DomainEvents.Where(row => row.AccountId == accountId).MinAsync(row => (long?)row.Cursor, cancellationToken).ConfigureAwait(false);
+            await context.DomainEventWatermarks
+                .Where(row => row.AccountId == accountId && row.OldestCursor < (oldest ?? row.NextCursor))
+                .ExecuteUpdateAsync(setters => setters.SetProperty(row => row.OldestCursor, row => oldest ?? row.NextCursor).SetProperty(row => row.UpdatedAt, updatedAt), cancellationToken)
+                .ConfigureAwait(false);
+        }
+
+        if (transaction is not null) { await transaction.CommitAsync(cancellationToken).ConfigureAwait(false); }
+        return deleted;
     }
 
     internal static void AssignPendingCursors(CellDbContext context)

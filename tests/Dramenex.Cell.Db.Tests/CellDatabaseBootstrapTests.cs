@@ -83,3 +83,41 @@ public sealed class CellDatabaseMigrationTests : IDisposable
         }
     }
 }
+
+public sealed class CellDatabaseEnsureTests : IDisposable
+{
+    private readonly string _home = Path.Combine(Path.GetTempPath(), "cell-db-ensure-" + Guid.NewGuid().ToString("N"));
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        if (Directory.Exists(_home)) Directory.Delete(_home, recursive: true);
+    }
+
+    // Ensure on an empty home migrates a fresh SQLite file and passes its own schema check;
+    // a second Ensure finds nothing to apply and leaves the history as it was.
+    [Fact]
+    public void Ensure_CreatesTheSchemaOnAFreshSqliteFile_AndASecondEnsureIsANoOp()
+    {
+        var options = new CellDatabaseOptions
+        {
+            HomeDirectory = _home,
+            DatabasePath = Path.Combine(_home, "dramenex.db"),
+            Provider = CellDatabaseProviderKind.Sqlite,
+        };
+
+        CellDatabaseBootstrap.Ensure(options);
+        List<string> applied;
+        using (var context = new CellDbContext(CellDbContextFactory.CreateOptions(options)))
+        {
+            applied = context.Database.GetAppliedMigrations().ToList();
+        }
+
+        CellDatabaseBootstrap.Ensure(options);
+        using (var context = new CellDbContext(CellDbContextFactory.CreateOptions(options)))
+        {
+            Assert.Equal(applied, context.Database.GetAppliedMigrations());
+            Assert.Empty(context.Database.GetPendingMigrations());
+        }
+    }
+}

@@ -14,7 +14,7 @@ public sealed class CellProductInstallReceipt
     public long InstallationGeneration { get; set; }
     public string Origin { get; set; } = string.Empty;
     public string ArtifactDigest { get; set; } = string.Empty;
-    public long ProductVersion { get; set; }
+    public string? ProductVersion { get; set; }
     public string? PackageId { get; set; }
     public string HostInstanceId { get; set; } = string.Empty;
     public string ShellProtocol { get; set; } = string.Empty;

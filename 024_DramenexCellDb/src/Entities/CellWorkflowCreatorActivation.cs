@@ -26,13 +26,10 @@ public sealed class CellWorkflowCreatorActivation
     public string WorkflowKeyExchangePublicKey { get; set; } = string.Empty;
     public string ApplicationId { get; set; } = string.Empty;
     public string? WorkflowDeviceId { get; set; }
-    public string? Parse { get; set; }
-    public string? ToString { get; set; }
     public string? CodeDeviceId { get; set; }
     public string WorkflowSigningPublicKey { get; set; } = string.Empty;
     public string LaunchTicketId { get; set; } = string.Empty;
     public string CodePrincipalId { get; set; } = string.Empty;
-    public bool HasValue { get; set; }
     public long LifecycleGeneration { get; set; }
     public long? ConsumedAt { get; set; }
     public long? RevokedAt { get; set; }

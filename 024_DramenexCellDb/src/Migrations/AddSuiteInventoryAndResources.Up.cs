@@ -50,7 +50,7 @@ public partial class AddSuiteInventoryAndResources
                 Origin = table.Column<string>(type: "TEXT", maxLength: 32, nullable: false),
                 PackageId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
                 PlatformProtocol = table.Column<string>(type: "TEXT", maxLength: 80, nullable: false),
-                ProductVersion = table.Column<long>(type: "INTEGER", maxLength: 80, nullable: false),
+                ProductVersion = table.Column<string>(type: "TEXT", maxLength: 80, nullable: true),
                 ShellProtocol = table.Column<string>(type: "TEXT", maxLength: 80, nullable: false),
                 TrustedSigner = table.Column<string>(type: "TEXT", maxLength: 80, nullable: false)
             },

@@ -4184,9 +4184,9 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasMaxLength(80)
                         .HasColumnType("TEXT");
 
-                    b.Property<long>("ProductVersion")
+                    b.Property<string>("ProductVersion")
                         .HasMaxLength(80)
-                        .HasColumnType("INTEGER");
+                        .HasColumnType("TEXT");
 
                     b.Property<string>("ShellProtocol")
                         .IsRequired()
@@ -6381,9 +6381,6 @@ namespace Dramenex.Cell.Db.Migrations
                     b.Property<long?>("FailedAt")
                         .HasColumnType("INTEGER");
 
-                    b.Property<bool>("HasValue")
-                        .HasColumnType("INTEGER");
-
                     b.Property<string>("HostAttestationHash")
                         .HasColumnType("TEXT");
 
@@ -6418,9 +6415,6 @@ namespace Dramenex.Cell.Db.Migrations
                         .IsRequired()
                         .HasColumnType("TEXT");
 
-                    b.Property<string>("Parse")
-                        .HasColumnType("TEXT");
-
                     b.Property<string>("ProfileRevisionId")
                         .IsRequired()
                         .HasColumnType("TEXT");
@@ -6435,9 +6429,6 @@ namespace Dramenex.Cell.Db.Migrations
                     b.Property<string>("State")
                         .IsRequired()
                         .HasMaxLength(32)
-                        .HasColumnType("TEXT");
-
-                    b.Property<string>("ToString")
                         .HasColumnType("TEXT");
 
                     b.Property<string>("WorkflowCredentialRevocationProof")
