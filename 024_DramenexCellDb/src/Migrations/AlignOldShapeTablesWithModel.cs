@@ -19,6 +19,11 @@ public sealed class AlignOldShapeTablesWithModel : Migration
 {
     protected override void Up(MigrationBuilder migrationBuilder)
     {
+        // PostgreSQL drops no table that another table's foreign key still points at.
+        migrationBuilder.DropForeignKey(
+            name: "FK_workflow_vnext_agent_event_deliveries_subscription",
+            table: "workflow_vnext_agent_event_deliveries");
+
         migrationBuilder.DropTable(
             name: "workflow_vnext_waits");
 
@@ -693,5 +698,13 @@ public sealed class AlignOldShapeTablesWithModel : Migration
             name: "IX_workflow_vnext_waits_run_source",
             table: "workflow_vnext_waits",
             columns: new[] { "AccountId", "RunId", "ExecutionSourceKind", "ExecutionSourceId" });
+
+        migrationBuilder.AddForeignKey(
+            name: "FK_workflow_vnext_agent_event_deliveries_subscription",
+            table: "workflow_vnext_agent_event_deliveries",
+            columns: new[] { "AccountId", "SubscriptionId" },
+            principalTable: "workflow_vnext_agent_event_subscriptions",
+            principalColumns: new[] { "AccountId", "Id" },
+            onDelete: ReferentialAction.Cascade);
     }
 }
