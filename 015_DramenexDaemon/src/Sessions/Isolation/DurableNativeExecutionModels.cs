@@ -50,3 +50,12 @@ public sealed record DurableNativeExecutionRequest(
     IReadOnlyList<string>? SecretValues = null,
     IReadOnlyDictionary<string, string>? SecretEnvironmentHandles = null,
     string? GrantId = null);
+
+/// <summary>
+/// The account, machine and execution target that an authenticated native-execution request is
+/// bound to.
+/// </summary>
+public sealed record DurableNativeExecutionTargetScope(
+    string AccountId,
+    string MachineId,
+    string TargetId);
