@@ -156,9 +156,9 @@ public sealed class PendingPermissionRegistry
       // Modes are matched after trimming and lower-casing, so " YOLO " counts as yolo.
       PermissionAnswer? answer = permissionMode.Trim().ToLowerInvariant() switch
       {
-         "bypasspermissions" or "yolo" => new PermissionAnswer(PermissionDecision.Approved),
-         "readonly" or "read-only" => new PermissionAnswer(PermissionDecision.Denied, "Permission mode changed to read-only."),
-         "acceptedits" when IsEditTool(entry.ToolName) => new PermissionAnswer(PermissionDecision.AllowedForSession),
+         "bypasspermissions" or "yolo" => new PermissionAnswer(PermissionDecision.Allow),
+         "readonly" or "read-only" => new PermissionAnswer(PermissionDecision.Deny, "Permission mode changed to read-only."),
+         "acceptedits" when IsEditTool(entry.ToolName) => new PermissionAnswer(PermissionDecision.AllowForSession),
          _ => null,
       };
 

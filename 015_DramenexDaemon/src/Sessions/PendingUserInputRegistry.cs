@@ -301,8 +301,8 @@ public sealed class PendingUserInputRegistry
 
    internal static UserInputAnswer NormalizeAnswer(UserInputRequest? request, UserInputAnswer answer)
    {
-      // Cancelled and FailedSafe answers are reduced to their state alone.
-      if (answer.State is UserInputRequestState.Cancelled or UserInputRequestState.FailedSafe)
+      // Cancelled and Stale answers are reduced to their state alone.
+      if (answer.State is UserInputRequestState.Cancelled or UserInputRequestState.Stale)
       {
          return new UserInputAnswer(answer.State);
       }
@@ -314,11 +314,11 @@ public sealed class PendingUserInputRegistry
       }
 
       // An answer passes if its choice id matches exactly, or if the request allows custom text
-      // and the text is not blank; otherwise it becomes FailedSafe.
+      // and the text is not blank; otherwise it becomes Stale.
       var choiceAllowed = answer.ChoiceId is not null
          && request.Choices.Any(choice => string.Equals(choice.Id, answer.ChoiceId, StringComparison.Ordinal));
       var customAllowed = request.AllowCustomInput && !string.IsNullOrWhiteSpace(answer.Text);
-      return choiceAllowed || customAllowed ? answer : new UserInputAnswer(UserInputRequestState.FailedSafe);
+      return choiceAllowed || customAllowed ? answer : new UserInputAnswer(UserInputRequestState.Stale);
    }
 
    private sealed class Entry(UserInputRequest? request, bool recovered)

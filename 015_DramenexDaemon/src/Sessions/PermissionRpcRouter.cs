@@ -54,16 +54,16 @@ public static class PermissionRpcRouter
         if (string.Equals(message.Decision, "abort", StringComparison.OrdinalIgnoreCase))
             return new PermissionAnswer(PermissionDecision.Abort, Reason: null);
         if (string.Equals(message.Decision, "approved_for_session", StringComparison.OrdinalIgnoreCase))
-            return new PermissionAnswer(PermissionDecision.ApprovedForSession, Reason: null);
+            return new PermissionAnswer(PermissionDecision.AllowForSession, Reason: null);
         if (string.Equals(message.Mode, "acceptEdits", StringComparison.OrdinalIgnoreCase))
-            return new PermissionAnswer(PermissionDecision.ApprovedAcceptEdits, Reason: null);
+            return new PermissionAnswer(PermissionDecision.AllowAllEdits, Reason: null);
         // Approved is nullable, so a missing or false flag falls through to a reject rather than
         // an approval.
         if (message.Approved == true)
-            return new PermissionAnswer(PermissionDecision.Approved, Reason: null);
+            return new PermissionAnswer(PermissionDecision.Allow, Reason: null);
         // Only the reject path forwards the client's reason; the approve and abort answers always
         // carry a null reason.
-        return new PermissionAnswer(PermissionDecision.Rejected, message.Reason);
+        return new PermissionAnswer(PermissionDecision.Deny, message.Reason);
     }
 }
 
