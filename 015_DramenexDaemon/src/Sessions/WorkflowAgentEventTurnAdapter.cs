@@ -206,8 +206,7 @@ internal static class WorkflowAgentEventTurnAdapter
         var turn = new CodeAgentUserTurn(
             text,
             "ask",
-            TurnId: request.TurnId,
-            WorkflowEvent: context);
+            WorkflowEventContext: context);
         // This hashes the whole request, caller included, with default serializer options, so any
         // change to the request shape changes the identity. Like FingerprintTurn it uses uppercase
         // hex, unlike the lowercase ids.
