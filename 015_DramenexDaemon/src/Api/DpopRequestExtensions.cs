@@ -47,4 +47,30 @@ public static class DpopRequestExtensions
 
         return request;
     }
+
+    /// <summary>
+    /// Signs a DPoP proof for a token refresh: the request's method and URL, no access token,
+    /// signed with the machine's Ed25519 DPoP key.
+    /// </summary>
+    public static HttpRequestMessage AddRefreshProof(this HttpRequestMessage request, byte[] dpopSigningSeed)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        if (dpopSigningSeed is not { Length: 32 } || request.RequestUri is not { IsAbsoluteUri: true } uri)
+        {
+            throw new InvalidOperationException("A token refresh needs the machine's 32-byte DPoP key and an absolute URL.");
+        }
+
+        var keyPair = PublicKeyAuth.GenerateKeyPair(dpopSigningSeed);
+        try
+        {
+            request.Headers.Remove("DPoP");
+            request.Headers.Add("DPoP", DpopProofService.Create(request.Method.Method, uri, null, keyPair.PublicKey, keyPair.PrivateKey));
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(keyPair.PrivateKey);
+        }
+
+        return request;
+    }
 }

@@ -477,12 +477,12 @@ public sealed class BackgroundWatchService(
                         poll.State switch
                         {
                             WatchState.Succeeded => "succeeded",
-                            WatchState.Cancelled => "cancelled",
+                            WatchState.Canceled => "cancelled",
                             _ => "failed"
                         },
                         poll.State == WatchState.Succeeded
                             ? "Background watch completed."
-                            : poll.State == WatchState.Cancelled
+                            : poll.State == WatchState.Canceled
                                 ? "Background watch cancelled."
                                 : "Background watch failed.",
                         error: poll.State == WatchState.Failed ? "watch_failed" : null,
@@ -496,7 +496,7 @@ public sealed class BackgroundWatchService(
                 {
                     WatchState.Succeeded => "Succeeded: ",
                     WatchState.Failed => "Failed: ",
-                    WatchState.Cancelled => "Canceled: ",
+                    WatchState.Canceled => "Canceled: ",
                     _ => ""
                 };
                 // Every outcome other than success, including cancellation, uses the failed
@@ -508,7 +508,7 @@ public sealed class BackgroundWatchService(
                 // cancellations only when NotifyOnCanceled is set.
                 if (poll.State != WatchState.Succeeded || watch.Request.NotifyOnSuccess)
                 {
-                    if (poll.State != WatchState.Cancelled || watch.Request.NotifyOnCanceled)
+                    if (poll.State != WatchState.Canceled || watch.Request.NotifyOnCanceled)
                     {
                         await NotifyAsync(watch, prefix + watch.Request.Probe.Title, poll.Summary, category).ConfigureAwait(false);
                     }
