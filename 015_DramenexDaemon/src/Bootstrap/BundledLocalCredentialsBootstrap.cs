@@ -43,6 +43,80 @@ public static partial class BundledLocalCredentialsBootstrap
     }
 
     /// <summary>
+    /// Returns the credentials with a usable access token: the cached refresh for this home, the
+    /// given ones while their token lasts, or a new token pair from the server, whose rotated
+    /// refresh token is written back to the store. One refresh runs at a time per home; null when
+    /// no refresh is possible or it fails.
+    /// </summary>
+    public static async Task<Credentials?> TryRefreshAccessTokenAsync(
+        CredentialsStore credentialsStore,
+        ServerApiClient serverApi,
+        DramenexPaths paths,
+        Credentials existing,
+        Microsoft.Extensions.Logging.ILogger logger,
+        CancellationToken ct = default,
+        string? machineId = null,
+        string? expectedAccountId = null)
+    {
+        var key = CacheKey(paths);
+        var gate = RefreshGates.GetOrAdd(key, static _ => new SemaphoreSlim(1, 1));
+        await gate.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            if (RefreshedCredentials.TryGetValue(key, out var cached) &&
+                HasUsableToken(cached) && TokenMatchesAccount(cached.Token, expectedAccountId))
+            {
+                return cached;
+            }
+
+            if (HasUsableToken(existing) && TokenMatchesAccount(existing.Token, expectedAccountId))
+            {
+                return existing;
+            }
+
+            var current = cached ?? existing;
+            if (string.IsNullOrWhiteSpace(current.RefreshToken) || current.MachineDpopSigningSeed is not { Length: 32 } seed)
+            {
+                logger.LogWarning("Machine {MachineId} has no refresh token or DPoP key; machine linking is required.", machineId);
+                return null;
+            }
+
+            AuthV3RefreshTokens tokens;
+            try
+            {
+                tokens = await serverApi.RefreshAuthV3SessionAsync(current.RefreshToken, seed, ct).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException or System.Text.Json.JsonException)
+            {
+                logger.LogWarning(ex, "Auth V3 token refresh for machine {MachineId} failed.", machineId);
+                return null;
+            }
+
+            var refreshed = current with { Token = tokens.AccessToken, RefreshToken = tokens.RefreshToken };
+            if (refreshed.IsDataKey)
+            {
+                await credentialsStore.WriteDataKeyAsync(
+                    refreshed.Token,
+                    refreshed.PublicKey!,
+                    refreshed.MachineKey!,
+                    ct,
+                    refreshed.MachineSigningSeed,
+                    refreshed.RefreshToken,
+                    refreshed.MachineExchangePrivateKey,
+                    refreshed.MachineDpopSigningSeed,
+                    refreshed.AccountContentKey).ConfigureAwait(false);
+            }
+
+            RefreshedCredentials[key] = refreshed;
+            return refreshed;
+        }
+        finally
+        {
+            gate.Release();
+        }
+    }
+
+    /// <summary>
     /// A null or blank expected account accepts any token; otherwise the token's account must match
     /// exactly, case included.
     /// </summary>

@@ -485,7 +485,7 @@ public sealed class BackgroundWatchService(
                             : poll.State == WatchState.Canceled
                                 ? "Background watch cancelled."
                                 : "Background watch failed.",
-                        error: poll.State == WatchState.Failed ? "watch_failed" : null,
+                        errorCode: poll.State == WatchState.Failed ? "watch_failed" : null,
                         cancellationToken: CancellationToken.None).ConfigureAwait(false);
                 }
 
