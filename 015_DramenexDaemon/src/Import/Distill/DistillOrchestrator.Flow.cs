@@ -330,7 +330,7 @@ public sealed partial class DistillOrchestrator
                         continue;
                     }
 
-                    var session = await parser.ParseAsync(source.SourceId, caps.ImportCaps).ConfigureAwait(false);
+                    var session = await parser.ParseAsync(source.SourceId, caps.ImportCaps, CancellationToken.None).ConfigureAwait(false);
                     sessions.Add(session);
                 }
                 catch (ImportSourceTooLargeException ex)
@@ -370,7 +370,7 @@ public sealed partial class DistillOrchestrator
             // waiting_for_user rather than failed.
             if (sessions.Count > 0)
             {
-                facts = await _extractor.ExtractAsync(sessions, caps).ConfigureAwait(false);
+                facts = await _extractor.ExtractAsync(sessions, caps, CancellationToken.None).ConfigureAwait(false);
             }
             else
             {
