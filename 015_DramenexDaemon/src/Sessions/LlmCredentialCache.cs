@@ -232,8 +232,8 @@ public sealed class LlmCredentialCache : IDisposable
                         new LlmCredentialDto(
                             envelope.ProviderAccountId,
                             envelope.Provider,
-                            VendorId: null,
-                            Label: null,
+                            Label: null!,
+                            SiteOrOrg: null!,
                             envelope.Adapter,
                             envelope.SecretScope,
                             new Dictionary<string, string>(envelope.Secrets, StringComparer.Ordinal),
@@ -594,8 +594,8 @@ public sealed class LlmCredentialCache : IDisposable
             return new LlmCredentialDto(
                 envelope.ProviderAccountId,
                 envelope.Provider,
-                VendorId: null,
-                Label: null,
+                Label: null!,
+                SiteOrOrg: null!,
                 envelope.Adapter,
                 envelope.SecretScope,
                 new Dictionary<string, string>(envelope.Secrets, StringComparer.Ordinal),
