@@ -15,7 +15,7 @@ internal static class ProjectIntelligenceAvailability
 }
 
 /// <summary>Automatic triage sessions: the session purpose that marks them and their context.</summary>
-internal static class ProjectIntelligenceTriageRuntime
+public static class ProjectIntelligenceTriageRuntime
 {
     public const string ProjectTriagePurpose = "project-intelligence-triage";
 
