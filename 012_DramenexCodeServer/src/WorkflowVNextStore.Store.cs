@@ -62,7 +62,7 @@ internal sealed partial class WorkflowVNextStore
         if (errors.Length > 0) throw new WorkflowVNextValidationException(errors);
     }
 
-    private static readonly JsonSerializerOptions RecordJson = new(JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions RecordJson = new(JsonSerializerDefaults.Web) { DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull };
 
     /// <summary>The workspace of the account; a missing one throws <see cref="WorkflowVNextNotFoundException"/>.</summary>
     public async Task<CellWorkspace> RequireWorkspaceAsync(string accountId, string workspaceId, CancellationToken cancellationToken)

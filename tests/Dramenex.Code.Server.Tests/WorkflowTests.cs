@@ -1,0 +1,88 @@
+using System.Text.Json.Nodes;
+using Dramenex.Cell.Db;
+using Dramenex.Cell.Db.Entities;
+using Dramenex.Code.Server;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+public sealed class WorkflowTests : IDisposable
+{
+    private readonly string _home = Path.Combine(Path.GetTempPath(), "code-server-workflow-" + Guid.NewGuid().ToString("N"));
+    private readonly ServiceProvider _services;
+    private readonly WorkflowVNextStore _store;
+
+    public WorkflowTests()
+    {
+        var options = new CellDatabaseOptions
+        {
+            HomeDirectory = _home,
+            DatabasePath = Path.Combine(_home, "dramenex.db"),
+            Provider = CellDatabaseProviderKind.Sqlite,
+        };
+        Directory.CreateDirectory(_home);
+        CellDatabaseBootstrap.Ensure(options);
+        _services = new ServiceCollection().AddDramenexCellDatabase(options).AddSingleton<WorkflowVNextStore>().BuildServiceProvider();
+        using (var db = _services.GetRequiredService<IDbContextFactory<CellDbContext>>().CreateDbContext())
+        {
+            // Seeded with SQL: the migrated projects table lags the model's project columns.
+            db.Accounts.Add(new CellAccount { Id = "acct_1", DisplayName = "One", CreatedAt = DateTimeOffset.UnixEpoch });
+            db.SaveChanges();
+            db.Database.ExecuteSql($"INSERT INTO projects (Id, AccountId, Title, CreatedAt, UpdatedAt) VALUES ('proj_1', 'acct_1', 'Project', 1, 1)");
+            db.ExecutionEnvironments.Add(new CellExecutionEnvironment { Id = "env_browser", AccountId = "acct_1", Kind = "browser", Name = "Browser", CreatedAt = 1, UpdatedAt = 1 });
+            db.Workspaces.Add(new CellWorkspace { Id = "ws_one", AccountId = "acct_1", ProjectId = "proj_1", Title = "Main", Cwd = "~", State = "ready", ExecutionEnvironmentId = "env_browser", CreatedAt = 1, UpdatedAt = 1 });
+            db.SaveChanges();
+        }
+        _store = _services.GetRequiredService<WorkflowVNextStore>();
+    }
+
+    public void Dispose()
+    {
+        _services.Dispose();
+        SqliteConnection.ClearAllPools();
+        if (Directory.Exists(_home)) Directory.Delete(_home, recursive: true);
+    }
+
+    private static JsonObject Graph() => JsonNode.Parse("""
+        { "name": "Hello", "executionProfile": "job", "trigger": { "kind": "manual" },
+          "nodes": [ { "id": "start", "kind": "log", "message": "ready", "level": "information" } ], "edges": [] }
+        """)!.AsObject();
+
+    // A definition is created with its draft, the draft is published as version 1, an instance binds
+    // that version, and a queued run of it is listed, all on the migrated cell database.
+    [Fact]
+    public async Task DefinitionIsPublishedBoundAndRun()
+    {
+        var ct = CancellationToken.None;
+        var definition = await _store.CreateDefinitionAsync("acct_1", "ws_one", "hello", "Hello", null, Graph(), null, ct);
+        var draft = await _store.GetDraftAsync("acct_1", definition.Id, ct);
+        var version = await _store.PublishSupportedVersionAsync("acct_1", definition.Id, draft!.Etag, null, null, ct);
+        var instance = await _store.CreateInstanceAsync("acct_1", definition.Id, version.Id, "hello-manual", new JsonObject { ["kind"] = "manual" });
+        var run = await _store.CreateRunAsync("acct_1", instance.Id, null, "manual", ct);
+
+        Assert.Equal(1, version.VersionNumber);
+        Assert.Equal([definition.Id], (await _store.ListDefinitionsAsync("acct_1", "ws_one", ct)).Select(item => item.Id));
+        Assert.Equal(version.Id, Assert.Single(await _store.ListVersionsAsync("acct_1", definition.Id, ct)).Id);
+        var listed = Assert.Single(await _store.ListRunsAsync("acct_1", instance.Id, ct));
+        Assert.Equal((run.Id, "queued", version.Id, 1L), (listed.Id, listed.State, listed.ExecutionSourceId, listed.RunNumber));
+        Assert.Null(await _store.GetRunAsync("acct_other", run.Id, ct));
+    }
+
+    // A draft without nodes saves, but cannot be published; a stale If-Match tag is refused.
+    [Fact]
+    public async Task PublishRefusesAnInvalidGraphAndAStaleDraftTag()
+    {
+        var ct = CancellationToken.None;
+        var definition = await _store.CreateDefinitionAsync("acct_1", "ws_one", "blank", "Blank", null, null, null, ct);
+        var draft = await _store.GetDraftAsync("acct_1", definition.Id, ct);
+
+        var invalid = await Assert.ThrowsAsync<WorkflowVNextValidationException>(() => _store.PublishSupportedVersionAsync("acct_1", definition.Id, draft!.Etag, null, null, ct));
+        Assert.Contains(invalid.Diagnostics, item => item.Code == "missing_nodes");
+
+        var saved = await _store.SaveDraftAsync("acct_1", definition.Id, draft!.Etag, Graph(), ct);
+        var stale = await Assert.ThrowsAsync<WorkflowVNextConflictException>(() => _store.PublishSupportedVersionAsync("acct_1", definition.Id, draft.Etag, null, null, ct));
+        Assert.Equal(saved.Etag, stale.CurrentEtag);
+        await Assert.ThrowsAsync<WorkflowVNextNotFoundException>(() => _store.CreateDefinitionAsync("acct_1", "ws_missing", "x", "X", null, null, null, ct));
+    }
+}
