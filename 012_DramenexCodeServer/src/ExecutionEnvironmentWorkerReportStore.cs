@@ -228,10 +228,9 @@ internal sealed class ExecutionEnvironmentWorkerReportStore(
             report.WorkerSlotCapacity);
         // Each capability is copied with an empty "with", so the snapshot does not hold the
         // deserialized instances; a null list becomes empty.
-        snapshot.IsolationCapabilities = Array.AsReadOnly((
+        return snapshot with { IsolationCapabilities = Array.AsReadOnly((
             report.IsolationCapabilities ?? [])
             .Select(capability => capability with { })
-            .ToArray());
-        return snapshot;
+            .ToArray()) };
     }
 }

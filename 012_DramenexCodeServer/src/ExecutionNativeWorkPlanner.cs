@@ -959,5 +959,5 @@ internal static class ExecutionNativeWorkPlanner
         value is { Length: 40 or 64 } && value.All(Uri.IsHexDigit) &&
         value == value.ToLowerInvariant();
 
-    static ExecutionNativeWorkPlanException Invalid(string code, Exception? inner = null) => new(code, inner);
+    static ExecutionNativeWorkPlanException Invalid(string code, Exception? inner = null) => new(code, inner?.Message ?? code);
 }

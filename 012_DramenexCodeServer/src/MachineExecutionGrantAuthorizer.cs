@@ -45,11 +45,11 @@ internal sealed class MachineExecutionGrantAuthorizer
                 ?? throw new ExecutionGrantException(
                     "execution_target_not_found",
                     "The requested browser session target was not found.");
-            // force: false never takes the lease from another execution environment; that case
+            // allowTransfer: false never takes the lease from another execution environment; that case
             // fails as writer_lease_conflict.
             if (!coordinationStore.TryAcquireWriterLease(
                     client.AccountId, exactTarget.ProjectId,
-                    exactTarget.ExecutionEnvironmentId, force: false,
+                    exactTarget.ExecutionEnvironmentId, allowTransfer: false,
                     writerLeaseDurationMs, out _, out _))
                 throw new ExecutionGrantException(
                     "writer_lease_conflict",
