@@ -1,0 +1,115 @@
+using System.Security.Cryptography;
+using System.Text;
+using Dramenex.Auth;
+using Dramenex.Cell.Db;
+using Dramenex.Crypto;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using Sodium;
+using Xunit;
+
+namespace Dramenex.Code.Server.Tests;
+
+/// <summary>
+/// Machine execution authorization through MachineExecutionGrantAuthorizer (as the machine file and
+/// terminal routes call it) on a real SQLite cell database: a client's session on a paired machine.
+/// </summary>
+public sealed class ExecutionTests : IDisposable
+{
+    readonly string _home = Directory.CreateTempSubdirectory("dramenex-x012-").FullName;
+    readonly ServiceProvider _services;
+    readonly JwtAccessTokenService _jwt;
+    readonly DeviceAuthService _auth;
+    readonly DeviceAuthDatabase _database;
+
+    public ExecutionTests()
+    {
+        var cell = new CellDatabaseOptions { HomeDirectory = _home, DatabasePath = Path.Combine(_home, "dramenex.db") };
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var options = Options.Create(new DeviceAuthOptions { JwtSigningKeyPkcs8 = Convert.ToBase64String(key.ExportPkcs8PrivateKey()) });
+        _services = new ServiceCollection().AddDramenexCellDatabase(cell).BuildServiceProvider();
+        using (var db = Contexts.CreateDbContext()) db.Database.EnsureCreated();
+        _database = new DeviceAuthDatabase(Contexts);
+        _jwt = new JwtAccessTokenService(options);
+        _auth = new DeviceAuthService(new DeviceSignatureVerifier(options), _jwt, _database, new DpopProofService(_database), options);
+    }
+
+    IDbContextFactory<CellDbContext> Contexts => _services.GetRequiredService<IDbContextFactory<CellDbContext>>();
+
+    public void Dispose()
+    {
+        _services.Dispose();
+        _jwt.Dispose();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Directory.Delete(_home, recursive: true);
+    }
+
+    [Fact]
+    public async Task FileReadIsAuthorizedForTheSessionWorkspaceWithAOneUseGrant()
+    {
+        var (client, machineId) = await ClientWithSessionOnPairedMachineAsync();
+        var authorizer = new MachineExecutionGrantAuthorizer(_database, new ExecutionGrantService(_database));
+
+        var authorization = await authorizer.AuthorizeAsync(client, machineId, "ses_1", "files.read", ["src/app.cs"], CancellationToken.None);
+
+        Assert.Equal(("ses_1", "wsp_1", "env_1"), (authorization.Grant.SessionId, authorization.Grant.WorkspaceId, authorization.Grant.ExecutionEnvironmentId));
+        Assert.Equal(["/work/src/app.cs"], authorization.ResolvedPaths);
+        using var db = Contexts.CreateDbContext();
+        Assert.NotNull(db.ExecutionGrants.Single().RevokedAt);
+    }
+
+    [Theory]
+    [InlineData("files.read", "../etc/passwd", "root_not_allowed")]
+    [InlineData("files.write", "notes.md", "stale_writer_fence")]
+    public async Task OperationOutsideItsRulesIsRefusedBeforeAnyGrant(string operation, string path, string code)
+    {
+        var (client, machineId) = await ClientWithSessionOnPairedMachineAsync();
+        var authorizer = new MachineExecutionGrantAuthorizer(_database, new ExecutionGrantService(_database));
+
+        var refused = await Assert.ThrowsAsync<ExecutionGrantException>(() =>
+            authorizer.AuthorizeAsync(client, machineId, "ses_1", operation, [path], CancellationToken.None));
+
+        Assert.Equal(code, refused.Code);
+        using var db = Contexts.CreateDbContext();
+        Assert.Empty(db.ExecutionGrants);
+    }
+
+    async Task<(AuthorizedAccountContext Client, string MachineId)> ClientWithSessionOnPairedMachineAsync()
+    {
+        var client = await _auth.CreateAccountAsync(SignedCreate(PublicKeyAuth.GenerateKeyPair(), PublicKeyAuth.GenerateKeyPair()));
+        var machineKey = PublicKeyAuth.GenerateKeyPair();
+        var machines = new MachinePairingService(_database);
+        var pairing = await machines.CreateAsync(new CreateMachinePairingRequest(B64(machineKey.PublicKey), B64(PublicKeyBox.GenerateKeyPair().PublicKey), "box", "linux", "/work"));
+        var claimed = await machines.ClaimAsync(pairing.PairingId, client.AccountId, client.DeviceId, new ClaimMachinePairingRequest(pairing.ClaimSecret));
+        await machines.ApproveAsync(pairing.PairingId, client.AccountId, client.DeviceId, new ApproveMachinePairingRequest(claimed.VerificationCode, B64(new byte[48])));
+        var dpop = PublicKeyAuth.GenerateKeyPair();
+        var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        var message = DeviceSignature.BuildCanonicalMessage("dramenex-daemon", now, machineKey.PublicKey, dpop.PublicKey);
+        var machineSession = await _auth.OpenDeviceSessionAsync(new DeviceSessionRequest(B64(machineKey.PublicKey), now,
+            B64(PublicKeyAuth.SignDetached(Encoding.UTF8.GetBytes(message), machineKey.PrivateKey)), "dramenex-daemon", "box", DpopPublicKey: B64(dpop.PublicKey)));
+        using (var db = Contexts.CreateDbContext())
+        {
+            db.ExecutionEnvironments.Add(new() { Id = "env_1", AccountId = client.AccountId, Name = "box", MachineId = machineSession.MachineId, CreatedAt = 1, UpdatedAt = 1 });
+            db.Projects.Add(new() { Id = "prj_1", AccountId = client.AccountId, Title = "p", CreatedAt = 1, UpdatedAt = 1 });
+            db.Workspaces.Add(new() { Id = "wsp_1", AccountId = client.AccountId, ProjectId = "prj_1", ExecutionEnvironmentId = "env_1", Cwd = "/work", Title = "w", State = "ready", CreatedAt = 1, UpdatedAt = 1 });
+            db.Sessions.Add(new() { Id = "ses_1", AccountId = client.AccountId, ProjectId = "prj_1", WorkspaceId = "wsp_1", ExecutionEnvironmentId = "env_1", Kind = "code", CreatedAt = 1, UpdatedAt = 1, LastActiveAt = 1 });
+            db.SaveChanges();
+        }
+        return (new AccountAuthorizationPolicy().Create(_auth.ValidateBearer(client.AccessToken)), machineSession.MachineId);
+    }
+
+    static string B64(byte[] value) => Base64Codec.Encode(value);
+
+    static CreateAccountRequest SignedCreate(KeyPair signing, KeyPair dpop)
+    {
+        var exchange = PublicKeyBox.GenerateKeyPair().PublicKey;
+        var recovery = PublicKeyAuth.GenerateKeyPair().PublicKey;
+        var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        var message = string.Join("\n", "dramenex-auth-v3-native-create-account", "Ada", now.ToString(),
+            B64(signing.PublicKey), B64(exchange), "rc-1", B64(recovery), "1", B64(dpop.PublicKey));
+        var signature = PublicKeyAuth.SignDetached(Encoding.UTF8.GetBytes(message), signing.PrivateKey);
+        return new CreateAccountRequest("Ada", B64(signing.PublicKey), B64(exchange), "rc-1", B64(recovery), 1, now,
+            B64(signature), "dramenex-code", "laptop", B64(dpop.PublicKey));
+    }
+}
