@@ -192,7 +192,7 @@ internal sealed partial class ProjectIntelligenceStore
                     if ((work.ExecutionStatus ?? work.Status) is "running" or "verifying")
                     {
                         work = work with { ExecutionStatus = null };
-                        context.ProjectIntelligenceRevisions.Add(BuildRecordRow("work_item", work.WorkItemId, work.Revision, work.SupersedesRevision, work.Scope, work));
+                        context.ProjectIntelligenceRevisions.Add(BuildRecordRow("work_item", work.WorkItemId, work.Revision, work.PredecessorRevision, work.Scope, work));
                     }
                 }
             }

@@ -38,13 +38,6 @@ internal sealed record ProjectProgressItem(
     IReadOnlyList<string>? ProductIds = null,
     string? AreaId = null);
 
-internal sealed record ProjectProgressLastActivity(
-    string Kind,
-    string Title,
-    DateTimeOffset OccurredAtUtc,
-    string? Source = null,
-    string? ArtifactId = null);
-
 internal sealed record ProjectIntelligenceCurrentContextResult(
     string Code,
     ProjectIntelligenceCurrentContextSnapshot? Snapshot = null)

@@ -9,7 +9,7 @@ internal sealed record ProjectIntelligencePublicationResult(
     bool Ok,
     string Code,
     long Revision,
-    string EventId,
-    bool Replayed,
+    string EventId = null,
+    bool Replayed = false,
     ProjectIntelligencePublicationManifest? Manifest = null,
     IReadOnlyList<ProjectIntelligenceValidationIssue>? Issues = null);

@@ -435,8 +435,8 @@ internal sealed partial class ProjectIntelligenceStore
                             },
                             JsonOptions),
                         request.IdempotencyKey,
-                        EventRef: eventRef,
-                        OccurredAtUnixMs: observedAt.ToUnixTimeMilliseconds()),
+                        IdempotencyKey: eventRef,
+                        OccurredAt: observedAt.ToUnixTimeMilliseconds()),
                     cancellationToken).ConfigureAwait(false));
             }
 

@@ -7,10 +7,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Dramenex.Code.Server;
 
-// Service-internal status for the transaction-validated interactive read. The RPC
-// layer intentionally projects these values onto one public not_available status.
-internal sealed record ProjectProgressResult(string State, ProjectProgressSnapshot? Snapshot);
-
 internal sealed partial class ProjectIntelligenceStore
 {
     // Compute the exact USER-visible snapshot under a serializable transaction.

@@ -28,7 +28,7 @@ internal sealed partial class ProjectIntelligenceStore
         string idempotencyKey,
         bool trustedSessionCompletion,
         ProjectIntelligenceMaintenanceOperationContext? maintenanceOperation,
-        ProjectIntelligenceWorkbenchLaunchSnapshot? workbenchLaunchSnapshot,
+        WorkbenchLaunchSnapshot? workbenchLaunchSnapshot,
         CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(actor);
@@ -118,7 +118,7 @@ internal sealed partial class ProjectIntelligenceStore
             // Kinds outside this list yield null and are rejected as lacking a source.
             var maintenanceSource = parsed.Value switch { ProjectIntelligenceAreaRevision value => value.Source, ProjectIntelligenceWorkItemRevision value => value.Source, ProjectIntelligenceFeatureRevision value => value.Source, ProjectIntelligenceWorkStepRevision value => value.Source, ProjectIntelligenceWorkbenchPlanRevision value => value.Source, _ => null };
             if (maintenanceSource == null) return InvalidResult(transition.ExpectedRevision, new[] { new ProjectIntelligenceValidationIssue("maintenance_source_required", "source", "A maintenance write must retain its persisted source message.") });
-            if (!await MaintenanceSourceExistsAsync(database, actor.AccountId, project.Id, maintenanceSource, cancellationToken)) return InvalidResult(transition.ExpectedRevision, new[] { new ProjectIntelligenceValidationIssue("maintenance_source_not_found", "source", "The source message must be persisted in the same account, session, and project.") });
+            if (!await ProjectIntelligenceMaintenanceSourceBelongsToProjectAsync(maintenanceSource, actor.AccountId, database, project.Id, cancellationToken)) return InvalidResult(transition.ExpectedRevision, new[] { new ProjectIntelligenceValidationIssue("maintenance_source_not_found", "source", "The source message must be persisted in the same account, session, and project.") });
         }
         var serializedScope = JsonSerializer.Serialize(parsed.Scope, JsonOptions);
         // The limit applies to the scope as it will be stored in ScopeJson.

@@ -51,7 +51,7 @@ internal sealed partial class ProjectIntelligenceStore
     /// </summary>
     private async Task<IReadOnlyDictionary<(string RecordKind, string RecordId, long Revision), CellProjectIntelligenceRecordRevision>?> LoadPredecessorRowsAsync(CellDbContext context, IReadOnlyCollection<CellProjectIntelligenceRecordRevision> rows, CancellationToken cancellationToken)
     {
-        (string RecordKind, string RecordId, long Revision)[] keys = rows.Where(row => row.PredecessorRevision is not null && HasPredecessorPayloadKind(row.RecordKind)).Select(row => (row.RecordKind, row.RecordId, row.PredecessorRevision!.Value)).Distinct().ToArray();
+        (string RecordKind, string RecordId, long Revision)[] keys = rows.Where(row => row.PredecessorRevision is not null && HasActivityPredecessor(row.RecordKind)).Select(row => (row.RecordKind, row.RecordId, row.PredecessorRevision!.Value)).Distinct().ToArray();
         if (keys.Length == 0) return new Dictionary<(string, string, long), CellProjectIntelligenceRecordRevision>();
         ParameterExpression parameter = Expression.Parameter(typeof(CellProjectIntelligenceRecordRevision), "row");
         // The chain starts from false so each key only adds an OR branch of kind AND id AND

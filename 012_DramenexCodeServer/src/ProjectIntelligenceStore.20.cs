@@ -25,8 +25,8 @@ internal sealed record ProjectIntelligenceWriteResult(
     bool Ok,
     string Code,
     long Revision,
-    string EventId,
-    bool Replayed,
+    string EventId = null,
+    bool Replayed = false,
     ProjectIntelligenceRecordRevisionView Record = null,
     IReadOnlyList<ProjectIntelligenceValidationIssue> Issues = null,
     [property: System.Text.Json.Serialization.JsonIgnore(

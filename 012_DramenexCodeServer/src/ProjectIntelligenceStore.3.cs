@@ -129,11 +129,11 @@ internal sealed partial class ProjectIntelligenceStore
             {
                 throw new ArgumentException("Display codes must use the exact LANVEDOR-{positive sequence} form.", nameof(reference));
             }
-            return await ResolveMaintenanceWorkItemByCodeAsync(
-                context,
+            return await ResolveWorkItemInContextAsync(
                 actor.AccountId,
                 projectId,
                 reference,
+                context,
                 cancellationToken).ConfigureAwait(false);
         }
         // SingleOrDefaultAsync throws if more than one current row matches, so each work item ID

@@ -63,92 +63,49 @@ sealed partial class ProjectIntelligenceStore
         string? before = null,
         CancellationToken cancellationToken = default)
     {
-        if (actor is null)
-            throw new ArgumentNullException(nameof(actor));
-        Validation.RequireSingleLine(projectId, nameof(projectId),
-            ProjectIntelligenceValidation.MaxIdentifierLength);
+        ArgumentNullException.ThrowIfNull(actor);
+        actor.Demand("projects.read");
+        actor.DemandResource(AuthorizationResource.ForProject(actor.AccountId, projectId));
+        if (string.IsNullOrWhiteSpace(actor.AccountId) || string.IsNullOrWhiteSpace(projectId))
+            return new("invalid_project_scope");
         if (limit < 1 || limit > MaxActivityPageSize)
-            throw new ArgumentOutOfRangeException(nameof(limit));
-        Validation.RequireOptional(before, nameof(before),
-            MaxActivityCursorLength);
-        // The cursor is a revision number used as an exclusive upper bound, so the next page holds
-        // only strictly smaller revisions. Zero, negative values and non-numeric text are refused.
-        long? beforeRevision = null;
-        if (before is not null)
-        {
-            if (!long.TryParse(before, out long parsedCursor)
-                || parsedCursor < 1)
-                throw new ArgumentException(
-                    "The activity cursor must contain a canonical positive revision.",
-                    nameof(before));
-            beforeRevision = parsedCursor;
-        }
-
-        // Access is checked through the current project before any revision is read. An account
-        // without access gets a forbidden error rather than an empty feed.
-        var project = await ReadCurrentProjectForActorAsync(actor, projectId,
-            cancellationToken).ConfigureAwait(false);
-        if (project is null)
-            throw new ProjectIntelligenceForbiddenException(
-                "The account is not allowed to view this project's activity.");
+            return new("invalid_limit");
+        // The cursor names the last entry of the previous page by time and row id, so the next
+        // page holds only strictly older rows.
+        if (!TryDecodeCursor(before, out var cursor))
+            return new("invalid_cursor");
 
         await using var context =
             await contextFactory.CreateDbContextAsync(cancellationToken)
                 .ConfigureAwait(false);
-        var query = context.ProjectIntelligenceRecordRevisions.AsNoTracking()
+        if (!await ProjectExistsAsync(context, actor.AccountId, projectId, cancellationToken).ConfigureAwait(false))
+            return new("project_not_found");
+        var query = context.ProjectIntelligenceRevisions.AsNoTracking()
             .Where(row => row.AccountId == actor.AccountId
                           && row.ProjectId == projectId);
-        if (beforeRevision is not null)
-            query = query.Where(row => row.Revision < beforeRevision);
+        if (cursor is not null)
+            query = query.Where(row => row.CreatedAt < cursor.CreatedAt
+                || (row.CreatedAt == cursor.CreatedAt && string.Compare(row.Id, cursor.ActivityId) < 0));
+        // One row past the limit shows whether another page exists.
         var selectedRows = await query
-            .OrderByDescending(row => row.Revision)
+            .OrderByDescending(row => row.CreatedAt).ThenByDescending(row => row.Id)
             .Take(limit + 1)
             .ToArrayAsync(cancellationToken).ConfigureAwait(false);
-        // With no rows and no cursor there is nothing more to look up, so the empty first page
-        // returns early. With a cursor, an empty result falls through and ends with the same
-        // empty, no-more result.
-        if (selectedRows.Length == 0 && before is null)
-            return new([], false);
-        var predecessorIds = selectedRows
-            .Select(row => row.PredecessorRevisionId)
-            .OfType<string>().Where(id => !string.IsNullOrWhiteSpace(id))
-            .Distinct(StringComparer.Ordinal).ToArray();
-        // This second read fetches the page rows again together with their predecessor revisions
-        // in one query. So rows may hold revisions that are not part of this page and are only
-        // there for comparison.
-        var rows = predecessorIds.Length == 0
-            ? selectedRows
-            : await context.ProjectIntelligenceRecordRevisions.AsNoTracking()
-                .Where(row => row.AccountId == actor.AccountId
-                              && row.ProjectId == projectId
-                              && (selectedRows.Contains(row)
-                                  || predecessorIds.Contains(row.Id)))
-                .ToArrayAsync(cancellationToken).ConfigureAwait(false);
-        // Because rows can now include predecessor revisions, the more flag and the page are
-        // recomputed from rows by revision range, not taken from selectedRows. The extra row read
-        // by limit + 1 is what lets more become true. For example, limit 50 with 51 rows in range
-        // gives more = true and a page of 50.
-        var more = rows.Count(row => row.Revision > 0 && row.Revision
-            <= (beforeRevision ?? long.MaxValue)) > limit;
-        var selected = rows
-            .Where(row => row.Revision > 0
-                          && row.Revision <= (beforeRevision ?? long.MaxValue))
-            .OrderByDescending(row => row.Revision).Take(limit).ToArray();
+        var more = selectedRows.Length > limit;
+        var page = selectedRows.Take(limit).ToArray();
+        var predecessors = await LoadPredecessorRowsAsync(context, page, cancellationToken).ConfigureAwait(false);
+        if (predecessors is null) return new("invalid_persisted_state");
         ProjectIntelligenceActivityEntry[] entries;
         try
         {
             // Rows whose payload fails the checks come back null and are dropped. A page can
             // therefore hold fewer than limit entries while more is still true, so paging has to
             // follow the cursor, not the entry count.
-            entries = selected
+            entries = page
                 .Select(row => BuildActivityEntry(row,
-                    row.PredecessorRevisionId is null
-                    || row.RecordKind == ProjectIntelligenceRecordKinds
-                        .ProjectMetadata
-                    || row.RecordKind == "release_relation"
-                        ? null
-                        : rows.FirstOrDefault(candidate =>
-                              candidate.Id == row.PredecessorRevisionId),
+                    row.PredecessorRevision is long predecessorRevision
+                        ? predecessors.GetValueOrDefault((row.RecordKind, row.RecordId, predecessorRevision))
+                        : null,
                     projectId))
                 .OfType<ProjectIntelligenceActivityEntry>()
                 .ToArray();
@@ -158,11 +115,11 @@ sealed partial class ProjectIntelligenceStore
             or JsonException or ArgumentOutOfRangeException
             or ArgumentException or OverflowException)
         {
-            throw new ProjectIntelligenceOperationException(
-                ProjectIntelligenceOperationFaultName.StoredStateInvalid,
-                exception);
+            return new("invalid_persisted_state");
         }
-        return new(entries, more);
+        var last = page.LastOrDefault();
+        return new("accepted", new ProjectIntelligenceActivityPage(projectId, entries,
+            more && last is not null ? EncodeCursor(last.CreatedAt, last.Id) : null));
     }
 
     internal static ProjectProgressLastActivity

@@ -25,7 +25,7 @@ public sealed record ProjectIntelligenceAcceptedRecordInventory(
 
 public sealed record ProjectIntelligenceWorkbenchReference(string RecordKind, string RecordId);
 
-public sealed record ProjectIntelligenceWorkbenchStrategy(string Mode = "single", int MaxAgents = 1, int MaxTasks = 1);
+public sealed record ProjectIntelligenceWorkbenchStrategy(string Mode = "single", int MaxAgents = 1, int MaxTasks = 1, bool? AutomaticModelSelection = null, bool EnableAutonomousExecution = false);
 
 public sealed record ProjectIntelligenceWorkbenchVersions(
     string MainBranch = "main",

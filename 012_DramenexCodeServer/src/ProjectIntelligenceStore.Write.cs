@@ -1,0 +1,83 @@
+using System.Text.Json;
+using Dramenex.Auth;
+using Dramenex.Cell.Db;
+using Dramenex.Cell.Db.Entities;
+using Dramenex.Contracts.ProjectIntelligence;
+using Microsoft.EntityFrameworkCore;
+
+namespace Dramenex.Code.Server;
+
+/// <summary>
+/// The write entry, receipt replay and reference checks that the save path calls.
+/// </summary>
+internal sealed partial class ProjectIntelligenceStore
+{
+    private Task<ProjectIntelligenceWriteResult> WriteCoreAsync(
+        AuthorizedAccountContext actor,
+        ProjectIntelligenceRevisionTransition transition,
+        JsonElement payload,
+        string idempotencyKey,
+        CancellationToken cancellationToken,
+        ProjectIntelligenceMaintenanceOperationContext? maintenanceOperation,
+        WorkbenchLaunchSnapshot? workbenchLaunchSnapshot,
+        bool trustedSessionCompletion)
+        => SaveCoreAsync(actor, transition, payload, idempotencyKey, trustedSessionCompletion, maintenanceOperation, workbenchLaunchSnapshot, cancellationToken);
+
+    /// <summary>
+    /// Returns the stored outcome for a key with Replayed set. An accepted outcome gets its record
+    /// back from the revision row written under the same key.
+    /// </summary>
+    private static async Task<ProjectIntelligenceWriteResult> ReplayAsync(
+        CellDbContext context,
+        CellProjectIntelligenceIdempotencyReceipt receipt,
+        CancellationToken cancellationToken)
+    {
+        var result = string.IsNullOrWhiteSpace(receipt.ResultJson)
+            ? null
+            : JsonSerializer.Deserialize<ProjectIntelligenceWriteResult>(receipt.ResultJson, JsonOptions);
+        if (result is null) throw new InvalidDataException("The stored project intelligence receipt is empty.");
+        if (result.Ok)
+        {
+            var row = await context.ProjectIntelligenceRevisions.AsNoTracking().SingleOrDefaultAsync(
+                item => item.AccountId == receipt.AccountId && item.ProjectId == receipt.ProjectId && item.IdempotencyKey == receipt.IdempotencyKey,
+                cancellationToken).ConfigureAwait(false);
+            if (row is not null) result = result with { Record = Map(row) };
+        }
+        return result with { Replayed = true };
+    }
+
+    private async Task<List<ProjectIntelligenceValidationIssue>> ValidateReferencesAsync(
+        CellDbContext context,
+        string accountId,
+        string projectId,
+        ParsedRevision parsed,
+        CancellationToken cancellationToken)
+    {
+        var issues = new List<ProjectIntelligenceValidationIssue>();
+        await CatalogReferenceIssuesAsync(accountId, projectId, context, parsed.Scope, parsed.Value, issues, cancellationToken).ConfigureAwait(false);
+        if (parsed.Value is ProjectIntelligenceWorkItemRevision work)
+        {
+            await ValidateWorkHierarchyAsync(context, accountId, projectId, work, issues, cancellationToken).ConfigureAwait(false);
+            await ValidateWorkDependencyGraphAsync(context, accountId, projectId, work, issues, cancellationToken).ConfigureAwait(false);
+        }
+        return issues;
+    }
+
+    private static CellProjectIntelligenceRecordRevision BuildRecordRow(
+        string recordKind, string recordId, long revision, long? predecessorRevision,
+        ProjectIntelligenceScope scope, object payload) => new()
+    {
+        Id = $"pirev_{Guid.NewGuid():N}",
+        AccountId = scope.AccountId,
+        ProjectId = scope.ProjectId,
+        RecordKind = recordKind,
+        RecordId = recordId,
+        Revision = revision,
+        PredecessorRevision = predecessorRevision,
+        IsCurrent = true,
+        ScopeJson = JsonSerializer.Serialize(scope, JsonOptions),
+        PayloadJson = CanonicalJson(JsonSerializer.SerializeToElement(payload, payload.GetType(), JsonOptions)),
+        CreatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+        CreatedBy = "workbench"
+    };
+}
