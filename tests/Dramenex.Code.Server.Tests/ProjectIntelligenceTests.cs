@@ -1,0 +1,81 @@
+using System.Text.Json;
+using Dramenex.Auth;
+using Dramenex.Cell.Db;
+using Dramenex.Code.Server;
+using Dramenex.Contracts.ProjectIntelligence;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+/// <summary>Project intelligence records written and read through ProjectIntelligenceStore on a SQLite cell database.</summary>
+public sealed class ProjectIntelligenceTests : IDisposable
+{
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private readonly string _home = Path.Combine(Path.GetTempPath(), "pi-tests-" + Guid.NewGuid().ToString("N"));
+    private readonly ServiceProvider _services;
+    private readonly ProjectIntelligenceStore _store;
+    private readonly AuthorizedAccountContext _actor = new("acct_1", "dev_1", "client", "dev_1", "", 1, 1, 1,
+        new HashSet<string> { "projects.read", "projects.manage" });
+    private readonly ProjectIntelligenceScope _scope = new("acct_1", "prj_1");
+
+    public ProjectIntelligenceTests()
+    {
+        var options = new CellDatabaseOptions { HomeDirectory = _home, DatabasePath = Path.Combine(_home, "dramenex.db"), Provider = CellDatabaseProviderKind.Sqlite };
+        _services = new ServiceCollection().AddDramenexCellDatabase(options).BuildServiceProvider();
+        var contexts = _services.GetRequiredService<IDbContextFactory<CellDbContext>>();
+        using (var db = contexts.CreateDbContext())
+        {
+            // The schema comes from the model: the migrations still lack columns the model has.
+            db.Database.EnsureCreated();
+            db.Accounts.Add(new() { Id = "acct_1", DisplayName = "One", CreatedAt = DateTimeOffset.UnixEpoch });
+            db.Projects.Add(new() { Id = "prj_1", AccountId = "acct_1", Title = "p", CreatedAt = 1, UpdatedAt = 1 });
+            db.SaveChanges();
+        }
+        _store = new ProjectIntelligenceStore(contexts);
+    }
+
+    public void Dispose()
+    {
+        _services.Dispose();
+        SqliteConnection.ClearAllPools();
+        if (Directory.Exists(_home)) Directory.Delete(_home, recursive: true);
+    }
+
+    private JsonElement Decision(long revision, string choice) => JsonSerializer.SerializeToElement(
+        new ProjectIntelligenceDecisionRevision("dec_1", revision, revision == 1 ? null : revision - 1, _scope,
+            "Which store", choice, [], "Simplest", [], "dev_1", "proposed", []), Json);
+
+    private Task<ProjectIntelligenceWriteResult> Write(long expected, string choice, string key) =>
+        _store.WriteAsync(_actor, new("decision", "dec_1", _scope, expected, expected + 1), Decision(expected + 1, choice), key);
+
+    [Fact]
+    public async Task DecisionIsWrittenReadBackAndReplayedByKey()
+    {
+        var written = await Write(0, "sqlite", "key-1");
+        var read = await _store.GetAsync(_actor, "prj_1", "decision", "dec_1");
+        var replayed = await Write(0, "sqlite", "key-1");
+
+        Assert.Equal((true, "accepted", 1L), (written.Ok, written.Code, written.Revision));
+        Assert.Equal("sqlite", read!.Payload.GetProperty("choice").GetString());
+        Assert.Equal((true, true, 1L), (replayed.Ok, replayed.Replayed, replayed.Record!.Revision));
+    }
+
+    [Fact]
+    public async Task StaleRevisionReusedKeyAndInvalidPayloadAreRefused()
+    {
+        await Write(0, "sqlite", "key-1");
+
+        var stale = await Write(0, "postgres", "key-2");
+        var reused = await Write(1, "postgres", "key-1");
+        var invalid = await Write(1, "", "key-3");
+        var advanced = await Write(1, "postgres", "key-4");
+
+        Assert.Equal((false, "revision_conflict", 1L), (stale.Ok, stale.Code, stale.Revision));
+        Assert.Equal("idempotency_key_reused", reused.Code);
+        Assert.Contains(invalid.Issues!, issue => issue.Path == "choice");
+        Assert.Equal((true, 2L), (advanced.Ok, advanced.Revision));
+        var read = await _store.GetAsync(_actor, "prj_1", "decision", "dec_1");
+        Assert.Equal("postgres", read!.Payload.GetProperty("choice").GetString());
+    }
+}
