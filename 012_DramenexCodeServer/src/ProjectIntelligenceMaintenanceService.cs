@@ -81,7 +81,7 @@ internal sealed partial class ProjectIntelligenceMaintenanceService(
         string operationId,
         CancellationToken cancellationToken = default)
     {
-        ProjectIntelligenceMaintenanceOperationReceipt? receipt = await store.GetMaintenanceReceiptAsync(
+        ProjectIntelligenceMaintenanceOperationReceipt? receipt = await store.GetMaintenanceOperationAsync(
             actor,
             projectId,
             operationId,
@@ -256,7 +256,7 @@ internal sealed partial class ProjectIntelligenceMaintenanceService(
         // A receipt already stored under this operation id means this is a replay. The first run
         // has already advanced the steps, so each step is read at its expected revision instead of
         // its current one.
-        bool replay = await store.GetMaintenanceReceiptAsync(
+        bool replay = await store.GetMaintenanceOperationAsync(
             actor, projectId, request.OperationId, cancellationToken).ConfigureAwait(false) is not null;
         List<ProjectIntelligenceStepIdentity> result = new(requested.Count);
         for (int index = 0; index < requested.Count; index++)
@@ -384,12 +384,12 @@ internal sealed partial class ProjectIntelligenceMaintenanceService(
             OperationId: request.OperationId,
             Source: request.Source,
             ActionType: request.Action.Type,
-            TargetRecordId: work.WorkItemId,
+            WorkItemId: work.WorkItemId,
             ChangedFields: changedFields,
             UndoAvailable: undoAvailable,
             UndoOfOperationId: request.Action.Type == "work.undo"
                 ? request.Action.TargetOperationId : null,
-            TargetKind: "work_item");
+            RecordKind: "work_item");
         JsonElement payload = JsonSerializer.SerializeToElement(work, JsonOptions);
         ProjectIntelligenceWriteResult result = await store.WriteAsync(
             actor, transition, payload, "pi-maint:" + request.OperationId, cancellationToken, context).ConfigureAwait(false);
@@ -508,7 +508,7 @@ internal sealed partial class ProjectIntelligenceMaintenanceService(
         if (requested is null)
             return [];
         List<ProjectIntelligenceWorkDependencyReference> result = new(requested.Count);
-        bool replay = await store.GetMaintenanceReceiptAsync(
+        bool replay = await store.GetMaintenanceOperationAsync(
             actor, projectId, request.OperationId, cancellationToken).ConfigureAwait(false) is not null;
         foreach (ProjectIntelligenceMaintenanceDependency reference in requested)
         {
@@ -565,6 +565,9 @@ internal sealed partial class ProjectIntelligenceMaintenanceService(
         return createdAt.HasValue ? DateTimeOffset.FromUnixTimeMilliseconds(createdAt.Value) : default;
     }
 
+    private static bool HasEstimateInput(ProjectIntelligenceMaintenanceAction action) =>
+        action.EstimateDurationMinutes is not null || action.EstimateCostUsd is not null;
+
     private static ProjectIntelligenceEstimate BuildEstimate(
         ProjectIntelligenceMaintenanceAction action,
         ProjectIntelligenceEstimate? prior,
@@ -575,9 +578,9 @@ internal sealed partial class ProjectIntelligenceMaintenanceService(
                 ? (long)decimal.Round(minutes * 60000M, 0, MidpointRounding.AwayFromZero)
                 : prior?.RemainingDurationMilliseconds,
             RemainingCostUsd: action.EstimateCostUsd ?? prior?.RemainingCostUsd,
-            Basis: $"Triage planning estimate; source {source.SessionId}/{source.MessageId}",
-            AsOf: asOf,
-            ConfidenceSource: "unknown");
+            Provenance: $"Triage planning estimate; source {source.SessionId}/{source.MessageId}",
+            AsOfUtc: asOf,
+            Confidence: "unknown");
 
     private async Task<ProjectIntelligenceMaintenanceOperationReceipt> CompleteReceiptAsync(
         AuthorizedAccountContext actor,
@@ -625,7 +628,7 @@ internal sealed partial class ProjectIntelligenceMaintenanceService(
         }
         for (int index = 0; index < count; index++)
         {
-            ProjectIntelligenceMaintenanceOperationReceipt? step = await store.GetMaintenanceReceiptAsync(
+            ProjectIntelligenceMaintenanceOperationReceipt? step = await store.GetMaintenanceOperationAsync(
                 actor, projectId, receipt.OperationId + ":step:" + index, cancellationToken).ConfigureAwait(false);
             // Every step write of the operation must have an applied receipt before the operation
             // counts as applied.
@@ -704,7 +707,7 @@ internal sealed partial class ProjectIntelligenceMaintenanceService(
         ProjectIntelligenceMaintenanceOperationRequest request,
         CancellationToken cancellationToken)
     {
-        ProjectIntelligenceMaintenanceOperationReceipt? existing = await store.GetMaintenanceReceiptAsync(
+        ProjectIntelligenceMaintenanceOperationReceipt? existing = await store.GetMaintenanceOperationAsync(
             actor, projectId, request.OperationId, cancellationToken).ConfigureAwait(false);
         // A replayed area create returns its earlier receipt before the existence check, which
         // would otherwise reject it. Reusing the id for another source or action is rejected.
@@ -797,10 +800,10 @@ internal sealed partial class ProjectIntelligenceMaintenanceService(
                 OperationId: stepOperationId,
                 Source: request.Source,
                 ActionType: step.MaintenanceActionType!,
-                TargetRecordId: step.StepId,
+                WorkItemId: step.StepId,
                 ChangedFields: expectedStep is null ? ["title", "executionStatus", "verificationStatus"] : ["title"],
                 UndoAvailable: false,
-                TargetKind: "work_step");
+                RecordKind: "work_step");
             ProjectIntelligenceWriteResult written = await store.WriteAsync(
                 actor, transition, JsonSerializer.SerializeToElement(step, JsonOptions), "pi-maint:" + stepOperationId,
                 cancellationToken, context).ConfigureAwait(false);
@@ -1084,10 +1087,10 @@ internal sealed partial class ProjectIntelligenceMaintenanceService(
                 OperationId: operationId,
                 Source: request.Source,
                 ActionType: "workbench.queue_top",
-                TargetRecordId: "workbench",
+                WorkItemId: "workbench",
                 ChangedFields: changedFields,
                 UndoAvailable: false,
-                TargetKind: "workbench_plan");
+                RecordKind: "workbench_plan");
             ProjectIntelligenceWriteResult written = await store.WriteAsync(
                 actor, transition, JsonSerializer.SerializeToElement(next, JsonOptions), "pi-maint:" + operationId,
                 ct, context).ConfigureAwait(false);

@@ -80,4 +80,50 @@ internal sealed partial class ProjectIntelligenceStore
         CreatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
         CreatedBy = "workbench"
     };
+
+    /// <summary>
+    /// One session's maintenance receipts, newest first. Null when the limit, cursor or project is
+    /// invalid.
+    /// </summary>
+    public async Task<ProjectIntelligenceMaintenanceOperationPage?> ListMaintenanceReceiptsAsync(
+        AuthorizedAccountContext actor,
+        string projectId,
+        string? sessionId,
+        int limit,
+        string? cursor,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(actor);
+        actor.Demand("projects.read");
+        actor.DemandResource(AuthorizationResource.ForProject(actor.AccountId, projectId));
+        if (string.IsNullOrWhiteSpace(actor.AccountId) || string.IsNullOrWhiteSpace(projectId) || string.IsNullOrWhiteSpace(sessionId)
+            || limit < 1 || limit > MaxMaintenanceHistoryPageSize
+            || !TryDecodeMaintenanceCursor(cursor, out var createdAt, out var receiptId))
+            return null;
+        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        if (!await ProjectExistsAsync(db, actor.AccountId, projectId, cancellationToken).ConfigureAwait(false))
+            return null;
+        var query = db.ProjectIntelligenceIdempotencyReceipts.AsNoTracking()
+            .Where(item => item.AccountId == actor.AccountId && item.ProjectId == projectId && item.IdempotencyKey.StartsWith(MaintenanceIdempotencyPrefix));
+        if (createdAt is long after)
+            query = query.Where(item => item.CreatedAt < after || (item.CreatedAt == after && string.Compare(item.Id, receiptId) < 0));
+        var rows = await query.OrderByDescending(item => item.CreatedAt).ThenByDescending(item => item.Id)
+            .ToListAsync(cancellationToken).ConfigureAwait(false);
+        var operations = new List<ProjectIntelligenceMaintenanceOperationReceipt>(limit);
+        string? next = null;
+        foreach (var row in rows)
+        {
+            var receipt = row.ResultJson is null ? null
+                : JsonSerializer.Deserialize<ProjectIntelligenceWriteResult>(row.ResultJson, JsonOptions)?.MaintenanceReceipt;
+            if (receipt?.Source.SessionId != sessionId) continue;
+            if (operations.Count == limit)
+            {
+                var last = rows[rows.IndexOf(row) - 1];
+                next = EncodeMaintenanceCursor(last.CreatedAt, last.Id);
+                break;
+            }
+            operations.Add(receipt);
+        }
+        return new ProjectIntelligenceMaintenanceOperationPage(actor.AccountId, projectId, sessionId, operations, next);
+    }
 }
