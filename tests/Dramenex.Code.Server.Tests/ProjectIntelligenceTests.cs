@@ -78,4 +78,27 @@ public sealed class ProjectIntelligenceTests : IDisposable
         var read = await _store.GetAsync(_actor, "prj_1", "decision", "dec_1");
         Assert.Equal("postgres", read!.Payload.GetProperty("choice").GetString());
     }
+
+    private Task<ProjectIntelligenceWriteResult> WriteWork(string id, long expected, string status) =>
+        _store.WriteAsync(_actor, new("work_item", id, _scope, expected, expected + 1), JsonSerializer.SerializeToElement(
+            new ProjectIntelligenceWorkItemRevision(id, expected + 1, expected == 0 ? null : expected, _scope, "Task " + id, "task",
+                status, "manual", null!, [], ExecutionStatus: status), Json), $"{id}-{expected}");
+
+    [Fact]
+    public async Task WorkbenchPlanLimitsHowManyTasksRunAtOnce()
+    {
+        var plan = new ProjectIntelligenceWorkbenchPlanRevision("workbench", 1, null, _scope, [],
+            new ProjectIntelligenceWorkbenchStrategy("single", 1, 1), new ProjectIntelligenceWorkbenchVersions(), [], null, 1.5M, null);
+        var planWritten = await _store.WriteAsync(_actor, new("workbench_plan", "workbench", _scope, 0, 1),
+            JsonSerializer.SerializeToElement(plan, Json), "plan-1");
+        await WriteWork("w1", 0, "proposed");
+        await WriteWork("w2", 0, "proposed");
+
+        var first = await WriteWork("w1", 1, "running");
+        var second = await WriteWork("w2", 1, "running");
+
+        Assert.True(planWritten.Ok, planWritten.Issues?.FirstOrDefault()?.Code ?? planWritten.Code);
+        Assert.True(first.Ok, first.Issues?.FirstOrDefault()?.Code ?? first.Code);
+        Assert.Equal("workbench_parallel_limit", Assert.Single(second.Issues!).Code);
+    }
 }
