@@ -6,7 +6,6 @@ using Dramenex.Auth;
 using Dramenex.Cell.Db;
 using Dramenex.Contracts.Workflow;
 using Microsoft.AspNetCore.Http.Features;
-using WorkflowRelationship = Dramenex.Contracts.Workflow.WorkflowRelationship;
 using Microsoft.EntityFrameworkCore;
 
 namespace Dramenex.Code.Server;

@@ -18,7 +18,6 @@ using Dramenex.NativeProcessIsolation;
 using Dramenex.Roaming;
 using Dramenex.ControlPlane;
 using Dramenex.Wire;
-using McpContract = Dramenex.Contracts.Mcp;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.DataProtection;
@@ -29,10 +28,6 @@ using Microsoft.AspNetCore.Cors.Infrastructure;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.FileProviders;
 using Npgsql;
-using PlatformCommands = Dramenex.PlatformServices.Commands;
-using ProjectDocuments = Dramenex.Memories.Projects;
-using ProjectIntelligence = Dramenex.Memories.ProjectIntelligence;
-using ProjectSessions = Dramenex.Memories.Sessions;
 
 namespace Dramenex.Code.Server;
 

@@ -17,26 +17,6 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService
     }
 
     /// <summary>
-    /// Finds the current revision row of a record within the grant scope.
-    /// </summary>
-    private static async Task<CellProjectIntelligenceRecordRevision?> CurrentRowAsync(
-        CellDbContext db,
-        ProjectIntelligenceSessionExecutionGrantScope scope,
-        string kind,
-        string recordId,
-        CancellationToken cancellationToken)
-    {
-        // SingleOrDefaultAsync returns null when no current row exists and throws when more than
-        // one row is marked current for the same record.
-        return await db.ProjectIntelligenceRevisions.AsNoTracking().Where(
-            row => row.AccountId == scope.AccountId
-            && row.ProjectId == scope.ProjectId
-            && row.RecordKind == kind
-            && row.RecordId == recordId
-            && row.IsCurrent).SingleOrDefaultAsync(cancellationToken).ConfigureAwait(false);
-    }
-
-    /// <summary>
     /// Moves the current step of the session's work item to the given
     /// execution status.
     /// </summary>

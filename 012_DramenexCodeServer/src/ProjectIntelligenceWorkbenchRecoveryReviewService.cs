@@ -1,3 +1,6 @@
+using Dramenex.Auth;
+using Dramenex.Cell.Db;
+using Dramenex.Contracts.ProjectIntelligence;
 using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Security.Cryptography;
