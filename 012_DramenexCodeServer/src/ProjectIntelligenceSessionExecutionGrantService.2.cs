@@ -64,7 +64,7 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService
         // The operation id reuses the work item id minus its first five characters, so it stays
         // stable for the same goal.
         var operationId = "goal_op_" + workItemId[5..];
-        await using var db = await nro.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var current = await FindCurrentWorkAsync(db, scope, workItemId, cancellationToken).ConfigureAwait(false);
         var row = current?.Row;
         var previous = current?.Work;
@@ -147,10 +147,10 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService
         // The caller's workspaceId is only compared afterwards.
         var grantWorkspaceId = await ResolveGrantWorkspaceIdAsync(machine, readGrantToken, cancellationToken)
             .ConfigureAwait(false);
-        var readScope = await nrs
+        var readScope = await readGrants
             .ValidateAsync(machine, readGrantToken, sessionId, grantWorkspaceId, cancellationToken)
             .ConfigureAwait(false);
-        await using var db = await nro.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var grantHash = Hash(readGrantToken);
         var grant = await db.ProjectIntelligenceReadGrants.AsNoTracking().SingleOrDefaultAsync(
             row => row.TokenHash == grantHash && row.AccountId == machine.AccountId,
@@ -167,16 +167,16 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService
         // The caller's workspace must match the live session exactly, using an ordinal comparison.
         if (!string.Equals(workspaceId, live.WorkspaceId, StringComparison.Ordinal))
             throw Error("grant_scope_mismatch", "The requested workspace does not match the read grant.");
-        var issuerClaims = await nrp.GetPrincipalClaimsAsync(grant.AccountId, grant.ClientPrincipalId, cancellationToken)
+        var issuerClaims = await deviceAuthDatabase.GetPrincipalClaimsAsync(grant.AccountId, grant.ClientPrincipalId, cancellationToken)
             .ConfigureAwait(false);
-        if (issuerClaims is null || issuerClaims.PrincipalKind != "client" || !nrp.IsPrincipalActive(issuerClaims))
+        if (issuerClaims is null || issuerClaims.PrincipalKind != "client" || !deviceAuthDatabase.IsPrincipalActive(issuerClaims))
             throw Error("issuer_revoked", "The read grant issuer is no longer an active client.");
         AuthorizedAccountContext issuer;
         try
         {
             // A read grant's issuer needs only projects.read. Execution grants below require
             // projects.manage.
-            issuer = nrq.Authorize(
+            issuer = applications.Authorize(
                 issuerClaims,
                 "projects.read",
                 AuthorizationResource.ForProject(grant.AccountId, grant.ProjectId));
@@ -186,7 +186,7 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService
             throw Error("issuer_projects_read_revoked", "The read grant issuer no longer has project read authority.");
         }
         var workspaceScope = await ProjectIntelligenceWorkspaceScopeResolver.ResolveLocalWorkspaceAsync(
-            nro,
+            contextFactory,
             runtimeOptions.HomeDir,
             live.AccountId,
             live.ProjectId,
@@ -223,7 +223,7 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService
                 selectedWorkItemUnavailable = exception.Code;
             }
         }
-        var issuerSnapshot = await nrr.GetCurrentContextAsync(
+        var issuerSnapshot = await store.GetCurrentContextAsync(
             issuer,
             live.ProjectId,
             workspaceScope.Ok ? workspaceScope.Workspace.Scope : null,
@@ -284,7 +284,7 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService
             selectedWorkItemUnavailable = "session_scope_required";
         }
 
-        var snapshot = await nrr.GetCurrentContextAsync(
+        var snapshot = await store.GetCurrentContextAsync(
             actor,
             projectId,
             trustedWorkspaceScope,
@@ -308,7 +308,7 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService
             throw Error("invalid_grant_token", "The session execution grant token is invalid.");
         if (string.IsNullOrWhiteSpace(workspaceId))
             throw Error("workspace_required", "A workspace is required to read selected work context.");
-        await using var db = await nro.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var grant = await db.ProjectIntelligenceSessionExecutionGrants
             .AsNoTracking()
             .SingleOrDefaultAsync(
@@ -333,16 +333,16 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService
             grant.ExecutionEnvironmentId,
             machineId: null,
             cancellationToken).ConfigureAwait(false);
-        var issuerClaims = await nrp.GetPrincipalClaimsAsync(grant.AccountId, grant.ClientPrincipalId, cancellationToken)
+        var issuerClaims = await deviceAuthDatabase.GetPrincipalClaimsAsync(grant.AccountId, grant.ClientPrincipalId, cancellationToken)
             .ConfigureAwait(false);
-        if (issuerClaims is null || issuerClaims.PrincipalKind != "client" || !nrp.IsPrincipalActive(issuerClaims))
+        if (issuerClaims is null || issuerClaims.PrincipalKind != "client" || !deviceAuthDatabase.IsPrincipalActive(issuerClaims))
             throw Error("issuer_revoked", "The grant issuer is no longer an active client.");
         AuthorizedAccountContext issuer;
         try
         {
             // The issuer's authority is checked again on every use, so removing projects.manage
             // stops existing grants working.
-            issuer = nrq.Authorize(
+            issuer = applications.Authorize(
                 issuerClaims,
                 "projects.manage",
                 AuthorizationResource.ForProject(grant.AccountId, projectId));
@@ -410,7 +410,7 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService
         ProjectIntelligenceSessionExecutionGrantScope scope,
         CancellationToken cancellationToken)
     {
-        await using var db = await nro.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var purpose = await db.Sessions
             .AsNoTracking()
             .Where(row => row.AccountId == scope.AccountId &&
@@ -448,7 +448,7 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService
         }
         if (string.IsNullOrWhiteSpace(sessionId))
             throw Error("trusted_session_required", "A live session identity is required.");
-        await using var db = await nro.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var now = DateTimeOffset.UtcNow;
         var hash = Hash(grantToken);
         var grant = await db.ProjectIntelligenceSessionExecutionGrants.AsNoTracking()
@@ -475,20 +475,20 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService
             machine.MachineId,
             cancellationToken).ConfigureAwait(false);
         EnsureDisabledProjectGrantScope(live, string.IsNullOrWhiteSpace(grant.WorkItemId));
-        var issuerClaims = await nrp.GetPrincipalClaimsAsync(
+        var issuerClaims = await deviceAuthDatabase.GetPrincipalClaimsAsync(
             grant.AccountId,
             grant.ClientPrincipalId,
             cancellationToken).ConfigureAwait(false);
         if (issuerClaims is null ||
             issuerClaims.PrincipalKind != "client" ||
-            !nrp.IsPrincipalActive(issuerClaims))
+            !deviceAuthDatabase.IsPrincipalActive(issuerClaims))
         {
             throw Error("issuer_revoked", "The grant issuer is no longer an active client.");
         }
         AuthorizedAccountContext issuer;
         try
         {
-            issuer = nrq.Authorize(
+            issuer = applications.Authorize(
                 issuerClaims,
                 "projects.manage",
                 AuthorizationResource.ForProject(grant.AccountId, grant.ProjectId));
@@ -523,7 +523,7 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService
     {
         ArgumentNullException.ThrowIfNull(client);
         client.Demand("projects.manage");
-        await using var db = await nro.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         // Revocation is a single update statement. Only the issuing client's unrevoked grant in
         // this project matches.
         var updated = await db.ProjectIntelligenceSessionExecutionGrants

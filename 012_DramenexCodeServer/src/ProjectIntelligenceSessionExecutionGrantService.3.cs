@@ -20,7 +20,7 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService
         client.Demand("projects.manage");
         client.DemandResource(AuthorizationResource.ForProject(client.AccountId, projectId));
         ValidateScopeInput(workspaceId, sessionId, executionEnvironmentId);
-        await using CellDbContext context = await nro.CreateDbContextAsync(cancellationToken);
+        await using CellDbContext context = await contextFactory.CreateDbContextAsync(cancellationToken);
         LiveScope live = await ResolveLiveScopeAsync(context, client.AccountId, projectId, workspaceId, sessionId, executionEnvironmentId, null, cancellationToken);
         List<CellProjectIntelligenceSessionExecutionGrant> active = await context.ProjectIntelligenceSessionExecutionGrants.AsNoTracking()
             .Where(row => row.AccountId == client.AccountId && row.SessionId == sessionId && row.RevokedAt == null)
@@ -43,7 +43,7 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService
         ProjectIntelligenceRevisionTransition transition = new(
             current.RecordKind, current.RecordId, Deserialize<ProjectIntelligenceScope>(current.ScopeJson),
             current.Revision, current.Revision + 1L);
-        return await nrr.WriteAsync(actor, transition, JsonSerializer.SerializeToElement(payload, JsonOptions), idempotencyKey, cancellationToken);
+        return await store.WriteAsync(actor, transition, JsonSerializer.SerializeToElement(payload, JsonOptions), idempotencyKey, cancellationToken);
     }
 
     private async Task<ProjectIntelligenceSessionExecutionStatusResponse> UpsertQuickAsync(ProjectIntelligenceSessionExecutionGrantScope scope, string workItemId, string objective, string deliveryStyle, CellProjectIntelligenceRecordRevision? currentRow, ProjectIntelligenceWorkItemRevision? prior, CancellationToken cancellationToken)
@@ -103,7 +103,7 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService
         {
             throw Error("invalid_revision_transition", "The bounded PI operation produced an invalid revision transition.");
         }
-        return await nrr.WriteAsync(scope.IssuingClient, transition, JsonSerializer.SerializeToElement(item, JsonOptions), idempotencyKey, cancellationToken);
+        return await store.WriteAsync(scope.IssuingClient, transition, JsonSerializer.SerializeToElement(item, JsonOptions), idempotencyKey, cancellationToken);
     }
 
     private static async Task<(CellProjectIntelligenceRecordRevision Row, ProjectIntelligenceWorkItemRevision Work)?> FindCurrentWorkAsync(CellDbContext context, ProjectIntelligenceSessionExecutionGrantScope scope, string workItemId, CancellationToken cancellationToken)

@@ -25,7 +25,7 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService
         // Blank or whitespace tokens fail before any database context is opened.
         if (string.IsNullOrWhiteSpace(token))
             throw Error("invalid_grant_token", "The read grant token is invalid.");
-        await using var context = await nro.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var context = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         // Matching on the account as well as the hash makes another account's grant report
         // grant_not_found. SingleOrDefaultAsync throws if two rows match.
         var grant = await context.ProjectIntelligenceReadGrants.AsNoTracking().SingleOrDefaultAsync(grant => grant.TokenHash == Hash(token) && grant.AccountId == machine.AccountId, cancellationToken).ConfigureAwait(false);

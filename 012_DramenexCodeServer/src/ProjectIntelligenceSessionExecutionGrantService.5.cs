@@ -34,7 +34,7 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService
 
         if (style == "managed")
         {
-            await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+            await using var context = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
             var candidates = await context.ProjectIntelligenceRevisions
                 .AsNoTracking()
                 .Where(row => row.AccountId == scope.AccountId
@@ -93,7 +93,7 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService
             return await UpsertQuickAsync(scope, selected.Work.WorkItemId, objective, "managed", selected.Row, selected.Work, cancellationToken).ConfigureAwait(false);
         }
         var operationId = StableHashId("quick", scope.ProjectId, scope.SessionId, turnId);
-        await using var db = await _dbContextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var current = await FindCurrentWorkAsync(db, scope, operationId, cancellationToken).ConfigureAwait(false);
         var revision = current?.Item1;
         var currentWork = current?.Item2;

@@ -101,7 +101,7 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService
         Exception? failure = null;
         try
         {
-            db = await nro.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+            db = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
             var rows = await db.ProjectIntelligenceRevisions.AsNoTracking()
                 .Where(row => row.AccountId == scope.AccountId && row.ProjectId == scope.ProjectId && row.RecordKind == "work_item" && row.IsCurrent)
                 .OrderBy(row => row.RecordId).Take(2001).ToListAsync(cancellationToken).ConfigureAwait(false);

@@ -28,7 +28,7 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService
         string executionStatus,
         CancellationToken cancellationToken)
     {
-        await using var db = await nro.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var row = await CurrentRowAsync(db, scope, "work_item", scope.WorkItemId, cancellationToken).ConfigureAwait(false);
         var revision = Deserialize<ProjectIntelligenceWorkItemRevision>(row.PayloadJson);
         // A session that does not own the work item, a terminal item, or an item with no steps
@@ -119,7 +119,7 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService
         string sessionId,
         CancellationToken cancellationToken)
     {
-        await using var db = await nro.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         // requireRunning is false so that recovery can read items that are not running.
         var (scope, workItem) = await AssertSessionAsync(
             db, machine, grantToken, sessionId, requireRunning: false, cancellationToken).ConfigureAwait(false);
