@@ -67,7 +67,7 @@ internal static partial class ExtensionCatalogEndpoints
         string Description,
         string Icon,
         IReadOnlyList<ModuleImageAsset> Images,
-        ModuleChangelog Changelog,
+        ModuleChangelog? Changelog,
         string Version,
         string Kind,
         string Publisher,

@@ -81,7 +81,6 @@ internal interface IExtensionSidecarProcessManager : IExtensionEventSidecarSessi
 }
 
 internal interface IInstalledBackgroundServiceCatalog { IReadOnlyList<InstalledBackgroundService> ListScheduled(); }
-public interface IInstalledContributionEventSink { Task PublishAsync(ExtensionExecutionContext execution, CapabilityBundle bundle, JsonElement events, CancellationToken cancellationToken = default); }
 public interface IInstalledContributionInvoker
 {
     /// <summary>
