@@ -1,0 +1,102 @@
+using Dramenex.Auth;
+using Dramenex.Cell.Db;
+using Dramenex.Cell.Db.Entities;
+using Dramenex.Code.Server;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Xunit;
+
+public sealed class ExtensionTests : IDisposable
+{
+    private readonly string _home = Path.Combine(Path.GetTempPath(), "extension-tests-" + Guid.NewGuid().ToString("N"));
+    private readonly PooledDbContextFactory<CellDbContext> _factory;
+
+    public ExtensionTests()
+    {
+        var options = new CellDatabaseOptions
+        {
+            HomeDirectory = _home,
+            DatabasePath = Path.Combine(_home, "dramenex.db"),
+            Provider = CellDatabaseProviderKind.Sqlite,
+        };
+        CellDatabaseBootstrap.Ensure(options);
+        _factory = new PooledDbContextFactory<CellDbContext>(CellDbContextFactory.CreateOptions(options));
+    }
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        if (Directory.Exists(_home)) Directory.Delete(_home, recursive: true);
+    }
+
+    private static AuthorizedAccountContext Actor(string accountId) =>
+        new(accountId, "client_1", "client", "device_1", "", 1, 1, 1, new HashSet<string>());
+
+    private void Seed()
+    {
+        using var context = _factory.CreateDbContext();
+        context.Accounts.Add(new CellAccount { Id = "acct_a", DisplayName = "A", CreatedAt = DateTimeOffset.UnixEpoch });
+        context.Accounts.Add(new CellAccount { Id = "acct_b", DisplayName = "B", CreatedAt = DateTimeOffset.UnixEpoch });
+        context.AuthPrincipals.Add(new CellAuthPrincipal
+        {
+            Id = "client_1", AccountId = "acct_a", SigningPublicKey = new string('s', 44),
+            KeyExchangePublicKey = new string('k', 44), CreatedAt = DateTimeOffset.UnixEpoch,
+        });
+        context.ExtensionEventConsumers.Add(new CellExtensionEventConsumer
+        {
+            Id = "cec_1", AccountId = "acct_a", PackageId = "pkg.mail", PackageDigest = "sha256:abababababababababababababababababababababababababababababababab",
+            ContributionId = "inbox", ComponentId = "handler", ExportIdentity = "handler",
+            EventType = "mail.received", SchemaVersion = 1, SchemaVersions = "[1]", ApplicationId = "app.mail",
+            CausationDepthLimit = 8, CreatedAt = 1, UpdatedAt = 1, Cursor = 40, AttemptCount = 5,
+            Quarantined = true, Enabled = false, LastErrorCode = "handler_failed", DeadLetterCount = 1,
+        });
+        context.ExtensionEventDeadLetters.Add(new CellExtensionEventDeadLetter
+        {
+            Id = "ced_1", AccountId = "acct_a", ConsumerId = "cec_1", PackageId = "pkg.mail",
+            PackageDigest = "sha256:abababababababababababababababababababababababababababababababab", ContributionId = "inbox", EventCursor = 42,
+            ReasonCode = "handler_failed", AttemptCount = 5, CreatedAt = 1,
+        });
+        context.SaveChanges();
+    }
+
+    // An operator skips the event that poisoned a quarantined consumer: the consumer resumes past
+    // the dead letter's cursor, the dead letter is resolved, and the change is audited.
+    [Fact]
+    public async Task Skip_ResumesAQuarantinedConsumerPastItsDeadLetter_AndAudits()
+    {
+        Seed();
+        var admin = new ExtensionEventAdministration(_factory, new DomainEventStore(_factory));
+
+        var result = await admin.SkipAsync(Actor("acct_a"), "cec_1");
+
+        Assert.True(result.Ok);
+        Assert.Equal("skipped", result.Code);
+        using var context = _factory.CreateDbContext();
+        var consumer = context.ExtensionEventConsumers.Single(row => row.Id == "cec_1");
+        Assert.Equal(42, consumer.Cursor);
+        Assert.True(consumer.Enabled);
+        Assert.False(consumer.Quarantined);
+        Assert.Equal(0, consumer.AttemptCount);
+        Assert.Equal("skip", context.ExtensionEventDeadLetters.Single().Resolution);
+        Assert.Equal("extension_event.skip", context.SecurityAuditEvents.Single().EventType);
+    }
+
+    // Another account's consumer id is not found, and a recovery policy outside the two named
+    // ones is refused; neither changes the consumer or writes an audit row.
+    [Fact]
+    public async Task ForeignConsumerAndUnknownRecoveryPolicy_AreRefusedWithoutChanges()
+    {
+        Seed();
+        var admin = new ExtensionEventAdministration(_factory, new DomainEventStore(_factory));
+
+        var foreign = await admin.RetryAsync(Actor("acct_b"), "cec_1");
+        var policy = await admin.RecoverCursorAsync(Actor("acct_a"), "cec_1", "rewind-everything");
+
+        Assert.Equal((false, "consumer_not_found"), (foreign.Ok, foreign.Code));
+        Assert.Equal((false, "unsupported_recovery_policy"), (policy.Ok, policy.Code));
+        using var context = _factory.CreateDbContext();
+        Assert.True(context.ExtensionEventConsumers.Single().Quarantined);
+        Assert.Empty(context.SecurityAuditEvents);
+    }
+}
