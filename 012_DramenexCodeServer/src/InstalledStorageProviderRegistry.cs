@@ -61,7 +61,7 @@ internal sealed class InstalledStorageProviderRegistry
         // A manifest that fails to read skips only this module, not the whole scan.
         try { manifest = ModuleManifestReader.ReadFileAsync(manifestPath).GetAwaiter().GetResult(); }
         catch { continue; }
-        if (!ModuleManifestCompatibility.IsSupported(manifest))
+        if (!ModuleManifestCompatibility.IsSupportedProtocolVersion(manifest))
           continue;
 
         foreach (var provider in StorageProviderContributionReader.Read(manifest, state.ModuleId))

@@ -119,7 +119,7 @@ internal sealed class NativeStorageProvider : IDramenexStorageProvider
         // registration token fires. It is disposed when the method returns.
         using var linked = Link(cancellationToken);
         var backend = RequireBackend();
-        await backend.PutObjectAsync(key, content, new global::Dramenex.Roaming.StoragePutOptions(ETag: etag), linked.Token)
+        await backend.PutObjectAsync(key, content, new global::Dramenex.Roaming.StoragePutOptions(IfMatchEtag: etag), linked.Token)
             .ConfigureAwait(false);
         // The caller's etag is returned when given, otherwise the key, e.g. "bundles/a.zip" for
         // PutBundleAsync("a.zip").
@@ -233,7 +233,7 @@ internal sealed class NativeStorageProvider : IDramenexStorageProvider
         // A missing content type defaults to octet-stream, and a missing size becomes 0.
         return new ObjectMeta(
             Key: item.Key,
-            Directory: directory,
+            Prefix: directory,
             ContentType: item.ContentType ?? "application/octet-stream",
             Size: (ulong)(item.Size ?? 0),
             Etag: item.Etag,

@@ -18,6 +18,7 @@ public sealed record LlmProviderContribution
     public string ContractId { get; init; } = "";
     public string ImplementationId { get; init; } = "";
     public string SecretScope { get; init; } = "";
+    public string Origin { get; init; } = "installed";
     public IReadOnlyList<LlmProviderCredentialField> CredentialFields { get; init; } = [];
     public LlmProviderModelDiscovery? ModelDiscovery { get; init; }
     public LlmProviderModelRouting ModelRouting { get; init; } = new();
