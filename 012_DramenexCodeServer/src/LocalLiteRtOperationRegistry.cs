@@ -2,13 +2,6 @@ namespace Dramenex.Code.Server;
 
 using System.Collections.Concurrent;
 
-internal enum LocalLiteRtCancelResult
-{
-    Cancelled,
-    NoActiveOperation,
-    ModelMismatch,
-}
-
 internal sealed class LocalLiteRtOperationRegistry
 {
     private readonly ConcurrentDictionary<(string AccountId, string MachineId), ActiveLocalLiteRtOperation> _active = new();

@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using Dramenex.PlatformServices;
+using static Dramenex.PlatformServices.LanvedorCellCapabilities;
 using Npgsql;
 
 namespace Dramenex.Code.Server;
