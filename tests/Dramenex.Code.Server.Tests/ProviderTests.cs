@@ -1,4 +1,9 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using Dramenex.Code.Server;
+using Dramenex.Code.Server.Git;
+using Dramenex.Extensions.Abstractions.Git;
 using Xunit;
 
 namespace Dramenex.Code.Server.Tests;
@@ -25,5 +30,68 @@ public sealed class ProviderTests : IDisposable
         Assert.True(registry.WriteUserModels(anthropic.Id, [" claude-x ", "claude-x", ""]));
         Assert.Equal(["claude-x"], registry.ReadUserModels(anthropic.Id));
         Assert.Empty(new InstalledLlmProviderRegistry(_home, false).ListProviders());
+    }
+
+    [Fact]
+    public async Task GitLabIdentityIsReadFromTheInstanceAndADriftedApiBaseNeverSeesTheToken()
+    {
+        using var gitlab = new GitLabStandIn();
+        using var provider = new GitLabGitProvider();
+        var instance = provider.NormalizeInstance(gitlab.Url);
+        var connection = new GitProviderConnection
+        {
+            IntegrationAccountId = "ia_1", ProviderId = GitLabGitProvider.ProviderId,
+            AuthMethodId = GitLabGitProvider.PatMethodId, Instance = instance,
+        };
+        var credentials = provider.ExtractCredentialProfile(connection, new Dictionary<string, string> { ["accessToken"] = "glpat-alice" });
+
+        var identity = await provider.GetIdentityAsync(connection, credentials);
+
+        Assert.Equal("alice", identity.Username);
+        Assert.Equal(["GET /api/v4/user Bearer glpat-alice"], gitlab.Requests);
+
+        var drifted = connection with { Instance = instance with { ApiBaseUri = new Uri(instance.BaseUri, "other/api/v4/") } };
+        var error = await Assert.ThrowsAsync<GitProviderException>(() => provider.GetIdentityAsync(drifted, credentials));
+        Assert.Equal("instance_binding_invalid", error.Code);
+        Assert.Single(gitlab.Requests);
+    }
+
+    /// <summary>Local stand-in for a GitLab instance: GET api/v4/user answers for the bearer token's user ("glpat-NAME").</summary>
+    private sealed class GitLabStandIn : IDisposable
+    {
+        private readonly HttpListener _listener = new();
+        public List<string> Requests { get; } = [];
+        public string Url { get; }
+
+        public GitLabStandIn()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Url = $"http://localhost:{port}/";
+            _listener.Prefixes.Add(Url);
+            _listener.Start();
+            _ = Task.Run(ServeAsync);
+        }
+
+        private async Task ServeAsync()
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await _listener.GetContextAsync(); } catch { return; }
+                var token = context.Request.Headers["Authorization"]?.Replace("Bearer ", "") ?? "";
+                lock (Requests) Requests.Add($"{context.Request.HttpMethod} {context.Request.Url!.AbsolutePath} Bearer {token}");
+                var user = token.StartsWith("glpat-", StringComparison.Ordinal) ? token["glpat-".Length..] : null;
+                context.Response.StatusCode = user is null || context.Request.Url.AbsolutePath != "/api/v4/user" ? 401 : 200;
+                var body = Encoding.UTF8.GetBytes(user is null ? "{}" : $"{{\"id\":{user.Length},\"username\":\"{user}\",\"name\":\"{user}\"}}");
+                context.Response.ContentType = "application/json";
+                await context.Response.OutputStream.WriteAsync(body);
+                context.Response.Close();
+            }
+        }
+
+        public void Dispose() => _listener.Close();
     }
 }
