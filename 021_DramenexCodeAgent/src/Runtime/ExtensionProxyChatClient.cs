@@ -121,7 +121,7 @@ public sealed class ExtensionProxyChatClient : IChatClient
             Model: model,
             Messages: wire,
             Temperature: options?.Temperature is { } t ? (double)t : null,
-            MaxTokens: options?.MaxOutputTokens);
+            MaxOutputTokens: options?.MaxOutputTokens);
     }
 
     /// <summary>
