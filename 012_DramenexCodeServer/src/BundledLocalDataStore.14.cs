@@ -49,5 +49,5 @@ internal sealed partial class BundledLocalDataStore : IMachineBoundIntegrationAc
 
     internal sealed record GitProviderAccount(IDramenexGitProvider Provider, GitProviderConnection Connection, GitProviderCredentialProfile Credentials);
 
-    private sealed partial record WorkbenchRecoveryStoredValue(int SchemaVersion, WorkbenchRecoveryIntent Intent, string IntentIdentity, string? DispatchState, string? ReceiptId, long? ReceiptSeq);
+    private sealed partial record WorkbenchRecoveryStoredValue(int SchemaVersion, WorkbenchRecoveryIntent Intent, string IntentIdentity, string? DispatchState, string? ReceiptId, long? ReceiptSeq = null);
 }

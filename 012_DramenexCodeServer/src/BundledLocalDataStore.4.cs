@@ -380,7 +380,7 @@ internal sealed partial class BundledLocalDataStore : IMachineBoundIntegrationAc
 
             // A null models argument keeps the current list. Any non-null list, even an empty one,
             // is validated and requires an LLM provider on the row.
-            var nextModels = row.Models;
+            IReadOnlyList<string> nextModels = row.Models;
             if (models is not null)
             {
                 var provider = ResolvePersistedLlmProvider(row);

@@ -534,18 +534,18 @@ internal sealed partial class BundledLocalDataStore : IMachineBoundIntegrationAc
             }
 
             // Order matters here. Without an operation key, or for a live row with no metadata,
-            // the result is QuarantinedReservation. Metadata or an unarchived row means Usable.
+            // the result is Reserved. Metadata or an unarchived row means Finalized.
             // Otherwise the row is an archived empty shell, and its tag suffix decides the state,
             // with any other suffix rejected. A fresh reservation (archived, empty metadata, tag
-            // prefix + "reserved") comes out QuarantinedReservation.
+            // prefix + "reserved") comes out Reserved.
             var state = operationTagPrefix is null || (!existing.Archived && string.IsNullOrWhiteSpace(existing.Metadata))
-                ? WorkflowSessionReservationState.QuarantinedReservation
+                ? WorkflowSessionReservationState.Reserved
                 : !existing.Archived || !string.IsNullOrWhiteSpace(existing.Metadata)
-                    ? WorkflowSessionReservationState.Usable
+                    ? WorkflowSessionReservationState.Finalized
                     : string.Equals(existing.Tag, operationTagPrefix + WorkbenchRecoveryDispatching, StringComparison.Ordinal)
-                        ? WorkflowSessionReservationState.PersistedDispatching
+                        ? WorkflowSessionReservationState.Dispatching
                         : string.Equals(existing.Tag, operationTagPrefix + "reserved", StringComparison.Ordinal)
-                            ? WorkflowSessionReservationState.QuarantinedReservation
+                            ? WorkflowSessionReservationState.Reserved
                             : throw new InvalidOperationException("workflow_session_operation_state_invalid");
             return new ReservedSession(existing.Id, existing.Tag, existing.Kind, state, created, existing.SessionPurpose);
         }

@@ -396,11 +396,13 @@ internal sealed partial class BundledLocalDataStore : IMachineBoundIntegrationAc
     {
         if (string.IsNullOrWhiteSpace(identity.Id))
             throw new GitProviderException("identity_missing", "The provider did not return an account identity.");
-        return CreateIntegrationAccountWithId(accountId, new CreateIntegrationAccountInput(
-            provider.Descriptor.Id, connection.AuthMethodId,
-            connection.Label ?? identity.DisplayName ?? identity.Username ?? identity.Id, connection.Instance.InstanceUrl,
-            identity.Id, JsonSerializer.Serialize(credentials), connection.Scopes, connection.Scopes.Count > 0,
-            connection.ExpiresAt?.ToUnixTimeMilliseconds(), "host-managed"), connection.IntegrationAccountId);
+        return CreateIntegrationAccountWithId(accountId, new CreateIntegrationAccountInput
+        {
+            Provider = provider.Descriptor.Id, AuthMethodId = connection.AuthMethodId,
+            Label = connection.Label ?? identity.DisplayName ?? identity.Username ?? identity.Id, SiteOrOrg = connection.Instance.InstanceUrl,
+            AccountHandle = identity.Id, TokenPayload = JsonSerializer.Serialize(credentials), Scopes = connection.Scopes, ScopesProviderObserved = connection.Scopes.Count > 0,
+            TokenExpiresAt = connection.ExpiresAt?.ToUnixTimeMilliseconds(), Transport = "host-managed"
+        }, connection.IntegrationAccountId);
     }
 
     /// <summary>

@@ -5,7 +5,6 @@ using Dramenex.Cell.Db;
 using Dramenex.Cell.Db.Snapshot;
 using Dramenex.CodeAgent.Providers;
 using static Dramenex.CodeAgent.Providers.ExternalCliProxyConnection;
-using static Dramenex.Cell.Connector.ProcessMessageSemantics;
 using Dramenex.Hosting.Abstractions;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;

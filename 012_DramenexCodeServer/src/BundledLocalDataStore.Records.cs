@@ -1,0 +1,35 @@
+using Dramenex.ServiceCatalog;
+
+namespace Dramenex.Code.Server;
+
+internal sealed partial class BundledLocalDataStore
+{
+    /// <summary>
+    /// An LLM integration account with its provider's routing and the decrypted secrets, as
+    /// ToLlmCredentialProfile builds it.
+    /// </summary>
+    public sealed partial record LlmCredentialProfile(
+        string Id,
+        string Provider,
+        string ProviderLabel,
+        string? Label,
+        string? SiteOrOrg,
+        string Adapter,
+        string SecretScope,
+        IReadOnlyDictionary<string, string> Secrets,
+        LlmProviderModelRouting ModelRouting,
+        LlmProviderModelDiscovery? ModelDiscovery,
+        IReadOnlyList<string> Models,
+        IReadOnlyDictionary<string, ModelCatalogEntry> ModelCatalog,
+        string? MachineId,
+        string? AuthMethodId,
+        IReadOnlyList<string> Scopes,
+        bool ScopesProviderObserved);
+
+    internal sealed partial record WorkspaceDeletionResult
+    {
+        private int sgp = Workspaces;
+        private int sgq = Sessions;
+        private int sgr = Messages;
+    }
+}
