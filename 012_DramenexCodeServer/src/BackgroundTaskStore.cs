@@ -77,4 +77,5 @@ internal sealed record BackgroundTaskQuery(
     string? WorkspaceId = null,
     string? MachineId = null,
     string? ExecutionEnvironmentId = null,
-    int Limit = 50);
+    int Limit = 50,
+    long? SinceMs = null);

@@ -153,7 +153,7 @@ internal sealed class BackgroundTaskStore(IDbContextFactory<CellDbContext> conte
       if (!string.Equals(snapshot.MachineId, machineId, StringComparison.Ordinal))
         throw new InvalidOperationException("task_machine_claim_mismatch");
       var result = await UpsertAsync(accountId, snapshot, "daemon", machineId, cancellationToken);
-      if (result.Changed) changed.Add(result.Snapshot);
+      if (result.Applied) changed.Add(result.Task);
       seen.Add(snapshot.Id);
     }
     await using var context = await dbContextFactory.CreateDbContextAsync(cancellationToken);
