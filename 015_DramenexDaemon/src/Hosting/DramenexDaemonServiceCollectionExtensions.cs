@@ -140,7 +140,6 @@ public static class DramenexDaemonServiceCollectionExtensions
         services.AddSingleton<IContributionRegistry<IDramenexLlmProvider>>(sp =>
             new BuiltInLlmContributionRegistry(
                 BuiltInLlmTransportCatalog.Create(
-                    providerDescriptorResolver: null,
                     localLiteRtRuntime: sp.GetRequiredService<ILocalLiteRtRuntime>())));
         // GetService yields null when no pipeline factory is registered. Without a caller-supplied
         // factory, that happens whenever startBackgroundServices is false.

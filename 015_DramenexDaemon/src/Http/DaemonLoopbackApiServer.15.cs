@@ -68,7 +68,7 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
         public Task<PlanReviewAnswer> WaitPlanReviewAsync(
             PlanReviewRequest request,
             CancellationToken ct) => Task.FromResult(
-                new PlanReviewAnswer(PlanReviewDecision.Deny, null));
+                new PlanReviewAnswer(PlanReviewDecision.Cancel, null));
 
         /// <summary>Ignores turn permission mode changes.</summary>
         public void SetTurnPermissionMode(string permissionMode)

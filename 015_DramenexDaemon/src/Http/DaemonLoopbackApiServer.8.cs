@@ -13,7 +13,6 @@ using System.Threading.Channels;
 using Dramenex.Auth;
 using Dramenex.Crypto;
 using Dramenex.Contracts;
-using AiProviderOptions = global::Dramenex.Auth.AiProviderOptions;
 using Dramenex.Daemon.Configuration;
 using Dramenex.Daemon.Import;
 using Dramenex.Daemon.Transport;
@@ -25,7 +24,6 @@ using Dramenex.ServiceCatalog;
 using ModelContextProtocol.Protocol;
 using Microsoft.Extensions.AI;
 using Microsoft.Extensions.Logging;
-using static Dramenex.Daemon.Http.DaemonHttpProtocol;
 
 namespace Dramenex.Daemon.Http;
 

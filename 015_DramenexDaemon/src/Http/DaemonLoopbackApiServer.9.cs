@@ -9,6 +9,7 @@ using Dramenex.LiteRt;
 using Dramenex.CodeAgent;
 using Dramenex.CodeAgent.Memory;
 using Dramenex.CodeAgent.Memory.Workflows;
+using Dramenex.CodeAgent.Memory.Agents;
 using Dramenex.Crypto;
 using Dramenex.CodeAgent.Runtime;
 using Dramenex.CodeAgent.Runtime.Compaction;

@@ -284,7 +284,7 @@ public sealed class PermissionRoutingHub
         new(PermissionDecision.Deny, "The originating live session is unavailable for permission approval.");
 
     private static PermissionAnswer CancelledPermissionAnswer() =>
-        new(PermissionDecision.Cancelled, "The workflow permission request was cancelled.");
+        new(PermissionDecision.Abort, "The workflow permission request was cancelled.");
 
     public void RegisterUserInput(string sessionId, PendingUserInputRegistry registry)
     {

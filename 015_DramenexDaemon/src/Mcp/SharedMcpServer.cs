@@ -624,7 +624,7 @@ internal sealed class SharedMcpServer : IAsyncDisposable
                             tool.Name,
                             tool.JsonSchema,
                             tool.ProtocolTool.OutputSchema,
-                            readableOutputAnnotation: true) ||
+                            readOnly: true) ||
                         !WorkflowVNextMcpSources.TryBindObservationIdentityNamespace(
                             collection,
                             binding,
@@ -654,7 +654,7 @@ internal sealed class SharedMcpServer : IAsyncDisposable
                 {
                     // The first cursor property from the input schema is used. A schema with none
                     // makes cursor_delta unsupported.
-                    string cursorProperty = inputProperties.CursorProperties.FirstOrDefault()
+                    string cursorProperty = inputProperties.Cursor.FirstOrDefault()
                         ?? throw new NotSupportedException();
                     // A null or undefined cursor means the first page, so no cursor argument is
                     // sent.
@@ -1151,8 +1151,7 @@ internal sealed class SharedMcpServer : IAsyncDisposable
                     line => _logger.LogDebug(
                         "MCP {Server} stderr: {Line}",
                         _name,
-                        SensitiveEgressInspector.RedactTextOrJson(line)),
-                    systemMemoryFileAccess: null));
+                        SensitiveEgressInspector.RedactTextOrJson(line))));
                 return stdio;
             }
             case "http":
@@ -1274,7 +1273,7 @@ internal sealed class SharedMcpServer : IAsyncDisposable
             // A repository root named like a project/default location must remain
             // a single repository binding.
             bool projectLocal = workspaceRoot.Kind ==
-                    WorkspaceMemoryRootKind.ExplicitLocator &&
+                    WorkspaceMemoryRootKind.ProjectShared &&
                 workspaceRoot.RawValue is { } raw &&
                 raw.StartsWith("project:", StringComparison.OrdinalIgnoreCase) &&
                 !string.IsNullOrWhiteSpace(
@@ -1389,8 +1388,8 @@ internal sealed class SharedMcpServer : IAsyncDisposable
             TurnId = ctx.TurnId,
             IsOrchestrated = ctx.IsOrchestrated,
         }, ct).ConfigureAwait(false);
-        // Any decision other than Deny or Cancel lets the call proceed.
-        if (answer.Decision is PermissionDecision.Deny or PermissionDecision.Cancel)
+        // Any decision other than Deny or Abort lets the call proceed.
+        if (answer.Decision is PermissionDecision.Deny or PermissionDecision.Abort)
         {
             ctx.ErrorSink.IsError = true;
             throw new InvalidOperationException(

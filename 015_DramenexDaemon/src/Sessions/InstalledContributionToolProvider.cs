@@ -52,8 +52,8 @@ public sealed class InstalledContributionToolProvider : ICodeAgentToolProvider
                 ToolName = tool.ToolId, Description = tool.Title, Input = ToDictionary(input), AgentId = context.AgentId,
                 TurnId = context.TurnId, IsOrchestrated = context.IsOrchestrated
             }, context.CancellationToken).ConfigureAwait(false)).Decision;
-            // Only Deny and Cancelled stop the call; every other decision goes on to the server.
-            if (decision is PermissionDecision.Deny or PermissionDecision.Cancelled) throw new InvalidOperationException("extension tool " + tool.ToolId + " denied");
+            // Only Deny and Abort stop the call; every other decision goes on to the server.
+            if (decision is PermissionDecision.Deny or PermissionDecision.Abort) throw new InvalidOperationException("extension tool " + tool.ToolId + " denied");
         }
         var result = await server.InvokeInstalledContributionToolAsync(credentials, tool, input, sessionId, projectId, workspaceId, context.CancellationToken).ConfigureAwait(false);
         return result.GetRawText();
