@@ -310,7 +310,7 @@ public sealed class NativeDaemonHost : IDaemonHost
             _logger,
             machineSocket.EmitFileSystemChange,
             machineSocket.EmitPtyEvent,
-            gitAuthority: gitAuthority);
+            gitOperationAuthority: gitAuthority);
         sp.GetRequiredService<ManagedExecutionEnvironmentService>().ConfigureEventSinks(
             machineSocket.EmitFileSystemChange,
             machineSocket.EmitPtyEvent);

@@ -88,9 +88,9 @@ public sealed class LimaPodmanSandboxRuntime : IContainerSessionIsolationRuntime
         start.ArgumentList.Add(MachineName);
         start.ArgumentList.Add("--");
         start.ArgumentList.Add("podman");
-        // linuxMount is false here and true in the Linux runtime; the run arguments differ between
-        // the two.
-        foreach (var argument in PodmanCommandBuilder.BuildRunArgs(spec, linuxMount: false))
+        // No gVisor runtime here, unlike the Linux runtime; the run arguments differ between the
+        // two.
+        foreach (var argument in PodmanCommandBuilder.BuildRunArgs(spec, useGvisorRuntime: false))
         {
             start.ArgumentList.Add(argument);
         }

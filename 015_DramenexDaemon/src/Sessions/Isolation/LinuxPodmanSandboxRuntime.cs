@@ -63,8 +63,8 @@ public sealed class LinuxPodmanSandboxRuntime : IContainerSessionIsolationRuntim
         // Podman is resolved on every build. If it is removed after IsAvailable, this throws
         // SandboxRuntimeUnavailableException.
         var start = NewStartInfo(ResolvePodman() ?? throw new SandboxRuntimeUnavailableException("Podman was not found on PATH."), spec.WorkspaceHostPath);
-        // linuxMount is true here, unlike the Lima runtime.
-        foreach (var argument in PodmanCommandBuilder.BuildRunArgs(spec, linuxMount: true))
+        // gVisor is used here, unlike the Lima runtime.
+        foreach (var argument in PodmanCommandBuilder.BuildRunArgs(spec, useGvisorRuntime: true))
         {
             start.ArgumentList.Add(argument);
         }

@@ -285,7 +285,7 @@ public sealed class ManagedExecutionEnvironmentService : BackgroundService
             var installed = CommonRpcHandlers.Install(
                 manager,
                 canonicalWorkspaceRoot,
-                allowInteractivePty: false,
+                allowOutsideWorkingDirectory: false,
                 _logger,
                 change => _fileSystemEventSink?.Invoke(change),
                 ptyEvent => _ptyEventSink?.Invoke(ptyEvent),
@@ -293,7 +293,7 @@ public sealed class ManagedExecutionEnvironmentService : BackgroundService
                 // handler surface, so file and command operations run in the
                 // container; the git bridge is only offered to host environments.
                 sandbox,
-                gitAuthority: sandbox is null ? _gitOperationAuthority : null);
+                gitOperationAuthority: sandbox is null ? _gitOperationAuthority : null);
             return new EnvironmentRpcHandlers(manager, installed);
         });
         // Reconciliation may release this environment between RequireRunnable and GetOrAdd, which

@@ -173,8 +173,7 @@ public sealed class Wsl2PodmanSandboxRuntime : IContainerSessionIsolationRuntime
         // so it lands before the image.
         IReadOnlyList<string> baseArgs = PodmanCommandBuilder.BuildRunArgs(
             translated,
-            hardenContainer: _useGvisor,
-            dropPrivileges: _useGvisor);
+            useGvisorRuntime: _useGvisor);
 
         // Two extra slots for the platform flag pair, which is inserted only under gVisor with a
         // non-empty platform.
