@@ -13,8 +13,10 @@ public static class CmdApplication
     {
         ArgumentNullException.ThrowIfNull(args);
         var root = new RootCommand("Dramenex: the cell, its daemon and the machine tools.");
+        root.Subcommands.Add(DoctorCommand.Build());
         root.Subcommands.Add(EvidenceCommand.Build());
         root.Subcommands.Add(InstallCommand.Build());
+        root.Subcommands.Add(MachineCommand.Build());
         root.Subcommands.Add(PlatformServiceCommand.Build());
         root.Subcommands.Add(StackCommand.Build());
         return root.Parse(args).InvokeAsync(cancellationToken: cancellationToken);
