@@ -3,6 +3,7 @@ using System.Net.Http.Headers;
 using System.Text.Json;
 using Dramenex.Daemon.Configuration;
 using Dramenex.Daemon.ControlPlane;
+using Dramenex.Daemon.Hosting;
 using Dramenex.Daemon.Http;
 using Dramenex.Daemon.Persistence;
 using Dramenex.Daemon.Sessions;
@@ -41,6 +42,41 @@ public class ControlServerTests
             using var answer = await http.SendAsync(ping);
             Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
             Assert.True(JsonDocument.Parse(await answer.Content.ReadAsStringAsync()).RootElement.GetProperty("success").GetBoolean());
+        }
+        finally
+        {
+            Directory.Delete(home, recursive: true);
+        }
+    }
+
+    [Fact]
+    public async Task StatusInspector_ReadsTheStateFileAndPingsTheControlServer()
+    {
+        var home = Directory.CreateTempSubdirectory("dramenex-status-").FullName;
+        try
+        {
+            var paths = DramenexPaths.ForHomeDir(home);
+            var snapshots = new ControlPlaneSnapshotBuilder(
+                paths,
+                new SettingsStore(paths, NullLogger<SettingsStore>.Instance),
+                NullLogger<ControlPlaneSnapshotBuilder>.Instance);
+            await using var server = new ControlServer(new SessionRegistry(), snapshots, new Lifetime(), NullLogger<ControlServer>.Instance);
+            await server.StartAsync(CancellationToken.None);
+            var inspector = new DaemonStatusInspector(paths, new HttpClient());
+
+            Assert.Equal(DaemonStatusKind.NotRunning, (await inspector.InspectAsync()).Kind);
+
+            // The names the daemon host writes its state file under.
+            Directory.CreateDirectory(Path.GetDirectoryName(paths.DaemonStateFile)!);
+            File.WriteAllText(paths.DaemonStateFile, JsonSerializer.Serialize(new
+            {
+                pid = Environment.ProcessId,
+                httpPort = server.Port,
+                controlServerBearerToken = server.BearerToken,
+            }));
+            var status = await inspector.InspectAsync();
+            Assert.Equal(DaemonStatusKind.Running, status.Kind);
+            Assert.Equal(server.Port, status.State!.HttpPort);
         }
         finally
         {
