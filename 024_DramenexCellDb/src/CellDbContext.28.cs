@@ -200,7 +200,10 @@ public static class CellDbContextFactory
                 throw new InvalidOperationException("Postgres provider requires DATABASE_URL.");
             }
 
-            builder.UseNpgsql(options.PostgresConnectionString);
+            // The model snapshot is generated at design time, which always uses SQLite, so its
+            // column types never equal Npgsql's and EF would report pending model changes.
+            builder.UseNpgsql(options.PostgresConnectionString)
+                .ConfigureWarnings(warnings => warnings.Ignore(Microsoft.EntityFrameworkCore.Diagnostics.RelationalEventId.PendingModelChangesWarning));
             return;
         }
 

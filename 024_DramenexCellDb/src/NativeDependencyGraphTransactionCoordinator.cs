@@ -543,8 +543,8 @@ public sealed class NativeDependencyGraphTransactionCoordinator
                 "no_active_graph",
                 "The application has no committed active native dependency graph.",
                 GenerationId: null,
-                StoredGraphDigest: null,
-                ActiveRevision: null,
+                GraphDigest: null,
+                ActivationRevision: null,
                 Nodes: null);
         }
 
@@ -562,8 +562,8 @@ public sealed class NativeDependencyGraphTransactionCoordinator
                 "active_generation_missing",
                 "The active pointer names a generation that is missing or outside this account/application.",
                 GenerationId: null,
-                StoredGraphDigest: null,
-                ActiveRevision: null,
+                GraphDigest: null,
+                ActivationRevision: null,
                 Nodes: null);
         }
 
@@ -576,8 +576,8 @@ public sealed class NativeDependencyGraphTransactionCoordinator
                 build.Code ?? "graph_build_failed",
                 build.Message ?? "Current native dependency admission failed.",
                 generation.Id,
-                StoredGraphDigest: generation.GraphDigest,
-                ActiveRevision: pointer.Revision,
+                GraphDigest: generation.GraphDigest,
+                ActivationRevision: pointer.Revision,
                 Nodes: null);
         }
 
@@ -592,8 +592,8 @@ public sealed class NativeDependencyGraphTransactionCoordinator
                 "active_graph_digest_mismatch",
                 "The currently admitted manifests do not match the committed active generation.",
                 generation.Id,
-                StoredGraphDigest: currentDigest,
-                ActiveRevision: pointer.Revision,
+                GraphDigest: currentDigest,
+                ActivationRevision: pointer.Revision,
                 Nodes: null);
         }
 
@@ -610,8 +610,8 @@ public sealed class NativeDependencyGraphTransactionCoordinator
                 "stored_graph_digest_mismatch",
                 "The durable generation nodes do not reproduce their committed graph digest.",
                 generation.Id,
-                StoredGraphDigest: storedDigest,
-                ActiveRevision: pointer.Revision,
+                GraphDigest: storedDigest,
+                ActivationRevision: pointer.Revision,
                 Nodes: null);
         }
 
@@ -631,8 +631,8 @@ public sealed class NativeDependencyGraphTransactionCoordinator
                 consentVerdict.Code,
                 consentVerdict.Message,
                 generation.Id,
-                StoredGraphDigest: currentDigest,
-                ActiveRevision: pointer.Revision,
+                GraphDigest: currentDigest,
+                ActivationRevision: pointer.Revision,
                 Nodes: null);
         }
 
@@ -655,8 +655,8 @@ public sealed class NativeDependencyGraphTransactionCoordinator
                 "active_graph_changed_during_admission",
                 "The active graph changed while this admission check was running; retry against the new active revision.",
                 GenerationId: observedPointer?.ActiveGenerationId,
-                StoredGraphDigest: null,
-                ActiveRevision: observedPointer?.Revision,
+                GraphDigest: null,
+                ActivationRevision: observedPointer?.Revision,
                 Nodes: null);
         }
 
@@ -667,8 +667,8 @@ public sealed class NativeDependencyGraphTransactionCoordinator
             "admitted",
             "The active native dependency graph passed current trust, integrity, and consent checks.",
             generation.Id,
-            StoredGraphDigest: currentDigest,
-            ActiveRevision: pointer.Revision,
+            GraphDigest: currentDigest,
+            ActivationRevision: pointer.Revision,
             Nodes: build.Nodes);
     }
 
