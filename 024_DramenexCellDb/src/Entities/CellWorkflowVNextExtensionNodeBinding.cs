@@ -16,7 +16,7 @@ public sealed class CellWorkflowVNextExtensionNodeBinding
     public string ETag { get; set; } = string.Empty;
     public string PackageId { get; set; } = string.Empty;
     public long UpdatedAt { get; set; }
-    public long PackageVersion { get; set; }
+    public string PackageVersion { get; set; } = string.Empty;
     public string ConfigurationJson { get; set; } = string.Empty;
     public long CreatedAt { get; set; }
     public int Revision { get; set; }

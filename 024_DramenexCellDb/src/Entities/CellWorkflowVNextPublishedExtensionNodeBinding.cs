@@ -12,7 +12,7 @@ public sealed class CellWorkflowVNextPublishedExtensionNodeBinding
     public string PackageId { get; set; } = string.Empty;
     public string NodeId { get; set; } = string.Empty;
     public string VersionId { get; set; } = string.Empty;
-    public long PackageVersion { get; set; }
+    public string PackageVersion { get; set; } = string.Empty;
     public string ContributionId { get; set; } = string.Empty;
     public string ConfigurationJson { get; set; } = string.Empty;
     public long CreatedAt { get; set; }

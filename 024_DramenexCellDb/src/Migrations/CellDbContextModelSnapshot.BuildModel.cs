@@ -8446,9 +8446,10 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
 
-                    b.Property<long>("PackageVersion")
+                    b.Property<string>("PackageVersion")
+                        .IsRequired()
                         .HasMaxLength(64)
-                        .HasColumnType("INTEGER");
+                        .HasColumnType("TEXT");
 
                     b.Property<string>("ProjectId")
                         .IsRequired()
@@ -9697,9 +9698,10 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
 
-                    b.Property<long>("PackageVersion")
+                    b.Property<string>("PackageVersion")
+                        .IsRequired()
                         .HasMaxLength(64)
-                        .HasColumnType("INTEGER");
+                        .HasColumnType("TEXT");
 
                     b.Property<string>("SecretSlotsJson")
                         .IsRequired()
