@@ -372,7 +372,10 @@ public static class CellDatabaseBootstrap
                     : "SELECT indexname FROM pg_indexes WHERE schemaname = current_schema();",
                 cancellationToken)
             .ConfigureAwait(false);
-        var missingIndexes = RequiredIndexes.Where(index => !indexes.Contains(index)).ToArray();
+        // PostgreSQL holds a name longer than it admits as the migrations shortened it.
+        var missingIndexes = RequiredIndexes
+            .Where(index => !indexes.Contains(sqlite ? index : CellNpgsqlMigrationsSqlGenerator.Fit(index)))
+            .ToArray();
         if (missingIndexes.Length != 0)
         {
             missing.Add("indexes=" + string.Join(",", missingIndexes));

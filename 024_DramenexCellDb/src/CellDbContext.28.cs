@@ -204,6 +204,7 @@ public static class CellDbContextFactory
             // column types never equal Npgsql's and EF would report pending model changes.
             builder.UseNpgsql(options.PostgresConnectionString)
                 .ConfigureWarnings(warnings => warnings.Ignore(Microsoft.EntityFrameworkCore.Diagnostics.RelationalEventId.PendingModelChangesWarning));
+            builder.ReplaceService<Microsoft.EntityFrameworkCore.Migrations.IMigrationsSqlGenerator, CellNpgsqlMigrationsSqlGenerator>();
             return;
         }
 

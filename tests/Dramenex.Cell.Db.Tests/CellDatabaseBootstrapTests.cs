@@ -121,3 +121,36 @@ public sealed class CellDatabaseEnsureTests : IDisposable
         }
     }
 }
+
+public sealed class CellDatabasePostgresTests : IDisposable
+{
+    private readonly string _home = Path.Combine(Path.GetTempPath(), "cell-db-pg-home-" + Guid.NewGuid().ToString("N"));
+
+    public void Dispose()
+    {
+        if (Directory.Exists(_home)) Directory.Delete(_home, recursive: true);
+    }
+
+    // With DATABASE_URL naming PostgreSQL, Ensure migrates an empty database through the same
+    // chain and passes its own schema check there; a second Ensure applies nothing.
+    [PostgresFact]
+    public void Ensure_CreatesTheSchemaOnAnEmptyPostgresDatabase_AndASecondEnsureIsANoOp()
+    {
+        using var cluster = new PostgresCluster();
+        var options = new CellDatabaseOptions
+        {
+            HomeDirectory = _home,
+            DatabasePath = Path.Combine(_home, "dramenex.db"),
+            Provider = CellDatabaseProviderKind.Postgres,
+            PostgresConnectionString = cluster.CreateDatabase(),
+        };
+
+        CellDatabaseBootstrap.Ensure(options);
+        CellDatabaseBootstrap.Ensure(options);
+
+        using var context = new CellDbContext(CellDbContextFactory.CreateOptions(options));
+        Assert.Equal("20260801020216_InitialManagedExecutionEnvironments", context.Database.GetAppliedMigrations().First());
+        Assert.Empty(context.Database.GetPendingMigrations());
+        Assert.False(File.Exists(options.DatabasePath));
+    }
+}

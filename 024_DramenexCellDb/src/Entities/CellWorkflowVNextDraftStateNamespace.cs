@@ -9,7 +9,7 @@ public sealed class CellWorkflowVNextDraftStateNamespace
     public string ExecutionSourceKind { get; set; } = string.Empty;
     public string ExecutionSourceId { get; set; } = string.Empty;
     public int SchemaVersion { get; set; }
-    public DateTimeOffset MigratedAt { get; set; }
+    public long MigratedAt { get; set; }
     public string SchemaJson { get; set; } = string.Empty;
     public string WorkspaceId { get; set; } = string.Empty;
 

@@ -24,7 +24,7 @@ namespace Dramenex.Cell.Db.Migrations
                     ExecutionSourceKind = table.Column<string>(type: "text", maxLength: 64, nullable: false),
                     ExecutionSourceId = table.Column<string>(type: "text", maxLength: 64, nullable: false),
                     SchemaVersion = table.Column<int>(type: "integer", nullable: false),
-                    MigratedAt = table.Column<DateTimeOffset>(type: "timestamp with time zone", nullable: false)
+                    MigratedAt = table.Column<long>(type: "BIGINT", nullable: false)
                 },
                 constraints: table =>
                 {

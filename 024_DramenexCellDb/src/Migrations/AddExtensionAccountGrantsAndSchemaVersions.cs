@@ -49,6 +49,8 @@ namespace Dramenex.Cell.Db.Migrations
                     Capability = table.Column<string>(type: "TEXT", maxLength: 80, nullable: false),
                     ContributionId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
                     ExportComponentId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                    // GeneralizeExtensionAccountGrants makes this column nullable; the model keeps it.
+                    ComponentId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
                     ExportIdentity = table.Column<string>(type: "TEXT", maxLength: 80, nullable: false),
                     EventType = table.Column<string>(type: "TEXT", maxLength: 160, nullable: false),
                     SchemaVersions = table.Column<string>(type: "TEXT", maxLength: 400, nullable: false),

@@ -1,5 +1,6 @@
 #nullable disable
 
+using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
@@ -37,7 +38,11 @@ namespace Dramenex.Cell.Db.Migrations
                 DROP TABLE _workflow_vnext_log_source_guard;
                 """,
                 suppressTransaction: false);
-            migrationBuilder.Sql("DROP TRIGGER IF EXISTS TR_workflow_vnext_log_records_immutable;", suppressTransaction: false);
+            migrationBuilder.Sql(
+                migrationBuilder.IsNpgsql()
+                    ? "DROP TRIGGER IF EXISTS TR_workflow_vnext_log_records_immutable ON workflow_vnext_log_records;"
+                    : "DROP TRIGGER IF EXISTS TR_workflow_vnext_log_records_immutable;",
+                suppressTransaction: false);
             // Dropped here and added again after the column changes.
             migrationBuilder.DropCheckConstraint("CK_workflow_vnext_log_records_identity", "workflow_vnext_log_records");
             // Nullable because draft-snapshot logs carry no version. The execution_source check

@@ -8308,7 +8308,7 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasMaxLength(32)
                         .HasColumnType("TEXT");
 
-                    b.Property<DateTimeOffset>("MigratedAt")
+                    b.Property<long>("MigratedAt")
                         .HasColumnType("BIGINT");
 
                     b.Property<string>("RunId")

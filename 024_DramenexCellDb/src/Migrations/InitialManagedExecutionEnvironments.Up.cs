@@ -1,4 +1,5 @@
 using System;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable
@@ -13,6 +14,11 @@ public partial class InitialManagedExecutionEnvironments
 {
     protected override void Up(MigrationBuilder migrationBuilder)
     {
+        if (migrationBuilder.IsNpgsql())
+        {
+            migrationBuilder.Sql(CellNpgsqlMigrationsSqlGenerator.CompatibilityFunctionsSql);
+        }
+
         migrationBuilder.CreateTable(
             name: "auth_signature_nonces",
             columns: table => new

@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
@@ -13,6 +14,13 @@ public partial class MigrateMemoryWriteReceiptsToOperationIdentity : Migration
     /// </summary>
     protected override void Up(MigrationBuilder migrationBuilder)
     {
+        // PostgreSQL names a primary key's index in the schema, so the old table's key gives up its
+        // name before the rebuilt table takes it.
+        if (migrationBuilder.IsNpgsql())
+        {
+            migrationBuilder.Sql("ALTER TABLE \"memory_write_receipts\" RENAME CONSTRAINT \"PK_memory_write_receipts\" TO \"PK_memory_write_receipts_old\";");
+        }
+
         // Empty WorkspaceId, Error and LastCheckError become NULL so they pass the new length
         // checks. LastCheckError wins over Error. Provider is cut to 40 characters and LastError
         // to 2000. Rows already indexed or failed count as resolved at their UpdatedAt. Lease,

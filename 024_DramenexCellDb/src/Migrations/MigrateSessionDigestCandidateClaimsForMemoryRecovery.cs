@@ -1,4 +1,5 @@
 using Dramenex.Cell.Db;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
@@ -14,6 +15,13 @@ namespace Dramenex.Cell.Db.Migrations
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
         {
+            // PostgreSQL names a primary key's index in the schema, so the old table's key gives up its
+            // name before the rebuilt table takes it.
+            if (migrationBuilder.IsNpgsql())
+            {
+                migrationBuilder.Sql("ALTER TABLE \"session_digest_candidate_claims\" RENAME CONSTRAINT \"PK_session_digest_candidate_claims\" TO \"PK_session_digest_candidate_claims_old\";");
+            }
+
             // SQLite cannot alter a table-level CHECK expression in place.
             // This adds the memory operation anchor and ProviderIndexed status.
             migrationBuilder.Sql("""

@@ -11,6 +11,12 @@ public sealed partial class RestoreWorkflowVNextLogImmutability : Migration
 {
     protected override void Up(MigrationBuilder migrationBuilder)
     {
+        if (migrationBuilder.IsNpgsql())
+        {
+            migrationBuilder.Sql(CellNpgsqlMigrationsSqlGenerator.LogRecordsImmutableTriggerSql);
+            return;
+        }
+
         // IF NOT EXISTS skips an existing trigger; only UPDATE aborts, so inserts and deletes
         // still succeed.
         migrationBuilder.Sql("""
