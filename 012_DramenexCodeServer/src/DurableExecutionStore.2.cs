@@ -16,7 +16,7 @@ internal sealed partial class DurableExecutionStore
     {
         if (!DurableExecutionStates.Terminal.Contains(state)) throw new InvalidOperationException("invalid_execution_state");
         ArgumentException.ThrowIfNullOrWhiteSpace(claimId);
-        await using var context = await lam.CreateDbContextAsync(cancellationToken);
+        await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
         await using var transaction = await context.Database.BeginTransactionAsync(cancellationToken);
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         // A single conditional update fences the finish: it applies only while this claim still
@@ -55,7 +55,7 @@ internal sealed partial class DurableExecutionStore
         ArgumentException.ThrowIfNullOrWhiteSpace(accountId);
         ArgumentException.ThrowIfNullOrWhiteSpace(executionId);
         ArgumentException.ThrowIfNullOrWhiteSpace(observedClaimId);
-        await using var context = await lam.CreateDbContextAsync(cancellationToken);
+        await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
         await using var transaction = await context.Database.BeginTransactionAsync(cancellationToken);
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         // The observed claim and lease expiry must still match exactly. If the worker renewed its
@@ -84,7 +84,7 @@ internal sealed partial class DurableExecutionStore
 
     public async Task<DurableExecutionOutputPage> ReadOutputAsync(string accountId, string executionId, int cursor = 0, CancellationToken cancellationToken = default)
     {
-        await using var context = await lam.CreateDbContextAsync(cancellationToken);
+        await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
         var execution = await context.CommandExecutions.AsNoTracking().SingleOrDefaultAsync(item => item.AccountId == accountId && item.Id == executionId, cancellationToken).ConfigureAwait(false) ?? throw new InvalidOperationException("execution_not_found");
         // Sequence is not filtered by stream, so stdout and stderr chunks come back interleaved in
         // sequence order.
@@ -148,7 +148,7 @@ internal sealed partial class DurableExecutionStore
         return truncated || offset < text.Length;
     }
 
-    private Task PublishCommittedAsync(CellDomainEvent? row, CancellationToken cancellationToken) => lan?.PublishDomainEnvelopeAsync(DomainEventStore.Map(row), cancellationToken) ?? Task.CompletedTask;
+    private Task PublishCommittedAsync(CellDomainEvent? row, CancellationToken cancellationToken) => _controlEvents?.PublishDomainEnvelopeAsync(DomainEventStore.Map(row), cancellationToken) ?? Task.CompletedTask;
     private static DomainEventWrite ExecutionEvent(CellCommandExecution row) => WorkflowVNextCodeEventHooks.ExecutionUpdated(row.AccountId, row.Id, row.State, row.UpdatedAt);
     private static DurableExecutionSnapshot Map(CellCommandExecution row) => new(row.Id, row.AccountId, row.MachineId, row.TargetId, row.State, row.IdempotencyKey, row.Command, row.Cwd, row.TimeoutMs, row.SessionId, row.CancelRequested, row.AttemptCount, row.ExitCode, row.ErrorCode, row.OutputTruncated, row.CreatedAt, row.UpdatedAt, row.FinishedAt, row.ClaimId, row.ClaimLeaseExpiresAt, row.ExecutionProfile);
 }
