@@ -17,26 +17,6 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService
     }
 
     /// <summary>
-    /// Finds the current revision row of a record within the grant scope.
-    /// </summary>
-    private static async Task<CellProjectIntelligenceRecordRevision?> CurrentRowAsync(
-        CellDbContext db,
-        ProjectIntelligenceSessionExecutionGrantScope scope,
-        string kind,
-        string recordId,
-        CancellationToken cancellationToken)
-    {
-        // SingleOrDefaultAsync returns null when no current row exists and throws when more than
-        // one row is marked current for the same record.
-        return await db.ProjectIntelligenceRevisions.AsNoTracking().Where(
-            row => row.AccountId == scope.AccountId
-            && row.ProjectId == scope.ProjectId
-            && row.RecordKind == kind
-            && row.RecordId == recordId
-            && row.IsCurrent).SingleOrDefaultAsync(cancellationToken).ConfigureAwait(false);
-    }
-
-    /// <summary>
     /// Moves the current step of the session's work item to the given
     /// execution status.
     /// </summary>
@@ -48,7 +28,7 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService
         string executionStatus,
         CancellationToken cancellationToken)
     {
-        await using var db = await nro.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var row = await CurrentRowAsync(db, scope, "work_item", scope.WorkItemId, cancellationToken).ConfigureAwait(false);
         var revision = Deserialize<ProjectIntelligenceWorkItemRevision>(row.PayloadJson);
         // A session that does not own the work item, a terminal item, or an item with no steps
@@ -139,7 +119,7 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService
         string sessionId,
         CancellationToken cancellationToken)
     {
-        await using var db = await nro.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         // requireRunning is false so that recovery can read items that are not running.
         var (scope, workItem) = await AssertSessionAsync(
             db, machine, grantToken, sessionId, requireRunning: false, cancellationToken).ConfigureAwait(false);
