@@ -267,6 +267,23 @@ internal sealed partial class ExecutionFoundationAdmissionAuthority : IExecution
         && string.Equals(left.NodeId, right.NodeId, StringComparison.Ordinal)
         && string.Equals(left.OperationKey, right.OperationKey, StringComparison.Ordinal)
         && string.Equals(left.ResultId, right.ResultId, StringComparison.Ordinal);
+    /// <summary>
+    /// Reads the row's persisted work identity (at most 16 KiB of JSON) through the identity policy.
+    /// A missing, oversized, malformed or invalid identity makes the row unbound.
+    /// </summary>
+    private static bool TryReadBoundIdentity(Dramenex.Cell.Db.Entities.CellCommandExecution row, out ValidatedExecutionWorkIdentitySnapshot identity)
+    {
+        identity = null!;
+        if (row.WorkIdentityJson is not { Length: > 0 } json
+            || System.Text.Encoding.UTF8.GetByteCount(json) > MaximumWorkIdentityJsonBytes) return false;
+        try
+        {
+            identity = ExecutionWorkIdentityPolicy.Require(JsonSerializer.Deserialize<Dramenex.Contracts.ExecutionWorkIdentity>(json, JsonOptions));
+            return true;
+        }
+        catch (Exception error) when (error is JsonException or ArgumentException) { return false; }
+    }
+
     private sealed record BoundRow(Dramenex.Cell.Db.Entities.CellCommandExecution Command, ValidatedExecutionWorkIdentitySnapshot Identity);
     private sealed record PersistedAttempt(Dramenex.Cell.Db.Entities.CellCommandExecution Command,
         ValidatedExecutionWorkIdentitySnapshot Identity, ExecutionFoundationWorkflowReadiness Readiness,

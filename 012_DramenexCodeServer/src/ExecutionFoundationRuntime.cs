@@ -32,7 +32,7 @@ internal sealed class ExecutionFoundationRuntime(
         return await ComposeAsync(workflow, accountId, execution.MachineId, execution.TargetId, execution.IdempotencyKey, !string.IsNullOrWhiteSpace(execution.CanonicalInvocationJson), cancellationToken).ConfigureAwait(false);
     }
 
-    public async Task<ExecutionFoundationReadiness> InspectWorkflowActionAsync(Contracts.Workflow.WorkflowVNextMafNodeInvocation invocation, string accountId, string principalId, string workspaceId, string machineId, string targetId, CancellationToken cancellationToken = default)
+    public async Task<ExecutionFoundationReadiness> InspectWorkflowActionAsync(WorkflowVNextMafNodeInvocation invocation, string accountId, string principalId, string workspaceId, string machineId, string targetId, CancellationToken cancellationToken = default)
     {
         var workflow = await workflows.InspectWorkflowActionAsync(invocation, accountId, principalId, workspaceId, machineId, targetId, cancellationToken).ConfigureAwait(false);
         // Key combines run, node and attempt number with "effect", so each retry attempt gets a

@@ -428,7 +428,7 @@ internal sealed class ExecutionNativeWorkflowCommandPlanner
         ExecutionNativeWorkPlanDocument plan) => plan.Identity;
 
     private static ExecutionNativeWorkPlanException Invalid(string code, Exception? inner = null) =>
-        new(code, inner);
+        new(code, inner?.Message ?? code);
 
     private sealed record CurrentWorkflow(
         CellWorkflowVNextRun Run,
