@@ -13,7 +13,7 @@ internal sealed partial class ProjectIntelligenceStore
     /// Checks the references in one record against stored data and linked workflow rows. Every
     /// mismatch is added to issues, and a record of any other type adds nothing.
     /// </summary>
-    private static async Task ValidateProcessReferencesAsync(CellDbContext context, Guid accountId, Guid projectId,
+    private static async Task ValidateProcessReferencesAsync(CellDbContext context, string accountId, string projectId,
         object value, List<ProjectIntelligenceValidationIssue> issues, CancellationToken cancellationToken)
     {
         switch (value)
