@@ -115,7 +115,7 @@ internal sealed partial class ProjectIntelligenceStore
         {
             var receipt = row.ResultJson is null ? null
                 : JsonSerializer.Deserialize<ProjectIntelligenceWriteResult>(row.ResultJson, JsonOptions)?.MaintenanceReceipt;
-            if (receipt?.Source.SessionId != sessionId) continue;
+            if (receipt?.Source?.SessionId != sessionId) continue;
             if (operations.Count == limit)
             {
                 var last = rows[rows.IndexOf(row) - 1];

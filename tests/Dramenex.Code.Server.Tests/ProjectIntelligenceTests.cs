@@ -77,6 +77,13 @@ public sealed class ProjectIntelligenceTests : IDisposable
         Assert.Equal((true, 2L), (advanced.Ok, advanced.Revision));
         var read = await _store.GetAsync(_actor, "prj_1", "decision", "dec_1");
         Assert.Equal("postgres", read!.Payload.GetProperty("choice").GetString());
+
+        // The activity feed pages both revisions one at a time and refuses a forged cursor.
+        var first = (await _store.GetActivityAsync(_actor, "prj_1", 1)).Page!;
+        var second = (await _store.GetActivityAsync(_actor, "prj_1", 1, first.NextCursor)).Page!;
+        Assert.Equal([1L, 2L], new[] { Assert.Single(first.Items).Revision, Assert.Single(second.Items).Revision }.Order());
+        Assert.Null(second.NextCursor);
+        Assert.Equal("invalid_cursor", (await _store.GetActivityAsync(_actor, "prj_1", 1, "not a cursor")).Code);
     }
 
     private Task<ProjectIntelligenceWriteResult> WriteWork(string id, long expected, string status) =>
