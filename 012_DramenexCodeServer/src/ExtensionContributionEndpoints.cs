@@ -311,7 +311,7 @@ internal static class ExtensionContributionEndpoints
                     actor.PrincipalKind,
                     actor.PrincipalId,
                     body.SessionId,
-                    correlationId: "contribution-invoke");
+                    invocationKind: "contribution-invoke");
                 InstalledUiSnapshot snapshot = await materializer.MaterializeAsync(body, context, ct);
                 return Results.Json(snapshot);
             }
@@ -346,7 +346,7 @@ internal static class ExtensionContributionEndpoints
                 var context = Dramenex.Extensions.Abstractions.Context.ExtensionExecutionContext.FromHost(
                     actor.AccountId, actor.ApplicationId,
                     actor.PrincipalKind, actor.PrincipalId,
-                    correlationId: "contribution-invoke");
+                    invocationKind: "contribution-invoke");
                 // Staging returns an opaque token. The document itself is fetched later by the GET
                 // below, which has no credentials to present.
                 string token = await materializer.StageFrameDocumentAsync(
@@ -401,7 +401,7 @@ internal static class ExtensionContributionEndpoints
                 var context = Dramenex.Extensions.Abstractions.Context.ExtensionExecutionContext.FromHost(
                     actor.AccountId, actor.ApplicationId,
                     actor.PrincipalKind, actor.PrincipalId,
-                    correlationId: "contribution-invoke");
+                    invocationKind: "contribution-invoke");
                 IReadOnlyList<HttpConnectionView> connections =
                     await issuer.ListAsync(packageId, contributionId, context, ct);
                 return Results.Json(new { connections });
@@ -434,7 +434,7 @@ internal static class ExtensionContributionEndpoints
                 var context = Dramenex.Extensions.Abstractions.Context.ExtensionExecutionContext.FromHost(
                     actor.AccountId, actor.ApplicationId,
                     actor.PrincipalKind, actor.PrincipalId,
-                    correlationId: "contribution-invoke");
+                    invocationKind: "contribution-invoke");
                 await issuer.RevokeAsync(packageId, contributionId, name, context, ct);
                 return Results.Json(new { ok = true, name });
             }
@@ -464,7 +464,7 @@ internal static class ExtensionContributionEndpoints
                 var context = Dramenex.Extensions.Abstractions.Context.ExtensionExecutionContext.FromHost(
                     actor.AccountId, actor.ApplicationId,
                     actor.PrincipalKind, actor.PrincipalId,
-                    correlationId: "contribution-invoke");
+                    invocationKind: "contribution-invoke");
                 // The listening port is passed on alongside the approval. The frame staging call
                 // above receives it the same way.
                 await issuer.ApproveAsync(body, context, http.Connection.LocalPort, ct);

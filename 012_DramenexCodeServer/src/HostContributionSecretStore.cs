@@ -399,7 +399,7 @@ internal sealed class HostContributionSecretStore : IHostSecretService
         var bytes = Encoding.UTF8.GetBytes(value);
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
         {
-            var protectedBytes = ProtectedData.Protect(bytes, entropy: null, DataProtectionScope.CurrentUser);
+            var protectedBytes = ProtectedData.Protect(bytes, optionalEntropy: null, DataProtectionScope.CurrentUser);
             return Convert.ToBase64String(protectedBytes);
         }
         // The bundle written below is nonce (12) + ciphertext + tag (16). A 5-byte secret gives a
@@ -424,7 +424,7 @@ internal sealed class HostContributionSecretStore : IHostSecretService
                 {
                     return null;
                 }
-                var plain = ProtectedData.Unprotect(bytes, entropy: null, DataProtectionScope.CurrentUser);
+                var plain = ProtectedData.Unprotect(bytes, optionalEntropy: null, DataProtectionScope.CurrentUser);
                 return Encoding.UTF8.GetString(plain);
             }
             if (payload.Scheme == ProtectedLocalAesGcmScheme)

@@ -192,9 +192,9 @@ internal sealed class InstalledMessageMiddlewareResolver(
         IReadOnlySet<string> grants) =>
         hooks.Where(operation => operation switch
         {
-            MessageMiddlewareOperation.Committed or MessageMiddlewareOperation.Completed => grants.Contains("message.metadata.read"),
-            MessageMiddlewareOperation.BeforeProvider => grants.Contains("message.content.read") && grants.Contains("message.input.transform"),
-            MessageMiddlewareOperation.TransformResponse => grants.Contains("message.content.read") && grants.Contains("message.output.transform"),
+            MessageMiddlewareOperation.CommittedInput or MessageMiddlewareOperation.ProviderCompleted => grants.Contains("message.metadata.read"),
+            MessageMiddlewareOperation.BeforeProviderRequest => grants.Contains("message.content.read") && grants.Contains("message.input.transform"),
+            MessageMiddlewareOperation.TransformAssistantResponse => grants.Contains("message.content.read") && grants.Contains("message.output.transform"),
             _ => false
         }).ToArray();
 
@@ -216,10 +216,10 @@ internal sealed class InstalledMessageMiddlewareResolver(
             if (item.ValueKind != JsonValueKind.String) return [];
             var value = item.GetString() switch
             {
-                "committed" => MessageMiddlewareOperation.Committed,
-                "before-provider" => MessageMiddlewareOperation.BeforeProvider,
-                "completed" => MessageMiddlewareOperation.Completed,
-                "transform-response" => MessageMiddlewareOperation.TransformResponse,
+                "committed" => MessageMiddlewareOperation.CommittedInput,
+                "before-provider" => MessageMiddlewareOperation.BeforeProviderRequest,
+                "completed" => MessageMiddlewareOperation.ProviderCompleted,
+                "transform-response" => MessageMiddlewareOperation.TransformAssistantResponse,
                 _ => (MessageMiddlewareOperation?)null
             };
             // An unknown or repeated hook rejects the whole list rather than dropping one entry,

@@ -26,18 +26,19 @@ internal sealed record InstalledPackage(
 
 internal sealed record InstalledPackageResolution(
     InstalledPackage? Package,
-    string Code,
+    string? Code = null,
     string? AuthorityCode = null,
     string? Message = null)
 {
     /// <summary>
-    /// A refusal always carries a null package.
+    /// A refusal always carries a null package. The reason is the result's Code; code is the
+    /// authority's own, finer code.
     /// </summary>
     public static InstalledPackageResolution Refused(
-        string code,
-        string? authorityCode = null,
+        string reason,
+        string? code = null,
         string? message = null) =>
-        new(null, code, authorityCode, message);
+        new(null, reason, code, message);
 }
 
 internal interface IInstalledPackageDirectory

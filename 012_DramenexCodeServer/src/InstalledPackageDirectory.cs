@@ -97,17 +97,17 @@ internal sealed class InstalledPackageDirectory : IInstalledPackageDirectory
         var installed = new List<(ModuleInstallState state, string installRoot)>();
         foreach (var statePath in Directory.EnumerateFiles(modulesDir, "module-install-state.json", SearchOption.AllDirectories))
         {
-            var state = TryRead(statePath);
+            var candidate = TryRead(statePath);
             // Ids match case-insensitively, and unreadable or malformed state files are skipped so
             // one bad record does not fail the whole lookup.
-            if (state == null || string.Equals(state.ModuleId, packageId, StringComparison.OrdinalIgnoreCase) == false)
+            if (candidate == null || string.Equals(candidate.ModuleId, packageId, StringComparison.OrdinalIgnoreCase) == false)
             {
                 continue;
             }
 
             // The install root is the folder holding the state file; the modules folder is used
             // only if the path has no parent.
-            installed.Add((state, Path.GetDirectoryName(statePath) ?? modulesDir));
+            installed.Add((candidate, Path.GetDirectoryName(statePath) ?? modulesDir));
         }
 
         if (installed.Count == 0)
@@ -202,13 +202,13 @@ internal sealed class InstalledPackageDirectory : IInstalledPackageDirectory
         var installed = new List<(ModuleInstallState state, string installRoot)>();
         foreach (var statePath in Directory.EnumerateFiles(modulesDir, "module-install-state.json", SearchOption.AllDirectories))
         {
-            var state = TryRead(statePath);
-            if (state == null || string.Equals(state.ModuleId, packageId, StringComparison.OrdinalIgnoreCase) == false)
+            var candidate = TryRead(statePath);
+            if (candidate == null || string.Equals(candidate.ModuleId, packageId, StringComparison.OrdinalIgnoreCase) == false)
             {
                 continue;
             }
 
-            installed.Add((state, Path.GetDirectoryName(statePath) ?? modulesDir));
+            installed.Add((candidate, Path.GetDirectoryName(statePath) ?? modulesDir));
         }
 
         // The active record is the authority for the exact update transition: the predecessor named by
