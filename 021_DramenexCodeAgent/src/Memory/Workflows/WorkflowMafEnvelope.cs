@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
-using Dramenex.Agents.Magentic.AgentFramework;
 using Dramenex.CodeAgent.Memory.Agents;
-using Dramenex.CodeAgent.Memory.Gates;
 using Dramenex.CodeAgent.Runtime;
 using Dramenex.Contracts;
 using Microsoft.Agents.AI;

@@ -105,7 +105,7 @@ internal sealed class WorkflowMafGateStepExecutor(
         var stepPath = pending.StepPath ?? envelope.Path + "." + step.Id;
         await emit(new WorkflowGateAnsweredEvent(step.Id, stepPath, response.CorrelationId, response.Approved, response.Note)).ConfigureAwait(false);
         var output = response.Approved ? "approved" : "declined";
-        await emit(new WorkflowStepCompletedEvent(step.Id, stepPath, output, true)).ConfigureAwait(false);
+        await emit(new WorkflowStepCompletedEvent(step.Id, stepPath, output, true, null)).ConfigureAwait(false);
 
         // This copy uses case-insensitive keys and replaces any earlier output under this step id.
         var nextStepOutputs = new Dictionary<string, string>(envelope.StepOutputs, StringComparer.OrdinalIgnoreCase)
@@ -122,7 +122,7 @@ internal sealed class WorkflowMafGateStepExecutor(
 
         // Only SkipRest stops later steps. Any other deny action continues with the output
         // "declined".
-        if (!response.Approved && step.OnDeny == WorkflowStepDenyAction.SkipRest)
+        if (!response.Approved && step.OnDeny == WorkflowGateOnDeny.Halt)
         {
             nextEnvelope = nextEnvelope with { Declined = true };
         }

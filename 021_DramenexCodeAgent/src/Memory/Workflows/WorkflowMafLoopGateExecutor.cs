@@ -136,7 +136,7 @@ internal sealed class WorkflowMafLoopGateExecutor : Executor<WorkflowMafEnvelope
         await _emit(new WorkflowGateAnsweredEvent(loopGateId, stepPath, response.CorrelationId, response.Approved, response.Note))
             .ConfigureAwait(false);
         var decision = response.Approved ? "loop" : "done";
-        await _emit(new WorkflowStepCompletedEvent(loopGateId, stepPath, decision, true)).ConfigureAwait(false);
+        await _emit(new WorkflowStepCompletedEvent(loopGateId, stepPath, decision, true, null)).ConfigureAwait(false);
         // Only the pending fields are cleared; Iteration is kept, so a later visit counts on from
         // it rather than restarting at 1.
         await context.QueueStateUpdateAsync(LoopGateStateKey,

@@ -438,7 +438,7 @@ public sealed class WorkflowMafRunner
                     await writer.WriteAsync(
                         new WorkflowRunFailedEvent(spec.Slug, spec.Slug, detail), ct).ConfigureAwait(false);
                     await writer.WriteAsync(
-                        new WorkflowFinishedEvent(spec.Slug, spec.Slug, status: "failed"), ct).ConfigureAwait(false);
+                        new WorkflowFinishedEvent(spec.Slug, spec.Slug, Outcome: "failed"), ct).ConfigureAwait(false);
                     break;
                 }
 

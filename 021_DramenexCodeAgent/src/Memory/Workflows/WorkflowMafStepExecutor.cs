@@ -2,9 +2,7 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Text;
 using System.Threading.Channels;
-using Dramenex.Agents.Magentic.AgentFramework;
 using Dramenex.CodeAgent.Memory.Agents;
-using Dramenex.CodeAgent.Memory.Gates;
 using Dramenex.CodeAgent.Runtime;
 using Dramenex.Contracts;
 using Microsoft.Agents.AI;
@@ -44,6 +42,29 @@ internal sealed class WorkflowMafStepExecutor : Executor<WorkflowMafEnvelope>
     private readonly WorkflowRunnerOptions _options;
     private readonly Func<WorkflowRuntimeEvent, ValueTask> _emit;
     private readonly ILogger _logger;
+
+    public WorkflowMafStepExecutor(
+        WorkflowStepSpec step,
+        int stepIndex,
+        int stepCount,
+        bool loopEnabled,
+        string parentPath,
+        WorkspaceMemoryPack pack,
+        WorkflowRunnerOptions options,
+        Func<WorkflowRuntimeEvent, ValueTask> emit,
+        ILogger logger)
+        : base(ExecutorIdFor(step, stepIndex))
+    {
+        _step = step;
+        _stepIndex = stepIndex;
+        _stepCount = stepCount;
+        _hasLoopGate = loopEnabled;
+        _parentPath = parentPath;
+        _pack = pack;
+        _options = options;
+        _emit = emit;
+        _logger = logger;
+    }
 
     /// <summary>
     /// The zero-padded index keeps ids in step order and tells apart steps that share an id. For

@@ -1,8 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.RegularExpressions;
-using Dramenex.Agents.Magentic.AgentFramework;
 using Dramenex.CodeAgent.Memory.Agents;
-using Dramenex.CodeAgent.Memory.Gates;
 using Dramenex.CodeAgent.Runtime;
 using Dramenex.Contracts;
 using Microsoft.Agents.AI;

@@ -221,7 +221,7 @@ public sealed class WorkflowRunner
                     stepOutputs[step.Id] = verdict;
                     // A decline with any other OnDeny mode still completes the step, and the run
                     // moves on to the next step.
-                    if (!answer.Approved && step.OnDeny == GateRejectionMode.Abort)
+                    if (!answer.Approved && step.OnDeny == WorkflowGateOnDeny.Halt)
                     {
                         aborted = "declined";
                         break;
