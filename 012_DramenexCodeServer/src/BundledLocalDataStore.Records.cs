@@ -33,3 +33,12 @@ internal sealed partial class BundledLocalDataStore
         private int sgr = Messages;
     }
 }
+
+internal sealed partial class BundledLocalDataStore
+{
+    /// <summary>The account's memory provider ("local" or "mem0") and whether a Mem0 key is stored.</summary>
+    internal sealed record MemoryProviderSettings(string Provider, bool HasApiKey);
+
+    /// <summary>The Mem0 Platform key handed to the memory service while mem0 is selected.</summary>
+    internal sealed record Mem0CredentialProfile(string ApiKey);
+}

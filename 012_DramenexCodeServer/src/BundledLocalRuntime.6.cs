@@ -27,14 +27,6 @@ using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using System.Text.Json.Serialization.Metadata;
 using System.Threading.Channels;
-using CodeAgentPlugins = Dramenex.CodeAgent.Plugins.PluginRegistry;
-using ControlFileSystemService = Dramenex.Daemon.Providers.FileSystemService;
-using ControlGrepService = Dramenex.Daemon.Providers.GrepService;
-using ControlFileAssetSink = Dramenex.Daemon.Sessions.ControlFileAssetSink;
-using ControlFileAssetSourceProvider = Dramenex.Daemon.Sessions.ControlFileAssetSourceProvider;
-using ControlFileAssetStore = Dramenex.Daemon.Sessions.ControlFileAssetStore;
-using ControlFileAssetUploadSession = Dramenex.Daemon.Sessions.ControlFileAssetUploadSession;
-using ControlFileAssetUploadTaskScope = Dramenex.Daemon.Sessions.ControlFileAssetUploadTaskScope;
 
 namespace Dramenex.Code.Server;
 

@@ -50,8 +50,8 @@ internal static class DaemonSpawnClient
                     accountId,
                     machineId,
                     "/spawn-dramenex-session",
-                    body: null,
-                    jsonBody: System.Text.Json.JsonSerializer.SerializeToElement(payload, JsonOptions)
+                    sessionId: null,
+                    body: System.Text.Json.JsonSerializer.SerializeToElement(payload, JsonOptions)
                     , timeoutMs: (int)SpawnTimeout.TotalMilliseconds
                     , cancellationToken).ConfigureAwait(false);
             if (!response.Success)
