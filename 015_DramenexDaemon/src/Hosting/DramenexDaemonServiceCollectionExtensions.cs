@@ -43,7 +43,7 @@ using Dramenex.ServiceCatalog;
 
 namespace Dramenex.Daemon.Hosting;
 
-public static class DramenexDaemonServiceCollectionExtensions
+public static partial class DramenexDaemonServiceCollectionExtensions
 {
     /// <summary>
     /// Registers the daemon's services. With initializeNativeHost false, nothing is added as a
@@ -278,17 +278,6 @@ public static class DramenexDaemonServiceCollectionExtensions
             openTelemetry.WithTracing(builder => builder.AddOtlpExporter())
                 .WithMetrics(builder => builder.AddOtlpExporter());
         }
-    }
-
-    public static IServiceCollection AddDramenexDaemonHost(
-        this IServiceCollection services,
-        IConfiguration configuration)
-    {
-        // Uses resolved default paths with background services enabled.
-        services.AddDramenexDaemonCore(configuration);
-        services.AddSingleton<IDaemonHost, NativeDaemonHost>();
-        services.AddHostedService<DramenexDaemonWorker>();
-        return services;
     }
 
     public static IServiceCollection AddDramenexStubDaemonHost(
