@@ -1,6 +1,4 @@
-using Dramenex.Daemon.Configuration;
 using Dramenex.Daemon.Hosting;
-using Dramenex.Daemon.Persistence;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -9,7 +7,7 @@ namespace Dramenex.Cmd.Commands;
 
 /// <summary>
 /// The generic host the CLI verbs resolve their services from: paths, credentials, settings,
-/// options and the status inspector, registered as the daemon core registers them, without any
+/// options, the status inspector and the server client, from the daemon core without any
 /// background service. `config`, when given, is layered over the default configuration sources.
 /// </summary>
 internal static class HostSetup
@@ -22,12 +20,6 @@ internal static class HostSetup
             builder.ConfigureAppConfiguration(configuration => configuration.AddConfiguration(config));
         }
         return builder.ConfigureServices((context, services) =>
-        {
-            services.AddOptions<DramenexOptions>().Bind(context.Configuration.GetSection("Dramenex"));
-            services.AddSingleton(DramenexPaths.Resolve());
-            services.AddSingleton<SettingsStore>();
-            services.AddSingleton<CredentialsStore>();
-            services.AddHttpClient<DaemonStatusInspector>();
-        });
+            services.AddDramenexDaemonCore(context.Configuration, null, false));
     }
 }

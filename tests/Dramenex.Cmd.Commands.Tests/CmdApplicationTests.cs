@@ -75,6 +75,24 @@ public sealed class CmdApplicationTests
         }
     }
 
+    [Fact]
+    public async Task DoctorReportsTheHomeAndTheMissingSignIn()
+    {
+        Environment.SetEnvironmentVariable("Dramenex__ServerUrl", "http://127.0.0.1:1");
+        try
+        {
+            var (code, output, error) = await RunAsync("doctor");
+
+            Assert.True(code == 0, output + error);
+            Assert.Contains("home dir    : " + Environment.GetEnvironmentVariable("DRAMENEX_HOME_DIR"), output);
+            Assert.Contains("auth        : missing", output);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("Dramenex__ServerUrl", null);
+        }
+    }
+
     private static string TempDir()
     {
         var dir = Path.Combine(Path.GetTempPath(), "dramenex-cmd-" + Guid.NewGuid().ToString("N"));
