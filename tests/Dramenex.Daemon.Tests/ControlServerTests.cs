@@ -7,6 +7,8 @@ using Dramenex.Daemon.Hosting;
 using Dramenex.Daemon.Http;
 using Dramenex.Daemon.Persistence;
 using Dramenex.Daemon.Sessions;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
@@ -62,7 +64,12 @@ public class ControlServerTests
                 NullLogger<ControlPlaneSnapshotBuilder>.Instance);
             await using var server = new ControlServer(new SessionRegistry(), snapshots, new Lifetime(), NullLogger<ControlServer>.Instance);
             await server.StartAsync(CancellationToken.None);
-            var inspector = new DaemonStatusInspector(paths, new HttpClient());
+            // The inspector as the daemon core registers it for the CLI (no background services).
+            var services = new ServiceCollection().AddLogging();
+            services.AddSingleton<IHostApplicationLifetime>(new Lifetime());
+            services.AddDramenexDaemonCore(new ConfigurationBuilder().Build(), null, false, homeDir: home);
+            using var provider = services.BuildServiceProvider();
+            var inspector = provider.GetRequiredService<DaemonStatusInspector>();
 
             Assert.Equal(DaemonStatusKind.NotRunning, (await inspector.InspectAsync()).Kind);
 
