@@ -1,7 +1,7 @@
 namespace Dramenex.ServiceCatalog;
 
 /// <summary>Reads the structured capability grants a runtime policy holds.</summary>
-public static class CapabilityGrantResolver
+public static partial class CapabilityGrantResolver
 {
     private const string CapabilityPrefix = "capability.";
 

@@ -18,7 +18,7 @@ public static class ModuleManifestReader
             ?? throw new JsonException("Manifest is empty.");
 }
 
-public static class ModuleManifestCompatibility
+public static partial class ModuleManifestCompatibility
 {
     /// <summary>Only protocol "0" is served by this version, compared case-insensitively.</summary>
     public static bool IsSupportedProtocolVersion(ModuleManifest manifest) =>

@@ -84,7 +84,7 @@ internal sealed class ManagedCliProxyServiceAdapter
         catch (OperationCanceledException ex) when (!cancellationToken.IsCancellationRequested)
         {
             throw new ManagedCliProxyServiceException(
-                ManagedCliProxyServiceErrorCode.UpstreamTimeout,
+                ManagedCliProxyServiceErrorCode.DeadlineExceeded,
                 "CLIProxy operation exceeded its host deadline.",
                 null,
                 ex);
@@ -92,7 +92,7 @@ internal sealed class ManagedCliProxyServiceAdapter
         catch (HttpRequestException ex)
         {
             throw new ManagedCliProxyServiceException(
-                ManagedCliProxyServiceErrorCode.UpstreamUnavailable,
+                ManagedCliProxyServiceErrorCode.RuntimeUnavailable,
                 "Managed CLIProxy could not be reached.",
                 null,
                 ex);
@@ -146,7 +146,7 @@ internal sealed class ManagedCliProxyServiceAdapter
             response?.Dispose();
             client?.Dispose();
             throw new ManagedCliProxyServiceException(
-                ManagedCliProxyServiceErrorCode.UpstreamTimeout,
+                ManagedCliProxyServiceErrorCode.DeadlineExceeded,
                 "CLIProxy stream exceeded its host deadline.",
                 null,
                 ex);
@@ -156,7 +156,7 @@ internal sealed class ManagedCliProxyServiceAdapter
             response?.Dispose();
             client?.Dispose();
             throw new ManagedCliProxyServiceException(
-                ManagedCliProxyServiceErrorCode.UpstreamUnavailable,
+                ManagedCliProxyServiceErrorCode.RuntimeUnavailable,
                 "Managed CLIProxy stream could not be reached.",
                 null,
                 ex);
@@ -343,7 +343,7 @@ internal sealed class ManagedCliProxyServiceAdapter
         catch (OperationCanceledException ex) when (!callerToken.IsCancellationRequested)
         {
             throw new ManagedCliProxyServiceException(
-                ManagedCliProxyServiceErrorCode.UpstreamTimeout,
+                ManagedCliProxyServiceErrorCode.DeadlineExceeded,
                 "CLIProxy stream exceeded its host deadline.",
                 null,
                 ex);
@@ -351,7 +351,7 @@ internal sealed class ManagedCliProxyServiceAdapter
         catch (HttpRequestException ex)
         {
             throw new ManagedCliProxyServiceException(
-                ManagedCliProxyServiceErrorCode.UpstreamUnavailable,
+                ManagedCliProxyServiceErrorCode.RuntimeUnavailable,
                 "Managed CLIProxy stream was interrupted.",
                 null,
                 ex);
@@ -370,7 +370,7 @@ internal sealed class ManagedCliProxyServiceAdapter
         catch (OperationCanceledException ex) when (!callerToken.IsCancellationRequested)
         {
             throw new ManagedCliProxyServiceException(
-                ManagedCliProxyServiceErrorCode.UpstreamTimeout,
+                ManagedCliProxyServiceErrorCode.DeadlineExceeded,
                 "CLIProxy stream exceeded its host deadline.",
                 null,
                 ex);
@@ -378,7 +378,7 @@ internal sealed class ManagedCliProxyServiceAdapter
         catch (HttpRequestException ex)
         {
             throw new ManagedCliProxyServiceException(
-                ManagedCliProxyServiceErrorCode.UpstreamUnavailable,
+                ManagedCliProxyServiceErrorCode.RuntimeUnavailable,
                 "Managed CLIProxy stream could not be read.",
                 null,
                 ex);

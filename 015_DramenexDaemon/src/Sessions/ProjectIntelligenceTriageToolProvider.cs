@@ -147,7 +147,7 @@ internal sealed class ProjectIntelligenceTriageToolProvider : ICodeAgentToolProv
             Description = description,
             ParametersSchema = JsonDocument.Parse(schema).RootElement.Clone(),
             ReadOnly = !write,
-            Effect = write ? ToolEffectKind.WorkspaceMutation : ToolEffectKind.ReadOnly,
+            Effect = write ? ToolEffectKind.WorkspaceWrite : ToolEffectKind.ReadOnly,
             TitleFactory = _ => title,
             Execute = execute,
         };
@@ -185,7 +185,7 @@ internal sealed class ProjectIntelligenceTriageToolProvider : ICodeAgentToolProv
             Description = description,
             ParametersSchema = schema,
             ReadOnly = false,
-            Effect = ToolEffectKind.WorkspaceMutation,
+            Effect = ToolEffectKind.WorkspaceWrite,
             TitleFactory = _ => title,
             Execute = (input, context) => ApplyOperationAsync(input, context, actionType, allowed, requiredFields),
         };
