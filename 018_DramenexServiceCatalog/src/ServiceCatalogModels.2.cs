@@ -324,7 +324,13 @@ public enum NativeDependencyLocalIpcFrameKind
     StreamPull,
     StreamCancel,
     StreamChunk,
-    StreamComplete
+    StreamComplete,
+    ResponseComplete,
+    Cancel,
+    LaunchEvidenceRequest,
+    LaunchEvidenceResponse,
+    HealthRequest,
+    HealthResponse
 }
 
 public enum NativeDependencyPackageClass
@@ -339,7 +345,8 @@ public enum NativeDependencyProcessState
     Healthy,
     Restarting,
     Quarantined,
-    Stopped
+    Stopped,
+    Unhealthy
 }
 
 /// <summary>
