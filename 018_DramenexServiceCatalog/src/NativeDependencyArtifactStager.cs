@@ -14,7 +14,7 @@ namespace Dramenex.ServiceCatalog;
 /// every step: exact-digest download verification, a container shape that must
 /// match the RID, and bounded zip-slip / link / size guards on extraction.
 /// </summary>
-public sealed class NativeDependencyArtifactStager
+public sealed partial class NativeDependencyArtifactStager
 {
     /// <summary>
     /// 768 MiB is 805,306,368 bytes. The extraction cap below is 1 GiB, or 1,073,741,824 bytes.

@@ -15,7 +15,21 @@ public sealed record NativeDependencyLocalIpcFrame(
     string Operation,
     byte[] Payload,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    NativeDependencyLocalIpcFrameKind? Kind = default);
+    NativeDependencyLocalIpcFrameKind? Kind = default)
+{
+    /// <summary>
+    /// A host control frame numbered by sequence (1 launch evidence, 2 health): the number becomes
+    /// a fixed, non-empty request id.
+    /// </summary>
+    internal NativeDependencyLocalIpcFrame(
+        int sequence,
+        NativeDependencyLocalIpcFrameKind kind,
+        string operation,
+        byte[]? payload = null)
+        : this(new Guid(sequence, 0, 0, new byte[8]), operation, payload ?? Array.Empty<byte>(), kind)
+    {
+    }
+}
 
 public static class NativeDependencyLocalIpc
 {
@@ -221,7 +235,7 @@ public static class NativeDependencyLocalIpc
     };
 }
 
-public sealed class NativeDependencyLocalIpcServer : IAsyncDisposable
+public sealed partial class NativeDependencyLocalIpcServer : IAsyncDisposable
 {
     /// <summary>
     /// The key array is stored without copying, so DisposeAsync also zeroes the array the caller

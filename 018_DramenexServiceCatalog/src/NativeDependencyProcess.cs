@@ -27,6 +27,20 @@ public sealed class NativeDependencySupervisedService : IAsyncDisposable
         _state = state;
     }
 
+    /// <summary>
+    /// The supervisor's form: the timeout and body limit are the binding request's own, which
+    /// every invocation already reads from the state.
+    /// </summary>
+    internal NativeDependencySupervisedService(
+        SemaphoreSlim lifecycleGate,
+        NativeDependencyBindingState state,
+        NativeDependencyProcessSupervisor supervisor,
+        TimeSpan? requestTimeout,
+        int maximumRequestBodyBytes)
+        : this(supervisor, state)
+    {
+    }
+
     public NativeDependencyProcessState State => _state.State;
     public int RestartCount => _state.RestartCount;
     public int? ProcessId
@@ -103,7 +117,21 @@ internal sealed class NativeDependencyBindingState
             HostBootstrap = request.HostBootstrap?.Clone()
         };
         Gate = new SemaphoreSlim(1, 1);
+        MachineId = request.MachineId;
     }
+
+    public string AccountId => Request.AccountId;
+    public string ApplicationId => Request.ApplicationId;
+    public string OwnerId => Request.OwnerId;
+    public string PackageId => Request.PackageId;
+    public string GenerationId => Request.GenerationId;
+    public string Rid => Request.Rid;
+    public string MachineId { get; set; }
+    /// <summary>The AppContainer profile of a binding is derived from its binding id.</summary>
+    public string ApplicationIdentity => BindingId;
+    public NativeDependencyAppContainerIdentityOwner IdentityOwner { get; } = new();
+    public DateTimeOffset? IdleExpiresUtc { get; set; }
+    public int FailureCount { get; set; }
 
     public string BindingId { get; }
     public string Fingerprint { get; }
@@ -144,6 +172,16 @@ internal sealed class NativeDependencySupervisedSession : IAsyncDisposable
     private bool _processDisposed;
     private bool _ipcDisposed;
 
+    private readonly SemaphoreSlim _invokeGate = new(1, 1);
+
+    public NativeDependencySupervisedSession(
+        NativeDependencyStagingResult staged,
+        NativeDependencyLocalIpcServer ipc,
+        NativeWindowsContainedProcess process)
+        : this(process, ipc)
+    {
+    }
+
     public NativeDependencySupervisedSession(
         NativeWindowsContainedProcess process,
         NativeDependencyLocalIpcServer ipc)
@@ -170,6 +208,109 @@ internal sealed class NativeDependencySupervisedSession : IAsyncDisposable
 
     public int ProcessId { get; }
     public bool HasExited => _process.HasExited;
+
+    /// <summary>
+    /// Disposes what a failed start had already made. The staged content is content-addressed and
+    /// shared, so it stays.
+    /// </summary>
+    public static async Task DisposePartialAsync(
+        NativeDependencyStagingResult? staged,
+        NativeDependencyLocalIpcServer? endpoint,
+        NativeWindowsContainedProcess? process)
+    {
+        if (process is not null)
+        {
+            await using var session = new NativeDependencySupervisedSession(
+                new NativeDependencySessionProcess(process),
+                () => endpoint?.DisposeAsync() ?? ValueTask.CompletedTask);
+        }
+        else if (endpoint is not null)
+        {
+            await endpoint.DisposeAsync().ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
+    /// One call at a time on the pipe. A plain call answers with one frame; a streaming call is
+    /// read to its completion frame (pulling each chunk after the first) within the stream bounds.
+    /// </summary>
+    public async Task<byte[]> InvokeAsync(
+        byte[] operationUtf8,
+        ReadOnlyMemory<byte> payload,
+        CancellationToken cancellationToken,
+        bool streaming = false)
+    {
+        string operation = System.Text.Encoding.UTF8.GetString(operationUtf8);
+        await _invokeGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            var request = new NativeDependencyLocalIpcFrame(
+                Guid.NewGuid(),
+                operation,
+                payload.ToArray(),
+                streaming ? NativeDependencyLocalIpcFrameKind.StreamRequest : null);
+            try
+            {
+                await Ipc.WriteAuthenticatedFrameAsync(request, cancellationToken).ConfigureAwait(false);
+                if (!streaming)
+                {
+                    var response = await Ipc.ReadAuthenticatedFrameAsync(
+                        cancellationToken,
+                        NativeDependencyLocalIpc.MaximumServiceResponseFrameBytes).ConfigureAwait(false);
+                    RequireMatch(request, response);
+                    return response.Payload;
+                }
+
+                using var body = new MemoryStream();
+                bool first = true;
+                while (true)
+                {
+                    if (!first)
+                    {
+                        await Ipc.WriteAuthenticatedFrameAsync(
+                            request with { Payload = Array.Empty<byte>(), Kind = NativeDependencyLocalIpcFrameKind.StreamPull },
+                            cancellationToken).ConfigureAwait(false);
+                    }
+                    first = false;
+                    var chunk = await Ipc.ReadAuthenticatedFrameAsync(
+                        cancellationToken,
+                        NativeDependencyLocalIpc.MaximumServiceResponseFrameBytes).ConfigureAwait(false);
+                    RequireMatch(request, chunk);
+                    if (chunk.Kind == NativeDependencyLocalIpcFrameKind.StreamComplete && chunk.Payload.Length == 0)
+                        return body.ToArray();
+                    if (chunk.Kind != NativeDependencyLocalIpcFrameKind.StreamChunk ||
+                        chunk.Payload.Length is 0 or > NativeDependencyLocalIpc.MaximumServiceResponseChunkBytes ||
+                        body.Length > NativeDependencyLocalIpc.MaximumServiceStreamResponseBytes - chunk.Payload.Length)
+                    {
+                        CryptographicOperations.ZeroMemory(chunk.Payload);
+                        throw new InvalidDataException(
+                            "Native-service stream chunk is empty or exceeds the configured response bound.");
+                    }
+                    body.Write(chunk.Payload);
+                    CryptographicOperations.ZeroMemory(chunk.Payload);
+                }
+            }
+            catch (Exception exception) when (exception is IOException and not NativeDependencyLocalIpcException)
+            {
+                throw new NativeDependencyLocalIpcException("Native-service IPC channel failed.", exception);
+            }
+        }
+        finally
+        {
+            _invokeGate.Release();
+        }
+    }
+
+    private static void RequireMatch(NativeDependencyLocalIpcFrame request, NativeDependencyLocalIpcFrame response)
+    {
+        if (response.RequestId != request.RequestId ||
+            !string.Equals(response.Operation, request.Operation, StringComparison.Ordinal))
+        {
+            CryptographicOperations.ZeroMemory(response.Payload);
+            throw new InvalidDataException(
+                "Native-service response does not match its request id and operation.");
+        }
+    }
     public NativeDependencyLocalIpcServer Ipc { get; }
 
     /// <summary>

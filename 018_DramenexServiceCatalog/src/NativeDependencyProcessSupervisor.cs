@@ -871,7 +871,7 @@ public sealed class NativeDependencyProcessSupervisor : IAsyncDisposable
         }
     }
 
-    private static void ValidateHostBootstrapResponse(
+    internal static void ValidateHostBootstrapResponse(
         NativeDependencyLocalIpcFrame request,
         NativeDependencyLocalIpcFrame response)
     {

@@ -19,7 +19,18 @@ public sealed record NativeDependencyStagingResult(
     string? ArtifactDigest = null,
     string? ContentDigest = null,
     NativeDependencyServiceDescriptor? ServiceDescriptor = null,
-    string? ExecutablePath = null);
+    string? ExecutablePath = null)
+{
+    /// <summary>The verified payload directory the service runs from.</summary>
+    public string DeploymentDirectory => StagedDirectory ?? throw new InvalidOperationException("Native dependency was not staged.");
+    public string ArtifactRoot => DeploymentDirectory;
+    /// <summary>The descriptor's executable, relative to the payload and as a full path.</summary>
+    public NativeDependencyStartCommand StartCommand => new(
+        ServiceDescriptor?.Executable ?? throw new InvalidOperationException("Native dependency has no verified service descriptor."),
+        ExecutablePath ?? throw new InvalidOperationException("Native dependency has no verified executable."));
+}
+
+public sealed record NativeDependencyStartCommand(string RelativePath, string FilePath);
 
 /// <summary>
 /// Carries a Code alongside the exception message.

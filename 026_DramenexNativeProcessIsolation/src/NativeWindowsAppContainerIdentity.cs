@@ -27,6 +27,7 @@ public sealed class NativeWindowsAppContainerIdentity : IDisposable
 
     public string ProfileName { get; }
     public SecurityIdentifier Sid { get; }
+    public string SidString => Sid.Value;
 
     public static NativeWindowsAppContainerIdentity ForBinding(string bindingId)
     {

@@ -1,0 +1,4 @@
+namespace Dramenex.ServiceCatalog;
+
+/// <summary>The host-issued nonce one client identity proof is bound to.</summary>
+public sealed record NativeDependencyClientIdentityAuthority(string Nonce);
