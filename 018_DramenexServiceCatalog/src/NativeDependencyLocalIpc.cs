@@ -42,6 +42,8 @@ public static class NativeDependencyLocalIpc
     public const int MaximumHostBootstrapPayloadBytes = 512 * 1024;
     public const int MaximumHostBootstrapResponseBytes = 1024;
     public const string HostBootstrapOperation = "host.bootstrap";
+    /// <summary>The supervisor's launch-evidence exchange; its name is the one control operation with a hyphen.</summary>
+    public const string LaunchEvidenceOperation = "machine.launch-evidence";
     private const int MacBytes = 32;
 
     /// <summary>
@@ -212,7 +214,8 @@ public static class NativeDependencyLocalIpc
     {
         // A frame needs a non-empty RequestId, a well-formed operation and a payload of at most 1
         // MiB. Kind may be absent, but if present it must be a defined value.
-        if (frame.RequestId == Guid.Empty || !NativeServiceOperationId.IsWellFormed(frame.Operation)
+        if (frame.RequestId == Guid.Empty
+            || !(NativeServiceOperationId.IsWellFormed(frame.Operation) || frame.Operation == LaunchEvidenceOperation)
             || frame.Payload is null || frame.Payload.Length > MaximumFrameBytes
             || (frame.Kind is { } kind && !Enum.IsDefined(kind)))
             throw new InvalidDataException(
