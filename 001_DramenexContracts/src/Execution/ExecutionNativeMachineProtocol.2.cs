@@ -12,7 +12,7 @@ namespace Dramenex.Contracts.Execution;
 /// carrying a snake_case code. Accepted values are returned as copies whose lists are fresh
 /// read-only arrays, so later changes to the caller's lists are not seen.
 /// </summary>
-public static class ExecutionNativeMachineProtocol
+public static partial class ExecutionNativeMachineProtocol
 {
     /// <summary>
     /// Byte limits are counted in UTF-8 bytes, not in string length.
