@@ -15,6 +15,7 @@ public sealed class BackgroundCommandService(DaemonBackgroundTaskJournal journal
 {
     private readonly ConcurrentDictionary<string,Command> _commands=new(StringComparer.Ordinal);
     private readonly CancellationTokenSource _shutdown=new();
+    private int _disposed;
     /// <summary>
     /// Serializes pruning, limit checks, insertion and shutdown. Without it, concurrent starts
     /// could exceed the limits or slip in after StopAsync snapshots the commands.
@@ -158,8 +159,13 @@ public sealed class BackgroundCommandService(DaemonBackgroundTaskJournal journal
         // Throws TimeoutException if commands have not finished within 15 seconds.
         await Task.WhenAll(completions).WaitAsync(TimeSpan.FromSeconds(15),cancellationToken).ConfigureAwait(false);
     }
+    /// <summary>
+    /// The host disposes this instance twice, once as the singleton and once as the hosted
+    /// service resolved from it; only the first call acts.
+    /// </summary>
     public void Dispose()
     {
+        if (Interlocked.Exchange(ref _disposed, 1) == 1) return;
         _shutdown.Cancel();
         _shutdown.Dispose();
     }
