@@ -36,6 +36,51 @@ internal sealed class ExtensionCapabilityGrantService(
     DomainEventStore? events = null,
     TimeProvider? clock = null)
 {
+    /// <summary>
+    /// Makes a capability the active package declares, and the install accepted, effective for one
+    /// of its contributions. The requested scope may only narrow the declared one.
+    /// </summary>
+    public async Task<CapabilityGrantOutcome> GrantAsync(AuthorizedAccountContext actor, CapabilityGrantRequest request, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(actor);
+        ArgumentNullException.ThrowIfNull(request);
+        if (string.IsNullOrWhiteSpace(request.PackageId) || string.IsNullOrWhiteSpace(request.PackageDigest) ||
+            string.IsNullOrWhiteSpace(request.ContributionId) || string.IsNullOrWhiteSpace(request.Capability))
+            return CapabilityGrantOutcome.Refused("grant_incomplete");
+        var resolution = packages.Resolve(request.PackageId);
+        if (resolution.Package is not { } package)
+            return CapabilityGrantOutcome.Refused(resolution.Code ?? "package_not_active", resolution.Message);
+        if (!string.Equals(package.PackageDigest, request.PackageDigest, StringComparison.Ordinal))
+            return CapabilityGrantOutcome.Refused("digest_not_active");
+        if (!package.ContributionIds.Contains(request.ContributionId))
+            return CapabilityGrantOutcome.Refused("contribution_not_declared");
+        var declared = package.Permissions.FirstOrDefault(permission =>
+            string.Equals(permission.Id, request.Capability, StringComparison.OrdinalIgnoreCase));
+        if (declared is null) return CapabilityGrantOutcome.Refused("capability_not_declared");
+        if (!package.AcceptedCapabilities.Contains(declared.Id))
+            return CapabilityGrantOutcome.Refused("capability_not_accepted");
+        var scope = request.Scope ?? new JsonObject();
+        if (!Narrows(scope, declared.Scope)) return CapabilityGrantOutcome.Refused("scope_widened");
+        var row = await store.GrantCapabilityAsync(new ExtensionCapabilityGrantWrite(
+            actor.AccountId, package.PackageId, package.PackageDigest, request.ContributionId, declared.Id,
+            (JsonObject)scope.DeepClone(), actor.PrincipalId, request.Temporary, request.ExpiresAt), cancellationToken).ConfigureAwait(false);
+        var view = ToView(row);
+        await AuditAsync(actor.AccountId, "extension.capability.granted", view, cancellationToken).ConfigureAwait(false);
+        return new(true, "granted", view);
+    }
+
+    /// <summary>
+    /// Every requested key must be declared; a requested list must be a subset of the declared
+    /// list, and any other value must equal the declared one.
+    /// </summary>
+    static bool Narrows(JsonObject requested, JsonObject declared) =>
+        requested.All(pair => declared.TryGetPropertyValue(pair.Key, out var allowed) && (pair.Value, allowed) switch
+        {
+            (JsonArray wanted, JsonArray permitted) => wanted.All(item => permitted.Any(candidate => JsonNode.DeepEquals(item, candidate))),
+            (JsonObject wanted, JsonObject permitted) => Narrows(wanted, permitted),
+            _ => JsonNode.DeepEquals(pair.Value, allowed)
+        });
+
     public async Task<CapabilityGrantOutcome> RevokeAsync(AuthorizedAccountContext actor, string packageId, string? packageDigest, string capability, string? contributionId, string? reason, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(actor);

@@ -169,7 +169,7 @@ internal static class ExtensionContributionEndpoints
                     body.Query,
                     resolved.Context!,
                     ct,
-                    maxResults: body.MaxResults).ConfigureAwait(false);
+                    maximumResults: body.MaxResults).ConfigureAwait(false);
                 return Results.Json(result);
             }
             catch (DeviceAuthException error)

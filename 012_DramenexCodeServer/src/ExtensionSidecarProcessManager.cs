@@ -79,7 +79,7 @@ internal sealed class ExtensionSidecarProcessManager(
             binding.PackageVersion,
             linked.Token,
             eventHostedGrantBundle: null,
-            InvokeContextIdentity.ForExtensionHost(eventId: "event-handle", ownerModuleId: target.PackageId, ownerArtifactDigest: target.PackageDigest)).ConfigureAwait(false);
+            InvokeContextIdentity.ForExtensionHost(invocationKind: "event-handle", extensionId: target.PackageId, packageDigest: target.PackageDigest)).ConfigureAwait(false);
         try
         {
             invoke ??= InvokeContextIdentity.ForEventDelivery(target.AccountId, target.PackageId, target.PackageDigest, target.ContributionId, envelope.EventId);
@@ -216,7 +216,7 @@ internal sealed class ExtensionSidecarProcessManager(
                 string launchComponentDigest = binding.LaunchComponentDigest
                     ?? (string.Equals(launchComponentPath, binding.ComponentPath, StringComparison.OrdinalIgnoreCase) ? binding.ComponentDigest : null)
                     ?? throw new InvalidOperationException("sidecar-launch-component-digest-required");
-                ExtensionHostSupervisor supervisor = _sidecars.Acquire(target.PackageDigest, "events", launchComponentPath, launchComponentDigest, () => InstalledPackageSidecar.OptionsFor(target.PackageId, binding.PackageVersion, target.PackageDigest, launchComponentPath, launchComponentDigest, _hostExecutable ?? RunnerArtifactResolver.ResolveFromProcessLayout(), _broker, binding.CacheDirectory, idleTimeout: _idleTimeout, processStartAuthorization: CreateProcessStartAuthorization(target, binding)));
+                ExtensionHostSupervisor supervisor = _sidecars.Acquire(target.PackageDigest, "events", launchComponentPath, launchComponentDigest, () => InstalledPackageSidecar.OptionsFor(target.PackageId, binding.PackageVersion, target.PackageDigest, launchComponentPath, launchComponentDigest, _hostExecutable ?? RunnerArtifactResolver.ResolveFromProcessLayout(), _broker, binding.CacheDirectory, idleTimeout: _idleTimeout, startAuthorization: CreateProcessStartAuthorization(target, binding)));
                 _slots[target.PackageDigest] = new Slot(target.PackageId, target.PackageDigest, supervisor);
                 return supervisor;
             }

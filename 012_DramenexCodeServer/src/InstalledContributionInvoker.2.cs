@@ -114,7 +114,7 @@ internal sealed class InstalledContributionInvoker(
                     authority.State,
                     Path.Combine(options.HomeDirectory, "modules"),
                     digest),
-                processStartAuthorization: InstalledPackageSidecar.CreateCurrentProcessStartAuthorization(
+                startAuthorization: InstalledPackageSidecar.CreateCurrentProcessStartAuthorization(
                     Path.Combine(options.HomeDirectory, "modules"),
                     authority.InstallRoot,
                     authority.State,

@@ -199,10 +199,10 @@ internal sealed class InstalledMessageMiddlewareGuestInvoker : IMessageMiddlewar
     private static IReadOnlyList<string> RequiredPermissions(MessageMiddlewareOperation operation) =>
         operation switch
         {
-            MessageMiddlewareOperation.PreModelObserve or MessageMiddlewareOperation.PostModelObserve =>
+            MessageMiddlewareOperation.CommittedInput or MessageMiddlewareOperation.ProviderCompleted =>
                 ["message.metadata.read"],
-            MessageMiddlewareOperation.PreModelTransform => ["message.content.read", "message.input.transform"],
-            MessageMiddlewareOperation.PostModelTransform => ["message.content.read", "message.output.transform"],
+            MessageMiddlewareOperation.BeforeProviderRequest => ["message.content.read", "message.input.transform"],
+            MessageMiddlewareOperation.TransformAssistantResponse => ["message.content.read", "message.output.transform"],
             _ => throw new ArgumentOutOfRangeException(nameof(operation)),
         };
 
@@ -240,9 +240,9 @@ internal sealed class InstalledMessageMiddlewareGuestInvoker : IMessageMiddlewar
             PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
             PropertyNameCaseInsensitive = false,
         }) ?? throw new InvalidOperationException("middleware_request_invalid");
-        // PreModelObserve strips only the committed message. Any other operation strips only the
+        // CommittedInput strips only the committed message. Any other operation strips only the
         // completion response, leaving other fields as sent.
-        var bounded = operation == MessageMiddlewareOperation.PreModelObserve
+        var bounded = operation == MessageMiddlewareOperation.CommittedInput
             ? decoded with
             {
                 CommittedMessage = decoded.CommittedMessage is null
