@@ -648,7 +648,9 @@ public sealed class CorePgliteSidecarHostedService : IHostedService
       spec.ApiUrl,
       Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant(),
       current.Id,
-      new DateTimeOffset(current.StartTime.ToUniversalTime(), TimeSpan.Zero));
+      new DateTimeOffset(current.StartTime.ToUniversalTime(), TimeSpan.Zero),
+      null,
+      null);
     _ownerLease = PgliteOwnerLeaseFiles.Create(spec.OwnerLockPath, receipt);
     _ownerLeaseNonce = receipt.LaunchNonce;
     _ownerLeasePath = spec.OwnerLockPath;
