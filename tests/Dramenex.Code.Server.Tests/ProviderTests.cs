@@ -56,6 +56,25 @@ public sealed class ProviderTests : IDisposable
         Assert.Single(gitlab.Requests);
     }
 
+    [Fact]
+    public void GitLabOAuthClientsAreKeptOnlyWithAnAllowedRedirectAndSupportedScopes()
+    {
+        var registry = new EnvironmentGitLabOAuthClientRegistry("""
+            {
+              "https://GitLab.example.com/": { "clientId": "good", "redirectUri": "https://host.example/v1/git/authorization/callback", "scopes": ["api", "api"] },
+              "https://other.example": { "clientId": "plain-http", "redirectUri": "http://host.example/v1/git/authorization/callback", "scopes": ["api"] },
+              "https://third.example": { "clientId": "bad-scope", "redirectUri": "https://host.example/v1/git/authorization/callback", "scopes": ["sudo"] }
+            }
+            """);
+        var provider = new GitLabGitProvider();
+
+        var client = registry.Resolve(provider.NormalizeInstance("https://gitlab.example.com"));
+        Assert.Equal("good", client?.ClientId);
+        Assert.Equal(["api"], client!.RegisteredScopes);
+        Assert.Null(registry.Resolve(provider.NormalizeInstance("https://other.example")));
+        Assert.Null(registry.Resolve(provider.NormalizeInstance("https://third.example")));
+    }
+
     /// <summary>Local stand-in for a GitLab instance: GET api/v4/user answers for the bearer token's user ("glpat-NAME").</summary>
     private sealed class GitLabStandIn : IDisposable
     {
