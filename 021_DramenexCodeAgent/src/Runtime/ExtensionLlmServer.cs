@@ -32,6 +32,7 @@ internal sealed class ExtensionLlmServer : IAsyncDisposable
         [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        var completed = false;
         try
         {
             var process = EnsureStarted();
@@ -44,18 +45,24 @@ internal sealed class ExtensionLlmServer : IAsyncDisposable
                 var line = await process.StandardOutput.ReadLineAsync(read.Token).ConfigureAwait(false);
                 if (line is null)
                 {
+                    completed = true;
                     yield return new AdapterChatEvent(null, true, null, null, null, "adapter process ended the stream");
                     yield break;
                 }
                 if (string.IsNullOrWhiteSpace(line)) continue;
                 var ev = JsonSerializer.Deserialize<AdapterChatEvent>(line, Json)
                     ?? throw new InvalidOperationException("Extension LLM adapter sent an empty event.");
+                completed = ev.Done;
                 yield return ev;
                 if (ev.Done) yield break;
             }
         }
         finally
         {
+            // A chat left before its Done event (cancelled, failed, abandoned) would leave its
+            // remaining lines for the next chat to read, so the process is ended and restarted.
+            if (!completed && _process is { HasExited: false } process)
+                process.Kill(entireProcessTree: true);
             _gate.Release();
         }
     }
