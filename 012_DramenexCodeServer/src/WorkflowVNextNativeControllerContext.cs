@@ -89,7 +89,7 @@ internal sealed class WorkflowVNextNativeControllerContext
 
         // Detach needs all four conditions. A per-trigger cancel while the host is running always
         // forwards.
-        if (observation.Standing != WorkflowVNextNativeControllerStanding.RunningCurrent
+        if (observation.Standing != WorkflowVNextNativeControllerStanding.Current
             || !detachAllowed
             || !observation.SoleRunningEffect
             || !HostStopping)
@@ -100,7 +100,7 @@ internal sealed class WorkflowVNextNativeControllerContext
         try
         {
             return await retainedBindingIsCurrent(cancellationToken).ConfigureAwait(false)
-                ? WorkflowVNextNativeStopDisposition.PositiveDetach
+                ? WorkflowVNextNativeStopDisposition.Detach
                 : WorkflowVNextNativeStopDisposition.ForwardCancel;
         }
         catch (Exception)
