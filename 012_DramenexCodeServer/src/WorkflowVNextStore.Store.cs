@@ -6,6 +6,7 @@ using Dramenex.Cell.Db;
 using Dramenex.Cell.Db.Entities;
 using Dramenex.Contracts.Workflow;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
 
 namespace Dramenex.Code.Server;
 
@@ -20,11 +21,15 @@ internal sealed partial class WorkflowVNextStore
     private readonly IDbContextFactory<CellDbContext> _contextFactory;
     private readonly TimeProvider _time;
 
+    /// <summary>
+    /// Callers pass four optional collaborators after the factory (often all null); of these the
+    /// store reads only the clock, and the rest wait for the members that need them.
+    /// </summary>
     public WorkflowVNextStore(
         IDbContextFactory<CellDbContext> contextFactory,
         WorkflowVNextCodeArtifactStore? codeArtifacts = null,
-        WorkflowVNextTypeScriptPublication? typeScript = null,
         WorkflowRuntimeOptions? runtimeOptions = null,
+        ILogger<WorkflowVNextStore>? logger = null,
         TimeProvider? time = null)
     {
         _contextFactory = contextFactory;
