@@ -15,7 +15,21 @@ public sealed record NativeDependencyLocalIpcFrame(
     string Operation,
     byte[] Payload,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    NativeDependencyLocalIpcFrameKind? Kind = default);
+    NativeDependencyLocalIpcFrameKind? Kind = default)
+{
+    /// <summary>
+    /// A host control frame numbered by sequence (1 launch evidence, 2 health): the number becomes
+    /// a fixed, non-empty request id.
+    /// </summary>
+    internal NativeDependencyLocalIpcFrame(
+        int sequence,
+        NativeDependencyLocalIpcFrameKind kind,
+        string operation,
+        byte[]? payload = null)
+        : this(new Guid(sequence, 0, 0, new byte[8]), operation, payload ?? Array.Empty<byte>(), kind)
+    {
+    }
+}
 
 public static class NativeDependencyLocalIpc
 {
@@ -28,6 +42,8 @@ public static class NativeDependencyLocalIpc
     public const int MaximumHostBootstrapPayloadBytes = 512 * 1024;
     public const int MaximumHostBootstrapResponseBytes = 1024;
     public const string HostBootstrapOperation = "host.bootstrap";
+    /// <summary>The supervisor's launch-evidence exchange; its name is the one control operation with a hyphen.</summary>
+    public const string LaunchEvidenceOperation = "machine.launch-evidence";
     private const int MacBytes = 32;
 
     /// <summary>
@@ -198,7 +214,8 @@ public static class NativeDependencyLocalIpc
     {
         // A frame needs a non-empty RequestId, a well-formed operation and a payload of at most 1
         // MiB. Kind may be absent, but if present it must be a defined value.
-        if (frame.RequestId == Guid.Empty || !NativeServiceOperationId.IsWellFormed(frame.Operation)
+        if (frame.RequestId == Guid.Empty
+            || !(NativeServiceOperationId.IsWellFormed(frame.Operation) || frame.Operation == LaunchEvidenceOperation)
             || frame.Payload is null || frame.Payload.Length > MaximumFrameBytes
             || (frame.Kind is { } kind && !Enum.IsDefined(kind)))
             throw new InvalidDataException(
@@ -221,7 +238,7 @@ public static class NativeDependencyLocalIpc
     };
 }
 
-public sealed class NativeDependencyLocalIpcServer : IAsyncDisposable
+public sealed partial class NativeDependencyLocalIpcServer : IAsyncDisposable
 {
     /// <summary>
     /// The key array is stored without copying, so DisposeAsync also zeroes the array the caller
