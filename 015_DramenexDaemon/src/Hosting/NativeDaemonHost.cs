@@ -155,10 +155,10 @@ public sealed class NativeDaemonHost : IDaemonHost
         var accountContext = new DaemonAccountContext(machineMembershipAccountId);
 
         // Profile drives which handlers are live: BundledLocal for local single-user mode,
-        // otherwise CloudAuthoritative.
+        // otherwise FullDesktop.
         Profile = BundledLocalMode.IsEnabled(_options.Value, paths)
             ? DaemonLoopbackApiProfile.BundledLocal
-            : DaemonLoopbackApiProfile.CloudAuthoritative;
+            : DaemonLoopbackApiProfile.FullDesktop;
 
         // Record the machine membership id in settings as confirmed by the server.
         var registration = MachineMembershipRegistration.Create(creds, machineId);

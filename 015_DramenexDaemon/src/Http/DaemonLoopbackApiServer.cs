@@ -481,7 +481,7 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
         });
 
         // Profile is read during construction, when InstallRoutes runs.
-        if (Profile == DaemonLoopbackApiProfile.Desktop)
+        if (Profile == DaemonLoopbackApiProfile.FullDesktop)
         {
             InstallDesktopRoutes();
         }

@@ -264,6 +264,39 @@ public sealed class MachineSocket : IAsyncDisposable, IRpcSocket
         }
     }
 
+    /// <summary>
+    /// Opens the machine control hub, retrying with <see cref="RetryDelay"/> until it connects or
+    /// the token fires, and then holds it until the token fires. Returns normally on cancellation.
+    /// </summary>
+    public async Task ConnectAsync(CancellationToken ct)
+    {
+        var connection = BuildControlConnection();
+        _controlConnection = connection;
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                await connection.StartAsync(ct).ConfigureAwait(false);
+                break;
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                return;
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "Machine control hub connect failed for {MachineId} (attempt {Attempt}).", _machineId, attempt);
+                try { await Task.Delay(RetryDelay(attempt), ct).ConfigureAwait(false); }
+                catch (OperationCanceledException) { return; }
+            }
+        }
+
+        _controlEvents.SetConnected(true);
+        await _controlEvents.ReconcileAllAsync().ConfigureAwait(false);
+        try { await Task.Delay(Timeout.Infinite, ct).ConfigureAwait(false); }
+        catch (OperationCanceledException) { }
+    }
+
     public async ValueTask DisposeAsync()
     {
         _controlEvents.SetConnected(false);
