@@ -1708,7 +1708,7 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
                     text ?? "Hello from account scope",
                     kind ?? "info",
                     urgency ?? "normal",
-                    nativeMode: nativeMode);
+                    NativeMode: nativeMode);
                 var ok = await _accountNotifications.EmitAccountNotificationAsync(notification, deliveryTarget, ct).ConfigureAwait(false);
                 return new { ok };
             });

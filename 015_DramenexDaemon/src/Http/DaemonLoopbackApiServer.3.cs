@@ -320,16 +320,14 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
     {
         var task = await _backgroundTasks.StartAsync(
             kind: "workflow.run",
-            resourceId: state.RunId,
+            sourceId: state.RunId,
             title: $"Workflow: {state.Slug}",
             summary: "Workflow is running.",
-            path: null,
-            cwd: null,
             workspaceId: state.WorkspaceId,
             sessionId: state.SessionId,
             deepLink: string.IsNullOrWhiteSpace(state.SessionId) ? null : SessionNotificationSupport.BuildCodeSessionDeepLink(state.SessionId),
-            cancellable: true,
-            notificationEventId: $"task_workflow_{state.RunId}").ConfigureAwait(false);
+            canCancel: true,
+            id: $"task_workflow_{state.RunId}").ConfigureAwait(false);
         // The task id is stored before the cancellation hook is registered. Cancelling from the
         // control plane calls Cancel on this run's state.
         state.BackgroundTaskId = task.Id;
@@ -431,7 +429,7 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
             creds?.Token,
             mcpRuntime,
             authorization.RequestModel,
-            sessionId: state.SessionId,
+            originatingSessionId: state.SessionId,
             _permissionHub,
             _logger);
         var subInvoker = new MemoryPackWorkflowSubInvoker(pack, _logger, agentInvoker, state.GateBroker);
@@ -448,7 +446,7 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
             subInvoker,
             state.GateBroker,
             maxLoopIterations,
-            WorkflowGuidance: null,
+            GuidanceProvider: null,
             UserMessageRouter: userMessageRouter);
         var runner = new WorkflowMafRunner(pack, runnerOptions, _logger);
         var pushTime = 0L;
@@ -460,7 +458,7 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
         var handle = runner.Start(
             spec,
             inputs,
-            traceRootDir: string.Empty,
+            parentPath: string.Empty,
             runId: effectiveCheckpointRunId,
             resumeCheckpoint: resumeCheckpoint,
             ct: ct,
@@ -526,14 +524,12 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
                     // carry different keys.
                     var idemKey = string.IsNullOrEmpty(pathKey) ? state.RunId : state.RunId + ":" + pathKey;
                     var wireEnv = SessionEnvelopeFactory.Create(
-                        SessionRole.Event,
+                        SessionRole.Agent,
                         sessionEvt,
+                        id: idemKey,
+                        time: pushTime,
                         turnId: null,
-                        atMs: pushTime,
-                        idempotencyKey: idemKey,
-                        correlationId: null,
                         agentId: agentEvt.Event.AgentId ?? pushAgent,
-                        parentAgentId: null,
                         a2ui: null);
                     _envelopeBus.TrySend(pushSessionId, wireEnv);
                 }

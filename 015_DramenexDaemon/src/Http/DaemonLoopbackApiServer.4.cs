@@ -27,17 +27,17 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
     /// <summary>
     /// Maps an agent runtime event to the session event shape, or returns null for kinds with no
     /// session form. Command events already carry a session event in State and pass through. A tool
-    /// result puts its content in the third position, where a bare tool end passes a null Summary.
+    /// result puts its content in Result, where a bare tool end passes a null Result.
     /// </summary>
     static SessionEvent? TryWorkflowAgentEventToSessionEvent(CodeAgentRuntimeEvent inner) => inner switch
     {
-        CodeAgentTextEvent text => new SessionTextEvent(text.Text, Final: null),
+        CodeAgentTextEvent text => new SessionTextEvent(text.Text),
         CodeAgentServiceEvent service => new SessionServiceEvent(service.Text, service.Presentation, service.Code, service.Summary),
         CodeAgentCommandRuntimeEvent command => command.State,
         CodeAgentSessionNotificationEvent notification => new SessionNotificationEvent(notification.Category, notification.Title, notification.Body, notification.Kind, notification.Urgency, notification.DeepLink, notification.CollapseId, notification.ThreadId, notification.NativeMode, notification.TargetOs, notification.RequestId, notification.WorkflowRunId),
-        CodeAgentToolStartEvent start => new SessionToolCallStartEvent(start.Call, start.Name, start.Title, start.Description, start.Args, StartedAt: null),
-        CodeAgentToolEndEvent end => new SessionToolCallEndEvent(end.Call, Result: null, Summary: null, IsError: null),
-        CodeAgentToolResultEvent result => new SessionToolCallEndEvent(result.ToolCallId, Result: null, result.Content, result.IsError),
+        CodeAgentToolStartEvent start => new SessionToolCallStartEvent(start.Call, start.Name, start.Title, start.Description, start.Args),
+        CodeAgentToolEndEvent end => new SessionToolCallEndEvent(end.Call, Permissions: null, Result: null, IsError: null),
+        CodeAgentToolResultEvent result => new SessionToolCallEndEvent(result.ToolCallId, Permissions: null, Result: result.Content, IsError: result.IsError),
         CodeAgentProviderUsageLimitStatusEvent status => new SessionProviderUsageLimitStatusEvent(status.Status),
         _ => null,
     };

@@ -215,8 +215,8 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
             identity.Id,
             Capitalize(action) + " extension: " + identity.Label,
             "Extension deployment " + action + " is running.",
-            cancellable: false,
-            ct: ct).ConfigureAwait(false);
+            canCancel: false,
+            cancellationToken: ct).ConfigureAwait(false);
 
         try
         {
@@ -231,19 +231,19 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
                 success ? "succeeded" : "failed",
                 success ? "Extension deployment " + action + " completed." : "Extension deployment " + action + " failed.",
                 errorCode: success ? null : "extension_deployment_failed",
-                ct: CancellationToken.None).ConfigureAwait(false);
+                cancellationToken: CancellationToken.None).ConfigureAwait(false);
             return result;
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             // CancellationToken.None lets the journal update run even though ct is already
             // cancelled.
-            await _backgroundTasks.UpdateAsync(task.Id, "cancelled", "Extension deployment " + action + " was cancelled.", ct: CancellationToken.None).ConfigureAwait(false);
+            await _backgroundTasks.UpdateAsync(task.Id, "cancelled", "Extension deployment " + action + " was cancelled.", cancellationToken: CancellationToken.None).ConfigureAwait(false);
             throw;
         }
         catch
         {
-            await _backgroundTasks.UpdateAsync(task.Id, "failed", "Extension deployment " + action + " failed.", errorCode: "extension_deployment_failed", ct: CancellationToken.None).ConfigureAwait(false);
+            await _backgroundTasks.UpdateAsync(task.Id, "failed", "Extension deployment " + action + " failed.", errorCode: "extension_deployment_failed", cancellationToken: CancellationToken.None).ConfigureAwait(false);
             throw;
         }
     }
@@ -300,7 +300,7 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
     {
         var descriptorPath = ResolveTargetExtensionDescriptorPath(
             RequireString(body, "descriptorPath", "descriptor_path"),
-            allowMissing: true);
+            requireExists: false);
 
         var descriptor = await ReadTargetExtensionDescriptorAsync(descriptorPath, ct).ConfigureAwait(false);
         // GetDirectoryName returns null only for a root path; the home directory is used then.

@@ -120,12 +120,10 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
             // The "N" format gives 32 hex digits with no dashes. The same id also names the
             // in-process run below, so concurrent steps get distinct run names.
             var turn = new CodeAgentTurn(
-                id: Guid.NewGuid().ToString("N"),
-                prompt: promptBody,
-                attachments: null,
-                model: model,
-                reasoningEffort: agent.Reasoning,
-                messageWindow: null);
+                Id: Guid.NewGuid().ToString("N"),
+                Text: promptBody,
+                Model: model,
+                Thinking: agent.Reasoning);
 
             // The filtered tool list and the workflow session are fixed for
             // this call.
@@ -163,7 +161,7 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
                     yield return CodeAgentServiceEvent.Error(
                         "Agent executor failed: " + ExecutorFailureSummary.Summarise(exec.Data?.ToString()),
                         code: "agent.executor-failed",
-                        title: "Agent executor failed");
+                        summary: "Agent executor failed");
                 }
             }
 
@@ -256,7 +254,7 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
 
             var runner = new WorkflowRunner(
                 _pack,
-                new WorkflowRunnerOptions(_agentInvoker, subInvoker: this, gateBroker: _gateBroker),
+                new WorkflowRunnerOptions(_agentInvoker, SubInvoker: this, GateBroker: _gateBroker),
                 _logger);
 
             string outcome = "ok";

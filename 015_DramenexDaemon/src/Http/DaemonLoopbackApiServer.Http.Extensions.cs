@@ -39,7 +39,7 @@ public sealed partial class DaemonLoopbackApiServer
                 session.Metadata,
                 expectedWorkspaceRoot,
                 out var actualWorkspaceRoot,
-                out var executionTargetId,
+                out var runtimeMode,
                 out var error))
         {
             throw new InvalidOperationException(error);
@@ -52,7 +52,7 @@ public sealed partial class DaemonLoopbackApiServer
         try
         {
             ICodeAgentCheckpointControl? live = null;
-            if (_checkpointRegistry.TryGet(sessionId, ref live))
+            if (_checkpointRegistry.TryGet(sessionId, out live))
             {
                 return new CheckpointControlLease(live, operation);
             }
@@ -73,7 +73,7 @@ public sealed partial class DaemonLoopbackApiServer
             var detached = await DetachedProjectCheckpointControl.CreateAsync(
                     actualWorkspaceRoot,
                     sessionId,
-                    executionTargetId,
+                    runtimeMode,
                     ct)
                 .ConfigureAwait(false);
             return new CheckpointControlLease(detached, operation);

@@ -313,7 +313,7 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
             }
             return await _turnRouter.EnqueueWorkflowAgentEventTurnAsync(request, _workflowAgentEventTurnLedger, ct)
                 .ConfigureAwait(false);
-        }, requestBodyLimit: MaximumWorkflowAgentEventRequestBodyBytes);
+        }, maximumRequestBodyBytes: MaximumWorkflowAgentEventRequestBodyBytes);
         _server.Post("/workflow/agent-events/status", async (body, ct) =>
         {
             WorkflowAgentEventStatusRequest? request;
@@ -334,7 +334,7 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
             var settings = await _settingsStore.ReadAsync(ct).ConfigureAwait(false);
             // A null MachineId is passed on as an empty string.
             return _workflowAgentEventTurnLedger.GetStatus(request, settings.MachineId ?? string.Empty);
-        }, requestBodyLimit: 1024);
+        }, maximumRequestBodyBytes: 1024);
         // Health reads no stores, so it answers even when settings or credentials cannot be read.
         _server.Get("/health", (_, _) =>
             Task.FromResult<object?>(new { ok = true, version = GetVersion() }));

@@ -177,7 +177,7 @@ public static class MemoryPackRpcHandlers
                 // Migration must run before ListNames, or names not yet moved into the vault would
                 // be missing from the list. A null cwd is passed as an empty string.
                 ProjectEnvironmentMigration.EnsureMigrated(req.Cwd ?? string.Empty, pack.Environment, vault);
-                return Task.FromResult(new MemoryPackSecretsResponse(vault.ListNames(), Lines: null));
+                return Task.FromResult(new MemoryPackSecretsResponse(vault.ListNames()));
             });
 
         rpc.RegisterHandler<MemoryPackSetSecretRequest, MemoryPackSecretsResponse>(
@@ -198,7 +198,7 @@ public static class MemoryPackRpcHandlers
                     "memoryPack set-secret workspaceId={Workspace} name={Name}",
                     req.WorkspaceId,
                     req.Name.Trim());
-                return Task.FromResult(new MemoryPackSecretsResponse(vault.ListNames(), Lines: null));
+                return Task.FromResult(new MemoryPackSecretsResponse(vault.ListNames()));
             });
 
         rpc.RegisterHandler<MemoryPackDeleteSecretRequest, MemoryPackSecretsResponse>(
@@ -214,13 +214,13 @@ public static class MemoryPackRpcHandlers
                     "memoryPack delete-secret workspaceId={Workspace} name={Name}",
                     req.WorkspaceId,
                     req.Name.Trim());
-                return Task.FromResult(new MemoryPackSecretsResponse(vault.ListNames(), Lines: null));
+                return Task.FromResult(new MemoryPackSecretsResponse(vault.ListNames()));
             });
     }
 
     /// <summary>
-    /// Status never throws. Any failure is logged and answered with an empty Fallback-kind response
-    /// whose Warning carries the exception message.
+    /// Status never throws. Any failure is logged and answered with an empty UserFallback-kind response
+    /// whose Error carries the exception message.
     /// </summary>
     private static MemoryPackStatusResponse BuildStatus(
         MemoryPackStatusRequest req,
@@ -238,7 +238,7 @@ public static class MemoryPackRpcHandlers
             logger.LogWarning(ex, "memoryPack status failed for workspaceId={Workspace}", req.WorkspaceId);
             return new MemoryPackStatusResponse(
                 Root: string.Empty,
-                RootKind: WorkspaceMemoryRootKind.Fallback.ToString(),
+                RootKind: WorkspaceMemoryRootKind.UserFallback.ToString(),
                 RootRawValue: null,
                 RootWritable: false,
                 Sections: Array.Empty<MemoryPackSectionDto>(),
@@ -246,7 +246,7 @@ public static class MemoryPackRpcHandlers
                 Workflows: Array.Empty<MemoryPackItemDto>(),
                 Teams: Array.Empty<MemoryPackItemDto>(),
                 Skills: Array.Empty<MemoryPackItemDto>(),
-                EnvironmentFile: new MemoryPackItemDto(
+                Environment: new MemoryPackItemDto(
                     "values",
                     "values.json",
                     "missing",
@@ -254,8 +254,8 @@ public static class MemoryPackRpcHandlers
                     null,
                     Array.Empty<string>()),
                 UnresolvedReferences: Array.Empty<string>(),
-                Declared: Array.Empty<string>(),
-                Warning: ex.Message);
+                SecretNames: Array.Empty<string>(),
+                Error: ex.Message);
         }
     }
 
@@ -345,10 +345,10 @@ public static class MemoryPackRpcHandlers
             Workflows: status.Workflows.Select(ToDto).ToArray(),
             Teams: status.Teams.Select(ToDto).ToArray(),
             Skills: status.Skills.Select(ToDto).ToArray(),
-            EnvironmentFile: ToDto(status.EnvironmentFile),
+            Environment: ToDto(status.EnvironmentFile),
             UnresolvedReferences: status.UnresolvedReferences,
-            Declared: secretNames,
-            Warning: null);
+            SecretNames: secretNames,
+            Error: null);
     }
 
     /// <summary>
@@ -362,7 +362,7 @@ public static class MemoryPackRpcHandlers
             Required: section.Required,
             State: section.State.ToString().ToLowerInvariant(),
             Bytes: section.Bytes,
-            LastModified: section.LastModified?.ToUnixTimeMilliseconds(),
+            LastModifiedMs: section.LastModified?.ToUnixTimeMilliseconds(),
             UnresolvedReferences: section.UnresolvedReferences);
 
     private static MemoryPackItemDto ToDto(MemoryItemStatus item) =>
@@ -371,7 +371,7 @@ public static class MemoryPackRpcHandlers
             FileName: item.FileName,
             State: item.State.ToString().ToLowerInvariant(),
             Bytes: item.Bytes,
-            LastModified: item.LastModified?.ToUnixTimeMilliseconds(),
+            LastModifiedMs: item.LastModified?.ToUnixTimeMilliseconds(),
             UnresolvedReferences: item.UnresolvedReferences);
 }
 
