@@ -904,7 +904,7 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
                 // An unknown scan id returns a completed status with an error rather than "not
                 // found", so a polling client stops and can start a new scan.
                 var status = _importer.GetScanStatus(scanId)
-                    ?? new ImportScanStatus(scanId, Complete: true, Cancelled: false, Result: null,
+                    ?? new ImportScanStatus(scanId, Finished: true, Cancelled: false, Result: null,
                         Error: "History scan expired or the daemon restarted. Retry to scan again.");
                 return Task.FromResult<object>(status);
             });

@@ -100,7 +100,7 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
                 new SessionDigestGetRequest(
                     SessionId: RequireString(body, "sessionId"),
                     WorkspaceId: RequireString(body, "workspaceId"),
-                    CodeWorkspaceRoot: ResolveManagedWorkspaceRoot(body),
+                    Cwd: ResolveManagedWorkspaceRoot(body),
                     MemoryRoot: GetString(body, "memoryRoot")),
                 _paths, ct).ConfigureAwait(false);
         }

@@ -55,8 +55,7 @@ public static class SessionDigestRpcHandlers
                 skillContext: null,
                 memoryOptions: memoryOptions,
                 workspaceId: req.WorkspaceId,
-                sessionId: req.SessionId,
-                daemonPersonaId: null);
+                sessionId: req.SessionId);
 
             IReadOnlyList<ProjectMemoryRun> runs = await general.ReadRunDigestsAsync(200, ct).ConfigureAwait(false);
             turns = SessionDigester.FromProjectRuns(runs, req.SessionId);
@@ -81,7 +80,7 @@ public static class SessionDigestRpcHandlers
             req.SessionId,
             doc.Candidates.Count,
             doc.DigestedThroughSeq);
-        return SessionDigestHttpResponse.From(doc, results: null);
+        return SessionDigestHttpResponse.From(doc, writeResults: null);
     }
 
     /// <summary>
@@ -103,7 +102,7 @@ public static class SessionDigestRpcHandlers
 
         return doc is null
             ? SessionDigestHttpResponse.Empty(req.SessionId, req.WorkspaceId)
-            : SessionDigestHttpResponse.From(doc, results: null);
+            : SessionDigestHttpResponse.From(doc, writeResults: null);
     }
 
     /// <summary>
@@ -174,7 +173,7 @@ public static class SessionDigestRpcHandlers
         // no-op that returns the stored document.
         if (existingAccepted && !existingWriteFailed && !existingOutcomeUnknown)
         {
-            return SessionDigestHttpResponse.From(doc, results: null);
+            return SessionDigestHttpResponse.From(doc, writeResults: null);
         }
         // Only proposed candidates, or accepted ones whose write is unconfirmed, may go on. A
         // rejected candidate cannot be accepted.
@@ -211,7 +210,7 @@ public static class SessionDigestRpcHandlers
             bearerToken,
             memoryOptions,
             workspaceId: req.WorkspaceId,
-            executionSessionId: req.SessionId,
+            sessionId: req.SessionId,
             logger: logger);
 
         // Persist write intent before the external write.
@@ -327,7 +326,7 @@ public static class SessionDigestRpcHandlers
         if (string.Equals(candidate.Status, "rejected", StringComparison.Ordinal) ||
             string.Equals(candidate.Status, "accepted", StringComparison.Ordinal))
         {
-            return SessionDigestHttpResponse.From(doc, results: null);
+            return SessionDigestHttpResponse.From(doc, writeResults: null);
         }
 
         var updatedCandidates = doc.Candidates.ToList();
@@ -340,6 +339,6 @@ public static class SessionDigestRpcHandlers
         };
         updated = SessionDigestHttpResponse.ScrubDocument(updated);
         await store.SaveAsync(updated, ct).ConfigureAwait(false);
-        return SessionDigestHttpResponse.From(updated, results: null);
+        return SessionDigestHttpResponse.From(updated, writeResults: null);
     }
 }
