@@ -275,7 +275,7 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
                 var resolution = GetString(body, "resolution") ?? "allow";
                 if (!PermissionResolutions.TryParse(resolution, out var parsedResolution))
                     throw new LocalHttpBadRequestException("resolution must be allow or deny");
-                var control = new Control(parsedResolution);
+                var control = new PermissionAnswer(parsedResolution);
                 // Answering a request that is not pending, including one already answered, gives
                 // ok=false.
                 if (!_permissionHub.Deposit(sessionId, requestId, control))

@@ -169,6 +169,15 @@ public sealed class PermissionRoutingHub
         return registry!.Snapshot();
     }
 
+    /// <summary>
+    /// Answers one pending request of the session's live registry; false when the session has no
+    /// live registry or the request is not pending (including one already answered).
+    /// </summary>
+    public bool Deposit(string sessionId, string requestId, PermissionAnswer answer)
+        => _bySession.TryGetValue(sessionId, out var registration)
+            && registration.TryGetRegistry(out var registry)
+            && registry!.Resolve(requestId, answer);
+
     /// <summary>Compatibility handoff; an existing slot is kept.</summary>
     public void Register(string sessionId, PendingPermissionRegistry registry)
     {
