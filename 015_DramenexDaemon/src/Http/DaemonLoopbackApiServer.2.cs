@@ -275,7 +275,7 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
                 var resolution = GetString(body, "resolution") ?? "allow";
                 if (!PermissionResolutions.TryParse(resolution, out var parsedResolution))
                     throw new LocalHttpBadRequestException("resolution must be allow or deny");
-                var control = new Control(parsedResolution);
+                var control = new PermissionAnswer(parsedResolution);
                 // Answering a request that is not pending, including one already answered, gives
                 // ok=false.
                 if (!_permissionHub.Deposit(sessionId, requestId, control))
@@ -904,7 +904,7 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
                 // An unknown scan id returns a completed status with an error rather than "not
                 // found", so a polling client stops and can start a new scan.
                 var status = _importer.GetScanStatus(scanId)
-                    ?? new ImportScanStatus(scanId, Complete: true, Cancelled: false, Result: null,
+                    ?? new ImportScanStatus(scanId, Finished: true, Cancelled: false, Result: null,
                         Error: "History scan expired or the daemon restarted. Retry to scan again.");
                 return Task.FromResult<object>(status);
             });
@@ -1708,7 +1708,7 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
                     text ?? "Hello from account scope",
                     kind ?? "info",
                     urgency ?? "normal",
-                    nativeMode: nativeMode);
+                    NativeMode: nativeMode);
                 var ok = await _accountNotifications.EmitAccountNotificationAsync(notification, deliveryTarget, ct).ConfigureAwait(false);
                 return new { ok };
             });
