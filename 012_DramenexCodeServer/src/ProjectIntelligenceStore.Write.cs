@@ -126,4 +126,34 @@ internal sealed partial class ProjectIntelligenceStore
         }
         return new ProjectIntelligenceMaintenanceOperationPage(actor.AccountId, projectId, sessionId, operations, next);
     }
+
+    /// <summary>
+    /// Each link must name a stored evidence revision of the project whose scope supports the
+    /// linking record's scope.
+    /// </summary>
+    private static async Task ValidateEvidenceLinksAsync(
+        CellDbContext context,
+        string accountId,
+        string projectId,
+        ProjectIntelligenceScope scope,
+        IReadOnlyList<ProjectIntelligenceEvidenceLink> links,
+        ICollection<ProjectIntelligenceValidationIssue> issues,
+        CancellationToken cancellationToken)
+    {
+        for (var index = 0; index < (links?.Count ?? 0); index++)
+        {
+            var link = links![index];
+            var row = await context.ProjectIntelligenceRevisions.AsNoTracking().SingleOrDefaultAsync(
+                item => item.AccountId == accountId && item.ProjectId == projectId && item.RecordKind == "evidence"
+                    && item.RecordId == link.EvidenceId && item.Revision == link.EvidenceRevision, cancellationToken).ConfigureAwait(false);
+            if (row is null)
+            {
+                AddIssue(issues, "evidence_reference_not_found", $"evidence/{index}", "Referenced evidence must exist in the authorized project.");
+                continue;
+            }
+            var evidenceScope = JsonSerializer.Deserialize<ProjectIntelligenceScope>(row.ScopeJson, JsonOptions);
+            if (evidenceScope is null || !ScopeSupports(evidenceScope, scope))
+                AddIssue(issues, "evidence_scope_mismatch", $"evidence/{index}", "Referenced evidence must support the record scope.");
+        }
+    }
 }
