@@ -364,6 +364,9 @@ public static class CellWebHost
         builder.Services.AddSingleton<MachineExecutionGrantAuthorizer>();
         builder.Services.AddSingleton<PairingLanBeaconStore>();
         builder.Services.AddDramenexDeviceAuth(configureDeviceAuth);
+        builder.Services.AddSingleton<DpopBindingVerifier>();
+        builder.Services.AddSingleton(sp => new RelayContractOptions(
+            sp.GetRequiredService<Microsoft.Extensions.Options.IOptions<DeviceAuthOptions>>().Value.DpopAllowedOrigins));
         builder.Services.AddSingleton<IInstalledApplicationLaunchResolver, InstalledProductLaunchResolver>();
         builder.Services.AddSingleton<IInstalledPackageDigestLookup>(_ =>
             new ModuleInstallPackageDigestLookup(homeDir));

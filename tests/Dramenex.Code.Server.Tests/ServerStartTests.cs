@@ -1,9 +1,17 @@
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using Dramenex.Auth;
 using Dramenex.Cell.Db;
 using Dramenex.Cell.Db.Entities;
 using Dramenex.Code.Server;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Sodium;
 using Xunit;
 
 public sealed class ServerStartTests : IDisposable
@@ -52,5 +60,62 @@ public sealed class ServerStartTests : IDisposable
         var expired = await Assert.ThrowsAsync<CursorExpiredException>(() => store.ReplayAsync("acct_a", cursor: 0));
         Assert.Equal("cursor_expired", expired.Code);
         Assert.Single((await store.ReplayAsync("acct_a", cursor: 1)).Events);
+    }
+
+    // A native account's token is bound to its DPoP key: through DpopProofMiddleware a request
+    // with that token needs a fresh proof of the key for its method and URL, and a proof counts
+    // once; requests without a token pass to the routes.
+    [Fact]
+    public async Task DpopMiddleware_RequiresAFreshProofForABoundToken()
+    {
+        // The schema comes from the model: the migrations do not create machine_memberships.Kind
+        // yet, which account creation reads (024).
+        Directory.CreateDirectory(_home);
+        var options = new CellDatabaseOptions { HomeDirectory = _home, DatabasePath = Path.Combine(_home, "dramenex.db"), Provider = CellDatabaseProviderKind.Sqlite };
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseTestServer();
+        builder.Services.AddDramenexCellDatabase(options);
+        builder.Services.AddDramenexDeviceAuth(auth => auth.JwtSigningKeyPkcs8 = Convert.ToBase64String(key.ExportPkcs8PrivateKey()));
+        builder.Services.AddSingleton<DpopBindingVerifier>();
+        builder.Services.AddSingleton(new RelayContractOptions(Array.Empty<string>()));
+        await using var app = builder.Build();
+        using (var db = app.Services.GetRequiredService<IDbContextFactory<CellDbContext>>().CreateDbContext()) db.Database.EnsureCreated();
+        DpopProofMiddleware.Use(app);
+        app.MapGet("/probe", () => "ok");
+        await app.StartAsync();
+        var client = app.GetTestClient();
+
+        var signing = PublicKeyAuth.GenerateKeyPair();
+        var dpop = PublicKeyAuth.GenerateKeyPair();
+        var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        string B64(byte[] value) => Dramenex.Crypto.Base64Codec.Encode(value);
+        var exchange = PublicKeyBox.GenerateKeyPair().PublicKey;
+        var recovery = PublicKeyAuth.GenerateKeyPair().PublicKey;
+        var message = string.Join("\n", "dramenex-auth-v3-native-create-account", "Ada", now.ToString(),
+            B64(signing.PublicKey), B64(exchange), "rc-1", B64(recovery), "1", B64(dpop.PublicKey));
+        var signature = PublicKeyAuth.SignDetached(Encoding.UTF8.GetBytes(message), signing.PrivateKey);
+        var created = await app.Services.GetRequiredService<DeviceAuthService>().CreateAccountAsync(new CreateAccountRequest(
+            "Ada", B64(signing.PublicKey), B64(exchange), "rc-1", B64(recovery), 1, now, B64(signature), "dramenex-code", "laptop", B64(dpop.PublicKey)));
+
+        HttpRequestMessage Probe(string? proof)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, "http://localhost/probe");
+            request.Headers.TryAddWithoutValidation("Authorization", "DPoP " + created.AccessToken);
+            if (proof is not null) request.Headers.TryAddWithoutValidation("DPoP", proof);
+            return request;
+        }
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/probe")).StatusCode);
+        var missing = await client.SendAsync(Probe(null));
+        Assert.Equal(HttpStatusCode.Unauthorized, missing.StatusCode);
+        Assert.Contains("dpop_proof_required", await missing.Content.ReadAsStringAsync());
+        var proof = DpopProofService.Create("GET", new Uri("http://localhost/probe"), created.AccessToken, dpop.PublicKey, dpop.PrivateKey);
+        Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(Probe(proof))).StatusCode);
+        var replayed = await client.SendAsync(Probe(proof));
+        Assert.Equal(HttpStatusCode.Unauthorized, replayed.StatusCode);
+        Assert.Contains("dpop_proof_replayed", await replayed.Content.ReadAsStringAsync());
+        var other = PublicKeyAuth.GenerateKeyPair();
+        var foreign = DpopProofService.Create("GET", new Uri("http://localhost/probe"), created.AccessToken, other.PublicKey, other.PrivateKey);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(Probe(foreign))).StatusCode);
     }
 }
