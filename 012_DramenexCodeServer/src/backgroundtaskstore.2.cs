@@ -64,7 +64,7 @@ internal sealed class BackgroundTaskStore(IDbContextFactory<CellDbContext> conte
     CellBackgroundTask? row = await context.BackgroundTasks
       .SingleOrDefaultAsync(task => task.AccountId == accountId && task.Id == normalized.Id, cancellationToken);
     // An update whose ProducerVersion is not above the stored one is dropped without error and
-    // returns the stored row with Changed false, so a replayed or equal version never overwrites
+    // returns the stored row with Applied false, so a replayed or equal version never overwrites
     // newer state.
     if (row is not null && normalized.ProducerVersion <= row.ProducerVersion)
       return new BackgroundTaskUpsertResult(Map(row), false);

@@ -118,4 +118,28 @@ public sealed class ServerStartTests : IDisposable
         var foreign = DpopProofService.Create("GET", new Uri("http://localhost/probe"), created.AccessToken, other.PublicKey, other.PrivateKey);
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(Probe(foreign))).StatusCode);
     }
+
+    // A daemon's report reconciles its machine's tasks: a task it no longer reports is
+    // interrupted, and a replay of an older version changes nothing.
+    [Fact]
+    public async Task BackgroundTasks_ADaemonReportInterruptsWhatItNoLongerReports()
+    {
+        using var services = CellServices();
+        using (var context = services.GetRequiredService<IDbContextFactory<CellDbContext>>().CreateDbContext())
+        {
+            context.Accounts.Add(new CellAccount { Id = "acct_a", DisplayName = "A", CreatedAt = DateTimeOffset.UnixEpoch });
+            context.SaveChanges();
+        }
+        var store = new BackgroundTaskStore(services.GetRequiredService<IDbContextFactory<CellDbContext>>());
+        BackgroundTaskSnapshot Task(string id, long version) => new(id, "import", null, null, "m1", null, null, null, "running",
+            "Import " + id, null, null, null, null, null, true, null, null, 1, 1, 2, null, version);
+
+        var first = await store.ReconcileDaemonAsync("acct_a", "m1", [Task("t1", 1), Task("t2", 1)]);
+        Assert.Equal(2, first.Count);
+        var second = await store.ReconcileDaemonAsync("acct_a", "m1", [Task("t1", 2)]);
+        Assert.Equal(["t1", "t2"], second.Select(task => task.Id).Order());
+        var interrupted = await store.FindAsync("acct_a", "t2");
+        Assert.Equal(("interrupted", "server_node_disconnected"), (interrupted!.State, interrupted.ErrorCode));
+        Assert.False((await store.UpsertAsync("acct_a", Task("t1", 1), "daemon", "m1")).Applied);
+    }
 }
