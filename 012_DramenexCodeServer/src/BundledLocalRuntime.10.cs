@@ -8,7 +8,7 @@ namespace Dramenex.Code.Server;
 
 internal static partial class BundledLocalRuntime
 {
-    private sealed record FileUnwatchBody(string WatchId);
+    private sealed partial record FileUnwatchBody;
 
     private sealed record ActiveFileSystemWatch(
         string AccountId,

@@ -56,7 +56,7 @@ internal static partial class BundledLocalRuntime
     /// reads with Available and Listable true, CatalogMetadataAvailable false, and every other
     /// field null.
     /// </summary>
-    internal sealed record ServedModelOption(
+    internal sealed partial record ServedModelOption(
         [property: System.Text.Json.Serialization.JsonPropertyName("id")] string Id,
         [property: System.Text.Json.Serialization.JsonPropertyName("label")] string Label,
         [property: System.Text.Json.Serialization.JsonPropertyName("description")] string? Description = null,

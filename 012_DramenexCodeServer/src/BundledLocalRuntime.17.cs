@@ -52,7 +52,7 @@ internal static partial class BundledLocalRuntime
     /// One entry of SelectedWorkStepRevisions, pairing a step id with the revision the caller
     /// selected.
     /// </summary>
-    internal sealed record SelectedWorkStepRevisionBody(
+    internal sealed partial record SelectedWorkStepRevisionBody(
         [property: JsonPropertyName("step_id")] string StepId,
         [property: JsonPropertyName("revision")] long Revision);
 }
