@@ -1399,7 +1399,7 @@ internal sealed class ContributionConfigurationService
                     source.Scope,
                     sourceAsset.Schema,
                     null,
-                    migratedValues,
+                    JsonSerializer.SerializeToElement(migratedValues),
                     source.ResourceId,
                     source.ProjectId,
                     source.WorkspaceId,
@@ -1451,6 +1451,8 @@ internal sealed class ContributionConfigurationService
                 source.ConfigurationId,
                 source.Scope,
                 sourceAsset.Schema,
+                null,
+                default,
                 ResourceId: source.ResourceId,
                 ProjectId: source.ProjectId,
                 WorkspaceId: source.WorkspaceId,
@@ -1497,7 +1499,8 @@ internal sealed class ContributionConfigurationService
                         actor.AccountId,
                         target,
                         property.Name);
-                    var request = new HostSecretSlotCopyRequest($"{sourcePrefix}{Uri.EscapeDataString(property.Name)}", propertyTargetKey);
+                    var sourceKey = $"{sourcePrefix}{Uri.EscapeDataString(property.Name)}";
+                    var request = new HostSecretSlotCopyRequest(sourceKey, propertyTargetKey, _secrets.Metadata(sourceKey).Version);
                     requests.Add(request);
                     copiedSecretNames.Add(property.Name);
                     if (!_secrets.Metadata(request.SourceKey).Configured)
@@ -1516,14 +1519,13 @@ internal sealed class ContributionConfigurationService
                     // package/configuration remains retryable and traceable.
                     context.ContributionConfigurations.Add(target);
                     await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
-                    var outcomes = _secrets.CopyMissingSlots(target.Id, requests);
-                    // Copied and AlreadyExists both count as success, so a retry after a partial
-                    // copy does not fail on slots that are already present.
-                    var copyFailed = outcomes.Any(outcome =>
-                        outcome.Outcome is not (
-                            HostSecretSlotCopyOutcomeKind.Copied
-                            or HostSecretSlotCopyOutcomeKind.AlreadyExists));
-                    if (copyFailed)
+                    // The copy checks every request before it writes, so a source that changed
+                    // since its version was read copies nothing.
+                    try
+                    {
+                        _secrets.CopySlots(target.Id, requests);
+                    }
+                    catch (InvalidOperationException)
                     {
                         return ContributionConfigurationResult.Fail("secret_slot_unavailable");
                     }
@@ -1609,10 +1611,8 @@ internal sealed class ContributionConfigurationService
                 catch (Exception cleanupError)
                 {
                     // Secret rollback has already run. A later strategy=rollback
-                    // resolution performs revision recovery and deletes this row;
-                    // restore the marker under the same marshalled mutation gate.
+                    // resolution performs revision recovery and deletes this row.
                     _ = cleanupError;
-                    _secrets.PrepareCopiedSlotRollback(target.Id);
                 }
             }
             return ContributionConfigurationResult.Fail("migration_failed");
@@ -1822,7 +1822,7 @@ internal sealed class ContributionConfigurationService
             return ContributionConfigurationResult.Fail("incompatible_scope");
         }
 
-        var unsupported = ExtensionConfigurationValidation.FindUnsupported(write.Schema);
+        var unsupported = ExtensionConfigurationValidation.FindUnsupported(write.Schema, "");
         if (unsupported is not null)
         {
             return ContributionConfigurationResult.Fail("unsupported_keyword");

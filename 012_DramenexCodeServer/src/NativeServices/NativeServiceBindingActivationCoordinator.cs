@@ -89,7 +89,7 @@ internal sealed class NativeServiceBindingActivationCoordinator(
             if (durable is { Status: "active" }
                 && durable.GenerationId == admission.GraphGenerationId && current is not null
                 && current.Matches(identity, admission.GraphActivationRevision)
-                && registry.TryResolve(current.ProcessRef, identity, ref resolved) && resolved is not null)
+                && registry.TryResolve(current.ProcessRef, identity, out resolved) && resolved is not null)
             {
                 if (!_owned.TryGetValue(current.ProcessRef, out var owned)) throw Deny("native_service_binding_unavailable");
                 // checked makes an overflowing invocation count throw instead of wrapping to a
@@ -122,7 +122,15 @@ internal sealed class NativeServiceBindingActivationCoordinator(
                     131072,
                     NativeServiceHandleStore.CeilingRequestTimeout, 268435456L,
                     20, 16,
-                    admission.CredentialBindingId, bootstrap);
+                    admission.CredentialBindingId, bootstrap)
+                {
+                    // The supervisor grants these to the contained process; the private data root
+                    // must lie under <homeDir>/native-dependencies/private-data.
+                    PublicDataRoot = DataRoot("public-data", admission, node.PackageId),
+                    PrivateDataRoot = DataRoot("private-data", admission, node.PackageId),
+                    PrivateTemporaryRoot = DataRoot("temp", admission, node.PackageId),
+                    PublicCacheRoot = DataRoot("cache", admission, node.PackageId),
+                };
                 lease = await registry.AcquireAsync(supervisorRequest, cancellationToken).ConfigureAwait(false);
                 // AcquireAsync can await for a long time, so the graph or credential may have
                 // changed meanwhile. Re-checking here means a stale activation is never persisted.
@@ -131,7 +139,7 @@ internal sealed class NativeServiceBindingActivationCoordinator(
                     ConsumerHash(admission.ConsumerPackageId), admission.GraphActivationRevision).Encode();
                 await PersistAsync(admission, dependency, previous, encoded, cancellationToken).ConfigureAwait(false);
                 NativeDependencyProcessBindingRegistry.NativeDependencyProcessReference? activated = null;
-                if (!registry.TryResolve(lease.ProcessRef, identity, ref activated) || activated is null)
+                if (!registry.TryResolve(lease.ProcessRef, identity, out activated) || activated is null)
                     throw Deny("native_service_binding_unavailable");
                 _owned.Add(lease.ProcessRef, new OwnedBinding(admission.ConsumerPackageId, admission.CredentialBinding.ConfigurationId, encoded, identity, lease));
                 var binding = new InstalledNativeServiceProcessBinding(lease.ProcessRef, identity, activated);
@@ -170,7 +178,7 @@ internal sealed class NativeServiceBindingActivationCoordinator(
         await using var context = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         // Writes go through the shared write coordinator before the serializable transaction
         // opens, so the pointer read, the validation and the upsert see one consistent state.
-        using var _ = await SqliteDatabaseWriteCoordinator.EnterAsync(
+        using var writeScope = await SqliteDatabaseWriteCoordinator.EnterAsync(
             context.Database.GetDbConnection(), cancellationToken).ConfigureAwait(false);
         await using var transaction = await context.Database.BeginTransactionAsync(
             System.Data.IsolationLevel.Serializable, cancellationToken).ConfigureAwait(false);
@@ -377,7 +385,7 @@ internal sealed class NativeServiceBindingActivationCoordinator(
     private async Task RetireDurableAsync(string encoded, NativeDependencyProcessBindingIdentity identity)
     {
         await using var context = await contextFactory.CreateDbContextAsync(CancellationToken.None).ConfigureAwait(false);
-        using var _ = await SqliteDatabaseWriteCoordinator.EnterAsync(context.Database.GetDbConnection(), CancellationToken.None).ConfigureAwait(false);
+        using var writeScope = await SqliteDatabaseWriteCoordinator.EnterAsync(context.Database.GetDbConnection(), CancellationToken.None).ConfigureAwait(false);
         _ = await context.NativeDependencyServiceBindings.Where(row => row.AccountId == identity.AccountId
             && row.ApplicationId == identity.ApplicationId && row.PackageId == identity.PackageId && row.ProcessRef == encoded)
             .ExecuteUpdateAsync(static setters => setters.SetProperty(current => current.Status, "stopped")
@@ -401,6 +409,16 @@ internal sealed class NativeServiceBindingActivationCoordinator(
     private static string ConsumerHash(string consumerPackageId) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(consumerPackageId.ToLowerInvariant()))).ToLowerInvariant();
 
     private static NativeServiceDispatchAuthorityException Deny(string code) => new(code);
+
+    /// <summary>
+    /// One directory per account, application and dependency package under
+    /// &lt;homeDir&gt;/native-dependencies/&lt;kind&gt;, named by the digest of those three ids so no id
+    /// reaches the path.
+    /// </summary>
+    private string DataRoot(string kind, InstalledNativeServiceAdmission admission, string packageId) =>
+        Path.Combine(options.StagingRoot, "native-dependencies", kind,
+            Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes<string[]>([
+                admission.AccountId, admission.ApplicationId, packageId.ToLowerInvariant()]))).ToLowerInvariant());
 
     public async ValueTask DisposeAsync()
     {
