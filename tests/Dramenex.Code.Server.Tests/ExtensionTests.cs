@@ -5,6 +5,7 @@ using Dramenex.Code.Server;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
+using System.Text.Json;
 using Xunit;
 
 public sealed class ExtensionTests : IDisposable
@@ -98,5 +99,35 @@ public sealed class ExtensionTests : IDisposable
         using var context = _factory.CreateDbContext();
         Assert.True(context.ExtensionEventConsumers.Single().Quarantined);
         Assert.Empty(context.SecurityAuditEvents);
+    }
+
+    // An account saves a built-in provider's configuration: the secret field goes to the host
+    // vault and never into the stored row, and reading it back shows only a configured slot.
+    [Fact]
+    public async Task ConfigurationPut_KeepsTheSecretInTheVault_AndReadsBackRedacted()
+    {
+        Seed();
+        var secrets = new HostContributionSecretStore(_home);
+        var service = new ContributionConfigurationService(_factory, secrets, new InstalledPackageDirectory(_home),
+            new AppEntitlementStore(new CellDatabaseOptions { HomeDirectory = _home, DatabasePath = Path.Combine(_home, "dramenex.db"), Provider = CellDatabaseProviderKind.Sqlite }),
+            new DomainEventStore(_factory));
+        var actor = new AuthorizedAccountContext("acct_a", "client_1", "client", "device_1", "", 1, 1, 1,
+            new HashSet<string> { "integrations.manage", "integrations.read" });
+        using var values = JsonDocument.Parse("""{"apiKey":"sk-test-123"}""");
+
+        var saved = await service.PutAsync(actor, new ContributionConfigurationWrite(
+            "builtin.llm", "sha256:" + new string('c', 64), "openai", "openai", "account",
+            default, null, values.RootElement));
+        var read = await service.GetAsync(actor, saved.Configuration!.Id);
+
+        Assert.True(saved.Ok, saved.Code);
+        Assert.True(read.Ok, read.Code);
+        Assert.DoesNotContain("sk-test-123", read.Configuration!.Values.ToJsonString());
+        Assert.Equal(true, (bool?)read.Configuration.SecretSlots["apiKey"]?["configured"]);
+        using var context = _factory.CreateDbContext();
+        var row = context.ContributionConfigurations.Single();
+        Assert.DoesNotContain("sk-test-123", row.NormalizedJson + row.SecretSlotsJson);
+        Assert.True(secrets.TryReveal(ContributionConfigurationService.SecretKey("acct_a", row, "apiKey"), out var secret));
+        Assert.Equal("sk-test-123", secret);
     }
 }
