@@ -21,7 +21,6 @@ using ModelContextProtocol.AspNetCore;
 using ModelContextProtocol.Client;
 using ModelContextProtocol.Protocol;
 using Sc = Dramenex.ServiceCatalog;
-using ServerSc = Dramenex.ServiceCatalog.Server;
 #pragma warning disable ASP0000
 
 namespace Dramenex.Code.Server;

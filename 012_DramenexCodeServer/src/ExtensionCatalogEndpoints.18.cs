@@ -30,7 +30,7 @@ internal static partial class ExtensionCatalogEndpoints
             ct).ConfigureAwait(false);
     }
 
-    internal static async Task<IResult> UninstallExtensionAsync(
+    private static async Task<IResult> UninstallExtensionAsync(
         string homeDir,
         HttpContext http,
         string extensionId,
@@ -110,7 +110,7 @@ internal static partial class ExtensionCatalogEndpoints
     /// <summary>
     /// Accepted is true only when the permission id is in the install-accepted set.
     /// </summary>
-    internal static ExtensionAccountGrantPermission ToGrantPermission(
+    private static ExtensionAccountGrantPermission ToGrantPermission(
         InstalledPackageCapabilities capabilities,
         DeclaredPermission permission) =>
         new ExtensionAccountGrantPermission(
@@ -119,7 +119,7 @@ internal static partial class ExtensionCatalogEndpoints
             permission.Reason,
             capabilities.InstallAccepted.Contains(permission.Id));
 
-    internal static ExtensionSourceItem ToSourceItem(
+    private static ExtensionSourceItem ToSourceItem(
         CatalogSource source,
         IReadOnlyDictionary<string, CatalogSourceScanSummary> summariesById,
         HashSet<string> storedIds)

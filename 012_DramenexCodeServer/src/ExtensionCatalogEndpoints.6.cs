@@ -51,11 +51,6 @@ internal static partial class ExtensionCatalogEndpoints
             return (null, Results.Json(new { error = exception.Code, message = exception.Message }, JsonOptions, statusCode: StatusCodes.Status401Unauthorized));
         }
     }
-    private static async Task<IResult> DownloadUninstallExportAsync(string homeDir, HttpContext http, string extensionId, string exportId, CancellationToken ct)
-    {
-        await Task.CompletedTask.ConfigureAwait(false);
-        return Results.NotFound(new { error = "uninstall_export_not_found", message = "No retained uninstall export is tracked by this host." });
-    }
     /// <summary>
     /// Returned as 409 to signal that nothing destructive was applied.
     /// </summary>
