@@ -13,7 +13,8 @@ public enum CellHealthProbeResult
 public enum ProductArtifactKind
 {
     Binary = 0,
-    Directory = 1
+    Directory = 1,
+    WinUiApplication = 2
 }
 
 public interface IInstallLease : IDisposable
