@@ -55,6 +55,7 @@ internal sealed partial class ProjectIntelligenceStore
     {
         var issues = new List<ProjectIntelligenceValidationIssue>();
         await CatalogReferenceIssuesAsync(accountId, projectId, context, parsed.Scope, parsed.Value, issues, cancellationToken).ConfigureAwait(false);
+        await ValidateProcessReferencesAsync(context, accountId, projectId, parsed.Value, issues, cancellationToken).ConfigureAwait(false);
         if (parsed.Value is ProjectIntelligenceWorkItemRevision work)
         {
             await ValidateWorkHierarchyAsync(context, accountId, projectId, work, issues, cancellationToken).ConfigureAwait(false);
