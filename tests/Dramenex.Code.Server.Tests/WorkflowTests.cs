@@ -85,4 +85,35 @@ public sealed class WorkflowTests : IDisposable
         Assert.Equal(saved.Etag, stale.CurrentEtag);
         await Assert.ThrowsAsync<WorkflowVNextNotFoundException>(() => _store.CreateDefinitionAsync("acct_1", "ws_missing", "x", "X", null, null, null, ct));
     }
+    // The graph runner's checkpoints: a save is kept only while the run holds its execution lease,
+    // is read back in chain order, and a repeated save of the same state returns the stored id.
+    [Fact]
+    public async Task CheckpointIsSavedUnderTheRunLeaseAndReadBack()
+    {
+        var ct = CancellationToken.None;
+        var definition = await _store.CreateDefinitionAsync("acct_1", "ws_one", "hello", "Hello", null, Graph(), null, ct);
+        var draft = await _store.GetDraftAsync("acct_1", definition.Id, ct);
+        var version = await _store.PublishSupportedVersionAsync("acct_1", definition.Id, draft!.Etag, null, null, ct);
+        var instance = await _store.CreateInstanceAsync("acct_1", definition.Id, version.Id, "hello-manual", new JsonObject { ["kind"] = "manual" });
+        var run = await _store.CreateRunAsync("acct_1", instance.Id, null, "manual", ct);
+        var factory = _services.GetRequiredService<IDbContextFactory<CellDbContext>>();
+        var checkpoints = new WorkflowVNextMafCheckpointStore(factory, "acct_1", run.Id, run.ExecutionSourceKind, run.ExecutionSourceId, "owner_1", "session_1");
+        var state = System.Text.Json.JsonDocument.Parse("""{"step":1}""").RootElement;
+
+        await Assert.ThrowsAsync<WorkflowVNextExecutionLeaseLostException>(async () => await checkpoints.CreateCheckpointAsync("session_1", state));
+        using (var db = factory.CreateDbContext())
+        {
+            var until = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 60_000;
+            await db.WorkflowVNextRuns.Where(row => row.Id == run.Id).ExecuteUpdateAsync(updates => updates
+                .SetProperty(row => row.State, "running").SetProperty(row => row.ExecutionOwner, "owner_1")
+                .SetProperty(row => row.ExecutionLeaseExpiresAt, until), ct);
+        }
+        var first = await checkpoints.CreateCheckpointAsync("session_1", state);
+        var again = await checkpoints.CreateCheckpointAsync("session_1", state);
+
+        Assert.Equal(first.CheckpointId, again.CheckpointId);
+        Assert.Equal(1, (await checkpoints.RetrieveCheckpointAsync("session_1", first)).GetProperty("step").GetInt32());
+        Assert.Equal([first.CheckpointId], (await checkpoints.RetrieveIndexAsync("session_1")).Select(item => item.CheckpointId));
+        Assert.Equal(first.CheckpointId, (await checkpoints.GetLatestCheckpointInfoAsync(ct))!.CheckpointId);
+    }
 }
