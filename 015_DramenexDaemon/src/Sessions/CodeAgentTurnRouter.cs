@@ -4,7 +4,7 @@ namespace Dramenex.Daemon.Sessions;
 /// Routes user turns, aborts and permission-mode changes to the daemon's live code-agent
 /// sessions.
 /// </summary>
-public sealed class CodeAgentTurnRouter
+public sealed partial class CodeAgentTurnRouter
 {
     private static readonly string[] PermissionModes = ["default", "acceptEdits", "plan", "bypassPermissions"];
 
