@@ -20,13 +20,15 @@ public sealed partial class CodeAgentTurnRouter
     private sealed record RoutedSession(
         DaemonCodeAgentSession Session,
         CodeAgentMafRuntime? Runtime,
-        WorkflowAgentEventSessionAuthority? Authority);
+        WorkflowAgentEventSessionAuthority? Authority,
+        WorkflowVNextSessionTurnBinding? TurnBinding);
 
     internal void Register(
         DaemonCodeAgentSession session,
         CodeAgentMafRuntime? runtime,
-        WorkflowAgentEventSessionAuthority? authority = null) =>
-        _sessions[session.SessionId] = new RoutedSession(session, runtime, authority);
+        WorkflowAgentEventSessionAuthority? authority = null,
+        WorkflowVNextSessionTurnBinding? turnBinding = null) =>
+        _sessions[session.SessionId] = new RoutedSession(session, runtime, authority, turnBinding);
 
     /// <summary>Removes the session only while it is still the registered one.</summary>
     public void Unregister(DaemonCodeAgentSession session)
