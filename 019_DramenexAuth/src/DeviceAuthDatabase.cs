@@ -188,7 +188,6 @@ public sealed partial class DeviceAuthDatabase(IDbContextFactory<CellDbContext> 
         await using var db = await OpenAsync(cancellationToken);
         db.RefreshSessions.Add(new CellRefreshSession
         {
-            Id = NewId("rfs_"),
             AccountId = accountId,
             PrincipalId = principalId,
             TokenHash = HashToken(refreshToken),
@@ -228,7 +227,6 @@ public sealed partial class DeviceAuthDatabase(IDbContextFactory<CellDbContext> 
         var now = DateTimeOffset.UtcNow;
         db.RefreshSessions.Add(new CellRefreshSession
         {
-            Id = NewId("rfs_"),
             AccountId = current.AccountId,
             PrincipalId = current.PrincipalId,
             TokenHash = HashToken(next),

@@ -25,7 +25,4 @@ public sealed class CellIntegrationAccount
 
     public CellAccount? Account { get; set; }
     public CellMachineMembership? Machine { get; set; }
-    public ICollection<CellIntegrationAccount> IntegrationAccounts { get; set; } = [];
-    public ICollection<CellIntegrationAutoModel> IntegrationAutoModels { get; set; } = [];
-    public ICollection<CellIntegrationPreference> IntegrationPreferences { get; set; } = [];
 }

@@ -3,7 +3,6 @@ namespace Dramenex.Cell.Db.Entities;
 /// <summary>A row of integration_auto_models.</summary>
 public sealed class CellIntegrationAutoModel
 {
-    public string Id { get; set; } = string.Empty;
     public string? AccountId { get; set; }
     public string? IntegrationAccountId { get; set; }
     public string Model { get; set; } = string.Empty;

@@ -3,7 +3,6 @@ namespace Dramenex.Cell.Db.Entities;
 /// <summary>A row of integration_preferences.</summary>
 public sealed class CellIntegrationPreference
 {
-    public string Id { get; set; } = string.Empty;
     public string? AccountId { get; set; }
     public string? IntegrationAccountId { get; set; }
     public int Position { get; set; }

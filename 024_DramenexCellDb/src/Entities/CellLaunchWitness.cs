@@ -3,7 +3,6 @@ namespace Dramenex.Cell.Db.Entities;
 /// <summary>A row of launch_witnesses.</summary>
 public sealed class CellLaunchWitness
 {
-    public string Id { get; set; } = string.Empty;
     public string AccountId { get; set; } = string.Empty;
     public string? EventId { get; set; }
     public long CreatedAt { get; set; }

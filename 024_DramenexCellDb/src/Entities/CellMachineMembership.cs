@@ -14,7 +14,6 @@ public sealed class CellMachineMembership
     public int? Priority { get; set; }
     public string ProjectRoot { get; set; } = string.Empty;
     public string? HostInstanceId { get; set; }
-    public string? Kind { get; set; }
 
     public CellAccount? Account { get; set; }
     public ICollection<CellExecutionEnvironment> ExecutionEnvironments { get; set; } = [];

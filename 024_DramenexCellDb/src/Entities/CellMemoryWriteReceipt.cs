@@ -3,18 +3,10 @@ namespace Dramenex.Cell.Db.Entities;
 /// <summary>A row of memory_write_receipts.</summary>
 public sealed class CellMemoryWriteReceipt
 {
-    public string Id { get; set; } = string.Empty;
     public string AccountId { get; set; } = string.Empty;
-    public string? ProjectId { get; set; }
     public string Provider { get; set; } = string.Empty;
     public string ProviderEventId { get; set; } = string.Empty;
-    public string SourceKind { get; set; } = string.Empty;
     public string Status { get; set; } = string.Empty;
-    public string? ResourceUri { get; set; }
-    public string? ResponseJson { get; set; }
-    public int ReconcileAttempts { get; set; }
-    public long? LastReconciledAt { get; set; }
-    public string? ErrorJson { get; set; }
     public long CreatedAt { get; set; }
     public long UpdatedAt { get; set; }
     public string? OperationId { get; set; }

@@ -17,5 +17,4 @@ public sealed class CellProjectIntelligenceSessionExecutionGrant
     public DateTimeOffset ExpiresAt { get; set; }
     public DateTimeOffset? RevokedAt { get; set; }
     public string? RevocationReason { get; set; }
-    public string? Kind { get; set; }
 }

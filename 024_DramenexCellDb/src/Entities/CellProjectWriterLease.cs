@@ -3,7 +3,6 @@ namespace Dramenex.Cell.Db.Entities;
 /// <summary>A row of project_writer_leases.</summary>
 public sealed class CellProjectWriterLease
 {
-    public string Id { get; set; } = string.Empty;
     public string? AccountId { get; set; }
     public string? ProjectId { get; set; }
     public string ExecutionEnvironmentId { get; set; } = string.Empty;

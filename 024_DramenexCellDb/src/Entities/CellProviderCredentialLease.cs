@@ -24,7 +24,6 @@ public sealed class CellProviderCredentialLease
     public string SessionId { get; set; } = string.Empty;
     public string TokenHash { get; set; } = string.Empty;
     public long WriterFencingToken { get; set; }
-    public string? Kind { get; set; }
 
     public CellAccount? Account { get; set; }
     public CellAuthPrincipal? ClientPrincipal { get; set; }

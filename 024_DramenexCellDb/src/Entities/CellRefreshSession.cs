@@ -3,7 +3,6 @@ namespace Dramenex.Cell.Db.Entities;
 /// <summary>A row of refresh_sessions.</summary>
 public sealed class CellRefreshSession
 {
-    public string Id { get; set; } = string.Empty;
     public string AccountId { get; set; } = string.Empty;
     public string? TokenHash { get; set; }
     public DateTimeOffset? ConsumedAt { get; set; }

@@ -3,7 +3,6 @@ namespace Dramenex.Cell.Db.Entities;
 /// <summary>A row of workflow_action_receipts.</summary>
 public sealed class CellWorkflowActionReceipt
 {
-    public string Id { get; set; } = string.Empty;
     public string? AccountId { get; set; }
     public string? IdempotencyKey { get; set; }
     public string Action { get; set; } = string.Empty;

@@ -3,7 +3,6 @@ namespace Dramenex.Cell.Db.Entities;
 /// <summary>A row of workflow_event_types.</summary>
 public sealed class CellWorkflowEventType
 {
-    public string Id { get; set; } = string.Empty;
     public string? AccountId { get; set; }
     public string? Type { get; set; }
     public long CreatedAt { get; set; }

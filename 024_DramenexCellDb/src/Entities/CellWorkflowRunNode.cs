@@ -3,7 +3,6 @@ namespace Dramenex.Cell.Db.Entities;
 /// <summary>A row of workflow_run_nodes.</summary>
 public sealed class CellWorkflowRunNode
 {
-    public string Id { get; set; } = string.Empty;
     public string? AccountId { get; set; }
     public string? RunId { get; set; }
     public string? NodeId { get; set; }

@@ -3,7 +3,6 @@ namespace Dramenex.Cell.Db.Entities;
 /// <summary>A row of workflow_state_items.</summary>
 public sealed class CellWorkflowStateItem
 {
-    public string Id { get; set; } = string.Empty;
     public string? AccountId { get; set; }
     public string? NamespaceId { get; set; }
     public string? Key { get; set; }

@@ -3,7 +3,6 @@ namespace Dramenex.Cell.Db.Entities;
 /// <summary>A row of workflow_trigger_deliveries.</summary>
 public sealed class CellWorkflowTriggerDelivery
 {
-    public string Id { get; set; } = string.Empty;
     public string? AccountId { get; set; }
     public string? DeliveryKey { get; set; }
     public long CreatedAt { get; set; }

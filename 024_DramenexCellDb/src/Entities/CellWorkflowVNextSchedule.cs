@@ -9,12 +9,10 @@ public sealed class CellWorkflowVNextSchedule
     public string VersionId { get; set; } = string.Empty;
     public string DefinitionHash { get; set; } = string.Empty;
     public string ScheduleId { get; set; } = string.Empty;
-    public string ScheduleHash { get; set; } = string.Empty;
     public string Status { get; set; } = string.Empty;
     public long FenceGeneration { get; set; }
     public long? NextFireAt { get; set; }
     public long? LastFireAt { get; set; }
-    public string? LeaseOwnerId { get; set; }
     public long? LeaseExpiresAt { get; set; }
     public long CreatedAt { get; set; }
     public long UpdatedAt { get; set; }

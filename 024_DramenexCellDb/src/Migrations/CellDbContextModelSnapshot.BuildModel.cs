@@ -3184,9 +3184,6 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasMaxLength(64)
                         .HasColumnType("TEXT");
 
-                    b.Property<string>("CellIntegrationAccountId")
-                        .HasColumnType("TEXT");
-
                     b.Property<long>("CreatedAt")
                         .HasColumnType("BIGINT");
 
@@ -3243,8 +3240,6 @@ namespace Dramenex.Cell.Db.Migrations
 
                     b.HasKey("Id");
 
-                    b.HasIndex("CellIntegrationAccountId");
-
                     b.HasIndex("AccountId", "MachineId");
 
                     b.HasIndex("AccountId", "HealthStatus", "UpdatedAt");
@@ -3279,20 +3274,12 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
 
-                    b.Property<string>("CellIntegrationAccountId")
-                        .HasColumnType("TEXT");
-
-                    b.Property<string>("Id")
-                        .HasColumnType("TEXT");
-
                     b.Property<string>("Model")
                         .IsRequired()
                         .HasMaxLength(300)
                         .HasColumnType("TEXT");
 
                     b.HasKey("AccountId", "IntegrationAccountId");
-
-                    b.HasIndex("CellIntegrationAccountId");
 
                     b.ToTable("integration_auto_models", null, t =>
                         {
@@ -3312,18 +3299,10 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
 
-                    b.Property<string>("CellIntegrationAccountId")
-                        .HasColumnType("TEXT");
-
-                    b.Property<string>("Id")
-                        .HasColumnType("TEXT");
-
                     b.Property<int>("Position")
                         .HasColumnType("INTEGER");
 
                     b.HasKey("AccountId", "IntegrationAccountId");
-
-                    b.HasIndex("CellIntegrationAccountId");
 
                     b.HasIndex("AccountId", "Position")
                         .IsUnique();
@@ -3356,9 +3335,6 @@ namespace Dramenex.Cell.Db.Migrations
 
                     b.Property<string>("EnvironmentId")
                         .HasMaxLength(200)
-                        .HasColumnType("TEXT");
-
-                    b.Property<string>("Id")
                         .HasColumnType("TEXT");
 
                     b.Property<string>("MachineId")
@@ -3436,9 +3412,6 @@ namespace Dramenex.Cell.Db.Migrations
 
                     b.Property<string>("HostInstanceId")
                         .HasMaxLength(80)
-                        .HasColumnType("TEXT");
-
-                    b.Property<string>("Kind")
                         .HasColumnType("TEXT");
 
                     b.Property<string>("Label")
@@ -3639,24 +3612,12 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasMaxLength(80)
                         .HasColumnType("TEXT");
 
-                    b.Property<string>("ErrorJson")
-                        .HasColumnType("TEXT");
-
-                    b.Property<string>("Id")
-                        .HasColumnType("TEXT");
-
                     b.Property<string>("LastError")
                         .HasMaxLength(2000)
                         .HasColumnType("TEXT");
 
-                    b.Property<long?>("LastReconciledAt")
-                        .HasColumnType("INTEGER");
-
                     b.Property<long?>("NextPollAt")
                         .HasColumnType("BIGINT");
-
-                    b.Property<string>("ProjectId")
-                        .HasColumnType("TEXT");
 
                     b.Property<string>("Provider")
                         .IsRequired()
@@ -3672,21 +3633,8 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasMaxLength(500)
                         .HasColumnType("TEXT");
 
-                    b.Property<int>("ReconcileAttempts")
-                        .HasColumnType("INTEGER");
-
                     b.Property<long?>("ResolvedAt")
                         .HasColumnType("BIGINT");
-
-                    b.Property<string>("ResourceUri")
-                        .HasColumnType("TEXT");
-
-                    b.Property<string>("ResponseJson")
-                        .HasColumnType("TEXT");
-
-                    b.Property<string>("SourceKind")
-                        .IsRequired()
-                        .HasColumnType("TEXT");
 
                     b.Property<string>("Status")
                         .IsRequired()
@@ -4607,9 +4555,6 @@ namespace Dramenex.Cell.Db.Migrations
                         .IsRequired()
                         .HasColumnType("TEXT");
 
-                    b.Property<string>("Kind")
-                        .HasColumnType("TEXT");
-
                     b.Property<string>("ProjectId")
                         .IsRequired()
                         .HasMaxLength(200)
@@ -4696,9 +4641,6 @@ namespace Dramenex.Cell.Db.Migrations
 
                     b.Property<long>("FencingToken")
                         .HasColumnType("BIGINT");
-
-                    b.Property<string>("Id")
-                        .HasColumnType("TEXT");
 
                     b.Property<long>("UpdatedAt")
                         .HasColumnType("BIGINT");
@@ -4817,9 +4759,6 @@ namespace Dramenex.Cell.Db.Migrations
 
                     b.Property<string>("IssuedAt")
                         .IsRequired()
-                        .HasColumnType("TEXT");
-
-                    b.Property<string>("Kind")
                         .HasColumnType("TEXT");
 
                     b.Property<int>("MachineCredentialVersion")
@@ -5039,9 +4978,6 @@ namespace Dramenex.Cell.Db.Migrations
                     b.Property<string>("FamilyId")
                         .IsRequired()
                         .HasMaxLength(200)
-                        .HasColumnType("TEXT");
-
-                    b.Property<string>("Id")
                         .HasColumnType("TEXT");
 
                     b.Property<string>("IssuedAt")
@@ -6304,9 +6240,6 @@ namespace Dramenex.Cell.Db.Migrations
                     b.Property<long?>("ConfirmedAt")
                         .HasColumnType("BIGINT");
 
-                    b.Property<string>("Id")
-                        .HasColumnType("TEXT");
-
                     b.Property<string>("NodeId")
                         .IsRequired()
                         .HasMaxLength(80)
@@ -6494,9 +6427,6 @@ namespace Dramenex.Cell.Db.Migrations
 
                     b.Property<long>("CreatedAt")
                         .HasColumnType("BIGINT");
-
-                    b.Property<string>("Id")
-                        .HasColumnType("TEXT");
 
                     b.Property<string>("OwnerWorkflowId")
                         .IsRequired()
@@ -7213,9 +7143,6 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasMaxLength(80)
                         .HasColumnType("TEXT");
 
-                    b.Property<string>("Id")
-                        .HasColumnType("TEXT");
-
                     b.Property<string>("OutputJson")
                         .HasMaxLength(4000)
                         .HasColumnType("TEXT");
@@ -7453,9 +7380,6 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasMaxLength(80)
                         .HasColumnType("TEXT");
 
-                    b.Property<string>("Id")
-                        .HasColumnType("TEXT");
-
                     b.Property<long>("UpdatedAt")
                         .HasColumnType("BIGINT");
 
@@ -7677,9 +7601,6 @@ namespace Dramenex.Cell.Db.Migrations
 
                     b.Property<long>("CreatedAt")
                         .HasColumnType("BIGINT");
-
-                    b.Property<string>("Id")
-                        .HasColumnType("TEXT");
 
                     b.Property<string>("RunId")
                         .IsRequired()
@@ -8360,9 +8281,6 @@ namespace Dramenex.Cell.Db.Migrations
                     b.Property<string>("EventId")
                         .IsRequired()
                         .HasMaxLength(200)
-                        .HasColumnType("TEXT");
-
-                    b.Property<string>("Id")
                         .HasColumnType("TEXT");
 
                     b.Property<string>("RunId")
@@ -10143,19 +10061,12 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
 
-                    b.Property<string>("LeaseOwnerId")
-                        .HasColumnType("TEXT");
-
                     b.Property<long?>("NextFireAt")
                         .HasColumnType("BIGINT");
 
                     b.Property<string>("ProjectId")
                         .IsRequired()
                         .HasMaxLength(200)
-                        .HasColumnType("TEXT");
-
-                    b.Property<string>("ScheduleHash")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("ScheduleId")
@@ -11238,10 +11149,6 @@ namespace Dramenex.Cell.Db.Migrations
                         .OnDelete(DeleteBehavior.Cascade)
                         .IsRequired();
 
-                    b.HasOne("Dramenex.Cell.Db.Entities.CellIntegrationAccount", null)
-                        .WithMany("IntegrationAccounts")
-                        .HasForeignKey("CellIntegrationAccountId");
-
                     b.HasOne("Dramenex.Cell.Db.Entities.CellMachineMembership", "Machine")
                         .WithMany()
                         .HasForeignKey("AccountId", "MachineId")
@@ -11261,10 +11168,6 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasForeignKey("AccountId")
                         .OnDelete(DeleteBehavior.Cascade)
                         .IsRequired();
-
-                    b.HasOne("Dramenex.Cell.Db.Entities.CellIntegrationAccount", null)
-                        .WithMany("IntegrationAutoModels")
-                        .HasForeignKey("CellIntegrationAccountId");
 
                     b.HasOne("Dramenex.Cell.Db.Entities.CellIntegrationAccount", "IntegrationAccount")
                         .WithMany()
@@ -11286,10 +11189,6 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasForeignKey("AccountId")
                         .OnDelete(DeleteBehavior.Cascade)
                         .IsRequired();
-
-                    b.HasOne("Dramenex.Cell.Db.Entities.CellIntegrationAccount", null)
-                        .WithMany("IntegrationPreferences")
-                        .HasForeignKey("CellIntegrationAccountId");
 
                     b.HasOne("Dramenex.Cell.Db.Entities.CellIntegrationAccount", "IntegrationAccount")
                         .WithMany()
@@ -12850,15 +12749,6 @@ namespace Dramenex.Cell.Db.Migrations
             modelBuilder.Entity("Dramenex.Cell.Db.Entities.CellExecutionEnvironment", b =>
                 {
                     b.Navigation("Workspaces");
-                });
-
-            modelBuilder.Entity("Dramenex.Cell.Db.Entities.CellIntegrationAccount", b =>
-                {
-                    b.Navigation("IntegrationAccounts");
-
-                    b.Navigation("IntegrationAutoModels");
-
-                    b.Navigation("IntegrationPreferences");
                 });
 
             modelBuilder.Entity("Dramenex.Cell.Db.Entities.CellMachineMembership", b =>
