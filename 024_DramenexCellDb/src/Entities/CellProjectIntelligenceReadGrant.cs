@@ -15,7 +15,6 @@ public sealed class CellProjectIntelligenceReadGrant
     public string TokenHash { get; set; } = string.Empty;
     public string WorkspaceId { get; set; } = string.Empty;
     public string SessionId { get; set; } = string.Empty;
-    public string? Kind { get; set; }
     public bool AllowsChildSessions { get; set; }
     public string? RevocationReason { get; set; }
     public string ClientPrincipalKind { get; set; } = string.Empty;

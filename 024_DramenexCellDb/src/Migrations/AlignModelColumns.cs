@@ -1,3 +1,4 @@
+using System;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
@@ -9,7 +10,9 @@ namespace Dramenex.Cell.Db.Migrations;
 /// Adds the command_executions columns the model holds and the built AddCommandExecutions piece
 /// lacks (its Designer holds them) and the execution resource occupancy columns the model configures, and creates the vNext schedule and event delivery tables
 /// again in the shape the model holds: the built pieces created them in another version (no Id
-/// key for schedules; an Id key and no DeliveryKey for deliveries).
+/// key for schedules; an Id key and no DeliveryKey for deliveries); so are the project
+/// intelligence read grants and the workflow package imports and exports, which their services
+/// write in the model's shape.
 /// </summary>
 [DbContext(typeof(CellDbContext))]
 [Migration("20261018120000_AlignModelColumns")]
@@ -125,6 +128,239 @@ public sealed class AlignModelColumns : Migration
             name: "IX_workflow_vnext_event_deliveries_AccountId_TriggerId_CreatedAt",
             table: "workflow_vnext_event_deliveries",
             columns: new[] { "AccountId", "TriggerId", "CreatedAt" });
+        migrationBuilder.DropTable(name: "project_intelligence_read_grants");
+        migrationBuilder.CreateTable(
+            name: "project_intelligence_read_grants",
+            columns: table => new
+            {
+                Id = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                AccountId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                ClientPrincipalId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                ClientPrincipalKind = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false, defaultValue: "client"),
+                ProjectId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                WorkspaceId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                SessionId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                ExecutionEnvironmentId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                AllowsChildSessions = table.Column<bool>(type: "INTEGER", nullable: false, defaultValue: false),
+                ParentGrantId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                TokenHash = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
+                IssuedAt = table.Column<string>(type: "TEXT", nullable: false),
+                ExpiresAt = table.Column<string>(type: "TEXT", nullable: false),
+                RevokedAt = table.Column<string>(type: "TEXT", nullable: true),
+                RevocationReason = table.Column<string>(type: "TEXT", maxLength: 300, nullable: true)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_project_intelligence_read_grants", x => x.Id);
+                table.UniqueConstraint("AK_project_intelligence_read_grants_AccountId_Id", x => new { x.AccountId, x.Id });
+                table.CheckConstraint("CK_pi_read_grants_identity", "length(\"Id\") BETWEEN 5 AND 200 AND length(\"AccountId\") BETWEEN 5 AND 200 AND length(\"ClientPrincipalId\") BETWEEN 5 AND 200 AND \"ClientPrincipalKind\" = 'client' AND length(\"ProjectId\") BETWEEN 1 AND 200 AND length(\"WorkspaceId\") BETWEEN 1 AND 200 AND length(\"SessionId\") BETWEEN 1 AND 200 AND length(\"ExecutionEnvironmentId\") BETWEEN 5 AND 200");
+                table.CheckConstraint("CK_pi_read_grants_hash", "length(\"TokenHash\") = 64");
+                table.CheckConstraint("CK_pi_read_grants_lifecycle", "\"ExpiresAt\" > \"IssuedAt\" AND (\"RevokedAt\" IS NULL OR \"RevokedAt\" >= \"IssuedAt\") AND ((\"RevokedAt\" IS NULL AND \"RevocationReason\" IS NULL) OR (\"RevokedAt\" IS NOT NULL AND length(\"RevocationReason\") > 0))");
+                table.ForeignKey(
+                    name: "FK_project_intelligence_read_grants_accounts_AccountId",
+                    column: x => x.AccountId,
+                    principalTable: "accounts",
+                    principalColumn: "Id",
+                    onDelete: ReferentialAction.Cascade);
+                table.ForeignKey(
+                    name: "FK_pi_read_grant_client_principal",
+                    columns: x => new { x.AccountId, x.ClientPrincipalId, x.ClientPrincipalKind },
+                    principalTable: "auth_principals",
+                    principalColumns: new[] { "AccountId", "Id", "Kind" },
+                    onDelete: ReferentialAction.Cascade);
+                table.ForeignKey(
+                    name: "FK_pi_read_grant_execution_environment",
+                    columns: x => new { x.AccountId, x.ExecutionEnvironmentId },
+                    principalTable: "execution_environments",
+                    principalColumns: new[] { "AccountId", "Id" },
+                    onDelete: ReferentialAction.Cascade);
+                table.ForeignKey(
+                    name: "FK_pi_read_grant_project",
+                    columns: x => new { x.AccountId, x.ProjectId },
+                    principalTable: "projects",
+                    principalColumns: new[] { "AccountId", "Id" },
+                    onDelete: ReferentialAction.Cascade);
+                table.ForeignKey(
+                    name: "FK_pi_read_grant_session",
+                    columns: x => new { x.AccountId, x.SessionId },
+                    principalTable: "sessions",
+                    principalColumns: new[] { "AccountId", "Id" },
+                    onDelete: ReferentialAction.Cascade);
+                table.ForeignKey(
+                    name: "FK_pi_read_grant_workspace",
+                    columns: x => new { x.AccountId, x.WorkspaceId, x.ProjectId },
+                    principalTable: "workspaces",
+                    principalColumns: new[] { "AccountId", "Id", "ProjectId" },
+                    onDelete: ReferentialAction.Cascade);
+            });
+        migrationBuilder.CreateIndex(
+            name: "IX_project_intelligence_read_grants_TokenHash",
+            table: "project_intelligence_read_grants",
+            columns: new[] { "TokenHash" }, unique: true);
+        migrationBuilder.CreateIndex(
+            name: "IX_project_intelligence_read_grants_AccountId_ExecutionEnvironmentId",
+            table: "project_intelligence_read_grants",
+            columns: new[] { "AccountId", "ExecutionEnvironmentId" });
+        migrationBuilder.CreateIndex(
+            name: "IX_project_intelligence_read_grants_AccountId_ParentGrantId",
+            table: "project_intelligence_read_grants",
+            columns: new[] { "AccountId", "ParentGrantId" });
+        migrationBuilder.CreateIndex(
+            name: "IX_project_intelligence_read_grants_AccountId_ProjectId",
+            table: "project_intelligence_read_grants",
+            columns: new[] { "AccountId", "ProjectId" });
+        migrationBuilder.CreateIndex(
+            name: "IX_project_intelligence_read_grants_AccountId_ClientPrincipalId_ClientPrincipalKind",
+            table: "project_intelligence_read_grants",
+            columns: new[] { "AccountId", "ClientPrincipalId", "ClientPrincipalKind" });
+        migrationBuilder.CreateIndex(
+            name: "IX_project_intelligence_read_grants_AccountId_ClientPrincipalId_ExpiresAt",
+            table: "project_intelligence_read_grants",
+            columns: new[] { "AccountId", "ClientPrincipalId", "ExpiresAt" });
+        migrationBuilder.CreateIndex(
+            name: "IX_project_intelligence_read_grants_AccountId_SessionId_ExpiresAt",
+            table: "project_intelligence_read_grants",
+            columns: new[] { "AccountId", "SessionId", "ExpiresAt" });
+        migrationBuilder.CreateIndex(
+            name: "IX_project_intelligence_read_grants_AccountId_WorkspaceId_ProjectId",
+            table: "project_intelligence_read_grants",
+            columns: new[] { "AccountId", "WorkspaceId", "ProjectId" });
+
+        migrationBuilder.DropTable(name: "workflow_package_imports");
+        migrationBuilder.CreateTable(
+            name: "workflow_package_imports",
+            columns: table => new
+            {
+                Id = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                AccountId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                AppliedAt = table.Column<DateTime>(type: "BIGINT", nullable: true),
+                AppliedDefinitionId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                AppliedGraphJson = table.Column<string>(type: "TEXT", maxLength: 262144, nullable: true),
+                AppliedNodeIdMapJson = table.Column<string>(type: "TEXT", maxLength: 32768, nullable: true),
+                CreatedAt = table.Column<long>(type: "BIGINT", nullable: false),
+                ETag = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                ImportLog = table.Column<string>(type: "TEXT", nullable: true),
+                PackageDigest = table.Column<string>(type: "TEXT", maxLength: 71, nullable: false),
+                PackageJson = table.Column<string>(type: "TEXT", maxLength: 262144, nullable: false),
+                PackageName = table.Column<string>(type: "TEXT", maxLength: 256, nullable: false),
+                ProjectId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                PublicInputsJson = table.Column<string>(type: "TEXT", nullable: true),
+                Revision = table.Column<int>(type: "INTEGER", nullable: false),
+                RootDescriptorJson = table.Column<string>(type: "TEXT", maxLength: 131072, nullable: false),
+                RootIdentityKey = table.Column<string>(type: "TEXT", maxLength: 1024, nullable: false),
+                StagedAt = table.Column<DateTime>(type: "TEXT", nullable: false),
+                Status = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
+                UpdatedAt = table.Column<long>(type: "BIGINT", nullable: false),
+                WorkspaceId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_workflow_package_imports", x => x.Id);
+                table.UniqueConstraint("AK_workflow_package_imports_AccountId_Id", x => new { x.AccountId, x.Id });
+                table.CheckConstraint("CK_workflow_package_imports_identity", "length(\"Id\") BETWEEN 10 AND 200 AND substr(\"Id\", 1, 9) = 'wpimport_' AND length(\"AccountId\") BETWEEN 5 AND 200 AND length(\"WorkspaceId\") BETWEEN 5 AND 200 AND length(\"ProjectId\") BETWEEN 5 AND 200");
+                table.CheckConstraint("CK_workflow_package_imports_payload", "length(\"PackageJson\") BETWEEN 2 AND 262144 AND length(\"RootDescriptorJson\") BETWEEN 2 AND 131072 AND length(\"PackageDigest\") = 71 AND length(\"PackageName\") BETWEEN 1 AND 256 AND length(\"RootIdentityKey\") BETWEEN 1 AND 1024");
+                table.CheckConstraint("CK_workflow_package_imports_state", "\"Status\" IN ('staged', 'applied') AND \"Revision\" >= 1 AND ((\"Status\" = 'staged' AND \"AppliedDefinitionId\" IS NULL AND \"AppliedGraphJson\" IS NULL AND \"AppliedNodeIdMapJson\" IS NULL AND \"AppliedAt\" IS NULL) OR (\"Status\" = 'applied' AND \"AppliedDefinitionId\" IS NOT NULL AND \"AppliedGraphJson\" IS NOT NULL AND \"AppliedNodeIdMapJson\" IS NOT NULL AND \"AppliedAt\" IS NOT NULL))");
+                table.ForeignKey(
+                    name: "FK_workflow_package_imports_account",
+                    columns: x => x.AccountId,
+                    principalTable: "accounts",
+                    principalColumns: new[] { "Id" },
+                    onDelete: ReferentialAction.Cascade);
+                table.ForeignKey(
+                    name: "FK_workflow_package_imports_workspace",
+                    columns: x => new { x.AccountId, x.WorkspaceId, x.ProjectId },
+                    principalTable: "workspaces",
+                    principalColumns: new[] { "AccountId", "Id", "ProjectId" },
+                    onDelete: ReferentialAction.Cascade);
+            });
+        migrationBuilder.CreateIndex(
+            name: "IX_workflow_package_imports_AccountId_WorkspaceId_CreatedAt",
+            table: "workflow_package_imports",
+            columns: new[] { "AccountId", "WorkspaceId", "CreatedAt" });
+        migrationBuilder.CreateIndex(
+            name: "IX_workflow_package_imports_AccountId_WorkspaceId_ProjectId",
+            table: "workflow_package_imports",
+            columns: new[] { "AccountId", "WorkspaceId", "ProjectId" });
+
+        migrationBuilder.DropTable(name: "workflow_package_exports");
+        migrationBuilder.CreateTable(
+            name: "workflow_package_exports",
+            columns: table => new
+            {
+                Id = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                AccountId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                CreatedAt = table.Column<long>(type: "BIGINT", nullable: false),
+                DefinitionId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                DescriptorJson = table.Column<string>(type: "TEXT", maxLength: 131072, nullable: false),
+                ExportName = table.Column<string>(type: "TEXT", maxLength: 128, nullable: false),
+                ExportedAt = table.Column<string>(type: "TEXT", nullable: false),
+                IdentityDigest = table.Column<string>(type: "TEXT", maxLength: 71, nullable: false),
+                InterfaceVersion = table.Column<int>(type: "INTEGER", nullable: false),
+                PackageId = table.Column<string>(type: "TEXT", maxLength: 127, nullable: false),
+                PackageJson = table.Column<string>(type: "TEXT", maxLength: 262144, nullable: false),
+                PackageVersion = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
+                ProjectId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                RevokedAt = table.Column<long>(type: "BIGINT", nullable: true),
+                ScopeKey = table.Column<string>(type: "TEXT", maxLength: 220, nullable: false),
+                SourceImportId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                State = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
+                VersionId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                Visibility = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
+                WorkspaceId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_workflow_package_exports", x => x.Id);
+                table.UniqueConstraint("AK_workflow_package_exports_AccountId_Id", x => new { x.AccountId, x.Id });
+                table.CheckConstraint("CK_workflow_package_exports_identity", "length(\"Id\") BETWEEN 10 AND 200 AND substr(\"Id\", 1, 9) = 'wpexport_' AND length(\"AccountId\") BETWEEN 5 AND 200 AND length(\"WorkspaceId\") BETWEEN 5 AND 200 AND length(\"ProjectId\") BETWEEN 5 AND 200 AND length(\"DefinitionId\") BETWEEN 6 AND 200 AND length(\"VersionId\") BETWEEN 6 AND 200");
+                table.CheckConstraint("CK_workflow_package_exports_payload", "length(\"PackageId\") BETWEEN 1 AND 127 AND length(\"PackageVersion\") BETWEEN 1 AND 64 AND length(\"ExportName\") BETWEEN 1 AND 128 AND \"InterfaceVersion\" >= 1 AND length(\"IdentityDigest\") = 71 AND length(\"ScopeKey\") BETWEEN 1 AND 220 AND length(\"DescriptorJson\") BETWEEN 2 AND 131072 AND length(\"PackageJson\") BETWEEN 2 AND 262144");
+                table.CheckConstraint("CK_workflow_package_exports_visibility", "\"Visibility\" IN ('workspace', 'account') AND \"State\" IN ('active', 'revoked') AND ((\"State\" = 'active' AND \"RevokedAt\" IS NULL) OR (\"State\" = 'revoked' AND \"RevokedAt\" IS NOT NULL))");
+                table.ForeignKey(
+                    name: "FK_workflow_package_exports_account",
+                    columns: x => x.AccountId,
+                    principalTable: "accounts",
+                    principalColumns: new[] { "Id" },
+                    onDelete: ReferentialAction.Cascade);
+                table.ForeignKey(
+                    name: "FK_workflow_package_exports_definition",
+                    columns: x => new { x.AccountId, x.DefinitionId },
+                    principalTable: "workflow_vnext_definitions",
+                    principalColumns: new[] { "AccountId", "Id" },
+                    onDelete: ReferentialAction.Restrict);
+                table.ForeignKey(
+                    name: "FK_workflow_package_exports_version",
+                    columns: x => new { x.AccountId, x.VersionId },
+                    principalTable: "workflow_vnext_published_versions",
+                    principalColumns: new[] { "AccountId", "Id" },
+                    onDelete: ReferentialAction.Restrict);
+                table.ForeignKey(
+                    name: "FK_workflow_package_exports_workspace",
+                    columns: x => new { x.AccountId, x.WorkspaceId, x.ProjectId },
+                    principalTable: "workspaces",
+                    principalColumns: new[] { "AccountId", "Id", "ProjectId" },
+                    onDelete: ReferentialAction.Cascade);
+            });
+        migrationBuilder.CreateIndex(
+            name: "IX_workflow_package_exports_AccountId_DefinitionId",
+            table: "workflow_package_exports",
+            columns: new[] { "AccountId", "DefinitionId" });
+        migrationBuilder.CreateIndex(
+            name: "IX_workflow_package_exports_AccountId_VersionId",
+            table: "workflow_package_exports",
+            columns: new[] { "AccountId", "VersionId" });
+        migrationBuilder.CreateIndex(
+            name: "IX_workflow_package_exports_AccountId_WorkspaceId_ProjectId",
+            table: "workflow_package_exports",
+            columns: new[] { "AccountId", "WorkspaceId", "ProjectId" });
+        migrationBuilder.CreateIndex(
+            name: "IX_workflow_package_exports_AccountId_WorkspaceId_State",
+            table: "workflow_package_exports",
+            columns: new[] { "AccountId", "WorkspaceId", "State" });
+        migrationBuilder.CreateIndex(
+            name: "UX_workflow_package_exports_scope_identity",
+            table: "workflow_package_exports",
+            columns: new[] { "AccountId", "ScopeKey", "PackageId", "PackageVersion", "ExportName", "InterfaceVersion" },
+            unique: true);
     }
 
     protected override void Down(MigrationBuilder migrationBuilder)
@@ -136,5 +372,8 @@ public sealed class AlignModelColumns : Migration
         migrationBuilder.DropColumn(name: "ResourceIdentityDigest", table: "execution_resource_occupancies");
         migrationBuilder.DropTable(name: "workflow_vnext_schedules");
         migrationBuilder.DropTable(name: "workflow_vnext_event_deliveries");
+        migrationBuilder.DropTable(name: "project_intelligence_read_grants");
+        migrationBuilder.DropTable(name: "workflow_package_imports");
+        migrationBuilder.DropTable(name: "workflow_package_exports");
     }
 }

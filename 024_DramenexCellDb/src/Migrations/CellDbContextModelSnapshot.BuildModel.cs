@@ -4373,9 +4373,6 @@ namespace Dramenex.Cell.Db.Migrations
                         .IsRequired()
                         .HasColumnType("TEXT");
 
-                    b.Property<string>("Kind")
-                        .HasColumnType("TEXT");
-
                     b.Property<string>("ParentGrantId")
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
