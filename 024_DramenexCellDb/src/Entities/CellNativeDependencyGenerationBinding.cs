@@ -7,10 +7,8 @@ public sealed class CellNativeDependencyGenerationBinding
     public string AccountId { get; set; } = string.Empty;
     public string ApplicationId { get; set; } = string.Empty;
     public string GenerationId { get; set; } = string.Empty;
-    public string RevisionId { get; set; } = string.Empty;
     public string? PreviousGenerationId { get; set; }
     public string BindingKind { get; set; } = string.Empty;
-    public string? SourceSnapshotId { get; set; }
     public long BoundAt { get; set; }
 
     public CellNativeDependencyGraphGeneration? Generation { get; set; }

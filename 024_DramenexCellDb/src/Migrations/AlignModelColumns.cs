@@ -12,7 +12,8 @@ namespace Dramenex.Cell.Db.Migrations;
 /// again in the shape the model holds: the built pieces created them in another version (no Id
 /// key for schedules; an Id key and no DeliveryKey for deliveries); so are the project
 /// intelligence read grants and the workflow package imports and exports, which their services
-/// write in the model's shape.
+/// write in the model's shape, and the native dependency graph tables that
+/// NativeDependencyGraphRepository writes.
 /// </summary>
 [DbContext(typeof(CellDbContext))]
 [Migration("20261018120000_AlignModelColumns")]
@@ -361,6 +362,214 @@ public sealed class AlignModelColumns : Migration
             table: "workflow_package_exports",
             columns: new[] { "AccountId", "ScopeKey", "PackageId", "PackageVersion", "ExportName", "InterfaceVersion" },
             unique: true);
+
+        migrationBuilder.DropTable(name: "native_dependency_generation_bindings");
+        migrationBuilder.DropTable(name: "native_dependency_service_bindings");
+        migrationBuilder.DropTable(name: "native_dependency_graph_nodes");
+        migrationBuilder.DropTable(name: "native_dependency_active_pointers");
+        migrationBuilder.DropTable(name: "native_dependency_graph_generations");
+        migrationBuilder.CreateTable(
+            name: "native_dependency_graph_generations",
+            columns: table => new
+            {
+                Id = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                AccountId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                ApplicationId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                ConsumesImportsEvaluated = table.Column<int>(type: "INTEGER", nullable: false),
+                CreatedAt = table.Column<long>(type: "BIGINT", nullable: false),
+                GraphDigest = table.Column<string>(type: "TEXT", maxLength: 71, nullable: false),
+                GraphRevision = table.Column<int>(type: "INTEGER", nullable: false)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_native_dependency_graph_generations", x => x.Id);
+                table.UniqueConstraint("AK_native_dependency_graph_generations_AccountId_Id", x => new { x.AccountId, x.Id });
+                table.CheckConstraint("CK_native_dependency_graph_generations_digest", "length(\"GraphDigest\") = 71 AND substr(\"GraphDigest\", 1, 7) = 'sha256:' AND \"GraphRevision\" >= 1 AND \"CreatedAt\" >= 0");
+                table.CheckConstraint("CK_native_dependency_graph_generations_identity", "length(\"Id\") BETWEEN 7 AND 200 AND substr(\"Id\", 1, 6) = 'ndgen_' AND length(\"AccountId\") BETWEEN 5 AND 200 AND length(\"ApplicationId\") BETWEEN 1 AND 200");
+                table.ForeignKey(
+                    name: "FK_native_dependency_graph_generations_account",
+                    columns: x => x.AccountId,
+                    principalTable: "accounts",
+                    principalColumns: new[] { "Id" },
+                    onDelete: ReferentialAction.Cascade);
+            });
+        migrationBuilder.CreateIndex(
+            name: "IX_native_dependency_graph_generations_Account_App_CreatedAt",
+            table: "native_dependency_graph_generations",
+            columns: new[] { "AccountId", "ApplicationId", "CreatedAt" });
+        migrationBuilder.CreateIndex(
+            name: "UX_native_dependency_graph_generations_Account_App_Digest",
+            table: "native_dependency_graph_generations",
+            columns: new[] { "AccountId", "ApplicationId", "GraphDigest" },
+            unique: true);
+
+        migrationBuilder.CreateTable(
+            name: "native_dependency_graph_nodes",
+            columns: table => new
+            {
+                Id = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                AccountId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                ArtifactDigest = table.Column<string>(type: "TEXT", maxLength: 71, nullable: false),
+                CapabilitiesJson = table.Column<string>(type: "TEXT", maxLength: 4000, nullable: false),
+                GenerationId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                PackageId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                Required = table.Column<int>(type: "INTEGER", nullable: false),
+                Rid = table.Column<string>(type: "TEXT", maxLength: 32, nullable: false),
+                ServiceAbi = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                Version = table.Column<string>(type: "TEXT", maxLength: 100, nullable: false)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_native_dependency_graph_nodes", x => x.Id);
+                table.UniqueConstraint("AK_native_dependency_graph_nodes_AccountId_Id", x => new { x.AccountId, x.Id });
+                table.CheckConstraint("CK_native_dependency_graph_nodes_identity", "length(\"Id\") BETWEEN 8 AND 200 AND substr(\"Id\", 1, 7) = 'ndnode_' AND length(\"AccountId\") BETWEEN 5 AND 200 AND length(\"GenerationId\") BETWEEN 7 AND 200 AND substr(\"GenerationId\", 1, 6) = 'ndgen_' AND length(\"PackageId\") BETWEEN 1 AND 200 AND length(\"Rid\") BETWEEN 1 AND 32");
+                table.CheckConstraint("CK_native_dependency_graph_nodes_shape", "length(\"Version\") BETWEEN 1 AND 100 AND length(\"ArtifactDigest\") = 71 AND substr(\"ArtifactDigest\", 1, 7) = 'sha256:' AND \"Required\" IN (0, 1) AND length(\"ServiceAbi\") BETWEEN 1 AND 200 AND length(\"CapabilitiesJson\") >= 2 AND json_valid(\"CapabilitiesJson\")");
+                table.ForeignKey(
+                    name: "FK_native_dependency_graph_nodes_generation",
+                    columns: x => new { x.AccountId, x.GenerationId },
+                    principalTable: "native_dependency_graph_generations",
+                    principalColumns: new[] { "AccountId", "Id" },
+                    onDelete: ReferentialAction.Cascade);
+            });
+        migrationBuilder.CreateIndex(
+            name: "UX_native_dependency_graph_nodes_Generation_Package_Rid",
+            table: "native_dependency_graph_nodes",
+            columns: new[] { "AccountId", "GenerationId", "PackageId", "Rid" },
+            unique: true);
+
+        migrationBuilder.CreateTable(
+            name: "native_dependency_active_pointers",
+            columns: table => new
+            {
+                Id = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                AccountId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                ActiveGenerationId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                ApplicationId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                CreatedAt = table.Column<long>(type: "BIGINT", nullable: false),
+                PendingGenerationId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                Phase = table.Column<string>(type: "TEXT", maxLength: 24, nullable: false),
+                Revision = table.Column<int>(type: "INTEGER", nullable: false),
+                UpdatedAt = table.Column<long>(type: "BIGINT", nullable: false)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_native_dependency_active_pointers", x => x.Id);
+                table.UniqueConstraint("AK_native_dependency_active_pointers_AccountId_Id", x => new { x.AccountId, x.Id });
+                table.UniqueConstraint("AK_native_dependency_active_pointers_AccountId_ApplicationId", x => new { x.AccountId, x.ApplicationId });
+                table.CheckConstraint("CK_native_dependency_active_pointers_identity", "length(\"Id\") BETWEEN 7 AND 200 AND substr(\"Id\", 1, 6) = 'ndptr_' AND length(\"AccountId\") BETWEEN 5 AND 200 AND length(\"ApplicationId\") BETWEEN 1 AND 200 AND (\"ActiveGenerationId\" IS NULL OR (length(\"ActiveGenerationId\") BETWEEN 7 AND 200 AND substr(\"ActiveGenerationId\", 1, 6) = 'ndgen_')) AND (\"PendingGenerationId\" IS NULL OR (length(\"PendingGenerationId\") BETWEEN 7 AND 200 AND substr(\"PendingGenerationId\", 1, 6) = 'ndgen_'))");
+                table.CheckConstraint("CK_native_dependency_active_pointers_phase", "\"Phase\" IN ('none', 'candidate_pending', 'active', 'rolling_back') AND ((\"Phase\" = 'none' AND \"ActiveGenerationId\" IS NULL AND \"PendingGenerationId\" IS NULL) OR (\"Phase\" = 'candidate_pending' AND \"PendingGenerationId\" IS NOT NULL) OR (\"Phase\" = 'active' AND \"ActiveGenerationId\" IS NOT NULL AND \"PendingGenerationId\" IS NULL) OR (\"Phase\" = 'rolling_back' AND \"ActiveGenerationId\" IS NOT NULL AND \"PendingGenerationId\" IS NOT NULL)) AND \"Revision\" >= 1 AND \"CreatedAt\" >= 0 AND \"UpdatedAt\" >= \"CreatedAt\"");
+                table.ForeignKey(
+                    name: "FK_native_dependency_active_pointers_account",
+                    columns: x => x.AccountId,
+                    principalTable: "accounts",
+                    principalColumns: new[] { "Id" },
+                    onDelete: ReferentialAction.Cascade);
+                table.ForeignKey(
+                    name: "FK_native_dependency_active_pointers_active_generation",
+                    columns: x => new { x.AccountId, x.ActiveGenerationId },
+                    principalTable: "native_dependency_graph_generations",
+                    principalColumns: new[] { "AccountId", "Id" },
+                    onDelete: ReferentialAction.Restrict);
+                table.ForeignKey(
+                    name: "FK_native_dependency_active_pointers_pending_generation",
+                    columns: x => new { x.AccountId, x.PendingGenerationId },
+                    principalTable: "native_dependency_graph_generations",
+                    principalColumns: new[] { "AccountId", "Id" },
+                    onDelete: ReferentialAction.Restrict);
+            });
+        migrationBuilder.CreateIndex(
+            name: "IX_native_dependency_active_pointers_AccountId_ActiveGenerationId",
+            table: "native_dependency_active_pointers",
+            columns: new[] { "AccountId", "ActiveGenerationId" });
+        migrationBuilder.CreateIndex(
+            name: "IX_native_dependency_active_pointers_AccountId_PendingGenerationId",
+            table: "native_dependency_active_pointers",
+            columns: new[] { "AccountId", "PendingGenerationId" });
+
+        migrationBuilder.CreateTable(
+            name: "native_dependency_generation_bindings",
+            columns: table => new
+            {
+                Id = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                AccountId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                ApplicationId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                BindingKind = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
+                BoundAt = table.Column<long>(type: "BIGINT", nullable: false),
+                GenerationId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                PreviousGenerationId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_native_dependency_generation_bindings", x => x.Id);
+                table.CheckConstraint("CK_native_dependency_generation_bindings_identity", "length(\"Id\") BETWEEN 8 AND 200 AND substr(\"Id\", 1, 7) = 'ndbind_' AND length(\"AccountId\") BETWEEN 5 AND 200 AND length(\"ApplicationId\") BETWEEN 1 AND 200 AND length(\"GenerationId\") BETWEEN 7 AND 200 AND substr(\"GenerationId\", 1, 6) = 'ndgen_' AND (\"PreviousGenerationId\" IS NULL OR (length(\"PreviousGenerationId\") BETWEEN 7 AND 200 AND substr(\"PreviousGenerationId\", 1, 6) = 'ndgen_'))");
+                table.CheckConstraint("CK_native_dependency_generation_bindings_kind", "\"BindingKind\" IN ('activate', 'rollback', 'supersede') AND \"BoundAt\" >= 0");
+                table.ForeignKey(
+                    name: "FK_native_dependency_generation_bindings_pointer",
+                    columns: x => new { x.AccountId, x.ApplicationId },
+                    principalTable: "native_dependency_active_pointers",
+                    principalColumns: new[] { "AccountId", "ApplicationId" },
+                    onDelete: ReferentialAction.Cascade);
+                table.ForeignKey(
+                    name: "FK_native_dependency_generation_bindings_generation",
+                    columns: x => new { x.AccountId, x.GenerationId },
+                    principalTable: "native_dependency_graph_generations",
+                    principalColumns: new[] { "AccountId", "Id" },
+                    onDelete: ReferentialAction.Restrict);
+            });
+        migrationBuilder.CreateIndex(
+            name: "IX_native_dependency_generation_bindings_AccountId_GenerationId",
+            table: "native_dependency_generation_bindings",
+            columns: new[] { "AccountId", "GenerationId" });
+        migrationBuilder.CreateIndex(
+            name: "IX_native_dependency_generation_bindings_Account_App_BoundAt",
+            table: "native_dependency_generation_bindings",
+            columns: new[] { "AccountId", "ApplicationId", "BoundAt" });
+
+        migrationBuilder.CreateTable(
+            name: "native_dependency_service_bindings",
+            columns: table => new
+            {
+                Id = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                AccountId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                ApplicationId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                ConsumedPackagesJson = table.Column<string>(type: "TEXT", nullable: false),
+                CreatedAt = table.Column<long>(type: "BIGINT", nullable: false),
+                GenerationId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                MachineId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                PackageId = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                PortName = table.Column<string>(type: "TEXT", nullable: false),
+                ProcessRef = table.Column<string>(type: "TEXT", maxLength: 400, nullable: false),
+                ServiceName = table.Column<string>(type: "TEXT", nullable: false),
+                Status = table.Column<string>(type: "TEXT", maxLength: 20, nullable: false),
+                UpdatedAt = table.Column<long>(type: "BIGINT", nullable: false)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_native_dependency_service_bindings", x => x.Id);
+                table.CheckConstraint("CK_native_dependency_service_bindings_identity", "length(\"Id\") BETWEEN 7 AND 200 AND substr(\"Id\", 1, 6) = 'ndsvc_' AND length(\"AccountId\") BETWEEN 5 AND 200 AND length(\"ApplicationId\") BETWEEN 1 AND 200 AND length(\"PackageId\") BETWEEN 1 AND 200 AND length(\"GenerationId\") BETWEEN 7 AND 200 AND substr(\"GenerationId\", 1, 6) = 'ndgen_' AND length(\"MachineId\") BETWEEN 1 AND 200 AND length(\"ProcessRef\") BETWEEN 0 AND 400");
+                table.CheckConstraint("CK_native_dependency_service_bindings_status", "\"Status\" IN ('pending', 'active', 'draining', 'stopped') AND \"CreatedAt\" >= 0 AND \"UpdatedAt\" >= \"CreatedAt\"");
+                table.ForeignKey(
+                    name: "FK_native_dependency_service_bindings_account",
+                    columns: x => x.AccountId,
+                    principalTable: "accounts",
+                    principalColumns: new[] { "Id" },
+                    onDelete: ReferentialAction.Cascade);
+                table.ForeignKey(
+                    name: "FK_native_dependency_service_bindings_generation",
+                    columns: x => new { x.AccountId, x.GenerationId },
+                    principalTable: "native_dependency_graph_generations",
+                    principalColumns: new[] { "AccountId", "Id" },
+                    onDelete: ReferentialAction.Restrict);
+            });
+        migrationBuilder.CreateIndex(
+            name: "IX_native_dependency_service_bindings_AccountId_GenerationId",
+            table: "native_dependency_service_bindings",
+            columns: new[] { "AccountId", "GenerationId" });
+        migrationBuilder.CreateIndex(
+            name: "UX_native_dependency_service_bindings_Account_App_Package",
+            table: "native_dependency_service_bindings",
+            columns: new[] { "AccountId", "ApplicationId", "PackageId" },
+            unique: true);
     }
 
     protected override void Down(MigrationBuilder migrationBuilder)
@@ -375,5 +584,10 @@ public sealed class AlignModelColumns : Migration
         migrationBuilder.DropTable(name: "project_intelligence_read_grants");
         migrationBuilder.DropTable(name: "workflow_package_imports");
         migrationBuilder.DropTable(name: "workflow_package_exports");
+        migrationBuilder.DropTable(name: "native_dependency_generation_bindings");
+        migrationBuilder.DropTable(name: "native_dependency_service_bindings");
+        migrationBuilder.DropTable(name: "native_dependency_graph_nodes");
+        migrationBuilder.DropTable(name: "native_dependency_active_pointers");
+        migrationBuilder.DropTable(name: "native_dependency_graph_generations");
     }
 }
