@@ -45,6 +45,39 @@ public sealed class CellDatabaseBootstrapTests : IDisposable
         Assert.StartsWith("cell_database_reset_required:", error.Message);
         Assert.Contains(reason, error.Message);
     }
+
+    // Every column the EF model maps exists on a freshly migrated database, so queries and
+    // inserts through the model do not fail on a missing column.
+    [Fact]
+    public void MigratedSchemaHoldsEveryModelColumn()
+    {
+        var options = SqliteOptions();
+        CellDatabaseBootstrap.Ensure(options);
+        using var db = new CellDbContext(new DbContextOptionsBuilder<CellDbContext>().UseSqlite("Data Source=" + options.DatabasePath).Options);
+        using var connection = new SqliteConnection("Data Source=" + options.DatabasePath);
+        connection.Open();
+        var missing = new List<string>();
+        foreach (var entity in db.Model.GetEntityTypes())
+        {
+            var table = entity.GetTableName();
+            if (table is null) continue;
+            var columns = new HashSet<string>();
+            using (var command = connection.CreateCommand())
+            {
+                command.CommandText = "SELECT name FROM pragma_table_info($table)";
+                command.Parameters.AddWithValue("$table", table);
+                using var reader = command.ExecuteReader();
+                while (reader.Read()) columns.Add(reader.GetString(0));
+            }
+            var store = Microsoft.EntityFrameworkCore.Metadata.StoreObjectIdentifier.Table(table, entity.GetSchema());
+            foreach (var property in entity.GetProperties())
+            {
+                var column = property.GetColumnName(store);
+                if (column is not null && !columns.Contains(column)) missing.Add(table + "." + column);
+            }
+        }
+        Assert.Empty(missing);
+    }
 }
 
 public sealed class CellDatabaseMigrationTests : IDisposable
