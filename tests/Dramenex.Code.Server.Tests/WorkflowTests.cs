@@ -116,4 +116,20 @@ public sealed class WorkflowTests : IDisposable
         Assert.Equal([first.CheckpointId], (await checkpoints.RetrieveIndexAsync("session_1")).Select(item => item.CheckpointId));
         Assert.Equal(first.CheckpointId, (await checkpoints.GetLatestCheckpointInfoAsync(ct))!.CheckpointId);
     }
+
+    [Fact]
+    public void Dispatcher_plans_a_condition_branch_and_chooses_its_port()
+    {
+        using var graph = System.Text.Json.JsonDocument.Parse("""
+            {"nodes":[
+              {"id":"check","kind":"condition","condition":{"op":"eq","ref":"$.input.status","value":"ok"}},
+              {"id":"yes","kind":"log","level":"info","message":"passed"},
+              {"id":"no","kind":"log","level":"warn","message":"failed"}],
+             "edges":[{"from":"check","to":"yes","port":"true"},{"from":"check","to":"no","port":"false"}]}
+            """);
+        var plan = Assert.IsType<WorkflowVNextRunDispatcher.ConditionBranchPlan>(WorkflowVNextRunDispatcher.GetExecutionPlan(graph.RootElement));
+        Assert.Equal("yes", plan.TrueLog.GetProperty("id").GetString());
+        Assert.Equal("true", WorkflowVNextRunDispatcher.EvaluateCondition(plan.Condition, new JsonObject { ["status"] = "ok" }).Port);
+        Assert.Equal("false", WorkflowVNextRunDispatcher.EvaluateCondition(plan.Condition, new JsonObject { ["status"] = "down" }).Port);
+    }
 }
