@@ -7,4 +7,6 @@ namespace Dramenex.Code.Server;
 internal static class WorkflowVNextRunnerCapabilities
 {
     public const int MaxNodes = 10;
+    // A graph the runner takes fits in one portable workflow file.
+    public const int MaxGraphBytes = Dramenex.Contracts.Workflow.WorkflowVNextPortable.MaxFileBytes;
 }
