@@ -1,9 +1,14 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Dramenex.Auth;
+using Dramenex.Cell.Db;
+using Dramenex.Cell.Db.Entities;
 using Dramenex.Code.Server;
 using Dramenex.Code.Server.Git;
 using Dramenex.Extensions.Abstractions.Git;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Dramenex.Code.Server.Tests;
@@ -74,6 +79,39 @@ public sealed class ProviderTests : IDisposable
         Assert.Null(registry.Resolve(provider.NormalizeInstance("https://other.example")));
         Assert.Null(registry.Resolve(provider.NormalizeInstance("https://third.example")));
     }
+
+    [Fact]
+    public async Task GitLabTokenConnectionIsSavedInTheCellDatabaseAndResolvedForItsAccountOnly()
+    {
+        using var gitlab = new GitLabStandIn();
+        using var provider = new GitLabGitProvider();
+        var cell = new CellDatabaseOptions { HomeDirectory = _home, DatabasePath = Path.Combine(_home, "dramenex.db") };
+        using var services = new ServiceCollection().AddDramenexCellDatabase(cell).BuildServiceProvider();
+        using (var db = services.GetRequiredService<IDbContextFactory<CellDbContext>>().CreateDbContext())
+        {
+            db.Database.EnsureCreated();
+            db.Accounts.AddRange(new CellAccount { Id = "acct_1", DisplayName = "One", CreatedAt = DateTimeOffset.UnixEpoch },
+                new CellAccount { Id = "acct_2", DisplayName = "Two", CreatedAt = DateTimeOffset.UnixEpoch });
+            db.SaveChanges();
+        }
+        var gitProviders = new InstalledGitProviderRegistry(_home, [provider]);
+        var store = new BundledLocalDataStore(services.GetRequiredService<CellSnapshotStore>(), _home, new InstalledLlmProviderRegistry(_home, false), gitProviders: gitProviders);
+        var accounts = new GitProviderAccountService(store, gitProviders);
+
+        var result = await accounts.ConnectAsync(Actor("acct_1"), GitLabGitProvider.ProviderId,
+            new GitConnectRequest(GitLabGitProvider.PatMethodId, gitlab.Url, new Dictionary<string, string> { ["accessToken"] = "glpat-alice" }), default);
+
+        Assert.Equal("connected", result.Kind);
+        var account = await accounts.ResolveAsync(Actor("acct_1"), result.AccountId!, default);
+        Assert.Equal("glpat-alice", account.Credentials.AccessToken);
+        Assert.Equal("alice", account.Connection.Label);
+        Assert.Single(store.ListIntegrationAccounts("acct_1"));
+        var other = await Assert.ThrowsAsync<GitProviderException>(() => accounts.ResolveAsync(Actor("acct_2"), result.AccountId!, default));
+        Assert.Equal("account_not_found", other.Code);
+    }
+
+    private static AuthorizedAccountContext Actor(string accountId) =>
+        new(accountId, accountId, "client", "dev_1", "", 1, 1, 1, new HashSet<string> { "integrations.read", "integrations.manage" });
 
     /// <summary>Local stand-in for a GitLab instance: GET api/v4/user answers for the bearer token's user ("glpat-NAME").</summary>
     private sealed class GitLabStandIn : IDisposable
