@@ -1549,7 +1549,7 @@ internal static class DeviceAuthEndpoints
         new { error = ex.Code, message = ex.Message },
         statusCode: StatusCodes.Status403Forbidden);
 
-    private static bool TryGetBrowserSession(
+    internal static bool TryGetBrowserSession(
         HttpContext http, DeviceAuthOptions options,
         out string cookie, out BrowserRequestProof? proof, out IResult? error)
     {

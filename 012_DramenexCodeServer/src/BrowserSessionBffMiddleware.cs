@@ -1,0 +1,42 @@
+using Dramenex.Auth;
+using Microsoft.Extensions.Options;
+
+namespace Dramenex.Code.Server;
+
+/// <summary>
+/// Signs in browser requests that carry the session cookie and a request proof instead of an
+/// Authorization header. The authorized context is handed to the routes under the item key they
+/// read; a route still demands its own action on it. Requests without a valid browser session pass
+/// on unchanged, so the route answers them as unauthenticated.
+/// </summary>
+internal static class BrowserSessionBffMiddleware
+{
+    internal const string AuthorizedContextItemKey = "dramenex.auth-v3.authorized-context";
+
+    public static void Use(WebApplication app) => app.Use(async (http, next) =>
+    {
+        if (string.IsNullOrWhiteSpace(http.Request.Headers.Authorization)
+            && http.RequestServices.GetService<BrowserSessionService>() is { } sessions)
+        {
+            var options = http.RequestServices.GetRequiredService<IOptions<DeviceAuthOptions>>().Value;
+            if (DeviceAuthEndpoints.TryGetBrowserSession(http, options, out var cookie, out var proof, out _)
+                && proof is not null)
+            {
+                try
+                {
+                    http.Items[AuthorizedContextItemKey] = await sessions.AuthorizeAsync(
+                        cookie,
+                        http.Request.Method,
+                        $"{http.Request.PathBase}{http.Request.Path}{http.Request.QueryString}",
+                        proof,
+                        "account.read",
+                        http.RequestAborted).ConfigureAwait(false);
+                }
+                catch (Exception ex) when (ex is DeviceAuthException or AccountAuthorizationException)
+                {
+                }
+            }
+        }
+        await next();
+    });
+}
