@@ -4,11 +4,6 @@ using Dramenex.Contracts.ProjectIntelligence;
 
 namespace Dramenex.Code.Server;
 
-/// <summary>
-/// On success Error is null; on failure SessionId is empty and Reused is false.
-/// </summary>
-internal sealed record WorkbenchQueueLaunchResult(string SessionId, bool Reused, string Error);
-
 internal sealed class WorkbenchQueueSessionLauncher : IWorkbenchQueueSessionLauncher
 {
     private readonly IServiceProvider services;

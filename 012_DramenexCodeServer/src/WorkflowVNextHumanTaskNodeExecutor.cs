@@ -4,12 +4,6 @@ using Dramenex.Contracts.Workflow;
 
 namespace Dramenex.Code.Server;
 
-internal sealed record WorkflowVNextHumanTaskNodeResult(
-    bool Suspended,
-    JsonNode? Output = null,
-    string? SelectedPort = null,
-    string? TaskId = null);
-
 internal sealed class WorkflowVNextHumanTaskNodeExecutor(
     WorkflowVNextStore store)
     : IWorkflowVNextHumanTaskNodeExecutor
