@@ -559,7 +559,7 @@ internal sealed class WorkflowCatalogStore
     {
         return await DomainEventStore.StageAsync(context, new DomainEventWrite(
             AccountId: row.AccountId,
-            Topic: "workflow.updated",
+            Type: "workflow.updated",
             Subject: new DomainEventSubject("workflow", row.Id),
             Producer: "app.dramenex-workflow-designer",
             Data: new
@@ -581,7 +581,7 @@ internal sealed class WorkflowCatalogStore
     {
         return await DomainEventStore.StageAsync(context, new DomainEventWrite(
             AccountId: row.AccountId,
-            Topic: "workflow-run.updated",
+            Type: "workflow-run.updated",
             Subject: new DomainEventSubject("workflow-run", row.Id),
             Producer: "app.dramenex-workflow-designer",
             Data: new

@@ -32,11 +32,12 @@ internal static class WorkflowAuthContext
             accountId,
             principalId,
             "workflow",
+            null, null, 1, 1, 1,
             AllowedActions: new HashSet<string>(application.Actions, StringComparer.Ordinal),
             ApplicationId: application.Id,
-            Profile: application.Profile,
-            Audience: application.Audience,
-            ResourceKinds: application.ResourceKinds);
+            ApplicationProfile: application.Profile,
+            ApplicationAudience: application.Audience,
+            AllowedResourceKinds: application.ResourceKinds);
     }
 
     public static Dramenex.Auth.AuthorizedAccountContext ForServiceActivation(
@@ -74,11 +75,12 @@ internal static class WorkflowAuthContext
             accountId,
             principal,
             "workflow",
+            null, null, 1, 1, 1,
             AllowedActions: actions,
             ApplicationId: application.Id,
-            Profile: application.Profile,
-            Audience: application.Audience,
-            ResourceKinds: kinds);
+            ApplicationProfile: application.Profile,
+            ApplicationAudience: application.Audience,
+            AllowedResourceKinds: kinds);
     }
 
     public static string ServiceActivationPrincipal(
@@ -171,11 +173,12 @@ internal static class WorkflowAuthContext
             snapshot.AccountId,
             snapshot.PrincipalId,
             "workflow",
+            null, null, 1, 1, 1,
             AllowedActions: new HashSet<string>(actions, StringComparer.Ordinal),
             ApplicationId: application.Id,
-            Profile: application.Profile,
-            Audience: application.Audience,
-            ResourceKinds: new HashSet<string>(kinds, StringComparer.Ordinal));
+            ApplicationProfile: application.Profile,
+            ApplicationAudience: application.Audience,
+            AllowedResourceKinds: new HashSet<string>(kinds, StringComparer.Ordinal));
     }
 }
 

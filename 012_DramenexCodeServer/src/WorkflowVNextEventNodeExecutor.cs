@@ -10,18 +10,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Dramenex.Code.Server;
 
-internal sealed record WorkflowVNextEventSource(
-    string Kind,
-    string Id,
-    string EventType,
-    int SchemaVersion,
-    string Scope,
-    string DisplayName,
-    string ProducerKind,
-    string ProducerId,
-    string? PackageDigest = null,
-    JsonElement? PayloadSchema = null);
-
 /// <summary>
 /// Publishes a custom business event from an emit-event node, only while the run still holds its
 /// lease on the pinned published version.

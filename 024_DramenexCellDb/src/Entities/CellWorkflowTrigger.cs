@@ -36,6 +36,9 @@ public sealed class CellWorkflowTrigger
     public string? PublisherEventType { get; set; }
     public string? PublisherScope { get; set; }
     public string? ConsentedByPrincipalId { get; set; }
+    public long? ConsentedAt { get; set; }
+    public int? DeployedRevision { get; set; }
+    public int? PublisherSchemaVersion { get; set; }
 
     public ICollection<CellWorkflowTriggerDelivery> Deliveries { get; set; } = [];
     public CellWorkflow? Workflow { get; set; }
