@@ -7,12 +7,6 @@ namespace Dramenex.Code.Server;
 
 internal sealed partial class WorkflowVNextMafGraphRunner
 {
-    internal sealed partial record CompiledGraph(
-        Workflow Workflow,
-        IReadOnlyDictionary<string, string> TerminalNodeIdsByExecutorId,
-        GraphExecutionState GraphExecution
-    );
-
     /// <summary>
     /// All suspension sets here are guarded by gate.
     /// </summary>
