@@ -9,4 +9,15 @@ internal static class WorkflowVNextRunnerCapabilities
     public const int MaxNodes = 10;
     // A graph the runner takes fits in one portable workflow file.
     public const int MaxGraphBytes = Dramenex.Contracts.Workflow.WorkflowVNextPortable.MaxFileBytes;
+
+    // The provider dispatcher's job graph: one synchronous agent node and no edges, with the
+    // prompt limit the legacy provider call applies.
+    public const int ProviderNodeCount = 1;
+    public const int ProviderEdgeCount = 0;
+    public const string ProviderNodeKind = Dramenex.Contracts.Workflow.WorkflowVNextAgents.AgentNodeKind;
+    public const string ProviderCompletion = Dramenex.Contracts.Workflow.WorkflowVNextAgents.DefaultCompletion;
+    public const int ProviderMaxPromptLength = 32_000;
+
+    /// <summary>The trigger kinds a run can start from.</summary>
+    public static bool SupportsTrigger(string? kind) => kind is "manual" or "schedule" or "event";
 }
