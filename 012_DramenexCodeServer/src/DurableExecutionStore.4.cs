@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Dramenex.Code.Server;
 
-internal sealed partial class DurableExecutionStore(IDbContextFactory<CellDbContext> dbFactory, LogStreamHub hub)
+internal sealed partial class DurableExecutionStore
 {
     public async Task<DurableExecutionSnapshot> SubmitAsync(DurableExecutionSubmit submit, CancellationToken cancellationToken)
     {
@@ -20,7 +20,7 @@ internal sealed partial class DurableExecutionStore(IDbContextFactory<CellDbCont
             throw new DurableExecutionConflictException("execution_profile_or_id_invalid");
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         var payloadHash = HashPayload(submit);
-        await using var db = await dbFactory.CreateDbContextAsync(cancellationToken);
+        await using var db = await _contextFactory.CreateDbContextAsync(cancellationToken);
         var existing = await db.CommandExecutions.SingleOrDefaultAsync(row => row.AccountId == submit.AccountId && row.IdempotencyKey == submit.IdempotencyKey, cancellationToken);
         if (existing is not null)
         {

@@ -411,30 +411,28 @@ internal static class ExecutionEnvironmentEndpoints
         var result = await tasks.UpsertAsync(accountId, new BackgroundTaskSnapshot(
             Id: environment.OperationTaskId ?? throw new InvalidOperationException("environment_operation_task_required"),
             Kind: kind,
-            EnvironmentId: environment.Id,
-            CodeSessionId: null,
+            SourceId: null,
+            ParentTaskId: null,
             MachineId: environment.MachineId,
+            ProjectId: null,
             WorkspaceId: null,
-            BrowserPreviewSessionId: null,
-            AccessPortId: null,
+            SessionId: null,
             State: "queued",
             Title: title,
             Summary: summary,
-            Progress: null,
-            LogOffset: null,
-            ErrorCode: null,
-            CompletionRoute: environment.MachineId is null ? null : $"/machines/{environment.MachineId}/overview",
+            ProgressCurrent: null,
+            ProgressTotal: null,
+            ProgressUnit: null,
+            DeepLink: environment.MachineId is null ? null : $"/machines/{environment.MachineId}/overview",
             CanCancel: false,
-            ProcessId: null,
-            RemoteTaskId: null,
+            WarningCode: null,
+            ErrorCode: null,
             CreatedAt: now,
             StartedAt: null,
             UpdatedAt: now,
             FinishedAt: null,
             ProducerVersion: 0,
-            ObjectId: environment.Id,
-            Payload: null,
-            Partial: false), "server", cancellationToken: cancellationToken);
+            ExecutionEnvironmentId: environment.Id), "server", cancellationToken: cancellationToken);
         return result.Task;
     }
 
@@ -448,14 +446,9 @@ internal static class ExecutionEnvironmentEndpoints
         ExecutionEnvironmentSnapshot environment,
         CancellationToken cancellationToken)
     {
-        var records = await tasks.ListAsync(accountId, new BackgroundTaskQuery(
-            IncludeFinished: true,
-            SummaryOnly: false,
-            State: null,
-            Kind: null,
-            ActorMachineId: null,
-            ObjectId: environment.Id,
-            Limit: 50), cancellationToken);
+        var records = (await tasks.ListAsync(accountId, new BackgroundTaskQuery(
+            ExecutionEnvironmentId: environment.Id,
+            Limit: 50), cancellationToken)).Where(task => task.ExecutionEnvironmentId == environment.Id);
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         foreach (var task in records.Where(task => task.Kind.StartsWith("environment.", StringComparison.Ordinal)))
         {

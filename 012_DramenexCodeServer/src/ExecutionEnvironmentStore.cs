@@ -270,7 +270,7 @@ internal sealed class ExecutionEnvironmentStore(IDbContextFactory<CellDbContext>
             throw new InvalidOperationException("sandbox_unsupported_on_android");
         }
 
-        var ownerFingerprint = AccountSandboxRecoveryVerification.Fingerprint(accountId);
+        var ownerFingerprint = Dramenex.Hosting.Abstractions.SandboxRecoveryOwnership.ForAccount(accountId);
         // Sorting by CreatedAt, with missing values last, and then by id makes the choice of the
         // earliest adopted sandbox, and so the default, independent of the order in which the
         // agent listed them.

@@ -1,6 +1,6 @@
 namespace Dramenex.Cell.Db.Entities;
 
-public sealed class CellCommandExecution
+public sealed partial class CellCommandExecution
 {
     public string ExecutionProfile { get; set; }
     public string? WorkIdentityJson { get; set; }

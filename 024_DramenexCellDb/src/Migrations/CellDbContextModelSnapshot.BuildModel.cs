@@ -567,6 +567,9 @@ namespace Dramenex.Cell.Db.Migrations
 
             modelBuilder.Entity("Dramenex.Cell.Db.Entities.CellCommandExecution", b =>
                 {
+                    b.Property<string>("RemoteManagementAuthority")
+                        .HasColumnType("TEXT");
+
                     b.Property<string>("Id")
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
@@ -5858,6 +5861,51 @@ namespace Dramenex.Cell.Db.Migrations
                         {
                             t.HasCheckConstraint("CK_suite_slots_identity", "length(\"Id\") BETWEEN 5 AND 200 AND substr(\"Id\", 1, 4) = 'slt_' AND length(\"HostInstanceId\") BETWEEN 20 AND 80 AND substr(\"HostInstanceId\", 1, 4) = 'hst_' AND length(\"SlotId\") BETWEEN 1 AND 200");
                         });
+                });
+
+            modelBuilder.Entity("Dramenex.Cell.Db.Entities.CellTask", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("AccountId")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("AttemptCount")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("ClaimGeneration")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<long>("CreatedAt")
+                        .HasColumnType("BIGINT");
+
+                    b.Property<string>("ExecutionEnvironmentId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<long?>("LeaseExpiresAt")
+                        .HasColumnType("BIGINT");
+
+                    b.Property<string>("MessagesJson")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("Progress")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("State")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Type")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("tasks");
                 });
 
             modelBuilder.Entity("Dramenex.Cell.Db.Entities.CellUserKv", b =>

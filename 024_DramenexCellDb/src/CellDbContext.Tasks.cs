@@ -1,0 +1,9 @@
+using Dramenex.Cell.Db.Entities;
+using Microsoft.EntityFrameworkCore;
+
+namespace Dramenex.Cell.Db;
+
+public sealed partial class CellDbContext
+{
+    public DbSet<CellTask> Tasks => Set<CellTask>();
+}
