@@ -27,7 +27,7 @@ internal sealed record ProjectIntelligenceStandingGoalRequest(
 /// <summary>
 /// Record equality compares all seven members, including IssuingClient by its own Equals.
 /// </summary>
-internal sealed record ProjectIntelligenceSessionExecutionGrantScope(
+internal sealed partial record ProjectIntelligenceSessionExecutionGrantScope(
     string AccountId,
     string ProjectId,
     string WorkspaceId,

@@ -100,7 +100,7 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService
             workItemId,
             (row?.Revision ?? 0) + 1,
             row?.Revision,
-            previous?.Scope ?? new() { AccountId = scope.AccountId, ProjectId = scope.ProjectId },
+            previous?.Scope ?? new(scope.AccountId, scope.ProjectId),
             title,
             "goal",
             status,

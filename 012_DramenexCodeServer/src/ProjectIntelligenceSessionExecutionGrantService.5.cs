@@ -15,7 +15,7 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService
     /// Files a Quick work item for this turn, or promotes the session's single matching Quick root
     /// to Managed. Stored records are checked before any write.
     /// </summary>
-    public async Task<ProjectIntelligenceSessionExecutionStatusResponse> QuickAsync(
+    public async Task<ProjectIntelligenceSessionExecutionStatusResponse> PersistQuickWorkItemAsync(
         DeviceAuthClaims machine,
         string? grantToken,
         string? sessionId,

@@ -15,7 +15,7 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService
     private const int MaximumTodos = 200;
 
     public async Task<ProjectIntelligenceSessionExecutionStatusResponse> PersistTodoSnapshotAsync(
-        string machine,
+        Dramenex.Auth.DeviceAuthClaims machine,
         string grantToken,
         string sessionId,
         ProjectIntelligenceTodoSnapshotRequest request,

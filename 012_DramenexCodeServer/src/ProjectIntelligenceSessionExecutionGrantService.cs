@@ -149,7 +149,7 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService(
         {
             live = await ResolveLiveScopeAsync(context, client.AccountId, projectId,
                 request.WorkspaceId, request.SessionId, request.ExecutionEnvironmentId,
-                cancellationToken: cancellationToken).ConfigureAwait(false);
+                null, cancellationToken).ConfigureAwait(false);
         }
         EnsureDisabledProjectGrantScope(live, selectedWorkItemId is null);
         // A reserved Workbench launch may bind a grant immediately before the
@@ -180,7 +180,7 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService(
         // The filter covers account and session only, not project. A session therefore holds at
         // most one active grant across all projects.
         var existing = await context.ProjectIntelligenceSessionExecutionGrants
-            .Where(row => row.AccountId == client.AccountId && row.SessionId == request.SessionId && row.RevokedAt is null)
+            .Where(row => row.AccountId == client.AccountId && row.SessionId == request.SessionId && row.RevokedAt == null)
             .ToListAsync(cancellationToken).ConfigureAwait(false);
         if (existing.Count > 1) throw Error("active_grant_invariant_violation", "More than one active session execution grant exists.");
         var current = existing.SingleOrDefault();
@@ -359,7 +359,7 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService(
             return new(false, result.Issues?.Any(issue => issue.Code == "workbench_parallel_limit") == true
                 ? "workbench_parallel_limit" : result.Code, result.Revision);
         // The checkpoint moves only after the typed write succeeded.
-        await UpdateCurrentCheckpointAsync(scope, request.ExecutionStatus, cancellationToken).ConfigureAwait(false);
+        await UpdateCurrentExecutionStatusAsync(machine, grantToken, sessionId, scope, request.ExecutionStatus, cancellationToken).ConfigureAwait(false);
         return new(true, "accepted", result.Revision);
     }
 

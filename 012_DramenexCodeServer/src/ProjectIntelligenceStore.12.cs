@@ -10,7 +10,7 @@ namespace Dramenex.Code.Server;
 internal sealed partial class ProjectIntelligenceStore
 {
     // Compute the exact USER-visible snapshot under a serializable transaction.
-    public async ValueTask<ProjectProgressResult> ReadProjectProgressAsync(
+    public async ValueTask<ProjectProgressResult> GetProgressAsync(
         AuthorizedAccountContext actor, string projectId, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(actor);

@@ -7,7 +7,8 @@ internal enum SessionDigestClaimOutcome
     /// </summary>
     Claimed,
     Rejected,
-    PayloadMismatch
+    PayloadMismatch,
+    SafeReplay
 }
 
 internal static class SessionDigestClaimStatuses

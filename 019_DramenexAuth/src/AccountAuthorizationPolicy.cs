@@ -104,4 +104,11 @@ public sealed class AccountAuthorizationPolicy
         context.Demand(action);
         return context;
     }
+
+    public AuthorizedAccountContext Authorize(DeviceAuthClaims claims, string action, AuthorizationResource resource)
+    {
+        var context = Authorize(claims, action);
+        context.DemandResource(resource);
+        return context;
+    }
 }

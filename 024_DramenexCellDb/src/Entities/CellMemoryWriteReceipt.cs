@@ -13,7 +13,7 @@ public sealed class CellMemoryWriteReceipt
     public string? ClaimOwner { get; set; }
     public string? ProviderMemoryId { get; set; }
     public string? LastError { get; set; }
-    public long ClaimLeaseExpiresAt { get; set; }
+    public long? ClaimLeaseExpiresAt { get; set; }
     public long? ResolvedAt { get; set; }
     public string EntityType { get; set; } = string.Empty;
     public long AttemptCount { get; set; }

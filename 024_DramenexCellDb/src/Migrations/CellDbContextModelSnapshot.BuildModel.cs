@@ -3597,7 +3597,7 @@ namespace Dramenex.Cell.Db.Migrations
                     b.Property<long>("AttemptCount")
                         .HasColumnType("INTEGER");
 
-                    b.Property<long>("ClaimLeaseExpiresAt")
+                    b.Property<long?>("ClaimLeaseExpiresAt")
                         .HasColumnType("BIGINT");
 
                     b.Property<string>("ClaimOwner")
