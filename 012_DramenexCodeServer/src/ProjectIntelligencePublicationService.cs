@@ -447,7 +447,7 @@ internal sealed partial class ProjectIntelligencePublicationService
     /// record with no current row, or with more than one distinct current revision, is flagged and
     /// given 0.
     /// </summary>
-    private static ProjectIntelligenceAcceptedRecordInventory BuildInventory(
+    internal static ProjectIntelligenceAcceptedRecordInventory BuildInventory(
         IReadOnlyList<CellProjectIntelligenceRecordRevision> rows,
         long knowledgeRevision,
         ICollection<ProjectIntelligenceValidationIssue> issues)
