@@ -6,7 +6,7 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace Dramenex.Daemon.Hosting;
 
-internal static class LocalLiteRtHostRuntimeComposition
+public static class LocalLiteRtHostRuntimeComposition
 {
     /// <summary>
     /// Must match the variable name read in AddDramenexDaemonCore.
