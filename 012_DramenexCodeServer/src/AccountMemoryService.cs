@@ -81,7 +81,7 @@ namespace Dramenex.Code.Server
                 "local",
                 null,
                 hit.WorkspaceId is null
-                    ? AgentMemoryScope.Account
+                    ? AgentMemoryScope.User
                     : AgentMemoryScope.Workspace)).ToArray();
             return new AccountMemoryListResult(AccountMemoryListStatus.Available,
                 hits, page.HasMore, page.NextCursor);
@@ -110,7 +110,7 @@ namespace Dramenex.Code.Server
                     "local",
                     null,
                     hit.WorkspaceId is null
-                        ? AgentMemoryScope.Account
+                        ? AgentMemoryScope.User
                         : AgentMemoryScope.Workspace)).ToArray();
             }
 
@@ -156,11 +156,11 @@ namespace Dramenex.Code.Server
             // With no workspace requested, only rows with no workspace ID and an explicit Account
             // scope pass. Workspace-scoped rows are never shown to an account-wide caller.
             if (normalized is null)
-                return hit.WorkspaceId is null && hit.Scope == AgentMemoryScope.Account;
+                return hit.WorkspaceId is null && hit.Scope == AgentMemoryScope.User;
             // A row with no workspace ID passes for any workspace only when its scope is Account.
             // A null scope is always rejected.
             if (hit.WorkspaceId is null)
-                return hit.Scope == AgentMemoryScope.Account;
+                return hit.Scope == AgentMemoryScope.User;
             return hit.Scope == AgentMemoryScope.Workspace &&
                 string.Equals(hit.WorkspaceId.Trim(), normalized, StringComparison.Ordinal);
         }
@@ -185,7 +185,7 @@ namespace Dramenex.Code.Server
             // the scope check rejects.
             var scope = ParseScope(ReadString(metadata, "scope") ?? ReadString(item, "scope")) ??
                 (workspaceId is not null ? AgentMemoryScope.Workspace :
-                    workspaceIdPresent ? AgentMemoryScope.Account :
+                    workspaceIdPresent ? AgentMemoryScope.User :
                     null);
             var entityType = ReadString(metadata, "kind") ?? ReadString(metadata, "entity_type") ??
                 ReadString(metadata, "entityType") ?? ReadString(item, "entityType") ?? "memory";

@@ -433,7 +433,7 @@ internal sealed class InstalledWasmGitProvider : IDramenexGitProvider
         {
             var response = await invoker.InvokeAsync(descriptor.ExtensionId, LocalContributionId,
                 "gitProviders", input, accepted.Item1, cancellationToken, packageDigest,
-                materials: materials).ConfigureAwait(false);
+                invocationMaterial: materials).ConfigureAwait(false);
             // The whole response tree is scanned, so a provider that echoes any stored credential
             // value anywhere fails the operation.
             if (response.ValueKind != JsonValueKind.Object || ContainsCredential(response, credentials))

@@ -55,7 +55,7 @@ internal sealed class McpApprovalService
 
     /// <summary>
     /// Phase one of approval: mints a one-use ticket bound to this install
-    /// and returns the key the browser uses to prove possession
+    /// once the admin tool's signed grant verifies, and returns that ticket
     /// (Framework 0.2.4 §4.3, Accounts 0.1.17 §3.4).
     /// </summary>
     public async Task<McpApprovalOutcome> IssueAsync(
@@ -73,18 +73,34 @@ internal sealed class McpApprovalService
         // mints anything that can never be honoured.
         string network = await HostInstanceIdentity.GetOrCreateAsync(_homeDir, cancellationToken).ConfigureAwait(false);
 
-        LocalApprovalKey key = LocalApprovalProof.IssueKey();
+        // The grant must carry a well-formed nonce, proof and expiry, live no longer than a proof
+        // may, and verify under this host's local approval key for this actor and install.
+        if (request.ExpiresAt is not long expiresAt
+            || !NoncePattern.IsMatch(request.Nonce ?? string.Empty)
+            || !ProofPattern.IsMatch(request.Proof ?? string.Empty))
+            return await RefuseAsync(actor, "approval_request_invalid", proposalDigest, cancellationToken).ConfigureAwait(false);
+        if (expiresAt <= Now)
+            return await RefuseAsync(actor, "approval_expired", proposalDigest, cancellationToken).ConfigureAwait(false);
+        if (expiresAt > Now + (long)LocalApprovalProof.MaxLifetime.TotalMilliseconds)
+            return await RefuseAsync(actor, "approval_lifetime_invalid", proposalDigest, cancellationToken).ConfigureAwait(false);
+        LocalApprovalKey? key = LocalApprovalKey.TryLoad(_homeDir);
+        if (key is null)
+            return await RefuseAsync(actor, "local_approval_unavailable", proposalDigest, cancellationToken).ConfigureAwait(false);
+        if (!LocalApprovalProof.Verify(key, actor.AccountId, actor.PrincipalId, actor.ApplicationId, network,
+                proposalDigest!, expiresAt, request.Nonce!, request.Proof!))
+            return await RefuseAsync(actor, "local_approval_invalid", proposalDigest, cancellationToken).ConfigureAwait(false);
+
         CellUserMcpApprovalTicket ticket = new()
         {
-            Id = key.TicketId,
+            Id = "mat_" + Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant(),
             AccountId = actor.AccountId,
             ApplicationId = actor.ApplicationId,
             PrincipalId = actor.PrincipalId,
-            HostInstanceId = key.HostInstanceId,
+            HostInstanceId = network,
             ProposalDigest = proposalDigest!,
-            Nonce = key.Nonce,
+            ProofNonce = request.Nonce!,
             IssuedAt = Now,
-            ExpiresAt = Now + LocalApprovalProof.TicketLifetimeMilliseconds,
+            ExpiresAt = expiresAt,
         };
 
         await using CellDbContext context = await _db.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
@@ -92,6 +108,10 @@ internal sealed class McpApprovalService
         // The wallet writer and this ticket must agree on which install
         // they are stamping (Accounts 0.1.17 §3.3).
         string signingNetwork = await HostInstanceIdentity.GetOrCreateAsync(_homeDir, cancellationToken).ConfigureAwait(false);
+
+        // A proof's nonce can mint one ticket only; the unique nonce index backs this check up.
+        if (await context.UserMcpApprovalTickets.AnyAsync(row => row.ProofNonce == ticket.ProofNonce, cancellationToken).ConfigureAwait(false))
+            return await RefuseAsync(actor, "approval_replayed", proposalDigest, cancellationToken).ConfigureAwait(false);
 
         if (context.Database.IsRelational())
         {
@@ -103,9 +123,6 @@ internal sealed class McpApprovalService
                 cancellationToken).ConfigureAwait(false);
             try
             {
-                // The key returned to the browser and the stored row carry the same host identity;
-                // without this the key would keep whatever IssueKey stamped.
-                key = key with { HostInstanceId = signingNetwork };
                 ticket.HostInstanceId = signingNetwork;
                 context.UserMcpApprovalTickets.Add(ticket);
                 await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
@@ -136,13 +153,12 @@ internal sealed class McpApprovalService
         {
             // Providers that are not relational cannot run the raw statements, so the same
             // stamping and save run without the explicit transaction.
-            key = key with { HostInstanceId = signingNetwork };
             ticket.HostInstanceId = signingNetwork;
             context.UserMcpApprovalTickets.Add(ticket);
             await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
         }
 
-        return McpApprovalOutcome.Issued(key);
+        return McpApprovalOutcome.Issued(new McpApprovalTicketView(ticket.Id, ticket.ProposalDigest, ticket.ExpiresAt));
     }
 
     /// <summary>

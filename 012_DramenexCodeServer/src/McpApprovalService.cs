@@ -16,4 +16,7 @@ internal sealed record McpApprovalOutcome(
     /// </summary>
     public static McpApprovalOutcome Refused(string code, string? message = null)
         => new(false, code, null, message);
+
+    public static McpApprovalOutcome Issued(McpApprovalTicketView ticket)
+        => new(true, "approval_issued", ticket);
 }
