@@ -48,5 +48,5 @@ internal static partial class BundledLocalRuntime
 
     private sealed record StatPathBody(string Path, string SessionId);
 
-    private sealed record GitStatusBody(string Cwd, string SessionId);
+    private sealed partial record GitStatusBody;
 }

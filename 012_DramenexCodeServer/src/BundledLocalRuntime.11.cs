@@ -14,7 +14,7 @@ namespace Dramenex.Code.Server;
 
 internal static partial class BundledLocalRuntime
 {
-    private sealed record GitStatusBody(string? Cwd, string? SessionId);
+    private sealed partial record GitStatusBody(string? Cwd, string? SessionId);
     private sealed record GitDiffBody(string Path, string? Cwd, string? SessionId);
     /// <summary>
     /// Unlike the git bodies, Cwd is non-nullable here, while TimeoutMs may be omitted.
@@ -29,5 +29,5 @@ internal static partial class BundledLocalRuntime
     /// </summary>
     private sealed record PendingPtyInputTicket(AuthorizedAccountContext Client, string MachineId, ActiveDaemonPtySession Session, DateTimeOffset ExpiresAt);
     private sealed record PtyResizeBody(string PtyId, int? Cols, int? Rows);
-    private sealed record PtyKillBody(string PtyId, string WorkspaceId, string WindowId);
+    private sealed partial record PtyKillBody;
 }

@@ -165,8 +165,5 @@ internal static partial class BundledLocalRuntime
             IntegrationAccountId ?? IntegrationAccountIdCamel;
     }
 
-    private sealed partial record CreateProjectBody(
-        string Title,
-        string Description,
-        BundledLocalDataStore.CreateWorkspaceInput Workspace);
+    private sealed partial record CreateProjectBody;
 }

@@ -12,14 +12,7 @@ internal static partial class BundledLocalRuntime
     /// Every field is nullable, so a body that omits any of them, including the message list, still
     /// deserializes, and its fields read as null.
     /// </summary>
-    private sealed record ImportSessionBody(
-        [property: System.Text.Json.Serialization.JsonPropertyName("tag")] string? Tag,
-        [property: System.Text.Json.Serialization.JsonPropertyName("kind")] string? Kind,
-        [property: System.Text.Json.Serialization.JsonPropertyName("metadata")] string? Metadata,
-        [property: System.Text.Json.Serialization.JsonPropertyName("dataEncryptionKey")] string? DataEncryptionKey,
-        [property: System.Text.Json.Serialization.JsonPropertyName("workspaceId")] string? WorkspaceId,
-        [property: System.Text.Json.Serialization.JsonPropertyName("projectId")] string? ProjectId,
-        [property: System.Text.Json.Serialization.JsonPropertyName("messages")] IReadOnlyList<ImportSessionMessageItem>? Messages);
+    private sealed partial record ImportSessionBody;
 
     /// <summary>
     /// Seq is a non-nullable int, so a message without "seq" reads as 0, the same as an explicit

@@ -33,5 +33,5 @@ internal static partial class BundledLocalRuntime
     /// </summary>
     private sealed record UpdateQueuedSessionMessageBody(string? Content, int? Position, int? Version);
 
-    private sealed partial record KvMutateBody(IReadOnlyList<KvMutateItem> Mutations);
+    private sealed partial record KvMutateBody;
 }

@@ -33,7 +33,7 @@ internal static partial class BundledLocalRuntime
     /// Mutations is nullable because System.Text.Json leaves it null when the key is absent, so
     /// handlers must treat a null list separately from an empty one.
     /// </summary>
-    private sealed record KvMutateBody(
+    private sealed partial record KvMutateBody(
         IReadOnlyList<KvMutateItem>? Mutations);
 
     /// <summary>
@@ -87,38 +87,5 @@ internal static partial class BundledLocalRuntime
     /// Unlike the bodies above, these properties carry no JsonPropertyName, so their wire names
     /// follow whatever serializer options are in use.
     /// </summary>
-    internal sealed record StartCodeSessionBody(
-        string? ActorId,
-        string? Label,
-        string? Cwd,
-        bool? CreateWorkspace,
-        string? DisplayName,
-        string? Description,
-        string? TracePath,
-        string? LiteRtModelPath,
-        string? VisionModelPath,
-        string? AudioModelPath,
-        string? Backend,
-        string? VisionBackend,
-        string? AudioBackend,
-        string? ProviderId,
-        string? Model,
-        string? ReasoningEffort,
-        StartCodeSessionTeamRunBody? TeamRun,
-        string? PermissionMode,
-        JsonElement? Mcp,
-        bool? ProviderFallbackEnabled,
-        string? IntegrationAccountId,
-        string? RuntimeMode,
-        string? SessionPurpose,
-        string? ParentSessionId,
-        string? TeamRunId,
-        string? TeamRole,
-        bool? FastMode,
-        string? ResumeFromSessionId,
-        long? ResumeFromSequence,
-        long? ResumeToSequence,
-        string? PlanId,
-        long? PlanVersion,
-        IReadOnlyList<SelectedWorkStepRevisionBody>? SelectedWorkSteps);
+    internal sealed partial record StartCodeSessionBody;
 }

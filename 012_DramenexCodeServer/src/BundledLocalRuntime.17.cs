@@ -13,7 +13,7 @@ internal static partial class BundledLocalRuntime
     /// defaults, so C# callers may leave them out; the ones before must all be passed. Mcp stays a
     /// raw JsonElement and is not parsed here.
     /// </summary>
-    internal sealed record StartCodeSessionBody(
+    internal sealed partial record StartCodeSessionBody(
         [property: JsonPropertyName("execution_environment_id")] string? ExecutionEnvironmentId,
         [property: JsonPropertyName("cwd")] string? Cwd,
         [property: JsonPropertyName("checkpoint_id")] string? CheckpointId,

@@ -1,6 +1,7 @@
 using Dramenex.Analytics.Db;
 using Dramenex.Auth;
 using Dramenex.Cell.Db;
+using Dramenex.Cell.Db.Snapshot;
 using Dramenex.Code.Server;
 using Dramenex.CodeAgent.Memory;
 using Dramenex.Daemon;
@@ -542,169 +543,15 @@ internal static partial class BundledLocalRuntime
         provider = hit.Provider,
     };
 
+    /// <summary>
+    /// The route's handler is GitOperationEndpoint (Program.cs): it binds the operation to the
+    /// session's project, seals the provider credential for the machine and asks the daemon for
+    /// "git.operation", the Git RPC the daemon serves.
+    /// </summary>
     internal static void MapGitOperationRoutes(WebApplication app, string homeDir)
     {
-        app.MapPost("/v1/machines/{machineId}/git-operation", async (
-            HttpContext http,
-            DeviceAuthService auth,
-            AccountAuthorizationPolicy accountAuthorization,
-            MachineExecutionGrantAuthorizer machineGrants,
-            BundledLocalDataStore store,
-            CellCoordinationStore cells,
-            GitProviderAccountService gitAccounts,
-            DeviceAuthDatabase db,
-            DaemonControlRouter router,
-            string machineId,
-            GitOperationBody? body) =>
-        {
-            // Git operations require a second factor on top of the machine grant.
-            var session = await machineGrants.AuthorizeRequestAsync(http.Request, machineId, requireSecondFactor: true);
-            if (session is null)
-            {
-                return Results.Unauthorized();
-            }
-
-            // A missing body becomes the default body, and IsAllowed then decides whether its
-            // operation is accepted.
-            body ??= new GitOperationBody();
-            if (!GitOperationException.IsAllowed(body.Operation))
-            {
-                throw new GitOperationException(Microsoft.AspNetCore.Http.StatusCodes.Status400BadRequest,
-                    "git_operation_invalid", $"Unsupported Git operation '{body.Operation}'.");
-            }
-
-            var projectClonePath = http.Request.Path.Value?.StartsWith("/project-clone/") == true;
-            // Only machine-control sessions may clone, and never through a /project-clone/ path.
-            if (body.Operation == "clone" && !(session.Kind == "machine-control" && !projectClonePath))
-            {
-                throw new GitOperationException(Microsoft.AspNetCore.Http.StatusCodes.Status403Forbidden,
-                    "git_operation_scope_mismatch", "This token cannot initiate a repository clone.");
-            }
-
-            ServedGitOperation request;
-            try
-            {
-                request = await gitAccounts.AuthorizeServedMachineOperationAsync(db, http.Request, session,
-                    machineId, body, http.RequestAborted);
-            }
-            catch (Dramenex.Extensions.Abstractions.Git.GitProviderException exception)
-            {
-                // Provider authorization failures surface as 409 with the provider's error code.
-                throw new GitOperationException(StatusCodes.Status409Conflict, exception.ErrorCode, exception.Message);
-            }
-
-            // The operation is recorded as accepted before it is forwarded. A disabled pair gives
-            // 403 and the per-account concurrency limit gives 429.
-            switch (auth.RecordOperation(session, request.Operation, machineId, request.ProjectId, "accepted"))
-            {
-                case DeviceAuthService.OperationRecordRejection.PairDisabled:
-                    return Results.Forbid();
-                case DeviceAuthService.OperationRecordRejection.ConcurrencyLimit:
-                    throw new GitOperationException(
-                        Microsoft.AspNetCore.Http.StatusCodes.Status429TooManyRequests,
-                        "git_operation_account_limit",
-                        "Too many Git operations are already running for this account.");
-                default:
-                    break;
-            }
-
-            // One timeout value feeds the daemon parameters, the wait deadline and the echoed
-            // response, so all three agree.
-            var timeoutSeconds = GitOperationPolicy.EffectiveTimeout(request.Operation, request.TimeoutSeconds);
-            var params_ = new JsonObject
-            {
-                ["operation"] = request.Operation,
-                ["url"] = request.RepositoryUrl,
-                ["connectionId"] = request.ConnectionId,
-                ["timeoutSeconds"] = timeoutSeconds,
-            };
-            if (!string.IsNullOrWhiteSpace(request.BranchName))
-            {
-                params_["branchName"] = request.BranchName;
-            }
-            AddIf(params_, "repositoryPath", request.RepositoryPath);
-            AddIf(params_, "sourceRef", request.SourceRef);
-            AddIf(params_, "createBranch", request.CreateBranch);
-            // env is sent only when it has entries.
-            if (request.Env is { Count: > 0 })
-            {
-                var env = new JsonObject();
-                foreach (var item in request.Env)
-                {
-                    env[item.Key] = item.Value;
-                }
-
-                params_["env"] = env;
-            }
-
-            var outcome = DaemonMachineRpcHelpers.TryResolveForwardEndpoint(router, machineId);
-            DaemonLoopbackApiProxy.ForwardJsonResponse remote;
-            try
-            {
-                // A deadline overrun becomes a 504. A caller abort surfaces as cancellation rather
-                // than a timeout.
-                remote = await (outcome.Endpoint is { } endpointOverride
-                    ? DaemonLoopbackApiProxy.InvokeMachineRpcAsync(
-                        endpointOverride,
-                        homeDir,
-                        machineId,
-                        "git.preparedOperation",
-                        params_,
-                        http.Request,
-                        http.RequestAborted)
-                    : DaemonLoopbackApiProxy.ForwardMachineRpcAsync(
-                        homeDir,
-                        machineId,
-                        "git.preparedOperation",
-                        params_,
-                        http.Request,
-                        http.RequestAborted))
-                    .WaitAsync(TimeSpan.FromSeconds(timeoutSeconds), http.RequestAborted);
-            }
-            catch (TimeoutException)
-            {
-                throw new GitOperationException(Microsoft.AspNetCore.Http.StatusCodes.Status504GatewayTimeout,
-                    "git_operation_timed_out", "The daemon did not answer before its operation deadline.");
-            }
-
-            if (!remote.Success)
-            {
-                // A status of 0 means no HTTP status was received, which is reported as 502.
-                throw new GitOperationException(remote.StatusCode > 0 ? remote.StatusCode : Microsoft.AspNetCore.Http.StatusCodes.Status502BadGateway,
-                    "git_operation_daemon_unavailable", "The local daemon is not available.");
-            }
-
-            // A null body or one that deserializes to null is a 502.
-            var response = remote.Json?.Deserialize<GitOperationResultPayload>(JsonOptions)
-                ?? throw new GitOperationException(
-                    Microsoft.AspNetCore.Http.StatusCodes.Status502BadGateway,
-                    "git_operation_daemon_invalid_response",
-                    "The local daemon returned an invalid Git operation result.");
-            // A daemon-reported failure still returns the full result body, with status 502.
-            var failureStatus = response.Success ? 200 : 502;
-            // The local account is deleted only after a successful operation that asks for
-            // revocation. The connection id falls back to the request, then to "".
-            if (response.Success && response.RevokeConnection)
-            {
-                gitAccounts.DeleteLocalAccount(db, machineId, response.ConnectionId ?? request.ConnectionId ?? "");
-            }
-
-            // The final record is cancelled only when the operation did not succeed and
-            // cancellation was observed. The result of this call is not checked.
-            _ = auth.RecordOperation(session, request.Operation, machineId, request.ProjectId,
-                response.Success ? "succeeded" : response.CancellationObserved ? "cancelled" : "failed");
-            // Operation, project and URL always come from the authorized request. Connection and
-            // branch prefer the daemon's values.
-            return Results.Json(response with
-            {
-                Operation = request.Operation,
-                ProjectId = request.ProjectId,
-                RepositoryUrl = request.RepositoryUrl,
-                ConnectionId = response.ConnectionId ?? request.ConnectionId,
-                BranchName = response.BranchName ?? request.BranchName,
-                TimeoutSeconds = timeoutSeconds,
-            }, statusCode: failureStatus);
-        });
+        var endpoint = new GitOperationEndpoint { homeDir = homeDir };
+        app.MapPost("/v1/machines/{machineId}/git-operation", endpoint.HandleGitOperation);
     }
 
     internal static GitOperationBody BindGitProjectOperation(CellProjectRow project, CellSessionRow session, GitOperationBody body)
