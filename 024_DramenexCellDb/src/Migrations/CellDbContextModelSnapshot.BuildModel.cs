@@ -7505,6 +7505,9 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
 
+                    b.Property<long?>("ConsentedAt")
+                        .HasColumnType("INTEGER");
+
                     b.Property<string>("ConsentedByPrincipalId")
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
@@ -7519,6 +7522,9 @@ namespace Dramenex.Cell.Db.Migrations
                     b.Property<string>("CursorJson")
                         .HasMaxLength(4000)
                         .HasColumnType("TEXT");
+
+                    b.Property<int?>("DeployedRevision")
+                        .HasColumnType("INTEGER");
 
                     b.Property<bool>("Enabled")
                         .HasColumnType("INTEGER");
@@ -7568,6 +7574,9 @@ namespace Dramenex.Cell.Db.Migrations
                     b.Property<string>("PublisherPackageId")
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
+
+                    b.Property<int?>("PublisherSchemaVersion")
+                        .HasColumnType("INTEGER");
 
                     b.Property<string>("PublisherScope")
                         .HasMaxLength(40)
