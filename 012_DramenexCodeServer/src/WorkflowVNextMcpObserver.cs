@@ -168,7 +168,7 @@ internal sealed class WorkflowVNextMcpObserver
         if (!WorkflowVNextMcpSources.TryBindObservationIdentityNamespace(
             collection,
             binding,
-            ref collection))
+            out collection))
         {
             return Backoff(checkpoint, "degraded", "invalid_observation_scope");
         }
@@ -190,7 +190,7 @@ internal sealed class WorkflowVNextMcpObserver
         string workflowInstanceId = candidate.Instance.Id;
         string workflowVersionId = candidate.Version.Id;
         string activationId = candidate.Activation.Id;
-        WorkflowAuthContext auth = WorkflowAuthContext.ForServiceActivation(candidate);
+        Dramenex.Auth.AuthorizedAccountContext auth = WorkflowAuthContext.ForServiceActivation(candidate);
         string? priorResourceHash = ReadString(checkpoint, "hash");
         WorkflowMcpObservationPage observed = await gateway.ObserveWorkflowMcpSourceAsync(
             new WorkflowMcpObserveRequest(
@@ -545,7 +545,7 @@ internal sealed class WorkflowVNextMcpObserver
             }
 
             var declarations = grant.Config.ProviderBindings
-                .Where(binding => !string.IsNullOrWhiteSpace(binding.CodeSymbolName))
+                .Where(binding => binding.ObservationProfile is not null)
                 .Select(binding => WorkflowVNextMcpSources.TryGetProfileTool(binding.ObservationProfile, out string? tool)
                     ? (Tool: tool!, Profile: binding.ObservationProfile, Valid: true)
                     : (Tool: "", Profile: binding.ObservationProfile, Valid: false))
