@@ -67,7 +67,7 @@ internal sealed class WorkflowVNextSessionAdmissionService(
         if (request.WorkflowId != binding.WorkflowId || request.InstanceId != binding.InstanceId ||
             request.PublishedVersionId != binding.VersionId)
             throw new WorkflowMachineGatewayException(
-                "workflow_session_turn_binding_mismatch", "denied", StatusCode: null);
+                "workflow_session_turn_binding_mismatch", "denied", httpStatus: null);
         var caller = WorkflowCaller(request.Caller, request.AccountId, request.ProjectId,
             request.WorkspaceId, request.TargetId, request.WorkflowId);
         var turnTarget = new WorkflowVNextSessionTurnTarget(
@@ -123,7 +123,7 @@ internal sealed class WorkflowVNextSessionAdmissionService(
                 Encoding.UTF8.GetByteCount(report) > 65536) ||
             (result.Artifacts?.Count > 32))
             throw new WorkflowMachineGatewayException(
-                "workflow_session_turn_response_invalid", "outcome-unknown", StatusCode: null);
+                "workflow_session_turn_response_invalid", "outcome-unknown", httpStatus: null);
         if (result.Artifacts is { } artifacts && artifacts.Any(artifact =>
                 string.IsNullOrWhiteSpace(artifact.Ref) || artifact.Ref.Length > 256 ||
                 string.IsNullOrWhiteSpace(artifact.Name) || artifact.Name.Length > 240 ||
@@ -131,10 +131,10 @@ internal sealed class WorkflowVNextSessionAdmissionService(
                 (artifact.Url is not null &&
                     artifact.Url != $"/v1/files/{Uri.EscapeDataString(artifact.Ref)}")))
             throw new WorkflowMachineGatewayException(
-                "workflow_session_turn_response_invalid", "outcome-unknown", StatusCode: null);
+                "workflow_session_turn_response_invalid", "outcome-unknown", httpStatus: null);
         if (result.Error?.Length > 120)
             throw new WorkflowMachineGatewayException(
-                "workflow_session_turn_response_invalid", "outcome-unknown", StatusCode: null);
+                "workflow_session_turn_response_invalid", "outcome-unknown", httpStatus: null);
     }
 
     private async Task ResetKnownFailureAsync(

@@ -130,8 +130,8 @@ internal sealed class WorkflowVNextWorkspaceFoldersService(
             workspace.Cwd,
             normalizedPath,
             "list",
-            Payload: null,
-            RequestId: $"workflow-vnext-folder-picker:{Guid.NewGuid():N}",
+            Content: null,
+            IdempotencyKey: $"workflow-vnext-folder-picker:{Guid.NewGuid():N}",
             accountContext);
         var response = await machine.ExecuteVNextFileAsync(request, cancellationToken)
             .ConfigureAwait(false);
