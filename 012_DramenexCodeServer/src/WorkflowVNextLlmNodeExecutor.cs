@@ -74,6 +74,154 @@ internal sealed partial class WorkflowVNextLlmNodeExecutor : IWorkflowVNextLlmNo
         _sdkActions = sdkActions;
     }
 
+    /// <summary>
+    /// Runs one provider-completion or workflow-agent node against the provider account the node
+    /// (or its instance input) names: the workflow runtime must hold the account's grant, the
+    /// account must serve the model, and every provider round goes through the node's budget.
+    /// providerEffectStarting is called just before the first request leaves for the provider.
+    /// </summary>
+    public async Task<WorkflowVNextLlmNodeResult> ExecuteAsync(
+        WorkflowVNextMafNodeInvocation invocation,
+        Action providerEffectStarting,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(invocation);
+        var node = invocation.Node;
+        var workflowAgent = WorkflowVNextAgents.IsWorkflowAgent(node);
+        if (!workflowAgent && !WorkflowVNextAgents.IsProviderCompletion(node))
+            throw new WorkflowVNextLlmNodeException("unsupported_workflow_node", "validation");
+        var diagnostics = new List<WorkflowDiagnostic>();
+        WorkflowVNextAgents.ValidateNode(node, "/nodes/" + invocation.NodeId, diagnostics);
+        if (diagnostics.Count != 0)
+            throw new WorkflowVNextLlmNodeException(WorkflowVNextOutcomes.SanitizeErrorCode(diagnostics[0].Code), "validation");
+        var providerAccountId = ResolveProviderAccountId(node, invocation.InstanceInput)
+            ?? throw new WorkflowVNextLlmNodeException("provider_account_required", "validation");
+        var model = WorkflowVNextAgents.StringProp(node, "model");
+        if (string.IsNullOrWhiteSpace(model) || model.Length > 300)
+            throw new WorkflowVNextLlmNodeException("provider_model_required", "validation");
+        var prompt = WorkflowVNextAgents.StringProp(node, "prompt");
+        if (string.IsNullOrWhiteSpace(prompt) || prompt.Length > WorkflowVNextRunnerCapabilities.ProviderMaxPromptLength)
+            throw new WorkflowVNextLlmNodeException("invalid_provider_prompt", "validation");
+        var maxOutputTokens = ResolveMaxOutputTokens(node);
+        using var incoming = JsonDocument.Parse(invocation.Input?.ToJsonString() ?? "{}");
+        using var input = BuildInput(node, incoming.RootElement);
+        var providerInput = input.RootElement.GetRawText();
+        if (Encoding.UTF8.GetByteCount(providerInput) > MaxInputBytes)
+            throw new WorkflowVNextLlmNodeException("provider_input_too_large", "validation");
+
+        await EnsureProviderGrantAsync(invocation.AccountId, providerAccountId, cancellationToken).ConfigureAwait(false);
+        var profile = _providerProfiles.GetLlmCredentialProfile(invocation.AccountId, providerAccountId)
+            ?? throw new WorkflowVNextLlmNodeException("provider_not_found", "authorization");
+        // Machine-bound credentials stay on their machine; the cell's runtime uses only its own.
+        if (!string.Equals(profile.Id, providerAccountId, StringComparison.Ordinal) || !string.IsNullOrWhiteSpace(profile.MachineId))
+            throw new WorkflowVNextLlmNodeException("provider_not_available_to_workflow_runtime", "authorization");
+        if (!profile.Models.Contains(model, StringComparer.Ordinal))
+            throw new WorkflowVNextLlmNodeException("provider_model_not_available", "validation");
+
+        var caller = WorkflowAuthContext.Create(invocation.AccountId, $"workflow-run:{invocation.RunId}");
+        var invocationId = $"{invocation.RunId}:{invocation.NodeId}:{invocation.AttemptNumber}";
+        var executionContext = Dramenex.Extensions.Abstractions.Context.ExtensionExecutionContext.FromHost(
+            invocation.AccountId, WorkflowAuthContext.RuntimeApplicationId, "workflow", caller.PrincipalId,
+            "workflow-run:" + invocation.RunId, invocationId, "workflow-provider-call", null, "host");
+        var credentialProfile = new BundledLocalDataStore.ProviderCredentialProfile(
+            profile.Id, profile.Provider, profile.Adapter, profile.SecretScope, profile.Secrets, profile.MachineId ?? string.Empty);
+        ContributionInvocationConfiguration? configuration;
+        try
+        {
+            configuration = await InstalledWasmContributionConfigurationResolver.ResolveAsync(
+                caller, credentialProfile, _installedLlmProviders, _installedPackages, _llmContributions,
+                _contributionConfigurations, cancellationToken).ConfigureAwait(false);
+        }
+        catch (ProviderCredentialLeaseException exception)
+        {
+            throw new WorkflowVNextLlmNodeException(WorkflowVNextOutcomes.SanitizeErrorCode(exception.Code), "authorization");
+        }
+        var factoryProfile = new ChatClientFactory.Profile(
+            profile.Provider,
+            configuration?.ImplementationId ?? InstalledWasmContributionConfigurationResolver.ResolveUnconfiguredAdapter(_adapters, profile.Provider, profile.Adapter),
+            configuration?.Secrets ?? profile.Secrets,
+            model,
+            profile.SecretScope,
+            configuration?.ContributionId,
+            invocation.AccountId,
+            WorkflowAuthContext.RuntimeApplicationId,
+            "workflow",
+            caller.PrincipalId,
+            configuration?.Values is null ? null : JsonSerializer.SerializeToElement(configuration.Values),
+            configuration?.SecretSlotNames,
+            configuration is { RowId: not null, Revision: > 0 }
+                ? new Dramenex.Extensions.Abstractions.Context.NativeServiceCredentialBinding(profile.SecretScope, configuration.RowId, configuration.Revision)
+                : null);
+
+        var fatalFailure = new WorkflowVNextAgentFatalFailure();
+        var budget = new WorkflowVNextLlmBudget(
+            workflowAgent ? WorkflowVNextAgents.ResolveMaxIterations(node) : 1,
+            workflowAgent ? WorkflowVNextAgents.ResolveMaxToolCalls(node) : 0,
+            WorkflowVNextAgents.ResolveMaxTokens(node),
+            WorkflowVNextAgents.ResolveMaxCostUsd(node),
+            maxOutputTokens,
+            ResolveModelPricing(profile.ModelCatalog, model),
+            fatalFailure,
+            WorkflowVNextLlmStructuredOutput.GetResponseSchema(node));
+        var providerHttpClients = new WorkflowVNextProviderHttpClientFactory(_httpClients);
+        var effectStarted = false;
+        Task BeforeProviderRequest(CancellationToken _)
+        {
+            if (!effectStarted)
+            {
+                effectStarted = true;
+                providerEffectStarting();
+            }
+            return Task.CompletedTask;
+        }
+        using var inner = _adapters.CreateChatClient(factoryProfile, providerHttpClients, executionContext, null);
+        using var chat = new WorkflowVNextBudgetedChatClient(inner, budget, fatalFailure, BeforeProviderRequest, providerHttpClients);
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        timeout.CancelAfter(Math.Clamp(WorkflowVNextAgents.ResolveTimeoutMs(node), 1, WorkflowVNextAgents.MaxTimeoutMs));
+        ChatMessage[] messages =
+        [
+            new(ChatRole.User, prompt),
+            new(ChatRole.User, "Workflow input, with sensitive fields removed:\n" + providerInput),
+        ];
+        var options = new ChatOptions
+        {
+            ModelId = model,
+            MaxOutputTokens = maxOutputTokens,
+            Instructions = Instructions(node),
+            ResponseFormat = WorkflowVNextLlmStructuredOutput.GetResponseSchema(node) is { } schema
+                ? ChatResponseFormat.ForJsonSchema(schema, "workflow_result")
+                : null,
+            Tools = [],
+        };
+        var started = System.Diagnostics.Stopwatch.GetTimestamp();
+        string text;
+        try
+        {
+            text = workflowAgent
+                ? await RunWorkflowAgentAsync(invocation, node, messages, options, chat, budget, fatalFailure, BeforeProviderRequest, timeout.Token).ConfigureAwait(false)
+                : GetResponseText(await chat.GetResponseAsync(messages, options, timeout.Token).ConfigureAwait(false));
+        }
+        catch (WorkflowVNextLlmNodeException exception)
+        {
+            await AppendProviderUsageReceiptAsync(invocation, providerAccountId, model, budget, exception.Code, CancellationToken.None).ConfigureAwait(false);
+            throw;
+        }
+        if (Encoding.UTF8.GetByteCount(text) > MaxResponseBytes)
+            throw new WorkflowVNextLlmNodeException("provider_response_too_large", "provider");
+        await AppendProviderUsageReceiptAsync(invocation, providerAccountId, model, budget, null, cancellationToken).ConfigureAwait(false);
+        var output = new JsonObject
+        {
+            ["status"] = "succeeded",
+            ["completion"] = WorkflowVNextRunnerCapabilities.ProviderCompletion,
+            ["providerAccountId"] = providerAccountId,
+            ["model"] = model,
+            ["text"] = text,
+        };
+        return new WorkflowVNextLlmNodeResult(
+            output, model, (long)System.Diagnostics.Stopwatch.GetElapsedTime(started).TotalMilliseconds,
+            budget.PromptTokens, budget.CompletionTokens, budget.TotalTokens, budget.UsageEstimated, budget.CostUsd);
+    }
+
     private async Task AppendProviderUsageReceiptAsync(
         WorkflowVNextMafNodeInvocation invocation,
         string providerAccountId,
@@ -142,9 +290,9 @@ internal sealed partial class WorkflowVNextLlmNodeExecutor : IWorkflowVNextLlmNo
                     "Workflow provider usage receipt.",
                     diagnostic,
                     NodeId: invocation.NodeId, AttemptNumber: invocation.AttemptNumber,
-                    CorrelationId: correlationId, OperationId: invocation.RunId,
-                    Source: "lifecycle", Category: "node-progress",
-                    SourceSequence: null, DiagnosticOwnerExtensionId: "app.dramenex-workflow-runtime"),
+                    CorrelationId: correlationId,
+                    Source: "lifecycle", EventKind: "node-progress",
+                    ApplicationId: "app.dramenex-workflow-runtime"),
                 cancellationToken).ConfigureAwait(false);
         }
         catch (Exception exception)
