@@ -75,6 +75,58 @@ public sealed class ExecutionTests : IDisposable
         Assert.Empty(db.ExecutionGrants);
     }
 
+    [Fact]
+    public async Task SandboxLifecycleFollowsTheMachinesReportsUnderTheOperationTaskFence()
+    {
+        var (client, machineId) = await ClientWithSessionOnPairedMachineAsync();
+        var store = new ExecutionEnvironmentStore(Contexts, Events());
+
+        var created = await store.CreateSandboxAsync(client.AccountId, new CreateExecutionEnvironmentRequest(machineId, null, null, null), CancellationToken.None);
+        Assert.Equal(("provisioning", "Default sandbox", "podman-gvisor"), (created.LifecycleState, created.Name, created.Backend));
+        var unfenced = await Assert.ThrowsAsync<InvalidOperationException>(() => store.ApplyDaemonStateAsync(
+            client.AccountId, machineId, created.Id, "running", "healthy", null, "/data/" + created.Id, null, null, null, null, CancellationToken.None));
+        Assert.Equal("stale_environment_operation_report", unfenced.Message);
+        var running = await store.ApplyDaemonStateAsync(
+            client.AccountId, machineId, created.Id, "running", "healthy", null, "/data/" + created.Id, null, null, null, created.OperationTaskId, CancellationToken.None);
+        Assert.Equal(("running", null), (running.LifecycleState, running.OperationTaskId));
+
+        var stop = await store.BeginLifecycleActionAsync(client.AccountId, created.Id, "stop", false, CancellationToken.None);
+        Assert.Equal("stopping", stop.Environment.LifecycleState);
+        using (var db = Contexts.CreateDbContext())
+            Assert.Equal("execution-environment.stop", db.Tasks.Single(task => task.Id == stop.Environment.OperationTaskId).Type);
+        var busy = await Assert.ThrowsAsync<InvalidOperationException>(() => store.BeginLifecycleActionAsync(client.AccountId, created.Id, "start", false, CancellationToken.None));
+        Assert.Equal("invalid_environment_lifecycle_transition", busy.Message);
+    }
+
+    [Fact]
+    public async Task MachineResolvesToItsHostTargetWhoseSessionCancelsAQueuedExecution()
+    {
+        var (client, machineId) = await ClientWithSessionOnPairedMachineAsync();
+        var environments = new ExecutionEnvironmentStore(Contexts, Events());
+        var executions = new DurableExecutionStore(Contexts);
+        var targets = new ExecutionTargetRegistry(
+            [new HostExecutionTargetProvider(environments, executions), new SandboxExecutionTargetProvider(environments, executions), new BrowserExecutionTargetProvider(environments, executions)],
+            environments);
+
+        var target = await targets.ResolveAsync(client.AccountId, machineId, ExecutionTargetCapabilities.Filesystem);
+        Assert.Equal(("env_1", "host", "daemon-control"), (target.TargetId, target.Kind, target.TransportProtocol));
+        var submit = new DurableExecutionSubmit(client.AccountId, machineId, target.TargetId, "op-1", "ls", ".", 1000, "ses_1", "prn_1");
+        var submitted = await executions.SubmitAsync(submit, CancellationToken.None);
+        Assert.Equal(submitted.Id, (await executions.SubmitAsync(submit, CancellationToken.None)).Id);
+        await Assert.ThrowsAsync<DurableExecutionConflictException>(() => executions.SubmitAsync(submit with { Command = "rm -rf ." }, CancellationToken.None));
+
+        await using (var session = await targets.OpenSessionAsync(target, ExecutionTargetCapabilities.Process))
+        {
+            await session.CancelAsync(submitted.Id);
+            Assert.True((await session.ReadOutputAsync(submitted.Id)).Terminal);
+        }
+        Assert.Equal("cancelled", (await executions.GetAsync(client.AccountId, submitted.Id))!.State);
+    }
+
+    static ControlEventPublisher Events() =>
+        new(new ServiceCollection().AddLogging().AddSignalR().Services.BuildServiceProvider()
+            .GetRequiredService<Microsoft.AspNetCore.SignalR.IHubContext<ControlHub>>());
+
     async Task<(AuthorizedAccountContext Client, string MachineId)> ClientWithSessionOnPairedMachineAsync()
     {
         var client = await _auth.CreateAccountAsync(SignedCreate(PublicKeyAuth.GenerateKeyPair(), PublicKeyAuth.GenerateKeyPair()));

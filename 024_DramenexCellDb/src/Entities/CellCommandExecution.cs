@@ -2,7 +2,7 @@ namespace Dramenex.Cell.Db.Entities;
 
 public sealed partial class CellCommandExecution
 {
-    public string ExecutionProfile { get; set; }
+    public string? ExecutionProfile { get; set; }
     public string? WorkIdentityJson { get; set; }
     public string? InvocationDigest { get; set; }
     public string? CanonicalInvocationJson { get; set; }
@@ -16,7 +16,7 @@ public sealed partial class CellCommandExecution
     public string? NativeStartedIsolationProofJson { get; set; }
     public string? ExecutionResultId { get; set; }
     public string? ResultReceiptJson { get; set; }
-    public string SourceTrust { get; set; }
+    public string? SourceTrust { get; set; }
     public string? SessionId { get; set; }
     public string? PrincipalId { get; set; }
     public string? ClaimId { get; set; }

@@ -633,7 +633,6 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("ExecutionProfile")
-                        .IsRequired()
                         .HasMaxLength(40)
                         .HasColumnType("TEXT");
 
@@ -700,7 +699,6 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("SourceTrust")
-                        .IsRequired()
                         .HasMaxLength(16)
                         .HasColumnType("TEXT");
 
