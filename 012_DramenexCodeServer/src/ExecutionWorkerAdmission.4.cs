@@ -46,9 +46,7 @@ internal sealed partial class ExecutionWorkerAdmission
         if (!LeaseRowsMatch(
             lease,
             rows,
-            _timeProvider.GetUtcNow(),
-            arrangementId: null,
-            includeRequirements: false))
+            _timeProvider.GetUtcNow()))
         {
             await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
             return false;

@@ -49,7 +49,7 @@ internal sealed partial class ExecutionWorkerAdmission
             await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
             return ExecutionWorkerLeaseRenewalResult.Denied(ExecutionWorkerAdmissionQueueReason.Offline);
         }
-        if (!LeaseRowsMatch(lease, rows, now, evidence, allowRelease: true))
+        if (!LeaseRowsMatch(lease, rows, now, evidence))
         {
             await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
             return ExecutionWorkerLeaseRenewalResult.Denied(ExecutionWorkerAdmissionQueueReason.Unauthorized);

@@ -62,7 +62,7 @@ internal sealed partial class ExecutionWorkerAdmission
             return ExecutionWorkerLeaseRenewalResult.Denied(
                 ExecutionWorkerAdmissionQueueReason.Offline);
         }
-        if (!LeaseRowsMatch(lease, currentRows, observedAt, evidence, requireActive: true))
+        if (!LeaseRowsMatch(lease, currentRows, observedAt, evidence, requireUnexpired: true))
         {
             await transaction.RollbackAsync(cancellationToken).ConfigureAwait(false);
             return ExecutionWorkerLeaseRenewalResult.Denied(

@@ -182,7 +182,7 @@ internal sealed partial class ExecutionWorkerAdmission
         {
             return ExecutionWorkerLeaseUseResult.Denied(ExecutionWorkerAdmissionQueueReason.Offline);
         }
-        return LeaseRowsMatch(lease, rows, now, evidence, enforceTenant: true)
+        return LeaseRowsMatch(lease, rows, now, evidence)
             ? ExecutionWorkerLeaseUseResult.Granted()
             : ExecutionWorkerLeaseUseResult.Denied(ExecutionWorkerAdmissionQueueReason.Unauthorized);
     }
@@ -214,7 +214,7 @@ internal sealed partial class ExecutionWorkerAdmission
             .AsNoTracking()
             .Where(row => row.HolderLeaseId == lease.LeaseId)
             .ToListAsync(cancellationToken).ConfigureAwait(false);
-        return LeaseRowsMatch(lease, rows, _timeProvider.GetUtcNow(), evidence, enforceTenant: true)
+        return LeaseRowsMatch(lease, rows, _timeProvider.GetUtcNow(), evidence)
             ? ExecutionWorkerLeaseUseResult.Granted()
             : ExecutionWorkerLeaseUseResult.Denied(ExecutionWorkerAdmissionQueueReason.Unauthorized);
     }
@@ -246,10 +246,10 @@ internal sealed partial class ExecutionWorkerAdmission
         // All is true on an empty list, so this check alone does not reject a lease with no rows.
         var live = rows.All(row =>
             row.AcquiredAt == acquiredAt && row.ExpiresAt == expiresAt && row.ReleasedAt == null);
-        // No authority evidence is resolved on this path, so tenant enforcement is off and null
-        // stands in for the evidence.
+        // No authority evidence is resolved on this path, so only fence, holder and expiry are
+        // compared.
         return live && LeaseRowsMatch(lease, rows, _timeProvider.GetUtcNow(),
-                evidence: null!, enforceTenant: false)
+                evidence: null)
             ? ExecutionWorkerLeaseUseResult.Granted()
             : ExecutionWorkerLeaseUseResult.Denied(ExecutionWorkerAdmissionQueueReason.Unauthorized);
     }
@@ -257,7 +257,7 @@ internal sealed partial class ExecutionWorkerAdmission
     public async Task<ExecutionWorkerLeaseRenewalResult> RenewAsync(
         ExecutionWorkerAdmissionLease lease,
         CancellationToken cancellationToken = default) =>
-        await RenewAsync(lease, null, cancellationToken).ConfigureAwait(false);
+        await RenewLeaseAsync(lease, null, cancellationToken).ConfigureAwait(false);
 
     public async Task<IReadOnlyList<ExecutionResourceHolder>> GetHoldersAsync(
         ExecutionWorkerAdmissionRequest request,
