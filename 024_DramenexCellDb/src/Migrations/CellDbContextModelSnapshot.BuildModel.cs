@@ -3598,7 +3598,7 @@ namespace Dramenex.Cell.Db.Migrations
                     b.Property<long>("AttemptCount")
                         .HasColumnType("INTEGER");
 
-                    b.Property<long>("ClaimLeaseExpiresAt")
+                    b.Property<long?>("ClaimLeaseExpiresAt")
                         .HasColumnType("BIGINT");
 
                     b.Property<string>("ClaimOwner")
@@ -7503,6 +7503,9 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
 
+                    b.Property<long?>("ConsentedAt")
+                        .HasColumnType("INTEGER");
+
                     b.Property<string>("ConsentedByPrincipalId")
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
@@ -7517,6 +7520,9 @@ namespace Dramenex.Cell.Db.Migrations
                     b.Property<string>("CursorJson")
                         .HasMaxLength(4000)
                         .HasColumnType("TEXT");
+
+                    b.Property<int?>("DeployedRevision")
+                        .HasColumnType("INTEGER");
 
                     b.Property<bool>("Enabled")
                         .HasColumnType("INTEGER");
@@ -7566,6 +7572,9 @@ namespace Dramenex.Cell.Db.Migrations
                     b.Property<string>("PublisherPackageId")
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
+
+                    b.Property<int?>("PublisherSchemaVersion")
+                        .HasColumnType("INTEGER");
 
                     b.Property<string>("PublisherScope")
                         .HasMaxLength(40)
