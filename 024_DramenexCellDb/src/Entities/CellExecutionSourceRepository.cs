@@ -21,7 +21,7 @@ public sealed class CellExecutionSourceRepository
     public string CanonicalRepositoryUrl { get; set; } = string.Empty;
     public string State { get; set; } = string.Empty;
     public string? CredentialHandle { get; set; }
-    public long? CredentialRevision { get; set; }
+    public string? CredentialRevision { get; set; }
     public long CreatedAt { get; set; }
     public long UpdatedAt { get; set; }
 }

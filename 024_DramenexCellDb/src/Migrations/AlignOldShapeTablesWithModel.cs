@@ -278,7 +278,7 @@ public sealed class AlignOldShapeTablesWithModel : Migration
                 CanonicalRepositoryUrl = table.Column<string>(maxLength: 2048, nullable: false),
                 State = table.Column<string>(maxLength: 20, nullable: false),
                 CredentialHandle = table.Column<string>(maxLength: 200, nullable: true),
-                CredentialRevision = table.Column<long>(maxLength: 200, nullable: true),
+                CredentialRevision = table.Column<string>(maxLength: 200, nullable: true),
                 CreatedAt = table.Column<long>(nullable: false),
                 UpdatedAt = table.Column<long>(nullable: false)
             },

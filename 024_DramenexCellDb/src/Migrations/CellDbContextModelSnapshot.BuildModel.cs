@@ -2535,9 +2535,9 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasMaxLength(20)
                         .HasColumnType("TEXT");
 
-                    b.Property<long?>("CredentialRevision")
+                    b.Property<string>("CredentialRevision")
                         .HasMaxLength(200)
-                        .HasColumnType("INTEGER");
+                        .HasColumnType("TEXT");
 
                     b.Property<string>("DigestAlgorithm")
                         .IsRequired()
