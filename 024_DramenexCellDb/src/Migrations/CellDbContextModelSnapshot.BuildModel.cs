@@ -567,6 +567,9 @@ namespace Dramenex.Cell.Db.Migrations
 
             modelBuilder.Entity("Dramenex.Cell.Db.Entities.CellCommandExecution", b =>
                 {
+                    b.Property<string>("RemoteManagementAuthority")
+                        .HasColumnType("TEXT");
+
                     b.Property<string>("Id")
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
@@ -3597,7 +3600,7 @@ namespace Dramenex.Cell.Db.Migrations
                     b.Property<long>("AttemptCount")
                         .HasColumnType("INTEGER");
 
-                    b.Property<long>("ClaimLeaseExpiresAt")
+                    b.Property<long?>("ClaimLeaseExpiresAt")
                         .HasColumnType("BIGINT");
 
                     b.Property<string>("ClaimOwner")
@@ -5860,6 +5863,51 @@ namespace Dramenex.Cell.Db.Migrations
                         });
                 });
 
+            modelBuilder.Entity("Dramenex.Cell.Db.Entities.CellTask", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("AccountId")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("AttemptCount")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("ClaimGeneration")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<long>("CreatedAt")
+                        .HasColumnType("BIGINT");
+
+                    b.Property<string>("ExecutionEnvironmentId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<long?>("LeaseExpiresAt")
+                        .HasColumnType("BIGINT");
+
+                    b.Property<string>("MessagesJson")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("Progress")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("State")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Type")
+                        .IsRequired()
+                        .HasColumnType("TEXT");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("tasks");
+                });
+
             modelBuilder.Entity("Dramenex.Cell.Db.Entities.CellUserKv", b =>
                 {
                     b.Property<string>("AccountId")
@@ -7457,6 +7505,9 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
 
+                    b.Property<long?>("ConsentedAt")
+                        .HasColumnType("INTEGER");
+
                     b.Property<string>("ConsentedByPrincipalId")
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
@@ -7471,6 +7522,9 @@ namespace Dramenex.Cell.Db.Migrations
                     b.Property<string>("CursorJson")
                         .HasMaxLength(4000)
                         .HasColumnType("TEXT");
+
+                    b.Property<int?>("DeployedRevision")
+                        .HasColumnType("INTEGER");
 
                     b.Property<bool>("Enabled")
                         .HasColumnType("INTEGER");
@@ -7520,6 +7574,9 @@ namespace Dramenex.Cell.Db.Migrations
                     b.Property<string>("PublisherPackageId")
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
+
+                    b.Property<int?>("PublisherSchemaVersion")
+                        .HasColumnType("INTEGER");
 
                     b.Property<string>("PublisherScope")
                         .HasMaxLength(40)
