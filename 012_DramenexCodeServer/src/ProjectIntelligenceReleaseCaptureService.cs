@@ -148,7 +148,7 @@ internal sealed class ProjectIntelligenceReleaseCaptureService
         var releaseId = "pirel_agent_" + Sha256Hex(sourceId + "\n" + request.ToolCallId);
         // Release records are always written at revision 1 with state "released" and class
         // "reported".
-        var desiredRelease = new ProjectIntelligenceRelease(releaseId, 1, Scope: exactScope, Version: version, State: "released", ReleaseClass: "reported", Stream: stream, Platform: platform, Channel: channel, IntendedScope: intendedScope, ArtifactReference: artifactReference, CapturedAtUtc: capturedAtUtc, EvidenceLinks: [evidenceLink]);
+        var desiredRelease = new ProjectIntelligenceRelease(releaseId, 1, PredecessorRevision: null, Scope: exactScope, Version: version, Status: "released", EvidenceState: "reported", Stream: stream, Platform: platform, Channel: channel, IntendedScope: intendedScope, RepositoryId: exactScope.RepositoryId, ArtifactReference: artifactReference, PlannedAtUtc: null, ReleasedAtUtc: capturedAtUtc, Evidence: [evidenceLink]);
         var savedRelease = await EnsureReleaseAsync(scope.IssuingClient, desiredRelease, request.ToolCallId, cancellationToken).ConfigureAwait(false);
         if (savedRelease.Record is null)
         {
@@ -175,7 +175,7 @@ internal sealed class ProjectIntelligenceReleaseCaptureService
             // The relation keeps the work item's own scope but always takes the grant's workspace,
             // which ReadWorkItemAsync allowed to be null or equal.
             var relationScope = work.Scope with { WorkspaceId = scope.WorkspaceId };
-            var desiredRelation = new ProjectIntelligenceReleaseRelation(relationId, 1, null, relationScope, work.WorkItemId, revision, desiredRelease.ReleaseId, desiredRelease.Revision, "included_reported", EvidenceLinks: [evidenceLink]);
+            var desiredRelation = new ProjectIntelligenceReleaseRelation(relationId, 1, null, relationScope, work.WorkItemId, revision, desiredRelease.ReleaseId, desiredRelease.Revision, "included_reported", Evidence: [evidenceLink]);
             var savedRelation = await EnsureRelationAsync(scope.IssuingClient, desiredRelation, request.ToolCallId, cancellationToken).ConfigureAwait(false);
             if (savedRelation.Record is null)
             {
@@ -279,7 +279,7 @@ internal sealed class ProjectIntelligenceReleaseCaptureService
             return ExactSource(current, recordScope, locator, digest) ? current : null;
         }
 
-        var desired = new ProjectIntelligenceSourceRevision(sourceId, 1, Scope: recordScope, Kind: "user_message", ContentDigest: digest, Locator: locator, CapturedAtUtc: capturedAtUtc);
+        var desired = new ProjectIntelligenceSourceRevision(sourceId, 1, PredecessorRevision: null, Scope: recordScope, Kind: "user_message", ContentDigest: digest, Locator: locator, CapturedAtUtc: capturedAtUtc);
         // A transition from 0 to 1 only creates. When the write fails, for example because another
         // writer got there first, the record is read again and accepted only if it matches
         // exactly.
@@ -302,7 +302,7 @@ internal sealed class ProjectIntelligenceReleaseCaptureService
             return ExactEvidence(current, recordScope, source, locator) ? current : null;
         }
 
-        var desired = new ProjectIntelligenceEvidenceRevision(evidenceId, 1, Scope: recordScope, SourceId: source.SourceId, SourceRevision: source.Revision, ArtifactId: source.SourceId, Locator: locator, ContentDigest: source.ContentDigest, EvidenceClass: "user_reported", CapturedAtUtc: capturedAtUtc);
+        var desired = new ProjectIntelligenceEvidenceRevision(evidenceId, 1, PredecessorRevision: null, Scope: recordScope, SourceId: source.SourceId, SourceRevision: source.Revision, SourceFamilyId: source.SourceId, Locator: locator, ContentDigest: source.ContentDigest, EvidenceClass: "user_reported", CapturedAtUtc: capturedAtUtc);
         var transition = new ProjectIntelligenceRevisionTransition("evidence", evidenceId, recordScope, 0, 1);
         var write = await store.WriteAsync(actor, transition, JsonSerializer.SerializeToElement(desired, JsonOptions), IdempotencyKey("evidence", evidenceId, source.ContentDigest), cancellationToken).ConfigureAwait(false);
         if (write.Ok)

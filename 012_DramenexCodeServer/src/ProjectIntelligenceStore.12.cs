@@ -208,26 +208,11 @@ internal sealed partial class ProjectIntelligenceStore
             if (!IsAcyclicProgressGraph(items))
                 return new("invalid_persisted_state", null);
             var progressByStepId = progressSteps.ToDictionary(step => (step.WorkItemId, step.StepId));
-            items = [.. items.Select(item =>
+            items = [.. items.Select(item => item with
             {
-                var reference = workRevisions[item.Id].PrimaryParent;
-                var criterionCount = item.CriterionCount;
-                var rawSteps = workRevisions[item.Id].Steps ?? [];
-                // Select is lazy, so this throw happens inside the try when Steps is materialised
-                // below. The catch turns it into invalid_persisted_state.
-                var stepProgress = rawSteps.Select(identity => progressByStepId.TryGetValue((item.Id, identity.StepId), out var value)
-                    ? value with { AcceptanceCriteriaCount = item.CriterionCount }
-                    : throw new InvalidDataException("Missing progress step"));
-                return item with {
-                ParentReferenceKind = reference?.Kind,
                 DependentWorkItemIds = dependentsById[item.Id],
-                EffectiveDependencies = blockingById[item.Id],
-                BlockingDependencies = blockingById[item.Id],
+                BlockingWorkItemIds = blockingById[item.Id],
                 DependenciesSatisfied = blockingById[item.Id].Count == 0,
-                SuggestedParentId = reference?.SuggestedParentId,
-                ParentReferenceRequired = false,
-                AcceptanceCriteriaCount = criterionCount,
-                Steps = [.. stepProgress]};
             })];
             // Features are read inside the same serializable transaction, so they match the work
             // rows already read.
