@@ -108,4 +108,20 @@ public sealed class ProjectIntelligenceTests : IDisposable
         Assert.True(first.Ok, first.Issues?.FirstOrDefault()?.Code ?? first.Code);
         Assert.Equal("workbench_parallel_limit", Assert.Single(second.Issues!).Code);
     }
+
+    [Fact]
+    public async Task ProgressAndCurrentContextShowTheSelectedWork()
+    {
+        await WriteWork("w1", 0, "proposed");
+
+        var progress = await _store.GetProgressAsync(_actor, "prj_1", default);
+        var context = await _store.GetCurrentContextAsync(_actor, "prj_1", null, default, selectedWorkItemId: "w1");
+        var missing = await _store.GetCurrentContextAsync(_actor, "prj_1", null, default, selectedWorkItemId: "w9");
+
+        Assert.True(progress.Ok, progress.Code);
+        Assert.Equal("w1", Assert.Single(progress.Snapshot!.WorkItems).Id);
+        Assert.True(context.Ok, context.Code);
+        Assert.Equal(("w1", "proposed"), (context.Snapshot!.SelectedWorkItem!.WorkItemId, context.Snapshot.SelectedWorkItem.ExecutionStatus));
+        Assert.Equal("selected_work_item_not_found", missing.Snapshot!.SelectedWorkItemUnavailable);
+    }
 }
