@@ -101,7 +101,7 @@ public sealed class ExecutionTests : IDisposable
 
     static string B64(byte[] value) => Base64Codec.Encode(value);
 
-    static CreateAccountRequest SignedCreate(KeyPair signing, KeyPair dpop)
+    internal static CreateAccountRequest SignedCreate(KeyPair signing, KeyPair dpop)
     {
         var exchange = PublicKeyBox.GenerateKeyPair().PublicKey;
         var recovery = PublicKeyAuth.GenerateKeyPair().PublicKey;

@@ -125,3 +125,83 @@ public sealed class ProjectIntelligenceTests : IDisposable
         Assert.Equal("selected_work_item_not_found", missing.Snapshot!.SelectedWorkItemUnavailable);
     }
 }
+
+/// <summary>The Workbench queue dispatcher on a SQLite cell database, with a launcher that records its requests.</summary>
+public sealed class WorkbenchQueueDispatcherTests : IDisposable
+{
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private readonly string _home = Directory.CreateTempSubdirectory("dramenex-p012-").FullName;
+    private readonly ServiceProvider _services;
+    private readonly JwtAccessTokenService _jwt;
+    private readonly DeviceAuthService _auth;
+    private readonly DeviceAuthDatabase _database;
+
+    public WorkbenchQueueDispatcherTests()
+    {
+        var cell = new CellDatabaseOptions { HomeDirectory = _home, DatabasePath = Path.Combine(_home, "dramenex.db") };
+        using var key = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
+        var options = Microsoft.Extensions.Options.Options.Create(new DeviceAuthOptions { JwtSigningKeyPkcs8 = Convert.ToBase64String(key.ExportPkcs8PrivateKey()) });
+        _services = new ServiceCollection().AddDramenexCellDatabase(cell).BuildServiceProvider();
+        using (var db = Contexts.CreateDbContext()) db.Database.EnsureCreated();
+        _database = new DeviceAuthDatabase(Contexts);
+        _jwt = new JwtAccessTokenService(options);
+        _auth = new DeviceAuthService(new DeviceSignatureVerifier(options), _jwt, _database, new DpopProofService(_database), options);
+    }
+
+    private IDbContextFactory<CellDbContext> Contexts => _services.GetRequiredService<IDbContextFactory<CellDbContext>>();
+
+    public void Dispose()
+    {
+        _services.Dispose();
+        _jwt.Dispose();
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_home, recursive: true);
+    }
+
+    private sealed class RecordingLauncher : IWorkbenchQueueSessionLauncher
+    {
+        public List<WorkbenchQueueLaunchRequest> Requests { get; } = [];
+        public Task<WorkbenchQueueLaunchResult> LaunchAsync(WorkbenchQueueLaunchRequest request, CancellationToken cancellationToken)
+        {
+            Requests.Add(request);
+            return Task.FromResult(new WorkbenchQueueLaunchResult(string.Empty, false, "workbench_session_launch_http_409"));
+        }
+    }
+
+    [Fact]
+    public async Task RunningQueueLaunchesItsFirstRunnableItemAndAFailedLaunchPausesIt()
+    {
+        var created = await _auth.CreateAccountAsync(Dramenex.Code.Server.Tests.ExecutionTests.SignedCreate(
+            Sodium.PublicKeyAuth.GenerateKeyPair(), Sodium.PublicKeyAuth.GenerateKeyPair()));
+        var claims = _auth.ValidateBearer(created.AccessToken);
+        using (var db = Contexts.CreateDbContext())
+        {
+            db.Projects.Add(new() { Id = "prj_1", AccountId = claims.AccountId, Title = "p", CreatedAt = 1, UpdatedAt = 1, ProjectIntelligenceEnabled = true });
+            db.ExecutionEnvironments.Add(new() { Id = "env_1", AccountId = claims.AccountId, Name = "box", Kind = "browser", CreatedAt = 1, UpdatedAt = 1 });
+            db.Workspaces.Add(new() { Id = "wsp_1", AccountId = claims.AccountId, ProjectId = "prj_1", ExecutionEnvironmentId = "env_1", Cwd = "/work", Title = "w", State = "ready", CreatedAt = 1, UpdatedAt = 1 });
+            db.SaveChanges();
+        }
+        var actor = new AccountAuthorizationPolicy().Create(claims);
+        var scope = new ProjectIntelligenceScope(claims.AccountId, "prj_1");
+        var store = new ProjectIntelligenceStore(Contexts);
+        foreach (var (id, status) in new[] { ("w1", "achieved"), ("w2", "proposed") })
+            Assert.True((await store.WriteAsync(actor, new("work_item", id, scope, 0, 1), JsonSerializer.SerializeToElement(
+                new ProjectIntelligenceWorkItemRevision(id, 1, null, scope, "Task " + id, "task", status, "manual", null!, [], ExecutionStatus: status), Json), id)).Ok);
+        var plan = new ProjectIntelligenceWorkbenchPlanRevision("workbench", 1, null, scope,
+            [new("work_item", "w1"), new("work_item", "w2")], new ProjectIntelligenceWorkbenchStrategy(), new ProjectIntelligenceWorkbenchVersions(), [], null, 1M, null);
+        Assert.True((await store.WriteAsync(actor, new("workbench_plan", "workbench", scope, 0, 1), JsonSerializer.SerializeToElement(plan, Json), "plan")).Ok);
+        var data = new BundledLocalDataStore(_services.GetRequiredService<CellSnapshotStore>(), _home, new InstalledLlmProviderRegistry(_home, false));
+        var queue = data.SetWorkbenchQueue(claims, "prj_1", "wsp_1", 0, running: true);
+        var launcher = new RecordingLauncher();
+        var dispatcher = new WorkbenchQueueDispatcher(data, store, launcher, _database,
+            new ApplicationAuthorizationService(new AccountAuthorizationPolicy()), Microsoft.Extensions.Logging.Abstractions.NullLogger<WorkbenchQueueDispatcher>.Instance);
+
+        await dispatcher.DispatchAsync(Assert.Single(data.ListRunningWorkbenchQueues()), default);
+
+        var request = Assert.Single(launcher.Requests);
+        Assert.Equal(("w2", 1L, queue.Revision, "wsp_1"), (request.WorkItemId, request.WorkItemRevision, request.QueueRevision, request.WorkspaceId));
+        var paused = data.GetWorkbenchQueue(claims.AccountId, "prj_1")!;
+        Assert.Equal(("paused", "workbench_session_launch_http_409"), (paused.Status, paused.LastError));
+        Assert.Empty(data.ListRunningWorkbenchQueues());
+    }
+}
