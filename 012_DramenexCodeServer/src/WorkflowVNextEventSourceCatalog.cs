@@ -567,5 +567,5 @@ internal sealed class WorkflowVNextEventSourceCatalog(
     /// <summary>Minimal immutable version facts needed for on-demand source discovery.</summary>
     internal sealed record WorkflowVersionSourceSnapshot(
         string AccountId, string VersionId, string WorkspaceId, string DefinitionName,
-        int VersionNumber, string GraphJson);
+        long VersionNumber, string GraphJson);
 }
