@@ -141,11 +141,12 @@ internal static class ProductInstallReceiptEndpoints
                 {
                     throw new InvalidDataException("launch_entrypoint_invalid");
                 }
-                // Exactly one artifact must match both the id and the NativeReceiptHost kind. More
-                // than one throws InvalidOperationException, which ends as a 400.
+                // Exactly one artifact must match both the id and the Binary kind the verifier
+                // demands of a launch artifact. More than one throws InvalidOperationException,
+                // which ends as a 400.
                 VerifiedProductArtifact launchArtifact = verified.Artifacts.SingleOrDefault(
                     artifact => artifact.ArtifactId == launch.ArtifactId &&
-                                artifact.Kind == ProductArtifactKind.NativeReceiptHost)
+                                artifact.Kind == ProductArtifactKind.Binary)
                     ?? throw new InvalidDataException("launch_artifact_invalid");
                 // For example, an artifact Sha256 of "ab12…" gives "sha256:ab12…". The same string
                 // is compared against stored receipts.
@@ -208,10 +209,10 @@ internal static class ProductInstallReceiptEndpoints
                         null),
                     pending.Operation,
                     cancellationToken,
-                    manifestDigest: verified.ManifestDigest,
-                    manifestVersion: 1,
-                    verifiedAtUnixMilliseconds: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-                    installationDirectory: installedRoot,
+                    attestationIdentityDigest: verified.ManifestDigest,
+                    attestationCanonicalizationVersion: 1,
+                    verifiedAt: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                    installedRoot: installedRoot,
                     signedAttestationJson: signedAttestationJson)
                 .ConfigureAwait(false);
             // Success is judged by reading the receipt back, not by ApplyReceiptAsync returning.
