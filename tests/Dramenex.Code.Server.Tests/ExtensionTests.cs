@@ -130,4 +130,51 @@ public sealed class ExtensionTests : IDisposable
         Assert.True(secrets.TryReveal(ContributionConfigurationService.SecretKey("acct_a", row, "apiKey"), out var secret));
         Assert.Equal("sk-test-123", secret);
     }
+
+    // An extension's event reaches the subscribed consumer through dispatch, and a follow-up event
+    // that the same package causes with the same type is refused as a loop.
+    [Fact]
+    public async Task PublishedEvent_IsDeliveredToItsConsumer_AndASelfCausedRepeatIsSuppressed()
+    {
+        const string digest = "sha256:abababababababababababababababababababababababababababababababab";
+        using (var context = _factory.CreateDbContext())
+        {
+            context.Accounts.Add(new CellAccount { Id = "acct_a", DisplayName = "A", CreatedAt = DateTimeOffset.UnixEpoch });
+            context.ExtensionEventConsumers.Add(new CellExtensionEventConsumer
+            {
+                Id = "cec_2", AccountId = "acct_a", PackageId = "pkg.mail", PackageDigest = digest,
+                ContributionId = "inbox", ComponentId = "handler", ExportIdentity = "handler",
+                EventType = "mail.received", SchemaVersion = 1, SchemaVersions = "[1]", ApplicationId = "app.dramenex-code",
+                CausationDepthLimit = 8, CreatedAt = 1, UpdatedAt = 1, Enabled = true,
+            });
+            context.SaveChanges();
+        }
+        var events = new DomainEventStore(_factory);
+        var publisher = new ExtensionEventPublisher(events, _factory);
+        var first = publisher.Publish(new Dramenex.Extensions.Broker.ExtensionPublishCall(
+            "acct_a", "pkg.mail", digest, "mail.received", 1, "account", "acct_a", "{\"n\":1}", "corr_1", ""));
+        Assert.True(first.Allow);
+
+        var handler = new RecordingHandler();
+        Assert.Equal(1, await new ExtensionEventDispatchRuntime(_factory, events, handler).DispatchOnceAsync());
+        Assert.Equal(first.EventId, Assert.Single(handler.Received).EventId);
+        using (var context = _factory.CreateDbContext())
+            Assert.Equal(first.Cursor, context.ExtensionEventConsumers.Single(row => row.Id == "cec_2").Cursor);
+
+        var repeat = publisher.Publish(new Dramenex.Extensions.Broker.ExtensionPublishCall(
+            "acct_a", "pkg.mail", digest, "mail.received", 1, "account", "acct_a", "{\"n\":2}", "corr_1", first.EventId!));
+        Assert.Equal("loop_suppressed", repeat.Code);
+    }
+
+    private sealed class RecordingHandler : Dramenex.Extensions.Abstractions.Events.IExtensionEventHandler
+    {
+        public List<Dramenex.Extensions.Abstractions.Events.ExtensionEventEnvelope> Received { get; } = [];
+
+        public Task<Dramenex.Extensions.Abstractions.Events.HandlerResult> HandleAsync(
+            Dramenex.Extensions.Abstractions.Events.ExtensionEventEnvelope envelope, CancellationToken cancellationToken = default)
+        {
+            Received.Add(envelope);
+            return Task.FromResult<Dramenex.Extensions.Abstractions.Events.HandlerResult>(new Dramenex.Extensions.Abstractions.Events.HandlerResult.Ack());
+        }
+    }
 }
