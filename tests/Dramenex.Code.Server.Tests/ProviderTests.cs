@@ -9,6 +9,8 @@ using Dramenex.Code.Server.Git;
 using Dramenex.Extensions.Abstractions.Git;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using Dramenex.ServiceCatalog;
 using Xunit;
 
 namespace Dramenex.Code.Server.Tests;
@@ -108,6 +110,95 @@ public sealed class ProviderTests : IDisposable
         Assert.Single(store.ListIntegrationAccounts("acct_1"));
         var other = await Assert.ThrowsAsync<GitProviderException>(() => accounts.ResolveAsync(Actor("acct_2"), result.AccountId!, default));
         Assert.Equal("account_not_found", other.Code);
+    }
+
+    [Fact]
+    public async Task CustomMcpServerIsAdoptedOnlyWithALocalApprovalTicketThatWorksOnce()
+    {
+        using var services = CellServices("acct_1");
+        var contexts = services.GetRequiredService<IDbContextFactory<CellDbContext>>();
+        var approvals = new McpApprovalService(contexts, _home);
+        var servers = new UserMcpServerService(contexts, new MemoryHostSecretService(), new McpRegistryProposer(), _home, approvals);
+        var actor = Actor("acct_1");
+        var spec = new CustomMcpServerSpec("stdio", "node", ["tools.js"], ["TOKEN"], "Local tools", "1.0");
+        var proposal = (await servers.ProposeCustomAsync(actor, spec, default)).Proposal!;
+        Assert.True(proposal.LocalApprovalRequired);
+
+        LocalApprovalKey.LoadOrCreate(_home);
+        var grant = await LocalApprovalProof.GrantAsync(_home, actor.AccountId, actor.PrincipalId, actor.ApplicationId, proposal.Digest);
+        var request = new McpApprovalIssueRequest(grant.ProposalDigest, grant.ExpiresAt, grant.Nonce, grant.Proof);
+        Assert.Equal("local_approval_invalid", (await approvals.IssueAsync(actor, request with { Nonce = new string('n', 32) })).Code);
+        var issued = await approvals.IssueAsync(actor, request);
+        Assert.True(issued.Ok);
+        Assert.Equal("approval_replayed", (await approvals.IssueAsync(actor, request)).Code);
+
+        var adopt = new McpAdoptRequest("custom", "", "", null, proposal.Digest, "tools",
+            new Dictionary<string, string> { ["TOKEN"] = "s3cret" }, spec, proposal.Confirmation, issued.Ticket!.TicketId);
+        Assert.Equal("local_approval_required", (await servers.AdoptAsync(actor, adopt with { ApprovalTicket = null }, default)).Code);
+        Assert.True((await servers.AdoptAsync(actor, adopt, default)).Ok);
+        Assert.Equal("s3cret", (await servers.ResolveEnabledAsync("acct_1", default))["tools"].Env["TOKEN"]);
+        Assert.Equal("approval_used", (await servers.AdoptAsync(actor, adopt with { ServerName = "tools2" }, default)).Code);
+    }
+
+    [Fact]
+    public async Task LocalMemoryIsSavedAndFoundThroughThePgliteSidecarTheCellStarts()
+    {
+        var package = PglitePackage();
+        var port = FreePort();
+        var sidecar = new CorePgliteSidecarHostedService(_home, true, NullLogger<CorePgliteSidecarHostedService>.Instance,
+            new SystemCorePgliteProcessFactory(), new HttpCorePgliteOwnerClient(), CorePgliteShutdownTimeouts.Default,
+            package, port);
+        await sidecar.StartAsync(default);
+        try
+        {
+            Assert.True(Dramenex.PlatformServices.LanvedorCellCapabilities.HasPgVectorMemoryBackend(_home));
+            var memory = new LocalPgVectorMemoryStore(_home, NullLogger<LocalPgVectorMemoryStore>.Instance);
+            await memory.SaveCodeNoteAsync("acct_1", "The build uses central package management.", null, default);
+            await memory.SaveCodeNoteAsync("acct_2", "Another account's note about packages.", null, default);
+
+            var hits = await memory.SearchAsync("acct_1", "central package management", 5, 0.1, null, default);
+            Assert.Equal("The build uses central package management.", Assert.Single(hits).Preview);
+        }
+        finally
+        {
+            await sidecar.StopAsync(default);
+        }
+        Assert.False(Dramenex.PlatformServices.LanvedorCellCapabilities.HasPgVectorMemoryBackend(_home));
+    }
+
+    private ServiceProvider CellServices(params string[] accountIds)
+    {
+        var cell = new CellDatabaseOptions { HomeDirectory = _home, DatabasePath = Path.Combine(_home, "dramenex.db") };
+        var services = new ServiceCollection().AddDramenexCellDatabase(cell).BuildServiceProvider();
+        using var db = services.GetRequiredService<IDbContextFactory<CellDbContext>>().CreateDbContext();
+        db.Database.EnsureCreated();
+        db.Accounts.AddRange(accountIds.Select(id => new CellAccount { Id = id, DisplayName = id, CreatedAt = DateTimeOffset.UnixEpoch }));
+        db.SaveChanges();
+        return services;
+    }
+
+    /// <summary>The cell's PGlite sidecar package, its npm dependencies installed on first use.</summary>
+    private static string PglitePackage()
+    {
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(root.FullName, "012_DramenexCodeServer"))) root = root.Parent!;
+        var package = Path.Combine(root.FullName, "012_DramenexCodeServer", "packages", "lanvedor-pglite");
+        if (!Directory.Exists(Path.Combine(package, "node_modules")))
+        {
+            using var npm = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("npm", "ci --no-audit --no-fund")
+                { WorkingDirectory = package })!;
+            npm.WaitForExit();
+        }
+        return package;
+    }
+
+    private static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
     }
 
     private static AuthorizedAccountContext Actor(string accountId) =>
