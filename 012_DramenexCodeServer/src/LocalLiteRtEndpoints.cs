@@ -324,16 +324,16 @@ internal static partial class LocalLiteRtEndpoints
     internal static bool TryResolveModelSelection(
         IReadOnlyList<string>? requestedModels,
         LocalLiteRtModelService modelService,
-        bool defaultWhenMissing,
+        bool selectTheOnlySupportedModel,
         out string modelId)
     {
-        // With no list, the default is chosen only when defaultWhenMissing is set. Otherwise the
+        // With no list, the default is chosen only when selectTheOnlySupportedModel is set. Otherwise the
         // list must hold exactly one entry. On false, modelId holds the default or the rejected
         // candidate and should not be used.
         if (requestedModels is null)
         {
             modelId = DefaultModelId;
-            return defaultWhenMissing && TryResolveModelId(DefaultModelId, modelService, out modelId);
+            return selectTheOnlySupportedModel && TryResolveModelId(DefaultModelId, modelService, out modelId);
         }
 
         modelId = DefaultModelId;
