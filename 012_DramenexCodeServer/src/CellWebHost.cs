@@ -19,6 +19,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
+using McpRegistryProposer = Dramenex.ServiceCatalog.McpRegistryProposer;
 
 namespace Dramenex.Code.Server;
 
