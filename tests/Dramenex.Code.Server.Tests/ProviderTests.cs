@@ -166,6 +166,39 @@ public sealed class ProviderTests : IDisposable
         Assert.False(Dramenex.PlatformServices.LanvedorCellCapabilities.HasPgVectorMemoryBackend(_home));
     }
 
+    [Fact]
+    public async Task Mem0WriteReceiptIsSettledWithTheMemoryIdOnceTheEventSucceeds()
+    {
+        using var services = CellServices("acct_1");
+        var contexts = services.GetRequiredService<IDbContextFactory<CellDbContext>>();
+        var store = new BundledLocalDataStore(services.GetRequiredService<CellSnapshotStore>(), _home, new InstalledLlmProviderRegistry(_home, false));
+        store.UpdateMemoryProviderSettings("acct_1", "mem0", "m0-key", false);
+        var eventStatus = "RUNNING";
+        var mem0 = new Mem0StandIn(request => request.RequestUri!.AbsolutePath switch
+        {
+            "/v3/memories/add/" => """{"event_id":"ev_1"}""",
+            "/v1/event/ev_1/" => $$"""{"status":"{{eventStatus}}","results":[{"id":"mem_1"}]}""",
+            _ => null,
+        });
+        var memory = new AccountMemoryService(store, new LocalPgVectorMemoryStore(_home, NullLogger<LocalPgVectorMemoryStore>.Instance),
+            new CorePgliteSidecarHostedService(_home, false, NullLogger<CorePgliteSidecarHostedService>.Instance),
+            contexts, mem0, NullLogger<AccountMemoryService>.Instance);
+        var reconciliation = new MemoryReceiptReconciliationService(contexts, store, mem0, NullLogger<MemoryReceiptReconciliationService>.Instance);
+
+        var written = await memory.SaveCodeNoteAsync("acct_1", "Prefers tabs.", null, null, null, default, "op_1");
+        Assert.Equal(("ev_1", "pending"), (written.Id, written.Status));
+        await reconciliation.ReconcileOnceAsync(default);
+        Assert.Equal("pending", (await memory.SaveCodeNoteAsync("acct_1", "Prefers tabs.", null, null, null, default, "op_1")).Status);
+
+        eventStatus = "SUCCEEDED";
+        using (var db = contexts.CreateDbContext())
+            db.MemoryWriteReceipts.ExecuteUpdate(set => set.SetProperty(row => row.NextPollAt, 0L));
+        await reconciliation.ReconcileOnceAsync(default);
+        var replayed = await memory.SaveCodeNoteAsync("acct_1", "Prefers tabs.", null, null, null, default, "op_1");
+        Assert.Equal(("mem_1", "indexed"), (replayed.Id, replayed.Status));
+        Assert.Equal(1, mem0.Requests.Count(path => path == "/v3/memories/add/"));
+    }
+
     private ServiceProvider CellServices(params string[] accountIds)
     {
         var cell = new CellDatabaseOptions { HomeDirectory = _home, DatabasePath = Path.Combine(_home, "dramenex.db") };
@@ -203,6 +236,23 @@ public sealed class ProviderTests : IDisposable
 
     private static AuthorizedAccountContext Actor(string accountId) =>
         new(accountId, accountId, "client", "dev_1", "", 1, 1, 1, new HashSet<string> { "integrations.read", "integrations.manage" });
+
+    /// <summary>Answers Mem0 calls in process: the function maps a request to its JSON body (null: 404).</summary>
+    private sealed class Mem0StandIn(Func<HttpRequestMessage, string?> answer) : HttpMessageHandler, IHttpClientFactory
+    {
+        public List<string> Requests { get; } = [];
+
+        public HttpClient CreateClient(string name) => new(this, disposeHandler: false);
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            Requests.Add(request.RequestUri!.AbsolutePath);
+            var body = request.Headers.Authorization?.ToString() == "Token m0-key" ? answer(request) : null;
+            return Task.FromResult(body is null
+                ? new HttpResponseMessage(HttpStatusCode.NotFound)
+                : new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(body, Encoding.UTF8, "application/json") });
+        }
+    }
 
     /// <summary>Local stand-in for a GitLab instance: GET api/v4/user answers for the bearer token's user ("glpat-NAME").</summary>
     private sealed class GitLabStandIn : IDisposable

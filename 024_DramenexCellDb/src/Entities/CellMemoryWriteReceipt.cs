@@ -5,7 +5,7 @@ public sealed class CellMemoryWriteReceipt
 {
     public string AccountId { get; set; } = string.Empty;
     public string Provider { get; set; } = string.Empty;
-    public string ProviderEventId { get; set; } = string.Empty;
+    public string? ProviderEventId { get; set; }
     public string Status { get; set; } = string.Empty;
     public long CreatedAt { get; set; }
     public long UpdatedAt { get; set; }

@@ -3628,7 +3628,6 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("ProviderEventId")
-                        .IsRequired()
                         .HasMaxLength(500)
                         .HasColumnType("TEXT");
 
