@@ -350,7 +350,7 @@ internal sealed partial class BundledLocalDataStore : IMachineBoundIntegrationAc
     /// literal. The match is anchored to the whole value and ignores case. For example, "gpt-4*"
     /// matches "GPT-4o" but not "chatgpt-4". The pattern is trimmed but the value is not.
     /// </summary>
-    private static bool GlobMatches(string pattern, string value)
+    internal static bool GlobMatches(string pattern, string value)
     {
         if (string.IsNullOrWhiteSpace(pattern)) return false;
         var escaped = Regex.Escape(pattern.Trim())
