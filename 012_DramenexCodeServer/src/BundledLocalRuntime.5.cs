@@ -563,7 +563,7 @@ static partial class BundledLocalRuntime
         // A runtime start is attempted only when the route is down and a local runtime for this
         // machine resolves. If the hosted service is not registered, this step is skipped.
         if (!router.IsReachable(homeDir, accountId, machineId) && TryResolveMachineRuntime(homeDir, machineId, out _, out _))
-            await (http.RequestServices.GetService<CellDaemonHostedService>()?.EnsureRuntimeAsync(accountId, http.RequestAborted) ?? Task.CompletedTask).ConfigureAwait(false);
+            await (http.RequestServices.GetService<ICellDaemonRuntimeDemand>()?.EnsureRuntimeAsync(accountId, http.RequestAborted) ?? Task.CompletedTask).ConfigureAwait(false);
         if (!router.IsReachable(homeDir, accountId, machineId))
             return Results.Json(new { ok = false, error = "daemon_unreachable" }, options: null, statusCode: StatusCodes.Status503ServiceUnavailable);
         // Null means the caller may proceed.

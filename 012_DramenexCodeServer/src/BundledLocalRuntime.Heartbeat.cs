@@ -45,7 +45,7 @@ internal static partial class BundledLocalRuntime
         bool ensureRuntime,
         CancellationToken cancellationToken)
     {
-        if (!running || !ensureRuntime || services.GetService<CellDaemonHostedService>() is not { } runtimes)
+        if (!running || !ensureRuntime || services.GetService<ICellDaemonRuntimeDemand>() is not { } runtimes)
             return false;
         return await runtimes.EnsureRuntimeAsync(accountId, cancellationToken).ConfigureAwait(false);
     }
