@@ -148,6 +148,27 @@ public sealed class AnalyticsScopeResolver
     }
 
     /// <summary>
+    /// The account's sessions of the project, bound to it directly or through one of its
+    /// workspaces, with the state the project overview counts.
+    /// </summary>
+    public async Task<IReadOnlyList<ProjectAnalyticsSessionState>> ProjectSessionsAsync(
+        string accountId,
+        string projectId,
+        CancellationToken cancellationToken = default)
+    {
+        await using var db = await _contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        var workspaceIds = db.Workspaces
+            .Where(workspace => workspace.AccountId == accountId && workspace.ProjectId == projectId)
+            .Select(workspace => (string?)workspace.Id);
+        return await db.Sessions.AsNoTracking()
+            .Where(session => session.AccountId == accountId
+                && (session.ProjectId == projectId || workspaceIds.Contains(session.WorkspaceId)))
+            .Select(session => new ProjectAnalyticsSessionState(session.Id, session.Active, session.Archived, session.LastActiveAt))
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+    }
+
+    /// <summary>
     /// Exact intentional links from current delivery features to current
     /// work items. Each feature must reference an existing area revision and
     /// each linked work item must be the exact current revision; a poisoned

@@ -368,7 +368,7 @@ internal static partial class BundledLocalRuntime
             if (reader == null)
             {
                 return Results.Json(
-                    new SessionBreakdown(0, null, null, 0, 0, 0),
+                    new SessionBreakdown(0, null, null, 0, 0, 0, 0, 0),
                     AnalyticsJsonOptions,
                     statusCode: StatusCodes.Status200OK);
             }

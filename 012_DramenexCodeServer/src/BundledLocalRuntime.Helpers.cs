@@ -115,4 +115,43 @@ internal static partial class BundledLocalRuntime
             : store.FindIntegrationAccountIdForModel(accountId, wanted, machineId);
         return found is null ? (null, "llm") : (found, null);
     }
+
+    // Analytics answers use the same web JSON names as the rest of the runtime routes.
+    internal static readonly JsonSerializerOptions AnalyticsJsonOptions = JsonOptions;
+
+    /// <summary>
+    /// Request-body readers: a missing property, or one of another JSON kind, reads as null.
+    /// </summary>
+    internal static string? ReadOptionalString(JsonElement? element, string name) =>
+        element is { ValueKind: JsonValueKind.Object } value && value.TryGetProperty(name, out var property) && property.ValueKind == JsonValueKind.String
+            ? property.GetString()
+            : null;
+
+    internal static int? ReadOptionalInt(JsonElement element, string name) =>
+        element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var property) && property.ValueKind == JsonValueKind.Number && property.TryGetInt32(out var value)
+            ? value
+            : null;
+
+    internal static bool? ReadOptionalBool(JsonElement element, string name) =>
+        element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var property) && property.ValueKind is JsonValueKind.True or JsonValueKind.False
+            ? property.GetBoolean()
+            : null;
+
+    /// <summary>The string entries of an array property; other entries are skipped.</summary>
+    internal static IReadOnlyList<string>? ReadStringArray(JsonElement element, string name) =>
+        element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var property) && property.ValueKind == JsonValueKind.Array
+            ? property.EnumerateArray().Where(item => item.ValueKind == JsonValueKind.String).Select(item => item.GetString()!).ToArray()
+            : null;
+
+    /// <summary>The string-valued members of an object property; other members are skipped.</summary>
+    internal static IReadOnlyDictionary<string, string>? ReadStringMap(JsonElement element, string name) =>
+        element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var property) && property.ValueKind == JsonValueKind.Object
+            ? property.EnumerateObject().Where(item => item.Value.ValueKind == JsonValueKind.String).ToDictionary(item => item.Name, item => item.Value.GetString()!, StringComparer.Ordinal)
+            : null;
+
+    /// <summary>The "autoRouter" object as stored JSON text; anything else clears it (null).</summary>
+    internal static string? ReadAutoRouterConfig(JsonElement element) =>
+        element.ValueKind == JsonValueKind.Object && element.TryGetProperty("autoRouter", out var property) && property.ValueKind == JsonValueKind.Object
+            ? property.GetRawText()
+            : null;
 }

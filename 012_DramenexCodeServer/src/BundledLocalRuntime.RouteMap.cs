@@ -1,0 +1,26 @@
+namespace Dramenex.Code.Server;
+
+/// <summary>
+/// The cell's own runtime routes, mapped by CellWebHost. Each route goes to the handler code of
+/// this version (the route maps and endpoint classes of the BundledLocalRuntime files);
+/// BundledLocalRuntime.2 holds another version of this map whose inline handlers call an API that
+/// the program does not have, so it stays out of the build.
+/// </summary>
+internal static partial class BundledLocalRuntime
+{
+    internal static void MapRoutes(
+        WebApplication app,
+        string homeDir,
+        BundledLocalDataStore store,
+        InstalledLlmProviderRegistry llmProviders,
+        InstalledStorageProviderRegistry storageProviders,
+        CellCoordinationStore coordinationStore,
+        ExecutionEnvironmentStore environmentStore,
+        ControlEventPublisher controlEvents)
+    {
+        app.MapGet("/v2/bootstrap", () => Results.StatusCode(StatusCodes.Status410Gone));
+        app.MapPost("/v1/devices/self/heartbeat", HandleDeviceHeartbeat);
+        MapAccountDefaultsAndKvEndpoints(app, store);
+        MapAnalyticsReadEndpoints(app, store);
+    }
+}
