@@ -28,8 +28,8 @@ internal static partial class BundledLocalRuntime
             http,
             auth,
             authorization,
-            scope: "integrations:read",
-            permission: "integrations.read").Denial;
+            workflowDesignerScope: "integrations:read",
+            action: "integrations.read").Error;
         if (denied is not null) return denied;
         // Only exactly 64 lowercase hex characters pass, so uppercase digests are rejected. A
         // malformed hash returns 404, the same as an unknown one.

@@ -154,4 +154,27 @@ internal static partial class BundledLocalRuntime
         element.ValueKind == JsonValueKind.Object && element.TryGetProperty("autoRouter", out var property) && property.ValueKind == JsonValueKind.Object
             ? property.GetRawText()
             : null;
+
+    /// <summary>
+    /// Like AuthorizeWithClaims, for handlers that need only the verdict: null means allowed.
+    /// </summary>
+    internal static IResult? Authorize(HttpContext http, DeviceAuthService auth, params string[] scopes) =>
+        AuthorizeWithClaims(http, auth, scopes).Error;
+
+    /// <summary>
+    /// Validates the bearer token and requires at least one of the listed scopes.
+    /// </summary>
+    internal static (IResult? Error, DeviceAuthClaims Claims) AuthorizeWithAnyScope(HttpContext http, DeviceAuthService auth, params string[] scopes)
+    {
+        var (error, claims) = AuthorizeWithClaims(http, auth);
+        if (error is not null) return (error, null!);
+        return scopes.Any(scope => claims.Scopes.Contains(scope, StringComparer.Ordinal))
+            ? (null, claims)
+            : (Results.Json(new { error = "insufficient_scope" }, statusCode: StatusCodes.Status403Forbidden), null!);
+    }
+
+    // What RedactTerminalOutput puts in place of a secret argument and of a bearer token.
+    private const string TerminalOutputRedaction = "[redacted]";
+    private static readonly System.Text.RegularExpressions.Regex TerminalBearerTokenPattern =
+        new(@"Bearer\s+[A-Za-z0-9\-._~+/]+=*", System.Text.RegularExpressions.RegexOptions.CultureInvariant);
 }

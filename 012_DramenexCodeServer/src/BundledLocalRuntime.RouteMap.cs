@@ -19,6 +19,12 @@ internal static partial class BundledLocalRuntime
         ControlEventPublisher controlEvents)
     {
         app.MapGet("/v2/bootstrap", () => Results.StatusCode(StatusCodes.Status410Gone));
+        app.MapGet("/v1/llm/provider-family-assets/{hash}", ServeLlmProviderBrand);
+        app.MapGet("/v1/memory/providers", ListMemoryProviders);
+        app.MapGet("/v1/memory/search", SearchAccountMemory);
+        app.MapGet("/v1/memory/list", ListAccountMemory);
+        app.MapGet("/v1/memory/health", CheckAccountMemoryHealth);
+        app.MapPost("/v1/memory/repair", RepairAccountMemory);
         app.MapPost("/v1/devices/self/heartbeat", HandleDeviceHeartbeat);
         MapAccountDefaultsAndKvEndpoints(app, store);
         MapAnalyticsReadEndpoints(app, store);
