@@ -58,7 +58,7 @@ internal static partial class BundledLocalRuntime
                     if (!string.Equals(currentDescriptorDigest, adopted.ProviderDescriptorDigest, StringComparison.Ordinal))
                         return new(null, [], "mcp_provider_reconsent_required");
                     var liveResource = connection.Provider.Descriptor.Mcp?.ResourceBindings.SingleOrDefault(
-                        resource => resource.ResourceBindingId == providerBinding.ResourceBindingId);
+                        resource => resource.Id == providerBinding.ResourceBindingId);
                     if (liveResource is null || liveResource.ResourceType != providerBinding.ResourceType)
                         return new(null, [], "mcp_provider_resource_unavailable");
                     var liveBinding = connection.Provider.ResolveMcp(connection.Connection, providerBinding.ResourceBindingId);
@@ -86,7 +86,7 @@ internal static partial class BundledLocalRuntime
                     // Each resource yields one credential binding keyed "mcp:" plus its id. A
                     // repeat, from this call or from the incoming resolution, fails everything.
                     if (credentialBindings.Any(binding =>
-                            binding.ServerName == "mcp:" + providerBinding.ResourceBindingId))
+                            binding.Capability == "mcp:" + providerBinding.ResourceBindingId))
                         return new(null, [], "duplicate_mcp_credential_binding");
                     credentialBindings.Add(new(
                         providerBinding.IntegrationAccountId,
