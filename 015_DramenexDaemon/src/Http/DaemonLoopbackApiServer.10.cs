@@ -54,6 +54,8 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
         public string? IntegrationAccountId { get; init; }
         public string? CredentialSessionId { get; init; }
         public string? RequestModel { get; init; }
+        /// <summary>Agent session a snapshot-based resume continues from.</summary>
+        public string? SnapshotSessionId { get; init; }
         public string? BackgroundTaskId { get; set; }
         public IDisposable? BackgroundTaskCancellationRegistration { get; set; }
         public void AddEvent(object evt)

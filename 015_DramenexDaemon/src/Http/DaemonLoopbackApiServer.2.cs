@@ -16,6 +16,7 @@ using Dramenex.Daemon.Persistence;
 using Dramenex.Daemon.Sessions;
 using Dramenex.Daemon.Sessions.Isolation;
 using Dramenex.Wire;
+using Dramenex.CodeAgent;
 using Dramenex.CodeAgent.Memory.Examples;
 using Dramenex.CodeAgent.Runtime;
 using Dramenex.CodeAgent.Tools;

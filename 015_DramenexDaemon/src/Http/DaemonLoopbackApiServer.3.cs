@@ -360,7 +360,9 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
         WorkflowProviderAuthorization authorization,
         CancellationToken ct,
         Microsoft.Agents.AI.Workflows.CheckpointInfo? resumeCheckpoint = null,
-        string? checkpointRunId = null)
+        string? checkpointRunId = null,
+        bool performGateSync = true,
+        string? priorStepId = null)
     {
         var pack = LoadMemoryPack(request.WorkspaceId, request.Cwd, request.MemoryRoot);
         // The slug is checked against the pack pattern before it is turned into a path. The

@@ -20,7 +20,7 @@ public sealed record McpIntegrationCredential(string Provider, string BaseUrl, s
 /// <see cref="SharedMcpServer"/> per distinct server configuration across sessions. Servers no
 /// session references any more are disposed.
 /// </summary>
-public sealed class McpHostService : IAsyncDisposable
+public sealed partial class McpHostService : IAsyncDisposable
 {
     private readonly ConcurrentDictionary<string, McpSessionRuntime> _sessions = new(StringComparer.Ordinal);
     private readonly Dictionary<string, SharedMcpServer> _servers = new(StringComparer.Ordinal);
@@ -156,6 +156,7 @@ public sealed class McpHostService : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        await DisposeWorkflowObservationsAsync().ConfigureAwait(false);
         List<SharedMcpServer> servers;
         lock (ServersLock)
         {
