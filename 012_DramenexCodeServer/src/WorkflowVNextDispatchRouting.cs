@@ -10,6 +10,23 @@ namespace Dramenex.Code.Server;
 /// </summary>
 internal static class WorkflowVNextDispatchRouting
 {
+    /// <summary>
+    /// The provider dispatcher takes a run when its version's graph is a provider job graph and
+    /// the run's trigger kind is one the graph authorizes. Unparseable JSON is false.
+    /// </summary>
+    public static bool CanDispatchProvider(string triggerKind, string graphJson)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(graphJson);
+            return IsProviderGraph(document.RootElement) && IsAuthorizedFiniteTrigger(document.RootElement, triggerKind);
+        }
+        catch (JsonException)
+        {
+            return false;
+        }
+    }
+
     public static bool HasSupportedEventTrigger(JsonElement graph)
     {
         return IsSupportedTrigger(graph, "event");
