@@ -132,4 +132,25 @@ public sealed class WorkflowTests : IDisposable
         Assert.Equal("true", WorkflowVNextRunDispatcher.EvaluateCondition(plan.Condition, new JsonObject { ["status"] = "ok" }).Port);
         Assert.Equal("false", WorkflowVNextRunDispatcher.EvaluateCondition(plan.Condition, new JsonObject { ["status"] = "down" }).Port);
     }
+    // A schedule trigger gets its schedule row on the first pass and queues one run once its cron
+    // time has passed; the next pass before the following minute queues nothing.
+    [Fact]
+    public async Task ScheduleTriggerQueuesARunWhenDue()
+    {
+        var ct = CancellationToken.None;
+        var definition = await _store.CreateDefinitionAsync("acct_1", "ws_one", "hello", "Hello", null, Graph(), null, ct);
+        var draft = await _store.GetDraftAsync("acct_1", definition.Id, ct);
+        var version = await _store.PublishSupportedVersionAsync("acct_1", definition.Id, draft!.Etag, null, null, ct);
+        var instance = await _store.CreateInstanceAsync("acct_1", definition.Id, version.Id, "hello-every-minute",
+            new JsonObject { ["kind"] = "schedule", ["cron"] = "* * * * *", ["timezone"] = "UTC" });
+        var schedules = new WorkflowVNextScheduleDispatcher(_services.GetRequiredService<IDbContextFactory<CellDbContext>>(), _store,
+            Microsoft.Extensions.Logging.Abstractions.NullLogger<WorkflowVNextScheduleDispatcher>.Instance);
+        var start = new DateTimeOffset(2026, 1, 1, 10, 0, 30, TimeSpan.Zero);
+
+        Assert.Equal(0, await schedules.DispatchOnceAsync(start, ct));
+        Assert.Equal(1, await schedules.DispatchOnceAsync(start.AddMinutes(1), ct));
+        Assert.Equal(0, await schedules.DispatchOnceAsync(start.AddMinutes(1).AddSeconds(5), ct));
+        var run = Assert.Single(await _store.ListRunsAsync("acct_1", instance.Id, ct));
+        Assert.Equal(("queued", "schedule"), (run.State, run.TriggerKind));
+    }
 }
