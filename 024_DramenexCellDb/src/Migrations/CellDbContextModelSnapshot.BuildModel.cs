@@ -633,7 +633,6 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("ExecutionProfile")
-                        .IsRequired()
                         .HasMaxLength(40)
                         .HasColumnType("TEXT");
 
@@ -700,7 +699,6 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("SourceTrust")
-                        .IsRequired()
                         .HasMaxLength(16)
                         .HasColumnType("TEXT");
 
@@ -2538,9 +2536,9 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasMaxLength(20)
                         .HasColumnType("TEXT");
 
-                    b.Property<long?>("CredentialRevision")
+                    b.Property<string>("CredentialRevision")
                         .HasMaxLength(200)
-                        .HasColumnType("INTEGER");
+                        .HasColumnType("TEXT");
 
                     b.Property<string>("DigestAlgorithm")
                         .IsRequired()
@@ -3628,7 +3626,6 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("ProviderEventId")
-                        .IsRequired()
                         .HasMaxLength(500)
                         .HasColumnType("TEXT");
 
