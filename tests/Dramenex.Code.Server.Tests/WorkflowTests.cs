@@ -153,4 +153,40 @@ public sealed class WorkflowTests : IDisposable
         var run = Assert.Single(await _store.ListRunsAsync("acct_1", instance.Id, ct));
         Assert.Equal(("queued", "schedule"), (run.State, run.TriggerKind));
     }
+    // A human-approval node of a running run creates one pending task that suspends the node and
+    // issues an actionable notification per choice; running the node again reuses the task, and the
+    // notification dispatcher finds nothing left to deliver.
+    [Fact]
+    public async Task HumanApprovalNodeSuspendsOnOneNotifiedTask()
+    {
+        var ct = CancellationToken.None;
+        var definition = await _store.CreateDefinitionAsync("acct_1", "ws_one", "hello", "Hello", null, Graph(), null, ct);
+        var draft = await _store.GetDraftAsync("acct_1", definition.Id, ct);
+        var version = await _store.PublishSupportedVersionAsync("acct_1", definition.Id, draft!.Etag, null, null, ct);
+        var instance = await _store.CreateInstanceAsync("acct_1", definition.Id, version.Id, "hello-manual", new JsonObject { ["kind"] = "manual" });
+        var run = await _store.CreateRunAsync("acct_1", instance.Id, null, "manual", ct);
+        using (var db = _services.GetRequiredService<IDbContextFactory<CellDbContext>>().CreateDbContext())
+            await db.WorkflowVNextRuns.Where(row => row.Id == run.Id).ExecuteUpdateAsync(setters => setters
+                .SetProperty(row => row.State, "running").SetProperty(row => row.ExecutionOwner, "owner-1")
+                .SetProperty(row => row.ExecutionLeaseExpiresAt, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 60_000), ct);
+        using var node = System.Text.Json.JsonDocument.Parse("""
+            { "id": "approve", "kind": "human-approval", "prompt": "Ship it?", "timeoutMs": 60000,
+              "authorized": { "accountId": "acct_1", "userIds": ["user_1"] } }
+            """);
+        var executor = new WorkflowVNextHumanTaskNodeExecutor(_store);
+        var invocation = new WorkflowVNextMafNodeInvocation("acct_1", run.Id, version.Id, "owner-1", "approve", node.RootElement, new JsonObject());
+
+        var first = await executor.ExecuteAsync(invocation, ct);
+        var again = await executor.ExecuteAsync(invocation, ct);
+
+        Assert.True(first.Suspended);
+        Assert.Equal(first.TaskId, again.TaskId);
+        var task = Assert.Single(await _store.ListHumanTasksAsync("acct_1", instance.Id, ct));
+        Assert.Equal(("pending", "approval", 2), (task.Status, task.TaskKind, task.Choices.Count));
+        using (var db = _services.GetRequiredService<IDbContextFactory<CellDbContext>>().CreateDbContext())
+            Assert.Equal(["approve", "reject"], db.WorkflowVNextNotificationActions.Where(row => row.TaskId == task.Id).Select(row => row.ChoiceId).OrderBy(id => id).ToArray());
+        var notifications = new WorkflowVNextHumanTaskNotificationDispatcher(_store,
+            Microsoft.Extensions.Logging.Abstractions.NullLogger<WorkflowVNextHumanTaskNotificationDispatcher>.Instance);
+        Assert.Equal(0, await notifications.DispatchOnceAsync(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), ct));
+    }
 }
