@@ -51,7 +51,12 @@ internal sealed partial class ProjectIntelligenceSessionExecutionGrantService
             throw Error("session_not_owner", "Only the current owning session may complete this work item.");
         if ((work.ExecutionStatus ?? work.Status) is not ("running" or "verifying"))
             throw Error("work_item_not_running", "Only running or verifying work can be completed.");
-        var requested = (request.Steps ?? []).ToDictionary(step => step.StepId, StringComparer.Ordinal);
+        var requested = new Dictionary<string, ProjectIntelligenceCompletedWorkStepRequest>(StringComparer.Ordinal);
+        foreach (var step in request.Steps ?? [])
+        {
+            if (step?.StepId is null || !requested.TryAdd(step.StepId, step))
+                throw Error("canonical_steps_required", "Completion must name each canonical step once.");
+        }
         if (requested.Count != steps.Count || steps.Any(step => !requested.ContainsKey(step.Step.StepId)))
             throw Error("canonical_steps_required", "Completion must name every canonical step of the selected work item.");
         var receipts = new List<ProjectIntelligenceSessionWorkStepReceipt>(steps.Count);
