@@ -38,7 +38,7 @@ internal static class SuiteSharedEndpoints
             if (error is not null) return error;
             var caller = Caller(context!, http);
             var listed = await store.ListAsync(caller.AccountId, ApplicationFilter(http, caller), cancellationToken: cancellationToken);
-            var humanPrincipal = new WorkflowVNextHumanPrincipal(caller.AccountId, caller.PrincipalId, ApplicationId: caller.ApplicationId);
+            var humanPrincipal = new WorkflowVNextHumanPrincipal(caller.AccountId, caller.PrincipalId, AppId: caller.ApplicationId);
             var workflows = http.RequestServices.GetService<WorkflowVNextStore>();
             // When no workflow store is registered, the stored list is returned without any
             // human-task filtering.
@@ -75,7 +75,7 @@ internal static class SuiteSharedEndpoints
                 {
                     try
                     {
-                        var humanPrincipal = new WorkflowVNextHumanPrincipal(caller.AccountId, caller.PrincipalId, ApplicationId: caller.ApplicationId);
+                        var humanPrincipal = new WorkflowVNextHumanPrincipal(caller.AccountId, caller.PrincipalId, AppId: caller.ApplicationId);
                         var human = await workflows.RenderHumanTaskNotificationAsync(
                             id,
                             humanPrincipal,
@@ -141,7 +141,7 @@ internal static class SuiteSharedEndpoints
             var principal = new WorkflowVNextHumanPrincipal(
                 context!.AccountId,
                 context.PrincipalId,
-                ApplicationId: context.ApplicationId);
+                AppId: context.ApplicationId);
             try
             {
                 var result = await workflows.RespondNotificationActionAsync(
@@ -414,7 +414,7 @@ internal static class SuiteSharedEndpoints
                             ["applicationId"] = WorkflowCreatorDescriptor.ApplicationId,
                             ["capability"] = "workflows.read",
                             ["consentVersion"] = consentVersion,
-                            ["sourceApplicationId"] = RegisteredApplications.CellCodeId
+                            ["sourceApplicationId"] = RegisteredApplications.Code
                         }.ToJsonString(),
                         CreatedAt = DateTimeOffset.UtcNow
                     });
@@ -448,7 +448,7 @@ internal static class SuiteSharedEndpoints
             // context does not carry them.
             try { callerClaims = auth.ValidateBearer(http.Request.Headers.Authorization.ToString()); }
             catch (DeviceAuthException ex) { return Results.Json(new { error = ex.Code }, statusCode: 401); }
-            if (!string.Equals(caller.ApplicationId, RegisteredApplications.CellCodeId, StringComparison.Ordinal))
+            if (!string.Equals(caller.ApplicationId, RegisteredApplications.Code, StringComparison.Ordinal))
                 return Results.Json(new { error = "workflow_activation_code_caller_required" }, statusCode: 403);
             // The raw claims must name the same account and principal as the authorized context.
             if (!string.Equals(callerClaims.AccountId, codeCaller.AccountId, StringComparison.Ordinal) ||
@@ -580,7 +580,7 @@ internal static class SuiteSharedEndpoints
             var (error, context) = Authorize(http, auth, "account.read");
             if (error is not null) return error;
             var caller = Caller(context!, http);
-            if (!string.Equals(caller.ApplicationId, RegisteredApplications.CellCodeId, StringComparison.Ordinal))
+            if (!string.Equals(caller.ApplicationId, RegisteredApplications.Code, StringComparison.Ordinal))
                 return Results.Json(new { error = "workflow_activation_code_caller_required" }, statusCode: 403);
             var revoked = await database.RevokeWorkflowCreatorActivationFromCodeAsync(
                 activationId, caller.AccountId, caller.PrincipalId, cancellationToken);
@@ -675,7 +675,7 @@ internal static class SuiteSharedEndpoints
     private static string Home(HttpContext http) => http.RequestServices.GetRequiredService<CellDatabaseOptions>().HomeDirectory;
     private static bool IsWorkflowCreatorCodeCaller(AuthorizedAccountContext context)
         => context.PrincipalKind == "client"
-        && string.Equals(context.ApplicationId, RegisteredApplications.CellCodeId, StringComparison.Ordinal);
+        && string.Equals(context.ApplicationId, RegisteredApplications.Code, StringComparison.Ordinal);
     private static bool IsTrustedWorkflowCreatorProduct(InstalledApplication? installed)
         => installed is not null
         && installed.Lifecycle == "installed"
