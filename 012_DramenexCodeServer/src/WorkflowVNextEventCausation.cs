@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Dramenex.Cell.Db;
 using Dramenex.Extensions.Abstractions.Events;
 using Microsoft.EntityFrameworkCore;
@@ -5,54 +6,79 @@ using Microsoft.EntityFrameworkCore;
 namespace Dramenex.Code.Server;
 
 /// <summary>
-/// Walks an event's causation chain within one account, from the given event up to its root, and
-/// decides whether the chain is too deep or loops.
+/// Follows the causation chain of a domain event through the account's events. An event emitted
+/// by a vNext run names that run as its causation; the chain then continues at the event that
+/// started the run (its cause's "eventId" or "causation.eventId"), and the first such run is
+/// reported as the parent. The depth is the number of events in the chain; a next hop is
+/// suppressed once the depth reaches the limit. A cycle or a missing row ends the walk.
 /// </summary>
 internal static class WorkflowVNextEventCausation
 {
-    /// <summary>
-    /// The given event is the first ancestor. Depth is the number of causation links above it, so
-    /// a root event has depth 0; a depth at or over the limit, or a chain that returns to an event
-    /// already seen, is suppressed. An unknown event id gives an empty, allowed resolution.
-    /// </summary>
     public static async Task<WorkflowVNextEventCausationResolution> ResolveEventCausationAsync(
-        CellDbContext context, string accountId, string eventId, int depthLimit, CancellationToken cancellationToken = default)
+        CellDbContext context, string accountId, string? eventId, int depthLimit, CancellationToken cancellationToken = default)
     {
-        ArgumentNullException.ThrowIfNull(context);
-        var limit = Math.Max(1, depthLimit);
         var ancestors = new List<WorkflowVNextEventCausationAncestor>();
         var seen = new HashSet<string>(StringComparer.Ordinal);
-        string? correlationId = null;
-        var currentId = eventId;
-        while (!string.IsNullOrWhiteSpace(currentId))
+        string? parentRunId = null, parentVersionId = null, parentInstanceId = null, correlationId = null;
+        var current = eventId;
+        while (!string.IsNullOrWhiteSpace(current) && seen.Add(current) && ancestors.Count <= depthLimit)
         {
-            if (!seen.Add(currentId))
-                return new(new(true, "causation_loop", ancestors.Count - 1), ancestors, CorrelationId: correlationId);
             var row = await context.DomainEvents.AsNoTracking()
-                .Where(item => item.AccountId == accountId && item.Id == currentId)
-                .Select(item => new { item.Id, item.Type, item.Producer, item.ProvenanceJson, item.CorrelationId, item.CausationId })
-                .SingleOrDefaultAsync(cancellationToken).ConfigureAwait(false);
-            if (row is null) break;
-            if (ancestors.Count == 0) correlationId = row.CorrelationId;
-            var producer = EventProvenance.TryParse(row.ProvenanceJson, out var provenance) && provenance is not null
-                ? provenance.Producer
-                : EventPrincipals.ParseProducer(row.Producer);
-            var packageId = string.Equals(producer.Kind, "extension", StringComparison.Ordinal) ? producer.PackageId ?? "" : "";
-            var workflowId = string.Equals(producer.Kind, "workflow", StringComparison.Ordinal) && producer.Id.StartsWith("workflow:", StringComparison.Ordinal)
-                ? producer.Id["workflow:".Length..] : "";
-            ancestors.Add(new(row.Id, row.Type, packageId, workflowId));
-            // One link past the limit is enough to decide; the rest of the chain is not read.
-            if (ancestors.Count - 1 >= limit)
-                return new(new(true, "causation_depth", ancestors.Count - 1), ancestors, CorrelationId: correlationId);
-            currentId = row.CausationId;
+                .SingleOrDefaultAsync(item => item.AccountId == accountId && item.Id == current, cancellationToken).ConfigureAwait(false);
+            if (row is null)
+            {
+                var run = await context.WorkflowVNextRuns.AsNoTracking()
+                    .SingleOrDefaultAsync(item => item.AccountId == accountId && item.Id == current, cancellationToken).ConfigureAwait(false);
+                if (run is null) break;
+                if (parentRunId is null)
+                {
+                    parentRunId = run.Id;
+                    parentVersionId = run.VersionId;
+                    parentInstanceId = run.InstanceId;
+                }
+                current = CauseEventId(run.Cause);
+                continue;
+            }
+            correlationId ??= row.CorrelationId;
+            EventProvenance.TryParse(row.ProvenanceJson, out var provenance);
+            ancestors.Add(new WorkflowVNextEventCausationAncestor(
+                row.Id,
+                row.Type,
+                provenance?.ProducerPackageId ?? string.Empty,
+                string.Equals(provenance?.ResourceKind, "workflow-version", StringComparison.Ordinal) ? provenance!.ResourceId ?? string.Empty : string.Empty));
+            current = row.CausationId;
         }
-        return new(new(false, "allow", Math.Max(0, ancestors.Count - 1)), ancestors, CorrelationId: correlationId);
+        var depth = ancestors.Count;
+        var suppress = depth >= Math.Max(1, depthLimit);
+        return new WorkflowVNextEventCausationResolution(
+            new WorkflowVNextEventCausationDecision(suppress, suppress ? "causation_depth" : "allowed", depth),
+            ancestors,
+            parentRunId,
+            parentVersionId,
+            parentInstanceId,
+            correlationId);
     }
 
-    public static async Task<bool> ShouldSuppressAsync(CellDbContext context, DomainEventEnvelope envelope, int depthLimit, CancellationToken cancellationToken = default)
+    public static async Task<bool> ShouldSuppressAsync(
+        CellDbContext context, DomainEventEnvelope envelope, int depthLimit, CancellationToken cancellationToken = default)
+        => (await ResolveEventCausationAsync(context, envelope.AccountId, envelope.EventId, depthLimit, cancellationToken).ConfigureAwait(false)).Decision.Suppress;
+
+    private static string? CauseEventId(string? cause)
     {
-        ArgumentNullException.ThrowIfNull(envelope);
-        var resolution = await ResolveEventCausationAsync(context, envelope.AccountId, envelope.EventId, depthLimit, cancellationToken).ConfigureAwait(false);
-        return resolution.Decision.Suppress;
+        if (string.IsNullOrWhiteSpace(cause) || !cause.TrimStart().StartsWith('{')) return null;
+        try
+        {
+            using var document = JsonDocument.Parse(cause);
+            var root = document.RootElement;
+            if (root.TryGetProperty("eventId", out var id) && id.ValueKind == JsonValueKind.String) return id.GetString();
+            return root.TryGetProperty("causation", out var causation) && causation.ValueKind == JsonValueKind.Object
+                && causation.TryGetProperty("eventId", out var nested) && nested.ValueKind == JsonValueKind.String
+                ? nested.GetString()
+                : null;
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
     }
 }

@@ -633,7 +633,6 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("ExecutionProfile")
-                        .IsRequired()
                         .HasMaxLength(40)
                         .HasColumnType("TEXT");
 
@@ -700,7 +699,6 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("SourceTrust")
-                        .IsRequired()
                         .HasMaxLength(16)
                         .HasColumnType("TEXT");
 
@@ -2538,9 +2536,9 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasMaxLength(20)
                         .HasColumnType("TEXT");
 
-                    b.Property<long?>("CredentialRevision")
+                    b.Property<string>("CredentialRevision")
                         .HasMaxLength(200)
-                        .HasColumnType("INTEGER");
+                        .HasColumnType("TEXT");
 
                     b.Property<string>("DigestAlgorithm")
                         .IsRequired()
@@ -3628,7 +3626,6 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("ProviderEventId")
-                        .IsRequired()
                         .HasMaxLength(500)
                         .HasColumnType("TEXT");
 
@@ -7505,6 +7502,9 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
 
+                    b.Property<long?>("ConsentedAt")
+                        .HasColumnType("INTEGER");
+
                     b.Property<string>("ConsentedByPrincipalId")
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
@@ -7519,6 +7519,9 @@ namespace Dramenex.Cell.Db.Migrations
                     b.Property<string>("CursorJson")
                         .HasMaxLength(4000)
                         .HasColumnType("TEXT");
+
+                    b.Property<int?>("DeployedRevision")
+                        .HasColumnType("INTEGER");
 
                     b.Property<bool>("Enabled")
                         .HasColumnType("INTEGER");
@@ -7568,6 +7571,9 @@ namespace Dramenex.Cell.Db.Migrations
                     b.Property<string>("PublisherPackageId")
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
+
+                    b.Property<int?>("PublisherSchemaVersion")
+                        .HasColumnType("INTEGER");
 
                     b.Property<string>("PublisherScope")
                         .HasMaxLength(40)
