@@ -8,8 +8,9 @@ using Microsoft.AspNetCore.StaticFiles;
 namespace Dramenex.Code.Server;
 
 /// <summary>
-/// The machine file, Git, search and terminal routes whose handlers stand in akg
-/// (BundledLocalRuntime.26/.27); MapRoutes hands it the host's directory and stores.
+/// The machine browse, file, Git, search and terminal routes whose handlers stand in
+/// BundledLocalDataStoreHolder (BundledLocalRuntime.MachineBrowse) and akg (BundledLocalRuntime.26/.27);
+/// MapRoutes hands them the host's directory and stores.
 /// </summary>
 internal static partial class BundledLocalRuntime
 {
@@ -33,8 +34,28 @@ internal static partial class BundledLocalRuntime
         public CellCoordinationStore coordinationStore = null!;
     }
 
-    private static void MapMachineExecutionRoutes(WebApplication app, string homeDir, BundledLocalDataStore store, CellCoordinationStore coordinationStore)
+    private sealed partial class BundledLocalDataStoreHolder
     {
+        public string homeDir = null!;
+
+        public BundledLocalDataStore store = null!;
+
+        public CellCoordinationStore coordinationStore = null!;
+
+        public ExecutionEnvironmentStore environmentStore = null!;
+    }
+
+    private static void MapMachineExecutionRoutes(WebApplication app, string homeDir, BundledLocalDataStore store, CellCoordinationStore coordinationStore, ExecutionEnvironmentStore environmentStore)
+    {
+        var browse = new BundledLocalDataStoreHolder { homeDir = homeDir, store = store, coordinationStore = coordinationStore, environmentStore = environmentStore };
+        app.MapGet("/v1/machines/{machineId}/browse-roots", browse.MachineListBrowseRootsImpl);
+        app.MapPost("/v1/machines/{machineId}/browse-directory", browse.MachineBrowseDirectoryImpl);
+        app.MapPost("/v1/machines/{machineId}/create-directory", browse.MachineCreateDirectoryImpl);
+        app.MapPost("/v1/machines/{machineId}/delete-path", browse.MachineDeletePathImpl);
+        app.MapPost("/v1/machines/{machineId}/rename-path", browse.MachineRenamePathImpl);
+        app.MapPost("/v1/machines/{machineId}/copy-path", browse.MachineCopyPathImpl);
+        app.MapPost("/v1/machines/{machineId}/stat-path", browse.MachineStatPathImpl);
+
         var handlers = new akg { homeDir = homeDir, store = store, coordinationStore = coordinationStore };
         app.MapPost("/v1/machines/{machineId}/get-directory-tree", handlers.ukt);
         app.MapPost("/v1/machines/{machineId}/read-file", handlers.uku);

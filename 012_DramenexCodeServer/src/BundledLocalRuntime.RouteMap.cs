@@ -26,7 +26,7 @@ internal static partial class BundledLocalRuntime
         app.MapGet("/v1/memory/health", CheckAccountMemoryHealth);
         app.MapPost("/v1/memory/repair", RepairAccountMemory);
         app.MapPost("/v1/devices/self/heartbeat", HandleDeviceHeartbeat);
-        MapMachineExecutionRoutes(app, homeDir, store, coordinationStore);
+        MapMachineExecutionRoutes(app, homeDir, store, coordinationStore, environmentStore);
         MapAccountDefaultsAndKvEndpoints(app, store);
         MapAnalyticsReadEndpoints(app, store);
     }
