@@ -142,4 +142,23 @@ public sealed class ServerStartTests : IDisposable
         Assert.Equal(("interrupted", "server_node_disconnected"), (interrupted!.State, interrupted.ErrorCode));
         Assert.False((await store.UpsertAsync("acct_a", Task("t1", 1), "daemon", "m1")).Applied);
     }
+
+    [Fact]
+    public void GitOperationIsBoundToTheSessionsProjectRepositoryAndConnection()
+    {
+        var project = new Dramenex.Cell.Db.Snapshot.CellProjectRow { Id = "p1", RepositoryUrl = "https://example.test/org/repo.git", GitConnectionId = "conn-1" };
+        var session = new Dramenex.Cell.Db.Snapshot.CellSessionRow { Id = "s1", ProjectId = "p1", Kind = "code" };
+        var body = new GitOperationBody { Operation = "fetch", RepositoryUrl = "https://example.test/org/repo.git", ConnectionId = "conn-1" };
+
+        var bound = BundledLocalRuntime.BindGitProjectOperation(project, session, body);
+        Assert.Equal(("p1", "https://example.test/org/repo.git", "conn-1"), (bound.ProjectId, bound.RepositoryUrl, bound.ConnectionId));
+
+        // Another repository, another connection, or a session of another project is refused.
+        Assert.Throws<Dramenex.Extensions.Abstractions.Git.GitProviderException>(() =>
+            BundledLocalRuntime.BindGitProjectOperation(project, session, body with { RepositoryUrl = "https://example.test/org/other.git" }));
+        Assert.Throws<Dramenex.Extensions.Abstractions.Git.GitProviderException>(() =>
+            BundledLocalRuntime.BindGitProjectOperation(project, session, body with { ConnectionId = "conn-2" }));
+        Assert.Throws<Dramenex.Extensions.Abstractions.Git.GitProviderException>(() =>
+            BundledLocalRuntime.BindGitProjectOperation(project, new Dramenex.Cell.Db.Snapshot.CellSessionRow { Id = "s2", ProjectId = "p2", Kind = "code" }, body));
+    }
 }
