@@ -199,6 +199,27 @@ public sealed class ProviderTests : IDisposable
         Assert.Equal(1, mem0.Requests.Count(path => path == "/v3/memories/add/"));
     }
 
+    [Fact]
+    public async Task LlmAccountStatusIsReadThroughTheProviderFamilyReaderForTheOwnAccountOnly()
+    {
+        using var services = CellServices("acct_1", "acct_2");
+        var registry = new InstalledLlmProviderRegistry(_home, true);
+        var store = new BundledLocalDataStore(services.GetRequiredService<CellSnapshotStore>(), _home, registry);
+        var created = store.CreateIntegrationAccountWithId("acct_1", new BundledLocalDataStore.CreateIntegrationAccountInput
+        {
+            Provider = "openai", AuthMethodId = "api-key", TokenPayload = """{"apiKey":"sk-test"}""",
+        }, null);
+        var policy = new AccountAuthorizationPolicy();
+        var status = new LlmAccountStatusService(store, registry, new Mem0StandIn(_ => null), policy);
+        var claims = new DeviceAuthClaims("acct_1", "usr_1", "dramenex-code", ["code:session"]);
+
+        var snapshot = await status.GetAsync(policy.Create(claims), claims, created.Id, false, default);
+
+        Assert.Equal(("unsupported", "OpenAI API", created.Id), (snapshot.Status, snapshot.Source.Provider, snapshot.Identity.IntegrationAccountId));
+        var other = claims with { AccountId = "acct_2" };
+        await Assert.ThrowsAsync<LlmAccountStatusNotFoundException>(() => status.GetAsync(policy.Create(other), other, created.Id, true, default));
+    }
+
     private ServiceProvider CellServices(params string[] accountIds)
     {
         var cell = new CellDatabaseOptions { HomeDirectory = _home, DatabasePath = Path.Combine(_home, "dramenex.db") };
