@@ -70,7 +70,7 @@ internal sealed class LanvedorMcpMemoryService
             ctx.SharedMemoryBearerToken,
             _http,
             ctx.MemoryPack,
-            memory: ctx.Memory,
+            memoryOptions: ctx.Memory,
             workspaceId: ctx.WorkspaceId,
             sessionId: ctx.SessionId);
 
@@ -566,12 +566,12 @@ internal sealed class LanvedorMcpMemoryService
     {
         return new AgentMemoryQueryService(
             ctx.WorkingDirectory,
-            pack: ctx.MemoryPack,
+            memoryPack: ctx.MemoryPack,
             workspaceId: ctx.WorkspaceId,
-            remoteServerUrl: !string.IsNullOrWhiteSpace(ctx.WorkspaceId) || allowUserScope ? ctx.SharedMemoryServerUrl : null,
-            remoteBearerToken: ctx.SharedMemoryBearerToken,
-            http: _http,
-            memory: ctx.Memory);
+            serverUrl: !string.IsNullOrWhiteSpace(ctx.WorkspaceId) || allowUserScope ? ctx.SharedMemoryServerUrl : null,
+            bearerToken: ctx.SharedMemoryBearerToken,
+            httpClient: _http,
+            memoryOptions: ctx.Memory);
     }
 
     private static bool IsUserScope(string? scope)
