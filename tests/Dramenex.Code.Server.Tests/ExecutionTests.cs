@@ -123,6 +123,26 @@ public sealed class ExecutionTests : IDisposable
         Assert.Equal("cancelled", (await executions.GetAsync(client.AccountId, submitted.Id))!.State);
     }
 
+    [Fact]
+    public async Task LeaseServiceMarksARunningExecutionWhoseClaimExpiredAsTransportLost()
+    {
+        var (client, machineId) = await ClientWithSessionOnPairedMachineAsync();
+        var executions = new DurableExecutionStore(Contexts);
+        var submitted = await executions.SubmitAsync(new DurableExecutionSubmit(client.AccountId, machineId, "env_1", "op-1", "ls", ".", 1000, "ses_1", "prn_1"), CancellationToken.None);
+        using (var db = Contexts.CreateDbContext())
+        {
+            var row = db.CommandExecutions.Single();
+            (row.State, row.ClaimId, row.ClaimLeaseExpiresAt) = ("running", "clm_1", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 1);
+            db.SaveChanges();
+        }
+        var leases = new DurableExecutionLeaseService(Contexts, executions, Microsoft.Extensions.Logging.Abstractions.NullLogger<DurableExecutionLeaseService>.Instance);
+
+        Assert.Equal(1, await leases.ReconcileOnceAsync(CancellationToken.None));
+        var lost = await executions.GetAsync(client.AccountId, submitted.Id);
+        Assert.Equal(("transport_lost", "outcome_unknown_worker_lost", null), (lost!.State, lost.ErrorCode, lost.ClaimId));
+        Assert.Equal(0, await leases.ReconcileOnceAsync(CancellationToken.None));
+    }
+
     static ControlEventPublisher Events() =>
         new(new ServiceCollection().AddLogging().AddSignalR().Services.BuildServiceProvider()
             .GetRequiredService<Microsoft.AspNetCore.SignalR.IHubContext<ControlHub>>());
