@@ -225,8 +225,8 @@ internal static class ExecutionEnvironmentEndpoints
             var rows = await environments.ListAsync(claims.AccountId, [claims.MachineId!], false, cancellationToken);
             return Results.Json(new
             {
-                rows = rows.Where(row => row.MachineId == claims.MachineId),
-                recoverySandboxOwnerAccountId = SandboxRecoveryOwnership.ForAccount(claims.AccountId),
+                executionEnvironments = rows.Where(row => row.MachineId == claims.MachineId),
+                recoveryOwnerFingerprint = SandboxRecoveryOwnership.ForAccount(claims.AccountId),
             }, JsonOptions);
         });
         app.MapPost("/v1/execution-environments/daemon/recovered", async (HttpContext http, DeviceAuthService auth, ExecutionEnvironmentStore environments, CancellationToken cancellationToken) =>
@@ -239,10 +239,10 @@ internal static class ExecutionEnvironmentEndpoints
                 var rows = await environments.AdoptRecoveredSandboxesAsync(
                     claims!.AccountId,
                     claims.MachineId!,
-                    (body?.Sandboxes ?? []).Select(row => new RecoveredSandboxStorage(
+                    (body?.Roots ?? []).Select(row => new RecoveredSandboxStorage(
                         row.Id ?? "",
                         row.PersistentRoot ?? "",
-                        row.CreatedAt,
+                        row.CreatedAtMs,
                         row.OwnerFingerprint ?? "")).ToArray(),
                     cancellationToken);
                 return Results.Json(new { rows }, JsonOptions);
@@ -525,8 +525,8 @@ internal static class ExecutionEnvironmentEndpoints
     private sealed record CreateBody(string? Name, bool? IsDefault, JsonElement? ResourceLimits);
     private sealed record LifecycleBody(bool? Force);
     private sealed record RenameBody(string? Name);
-    private sealed record RecoveredSandboxBody(string? Id, string? PersistentRoot, long? CreatedAt, string? OwnerFingerprint);
-    private sealed record RecoveredBody(IReadOnlyList<RecoveredSandboxBody>? Sandboxes);
+    private sealed record RecoveredSandboxBody(string? Id, string? PersistentRoot, long? CreatedAtMs, string? OwnerFingerprint);
+    private sealed record RecoveredBody(IReadOnlyList<RecoveredSandboxBody>? Roots);
     private sealed record DaemonStateBody(
         string? LifecycleState,
         string? HealthStatus,
