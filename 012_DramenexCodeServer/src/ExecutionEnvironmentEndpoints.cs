@@ -134,7 +134,7 @@ internal static class ExecutionEnvironmentEndpoints
             var (authError, claims) = AuthorizeDaemon(http, auth);
             if (authError is not null) { return authError; }
             var rows = await environments.ListForMachineAsync(claims!.AccountId, claims.MachineId!, cancellationToken);
-            return Results.Json(new { rows }, JsonOptions);
+            return Results.Json(new { executionEnvironments = rows }, JsonOptions);
         });
         app.MapGet("/v1/execution-environments/daemon/tooling/{environmentId}", async (HttpContext http, DeviceAuthService auth, ExecutionEnvironmentStore environments, string environmentId, CancellationToken cancellationToken) =>
         {
@@ -144,7 +144,7 @@ internal static class ExecutionEnvironmentEndpoints
             // Rows on another machine of the same account get the same 404 as missing rows.
             return row is null || !string.Equals(row.MachineId, claims.MachineId, StringComparison.Ordinal)
                 ? Results.NotFound(new { error = "execution_environment_not_found" })
-                : Results.Json(new { environment = row }, JsonOptions);
+                : Results.Json(new { executionEnvironment = row }, JsonOptions);
         });
         app.MapPost("/v1/execution-environments/daemon/tooling", async (
             HttpContext http,
