@@ -1322,7 +1322,7 @@ internal sealed class SharedMcpServer : IAsyncDisposable
             projectGrant?.Token);
     }
 
-    private static string StableRepositoryBindingId(string repositoryRoot)
+    internal static string StableRepositoryBindingId(string repositoryRoot)
     {
         // Upper-cased on Windows so paths differing only in case hash to the same id. The result
         // is 64 lowercase hex characters from SHA-256 over the UTF-8 text.
@@ -1334,7 +1334,7 @@ internal sealed class SharedMcpServer : IAsyncDisposable
                 Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
     }
 
-    private static string FindRepositoryRoot(string workingDirectory)
+    internal static string FindRepositoryRoot(string workingDirectory)
     {
         for (var candidate = new DirectoryInfo(Path.GetFullPath(workingDirectory));
              candidate is not null;

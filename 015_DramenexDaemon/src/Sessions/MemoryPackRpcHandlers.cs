@@ -285,7 +285,7 @@ public static class MemoryPackRpcHandlers
                 root,
                 string.IsNullOrWhiteSpace(cwd) ? root.Root : cwd!,
                 paths.HomeDir,
-                userSelected: false,
+                allowPersistedMemoryAgentEnvDac: false,
                 CancellationToken.None)
             .GetAwaiter()
             .GetResult();

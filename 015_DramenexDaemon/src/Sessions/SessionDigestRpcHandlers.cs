@@ -30,7 +30,7 @@ public static class SessionDigestRpcHandlers
 
         WorkspaceMemoryRoot root = WorkspaceMemoryRoot.Resolve(req.WorkspaceId, req.Cwd, req.MemoryRoot, paths.HomeDir);
         await ExtensionStateMemoryRootRegistrationService
-            .RegisterAsync(accountId, req.WorkspaceId, root, string.IsNullOrWhiteSpace(req.Cwd) ? root.Root : req.Cwd, paths.HomeDir, force: false, ct)
+            .RegisterAsync(accountId, req.WorkspaceId, root, string.IsNullOrWhiteSpace(req.Cwd) ? root.Root : req.Cwd, paths.HomeDir, allowPersistedMemoryAgentEnvDac: false, ct)
             .ConfigureAwait(false);
         root.EnsureDirectories();
         Directory.CreateDirectory(Path.Combine(root.MemoryDir, "session-digests"));
@@ -133,7 +133,7 @@ public static class SessionDigestRpcHandlers
                 root,
                 string.IsNullOrWhiteSpace(req.Cwd) ? root.Root : req.Cwd,
                 paths.HomeDir,
-                force: false,
+                allowPersistedMemoryAgentEnvDac: false,
                 ct)
             .ConfigureAwait(false);
         var store = new SessionDigestStore(root);
@@ -294,7 +294,7 @@ public static class SessionDigestRpcHandlers
                 root,
                 string.IsNullOrWhiteSpace(req.Cwd) ? root.Root : req.Cwd,
                 paths.HomeDir,
-                force: false,
+                allowPersistedMemoryAgentEnvDac: false,
                 ct)
             .ConfigureAwait(false);
         var store = new SessionDigestStore(root);
