@@ -376,7 +376,7 @@ public sealed class ExecutionNativeLoopbackRoutes
             workspaceRoot);
         // The machine id is read from settings on every call. A blank stored id rejects every
         // request, so an unbound agent serves nothing.
-        SettingsDocument settings = await _settingsStore.ReadAsync(cancellationToken)
+        Settings settings = await _settingsStore.ReadAsync(cancellationToken)
             .ConfigureAwait(false);
         string machineId = settings.MachineId;
         if (string.IsNullOrWhiteSpace(machineId) || !string.Equals(

@@ -1,12 +1,20 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using Dramenex.Contracts.Execution;
+
 namespace Dramenex.Daemon.Sessions.Isolation;
 
 /// <summary>
 /// The daemon's native execution worker for durable native work: whether a target scope can run
-/// work here follows from the binding its binding source resolves.
+/// work here follows from the binding its binding source resolves. Work runs in an owned process
+/// scope (026 native process isolation) where this machine offers one; otherwise it fails with
+/// native_process_scope_unavailable. Proofs of process termination, at-start cleanup and live scope
+/// are answered "unavailable": this host keeps no kernel-scope evidence to prove them with.
 /// </summary>
 public sealed class ExecutionNativeWorkerHost
 {
     private readonly IDurableNativeExecutionBindingSource _bindings;
+    private readonly ConcurrentDictionary<string, IDurableNativeExecutionOwnedProcessScope> _running = new(StringComparer.Ordinal);
 
     public ExecutionNativeWorkerHost(IDurableNativeExecutionBindingSource bindings) => _bindings = bindings;
 
@@ -16,5 +24,231 @@ public sealed class ExecutionNativeWorkerHost
     {
         var resolution = await _bindings.ResolveAsync(scope, cancellationToken).ConfigureAwait(false);
         return new DurableNativeExecutionWorkerReadiness(resolution.Status, resolution.Reason);
+    }
+
+    public Task<DurableNativeExecutionHostResult<DurableNativeExecutionRecord>> GetAsync(
+        DurableNativeExecutionTargetScope scope, DurableNativeExecutionIdentity identity, CancellationToken cancellationToken) =>
+        WithBindingAsync(scope, identity, DurableNativeExecutionOperation.Read, cancellationToken,
+            binding => binding.Store.GetAsync(identity, cancellationToken));
+
+    public Task<DurableNativeExecutionHostResult<DurableNativeExecutionOutputPage>> ReadOutputAsync(
+        DurableNativeExecutionTargetScope scope, DurableNativeExecutionIdentity identity, int cursor, CancellationToken cancellationToken) =>
+        WithBindingAsync(scope, identity, DurableNativeExecutionOperation.Output, cancellationToken,
+            binding => binding.Store.ReadOutputAsync(identity, cursor, cancellationToken));
+
+    public Task<DurableNativeExecutionHostResult<DurableNativeExecutionAttachment>> ReattachAsync(
+        DurableNativeExecutionTargetScope scope, DurableNativeExecutionIdentity identity, int cursor, CancellationToken cancellationToken) =>
+        WithBindingAsync(scope, identity, DurableNativeExecutionOperation.Read, cancellationToken, async binding =>
+            new DurableNativeExecutionAttachment(
+                await binding.Store.GetAsync(identity, cancellationToken).ConfigureAwait(false),
+                await binding.Store.ReadOutputAsync(identity, cursor, cancellationToken).ConfigureAwait(false)));
+
+    public Task<DurableNativeExecutionHostResult<DurableNativeExecutionRecord>> CancelFromControllerAsync(
+        DurableNativeExecutionTargetScope scope, DurableNativeExecutionIdentity identity, string controllerOwner, CancellationToken cancellationToken) =>
+        WithBindingAsync(scope, identity, DurableNativeExecutionOperation.Cancel, cancellationToken, async binding =>
+        {
+            var record = binding.Store is IDurableNativeExecutionControllerCancellationStore controller
+                ? await controller.CancelFromControllerAsync(identity, controllerOwner, cancellationToken).ConfigureAwait(false)
+                : await binding.Store.RequestCancelAsync(identity, cancellationToken).ConfigureAwait(false);
+            if (_running.TryGetValue(identity.ExecutionId, out var process))
+                process.Terminate();
+            return record;
+        });
+
+    /// <summary>
+    /// Claims the execution, records the start intent and starts the process; the output is
+    /// appended and the execution completed in the background. The claimed record is returned.
+    /// </summary>
+    public Task<DurableNativeExecutionHostResult<DurableNativeExecutionRecord>> SubmitAsync(
+        DurableNativeExecutionTargetScope scope, DurableNativeExecutionRequest request, CancellationToken cancellationToken) =>
+        WithBindingAsync(scope, request.Identity, DurableNativeExecutionOperation.Start, cancellationToken, async binding =>
+        {
+            var store = binding.Store;
+            var identity = request.Identity;
+            var claim = await store.ClaimAsync(identity, binding.Options.EffectiveClaimLease, cancellationToken).ConfigureAwait(false);
+            IDurableNativeExecutionOwnedProcessScopeStarter? starter = OperatingSystem.IsWindows()
+                ? new NativeWindowsDurableExecutionProcessScopeStarter()
+                : OperatingSystem.IsLinux() ? new MxcLinuxDurableExecutionProcessScopeStarter() : null;
+            if (starter is null || !starter.IsAvailable(binding.Options.ProcessMemoryLimitBytes))
+                return await store.CompleteAsync(identity, claim.ClaimId, DurableNativeExecutionState.Failed, null,
+                    "native_process_scope_unavailable", cancellationToken).ConfigureAwait(false);
+            if (!await store.MarkStartIntentAsync(identity, claim.ClaimId, cancellationToken).ConfigureAwait(false))
+                return await store.GetAsync(identity, cancellationToken).ConfigureAwait(false);
+
+            var startInfo = new ProcessStartInfo(request.FileName)
+            {
+                WorkingDirectory = request.WorkingDirectory,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+            };
+            foreach (var argument in request.Arguments) startInfo.ArgumentList.Add(argument);
+            foreach (var (name, value) in request.EphemeralEnvironment ?? new Dictionary<string, string>())
+                startInfo.Environment[name] = value;
+            var process = starter.Start(startInfo, binding.Options.ProcessMemoryLimitBytes);
+            _running[identity.ExecutionId] = process;
+            _ = Task.Run(() => SuperviseAsync(binding, request, claim.ClaimId, process));
+            return claim.Record;
+        });
+
+    public async Task<ExecutionNativeProcessTerminationResponse> ObserveProcessTerminationProofAsync(
+        DurableNativeExecutionTargetScope scope, ExecutionNativeProcessTerminationRequest request, CancellationToken cancellationToken)
+    {
+        await GetReadinessAsync(scope, cancellationToken).ConfigureAwait(false);
+        return new()
+        {
+            ContractVersion = "dramenex.native-process-termination.v1", RequestNonce = request.RequestNonce,
+            RequestDigest = ExecutionNativeProcessTerminationProtocol.ComputeRequestDigest(request),
+            AccountId = request.AccountId, MachineId = request.MachineId, TargetId = request.TargetId,
+            ExecutionId = request.ExecutionId, ClaimId = request.ClaimId,
+            Outcome = ExecutionNativeProcessTerminationProtocol.OutcomeUnavailable,
+        };
+    }
+
+    public async Task<ExecutionNativeProcessTerminationAcknowledgementResponse> AcknowledgeProcessTerminationProofAsync(
+        DurableNativeExecutionTargetScope scope, ExecutionNativeProcessTerminationAcknowledgementRequest request, CancellationToken cancellationToken)
+    {
+        await GetReadinessAsync(scope, cancellationToken).ConfigureAwait(false);
+        return new()
+        {
+            ContractVersion = "dramenex.native-process-termination.v1", RequestNonce = request.RequestNonce,
+            RequestDigest = request.RequestDigest, AccountId = request.AccountId, MachineId = request.MachineId,
+            TargetId = request.TargetId, ExecutionId = request.ExecutionId, ClaimId = request.ClaimId,
+            OwnerGeneration = request.OwnerGeneration, Accepted = false,
+        };
+    }
+
+    public async Task<ExecutionNativeAtStartCleanupChallengeResponse> ObserveAtStartCleanupProofAsync(
+        ExecutionNativeWorkRouteBinding route, ExecutionNativeAtStartCleanupChallengeRequest request, CancellationToken cancellationToken)
+    {
+        await GetReadinessAsync(ToScope(route), cancellationToken).ConfigureAwait(false);
+        return new()
+        {
+            ContractVersion = "dramenex.native-at-start-cleanup.v1", RequestNonce = request.RequestNonce,
+            RequestDigest = ExecutionNativeAtStartCleanupProtocol.ComputeRequestDigest(request),
+            PinDigest = request.PinDigest, AccountId = route.AccountId, MachineId = route.MachineId,
+            TargetId = route.TargetId, ExecutionId = route.ExecutionId, ClaimId = request.Pin.ClaimId,
+            Outcome = ExecutionNativeAtStartCleanupProtocol.OutcomeUnavailable,
+        };
+    }
+
+    public async Task<ExecutionNativeAtStartCleanupAcknowledgementResponse> AcknowledgeAtStartCleanupProof(
+        ExecutionNativeWorkRouteBinding route, ExecutionNativeAtStartCleanupAcknowledgementRequest request, CancellationToken cancellationToken)
+    {
+        await GetReadinessAsync(ToScope(route), cancellationToken).ConfigureAwait(false);
+        return new()
+        {
+            ContractVersion = "dramenex.native-at-start-cleanup.v1", RequestNonce = request.RequestNonce,
+            RequestDigest = request.RequestDigest, PinDigest = request.PinDigest, AccountId = request.AccountId,
+            MachineId = request.MachineId, TargetId = request.TargetId, ExecutionId = request.ExecutionId,
+            ClaimId = request.ClaimId, OwnerGeneration = request.OwnerGeneration, Accepted = false,
+        };
+    }
+
+    public async Task<ExecutionNativeLiveScopeResponse> ObserveLiveScopeProofAsync(
+        ExecutionNativeWorkRouteBinding route, ExecutionNativeLiveScopeRequest request, CancellationToken cancellationToken)
+    {
+        await GetReadinessAsync(ToScope(route), cancellationToken).ConfigureAwait(false);
+        throw new InvalidOperationException("native_live_scope_unavailable");
+    }
+
+    private static DurableNativeExecutionTargetScope ToScope(ExecutionNativeWorkRouteBinding route) =>
+        new(route.AccountId, route.MachineId, route.TargetId);
+
+    /// <summary>
+    /// Resolves the scope's binding; when it is not ready the readiness is the answer. The identity
+    /// must belong to the scope, and the binding's authority must allow the operation.
+    /// </summary>
+    private async Task<DurableNativeExecutionHostResult<T>> WithBindingAsync<T>(
+        DurableNativeExecutionTargetScope scope,
+        DurableNativeExecutionIdentity identity,
+        DurableNativeExecutionOperation operation,
+        CancellationToken cancellationToken,
+        Func<DurableNativeExecutionWorkerBinding, Task<T>> action)
+    {
+        var resolution = await _bindings.ResolveAsync(scope, cancellationToken).ConfigureAwait(false);
+        var readiness = new DurableNativeExecutionWorkerReadiness(resolution.Status, resolution.Reason);
+        if (!readiness.IsReady || resolution.Binding is not { } binding)
+            return new(readiness, default!);
+        if (!string.Equals(identity.AccountId, scope.AccountId, StringComparison.Ordinal)
+            || !string.Equals(identity.MachineId, scope.MachineId, StringComparison.Ordinal)
+            || !string.Equals(identity.TargetId, scope.TargetId, StringComparison.Ordinal)
+            || !await binding.Authority.IsAuthorizedAsync(identity, operation, cancellationToken).ConfigureAwait(false))
+            throw new UnauthorizedAccessException("native_execution_not_authorized");
+        return new(readiness, await action(binding).ConfigureAwait(false));
+    }
+
+    private async Task SuperviseAsync(
+        DurableNativeExecutionWorkerBinding binding,
+        DurableNativeExecutionRequest request,
+        string claimId,
+        IDurableNativeExecutionOwnedProcessScope process)
+    {
+        var store = binding.Store;
+        var identity = request.Identity;
+        try
+        {
+            process.StandardInput.Dispose();
+            var pumps = Task.WhenAll(
+                PumpAsync(store, identity, claimId, "stdout", process.StandardOutput, binding.Options.MaxOutputBytesPerStream),
+                PumpAsync(store, identity, claimId, "stderr", process.StandardError, binding.Options.MaxOutputBytesPerStream));
+            using var timeout = new CancellationTokenSource(request.TimeoutMs > 0 ? request.TimeoutMs : Timeout.Infinite);
+            var exit = process.WaitForExitAsync(timeout.Token);
+            // The claim is renewed each heartbeat; a cancel requested meanwhile ends the process.
+            while (!exit.IsCompleted)
+            {
+                await Task.WhenAny(exit, Task.Delay(binding.Options.EffectiveHeartbeatInterval)).ConfigureAwait(false);
+                if (exit.IsCompleted) break;
+                await store.RenewClaimAsync(identity, claimId, binding.Options.EffectiveClaimLease, CancellationToken.None).ConfigureAwait(false);
+                if ((await store.GetAsync(identity, CancellationToken.None).ConfigureAwait(false)).CancelRequested)
+                    process.Terminate();
+            }
+
+            string state;
+            int? exitCode = null;
+            try
+            {
+                exitCode = await exit.ConfigureAwait(false);
+                var record = await store.GetAsync(identity, CancellationToken.None).ConfigureAwait(false);
+                state = record.CancelRequested ? DurableNativeExecutionState.Cancelled
+                    : exitCode == 0 ? DurableNativeExecutionState.Succeeded : DurableNativeExecutionState.Failed;
+            }
+            catch (OperationCanceledException)
+            {
+                process.Terminate();
+                state = DurableNativeExecutionState.TimedOut;
+            }
+            await pumps.ConfigureAwait(false);
+            await store.CompleteAsync(identity, claimId, state, exitCode, null, CancellationToken.None).ConfigureAwait(false);
+        }
+        catch (Exception)
+        {
+            process.Terminate();
+            await store.CompleteAsync(identity, claimId, DurableNativeExecutionState.Failed, null, "native_process_failed", CancellationToken.None)
+                .ConfigureAwait(false);
+        }
+        finally
+        {
+            _running.TryRemove(identity.ExecutionId, out _);
+            process.Dispose();
+        }
+    }
+
+    private static async Task PumpAsync(
+        IDurableNativeExecutionStore store, DurableNativeExecutionIdentity identity, string claimId,
+        string stream, Stream source, int maxBytes)
+    {
+        using var reader = new StreamReader(source);
+        var buffer = new char[4096];
+        var written = 0;
+        int read;
+        while ((read = await reader.ReadAsync(buffer).ConfigureAwait(false)) > 0)
+        {
+            if (written >= maxBytes) continue;
+            var text = new string(buffer, 0, Math.Min(read, maxBytes - written));
+            written += text.Length;
+            await store.AppendOutputAsync(identity, claimId, stream, text, written >= maxBytes, CancellationToken.None).ConfigureAwait(false);
+        }
     }
 }
