@@ -13,6 +13,7 @@ public static class CmdApplication
     {
         ArgumentNullException.ThrowIfNull(args);
         var root = new RootCommand("Dramenex: the cell, its daemon and the machine tools.");
+        root.Subcommands.Add(DaemonCommand.Build());
         root.Subcommands.Add(DoctorCommand.Build());
         root.Subcommands.Add(EvidenceCommand.Build());
         root.Subcommands.Add(InstallCommand.Build());
