@@ -55,7 +55,7 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
                 if (!AndroidCliProxyInstallation.IsAvailable) return new { success = false, error = "android_cliproxy_unavailable" };
                 var flow = await _nativeCliProxySignIn.BeginAsync(
                     RequireString(body, "accountId"), NativeCliProxyProvider(body), ct).ConfigureAwait(false);
-                return new { success = true, operationId = flow.OperationId, authorizationUrl = flow.AuthorizationUrl };
+                return new { ok = true, operationId = flow.OperationId, authorizationUrl = flow.AuthorizationUrl };
             });
             _server.Post("/llm/cliproxy/native/complete", async (body, ct) =>
             {
