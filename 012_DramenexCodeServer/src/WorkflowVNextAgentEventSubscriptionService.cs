@@ -1,3 +1,6 @@
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
 using Microsoft.AspNetCore.Http;
 
 namespace Dramenex.Code.Server;
@@ -43,4 +46,34 @@ internal sealed class WorkflowVNextAgentEventSubscriptionException : InvalidOper
 
     public string Code { get; }
     public int StatusCode { get; }
+}
+
+/// <summary>
+/// Agent-event subscriptions of vNext workflows: the identities the dispatcher derives for a
+/// delivery of one event to one subscription ("wfev_" and "wft_" followed by a SHA-256 in
+/// lowercase hex), and the payload check against a source's declared schema.
+/// </summary>
+internal sealed partial class WorkflowVNextAgentEventSubscriptionService
+{
+    public static string DeliveryId(string accountId, string subscriptionId, string eventId) =>
+        "wfev_" + Hash("workflow-agent-event-delivery", accountId, subscriptionId, eventId);
+
+    public static string TurnId(string accountId, string subscriptionId, string eventId) =>
+        "wft_" + Hash("workflow-agent-event-turn", accountId, subscriptionId, eventId);
+
+    /// <summary>Evaluates the payload against the source's JSON Schema; an unreadable schema never matches.</summary>
+    public static bool PayloadMatchesSchema(JsonElement schema, JsonElement payload)
+    {
+        try
+        {
+            return Json.Schema.JsonSchema.FromText(schema.GetRawText()).Evaluate(payload).IsValid;
+        }
+        catch (JsonException)
+        {
+            return false;
+        }
+    }
+
+    private static string Hash(string purpose, string accountId, string subscriptionId, string eventId) =>
+        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(purpose + "|" + accountId + "|" + subscriptionId + "|" + eventId))).ToLowerInvariant();
 }
