@@ -9,6 +9,8 @@ using Dramenex.Code.Server.Git;
 using Dramenex.Extensions.Abstractions.Git;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using Dramenex.ServiceCatalog;
 using Xunit;
 
 namespace Dramenex.Code.Server.Tests;
@@ -110,8 +112,147 @@ public sealed class ProviderTests : IDisposable
         Assert.Equal("account_not_found", other.Code);
     }
 
+    [Fact]
+    public async Task CustomMcpServerIsAdoptedOnlyWithALocalApprovalTicketThatWorksOnce()
+    {
+        using var services = CellServices("acct_1");
+        var contexts = services.GetRequiredService<IDbContextFactory<CellDbContext>>();
+        var approvals = new McpApprovalService(contexts, _home);
+        var servers = new UserMcpServerService(contexts, new MemoryHostSecretService(), new McpRegistryProposer(), _home, approvals);
+        var actor = Actor("acct_1");
+        var spec = new CustomMcpServerSpec("stdio", "node", ["tools.js"], ["TOKEN"], "Local tools", "1.0");
+        var proposal = (await servers.ProposeCustomAsync(actor, spec, default)).Proposal!;
+        Assert.True(proposal.LocalApprovalRequired);
+
+        LocalApprovalKey.LoadOrCreate(_home);
+        var grant = await LocalApprovalProof.GrantAsync(_home, actor.AccountId, actor.PrincipalId, actor.ApplicationId, proposal.Digest);
+        var request = new McpApprovalIssueRequest(grant.ProposalDigest, grant.ExpiresAt, grant.Nonce, grant.Proof);
+        Assert.Equal("local_approval_invalid", (await approvals.IssueAsync(actor, request with { Nonce = new string('n', 32) })).Code);
+        var issued = await approvals.IssueAsync(actor, request);
+        Assert.True(issued.Ok);
+        Assert.Equal("approval_replayed", (await approvals.IssueAsync(actor, request)).Code);
+
+        var adopt = new McpAdoptRequest("custom", "", "", null, proposal.Digest, "tools",
+            new Dictionary<string, string> { ["TOKEN"] = "s3cret" }, spec, proposal.Confirmation, issued.Ticket!.TicketId);
+        Assert.Equal("local_approval_required", (await servers.AdoptAsync(actor, adopt with { ApprovalTicket = null }, default)).Code);
+        Assert.True((await servers.AdoptAsync(actor, adopt, default)).Ok);
+        Assert.Equal("s3cret", (await servers.ResolveEnabledAsync("acct_1", default))["tools"].Env["TOKEN"]);
+        Assert.Equal("approval_used", (await servers.AdoptAsync(actor, adopt with { ServerName = "tools2" }, default)).Code);
+    }
+
+    [Fact]
+    public async Task LocalMemoryIsSavedAndFoundThroughThePgliteSidecarTheCellStarts()
+    {
+        var package = PglitePackage();
+        var port = FreePort();
+        var sidecar = new CorePgliteSidecarHostedService(_home, true, NullLogger<CorePgliteSidecarHostedService>.Instance,
+            new SystemCorePgliteProcessFactory(), new HttpCorePgliteOwnerClient(), CorePgliteShutdownTimeouts.Default,
+            package, port);
+        await sidecar.StartAsync(default);
+        try
+        {
+            Assert.True(Dramenex.PlatformServices.LanvedorCellCapabilities.HasPgVectorMemoryBackend(_home));
+            var memory = new LocalPgVectorMemoryStore(_home, NullLogger<LocalPgVectorMemoryStore>.Instance);
+            await memory.SaveCodeNoteAsync("acct_1", "The build uses central package management.", null, default);
+            await memory.SaveCodeNoteAsync("acct_2", "Another account's note about packages.", null, default);
+
+            var hits = await memory.SearchAsync("acct_1", "central package management", 5, 0.1, null, default);
+            Assert.Equal("The build uses central package management.", Assert.Single(hits).Preview);
+        }
+        finally
+        {
+            await sidecar.StopAsync(default);
+        }
+        Assert.False(Dramenex.PlatformServices.LanvedorCellCapabilities.HasPgVectorMemoryBackend(_home));
+    }
+
+    [Fact]
+    public async Task Mem0WriteReceiptIsSettledWithTheMemoryIdOnceTheEventSucceeds()
+    {
+        using var services = CellServices("acct_1");
+        var contexts = services.GetRequiredService<IDbContextFactory<CellDbContext>>();
+        var store = new BundledLocalDataStore(services.GetRequiredService<CellSnapshotStore>(), _home, new InstalledLlmProviderRegistry(_home, false));
+        store.UpdateMemoryProviderSettings("acct_1", "mem0", "m0-key", false);
+        var eventStatus = "RUNNING";
+        var mem0 = new Mem0StandIn(request => request.RequestUri!.AbsolutePath switch
+        {
+            "/v3/memories/add/" => """{"event_id":"ev_1"}""",
+            "/v1/event/ev_1/" => $$"""{"status":"{{eventStatus}}","results":[{"id":"mem_1"}]}""",
+            _ => null,
+        });
+        var memory = new AccountMemoryService(store, new LocalPgVectorMemoryStore(_home, NullLogger<LocalPgVectorMemoryStore>.Instance),
+            new CorePgliteSidecarHostedService(_home, false, NullLogger<CorePgliteSidecarHostedService>.Instance),
+            contexts, mem0, NullLogger<AccountMemoryService>.Instance);
+        var reconciliation = new MemoryReceiptReconciliationService(contexts, store, mem0, NullLogger<MemoryReceiptReconciliationService>.Instance);
+
+        var written = await memory.SaveCodeNoteAsync("acct_1", "Prefers tabs.", null, null, null, default, "op_1");
+        Assert.Equal(("ev_1", "pending"), (written.Id, written.Status));
+        await reconciliation.ReconcileOnceAsync(default);
+        Assert.Equal("pending", (await memory.SaveCodeNoteAsync("acct_1", "Prefers tabs.", null, null, null, default, "op_1")).Status);
+
+        eventStatus = "SUCCEEDED";
+        using (var db = contexts.CreateDbContext())
+            db.MemoryWriteReceipts.ExecuteUpdate(set => set.SetProperty(row => row.NextPollAt, 0L));
+        await reconciliation.ReconcileOnceAsync(default);
+        var replayed = await memory.SaveCodeNoteAsync("acct_1", "Prefers tabs.", null, null, null, default, "op_1");
+        Assert.Equal(("mem_1", "indexed"), (replayed.Id, replayed.Status));
+        Assert.Equal(1, mem0.Requests.Count(path => path == "/v3/memories/add/"));
+    }
+
+    private ServiceProvider CellServices(params string[] accountIds)
+    {
+        var cell = new CellDatabaseOptions { HomeDirectory = _home, DatabasePath = Path.Combine(_home, "dramenex.db") };
+        var services = new ServiceCollection().AddDramenexCellDatabase(cell).BuildServiceProvider();
+        using var db = services.GetRequiredService<IDbContextFactory<CellDbContext>>().CreateDbContext();
+        db.Database.EnsureCreated();
+        db.Accounts.AddRange(accountIds.Select(id => new CellAccount { Id = id, DisplayName = id, CreatedAt = DateTimeOffset.UnixEpoch }));
+        db.SaveChanges();
+        return services;
+    }
+
+    /// <summary>The cell's PGlite sidecar package, its npm dependencies installed on first use.</summary>
+    private static string PglitePackage()
+    {
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(root.FullName, "012_DramenexCodeServer"))) root = root.Parent!;
+        var package = Path.Combine(root.FullName, "012_DramenexCodeServer", "packages", "lanvedor-pglite");
+        if (!Directory.Exists(Path.Combine(package, "node_modules")))
+        {
+            using var npm = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("npm", "ci --no-audit --no-fund")
+                { WorkingDirectory = package })!;
+            npm.WaitForExit();
+        }
+        return package;
+    }
+
+    private static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
     private static AuthorizedAccountContext Actor(string accountId) =>
         new(accountId, accountId, "client", "dev_1", "", 1, 1, 1, new HashSet<string> { "integrations.read", "integrations.manage" });
+
+    /// <summary>Answers Mem0 calls in process: the function maps a request to its JSON body (null: 404).</summary>
+    private sealed class Mem0StandIn(Func<HttpRequestMessage, string?> answer) : HttpMessageHandler, IHttpClientFactory
+    {
+        public List<string> Requests { get; } = [];
+
+        public HttpClient CreateClient(string name) => new(this, disposeHandler: false);
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            Requests.Add(request.RequestUri!.AbsolutePath);
+            var body = request.Headers.Authorization?.ToString() == "Token m0-key" ? answer(request) : null;
+            return Task.FromResult(body is null
+                ? new HttpResponseMessage(HttpStatusCode.NotFound)
+                : new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(body, Encoding.UTF8, "application/json") });
+        }
+    }
 
     /// <summary>Local stand-in for a GitLab instance: GET api/v4/user answers for the bearer token's user ("glpat-NAME").</summary>
     private sealed class GitLabStandIn : IDisposable
