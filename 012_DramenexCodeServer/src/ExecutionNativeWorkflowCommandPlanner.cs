@@ -98,7 +98,7 @@ internal sealed class ExecutionNativeWorkflowCommandPlanner
             current.Run.Id,
             current.Attempt.NodeId,
             current.Attempt.Id,
-            current.Attempt.AttemptNumber,
+            checked((int)current.Attempt.AttemptNumber),
             current.Source.Kind,
             current.Source.Id,
             SourceContentHash(current.Source),
@@ -326,7 +326,7 @@ internal sealed class ExecutionNativeWorkflowCommandPlanner
         // PrepareAsync built the key from the invocation's fields. Rebuilding it from the stored
         // run and attempt rejects the call if the two ever diverge.
         var expectedOperationKey = WorkflowVNextReceipts.OperationKey(
-            run.Id, attempt.NodeId, attempt.AttemptNumber, "effect");
+            run.Id, attempt.NodeId, checked((int)attempt.AttemptNumber), "effect");
         if (!string.Equals(operationKey, expectedOperationKey, StringComparison.Ordinal))
             throw Invalid("workflow_operation_mismatch");
         return new CurrentWorkflow(run, attempt, source, workspace, target, writer.FencingToken, expectedPrincipal);
