@@ -41,7 +41,7 @@ internal sealed record BackgroundTaskSnapshot(
     string Kind,
     string? SourceId,
     string? ParentTaskId,
-    string MachineId,
+    string? MachineId,
     string? ProjectId,
     string? WorkspaceId,
     string? SessionId,

@@ -102,7 +102,7 @@ internal static class UpdateStatusEndpoints
                 await tasks.UpsertAsync(accountId, CreateDownloadTask(
                     taskId, sourceId, "running", "Downloading Dramenex update.",
                     initialStatus.DownloadPercent, warningCode: null, errorCode: null, startedAt, finishedAt: null,
-                    producerVersion: 1)).ConfigureAwait(false);
+                    producerVersion: 1), "server").ConfigureAwait(false);
                 trackProgress = status =>
                 {
                     if (status.State != "downloading" || status.DownloadPercent is not { } percent)
@@ -132,7 +132,7 @@ internal static class UpdateStatusEndpoints
                         {
                             try
                             {
-                                await tasks.UpsertAsync(accountId, snapshot).ConfigureAwait(false);
+                                await tasks.UpsertAsync(accountId, snapshot, "server").ConfigureAwait(false);
                             }
                             catch
                             {
@@ -174,7 +174,7 @@ internal static class UpdateStatusEndpoints
                     succeeded && result.Reason == "downloaded" ? 100 : result.Status.DownloadPercent,
                     warningCode: result.Reason == "no-update" ? result.Reason : null,
                     errorCode: succeeded ? null : result.Reason,
-                    startedAt, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), terminalVersion)).ConfigureAwait(false);
+                    startedAt, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), terminalVersion), "server").ConfigureAwait(false);
             }
             return Results.Json(result);
         });
@@ -229,18 +229,18 @@ internal static class UpdateStatusEndpoints
             "desktop.update",
             sourceId,
             ParentTaskId: null,
-            RootTaskId: null,
-            TargetId: null,
-            TargetLabel: null,
-            UnitId: null,
+            MachineId: null,
+            ProjectId: null,
+            WorkspaceId: null,
+            SessionId: null,
             state,
             "Download Dramenex update",
             summary,
             progress is null ? null : progress.Value,
             100,
             "percent",
-            ArtifactId: null,
-            PartialResultAvailable: false,
+            DeepLink: null,
+            CanCancel: false,
             warningCode,
             errorCode,
             startedAt,
