@@ -116,7 +116,10 @@ internal sealed class McpApprovalService
         if (context.Database.IsRelational())
         {
             // BEGIN IMMEDIATE takes the write lock before the insert, so the host identity read
-            // just above and the stored row cannot be split by another writer.
+            // just above and the stored row cannot be split by another writer. The statements share
+            // one open connection, and the save runs inside this transaction instead of its own.
+            await context.Database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+            context.Database.AutoTransactionBehavior = AutoTransactionBehavior.Never;
             await context.Database.ExecuteSqlRawAsync(
                 "BEGIN IMMEDIATE",
                 Array.Empty<object>(),

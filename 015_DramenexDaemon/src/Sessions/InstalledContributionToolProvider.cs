@@ -31,7 +31,7 @@ public sealed class InstalledContributionToolProvider : ICodeAgentToolProvider
             // that require confirmation are treated as writes, all others as reads.
             descriptors.Add(new ToolDefinition { Name = item.ToolId, Description = item.Description,
                 ParametersSchema = item.InputSchema.Clone(), ReadOnly = !item.RequiresConfirmation,
-                Effect = item.RequiresConfirmation ? ToolEffectKind.Write : ToolEffectKind.Read,
+                Effect = item.RequiresConfirmation ? ToolEffectKind.WorkspaceWrite : ToolEffectKind.ReadOnly,
                 TitleFactory = _ => item.Title,
                 Execute = (input, context) => InvokeAsync(server, credentials, item, input, sessionId, projectId, workspaceId, context) });
         }

@@ -102,7 +102,9 @@ internal sealed class ProjectIntelligenceReleaseReporter
                 response.EnsureSuccessStatusCode();
             throw new CodeAgentProjectIntelligenceReleasePartialException(
                 saved.Code,
-                partial
+                $"The release capture was saved in part ({saved.Code}).",
+                partial,
+                new HttpRequestException($"The release capture answered {(int)response.StatusCode}.", null, response.StatusCode)
             );
         }
         // On success every identity is mandatory, unlike the partial path. There must be exactly
