@@ -40,7 +40,12 @@ public enum DurableNativeExecutionOperation
     Output,
     Cancel,
     Complete,
-    Continue
+    Continue,
+    Mutate,
+    CollectArtifacts,
+    Receipt,
+    RecordResult,
+    CompleteExecutionState
 }
 
 internal enum NativeJournalState
