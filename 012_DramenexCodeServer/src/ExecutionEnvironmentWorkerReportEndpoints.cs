@@ -101,9 +101,10 @@ internal static class ExecutionEnvironmentWorkerReportEndpoints
     }
 
     /// <summary>
-    /// Returns exactly one non-null item: either a failure result or claims.
+    /// Returns exactly one non-null item: either a failure result or claims. The native machine
+    /// routes use the same check.
     /// </summary>
-    private static (IResult? Failure, Dramenex.Auth.DeviceAuthClaims? Claims) AuthorizeDaemon(HttpContext http, Dramenex.Auth.DeviceAuthService auth)
+    internal static (IResult? Failure, Dramenex.Auth.DeviceAuthClaims? Claims) AuthorizeDaemon(HttpContext http, Dramenex.Auth.DeviceAuthService auth)
     {
         var header = http.Request.Headers.Authorization.ToString();
         if (string.IsNullOrWhiteSpace(header))

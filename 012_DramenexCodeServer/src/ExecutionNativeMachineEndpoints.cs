@@ -21,7 +21,7 @@ internal static class ExecutionNativeMachineEndpoints
             string operation,
             CancellationToken cancellationToken) =>
         {
-            var (failure, claims) = AuthorizeDaemon(http, auth);
+            var (failure, claims) = ExecutionEnvironmentWorkerReportEndpoints.AuthorizeDaemon(http, auth);
             if (failure is not null) return failure;
             if (!ExecutionNativeMachineOperations.IsKnown(operation))
                 return Results.NotFound(new { error = "operation_unknown" });
@@ -255,27 +255,6 @@ internal static class ExecutionNativeMachineEndpoints
         ExecutionNativeMachineAuthorizationOperations.Complete => DurableNativeExecutionOperation.Complete,
         _ => throw new ExecutionNativeMachineProtocolException("authorization_operation_invalid")
     };
-
-    /// <summary>Only a daemon-scoped machine principal with a machine id passes.</summary>
-    private static (IResult? Failure, DeviceAuthClaims? Claims) AuthorizeDaemon(HttpContext http, DeviceAuthService auth)
-    {
-        var header = http.Request.Headers.Authorization.ToString();
-        if (string.IsNullOrWhiteSpace(header))
-            return (Results.Json(new { error = "missing_authorization" }, statusCode: 401), null);
-        try
-        {
-            var claims = auth.ValidateBearer(header);
-            if (!claims.Scopes.Contains("code:daemon", StringComparer.Ordinal))
-                return (Results.Json(new { error = "insufficient_scope" }, statusCode: 403), null);
-            return claims.PrincipalKind == "machine" && !string.IsNullOrWhiteSpace(claims.MachineId) && !string.IsNullOrWhiteSpace(claims.PrincipalId)
-                ? (null, claims)
-                : (Results.Json(new { error = "machine_principal_required" }, statusCode: 403), null);
-        }
-        catch (DeviceAuthException exception)
-        {
-            return (Results.Json(new { error = exception.Code }, statusCode: 401), null);
-        }
-    }
 
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 }
