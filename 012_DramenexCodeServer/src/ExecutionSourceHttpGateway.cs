@@ -124,3 +124,20 @@ public sealed class ExecutionSourceHttpGatewayResponse
     public ReadOnlyMemory<byte> Body { get; }
     public bool? AdvertisesAuthorizedCommit { get; }
 }
+
+/// <summary>
+/// The upstream Git transport behind the anonymous source gateway, bound to validated options.
+/// AddExecutionFoundation registers it; its lease routes are not mapped yet
+/// (ExecutionSourceAnonymousGatewayEndpoints), so no caller uses more than the options.
+/// </summary>
+public sealed class ExecutionSourceHttpGateway
+{
+    public ExecutionSourceHttpGateway(ExecutionSourceHttpGatewayOptions options)
+    {
+        ArgumentNullException.ThrowIfNull(options);
+        options.Validate();
+        Options = options;
+    }
+
+    public ExecutionSourceHttpGatewayOptions Options { get; }
+}
