@@ -6,5 +6,5 @@ namespace Dramenex.Code.Server;
 internal static class CodeSessionAuthorityRenewalEndpoints
 {
     // No route of its own: no client of this program calls a code-session authority renewal route.
-    public static void Map(WebApplication app) => ArgumentNullException.ThrowIfNull(app);
+    public static void Map(IEndpointRouteBuilder app) => ArgumentNullException.ThrowIfNull(app);
 }
