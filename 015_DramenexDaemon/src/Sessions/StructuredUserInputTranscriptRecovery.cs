@@ -255,14 +255,16 @@ internal sealed class StructuredUserInputTranscriptRecovery
             : null;
     }
 
-    private sealed class MessagePage
+    internal sealed class MessagePage
     {
         [JsonPropertyName("messages")]
         public List<MessageWire> Messages { get; init; } = [];
     }
 
-    private sealed class MessageWire
+    internal sealed class MessageWire
     {
+        [JsonPropertyName("id")]
+        public string? Id { get; init; }
         [JsonPropertyName("seq")]
         public int Seq { get; init; }
         [JsonPropertyName("localId")]
@@ -271,7 +273,7 @@ internal sealed class StructuredUserInputTranscriptRecovery
         public ContentWire? Content { get; init; }
     }
 
-    private sealed class ContentWire
+    internal sealed class ContentWire
     {
         [JsonPropertyName("t")]
         public string? T { get; init; }

@@ -61,7 +61,7 @@ internal sealed class BundledLocalSessionMessageReceiver(
                 request.AddDramenexAuthorization(credentials);
                 using var response = await http.SendAsync(request, ct).ConfigureAwait(false);
                 response.EnsureSuccessStatusCode();
-                var page = await response.Content.ReadFromJsonAsync<MessagePage>(PageJson, ct).ConfigureAwait(false);
+                var page = await response.Content.ReadFromJsonAsync<StructuredUserInputTranscriptRecovery.MessagePage>(PageJson, ct).ConfigureAwait(false);
                 var progressed = false;
                 foreach (var message in (page?.Messages ?? []).OrderBy(item => item.Seq))
                 {
@@ -93,7 +93,7 @@ internal sealed class BundledLocalSessionMessageReceiver(
         lock (_delivered) return _delivered.Contains(messageId) || _delivered.Contains(localId);
     }
 
-    private void Deliver(MessageWire message)
+    private void Deliver(StructuredUserInputTranscriptRecovery.MessageWire message)
     {
         lock (_delivered)
         {
@@ -168,32 +168,6 @@ internal sealed class BundledLocalSessionMessageReceiver(
         if (_pollLoop is not null) await _pollLoop.ConfigureAwait(false);
         _stop.Dispose();
         _readGate.Dispose();
-    }
-
-    private sealed class MessagePage
-    {
-        [JsonPropertyName("messages")]
-        public List<MessageWire> Messages { get; init; } = [];
-    }
-
-    private sealed class MessageWire
-    {
-        [JsonPropertyName("id")]
-        public string? Id { get; init; }
-        [JsonPropertyName("seq")]
-        public int Seq { get; init; }
-        [JsonPropertyName("localId")]
-        public string? LocalId { get; init; }
-        [JsonPropertyName("content")]
-        public ContentWire? Content { get; init; }
-    }
-
-    private sealed class ContentWire
-    {
-        [JsonPropertyName("t")]
-        public string? T { get; init; }
-        [JsonPropertyName("c")]
-        public string? C { get; init; }
     }
 
     private sealed class UserMessageMeta
