@@ -143,6 +143,49 @@ public sealed class ExecutionTests : IDisposable
         Assert.Equal(0, await leases.ReconcileOnceAsync(CancellationToken.None));
     }
 
+    [Fact]
+    public async Task FoundationResultAuthoritySealsADurableProducersResultOnce()
+    {
+        var (client, machineId) = await ClientWithSessionOnPairedMachineAsync();
+        var executions = new DurableExecutionStore(Contexts);
+        var submitted = await executions.SubmitAsync(new DurableExecutionSubmit(client.AccountId, machineId, "env_1", "op_1", "dotnet build", ".", 1000, "ses_1", "prn_1",
+            ExecutionId: $"exec_{Guid.NewGuid():N}", ExecutionProfile: "durable-v1"), CancellationToken.None);
+        var digest = "sha256:" + new string('a', 64);
+        var identity = new Dramenex.Contracts.ExecutionWorkIdentity
+        {
+            ContractVersion = "dramenex.execution.v1", AccountId = client.AccountId, WorkId = "work_1", SourceClosureDigest = digest,
+            RecipeId = "build", RecipeVersion = "1", RecipeDigest = digest, GraphInterfaceId = "graph", GraphInterfaceVersion = "1",
+            GraphInterfaceDigest = digest, ParameterDigest = digest, EnvironmentDigest = digest, WorkerTargetId = "env_1", WorkerMachineId = machineId,
+            ToolchainId = "dotnet", ToolchainDigest = digest, JobId = "job_1", StageId = "stage_1", AttemptId = "att_1", AttemptNumber = 1,
+            RunId = "run_1", NodeId = "node_1", OperationKey = "op_1", ResultId = "res_1"
+        };
+        using (var db = Contexts.CreateDbContext())
+        {
+            // The work binding as the native work-plan store persists it, and the producer finished.
+            var row = db.CommandExecutions.Single(item => item.Id == submitted.Id);
+            (row.WorkIdentityJson, row.InvocationDigest, row.SourceTrust, row.ExecutionResultId) =
+                (System.Text.Json.JsonSerializer.Serialize(identity), digest, "trusted", "res_1");
+            (row.State, row.ExitCode, row.StartedAt, row.FinishedAt) = ("succeeded", 0, row.CreatedAt, row.CreatedAt);
+            db.SaveChanges();
+        }
+        var results = new ExecutionFoundationResultAuthority(Contexts, new NoPreflight(),
+            new WorkflowVNextCodeArtifactStore(Path.Combine(_home, "results")), "dramenex-execution-results-v1");
+        var seal = new Dramenex.Contracts.Execution.ExecutionResultSealRequest(identity, "succeeded", 0, SealedAtUnixMilliseconds: 1000);
+
+        var receipt = await results.ResultStore.SealAsync(seal);
+
+        Assert.Equal(receipt, await results.ResultStore.SealAsync(seal));
+        var conflict = await Assert.ThrowsAsync<ArgumentException>(() => results.ResultStore.SealAsync(seal with { SealedAtUnixMilliseconds = 2000 }));
+        Assert.Equal("result_receipt_conflict", conflict.ParamName);
+        Assert.Equal(receipt, (await results.WorkAuthority.ResolveAsync(client.AccountId, "res_1"))!.Receipt);
+    }
+
+    sealed class NoPreflight : IExecutionWorkPreflightAuthority
+    {
+        public Task<CanonicalExecutionWorkPreflight?> ResolveAsync(DurableExecutionCommandFacts command, CancellationToken cancellationToken = default) =>
+            Task.FromResult<CanonicalExecutionWorkPreflight?>(null);
+    }
+
     static ControlEventPublisher Events() =>
         new(new ServiceCollection().AddLogging().AddSignalR().Services.BuildServiceProvider()
             .GetRequiredService<Microsoft.AspNetCore.SignalR.IHubContext<ControlHub>>());
