@@ -49,7 +49,7 @@ internal sealed record ExecutionNativeWorkPlanBinding(
     public string? RetainedFence { get; init; }
     public string? RetainedStartPinDigest { get; init; }
     public string? CurrentControllerOwner { get; init; }
-    public int? CurrentControllerRevision { get; init; }
+    public long? CurrentControllerRevision { get; init; }
     /// <summary>
     /// Milliseconds since the Unix epoch, so 90000 is 90 seconds past it.
     /// </summary>

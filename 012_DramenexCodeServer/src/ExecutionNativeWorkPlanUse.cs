@@ -11,4 +11,7 @@ internal enum ExecutionNativeWorkPlanUse
     RetainedContinuationCandidate,
     CancellationPendingStatus,
     CancellationCompletion,
+    RetainedContinuationDispatchCandidate,
+    RetainedContinuationSubmitReplay,
+    TerminalEvidenceCompatibility,
 }

@@ -78,8 +78,7 @@ namespace Dramenex.Code.Server
                 return null;
             }
             return new CanonicalExecutionWorkPreflight(
-                Dramenex.Daemon.Sessions.Execution.
-                    ExecutionNativeWorkPlanner.ToIdentityDto(plan.Identity),
+                ExecutionNativeWorkPlanner.ToIdentityDto(plan.Identity),
                 plan.InvocationDigest,
                 plan.SourceTrust,
                 null);

@@ -111,7 +111,7 @@ internal sealed class ExecutionSourceAnonymousGatewayLiveAuthority
         // checks below compare against these values.
         string runId = attempt.RunId;
         string nodeId = attempt.NodeId;
-        int attemptNumber = attempt.AttemptNumber;
+        int attemptNumber = checked((int)attempt.AttemptNumber);
         ExecutionNativeSourcePreparationCurrentContext? prepared = _resolveCurrentContextOverride is null
             ? await _contextAuthority.ResolveCurrentContextAsync(
                     lease.AccountId,

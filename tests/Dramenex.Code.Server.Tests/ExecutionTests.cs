@@ -3,6 +3,8 @@ using System.Text;
 using Dramenex.Auth;
 using Dramenex.Cell.Db;
 using Dramenex.Crypto;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -22,6 +24,7 @@ public sealed class ExecutionTests : IDisposable
     readonly JwtAccessTokenService _jwt;
     readonly DeviceAuthService _auth;
     readonly DeviceAuthDatabase _database;
+    string? _machineToken;
 
     public ExecutionTests()
     {
@@ -143,6 +146,42 @@ public sealed class ExecutionTests : IDisposable
         Assert.Equal(0, await leases.ReconcileOnceAsync(CancellationToken.None));
     }
 
+    // The daemon's worker report through the route CellWebHost maps: refused without the daemon
+    // bearer, stored with it, and read back by the admission side as a current snapshot.
+    [Fact]
+    public async Task WorkerReportIsStoredOnlyWithTheMachinesDaemonBearer()
+    {
+        var (client, machineId) = await ClientWithSessionOnPairedMachineAsync();
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseTestServer();
+        builder.Services.AddSingleton(_auth).AddSingleton(Contexts).AddSingleton<ExecutionEnvironmentWorkerReportStore>();
+        await using var app = builder.Build();
+        ExecutionEnvironmentWorkerReportEndpoints.MapRoutes(app);
+        await app.StartAsync();
+        var http = app.GetTestClient();
+        HttpRequestMessage Report(string? token)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, "/v1/execution-environments/daemon/env_1/worker-report")
+            {
+                Content = System.Net.Http.Json.JsonContent.Create(new
+                {
+                    operatingSystem = "linux", architecture = "x64", toolchainDigest = "sha256:" + new string('a', 64),
+                    capabilities = new[] { "git" }, healthStatus = "healthy", enabled = true, draining = false, workerSlotCapacity = 2,
+                }),
+            };
+            if (token is not null) request.Headers.TryAddWithoutValidation("Authorization", "DPoP " + token);
+            return request;
+        }
+
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await http.SendAsync(Report(null))).StatusCode);
+        var reports = app.Services.GetRequiredService<ExecutionEnvironmentWorkerReportStore>();
+        Assert.Null(await reports.GetCurrentAsync(client.AccountId, machineId, "env_1", CancellationToken.None));
+        Assert.Equal(System.Net.HttpStatusCode.OK, (await http.SendAsync(Report(_machineToken))).StatusCode);
+
+        var snapshot = await reports.GetCurrentAsync(client.AccountId, machineId, "env_1", CancellationToken.None);
+        Assert.Equal(("linux", 2, ExecutionWorkerConnectivity.Connected), (snapshot!.OperatingSystem, snapshot.WorkerSlotCapacity, snapshot.Connectivity));
+    }
+
     static ControlEventPublisher Events() =>
         new(new ServiceCollection().AddLogging().AddSignalR().Services.BuildServiceProvider()
             .GetRequiredService<Microsoft.AspNetCore.SignalR.IHubContext<ControlHub>>());
@@ -160,6 +199,7 @@ public sealed class ExecutionTests : IDisposable
         var message = DeviceSignature.BuildCanonicalMessage("dramenex-daemon", now, machineKey.PublicKey, dpop.PublicKey);
         var machineSession = await _auth.OpenDeviceSessionAsync(new DeviceSessionRequest(B64(machineKey.PublicKey), now,
             B64(PublicKeyAuth.SignDetached(Encoding.UTF8.GetBytes(message), machineKey.PrivateKey)), "dramenex-daemon", "box", DpopPublicKey: B64(dpop.PublicKey)));
+        _machineToken = machineSession.AccessToken;
         using (var db = Contexts.CreateDbContext())
         {
             db.ExecutionEnvironments.Add(new() { Id = "env_1", AccountId = client.AccountId, Name = "box", MachineId = machineSession.MachineId, CreatedAt = 1, UpdatedAt = 1 });
