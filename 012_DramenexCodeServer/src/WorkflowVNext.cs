@@ -14,7 +14,7 @@ namespace Dramenex.Code.Server
 
     internal sealed class WorkflowVNextSlugAmbiguousException : InvalidOperationException;
 
-    internal sealed record WorkflowVNextSubworkflowPlan(
+    internal sealed partial record WorkflowVNextSubworkflowPlan(
         CellWorkflowVNextInstance Instance,
         CellWorkflowVNextPublishedVersion Version,
         JsonNode? Input,

@@ -66,7 +66,7 @@ internal sealed partial class WorkflowVNextMafGraphRunner
                 InstanceInput: request.InstanceInput?.DeepClone() as JsonObject,
                 Graph: request.Graph.Clone(),
                 ExecutionSourceKind: request.ExecutionSourceKind,
-                ResolvedExecutionSourceId: request.ResolvedExecutionSourceId), cancellationToken).ConfigureAwait(false);
+                ExecutionSourceId: request.ResolvedExecutionSourceId), cancellationToken).ConfigureAwait(false);
             var copy = result?.DeepClone();
             // The incoming branch flag is carried forward so later nodes keep the condition's
             // outcome.
@@ -90,7 +90,7 @@ internal sealed partial class WorkflowVNextMafGraphRunner
                 InstanceInput: request.InstanceInput?.DeepClone() as JsonObject,
                 Graph: request.Graph.Clone(),
                 ExecutionSourceKind: request.ExecutionSourceKind,
-                ResolvedExecutionSourceId: request.ResolvedExecutionSourceId), cancellationToken).ConfigureAwait(false);
+                ExecutionSourceId: request.ResolvedExecutionSourceId), cancellationToken).ConfigureAwait(false);
             var decision = WorkflowVNextRunDispatcher.EvaluateCondition(nodeSnapshot, conditionInput);
             // A failed evaluation throws instead of falling through to the false branch.
             if (decision.Reason is not null) throw new InvalidOperationException("condition_evaluation_failed");

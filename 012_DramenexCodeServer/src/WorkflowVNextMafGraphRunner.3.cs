@@ -101,7 +101,8 @@ internal sealed partial class WorkflowVNextMafGraphRunner
         JsonNode? Output,
         Exception? Error,
         string? WaitId = null,
-        string? SubworkflowRunId = null
+        string? SubworkflowRunId = null,
+        int FrontierOrder = 0
     );
 
     private sealed record GraphInvocationResult(

@@ -6,11 +6,13 @@ namespace Dramenex.Code.Server;
 
 internal sealed partial class WorkflowVNextMafGraphRunner
 {
-    private async ValueTask<JsonObject> RunEnvelopeAsync(
+    private static async ValueTask<JsonObject> RunEnvelopeAsync(
     WorkflowVNextMafRunRequest request,
     WorkflowVNextGraphExecution.Plan plan,
     GraphExecutionState graphExecution,
     JsonObject message,
+    WorkflowVNextMafNodeHandler nodeHandler,
+    IReadOnlyDictionary<string, string?>? linearWaitContinuationNodeIds,
     CancellationToken cancellationToken)
     {
         JsonNode? runInput = ReadPayload(message);
@@ -58,7 +60,7 @@ internal sealed partial class WorkflowVNextMafGraphRunner
         List<string> completionOrder = [];
         Dictionary<string, string> foreachBodies = plan.Nodes
             .Where(node => ReadNodeKind(node) == "foreach")
-            .Select(node => (ReadNodeId(node), Body: ReadControllerBody(node)))
+            .Select(node => (ReadNodeId(node), Body: ReadForeachBodyNodeId(node)))
             .Where(pair => pair.Body is not null)
             .GroupBy(pair => pair.Body!, StringComparer.Ordinal)
             .ToDictionary(group => group.Key!, group =>
@@ -319,6 +321,361 @@ internal sealed partial class WorkflowVNextMafGraphRunner
             }
 
             return merged;
+        }
+
+        void CompleteNode(JsonElement node, JsonNode? output, bool recordCompletion = true)
+        {
+            var id = ReadNodeId(node);
+            // A port recorded earlier, such as one set by the first-success fork, is kept and not
+            // recomputed.
+            if (!selectedPorts.ContainsKey(id))
+            {
+                var state = new WorkflowVNextGraphExecution.RuntimeState(
+                    trigger,
+                    nodeResults,
+                    outputs.GetValueOrDefault(id),
+                    WorkflowVNextGraphExecution.BuildVariables(plan.NodesById, nodeResults),
+                    plan.NodesById,
+                    instance);
+                selectedPorts[id] = WorkflowVNextGraphExecution.IsBranchNode(node)
+                    ? WorkflowVNextGraphExecution.SelectBranchPort(node, output, state)
+                    : "success";
+            }
+            var port = selectedPorts[id];
+            var fallback = IsJoinNode(node) && port == "failure"
+                ? "failed"
+                : port switch { "failure" => "failed", "cancel" => "cancelled", "timeout" => "timed-out", _ => "success" };
+            var outcome = completedOutcomes.GetValueOrDefault(id, fallback);
+            // On a failure, cancel or timeout port, an "outcome" string inside the output
+            // overrides the derived outcome.
+            if (output is JsonObject outputObject &&
+                port is "failure" or "cancel" or "timeout" &&
+                outputObject["outcome"] is JsonValue outcomeValue &&
+                outcomeValue.TryGetValue<string>(out var routingOutcome))
+                outcome = routingOutcome;
+            JsonNode? error = null;
+            if (output is JsonObject errorOutputObject && errorOutputObject["error"] is { } error1 && outcome != "success")
+                error = error1.DeepClone();
+            // A recorded completion error replaces any error taken from the output.
+            if (completedErrors.TryGetValue(id, out var completedError))
+                error = completedError.DeepClone();
+            var committedOutput = outcome == "success" ? ProjectSuccessfulNodeOutput(node, output) : output?.DeepClone();
+            // This stores a separate clone because a JsonNode can have only one parent, and
+            // committedOutput also goes into nodeResults.
+            outputs[id] = committedOutput?.DeepClone();
+            nodeOutcomes[id] = outcome;
+            if (error is not null)
+                nodeErrors[id] = error;
+            nodeResults[id] = WorkflowVNextGraphExecution.MakeNodeResult(
+                committedOutput, nodeOutcomes[id], error, outcome == "success");
+            pending.Remove(id);
+            finished.Add(id);
+            if (recordCompletion)
+                completionOrder.Add(id);
+            if (plan.TerminalNodeIds.Contains(id, StringComparer.Ordinal))
+                terminalOutputs[id] = committedOutput?.DeepClone();
+            // Finishing a foreach body also finishes its foreach node. It takes the item output on
+            // success, or the body's port, outcome and error otherwise.
+            if (foreachBodyOutputs.TryRemove(id, out var bodyOutput))
+            {
+                var (foreachNodeId, itemOutput) = bodyOutput;
+                if (outcome == "success")
+                {
+                    outputs[foreachNodeId] = itemOutput.DeepClone();
+                    selectedPorts[foreachNodeId] = "success";
+                    nodeOutcomes[foreachNodeId] = "success";
+                    nodeResults[foreachNodeId] = WorkflowVNextGraphExecution.MakeNodeResult(itemOutput, "success", null, false);
+                    if (plan.TerminalNodeIds.Contains(foreachNodeId, StringComparer.Ordinal))
+                        terminalOutputs[foreachNodeId] = itemOutput.DeepClone();
+                }
+                else
+                {
+                    selectedPorts[foreachNodeId] = port;
+                    nodeOutcomes[foreachNodeId] = outcome;
+                    nodeErrors[foreachNodeId] = error?.DeepClone() ?? new JsonObject { ["code"] = "foreach_body_failed" };
+                    nodeResults[foreachNodeId] = WorkflowVNextGraphExecution.MakeNodeResult(
+                        itemOutput, outcome, nodeErrors[foreachNodeId], false);
+                }
+                pending.Remove(foreachNodeId);
+                finished.Add(foreachNodeId);
+                // The foreach node is always appended, whatever the recordCompletion flag says.
+                completionOrder.Add(foreachNodeId);
+            }
+        }
+
+        async Task CompleteForkAsync(JsonElement fork)
+        {
+            if (!TryGetDirectFirstSuccessBranches(plan, fork, out var group))
+                return;
+            if (ReadJoinPolicy(group.Join) != "first-success")
+                return;
+            var forkId = ReadNodeId(fork);
+            var waiting = new Queue<JsonElement>(group.Branches);
+            // The limit is at least 1 and at most the number of branches. For example,
+            // MaxConcurrency 0 with 3 branches runs 1 at a time, and 8 with 3 branches runs 3.
+            var maxConcurrency = Math.Max(1, Math.Min(request.MaxConcurrency, group.Branches.Count));
+            using (var cancelLosers = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
+            {
+                var running = new List<(JsonElement, CancellationTokenSource, Task<GraphNodeResult>)>();
+                // Each branch runs under its own token, linked to the losers' cancellation.
+                void StartBranch(JsonElement branch)
+                {
+                    var branchCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancelLosers.Token);
+                    var edges = plan.Incoming[ReadNodeId(branch)].Where(edge => edge.From == forkId).ToArray();
+                    running.Add((branch, branchCancellation, ExecuteFrontierNodeAsync(
+                        new GraphNodeWork(branch, edges), runInput, trigger, instance, nodeResults, outputs, nodeOutcomes, nodeErrors,
+                        foreachBodies, foreachBodyOutputs, selectedPorts, completedOutcomes, completedErrors, completionOrder,
+                        branchCancellation.Token)));
+                }
+                var completedResults = new List<GraphNodeResult>();
+                string? winner = null;
+                Exception? executionControlFailure = null;
+                while (running.Count < maxConcurrency && waiting.TryDequeue(out var next))
+                    StartBranch(next);
+
+                while (running.Count > 0)
+                {
+                    var completedTask = await Task.WhenAny(running.Select(item => item.Item3)).ConfigureAwait(false);
+                    var entry = running.First(item => item.Item3 == completedTask);
+                    running.Remove(entry);
+                    var result = await completedTask.ConfigureAwait(false);
+                    completedResults.Add(result);
+                    var branchId = ReadNodeId(entry.Item1);
+                    completionOrder.Add(branchId);
+                    // Run-control failures are a held run, a lost lease, an unknown outcome, or
+                    // cancellation of the run itself. Only the first is kept, and the other
+                    // branches are cancelled.
+                    if (result.Error is WorkflowVNextRunHeldException or WorkflowVNextExecutionLeaseLostException ||
+                        (result.Error is not null && WorkflowVNextRunDispatcher.FailureOutcome(result.Error) == "outcome-unknown") ||
+                        (result.Error is OperationCanceledException && cancellationToken.IsCancellationRequested))
+                    {
+                        executionControlFailure ??= result.Error;
+                        cancelLosers.Cancel();
+                    }
+                    else if (result.Error is null && result.WaitId is null && result.SubworkflowRunId is null &&
+                        selectedPorts.GetValueOrDefault(branchId, "success") == "success")
+                    {
+                        winner ??= branchId;
+                        cancelLosers.Cancel();
+                    }
+                    // New branches start only while there is no winner and no control failure. Any
+                    // branch still queued after that is marked skipped below.
+                    if (winner is null && executionControlFailure is null && waiting.TryDequeue(out var queued))
+                        StartBranch(queued);
+                    entry.Item2.Dispose();
+                }
+
+                var branchOrder = group.Branches.Select(ReadNodeId).ToArray();
+                foreach (var result in completedResults.OrderBy(item => Array.IndexOf(branchOrder, ReadNodeId(item.Work.Node))))
+                {
+                    var branchId = ReadNodeId(result.Work.Node);
+                    // Control-failure results are not recorded here; the rethrow at the end
+                    // reports them.
+                    if (result.Error is WorkflowVNextRunHeldException or WorkflowVNextExecutionLeaseLostException ||
+                        (result.Error is not null && WorkflowVNextRunDispatcher.FailureOutcome(result.Error) == "outcome-unknown") ||
+                        (result.Error is OperationCanceledException && cancellationToken.IsCancellationRequested))
+                        continue;
+                    if (result.Error is null)
+                    {
+                        if (!string.IsNullOrEmpty(result.WaitId))
+                        {
+                            pending.Remove(branchId);
+                            suspendedWaits[branchId] = result.WaitId;
+                        }
+                        else if (!string.IsNullOrEmpty(result.SubworkflowRunId))
+                        {
+                            pending.Remove(branchId);
+                            suspendedSubworkflows[branchId] = result.SubworkflowRunId;
+                        }
+                        else
+                        {
+                            // This passes false because the branch id was already added to
+                            // completionOrder when its task finished.
+                            CompleteNode(result.Work.Node, result.Output, false);
+                        }
+                    }
+                    else
+                    {
+                        // Cancellation after a winner counts as "cancelled" and is not treated as
+                        // a failure.
+                        var outcome = result.Error is OperationCanceledException && winner is not null
+                            ? "cancelled"
+                            : WorkflowVNextRunDispatcher.FailureOutcome(result.Error);
+                        var error = WorkflowVNextRunDispatcher.ExecutionError(result.Error);
+                        // The port is set here so that recordCompletion keeps it and does not
+                        // recompute it.
+                        selectedPorts[branchId] = outcome == "cancelled" ? "cancel" : outcome == "timed-out" ? "timeout" : "failure";
+                        nodeOutcomes[branchId] = outcome;
+                        nodeErrors[branchId] = error;
+                        nodeResults[branchId] = WorkflowVNextGraphExecution.MakeNodeResult(null, outcome, error, false);
+                        pending.Remove(branchId);
+                        finished.Add(branchId);
+                    }
+                }
+
+                if (winner is not null)
+                {
+                    foreach (var loserId in group.Branches.Select(ReadNodeId).Where(id => id != winner))
+                    {
+                        cancelledWaitNodeIds.Add(loserId);
+                        if (suspendedWaits.Remove(loserId, out var waitId))
+                            cancelledWaitIds.Add(waitId);
+                        if (suspendedSubworkflows.Remove(loserId, out var subworkflowRunId))
+                            cancelledSubworkflowRunIds.Add(subworkflowRunId);
+                        // A loser already recorded as cancelled keeps its existing result and
+                        // error.
+                        if (nodeOutcomes.GetValueOrDefault(loserId) != "cancelled")
+                        {
+                            pending.Remove(loserId);
+                            finished.Add(loserId);
+                            nodeOutcomes[loserId] = "cancelled";
+                            nodeResults[loserId] = WorkflowVNextGraphExecution.MakeNodeResult(null, "cancelled", null, false);
+                        }
+                    }
+                }
+
+                while (waiting.TryDequeue(out var skipped))
+                {
+                    var skippedId = ReadNodeId(skipped);
+                    pending.Remove(skippedId);
+                    finished.Add(skippedId);
+                    nodeOutcomes[skippedId] = "skipped";
+                    nodeResults[skippedId] = WorkflowVNextGraphExecution.MakeNodeResult(null, "skipped", null, false);
+                }
+
+                // This throws only after every finished branch and every skipped branch has been
+                // recorded.
+                if (executionControlFailure is not null)
+                    throw executionControlFailure;
+            }
+        }
+
+        // Runs one node of the frontier. A node's failure is returned in the result, not thrown, so
+        // the caller decides which of several concurrent failures ends the run. A foreach node hands
+        // its result on as its body's completion, which also completes the foreach node.
+        async Task<GraphNodeResult> ExecuteFrontierNodeAsync(
+            GraphNodeWork work,
+            JsonNode? frontierRunInput,
+            JsonNode? frontierTrigger,
+            JsonObject frontierInstance,
+            JsonObject frontierNodeResults,
+            IReadOnlyDictionary<string, JsonNode?> frontierOutputs,
+            IReadOnlyDictionary<string, string> frontierOutcomes,
+            IReadOnlyDictionary<string, JsonNode?> frontierErrors,
+            IReadOnlyDictionary<string, string> frontierForeachBodies,
+            ConcurrentDictionary<string, (string NodeId, JsonNode? Output)> frontierForeachBodyOutputs,
+            ConcurrentDictionary<string, string> frontierSelectedPorts,
+            ConcurrentDictionary<string, string> frontierCompletedOutcomes,
+            ConcurrentDictionary<string, JsonNode?> frontierCompletedErrors,
+            List<string> frontierCompletionOrder,
+            CancellationToken nodeCancellation)
+        {
+            var nodeId = ReadNodeId(work.Node);
+            var order = plan.TopologicalOrder.Select(ReadNodeId).ToList().IndexOf(nodeId);
+            try
+            {
+                // The incoming error is the first one reported by an active predecessor.
+                var error = work.ActiveEdges
+                    .Select(edge => frontierErrors.GetValueOrDefault(edge.From))
+                    .FirstOrDefault(item => item is not null);
+                var input = WorkflowVNextGraphExecution.ResolveInput(
+                    work.Node,
+                    frontierTrigger,
+                    frontierNodeResults,
+                    MergeActiveInputs(work.ActiveEdges, frontierOutputs),
+                    frontierInstance,
+                    plan.NodesById,
+                    request.Graph);
+                var result = await InvokeNodeAsync(work.Node, work.ActiveEdges, input, error, nodeCancellation).ConfigureAwait(false);
+                if (ReadNodeKind(work.Node) == "foreach"
+                    && ReadForeachBodyNodeId(work.Node) is { } bodyId
+                    && frontierForeachBodies.TryGetValue(bodyId, out var controllerId)
+                    && controllerId == nodeId
+                    && result.WaitId is null && result.SubworkflowRunId is null)
+                {
+                    frontierForeachBodyOutputs[bodyId] = (nodeId, result.Output?.DeepClone());
+                    return new GraphNodeResult(new GraphNodeWork(plan.NodesById[bodyId], work.ActiveEdges), result.Output, null, FrontierOrder: order);
+                }
+                return new GraphNodeResult(work, result.Output, null, result.WaitId, result.SubworkflowRunId, order);
+            }
+            catch (Exception exception)
+            {
+                return new GraphNodeResult(work, null, exception, FrontierOrder: order);
+            }
+        }
+
+        // Calls the node handler with the node's graph context, and takes back what the handler
+        // set on the invocation: the selected port, the outcome and error it completed with, and a
+        // wait or child run it scheduled instead of completing.
+        async Task<GraphInvocationResult> InvokeNodeAsync(
+            JsonElement node,
+            IReadOnlyList<WorkflowVNextGraphExecution.Edge> activeEdges,
+            JsonNode? input,
+            JsonNode? error,
+            CancellationToken nodeCancellation,
+            bool joinFailed = false)
+        {
+            var nodeId = ReadNodeId(node);
+            var invocation = new WorkflowVNextMafNodeInvocation(
+                request.AccountId, request.RunId, request.VersionId, request.ExecutionOwner, nodeId, node.Clone(), input?.DeepClone(), trigger?.DeepClone(),
+                NodeResults: (JsonObject)nodeResults.DeepClone(),
+                IncomingPort: activeEdges.Count == 1 ? activeEdges[0].Port : null,
+                AttemptNumber: request.NodeAttemptNumbers?.GetValueOrDefault(nodeId, 1) ?? 1,
+                AvailableOutcomePorts: plan.Outgoing[nodeId].Select(edge => edge.Port).ToHashSet(StringComparer.Ordinal),
+                IsJoinInput: IsJoinNode(node),
+                GraphNodes: plan.NodesById,
+                InstanceInput: (JsonObject)instance.DeepClone(),
+                GraphOutgoingPorts: plan.Outgoing.ToDictionary(
+                    pair => pair.Key,
+                    pair => (IReadOnlySet<string>)pair.Value.Select(edge => edge.Port).ToHashSet(StringComparer.Ordinal),
+                    StringComparer.Ordinal),
+                Graph: request.Graph.Clone(),
+                GraphRunInput: runInput?.DeepClone(),
+                ExecutionSourceKind: request.ExecutionSourceKind,
+                ExecutionSourceId: request.ResolvedExecutionSourceId,
+                JoinFailed: joinFailed)
+            {
+                GraphActiveIncomingEdges = activeEdges,
+                GraphIncomingInput = error?.DeepClone(),
+                HasGraphIncomingInput = error is not null,
+                LinearWaitContinuation = linearWaitContinuationNodeIds?.ContainsKey(nodeId) == true,
+                LinearWaitContinuationNodeId = linearWaitContinuationNodeIds?.GetValueOrDefault(nodeId),
+            };
+            var output = await nodeHandler(invocation, nodeCancellation).ConfigureAwait(false);
+            if (invocation.SelectedPort is { } port) selectedPorts[nodeId] = port;
+            if (invocation.CompletedOutcome is { } outcome) completedOutcomes[nodeId] = outcome;
+            if (invocation.CompletedError is { } completedError) completedErrors[nodeId] = completedError.DeepClone();
+            return new GraphInvocationResult(output?.DeepClone(), invocation.ScheduledGraphWaitId, invocation.ScheduledSubworkflowRunId);
+        }
+
+        // The errors of a join's active branches that did not succeed, keyed by branch in
+        // completion order; null when every branch succeeded or was skipped.
+        static JsonNode? ClusterError(
+            JsonElement join,
+            IReadOnlyList<WorkflowVNextGraphExecution.Edge> activeEdges,
+            IReadOnlyDictionary<string, JsonNode?> clusterOutputs,
+            IReadOnlyDictionary<string, string> clusterOutcomes,
+            IReadOnlyDictionary<string, JsonNode?> clusterErrors,
+            List<string> clusterCompletionOrder)
+        {
+            var failed = activeEdges
+                .Select(edge => edge.From)
+                .Distinct(StringComparer.Ordinal)
+                .Where(id => clusterOutcomes.GetValueOrDefault(id, "skipped") is not ("success" or "skipped"))
+                .OrderBy(id => clusterCompletionOrder.IndexOf(id))
+                .ToArray();
+            if (failed.Length == 0) return null;
+            return new JsonObject
+            {
+                ["code"] = "parallel_branch_failed",
+                ["joinNodeId"] = ReadNodeId(join),
+                ["branches"] = new JsonObject(failed.Select(id => new KeyValuePair<string, JsonNode?>(id, new JsonObject
+                {
+                    ["outcome"] = clusterOutcomes[id],
+                    ["error"] = clusterErrors.GetValueOrDefault(id)?.DeepClone(),
+                    ["output"] = clusterOutputs.GetValueOrDefault(id)?.DeepClone(),
+                }))),
+            };
         }
     }
 }

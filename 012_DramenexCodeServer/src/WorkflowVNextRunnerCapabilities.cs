@@ -20,4 +20,13 @@ internal static class WorkflowVNextRunnerCapabilities
 
     /// <summary>The trigger kinds a run can start from.</summary>
     public static bool SupportsTrigger(string? kind) => kind is "manual" or "schedule" or "event";
+
+    /// <summary>The port of a condition node whose test held.</summary>
+    public const string ConditionTruePort = "true";
+
+    /// <summary>The node kinds a linear plan runs: side-effect-free transforms, logs and extension nodes.</summary>
+    public static bool SupportsLinearNodeKind(string? kind) => kind is "map" or "business-validation" or "log" or "workflow-extension-node";
+
+    /// <summary>The map kinds the run dispatcher can replay: identity, property and constant.</summary>
+    public static bool SupportsMapKind(string? kind) => kind is "identity" or "property" or "constant";
 }

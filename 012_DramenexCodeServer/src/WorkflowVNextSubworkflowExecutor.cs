@@ -26,7 +26,7 @@ internal sealed class WorkflowVNextSubworkflowExecutor(
         // With no explicit key, the node id is used, so each node starts at most one child per
         // parent run.
         var idempotencyKey = WorkflowVNextValidation.OptionalField(
-            invocation.Node, "idempotencyKey") ?? invocation.Node.NodeId;
+            invocation.Node, "idempotencyKey") ?? invocation.NodeId;
         if (!WorkflowVNextValidation.IdempotencyKeyPattern.IsMatch(idempotencyKey))
         {
             throw new InvalidOperationException("Subworkflow idempotency key is invalid.");
@@ -44,7 +44,7 @@ internal sealed class WorkflowVNextSubworkflowExecutor(
                 idempotencyKey,
                 WorkflowVNextStore.SubworkflowStartIdempotencyScope(
                     invocation.RunId,
-                    invocation.Node.NodeId,
+                    invocation.NodeId,
                     idempotencyKey),
                 cancellationToken)
             .ConfigureAwait(false);
@@ -64,6 +64,17 @@ internal sealed class WorkflowVNextSubworkflowExecutor(
         try
         {
             var childResult = await graphRunner.ExecuteInitializedRunAsync(
+                new WorkflowVNextMafRunRequest(
+                    invocation.AccountId,
+                    childRun.Id,
+                    plan.VersionId,
+                    owner,
+                    JsonDocument.Parse(plan.Version.GraphJson).RootElement.Clone(),
+                    plan.Input?.DeepClone(),
+                    InstanceInput: plan.Instance.InstanceInputsJson is { Length: > 0 } instanceInputs
+                        ? JsonNode.Parse(instanceInputs) as JsonObject
+                        : null,
+                    TriggerInput: plan.Input?.DeepClone()),
                 nodeHandler,
                 executionCancellation.Token,
                 executionCancellation.Token)
@@ -75,18 +86,11 @@ internal sealed class WorkflowVNextSubworkflowExecutor(
                 await CompleteOutcomeUnknownIfOwnedAsync(
                     invocation.AccountId, childRun.Id, owner, OutcomeUnknownError())
                     .ConfigureAwait(false);
-                await invocation.PublishDiagnosticAsync(
-                    WorkflowVNextDiagnosticCode.SubworkflowChildOutcomeUnknown,
+                await PublishOutcomeUnknownAsync(
+                    invocation,
+                    childRun.Id,
                     "Child run outcome is unknown; the parent node remains pending for reconciliation.",
-                    new WorkflowVNextDiagnosticDataRecord
-                    {
-                        ChildRunId = childRun.Id,
-                        ChildState = "outcome-unknown",
-                        ErrorCategory = "outcome-unknown",
-                        Error = OutcomeUnknownError()
-                    },
-                    startTimeUtc: invocation.LeaseExpiresAtUtc,
-                    cancellationToken: cancellationToken).ConfigureAwait(false);
+                    cancellationToken).ConfigureAwait(false);
                 throw new WorkflowVNextOutcomeUnknownException("Child workflow run outcome is unknown.");
             }
 
@@ -98,9 +102,7 @@ internal sealed class WorkflowVNextSubworkflowExecutor(
                 childResult.State,
                 childResult.Output,
                 childResult.Error,
-                executionCancellation.Token,
-                invocation.LeaseExpiresAtUtc,
-                false).ConfigureAwait(false);
+                executionCancellation.Token).ConfigureAwait(false);
             return ResultOrThrow(completedChild);
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
@@ -114,18 +116,11 @@ internal sealed class WorkflowVNextSubworkflowExecutor(
             await CompleteOutcomeUnknownIfOwnedAsync(
                 invocation.AccountId, childRun.Id, owner, OutcomeUnknownError())
                 .ConfigureAwait(false);
-            await invocation.PublishDiagnosticAsync(
-                WorkflowVNextDiagnosticCode.SubworkflowChildOutcomeUnknown,
+            await PublishOutcomeUnknownAsync(
+                invocation,
+                childRun.Id,
                 "Child run outcome was lost; the parent node remains pending for reconciliation.",
-                new WorkflowVNextDiagnosticDataRecord
-                {
-                    ChildRunId = childRun.Id,
-                    ChildState = "outcome-unknown",
-                    ErrorCategory = "outcome-unknown",
-                    Error = OutcomeUnknownError()
-                },
-                startTimeUtc: invocation.LeaseExpiresAtUtc,
-                cancellationToken: cancellationToken).ConfigureAwait(false);
+                cancellationToken).ConfigureAwait(false);
             throw new WorkflowVNextOutcomeUnknownException(
                 "Child workflow run outcome is unknown.",
                 FindOutcomeUnknownCause(exception)!);
@@ -150,10 +145,51 @@ internal sealed class WorkflowVNextSubworkflowExecutor(
             if (outcome == LeaseRenewalStatus.ParentLost
                 && !cancellationToken.IsCancellationRequested)
             {
-                throw new WorkflowVNextExecutionLeaseLostException("Workflow execution lease is no longer available.");
+                throw new WorkflowVNextExecutionLeaseLostException();
             }
         }
     }
+
+    /// <summary>
+    /// The parent run's log carries the unknown child outcome as a warning on the node, with the
+    /// child run, its state and the error.
+    /// </summary>
+    private Task PublishOutcomeUnknownAsync(
+        WorkflowVNextMafNodeInvocation invocation,
+        string childRunId,
+        string message,
+        CancellationToken cancellationToken) =>
+        store.AppendLogAsync(
+            invocation.AccountId,
+            invocation.RunId,
+            new WorkflowVNextLogWrite(
+                "warn",
+                message,
+                new JsonObject
+                {
+                    ["code"] = "subworkflow_child_outcome_unknown",
+                    ["childRunId"] = childRunId,
+                    ["childState"] = "outcome-unknown",
+                    ["errorCategory"] = "outcome-unknown",
+                    ["error"] = OutcomeUnknownError()
+                },
+                NodeId: invocation.NodeId,
+                AttemptNumber: invocation.AttemptNumber),
+            cancellationToken);
+
+    /// <summary>
+    /// What the child run records about its parent: the parent run and node, the key it was
+    /// started under, and the child instance the node names.
+    /// </summary>
+    private static JsonObject SubworkflowMetadata(string parentRunId, JsonElement node, string idempotencyKey) =>
+        new()
+        {
+            ["parentRunId"] = parentRunId,
+            ["parentNodeId"] = WorkflowVNextValidation.OptionalField(node, "id"),
+            ["idempotencyKey"] = idempotencyKey,
+            ["instanceId"] = WorkflowVNextValidation.OptionalField(node, "instanceId")
+                ?? WorkflowVNextValidation.OptionalField(node, "subWorkflow")
+        };
 
     /// <summary>
     /// A missing or empty ResultJson gives a null result. Every state other than succeeded,
