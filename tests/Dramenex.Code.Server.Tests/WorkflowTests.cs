@@ -117,6 +117,63 @@ public sealed class WorkflowTests : IDisposable
         Assert.Equal(first.CheckpointId, (await checkpoints.GetLatestCheckpointInfoAsync(ct))!.CheckpointId);
     }
 
+    // The graph runner runs a claimed run's graph on the workflow engine, checkpointing under the
+    // run's lease: a linear map-then-log graph returns the map's output, and a condition whose true
+    // branch is a map (a general graph plan) runs only the branch its port selects.
+    [Fact]
+    public async Task GraphRunnerRunsLinearAndBranchingGraphsOfAClaimedRun()
+    {
+        var ct = CancellationToken.None;
+        var definition = await _store.CreateDefinitionAsync("acct_1", "ws_one", "hello", "Hello", null, Graph(), null, ct);
+        var draft = await _store.GetDraftAsync("acct_1", definition.Id, ct);
+        var version = await _store.PublishSupportedVersionAsync("acct_1", definition.Id, draft!.Etag, null, null, ct);
+        var instance = await _store.CreateInstanceAsync("acct_1", definition.Id, version.Id, "hello-manual", new JsonObject { ["kind"] = "manual" });
+        var factory = _services.GetRequiredService<IDbContextFactory<CellDbContext>>();
+        var runner = new WorkflowVNextMafGraphRunner(factory);
+        var executed = new List<string>();
+        WorkflowVNextMafNodeHandler handler = (invocation, _) =>
+        {
+            lock (executed) executed.Add(invocation.NodeId);
+            return ValueTask.FromResult(invocation.Node.GetProperty("kind").GetString() == "map"
+                ? WorkflowVNextRunDispatcher.ReplaySupportedNode(invocation.Node, invocation.Input)
+                : invocation.Input?.DeepClone());
+        };
+        async Task<JsonNode?> RunAsync(string graph, JsonNode input)
+        {
+            var run = await _store.CreateRunAsync("acct_1", instance.Id, null, "manual", ct);
+            using (var db = factory.CreateDbContext())
+            {
+                var until = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 60_000;
+                await db.WorkflowVNextRuns.Where(row => row.Id == run.Id).ExecuteUpdateAsync(updates => updates
+                    .SetProperty(row => row.State, "running").SetProperty(row => row.ExecutionOwner, "owner_1")
+                    .SetProperty(row => row.ExecutionLeaseExpiresAt, until), ct);
+            }
+            using var document = System.Text.Json.JsonDocument.Parse(graph);
+            var request = new WorkflowVNextMafRunRequest("acct_1", run.Id, version.Id, "owner_1", document.RootElement.Clone(), input);
+            var result = await runner.ExecuteAsync(request, handler, ct);
+            Assert.True(await runner.HasCheckpointAsync(request, ct));
+            return result["dramenex_payload"];
+        }
+
+        var linear = await RunAsync("""
+            {"nodes":[{"id":"shape","kind":"map","map":{"kind":"constant","value":{"greeting":"hi"}}},
+                      {"id":"note","kind":"log","level":"info","message":"shaped"}],
+             "edges":[{"from":"shape","to":"note","port":"success"}]}
+            """, new JsonObject());
+        Assert.Equal("hi", linear?["greeting"]?.GetValue<string>());
+        Assert.Equal(["shape", "note"], executed);
+
+        executed.Clear();
+        var branched = await RunAsync("""
+            {"nodes":[{"id":"check","kind":"condition","condition":{"op":"eq","ref":"$.input.status","value":"ok"}},
+                      {"id":"pick","kind":"map","map":{"kind":"property","property":"status"}},
+                      {"id":"no","kind":"log","level":"warn","message":"failed"}],
+             "edges":[{"from":"check","to":"pick","port":"true"},{"from":"check","to":"no","port":"false"}]}
+            """, new JsonObject { ["status"] = "ok" });
+        Assert.Equal("ok", branched?.GetValue<string>());
+        Assert.Equal(["check", "pick"], executed);
+    }
+
     [Fact]
     public void Dispatcher_plans_a_condition_branch_and_chooses_its_port()
     {
