@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json.Nodes;
 using Dramenex.Cell.Db.Entities;
 using Microsoft.EntityFrameworkCore;
@@ -15,9 +17,13 @@ internal sealed partial class WorkflowVNextStore
     /// <summary>The owner a parent run's executor holds its child runs under.</summary>
     public static string SubworkflowChildOwner(string parentOwner) => "subworkflow:" + parentOwner;
 
-    /// <summary>Length-prefixed, so different parent, node and key triples never give one scope.</summary>
+    /// <summary>
+    /// A hash of the length-prefixed parent run, node and key, so different triples never share a
+    /// scope and the scope fits the run's 200-character cause.
+    /// </summary>
     public static string SubworkflowStartIdempotencyScope(string parentRunId, string nodeId, string idempotencyKey) =>
-        $"subworkflow:{parentRunId.Length}:{parentRunId}{nodeId.Length}:{nodeId}{idempotencyKey.Length}:{idempotencyKey}";
+        "subworkflow:" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(
+            $"{parentRunId.Length}:{parentRunId}{nodeId.Length}:{nodeId}{idempotencyKey.Length}:{idempotencyKey}"))).ToLowerInvariant();
 
     /// <summary>The active child instance and the published version it runs (the pinned one, else the instance's).</summary>
     public async Task<(CellWorkflowVNextInstance Instance, CellWorkflowVNextPublishedVersion Version)> GetSubworkflowTargetAsync(
@@ -54,6 +60,11 @@ internal sealed partial class WorkflowVNextStore
         var instance = await db.WorkflowVNextInstances
             .SingleOrDefaultAsync(row => row.AccountId == accountId && row.Id == instanceId && row.LifecycleStatus == "active", cancellationToken)
             ?? throw new WorkflowVNextNotFoundException();
+        var parentNodeId = metadata["parentNodeId"]?.GetValue<string>() ?? throw new WorkflowVNextNotFoundException();
+        // The child records the parent node's latest attempt; a node not yet recorded is on its first.
+        var parentAttemptNumber = await db.WorkflowVNextNodeAttempts.AsNoTracking()
+            .Where(row => row.AccountId == accountId && row.RunId == parentRunId && row.NodeId == parentNodeId)
+            .MaxAsync(row => (long?)row.AttemptNumber, cancellationToken) ?? 1;
         var now = Now();
         instance.LastRunNumber++;
         var run = new CellWorkflowVNextRun
@@ -70,12 +81,13 @@ internal sealed partial class WorkflowVNextStore
             State = "running",
             ExecutionOwner = SubworkflowChildOwner(parent.ExecutionOwner ?? string.Empty),
             ExecutionLeaseExpiresAt = now + SubworkflowLeaseMilliseconds,
-            TriggerKind = parent.TriggerKind,
+            TriggerKind = "sub-workflow",
             Cause = scope,
             InputSnapshotJson = inputs.ToJsonString(),
             InstanceInputsSnapshotJson = instance.InstanceInputsJson,
             SubworkflowParentRunId = parentRunId,
-            SubworkflowParentNodeId = metadata["parentNodeId"]?.GetValue<string>(),
+            SubworkflowParentNodeId = parentNodeId,
+            SubworkflowParentAttemptNumber = parentAttemptNumber,
             SubworkflowParentExecutionSourceKind = parent.ExecutionSourceKind,
             SubworkflowParentExecutionSourceId = parent.ExecutionSourceId,
             Revision = 1,

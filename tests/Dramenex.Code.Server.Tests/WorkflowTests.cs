@@ -174,6 +174,46 @@ public sealed class WorkflowTests : IDisposable
         Assert.Equal(["check", "pick"], executed);
     }
 
+    // A sub-workflow node starts its child run once under the parent's child owner, runs the child's
+    // published graph through the graph runner and records it succeeded; the node's result names
+    // the child run and carries its output.
+    [Fact]
+    public async Task SubworkflowNodeRunsAndCompletesItsChildRun()
+    {
+        var ct = CancellationToken.None;
+        var childGraph = JsonNode.Parse("""
+            { "name": "Child", "executionProfile": "job", "trigger": { "kind": "manual" },
+              "nodes": [ { "id": "shape", "kind": "map", "map": { "kind": "constant", "value": { "done": true } } } ], "edges": [] }
+            """)!.AsObject();
+        var definition = await _store.CreateDefinitionAsync("acct_1", "ws_one", "child", "Child", null, childGraph, null, ct);
+        var draft = await _store.GetDraftAsync("acct_1", definition.Id, ct);
+        var version = await _store.PublishSupportedVersionAsync("acct_1", definition.Id, draft!.Etag, null, null, ct);
+        var child = await _store.CreateInstanceAsync("acct_1", definition.Id, version.Id, "child-manual", new JsonObject { ["kind"] = "manual" });
+        var parent = await _store.CreateRunAsync("acct_1", child.Id, null, "manual", ct);
+        var factory = _services.GetRequiredService<IDbContextFactory<CellDbContext>>();
+        using (var db = factory.CreateDbContext())
+        {
+            var until = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 60_000;
+            await db.WorkflowVNextRuns.Where(row => row.Id == parent.Id).ExecuteUpdateAsync(updates => updates
+                .SetProperty(row => row.State, "running").SetProperty(row => row.ExecutionOwner, "owner_1")
+                .SetProperty(row => row.ExecutionLeaseExpiresAt, until), ct);
+        }
+        var executor = new WorkflowVNextSubworkflowExecutor(_store, new WorkflowVNextMafGraphRunner(factory));
+        using var node = System.Text.Json.JsonDocument.Parse($$"""{"id":"call","kind":"sub-workflow","instanceId":"{{child.Id}}"}""");
+        var invocation = new WorkflowVNextMafNodeInvocation("acct_1", parent.Id, version.Id, "owner_1", "call", node.RootElement.Clone(), null);
+        WorkflowVNextMafNodeHandler handler = (call, _) =>
+            ValueTask.FromResult(WorkflowVNextRunDispatcher.ReplaySupportedNode(call.Node, call.Input));
+
+        var result = await executor.ExecuteAsync(invocation, handler, ct);
+
+        var childRunId = result["runId"]!.GetValue<string>();
+        Assert.True(result["result"]!["done"]!.GetValue<bool>());
+        var childRun = await _store.GetRunAsync("acct_1", childRunId, ct);
+        Assert.Equal(("succeeded", child.Id), (childRun!.State, childRun.InstanceId));
+        using (var db = factory.CreateDbContext())
+            Assert.Equal(parent.Id, db.WorkflowVNextRuns.Single(row => row.Id == childRunId).SubworkflowParentRunId);
+    }
+
     [Fact]
     public void Dispatcher_plans_a_condition_branch_and_chooses_its_port()
     {
