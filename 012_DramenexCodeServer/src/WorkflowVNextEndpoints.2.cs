@@ -6,9 +6,6 @@ using Dramenex.Contracts.Workflow;
 using Dramenex.Auth;
 using Dramenex.Cell.Db.Entities;
 using Microsoft.AspNetCore.Mvc;
-using NetworkService = Dramenex.Contracts.Network.NetworkService;
-using NetworkSessionState = Dramenex.Contracts.Network.NetworkSessionState;
-using NetworkUse = Dramenex.Contracts.Network.NetworkUse;
 
 namespace Dramenex.Code.Server;
 
