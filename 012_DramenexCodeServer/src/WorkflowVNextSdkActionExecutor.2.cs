@@ -11,7 +11,6 @@ using Dramenex.Contracts.Workflow;
 using Dramenex.ExtensionHost;
 using Microsoft.EntityFrameworkCore;
 using ModelContextProtocol.Client;
-using WorkflowSchemaContract = Dramenex.Extensions.Broker.Workflow.WorkflowSchemaContract;
 
 namespace Dramenex.Code.Server;
 
@@ -32,18 +31,19 @@ sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdkActionExe
         // Blank ids return an empty catalog before any database work.
         if (string.IsNullOrWhiteSpace(accountId) || string.IsNullOrWhiteSpace(workspaceId))
             return new([], []);
-        await using var database = await pml.CreateDbContextAsync(cancellationToken);
+        await using var database = await contextFactory.CreateDbContextAsync(cancellationToken);
         var workspace = await database.Workspaces.AsNoTracking()
             .SingleOrDefaultAsync(item => item.AccountId == accountId && item.Id == workspaceId, cancellationToken);
         if (workspace is null) return new([], []);
 
         var descriptors = new List<WorkflowVNextSdkOperationDescriptor>();
         WorkflowVNextSdkResourceRequirement resource = new("workspace", workspace.Id, "Selected workspace root");
+        void AddFileDescriptor(string name, string description, bool write) => AddFileOperation(descriptors, resource, name, description, write);
         var targetId = workspace.ExecutionEnvironmentId;
         ExecutionTargetDescriptor? target = null;
         if (!string.IsNullOrWhiteSpace(targetId))
         {
-            target = await pmn.TryResolveAsync(accountId, targetId, cancellationToken);
+            target = await targets.TryResolveAsync(accountId, targetId, cancellationToken);
         }
         // A missing environment id and a target that does not resolve are treated the same: no
         // target-bound actions are offered.
@@ -79,7 +79,7 @@ sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdkActionExe
             ["notifications.manage"],
             new[] { new WorkflowVNextSdkResourceRequirement("workflow", "workflow", "This workflow definition") }));
         // Offered only when this optional dependency is present.
-        if (pna is not null)
+        if (projectIntelligence is not null)
         {
             descriptors.Add(Descriptor("project.intelligence",
                 "Discover project sources, save reviewable knowledge and link supported findings to work.",
@@ -98,8 +98,8 @@ sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdkActionExe
         {
             mcpServers = authoringMcpInventory
                 ?? (authoringInventory
-                    ? await pmm.ListMcpForAuthoringAsync(accountId, workspaceId, cancellationToken)
-                    : await pmm.ListMcpAsync(accountId, workspaceId, cancellationToken));
+                    ? await machine.ListMcpForAuthoringAsync(accountId, workspaceId, cancellationToken)
+                    : await machine.ListMcpAsync(accountId, workspaceId, cancellationToken));
             var tools = mcpServers.SelectMany(server => server.Tools).ToList();
             // The invoke action needs at least one tool across all servers. Source status is still
             // returned for every listed server, including servers with no tools.
@@ -232,7 +232,7 @@ sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdkActionExe
                 throw Failure("execution_profile_invalid", "failed");
             // Evaluated even when no native executor exists. The result is discarded here.
             ScopedCaller(authority, "target.command");
-            if (pmx is not null)
+            if (nativeDispatcher is not null)
             {
                 // The native path accepts argv only, so a command string is denied.
                 if (argv is null) throw Failure("native_argv_required", "denied");
@@ -241,10 +241,10 @@ sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdkActionExe
                     // Attach-only controllers join existing work and receive no cwd or timeout.
                     // Otherwise the command is dispatched fresh.
                     var nativeSnapshot = invocation.NativeController is { AttachOnly: true }
-                        ? await pmx.AttachAsync(
+                        ? await nativeDispatcher.AttachAsync(
                             invocation, ScopedCaller(authority, "target.command"), authority.Workspace.Id,
                             target, argv, cancellationToken)
-                        : await pmx.DispatchAsync(
+                        : await nativeDispatcher.DispatchAsync(
                             invocation, ScopedCaller(authority, "target.command"), authority.Workspace.Id,
                             authority.Workspace.Cwd, target, argv, cwd, timeoutMs, cancellationToken);
                     return await CommandOutputAsync(nativeSnapshot, cancellationToken);
@@ -270,7 +270,7 @@ sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdkActionExe
             }
             // Without a native executor the request always fails as denied. It reports the
             // inspector's missing prerequisites, or a fixed marker when there is no inspector.
-            var readiness = pmw is null ? null : await pmw.InspectWorkflowActionAsync(
+            var readiness = executionFoundation is null ? null : await executionFoundation.InspectWorkflowActionAsync(
                 invocation, authority.AccountId, authority.PrincipalId, authority.Workspace.Id,
                 target.MachineId ?? target.TargetId, target.TargetId, cancellationToken);
             throw new WorkflowVNextSdkActionException(JsonSerializer.SerializeToElement(new
@@ -279,7 +279,7 @@ sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdkActionExe
                 missing = readiness?.MissingPrerequisites ?? ["execution_foundation_composition_unavailable"]
             }), "denied");
         }
-        var existing = await pmo.SubmitAsync(new DurableExecutionSubmit(
+        var existing = await durableExecutions.SubmitAsync(new DurableExecutionSubmit(
             authority.AccountId, target.MachineId ?? target.TargetId, target.TargetId, idempotencyKey,
             command, cwd, timeoutMs, null, authority.PrincipalId, argv), cancellationToken);
         // A record that is already terminal returns its stored result instead of running the
@@ -291,7 +291,7 @@ sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdkActionExe
         if (existing.State != "queued") throw Failure("command_outcome_unknown", "outcome-unknown");
         // The claim may lose to another attempt. A terminal snapshot returns that result, and
         // Started false means this attempt must not run the command.
-        var transition = await pmo.TryMarkRunningAsync(authority.AccountId, existing.Id, cancellationToken);
+        var transition = await durableExecutions.TryMarkRunningAsync(authority.AccountId, existing.Id, cancellationToken);
         if (transition is null) throw Failure("execution_not_found", "failed");
         if (DurableExecutionStates.Terminal.Contains(transition.Snapshot.State))
             return await CommandOutputAsync(transition.Snapshot, cancellationToken);
@@ -318,14 +318,14 @@ sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdkActionExe
                 : response.TryGetProperty("cancelled", out var cancelled) && cancelled.ValueKind == JsonValueKind.True ? "cancelled" : "failed";
             // Uses CancellationToken.None so the record is finalized even if the caller cancels. A
             // failure with no reported error is stored as "command_failed".
-            await pmo.CompleteAsync(authority.AccountId, existing.Id, state,
+            await durableExecutions.CompleteAsync(authority.AccountId, existing.Id, state,
                 response.TryGetProperty("exitCode", out var finalExit) && finalExit.TryGetInt32(out var finalCode) ? finalCode : null,
                 response.TryGetProperty("error", out var error) ? error.GetString() : succeeded ? null : "command_failed",
                 response.TryGetProperty("stdout", out var stdout) ? stdout.GetString() : null,
                 response.TryGetProperty("stderr", out var stderr) ? stderr.GetString() : null, CancellationToken.None);
             // Reads back the stored record, so this result comes from durable state, the same
             // source a retry uses.
-            var snapshot = await pmo.GetAsync(authority.AccountId, existing.Id, cancellationToken)
+            var snapshot = await durableExecutions.GetAsync(authority.AccountId, existing.Id, cancellationToken)
                 ?? throw Failure("execution_not_found", "failed");
             if (snapshot.State != "succeeded")
                 throw Failure(snapshot.ErrorCode ?? snapshot.State,
@@ -338,8 +338,8 @@ sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdkActionExe
             // The caller's token is already cancelled, so the read and the completion use None.
             // Without a cancel request the command may still have run, so it is recorded as
             // transport_lost.
-            var latest = await pmo.GetAsync(authority.AccountId, existing.Id, CancellationToken.None);
-            await pmo.CompleteAsync(authority.AccountId, existing.Id,
+            var latest = await durableExecutions.GetAsync(authority.AccountId, existing.Id, CancellationToken.None);
+            await durableExecutions.CompleteAsync(authority.AccountId, existing.Id,
                 latest?.CancelRequested == true ? "cancelled" : "transport_lost", null,
                 latest?.CancelRequested == true ? "cancelled" : "outcome_unknown", null, null, CancellationToken.None);
             throw Failure(latest?.CancelRequested == true ? "cancelled" : "command_outcome_unknown",
@@ -351,7 +351,7 @@ sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdkActionExe
             // transport_lost and anything unrecognised as failed.
             var state = error.Outcome switch { "timed-out" => "timed_out",
                 "cancelled" => "cancelled", "outcome-unknown" => "transport_lost", _ => "failed" };
-            await pmo.CompleteAsync(authority.AccountId, existing.Id, state, null, error.Code, null, null, CancellationToken.None);
+            await durableExecutions.CompleteAsync(authority.AccountId, existing.Id, state, null, error.Code, null, null, CancellationToken.None);
             throw Failure(error.Code, error.Outcome, error);
         }
     }

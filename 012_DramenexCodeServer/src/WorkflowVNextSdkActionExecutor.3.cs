@@ -105,7 +105,7 @@ internal sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdk
         JsonElement node, string operation, JsonElement resolvedInput,
         System.Text.Json.Nodes.JsonObject result)
     {
-        var kind = node.StringProp("kind");
+        var kind = WorkflowVNextAgents.StringProp(node, "kind");
         // Bindings apply only when the node's own operation equals the operation being run, so a
         // node cannot inject bindings into another operation. Agent and mcp-tool nodes never get
         // bindings here, and a node without inputBindings is left unchanged.
@@ -130,14 +130,14 @@ internal sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdk
     }
     private static string? ResolveOperation(JsonElement node)
     {
-        var kind = node.StringProp("kind");
+        var kind = WorkflowVNextAgents.StringProp(node, "kind");
         // An sdk-action without an operation yields "", which matches no known operation.
         if (kind == "sdk-action")
-            return node.StringProp("operation") ?? "";
+            return WorkflowVNextAgents.StringProp(node, "operation") ?? "";
         return kind switch
         {
             "mcp-tool" => "mcp.invoke",
-            "filesystem" => "filesystem." + node.StringProp("operation"),
+            "filesystem" => "filesystem." + WorkflowVNextAgents.StringProp(node, "operation"),
             "target-command" or "command" => "target.command",
             "notify" => "notification.send",
             "http-request" => "http.request",
@@ -199,7 +199,7 @@ internal sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdk
                     "transport_lost" => "outcome-unknown",
                     _ => "failed"
                 });
-        var output = await pmo.ReadOutputAsync(snapshot.AccountId, snapshot.Id,
+        var output = await durableExecutions.ReadOutputAsync(snapshot.AccountId, snapshot.Id,
             cancellationToken: cancellationToken).ConfigureAwait(false);
         // Chunks are joined in order within each stream. Interleaving between stdout and stderr is
         // not kept.

@@ -111,17 +111,17 @@ internal sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdk
     {
         // With no package query available, no tool is offered, so every capability descriptor
         // filters down to nothing.
-        if (pmq is null) { return Array.Empty<WorkflowVNextSdkInstalledTool>(); }
+        if (installedPackages is null) { return Array.Empty<WorkflowVNextSdkInstalledTool>(); }
         var collected = new List<WorkflowVNextSdkInstalledTool>();
-        foreach (var packageId in pmq.ListActivePackageIds())
+        foreach (var packageId in installedPackages.ListActivePackageIds())
         {
-            var package = pmq.Resolve(packageId).Package;
+            var package = installedPackages.Resolve(packageId).Package;
             if (package is null) { continue; }
             var authority = package.VerifiedAuthority;
             if (authority is null
                 || !string.Equals(package.PackageId, packageId, StringComparison.Ordinal)
                 || !PackageDigest.IsCanonical(package.PackageDigest)
-                || !pmp!.IsAuthoritative(package.PackageId, package.PackageDigest))
+                || !broker.IsAuthoritative(package.PackageId, package.PackageDigest))
             { continue; }
             foreach (var tool in authority.Tools)
             {
@@ -143,10 +143,10 @@ internal sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdk
     {
         // Callers must not read the binding when the result is false.
         binding = null!;
-        if (pmq is null
+        if (installedPackages is null
             || !TryParseCapabilityScope(scope, out var packageId, out var digestHex, out var contributionId))
         { return false; }
-        var package = pmq.Resolve(packageId).Package;
+        var package = installedPackages.Resolve(packageId).Package;
         // These checks repeat the listing checks and add activation checks. A scope taken from a
         // request is therefore trusted only when the package is authoritative, activatable, and
         // currently active at exactly this digest.
@@ -154,7 +154,7 @@ internal sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdk
             || package.VerifiedAuthority is not VerifiedPackageAuthority authority
             || !string.Equals(package.PackageId, packageId, StringComparison.Ordinal)
             || !string.Equals(package.PackageDigest, "sha256:" + digestHex, StringComparison.Ordinal)
-            || !pmp!.IsAuthoritative(package.PackageId, package.PackageDigest)
+            || !broker.IsAuthoritative(package.PackageId, package.PackageDigest)
             || !InstalledPackageAuthority.IsActivatable(authority.State)
             || !string.Equals(authority.State.ModuleId, packageId, StringComparison.Ordinal)
             || !string.Equals(authority.State.PackageDigest, package.PackageDigest, StringComparison.Ordinal)

@@ -26,7 +26,7 @@ internal sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdk
     {
         // Project intelligence is available only from a published source with both instance and
         // version present, and only when the action service exists.
-        if (pna is null
+        if (projectIntelligence is null
             || authority.Source.Kind != ResultPublishedSourceKind
             || authority.Source.Instance is null
             || authority.Source.PublishedVersion is null)
@@ -63,7 +63,7 @@ internal sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdk
                 authority.Invocation.ExecutionOwner));
         try
         {
-            return await pna.ExecuteAsync(context,
+            return await projectIntelligence.ExecuteAsync(context,
                 authority.Workspace.ProjectId,
                 new ProjectIntelligenceWorkflowReference(
                     authority.WorkflowId, authority.Source.Instance.Id,

@@ -17,7 +17,6 @@ using ModelContextProtocol.Protocol;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.FileProviders;
 using Npgsql;
-using static Dramenex.Contracts.Workflow.WorkflowVNextResultInputProjection;
 
 namespace Dramenex.Code.Server;
 
@@ -48,7 +47,7 @@ internal sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdk
 
         // The authority must have been resolved for this very invocation object, not just an equal
         // one. Missing result services are reported as a denial, not a failure.
-        if (!ReferenceEquals(authority.Invocation, invocation) || resultService == null || resultCapabilities == null)
+        if (!ReferenceEquals(authority.Invocation, invocation) || resultConsumers == null || resultWorkPlans == null)
         {
             throw Failure("result_authority_unavailable", "denied", null, null);
         }
@@ -77,13 +76,13 @@ internal sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdk
             {
                 case "result.read":
                 {
-                    var result = await resultService.ReadAsync(account, request, cancellationToken).ConfigureAwait(false);
+                    var result = await resultConsumers.ReadAsync(account, request, cancellationToken).ConfigureAwait(false);
                     return ProjectVerifiedResult(result);
                 }
                 case "result.reference":
                 case "result.pin":
                 {
-                    var createdReferenceId = await resultService
+                    var createdReferenceId = await resultConsumers
                         .CreateReferenceAsync(account, request, operation, cancellationToken)
                         .ConfigureAwait(false);
                     // A null or blank reference id from the service is treated as a denial.
@@ -96,7 +95,7 @@ internal sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdk
                 }
                 case "result.revoke":
                 {
-                    var revoked = await resultService.RevokeReferenceAsync(account, request, cancellationToken).ConfigureAwait(false);
+                    var revoked = await resultConsumers.RevokeReferenceAsync(account, request, cancellationToken).ConfigureAwait(false);
                     return new JsonObject { ["referenceId"] = referenceId, ["revoked"] = revoked };
                 }
                 default:
@@ -182,7 +181,7 @@ internal sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdk
         return JsonSerializer.SerializeToElement(result, WorkflowSessionTurnJsonOptions);
     }
 
-    public async Task<IReadOnlyList<WorkflowVNextSdkOperationDescriptor>> ListOperationDescriptorsAsync(
+    public async Task<IReadOnlyList<WorkflowVNextSdkOperationDescriptor>> GetOperationDescriptorsAsync(
         WorkflowVNextMafNodeInvocation invocation,
         CancellationToken cancellationToken)
     {

@@ -4,17 +4,16 @@ using Dramenex.Cell.Db;
 using Dramenex.Cell.Db.Entities;
 using Dramenex.Contracts.Workflow;
 using Microsoft.EntityFrameworkCore;
-using static Dramenex.Code.Server.WorkflowSystemSnapshotReads;
 
 namespace Dramenex.Code.Server;
 
 internal sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdkActionExecutor
 {
-    private async Task<NativeResultConsumer?> FindApprovedResultConsumerAsync(
-        WorkflowVNextSdkActionAuthority authority,
+    private async Task<NativeResultConsumer?> ResolveNativeResultConsumerAsync(
+        WorkflowVNextSdkExecutionAuthority authority,
         CancellationToken cancellationToken)
     {
-        if (nativeWorkExecutions is null || nativeWorkPlans is null)
+        if (nativeDispatcher is null || resultWorkPlans is null)
             return null;
 
         var invocation = authority.Invocation;
@@ -42,7 +41,7 @@ internal sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdk
         var nodeId = invocation.NodeId;
         var attemptNumber = invocation.AttemptNumber;
 
-        await using var db = await executionCells.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         var run = await db.WorkflowVNextRuns.AsNoTracking()
             .SingleOrDefaultAsync(
                 row => row.AccountId == accountId && row.Id == runId,
@@ -98,7 +97,7 @@ internal sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdk
         var operationKey = WorkflowVNextReceipts.OperationKey(
             run.Id,
             attempt.NodeId,
-            attempt.AttemptNumber,
+            checked((int)attempt.AttemptNumber),
             "effect");
 
         // The idempotency key ties the command to this run, node and attempt. Two matches are as
@@ -125,7 +124,7 @@ internal sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdk
             !string.Equals(execution.OriginalExecutionOwner, invocation.ExecutionOwner, StringComparison.Ordinal))
             return null;
 
-        var plan = await nativeWorkPlans.ResolveCurrentAsync(
+        var plan = await resultWorkPlans.ResolveCurrentAsync(
                 accountId,
                 execution.Id,
                 cancellationToken)
