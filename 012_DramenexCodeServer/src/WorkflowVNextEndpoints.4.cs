@@ -750,33 +750,6 @@ internal static partial class WorkflowVNextEndpoints
         MapAgentEventRoutes(app);
         MapTypedClientApiRoutes(app);
     }
-    /// <summary>
-    /// Runs the handler, then asks the optional CloudDataProtector to flush protected state. The
-    /// flush happens for every result the handler returns, error results included. It is skipped
-    /// only when the handler throws. GetService returns null when the protector is not registered,
-    /// and then nothing is flushed.
-    /// </summary>
-    private static async Task<IResult> WriteAsync(HttpContext http, Func<Task<IResult>> action)
-    {
-        var result = await action();
-        http.RequestServices.GetService<CloudDataProtector>()?.FlushProtectedState();
-        return result;
-    }
-
-    /// <summary>
-    /// Yields the trimmed If-Match header. An absent or whitespace-only header becomes null, so
-    /// callers never see an empty string.
-    /// </summary>
-    private static string? IfMatch(HttpContext http)
-    {
-        var value = http.Request.Headers.IfMatch.ToString();
-        return string.IsNullOrWhiteSpace(value) ? null : value.Trim();
-    }
-
-    /// <summary>
-    /// Shared 404 body, so every missing-item response in this file has the same error code.
-    /// </summary>
-    private static IResult NotFound() => Results.Json(new { error = "workflow_vnext_not_found" }, statusCode: 404);
 
     /// <summary>
     /// Checks that an instance trigger and its consent belong together. A null trigger is treated
@@ -880,49 +853,6 @@ internal static partial class WorkflowVNextEndpoints
         catch (JsonException)
         {
             return false;
-        }
-    }
-    /// <summary>
-    /// Authenticates, unless already-validated claims are passed in, and then checks the action
-    /// against the workflow resource. On any failure it returns a result and null claims, which is
-    /// the contract every caller relies on.
-    /// </summary>
-    private static (IResult? Failure, DeviceAuthClaims? Claims) Authorize(HttpContext http, DeviceAuthService auth, string action, string resourceId, bool requireDesigner = false, string? trustedProjectId = null, string? trustedWorkspaceId = null, DeviceAuthClaims? validatedClaims = null)
-    {
-        // Passing validatedClaims skips a second authentication of the same request.
-        var (failure, claims) = validatedClaims is null ? Authenticate(http, auth) : (null, validatedClaims);
-        if (failure is not null) return (failure, claims);
-        try
-        {
-            var authorization = http.RequestServices.GetRequiredService<ApplicationAuthorizationService>();
-            // An empty resource id falls back to the account id as the resource. When no trusted
-            // workspace is given, a resource id that starts with "ws_" is also passed as the
-            // workspace. "ws_wf" is one such id.
-            authorization.Authorize(claims!, action,
-                Dramenex.Auth.AuthorizationResource.ForWorkflow(claims!.AccountId, string.IsNullOrWhiteSpace(resourceId) ? claims.AccountId : resourceId,
-                    trustedProjectId, trustedWorkspaceId ?? (resourceId.StartsWith("ws_", StringComparison.Ordinal) ? resourceId : null)));
-            // The designer check runs only after the action is authorized. A permitted caller
-            // using any other registered application still gets 403.
-            if (requireDesigner)
-            {
-                var application = RegisteredApplications.Resolve(claims.Product, claims.ApplicationId);
-                if (!string.Equals(application.Id, "app.dramenex-workflow-designer", StringComparison.Ordinal))
-                    throw new AccountAuthorizationException("authoring_forbidden", "Workflow authoring is reserved for the registered Workflow Designer application.");
-            }
-            return (null, claims);
-        }
-        catch (DeviceAuthException exception)
-        {
-            return (Results.Json(new { error = exception.Code, message = exception.Message }, statusCode: 401), null);
-        }
-        catch (AccountAuthorizationException exception)
-        {
-            // account_mismatch maps to 404 and every other authorization code maps to 403. A
-            // resource in another account therefore gets the same status code as one that does not
-            // exist.
-            var resourceMiss = string.Equals(exception.Code, "account_mismatch", StringComparison.Ordinal);
-            var code = resourceMiss ? 404 : 403;
-            return (Results.Json(new { error = exception.Code, message = exception.Message }, statusCode: code), null);
         }
     }
 }

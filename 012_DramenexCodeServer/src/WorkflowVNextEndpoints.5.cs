@@ -9,25 +9,6 @@ namespace Dramenex.Code.Server;
 
 internal static partial class WorkflowVNextEndpoints
 {
-    /// <summary>
-    /// Callers must test Failure before touching Claims. Claims is null on every failure path. Only
-    /// DeviceAuthException is turned into a 401; any other exception from validation propagates.
-    /// </summary>
-    private static (IResult? Failure, DeviceAuthClaims Claims) Authenticate(HttpContext http, DeviceAuthService auth)
-    {
-        var header = http.Request.Headers.Authorization.ToString();
-        if (string.IsNullOrWhiteSpace(header))
-            return (Results.Json(new { error = "missing_authorization" }, statusCode: StatusCodes.Status401Unauthorized), null!);
-
-        try
-        {
-            return (null!, auth.ValidateBearer(header));
-        }
-        catch (DeviceAuthException exception)
-        {
-            return (Results.Json(new { error = exception.Code, detail = exception.Message }, statusCode: StatusCodes.Status401Unauthorized), null!);
-        }
-    }
 
     private static void MapDebugRoutes(WebApplication app)
     {

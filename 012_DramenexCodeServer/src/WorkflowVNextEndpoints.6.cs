@@ -32,7 +32,6 @@ namespace Dramenex.Code.Server;
 
 internal static partial class WorkflowVNextEndpoints
 {
-    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
     /// <summary>
     /// Every route authenticates first, so an unauthenticated call gets 401 before any input is
@@ -523,94 +522,6 @@ internal static partial class WorkflowVNextEndpoints
     internal static string? AsStringOrNull(JsonNode? value)
         => value is JsonValue scalar && scalar.TryGetValue<string>(out var text) ? text : null;
 
-    /// <summary>
-    /// Returns the first failing error code, or null when every extension node passes. Null also
-    /// comes back when the draft does not exist. Nodes are checked in graph order, and each node
-    /// goes through the binding, package, digest, confirmation, grant and secret checks in that
-    /// order.
-    /// </summary>
-    private static async Task<string?> ValidateCurrentExtensionBindingsAsync(
-        WorkflowVNextStore store,
-        IInstalledPackageDirectory packages,
-        IInstalledContributionInvoker invoker,
-        IHostSecretService secrets,
-        string accountId,
-        string definitionId,
-        CancellationToken cancellationToken)
-    {
-        var draft = await store.GetDraftAsync(accountId, definitionId, cancellationToken);
-        if (draft is null)
-        {
-            return null;
-        }
-
-        var nodes = draft.Graph.GetProperty("nodes").EnumerateArray().Where(node =>
-            node.ValueKind == JsonValueKind.Object &&
-            node.TryGetProperty("kind", out var kind) &&
-            kind.GetString() == "workflow-extension-node");
-        // Selections are resolved once, before the loop, and every node is matched against that
-        // same list.
-        var selections = await ResolveExtensionToolSelections(
-            packages,
-            invoker,
-            accountId,
-            definitionId,
-            cancellationToken);
-        foreach (var node in nodes)
-        {
-            var nodeId = node.GetProperty("id").GetString()!;
-            var binding = await store.GetExtensionNodeBindingAsync(
-                accountId,
-                definitionId,
-                nodeId,
-                cancellationToken);
-            // The node's bindingId must equal the stored binding's id. A node whose id is stale is
-            // reported the same way as a node with no binding.
-            if (binding is null || binding.BindingId != node.GetProperty("bindingId").GetString())
-            {
-                return "workflow_extension_binding_unavailable";
-            }
-
-            var package = packages.Resolve(binding.PackageId).Package;
-            if (package is null)
-            {
-                return "workflow_extension_package_unavailable";
-            }
-
-            // A change in version alone is also reported as digest_changed.
-            if (package.PackageDigest != binding.PackageDigest ||
-                package.Version != binding.PackageVersion)
-            {
-                return "workflow_extension_package_digest_changed";
-            }
-
-            // Version is not part of this match; the package check above has already pinned it.
-            // SingleOrDefault throws if the tool list holds the same package, digest and
-            // contribution twice.
-            var selection = selections.SingleOrDefault(selection =>
-                selection.Package.PackageId == binding.PackageId &&
-                selection.Package.PackageDigest == binding.PackageDigest &&
-                selection.Tool.ContributionId == binding.ContributionId);
-            // This check runs before the null check, and the null-conditional keeps it safe. A
-            // missing selection falls through to extension_grant_missing.
-            if (selection?.Tool.RequiresConfirmation == true)
-            {
-                return "workflow_extension_confirmation_required";
-            }
-
-            if (selection is null)
-            {
-                return "extension_grant_missing";
-            }
-
-            if (WorkflowExtensionNodeSecrets.HasUnreadyConfiguredSlot(binding, secrets))
-            {
-                return "workflow_extension_secret_revoked";
-            }
-        }
-
-        return null;
-    }
 
     private static void MapExtensionNodeRoutes(WebApplication app)
     {
@@ -965,51 +876,6 @@ internal static partial class WorkflowVNextEndpoints
             : "ready";
     }
 
-    private static async Task<IReadOnlyList<ExtensionToolSelection>> ResolveExtensionToolSelections(
-        IInstalledPackageDirectory packages,
-        IInstalledContributionInvoker invoker,
-        string accountId,
-        string definitionId,
-        CancellationToken cancellationToken)
-    {
-        var result = new List<ExtensionToolSelection>();
-        // The same authoring string serves as the auth context name and as the execution context
-        // id, so both carry the definition id.
-        var authContext = WorkflowAuthContext.Create(accountId, $"workflow-vnext-authoring:{definitionId}");
-        var context = ExtensionExecutionContext.FromHost(
-            accountId,
-            authContext.ApplicationId,
-            authContext.PrincipalKind,
-            authContext.PrincipalId,
-            $"workflow-vnext-authoring:{definitionId}",
-            "workflow-extension-selection",
-            "workflow-authoring");
-        foreach (var tool in await invoker.ListToolsAsync(context, cancellationToken))
-        {
-            var package = packages.Resolve(tool.PackageId).Package;
-            // Tools whose package is not installed, whose digest differs from the installed one,
-            // or whose contribution the package does not declare are dropped silently.
-            if (package is null || package.PackageDigest != tool.PackageDigest || !package.ContributionIds.Contains(tool.ContributionId))
-            {
-                continue;
-            }
-
-            // Selection ids hash package id, version, digest and contribution id, joined with NUL
-            // so that adjacent fields cannot run together (for example "ab"+"c" and "a"+"bc" hash
-            // differently). Only the first 32 hex characters (128 bits) are kept, so an id is
-            // "wsel_" plus 32 lowercase hex characters, 37 characters in all. A new package
-            // version or digest gives a new id, so an id taken before an upgrade no longer
-            // matches.
-            var selectionIdBytes = SHA256.HashData(
-                Encoding.UTF8.GetBytes($"{package.PackageId}\0{package.Version}\0{package.PackageDigest}\0{tool.ContributionId}"));
-            result.Add(new ExtensionToolSelection(
-                $"wsel_{Convert.ToHexString(selectionIdBytes).ToLowerInvariant()[..32]}",
-                package,
-                tool));
-        }
-
-        return result;
-    }
 
     /// <summary>
     /// Pairs an installed package with one of its tools under the derived selection id.

@@ -43,4 +43,5 @@ internal static partial class WorkflowVNextEndpoints
         bool CanRespond,
         WorkflowVNextHumanTaskReview? Review = null);
 
+    private sealed record ExtensionToolSelection(string SelectionId, InstalledPackage Package, InstalledContributionTool Tool);
 }
