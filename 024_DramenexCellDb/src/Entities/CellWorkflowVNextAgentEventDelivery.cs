@@ -7,7 +7,7 @@ public sealed class CellWorkflowVNextAgentEventDelivery
     public string AccountId { get; set; } = string.Empty;
     public string SubscriptionId { get; set; } = string.Empty;
     public string EventId { get; set; } = string.Empty;
-    public int Cursor { get; set; }
+    public long Cursor { get; set; }
     public string EventEnvelopeJson { get; set; } = string.Empty;
     public string Status { get; set; } = string.Empty;
     public string? TurnId { get; set; }
@@ -16,5 +16,5 @@ public sealed class CellWorkflowVNextAgentEventDelivery
     public long? LastStatusAt { get; set; }
     public string? LastError { get; set; }
     public string? MessageId { get; set; }
-    public long Sequence { get; set; }
+    public long? Sequence { get; set; }
 }

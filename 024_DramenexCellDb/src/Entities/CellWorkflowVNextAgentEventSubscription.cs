@@ -26,7 +26,7 @@ public sealed class CellWorkflowVNextAgentEventSubscription
     public string SourceDefinitionId { get; set; } = string.Empty;
     public string InstructionTemplate { get; set; } = string.Empty;
     public string SourceVersionId { get; set; } = string.Empty;
-    public long SourceSchemaVersion { get; set; }
+    public int SourceSchemaVersion { get; set; }
     public string ProjectId { get; set; } = string.Empty;
     public string AgentId { get; set; } = string.Empty;
     public string ExecutionEnvironmentId { get; set; } = string.Empty;

@@ -355,7 +355,7 @@ public sealed class AlignOldShapeTablesWithModel : Migration
                 SourceDefinitionId = table.Column<string>(maxLength: 200, nullable: false),
                 InstructionTemplate = table.Column<string>(maxLength: 4000, nullable: false),
                 SourceVersionId = table.Column<string>(maxLength: 200, nullable: false),
-                SourceSchemaVersion = table.Column<long>(nullable: false),
+                SourceSchemaVersion = table.Column<int>(nullable: false),
                 ProjectId = table.Column<string>(maxLength: 200, nullable: false),
                 AgentId = table.Column<string>(maxLength: 120, nullable: false),
                 ExecutionEnvironmentId = table.Column<string>(maxLength: 200, nullable: false),
@@ -426,8 +426,7 @@ public sealed class AlignOldShapeTablesWithModel : Migration
         migrationBuilder.AddColumn<long>(
             name: "Sequence",
             table: "workflow_vnext_agent_event_deliveries",
-            nullable: false,
-            defaultValue: 0L);
+            nullable: true);
 
         migrationBuilder.CreateIndex(
             name: "IX_wf_vnext_aed_acct_status_updated",

@@ -7676,7 +7676,7 @@ namespace Dramenex.Cell.Db.Migrations
                     b.Property<long>("CreatedAt")
                         .HasColumnType("BIGINT");
 
-                    b.Property<int>("Cursor")
+                    b.Property<long>("Cursor")
                         .HasColumnType("BIGINT");
 
                     b.Property<string>("EventEnvelopeJson")
@@ -7699,7 +7699,7 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
 
-                    b.Property<long>("Sequence")
+                    b.Property<long?>("Sequence")
                         .HasColumnType("BIGINT");
 
                     b.Property<string>("Status")
@@ -7864,7 +7864,7 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
 
-                    b.Property<long>("SourceSchemaVersion")
+                    b.Property<int>("SourceSchemaVersion")
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("SourceVersionId")
