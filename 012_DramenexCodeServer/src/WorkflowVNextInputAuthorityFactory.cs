@@ -59,7 +59,7 @@ internal sealed class WorkflowVNextInputAuthorityFactory
         if (references.Count > MaxRequestedReferences ||
             externalReferences.DistinctBy(reference => reference.Id, StringComparer.Ordinal).Count()
                 > MaxRequestedReferences)
-            return new InMemoryWorkflowVNextInputAuthority([]);
+            return new InMemoryWorkflowVNextInputAuthority();
         var requestedProviders = externalReferences
             .Where(reference => reference.Kind == "provider-account")
             .Select(reference => reference.Id)
@@ -72,27 +72,23 @@ internal sealed class WorkflowVNextInputAuthorityFactory
             .Where(reference => reference.Kind == "provider-account" && !reference.Compatible)
             .Select(reference => reference.Id)
             .ToHashSet(StringComparer.Ordinal);
-        var disclosure = await providers.ListChoicesAsync(
-            requestedProviders, accountId, currentContext,
-            cancellationToken).ConfigureAwait(false);
-        // A provider is eligible only when the registry lists it as eligible and none of its
-        // references is blocked.
-        var eligibleProviders = disclosure.Eligible.Where(choice => !blockedProviders.Contains(
-                choice.ProviderAccountId)).Select(choice =>
-            choice.ProviderAccountId).ToHashSet(StringComparer.Ordinal);
+        // A provider is eligible only when the workflow runtime application holds a live grant for
+        // it and none of its references is blocked.
+        var eligibleProviders = new HashSet<string>(StringComparer.Ordinal);
+        foreach (var providerId in requestedProviders.Where(id => !blockedProviders.Contains(id)))
+            if (await providerGrants.HasGrantAsync(accountId, providerId, "app.dramenex-workflow-runtime",
+                    cancellationToken: cancellationToken).ConfigureAwait(false))
+                eligibleProviders.Add(providerId);
         var externalResources = references.Where(reference => reference.Kind != "provider-account")
             .ToArray();
         var secretReferences = externalResources.Where(reference => reference.Kind == "secret-handle")
             .ToArray();
         IWorkflowVNextInputAuthority secretAuthority = secretReferences.Length == 0
             ? new InMemoryWorkflowVNextInputAuthority()
-            : await inputSecrets.AuthorityAsync(
-                definitionId, versionId, accountId,
-                secretReferences.Where(reference => reference.Compatible)
-                    .Select(reference => new WorkflowVNextSecretRef(reference.Id))
-                    .ToArray(), cancellationToken).ConfigureAwait(false);
-        // The resource authority starts from the secret authority's grants.
-        var authority = new InMemoryWorkflowVNextInputAuthority(secretAuthority.Grants);
+            : inputSecrets.CreateAuthority(accountId, definitionId, versionId, graph);
+        // Secret handles resolve through the secret authority (see CompositeInputAuthority).
+        var authority = new InMemoryWorkflowVNextInputAuthority();
+        foreach (var providerId in eligibleProviders) authority.Add("provider-account", providerId, accountId);
         await AddUnavailableProviderStatesAsync(
             accountId, requestedProviders, eligibleProviders, authority,
             currentContext, cancellationToken).ConfigureAwait(false);
@@ -118,58 +114,18 @@ internal sealed class WorkflowVNextInputAuthorityFactory
         var unresolvedIds = providerIds.Where(id => !eligibleIds.Contains(id)).ToArray();
         if (unresolvedIds.Length == 0) return;
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        var grants = (await providerGrants.ListAsync(accountId, currentContext, cancellationToken)
+        var grants = (await providerGrants.ListAsync(accountId, cancellationToken: cancellationToken)
             .ConfigureAwait(false))
             .Where(grant => unresolvedIds.Contains(grant.ProviderAccountId, StringComparer.Ordinal) &&
                 grant.ApplicationId == "app.dramenex-workflow-runtime")
             .ToArray();
-        var grantProviderIds = grants.Select(grant => grant.ProviderAccountId).ToHashSet(StringComparer.Ordinal);
         foreach (var providerId in unresolvedIds)
         {
             var grant = grants.FirstOrDefault(candidate => candidate.ProviderAccountId == providerId);
-            // The broker is asked only when no stored grant exists. Either source switches the
-            // message from installing the provider to authorizing it.
-            var requiresAuthorization = grant != null ||
-                await broker.HasGrantAsync(
-                    accountId, "app.dramenex-workflow-runtime",
-                    InstalledLlmProviderRegistry.ModelsProviderRoute(),
-                    InstalledLlmProviderRegistry.ProviderSubjectBinding(providerId),
-                    cancellationToken).ConfigureAwait(false);
-            // The display name comes from the grant, then from the broker's subjects for the
-            // models route, and finally falls back to the raw id.
-            var displayName = grant?.DisplayName ?? (await broker.ListSubjectsAsync(
-                    accountId, InstalledLlmProviderRegistry.ModelsProviderRoute(), cancellationToken)
-                .ConfigureAwait(false)).FirstOrDefault(subject => subject.Id == providerId)?.DisplayName
-                ?? providerId;
-            var key = new WorkflowVNextProviderAccountKey(providerId);
-            // The reason depends only on the stored grant for the runtime app. No grant gives
-            // "not-installed" and a disabled grant gives "disabled". An enabled grant gives
-            // "authorization-required" while ExpiresAt, compared in Unix seconds with now, is
-            // still ahead, and "relogin-required" after that. grant! cannot be null here because
-            // grantProviderIds is built from the same grants.
-            var reason = !grantProviderIds.Contains(providerId)
-                ? "not-installed"
-                : grant!.Enabled
-                    ? grant.ExpiresAt > now ? "authorization-required" : "relogin-required"
-                    : "disabled";
-            // Each unavailable provider becomes a choice in state "provider-unavailable", with a
-            // requirement to authorize its key for the workflow runtime app.
-            authority.Add(new WorkflowVNextInputChoiceData(
-                key.Kind, key.Id, displayName, "provider-unavailable",
-                new StructuredError(
-                    "provider-account-required", "Provider account is unavailable",
-                    RetryHint.AfterUserAction, "provider-unavailable",
-                    Description: requiresAuthorization
-                        ? "Complete provider authorization first."
-                        : "Install and sign in to the provider first.",
-                    Details: new(
-                        [new Msg("providerAccount", (string)key)],
-                        [new Msg("reason", reason)])),
-                Requirements: [new WorkflowVNextInputRequirement(
-                    "provider-account", "Authorize provider account",
-                    "Workflow execution may call this configured provider application.",
-                    null, key, "app.dramenex-workflow-runtime",
-                    [new WorkflowVNextInputReferenceGrant(key)])]));
+            // No grant leaves the provider missing (not installed). A disabled or expired grant
+            // resolves as revoked, so the input reports that the provider needs authorizing again.
+            if (grant is not null && (!grant.Enabled || grant.ExpiresAt <= now))
+                authority.Add("provider-account", providerId, accountId, revoked: true);
         }
     }
 
@@ -184,30 +140,27 @@ internal sealed class WorkflowVNextInputAuthorityFactory
         // Only handles found in the account's own rows are marked available; requested ids with no
         // match add nothing. An empty id list skips the query.
         var projectIds = supportedIds.Length == 0 ? [] :
-            await context.Set<ColdProject>().Where(project => project.AccountId == accountId &&
-                    supportedIds.Contains(project.HandleSegment))
-                .Select(project => project.HandleSegment)
+            await context.Projects.Where(project => project.AccountId == accountId &&
+                    supportedIds.Contains(project.Id))
+                .Select(project => project.Id)
                 .ToListAsync(cancellationToken).ConfigureAwait(false);
-        foreach (var handle in projectIds) authority.Add(new WorkflowVNextInputChoiceData(
-            WorkflowVNextResourceKeys.Project, handle, handle, "available"));
+        foreach (var handle in projectIds) authority.Add("resource", handle, accountId);
         supportedIds = references.Where(reference => reference.ResourceKind == "workspace")
             .Select(reference => reference.Id).ToArray();
         var workspaceIds = supportedIds.Length == 0 ? [] :
-            await context.Set<ColdWorkspace>().Where(workspace => workspace.AccountId == accountId &&
-                    supportedIds.Contains(workspace.HandleSegment))
-                .Select(workspace => workspace.HandleSegment).ToListAsync(cancellationToken)
+            await context.Workspaces.Where(workspace => workspace.AccountId == accountId &&
+                    supportedIds.Contains(workspace.Id))
+                .Select(workspace => workspace.Id).ToListAsync(cancellationToken)
                 .ConfigureAwait(false);
-        foreach (var handle in workspaceIds) authority.Add(new WorkflowVNextInputChoiceData(
-            WorkflowVNextResourceKeys.Workspace, handle, handle, "available"));
+        foreach (var handle in workspaceIds) authority.Add("resource", handle, accountId);
         supportedIds = references.Where(reference => reference.ResourceKind == "target")
             .Select(reference => reference.Id).ToArray();
-        // Deployment targets match on Id, while projects and workspaces match on HandleSegment.
+        // A target is an execution environment of the account.
         var targetIds = supportedIds.Length == 0 ? [] :
-            await context.Set<ColdDeploymentTarget>().Where(target => target.AccountId == accountId &&
+            await context.ExecutionEnvironments.Where(target => target.AccountId == accountId &&
                     supportedIds.Contains(target.Id))
                 .Select(target => target.Id).ToListAsync(cancellationToken).ConfigureAwait(false);
-        foreach (var id in targetIds) authority.Add(new WorkflowVNextInputChoiceData(
-            WorkflowVNextResourceKeys.Target, id, id, "available"));
+        foreach (var id in targetIds) authority.Add("resource", id, accountId);
     }
 
     private static List<InputReference> CollectReferences(
