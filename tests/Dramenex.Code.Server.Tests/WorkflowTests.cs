@@ -188,5 +188,64 @@ public sealed class WorkflowTests : IDisposable
         var notifications = new WorkflowVNextHumanTaskNotificationDispatcher(_store,
             Microsoft.Extensions.Logging.Abstractions.NullLogger<WorkflowVNextHumanTaskNotificationDispatcher>.Instance);
         Assert.Equal(0, await notifications.DispatchOnceAsync(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), ct));
+
+        // The notification shows to the authorized user only, and its command token answers the task.
+        var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        var user = new Dramenex.Contracts.Workflow.WorkflowVNextHumanPrincipal("acct_1", "user_1");
+        Assert.Equal(task.Id, Assert.Single(await _store.ListHumanTaskNotificationsAsync(user, now, null, ct)).TaskId);
+        Assert.Empty(await _store.ListHumanTaskNotificationsAsync(user with { UserId = "user_2" }, now, null, ct));
+        var issued = await _store.DeliverHumanTaskNotificationAsync(
+            new WorkflowVNextNotificationDeliverWrite("acct_1", task.Id, "app.suite", "principal_1", "suite-key-1"), now, ct);
+        var answer = await _store.RespondNotificationActionAsync("acct_1", user,
+            issued.Actions.Single(action => action.ChoiceId == "approve").Token!, task.Version, "answer-1", now, ct);
+        Assert.Equal((true, "resolved", "resolved"), (answer.Ok, answer.Task.Status, answer.Notification!.State));
+        Assert.Equal("resolved", (await _store.GetHumanTaskAsync("acct_1", task.Id, ct))!.Status);
+    }
+
+    // A workflow event matching an active subscription's pinned source becomes one pending delivery;
+    // replaying the same events adds no second delivery, and the cursor moves past every event.
+    [Fact]
+    public async Task AgentEventIsCapturedOnceForItsSubscription()
+    {
+        var ct = CancellationToken.None;
+        var factory = _services.GetRequiredService<IDbContextFactory<CellDbContext>>();
+        var definition = await _store.CreateDefinitionAsync("acct_1", "ws_one", "orders", "Orders", null, Graph(), null, ct);
+        var draft = await _store.GetDraftAsync("acct_1", definition.Id, ct);
+        var versionId = (await _store.PublishSupportedVersionAsync("acct_1", definition.Id, draft!.Etag, null, null, ct)).Id;
+        var subscription = new CellWorkflowVNextAgentEventSubscription
+        {
+            Id = "wfaes_one", AccountId = "acct_1", Status = "active", SourceVersionId = versionId, SourceDefinitionId = definition.Id,
+            SourceEventType = "order.placed", SourceSchemaVersion = 1, SessionId = "sess_1", ProjectId = "proj_1", WorkspaceId = "ws_one",
+            ExecutionEnvironmentId = "env_browser", TargetId = "env_browser", MachineId = "machine_1", AgentId = "codeAgent",
+            GrantPrincipalId = "principal_1", GrantClientDeviceId = "device_1", GrantApplicationId = "app.dramenex-workflow-designer",
+            InstructionTemplate = "Handle the order.", PayloadMappingJson = "[]", CreatedAt = 1, UpdatedAt = 1,
+        };
+        using (var db = factory.CreateDbContext())
+        {
+            db.Sessions.Add(new CellSession { Id = "sess_1", AccountId = "acct_1", Kind = "code", Tag = "s", Metadata = "{}", ProjectId = "proj_1",
+                WorkspaceId = "ws_one", ExecutionEnvironmentId = "env_browser", CreatedAt = 1, LastActiveAt = 1, UpdatedAt = 1 });
+            db.WorkflowVNextAgentEventSubscriptions.Add(subscription);
+            db.SaveChanges();
+        }
+        var events = new DomainEventStore(factory);
+        var provenance = new Dramenex.Extensions.Abstractions.Events.EventProvenance("workflow", "workflow:" + versionId,
+            ExecutorApplicationId: "app.dramenex-workflow-designer", ResourceKind: "workflow-version", ResourceId: versionId).ToJson();
+        await events.AppendAsync(new DomainEventWrite("acct_1", "order.placed", new DomainEventSubject("workflow-version", versionId),
+            "workflow:" + versionId, new { orderId = "o-1" }, ProvenanceJson: provenance), ct);
+        await events.AppendAsync(new DomainEventWrite("acct_1", "order.shipped", new DomainEventSubject("workflow-version", versionId),
+            "workflow:" + versionId, new { orderId = "o-1" }, ProvenanceJson: provenance), ct);
+        using var schema = System.Text.Json.JsonDocument.Parse("""{ "type": "object", "required": ["orderId"] }""");
+        var source = new WorkflowVNextEventSource("workflow", versionId, "order.placed", 1, "workspace", "Order placed",
+            "workflow", "workflow:" + versionId, PayloadSchema: schema.RootElement);
+        var dispatcher = new WorkflowVNextAgentEventDispatcher(factory, events, null!, null!, null!, null!, null!,
+            Microsoft.Extensions.Logging.Abstractions.NullLogger<WorkflowVNextAgentEventDispatcher>.Instance);
+
+        Assert.Equal(1, await dispatcher.CaptureEventsAsync(subscription, source, ct));
+        Assert.Equal(0, await dispatcher.CaptureEventsAsync(subscription, source, ct));
+
+        using var check = factory.CreateDbContext();
+        var delivery = Assert.Single(check.WorkflowVNextAgentEventDeliveries);
+        Assert.Equal(("pending", WorkflowVNextAgentEventSubscriptionService.DeliveryId("acct_1", "wfaes_one", delivery.EventId)), (delivery.Status, delivery.Id));
+        Assert.Equal(2, check.WorkflowVNextAgentEventSubscriptions.Single().Cursor);
     }
 }
