@@ -247,5 +247,11 @@ public sealed class WorkflowTests : IDisposable
         var delivery = Assert.Single(check.WorkflowVNextAgentEventDeliveries);
         Assert.Equal(("pending", WorkflowVNextAgentEventSubscriptionService.DeliveryId("acct_1", "wfaes_one", delivery.EventId)), (delivery.Status, delivery.Id));
         Assert.Equal(2, check.WorkflowVNextAgentEventSubscriptions.Single().Cursor);
+
+        // A blocked subscription's pass leases it, hands nothing over and releases the lease.
+        check.WorkflowVNextAgentEventSubscriptions.ExecuteUpdate(setters => setters.SetProperty(row => row.Status, "blocked"));
+        Assert.Equal(0, await dispatcher.DispatchOnceAsync(ct));
+        check.ChangeTracker.Clear();
+        Assert.Equal(("pending", null), (check.WorkflowVNextAgentEventDeliveries.Single().Status, check.WorkflowVNextAgentEventSubscriptions.Single().LeaseOwner));
     }
 }
