@@ -27,8 +27,12 @@ internal sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdk
             throw Failure("action_body_too_large", "failed");
         if (IsResultOperationPermission(new AgentPermission(operation)))
             return await ExecuteResultOperationAsync(operation, input, authority, invocation, cancellationToken).ConfigureAwait(false);
+        // An mcp-tool node names its tool itself and its input is the tool's arguments; other
+        // callers pass {tool, arguments}.
+        var mcpNode = WorkflowVNextAgents.StringProp(invocation.Node, "kind") == "mcp-tool";
         if (operation == "mcp.invoke")
-            DemandMcpToolAllowed(authority, invocation.Node, RequiredString(input, "tool", "tool"));
+            DemandMcpToolAllowed(authority, invocation.Node,
+                mcpNode ? RequiredString(invocation.Node, "tool", "tool") : RequiredString(input, "tool", "tool"));
         else if (operation == CapabilityInvokeOperation)
         {
             var scope = ToolScopeFromRequest(input);
@@ -46,7 +50,7 @@ internal sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdk
             "session.spawn" => await SpawnSessionAsync(authority, cancellationToken).ConfigureAwait(false),
             "session.run" => await RunSessionTurnAsync(authority, input, cancellationToken).ConfigureAwait(false),
             "notification.send" => await SendNotificationAsync(authority, input, cancellationToken).ConfigureAwait(false),
-            "mcp.invoke" => await InvokeMcpAsync(authority, input, cancellationToken).ConfigureAwait(false),
+            "mcp.invoke" => await InvokeMcpAsync(authority, mcpNode, input, cancellationToken).ConfigureAwait(false),
             "project.intelligence" => await ExecuteProjectIntelligenceAsync(authority, input, cancellationToken).ConfigureAwait(false),
             _ => throw Failure("unknown_sdk_operation", "failed")
         };
@@ -67,23 +71,30 @@ internal sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdk
 
     private async Task<JsonElement> SendNotificationAsync(WorkflowVNextSdkExecutionAuthority authority, JsonElement input, CancellationToken cancellationToken)
     {
-        var target = await ResolveTargetAsync(authority, null, cancellationToken).ConfigureAwait(false);
+        // A notification needs no online target, only the machine that delivers it.
+        var targetId = authority.Workspace.ExecutionEnvironmentId;
+        var target = string.IsNullOrWhiteSpace(targetId) ? null
+            : await targets.TryResolveAsync(authority.AccountId, targetId, cancellationToken).ConfigureAwait(false);
+        var machineId = target?.MachineId ?? target?.TargetId ?? (string.IsNullOrWhiteSpace(targetId)
+            ? throw Failure("execution_target_unavailable", "denied") : targetId);
         return await gateway.SendNotificationAsync(new WorkflowVNextNotificationActionRequest(
-            authority.AccountId, authority.WorkflowId, authority.Invocation.RunId, target.MachineId ?? target.TargetId,
+            authority.AccountId, authority.WorkflowId, authority.Invocation.RunId, machineId,
             RequiredString(input, "message", "message"), OptionalString(input, "title"),
             OptionalString(input, "level") ?? "info", OptionalString(input, "severity") ?? "normal",
             OptionalString(input, "url"), OperationKey(authority.Invocation), ScopedCaller(authority, "notification.send")),
             cancellationToken).ConfigureAwait(false);
     }
 
-    private async Task<JsonElement> InvokeMcpAsync(WorkflowVNextSdkExecutionAuthority authority, JsonElement input, CancellationToken cancellationToken)
+    private async Task<JsonElement> InvokeMcpAsync(WorkflowVNextSdkExecutionAuthority authority, bool mcpNode, JsonElement input, CancellationToken cancellationToken)
     {
         var target = await ResolveTargetAsync(authority, null, cancellationToken).ConfigureAwait(false);
-        var arguments = input.TryGetProperty("arguments", out var value) && value.ValueKind == JsonValueKind.Object
-            ? value.Clone() : JsonSerializer.SerializeToElement(new { });
+        var arguments = mcpNode && input.ValueKind == JsonValueKind.Object ? input.Clone()
+            : input.ValueKind == JsonValueKind.Object && input.TryGetProperty("arguments", out var value) && value.ValueKind == JsonValueKind.Object
+                ? value.Clone() : JsonSerializer.SerializeToElement(new { });
         return await gateway.InvokeMcpAsync(new WorkflowVNextMcpActionRequest(
             authority.AccountId, authority.Workspace.Id, target.MachineId ?? target.TargetId,
-            RequiredString(input, "tool", "tool"), arguments, ScopedCaller(authority, "mcp.invoke"),
+            mcpNode ? RequiredString(authority.Invocation.Node, "tool", "tool") : RequiredString(input, "tool", "tool"),
+            arguments, ScopedCaller(authority, "mcp.invoke"),
             OperationKey(authority.Invocation), authority.WorkflowId), cancellationToken).ConfigureAwait(false);
     }
 
