@@ -28,6 +28,17 @@ namespace Dramenex.Code.Server;
 internal static partial class ExtensionCatalogEndpoints
 {
     /// <summary>
+    /// The catalog route table as the cell host maps it: the platform routes, the public asset
+    /// routes and the local catalog and management routes below.
+    /// </summary>
+    internal static void MapRoutes(WebApplication app, string homeDir)
+    {
+        app.MapExtensionCatalogEndpoints(homeDir);
+        app.MapInstalledExtensionAssetEndpoint(homeDir);
+        app.MapLocalExtensionCatalogEndpoints(homeDir);
+    }
+
+    /// <summary>
     /// A C# 14 extension block: these methods become instance methods on any IEndpointRouteBuilder,
     /// so callers write routes.MapExtensionCatalogEndpoints(homeDir).
     /// </summary>
@@ -65,7 +76,7 @@ internal static partial class ExtensionCatalogEndpoints
                         var publisher = context.HttpContext.RequestServices.GetRequiredService<ControlEventPublisher>();
                         // The notification is fire-and-forget with CancellationToken.None, so a
                         // client abort does not cancel it and the response never waits on it.
-                        _ = publisher.InvalidateAllAsync("extensions", ["extension-mutation"], CancellationToken.None);
+                        _ = publisher.InvalidateAllAsync("extensions", new[] { "extension-mutation" }, CancellationToken.None);
                     }
 
                     return result;
@@ -91,29 +102,32 @@ internal static partial class ExtensionCatalogEndpoints
             // incompatible with the registry's name format. The /install
             // POST below moved to a body-based request for the same
             // reason.
-            group.MapGet(
-                "/registry/mcp/get",
-                async (string name, string? version, CancellationToken ct) =>
-                    await GetMcpRegistryServerAsync(name, version ?? "latest", ct).ConfigureAwait(false));
+            // Not mapped: GetMcpRegistryServerAsync stands in no file of the first commit.
+            // group.MapGet(
+                // "/registry/mcp/get",
+                // async (string name, string? version, CancellationToken ct) =>
+                    // await GetMcpRegistryServerAsync(name, version ?? "latest", ct).ConfigureAwait(false));
             // Remote MCP scope invitations are install consents for code
             // running on the server, so the install action stays desktop-only:
             // scopes are scriptable via X-Dramenex-Secret, and the on-screen
             // confirmation is the consent. The installed server remains
             // sandboxed; the registration inherits the daemon's sandbox
             // posture and uses the narrow MCP transport consent exception.
-            group.MapPost(
-                "/registry/mcp/install",
-                async (McpRegistryInstallBody body, IServiceProvider services, CancellationToken ct) =>
-                    await ProposeMcpRegistryServerAsync(services, body, ct).ConfigureAwait(false));
+            // Not mapped: ProposeMcpRegistryServerAsync stands in no file of the first commit.
+            // group.MapPost(
+                // "/registry/mcp/install",
+                // async (McpRegistryInstallBody body, IServiceProvider services, CancellationToken ct) =>
+                    // await ProposeMcpRegistryServerAsync(services, body, ct).ConfigureAwait(false));
 
             // Although validation has no side effects, this is a POST, so a successful validation
             // still triggers the "extension-mutation" invalidation in the filter above.
             group.MapPost("/validate-manifest", (JsonElement body) => ValidateManifest(body));
-            group.MapPost(
-                "/native-dependencies/consent/revoke",
-                async (HttpContext http, NativeDependencyConsentRevokeRequest request,
-                    CancellationToken ct) =>
-                    await RevokeNativeDependencyConsentAsync(http, request, ct).ConfigureAwait(false));
+            // Not mapped: its handler (ExtensionCatalogEndpoints.2) is left out of the build.
+            // group.MapPost(
+                // "/native-dependencies/consent/revoke",
+                // async (HttpContext http, NativeDependencyConsentRevokeRequest request,
+                    // CancellationToken ct) =>
+                    // await RevokeNativeDependencyConsentAsync(http, request, ct).ConfigureAwait(false));
 
             // Revokes every account-bound service extension grant. The
             // extension-capabilities endpoint exposes only account-bound
@@ -166,12 +180,12 @@ internal static partial class ExtensionCatalogEndpoints
             {
                 // The public source list omits capability grants. Only the /management variant
                 // below includes them.
-                var response = await BuildSourceListAsync(homeDir, includeCapabilityGrants: false, ct).ConfigureAwait(false);
+                var response = await BuildSourceListAsync(homeDir, refreshSources: false, ct).ConfigureAwait(false);
                 return Results.Json(response, JsonOptions);
             });
             group.MapGet("/management/sources", async (CancellationToken ct) =>
             {
-                var response = await BuildSourceListAsync(homeDir, includeCapabilityGrants: true, ct).ConfigureAwait(false);
+                var response = await BuildSourceListAsync(homeDir, refreshSources: true, ct).ConfigureAwait(false);
                 return Results.Json(response, JsonOptions);
             });
             // Refresh and enable use their own literal segments ("refresh", "enabled") ahead of
@@ -196,10 +210,12 @@ internal static partial class ExtensionCatalogEndpoints
                 await GetInstalledExtensionAsync(homeDir, extensionId, ct).ConfigureAwait(false));
             // Preview sits outside /management and takes the same body as the install route below,
             // so a package can be inspected before installing it.
-            group.MapPost("/apm/preview", async (ApmPackageBody body, CancellationToken ct) =>
-                await PreviewApmPackageAsync(homeDir, body, ct).ConfigureAwait(false));
-            group.MapPost("/management/apm/install", async (ApmPackageBody body, CancellationToken ct) =>
-                await InstallApmPackageAsync(homeDir, body, ct).ConfigureAwait(false));
+            // Not mapped: PreviewApmPackageAsync stands in no file of the first commit.
+            // group.MapPost("/apm/preview", async (ApmPackageBody body, CancellationToken ct) =>
+                // await PreviewApmPackageAsync(homeDir, body, ct).ConfigureAwait(false));
+            // Not mapped: InstallApmPackageAsync stands in no file of the first commit.
+            // group.MapPost("/management/apm/install", async (ApmPackageBody body, CancellationToken ct) =>
+                // await InstallApmPackageAsync(homeDir, body, ct).ConfigureAwait(false));
 
             // Preview, install, and configure handlers mutate or preview
             // extensions and therefore stay desktop-only. Status and update
@@ -224,11 +240,12 @@ internal static partial class ExtensionCatalogEndpoints
             // dependency approvals.
             group.MapGet("/management/installed/{extensionId}/preview-attestation", async (string extensionId, CancellationToken ct) =>
                 await GetCatalogItemAsync(homeDir, extensionId, "extension_not_found", ct).ConfigureAwait(false));
-            group.MapPost("/management/installed/{extensionId}/preview-attestation", async (
-                string extensionId,
-                [FromServices] INativeDependencyApprovalRegistry approvals,
-                CancellationToken ct) =>
-                await PreviewInstallAsync(homeDir, extensionId, approvals, ct).ConfigureAwait(false));
+            // Not mapped: PreviewInstallAsync (ExtensionCatalogEndpoints.2) is left out of the build.
+            // group.MapPost("/management/installed/{extensionId}/preview-attestation", async (
+                // string extensionId,
+                // [FromServices] INativeDependencyApprovalRegistry approvals,
+                // CancellationToken ct) =>
+                // await PreviewInstallAsync(homeDir, extensionId, approvals, ct).ConfigureAwait(false));
             // Install and update go through TrackExtensionOperationAsync rather than
             // RunExtensionMutationSerializedAsync. The operation body uses the tracker's token,
             // not the request's ct, so the tracker decides its lifetime.
@@ -247,29 +264,31 @@ internal static partial class ExtensionCatalogEndpoints
                     "install",
                     token => InstallExtensionAsync(homeDir, http, extensionId, token),
                     ct).ConfigureAwait(false));
-            group.MapPost("/management/installed/{extensionId}/update-preview", async (
-                string extensionId,
-                [FromServices] INativeDependencyApprovalRegistry approvals,
-                CancellationToken ct) =>
-                await PreviewUpdateAsync(homeDir, extensionId, approvals, ct).ConfigureAwait(false));
+            // Not mapped: PreviewUpdateAsync stands in no file of the first commit.
+            // group.MapPost("/management/installed/{extensionId}/update-preview", async (
+                // string extensionId,
+                // [FromServices] INativeDependencyApprovalRegistry approvals,
+                // CancellationToken ct) =>
+                // await PreviewUpdateAsync(homeDir, extensionId, approvals, ct).ConfigureAwait(false));
             // Update takes an AcceptPolicyRequest in its body, so accepting policy and applying a
             // staged update happen in one request.
-            group.MapPost("/management/installed/{extensionId}/update", async (
-                HttpContext http,
-                DeviceAuthService auth,
-                BackgroundTaskStore tasks,
-                string extensionId,
-                AcceptPolicyRequest request,
-                CancellationToken ct) =>
-                await TrackExtensionOperationAsync(
-                    homeDir,
-                    http,
-                    auth,
-                    tasks,
-                    extensionId,
-                    "update",
-                    token => UpdateExtensionAsync(homeDir, http, extensionId, request, token),
-                    ct).ConfigureAwait(false));
+            // Not mapped: UpdateExtensionAsync stands in no file of the first commit.
+            // group.MapPost("/management/installed/{extensionId}/update", async (
+                // HttpContext http,
+                // DeviceAuthService auth,
+                // BackgroundTaskStore tasks,
+                // string extensionId,
+                // AcceptPolicyRequest request,
+                // CancellationToken ct) =>
+                // await TrackExtensionOperationAsync(
+                    // homeDir,
+                    // http,
+                    // auth,
+                    // tasks,
+                    // extensionId,
+                    // "update",
+                    // token => UpdateExtensionAsync(homeDir, http, extensionId, request, token),
+                    // ct).ConfigureAwait(false));
             // Recovery of a pending operation runs under the same per-extension serialization as
             // configure, start and stop, so it cannot interleave with them.
             group.MapPost(
@@ -282,23 +301,26 @@ internal static partial class ExtensionCatalogEndpoints
                         ct).ConfigureAwait(false));
             // The graph is read with the approval registry, so the preview reflects which native
             // dependencies are already approved.
-            group.MapGet("/management/installed/{extensionId}/native-dependency-graph", async (
-                string extensionId,
-                [FromServices] INativeDependencyApprovalRegistry approvals,
-                CancellationToken ct) =>
-                await PreviewNativeDependencyGraphAsync(homeDir, extensionId, approvals, ct).ConfigureAwait(false));
-            group.MapPost("/management/installed/{extensionId}/native-dependency-graph/activate", async (
-                HttpContext http,
-                string extensionId,
-                NativeDependencyGraphConsentRequest request,
-                CancellationToken ct) =>
-                await ActivateNativeDependencyGraphAsync(homeDir, http, extensionId, request, ct).ConfigureAwait(false));
-            group.MapPost("/management/installed/{extensionId}/native-dependency-graph/rollback", async (
-                HttpContext http,
-                string extensionId,
-                NativeDependencyGraphRollbackRequest request,
-                CancellationToken ct) =>
-                await RollbackNativeDependencyGraphAsync(homeDir, http, extensionId, request, ct).ConfigureAwait(false));
+            // Not mapped: the native dependency graph handlers (ExtensionCatalogEndpoints.2) are left out of the build.
+            // group.MapGet("/management/installed/{extensionId}/native-dependency-graph", async (
+                // string extensionId,
+                // [FromServices] INativeDependencyApprovalRegistry approvals,
+                // CancellationToken ct) =>
+                // await PreviewNativeDependencyGraphAsync(homeDir, extensionId, approvals, ct).ConfigureAwait(false));
+            // Not mapped: see above.
+            // group.MapPost("/management/installed/{extensionId}/native-dependency-graph/activate", async (
+                // HttpContext http,
+                // string extensionId,
+                // NativeDependencyGraphConsentRequest request,
+                // CancellationToken ct) =>
+                // await ActivateNativeDependencyGraphAsync(homeDir, http, extensionId, request, ct).ConfigureAwait(false));
+            // Not mapped: see above.
+            // group.MapPost("/management/installed/{extensionId}/native-dependency-graph/rollback", async (
+                // HttpContext http,
+                // string extensionId,
+                // NativeDependencyGraphRollbackRequest request,
+                // CancellationToken ct) =>
+                // await RollbackNativeDependencyGraphAsync(homeDir, http, extensionId, request, ct).ConfigureAwait(false));
             group.MapGet("/management/installed/{extensionId}/deployment", async (
                 string extensionId,
                 CancellationToken ct) =>
@@ -323,7 +345,7 @@ internal static partial class ExtensionCatalogEndpoints
                 await RunExtensionMutationSerializedAsync(
                     homeDir,
                     extensionId,
-                    token => RunExtensionDeploymentTargetOperationAsync(homeDir, http, extensionId, request, token),
+                    token => ExecuteTargetMachineOperationAsync(homeDir, http, extensionId, request, token),
                     ct).ConfigureAwait(false));
             group.MapPost("/management/installed/{extensionId}/config", async (string extensionId, ExtensionConfigurationRequest request, CancellationToken ct) =>
                 await RunExtensionMutationSerializedAsync(

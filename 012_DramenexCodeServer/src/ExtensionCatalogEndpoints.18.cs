@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Security.Cryptography;
+using Dramenex.ExtensionHost;
 using Dramenex.Extensions.Abstractions;
 using Dramenex.Extensions.Broker;
 using Dramenex.ServiceCatalog;
@@ -28,34 +29,6 @@ internal static partial class ExtensionCatalogEndpoints
                 ExtensionRuntimeAction.Restart,
                 token),
             ct).ConfigureAwait(false);
-    }
-
-    private static async Task<IResult> UninstallExtensionAsync(
-        string homeDir,
-        HttpContext http,
-        string extensionId,
-        ExtensionUninstallRequest request,
-        CancellationToken ct)
-    {
-        // The actor is resolved first, so a rejected caller never reaches the serialized mutation.
-        var actor = ResolveUninstallActor(http, "uninstall");
-        if (actor.Error is not null)
-        {
-            return actor.Error;
-        }
-
-        return await RunExtensionMutationSerializedAsync(
-                homeDir,
-                extensionId,
-                token => UninstallInstalledExtensionAsync(
-                    homeDir,
-                    http,
-                    extensionId,
-                    request,
-                    actor.ActorId,
-                    token),
-                ct)
-            .ConfigureAwait(false);
     }
 
     internal static async Task<IResult> DownloadUninstallExportAsync(
@@ -227,5 +200,67 @@ internal static partial class ExtensionCatalogEndpoints
             .ConfigureAwait(false);
         // Falls back to the in-memory state when the lifecycle returns no details.
         return refreshed ?? details with { State = state };
+    }
+
+    private const string PublicCatalogBaseUrl = "https://extend.dramenex.example";
+    private const string CommunityRepositoryName = "dramenex-community-modules";
+    private const string CommunityRepositoryUrl =
+        "https://github.com/example-org/dramenex-community-modules.git";
+
+    /// <summary>
+    /// A registry registered in the container takes precedence; otherwise one is built for this
+    /// home directory.
+    /// </summary>
+    private static ExtensionSidecarRegistry SidecarRegistry(string homeDir, HttpContext http) =>
+        http.RequestServices.GetService<ExtensionSidecarRegistry>() ?? ExtensionSidecarRegistries.ForHome(homeDir);
+
+    private static IResult ReadSidecarStates(string homeDir, HttpContext http)
+    {
+        var registry = SidecarRegistry(homeDir, http);
+        // Enum states are sent as their names.
+        return Results.Json(new
+        {
+            digests = registry.Digests.Select(digest => new { digest, state = registry.StateOf(digest).ToString() }),
+            retirements = registry.Retirements.Select(item => new
+            {
+                packageDigest = item.PackageDigest,
+                state = item.State.ToString(),
+                processes = item.Processes.Select(process => new
+                {
+                    processId = process.ProcessId,
+                    startTimeUtc = process.StartTimeUtc
+                }),
+                since = item.Since,
+                detail = item.Detail,
+                item.RefusedAcquires
+            })
+        }, JsonOptions);
+    }
+
+    private static async Task<IResult> RecoverSidecarAsync(string homeDir, HttpContext http, string digest, SidecarRecoveryRequest request, CancellationToken ct)
+    {
+        var actor = ResolveUninstallActor(http, "sidecar recovery");
+        if (actor.Item2 is not null) return actor.Item2;
+        // The body must repeat the route digest exactly (ordinal). A missing body or field fails
+        // the comparison and gets 400.
+        if (!string.Equals(request?.ConfirmDigest, digest, StringComparison.Ordinal))
+            return Results.Json(new { error = "confirmation_required", message = "Repeat the digest in confirmDigest to recover its sidecar." }, JsonOptions, statusCode: StatusCodes.Status400BadRequest);
+
+        // The recovering actor is recorded as "account:" followed by the resolved account.
+        var result = await SidecarRegistry(homeDir, http).RecoverAsync(digest, "account:" + actor.Item1, ct).ConfigureAwait(false);
+        return Results.Json(new
+        {
+            outcome = result.Outcome.ToString(),
+            result.PackageDigest,
+            result.Cleared,
+            confirmed = result.Confirmed.Select(process => new { processId = process.ProcessId, startTimeUtc = process.StartTimeUtc }),
+            unresolved = result.Unresolved.Select(process => new { processId = process.ProcessId, startTimeUtc = process.StartTimeUtc }),
+            result.Detail
+        }, JsonOptions, statusCode: result.Outcome switch
+        {
+            SidecarRecoveryOutcome.Recovered => StatusCodes.Status200OK,
+            SidecarRecoveryOutcome.NoOwnerState => StatusCodes.Status404NotFound,
+            _ => StatusCodes.Status409Conflict
+        });
     }
 }

@@ -185,7 +185,7 @@ internal static partial class ExtensionCatalogEndpoints
             extensionId,
             ct).ConfigureAwait(false);
         var lifecycle = CreateLifecycle(homeDir);
-        var details = await lifecycle.GetDetailsAsync(extensionId, cancellationToken: ct).ConfigureAwait(false);
+        var details = await lifecycle.GetDetailsAsync(extensionId, ct: ct).ConfigureAwait(false);
         // A failed recovery returns 409. The installed extension is null if the extension no
         // longer has details after recovery.
         return Results.Json(new ExtensionRecoveryOperationResponse(
@@ -200,7 +200,7 @@ internal static partial class ExtensionCatalogEndpoints
     private static async Task<IResult> GetExtensionDeploymentAsync(string homeDir, string extensionId, CancellationToken ct)
     {
         var lifecycle = CreateLifecycle(homeDir);
-        var details = await lifecycle.GetDetailsAsync(extensionId, cancellationToken: ct).ConfigureAwait(false);
+        var details = await lifecycle.GetDetailsAsync(extensionId, ct: ct).ConfigureAwait(false);
         if (details is null) return Results.Json(new { error = "extension_not_installed" }, JsonOptions, statusCode: StatusCodes.Status404NotFound);
         return Results.Json(new ExtensionDeploymentResponse(ToInstallPlan(details.State), ToInstalledExtension(details)), JsonOptions);
     }
@@ -216,7 +216,7 @@ internal static partial class ExtensionCatalogEndpoints
         if (string.IsNullOrWhiteSpace(request.MachineId))
             return Results.Json(new { error = "machine_id_required" }, JsonOptions, statusCode: StatusCodes.Status400BadRequest);
         var lifecycle = CreateLifecycle(homeDir);
-        var details = await lifecycle.GetDetailsAsync(extensionId, cancellationToken: ct).ConfigureAwait(false);
+        var details = await lifecycle.GetDetailsAsync(extensionId, ct: ct).ConfigureAwait(false);
         if (details is null) return Results.Json(new { error = "extension_not_installed" }, JsonOptions, statusCode: StatusCodes.Status404NotFound);
         var component = SelectTargetComponent(details.State.Components, request.ComponentId);
         if (component is null) return Results.Json(new { error = "target_component_not_found", message = "Choose a target-machine component from this extension." }, JsonOptions, statusCode: StatusCodes.Status404NotFound);
@@ -240,7 +240,7 @@ internal static partial class ExtensionCatalogEndpoints
         await WriteInstallStateAsync(details.StatePath, state, ct).ConfigureAwait(false);
         // The details are read again after the write. If that read returns null, the response is
         // built from the state held in memory.
-        var reloaded = await lifecycle.GetDetailsAsync(extensionId, cancellationToken: ct).ConfigureAwait(false);
+        var reloaded = await lifecycle.GetDetailsAsync(extensionId, ct: ct).ConfigureAwait(false);
         return Results.Json(new ExtensionDeploymentResponse(ToInstallPlan(state), reloaded is null ? ToInstalledExtension(details with { State = state }) : ToInstalledExtension(reloaded)), JsonOptions);
     }
 
@@ -267,7 +267,7 @@ internal static partial class ExtensionCatalogEndpoints
             }
             var permissions = ReadVerifiedInstalledV2Permissions(details.State, details.InstallDirectory);
             var requested = BuildCapabilityPreview(manifest, permissions);
-            var granted = CapabilityGrantResolver.ExtractGrantedCapabilities(details.State.RuntimePolicy);
+            var granted = CapabilityGrantResolver.ExtractGrantedCapabilities(details.State.RuntimePolicy, null, null, null);
             // A capability is missing when its name is not among those the accepted policy grants.
             // All missing names are reported together.
             var missing = requested.Where(capability => !granted.Contains(capability.Capability)).ToArray();

@@ -265,13 +265,13 @@ internal static partial class ExtensionCatalogEndpoints
         {
             await entitlements.UpsertAsync(
                 accountId, legacyApplication.Id, details.State.ModuleId,
-                capability, details.State.ActiveDigest, request?.ContributionId, true, ct: ct).ConfigureAwait(false);
+                capability, details.State.ActiveDigest, request?.ContributionId, true, cancellationToken: ct).ConfigureAwait(false);
         }
         else
         {
             var entitled = await entitlements.IsEntitledAsync(
                 accountId, actor.ApplicationId, details.State.ModuleId,
-                capability, details.State.ActiveDigest, request?.ContributionId, ct: ct).ConfigureAwait(false);
+                capability, details.State.ActiveDigest, request?.ContributionId, cancellationToken: ct).ConfigureAwait(false);
             if (!entitled)
                 return Results.Json(new { error = "application_mismatch", message = "The calling application is not entitled to this package." }, JsonOptions, statusCode: StatusCodes.Status403Forbidden);
         }
@@ -369,7 +369,7 @@ internal static partial class ExtensionCatalogEndpoints
         var grants = http.RequestServices.GetRequiredService<IExtensionAccountGrantStore>();
         // Revocation is limited to the caller's account, this module's active digest and the
         // calling application.
-        var revoked = await grants.RevokeAsync(actor.AccountId, details.State.ModuleId, details.State.ActiveDigest, ct: ct, applicationId: actor.ApplicationId).ConfigureAwait(false);
+        var revoked = await grants.RevokeAsync(actor.AccountId, details.State.ModuleId, details.State.ActiveDigest, cancellationToken: ct, applicationId: actor.ApplicationId).ConfigureAwait(false);
         return Results.Json(new { ok = true, revoked }, JsonOptions);
     }
 
@@ -431,27 +431,4 @@ internal static partial class ExtensionCatalogEndpoints
         }
     }
 
-    private static async Task<IResult> UninstallInstalledExtensionAsync(
-        string homeDir,
-        HttpContext http,
-        string extensionId,
-        ExtensionUninstallRequest request,
-        string actorAccountId,
-        CancellationToken ct)
-    {
-        var loggerFactory = http.RequestServices.GetService<ILoggerFactory>();
-        var logger = loggerFactory?.CreateLogger<ModuleLifecycleManager>();
-        var lifecycle = new ModuleLifecycleManager(
-            new JsonModuleInstallStateStore(homeDir), homeDir, logger,
-            databaseArtifactProvisioning: http.RequestServices.GetRequiredService<IDatabaseArtifactProvisioner>());
-        // The first uninstall call must succeed before the runtime is stopped. A refused request
-        // leaves the runtime running. Only the second call's result is returned.
-        var preflight = await lifecycle.UninstallAsync(
-            extensionId, request.BackupPath, request.CreateBackup, actorAccountId, ct).ConfigureAwait(false);
-        if (!preflight.Succeeded) return LifecycleResult(preflight);
-        await CreateSupervisor(homeDir, http).StopAsync(extensionId, ct: ct).ConfigureAwait(false);
-        var result = await lifecycle.UninstallAsync(
-            extensionId, request.BackupPath, request.CreateBackup, actorAccountId, ct).ConfigureAwait(false);
-        return LifecycleResult(result);
-    }
 }

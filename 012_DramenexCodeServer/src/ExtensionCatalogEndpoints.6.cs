@@ -235,7 +235,7 @@ internal static partial class ExtensionCatalogEndpoints
                 1,
                 null,
                 null,
-                RetryAfterReconnect: false),
+                CanRetry: false),
             "server",
             cancellationToken: ct).ConfigureAwait(false);
         try
@@ -277,7 +277,7 @@ internal static partial class ExtensionCatalogEndpoints
                     2,
                     null,
                     null,
-                    RetryAfterReconnect: false),
+                    CanRetry: false),
                 "server",
                 cancellationToken: CancellationToken.None).ConfigureAwait(false);
             return result;
@@ -313,7 +313,7 @@ internal static partial class ExtensionCatalogEndpoints
                     2,
                     null,
                     null,
-                    RetryAfterReconnect: false),
+                    CanRetry: false),
                 "server",
                 cancellationToken: CancellationToken.None).ConfigureAwait(false);
             throw;

@@ -297,7 +297,7 @@ internal static partial class ExtensionCatalogEndpoints
     {
         return new(
             ModulesRoot(homeDir),
-            installStagingRoot: Path.Combine(homeDir, "catalog", "staging"));
+            stagingRoot: Path.Combine(homeDir, "catalog", "staging"));
     }
 
     /// <summary>
@@ -315,7 +315,7 @@ internal static partial class ExtensionCatalogEndpoints
             typeof(IInstalledPackageAccountData)) as IInstalledPackageAccountData;
         return new ModuleLifecycleManager(
             modulesRoot,
-            capabilityBroker: broker,
+            broker: broker,
             contributionCoordinator: contributions,
             accountData: accountData);
     }
@@ -433,7 +433,7 @@ internal static partial class ExtensionCatalogEndpoints
 
         var control = http.RequestServices.GetRequiredService<DaemonControlRouter>();
         if (!control.IsReachable(
-            accountDataRoot: homeDir,
+            homeDir: homeDir,
             accountId: accountId,
             machineId: requestedMachineId))
         {

@@ -371,7 +371,7 @@ internal static partial class ExtensionCatalogEndpoints
     private static IReadOnlyList<CatalogSource> FindDefaultSources()
     {
         return [
-            CatalogSource.Create("Dramenex hosted extensions", "https://api.catalog.example/v1/extensions/catalog", kind: "hostedCatalog", trustKey: "dramenex-public-catalog")
+            CatalogSource.Create("Dramenex hosted extensions", "https://api.catalog.example/v1/extensions/catalog", kind: "hostedCatalog", id: "dramenex-public-catalog")
         ];
     }
 

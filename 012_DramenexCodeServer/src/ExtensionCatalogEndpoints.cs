@@ -24,11 +24,6 @@ namespace Dramenex.Code.Server;
 
 internal static partial class ExtensionCatalogEndpoints
 {
-    private const string PublicCatalogBaseUrl = "https://extend.dramenex.example";
-    private const string CommunityRepositoryName = "dramenex-community-modules";
-    private const string CommunityRepositoryUrl =
-        "https://github.com/example-org/dramenex-community-modules.git";
-
     /// <summary>
     /// Every route hangs off one group so that the access filter sees each request; homeDir is the
     /// root for all extension state these routes read and write.
@@ -1379,62 +1374,6 @@ internal static partial class ExtensionCatalogEndpoints
             HttpContext http, string digest, SidecarRecoveryRequest request, CancellationToken ct) =>
         {
             return await RecoverSidecarAsync(homeDir, http, digest, request, ct);
-        });
-    }
-    /// <summary>
-    /// A registry registered in the container takes precedence; otherwise one is built for this
-    /// home directory.
-    /// </summary>
-    private static ExtensionSidecarRegistry SidecarRegistry(string homeDir, HttpContext http) =>
-        http.RequestServices.GetService<ExtensionSidecarRegistry>() ?? ExtensionSidecarRegistries.ForHome(homeDir);
-
-    private static IResult ReadSidecarStates(string homeDir, HttpContext http)
-    {
-        var registry = SidecarRegistry(homeDir, http);
-        // Enum states are sent as their names.
-        return Results.Json(new
-        {
-            digests = registry.Digests.Select(digest => new { digest, state = registry.StateOf(digest).ToString() }),
-            retirements = registry.Retirements.Select(item => new
-            {
-                packageDigest = item.PackageDigest,
-                state = item.State.ToString(),
-                processes = item.Processes.Select(process => new
-                {
-                    processId = process.ProcessId,
-                    startTimeUtc = process.StartTimeUtc
-                }),
-                since = item.Since,
-                detail = item.Detail,
-                item.RefusedAcquires
-            })
-        }, JsonOptions);
-    }
-
-    private static async Task<IResult> RecoverSidecarAsync(string homeDir, HttpContext http, string digest, SidecarRecoveryRequest request, CancellationToken ct)
-    {
-        var actor = ResolveUninstallActor(http, "sidecar recovery");
-        if (actor.Item2 is not null) return actor.Item2;
-        // The body must repeat the route digest exactly (ordinal). A missing body or field fails
-        // the comparison and gets 400.
-        if (!string.Equals(request?.ConfirmDigest, digest, StringComparison.Ordinal))
-            return Results.Json(new { error = "confirmation_required", message = "Repeat the digest in confirmDigest to recover its sidecar." }, JsonOptions, statusCode: StatusCodes.Status400BadRequest);
-
-        // The recovering actor is recorded as "account:" followed by the resolved account.
-        var result = await SidecarRegistry(homeDir, http).RecoverAsync(digest, "account:" + actor.Item1, ct).ConfigureAwait(false);
-        return Results.Json(new
-        {
-            outcome = result.Outcome.ToString(),
-            result.PackageDigest,
-            result.Cleared,
-            confirmed = result.Confirmed.Select(process => new { processId = process.ProcessId, startTimeUtc = process.StartTimeUtc }),
-            unresolved = result.Unresolved.Select(process => new { processId = process.ProcessId, startTimeUtc = process.StartTimeUtc }),
-            result.Detail
-        }, JsonOptions, statusCode: result.Outcome switch
-        {
-            SidecarRecoveryOutcome.Recovered => StatusCodes.Status200OK,
-            SidecarRecoveryOutcome.NoOwnerState => StatusCodes.Status404NotFound,
-            _ => StatusCodes.Status409Conflict
         });
     }
 }

@@ -93,13 +93,13 @@ internal static partial class ExtensionCatalogEndpoints
                 ct)
             .ConfigureAwait(false);
         var updatedComponent = UpdateTargetComponent(component, updated);
-        // Components are matched by Kind and Name, ignoring case; every match is replaced by the
+        // Components are matched by Cell and ComponentId, ignoring case; every match is replaced by the
         // updated component and the rest keep their order.
         var updatedState = details.State with
         {
             Components = details.State.Components.Select(
-                    existing => string.Equals(existing.Kind, updatedComponent.Kind, StringComparison.OrdinalIgnoreCase)
-                        && string.Equals(existing.Name, updatedComponent.Name, StringComparison.OrdinalIgnoreCase)
+                    existing => string.Equals(existing.Cell, updatedComponent.Cell, StringComparison.OrdinalIgnoreCase)
+                        && string.Equals(existing.ComponentId, updatedComponent.ComponentId, StringComparison.OrdinalIgnoreCase)
                         ? updatedComponent
                         : existing)
                 .ToArray()
@@ -114,88 +114,6 @@ internal static partial class ExtensionCatalogEndpoints
                 ToInstallPlan(updatedState),
                 refreshed is null ? ToInstalledExtension(details with { State = updatedState }) : ToInstalledExtension(refreshed)),
             JsonOptions);
-    }
-
-    /// <summary>
-    /// Uninstalls an extension. Built-in extensions are refused with 409. The local runtime is
-    /// stopped and target deployments are disabled before the package is removed.
-    /// </summary>
-    private static async Task<IResult> UninstallExtension(
-        string homeDir,
-        HttpContext http,
-        string extensionId,
-        ExtensionUninstallRequest? request,
-        string actorAccountId,
-        CancellationToken ct)
-    {
-        try
-        {
-            var lifecycle = CreateLifecycle(homeDir, http);
-            var details = await lifecycle.GetDetailsAsync(extensionId, null, ct).ConfigureAwait(false);
-            // When the extension is not found, the stop and disable steps are skipped and the
-            // uninstall still goes ahead.
-            if (details is not null)
-            {
-                if (BuiltInProviderPolicy.IsBuiltInSource(details.State.SourceName))
-                {
-                    return Results.Json(
-                        new
-                        {
-                            error = "bundled_extension_not_removable",
-                            message = "Built-in extensions cannot be uninstalled."
-                        },
-                        JsonOptions,
-                        statusCode: StatusCodes.Status409Conflict);
-                }
-
-                var stop = await CreateSupervisor(homeDir, http).StopAsync(extensionId, ct: ct)
-                    .ConfigureAwait(false);
-                if (!stop.Succeeded)
-                {
-                    return LocalRuntimeQuiescenceFailure("extension_uninstall_quiescence_failed");
-                }
-
-                var targetRemoval = await DisableTargetDeploymentsAsync(homeDir, http, details, ct)
-                    .ConfigureAwait(false);
-                if (targetRemoval is not null)
-                {
-                    return targetRemoval;
-                }
-            }
-
-            // A null request maps every option as null.
-            if (!ModuleUninstallRequest.TryMap(
-                    request?.SchemaVersion,
-                    request?.RemovePackageFiles,
-                    request?.ScopedDataDisposition,
-                    null,
-                    request?.DeleteFiles,
-                    out var uninstallRequest,
-                    out var mapError))
-            {
-                return Results.Json(
-                    new { error = "invalid_uninstall_request", message = mapError },
-                    JsonOptions,
-                    statusCode: StatusCodes.Status400BadRequest);
-            }
-
-            var result = await lifecycle.UninstallAsync(
-                    extensionId,
-                    uninstallRequest,
-                    actorAccountId: actorAccountId,
-                    ct: ct)
-                .ConfigureAwait(false);
-            // The export archive path is always cleared before it is returned.
-            return LifecycleResult(result with { ExportArchivePath = null });
-        }
-        catch (Exception ex)
-        {
-            // Any exception, including cancellation, becomes a 409 carrying the exception message.
-            return Results.Json(
-                new { error = "extension_uninstall_failed", message = ex.Message },
-                JsonOptions,
-                statusCode: StatusCodes.Status409Conflict);
-        }
     }
 
     private enum ExtensionRuntimeAction

@@ -21,6 +21,7 @@ public sealed record McpRegistryListMetadata
 public sealed record McpRegistryServerEntry
 {
     [JsonPropertyName("server")] public McpRegistryServerDetail? Server { get; init; }
+    [JsonPropertyName("_meta")] public System.Text.Json.JsonElement? Meta { get; init; }
 }
 
 public sealed record McpRegistryServerDetail
