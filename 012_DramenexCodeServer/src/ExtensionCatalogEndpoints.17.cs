@@ -76,7 +76,7 @@ internal static partial class ExtensionCatalogEndpoints
                         var publisher = context.HttpContext.RequestServices.GetRequiredService<ControlEventPublisher>();
                         // The notification is fire-and-forget with CancellationToken.None, so a
                         // client abort does not cancel it and the response never waits on it.
-                        _ = publisher.InvalidateAllAsync("extensions", new[] { "extension-mutation" }, CancellationToken.None);
+                        _ = publisher.InvalidateAllAsync("extensions", new { reason = "extension-mutation" }, CancellationToken.None);
                     }
 
                     return result;

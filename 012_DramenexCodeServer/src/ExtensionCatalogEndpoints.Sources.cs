@@ -53,7 +53,7 @@ internal static partial class ExtensionCatalogEndpoints
         if (!HttpMethods.IsGet(context.HttpContext.Request.Method) && result is not IStatusCodeHttpResult { StatusCode: >= 400 })
         {
             var publisher = context.HttpContext.RequestServices.GetRequiredService<ControlEventPublisher>();
-            _ = publisher.InvalidateAllAsync("extensions", new[] { "extension-mutation" }, CancellationToken.None);
+            _ = publisher.InvalidateAllAsync("extensions", new { reason = "extension-mutation" }, CancellationToken.None);
         }
         return result;
     }

@@ -1,7 +1,15 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Security.Claims;
 using Dramenex.Auth;
 using Dramenex.Cell.Db;
 using Dramenex.Cell.Db.Entities;
 using Dramenex.Code.Server;
+using Dramenex.ServiceCatalog;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
@@ -59,6 +67,52 @@ public sealed class ExtensionTests : IDisposable
             ReasonCode = "handler_failed", AttemptCount = 5, CreatedAt = 1,
         });
         context.SaveChanges();
+    }
+
+    // A local catalog folder added as a source through the catalog routes is scanned (its package
+    // counted) and its extension appears in the catalog.
+    [Fact]
+    public async Task CatalogRoutes_ALocalSourceListsItsExtension()
+    {
+        var folder = Path.Combine(_home, "local-catalog");
+        Directory.CreateDirectory(Path.Combine(folder, "hello"));
+        File.WriteAllBytes(Path.Combine(folder, "hello", "dramenex.module.json"), JsonSerializer.SerializeToUtf8Bytes(new ModuleManifest
+        {
+            Id = "test.hello", Name = "Hello", Version = "1.0.0", Kind = "extension", Runtime = new ModuleRuntime { Kind = "node" },
+        }));
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseTestServer();
+        // The services the cell registers for these routes (CellWebHost).
+        using var key = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
+        builder.Services.AddDramenexCellDatabase(new CellDatabaseOptions
+        {
+            HomeDirectory = _home, DatabasePath = Path.Combine(_home, "dramenex.db"), Provider = CellDatabaseProviderKind.Sqlite,
+        });
+        builder.Services.AddDramenexDeviceAuth(auth => auth.JwtSigningKeyPkcs8 = Convert.ToBase64String(key.ExportPkcs8PrivateKey()));
+        builder.Services.AddSignalR();
+        builder.Services.AddSingleton<ControlEventPublisher>();
+        builder.Services.AddSingleton<BackgroundTaskStore>();
+        await using var app = builder.Build();
+        // The route groups require an authenticated caller and the cell registers no authentication
+        // scheme for them yet, so the test signs its caller in ahead of the authorization middleware.
+        app.Use((http, next) =>
+        {
+            http.User = new ClaimsPrincipal(new ClaimsIdentity([new Claim("account_id", "acct_a")], "test"));
+            return next(http);
+        });
+        app.UseAuthorization();
+        ExtensionCatalogEndpoints.MapRoutes(app, _home);
+        await app.StartAsync();
+        var client = app.GetTestClient();
+
+        var added = await client.PostAsJsonAsync("/api/extensions/management/sources", new { name = "Local", url = folder });
+        Assert.Equal(HttpStatusCode.OK, added.StatusCode);
+        using var sources = JsonDocument.Parse(await added.Content.ReadAsStringAsync());
+        var local = sources.RootElement.GetProperty("sources").EnumerateArray().Single(source => source.GetProperty("name").GetString() == "Local");
+        Assert.Equal(1, local.GetProperty("packageCount").GetInt32());
+        Assert.True(local.GetProperty("removable").GetBoolean());
+        using var catalog = JsonDocument.Parse(await client.GetStringAsync("/api/extensions/catalog"));
+        Assert.Contains(catalog.RootElement.GetProperty("extensions").EnumerateArray(), item => item.GetProperty("id").GetString() == "test.hello");
     }
 
     // An operator skips the event that poisoned a quarantined consumer: the consumer resumes past
