@@ -448,23 +448,6 @@ internal static partial class BundledLocalRuntime
         }
     }
 
-    /// <summary>Decide whether a launch must be rolled back after spawn: only an admitted launch whose remote effect started is kept.</summary>
-    internal static bool ShouldRollbackLaunchAfterSpawn(WorkbenchLaunchAdmission? admission, bool remoteEffectStarted)
-        => admission is null || !remoteEffectStarted;
-
-    /// <summary>Require the Queue worker lease and its embedded human principal to bind the same account and proven context.</summary>
-    private static bool SameTrustedQueuePrincipal(DeviceAuthClaims expected, DeviceAuthClaims actual)
-        => string.Equals(expected.AccountId, actual.AccountId, StringComparison.Ordinal)
-            && string.Equals(expected.PrincipalId, actual.PrincipalId, StringComparison.Ordinal)
-            && string.Equals(expected.PrincipalKind, actual.PrincipalKind, StringComparison.Ordinal)
-            && string.Equals(expected.Product, actual.Product, StringComparison.Ordinal)
-            && string.Equals(expected.ResolvedApplicationId, actual.ResolvedApplicationId, StringComparison.Ordinal)
-            && string.Equals(expected.ClientDeviceId, actual.ClientDeviceId, StringComparison.Ordinal)
-            && string.Equals(expected.MachineId, actual.MachineId, StringComparison.Ordinal)
-            && expected.CredentialVersion == actual.CredentialVersion
-            && expected.AccountSecurityVersion == actual.AccountSecurityVersion
-            && expected.PolicyVersion == actual.PolicyVersion;
-
     /// <summary>Resume and permission control routes.</summary>
     private static void MapDaemonCodeSessionRoutes(
         WebApplication app,

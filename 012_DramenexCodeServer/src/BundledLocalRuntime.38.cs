@@ -17,7 +17,7 @@ internal static partial class BundledLocalRuntime
     /// Agent-host executor session launch. Mint provider leases first, then
     /// spawn an isolated daemon session for the Dramenex Agent executor.
     /// </summary>
-    private static async Task<IResult> StartCodeSessionAsync(
+    internal static async Task<IResult> StartCodeSessionAsync(
         HttpContext http,
         StartCodeSessionBody body,
         DeviceAuthClaims? trustedQueueCaller = null)
@@ -30,7 +30,7 @@ internal static partial class BundledLocalRuntime
         ProjectIntelligenceSessionExecutionGrantService projectIntelligenceExecutionGrants;
         WorkbenchSessionLaunchFence? workbenchFence = null;
         WorkbenchLaunchAdmission? workbenchAdmission = null;
-        SessionReservationRow? reservedSession = null;
+        BundledLocalDataStore.ReservedSession? reservedSession = null;
         var issuedLeases = new List<IssueProviderCredentialLeaseResponse>();
         IssueExecutionGrantResponse? executionGrant = null;
         IssueProjectIntelligenceReadGrantResponse? projectIntelligenceReadGrant = null;
@@ -431,14 +431,14 @@ internal static partial class BundledLocalRuntime
                 new { code = "workspace_path_not_allowed", message = workspacePathError },
                 statusCode: StatusCodes.Status409Conflict);
         }
-        WriterLeaseRow? scopedWriterLease = null;
+        CellCoordinationStore.WriterLease? scopedWriterLease = null;
         // The writer lease is taken only when a project is known. Its fencing token is carried by
         // every lease, every grant and the spawn request.
         if (!string.IsNullOrWhiteSpace(projectId) && !cellStore.TryAcquireWriterLease(
                 claims.AccountId,
                 projectId,
                 executionEnvironmentId,
-                explicitCompatibility: false,
+                allowTransfer: false,
                 WriterLeaseDurationMs,
                 out scopedWriterLease,
                 out var writerFailure))
@@ -656,10 +656,10 @@ internal static partial class BundledLocalRuntime
         }
         else
         {
-            mcpResolution = await ApplyUserOwnedMcpAsync(
+            mcpResolution = await ResolveSecureMcpAsync(
                 http,
-                claims.AccountId,
-                ResolveSecureMcpConfig(store, claims.AccountId, body.Mcp));
+                ResolveSecureMcpConfig(store, claims.AccountId, body.Mcp),
+                claims.AccountId);
         }
         if (mcpResolution.Error is not null)
         {
@@ -1317,21 +1317,21 @@ internal static partial class BundledLocalRuntime
         // sees the current reservation, leases and grants, including ones issued after an earlier
         // step. That is why those variables are declared at the top of the method and not inside
         // the blocks that assign them.
-        Task RollbackLaunchAsync() => RollbackStartedLaunchAsync(
-            store,
-            providerLeases,
-            executionGrants,
-            projectIntelligenceReadGrants,
-            projectIntelligenceExecutionGrants,
-            workbenchFence,
-            claims,
+        Task RollbackLaunchAsync() => RollbackStartedCodeSessionAsync(
             clientContext,
-            projectId,
-            reservedSession,
             workbenchAdmission,
+            workbenchFence!,
             issuedLeases,
+            providerLeases,
             executionGrant,
+            executionGrants,
             workbenchReadGrant,
-            workbenchExecutionGrant);
+            projectIntelligenceReadGrants,
+            workbenchExecutionGrant,
+            projectIntelligenceExecutionGrants,
+            projectId,
+            store,
+            claims,
+            reservedSession);
     }
 }

@@ -17,7 +17,7 @@ internal static partial class BundledLocalRuntime {
         if (authorized.Error is not null) {
             return authorized.Error;
         }
-        var account = authorized.Context!;
+        var account = authorized.Client;
 
         var machineUnavailable = await EnsureMachineControlRouteAsync(http, auth, homeDir, account.AccountId, machineId).ConfigureAwait(false);
         if (machineUnavailable is not null) {

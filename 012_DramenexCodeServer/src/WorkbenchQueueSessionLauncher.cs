@@ -24,7 +24,7 @@ internal sealed partial class WorkbenchQueueSessionLauncher : IWorkbenchQueueSes
         http.Request.Path = "/v1/agent-sessions";
         http.RequestAborted = cancellationToken;
         http.Response.Body = responseBody;
-        await (await BundledLocalRuntime.StartSessionAsync(http, body, request.Caller).ConfigureAwait(false)).ExecuteAsync(http).ConfigureAwait(false);
+        await (await BundledLocalRuntime.StartCodeSessionAsync(http, body, request.Caller).ConfigureAwait(false)).ExecuteAsync(http).ConfigureAwait(false);
         // The endpoint leaves the stream at its end, so it must be rewound or parsing sees no
         // input.
         responseBody.Position = 0;
@@ -32,12 +32,12 @@ internal sealed partial class WorkbenchQueueSessionLauncher : IWorkbenchQueueSes
         // malformed body instead of returning an error result.
         using var document = await JsonDocument.ParseAsync(responseBody, cancellationToken: cancellationToken).ConfigureAwait(false);
         var root = document.RootElement;
-        var sessionId = TryReadString(root, "session_id");
+        var sessionId = TryReadString(root, "sessionId");
         // Success needs both a 2xx status and a non-blank session_id. A 2xx response without an id
         // falls through and reports, for example, "workbench_session_launch_http_200".
         if (http.Response.StatusCode is >= 200 and < 300 && !string.IsNullOrWhiteSpace(sessionId))
-            return new WorkbenchQueueLaunchResult(sessionId, root.TryGetProperty("reused", out var reused) && reused.ValueKind == JsonValueKind.True, null);
-        var error = TryReadString(root, "error") ?? $"workbench_session_launch_http_{http.Response.StatusCode}";
+            return new WorkbenchQueueLaunchResult(sessionId, root.TryGetProperty("replayed", out var reused) && reused.ValueKind == JsonValueKind.True, null);
+        var error = TryReadString(root, "error") ?? TryReadString(root, "code") ?? $"workbench_session_launch_http_{http.Response.StatusCode}";
         var message = TryReadString(root, "message");
         // The error code is combined with the message when one is present, as "code: message".
         return new WorkbenchQueueLaunchResult(string.Empty, false, string.IsNullOrWhiteSpace(message) ? error : error + ": " + message);
