@@ -126,13 +126,15 @@ public sealed class ProjectIntelligenceTests : IDisposable
     }
 }
 
-/// <summary>The Workbench queue dispatcher on a SQLite cell database, with a launcher that records its requests.</summary>
+/// <summary>
+/// The Workbench queue dispatcher on a SQLite cell database, launching through the real session
+/// launcher (recorded on the way) with the services the cell host registers for it.
+/// </summary>
 public sealed class WorkbenchQueueDispatcherTests : IDisposable
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private readonly string _home = Directory.CreateTempSubdirectory("dramenex-p012-").FullName;
     private readonly ServiceProvider _services;
-    private readonly JwtAccessTokenService _jwt;
     private readonly DeviceAuthService _auth;
     private readonly DeviceAuthDatabase _database;
 
@@ -140,12 +142,21 @@ public sealed class WorkbenchQueueDispatcherTests : IDisposable
     {
         var cell = new CellDatabaseOptions { HomeDirectory = _home, DatabasePath = Path.Combine(_home, "dramenex.db") };
         using var key = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
-        var options = Microsoft.Extensions.Options.Options.Create(new DeviceAuthOptions { JwtSigningKeyPkcs8 = Convert.ToBase64String(key.ExportPkcs8PrivateKey()) });
-        _services = new ServiceCollection().AddDramenexCellDatabase(cell).BuildServiceProvider();
+        var signingKey = Convert.ToBase64String(key.ExportPkcs8PrivateKey());
+        var services = new ServiceCollection().AddDramenexCellDatabase(cell).AddLogging()
+            .AddDramenexDeviceAuth(auth => auth.JwtSigningKeyPkcs8 = signingKey);
+        services.AddSignalR();
+        services.AddSingleton(new WorkflowRuntimeOptions(_home));
+        services.AddSingleton(new InstalledLlmProviderRegistry(_home, false));
+        services.AddSingleton(sp => new BundledLocalDataStore(sp.GetRequiredService<CellSnapshotStore>(), _home, sp.GetRequiredService<InstalledLlmProviderRegistry>()));
+        foreach (var type in new[] { typeof(ManagedCliProxyAccountService), typeof(ProviderCredentialLeaseService), typeof(ProjectIntelligenceStore),
+            typeof(ProjectIntelligenceReadGrantService), typeof(ProjectIntelligenceSessionExecutionGrantService), typeof(CellCoordinationStore),
+            typeof(ExecutionEnvironmentStore), typeof(ControlEventPublisher) })
+            services.AddSingleton(type);
+        _services = services.BuildServiceProvider();
         using (var db = Contexts.CreateDbContext()) db.Database.EnsureCreated();
-        _database = new DeviceAuthDatabase(Contexts);
-        _jwt = new JwtAccessTokenService(options);
-        _auth = new DeviceAuthService(new DeviceSignatureVerifier(options), _jwt, _database, new DpopProofService(_database), options);
+        _database = _services.GetRequiredService<DeviceAuthDatabase>();
+        _auth = _services.GetRequiredService<DeviceAuthService>();
     }
 
     private IDbContextFactory<CellDbContext> Contexts => _services.GetRequiredService<IDbContextFactory<CellDbContext>>();
@@ -153,18 +164,17 @@ public sealed class WorkbenchQueueDispatcherTests : IDisposable
     public void Dispose()
     {
         _services.Dispose();
-        _jwt.Dispose();
         SqliteConnection.ClearAllPools();
         Directory.Delete(_home, recursive: true);
     }
 
-    private sealed class RecordingLauncher : IWorkbenchQueueSessionLauncher
+    private sealed class RecordingLauncher(IWorkbenchQueueSessionLauncher launcher) : IWorkbenchQueueSessionLauncher
     {
         public List<WorkbenchQueueLaunchRequest> Requests { get; } = [];
         public Task<WorkbenchQueueLaunchResult> LaunchAsync(WorkbenchQueueLaunchRequest request, CancellationToken cancellationToken)
         {
             Requests.Add(request);
-            return Task.FromResult(new WorkbenchQueueLaunchResult(string.Empty, false, "workbench_session_launch_http_409"));
+            return launcher.LaunchAsync(request, cancellationToken);
         }
     }
 
@@ -183,16 +193,16 @@ public sealed class WorkbenchQueueDispatcherTests : IDisposable
         }
         var actor = new AccountAuthorizationPolicy().Create(claims);
         var scope = new ProjectIntelligenceScope(claims.AccountId, "prj_1");
-        var store = new ProjectIntelligenceStore(Contexts);
+        var store = _services.GetRequiredService<ProjectIntelligenceStore>();
         foreach (var (id, status) in new[] { ("w1", "achieved"), ("w2", "proposed") })
             Assert.True((await store.WriteAsync(actor, new("work_item", id, scope, 0, 1), JsonSerializer.SerializeToElement(
                 new ProjectIntelligenceWorkItemRevision(id, 1, null, scope, "Task " + id, "task", status, "manual", null!, [], ExecutionStatus: status), Json), id)).Ok);
         var plan = new ProjectIntelligenceWorkbenchPlanRevision("workbench", 1, null, scope,
             [new("work_item", "w1"), new("work_item", "w2")], new ProjectIntelligenceWorkbenchStrategy(), new ProjectIntelligenceWorkbenchVersions(), [], null, 1M, null);
         Assert.True((await store.WriteAsync(actor, new("workbench_plan", "workbench", scope, 0, 1), JsonSerializer.SerializeToElement(plan, Json), "plan")).Ok);
-        var data = new BundledLocalDataStore(_services.GetRequiredService<CellSnapshotStore>(), _home, new InstalledLlmProviderRegistry(_home, false));
+        var data = _services.GetRequiredService<BundledLocalDataStore>();
         var queue = data.SetWorkbenchQueue(claims, "prj_1", "wsp_1", 0, running: true);
-        var launcher = new RecordingLauncher();
+        var launcher = new RecordingLauncher(new WorkbenchQueueSessionLauncher(_services));
         var dispatcher = new WorkbenchQueueDispatcher(data, store, launcher, _database,
             new ApplicationAuthorizationService(new AccountAuthorizationPolicy()), Microsoft.Extensions.Logging.Abstractions.NullLogger<WorkbenchQueueDispatcher>.Instance);
 
@@ -201,7 +211,8 @@ public sealed class WorkbenchQueueDispatcherTests : IDisposable
         var request = Assert.Single(launcher.Requests);
         Assert.Equal(("w2", 1L, queue.Revision, "wsp_1"), (request.WorkItemId, request.WorkItemRevision, request.QueueRevision, request.WorkspaceId));
         var paused = data.GetWorkbenchQueue(claims.AccountId, "prj_1")!;
-        Assert.Equal(("paused", "workbench_session_launch_http_409"), (paused.Status, paused.LastError));
+        // The start refuses the workspace's environment, which no daemon backs; the queue pauses on that code.
+        Assert.Equal(("paused", "daemon_backed_environment_required"), (paused.Status, paused.LastError));
         Assert.Empty(data.ListRunningWorkbenchQueues());
     }
 }
