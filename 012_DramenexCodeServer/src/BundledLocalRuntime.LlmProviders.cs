@@ -16,7 +16,6 @@ using Dramenex.Extensions.Broker;
 using Dramenex.LiteRt;
 using Dramenex.Roaming;
 using Dramenex.ServiceCatalog;
-using Proto = Dramenex.Daemon.Client;
 
 namespace Dramenex.Code.Server;
 

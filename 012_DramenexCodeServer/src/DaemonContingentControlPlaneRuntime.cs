@@ -15,23 +15,6 @@ using ModelContextProtocol.Protocol;
 
 namespace Dramenex.Code.Server
 {
-    /// <summary>
-    /// Daemon calls for at-start cleanup: ObserveAsync fetches cleanup proof and AcknowledgeAsync
-    /// confirms it, both for one routed worker target.
-    /// </summary>
-    internal interface IExecutionNativeAtStartCleanupDaemonClient
-    {
-        Task<ExecutionNativeAtStartCleanupChallengeResponse> ObserveAsync(
-            ExecutionNativeWorkRouteBinding route,
-            ExecutionNativeAtStartCleanupChallengeRequest request,
-            CancellationToken cancellationToken);
-
-        Task<ExecutionNativeAtStartCleanupAcknowledgementResponse> AcknowledgeAsync(
-            ExecutionNativeWorkRouteBinding route,
-            ExecutionNativeAtStartCleanupAcknowledgementRequest request,
-            CancellationToken cancellationToken);
-    }
-
     internal sealed class ExecutionNativeAtStartCleanupDaemonClient
         : IExecutionNativeAtStartCleanupDaemonClient
     {
