@@ -849,7 +849,7 @@ internal static partial class BundledLocalRuntime
                         replayed = true,
                         workbenchOwned = true
                     },
-                    JsonOptions);
+                    SessionStartJsonOptions);
             }
         }
         else
@@ -1265,7 +1265,7 @@ internal static partial class BundledLocalRuntime
                     replayed = false,
                     workbenchOwned = workbenchAdmission is not null
                 },
-                JsonOptions);
+                SessionStartJsonOptions);
         }
         catch (DaemonSpawnClient.DaemonSpawnTimeoutException exception)
         {

@@ -26,6 +26,8 @@ internal static partial class BundledLocalRuntime
         app.MapGet("/v1/memory/health", CheckAccountMemoryHealth);
         app.MapPost("/v1/memory/repair", RepairAccountMemory);
         app.MapPost("/v1/devices/self/heartbeat", HandleDeviceHeartbeat);
+        // Started by the code agent's child-session client (and, in process, the Workbench queue).
+        app.MapPost("/v1/agent-sessions", (HttpContext http, StartCodeSessionBody body) => StartCodeSessionAsync(http, body));
         MapMachineExecutionRoutes(app, homeDir, store, coordinationStore, environmentStore);
         MapAccountDefaultsAndKvEndpoints(app, store);
         MapAnalyticsReadEndpoints(app, store);

@@ -12,6 +12,11 @@ namespace Dramenex.Code.Server;
 /// </summary>
 internal static partial class BundledLocalRuntime
 {
+    // The start's answer is read as session_id (the Workbench queue launcher, the code agent's
+    // child-session client), so it is written in snake_case.
+    private static readonly JsonSerializerOptions SessionStartJsonOptions =
+        new(JsonOptions) { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
+
     /// <summary>Decide whether a launch must be rolled back after spawn: only an admitted launch whose remote effect started is kept.</summary>
     internal static bool ShouldRollbackLaunchAfterSpawn(WorkbenchLaunchAdmission? admission, bool remoteEffectStarted)
         => admission is null || !remoteEffectStarted;

@@ -32,7 +32,7 @@ internal sealed partial class WorkbenchQueueSessionLauncher : IWorkbenchQueueSes
         // malformed body instead of returning an error result.
         using var document = await JsonDocument.ParseAsync(responseBody, cancellationToken: cancellationToken).ConfigureAwait(false);
         var root = document.RootElement;
-        var sessionId = TryReadString(root, "sessionId");
+        var sessionId = TryReadString(root, "session_id");
         // Success needs both a 2xx status and a non-blank session_id. A 2xx response without an id
         // falls through and reports, for example, "workbench_session_launch_http_200".
         if (http.Response.StatusCode is >= 200 and < 300 && !string.IsNullOrWhiteSpace(sessionId))
