@@ -326,7 +326,7 @@ internal sealed partial class ExecutionNativeWorkPlanStore :
             current.Run.Id,
             current.Attempt.NodeId,
             current.Attempt.Id,
-            current.Attempt.AttemptNumber,
+            checked((int)current.Attempt.AttemptNumber),
             current.Source.Kind,
             current.Source.Id,
             sourceHash,
