@@ -159,7 +159,7 @@ internal sealed class ExecutionNativeControllerRecoveryCoordinator : IExecutionN
         // The attempt's effect is found through its command execution, keyed by this derived
         // idempotency key.
         var operationKey = WorkflowVNextReceipts.OperationKey(
-            runId, attempt.NodeId, attempt.AttemptNumber, "effect");
+            runId, attempt.NodeId, checked((int)attempt.AttemptNumber), "effect");
         // SingleOrDefaultAsync throws if several rows share the key. The caller catches that as
         // challenge_unavailable.
         var execution = await context.CommandExecutions
@@ -310,6 +310,6 @@ internal sealed class ExecutionNativeControllerRecoveryCoordinator : IExecutionN
 
     private sealed record Candidate(
         string NodeId,
-        int AttemptNumber,
+        long AttemptNumber,
         string ExecutionId);
 }

@@ -812,7 +812,7 @@ internal sealed class ExecutionNativePublishedPermissionAuthority
     }
 
     private sealed record CurrentFacts(
-        int RunRevision,
+        long RunRevision,
         string ExecutionOwner,
         long? RunLeaseExpiresAt,
         string SourceId,
@@ -820,7 +820,7 @@ internal sealed class ExecutionNativePublishedPermissionAuthority
         string InstanceId,
         string InstanceLifecycleStatus,
         string AttemptId,
-        int AttemptNumber,
+        long AttemptNumber,
         string AttemptState,
         string WorkspaceProjectId,
         string WorkspaceEnvironmentId,

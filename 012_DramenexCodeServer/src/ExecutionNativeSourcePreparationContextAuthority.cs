@@ -853,7 +853,7 @@ internal sealed class ExecutionNativeSourcePreparationContextAuthority
         var operationKey = WorkflowVNextReceipts.OperationKey(
             run.Id,
             attempt.NodeId!,
-            attempt.AttemptNumber,
+            checked((int)attempt.AttemptNumber),
             "effect");
         // Absent permissions serialize as "[]", and that text is what gets digested.
         var permissionsJson = persistedVersion.Permissions?.GetRawText() ?? "[]";
@@ -878,7 +878,7 @@ internal sealed class ExecutionNativeSourcePreparationContextAuthority
             run.Id,
             attempt.NodeId!,
             attempt.Id,
-            attempt.AttemptNumber,
+            checked((int)attempt.AttemptNumber),
             run.ProjectId,
             run.WorkspaceId,
             workspace.ExecutionEnvironmentId,
@@ -911,7 +911,7 @@ internal sealed class ExecutionNativeSourcePreparationContextAuthority
             run.Id,
             attempt.NodeId!,
             attempt.Id,
-            attempt.AttemptNumber,
+            checked((int)attempt.AttemptNumber),
             run.ProjectId,
             run.WorkspaceId,
             workspace.ExecutionEnvironmentId,
