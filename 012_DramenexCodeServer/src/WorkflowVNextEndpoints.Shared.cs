@@ -16,13 +16,26 @@ namespace Dramenex.Code.Server;
 internal static partial class WorkflowVNextEndpoints
 {
     /// <summary>
-    /// Runs the handler. (The other version also flushed an optional CloudDataProtector here; that
-    /// type stands nowhere and nothing registers it, so there is nothing to flush.)
+    /// Runs the handler and turns the store's refusals into responses, as the handlers rely on: a
+    /// missing record gives the shared 404, a lost ETag or state race 409 with the current tag, an
+    /// invalid document 400 with its diagnostics. (The other version also flushed an optional
+    /// CloudDataProtector here; that type stands nowhere and nothing registers it.)
     /// </summary>
     private static async Task<IResult> WriteAsync(HttpContext http, Func<Task<IResult>> action)
     {
-        var result = await action();
-        return result;
+        try
+        {
+            return await action();
+        }
+        catch (WorkflowVNextNotFoundException) { return NotFound(); }
+        catch (WorkflowVNextConflictException conflict)
+        {
+            return Results.Json(new { error = conflict.Code, current_etag = conflict.CurrentEtag }, statusCode: StatusCodes.Status409Conflict);
+        }
+        catch (WorkflowVNextValidationException exception)
+        {
+            return Results.Json(new { error = "workflow_vnext_invalid", diagnostics = exception.Diagnostics }, statusCode: StatusCodes.Status400BadRequest);
+        }
     }
 
     /// <summary>

@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
-public sealed class WorkflowTests : IDisposable
+public sealed partial class WorkflowTests : IDisposable
 {
     private readonly string _home = Path.Combine(Path.GetTempPath(), "code-server-workflow-" + Guid.NewGuid().ToString("N"));
     private readonly ServiceProvider _services;
