@@ -117,6 +117,103 @@ public sealed partial class WorkflowTests : IDisposable
         Assert.Equal(first.CheckpointId, (await checkpoints.GetLatestCheckpointInfoAsync(ct))!.CheckpointId);
     }
 
+    // The graph runner runs a claimed run's graph on the workflow engine, checkpointing under the
+    // run's lease: a linear map-then-log graph returns the map's output, and a condition whose true
+    // branch is a map (a general graph plan) runs only the branch its port selects.
+    [Fact]
+    public async Task GraphRunnerRunsLinearAndBranchingGraphsOfAClaimedRun()
+    {
+        var ct = CancellationToken.None;
+        var definition = await _store.CreateDefinitionAsync("acct_1", "ws_one", "hello", "Hello", null, Graph(), null, ct);
+        var draft = await _store.GetDraftAsync("acct_1", definition.Id, ct);
+        var version = await _store.PublishSupportedVersionAsync("acct_1", definition.Id, draft!.Etag, null, null, ct);
+        var instance = await _store.CreateInstanceAsync("acct_1", definition.Id, version.Id, "hello-manual", new JsonObject { ["kind"] = "manual" });
+        var factory = _services.GetRequiredService<IDbContextFactory<CellDbContext>>();
+        var runner = new WorkflowVNextMafGraphRunner(factory);
+        var executed = new List<string>();
+        WorkflowVNextMafNodeHandler handler = (invocation, _) =>
+        {
+            lock (executed) executed.Add(invocation.NodeId);
+            return ValueTask.FromResult(invocation.Node.GetProperty("kind").GetString() == "map"
+                ? WorkflowVNextRunDispatcher.ReplaySupportedNode(invocation.Node, invocation.Input)
+                : invocation.Input?.DeepClone());
+        };
+        async Task<JsonNode?> RunAsync(string graph, JsonNode input)
+        {
+            var run = await _store.CreateRunAsync("acct_1", instance.Id, null, "manual", ct);
+            using (var db = factory.CreateDbContext())
+            {
+                var until = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 60_000;
+                await db.WorkflowVNextRuns.Where(row => row.Id == run.Id).ExecuteUpdateAsync(updates => updates
+                    .SetProperty(row => row.State, "running").SetProperty(row => row.ExecutionOwner, "owner_1")
+                    .SetProperty(row => row.ExecutionLeaseExpiresAt, until), ct);
+            }
+            using var document = System.Text.Json.JsonDocument.Parse(graph);
+            var request = new WorkflowVNextMafRunRequest("acct_1", run.Id, version.Id, "owner_1", document.RootElement.Clone(), input);
+            var result = await runner.ExecuteAsync(request, handler, ct);
+            Assert.True(await runner.HasCheckpointAsync(request, ct));
+            return result["dramenex_payload"];
+        }
+
+        var linear = await RunAsync("""
+            {"nodes":[{"id":"shape","kind":"map","map":{"kind":"constant","value":{"greeting":"hi"}}},
+                      {"id":"note","kind":"log","level":"info","message":"shaped"}],
+             "edges":[{"from":"shape","to":"note","port":"success"}]}
+            """, new JsonObject());
+        Assert.Equal("hi", linear?["greeting"]?.GetValue<string>());
+        Assert.Equal(["shape", "note"], executed);
+
+        executed.Clear();
+        var branched = await RunAsync("""
+            {"nodes":[{"id":"check","kind":"condition","condition":{"op":"eq","ref":"$.input.status","value":"ok"}},
+                      {"id":"pick","kind":"map","map":{"kind":"property","property":"status"}},
+                      {"id":"no","kind":"log","level":"warn","message":"failed"}],
+             "edges":[{"from":"check","to":"pick","port":"true"},{"from":"check","to":"no","port":"false"}]}
+            """, new JsonObject { ["status"] = "ok" });
+        Assert.Equal("ok", branched?.GetValue<string>());
+        Assert.Equal(["check", "pick"], executed);
+    }
+
+    // A sub-workflow node starts its child run once under the parent's child owner, runs the child's
+    // published graph through the graph runner and records it succeeded; the node's result names
+    // the child run and carries its output.
+    [Fact]
+    public async Task SubworkflowNodeRunsAndCompletesItsChildRun()
+    {
+        var ct = CancellationToken.None;
+        var childGraph = JsonNode.Parse("""
+            { "name": "Child", "executionProfile": "job", "trigger": { "kind": "manual" },
+              "nodes": [ { "id": "shape", "kind": "map", "map": { "kind": "constant", "value": { "done": true } } } ], "edges": [] }
+            """)!.AsObject();
+        var definition = await _store.CreateDefinitionAsync("acct_1", "ws_one", "child", "Child", null, childGraph, null, ct);
+        var draft = await _store.GetDraftAsync("acct_1", definition.Id, ct);
+        var version = await _store.PublishSupportedVersionAsync("acct_1", definition.Id, draft!.Etag, null, null, ct);
+        var child = await _store.CreateInstanceAsync("acct_1", definition.Id, version.Id, "child-manual", new JsonObject { ["kind"] = "manual" });
+        var parent = await _store.CreateRunAsync("acct_1", child.Id, null, "manual", ct);
+        var factory = _services.GetRequiredService<IDbContextFactory<CellDbContext>>();
+        using (var db = factory.CreateDbContext())
+        {
+            var until = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 60_000;
+            await db.WorkflowVNextRuns.Where(row => row.Id == parent.Id).ExecuteUpdateAsync(updates => updates
+                .SetProperty(row => row.State, "running").SetProperty(row => row.ExecutionOwner, "owner_1")
+                .SetProperty(row => row.ExecutionLeaseExpiresAt, until), ct);
+        }
+        var executor = new WorkflowVNextSubworkflowExecutor(_store, new WorkflowVNextMafGraphRunner(factory));
+        using var node = System.Text.Json.JsonDocument.Parse($$"""{"id":"call","kind":"sub-workflow","instanceId":"{{child.Id}}"}""");
+        var invocation = new WorkflowVNextMafNodeInvocation("acct_1", parent.Id, version.Id, "owner_1", "call", node.RootElement.Clone(), null);
+        WorkflowVNextMafNodeHandler handler = (call, _) =>
+            ValueTask.FromResult(WorkflowVNextRunDispatcher.ReplaySupportedNode(call.Node, call.Input));
+
+        var result = await executor.ExecuteAsync(invocation, handler, ct);
+
+        var childRunId = result["runId"]!.GetValue<string>();
+        Assert.True(result["result"]!["done"]!.GetValue<bool>());
+        var childRun = await _store.GetRunAsync("acct_1", childRunId, ct);
+        Assert.Equal(("succeeded", child.Id), (childRun!.State, childRun.InstanceId));
+        using (var db = factory.CreateDbContext())
+            Assert.Equal(parent.Id, db.WorkflowVNextRuns.Single(row => row.Id == childRunId).SubworkflowParentRunId);
+    }
+
     [Fact]
     public void Dispatcher_plans_a_condition_branch_and_chooses_its_port()
     {
@@ -188,5 +285,70 @@ public sealed partial class WorkflowTests : IDisposable
         var notifications = new WorkflowVNextHumanTaskNotificationDispatcher(_store,
             Microsoft.Extensions.Logging.Abstractions.NullLogger<WorkflowVNextHumanTaskNotificationDispatcher>.Instance);
         Assert.Equal(0, await notifications.DispatchOnceAsync(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), ct));
+
+        // The notification shows to the authorized user only, and its command token answers the task.
+        var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        var user = new Dramenex.Contracts.Workflow.WorkflowVNextHumanPrincipal("acct_1", "user_1");
+        Assert.Equal(task.Id, Assert.Single(await _store.ListHumanTaskNotificationsAsync(user, now, null, ct)).TaskId);
+        Assert.Empty(await _store.ListHumanTaskNotificationsAsync(user with { UserId = "user_2" }, now, null, ct));
+        var issued = await _store.DeliverHumanTaskNotificationAsync(
+            new WorkflowVNextNotificationDeliverWrite("acct_1", task.Id, "app.suite", "principal_1", "suite-key-1"), now, ct);
+        var answer = await _store.RespondNotificationActionAsync("acct_1", user,
+            issued.Actions.Single(action => action.ChoiceId == "approve").Token!, task.Version, "answer-1", now, ct);
+        Assert.Equal((true, "resolved", "resolved"), (answer.Ok, answer.Task.Status, answer.Notification!.State));
+        Assert.Equal("resolved", (await _store.GetHumanTaskAsync("acct_1", task.Id, ct))!.Status);
+    }
+
+    // A workflow event matching an active subscription's pinned source becomes one pending delivery;
+    // replaying the same events adds no second delivery, and the cursor moves past every event.
+    [Fact]
+    public async Task AgentEventIsCapturedOnceForItsSubscription()
+    {
+        var ct = CancellationToken.None;
+        var factory = _services.GetRequiredService<IDbContextFactory<CellDbContext>>();
+        var definition = await _store.CreateDefinitionAsync("acct_1", "ws_one", "orders", "Orders", null, Graph(), null, ct);
+        var draft = await _store.GetDraftAsync("acct_1", definition.Id, ct);
+        var versionId = (await _store.PublishSupportedVersionAsync("acct_1", definition.Id, draft!.Etag, null, null, ct)).Id;
+        var subscription = new CellWorkflowVNextAgentEventSubscription
+        {
+            Id = "wfaes_one", AccountId = "acct_1", Status = "active", SourceVersionId = versionId, SourceDefinitionId = definition.Id,
+            SourceEventType = "order.placed", SourceSchemaVersion = 1, SessionId = "sess_1", ProjectId = "proj_1", WorkspaceId = "ws_one",
+            ExecutionEnvironmentId = "env_browser", TargetId = "env_browser", MachineId = "machine_1", AgentId = "codeAgent",
+            GrantPrincipalId = "principal_1", GrantClientDeviceId = "device_1", GrantApplicationId = "app.dramenex-workflow-designer",
+            InstructionTemplate = "Handle the order.", PayloadMappingJson = "[]", CreatedAt = 1, UpdatedAt = 1,
+        };
+        using (var db = factory.CreateDbContext())
+        {
+            db.Sessions.Add(new CellSession { Id = "sess_1", AccountId = "acct_1", Kind = "code", Tag = "s", Metadata = "{}", ProjectId = "proj_1",
+                WorkspaceId = "ws_one", ExecutionEnvironmentId = "env_browser", CreatedAt = 1, LastActiveAt = 1, UpdatedAt = 1 });
+            db.WorkflowVNextAgentEventSubscriptions.Add(subscription);
+            db.SaveChanges();
+        }
+        var events = new DomainEventStore(factory);
+        var provenance = new Dramenex.Extensions.Abstractions.Events.EventProvenance("workflow", "workflow:" + versionId,
+            ExecutorApplicationId: "app.dramenex-workflow-designer", ResourceKind: "workflow-version", ResourceId: versionId).ToJson();
+        await events.AppendAsync(new DomainEventWrite("acct_1", "order.placed", new DomainEventSubject("workflow-version", versionId),
+            "workflow:" + versionId, new { orderId = "o-1" }, ProvenanceJson: provenance), ct);
+        await events.AppendAsync(new DomainEventWrite("acct_1", "order.shipped", new DomainEventSubject("workflow-version", versionId),
+            "workflow:" + versionId, new { orderId = "o-1" }, ProvenanceJson: provenance), ct);
+        using var schema = System.Text.Json.JsonDocument.Parse("""{ "type": "object", "required": ["orderId"] }""");
+        var source = new WorkflowVNextEventSource("workflow", versionId, "order.placed", 1, "workspace", "Order placed",
+            "workflow", "workflow:" + versionId, PayloadSchema: schema.RootElement);
+        var dispatcher = new WorkflowVNextAgentEventDispatcher(factory, events, null!, null!, null!, null!, null!,
+            Microsoft.Extensions.Logging.Abstractions.NullLogger<WorkflowVNextAgentEventDispatcher>.Instance);
+
+        Assert.Equal(1, await dispatcher.CaptureEventsAsync(subscription, source, ct));
+        Assert.Equal(0, await dispatcher.CaptureEventsAsync(subscription, source, ct));
+
+        using var check = factory.CreateDbContext();
+        var delivery = Assert.Single(check.WorkflowVNextAgentEventDeliveries);
+        Assert.Equal(("pending", WorkflowVNextAgentEventSubscriptionService.DeliveryId("acct_1", "wfaes_one", delivery.EventId)), (delivery.Status, delivery.Id));
+        Assert.Equal(2, check.WorkflowVNextAgentEventSubscriptions.Single().Cursor);
+
+        // A blocked subscription's pass leases it, hands nothing over and releases the lease.
+        check.WorkflowVNextAgentEventSubscriptions.ExecuteUpdate(setters => setters.SetProperty(row => row.Status, "blocked"));
+        Assert.Equal(0, await dispatcher.DispatchOnceAsync(ct));
+        check.ChangeTracker.Clear();
+        Assert.Equal(("pending", null), (check.WorkflowVNextAgentEventDeliveries.Single().Status, check.WorkflowVNextAgentEventSubscriptions.Single().LeaseOwner));
     }
 }
