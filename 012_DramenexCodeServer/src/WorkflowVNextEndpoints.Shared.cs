@@ -261,11 +261,10 @@ internal static partial class WorkflowVNextEndpoints
 
 
     /// <summary>
-    /// Checks that an event trigger names a source the event-source catalog holds for the account;
-    /// null means the trigger may be stored, and triggers of any other kind pass. A source the
-    /// catalog does not resolve gives 400.
+    /// The catalogue check of an instance trigger, under the name CreateInstanceAsync calls it by;
+    /// the check is TriggerImportGuard's (null: the trigger may be stored).
     /// </summary>
-    private static async Task<IResult?> ValidateCataloguedEventSourceAsync(
+    private static Task<IResult?> ValidateCataloguedEventSourceAsync(
         JsonNode trigger,
         string accountId,
         string definitionId,
@@ -273,12 +272,5 @@ internal static partial class WorkflowVNextEndpoints
         WorkflowVNextEventSourceCatalog catalog,
         WorkflowVNextMcpObserver mcpObserver,
         CancellationToken cancellationToken)
-    {
-        if (trigger["kind"]?.GetValue<string>() != "event") return null;
-        var source = trigger["source"];
-        var resolved = await catalog.TryResolveAsync(accountId, null,
-            source?["kind"]?.GetValue<string>() ?? string.Empty, source?["id"]?.GetValue<string>() ?? string.Empty,
-            source?["eventType"]?.GetValue<string>() ?? string.Empty, source?["schemaVersion"]?.GetValue<int>() ?? 0, cancellationToken);
-        return resolved is null ? Results.BadRequest(new { error = "workflow_event_source_not_catalogued" }) : null;
-    }
+        => TriggerImportGuard(trigger, accountId, definitionId, store, mcpObserver, catalog, cancellationToken);
 }
