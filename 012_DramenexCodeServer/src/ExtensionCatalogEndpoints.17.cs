@@ -272,23 +272,22 @@ internal static partial class ExtensionCatalogEndpoints
                 // await PreviewUpdateAsync(homeDir, extensionId, approvals, ct).ConfigureAwait(false));
             // Update takes an AcceptPolicyRequest in its body, so accepting policy and applying a
             // staged update happen in one request.
-            // Not mapped: UpdateExtensionAsync stands in no file of the first commit.
-            // group.MapPost("/management/installed/{extensionId}/update", async (
-                // HttpContext http,
-                // DeviceAuthService auth,
-                // BackgroundTaskStore tasks,
-                // string extensionId,
-                // AcceptPolicyRequest request,
-                // CancellationToken ct) =>
-                // await TrackExtensionOperationAsync(
-                    // homeDir,
-                    // http,
-                    // auth,
-                    // tasks,
-                    // extensionId,
-                    // "update",
-                    // token => UpdateExtensionAsync(homeDir, http, extensionId, request, token),
-                    // ct).ConfigureAwait(false));
+            group.MapPost("/management/installed/{extensionId}/update", async (
+                HttpContext http,
+                DeviceAuthService auth,
+                BackgroundTaskStore tasks,
+                string extensionId,
+                AcceptPolicyRequest request,
+                CancellationToken ct) =>
+                await TrackExtensionOperationAsync(
+                    homeDir,
+                    http,
+                    auth,
+                    tasks,
+                    extensionId,
+                    "update",
+                    token => UpdateExtensionAsync(homeDir, http, extensionId, request, token),
+                    ct).ConfigureAwait(false));
             // Recovery of a pending operation runs under the same per-extension serialization as
             // configure, start and stop, so it cannot interleave with them.
             group.MapPost(

@@ -60,7 +60,7 @@ internal static partial class ExtensionCatalogEndpoints
             {
                 var requestGrants = request?.CapabilityGrants ?? Array.Empty<CapabilityGrant>();
                 var approved = CapabilityGrantResolver.ExtractGrantedCapabilities(
-                    new ModuleRuntimePolicy { CapabilityGrants = requestGrants });
+                    new ModuleRuntimePolicy { CapabilityGrants = requestGrants }, null, null, null);
                 // Unlike the update path, this check is not gated by RequiresUserApproval. Any row
                 // needing an explicit grant must appear in the submitted grants. With no request
                 // body, every such row is blocked.
@@ -153,7 +153,7 @@ internal static partial class ExtensionCatalogEndpoints
                         async current =>
                         {
                             if (pendingTargets.Count == 0) return current;
-                            return await RestoreTargetDeploymentsAsync(
+                            return await ApplyTargetDeploymentSelectionsAsync(
                                 homeDir,
                                 remoteDeploymentRequestContext,
                                 current,
@@ -255,7 +255,7 @@ internal static partial class ExtensionCatalogEndpoints
         if (capabilityReview.RequiresUserApproval)
         {
             var approved = CapabilityGrantResolver.ExtractGrantedCapabilities(
-                new ModuleRuntimePolicy { CapabilityGrants = requestedGrants });
+                new ModuleRuntimePolicy { CapabilityGrants = requestedGrants }, null, null, null);
             var blocked = capabilityReview.Rows
                 .Where(row => row.RequiresExplicitGrant && !approved.Contains(row.Capability))
                 .Select(row => row.Capability)
@@ -355,7 +355,7 @@ internal static partial class ExtensionCatalogEndpoints
             refreshed = restored.Details;
         }
         if (!result.Succeeded && refreshed is not null && targetSelections.Count > 0)
-            refreshed = await RestoreTargetDeploymentsAsync(
+            refreshed = await ApplyTargetDeploymentSelectionsAsync(
                 homeDir, remoteDeploymentRequestContext, refreshed, targetSelections, ct).ConfigureAwait(false);
         // The merged grants are persisted before anything restarts, so local and target runtimes
         // start under the new policy. If persisting fails, both stay stopped and the intent flag
@@ -404,7 +404,7 @@ internal static partial class ExtensionCatalogEndpoints
             var restorationAuthority = await ValidateTargetRuntimePolicyAsync(refreshed, ct).ConfigureAwait(false);
             if (restorationAuthority is not null)
                 return restorationAuthority;
-            refreshed = await RestoreTargetDeploymentsAsync(
+            refreshed = await ApplyTargetDeploymentSelectionsAsync(
                 homeDir, remoteDeploymentRequestContext, refreshed, targetSelections, ct).ConfigureAwait(false);
         }
 

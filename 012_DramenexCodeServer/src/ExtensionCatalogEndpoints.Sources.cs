@@ -251,4 +251,65 @@ internal static partial class ExtensionCatalogEndpoints
             JsonOptions,
             statusCode: result.Succeeded ? StatusCodes.Status200OK : StatusCodes.Status409Conflict);
     }
+
+    /// <summary>
+    /// Rows come from the permissions the package itself declares when it embeds any, else from
+    /// the manifest; a package whose permissions cannot be inspected gives no rows and the error.
+    /// </summary>
+    private static async Task<CapabilityPreviewBuild> BuildCapabilityPreviewAsync(
+        string manifestPath,
+        ModuleManifest manifest,
+        PackageInstallPreview preview,
+        CancellationToken ct)
+    {
+        if (!preview.CanPrepare)
+            return new CapabilityPreviewBuild(BuildCapabilityPreview(manifest, null), null);
+        try
+        {
+            var permissions = await new ModuleInstallRunner().ReadEmbeddedV2PermissionsAsync(manifestPath, manifest, preview, ct).ConfigureAwait(false);
+            return new CapabilityPreviewBuild(BuildCapabilityPreview(manifest, permissions.Count > 0 ? permissions : null), null);
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException or System.Text.Json.JsonException or InvalidDataException or HttpRequestException)
+        {
+            return new CapabilityPreviewBuild([], "package_permissions_unverifiable: " + ex.Message);
+        }
+    }
+
+    private static PackageInstallPreview BlockPreviewForPermissionInspection(PackageInstallPreview preview, string error) =>
+        preview with { Errors = [.. preview.Errors, error] };
+
+    private sealed record UpdateCapabilityReview(IReadOnlyList<ExtensionInstallCapabilityPreview> Rows, bool RequiresUserApproval);
+
+    /// <summary>
+    /// Keeps the rows the installed policy (or the extra accepted ids) does not grant yet; consent
+    /// is needed when one of them requires an explicit grant.
+    /// </summary>
+    private static UpdateCapabilityReview BuildUpdateCapabilityReview(
+        IReadOnlyList<ExtensionInstallCapabilityPreview> rows,
+        ModuleRuntimePolicy installedPolicy,
+        IReadOnlyCollection<string>? acceptedCapabilities)
+    {
+        var granted = CapabilityGrantResolver.ExtractGrantedCapabilities(installedPolicy, null, null, null);
+        var added = rows
+            .Where(row => !granted.Contains(row.Capability) && acceptedCapabilities?.Contains(row.Capability, StringComparer.OrdinalIgnoreCase) != true)
+            .ToArray();
+        return new UpdateCapabilityReview(added, added.Any(static row => row.RequiresExplicitGrant));
+    }
+
+    private static async Task<IResult> UpdateExtensionAsync(
+        string homeDir,
+        HttpContext http,
+        string extensionId,
+        AcceptPolicyRequest? request,
+        CancellationToken ct)
+    {
+        var installed = await CreateLifecycle(homeDir, http).GetDetailsAsync(extensionId, ct: ct).ConfigureAwait(false);
+        if (installed is null)
+            return Results.Json(new { error = "extension_not_installed" }, JsonOptions, statusCode: StatusCodes.Status404NotFound);
+        var resolved = await ResolveCatalogItemAsync(homeDir, extensionId, ct).ConfigureAwait(false);
+        if (resolved?.ManifestPath is not { } manifestPath)
+            return Results.Json(new { error = "extension_not_found" }, JsonOptions, statusCode: StatusCodes.Status404NotFound);
+        var preview = await CreatePreviewPlanner(homeDir).PreviewAsync(manifestPath, ct).ConfigureAwait(false);
+        return await RunUpdateAsync(homeDir, http, resolved.Value, preview, installed, request, ct).ConfigureAwait(false);
+    }
 }
