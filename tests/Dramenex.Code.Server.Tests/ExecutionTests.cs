@@ -3,6 +3,8 @@ using System.Text;
 using Dramenex.Auth;
 using Dramenex.Cell.Db;
 using Dramenex.Crypto;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -22,6 +24,7 @@ public sealed class ExecutionTests : IDisposable
     readonly JwtAccessTokenService _jwt;
     readonly DeviceAuthService _auth;
     readonly DeviceAuthDatabase _database;
+    string? _machineToken;
 
     public ExecutionTests()
     {
@@ -143,6 +146,85 @@ public sealed class ExecutionTests : IDisposable
         Assert.Equal(0, await leases.ReconcileOnceAsync(CancellationToken.None));
     }
 
+    [Fact]
+    public async Task FoundationResultAuthoritySealsADurableProducersResultOnce()
+    {
+        var (client, machineId) = await ClientWithSessionOnPairedMachineAsync();
+        var executions = new DurableExecutionStore(Contexts);
+        var submitted = await executions.SubmitAsync(new DurableExecutionSubmit(client.AccountId, machineId, "env_1", "op_1", "dotnet build", ".", 1000, "ses_1", "prn_1",
+            ExecutionId: $"exec_{Guid.NewGuid():N}", ExecutionProfile: "durable-v1"), CancellationToken.None);
+        var digest = "sha256:" + new string('a', 64);
+        var identity = new Dramenex.Contracts.ExecutionWorkIdentity
+        {
+            ContractVersion = "dramenex.execution.v1", AccountId = client.AccountId, WorkId = "work_1", SourceClosureDigest = digest,
+            RecipeId = "build", RecipeVersion = "1", RecipeDigest = digest, GraphInterfaceId = "graph", GraphInterfaceVersion = "1",
+            GraphInterfaceDigest = digest, ParameterDigest = digest, EnvironmentDigest = digest, WorkerTargetId = "env_1", WorkerMachineId = machineId,
+            ToolchainId = "dotnet", ToolchainDigest = digest, JobId = "job_1", StageId = "stage_1", AttemptId = "att_1", AttemptNumber = 1,
+            RunId = "run_1", NodeId = "node_1", OperationKey = "op_1", ResultId = "res_1"
+        };
+        using (var db = Contexts.CreateDbContext())
+        {
+            // The work binding as the native work-plan store persists it, and the producer finished.
+            var row = db.CommandExecutions.Single(item => item.Id == submitted.Id);
+            (row.WorkIdentityJson, row.InvocationDigest, row.SourceTrust, row.ExecutionResultId) =
+                (System.Text.Json.JsonSerializer.Serialize(identity), digest, "trusted", "res_1");
+            (row.State, row.ExitCode, row.StartedAt, row.FinishedAt) = ("succeeded", 0, row.CreatedAt, row.CreatedAt);
+            db.SaveChanges();
+        }
+        var results = new ExecutionFoundationResultAuthority(Contexts, new NoPreflight(),
+            new WorkflowVNextCodeArtifactStore(Path.Combine(_home, "results")), "dramenex-execution-results-v1");
+        var seal = new Dramenex.Contracts.Execution.ExecutionResultSealRequest(identity, "succeeded", 0, SealedAtUnixMilliseconds: 1000);
+
+        var receipt = await results.ResultStore.SealAsync(seal);
+
+        Assert.Equal(receipt, await results.ResultStore.SealAsync(seal));
+        var conflict = await Assert.ThrowsAsync<ArgumentException>(() => results.ResultStore.SealAsync(seal with { SealedAtUnixMilliseconds = 2000 }));
+        Assert.Equal("result_receipt_conflict", conflict.ParamName);
+        Assert.Equal(receipt, (await results.WorkAuthority.ResolveAsync(client.AccountId, "res_1"))!.Receipt);
+    }
+
+    sealed class NoPreflight : IExecutionWorkPreflightAuthority
+    {
+        public Task<CanonicalExecutionWorkPreflight?> ResolveAsync(DurableExecutionCommandFacts command, CancellationToken cancellationToken = default) =>
+            Task.FromResult<CanonicalExecutionWorkPreflight?>(null);
+    }
+
+    // The daemon's worker report through the route CellWebHost maps: refused without the daemon
+    // bearer, stored with it, and read back by the admission side as a current snapshot.
+    [Fact]
+    public async Task WorkerReportIsStoredOnlyWithTheMachinesDaemonBearer()
+    {
+        var (client, machineId) = await ClientWithSessionOnPairedMachineAsync();
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseTestServer();
+        builder.Services.AddSingleton(_auth).AddSingleton(Contexts).AddSingleton<ExecutionEnvironmentWorkerReportStore>();
+        await using var app = builder.Build();
+        ExecutionEnvironmentWorkerReportEndpoints.MapRoutes(app);
+        await app.StartAsync();
+        var http = app.GetTestClient();
+        HttpRequestMessage Report(string? token)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, "/v1/execution-environments/daemon/env_1/worker-report")
+            {
+                Content = System.Net.Http.Json.JsonContent.Create(new
+                {
+                    operatingSystem = "linux", architecture = "x64", toolchainDigest = "sha256:" + new string('a', 64),
+                    capabilities = new[] { "git" }, healthStatus = "healthy", enabled = true, draining = false, workerSlotCapacity = 2,
+                }),
+            };
+            if (token is not null) request.Headers.TryAddWithoutValidation("Authorization", "DPoP " + token);
+            return request;
+        }
+
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await http.SendAsync(Report(null))).StatusCode);
+        var reports = app.Services.GetRequiredService<ExecutionEnvironmentWorkerReportStore>();
+        Assert.Null(await reports.GetCurrentAsync(client.AccountId, machineId, "env_1", CancellationToken.None));
+        Assert.Equal(System.Net.HttpStatusCode.OK, (await http.SendAsync(Report(_machineToken))).StatusCode);
+
+        var snapshot = await reports.GetCurrentAsync(client.AccountId, machineId, "env_1", CancellationToken.None);
+        Assert.Equal(("linux", 2, ExecutionWorkerConnectivity.Connected), (snapshot!.OperatingSystem, snapshot.WorkerSlotCapacity, snapshot.Connectivity));
+    }
+
     static ControlEventPublisher Events() =>
         new(new ServiceCollection().AddLogging().AddSignalR().Services.BuildServiceProvider()
             .GetRequiredService<Microsoft.AspNetCore.SignalR.IHubContext<ControlHub>>());
@@ -160,6 +242,7 @@ public sealed class ExecutionTests : IDisposable
         var message = DeviceSignature.BuildCanonicalMessage("dramenex-daemon", now, machineKey.PublicKey, dpop.PublicKey);
         var machineSession = await _auth.OpenDeviceSessionAsync(new DeviceSessionRequest(B64(machineKey.PublicKey), now,
             B64(PublicKeyAuth.SignDetached(Encoding.UTF8.GetBytes(message), machineKey.PrivateKey)), "dramenex-daemon", "box", DpopPublicKey: B64(dpop.PublicKey)));
+        _machineToken = machineSession.AccessToken;
         using (var db = Contexts.CreateDbContext())
         {
             db.ExecutionEnvironments.Add(new() { Id = "env_1", AccountId = client.AccountId, Name = "box", MachineId = machineSession.MachineId, CreatedAt = 1, UpdatedAt = 1 });
