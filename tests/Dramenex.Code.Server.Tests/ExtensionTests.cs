@@ -69,41 +69,57 @@ public sealed class ExtensionTests : IDisposable
         context.SaveChanges();
     }
 
-    // A local catalog folder added as a source through the catalog routes is scanned (its package
-    // counted) and its extension appears in the catalog.
-    [Fact]
-    public async Task CatalogRoutes_ALocalSourceListsItsExtension()
+    // The catalog routes as the cell maps them, with the services the cell registers for them
+    // (CellWebHost). The route groups require an authenticated caller and the cell registers no
+    // authentication scheme for them yet, so the caller is signed in ahead of the authorization
+    // middleware and handed the authorized context the browser-session middleware would set.
+    private async Task<(WebApplication App, HttpClient Client)> StartCatalogRoutesAsync()
     {
-        var folder = Path.Combine(_home, "local-catalog");
-        Directory.CreateDirectory(Path.Combine(folder, "hello"));
-        File.WriteAllBytes(Path.Combine(folder, "hello", "dramenex.module.json"), JsonSerializer.SerializeToUtf8Bytes(new ModuleManifest
-        {
-            Id = "test.hello", Name = "Hello", Version = "1.0.0", Kind = "extension", Runtime = new ModuleRuntime { Kind = "node" },
-        }));
         var builder = WebApplication.CreateBuilder();
         builder.WebHost.UseTestServer();
-        // The services the cell registers for these routes (CellWebHost).
         using var key = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
+        var signingKey = Convert.ToBase64String(key.ExportPkcs8PrivateKey());
         builder.Services.AddDramenexCellDatabase(new CellDatabaseOptions
         {
             HomeDirectory = _home, DatabasePath = Path.Combine(_home, "dramenex.db"), Provider = CellDatabaseProviderKind.Sqlite,
         });
-        builder.Services.AddDramenexDeviceAuth(auth => auth.JwtSigningKeyPkcs8 = Convert.ToBase64String(key.ExportPkcs8PrivateKey()));
+        builder.Services.AddDramenexDeviceAuth(auth => auth.JwtSigningKeyPkcs8 = signingKey);
         builder.Services.AddSignalR();
         builder.Services.AddSingleton<ControlEventPublisher>();
         builder.Services.AddSingleton<BackgroundTaskStore>();
-        await using var app = builder.Build();
-        // The route groups require an authenticated caller and the cell registers no authentication
-        // scheme for them yet, so the test signs its caller in ahead of the authorization middleware.
+        var app = builder.Build();
         app.Use((http, next) =>
         {
             http.User = new ClaimsPrincipal(new ClaimsIdentity([new Claim("account_id", "acct_a")], "test"));
+            http.Items["dramenex.auth-v3.authorized-context"] = Actor("acct_a");
             return next(http);
         });
         app.UseAuthorization();
         ExtensionCatalogEndpoints.MapRoutes(app, _home);
         await app.StartAsync();
-        var client = app.GetTestClient();
+        return (app, app.GetTestClient());
+    }
+
+    private string WriteLocalCatalog(ModuleManifest manifest, params (string Name, byte[] Content)[] files)
+    {
+        var folder = Path.Combine(_home, "local-catalog");
+        Directory.CreateDirectory(Path.Combine(folder, manifest.Id));
+        foreach (var (name, content) in files) File.WriteAllBytes(Path.Combine(folder, manifest.Id, name), content);
+        File.WriteAllBytes(Path.Combine(folder, manifest.Id, "dramenex.module.json"), JsonSerializer.SerializeToUtf8Bytes(manifest));
+        return folder;
+    }
+
+    // A local catalog folder added as a source through the catalog routes is scanned (its package
+    // counted) and its extension appears in the catalog.
+    [Fact]
+    public async Task CatalogRoutes_ALocalSourceListsItsExtension()
+    {
+        var folder = WriteLocalCatalog(new ModuleManifest
+        {
+            Id = "test.hello", Name = "Hello", Version = "1.0.0", Kind = "extension", Runtime = new ModuleRuntime { Kind = "node" },
+        });
+        var (app, client) = await StartCatalogRoutesAsync();
+        await using var _ = app;
 
         var added = await client.PostAsJsonAsync("/api/extensions/management/sources", new { name = "Local", url = folder });
         Assert.Equal(HttpStatusCode.OK, added.StatusCode);
@@ -113,6 +129,35 @@ public sealed class ExtensionTests : IDisposable
         Assert.True(local.GetProperty("removable").GetBoolean());
         using var catalog = JsonDocument.Parse(await client.GetStringAsync("/api/extensions/catalog"));
         Assert.Contains(catalog.RootElement.GetProperty("extensions").EnumerateArray(), item => item.GetProperty("id").GetString() == "test.hello");
+    }
+
+    // Installing a catalog extension through the install route puts its package under the home's
+    // modules, records the background task, and the installed list then carries it.
+    [Fact]
+    public async Task CatalogRoutes_InstallALocalExtension_ThenListItInstalled()
+    {
+        Seed();
+        using var zip = new MemoryStream();
+        using (var archive = new System.IO.Compression.ZipArchive(zip, System.IO.Compression.ZipArchiveMode.Create, leaveOpen: true))
+        using (var entry = new StreamWriter(archive.CreateEntry("main.js").Open())) entry.Write("console.log('hi')");
+        var sha256 = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(zip.ToArray()));
+        var folder = WriteLocalCatalog(new ModuleManifest
+        {
+            Id = "test.hello", Name = "Hello", Version = "1.0.0", Kind = "extension", Runtime = new ModuleRuntime { Kind = "node" },
+            Artifacts = [new ModuleArtifact { Rid = "any", Url = "pkg.zip", Sha256 = sha256 }],
+        }, ("pkg.zip", zip.ToArray()));
+        var (app, client) = await StartCatalogRoutesAsync();
+        await using var _ = app;
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/extensions/management/sources", new { name = "Local", url = folder })).StatusCode);
+
+        var installed = await client.PostAsync("/api/extensions/management/installed/test.hello/install", null);
+
+        Assert.Equal(HttpStatusCode.OK, installed.StatusCode);
+        Assert.NotEmpty(Directory.EnumerateFiles(Path.Combine(_home, "modules", "test.hello"), "main.js", SearchOption.AllDirectories));
+        using var list = JsonDocument.Parse(await client.GetStringAsync("/api/extensions/installed"));
+        Assert.Contains(list.RootElement.GetProperty("extensions").EnumerateArray(), item => item.GetProperty("id").GetString() == "test.hello");
+        using (var context = _factory.CreateDbContext())
+            Assert.Contains(context.BackgroundTasks.ToList(), task => task.Kind == "extension.install" && task.State == "succeeded");
     }
 
     // An operator skips the event that poisoned a quarantined consumer: the consumer resumes past
