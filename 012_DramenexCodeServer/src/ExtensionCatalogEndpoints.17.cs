@@ -102,11 +102,10 @@ internal static partial class ExtensionCatalogEndpoints
             // incompatible with the registry's name format. The /install
             // POST below moved to a body-based request for the same
             // reason.
-            // Not mapped: GetMcpRegistryServerAsync stands in no file of the first commit.
-            // group.MapGet(
-                // "/registry/mcp/get",
-                // async (string name, string? version, CancellationToken ct) =>
-                    // await GetMcpRegistryServerAsync(name, version ?? "latest", ct).ConfigureAwait(false));
+            group.MapGet(
+                "/registry/mcp/get",
+                async (string name, string? version, CancellationToken ct) =>
+                    await GetMcpRegistryServerAsync(name, version ?? "latest", ct).ConfigureAwait(false));
             // Remote MCP scope invitations are install consents for code
             // running on the server, so the install action stays desktop-only:
             // scopes are scriptable via X-Dramenex-Secret, and the on-screen

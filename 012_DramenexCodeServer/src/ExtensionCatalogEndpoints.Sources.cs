@@ -312,4 +312,29 @@ internal static partial class ExtensionCatalogEndpoints
         var preview = await CreatePreviewPlanner(homeDir).PreviewAsync(manifestPath, ct).ConfigureAwait(false);
         return await RunUpdateAsync(homeDir, http, resolved.Value, preview, installed, request, ct).ConfigureAwait(false);
     }
+
+    /// <summary>One registry server with the same mapping the search answers for each result.</summary>
+    private static async Task<IResult> GetMcpRegistryServerAsync(string name, string version, CancellationToken ct)
+    {
+        try
+        {
+            using var client = new McpRegistryClient();
+            var detail = await client.GetServerAsync(name, version, ct).ConfigureAwait(false);
+            var mapped = McpRegistryModuleMapper.TryMap(detail);
+            return Results.Json(new
+            {
+                Server = detail,
+                Mapped = mapped.Succeeded,
+                mapped.Error,
+                ManifestId = mapped.Succeeded && mapped.Contribution is not null
+                    ? McpRegistryModuleMapper.BuildManifest(detail, mapped.Contribution, true).Id
+                    : null,
+                mapped.Contribution,
+            }, JsonOptions);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            return Results.Json(new { Error = "mcp_registry_unavailable", Message = ex.Message }, JsonOptions, statusCode: StatusCodes.Status502BadGateway);
+        }
+    }
 }
