@@ -112,11 +112,10 @@ internal static partial class ExtensionCatalogEndpoints
             // confirmation is the consent. The installed server remains
             // sandboxed; the registration inherits the daemon's sandbox
             // posture and uses the narrow MCP transport consent exception.
-            // Not mapped: ProposeMcpRegistryServerAsync stands in no file of the first commit.
-            // group.MapPost(
-                // "/registry/mcp/install",
-                // async (McpRegistryInstallBody body, IServiceProvider services, CancellationToken ct) =>
-                    // await ProposeMcpRegistryServerAsync(services, body, ct).ConfigureAwait(false));
+            group.MapPost(
+                "/registry/mcp/install",
+                async (McpRegistryInstallBody body, IServiceProvider services, CancellationToken ct) =>
+                    await ProposeMcpRegistryServerAsync(services, body, ct).ConfigureAwait(false));
 
             // Although validation has no side effects, this is a POST, so a successful validation
             // still triggers the "extension-mutation" invalidation in the filter above.

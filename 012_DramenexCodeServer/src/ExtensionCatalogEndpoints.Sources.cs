@@ -337,4 +337,17 @@ internal static partial class ExtensionCatalogEndpoints
             return Results.Json(new { Error = "mcp_registry_unavailable", Message = ex.Message }, JsonOptions, statusCode: StatusCodes.Status502BadGateway);
         }
     }
+
+    /// <summary>
+    /// Proposes the registry server for installation; the desktop shows the proposal and the user's
+    /// confirmation there is the consent, so nothing is registered here.
+    /// </summary>
+    private static async Task<IResult> ProposeMcpRegistryServerAsync(IServiceProvider services, McpRegistryInstallBody body, CancellationToken ct)
+    {
+        if (string.IsNullOrWhiteSpace(body.Name))
+            return Results.Json(new { Error = "name_required" }, JsonOptions, statusCode: StatusCodes.Status400BadRequest);
+        using var proposer = new McpRegistryProposer(services.GetService<IMcpRegistryClient>());
+        var result = await proposer.ProposeAsync(body.Name.Trim(), string.IsNullOrWhiteSpace(body.Version) ? "latest" : body.Version.Trim(), ct).ConfigureAwait(false);
+        return Results.Json(result, JsonOptions, statusCode: result.Succeeded ? StatusCodes.Status200OK : StatusCodes.Status502BadGateway);
+    }
 }
