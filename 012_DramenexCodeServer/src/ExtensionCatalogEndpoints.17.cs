@@ -102,22 +102,20 @@ internal static partial class ExtensionCatalogEndpoints
             // incompatible with the registry's name format. The /install
             // POST below moved to a body-based request for the same
             // reason.
-            // Not mapped: GetMcpRegistryServerAsync stands in no file of the first commit.
-            // group.MapGet(
-                // "/registry/mcp/get",
-                // async (string name, string? version, CancellationToken ct) =>
-                    // await GetMcpRegistryServerAsync(name, version ?? "latest", ct).ConfigureAwait(false));
+            group.MapGet(
+                "/registry/mcp/get",
+                async (string name, string? version, CancellationToken ct) =>
+                    await GetMcpRegistryServerAsync(name, version ?? "latest", ct).ConfigureAwait(false));
             // Remote MCP scope invitations are install consents for code
             // running on the server, so the install action stays desktop-only:
             // scopes are scriptable via X-Dramenex-Secret, and the on-screen
             // confirmation is the consent. The installed server remains
             // sandboxed; the registration inherits the daemon's sandbox
             // posture and uses the narrow MCP transport consent exception.
-            // Not mapped: ProposeMcpRegistryServerAsync stands in no file of the first commit.
-            // group.MapPost(
-                // "/registry/mcp/install",
-                // async (McpRegistryInstallBody body, IServiceProvider services, CancellationToken ct) =>
-                    // await ProposeMcpRegistryServerAsync(services, body, ct).ConfigureAwait(false));
+            group.MapPost(
+                "/registry/mcp/install",
+                async (McpRegistryInstallBody body, IServiceProvider services, CancellationToken ct) =>
+                    await ProposeMcpRegistryServerAsync(services, body, ct).ConfigureAwait(false));
 
             // Although validation has no side effects, this is a POST, so a successful validation
             // still triggers the "extension-mutation" invalidation in the filter above.
@@ -272,23 +270,22 @@ internal static partial class ExtensionCatalogEndpoints
                 // await PreviewUpdateAsync(homeDir, extensionId, approvals, ct).ConfigureAwait(false));
             // Update takes an AcceptPolicyRequest in its body, so accepting policy and applying a
             // staged update happen in one request.
-            // Not mapped: UpdateExtensionAsync stands in no file of the first commit.
-            // group.MapPost("/management/installed/{extensionId}/update", async (
-                // HttpContext http,
-                // DeviceAuthService auth,
-                // BackgroundTaskStore tasks,
-                // string extensionId,
-                // AcceptPolicyRequest request,
-                // CancellationToken ct) =>
-                // await TrackExtensionOperationAsync(
-                    // homeDir,
-                    // http,
-                    // auth,
-                    // tasks,
-                    // extensionId,
-                    // "update",
-                    // token => UpdateExtensionAsync(homeDir, http, extensionId, request, token),
-                    // ct).ConfigureAwait(false));
+            group.MapPost("/management/installed/{extensionId}/update", async (
+                HttpContext http,
+                DeviceAuthService auth,
+                BackgroundTaskStore tasks,
+                string extensionId,
+                AcceptPolicyRequest request,
+                CancellationToken ct) =>
+                await TrackExtensionOperationAsync(
+                    homeDir,
+                    http,
+                    auth,
+                    tasks,
+                    extensionId,
+                    "update",
+                    token => UpdateExtensionAsync(homeDir, http, extensionId, request, token),
+                    ct).ConfigureAwait(false));
             // Recovery of a pending operation runs under the same per-extension serialization as
             // configure, start and stop, so it cannot interleave with them.
             group.MapPost(
