@@ -67,12 +67,38 @@ internal sealed partial class WorkflowVNextStore
         var action = await db.WorkflowVNextNotificationActions.AsNoTracking()
             .SingleOrDefaultAsync(row => row.AccountId == accountId && row.TokenHash == tokenHash, cancellationToken)
             ?? throw new WorkflowVNextNotificationActionException("unknown_command", "Notification action command was not found.");
+        WorkflowVNextHumanTaskResponse human;
+        try
+        {
+            human = await RespondHumanTaskAsync(accountId, action.TaskId, principal, action.ChoiceId, expectedVersion,
+                idempotencyKey, now, null, cancellationToken);
+        }
+        catch (WorkflowVNextHumanTaskException exception) when (exception.Code == "human_task_not_found")
+        {
+            throw new WorkflowVNextNotificationActionException("human_task_not_found", "The human task does not exist.");
+        }
+        var rows = await db.WorkflowVNextNotificationActions.AsNoTracking()
+            .Where(row => row.AccountId == accountId && row.NotificationId == action.NotificationId)
+            .ToArrayAsync(cancellationToken);
+        var view = NotificationView(rows, human.Task, principal, now);
+        return new WorkflowVNextNotificationActionResponse(human.Ok, human.Reused, human.Reason ?? string.Empty, view, human.Task);
+    }
+
+    /// <summary>
+    /// Answers a human task by the task's own rules (authorization, expiry, expected version,
+    /// choice and submitted value); a task the answer changed is saved.
+    /// </summary>
+    public async Task<WorkflowVNextHumanTaskResponse> RespondHumanTaskAsync(string accountId, string taskId,
+        WorkflowVNextHumanPrincipal principal, string choiceId, int expectedVersion, string idempotencyKey, long now,
+        JsonElement? value, CancellationToken cancellationToken)
+    {
+        await using var db = await _contextFactory.CreateDbContextAsync(cancellationToken);
         var taskRow = await db.WorkflowVNextHumanTasks
-            .SingleOrDefaultAsync(row => row.AccountId == accountId && row.Id == action.TaskId, cancellationToken)
-            ?? throw new WorkflowVNextNotificationActionException("human_task_not_found", "The human task does not exist.");
+            .SingleOrDefaultAsync(row => row.AccountId == accountId && row.Id == taskId, cancellationToken)
+            ?? throw new WorkflowVNextHumanTaskException("human_task_not_found", "Human task was not found.");
         var task = HumanTask(taskRow.RecordJson);
         var human = WorkflowVNextHumanTasks.CreateStore([task])
-            .Respond(task.Id, principal, action.ChoiceId, expectedVersion, idempotencyKey, now);
+            .Respond(task.Id, principal, choiceId, expectedVersion, idempotencyKey, now, value);
         if (human.Task.Version != task.Version)
         {
             taskRow.RecordJson = JsonSerializer.Serialize(human.Task, RecordJson);
@@ -81,11 +107,7 @@ internal sealed partial class WorkflowVNextStore
             taskRow.UpdatedAt = now;
             await db.SaveChangesAsync(cancellationToken);
         }
-        var rows = await db.WorkflowVNextNotificationActions.AsNoTracking()
-            .Where(row => row.AccountId == accountId && row.NotificationId == action.NotificationId)
-            .ToArrayAsync(cancellationToken);
-        var view = NotificationView(rows, human.Task, principal, now);
-        return new WorkflowVNextNotificationActionResponse(human.Ok, human.Reused, human.Reason ?? string.Empty, view, human.Task);
+        return human;
     }
 
     private static IQueryable<CellWorkflowVNextNotificationAction> NotificationActionRows(CellDbContext db, string accountId, string? applicationId) =>
