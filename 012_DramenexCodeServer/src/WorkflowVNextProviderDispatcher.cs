@@ -384,7 +384,7 @@ internal sealed class WorkflowVNextProviderDispatcher : BackgroundService
     /// that have no draft source. The instance must be active and neither paused nor stopping in
     /// desired or observed state. No held or draining lifecycle hold may cover the run.
     /// </summary>
-    private static IQueryable<CellWorkflowVNextRun> EligibleQueuedRuns(CellDbContext context)
+    internal static IQueryable<CellWorkflowVNextRun> EligibleQueuedRuns(CellDbContext context)
     {
         return context.WorkflowVNextRuns.Where(run =>
             run.State == "queued" && run.FinishedAt == null &&
@@ -458,7 +458,7 @@ internal sealed class WorkflowVNextProviderDispatcher : BackgroundService
     /// Shallow merge in which later sources win. Instance {"a":1,"b":{"x":1}} plus run {"b":2}
     /// gives {"a":1,"b":2}. Blank or non-object snapshots are ignored, and both null gives {}.
     /// </summary>
-    private static string MergeInputs(string? instanceJson, string? runJson)
+    internal static string MergeInputs(string? instanceJson, string? runJson)
     {
         var merged = new JsonObject();
         foreach (string? json in new[] { instanceJson, runJson })

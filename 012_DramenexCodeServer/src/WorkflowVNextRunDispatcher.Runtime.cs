@@ -1,3 +1,5 @@
+using Dramenex.Cell.Db;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
@@ -6,12 +8,24 @@ namespace Dramenex.Code.Server;
 /// <summary>
 /// Runtime side of the vNext run dispatcher: the cell's hosted loop that executes queued runs.
 /// Each pass hands the queue to the provider dispatcher, which claims one run of a provider job
-/// graph under a lease, recovers lapsed claims, and records the outcome. It waits two seconds
-/// only after a pass that claimed nothing.
+/// graph under a lease, recovers lapsed claims, and records the outcome; then it claims one run of
+/// any other graph and runs it through the graph runner (see the Graphs part). It waits two
+/// seconds only after a pass that claimed nothing. A node executor that is not registered leaves
+/// its node kinds unsupported.
 /// </summary>
 internal sealed partial class WorkflowVNextRunDispatcher(
     WorkflowVNextProviderDispatcher providers,
-    ILogger<WorkflowVNextRunDispatcher> logger) : BackgroundService
+    ILogger<WorkflowVNextRunDispatcher> logger,
+    IDbContextFactory<CellDbContext> contextFactory,
+    WorkflowVNextStore store,
+    WorkflowVNextMafGraphRunner runner,
+    IWorkflowPublisherEventAuthority? publisherEvents = null,
+    IWorkflowVNextControlNodeExecutor? control = null,
+    IWorkflowVNextEventNodeExecutor? events = null,
+    IWorkflowVNextHumanTaskNodeExecutor? humanTasks = null,
+    IWorkflowVNextLlmNodeExecutor? llm = null,
+    IWorkflowVNextSubworkflowNodeExecutor? subworkflows = null,
+    IWorkflowVNextSdkActionExecutor? sdkActions = null) : BackgroundService
 {
     private static readonly TimeSpan IdleDelay = TimeSpan.FromSeconds(2);
 
@@ -20,17 +34,20 @@ internal sealed partial class WorkflowVNextRunDispatcher(
         while (!stoppingToken.IsCancellationRequested)
         {
             var claimed = 0;
-            try
+            foreach (var pass in new Func<CancellationToken, Task<int>>[] { providers.DispatchOnceAsync, DispatchGraphOnceAsync })
             {
-                claimed = await providers.DispatchOnceAsync(stoppingToken);
-            }
-            catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
-            {
-                return;
-            }
-            catch (Exception ex)
-            {
-                logger.LogWarning(ex, "The vNext run dispatch pass failed.");
+                try
+                {
+                    claimed += await pass(stoppingToken);
+                }
+                catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
+                {
+                    return;
+                }
+                catch (Exception ex)
+                {
+                    logger.LogWarning(ex, "The vNext run dispatch pass failed.");
+                }
             }
             if (claimed > 0) continue;
             try { await Task.Delay(IdleDelay, stoppingToken); }

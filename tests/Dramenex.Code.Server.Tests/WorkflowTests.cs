@@ -214,6 +214,38 @@ public sealed class WorkflowTests : IDisposable
             Assert.Equal(parent.Id, db.WorkflowVNextRuns.Single(row => row.Id == childRunId).SubworkflowParentRunId);
     }
 
+    // The run dispatcher claims a queued run of a published non-provider graph, runs it through the
+    // graph runner with each node routed by kind (the map replayed, the log written to the run's
+    // log), and records it succeeded with the graph's output; the next pass finds nothing queued.
+    [Fact]
+    public async Task RunDispatcherRunsAQueuedPublishedGraph()
+    {
+        var ct = CancellationToken.None;
+        var graph = JsonNode.Parse("""
+            { "name": "Note", "executionProfile": "job", "trigger": { "kind": "manual" },
+              "nodes": [ { "id": "shape", "kind": "map", "map": { "kind": "constant", "value": { "greeting": "hi" } } },
+                         { "id": "note", "kind": "log", "level": "info", "message": "shaped" } ],
+              "edges": [ { "from": "shape", "to": "note", "port": "success" } ] }
+            """)!.AsObject();
+        var definition = await _store.CreateDefinitionAsync("acct_1", "ws_one", "note", "Note", null, graph, null, ct);
+        var draft = await _store.GetDraftAsync("acct_1", definition.Id, ct);
+        var version = await _store.PublishSupportedVersionAsync("acct_1", definition.Id, draft!.Etag, null, null, ct);
+        var instance = await _store.CreateInstanceAsync("acct_1", definition.Id, version.Id, "note-manual", new JsonObject { ["kind"] = "manual" });
+        var run = await _store.CreateRunAsync("acct_1", instance.Id, null, "manual", ct);
+        var factory = _services.GetRequiredService<IDbContextFactory<CellDbContext>>();
+        // The provider pass is not taken here, so no provider dispatcher is built.
+        var dispatcher = new WorkflowVNextRunDispatcher(null!, Microsoft.Extensions.Logging.Abstractions.NullLogger<WorkflowVNextRunDispatcher>.Instance,
+            factory, _store, new WorkflowVNextMafGraphRunner(factory));
+
+        Assert.Equal(1, await dispatcher.DispatchGraphOnceAsync(ct));
+        Assert.Equal(0, await dispatcher.DispatchGraphOnceAsync(ct));
+        using var db = factory.CreateDbContext();
+        var row = db.WorkflowVNextRuns.Single(item => item.Id == run.Id);
+        Assert.Equal(("succeeded", "success"), (row.State, row.Outcome));
+        Assert.Equal("hi", JsonNode.Parse(row.ResultJson!)!["greeting"]!.GetValue<string>());
+        Assert.Equal("shaped", db.WorkflowVNextLogRecords.Single(item => item.RunId == run.Id && item.NodeId == "note").Message);
+    }
+
     [Fact]
     public void Dispatcher_plans_a_condition_branch_and_chooses_its_port()
     {

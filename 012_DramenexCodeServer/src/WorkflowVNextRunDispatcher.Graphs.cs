@@ -1,0 +1,138 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Dramenex.Cell.Db.Entities;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+
+namespace Dramenex.Code.Server;
+
+/// <summary>
+/// General graph side of the run dispatcher: claims one queued published run whose graph is not a
+/// provider job graph (those stay with the provider dispatcher) under the same timed lease, runs it
+/// through the graph runner with each node kind routed to its node executor, and records the run's
+/// terminal state on its "$graph" attempt.
+/// </summary>
+internal sealed partial class WorkflowVNextRunDispatcher
+{
+    private const long GraphLeaseMilliseconds = 7L * 60L * 1000L;
+
+    // The "workflow-vnext:" prefix lets the provider dispatcher's recovery fail a lapsed claim.
+    private readonly string owner = $"workflow-vnext:{Environment.MachineName}:{Guid.NewGuid():N}";
+
+    /// <summary>Returns 1 when a run was claimed (and run), 0 when none was.</summary>
+    public async Task<int> DispatchGraphOnceAsync(CancellationToken cancellationToken = default)
+    {
+        await using var context = await contextFactory.CreateDbContextAsync(cancellationToken);
+        var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        var candidates = await WorkflowVNextProviderDispatcher.EligibleQueuedRuns(context).AsNoTracking()
+            .OrderBy(run => run.CreatedAt).Take(16).ToListAsync(cancellationToken);
+        foreach (var run in candidates)
+        {
+            var version = await context.WorkflowVNextPublishedVersions.AsNoTracking()
+                .SingleOrDefaultAsync(row => row.AccountId == run.AccountId && row.Id == run.VersionId, cancellationToken);
+            if (version is null || WorkflowVNextDispatchRouting.CanDispatchProvider(run.TriggerKind, version.GraphJson)) continue;
+            await using var transaction = await context.Database.BeginTransactionAsync(cancellationToken);
+            var claimed = await WorkflowVNextProviderDispatcher.EligibleQueuedRuns(context)
+                .Where(row => row.AccountId == run.AccountId && row.Id == run.Id && row.Revision == run.Revision)
+                .ExecuteUpdateAsync(setters => setters
+                    .SetProperty(row => row.State, "running")
+                    .SetProperty(row => row.ExecutionOwner, owner)
+                    .SetProperty(row => row.ExecutionLeaseExpiresAt, now + GraphLeaseMilliseconds)
+                    .SetProperty(row => row.Revision, row => row.Revision + 1)
+                    .SetProperty(row => row.UpdatedAt, now), cancellationToken);
+            if (claimed != 1) return 0;
+            var attempt = new CellWorkflowVNextNodeAttempt
+            {
+                Id = $"wattempt_{Guid.NewGuid():N}", AccountId = run.AccountId, RunId = run.Id,
+                NodeId = "$graph", AttemptNumber = 1, State = "running", CreatedAt = now
+            };
+            context.WorkflowVNextNodeAttempts.Add(attempt);
+            await context.SaveChangesAsync(cancellationToken);
+            await transaction.CommitAsync(cancellationToken);
+            await RunClaimedGraphAsync(run, version, attempt.Id, cancellationToken);
+            return 1;
+        }
+        return 0;
+    }
+
+    private async Task RunClaimedGraphAsync(CellWorkflowVNextRun run, CellWorkflowVNextPublishedVersion version, string attemptId, CancellationToken cancellationToken)
+    {
+        WorkflowVNextMafRunOutcome outcome;
+        var suspended = false;
+        try
+        {
+            if (run.TriggerKind == "event" && (publisherEvents is null
+                || !await store.IsAuthorizedEventRunAsync(run.AccountId, run.Id, publisherEvents, cancellationToken)))
+                throw new InvalidOperationException("event_subscription_not_authorized");
+            using var graph = JsonDocument.Parse(version.GraphJson);
+            var request = new WorkflowVNextMafRunRequest(run.AccountId, run.Id, version.Id, owner, graph.RootElement.Clone(),
+                JsonNode.Parse(WorkflowVNextProviderDispatcher.MergeInputs(run.InstanceInputsSnapshotJson, run.InputSnapshotJson)),
+                InstanceInput: ParseObject(run.InstanceInputsSnapshotJson), TriggerInput: ParseObject(run.InputSnapshotJson));
+            outcome = await runner.ExecuteInitializedRunAsync(request, async (invocation, token) =>
+            {
+                var output = await ExecuteNodeAsync(invocation, token);
+                suspended |= invocation.ScheduledGraphWaitId is not null;
+                return output;
+            }, cancellationToken, cancellationToken);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException and not WorkflowVNextExecutionLeaseLostException)
+        {
+            outcome = new(FailureOutcome(ex) == "outcome-unknown" ? "outcome-unknown" : "failed", null, ExecutionError(ex));
+        }
+        // Nothing resumes a run suspended on a human task yet; it keeps its claim until the lease lapses.
+        if (suspended)
+        {
+            logger.LogInformation("VNext run {RunId} is suspended on a human task.", run.Id);
+            return;
+        }
+        await store.CompleteOwnedExecutionAsync(run.AccountId, run.Id, attemptId, owner, outcome.State,
+            outcome.State == "succeeded" ? "success" : outcome.State, outcome.Output, outcome.Error, CancellationToken.None);
+    }
+
+    /// <summary>
+    /// The node handler: side-effect-free kinds are replayed here, branch and parallel nodes pass
+    /// their input on (the runner selects the port), and every other kind goes to its executor.
+    /// </summary>
+    private async ValueTask<JsonNode?> ExecuteNodeAsync(WorkflowVNextMafNodeInvocation invocation, CancellationToken cancellationToken)
+    {
+        await store.RenewOwnedExecutionLeaseAsync(invocation.AccountId, invocation.RunId, invocation.ExecutionOwner, cancellationToken);
+        var kind = Kind(invocation.Node);
+        switch (kind)
+        {
+            case "log":
+                // The node's levels are stored under the log's names: info as information, warn as warning.
+                var level = invocation.Node.GetProperty("level").GetString() switch { "info" => "information", "warn" => "warning", var other => other! };
+                await store.AppendLogAsync(invocation.AccountId, invocation.RunId, new WorkflowVNextLogWrite(
+                    level, invocation.Node.GetProperty("message").GetString()!, NodeId: invocation.NodeId,
+                    AttemptNumber: invocation.AttemptNumber, Source: "log-node", EventKind: "log-node"), cancellationToken);
+                return invocation.Input?.DeepClone();
+            case "map":
+                return ReplaySupportedNode(invocation.Node, invocation.Input);
+            case "condition" or "switch" or "parallel":
+                return invocation.Input?.DeepClone();
+            case "emit-event" when events is not null:
+                return await events.ExecuteAsync(invocation, cancellationToken);
+            case "human-approval" or "human-choice" when humanTasks is not null:
+                var task = await humanTasks.ExecuteAsync(invocation, cancellationToken);
+                invocation.SelectedPort = task.SelectedPort;
+                if (task.Suspended && task.SelectedPort is null) invocation.ScheduledGraphWaitId = task.TaskId;
+                return task.Output;
+            case "agent" when llm is not null:
+                return (await llm.ExecuteAsync(invocation, () => { }, cancellationToken)).Output;
+            case "sub-workflow" when subworkflows is not null:
+                return await subworkflows.ExecuteAsync(invocation, ExecuteNodeAsync, cancellationToken);
+            case "sdk-action" or "mcp-tool" or "filesystem" or "target-command" or "command" or "notify" or "http-request" when sdkActions is not null:
+                return await sdkActions.ExecuteAsync(invocation, cancellationToken);
+        }
+        if (control is null || !WorkflowVNextControlNodeExecutor.Supports(kind))
+            throw new InvalidOperationException("node_not_supported_by_vnext_executor");
+        var result = await control.ExecuteAsync(invocation, invocation.AttemptNumber, cancellationToken);
+        invocation.SelectedPort = result.SelectedPort;
+        invocation.CompletedOutcome = result.Outcome;
+        invocation.CompletedError = result.Error;
+        return result.Output;
+    }
+
+    private static JsonObject? ParseObject(string? json) =>
+        string.IsNullOrWhiteSpace(json) ? null : JsonNode.Parse(json) as JsonObject;
+}
