@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Dramenex.Cell.Db.Entities;
+using Dramenex.Contracts.Workflow;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
@@ -108,6 +109,11 @@ internal sealed partial class WorkflowVNextRunDispatcher
                 return invocation.Input?.DeepClone();
             case "map":
                 return ReplaySupportedNode(invocation.Node, invocation.Input);
+            case "business-validation":
+                using (var value = JsonDocument.Parse(invocation.Input?.ToJsonString() ?? "null"))
+                    return WorkflowVNextInputs.ExecuteBusinessValidation(invocation.Node, value.RootElement) is { } valid
+                        ? JsonNode.Parse(valid.GetRawText())
+                        : throw new InvalidOperationException("business_validation_failed");
             case "condition" or "switch" or "parallel":
                 return invocation.Input?.DeepClone();
             case "emit-event" when events is not null:
