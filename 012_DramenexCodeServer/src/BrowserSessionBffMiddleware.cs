@@ -1,3 +1,4 @@
+using System.Security.Claims;
 using Dramenex.Auth;
 using Microsoft.Extensions.Options;
 
@@ -6,7 +7,7 @@ namespace Dramenex.Code.Server;
 /// <summary>
 /// Signs in browser requests that carry the session cookie and a request proof instead of an
 /// Authorization header. The authorized context is handed to the routes under the item key they
-/// read; a route still demands its own action on it. Requests without a valid browser session pass
+/// read and as the request's user; a route still demands its own action on it. Requests without a valid browser session pass
 /// on unchanged, so the route answers them as unauthenticated.
 /// </summary>
 internal static class BrowserSessionBffMiddleware
@@ -24,13 +25,18 @@ internal static class BrowserSessionBffMiddleware
             {
                 try
                 {
-                    http.Items[AuthorizedContextItemKey] = await sessions.AuthorizeAsync(
+                    var authorized = await sessions.AuthorizeAsync(
                         cookie,
                         http.Request.Method,
                         $"{http.Request.PathBase}{http.Request.Path}{http.Request.QueryString}",
                         proof,
                         "account.read",
                         http.RequestAborted).ConfigureAwait(false);
+                    http.Items[AuthorizedContextItemKey] = authorized;
+                    // Routes that require an authenticated user (the /api/extensions groups) see the session's principal.
+                    http.User = new ClaimsPrincipal(new ClaimsIdentity(
+                        [new Claim("account_id", authorized.AccountId), new Claim("principal_id", authorized.PrincipalId)],
+                        "DramenexBrowserSession"));
                 }
                 catch (Exception ex) when (ex is DeviceAuthException or AccountAuthorizationException)
                 {
