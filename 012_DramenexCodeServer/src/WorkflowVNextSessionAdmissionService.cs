@@ -9,7 +9,7 @@ using System.Text;
 
 namespace Dramenex.Code.Server;
 
-internal sealed class WorkflowVNextSessionAdmissionService(
+internal sealed partial class WorkflowVNextSessionAdmissionService(
     BundledLocalDataStore sessions,
     CellCoordinationStore coordination,
     ExecutionTargetRegistry targets,
