@@ -52,11 +52,8 @@ sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdkActionExe
             WorkflowVNextSdkResourceRequirement targetResource = new("target", target.TargetId, "Selected execution target");
             if (target.Online && target.Capabilities.Contains("filesystem"))
             {
-                AddFileDescriptor("filesystem.read", "Read a file inside the selected workspace.", false);
-                AddFileDescriptor("filesystem.list", "List entries inside the selected workspace.", false);
-                AddFileDescriptor("filesystem.write", "Write a file inside the selected workspace.", true);
-                AddFileDescriptor("filesystem.create", "Create a directory inside the selected workspace.", true);
-                AddFileDescriptor("filesystem.delete", "Delete a file or directory inside the selected workspace.", true);
+                foreach (var (name, description, write) in FileOperations)
+                    AddFileDescriptor(name, description, write);
             }
             if (target.Online && target.Capabilities.Contains("command"))
                 descriptors.Add(Descriptor("target.command", "Run a command on the selected execution target.", CommandSchema,
