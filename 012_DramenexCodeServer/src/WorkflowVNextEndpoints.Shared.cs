@@ -16,13 +16,26 @@ namespace Dramenex.Code.Server;
 internal static partial class WorkflowVNextEndpoints
 {
     /// <summary>
-    /// Runs the handler. (The other version also flushed an optional CloudDataProtector here; that
-    /// type stands nowhere and nothing registers it, so there is nothing to flush.)
+    /// Runs the handler and turns the store's refusals into responses, as the handlers rely on: a
+    /// missing record gives the shared 404, a lost ETag or state race 409 with the current tag, an
+    /// invalid document 400 with its diagnostics. (The other version also flushed an optional
+    /// CloudDataProtector here; that type stands nowhere and nothing registers it.)
     /// </summary>
     private static async Task<IResult> WriteAsync(HttpContext http, Func<Task<IResult>> action)
     {
-        var result = await action();
-        return result;
+        try
+        {
+            return await action();
+        }
+        catch (WorkflowVNextNotFoundException) { return NotFound(); }
+        catch (WorkflowVNextConflictException conflict)
+        {
+            return Results.Json(new { error = conflict.Code, current_etag = conflict.CurrentEtag }, statusCode: StatusCodes.Status409Conflict);
+        }
+        catch (WorkflowVNextValidationException exception)
+        {
+            return Results.Json(new { error = "workflow_vnext_invalid", diagnostics = exception.Diagnostics }, statusCode: StatusCodes.Status400BadRequest);
+        }
     }
 
     /// <summary>
@@ -248,11 +261,10 @@ internal static partial class WorkflowVNextEndpoints
 
 
     /// <summary>
-    /// Checks that an event trigger names a source the event-source catalog holds for the account;
-    /// null means the trigger may be stored, and triggers of any other kind pass. A source the
-    /// catalog does not resolve gives 400.
+    /// The catalogue check of an instance trigger, under the name CreateInstanceAsync calls it by;
+    /// the check is TriggerImportGuard's (null: the trigger may be stored).
     /// </summary>
-    private static async Task<IResult?> ValidateCataloguedEventSourceAsync(
+    private static Task<IResult?> ValidateCataloguedEventSourceAsync(
         JsonNode trigger,
         string accountId,
         string definitionId,
@@ -260,12 +272,5 @@ internal static partial class WorkflowVNextEndpoints
         WorkflowVNextEventSourceCatalog catalog,
         WorkflowVNextMcpObserver mcpObserver,
         CancellationToken cancellationToken)
-    {
-        if (trigger["kind"]?.GetValue<string>() != "event") return null;
-        var source = trigger["source"];
-        var resolved = await catalog.TryResolveAsync(accountId, null,
-            source?["kind"]?.GetValue<string>() ?? string.Empty, source?["id"]?.GetValue<string>() ?? string.Empty,
-            source?["eventType"]?.GetValue<string>() ?? string.Empty, source?["schemaVersion"]?.GetValue<int>() ?? 0, cancellationToken);
-        return resolved is null ? Results.BadRequest(new { error = "workflow_event_source_not_catalogued" }) : null;
-    }
+        => TriggerImportGuard(trigger, accountId, definitionId, store, mcpObserver, catalog, cancellationToken);
 }
