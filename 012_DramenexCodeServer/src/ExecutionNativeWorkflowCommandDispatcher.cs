@@ -8,7 +8,7 @@ namespace Dramenex.Code.Server;
 /// their results. AddExecutionFoundation composes it; WorkflowVNextSdkActionExecutor takes it, and
 /// the source preparation coordinator sends the narrow workflow caller it builds.
 /// </summary>
-internal sealed class ExecutionNativeWorkflowCommandDispatcher
+internal sealed partial class ExecutionNativeWorkflowCommandDispatcher
 {
     private readonly ExecutionNativeWorkflowCommandPlanner _planner;
     private readonly IExecutionNativeSourcePreparationCoordinator _sourcePreparation;
