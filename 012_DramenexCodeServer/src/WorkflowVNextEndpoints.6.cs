@@ -884,17 +884,4 @@ internal static partial class WorkflowVNextEndpoints
         string SelectionId,
         InstalledPackage Package,
         InstalledContributionTool Tool);
-
-    private sealed record PackageBuildResult(
-        JsonElement? Package,
-        IReadOnlyList<WorkflowDiagnostic> Diagnostics);
-
-    private sealed partial record AgentEventSubscriptionCreateBody(
-        string SourceVersionId,
-        string EventType,
-        int SchemaVersion,
-        string SessionId,
-        string AgentId,
-        string InstructionTemplate,
-        IReadOnlyList<WorkflowAgentEventPayloadBinding> PayloadMapping);
 }

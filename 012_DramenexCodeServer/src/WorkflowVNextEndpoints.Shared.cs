@@ -273,4 +273,17 @@ internal static partial class WorkflowVNextEndpoints
         WorkflowVNextMcpObserver mcpObserver,
         CancellationToken cancellationToken)
         => TriggerImportGuard(trigger, accountId, definitionId, store, mcpObserver, catalog, cancellationToken);
+
+    private sealed record PackageBuildResult(
+        JsonElement? Package,
+        IReadOnlyList<WorkflowDiagnostic> Diagnostics);
+
+    private sealed partial record AgentEventSubscriptionCreateBody(
+        string SourceVersionId,
+        string EventType,
+        int SchemaVersion,
+        string SessionId,
+        string AgentId,
+        string InstructionTemplate,
+        IReadOnlyList<WorkflowAgentEventPayloadBinding> PayloadMapping);
 }
