@@ -14,7 +14,7 @@ namespace Dramenex.Code.Server;
 internal static partial class WorkflowVNextEndpoints
 {
     public static Task<IResult> GetInstance(HttpContext http, DeviceAuthService auth, [FromServices] WorkflowVNextStore store, string instanceId, CancellationToken cancellationToken)
-    { var authorized = Authorize(http, auth, "workflows.read", instanceId); if (authorized.Error is not null) return Task.FromResult(authorized.Error); return GetInstanceCore(http, store, authorized.Claims!, instanceId, cancellationToken); }
+    { var authorized = Authorize(http, auth, "workflows.read", instanceId); if (authorized.Failure is not null) return Task.FromResult(authorized.Failure); return GetInstanceCore(http, store, authorized.Claims!, instanceId, cancellationToken); }
 
     private static async Task<IResult> GetInstanceCore(HttpContext http, WorkflowVNextStore store, DeviceAuthClaims claims, string instanceId, CancellationToken cancellationToken)
     {
@@ -27,8 +27,8 @@ internal static partial class WorkflowVNextEndpoints
 
     public static async Task<IResult> UpdateInstance(HttpContext http, DeviceAuthService auth, [FromServices] WorkflowVNextStore store, [FromServices] IWorkflowPublisherEventAuthority publisherEvents, [FromServices] WorkflowVNextEventSourceCatalog eventSources, [FromServices] WorkflowVNextMcpObserver mcpObserver, string instanceId, CancellationToken cancellationToken)
     {
-        var authorized = Authorize(http, auth, "workflows.manage", instanceId, requireMutationPermission: true);
-        return authorized.Error ?? await WriteAsync(http, async () =>
+        var authorized = Authorize(http, auth, "workflows.manage", instanceId, requireDesigner: true);
+        return authorized.Failure ?? await WriteAsync(http, async () =>
         {
             using var document = await JsonDocument.ParseAsync(http.Request.Body, cancellationToken: cancellationToken);
             // The body is re-parsed as a mutable JsonObject. A body that is not a JSON object
@@ -53,19 +53,19 @@ internal static partial class WorkflowVNextEndpoints
     }
 
     public static async Task<IResult> DeleteInstance(HttpContext http, DeviceAuthService auth, [FromServices] WorkflowVNextStore store, string instanceId, CancellationToken cancellationToken)
-    { var authorized = Authorize(http, auth, "workflows.manage", instanceId, requireMutationPermission: true); return authorized.Error ?? await WriteAsync(http, async () => { var result = await store.DeleteInstanceAsync(authorized.Claims!.AccountId, instanceId, IfMatch(http), cancellationToken); http.Response.Headers.ETag = result.Etag; return Results.Json(result, JsonOptions); }); }
+    { var authorized = Authorize(http, auth, "workflows.manage", instanceId, requireDesigner: true); return authorized.Failure ?? await WriteAsync(http, async () => { var result = await store.DeleteInstanceAsync(authorized.Claims!.AccountId, instanceId, IfMatch(http), cancellationToken); http.Response.Headers.ETag = result.Etag; return Results.Json(result, JsonOptions); }); }
 
     public static async Task<IResult> MigrateInstance(HttpContext http, DeviceAuthService auth, [FromServices] WorkflowVNextStore store, string instanceId, CancellationToken cancellationToken)
-    { var authorized = Authorize(http, auth, "workflows.manage", instanceId, requireMutationPermission: true); return authorized.Error ?? await WriteAsync(http, async () => { using var document = await JsonDocument.ParseAsync(http.Request.Body, cancellationToken: cancellationToken); var body = JsonNode.Parse(document.RootElement.GetRawText())!.AsObject(); var result = await store.MigrateInstanceAsync(authorized.Claims!.AccountId, instanceId, body["versionId"]?.GetValue<string>() ?? "", IfMatch(http), cancellationToken); http.Response.Headers.ETag = result.Etag; return Results.Json(result, JsonOptions); }); }
+    { var authorized = Authorize(http, auth, "workflows.manage", instanceId, requireDesigner: true); return authorized.Failure ?? await WriteAsync(http, async () => { using var document = await JsonDocument.ParseAsync(http.Request.Body, cancellationToken: cancellationToken); var body = JsonNode.Parse(document.RootElement.GetRawText())!.AsObject(); var result = await store.MigrateInstanceAsync(authorized.Claims!.AccountId, instanceId, body["versionId"]?.GetValue<string>() ?? "", IfMatch(http), cancellationToken); http.Response.Headers.ETag = result.Etag; return Results.Json(result, JsonOptions); }); }
 
     public static async Task<IResult> RollbackInstance(HttpContext http, DeviceAuthService auth, [FromServices] WorkflowVNextStore store, string instanceId, CancellationToken cancellationToken)
-    { var authorized = Authorize(http, auth, "workflows.manage", instanceId, requireMutationPermission: true); return authorized.Error ?? await WriteAsync(http, async () => { string? target = null; if (http.Request.ContentLength is > 0) { using var document = await JsonDocument.ParseAsync(http.Request.Body, cancellationToken: cancellationToken); target = JsonNode.Parse(document.RootElement.GetRawText())?["versionId"]?.GetValue<string>(); } var result = await store.RollbackInstanceAsync(authorized.Claims!.AccountId, instanceId, IfMatch(http), target, cancellationToken); http.Response.Headers.ETag = result.Etag; return Results.Json(result, JsonOptions); }); }
+    { var authorized = Authorize(http, auth, "workflows.manage", instanceId, requireDesigner: true); return authorized.Failure ?? await WriteAsync(http, async () => { string? target = null; if (http.Request.ContentLength is > 0) { using var document = await JsonDocument.ParseAsync(http.Request.Body, cancellationToken: cancellationToken); target = JsonNode.Parse(document.RootElement.GetRawText())?["versionId"]?.GetValue<string>(); } var result = await store.RollbackInstanceAsync(authorized.Claims!.AccountId, instanceId, IfMatch(http), target, cancellationToken); http.Response.Headers.ETag = result.Etag; return Results.Json(result, JsonOptions); }); }
 
     public static async Task<IResult> CloneInstance(HttpContext http, DeviceAuthService auth, [FromServices] WorkflowVNextStore store, string instanceId, CancellationToken cancellationToken)
-    { var authorized = Authorize(http, auth, "workflows.manage", instanceId, requireMutationPermission: true); return authorized.Error ?? await WriteAsync(http, async () => { using var document = await JsonDocument.ParseAsync(http.Request.Body, cancellationToken: cancellationToken); var body = JsonNode.Parse(document.RootElement.GetRawText())!.AsObject(); var result = await store.CloneInstanceAsync(authorized.Claims!.AccountId, instanceId, body["slug"]?.GetValue<string>() ?? "", cancellationToken); http.Response.Headers.ETag = result.Etag; return Results.Json(result, JsonOptions, statusCode: StatusCodes.Status201Created); }); }
+    { var authorized = Authorize(http, auth, "workflows.manage", instanceId, requireDesigner: true); return authorized.Failure ?? await WriteAsync(http, async () => { using var document = await JsonDocument.ParseAsync(http.Request.Body, cancellationToken: cancellationToken); var body = JsonNode.Parse(document.RootElement.GetRawText())!.AsObject(); var result = await store.CloneInstanceAsync(authorized.Claims!.AccountId, instanceId, body["slug"]?.GetValue<string>() ?? "", cancellationToken); http.Response.Headers.ETag = result.Etag; return Results.Json(result, JsonOptions, statusCode: StatusCodes.Status201Created); }); }
 
     public static Task<IResult> ListRuns(HttpContext http, DeviceAuthService auth, [FromServices] WorkflowVNextStore store, string instanceId, CancellationToken cancellationToken)
-    { var authorized = Authorize(http, auth, "workflows.read", instanceId); if (authorized.Error is not null) return Task.FromResult(authorized.Error); return ListRunsCore(http, store, authorized.Claims!, instanceId, cancellationToken); }
+    { var authorized = Authorize(http, auth, "workflows.read", instanceId); if (authorized.Failure is not null) return Task.FromResult(authorized.Failure); return ListRunsCore(http, store, authorized.Claims!, instanceId, cancellationToken); }
 
     private static async Task<IResult> ListRunsCore(HttpContext http, WorkflowVNextStore store, DeviceAuthClaims claims, string instanceId, CancellationToken cancellationToken)
     {
@@ -75,7 +75,7 @@ internal static partial class WorkflowVNextEndpoints
     }
 
     public static Task<IResult> GetRun(HttpContext http, DeviceAuthService auth, [FromServices] WorkflowVNextStore store, string runId, CancellationToken cancellationToken)
-    { var authorized = Authorize(http, auth, "workflows.read", runId); if (authorized.Error is not null) return Task.FromResult(authorized.Error); return GetRunCore(http, store, authorized.Claims!, runId, cancellationToken); }
+    { var authorized = Authorize(http, auth, "workflows.read", runId); if (authorized.Failure is not null) return Task.FromResult(authorized.Failure); return GetRunCore(http, store, authorized.Claims!, runId, cancellationToken); }
 
     private static async Task<IResult> GetRunCore(HttpContext http, WorkflowVNextStore store, DeviceAuthClaims claims, string runId, CancellationToken cancellationToken)
     {
@@ -84,7 +84,7 @@ internal static partial class WorkflowVNextEndpoints
     }
 
     public static Task<IResult> ListWaitsForRun(HttpContext http, DeviceAuthService auth, [FromServices] WorkflowVNextStore store, string runId, CancellationToken cancellationToken)
-    { var authorized = Authorize(http, auth, "workflows.read", runId); if (authorized.Error is not null) return Task.FromResult(authorized.Error); return ListWaitsForRunCore(http, store, authorized.Claims!, runId, cancellationToken); }
+    { var authorized = Authorize(http, auth, "workflows.read", runId); if (authorized.Failure is not null) return Task.FromResult(authorized.Failure); return ListWaitsForRunCore(http, store, authorized.Claims!, runId, cancellationToken); }
 
     private static async Task<IResult> ListWaitsForRunCore(HttpContext http, WorkflowVNextStore store, DeviceAuthClaims claims, string runId, CancellationToken cancellationToken)
     {
@@ -127,8 +127,8 @@ internal static partial class WorkflowVNextEndpoints
     {
         // Mutation permission is not required on the run itself. The stricter check applies only
         // to draft-snapshot runs, against their definition.
-        var authorized = Authorize(http, auth, "workflows.manage", runId, requireMutationPermission: false);
-        if (authorized.Error is not null) return Task.FromResult(authorized.Error);
+        var authorized = Authorize(http, auth, "workflows.manage", runId, requireDesigner: false);
+        if (authorized.Failure is not null) return Task.FromResult(authorized.Failure);
         return CancelRunCore(http, auth, store, cancellationSignals, authorized.Claims!, runId, cancellationToken);
     }
 
@@ -157,13 +157,13 @@ internal static partial class WorkflowVNextEndpoints
                 var authorized = Authorize(
                     http,
                     auth,
-                    requiredPermission: "workflows.manage",
+                    action: "workflows.manage",
                     resourceId: source.DefinitionId,
-                    requireMutationPermission: true,
+                    requireDesigner: true,
                     source.ProjectId,
                     source.WorkspaceId,
-                    presetClaims: claims);
-                if (authorized.Error is not null) return authorized.Error;
+                    validatedClaims: claims);
+                if (authorized.Failure is not null) return authorized.Failure;
             }
             var result = await store.CancelRunAsync(accountId, runId, cancellationToken);
             // The cancellation signal is raised only when the store reports cancelled or
@@ -190,13 +190,13 @@ internal static partial class WorkflowVNextEndpoints
             // authenticated first, then the document is loaded, and only then is permission
             // checked.
             var authentication = Authenticate(http, auth);
-            if (authentication.Error is not null) return authentication.Error;
+            if (authentication.Failure is not null) return authentication.Failure;
             var claims = authentication.Claims!;
             var document = await store.GetDraftDebugSourceDocumentAsync(claims.AccountId, runId, cancellationToken);
             // The fifth argument is requireMutationPermission, so reading the draft debug source
             // needs mutation permission on the definition.
             var authorized = Authorize(http, auth, "workflows.read", document.DefinitionId, true, document.ProjectId, document.WorkspaceId, claims);
-            if (authorized.Error is not null) return authorized.Error;
+            if (authorized.Failure is not null) return authorized.Failure;
             return Results.Json(new
             {
                 schema = "workflow-vnext-draft-debug-source",
@@ -232,7 +232,7 @@ internal static partial class WorkflowVNextEndpoints
         try
         {
             var authentication = Authenticate(http, auth);
-            if (authentication.Error is not null) return authentication.Error;
+            if (authentication.Failure is not null) return authentication.Failure;
             var claims = authentication.Claims!;
             var run = await store.GetRunAsync(claims.AccountId, runId, cancellationToken);
             // The store lookup is scoped to the caller's account, and a missing run returns 404
@@ -254,7 +254,7 @@ internal static partial class WorkflowVNextEndpoints
                     source.WorkspaceId,
                     authorized.Claims);
             }
-            if (authorized.Error is not null) return authorized.Error;
+            if (authorized.Failure is not null) return authorized.Failure;
             var result = await new WorkflowVNextDebugController(store).GetAsync(authorized.Claims!.AccountId, runId, cancellationToken);
             return Results.Json(result, JsonOptions);
         }
@@ -269,7 +269,7 @@ internal static partial class WorkflowVNextEndpoints
         try
         {
             var authentication = Authenticate(http, auth);
-            if (authentication.Error is not null) return authentication.Error;
+            if (authentication.Failure is not null) return authentication.Failure;
             var claims = authentication.Claims!;
             var run = await store.GetRunAsync(claims.AccountId, runId, cancellationToken);
             if (run is null) return NotFound();
@@ -289,7 +289,7 @@ internal static partial class WorkflowVNextEndpoints
                     source.WorkspaceId,
                     authorized.Claims);
             }
-            if (authorized.Error is not null) return authorized.Error;
+            if (authorized.Failure is not null) return authorized.Failure;
             var result = await new WorkflowVNextDebugController(store).InspectAsync(authorized.Claims!.AccountId, runId, cancellationToken);
             return Results.Json(result, JsonOptions);
         }
@@ -304,7 +304,7 @@ internal static partial class WorkflowVNextEndpoints
         try
         {
             var authentication = Authenticate(http, auth);
-            if (authentication.Error is not null) return authentication.Error;
+            if (authentication.Failure is not null) return authentication.Failure;
             var claims = authentication.Claims!;
             var run = await store.GetRunAsync(claims.AccountId, runId, cancellationToken);
             if (run is null) return NotFound();
@@ -324,7 +324,7 @@ internal static partial class WorkflowVNextEndpoints
                     source.WorkspaceId,
                     authorized.Claims);
             }
-            if (authorized.Error is not null) return authorized.Error;
+            if (authorized.Failure is not null) return authorized.Failure;
             var result = await new WorkflowVNextDebugController(store).GetAsync(authorized.Claims!.AccountId, runId, cancellationToken);
             return Results.Json(result, JsonOptions);
         }

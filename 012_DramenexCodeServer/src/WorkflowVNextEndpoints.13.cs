@@ -23,7 +23,7 @@ internal static partial class WorkflowVNextEndpoints
         return await WriteAsync(http, async () =>
         {
             var claims = Authenticate(http, auth);
-            if (claims.Response is not null) return claims.Response;
+            if (claims.Failure is not null) return claims.Failure;
             var run = await store.GetRunAsync(claims.Claims!.AccountId, runId, cancellationToken);
             if (run is null) return NotFound();
             // Tasks attach only to runs executing a published version. The run must have both an
@@ -38,7 +38,7 @@ internal static partial class WorkflowVNextEndpoints
             // Authorization waits until the instance is loaded so its owner's project and
             // workspace scope the check.
             var authorized = Authorize(http, auth, "workflows.manage", runId, true, instance.Owner.ProjectId, instance.Owner.WorkspaceId, claims.Claims);
-            if (authorized.Response is not null) return authorized.Response;
+            if (authorized.Failure is not null) return authorized.Failure;
             var request = await ReadStrictObjectAsync(http, cancellationToken);
             // A request that is not an object, or has no "node", stops here with 400 before the
             // store is called.
@@ -69,13 +69,13 @@ internal static partial class WorkflowVNextEndpoints
         return await WriteAsync(http, async () =>
         {
             var claims = Authenticate(http, auth);
-            if (claims.Response is not null) return claims.Response;
+            if (claims.Failure is not null) return claims.Failure;
             var task = await store.GetHumanTaskAsync(claims.Claims!.AccountId, taskId, cancellationToken);
             if (task is null) return NotFound();
             var instance = await store.GetInstanceAsync(claims.Claims!.AccountId, task.InstanceId, cancellationToken);
             if (instance is null) return NotFound();
             var authorized = Authorize(http, auth, "workflows.manage", taskId, false, instance.Owner.ProjectId, instance.Owner.WorkspaceId, claims.Claims);
-            if (authorized.Response is not null) return authorized.Response;
+            if (authorized.Failure is not null) return authorized.Failure;
             var request = await ReadStrictObjectAsync(http, cancellationToken);
             var choiceId = ReadHumanString(request, "choiceId");
             // A body idempotencyKey wins over the Idempotency-Key header. A missing header reads
@@ -117,7 +117,7 @@ internal static partial class WorkflowVNextEndpoints
     {
         // Authorization here uses only the run id and happens before the body is read.
         var authorized = Authorize(http, auth, "workflows.manage", runId);
-        if (authorized.Response is not null) return authorized.Response;
+        if (authorized.Failure is not null) return authorized.Failure;
         return await WriteAsync(http, async () =>
         {
             var request = await ReadObjectAsync(http, cancellationToken);
@@ -143,7 +143,7 @@ internal static partial class WorkflowVNextEndpoints
     static async Task<IResult> InputsValidateAsync(HttpContext http, DeviceAuthService auth, [FromServices] WorkflowVNextStore store, string instanceId, CancellationToken cancellationToken)
     {
         var authorized = Authorize(http, auth, "workflows.read", instanceId);
-        if (authorized.Response is not null) return authorized.Response;
+        if (authorized.Failure is not null) return authorized.Failure;
         return await WriteAsync(http, async () =>
         {
             // The body must be a JSON object. AsObject throws for any other root value.
@@ -167,7 +167,7 @@ internal static partial class WorkflowVNextEndpoints
     static async Task<IResult> EnableAsync(HttpContext http, DeviceAuthService auth, [FromServices] WorkflowVNextStore store, string instanceId, CancellationToken cancellationToken)
     {
         var authorized = Authorize(http, auth, "workflows.manage", instanceId, true);
-        if (authorized.Response is not null) return authorized.Response;
+        if (authorized.Failure is not null) return authorized.Failure;
         return await WriteAsync(http, async () =>
         {
             // The If-Match value is passed so the store can reject a stale revision. The new ETag
@@ -307,7 +307,7 @@ internal static partial class WorkflowVNextEndpoints
         CancellationToken cancellationToken)
     {
         var authorized = Authorize(http, auth, "workflows.manage", instanceId);
-        if (authorized.Response is not null) return authorized.Response;
+        if (authorized.Failure is not null) return authorized.Failure;
         return await WriteAsync(http, async () =>
         {
             var body = await ReadObjectAsync(http, cancellationToken);
@@ -322,7 +322,7 @@ internal static partial class WorkflowVNextEndpoints
     static async Task<IResult> StopAsync(HttpContext http, DeviceAuthService auth, [FromServices] WorkflowVNextStore store, string instanceId, CancellationToken cancellationToken)
     {
         var authorized = Authorize(http, auth, "workflows.manage", instanceId);
-        if (authorized.Response is not null) return authorized.Response;
+        if (authorized.Failure is not null) return authorized.Failure;
         return await WriteAsync(http, async () =>
         {
             var body = await ReadObjectAsync(http, cancellationToken);
@@ -335,7 +335,7 @@ internal static partial class WorkflowVNextEndpoints
     static async Task<IResult> PauseAsync(HttpContext http, DeviceAuthService auth, [FromServices] WorkflowVNextStore store, string instanceId, CancellationToken cancellationToken)
     {
         var authorized = Authorize(http, auth, "workflows.manage", instanceId);
-        if (authorized.Response is not null) return authorized.Response;
+        if (authorized.Failure is not null) return authorized.Failure;
         return await WriteAsync(http, async () =>
         {
             var body = await ReadObjectAsync(http, cancellationToken);

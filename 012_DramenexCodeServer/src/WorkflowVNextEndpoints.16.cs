@@ -17,9 +17,9 @@ internal static partial class WorkflowVNextEndpoints
         [FromServices] WorkflowVNextStore store, [FromServices] IInstalledPackageDirectory packages,
         [FromServices] IInstalledContributionInvoker invoker, string definitionId, CancellationToken ct)
     {
-        var authorized = Authorize(http, auth, "workflows.read", definitionId, mayRequireAccount: true);
-        if (authorized.Error is not null) return authorized.Error;
-        string accountId = authorized.Principal.AccountId;
+        var authorized = Authorize(http, auth, "workflows.read", definitionId);
+        if (authorized.Failure is not null) return authorized.Failure;
+        string accountId = authorized.Claims!.AccountId;
         // An unknown definition returns 404 before any package resolution is done.
         var definition = await store.GetDefinitionAsync(accountId, definitionId, ct);
         if (definition is null) return NotFound();
@@ -73,9 +73,9 @@ internal static partial class WorkflowVNextEndpoints
         [FromServices] IInstalledContributionInvoker invoker, [FromServices] IHostSecretService secrets,
         string definitionId, string nodeId, CancellationToken ct)
     {
-        var authorized = Authorize(http, auth, "workflows.manage", definitionId, mayRequireAccount: true);
-        if (authorized.Error is not null) return authorized.Error;
-        string accountId = authorized.Principal.AccountId;
+        var authorized = Authorize(http, auth, "workflows.manage", definitionId);
+        if (authorized.Failure is not null) return authorized.Failure;
+        string accountId = authorized.Claims!.AccountId;
         try
         {
             using System.Text.Json.JsonDocument document = await JsonDocument.ParseAsync(
@@ -156,17 +156,17 @@ internal static partial class WorkflowVNextEndpoints
         [FromServices] IInstalledPackageDirectory packages, [FromServices] IInstalledContributionInvoker invoker,
         [FromServices] IHostSecretService secrets, string definitionId, string nodeId, CancellationToken ct)
     {
-        var authorized = Authorize(http, auth, "workflows.read", definitionId, mayRequireAccount: true);
-        if (authorized.Error is not null) return authorized.Error;
+        var authorized = Authorize(http, auth, "workflows.read", definitionId);
+        if (authorized.Failure is not null) return authorized.Failure;
         var binding = await store.GetExtensionNodeBindingAsync(
-            authorized.Principal.AccountId, definitionId, nodeId, ct);
+            authorized.Claims!.AccountId, definitionId, nodeId, ct);
         if (binding is null) return NotFound();
         // The status is recomputed on every read, because the installed package or grant can
         // change after the node was bound.
         string status = await CurrentBindingStatus(packages, invoker,
-            authorized.Principal.AccountId, definitionId, binding, ct);
+            authorized.Claims!.AccountId, definitionId, binding, ct);
         return Results.Json(await BindingConfigurationDtoAsync(binding, secrets, status, packages, invoker,
-            authorized.Principal.AccountId, definitionId, ct), JsonOptions);
+            authorized.Claims!.AccountId, definitionId, ct), JsonOptions);
     }
 
     private static async Task<IResult> ConfigureExtensionNode(HttpContext http, DeviceAuthService auth,
@@ -174,8 +174,8 @@ internal static partial class WorkflowVNextEndpoints
         [FromServices] IInstalledContributionInvoker invoker, [FromServices] IHostSecretService secrets,
         string definitionId, string nodeId, CancellationToken ct)
     {
-        var authorized = Authorize(http, auth, "workflows.manage", definitionId, mayRequireAccount: true);
-        if (authorized.Error is not null) return authorized.Error;
+        var authorized = Authorize(http, auth, "workflows.manage", definitionId);
+        if (authorized.Failure is not null) return authorized.Failure;
         try
         {
             using var document = await JsonDocument.ParseAsync(http.Request.Body, cancellationToken: ct);
@@ -186,14 +186,14 @@ internal static partial class WorkflowVNextEndpoints
                 return Results.Json(new { error = "workflow_extension_configuration_invalid" },
                     statusCode: StatusCodes.Status400BadRequest);
             var current = await store.GetExtensionNodeBindingAsync(
-                authorized.Principal.AccountId, definitionId, nodeId, ct);
+                authorized.Claims!.AccountId, definitionId, nodeId, ct);
             // If the node was rebound since the client read it, the binding ids differ and the
             // save is refused.
             if (current is null || current.BindingId != bindingId.GetString())
                 return Results.Json(new { error = "workflow_extension_binding_unavailable" },
                     statusCode: StatusCodes.Status409Conflict);
             string state = await CurrentBindingStatus(packages, invoker,
-                authorized.Principal.AccountId, definitionId, current, ct);
+                authorized.Claims!.AccountId, definitionId, current, ct);
             // Configuration is saved only when the binding is ready. A missing grant gives 403,
             // and every other state gives 409 with the state as the error code.
             if (state != "ready")
@@ -211,15 +211,15 @@ internal static partial class WorkflowVNextEndpoints
                 ? secretValue : emptySecrets!.RootElement;
             WorkflowExtensionNodeBindingRecord binding =
                 await store.SaveExtensionNodeConfigurationAsync(
-                    authorized.Principal.AccountId, definitionId, nodeId, bindingId.GetString()!,
+                    authorized.Claims!.AccountId, definitionId, nodeId, bindingId.GetString()!,
                     IfMatch(http), configuration, secretSupplements, secrets, ct);
             http.Response.Headers.ETag = binding.DraftEtag;
             // The status is computed again after saving, because the saved configuration can
             // change it.
             string calculatedStatus = await CurrentBindingStatus(packages, invoker,
-                authorized.Principal.AccountId, definitionId, binding, ct);
+                authorized.Claims!.AccountId, definitionId, binding, ct);
             return Results.Json(await BindingConfigurationDtoAsync(binding, secrets, calculatedStatus,
-                packages, invoker, authorized.Principal.AccountId, definitionId, ct), JsonOptions);
+                packages, invoker, authorized.Claims!.AccountId, definitionId, ct), JsonOptions);
         }
         catch (WorkflowVNextConflictException conflict)
         {
@@ -244,9 +244,9 @@ internal static partial class WorkflowVNextEndpoints
         try
         {
             var authorized = Authenticate(http, auth);
-            if (authorized.Error is not null) return authorized.Error;
+            if (authorized.Failure is not null) return authorized.Failure;
             WorkflowVNextDefinitionRecord? definition = await store.GetDefinitionAsync(
-                authorized.Principal.AccountId, definitionId, cancellationToken);
+                authorized.Claims!.AccountId, definitionId, cancellationToken);
             if (definition is null) return NotFound();
             string? limitText = http.Request.Query["limit"];
             int limit = 50;
@@ -265,7 +265,7 @@ internal static partial class WorkflowVNextEndpoints
             (IResult? Error, DeviceAuthClaims Principal) definitionAuthorized =
                 Authorize(http, auth, "workflows.read", definitionId, true,
                     definition.Owner.ProjectId, definition.Owner.WorkspaceId,
-                    authorized.Principal);
+                    authorized.Claims);
             if (definitionAuthorized.Error is not null) return definitionAuthorized.Error;
             return Results.Json(await store.ListDraftDebugRunsAsync(
                 definitionAuthorized.Principal.AccountId, definitionId, limit,

@@ -13,7 +13,7 @@ internal static partial class WorkflowVNextEndpoints
         // Permission is checked before WriteAsync, so a refused caller never has its body read or
         // the store queried.
         var authorized = Authorize(http, auth, "workflows.read", workspaceId, true);
-        if (authorized.Error is not null) return authorized.Error;
+        if (authorized.Failure is not null) return authorized.Failure;
         return await WriteAsync(http, async () =>
         {
             // The workspace is checked before the list query runs, so listing only happens for a
@@ -27,7 +27,7 @@ internal static partial class WorkflowVNextEndpoints
     internal static async Task<IResult> StagePackageImportAsync(HttpContext http, DeviceAuthService auth, [FromServices] WorkflowVNextStore store, string workspaceId, CancellationToken ct)
     {
         var authorized = Authorize(http, auth, "workflows.manage", workspaceId, true);
-        if (authorized.Error is not null) return authorized.Error;
+        if (authorized.Failure is not null) return authorized.Failure;
         return await WriteAsync(http, async () =>
         {
             // Package bodies get PackageRequestMaxBytes; request-only bodies elsewhere are held to
@@ -47,7 +47,7 @@ internal static partial class WorkflowVNextEndpoints
     internal static async Task<IResult> GetPackageImportAsync(HttpContext http, DeviceAuthService auth, [FromServices] WorkflowVNextStore store, string workspaceId, string importId, CancellationToken ct)
     {
         var authorized = Authorize(http, auth, "workflows.read", workspaceId, true);
-        if (authorized.Error is not null) return authorized.Error;
+        if (authorized.Failure is not null) return authorized.Failure;
         return await WriteAsync(http, async () =>
         {
             var record = await store.GetPackageImportAsync(authorized.Claims!.AccountId, workspaceId, importId, ct);
@@ -62,7 +62,7 @@ internal static partial class WorkflowVNextEndpoints
     internal static async Task<IResult> UpdatePackageImportAsync(HttpContext http, DeviceAuthService auth, [FromServices] WorkflowVNextStore store, string workspaceId, string importId, CancellationToken ct)
     {
         var authorized = Authorize(http, auth, "workflows.manage", workspaceId, true);
-        if (authorized.Error is not null) return authorized.Error;
+        if (authorized.Failure is not null) return authorized.Failure;
         return await WriteAsync(http, async () =>
         {
             using var body = await ReadPackageRequestAsync(http, ct, PackageRequestMaxBytes);
@@ -80,7 +80,7 @@ internal static partial class WorkflowVNextEndpoints
     internal static async Task<IResult> PreviewPackageImportResolutionAsync(HttpContext http, DeviceAuthService auth, [FromServices] WorkflowVNextStore store, [FromServices] IInstalledPackageDirectory packages, [FromServices] IInstalledContributionInvoker invoker, string workspaceId, string importId, CancellationToken ct)
     {
         var authorized = Authorize(http, auth, "workflows.read", workspaceId, true);
-        if (authorized.Error is not null) return authorized.Error;
+        if (authorized.Failure is not null) return authorized.Failure;
         return await WriteAsync(http, async () =>
         {
             using var body = await ReadPackageRequestAsync(http, ct, 65536);
@@ -100,7 +100,7 @@ internal static partial class WorkflowVNextEndpoints
     internal static async Task<IResult> GetDefinitionPackageExportContextAsync(HttpContext http, DeviceAuthService auth, [FromServices] WorkflowVNextStore store, [FromServices] IInstalledPackageDirectory packages, [FromServices] IInstalledContributionInvoker invoker, string definitionId, CancellationToken ct)
     {
         var authorized = Authorize(http, auth, "workflows.read", definitionId, true);
-        if (authorized.Error is not null) return authorized.Error;
+        if (authorized.Failure is not null) return authorized.Failure;
         return await WriteAsync(http, async () =>
         {
             var source = await store.GetPackageSourceAsync(authorized.Claims!.AccountId, definitionId, null, ct);
@@ -115,7 +115,7 @@ internal static partial class WorkflowVNextEndpoints
         // A version id carries no workspace, so this only authenticates; the workspace check waits
         // until the source is found.
         var authenticated = Authenticate(http, auth);
-        if (authenticated.Error is not null) return authenticated.Error;
+        if (authenticated.Failure is not null) return authenticated.Failure;
         return await WriteAsync(http, async () =>
         {
             var accountId = authenticated.Claims!.AccountId;
@@ -124,7 +124,7 @@ internal static partial class WorkflowVNextEndpoints
             // Read permission is checked against the workspace that owns the version. The lookup
             // above is still scoped to the caller's account.
             var authorized = Authorize(http, auth, "workflows.read", source.WorkspaceId, true, null, source.WorkspaceId, authenticated.Claims);
-            if (authorized.Error is not null) return authorized.Error;
+            if (authorized.Failure is not null) return authorized.Failure;
             var context = await BuildPackageExportContextAsync(store, packages, invoker, accountId, source, ct);
             return Results.Json(context, JsonOptions);
         });
@@ -135,7 +135,7 @@ internal static partial class WorkflowVNextEndpoints
         // Read permission suffices because the package is only built and returned; nothing is
         // registered. The response keeps every diagnostic, errors included.
         var authorized = Authorize(http, auth, "workflows.read", definitionId, true);
-        if (authorized.Error is not null) return authorized.Error;
+        if (authorized.Failure is not null) return authorized.Failure;
         return await WriteAsync(http, async () =>
         {
             using var body = await ReadPackageRequestAsync(http, ct, 65536);
@@ -152,7 +152,7 @@ internal static partial class WorkflowVNextEndpoints
     internal static async Task<IResult> CreateVersionPackageExportAsync(HttpContext http, DeviceAuthService auth, [FromServices] WorkflowVNextStore store, [FromServices] IInstalledPackageDirectory packages, [FromServices] IInstalledContributionInvoker invoker, string versionId, CancellationToken ct)
     {
         var authenticated = Authenticate(http, auth);
-        if (authenticated.Error is not null) return authenticated.Error;
+        if (authenticated.Failure is not null) return authenticated.Failure;
         return await WriteAsync(http, async () =>
         {
             using var body = await ReadPackageRequestAsync(http, ct, 65536);
@@ -163,7 +163,7 @@ internal static partial class WorkflowVNextEndpoints
             // Manage is required here, unlike the definition export, because this path registers
             // the export in the store.
             var authorized = Authorize(http, auth, "workflows.manage", source.WorkspaceId, true, null, source.WorkspaceId, authenticated.Claims);
-            if (authorized.Error is not null) return authorized.Error;
+            if (authorized.Failure is not null) return authorized.Failure;
             var created = await CreatePackageAsync(store, packages, invoker, accountId, source, request, versionId, ct);
             // Only "error" diagnostics block registration; warnings still let the export through.
             // A null package is rejected even if no diagnostic explains why.
@@ -182,7 +182,7 @@ internal static partial class WorkflowVNextEndpoints
     internal static async Task<IResult> ListPackageExportsAsync(HttpContext http, DeviceAuthService auth, [FromServices] WorkflowVNextStore store, string workspaceId, CancellationToken ct)
     {
         var authorized = Authorize(http, auth, "workflows.read", workspaceId, true);
-        if (authorized.Error is not null) return authorized.Error;
+        if (authorized.Failure is not null) return authorized.Failure;
         return await WriteAsync(http, async () =>
         {
             // Same order as for imports: the workspace is checked before exports are listed and
@@ -216,7 +216,7 @@ internal static partial class WorkflowVNextEndpoints
     internal static async Task<IResult> GetPackageExportAsync(HttpContext http, DeviceAuthService auth, [FromServices] WorkflowVNextStore store, string workspaceId, string exportId, CancellationToken ct)
     {
         var authorized = Authorize(http, auth, "workflows.read", workspaceId, true);
-        if (authorized.Error is not null) return authorized.Error;
+        if (authorized.Failure is not null) return authorized.Failure;
         return await WriteAsync(http, async () =>
         {
             var export = await store.GetPackageExportAsync(authorized.Claims!.AccountId, workspaceId, exportId, ct);
@@ -227,7 +227,7 @@ internal static partial class WorkflowVNextEndpoints
     internal static async Task<IResult> RevokePackageExportAsync(HttpContext http, DeviceAuthService auth, [FromServices] WorkflowVNextStore store, string workspaceId, string exportId, CancellationToken ct)
     {
         var authorized = Authorize(http, auth, "workflows.manage", workspaceId, true);
-        if (authorized.Error is not null) return authorized.Error;
+        if (authorized.Failure is not null) return authorized.Failure;
         return await WriteAsync(http, async () =>
         {
             var revoked = await store.RevokePackageExportAsync(authorized.Claims!.AccountId, workspaceId, exportId, ct);
