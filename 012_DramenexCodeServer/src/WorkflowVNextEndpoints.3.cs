@@ -572,20 +572,6 @@ internal static partial class WorkflowVNextEndpoints
         });
     }
 
-    /// <summary>
-    /// A declared length over the limit gets a 413 straight away. Otherwise the server-side limit
-    /// is lowered, so a body without a declared length is cut off while it is read. The feature
-    /// becomes read-only once reading has started, which is why this runs before the body is
-    /// touched.
-    /// </summary>
-    private static IResult? LimitAgentEventRequestBody(HttpContext http, long maximumBytes)
-    {
-        if (http.Request.ContentLength > maximumBytes)
-            return Results.Json(new { error = "request_too_large" }, statusCode: StatusCodes.Status413PayloadTooLarge);
-        var feature = http.Features.Get<IHttpMaxRequestBodySizeFeature>();
-        if (feature is not null && !feature.IsReadOnly) feature.MaxRequestBodySize = maximumBytes;
-        return null;
-    }
 
     private static void MapAuthoringCatalogRoutes(WebApplication app)
     {

@@ -2,7 +2,7 @@ namespace Dramenex.Code.Server;
 
 /// <summary>
 /// The vNext workflow routes, mapped by CellWebHost. Each path (as the first commit's API names
-/// it: WorkflowVNextClient's operations and WorkflowVNextEndpoints.4) goes to the handler of this
+/// it: WorkflowVNextClient's operations and the maps of WorkflowVNextEndpoints.3 and .4) goes to the handler of this
 /// version, which works on the built WorkflowVNextStore. WorkflowVNextEndpoints.4 holds another
 /// version of this map whose inline handlers call a store and services that the program does not
 /// have, so it stays out of the build.
@@ -24,5 +24,20 @@ internal static partial class WorkflowVNextEndpoints
         app.MapDelete("/vnext/workflow/versions/{versionId}", DeleteVersionAsync);
         app.MapGet("/vnext/workflow/instances", ListInstancesAsync);
         app.MapPost("/vnext/workflow/instances", CreateInstanceAsync);
+
+        // The authoring catalogs and agent-event subscriptions of .9, on the paths .3 and .4 name.
+        app.MapGet("/vnext/workflow/capabilities", GetCapabilities);
+        app.MapGet("/vnext/workflow/provider-accounts", ListProviderAccountsAsync);
+        app.MapGet("/vnext/workflow/extension-event-sources", ListPublisherEventSourcesAsync);
+        app.MapGet("/vnext/workflow/workspaces", ListWorkspacesAsync);
+        app.MapGet("/vnext/workflow/execution-targets", ListExecutionTargetsAsync);
+        app.MapGet("/vnext/workflow/event-sources", ListEventSourcesAsync);
+        app.MapGet("/vnext/workflow/sdk-actions", ListSdkActionsAsync);
+        app.MapGet("/vnext/workflow/definitions/{definitionId}/subworkflows", ListSubworkflowsAsync);
+        app.MapGet("/vnext/workflow/agent-event-destinations", ListAgentEventDestinationsAsync);
+        app.MapPost("/vnext/workflow/agent-event-subscriptions", CreateAgentEventSubscriptionAsync);
+        app.MapGet("/vnext/workflow/agent-event-subscriptions", ListAgentEventSubscriptionsAsync);
+        app.MapGet("/vnext/workflow/agent-event-subscriptions/{subscriptionId}/deliveries", ListAgentEventDeliveriesAsync);
+        app.MapDelete("/vnext/workflow/agent-event-subscriptions/{subscriptionId}", RevokeAgentEventSubscriptionAsync);
     }
 }

@@ -5,6 +5,7 @@ using System.Text.Json.Nodes;
 using Dramenex.Auth;
 using Dramenex.Contracts.Workflow;
 using Dramenex.Extensions.Abstractions.Context;
+using Microsoft.AspNetCore.Http.Features;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Dramenex.Code.Server;
@@ -286,4 +287,70 @@ internal static partial class WorkflowVNextEndpoints
         string AgentId,
         string InstructionTemplate,
         IReadOnlyList<WorkflowAgentEventPayloadBinding> PayloadMapping);
+
+    /// <summary>
+    /// A declared length over the limit gets a 413 straight away. Otherwise the server-side limit
+    /// is lowered, so a body without a declared length is cut off while it is read. The feature
+    /// becomes read-only once reading has started, which is why this runs before the body is
+    /// touched.
+    /// </summary>
+    private static IResult? LimitAgentEventRequestBody(HttpContext http, long maximumBytes)
+    {
+        if (http.Request.ContentLength > maximumBytes)
+            return Results.Json(new { error = "request_too_large" }, statusCode: StatusCodes.Status413PayloadTooLarge);
+        var feature = http.Features.Get<IHttpMaxRequestBodySizeFeature>();
+        if (feature is not null && !feature.IsReadOnly) feature.MaxRequestBodySize = maximumBytes;
+        return null;
+    }
+
+    /// <summary>
+    /// Tests a grant's scope JSON against a binding. A blank scope allows everything. Each key
+    /// present narrows the scope, and an absent key does not restrict. A root that is not an
+    /// object, or JSON that does not parse, denies.
+    /// </summary>
+    private static bool PublisherGrantScopeAllows(string scopeJson, WorkflowPublisherEventBinding binding)
+    {
+        if (string.IsNullOrWhiteSpace(scopeJson))
+        {
+            return true;
+        }
+
+        try
+        {
+            using var document = JsonDocument.Parse(scopeJson);
+            if (document.RootElement.ValueKind != JsonValueKind.Object)
+            {
+                return false;
+            }
+
+            // "types" must be an array and must list the binding's event type. An empty array
+            // denies.
+            if (document.RootElement.TryGetProperty("types", out var types))
+            {
+                if (types.ValueKind != JsonValueKind.Array || !types.EnumerateArray().Any(item => item.ValueKind == JsonValueKind.String
+                    && string.Equals(item.GetString(), binding.EventType, StringComparison.Ordinal)))
+                {
+                    return false;
+                }
+            }
+            if (document.RootElement.TryGetProperty("type", out var type)
+                && (type.ValueKind != JsonValueKind.String || !string.Equals(type.GetString(), binding.EventType, StringComparison.Ordinal)))
+            {
+                return false;
+            }
+            // "schemaVersion" is an upper bound. A scope with 2 accepts bindings at versions 1 and
+            // 2 and rejects version 3.
+            if (document.RootElement.TryGetProperty("schemaVersion", out var schema)
+                && (!schema.TryGetInt32(out var maxSchema) || binding.SchemaVersion > maxSchema))
+            {
+                return false;
+            }
+            return !document.RootElement.TryGetProperty("publisherPackageId", out var publisher)
+                || (publisher.ValueKind == JsonValueKind.String && string.Equals(publisher.GetString(), binding.PackageId, StringComparison.Ordinal));
+        }
+        catch (JsonException)
+        {
+            return false;
+        }
+    }
 }

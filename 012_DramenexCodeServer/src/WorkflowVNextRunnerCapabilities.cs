@@ -29,4 +29,14 @@ internal static class WorkflowVNextRunnerCapabilities
 
     /// <summary>The map kinds the run dispatcher can replay: identity, property and constant.</summary>
     public static bool SupportsMapKind(string? kind) => kind is "identity" or "property" or "constant";
+
+    /// <summary>These limits as the capabilities route hands them to clients.</summary>
+    public static readonly object JsonContract = new
+    {
+        maxNodes = MaxNodes,
+        maxGraphBytes = MaxGraphBytes,
+        triggers = new[] { "manual", "schedule", "event" },
+        linearNodeKinds = new[] { "map", "business-validation", "log", "workflow-extension-node" },
+        mapKinds = new[] { "identity", "property", "constant" },
+    };
 }
