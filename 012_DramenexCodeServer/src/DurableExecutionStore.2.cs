@@ -150,5 +150,5 @@ internal sealed partial class DurableExecutionStore
 
     private Task PublishCommittedAsync(CellDomainEvent? row, CancellationToken cancellationToken) => _controlEvents?.PublishDomainEnvelopeAsync(DomainEventStore.Map(row), cancellationToken) ?? Task.CompletedTask;
     private static DomainEventWrite ExecutionEvent(CellCommandExecution row) => WorkflowVNextCodeEventHooks.ExecutionUpdated(row.AccountId, row.Id, row.State, row.UpdatedAt);
-    private static DurableExecutionSnapshot Map(CellCommandExecution row) => new(row.Id, row.AccountId, row.MachineId, row.TargetId, row.State, row.IdempotencyKey, row.Command, row.Cwd, row.TimeoutMs, row.SessionId, row.CancelRequested, row.AttemptCount, row.ExitCode, row.ErrorCode, row.OutputTruncated, row.CreatedAt, row.UpdatedAt, row.FinishedAt, row.ClaimId, row.ClaimLeaseExpiresAt, row.ExecutionProfile);
+    private static DurableExecutionSnapshot Map(CellCommandExecution row) => new(row.Id, row.AccountId, row.MachineId, row.TargetId, row.State, row.IdempotencyKey, row.Command, row.Cwd, row.TimeoutMs, row.SessionId, row.CancelRequested, row.AttemptCount, row.ExitCode, row.ErrorCode, row.OutputTruncated, row.CreatedAt, row.UpdatedAt, row.FinishedAt, row.ClaimId, row.ClaimLeaseExpiresAt, row.ExecutionProfile, row.PayloadHash, row.StartedAt);
 }

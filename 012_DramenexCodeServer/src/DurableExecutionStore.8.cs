@@ -45,7 +45,9 @@ internal sealed record DurableExecutionSnapshot(
     long? FinishedAt,
     string? ClaimId = null,
     long? ClaimLeaseExpiresAt = null,
-    string? ExecutionProfile = null);
+    string? ExecutionProfile = null,
+    string? PayloadHash = null,
+    long? StartedAt = null);
 /// <summary>
 /// IdempotencyKey lets a retried submission be recognized as the same request.
 /// </summary>

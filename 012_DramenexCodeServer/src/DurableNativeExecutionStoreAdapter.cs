@@ -1,0 +1,112 @@
+using Dramenex.Daemon.Sessions.Isolation;
+using Microsoft.Extensions.Logging;
+
+namespace Dramenex.Code.Server;
+
+/// <summary>
+/// Serves the daemon's native-execution store operations from the cell's DurableExecutionStore. Every
+/// operation must first be authorized for the exact native identity. With admission enforced, a
+/// completion must come from the claim that admission bound, and a terminal command's admission is
+/// released afterwards. Claiming, start intent, renewal and output append need the claim-issuing
+/// store members, which the built DurableExecutionStore does not hold; they are refused.
+/// </summary>
+internal sealed class DurableNativeExecutionStoreAdapter : IDurableNativeExecutionStore
+{
+    private readonly DurableExecutionStore _store;
+    private readonly IDurableNativeExecutionAuthority _authority;
+    private readonly ExecutionNativeAdmissionLeaseBinding? _leaseBinding;
+    private readonly IExecutionNativeAtStartCleanupCoordinator? _cleanup;
+    private readonly ILogger<DurableNativeExecutionStoreAdapter>? _logger;
+
+    public DurableNativeExecutionStoreAdapter(
+        DurableExecutionStore store,
+        DurableExecutionWorkAuthority work,
+        IDurableNativeExecutionAuthority authority,
+        ExecutionNativeAdmissionLeaseBinding? leaseBinding,
+        IExecutionNativeAtStartCleanupPinProducer? pinProducer,
+        IExecutionNativeAtStartCleanupCoordinator? cleanup,
+        IExecutionNativeStartedIsolationProofStore proofStore,
+        ILogger<DurableNativeExecutionStoreAdapter>? logger)
+    {
+        _store = store ?? throw new ArgumentNullException(nameof(store));
+        ArgumentNullException.ThrowIfNull(work);
+        _authority = authority ?? throw new ArgumentNullException(nameof(authority));
+        ArgumentNullException.ThrowIfNull(proofStore);
+        _leaseBinding = leaseBinding;
+        _cleanup = cleanup;
+        _logger = logger;
+        // Enforcement needs all three admission parts; a partial set counts as not enforced.
+        AdmissionEnforced = leaseBinding is not null && pinProducer is not null && cleanup is not null;
+    }
+
+    public bool AdmissionEnforced { get; }
+
+    public async Task<DurableNativeExecutionRecord> GetAsync(DurableNativeExecutionIdentity identity, CancellationToken cancellationToken)
+    {
+        if (!await AuthorizedAsync(identity, DurableNativeExecutionOperation.Read, cancellationToken).ConfigureAwait(false)) return null!;
+        return ToRecord(await _store.GetAsync(identity.AccountId, identity.ExecutionId, cancellationToken).ConfigureAwait(false), identity)!;
+    }
+
+    public async Task<bool> ReconcileExpiredClaimAsync(DurableNativeExecutionIdentity identity, string observedClaimId, long observedLeaseExpiresAt, CancellationToken cancellationToken)
+        => await AuthorizedAsync(identity, DurableNativeExecutionOperation.Continue, cancellationToken).ConfigureAwait(false)
+            && await _store.ReconcileExpiredClaimAsync(identity.AccountId, identity.ExecutionId, observedClaimId, observedLeaseExpiresAt, cancellationToken).ConfigureAwait(false);
+
+    public Task<DurableNativeExecutionClaim> ClaimAsync(DurableNativeExecutionIdentity identity, TimeSpan lease, CancellationToken cancellationToken)
+        => Task.FromResult<DurableNativeExecutionClaim>(Refused<DurableNativeExecutionClaim>(nameof(ClaimAsync), identity)!);
+
+    public Task<bool> MarkStartIntentAsync(DurableNativeExecutionIdentity identity, string claimId, CancellationToken cancellationToken)
+        => Task.FromResult(Refused<bool>(nameof(MarkStartIntentAsync), identity));
+
+    public Task<bool> RenewClaimAsync(DurableNativeExecutionIdentity identity, string claimId, TimeSpan lease, CancellationToken cancellationToken)
+        => Task.FromResult(Refused<bool>(nameof(RenewClaimAsync), identity));
+
+    public Task<bool> AppendOutputAsync(DurableNativeExecutionIdentity identity, string claimId, string stream, string text, bool truncated, CancellationToken cancellationToken)
+        => Task.FromResult(Refused<bool>(nameof(AppendOutputAsync), identity));
+
+    public async Task<DurableNativeExecutionRecord> CompleteAsync(DurableNativeExecutionIdentity identity, string claimId, string state, int? exitCode, string? errorCode, CancellationToken cancellationToken)
+    {
+        if (!await AuthorizedAsync(identity, DurableNativeExecutionOperation.Complete, cancellationToken).ConfigureAwait(false)
+            || (_leaseBinding is not null && !await _leaseBinding.IsBoundAsync(identity, claimId, cancellationToken).ConfigureAwait(false)))
+            return null!;
+        var completed = await _store.CompleteFencedAsync(identity.AccountId, identity.ExecutionId, claimId, state, exitCode, errorCode, cancellationToken).ConfigureAwait(false);
+        if (completed is not null && _cleanup is not null)
+            await _cleanup.TryReleaseTerminalAdmissionAsync(identity.AccountId, identity.ExecutionId, cancellationToken).ConfigureAwait(false);
+        return ToRecord(completed, identity)!;
+    }
+
+    public async Task<DurableNativeExecutionRecord> RequestCancelAsync(DurableNativeExecutionIdentity identity, CancellationToken cancellationToken)
+    {
+        if (!await AuthorizedAsync(identity, DurableNativeExecutionOperation.Cancel, cancellationToken).ConfigureAwait(false)) return null!;
+        return ToRecord(await _store.RequestCancelAsync(identity.AccountId, identity.ExecutionId, cancellationToken).ConfigureAwait(false), identity)!;
+    }
+
+    public async Task<DurableNativeExecutionOutputPage> ReadOutputAsync(DurableNativeExecutionIdentity identity, int cursor, CancellationToken cancellationToken)
+    {
+        if (!await AuthorizedAsync(identity, DurableNativeExecutionOperation.Output, cancellationToken).ConfigureAwait(false))
+            throw new InvalidOperationException("execution_native_output_unauthorized");
+        var page = await _store.ReadOutputAsync(identity.AccountId, identity.ExecutionId, cursor, cancellationToken).ConfigureAwait(false);
+        return new DurableNativeExecutionOutputPage(
+            page.Chunks.Select(chunk => new DurableNativeExecutionOutputChunk(chunk.Stream, chunk.Sequence, chunk.Text, chunk.Truncated)).ToArray(),
+            page.NextCursor, page.Truncated, page.Terminal);
+    }
+
+    private async Task<bool> AuthorizedAsync(DurableNativeExecutionIdentity identity, DurableNativeExecutionOperation operation, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(identity);
+        return await _authority.IsAuthorizedAsync(identity, operation, cancellationToken).ConfigureAwait(false);
+    }
+
+    private T? Refused<T>(string operation, DurableNativeExecutionIdentity identity)
+    {
+        _logger?.LogWarning("Native execution {Operation} for {ExecutionId} is refused: the claim-issuing store is not available.", operation, identity?.ExecutionId);
+        return default;
+    }
+
+    /// <summary>A snapshot of another machine or target is not this identity's record.</summary>
+    private static DurableNativeExecutionRecord? ToRecord(DurableExecutionSnapshot? snapshot, DurableNativeExecutionIdentity identity)
+        => snapshot is null || snapshot.MachineId != identity.MachineId || snapshot.TargetId != identity.TargetId
+            ? null
+            : new DurableNativeExecutionRecord(snapshot.Id, snapshot.AccountId, snapshot.MachineId, snapshot.TargetId, snapshot.PayloadHash ?? string.Empty,
+                snapshot.State, snapshot.CancelRequested, snapshot.AttemptCount, snapshot.ClaimId, snapshot.ClaimLeaseExpiresAt, snapshot.StartedAt,
+                snapshot.ExitCode, snapshot.ErrorCode, snapshot.OutputTruncated);
+}
