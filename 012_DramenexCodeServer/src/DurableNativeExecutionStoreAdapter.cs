@@ -6,9 +6,9 @@ namespace Dramenex.Code.Server;
 /// <summary>
 /// Serves the daemon's native-execution store operations from the cell's DurableExecutionStore. Every
 /// operation must first be authorized for the exact native identity. With admission enforced, a
-/// completion must come from the claim that admission bound, and a terminal command's admission is
-/// released afterwards. Claiming, start intent, renewal and output append need the claim-issuing
-/// store members, which the built DurableExecutionStore does not hold; they are refused.
+/// renewal or completion must come from the claim that admission bound, and a terminal command's
+/// admission is released afterwards. Claiming and start intent need claim-issuing store members
+/// that the built DurableExecutionStore does not hold; they are refused.
 /// </summary>
 internal sealed class DurableNativeExecutionStoreAdapter : IDurableNativeExecutionStore
 {
@@ -57,11 +57,14 @@ internal sealed class DurableNativeExecutionStoreAdapter : IDurableNativeExecuti
     public Task<bool> MarkStartIntentAsync(DurableNativeExecutionIdentity identity, string claimId, CancellationToken cancellationToken)
         => Task.FromResult(Refused<bool>(nameof(MarkStartIntentAsync), identity));
 
-    public Task<bool> RenewClaimAsync(DurableNativeExecutionIdentity identity, string claimId, TimeSpan lease, CancellationToken cancellationToken)
-        => Task.FromResult(Refused<bool>(nameof(RenewClaimAsync), identity));
+    public async Task<bool> RenewClaimAsync(DurableNativeExecutionIdentity identity, string claimId, TimeSpan lease, CancellationToken cancellationToken)
+        => await AuthorizedAsync(identity, DurableNativeExecutionOperation.Continue, cancellationToken).ConfigureAwait(false)
+            && (_leaseBinding is null || await _leaseBinding.IsBoundAsync(identity, claimId, cancellationToken).ConfigureAwait(false))
+            && await _store.RenewClaimAsync(identity.AccountId, identity.ExecutionId, claimId, lease, cancellationToken).ConfigureAwait(false);
 
-    public Task<bool> AppendOutputAsync(DurableNativeExecutionIdentity identity, string claimId, string stream, string text, bool truncated, CancellationToken cancellationToken)
-        => Task.FromResult(Refused<bool>(nameof(AppendOutputAsync), identity));
+    public async Task<bool> AppendOutputAsync(DurableNativeExecutionIdentity identity, string claimId, string stream, string text, bool truncated, CancellationToken cancellationToken)
+        => await AuthorizedAsync(identity, DurableNativeExecutionOperation.Output, cancellationToken).ConfigureAwait(false)
+            && await _store.AppendOutputFencedAsync(identity.AccountId, identity.ExecutionId, claimId, stream, text, truncated, cancellationToken).ConfigureAwait(false);
 
     public async Task<DurableNativeExecutionRecord> CompleteAsync(DurableNativeExecutionIdentity identity, string claimId, string state, int? exitCode, string? errorCode, CancellationToken cancellationToken)
     {
