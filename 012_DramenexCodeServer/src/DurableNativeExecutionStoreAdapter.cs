@@ -29,9 +29,7 @@ internal sealed class DurableNativeExecutionStoreAdapter : IDurableNativeExecuti
         ILogger<DurableNativeExecutionStoreAdapter>? logger)
     {
         _store = store ?? throw new ArgumentNullException(nameof(store));
-        ArgumentNullException.ThrowIfNull(work);
         _authority = authority ?? throw new ArgumentNullException(nameof(authority));
-        ArgumentNullException.ThrowIfNull(proofStore);
         _leaseBinding = leaseBinding;
         _cleanup = cleanup;
         _logger = logger;

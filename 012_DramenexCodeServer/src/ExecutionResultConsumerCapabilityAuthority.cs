@@ -6,7 +6,10 @@ namespace Dramenex.Code.Server;
 
 /// <summary>
 /// Answers whether a workflow run's current native execution may consume a producer's sealed
-/// result through one result-operation intent of its published workflow.
+/// result through one result-operation intent of its published workflow. The binding needs the
+/// producer of the intent and the canonical result-consumption policy, published result-intent and
+/// published permission digests, which no file of the program derives yet; until then every
+/// result-consumer grant is refused (the grant service answers workflow_result_consumer_authority_invalid).
 /// </summary>
 internal sealed class ExecutionResultConsumerCapabilityAuthority : IWorkflowRunResultConsumerCapabilityAuthority
 {

@@ -127,6 +127,46 @@ public sealed class ExecutionTests : IDisposable
     }
 
     [Fact]
+    public async Task NativeMachineStoreServesOnlyTheAuthorizedIdentityOfACellExecution()
+    {
+        var (client, machineId) = await ClientWithSessionOnPairedMachineAsync();
+        var executions = new DurableExecutionStore(Contexts);
+        var submitted = await executions.SubmitAsync(new DurableExecutionSubmit(client.AccountId, machineId, "env_1", "op-1", "ls", ".", 1000, "ses_1", "prn_1"), CancellationToken.None);
+        long startedAt;
+        using (var db = Contexts.CreateDbContext())
+        {
+            var row = db.CommandExecutions.Single();
+            (row.State, row.ClaimId, row.ClaimLeaseExpiresAt, row.StartedAt) = ("running", "clm_1", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 60_000, row.CreatedAt);
+            startedAt = row.CreatedAt;
+            db.SaveChanges();
+        }
+        var store = new DurableNativeExecutionStoreAdapter(executions, null!, new FenceAuthority("fence-ok"), null, null, null, null!, null);
+        var identity = new Dramenex.Daemon.Sessions.Isolation.DurableNativeExecutionIdentity(client.AccountId, machineId, "env_1", "run_1", "att_1", "op-1", submitted.Id, "fence-ok");
+
+        Assert.False(store.AdmissionEnforced);
+        Assert.Null(await store.GetAsync(identity with { Fence = "fence-old" }, CancellationToken.None));
+        Assert.Null(await store.GetAsync(identity with { MachineId = "mch_other" }, CancellationToken.None));
+        var record = await store.GetAsync(identity, CancellationToken.None);
+        Assert.Equal(("running", "clm_1", (long?)startedAt), (record.State, record.ClaimId, record.StartedAt));
+        Assert.True(await store.AppendOutputAsync(identity, "clm_1", "stdout", "hi", false, CancellationToken.None));
+        Assert.False(await store.AppendOutputAsync(identity, "clm_2", "stdout", "no", false, CancellationToken.None));
+        var completed = await store.CompleteAsync(identity, "clm_1", "succeeded", 0, null, CancellationToken.None);
+        Assert.Equal(("succeeded", (int?)0, (string?)null), (completed.State, completed.ExitCode, completed.ClaimId));
+        var page = await store.ReadOutputAsync(identity, 0, CancellationToken.None);
+        Assert.Equal(["hi"], page.Chunks.Select(chunk => chunk.Text));
+        Assert.True(page.Complete);
+    }
+
+    sealed class FenceAuthority(string fence) : Dramenex.Daemon.Sessions.Isolation.IDurableNativeExecutionAuthority
+    {
+        public ValueTask<bool> IsAuthorizedAsync(Dramenex.Daemon.Sessions.Isolation.DurableNativeExecutionIdentity identity, Dramenex.Daemon.Sessions.Isolation.DurableNativeExecutionOperation operation, CancellationToken cancellationToken)
+            => ValueTask.FromResult(identity.Fence == fence);
+
+        public ValueTask<bool> IsProcessAuthorizedAsync(Dramenex.Daemon.Sessions.Isolation.DurableNativeExecutionIdentity identity, Dramenex.Daemon.Sessions.Isolation.DurableNativeExecutionProcessDescriptor process, Dramenex.Daemon.Sessions.Isolation.DurableNativeExecutionOperation operation, CancellationToken cancellationToken)
+            => ValueTask.FromResult(false);
+    }
+
+    [Fact]
     public async Task LeaseServiceMarksARunningExecutionWhoseClaimExpiredAsTransportLost()
     {
         var (client, machineId) = await ClientWithSessionOnPairedMachineAsync();
