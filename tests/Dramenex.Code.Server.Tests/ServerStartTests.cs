@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using Dramenex.Auth;
@@ -29,6 +31,47 @@ public sealed class ServerStartTests : IDisposable
         var options = CellDatabaseOptions.Resolve(_home);
         CellDatabaseBootstrap.Ensure(options);
         return new ServiceCollection().AddDramenexCellDatabase(options).AddSingleton<DomainEventStore>().BuildServiceProvider();
+    }
+
+    // `dramenex cell` (Program.Main → EntryRouter → CellWebHost.Build) starts the whole cell on a
+    // temporary home and answers its health route on the address given with --urls.
+    [Fact]
+    public async Task DramenexCell_StartsAndAnswersItsHealthRoute()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var argument in new[] { Path.Combine(AppContext.BaseDirectory, "dramenex.dll"), "cell", "--urls", $"http://127.0.0.1:{port}" })
+            start.ArgumentList.Add(argument);
+        start.Environment["DRAMENEX_HOME_DIR"] = _home;
+        using var cell = Process.Start(start)!;
+        var output = cell.StandardOutput.ReadToEndAsync();
+        var errors = cell.StandardError.ReadToEndAsync();
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+        try
+        {
+            for (var attempt = 0; attempt < 240 && !cell.HasExited; attempt++)
+            {
+                try
+                {
+                    var health = await http.GetStringAsync($"http://127.0.0.1:{port}/v1/system/health");
+                    Assert.Contains("\"ok\":true", health);
+                    return;
+                }
+                catch (HttpRequestException)
+                {
+                    await Task.Delay(500);
+                }
+            }
+        }
+        finally
+        {
+            if (!cell.HasExited) cell.Kill(entireProcessTree: true);
+            await cell.WaitForExitAsync();
+        }
+        Assert.Fail($"the cell did not answer (exit {cell.ExitCode}):\n{await output}\n{await errors}");
     }
 
     // The domain event store (behind GET /v1/events) numbers each account's events from 1, replays
