@@ -45,8 +45,11 @@ internal sealed partial class WorkflowVNextRunDispatcher
             var attempt = new CellWorkflowVNextNodeAttempt
             {
                 Id = $"wattempt_{Guid.NewGuid():N}", AccountId = run.AccountId, RunId = run.Id,
-                NodeId = "$graph", AttemptNumber = 1, State = "running", CreatedAt = now
+                NodeId = "$graph", State = "running", CreatedAt = now
             };
+            // A run resumed after a wait gets its next "$graph" attempt.
+            attempt.AttemptNumber = await context.WorkflowVNextNodeAttempts.CountAsync(row =>
+                row.AccountId == run.AccountId && row.RunId == run.Id && row.NodeId == "$graph", cancellationToken) + 1;
             context.WorkflowVNextNodeAttempts.Add(attempt);
             await context.SaveChangesAsync(cancellationToken);
             await transaction.CommitAsync(cancellationToken);
@@ -80,10 +83,11 @@ internal sealed partial class WorkflowVNextRunDispatcher
         {
             outcome = new(FailureOutcome(ex) == "outcome-unknown" ? "outcome-unknown" : "failed", null, ExecutionError(ex));
         }
-        // Nothing resumes a run suspended on a human task yet; it keeps its claim until the lease lapses.
+        // A run suspended on a human task gives up its claim and waits; answering the task queues it again.
         if (suspended)
         {
             logger.LogInformation("VNext run {RunId} is suspended on a human task.", run.Id);
+            await store.SuspendOwnedExecutionAsync(run.AccountId, run.Id, attemptId, owner, CancellationToken.None);
             return;
         }
         await store.CompleteOwnedExecutionAsync(run.AccountId, run.Id, attemptId, owner, outcome.State,

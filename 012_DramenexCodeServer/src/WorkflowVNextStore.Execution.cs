@@ -69,6 +69,30 @@ internal sealed partial class WorkflowVNextStore
     }
 
     /// <summary>
+    /// Releases a run suspended on a human task: it waits without a lease, and its attempt ends
+    /// waiting, until answering the task puts it back in the queue.
+    /// </summary>
+    public async Task<bool> SuspendOwnedExecutionAsync(string accountId, string runId, string attemptId, string executionOwner, CancellationToken cancellationToken)
+    {
+        await using var db = await _contextFactory.CreateDbContextAsync(cancellationToken);
+        if (await LiveOwnedRunAsync(db, accountId, runId, executionOwner, cancellationToken) is null) return false;
+        var now = Now();
+        var run = await db.WorkflowVNextRuns.SingleAsync(row => row.AccountId == accountId && row.Id == runId, cancellationToken);
+        run.State = "waiting";
+        run.ExecutionLeaseExpiresAt = null;
+        run.Revision++;
+        run.UpdatedAt = now;
+        var attempt = await db.WorkflowVNextNodeAttempts.SingleOrDefaultAsync(row => row.AccountId == accountId && row.RunId == runId && row.Id == attemptId, cancellationToken);
+        if (attempt is not null)
+        {
+            attempt.State = "waiting";
+            attempt.FinishedAt = now;
+        }
+        await db.SaveChangesAsync(cancellationToken);
+        return true;
+    }
+
+    /// <summary>
     /// Ends a running run whose lease lapsed as outcome-unknown, as the pass observed it: the
     /// owner, lease and revision must still be the same, so a run renewed or finished meanwhile
     /// is left alone. Its unfinished attempts end the same way.

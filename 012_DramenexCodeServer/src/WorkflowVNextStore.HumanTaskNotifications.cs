@@ -106,6 +106,15 @@ internal sealed partial class WorkflowVNextStore
             taskRow.Version = human.Task.Version;
             taskRow.UpdatedAt = now;
             await db.SaveChangesAsync(cancellationToken);
+            // The answer puts the run that waits on it back in the queue; its next dispatch
+            // replays the graph and the human node returns this answer.
+            if (human.Task.Resumed)
+                await db.WorkflowVNextRuns
+                    .Where(row => row.AccountId == accountId && row.Id == taskRow.RunId && row.State == "waiting" && row.FinishedAt == null)
+                    .ExecuteUpdateAsync(setters => setters
+                        .SetProperty(row => row.State, "queued")
+                        .SetProperty(row => row.Revision, row => row.Revision + 1)
+                        .SetProperty(row => row.UpdatedAt, now), cancellationToken);
         }
         return human;
     }

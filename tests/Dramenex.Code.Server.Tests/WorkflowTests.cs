@@ -331,6 +331,44 @@ public sealed partial class WorkflowTests : IDisposable
         Assert.Equal("resolved", (await _store.GetHumanTaskAsync("acct_1", task.Id, ct))!.Status);
     }
 
+    // A dispatched run that reaches a human-approval node gives up its claim and waits; answering
+    // the task queues it again, and the next dispatch completes it with the approval as the node's output.
+    [Fact]
+    public async Task DispatchedRunWaitsOnAHumanApprovalAndResumesOnTheAnswer()
+    {
+        var ct = CancellationToken.None;
+        var graph = JsonNode.Parse("""
+            { "name": "Ship", "executionProfile": "job", "trigger": { "kind": "manual" },
+              "nodes": [ { "id": "shape", "kind": "map", "map": { "kind": "constant", "value": { "release": "1.0" } } },
+                         { "id": "approve", "kind": "human-approval", "prompt": "Ship it?", "timeoutMs": 60000,
+                           "authorized": { "accountId": "acct_1", "userIds": ["user_1"] } },
+                         { "id": "shipped", "kind": "log", "level": "info", "message": "approved" } ],
+              "edges": [ { "from": "shape", "to": "approve", "port": "success" }, { "from": "approve", "to": "shipped", "port": "true" } ] }
+            """)!.AsObject();
+        var definition = await _store.CreateDefinitionAsync("acct_1", "ws_one", "ship", "Ship", null, graph, null, ct);
+        var draft = await _store.GetDraftAsync("acct_1", definition.Id, ct);
+        var version = await _store.PublishSupportedVersionAsync("acct_1", definition.Id, draft!.Etag, null, null, ct);
+        var instance = await _store.CreateInstanceAsync("acct_1", definition.Id, version.Id, "ship-manual", new JsonObject { ["kind"] = "manual" });
+        var run = await _store.CreateRunAsync("acct_1", instance.Id, null, "manual", ct);
+        var factory = _services.GetRequiredService<IDbContextFactory<CellDbContext>>();
+        var dispatcher = new WorkflowVNextRunDispatcher(null!, Microsoft.Extensions.Logging.Abstractions.NullLogger<WorkflowVNextRunDispatcher>.Instance,
+            factory, _store, new WorkflowVNextMafGraphRunner(factory), humanTasks: new WorkflowVNextHumanTaskNodeExecutor(_store));
+
+        Assert.Equal(1, await dispatcher.DispatchGraphOnceAsync(ct));
+        Assert.Equal(0, await dispatcher.DispatchGraphOnceAsync(ct));
+        Assert.Equal("waiting", (await _store.GetRunAsync("acct_1", run.Id, ct))!.State);
+        var task = Assert.Single(await _store.ListHumanTasksAsync("acct_1", instance.Id, ct));
+        await _store.RespondHumanTaskAsync("acct_1", task.Id, new Dramenex.Contracts.Workflow.WorkflowVNextHumanPrincipal("acct_1", "user_1"),
+            "approve", task.Version, "answer-1", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), null, ct);
+
+        Assert.Equal(1, await dispatcher.DispatchGraphOnceAsync(ct));
+        using var db = factory.CreateDbContext();
+        var row = db.WorkflowVNextRuns.Single(item => item.Id == run.Id);
+        Assert.Equal(("succeeded", "success"), (row.State, row.Outcome));
+        Assert.Equal("approve", JsonNode.Parse(row.ResultJson!)!["choiceId"]!.GetValue<string>());
+        Assert.Equal("approved", db.WorkflowVNextLogRecords.Single(item => item.RunId == run.Id && item.NodeId == "shipped").Message);
+    }
+
     // A workflow event matching an active subscription's pinned source becomes one pending delivery;
     // replaying the same events adds no second delivery, and the cursor moves past every event.
     [Fact]
