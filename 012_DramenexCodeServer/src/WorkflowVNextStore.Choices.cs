@@ -49,8 +49,9 @@ internal sealed partial class WorkflowVNextStore
             .Where(row => row.AccountId == accountId && row.WorkspaceId == definition.WorkspaceId && row.LifecycleStatus == "active" && row.DefinitionId != definitionId)
             .Join(db.WorkflowVNextDefinitions.Where(row => row.AccountId == accountId && row.LifecycleStatus == "active"),
                 instance => instance.DefinitionId, owner => owner.Id,
-                (instance, owner) => new WorkflowVNextSubworkflowChoice(instance.Id, instance.Slug, instance.DefinitionId, instance.VersionId, owner.Name))
+                (instance, owner) => new { instance.Id, instance.Slug, instance.DefinitionId, instance.VersionId, owner.Name })
             .OrderBy(row => row.Name).ThenBy(row => row.Slug)
+            .Select(row => new WorkflowVNextSubworkflowChoice(row.Id, row.Slug, row.DefinitionId, row.VersionId, row.Name))
             .ToListAsync(cancellationToken);
     }
 }
