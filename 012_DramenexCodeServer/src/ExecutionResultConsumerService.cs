@@ -1,7 +1,7 @@
 namespace Dramenex.Code.Server;
 
 /// <summary>
-/// Result consumption for workflow SDK actions. AddExecutionFoundation registers it and WorkflowVNextSdkActionExecutor takes it; no caller in the first commit calls a member of it yet.
+/// Result consumption for workflow SDK actions (read, reference or pin, revoke). AddExecutionFoundation registers it and WorkflowVNextSdkActionExecutor takes it.
 /// </summary>
 internal sealed partial class ExecutionResultConsumerService
 {
