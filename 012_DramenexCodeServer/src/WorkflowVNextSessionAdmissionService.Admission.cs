@@ -89,7 +89,7 @@ internal sealed partial class WorkflowVNextSessionAdmissionService
                 : throw new WorkflowMachineGatewayException("workflow_session_start_unconfirmed", "outcome-unknown");
         }
 
-        var (providerAccountId, model) = ResolveModel(request);
+        var (providerAccountId, model) = await ResolveModelAsync(request, cancellationToken).ConfigureAwait(false);
         if (providerAccountId is null || model is null)
         {
             DeleteNewReservation(reservation, request);
@@ -142,7 +142,8 @@ internal sealed partial class WorkflowVNextSessionAdmissionService
     /// that serves it on the machine; an alias ("auto", "default" or none) becomes that account's
     /// auto or default model. A managed CLI proxy account must be usable on the machine.
     /// </summary>
-    private (string? ProviderAccountId, string? Model) ResolveModel(WorkflowVNextSessionSpawnRequest request)
+    private async Task<(string? ProviderAccountId, string? Model)> ResolveModelAsync(
+        WorkflowVNextSessionSpawnRequest request, CancellationToken cancellationToken)
     {
         var model = sessions.FindWorkspace(request.AccountId, request.WorkspaceId)?.DefaultModel
             ?? sessions.FindProject(request.AccountId, request.ProjectId)?.DefaultModel
@@ -155,7 +156,7 @@ internal sealed partial class WorkflowVNextSessionAdmissionService
             return (null, null);
         var provider = sessions.GetIntegrationProvider(request.AccountId, integration);
         if (ManagedCliProxyAccountService.IsManagedProvider(provider) &&
-            managedCliProxyAccounts.ResolveProviderCredentialProfileAsync(request.AccountId, integration, request.MachineId).Result is null)
+            await managedCliProxyAccounts.ResolveProviderCredentialProfileAsync(request.AccountId, integration, request.MachineId, cancellationToken).ConfigureAwait(false) is null)
             return (null, null);
         if (!alias)
             return (integration, model!.Trim());
