@@ -10,8 +10,8 @@ namespace Dramenex.Daemon.Api;
 /// Registers the loopback route the cell's ExecutionNativeSourcePreparationCoordinator posts to
 /// (/workflow/native-source/prepare). The request is bound to the caller, the host target and this
 /// machine as the native-work routes bind theirs, then answered with a protocol response. The
-/// source preparation host holds no materialization yet (ExecutionSourceWorkspaceMaterialization is
-/// not in the build), so a valid request is denied "source_unavailable".
+/// daemon's source preparation host is handed no workspace materializer, so a valid request is
+/// denied "source_unavailable".
 /// </summary>
 public static class ExecutionNativeSourcePreparationRoutes
 {
