@@ -189,6 +189,7 @@ public static class CellWebHost
         builder.Services.AddHostedService(sp => sp.GetRequiredService<MemoryReceiptReconciliationService>());
         builder.Services.AddSingleton<CellCoordinationStore>();
         builder.Services.AddSignalR().AddJsonProtocol();
+        builder.Services.AddSingleton<Microsoft.AspNetCore.Authorization.IAuthorizationMiddlewareResultHandler, CellAuthorizationResultHandler>();
         builder.Services.AddSingleton<ControlEventPublisher>();
         builder.Services.AddSingleton<ControlConnectionRegistry>();
         builder.Services.AddSingleton<BackgroundTaskStore>();
@@ -469,6 +470,8 @@ public static class CellWebHost
         BrowserSessionBffMiddleware.Use(app);
         DpopProofMiddleware.Use(app);
         ControlHubAuthenticationMiddleware.Use(app);
+        // Authorization runs after them, so [Authorize] and RequireAuthorization see the user they set.
+        app.UseAuthorization();
         // Headers are set in OnStarting so they are still added when a file result writes the
         // response. COEP require-corp together with COOP same-origin makes served sandbox
         // documents cross-origin isolated. CORP cross-origin lets pages on other origins load

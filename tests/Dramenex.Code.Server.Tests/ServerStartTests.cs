@@ -34,7 +34,8 @@ public sealed class ServerStartTests : IDisposable
     }
 
     // `dramenex cell` (Program.Main → EntryRouter → CellWebHost.Build) starts the whole cell on a
-    // temporary home and answers its health route on the address given with --urls.
+    // temporary home and answers its health route on the address given with --urls; authorization
+    // runs after the middleware that signs callers in.
     [Fact]
     public async Task DramenexCell_StartsAndAnswersItsHealthRoute()
     {
@@ -58,6 +59,13 @@ public sealed class ServerStartTests : IDisposable
                 {
                     var health = await http.GetStringAsync($"http://127.0.0.1:{port}/v1/system/health");
                     Assert.Contains("\"ok\":true", health);
+                    // Routes behind authorization refuse an anonymous caller with 401, the hub through its own middleware.
+                    Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync($"http://127.0.0.1:{port}/api/extensions/catalog")).StatusCode);
+                    using var negotiate = new HttpRequestMessage(HttpMethod.Post, $"http://127.0.0.1:{port}/hubs/control/negotiate?negotiateVersion=1");
+                    negotiate.Headers.Add("Sec-Fetch-Site", "same-origin");
+                    var hub = await http.SendAsync(negotiate);
+                    Assert.Equal(HttpStatusCode.Unauthorized, hub.StatusCode);
+                    Assert.Contains("missing_hub_token", await hub.Content.ReadAsStringAsync());
                     return;
                 }
                 catch (HttpRequestException)
