@@ -75,17 +75,11 @@ internal sealed class ExecutionNativeStartedIsolationProofStore(
         return string.Equals(stored, canonical, StringComparison.Ordinal);
     }
 
-    public async Task<ExecutionNativeStartedIsolationProof> ReadValidatedAsync(
+    public Task<ExecutionNativeStartedIsolationProof> ReadValidatedAsync(
         string accountId,
         string executionId,
         CancellationToken cancellationToken = default)
-    {
-        await using var context = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
-        var row = await context.CommandExecutions.AsNoTracking()
-            .SingleOrDefaultAsync(item => item.AccountId == accountId && item.Id == executionId, cancellationToken)
-            .ConfigureAwait(false);
-        return row is null ? null! : ReadValidatedPersistedRow(row)!;
-    }
+        => new ExecutionNativeStartedIsolationProofReader(contextFactory).ReadValidatedAsync(accountId, executionId, cancellationToken);
 
     /// <summary>
     /// The stored proof, parsed canonically, when it names this row and its admission claim and
