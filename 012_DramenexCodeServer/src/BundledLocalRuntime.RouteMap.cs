@@ -1,10 +1,10 @@
 namespace Dramenex.Code.Server;
 
 /// <summary>
-/// The cell's own runtime routes, mapped by CellWebHost. Each route goes to the handler code of
-/// this version (the route maps and endpoint classes of the BundledLocalRuntime files);
-/// BundledLocalRuntime.2 holds another version of this map whose inline handlers call an API that
-/// the program does not have, so it stays out of the build.
+/// The cell's own runtime routes, mapped by CellWebHost. The first commit's map stands in
+/// BundledLocalRuntime.2 (MapAccountAndMachineRoutes), .2.Projects (MapProjectAndSessionRoutes) and
+/// .2.Messages (MapSessionMessageRoutes); where one of this version's handler classes holds a
+/// route's handler, the path goes to it.
 /// </summary>
 internal static partial class BundledLocalRuntime
 {
