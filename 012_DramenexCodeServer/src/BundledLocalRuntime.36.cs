@@ -75,7 +75,7 @@ internal static partial class BundledLocalRuntime
         {
             // Only the loopback check guards the vault; no device authentication is applied to
             // these routes.
-            if (!IsLoopbackRequest(http))
+            if (!UpdateStatusEndpoints.IsLoopbackRequest(http))
                 return Results.Json(new { error = "loopback_only" }, statusCode: StatusCodes.Status403Forbidden);
 
             try
@@ -95,7 +95,7 @@ internal static partial class BundledLocalRuntime
 
         endpoints.MapPut("/api/browser-vault", async (HttpContext http) =>
         {
-            if (!IsLoopbackRequest(http))
+            if (!UpdateStatusEndpoints.IsLoopbackRequest(http))
                 return Results.Json(new { error = "loopback_only" }, statusCode: StatusCodes.Status403Forbidden);
 
             try

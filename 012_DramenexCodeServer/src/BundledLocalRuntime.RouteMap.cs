@@ -31,5 +31,9 @@ internal static partial class BundledLocalRuntime
         MapMachineExecutionRoutes(app, homeDir, store, coordinationStore, environmentStore);
         MapAccountDefaultsAndKvEndpoints(app, store);
         MapAnalyticsReadEndpoints(app, store);
+        MapLocalDevBrowserVaultRoutes(app, homeDir);
+        MapScreenRoutes(app, homeDir);
+        MapBrowserRoutes(app, homeDir);
+        MapNativeAppRoutes(app, homeDir);
     }
 }
