@@ -156,15 +156,15 @@ public sealed class BrowserToolProvider
         }, ctx.CancellationToken).ConfigureAwait(false);
 
         // Any decision other than Deny or DenyAll is treated as approval and produces a grant.
-        if (answer.Decision is PermissionDecision.Deny or PermissionDecision.DenyAll)
+        if (answer.Decision is PermissionDecision.Deny or PermissionDecision.Abort)
         {
             throw new InvalidOperationException("browser_open denied" + (answer.Reason is null ? " by user." : $": {answer.Reason}."));
         }
 
         // "Always" yields a 12-hour grant; any other approval yields 5 minutes. A grant issued at
         // time t with the short window expires at t + 5 min.
-        var duration = answer.Decision == PermissionDecision.Always ? TimeSpan.FromHours(12) : TimeSpan.FromMinutes(5);
-        var grant = new BrowserGrant(_accountId, _machineId, _dramenexSessionId, DateTimeOffset.UtcNow.Add(duration), ViewScreen: true, ControlInput: true, Kind: kind);
+        var duration = answer.Decision == PermissionDecision.AllowForSession ? TimeSpan.FromHours(12) : TimeSpan.FromMinutes(5);
+        var grant = new BrowserGrant(_accountId, _machineId, _dramenexSessionId, DateTimeOffset.UtcNow.Add(duration), CanView: true, CanControl: true, Kind: kind);
         // Registering the grant lets later browser_open calls in this session find it through
         // GetGrant instead of prompting again.
         _manager.RegisterGrant(grant);
