@@ -116,3 +116,74 @@ public sealed record CellReply(HttpStatusCode Status, string Body)
     public JsonElement Json => JsonDocument.Parse(Body).RootElement;
     public override string ToString() => $"{(int)Status} {Body}";
 }
+
+/// <summary>
+/// A <see cref="RunningCell"/> with Ada's own machine linked to her (claim, then approve with the
+/// account content key sealed to the host's exchange key), as the cell's local enrollment does, and
+/// Bob signed in beside her. AddSession stores a project, workspace and session of Ada on the
+/// machine's execution environment as the project routes store them, the project's writer lease
+/// held there.
+/// </summary>
+public class LinkedCell(params (string Name, string Value)[] environment) : RunningCell(environment), IAsyncLifetime
+{
+    public SignedInAccount Ada { get; private set; } = null!;
+    public SignedInAccount Bob { get; private set; } = null!;
+    public string EnvironmentId { get; private set; } = "";
+    public string MachineId { get; private set; } = "";
+
+    /// <summary>The repository's root, for the stand-ins in stubs/.</summary>
+    public static string Checkout { get; } = Enumerable.Range(0, 8)
+        .Select(up => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, string.Concat(Enumerable.Repeat("../", up)))))
+        .First(directory => File.Exists(Path.Combine(directory, "Dramenex.slnx")));
+
+    public new async Task InitializeAsync()
+    {
+        await base.InitializeAsync();
+        Ada = await SignInAsync("Ada");
+        Bob = await SignInAsync("Bob");
+        var claim = (await Ada.PostAsync("/v3/local/machine-pairing/claim")).Json;
+        var sealedKey = Dramenex.Crypto.NaClCrypto.EncryptForPublicKey(SodiumCore.GetRandomBytes(32), Convert.FromBase64String(claim.GetProperty("keyExchangePublicKey").GetString()!));
+        var approved = await Ada.PostAsync($"/v3/machine-pairings/{claim.GetProperty("pairingId").GetString()}/approve",
+            new { verification_code = claim.GetProperty("verificationCode").GetString(), encrypted_content_key = Convert.ToBase64String(sealedKey) });
+        Assert.Equal(HttpStatusCode.OK, approved.Status);
+        // Claiming again after the approval completes the host's enrollment.
+        Assert.Equal("active", (await Ada.PostAsync("/v3/local/machine-pairing/claim")).Json.GetProperty("state").GetString());
+        using var db = Open();
+        using var environment = db.CreateCommand();
+        environment.CommandText = "SELECT Id, MachineId FROM execution_environments WHERE AccountId = $account AND LifecycleState = 'running'";
+        environment.Parameters.AddWithValue("$account", Ada.AccountId);
+        // The host's environment is recorded once its daemon runtime has started.
+        for (var attempt = 0; attempt < 120 && environment.ExecuteScalar() is not string; attempt++) await Task.Delay(250);
+        using var row = environment.ExecuteReader();
+        Assert.True(row.Read(), "the linked machine's execution environment never started");
+        (EnvironmentId, MachineId) = (row.GetString(0), row.GetString(1));
+    }
+
+    public void AddSession(string sessionId, string cwd)
+    {
+        using var db = Open();
+        using var insert = db.CreateCommand();
+        insert.CommandText = """
+            INSERT INTO projects (Id, AccountId, CreatedAt, Title, UpdatedAt, ProjectIntelligenceEnabled) VALUES ('prj_' || $id, $account, 1, 'p', 1, 0);
+            INSERT INTO workspaces (Id, AccountId, ExecutionEnvironmentId, ProjectId, CreatedAt, Cwd, State, SyncRevision, Title, UpdatedAt)
+                VALUES ('wsp_' || $id, $account, $environment, 'prj_' || $id, 1, $cwd, 'ready', 0, 'w', 1);
+            INSERT INTO sessions (Id, AccountId, ExecutionEnvironmentId, ProjectId, WorkspaceId, Active, AgentStateVersion, Archived, CreatedAt, Kind, LastActiveAt, Metadata, MetadataVersion, Seq, Tag, UpdatedAt)
+                VALUES ($id, $account, $environment, 'prj_' || $id, 'wsp_' || $id, 1, 0, 0, 1, 'code', 1, '', 0, 1, 't', 1);
+            INSERT INTO project_writer_leases (AccountId, ProjectId, ExecutionEnvironmentId, ExpiresAt, FencingToken, UpdatedAt)
+                VALUES ($account, 'prj_' || $id, $environment, $expires, (SELECT ifnull(max(FencingToken), 0) + 1 FROM project_writer_leases WHERE AccountId = $account), 1);
+            """;
+        insert.Parameters.AddWithValue("$expires", DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeMilliseconds());
+        insert.Parameters.AddWithValue("$id", sessionId);
+        insert.Parameters.AddWithValue("$account", Ada.AccountId);
+        insert.Parameters.AddWithValue("$environment", EnvironmentId);
+        insert.Parameters.AddWithValue("$cwd", cwd);
+        insert.ExecuteNonQuery();
+    }
+
+    private Microsoft.Data.Sqlite.SqliteConnection Open()
+    {
+        var db = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={Path.Combine(Home, "dramenex.db")};Pooling=false");
+        db.Open();
+        return db;
+    }
+}
