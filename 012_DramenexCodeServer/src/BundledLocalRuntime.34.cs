@@ -253,9 +253,12 @@ internal static partial class BundledLocalRuntime
                 body.Model,
                 body.ReasoningEffort,
                 body.PermissionMode,
-                storedWorkspace: storedWorkspace,
-                storedProject: storedProject,
-                resolvedModel: out var resolvedSpawn,
+                null,
+                null,
+                null,
+                workspace: storedWorkspace,
+                project: storedProject,
+                config: out var resolvedSpawn,
                 missing: out var missing))
             {
                 return SetupRequired(missing!);
@@ -550,7 +553,7 @@ internal static partial class BundledLocalRuntime
                 claims.AccountId,
                 projectId,
                 executionEnvironmentId,
-                forceTakeOver: false,
+                allowTransfer: false,
                 WriterLeaseDurationMs,
                 out var resumeLease,
                 out var leaseConflictHolder))
@@ -586,13 +589,13 @@ internal static partial class BundledLocalRuntime
             }
             else
             {
-                mcpResolution = await ApplyUserOwnedMcpAsync(
+                mcpResolution = await ResolveSecureMcpAsync(
                         http,
-                        claims.AccountId,
                         ResolveSecureMcpConfig(
                             store,
                             claims.AccountId,
-                            body.Mcp));
+                            body.Mcp),
+                        claims.AccountId);
             }
             if (mcpResolution.Error is not null)
             {
@@ -735,14 +738,13 @@ internal static partial class BundledLocalRuntime
                     var readRequest = new IssueProjectIntelligenceReadGrantRequest(
                         storedWorkspace.Id,
                         resumeRecord.Id,
-                        FastMode: false);
+                        false);
                     var grantRequest =
                         new IssueProjectIntelligenceSessionExecutionGrantRequest(
                             storedWorkspace.Id,
                             resumeRecord.Id,
                             executionEnvironmentId,
-                            workbenchResumePolicy.WorkItemId,
-                            RequestedCapability: null);
+                            workbenchResumePolicy.WorkItemId);
                     // A confirmed recovery and a plain inactive resume issue grants through
                     // different service paths.
                     resumedWorkbenchReadGrant = recoverySnapshot is not null
@@ -984,7 +986,8 @@ internal static partial class BundledLocalRuntime
                 // in place.
                 var spawnOutcome = await ResumeSpawnDispatcher.SubmitWithKnownFailureCleanupAsync(
                         sessionId,
-                        token => daemonRouter.RequestSpawnAsync(
+                        token => DaemonSpawnClient.SpawnAsync(
+                            daemonRouter,
                             homeDir,
                             claims.AccountId,
                             requestedMachineId,
@@ -1145,6 +1148,7 @@ internal static partial class BundledLocalRuntime
             {
                 await BestEffortRevokeLeasesAsync(
                     providerLeases,
+                    clientContext,
                     issuedLeases)
                     .ConfigureAwait(false);
             }

@@ -31,5 +31,8 @@ internal static partial class BundledLocalRuntime
         MapMachineExecutionRoutes(app, homeDir, store, coordinationStore, environmentStore);
         MapAccountDefaultsAndKvEndpoints(app, store);
         MapAnalyticsReadEndpoints(app, store);
+        MapDaemonCodeSessionRoutes(app, homeDir, store, llmProviders, coordinationStore, controlEvents, environmentStore);
+        MapMemoryPackRoutes(app, homeDir, store, llmProviders, coordinationStore, controlEvents, environmentStore);
+        MapWorkspaceWorkflowRunRoutes(app, homeDir, store, environmentStore);
     }
 }
