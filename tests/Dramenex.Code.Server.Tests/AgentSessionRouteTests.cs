@@ -1,0 +1,118 @@
+using System.Net;
+using System.Text.Json;
+using Dramenex.Crypto;
+using Microsoft.Data.Sqlite;
+using Sodium;
+using Xunit;
+
+/// <summary>
+/// The cell's session-control and import routes, through the running cell with its own machine linked
+/// to Ada (claim, then approve with the account content key sealed to the host's exchange key): each
+/// call goes on to the machine's daemon. The user home the daemon scans holds one Claude Code transcript.
+/// </summary>
+public sealed class AgentSessionRouteTests(AgentSessionRouteTests.LinkedCell cell) : IClassFixture<AgentSessionRouteTests.LinkedCell>
+{
+    public sealed class LinkedCell() : RunningCell(("HOME", UserHome)), IAsyncLifetime
+    {
+        internal static readonly string UserHome = Path.Combine(Path.GetTempPath(), "dramenex-user-" + Guid.NewGuid().ToString("N"));
+        public SignedInAccount Ada { get; private set; } = null!;
+        public SignedInAccount Bob { get; private set; } = null!;
+        public string EnvironmentId { get; private set; } = "";
+
+        public new async Task InitializeAsync()
+        {
+            var transcripts = Directory.CreateDirectory(Path.Combine(UserHome, ".claude", "projects", "-tmp-demo")).FullName;
+            var sessionId = "11111111-2222-3333-4444-555555555555";
+            File.WriteAllLines(Path.Combine(transcripts, sessionId + ".jsonl"),
+            [
+                $$$"""{"type":"user","sessionId":"{{{sessionId}}}","cwd":"/tmp/demo","timestamp":"2026-12-01T10:00:00Z","uuid":"u1","message":{"role":"user","content":"Add a README"}}""",
+                $$$"""{"type":"assistant","sessionId":"{{{sessionId}}}","cwd":"/tmp/demo","timestamp":"2026-12-01T10:00:05Z","uuid":"a1","parentUuid":"u1","message":{"role":"assistant","content":[{"type":"text","text":"Done."}]}}""",
+            ]);
+            await base.InitializeAsync();
+            Ada = await SignInAsync("Ada");
+            Bob = await SignInAsync("Bob");
+            var claim = (await Ada.PostAsync("/v3/local/machine-pairing/claim")).Json;
+            var sealedKey = NaClCrypto.EncryptForPublicKey(SodiumCore.GetRandomBytes(32), Convert.FromBase64String(claim.GetProperty("keyExchangePublicKey").GetString()!));
+            var approved = await Ada.PostAsync($"/v3/machine-pairings/{claim.GetProperty("pairingId").GetString()}/approve",
+                new { verification_code = claim.GetProperty("verificationCode").GetString(), encrypted_content_key = Convert.ToBase64String(sealedKey) });
+            Assert.Equal(HttpStatusCode.OK, approved.Status);
+            Assert.Equal("active", (await Ada.PostAsync("/v3/local/machine-pairing/claim")).Json.GetProperty("state").GetString());
+            using var db = new SqliteConnection($"Data Source={Path.Combine(Home, "dramenex.db")};Pooling=false");
+            db.Open();
+            using var environment = db.CreateCommand();
+            environment.CommandText = "SELECT Id FROM execution_environments WHERE AccountId = $account AND LifecycleState = 'running'";
+            environment.Parameters.AddWithValue("$account", Ada.AccountId);
+            // The host's environment is recorded once its daemon runtime has started.
+            for (var attempt = 0; attempt < 120 && environment.ExecuteScalar() is not string; attempt++) await Task.Delay(250);
+            EnvironmentId = (string)environment.ExecuteScalar()!;
+        }
+
+        /// <summary>A project, workspace and session of Ada on the linked machine's environment, as the project routes store them.</summary>
+        public void AddSession(string sessionId, string cwd)
+        {
+            using var db = new SqliteConnection($"Data Source={Path.Combine(Home, "dramenex.db")};Pooling=false");
+            db.Open();
+            using var insert = db.CreateCommand();
+            insert.CommandText = """
+                INSERT INTO projects (Id, AccountId, CreatedAt, Title, UpdatedAt, ProjectIntelligenceEnabled) VALUES ('prj_' || $id, $account, 1, 'p', 1, 0);
+                INSERT INTO workspaces (Id, AccountId, ExecutionEnvironmentId, ProjectId, CreatedAt, Cwd, State, SyncRevision, Title, UpdatedAt)
+                    VALUES ('wsp_' || $id, $account, $environment, 'prj_' || $id, 1, $cwd, 'ready', 0, 'w', 1);
+                INSERT INTO sessions (Id, AccountId, ExecutionEnvironmentId, ProjectId, WorkspaceId, Active, AgentStateVersion, Archived, CreatedAt, Kind, LastActiveAt, Metadata, MetadataVersion, Seq, Tag, UpdatedAt)
+                    VALUES ($id, $account, $environment, 'prj_' || $id, 'wsp_' || $id, 1, 0, 0, 1, 'code', 1, '', 0, 1, 't', 1);
+                """;
+            insert.Parameters.AddWithValue("$id", sessionId);
+            insert.Parameters.AddWithValue("$account", Ada.AccountId);
+            insert.Parameters.AddWithValue("$environment", EnvironmentId);
+            insert.Parameters.AddWithValue("$cwd", cwd);
+            insert.ExecuteNonQuery();
+        }
+    }
+
+    // The cell reads a forwarded body only when its length is declared, as clients send it.
+    static StringContent Json(object body) => new(JsonSerializer.Serialize(body), System.Text.Encoding.UTF8, "application/json");
+
+    // Run and abort go to the daemon of the machine running the session, which answers for its own
+    // turn router (no turn of this session runs there); Bob's calls for Ada's session never leave the cell.
+    [Fact]
+    public async Task SessionRunAndAbort_ReachTheSessionsDaemon_AnotherAccountIsRefused()
+    {
+        cell.AddSession("ses_run", Directory.CreateTempSubdirectory().FullName);
+
+        var run = await cell.Ada.PostAsync("/v1/agent-sessions/ses_run/run", Json(new { text = "Add a README" }));
+        Assert.True(run.Status == HttpStatusCode.OK, run.ToString());
+        Assert.Equal("running codeAgent session not found", run.Json.GetProperty("error").GetString());
+        var abort = await cell.Ada.PostAsync("/v1/agent-sessions/ses_run/abort");
+        Assert.Equal(HttpStatusCode.OK, abort.Status);
+        Assert.False(abort.Json.GetProperty("ok").GetBoolean());
+
+        Assert.Equal(HttpStatusCode.NotFound, (await cell.Bob.PostAsync("/v1/agent-sessions/ses_run/run", Json(new { text = "x" }))).Status);
+        var refused = await cell.Bob.PostAsync("/v1/agent-sessions/ses_run/abort");
+        Assert.Equal(HttpStatusCode.NotFound, refused.Status);
+        Assert.Equal("session_not_found", refused.Json.GetProperty("error").GetString());
+    }
+
+    // A checkpoint revert names its checkpoint before anything is forwarded.
+    [Fact]
+    public async Task CheckpointRevert_WithoutCheckpointId_IsRefusedBeforeTheDaemon()
+    {
+        cell.AddSession("ses_ckpt", Directory.CreateTempSubdirectory().FullName);
+
+        var reply = await cell.Ada.PostAsync("/v1/agent-sessions/ses_ckpt/checkpoints/revert", Json(new { label = "x" }));
+
+        Assert.Equal(HttpStatusCode.BadRequest, reply.Status);
+        Assert.Equal("checkpoint_id_required", reply.Json.GetProperty("error").GetString());
+    }
+
+    // The scan runs on Ada's machine and finds its Claude Code transcript; Bob has no machine linked.
+    [Fact]
+    public async Task ImportScan_FindsTheMachinesTranscripts_AnAccountWithoutMachineIsRefused()
+    {
+        var scan = await cell.Ada.PostAsync("/v1/import/scan");
+        Assert.True(scan.Status == HttpStatusCode.OK, scan.ToString());
+        Assert.Contains("11111111-2222-3333-4444-555555555555", scan.Body);
+
+        var refused = await cell.Bob.PostAsync("/v1/import/scan");
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, refused.Status);
+        Assert.Equal("daemon_unreachable", refused.Json.GetProperty("error").GetString());
+    }
+}
