@@ -9,7 +9,11 @@ internal static class ByeCommand
 {
     public static async Task<int> StopDaemonAsync(CancellationToken ct)
     {
-        var result = await new Dramenex.HostSupervisor.HostSupervisor().StopDaemonAsync(ct).ConfigureAwait(false);
+        // The daemon's state file stands in the machine's home (a linked home's membership home).
+        var paths = Dramenex.HostSupervisor.DramenexHostPaths.Resolve(new Dictionary<string, string?> { ["DRAMENEX_HOME_DIR"] = HostSetup.ResolveMachinePaths().HomeDir });
+        var supervisor = new Dramenex.HostSupervisor.HostSupervisor(paths, new Dramenex.HostSupervisor.BinaryLocator(),
+            new Dramenex.HostSupervisor.DefaultProcessLauncher(), new Dramenex.HostSupervisor.DefaultFileOpener(), new HttpClient());
+        var result = await supervisor.StopDaemonAsync(ct).ConfigureAwait(false);
         var text = result.Detail is null ? result.UserMessage : result.UserMessage + " (" + result.Detail + ")";
         (result.Success ? Console.Out : Console.Error).WriteLine(text);
         return result.Success ? 0 : 1;

@@ -264,14 +264,16 @@ internal static class DaemonCommand
         var builder = HostSetup.Create();
         builder.ConfigureServices((ctx, services) => services.AddDramenexDaemonHost(ctx.Configuration));
         using var host = builder.Build();
+        // The daemon records its state only once it is up; a run that ended before that was a
+        // refusal (no credentials, another daemon on the home, a missing account binding).
+        var daemon = host.Services.GetRequiredService<Dramenex.Hosting.Abstractions.IDaemonHost>();
         try
         {
             await host.RunAsync(ct).ConfigureAwait(false);
-            return 0;
         }
         catch (OperationCanceledException)
         {
-            return 0;
         }
+        return daemon.State is null ? 1 : 0;
     }
 }

@@ -36,17 +36,20 @@ internal static class EvidenceCommand
             Credentials? credential = await creds.ReadAsync(ct).ConfigureAwait(false);
             Settings state = await settings.ReadAsync(ct).ConfigureAwait(false);
 
-            string daemonApiBase = $"http://127.0.0.1:{options.DaemonLoopbackApiPort}";
-            bool daemonReachable = await ProbeOkAsync(daemonApiBase + "/health", ct).ConfigureAwait(false);
+            // The running daemon's loopback port and bearer are those its state file records; with
+            // no state file the daemon is offline and nothing is probed.
+            var (daemonPort, daemonBearer) = ReadDaemonLoopbackApi(host.Services.GetRequiredService<DramenexPaths>().DaemonStateFile);
+            string daemonApiBase = $"http://127.0.0.1:{daemonPort}";
+            bool daemonReachable = daemonPort > 0 && await ProbeOkAsync(daemonApiBase + "/health", daemonBearer, ct).ConfigureAwait(false);
             // Capabilities are probed only when the daemon's /health succeeds; null means they
             // were not checked.
             bool? capabilitiesAvailable = daemonReachable
-                ? await ProbeCapabilitiesAsync(daemonApiBase + "/capabilities", ct).ConfigureAwait(false)
+                ? await ProbeCapabilitiesAsync(daemonApiBase + "/capabilities", daemonBearer, ct).ConfigureAwait(false)
                 : null;
 
             // Unlike the doctor report, this probe uses EffectiveServerUrl.
             bool serverReachable = await ProbeOkAsync(
-                options.EffectiveServerUrl.TrimEnd('/') + "/v1/system/health", ct).ConfigureAwait(false);
+                options.EffectiveServerUrl.TrimEnd('/') + "/v1/system/health", null, ct).ConfigureAwait(false);
 
             MachineEvidence evidence = MachineEvidenceBuilder.Build(new MachineEvidenceInputs
             {
@@ -69,14 +72,41 @@ internal static class EvidenceCommand
     }
 
     /// <summary>
+    /// A missing, unreadable or malformed state file yields port 0.
+    /// </summary>
+    private static (int Port, string? Bearer) ReadDaemonLoopbackApi(string stateFile)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(File.ReadAllText(stateFile));
+            var root = doc.RootElement;
+            return (
+                root.TryGetProperty("daemonLoopbackApiPort", out var port) && port.TryGetInt32(out var value) ? value : 0,
+                root.TryGetProperty("daemonLoopbackApiBearerToken", out var token) && token.ValueKind == JsonValueKind.String ? token.GetString() : null);
+        }
+        catch
+        {
+            return (0, null);
+        }
+    }
+
+    private static HttpRequestMessage Get(string url, string? bearer)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Get, url);
+        if (!string.IsNullOrWhiteSpace(bearer)) request.Headers.Authorization = new("Bearer", bearer);
+        return request;
+    }
+
+    /// <summary>
     /// Any non-success status or exception, including timeout or cancellation, yields false.
     /// </summary>
-    private static async Task<bool> ProbeOkAsync(string url, CancellationToken ct)
+    private static async Task<bool> ProbeOkAsync(string url, string? bearer, CancellationToken ct)
     {
         try
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
-            using var resp = await http.GetAsync(url, ct).ConfigureAwait(false);
+            using var request = Get(url, bearer);
+            using var resp = await http.SendAsync(request, ct).ConfigureAwait(false);
             return resp.IsSuccessStatusCode;
         }
         catch
@@ -89,19 +119,20 @@ internal static class EvidenceCommand
     /// Returns false for a non-success status, the wrong contract version, or a missing capability.
     /// Returns null when the request or JSON parsing throws.
     /// </summary>
-    private static async Task<bool?> ProbeCapabilitiesAsync(string url, CancellationToken ct)
+    private static async Task<bool?> ProbeCapabilitiesAsync(string url, string? bearer, CancellationToken ct)
     {
         try
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
-            using var resp = await http.GetAsync(url, ct).ConfigureAwait(false);
+            using var request = Get(url, bearer);
+            using var resp = await http.SendAsync(request, ct).ConfigureAwait(false);
             if (!resp.IsSuccessStatusCode)
                 return false;
             using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false));
             System.Text.Json.JsonElement root = doc.RootElement;
-            // A contractVersion that is not a JSON string makes GetString throw, which is caught
-            // and turns the result into null.
-            if (!root.TryGetProperty("contractVersion", out var version) || version.GetString() != "dramenex.machine.v1")
+            // A version that is not a JSON string makes GetString throw, which is caught and
+            // turns the result into null.
+            if (!root.TryGetProperty("version", out var version) || version.GetString() != "dramenex.machine.v1")
                 return false;
             var available = new HashSet<string>(StringComparer.Ordinal);
             if (root.TryGetProperty("capabilities", out var capabilities)

@@ -21,7 +21,7 @@ internal static class MachineCommand
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private sealed record CapabilitiesResponse(
         string ServerIdentity,
-        IReadOnlyList<int> ProtocolVersions
+        IReadOnlyList<int> SupportedProtocolVersions
     );
 
     public static System.CommandLine.Command Build()
@@ -71,9 +71,17 @@ internal static class MachineCommand
         {
             using var context = await OpenEnvironmentContextAsync(cancellationToken).ConfigureAwait(false);
             if (context is null) return 1;
-            var payload = await context.Api.ListExecutionEnvironmentsAsync(context.Credentials, cancellationToken).ConfigureAwait(false);
-            PrintJson(payload);
-            return 0;
+            try
+            {
+                var payload = await context.Api.ListExecutionEnvironmentsAsync(context.Credentials, cancellationToken).ConfigureAwait(false);
+                PrintJson(payload);
+                return 0;
+            }
+            catch (HttpRequestException ex)
+            {
+                Console.Error.WriteLine(ex.Message);
+                return 1;
+            }
         });
         return list;
     }
@@ -91,14 +99,22 @@ internal static class MachineCommand
         {
             using var context = await OpenEnvironmentContextAsync(cancellationToken).ConfigureAwait(false);
             if (context is null) return 1;
-            var payload = await context.Api.CreateSandboxEnvironmentAsync(
-                context.Credentials,
-                context.MachineId,
-                parseResult.GetValue(name),
-                isDefaultByDefault || parseResult.GetValue(makeDefault),
-                cancellationToken).ConfigureAwait(false);
-            PrintJson(payload);
-            return 0;
+            try
+            {
+                var payload = await context.Api.CreateSandboxEnvironmentAsync(
+                    context.Credentials,
+                    context.MachineId,
+                    parseResult.GetValue(name),
+                    isDefaultByDefault || parseResult.GetValue(makeDefault),
+                    cancellationToken).ConfigureAwait(false);
+                PrintJson(payload);
+                return 0;
+            }
+            catch (HttpRequestException ex)
+            {
+                Console.Error.WriteLine(ex.Message);
+                return 1;
+            }
         });
         return command;
     }
@@ -116,14 +132,22 @@ internal static class MachineCommand
         {
             using var context = await OpenEnvironmentContextAsync(cancellationToken).ConfigureAwait(false);
             if (context is null) return 1;
-            var payload = await context.Api.MutateExecutionEnvironmentAsync(
-                context.Credentials,
-                parseResult.GetValue(environment)!,
-                action,
-                action == "destroy" && parseResult.GetValue(force),
-                cancellationToken).ConfigureAwait(false);
-            PrintJson(payload);
-            return 0;
+            try
+            {
+                var payload = await context.Api.MutateExecutionEnvironmentAsync(
+                    context.Credentials,
+                    parseResult.GetValue(environment)!,
+                    action,
+                    action == "destroy" && parseResult.GetValue(force),
+                    cancellationToken).ConfigureAwait(false);
+                PrintJson(payload);
+                return 0;
+            }
+            catch (HttpRequestException ex)
+            {
+                Console.Error.WriteLine(ex.Message);
+                return 1;
+            }
         });
         return command;
     }
@@ -164,7 +188,8 @@ internal static class MachineCommand
 
     private static async Task<int> LinkAsync(CancellationToken cancellationToken)
     {
-        var host = HostSetup.Create(config: null).Build();
+        // Memberships are stored under the home itself, never under one of its memberships.
+        var host = HostSetup.Create(config: null, DramenexPaths.Resolve()).Build();
         try
         {
             var options = host.Services.GetRequiredService<Microsoft.Extensions.Options.IOptions<DramenexOptions>>().Value;
@@ -195,19 +220,18 @@ internal static class MachineCommand
                 var capabilities = await GetJsonAsync<CapabilitiesResponse>(http, "/v3/capabilities", cancellationToken).ConfigureAwait(false);
                 // The server identity must be non-blank because it is embedded in the pairing
                 // payload. Version 3 must be listed because every later call uses the /v3 routes.
-                if (capabilities.ProtocolVersions is null || !capabilities.ProtocolVersions.Contains(3) || string.IsNullOrWhiteSpace(capabilities.ServerIdentity))
+                if (capabilities.SupportedProtocolVersions is null || !capabilities.SupportedProtocolVersions.Contains(3) || string.IsNullOrWhiteSpace(capabilities.ServerIdentity))
                 {
                     Console.Error.WriteLine("The selected server does not advertise Auth V3 machine enrollment.");
                     return 1;
                 }
-                var created = await PostJsonAsync<CreateMachinePairingResponse>(http, "/v3/machine-pairings", new
-                {
-                    publicKey = Base64Codec.Encode(signing.PublicKey),
-                    exchangePublicKey = Base64Codec.Encode(exchange.PublicKey),
-                    machineName = Environment.MachineName,
-                    platform = PlatformLabel(),
-                    defaultWorkspaceRoot = AndroidTarget.IsEnabled ? (Environment.GetEnvironmentVariable("HOME") ?? Path.Combine(paths.HomeDir, "workspace")) : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "DramenexProjects"),
-                }, cancellationToken).ConfigureAwait(false);
+                var created = await PostJsonAsync<CreateMachinePairingResponse>(http, "/v3/machine-pairings", new CreateMachinePairingRequest(
+                    Base64Codec.Encode(signing.PublicKey),
+                    Base64Codec.Encode(exchange.PublicKey),
+                    Environment.MachineName,
+                    PlatformLabel(),
+                    AndroidTarget.IsEnabled ? (Environment.GetEnvironmentVariable("HOME") ?? Path.Combine(paths.HomeDir, "workspace")) : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "DramenexProjects")),
+                    cancellationToken).ConfigureAwait(false);
                 var link = BuildPairingUrl(serverUrl, capabilities.ServerIdentity, created);
                 Console.WriteLine("Paste this pairing payload in Settings > Machines > Add machine:");
                 Console.WriteLine(link);
@@ -226,7 +250,7 @@ internal static class MachineCommand
                     var poll = await PostJsonAsync<MachinePairingStatusResponse>(
                         http,
                         "/v3/machine-pairings/" + Uri.EscapeDataString(created.PairingId) + "/poll",
-                        new { claimSecret = created.ClaimSecret },
+                        new PollMachinePairingRequest(created.ClaimSecret),
                         cancellationToken).ConfigureAwait(false);
                     if (string.Equals(poll.State, "approved", StringComparison.Ordinal)) { approved = poll; break; }
                 }

@@ -17,8 +17,8 @@ internal static class MachineMembershipDaemonSupervisor
     private static readonly TimeSpan RestartBackoff = TimeSpan.FromSeconds(10);
 
     /// <summary>
-    /// Runs foreground Auth V3 worker processes, restarting exited workers after a backoff,
-    /// until cancellation is requested.
+    /// Runs foreground Auth V3 worker processes, restarting failed workers after a backoff,
+    /// until cancellation is requested or every worker was stopped on request.
     /// </summary>
     public static async Task<bool> TryRunAsync(string rootHome, CancellationToken cancellationToken)
     {
@@ -31,6 +31,9 @@ internal static class MachineMembershipDaemonSupervisor
 
         var processes = new Dictionary<string, ChildProcess>(StringComparer.Ordinal);
         var restartAfter = new Dictionary<string, DateTimeOffset>(StringComparer.Ordinal);
+        // A child that exits 0 was stopped on request (daemon stop, the stop-daemon RPC); a child
+        // that could not run exits 1.
+        var stopped = new HashSet<string>(PathComparer);
         try
         {
             Console.WriteLine("Starting isolated Auth V3 machine-membership runtimes.");
@@ -54,6 +57,13 @@ internal static class MachineMembershipDaemonSupervisor
                 {
                     var child = processes[key];
                     processes.Remove(key);
+                    if (child.Process.ExitCode == 0)
+                    {
+                        Console.WriteLine($"Machine membership {child.MachineId} stopped.");
+                        stopped.Add(key);
+                        child.Process.Dispose();
+                        continue;
+                    }
                     // ExitCode is read before Dispose, because the Process object is no longer
                     // usable afterwards.
                     Console.Error.WriteLine($"Machine membership {child.MachineId} exited with code {child.Process.ExitCode}; retrying after backoff.");
@@ -63,7 +73,7 @@ internal static class MachineMembershipDaemonSupervisor
 
                 foreach (var home in homes)
                 {
-                    if (processes.ContainsKey(home))
+                    if (processes.ContainsKey(home) || stopped.Contains(home))
                     {
                         continue;
                     }
@@ -90,6 +100,11 @@ internal static class MachineMembershipDaemonSupervisor
                         restartAfter[home] = DateTimeOffset.UtcNow.Add(RestartBackoff);
                         Console.Error.WriteLine($"Could not start machine membership {machineId}: {ex.Message}");
                     }
+                }
+
+                if (processes.Count == 0 && homes.Count > 0 && homes.All(stopped.Contains))
+                {
+                    break;
                 }
 
                 // On cancellation the delay throws OperationCanceledException, which the filtered
@@ -152,12 +167,14 @@ internal static class MachineMembershipDaemonSupervisor
         }
     }
 
-    private static string ReadMachineId(string home)
+    private static string ReadMachineId(string home) => ReadMembershipValue(home, "machineId") ?? Path.GetFileName(home);
+
+    private static string? ReadMembershipValue(string home, string property)
     {
         try
         {
             using var document = JsonDocument.Parse(File.ReadAllText(Path.Combine(home, "membership.json")));
-            if (document.RootElement.TryGetProperty("machineId", out var value) && !string.IsNullOrWhiteSpace(value.GetString()))
+            if (document.RootElement.TryGetProperty(property, out var value) && value.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(value.GetString()))
             {
                 return value.GetString()!;
             }
@@ -166,7 +183,7 @@ internal static class MachineMembershipDaemonSupervisor
         {
         }
 
-        return Path.GetFileName(home);
+        return null;
     }
 
     internal static ProcessStartInfo CreateStartInfo(string membershipHome)
@@ -199,6 +216,9 @@ internal static class MachineMembershipDaemonSupervisor
         // siblings do not collide.
         startInfo.Environment["DRAMENEX_HOME_DIR"] = membershipHome;
         startInfo.Environment[ChildRuntimeEnvironment] = "1";
+        // The account membership.json names is the child's trusted account binding.
+        startInfo.Environment["Dramenex__MachineMembershipAccountId"] = ReadMembershipValue(membershipHome, "accountId")
+            ?? throw new InvalidOperationException("membership.json names no account.");
         startInfo.Environment["Dramenex__DaemonLoopbackApiPort"] = "0";
         startInfo.Environment["Dramenex__ScreenServerEnabled"] = "false";
         return startInfo;

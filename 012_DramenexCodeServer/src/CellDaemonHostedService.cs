@@ -123,10 +123,10 @@ internal sealed class CellDaemonHostedService(
     /// into loopback.
     /// </summary>
     private string ServerUrl()
-    {
-        var address = server.Features.Get<IServerAddressesFeature>()?.Addresses.FirstOrDefault() ?? "http://127.0.0.1:13040";
-        return address.Replace("://+", "://127.0.0.1").Replace("://*", "://127.0.0.1").Replace("://0.0.0.0", "://127.0.0.1").Replace("://[::]", "://127.0.0.1");
-    }
+        => LoopbackUrl(server.Features.Get<IServerAddressesFeature>()?.Addresses.FirstOrDefault() ?? "http://127.0.0.1:13040");
+
+    internal static string LoopbackUrl(string address)
+        => address.Replace("://+", "://127.0.0.1").Replace("://*", "://127.0.0.1").Replace("://0.0.0.0", "://127.0.0.1").Replace("://[::]", "://127.0.0.1");
 
     private sealed record Runtime(Task Task, CancellationTokenSource Cancellation);
 }

@@ -409,6 +409,10 @@ public static class CellWebHost
             // The configuration sources have to be added before AddDramenexDaemonCore reads
             // builder.Configuration.
             CellDramenexOptionsConfiguration.AddSources(builder.Configuration, Environment.GetEnvironmentVariables());
+            // Unless a server URL is configured, the daemon services of this process reach the cell
+            // at its own first address from the start.
+            if (string.IsNullOrWhiteSpace(builder.Configuration["Dramenex:ServerUrl"]) && builder.Configuration["urls"] is { Length: > 0 } urls)
+                builder.Configuration["Dramenex:ServerUrl"] = CellDaemonHostedService.LoopbackUrl(urls.Split(';')[0]);
             builder.Services.AddHostedService<CoreMcpMemoryHostedService>();
             builder.Services.AddDramenexDaemonCore(builder.Configuration, homeDir: homeDir);
             builder.Services.AddSingleton<BundledLocalMachineEnrollmentService>();

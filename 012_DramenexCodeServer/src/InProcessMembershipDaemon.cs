@@ -85,6 +85,9 @@ internal static class InProcessMembershipDaemon
         Environment.SetEnvironmentVariable("DRAMENEX_STACK_MANAGED_SPAWN", "1");
 
         var builder = Host.CreateApplicationBuilder();
+        // The member's config.json (the loopback POST /settings/config writes it) stands under the
+        // fixed entries below.
+        builder.Configuration.AddDramenexHomeConfig(Path.Combine(paths.HomeDir, "config.json"));
         builder.Configuration.AddInMemoryCollection(
             BuildConfigurationOverrides(
                 serverUrl,

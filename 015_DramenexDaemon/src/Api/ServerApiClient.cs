@@ -236,12 +236,13 @@ public sealed class ServerApiClient
     }
 
     /// <summary>
-    /// Lists the signed-in account's execution environments.
+    /// Lists this machine's execution environments. The machine credential carries the daemon
+    /// scope, so the machine routes under /v1/execution-environments/daemon/tooling serve it.
     /// </summary>
     public Task<System.Text.Json.JsonElement> ListExecutionEnvironmentsAsync(
         Credentials credentials,
         CancellationToken ct = default) =>
-        SendExecutionEnvironmentRequestAsync(credentials, HttpMethod.Get, "/v1/execution-environments", body: null, ct);
+        SendExecutionEnvironmentRequestAsync(credentials, HttpMethod.Get, "/v1/execution-environments/daemon/tooling", body: null, ct);
 
     /// <summary>
     /// Publishes a daemon execution worker's report for the given target. The target id must be
@@ -376,7 +377,8 @@ public sealed class ServerApiClient
     }
 
     /// <summary>
-    /// Creates a sandbox execution environment on the given machine.
+    /// Creates a sandbox execution environment on the given machine, the one the credential's
+    /// token names.
     /// </summary>
     public Task<JsonElement> CreateSandboxEnvironmentAsync(
         Credentials credentials,
@@ -387,7 +389,7 @@ public sealed class ServerApiClient
         SendExecutionEnvironmentRequestAsync(
             credentials,
             HttpMethod.Post,
-            "/v1/machines/" + Uri.EscapeDataString(machineId) + "/execution-environments",
+            "/v1/execution-environments/daemon/tooling",
             new { name, isDefault },
             ct);
 
@@ -403,7 +405,7 @@ public sealed class ServerApiClient
         SendExecutionEnvironmentRequestAsync(
             credentials,
             HttpMethod.Post,
-            "/v1/execution-environments/" + Uri.EscapeDataString(executionEnvironmentId) + "/" + Uri.EscapeDataString(action),
+            "/v1/execution-environments/daemon/tooling/" + Uri.EscapeDataString(executionEnvironmentId) + "/" + Uri.EscapeDataString(action),
             new { force },
             ct);
 

@@ -131,7 +131,7 @@ public sealed class NativeDaemonHost : IDaemonHost
         if (creds is null)
         {
             _logger.LogError(
-                "No credentials in {Path}. Run `dramenex auth login` (or link a machine membership) before starting the daemon.",
+                "No credentials in {Path}. Link this machine with `dramenex machine link` before starting the daemon.",
                 paths.CredentialsFile);
             _lifetime.StopApplication();
             return;

@@ -95,6 +95,7 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
     private readonly DistillOrchestrator _distiller;
     private readonly DaemonBackgroundTaskJournal _backgroundTasks;
     private readonly ManagedExecutionEnvironmentService _executionEnvironments;
+    private readonly MachineControlEventBus? _controlEvents;
     private readonly ExecutionNativeWorkerHost _nativeWorkerHost;
     private readonly ExecutionNativeSourcePreparationHost _nativeSourcePreparationHost;
     private readonly ManagedCliProxyRuntime _managedCliProxy;
@@ -163,8 +164,10 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
         ILogger<DaemonLoopbackApiServer> logger,
         DaemonAccountContext accountContext,
         ExecutionNativeWorkerHost? nativeWorkerHost = null,
-        ExecutionNativeSourcePreparationHost? nativeSourcePreparationHost = null)
+        ExecutionNativeSourcePreparationHost? nativeSourcePreparationHost = null,
+        MachineControlEventBus? controlEvents = null)
     {
+        _controlEvents = controlEvents;
         _adapterRegistry = adapterRegistry;
         _paths = paths;
         _sessions = sessions;
@@ -374,6 +377,7 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
                 Authenticated = creds is not null,
                 ServerUrl = _options.Value.EffectiveServerUrl,
                 UsingRelay = _options.Value.UsesRelayServer,
+                ConnectedToServer = _controlEvents?.IsConnected,
                 HomeDir = _paths.HomeDir,
                 DaemonLoopbackApiPort = Port,
                 ActiveSessions = _sessions.Snapshot().Count(),

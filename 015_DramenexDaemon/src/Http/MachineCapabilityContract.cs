@@ -83,7 +83,7 @@ public static class MachineCapabilityContract
             {
                 status = "running",
                 authenticated = input.Authenticated,
-                connectedToServer = !string.IsNullOrWhiteSpace(input.ServerUrl),
+                connectedToServer = input.ConnectedToServer ?? !string.IsNullOrWhiteSpace(input.ServerUrl),
                 usingRelay = input.UsingRelay,
             },
             transport = new

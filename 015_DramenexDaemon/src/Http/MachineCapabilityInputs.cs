@@ -20,6 +20,9 @@ public sealed record MachineCapabilityInputs
 
     public bool UsingRelay { get; init; }
 
+    /// <summary>The control hub's connection state, where the caller holds one.</summary>
+    public bool? ConnectedToServer { get; init; }
+
     public string? HomeDir { get; init; }
 
     public int DaemonLoopbackApiPort { get; init; }

@@ -173,7 +173,7 @@ public sealed class MachineSocket : IAsyncDisposable, IRpcSocket
         response.EnsureSuccessStatusCode();
         var token = await response.Content.ReadFromJsonAsync<RealtimeTokenResponse>().ConfigureAwait(false)
                     ?? throw new InvalidOperationException("Realtime token response was empty.");
-        return token.AccessToken;
+        return token.Token;
     }
 
     /// <summary>
@@ -307,7 +307,7 @@ public sealed class MachineSocket : IAsyncDisposable, IRpcSocket
         }
     }
 
-    private sealed record RealtimeTokenResponse(string AccessToken, long ExpiresAt, string HubUrl);
+    private sealed record RealtimeTokenResponse(string Token, long ExpiresAtUnixMillis, string HubPath);
 
     private sealed record ControlEventEnvelope(string Type, long Sequence, long OccurredAt, JsonElement Payload);
 
