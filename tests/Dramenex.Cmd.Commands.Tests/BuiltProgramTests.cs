@@ -77,7 +77,10 @@ public sealed class BuiltProgramTests
         var status = await RunAsync(unlinked, "daemon", "status", "--json");
         Assert.Equal("notRunning", Json(status.Output).GetProperty("kind").GetString());
 
-        var remote = await RunAsync(new() { ["DRAMENEX_HOME_DIR"] = TempDir(), ["Dramenex__ServerUrl"] = "http://cell.example.net" }, "machine", "link");
+        // The server URL comes from the home's config.json here.
+        var home = TempDir();
+        File.WriteAllText(Path.Combine(home, "config.json"), "{\"ServerUrl\":\"http://cell.example.net\"}");
+        var remote = await RunAsync(new() { ["DRAMENEX_HOME_DIR"] = home }, "machine", "link");
         Assert.Equal((1, "Machine linking requires HTTPS, except for an explicit loopback development server."), (remote.Code, remote.Error.Trim()));
     }
 
