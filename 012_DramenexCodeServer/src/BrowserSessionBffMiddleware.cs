@@ -1,5 +1,7 @@
 using System.Security.Claims;
+using System.Security.Cryptography;
 using Dramenex.Auth;
+using Dramenex.Crypto;
 using Microsoft.Extensions.Options;
 
 namespace Dramenex.Code.Server;
@@ -20,7 +22,16 @@ internal static class BrowserSessionBffMiddleware
             && http.RequestServices.GetService<BrowserSessionService>() is { } sessions)
         {
             var options = http.RequestServices.GetRequiredService<IOptions<DeviceAuthOptions>>().Value;
-            if (DeviceAuthEndpoints.TryGetBrowserSession(http, options, out var cookie, out var proof, out _)
+            // A route with a body is reached with a proof over that body's hash (X-Dramenex-Content-SHA256).
+            string? contentSha256 = null;
+            if (http.Request.Headers.ContainsKey("X-Dramenex-Content-SHA256")
+                && (http.Request.ContentLength > 0 || http.Request.Headers.TransferEncoding.Count > 0))
+            {
+                http.Request.EnableBuffering();
+                contentSha256 = Base64Codec.Encode(await SHA256.HashDataAsync(http.Request.Body, http.RequestAborted).ConfigureAwait(false));
+                http.Request.Body.Position = 0;
+            }
+            if (DeviceAuthEndpoints.TryGetBrowserSession(http, options, out var cookie, out var proof, out _, contentSha256)
                 && proof is not null)
             {
                 try

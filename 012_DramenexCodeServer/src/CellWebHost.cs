@@ -64,6 +64,8 @@ public static class CellWebHost
                 .SeedLegacyCompatibilityGrantsAsync(homeDir)
                 .GetAwaiter()
                 .GetResult();
+            // Local approvals of user MCP servers are signed with this key (mcp-local-approval.key).
+            LocalApprovalKey.LoadOrCreate(homeDir);
         }
         builder.Services.AddDramenexCellDatabase(cellOptions);
         // This runs when the device-auth options are configured, not at this point in Build. Ring

@@ -160,7 +160,9 @@ internal static class DeviceAuthEndpoints
                 return proofError!;
             try
             {
-                var authorized = await sessions.AuthorizeAsync(
+                // BrowserSessionBffMiddleware has already authorized (and recorded) this proof.
+                var authorized = http.Items[BrowserSessionBffMiddleware.AuthorizedContextItemKey] as AuthorizedAccountContext
+                    ?? await sessions.AuthorizeAsync(
                     cookie,
                     http.Request.Method,
                     RequestTarget(http),
@@ -199,7 +201,8 @@ internal static class DeviceAuthEndpoints
                 return proofError!;
             try
             {
-                await sessions.AuthorizeAsync(
+                if (http.Items[BrowserSessionBffMiddleware.AuthorizedContextItemKey] is not AuthorizedAccountContext)
+                    await sessions.AuthorizeAsync(
                     cookie,
                     http.Request.Method,
                     RequestTarget(http),
@@ -1551,7 +1554,8 @@ internal static class DeviceAuthEndpoints
 
     internal static bool TryGetBrowserSession(
         HttpContext http, DeviceAuthOptions options,
-        out string cookie, out BrowserRequestProof? proof, out IResult? error)
+        out string cookie, out BrowserRequestProof? proof, out IResult? error,
+        string? contentSha256 = null)
     {
         cookie = http.Request.Cookies[BrowserCookieName(http, options)] ?? string.Empty;
         proof = null;
@@ -1580,7 +1584,7 @@ internal static class DeviceAuthEndpoints
         }
         if (!string.Equals(
                 http.Request.Headers["X-Dramenex-Content-SHA256"].ToString(),
-                BrowserSessionService.EmptyContentSha256,
+                contentSha256 ?? BrowserSessionService.EmptyContentSha256,
                 StringComparison.Ordinal))
         {
             error = Results.Json(new

@@ -1,3 +1,4 @@
+using System.Security.Claims;
 using Dramenex.Auth;
 
 namespace Dramenex.Code.Server;
@@ -25,6 +26,20 @@ internal static class DpopProofMiddleware
                 if (!verified.Success) { await WriteErrorAsync(http, verified.Error ?? DpopProofError.InvalidProof, verified.Detail ?? verified.Error ?? DpopProofError.InvalidProof).ConfigureAwait(false); return; }
                 // Later handlers read the accepted nonce from this item.
                 http.Items[DpopBindingVerifier.ContextItemKey] = verified.Nonce;
+                // Routes that require an authenticated user (the /api/extensions groups) see the bearer's principal.
+                if (!string.IsNullOrWhiteSpace(authorization))
+                {
+                    try
+                    {
+                        var claims = service.ValidateBearer(authorization);
+                        http.User = new ClaimsPrincipal(new ClaimsIdentity(
+                            [new Claim("account_id", claims.AccountId), new Claim("principal_id", claims.PrincipalId)],
+                            "DramenexBearer"));
+                    }
+                    catch (DeviceAuthException)
+                    {
+                    }
+                }
             }
         }
         await next();

@@ -286,6 +286,20 @@ internal static partial class ExtensionCatalogEndpoints
                     "update",
                     token => UpdateExtensionAsync(homeDir, http, extensionId, request, token),
                     ct).ConfigureAwait(false));
+            // Uninstall resolves its actor before the per-extension serialization; the export of
+            // scoped data it leaves is downloaded by the same actor.
+            group.MapPost("/management/installed/{extensionId}/uninstall", async (
+                HttpContext http,
+                string extensionId,
+                ExtensionUninstallRequest request,
+                CancellationToken ct) =>
+                await UninstallExtensionAsync(homeDir, http, extensionId, request, ct).ConfigureAwait(false));
+            group.MapGet("/management/installed/{extensionId}/uninstall-exports/{exportId}", async (
+                HttpContext http,
+                string extensionId,
+                string exportId,
+                CancellationToken ct) =>
+                await DownloadUninstallExportAsync(homeDir, http, extensionId, exportId, ct).ConfigureAwait(false));
             // Recovery of a pending operation runs under the same per-extension serialization as
             // configure, start and stop, so it cannot interleave with them.
             group.MapPost(

@@ -4,9 +4,8 @@ using Microsoft.Extensions.Logging;
 
 namespace Dramenex.Code.Server;
 
-// Uninstall handlers of the extension catalog, gathered from .5, .18 and TargetLifecycle. Left out of
-// the build: both versions call a ModuleLifecycleManager.UninstallAsync that 018 does not have, and
-// no route of the catalog route table (ExtensionCatalogEndpoints.17) maps uninstall.
+// Uninstall handlers of the extension catalog, gathered from .5, .18 and TargetLifecycle; the other
+// version (backup path) stands in ExtensionCatalogEndpoints.Uninstall.OtherVersion.cs, left out.
 internal static partial class ExtensionCatalogEndpoints
 {
     private static async Task<IResult> UninstallExtensionAsync(
@@ -117,29 +116,5 @@ internal static partial class ExtensionCatalogEndpoints
                 JsonOptions,
                 statusCode: StatusCodes.Status409Conflict);
         }
-    }
-
-    private static async Task<IResult> UninstallInstalledExtensionAsync(
-        string homeDir,
-        HttpContext http,
-        string extensionId,
-        ExtensionUninstallRequest request,
-        string actorAccountId,
-        CancellationToken ct)
-    {
-        var loggerFactory = http.RequestServices.GetService<ILoggerFactory>();
-        var logger = loggerFactory?.CreateLogger<ModuleLifecycleManager>();
-        var lifecycle = new ModuleLifecycleManager(
-            new JsonModuleInstallStateStore(homeDir), homeDir, logger,
-            databaseArtifactProvisioning: http.RequestServices.GetRequiredService<IDatabaseArtifactProvisioner>());
-        // The first uninstall call must succeed before the runtime is stopped. A refused request
-        // leaves the runtime running. Only the second call's result is returned.
-        var preflight = await lifecycle.UninstallAsync(
-            extensionId, request.BackupPath, request.CreateBackup, actorAccountId, ct).ConfigureAwait(false);
-        if (!preflight.Succeeded) return LifecycleResult(preflight);
-        await CreateSupervisor(homeDir, http).StopAsync(extensionId, ct: ct).ConfigureAwait(false);
-        var result = await lifecycle.UninstallAsync(
-            extensionId, request.BackupPath, request.CreateBackup, actorAccountId, ct).ConfigureAwait(false);
-        return LifecycleResult(result);
     }
 }
