@@ -42,7 +42,7 @@ static class GitProviderEndpoints
                 return Task.FromResult<IResult>(Results.Json(new { ok = true }));
             }));
 
-        app.MapGet("/v1/git/accounts/{id}/repositories", async (HttpContext http, DeviceAuthService auth, GitProviderAccountService accounts, string id, string search, int? page, int? pageSize, string cursor, CancellationToken ct) =>
+        app.MapGet("/v1/git/accounts/{id}/repositories", async (HttpContext http, DeviceAuthService auth, GitProviderAccountService accounts, string id, string? search, int? page, int? pageSize, string? cursor, CancellationToken ct) =>
             await Authenticated(http, auth, async actor =>
             {
                 var result = await accounts.RepositoriesAsync(actor, id, new GitProviderRepositoryQuery { Search = search, Page = page, PageSize = pageSize, Cursor = cursor }, ct);
