@@ -277,3 +277,67 @@ public sealed class ExtensionTests : IDisposable
         }
     }
 }
+
+public sealed class ExtensionCell() : RunningCell();
+
+// Through the started `dramenex cell`, signed in as a native client with its DPoP-bound token.
+public sealed class ExtensionCellTests(ExtensionCell cell) : IClassFixture<ExtensionCell>
+{
+    // The catalog lists a local source's extension; it is installed, then uninstalled with its
+    // scoped data deleted, after which it is neither listed nor left under the home's modules.
+    [Fact]
+    public async Task NativeClient_InstallsAndUninstallsACatalogExtension()
+    {
+        var account = await cell.SignInAsync();
+        var folder = Path.Combine(cell.Home, "local-catalog", "test.hello");
+        Directory.CreateDirectory(folder);
+        using (var zip = System.IO.Compression.ZipFile.Open(Path.Combine(folder, "pkg.zip"), System.IO.Compression.ZipArchiveMode.Create))
+        using (var entry = new StreamWriter(zip.CreateEntry("main.js").Open())) entry.Write("console.log('hi')");
+        var sha256 = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(Path.Combine(folder, "pkg.zip"))));
+        File.WriteAllText(Path.Combine(folder, "dramenex.module.json"), JsonSerializer.Serialize(new
+        {
+            manifestVersion = 1, id = "test.hello", name = "Hello", version = "1.0.0", kind = "extension", runtime = new { kind = "node" },
+            artifacts = new[] { new { rid = "any", url = "pkg.zip", sha256 } },
+        }));
+
+        Assert.Equal(HttpStatusCode.OK, (await account.PostAsync("/api/extensions/management/sources", new { name = "Local", url = Path.GetDirectoryName(folder) })).Status);
+        Assert.Contains("\"test.hello\"", (await account.GetAsync("/api/extensions/catalog")).Body);
+        var installed = await account.PostAsync("/api/extensions/management/installed/test.hello/install");
+        Assert.Equal(HttpStatusCode.OK, installed.Status);
+        Assert.Contains("\"test.hello\"", (await account.GetAsync("/api/extensions/installed")).Body);
+
+        var removed = await account.PostAsync("/api/extensions/management/installed/test.hello/uninstall", new { scopedDataDisposition = "delete" });
+
+        Assert.Equal(HttpStatusCode.OK, removed.Status);
+        Assert.Equal("uninstalled", removed.Json.GetProperty("status").GetString());
+        Assert.Equal(0, (await account.GetAsync("/api/extensions/installed")).Json.GetProperty("extensions").GetArrayLength());
+        Assert.False(Directory.Exists(Path.Combine(cell.Home, "modules", "test.hello")));
+        // Anonymous callers stay refused; an unknown disposition is refused before anything is removed.
+        Assert.Equal(HttpStatusCode.Unauthorized, (await account.SendAsync(HttpMethod.Get, "/api/extensions/catalog", signedIn: false)).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await account.PostAsync("/api/extensions/management/installed/test.hello/uninstall", new { scopedDataDisposition = "purge" })).Status);
+    }
+
+    // A custom (stdio) MCP server is proposed, approved with a proof made from the host's local
+    // approval key (which the cell creates at start), adopted with the one-use ticket and listed;
+    // the ticket does not serve twice.
+    [Fact]
+    public async Task UserMcpServer_IsProposedApprovedAndListed()
+    {
+        var account = await cell.SignInAsync("Grace");
+        var custom = new { transport = "stdio", command = "/bin/cat", args = Array.Empty<string>(), envNames = Array.Empty<string>(), displayName = "Cat", versionLabel = "1" };
+        var proposal = (await account.PostAsync("/v1/mcp/servers/propose", new { source = "custom", custom })).Json.GetProperty("proposal");
+        var digest = proposal.GetProperty("digest").GetString()!;
+        var me = (await account.GetAsync("/v3/auth/native/me")).Json;
+        var grant = await LocalApprovalProof.GrantAsync(cell.Home, account.AccountId, me.GetProperty("principalId").GetString()!,
+            RegisteredApplications.Resolve("dramenex-code").Id, digest);
+
+        var approved = await account.PostAsync("/v1/mcp/approvals", new { proposalDigest = digest, expiresAt = grant.ExpiresAt, nonce = grant.Nonce, proof = grant.Proof });
+        Assert.Equal(HttpStatusCode.OK, approved.Status);
+        var ticket = approved.Json.GetProperty("ticket").GetProperty("ticketId").GetString();
+        object Adopt(string name) => new { source = "custom", custom, proposalDigest = digest, serverName = name, env = new { }, approvalTicket = ticket, confirmation = proposal.GetProperty("confirmation").GetString() };
+        Assert.Equal(HttpStatusCode.OK, (await account.PostAsync("/v1/mcp/servers", Adopt("cat"))).Status);
+
+        Assert.Equal("cat", (await account.GetAsync("/v1/mcp/servers")).Json.EnumerateArray().Single().GetProperty("name").GetString());
+        Assert.Equal(HttpStatusCode.Forbidden, (await account.PostAsync("/v1/mcp/servers", Adopt("cat2"))).Status);
+    }
+}

@@ -314,3 +314,58 @@ public sealed class ProviderTests : IDisposable
         public void Dispose() => _listener.Close();
     }
 }
+
+/// <summary>The cell with a GitHub OAuth application registered for the stand-in in stubs/git-provider.</summary>
+public sealed class GitProviderCell() : RunningCell(
+    (GitHubAuthorizationAdapter.ClientIdVariable, "dramenex-test-client"),
+    (GitHubAuthorizationAdapter.RedirectUriVariable, "http://127.0.0.1/v1/git/authorization/callback"));
+
+public sealed class GitProviderCellTests(GitProviderCell cell) : IClassFixture<GitProviderCell>
+{
+    // A GitHub account is connected through the browser authorization (PKCE) against the stand-in
+    // GitHub server: the provider's redirect reaches the callback route, completing the flow stores
+    // the account, and its repositories are listed. Another account cannot complete the flow.
+    [Fact]
+    public async Task GitHubOAuth_ConnectsThroughTheStandIn_AndListsRepositories()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var start = new System.Diagnostics.ProcessStartInfo("python3");
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "stubs", "git-provider-standin"));
+        start.ArgumentList.Add(port.ToString());
+        using var standIn = System.Diagnostics.Process.Start(start)!;
+        try
+        {
+            var ada = await cell.SignInAsync();
+            var provider = Uri.EscapeDataString(GitHubGitProvider.ProviderId);
+            var pending = (await ada.PostAsync($"/v1/git/providers/{provider}/connect", new { methodId = "oauth", instanceUrl = $"http://127.0.0.1:{port}/" })).Json;
+            Assert.Equal("pending", pending.GetProperty("kind").GetString());
+            var flowId = pending.GetProperty("flowId").GetString();
+            using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+            HttpResponseMessage? authorize = null;
+            for (var attempt = 0; attempt < 50 && authorize is null; attempt++)
+            {
+                try { authorize = await browser.GetAsync(pending.GetProperty("authorizeUrl").GetString()); }
+                catch (HttpRequestException) { await Task.Delay(200); }
+            }
+            Assert.Equal(HttpStatusCode.Found, authorize!.StatusCode);
+            var callback = await browser.GetAsync(cell.Url + "/v1/git/authorization/callback" + authorize.Headers.Location!.Query);
+            Assert.Contains("Authorization received", await callback.Content.ReadAsStringAsync());
+
+            var grace = await cell.SignInAsync("Grace");
+            Assert.Equal(HttpStatusCode.NotFound, (await grace.PostAsync($"/v1/git/providers/{provider}/connect/{flowId}/complete")).Status);
+            var connected = await ada.PostAsync($"/v1/git/providers/{provider}/connect/{flowId}/complete");
+            Assert.Equal("connected", connected.Json.GetProperty("kind").GetString());
+
+            var repositories = await ada.GetAsync($"/v1/git/accounts/{connected.Json.GetProperty("accountId").GetString()}/repositories");
+            Assert.Equal("ada/hello", repositories.Json.GetProperty("items")[0].GetProperty("fullName").GetString());
+        }
+        finally
+        {
+            standIn.Kill();
+            await standIn.WaitForExitAsync();
+        }
+    }
+}

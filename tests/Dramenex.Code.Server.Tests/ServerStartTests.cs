@@ -1,5 +1,8 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using ModelContextProtocol.Client;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -211,5 +214,98 @@ public sealed class ServerStartTests : IDisposable
             BundledLocalRuntime.BindGitProjectOperation(project, session, body with { ConnectionId = "conn-2" }));
         Assert.Throws<Dramenex.Extensions.Abstractions.Git.GitProviderException>(() =>
             BundledLocalRuntime.BindGitProjectOperation(project, new Dramenex.Cell.Db.Snapshot.CellSessionRow { Id = "s2", ProjectId = "p2", Kind = "code" }, body));
+    }
+}
+
+// A browser account's session through the started cell: each request is signed over method,
+// target and body hash with the session's proof key.
+public sealed class BrowserSessionCell() : RunningCell();
+
+public sealed class BrowserSessionCellTests(BrowserSessionCell cell) : IClassFixture<BrowserSessionCell>
+{
+    // The session reads itself (the middleware's authorization serves the route), reaches a route
+    // with a body, logs out, and is then refused.
+    [Fact]
+    public async Task BrowserSession_IsReadReachesARouteWithABody_AndLogsOut()
+    {
+        string B64(byte[] value) => Convert.ToBase64String(value);
+        var server = JsonDocument.Parse(await cell.Http.GetStringAsync(cell.Url + "/v3/capabilities")).RootElement.GetProperty("serverIdentity").GetString()!;
+        var signing = PublicKeyAuth.GenerateKeyPair();
+        var proofKey = PublicKeyAuth.GenerateKeyPair();
+        var exchange = PublicKeyBox.GenerateKeyPair().PublicKey;
+        var recovery = PublicKeyAuth.GenerateKeyPair().PublicKey;
+        var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        var accountMessage = BrowserSessionService.BuildCreateAccountCanonicalMessage(server, "Ada", now, signing.PublicKey, exchange, "rc-web", recovery, 1);
+        var sessionMessage = BrowserSessionService.BuildOpenCanonicalMessage(server, now, signing.PublicKey, proofKey.PublicKey);
+        var created = await cell.Http.PostAsJsonAsync(cell.Url + "/v3/auth/accounts", new CreateBrowserAccountRequest("Ada", B64(signing.PublicKey), B64(exchange), "rc-web",
+            B64(recovery), 1, now, B64(PublicKeyAuth.SignDetached(Encoding.UTF8.GetBytes(accountMessage), signing.PrivateKey)), B64(proofKey.PublicKey), now,
+            B64(PublicKeyAuth.SignDetached(Encoding.UTF8.GetBytes(sessionMessage), signing.PrivateKey)), "dramenex-code", "web"));
+        Assert.True(created.IsSuccessStatusCode, await created.Content.ReadAsStringAsync());
+        var cookie = created.Headers.GetValues("Set-Cookie").First().Split(';')[0];
+
+        async Task<HttpResponseMessage> Send(HttpMethod method, string path, string? body = null)
+        {
+            var bytes = Encoding.UTF8.GetBytes(body ?? "");
+            var nonce = RandomNumberGenerator.GetBytes(16);
+            var timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            var message = BrowserSessionService.BuildRequestCanonicalMessage(server, method.Method, path, timestamp, nonce, SHA256.HashData(bytes));
+            using var request = new HttpRequestMessage(method, cell.Url + path);
+            if (body is not null) request.Content = new StringContent(body, Encoding.UTF8, "application/json");
+            request.Headers.Add("Cookie", cookie);
+            request.Headers.Add("X-Dramenex-Proof-Timestamp", timestamp.ToString());
+            request.Headers.Add("X-Dramenex-Proof-Nonce", B64(nonce));
+            request.Headers.Add("X-Dramenex-Content-SHA256", B64(SHA256.HashData(bytes)));
+            request.Headers.Add("X-Dramenex-Proof-Signature", B64(PublicKeyAuth.SignDetached(Encoding.UTF8.GetBytes(message), proofKey.PrivateKey)));
+            return await cell.Http.SendAsync(request);
+        }
+
+        var read = await Send(HttpMethod.Get, "/v3/auth/browser-session");
+        Assert.Equal(HttpStatusCode.OK, read.StatusCode);
+        Assert.Contains("\"accountId\":\"acct_", await read.Content.ReadAsStringAsync());
+        // The manifest check answers for itself (400 for an incomplete manifest), not 401.
+        Assert.Equal(HttpStatusCode.BadRequest, (await Send(HttpMethod.Post, "/api/extensions/validate-manifest", "{\"id\":\"x\"}")).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await Send(HttpMethod.Delete, "/v3/auth/browser-session")).StatusCode);
+        var after = await Send(HttpMethod.Get, "/v3/auth/browser-session");
+        Assert.Equal(HttpStatusCode.Unauthorized, after.StatusCode);
+        Assert.Contains("invalid_browser_session", await after.Content.ReadAsStringAsync());
+    }
+
+    // `dramenex server` with DRAMENEX_MCP_TOOL_GROUP=memory (the memory MCP worker) starts and
+    // lists its tools to an MCP client.
+    [Fact]
+    public async Task MemoryMcpWorker_StartsAndListsItsTools()
+    {
+        var home = Directory.CreateTempSubdirectory("dramenex-memory-mcp-").FullName;
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
+        listener.Stop();
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var argument in new[] { Path.Combine(AppContext.BaseDirectory, "dramenex.dll"), "server", "--urls", url })
+            start.ArgumentList.Add(argument);
+        start.Environment["DRAMENEX_HOME_DIR"] = home;
+        start.Environment["DRAMENEX_MCP_TOOL_GROUP"] = "memory";
+        using var worker = Process.Start(start)!;
+        _ = worker.StandardOutput.ReadToEndAsync();
+        _ = worker.StandardError.ReadToEndAsync();
+        try
+        {
+            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+            for (var attempt = 0; attempt < 240 && !worker.HasExited; attempt++)
+            {
+                try { if ((await http.GetAsync(url + "/lanvedor-mcp-memory/health")).IsSuccessStatusCode) break; }
+                catch (HttpRequestException) { }
+                await Task.Delay(500);
+            }
+            await using var client = await McpClient.CreateAsync(new HttpClientTransport(new HttpClientTransportOptions { Endpoint = new Uri(url + "/lanvedor-mcp-memory") }));
+            var tools = await client.ListToolsAsync();
+            Assert.Contains(tools, tool => tool.Name == "searchRepo");
+        }
+        finally
+        {
+            if (!worker.HasExited) worker.Kill(entireProcessTree: true);
+            await worker.WaitForExitAsync();
+            Directory.Delete(home, recursive: true);
+        }
     }
 }
