@@ -120,12 +120,11 @@ internal static partial class ExtensionCatalogEndpoints
             // Although validation has no side effects, this is a POST, so a successful validation
             // still triggers the "extension-mutation" invalidation in the filter above.
             group.MapPost("/validate-manifest", (JsonElement body) => ValidateManifest(body));
-            // Not mapped: its handler (ExtensionCatalogEndpoints.2) is left out of the build.
-            // group.MapPost(
-                // "/native-dependencies/consent/revoke",
-                // async (HttpContext http, NativeDependencyConsentRevokeRequest request,
-                    // CancellationToken ct) =>
-                    // await RevokeNativeDependencyConsentAsync(http, request, ct).ConfigureAwait(false));
+            group.MapPost(
+                "/native-dependencies/consent/revoke",
+                async (HttpContext http, NativeDependencyConsentRevokeRequest request,
+                    CancellationToken ct) =>
+                    await RevokeNativeDependencyConsentAsync(http, request, ct).ConfigureAwait(false));
 
             // Revokes every account-bound service extension grant. The
             // extension-capabilities endpoint exposes only account-bound
@@ -238,12 +237,11 @@ internal static partial class ExtensionCatalogEndpoints
             // dependency approvals.
             group.MapGet("/management/installed/{extensionId}/preview-attestation", async (string extensionId, CancellationToken ct) =>
                 await GetCatalogItemAsync(homeDir, extensionId, "extension_not_found", ct).ConfigureAwait(false));
-            // Not mapped: PreviewInstallAsync (ExtensionCatalogEndpoints.2) is left out of the build.
-            // group.MapPost("/management/installed/{extensionId}/preview-attestation", async (
-                // string extensionId,
-                // [FromServices] INativeDependencyApprovalRegistry approvals,
-                // CancellationToken ct) =>
-                // await PreviewInstallAsync(homeDir, extensionId, approvals, ct).ConfigureAwait(false));
+            group.MapPost("/management/installed/{extensionId}/preview-attestation", async (
+                string extensionId,
+                [FromServices] INativeDependencyApprovalRegistry approvals,
+                CancellationToken ct) =>
+                await PreviewInstallAsync(homeDir, extensionId, approvals, ct).ConfigureAwait(false));
             // Install and update go through TrackExtensionOperationAsync rather than
             // RunExtensionMutationSerializedAsync. The operation body uses the tracker's token,
             // not the request's ct, so the tracker decides its lifetime.
@@ -312,26 +310,23 @@ internal static partial class ExtensionCatalogEndpoints
                         ct).ConfigureAwait(false));
             // The graph is read with the approval registry, so the preview reflects which native
             // dependencies are already approved.
-            // Not mapped: the native dependency graph handlers (ExtensionCatalogEndpoints.2) are left out of the build.
-            // group.MapGet("/management/installed/{extensionId}/native-dependency-graph", async (
-                // string extensionId,
-                // [FromServices] INativeDependencyApprovalRegistry approvals,
-                // CancellationToken ct) =>
-                // await PreviewNativeDependencyGraphAsync(homeDir, extensionId, approvals, ct).ConfigureAwait(false));
-            // Not mapped: see above.
-            // group.MapPost("/management/installed/{extensionId}/native-dependency-graph/activate", async (
-                // HttpContext http,
-                // string extensionId,
-                // NativeDependencyGraphConsentRequest request,
-                // CancellationToken ct) =>
-                // await ActivateNativeDependencyGraphAsync(homeDir, http, extensionId, request, ct).ConfigureAwait(false));
-            // Not mapped: see above.
-            // group.MapPost("/management/installed/{extensionId}/native-dependency-graph/rollback", async (
-                // HttpContext http,
-                // string extensionId,
-                // NativeDependencyGraphRollbackRequest request,
-                // CancellationToken ct) =>
-                // await RollbackNativeDependencyGraphAsync(homeDir, http, extensionId, request, ct).ConfigureAwait(false));
+            group.MapGet("/management/installed/{extensionId}/native-dependency-graph", async (
+                string extensionId,
+                [FromServices] INativeDependencyApprovalRegistry approvals,
+                CancellationToken ct) =>
+                await PreviewNativeDependencyGraphAsync(homeDir, extensionId, approvals, ct).ConfigureAwait(false));
+            group.MapPost("/management/installed/{extensionId}/native-dependency-graph/activate", async (
+                HttpContext http,
+                string extensionId,
+                NativeDependencyGraphConsentRequest request,
+                CancellationToken ct) =>
+                await ActivateNativeDependencyGraphAsync(homeDir, http, extensionId, request, ct).ConfigureAwait(false));
+            group.MapPost("/management/installed/{extensionId}/native-dependency-graph/rollback", async (
+                HttpContext http,
+                string extensionId,
+                NativeDependencyGraphRollbackRequest request,
+                CancellationToken ct) =>
+                await RollbackNativeDependencyGraphAsync(homeDir, http, extensionId, request, ct).ConfigureAwait(false));
             group.MapGet("/management/installed/{extensionId}/deployment", async (
                 string extensionId,
                 CancellationToken ct) =>

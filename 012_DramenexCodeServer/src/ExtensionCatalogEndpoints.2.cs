@@ -52,7 +52,7 @@ internal static partial class ExtensionCatalogEndpoints
     // Its manifest then serves as a fallback.
     var installed = resolved is null
       ? await CreateLifecycle(homeDir, null)
-          .GetDetailsAsync(extensionId, cancellationToken: cancellationToken)
+          .GetDetailsAsync(extensionId, ct: cancellationToken)
           .ConfigureAwait(false)
       : null;
     var manifestPath = resolved?.ManifestPath ?? installed?.State.ManifestPath;
@@ -120,7 +120,7 @@ internal static partial class ExtensionCatalogEndpoints
       return actor.Error;
     var identity = actor.Identity!;
     var installed = await CreateLifecycle(homeDir, http)
-      .GetDetailsAsync(extensionId, cancellationToken: cancellationToken)
+      .GetDetailsAsync(extensionId, ct: cancellationToken)
       .ConfigureAwait(false);
     ModuleManifest consumerManifest;
     if (targetGenerationId is null)

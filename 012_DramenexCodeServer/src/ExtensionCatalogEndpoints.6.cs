@@ -437,7 +437,7 @@ internal static partial class ExtensionCatalogEndpoints
         => Results.Json(result, JsonOptions, statusCode: result.Succeeded ? StatusCodes.Status200OK : StatusCodes.Status409Conflict);
     private static IResult RuntimeResult(ModuleRuntimeOperationResult result)
         => Results.Json(result, JsonOptions, statusCode: result.Succeeded ? StatusCodes.Status200OK : StatusCodes.Status409Conflict);
-    private static async Task<CatalogItemResolution?> ResolveCatalogItemAsync(string homeDir, string itemId, CancellationToken ct, bool refreshSources = true)
+    private static async Task<CatalogItemResolution?> ResolveCatalogItemAsync(string homeDir, string itemId, CancellationToken ct, bool refreshSources = true, bool requireInstallable = false)
     {
         await BuildSourceListAsync(homeDir, refreshSources, ct).ConfigureAwait(false);
         var registrySources = await SourceRegistry(homeDir).ReadAsync(ct).ConfigureAwait(false);
@@ -446,7 +446,8 @@ internal static partial class ExtensionCatalogEndpoints
         // Source order from MergeSources therefore decides between duplicates.
         foreach (var extension in await ReadAllCatalogExtensionsAsync(homeDir, sources, ct).ConfigureAwait(false))
         {
-            if (!string.Equals(extension.Id, itemId, StringComparison.OrdinalIgnoreCase) || extension.ManifestPath is null || extension.Source is null)
+            if (!string.Equals(extension.Id, itemId, StringComparison.OrdinalIgnoreCase) || extension.ManifestPath is null || extension.Source is null
+                || (requireInstallable && !extension.Install.Installable))
             {
                 continue;
             }

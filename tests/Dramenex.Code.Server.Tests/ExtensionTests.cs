@@ -305,6 +305,9 @@ public sealed class ExtensionCellTests(ExtensionCell cell) : IClassFixture<Exten
         var installed = await account.PostAsync("/api/extensions/management/installed/test.hello/install");
         Assert.Equal(HttpStatusCode.OK, installed.Status);
         Assert.Contains("\"test.hello\"", (await account.GetAsync("/api/extensions/installed")).Body);
+        // Its native dependency graph (none declared) is admitted and empty; consent is refused for an application outside the calling list.
+        Assert.Equal(0, (await account.GetAsync("/api/extensions/management/installed/test.hello/native-dependency-graph")).Json.GetProperty("nodes").GetArrayLength());
+        Assert.Equal(HttpStatusCode.BadRequest, (await account.PostAsync("/api/extensions/native-dependencies/consent/revoke", new { applicationId = "app.other", consentId = "c1" })).Status);
 
         var removed = await account.PostAsync("/api/extensions/management/installed/test.hello/uninstall", new { scopedDataDisposition = "delete" });
 
