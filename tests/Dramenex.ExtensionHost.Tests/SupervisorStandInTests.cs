@@ -61,4 +61,25 @@ public sealed class SupervisorStandInTests : IDisposable
         Assert.Equal("error", refusal!.Type);
         Assert.Equal("handshake_rejected", refusal.Code);
     }
+
+    // A component is prepared on the runner (its digest checked there) and a contribution invoked
+    // against the preparation answers the guest's output; an unknown preparation is refused.
+    [Fact]
+    public async Task Contribution_runs_against_a_prepared_component()
+    {
+        var options = Layout();
+        await using var supervisor = new ExtensionHostSupervisor(options);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        using var session = await supervisor.GetSessionAsync("acct-a", "sess-1", timeout.Token);
+
+        var prepared = await session.PrepareComponentAsync(options.ComponentPath!, options.ComponentDigest!, timeout.Token);
+        var result = await session.InvokeContributionAsync("{\"kind\":\"tools\",\"contributionId\":\"echo\",\"input\":{\"q\":1}}",
+            timeout.Token, options.ComponentPath, options.ComponentDigest, preparationHandle: prepared.PreparationHandle);
+
+        using (var output = JsonDocument.Parse(result))
+            Assert.Equal(1, output.RootElement.GetProperty("echo").GetProperty("q").GetInt32());
+        await session.ReleasePreparedComponentAsync(prepared.PreparationHandle, timeout.Token);
+        await Assert.ThrowsAnyAsync<Exception>(() => session.InvokeContributionAsync("{}", timeout.Token, options.ComponentPath,
+            options.ComponentDigest, preparationHandle: prepared.PreparationHandle));
+    }
 }
