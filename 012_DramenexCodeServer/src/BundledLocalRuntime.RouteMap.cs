@@ -18,6 +18,7 @@ internal static partial class BundledLocalRuntime
         ExecutionEnvironmentStore environmentStore,
         ControlEventPublisher controlEvents)
     {
+        UseDeviceAuthExceptionResults(app);
         app.MapGet("/v2/bootstrap", () => Results.StatusCode(StatusCodes.Status410Gone));
         app.MapGet("/v1/llm/provider-family-assets/{hash}", ServeLlmProviderBrand);
         app.MapGet("/v1/memory/providers", ListMemoryProviders);
