@@ -28,7 +28,7 @@ internal static partial class BundledLocalRuntime
 				return Results.Json(new
 				{
 					error = "execution_environment_id_required"
-				}, null, null, 400);
+				}, statusCode: 400);
 			}
 			var currentSession = store.FindSession(claims.AccountId, sessionId);
 			if (currentSession == null)
@@ -36,7 +36,7 @@ internal static partial class BundledLocalRuntime
 				return Results.Json(new
 				{
 					error = "session_not_found"
-				}, null, null, 404);
+				}, statusCode: 404);
 			}
 			var sourceWorkspace = store.FindWorkspace(claims.AccountId, currentSession.WorkspaceId);
 			// A session with no project of its own inherits its workspace's project. Without
@@ -47,7 +47,7 @@ internal static partial class BundledLocalRuntime
 				return Results.Json(new
 				{
 					error = "project_required"
-				}, null, null, 409);
+				}, statusCode: 409);
 			}
 			ExecutionEnvironmentSnapshot targetEnvironment;
 			try
@@ -59,14 +59,14 @@ internal static partial class BundledLocalRuntime
 				return Results.Json(new
 				{
 					error = "execution_environment_not_found"
-				}, null, null, 404);
+				}, statusCode: 404);
 			}
 			if (string.IsNullOrWhiteSpace(targetEnvironment.MachineId))
 			{
 				return Results.Json(new
 				{
 					error = "daemon_backed_environment_required"
-				}, null, null, 409);
+				}, statusCode: 409);
 			}
 			if (!string.Equals(targetEnvironment.LifecycleState, "running", StringComparison.Ordinal))
 			{
@@ -74,7 +74,7 @@ internal static partial class BundledLocalRuntime
 				{
 					error = "execution_environment_not_running",
 					state = targetEnvironment.LifecycleState
-				}, null, null, 409);
+				}, statusCode: 409);
 			}
 			var targetMachineId = targetEnvironment.MachineId;
 			if (string.IsNullOrWhiteSpace(targetEnvironment.PersistentRoot))
@@ -82,7 +82,7 @@ internal static partial class BundledLocalRuntime
 				return Results.Json(new
 				{
 					error = "execution_environment_not_reconciled"
-				}, null, null, 409);
+				}, statusCode: 409);
 			}
 			// A non-null result means this caller may not control the target machine, and that
 			// response is returned as is.
@@ -100,7 +100,7 @@ internal static partial class BundledLocalRuntime
 				return Results.Json(new
 				{
 					error = "execution_environment_root_invalid"
-				}, null, null, 409);
+				}, statusCode: 409);
 			}
 			// This check runs before anything is changed. A different writer holding the project
 			// ends the request with a 409 unless the caller set ConfirmWriterTransfer, and no
@@ -113,7 +113,7 @@ internal static partial class BundledLocalRuntime
 					error = "writer_lease_confirmation_required",
 					currentExecutionEnvironmentId = currentWriter,
 					requestedExecutionEnvironmentId = targetEnvironment.Id
-				}, null, null, 409);
+				}, statusCode: 409);
 			}
 			// These are declared outside the try so the catch block can tell how far the handoff
 			// got and undo only those steps.
@@ -204,7 +204,7 @@ internal static partial class BundledLocalRuntime
 					return Results.Json(new
 					{
 						error = "session_not_found"
-					}, null, null, 404);
+					}, statusCode: 404);
 				}
 				coordinationStore.UpdateLaunchWitnessTarget(claims.AccountId, sessionId, targetMachineId, target.Cwd, target.Id, projectId);
 				return Results.Json(new
@@ -253,7 +253,7 @@ internal static partial class BundledLocalRuntime
 				return Results.Json(new
 				{
 					error = ex.Message
-				}, null, null, status);
+				}, statusCode: status);
 			}
 		}
 
@@ -277,7 +277,7 @@ internal static partial class BundledLocalRuntime
 				return Results.Json(new
 				{
 					error = "provider_required"
-				}, null, null, 400);
+				}, statusCode: 400);
 			}
 			IReadOnlyList<string>? selectedModels = body.Models;
 			if (BundledLocalRuntime.IsLocalLiteRtProvider(body.Provider))
@@ -289,7 +289,7 @@ internal static partial class BundledLocalRuntime
 					return Results.Json(new
 					{
 						error = "local_litert_credentials_not_supported"
-					}, null, null, 400);
+					}, statusCode: 400);
 				}
 				var catalog = http.RequestServices.GetRequiredService<Dramenex.LiteRt.Runtime.LocalLiteRtModelService>();
 				// On create, a request naming no model may pick the catalog's single supported
@@ -299,7 +299,7 @@ internal static partial class BundledLocalRuntime
 					return Results.Json(new
 					{
 						error = "local_litert_model_not_supported"
-					}, null, null, 400);
+					}, statusCode: 400);
 				}
 				// Whatever the caller listed, the stored model list becomes the single resolved
 				// id.
@@ -311,7 +311,7 @@ internal static partial class BundledLocalRuntime
 					{
 						error = "native_runtime_unavailable",
 						reason = runtimeAvailability.Reason
-					}, null, null, 503);
+					}, statusCode: 503);
 				}
 				var machineCredentials = http.RequestServices.GetRequiredService<BundledLocalMachineCredentialRegistry>();
 				var activation = await machineCredentials.ActivateAsync(claims.AccountId, http.RequestAborted).ConfigureAwait(false);
@@ -320,7 +320,7 @@ internal static partial class BundledLocalRuntime
 					return Results.Json(new
 					{
 						error = "local_litert_machine_required"
-					}, null, null, 409);
+					}, statusCode: 409);
 				}
 				// The credential must name the machine this account's daemon is activated on,
 				// compared ordinally.
@@ -329,7 +329,7 @@ internal static partial class BundledLocalRuntime
 					return Results.Json(new
 					{
 						error = "local_litert_machine_mismatch"
-					}, null, null, 409);
+					}, statusCode: 409);
 				}
 				var modelStore = http.RequestServices.GetRequiredService<Dramenex.LiteRt.Models.LocalLiteRtModelStore>();
 				// The model must be verified on disk before the row exists. Otherwise the
@@ -340,7 +340,7 @@ internal static partial class BundledLocalRuntime
 					return Results.Json(new
 					{
 						error = "local_litert_model_not_ready"
-					}, null, null, 409);
+					}, statusCode: 409);
 				}
 			}
 			try
@@ -375,7 +375,7 @@ internal static partial class BundledLocalRuntime
 				return Results.Json(new
 				{
 					error = ex.Message
-				}, null, null, 400);
+				}, statusCode: 400);
 			}
 		}
 
@@ -393,7 +393,7 @@ internal static partial class BundledLocalRuntime
 				return Results.Json(new
 				{
 					error = "integration_not_found"
-				}, null, null, 404);
+				}, statusCode: 404);
 			}
 
 			IReadOnlyList<string>? normalizedModels = body.Models;
@@ -409,7 +409,7 @@ internal static partial class BundledLocalRuntime
 					return Results.Json(new
 					{
 						error = "local_litert_model_not_supported"
-					}, null, null, 400);
+					}, statusCode: 400);
 				}
 				// Retarget remains scoped to a credential bound to this exact runtime.
 				var runtimeAvailability = http.RequestServices.GetRequiredService<NativeLiteRtHostAvailability>().Get();
@@ -419,7 +419,7 @@ internal static partial class BundledLocalRuntime
 					{
 						error = "native_runtime_unavailable",
 						reason = runtimeAvailability.Reason
-					}, null, null, 503);
+					}, statusCode: 503);
 				}
 				var profile = store.GetLlmCredentialProfile(claims.AccountId, id);
 				var machineCredentials = http.RequestServices.GetRequiredService<BundledLocalMachineCredentialRegistry>();
@@ -429,7 +429,7 @@ internal static partial class BundledLocalRuntime
 					return Results.Json(new
 					{
 						error = "local_litert_machine_required"
-					}, null, null, 409);
+					}, statusCode: 409);
 				}
 				// A missing profile is treated as a machine mismatch, not as not-found.
 				if (profile == null || !string.Equals(profile.MachineId, activation.MachineId, StringComparison.Ordinal))
@@ -437,7 +437,7 @@ internal static partial class BundledLocalRuntime
 					return Results.Json(new
 					{
 						error = "local_litert_machine_mismatch"
-					}, null, null, 409);
+					}, statusCode: 409);
 				}
 				var modelStore = http.RequestServices.GetRequiredService<Dramenex.LiteRt.Models.LocalLiteRtModelStore>();
 				var selectedModel = await modelStore.GetVerifiedModelAsync(selectedModelId!, null, http.RequestAborted).ConfigureAwait(false);
@@ -446,7 +446,7 @@ internal static partial class BundledLocalRuntime
 					return Results.Json(new
 					{
 						error = "local_litert_model_not_ready"
-					}, null, null, 409);
+					}, statusCode: 409);
 				}
 				normalizedModels = new[] { selectedModelId! };
 			}
@@ -459,14 +459,14 @@ internal static partial class BundledLocalRuntime
 					: Results.Json(new
 					{
 						error = "integration_not_found"
-					}, null, null, 404);
+					}, statusCode: 404);
 			}
 			catch (ArgumentException ex)
 			{
 				return Results.Json(new
 				{
 					error = ex.Message
-				}, null, null, 400);
+				}, statusCode: 400);
 			}
 		}
 
@@ -488,7 +488,7 @@ internal static partial class BundledLocalRuntime
 					return Results.Json(new
 					{
 						error = "managed_provider_runtime_invalid"
-					}, null, null, 409);
+					}, statusCode: 409);
 				}
 				// GetService returns null when the registry isn't registered, which is reported as
 				// machine unavailable.
@@ -498,7 +498,7 @@ internal static partial class BundledLocalRuntime
 					return Results.Json(new
 					{
 						error = "managed_provider_machine_unavailable"
-					}, null, null, 503);
+					}, statusCode: 503);
 				}
 				var removed = await BundledLocalRuntime.RemoveManagedCliProxyRuntimeAsync(endpoint, runtimeId).ConfigureAwait(false);
 				if (!removed)
@@ -506,7 +506,7 @@ internal static partial class BundledLocalRuntime
 					return Results.Json(new
 					{
 						error = "managed_provider_cleanup_failed"
-					}, null, null, 502);
+					}, statusCode: 502);
 				}
 			}
 
@@ -517,7 +517,7 @@ internal static partial class BundledLocalRuntime
 				return Results.Json(new
 				{
 					error = "integration_not_found"
-				}, null, null, 404);
+				}, statusCode: 404);
 			}
 			// Revoke the Product-to-account capability as part of the same local authorization operation.
 			await http.RequestServices.GetRequiredService<IProviderApplicationGrantStore>().RevokeAsync(claims.AccountId, id).ConfigureAwait(false);

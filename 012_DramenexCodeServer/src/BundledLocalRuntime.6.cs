@@ -370,7 +370,7 @@ internal static partial class BundledLocalRuntime
 
     internal static async Task<(
         IReadOnlyList<ServedModelOption> Models,
-        bool Discovered,
+        bool CanListModels,
         string? Error,
         ProviderUsageLimitStatus UsageLimits
     )> ProbeProviderModelCatalogAsync(

@@ -26,11 +26,27 @@ internal static partial class BundledLocalRuntime
         app.MapGet("/v1/memory/list", ListAccountMemory);
         app.MapGet("/v1/memory/health", CheckAccountMemoryHealth);
         app.MapPost("/v1/memory/repair", RepairAccountMemory);
-        app.MapPost("/v1/devices/self/heartbeat", HandleDeviceHeartbeat);
-        // Started by the code agent's child-session client (and, in process, the Workbench queue).
-        app.MapPost("/v1/agent-sessions", (HttpContext http, StartCodeSessionBody body) => StartCodeSessionAsync(http, body));
         MapMachineExecutionRoutes(app, homeDir, store, coordinationStore, environmentStore);
         MapAccountDefaultsAndKvEndpoints(app, store);
         MapAnalyticsReadEndpoints(app, store);
+        MapProjectAndSessionRoutes(app, homeDir, store, llmProviders, storageProviders, coordinationStore, environmentStore, controlEvents);
+        MapExecutionEnvironmentMemoryRoutes(app, homeDir, store, environmentStore);
+        MapProxyRoutes(app, homeDir);
+        MapMediaRoutes(app, homeDir);
+    }
+
+    // The first commit calls this map but holds no route of it: it maps nothing.
+    private static void MapExecutionEnvironmentMemoryRoutes(WebApplication app, string homeDir, BundledLocalDataStore store, ExecutionEnvironmentStore environmentStore)
+    {
+    }
+
+    // The first commit calls this map but holds no route of it: it maps nothing.
+    private static void MapProxyRoutes(WebApplication app, string homeDir)
+    {
+    }
+
+    // The first commit calls this map but holds no route of it: it maps nothing.
+    private static void MapMediaRoutes(WebApplication app, string homeDir)
+    {
     }
 }
