@@ -1,4 +1,6 @@
 using System.Text.Json;
+using Dramenex.Analytics.Db;
+using Dramenex.Auth;
 using Dramenex.Extensions.Abstractions;
 
 namespace Dramenex.Code.Server;
@@ -86,5 +88,102 @@ internal static partial class BundledLocalRuntime
     {
         var scope = http.Request.Query["scope"].ToString();
         return (string.IsNullOrWhiteSpace(scope) ? "account" : scope.Trim(), http.Request.Query["scopeId"].ToString().Trim());
+    }
+
+    /// <summary>
+    /// One analytics event a client posts (POST /v1/analytics/events): its kind as the analytics database
+    /// counts it ("Usage", "ToolCallEnded", "AgentTurnEnded", ...), the session it belongs to and its measures.
+    /// </summary>
+    private sealed record AnalyticsEventBody(
+        string? Kind,
+        string? SessionId,
+        string? MachineId,
+        string? TurnId,
+        string? AgentId,
+        string? Model,
+        string? Provider,
+        string? ToolName,
+        string? MessageType,
+        bool? IsError,
+        long? PromptTokens,
+        long? CompletionTokens,
+        long? TotalTokens,
+        long? ReasoningTokens,
+        long? CacheReadTokens,
+        long? CacheWriteTokens,
+        long? CostMicros,
+        long? DurationMs,
+        long? ProviderDurationMs,
+        long? AtUnixMs);
+
+    /// <summary>
+    /// The analytics row of a posted event: account, project and workspace come from the caller's own
+    /// session (another account's session is not found), the time from the body or the request clock.
+    /// </summary>
+    private static Task<AnalyticsEventRow> ResolveAnalyticsEventRequestAsync(HttpContext context, AccountActor actor, AnalyticsEventBody body)
+    {
+        var kind = NormalizeOptional(body.Kind) ?? throw DeviceAuthException.Validation("kind is required.", "kind_required");
+        var sessionId = NormalizeOptional(body.SessionId) ?? throw DeviceAuthException.Validation("sessionId is required.", "session_id_required");
+        var session = context.RequestServices.GetRequiredService<BundledLocalDataStore>().FindSession(actor.AccountId, sessionId)
+            ?? throw DeviceAuthException.NotFound("Session was not found on this server.", "session_not_found");
+        var at = body.AtUnixMs is > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(body.AtUnixMs.Value) : GetRequestClock(context).UtcNow;
+        var provider = NormalizeOptional(body.Provider);
+        return Task.FromResult(new AnalyticsEventRow
+        {
+            AccountId = actor.AccountId,
+            SessionId = session.Id,
+            ProjectId = session.ProjectId,
+            WorkspaceId = session.WorkspaceId,
+            MachineId = NormalizeOptional(body.MachineId),
+            TurnId = NormalizeOptional(body.TurnId),
+            AgentId = NormalizeOptional(body.AgentId),
+            Kind = kind,
+            Model = NormalizeOptional(body.Model),
+            Provider = provider,
+            ProviderIdentityKnown = provider is not null,
+            ToolName = NormalizeOptional(body.ToolName),
+            MessageType = NormalizeOptional(body.MessageType),
+            IsError = body.IsError == true,
+            PromptTokens = body.PromptTokens ?? 0,
+            CompletionTokens = body.CompletionTokens ?? 0,
+            TotalTokens = body.TotalTokens ?? (body.PromptTokens ?? 0) + (body.CompletionTokens ?? 0),
+            ReasoningTokens = body.ReasoningTokens ?? 0,
+            ReasoningTokensKnown = body.ReasoningTokens is not null,
+            CacheReadTokens = body.CacheReadTokens ?? 0,
+            CacheReadTokensKnown = body.CacheReadTokens is not null,
+            CacheWriteTokens = body.CacheWriteTokens ?? 0,
+            CacheWriteTokensKnown = body.CacheWriteTokens is not null,
+            CostMicros = body.CostMicros ?? 0,
+            CostKnown = body.CostMicros is not null,
+            DurationMs = body.DurationMs,
+            ProviderDurationMs = body.ProviderDurationMs,
+            AtUnixMs = at.ToUnixTimeMilliseconds(),
+            Day = at.UtcDateTime.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
+        });
+    }
+
+    /// <summary>The analytics database (023) as the map's handlers reach it.</summary>
+    private sealed class RouteAnalyticsDb(IServiceProvider services)
+    {
+        public RouteAnalyticsEvents Events { get; } = new(services);
+    }
+
+    /// <summary>
+    /// Appends go through the analytics write queue, whose writer stores them in a batch; with analytics
+    /// disabled (no queue) or a full queue the event is not accepted.
+    /// </summary>
+    private sealed class RouteAnalyticsEvents(IServiceProvider services)
+    {
+        public Task<object> AppendAsync(AnalyticsEventRow row, CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            if (services.GetService<AnalyticsWriteQueue>() is not { } queue)
+                return Task.FromResult<object>(new { accepted = false, reason = "analytics_unavailable" });
+            var dropped = queue.Dropped;
+            queue.TryEnqueue(row);
+            return Task.FromResult<object>(queue.Dropped == dropped
+                ? new { accepted = true, kind = row.Kind, sessionId = row.SessionId, atUnixMs = row.AtUnixMs }
+                : new { accepted = false, reason = "analytics_queue_full" });
+        }
     }
 }

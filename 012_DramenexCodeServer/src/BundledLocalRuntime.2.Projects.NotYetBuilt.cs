@@ -163,12 +163,6 @@ internal static partial class BundledLocalRuntime
             });
         });
 
-        app.MapGet("/v1/projects/{projectId}/materializations", (HttpContext context, DeviceAuthService deviceAuth, string projectId) =>
-        {
-            var actor = RequireAccount(context, deviceAuth);
-            return Results.Ok(new { items = store.ListProjectMaterializations(actor.AccountId, projectId) });
-        });
-
         app.MapPost("/v1/projects/{projectId}/materializations", async (
             HttpContext context,
             DeviceAuthService deviceAuth,
@@ -281,17 +275,6 @@ internal static partial class BundledLocalRuntime
                 body.Value ?? "",
                 body.Size ?? 0,
                 body.SyncToLan == true));
-        });
-
-        app.MapPost("/v1/analytics/events", async (HttpContext context, DeviceAuthService deviceAuth) =>
-        {
-            var actor = RequireAccount(context, deviceAuth);
-            AdvanceEffectiveRequestClock(context);
-            var body = await ReadJsonAsync<AnalyticsEventBody>(context.Request, context.RequestAborted);
-            var result = await analyticsDb.Events.AppendAsync(
-                await ResolveAnalyticsEventRequestAsync(context, actor, body),
-                context.RequestAborted);
-            return Results.Json(result, RestJsonOptions.Default);
         });
 
         app.MapGet("/v1/usage", async (HttpContext context, DeviceAuthService deviceAuth) =>

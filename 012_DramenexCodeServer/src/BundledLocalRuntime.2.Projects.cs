@@ -23,6 +23,7 @@ internal static partial class BundledLocalRuntime
     {
         var endpoints = new EndpointHandlers(store, controlEvents, coordinationStore);
         var accountRoutes = new AccountRouteHandlers(homeDir, store, coordinationStore, environmentStore);
+        var analyticsDb = new RouteAnalyticsDb(app.Services);
 
         app.MapGet("/v1/projects", (HttpContext context, DeviceAuthService deviceAuth) =>
         {
@@ -138,6 +139,12 @@ internal static partial class BundledLocalRuntime
             return project is null ? Results.NotFound() : Results.Ok(project);
         });
 
+        app.MapGet("/v1/projects/{projectId}/materializations", (HttpContext context, DeviceAuthService deviceAuth, string projectId) =>
+        {
+            var actor = RequireAccount(context, deviceAuth);
+            return Results.Ok(new { items = store.ListMaterializations(actor.AccountId, projectId) });
+        });
+
         app.MapPost("/v1/sessions/{sessionId}/handoff", accountRoutes.HandOffSessionAsync);
 
         app.MapGet("/v1/integrations", accountRoutes.ListIntegrations);
@@ -165,6 +172,17 @@ internal static partial class BundledLocalRuntime
                 sessionStart = 0,
                 sessionEnd = 0,
             }, RestJsonOptions.Default);
+        });
+
+        app.MapPost("/v1/analytics/events", async (HttpContext context, DeviceAuthService deviceAuth) =>
+        {
+            var actor = RequireAccount(context, deviceAuth);
+            AdvanceEffectiveRequestClock(context);
+            var body = await ReadJsonAsync<AnalyticsEventBody>(context.Request, context.RequestAborted);
+            var result = await analyticsDb.Events.AppendAsync(
+                await ResolveAnalyticsEventRequestAsync(context, actor, body),
+                context.RequestAborted);
+            return Results.Json(result, RestJsonOptions.Default);
         });
 
         app.MapGet("/v1/analytics/summary", AnalyticsSummary);

@@ -37,7 +37,7 @@ public sealed class CellWorkspaceRow
     public string? DefaultReasoningEffort { get; set; }
     public string? DefaultPermissionMode { get; set; }
     public string? MemoryRoot { get; set; }
-    public string State { get; set; } = string.Empty;
+    public string State { get; set; } = "ready";
     public long SyncRevision { get; set; }
     public string? LastCheckpointId { get; set; }
     public long? LastSyncedAt { get; set; }
