@@ -43,15 +43,6 @@ internal static partial class BundledLocalRuntime
                 statusCode: StatusCodes.Status201Created);
         });
 
-        app.MapGet("/v1/projects/{projectId}/environments", (HttpContext context, DeviceAuthService deviceAuth, string projectId) =>
-        {
-            var actor = RequireAccount(context, deviceAuth);
-            if (!store.ProjectExists(actor.AccountId, projectId))
-                return Results.NotFound();
-
-            return Results.Ok(store.ListProjectRuntimeEnvironments(actor.AccountId, projectId));
-        });
-
         app.MapPost("/v1/projects/bootstrap", async (
             HttpContext context,
             DeviceAuthService deviceAuth,

@@ -49,6 +49,15 @@ internal static partial class BundledLocalRuntime
             return Results.Ok(new { projectId, deleted = store.DeleteProject(actor.AccountId, projectId) });
         });
 
+        app.MapGet("/v1/projects/{projectId}/environments", (HttpContext context, DeviceAuthService deviceAuth, string projectId) =>
+        {
+            var actor = RequireAccount(context, deviceAuth);
+            if (!store.ProjectExists(actor.AccountId, projectId))
+                return Results.NotFound();
+
+            return Results.Ok(store.ListProjectRuntimeEnvironments(actor.AccountId, projectId));
+        });
+
         app.MapGet("/v1/workspaces", (HttpContext context, DeviceAuthService deviceAuth) =>
         {
             var actor = RequireAccount(context, deviceAuth);

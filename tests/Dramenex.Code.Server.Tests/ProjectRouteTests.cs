@@ -26,6 +26,7 @@ public sealed class ProjectRouteTests(ProjectRouteTests.Cell cell) : IClassFixtu
 
         Assert.Contains(projectId, (await ada.GetAsync("/v1/projects")).Body);
         Assert.Contains(workspaceId!, (await ada.GetAsync("/v1/workspaces")).Body);
+        Assert.Equal(environmentId, (await ada.GetAsync($"/v1/projects/{projectId}/environments")).Json.GetProperty("items")[0].GetProperty("executionEnvironmentId").GetString());
         Assert.DoesNotContain(projectId, (await bob.GetAsync("/v1/projects")).Body);
         Assert.DoesNotContain(workspaceId!, (await bob.GetAsync("/v1/workspaces")).Body);
         Assert.Equal(HttpStatusCode.NotFound, (await bob.GetAsync($"/v1/projects/{projectId}")).Status);
