@@ -9,8 +9,9 @@ namespace Dramenex.Code.Server;
 
 internal static partial class BundledLocalRuntime
 {
-    // Moved unchanged from BundledLocalRuntime.2 (its map of projects, workspaces, sessions, integrations,
-    // account defaults, kv, usage and analytics); MapRoutes calls it.
+    // The first commit's map of projects, workspaces, sessions, integrations, account defaults, kv, usage and
+    // analytics (from BundledLocalRuntime.2); MapRoutes calls it. Where a handler class holds a route's handler the
+    // path goes to it (the lambdas it replaced: .2.Projects.Repeats); routes that can't stand yet: .2.Projects.NotYetBuilt.
     private static void MapProjectAndSessionRoutes(
         WebApplication app,
         string homeDir,
@@ -210,7 +211,8 @@ internal static partial class BundledLocalRuntime
 
         app.MapGet("/v1/analytics/composition", AnalyticsComposition);
 
-        // GET /v1/projects/{projectId}/analytics, /v1/analytics/agents and the session breakdown (/v1/analytics/sessions/{sessionId}/breakdown): MapAnalyticsReadEndpoints (.32).
+        // GET /v1/projects/{projectId}/analytics, /v1/analytics/agents and the session breakdown
+        // (/v1/analytics/sessions/{sessionId}/breakdown): MapAnalyticsReadEndpoints (.32).
 
         // Started by the code agent's child-session client (and, in process, the Workbench queue).
         app.MapPost("/v1/agent-sessions", (HttpContext http, StartCodeSessionBody body) => StartCodeSessionAsync(http, body));
