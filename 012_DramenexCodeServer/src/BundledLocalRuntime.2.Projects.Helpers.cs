@@ -1,0 +1,189 @@
+using System.Text.Json;
+using Dramenex.Analytics.Db;
+using Dramenex.Auth;
+using Dramenex.Extensions.Abstractions;
+
+namespace Dramenex.Code.Server;
+
+/// <summary>
+/// What the map of projects, sessions and integrations (BundledLocalRuntime.2.Projects) and its handler
+/// classes (.29 EndpointHandlers, .31 AccountRouteHandlers, .LlmProviders BundledLocalClientRouteApplication)
+/// use and that stood nowhere.
+/// </summary>
+internal static partial class BundledLocalRuntime
+{
+    private sealed partial class EndpointHandlers(
+        BundledLocalDataStore store,
+        ControlEventPublisher controlEvents,
+        CellCoordinationStore coordinationStore);
+
+    private sealed partial class AccountRouteHandlers(
+        string homeDir,
+        BundledLocalDataStore store,
+        CellCoordinationStore coordinationStore,
+        ExecutionEnvironmentStore environmentStore);
+
+    private sealed partial class BundledLocalClientRouteApplication(
+        string homeDir,
+        BundledLocalDataStore store,
+        InstalledLlmProviderRegistry llmProviders,
+        CellCoordinationStore coordinationStore,
+        ExecutionEnvironmentStore environmentStore,
+        ControlEventPublisher controlEvents);
+
+    /// <summary>
+    /// The devices a live event goes to for a delivery target (ResolveDeliveryTarget): null means every
+    /// device of the account. "activeDevice" picks the online device in front (foreground first, then the
+    /// most recently active), "desktopsFirst" the online desktops; with no such device online, all devices.
+    /// </summary>
+    private static IReadOnlySet<string>? ChooseTargetDevices(
+        IReadOnlyDictionary<string, DevicePresence> presence,
+        string deliveryTarget)
+    {
+        var online = presence.Where(entry => entry.Value.Online).ToList();
+        var chosen = deliveryTarget switch
+        {
+            "activeDevice" => online
+                .OrderByDescending(entry => entry.Value.Foreground)
+                .ThenByDescending(entry => entry.Value.LastActiveAtMs)
+                .Take(1)
+                .ToList(),
+            "desktopsFirst" => online.Where(entry => IsDesktopPlatform(entry.Value.Platform)).ToList(),
+            _ => [],
+        };
+        return chosen.Count == 0
+            ? null
+            : chosen.Select(entry => entry.Key).ToHashSet(StringComparer.Ordinal);
+    }
+
+    /// <summary>An imported message keeps its own createdAt when it has one, else the import time.</summary>
+    private static long ImportMessageCreatedAt(ImportSessionMessageItem message, long now) =>
+        message.CreatedAt is > 0 ? message.CreatedAt.Value : now;
+
+    private static bool IsLocalLiteRtProvider(string? provider) =>
+        string.Equals(provider, ReservedImplementationIds.LocalLiteRt, StringComparison.Ordinal);
+
+    /// <summary>True for a missing or blank payload and for "{}"; anything else, unparsable text too, is not empty.</summary>
+    private static bool IsEmptyJsonObject(string? json)
+    {
+        if (string.IsNullOrWhiteSpace(json))
+            return true;
+        try
+        {
+            using var document = JsonDocument.Parse(json);
+            return document.RootElement.ValueKind == JsonValueKind.Object
+                && !document.RootElement.EnumerateObject().Any();
+        }
+        catch (JsonException)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// The analytics scope of a request (AnalyticsRollupReader's scope and scope id): the query's "scope"
+    /// ("project" or "session", else the whole account) and "scopeId".
+    /// </summary>
+    private static (string Scope, string ScopeId) ReadScope(HttpContext http)
+    {
+        var scope = http.Request.Query["scope"].ToString();
+        return (string.IsNullOrWhiteSpace(scope) ? "account" : scope.Trim(), http.Request.Query["scopeId"].ToString().Trim());
+    }
+
+    /// <summary>
+    /// One analytics event a client posts (POST /v1/analytics/events): its kind as the analytics database
+    /// counts it ("Usage", "ToolCallEnded", "AgentTurnEnded", ...), the session it belongs to and its measures.
+    /// </summary>
+    private sealed record AnalyticsEventBody(
+        string? Kind,
+        string? SessionId,
+        string? MachineId,
+        string? TurnId,
+        string? AgentId,
+        string? Model,
+        string? Provider,
+        string? ToolName,
+        string? MessageType,
+        bool? IsError,
+        long? PromptTokens,
+        long? CompletionTokens,
+        long? TotalTokens,
+        long? ReasoningTokens,
+        long? CacheReadTokens,
+        long? CacheWriteTokens,
+        long? CostMicros,
+        long? DurationMs,
+        long? ProviderDurationMs,
+        long? AtUnixMs);
+
+    /// <summary>
+    /// The analytics row of a posted event: account, project and workspace come from the caller's own
+    /// session (another account's session is not found), the time from the body or the request clock.
+    /// </summary>
+    private static Task<AnalyticsEventRow> ResolveAnalyticsEventRequestAsync(HttpContext context, AccountActor actor, AnalyticsEventBody body)
+    {
+        var kind = NormalizeOptional(body.Kind) ?? throw DeviceAuthException.Validation("kind is required.", "kind_required");
+        var sessionId = NormalizeOptional(body.SessionId) ?? throw DeviceAuthException.Validation("sessionId is required.", "session_id_required");
+        var session = context.RequestServices.GetRequiredService<BundledLocalDataStore>().FindSession(actor.AccountId, sessionId)
+            ?? throw DeviceAuthException.NotFound("Session was not found on this server.", "session_not_found");
+        var at = body.AtUnixMs is > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(body.AtUnixMs.Value) : GetRequestClock(context).UtcNow;
+        var provider = NormalizeOptional(body.Provider);
+        return Task.FromResult(new AnalyticsEventRow
+        {
+            AccountId = actor.AccountId,
+            SessionId = session.Id,
+            ProjectId = session.ProjectId,
+            WorkspaceId = session.WorkspaceId,
+            MachineId = NormalizeOptional(body.MachineId),
+            TurnId = NormalizeOptional(body.TurnId),
+            AgentId = NormalizeOptional(body.AgentId),
+            Kind = kind,
+            Model = NormalizeOptional(body.Model),
+            Provider = provider,
+            ProviderIdentityKnown = provider is not null,
+            ToolName = NormalizeOptional(body.ToolName),
+            MessageType = NormalizeOptional(body.MessageType),
+            IsError = body.IsError == true,
+            PromptTokens = body.PromptTokens ?? 0,
+            CompletionTokens = body.CompletionTokens ?? 0,
+            TotalTokens = body.TotalTokens ?? (body.PromptTokens ?? 0) + (body.CompletionTokens ?? 0),
+            ReasoningTokens = body.ReasoningTokens ?? 0,
+            ReasoningTokensKnown = body.ReasoningTokens is not null,
+            CacheReadTokens = body.CacheReadTokens ?? 0,
+            CacheReadTokensKnown = body.CacheReadTokens is not null,
+            CacheWriteTokens = body.CacheWriteTokens ?? 0,
+            CacheWriteTokensKnown = body.CacheWriteTokens is not null,
+            CostMicros = body.CostMicros ?? 0,
+            CostKnown = body.CostMicros is not null,
+            DurationMs = body.DurationMs,
+            ProviderDurationMs = body.ProviderDurationMs,
+            AtUnixMs = at.ToUnixTimeMilliseconds(),
+            Day = at.UtcDateTime.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
+        });
+    }
+
+    /// <summary>The analytics database (023) as the map's handlers reach it.</summary>
+    private sealed class RouteAnalyticsDb(IServiceProvider services)
+    {
+        public RouteAnalyticsEvents Events { get; } = new(services);
+    }
+
+    /// <summary>
+    /// Appends go through the analytics write queue, whose writer stores them in a batch; with analytics
+    /// disabled (no queue) or a full queue the event is not accepted.
+    /// </summary>
+    private sealed class RouteAnalyticsEvents(IServiceProvider services)
+    {
+        public Task<object> AppendAsync(AnalyticsEventRow row, CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            if (services.GetService<AnalyticsWriteQueue>() is not { } queue)
+                return Task.FromResult<object>(new { accepted = false, reason = "analytics_unavailable" });
+            var dropped = queue.Dropped;
+            queue.TryEnqueue(row);
+            return Task.FromResult<object>(queue.Dropped == dropped
+                ? new { accepted = true, kind = row.Kind, sessionId = row.SessionId, atUnixMs = row.AtUnixMs }
+                : new { accepted = false, reason = "analytics_queue_full" });
+        }
+    }
+}
