@@ -190,6 +190,9 @@ internal static partial class BundledLocalRuntime
     /// <summary>The host's services, set when the runtime routes are mapped.</summary>
     internal static IServiceProvider RouteServices { get; private set; } = null!;
 
+    /// <summary>The host's directory, set when the runtime routes are mapped.</summary>
+    internal static string RouteHomeDir { get; private set; } = "";
+
     /// <summary>Turns DeviceAuthExceptions a runtime route throws into their 400/401/403/404 answer.</summary>
     internal static void UseDeviceAuthExceptionResults(WebApplication app)
     {

@@ -190,7 +190,7 @@ internal static partial class BundledLocalRuntime
                 // succeeds only while the row still holds this attempt number.
                 using var recoveryCts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
                 var resolved = await claimStore.TryResolveAsync(
-                    claim.Row.Id, claim.Row.Attempt, finalStatus, providerName, providerEventId, errorMessage, recoveryCts.Token).ConfigureAwait(false);
+                    claim.Row.Id, (int)claim.Row.Attempt, finalStatus, providerName, providerEventId, errorMessage, recoveryCts.Token).ConfigureAwait(false);
                 // If FindAsync also returns null, the locally computed status is reported.
                 if (!resolved)
                 {

@@ -97,7 +97,7 @@ internal static partial class BundledLocalRuntime
                 {
                     models = allVisibleModelOptions,
                     all_models = allModelOptions,
-                    can_list_models = allProbes.All(probe => probe.CanListModels),
+                    can_list_models = allProbes.All(probe => probe.Item2),
                     authentication_required = allProbes.Any(probe => probe.Error != null),
                     usage_limit = (object?)null,
                 }, JsonOptions);

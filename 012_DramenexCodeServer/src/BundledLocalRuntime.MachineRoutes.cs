@@ -10,7 +10,7 @@ namespace Dramenex.Code.Server;
 /// <summary>
 /// The machine browse, file, Git, search and terminal routes whose handlers stand in
 /// BundledLocalDataStoreHolder (BundledLocalRuntime.MachineBrowse) and akg (BundledLocalRuntime.26/.27);
-/// MapRoutes hands them the host's directory and stores.
+/// MapAccountAndMachineRoutes (BundledLocalRuntime.2) hands them the host's directory and stores.
 /// </summary>
 internal static partial class BundledLocalRuntime
 {
@@ -43,33 +43,6 @@ internal static partial class BundledLocalRuntime
         public CellCoordinationStore coordinationStore = null!;
 
         public ExecutionEnvironmentStore environmentStore = null!;
-    }
-
-    private static void MapMachineExecutionRoutes(WebApplication app, string homeDir, BundledLocalDataStore store, CellCoordinationStore coordinationStore, ExecutionEnvironmentStore environmentStore)
-    {
-        var browse = new BundledLocalDataStoreHolder { homeDir = homeDir, store = store, coordinationStore = coordinationStore, environmentStore = environmentStore };
-        app.MapGet("/v1/machines/{machineId}/browse-roots", browse.MachineListBrowseRootsImpl);
-        app.MapPost("/v1/machines/{machineId}/browse-directory", browse.MachineBrowseDirectoryImpl);
-        app.MapPost("/v1/machines/{machineId}/create-directory", browse.MachineCreateDirectoryImpl);
-        app.MapPost("/v1/machines/{machineId}/delete-path", browse.MachineDeletePathImpl);
-        app.MapPost("/v1/machines/{machineId}/rename-path", browse.MachineRenamePathImpl);
-        app.MapPost("/v1/machines/{machineId}/copy-path", browse.MachineCopyPathImpl);
-        app.MapPost("/v1/machines/{machineId}/stat-path", browse.MachineStatPathImpl);
-
-        var handlers = new akg { homeDir = homeDir, store = store, coordinationStore = coordinationStore };
-        app.MapPost("/v1/machines/{machineId}/get-directory-tree", handlers.ukt);
-        app.MapPost("/v1/machines/{machineId}/read-file", handlers.uku);
-        app.MapPost("/v1/machines/{machineId}/write-file", handlers.ukv);
-        app.MapPost("/v1/machines/{machineId}/fs-watch", handlers.ukw);
-        app.MapPost("/v1/machines/{machineId}/fs-unwatch", handlers.ukx);
-        app.MapPost("/v1/machines/{machineId}/git-status", handlers.uky);
-        app.MapPost("/v1/machines/{machineId}/git-diff", handlers.HandleGitDiffAsync);
-        app.MapPost("/v1/machines/{machineId}/ripgrep", handlers.HandleRipgrepAsync);
-        app.MapPost("/v1/machines/{machineId}/pty-start", handlers.HandlePtyStartAsync);
-        app.MapPost("/v1/machines/{machineId}/pty-write", handlers.HandlePtyWriteAsync);
-        app.MapPost("/v1/machines/{machineId}/pty-input-ticket", handlers.HandlePtyInputTicketAsync);
-        app.MapPost("/v1/machines/{machineId}/pty-resize", handlers.HandlePtyResizeAsync);
-        app.MapPost("/v1/machines/{machineId}/pty-kill", handlers.HandlePtyKillAsync);
     }
 
     /// <summary>

@@ -11,7 +11,7 @@ internal static partial class BundledLocalRuntime
     private static readonly RemoteControlLeaseStore BrowserControlLeases = new();
     private static readonly BrowserFrameStreamRelay BrowserFrameRelay = new();
 
-    private static void MapLocalDevBrowserVaultRoutes(WebApplication app, string homeDir)
+    static partial void MapLocalDevBrowserVaultRoutes(WebApplication app, string homeDir)
         => MapSharedBrowserVaultEndpoints(app, new SharedBrowserVaultFileStore(homeDir));
 
     private static void MapScreenRoutes(WebApplication app, string homeDir)

@@ -19,17 +19,11 @@ internal static partial class BundledLocalRuntime
         ControlEventPublisher controlEvents)
     {
         UseDeviceAuthExceptionResults(app);
-        app.MapGet("/v2/bootstrap", () => Results.StatusCode(StatusCodes.Status410Gone));
-        app.MapGet("/v1/llm/provider-family-assets/{hash}", ServeLlmProviderBrand);
-        app.MapGet("/v1/memory/providers", ListMemoryProviders);
-        app.MapGet("/v1/memory/search", SearchAccountMemory);
-        app.MapGet("/v1/memory/list", ListAccountMemory);
-        app.MapGet("/v1/memory/health", CheckAccountMemoryHealth);
-        app.MapPost("/v1/memory/repair", RepairAccountMemory);
+        RouteHomeDir = homeDir;
+        MapAccountAndMachineRoutes(app, homeDir, store, llmProviders, storageProviders, coordinationStore, environmentStore, controlEvents);
         app.MapPost("/v1/devices/self/heartbeat", HandleDeviceHeartbeat);
         // Started by the code agent's child-session client (and, in process, the Workbench queue).
         app.MapPost("/v1/agent-sessions", (HttpContext http, StartCodeSessionBody body) => StartCodeSessionAsync(http, body));
-        MapMachineExecutionRoutes(app, homeDir, store, coordinationStore, environmentStore);
         MapAccountDefaultsAndKvEndpoints(app, store);
         MapAnalyticsReadEndpoints(app, store);
     }

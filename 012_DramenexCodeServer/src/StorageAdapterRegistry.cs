@@ -25,4 +25,9 @@ internal sealed class StorageAdapterRegistry(IContributionRegistry<IDramenexStor
         ArgumentNullException.ThrowIfNull(factory);
         if (!_adapters.TryAdd(adapterId, factory)) throw new InvalidOperationException("duplicate_storage_adapter");
     }
+
+    /// <summary>The backend the profile's adapter builds for the provider; null without such an adapter.</summary>
+    public IStorageProviderBackend? CreateBackend(StorageProviderContribution provider,
+        BundledLocalDataStore.StorageCredentialProfile profile, HttpClient http) =>
+        _adapters.TryGetValue(profile.Adapter, out var factory) ? factory(provider, profile, http) : null;
 }

@@ -217,20 +217,20 @@ internal sealed class StorageOAuthTokenSource
             : DateTimeOffset.FromUnixTimeSeconds(value);
     }
 
-    private static string? ResolveClientIdFromEnvironment(string adapter)
+    internal static string? ResolveClientIdFromEnvironment(string adapter)
     {
-        // The adapter id is matched after trimming and lowercasing. Any other id falls back to the
-        // shared variable.
-        string envVar = adapter.Trim().ToLowerInvariant() switch
-        {
-            "onedrive" => "DRAMENEX_ONEDRIVE_OAUTH_CLIENT_ID",
-            "dropbox" => "DRAMENEX_DROPBOX_OAUTH_CLIENT_ID",
-            _ => "DRAMENEX_STORAGE_OAUTH_CLIENT_ID",
-        };
-
-        string? value = Environment.GetEnvironmentVariable(envVar);
+        string? value = Environment.GetEnvironmentVariable(ClientIdEnvironmentVariable(adapter));
         return string.IsNullOrWhiteSpace(value) ? null : value.Trim();
     }
+
+    // The adapter id is matched after trimming and lowercasing. Any other id falls back to the
+    // shared variable.
+    internal static string ClientIdEnvironmentVariable(string adapter) => adapter.Trim().ToLowerInvariant() switch
+    {
+        "onedrive" => "DRAMENEX_ONEDRIVE_OAUTH_CLIENT_ID",
+        "dropbox" => "DRAMENEX_DROPBOX_OAUTH_CLIENT_ID",
+        _ => "DRAMENEX_STORAGE_OAUTH_CLIENT_ID",
+    };
 
     private static string? FirstNonEmpty(params string?[] values)
         => values.FirstOrDefault(value => !string.IsNullOrWhiteSpace(value))?.Trim();

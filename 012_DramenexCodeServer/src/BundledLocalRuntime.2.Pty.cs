@@ -1,0 +1,100 @@
+using System.Text;
+using Dramenex.Auth;
+
+namespace Dramenex.Code.Server;
+
+// Left out of the build: these maps of BundledLocalRuntime.2 (moved here unchanged) stand over
+// another version's terminal and event-stream model (GetPtyProcess/RemovePtyProcess over local PTY
+// processes, DevBypassActor, AuthorizedExecutionEnvironmentContext, SendWebSocketDataAsync,
+// HandleFilesystemEventStreamAsync, HandlePtyEventStreamAsync, PtyCleanupBody.TerminalId), found
+// nowhere; this version's terminals are the daemon's (PtySessions, BundledLocalRuntime.27).
+internal static partial class BundledLocalRuntime
+{
+    private static void MapAccountAndMachinePtyStreamRoutes(WebApplication app, string homeDir)
+    {
+        app.MapGet("/v1/machines/{machineId}/pty-input", async (
+            HttpContext context,
+            MachineExecutionGrantAuthorizer executionGrantAuthorizer,
+            string machineId) =>
+        {
+            AuthorizedExecutionEnvironmentContext? authorizedRequest = null;
+            AccountActor actor = null!;
+            if (!TryValidatePtyInputTicket(context.Request.Query["ticket"].ToString(), machineId.Trim(), out var normalizedTerminalId, out var ticketAccountId))
+            {
+                var authorizationHeader = context.Request.Headers["Authorization"].ToString();
+                if (string.IsNullOrWhiteSpace(authorizationHeader))
+                    throw DeviceAuthException.Unauthorized("PTY input ticket is missing or expired.", "pty_input_ticket_invalid");
+
+                authorizedRequest = await executionGrantAuthorizer.RequireExecutionGrantContextAsync(
+                    authorizationHeader,
+                    machineId,
+                    TerminalExecGrantMachineOperationCategory.ExecArbitrary);
+                actor = authorizedRequest.Account;
+                normalizedTerminalId = string.IsNullOrWhiteSpace(context.Request.Query["terminalId"].ToString())
+                    ? throw DeviceAuthException.Validation("terminalId is required.")
+                    : context.Request.Query["terminalId"].ToString().Trim();
+                ticketAccountId = actor.AccountId;
+            }
+            else
+            {
+                actor = new DevBypassActor(ticketAccountId);
+            }
+
+            var process = GetPtyProcess(normalizedTerminalId);
+            if (process is null || !string.Equals(process.TerminalId, normalizedTerminalId, StringComparison.Ordinal))
+            {
+                await Results.Problem(detail: $"PTY process does not exist: {normalizedTerminalId}", statusCode: StatusCodes.Status404NotFound).ExecuteAsync(context);
+                return;
+            }
+
+            await context.Response.SendWebSocketDataAsync(
+                async (payload, ct) => await process.WriteInputAsync(Encoding.UTF8.GetString(payload.Span), ct),
+                context.RequestAborted);
+        });
+
+        app.MapPost("/v1/machines/{machineId}/pty-cleanup", async (
+            HttpContext context,
+            DeviceAuthService deviceAuth,
+            AccountAuthorizationPolicy accountAuthorization,
+            MachineExecutionGrantAuthorizer executionGrantAuthorizer,
+            string machineId,
+            PtyCleanupBody body) =>
+        {
+            var authorizedRequest = await accountAuthorization.RequireProjectDesignerContextAsync(context.Request.Headers["Authorization"].ToString(), machineId);
+            var actor = authorizedRequest.Account;
+            await executionGrantAuthorizer.RequireExecutionGrantAsync(
+                authorizedRequest,
+                TerminalExecGrantMachineOperationCategory.ExecArbitrary,
+                machineId);
+            var process = GetPtyProcess(body.TerminalId);
+            if (process is not null && process.CleanupOnDisconnect)
+            {
+                await process.KillAsync(true, context.RequestAborted);
+                RemovePtyProcess(body.TerminalId);
+            }
+
+            return Results.Ok();
+        });
+
+        app.MapPost("/v3/machines/{machineId}/filesystem-events", async (
+            HttpContext context,
+            DeviceAuthService deviceAuth,
+            ControlEventPublisher controlEvents,
+            string machineId) =>
+        {
+            var actor = await RequireRestAccountAsync(context, deviceAuth);
+            await HandleFilesystemEventStreamAsync(controlEvents, context, actor, machineId);
+            return Results.Empty;
+        });
+
+        app.MapPost("/v3/machines/{machineId}/pty-events", async (
+            HttpContext context,
+            DeviceAuthService deviceAuth,
+            string machineId) =>
+        {
+            var actor = await RequireRestAccountAsync(context, deviceAuth);
+            await HandlePtyEventStreamAsync(context, actor, machineId);
+            return Results.Empty;
+        });
+    }
+}
