@@ -26,6 +26,9 @@ public sealed record LlmProviderContribution
     public IReadOnlyList<string> Models { get; init; } = [];
     public IReadOnlyDictionary<string, ModelCatalogEntry> ModelCatalog { get; init; } = new Dictionary<string, ModelCatalogEntry>();
     public LlmProviderAccountStatusDeclaration? AccountStatus { get; init; }
+    // Like StorageProviderContribution.Raw: never written, since built-in descriptors leave it
+    // Undefined, which the serializer cannot write.
+    [System.Text.Json.Serialization.JsonIgnore]
     public JsonElement Raw { get; init; }
 }
 
