@@ -323,6 +323,21 @@ internal static partial class BundledLocalRuntime
                 diagnostics = llmProviders.ListDiagnostics(),
             }, JsonOptions);
         }
+        internal async Task<IResult> AuthorizeProviderAsync(HttpContext http, DeviceAuthService auth, BundledLocalMachineCredentialRegistry machineCredentials, InstalledLlmProviderRegistry llmProviders, string providerId, string methodId)
+        {
+            // This endpoint does no authorization of its own. The helper handles it and builds the
+            // full result.
+            var authorized =
+                await BundledLocalRuntime.ConnectProviderAuthorizationAsync(
+                    http,
+                    auth,
+                    machineCredentials,
+                    store,
+                    llmProviders,
+                    providerId,
+                    methodId).ConfigureAwait(false);
+            return authorized;
+        }
         internal IResult ListStorageProviders(HttpContext http, DeviceAuthService auth)
         {
             var denied = Authorize(http, auth, "code:session");

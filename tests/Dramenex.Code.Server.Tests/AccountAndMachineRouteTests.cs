@@ -34,6 +34,19 @@ public sealed class AccountAndMachineRouteTests(AccountAndMachineRouteTests.Cell
     }
 
     [Fact]
+    public async Task Provider_sign_in_refuses_an_api_key_method_and_an_unknown_provider()
+    {
+        var ada = await cell.SignInAsync("Ada");
+
+        var apiKey = await ada.PostAsync("/v1/llm/providers/openai/auth-methods/api-key/connect");
+        var unknown = await ada.PostAsync("/v1/llm/providers/nope/auth-methods/api-key/connect");
+
+        Assert.Equal(HttpStatusCode.Conflict, apiKey.Status);
+        Assert.Equal("auth_method_not_supported", apiKey.Json.GetProperty("error").GetString());
+        Assert.Equal(HttpStatusCode.NotFound, unknown.Status);
+    }
+
+    [Fact]
     public async Task An_uploaded_file_reads_back_for_its_account_only()
     {
         var ada = await cell.SignInAsync("Ada");
