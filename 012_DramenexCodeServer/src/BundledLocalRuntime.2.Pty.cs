@@ -4,13 +4,13 @@ using Dramenex.Auth;
 namespace Dramenex.Code.Server;
 
 // Left out of the build: these maps of BundledLocalRuntime.2 (moved here unchanged) stand over
-// another version's terminal and event-stream model (GetPtyProcess/RemovePtyProcess over local PTY
-// processes, DevBypassActor, AuthorizedExecutionEnvironmentContext, SendWebSocketDataAsync,
-// HandleFilesystemEventStreamAsync, HandlePtyEventStreamAsync, PtyCleanupBody.TerminalId), found
-// nowhere; this version's terminals are the daemon's (PtySessions, BundledLocalRuntime.27).
+// another version's terminal model (GetPtyProcess/RemovePtyProcess over local PTY processes,
+// DevBypassActor, AuthorizedExecutionEnvironmentContext, SendWebSocketDataAsync,
+// PtyCleanupBody.TerminalId), found nowhere; this version's terminals are the daemon's
+// (PtySessions, BundledLocalRuntime.27).
 internal static partial class BundledLocalRuntime
 {
-    private static void MapAccountAndMachinePtyStreamRoutes(WebApplication app, string homeDir)
+    private static void MapAccountAndMachinePtyRoutes(WebApplication app, string homeDir)
     {
         app.MapGet("/v1/machines/{machineId}/pty-input", async (
             HttpContext context,
@@ -74,27 +74,6 @@ internal static partial class BundledLocalRuntime
             }
 
             return Results.Ok();
-        });
-
-        app.MapPost("/v3/machines/{machineId}/filesystem-events", async (
-            HttpContext context,
-            DeviceAuthService deviceAuth,
-            ControlEventPublisher controlEvents,
-            string machineId) =>
-        {
-            var actor = await RequireRestAccountAsync(context, deviceAuth);
-            await HandleFilesystemEventStreamAsync(controlEvents, context, actor, machineId);
-            return Results.Empty;
-        });
-
-        app.MapPost("/v3/machines/{machineId}/pty-events", async (
-            HttpContext context,
-            DeviceAuthService deviceAuth,
-            string machineId) =>
-        {
-            var actor = await RequireRestAccountAsync(context, deviceAuth);
-            await HandlePtyEventStreamAsync(context, actor, machineId);
-            return Results.Empty;
         });
     }
 }

@@ -9,8 +9,8 @@ namespace Dramenex.Code.Server;
 
 // Left out of the build: these maps of BundledLocalRuntime.2 (moved here unchanged) repeat handlers
 // of this version's classes (EndpointRoutes .24, LocalRuntimeEndpoints .25, BundledLocalClientRouteApplication
-// .LlmProviders, BundledLocalDataStoreHolder .MachineBrowse, akg .26/.27, and the static handlers of .21
-// and .Routes); MapAccountAndMachineRoutes maps their paths to those handlers.
+// .LlmProviders, BundledLocalDataStoreHolder .MachineBrowse, akg .26/.27, and the static handlers of .21,
+// .Routes and .22.FileSystemEvent); MapAccountAndMachineRoutes maps their paths to those handlers.
 internal static partial class BundledLocalRuntime
 {
     private static void MapAccountAndMachineRouteRepeats(
@@ -1570,6 +1570,27 @@ internal static partial class BundledLocalRuntime
             await process.KillAsync(ResolvePtyKillForce(body), context.RequestAborted);
             RemovePtyProcess(body.TerminalId);
             return Results.Ok();
+        });
+
+        app.MapPost("/v3/machines/{machineId}/filesystem-events", async (
+            HttpContext context,
+            DeviceAuthService deviceAuth,
+            ControlEventPublisher controlEvents,
+            string machineId) =>
+        {
+            var actor = await RequireRestAccountAsync(context, deviceAuth);
+            await HandleFilesystemEventStreamAsync(controlEvents, context, actor, machineId);
+            return Results.Empty;
+        });
+
+        app.MapPost("/v3/machines/{machineId}/pty-events", async (
+            HttpContext context,
+            DeviceAuthService deviceAuth,
+            string machineId) =>
+        {
+            var actor = await RequireRestAccountAsync(context, deviceAuth);
+            await HandlePtyEventStreamAsync(context, actor, machineId);
+            return Results.Empty;
         });
     }
 }
