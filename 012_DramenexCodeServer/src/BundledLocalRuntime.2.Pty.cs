@@ -3,11 +3,10 @@ using Dramenex.Auth;
 
 namespace Dramenex.Code.Server;
 
-// Left out of the build: these maps of BundledLocalRuntime.2 (moved here unchanged) stand over
+// Left out of the build: this map of BundledLocalRuntime.2 (moved here unchanged) stands over
 // another version's terminal model (GetPtyProcess/RemovePtyProcess over local PTY processes,
-// DevBypassActor, AuthorizedExecutionEnvironmentContext, SendWebSocketDataAsync,
-// PtyCleanupBody.TerminalId), found nowhere; this version's terminals are the daemon's
-// (PtySessions, BundledLocalRuntime.27).
+// DevBypassActor, AuthorizedExecutionEnvironmentContext, SendWebSocketDataAsync), found nowhere;
+// this version's terminals are the daemon's (PtySessions, BundledLocalRuntime.27).
 internal static partial class BundledLocalRuntime
 {
     private static void MapAccountAndMachinePtyRoutes(WebApplication app, string homeDir)
@@ -50,30 +49,6 @@ internal static partial class BundledLocalRuntime
             await context.Response.SendWebSocketDataAsync(
                 async (payload, ct) => await process.WriteInputAsync(Encoding.UTF8.GetString(payload.Span), ct),
                 context.RequestAborted);
-        });
-
-        app.MapPost("/v1/machines/{machineId}/pty-cleanup", async (
-            HttpContext context,
-            DeviceAuthService deviceAuth,
-            AccountAuthorizationPolicy accountAuthorization,
-            MachineExecutionGrantAuthorizer executionGrantAuthorizer,
-            string machineId,
-            PtyCleanupBody body) =>
-        {
-            var authorizedRequest = await accountAuthorization.RequireProjectDesignerContextAsync(context.Request.Headers["Authorization"].ToString(), machineId);
-            var actor = authorizedRequest.Account;
-            await executionGrantAuthorizer.RequireExecutionGrantAsync(
-                authorizedRequest,
-                TerminalExecGrantMachineOperationCategory.ExecArbitrary,
-                machineId);
-            var process = GetPtyProcess(body.TerminalId);
-            if (process is not null && process.CleanupOnDisconnect)
-            {
-                await process.KillAsync(true, context.RequestAborted);
-                RemovePtyProcess(body.TerminalId);
-            }
-
-            return Results.Ok();
         });
     }
 }

@@ -9,7 +9,7 @@ namespace Dramenex.Code.Server;
 
 // Left out of the build: these maps of BundledLocalRuntime.2 (moved here unchanged) repeat handlers
 // of this version's classes (EndpointRoutes .24, LocalRuntimeEndpoints .25, BundledLocalClientRouteApplication
-// .LlmProviders, BundledLocalDataStoreHolder .MachineBrowse, akg .26/.27, and the static handlers of .21,
+// .LlmProviders, BundledLocalDataStoreHolder .MachineBrowse, akg .26/.27/.PtyCleanup, and the static handlers of .21,
 // .Routes and .22.FileSystemEvent); MapAccountAndMachineRoutes maps their paths to those handlers.
 internal static partial class BundledLocalRuntime
 {
@@ -1591,6 +1591,30 @@ internal static partial class BundledLocalRuntime
             var actor = await RequireRestAccountAsync(context, deviceAuth);
             await HandlePtyEventStreamAsync(context, actor, machineId);
             return Results.Empty;
+        });
+
+        app.MapPost("/v1/machines/{machineId}/pty-cleanup", async (
+            HttpContext context,
+            DeviceAuthService deviceAuth,
+            AccountAuthorizationPolicy accountAuthorization,
+            MachineExecutionGrantAuthorizer executionGrantAuthorizer,
+            string machineId,
+            PtyCleanupBody body) =>
+        {
+            var authorizedRequest = await accountAuthorization.RequireProjectDesignerContextAsync(context.Request.Headers["Authorization"].ToString(), machineId);
+            var actor = authorizedRequest.Account;
+            await executionGrantAuthorizer.RequireExecutionGrantAsync(
+                authorizedRequest,
+                TerminalExecGrantMachineOperationCategory.ExecArbitrary,
+                machineId);
+            var process = GetPtyProcess(body.TerminalId);
+            if (process is not null && process.CleanupOnDisconnect)
+            {
+                await process.KillAsync(true, context.RequestAborted);
+                RemovePtyProcess(body.TerminalId);
+            }
+
+            return Results.Ok();
         });
     }
 }
