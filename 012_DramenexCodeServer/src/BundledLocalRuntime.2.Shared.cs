@@ -4,7 +4,7 @@ using Dramenex.Auth;
 namespace Dramenex.Code.Server;
 
 /// <summary>The caller of an account route: its account, the device it signs in from, and whether it may administer.</summary>
-internal sealed record AccountActor(string AccountId, string DeviceId, string? DeviceName, bool IsAdmin)
+internal record AccountActor(string AccountId, string DeviceId, string? DeviceName, bool IsAdmin)
 {
     /// <summary>The validated account context behind the actor (null for a caller built by hand).</summary>
     public AuthorizedAccountContext? Context { get; init; }

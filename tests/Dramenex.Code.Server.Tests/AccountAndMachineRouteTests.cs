@@ -78,6 +78,17 @@ public sealed class AccountAndMachineRouteTests(AccountAndMachineRouteTests.Cell
         Assert.Equal(HttpStatusCode.NotFound, (await bob.GetAsync($"/v1/machines/{machineId}")).Status);
     }
 
+    [Fact]
+    public async Task Terminal_input_without_a_live_ticket_or_token_is_refused()
+    {
+        var ada = await cell.SignInAsync("Ada");
+
+        var input = await ada.SendAsync(HttpMethod.Get, "/v1/machines/any/pty-input?ticket=expired", signedIn: false);
+
+        Assert.Equal(HttpStatusCode.Unauthorized, input.Status);
+        Assert.Equal("pty_input_ticket_invalid", input.Json.GetProperty("error").GetString());
+    }
+
     /// <summary>Claims the cell's host from loopback, approves the pairing with a content key sealed to it, and claims again.</summary>
     private static async Task<string> EnrollLocalMachineAsync(SignedInAccount account)
     {
