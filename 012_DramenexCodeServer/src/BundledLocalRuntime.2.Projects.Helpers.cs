@@ -23,14 +23,6 @@ internal static partial class BundledLocalRuntime
         CellCoordinationStore coordinationStore,
         ExecutionEnvironmentStore environmentStore);
 
-    private sealed partial class BundledLocalClientRouteApplication(
-        string homeDir,
-        BundledLocalDataStore store,
-        InstalledLlmProviderRegistry llmProviders,
-        CellCoordinationStore coordinationStore,
-        ExecutionEnvironmentStore environmentStore,
-        ControlEventPublisher controlEvents);
-
     /// <summary>
     /// The devices a live event goes to for a delivery target (ResolveDeliveryTarget): null means every
     /// device of the account. "activeDevice" picks the online device in front (foreground first, then the

@@ -4,7 +4,7 @@ using Dramenex.Auth;
 namespace Dramenex.Code.Server;
 
 /// <summary>The caller of an account route: its account, the device it signs in from, and whether it may administer.</summary>
-internal sealed record AccountActor(string AccountId, string DeviceId, string? DeviceName, bool IsAdmin)
+internal record AccountActor(string AccountId, string DeviceId, string? DeviceName, bool IsAdmin)
 {
     /// <summary>The validated account context behind the actor (null for a caller built by hand).</summary>
     public AuthorizedAccountContext? Context { get; init; }
@@ -189,6 +189,9 @@ internal static partial class BundledLocalRuntime
 
     /// <summary>The host's services, set when the runtime routes are mapped.</summary>
     internal static IServiceProvider RouteServices { get; private set; } = null!;
+
+    /// <summary>The host's directory, set when the runtime routes are mapped.</summary>
+    internal static string RouteHomeDir { get; private set; } = "";
 
     /// <summary>Turns DeviceAuthExceptions a runtime route throws into their 400/401/403/404 answer.</summary>
     internal static void UseDeviceAuthExceptionResults(WebApplication app)

@@ -19,14 +19,8 @@ internal static partial class BundledLocalRuntime
         ControlEventPublisher controlEvents)
     {
         UseDeviceAuthExceptionResults(app);
-        app.MapGet("/v2/bootstrap", () => Results.StatusCode(StatusCodes.Status410Gone));
-        app.MapGet("/v1/llm/provider-family-assets/{hash}", ServeLlmProviderBrand);
-        app.MapGet("/v1/memory/providers", ListMemoryProviders);
-        app.MapGet("/v1/memory/search", SearchAccountMemory);
-        app.MapGet("/v1/memory/list", ListAccountMemory);
-        app.MapGet("/v1/memory/health", CheckAccountMemoryHealth);
-        app.MapPost("/v1/memory/repair", RepairAccountMemory);
-        MapMachineExecutionRoutes(app, homeDir, store, coordinationStore, environmentStore);
+        RouteHomeDir = homeDir;
+        MapAccountAndMachineRoutes(app, homeDir, store, llmProviders, storageProviders, coordinationStore, environmentStore, controlEvents);
         MapAccountDefaultsAndKvEndpoints(app, store);
         MapAnalyticsReadEndpoints(app, store);
         MapProjectAndSessionRoutes(app, homeDir, store, llmProviders, storageProviders, coordinationStore, environmentStore, controlEvents);
@@ -36,7 +30,6 @@ internal static partial class BundledLocalRuntime
         MapDaemonCodeSessionRoutes(app, homeDir, store, llmProviders, coordinationStore, controlEvents, environmentStore);
         MapMemoryPackRoutes(app, homeDir, store, llmProviders, coordinationStore, controlEvents, environmentStore);
         MapWorkspaceWorkflowRunRoutes(app, homeDir, store, environmentStore);
-        MapLocalDevBrowserVaultRoutes(app, homeDir);
         MapScreenRoutes(app, homeDir);
         MapBrowserRoutes(app, homeDir);
         MapNativeAppRoutes(app, homeDir);
