@@ -17,12 +17,20 @@ public sealed class ChatCompletionsStandIn : IDisposable
     private readonly CancellationTokenSource _stop = new();
     private readonly List<JsonObject> _requests = [];
 
-    public ChatCompletionsStandIn()
+    public ChatCompletionsStandIn() : this(0)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+    }
+
+    /// <summary>Listens on the given loopback port; 0 takes a free one.</summary>
+    public ChatCompletionsStandIn(int port)
+    {
+        if (port == 0)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+        }
         BaseUrl = $"http://127.0.0.1:{port}/v1/";
         _listener.Prefixes.Add(BaseUrl);
         _listener.Start();
