@@ -21,6 +21,7 @@ internal static partial class BundledLocalRuntime
         ExecutionEnvironmentStore environmentStore,
         ControlEventPublisher controlEvents)
     {
+        var routes = new LocalRouteState(homeDir, store, coordinationStore, environmentStore, controlEvents);
         app.MapGet("/v3/sessions/{sessionId}/messages", (
             HttpContext context,
             DeviceAuthService deviceAuth,
@@ -49,7 +50,7 @@ internal static partial class BundledLocalRuntime
                 limit));
         });
 
-        app.MapPost("/v3/sessions/{sessionId}/messages", async (
+        app.MapPost("/v3/sessions/{sessionId}/messages", (
             HttpContext context,
             DeviceAuthService deviceAuth,
             IMessageMiddlewarePipelineFactory messageMiddlewarePipelineFactory,
@@ -93,189 +94,32 @@ internal static partial class BundledLocalRuntime
             processCodeSessionTurnApi: (target, turn, ct) => codeCoreRuntimeObject.ProcessTurnAsync(target, turn, forceLiveRouting: false, ct),
             clock: context.ResolvePonyChatApiClock())));
 
-        app.MapGet("/v3/sessions/{sessionId}/queued-messages", (
-            HttpContext context,
-            DeviceAuthService deviceAuth,
-            string sessionId) => RestResultHelpers.ToRouteResultAsync(
-                ponyChatApiService.ExecuteQueueCommandAsync(
-                    context,
-                    deviceAuth,
-                    sessionId,
-                    processActiveExecutionApi: (target, command, ct) => ponyChatActiveExecutionCommandProcessor.ExecuteAsync(
-                        sessionId,
-                        target.ActorAccountId,
-                        target.MachineId,
-                        command,
-                        GetRequestClock(context).UtcNow,
-                        ct),
-                    clock: context.ResolvePonyChatApiClock())));
+        app.MapGet("/v3/sessions/{sessionId}/queued-messages", (HttpContext context, DeviceAuthService deviceAuth, string sessionId) =>
+            routes.ListQueue(context, deviceAuth, sessionId));
 
-        app.MapPost("/v3/sessions/{sessionId}/queued-messages", async (
-            HttpContext context,
-            DeviceAuthService deviceAuth,
-            string sessionId
-        ) => RestResultHelpers.ToRouteResultAsync(ponyChatApiService.ExecuteQueueCommandAsync(
-            context,
-            deviceAuth,
-            sessionId,
-            processActiveExecutionApi: (target, command, ct) => ponyChatActiveExecutionCommandProcessor.ExecuteAsync(
-                sessionId,
-                target.ActorAccountId,
-                target.MachineId,
-                command,
-                GetRequestClock(context).UtcNow,
-                ct),
-            clock: context.ResolvePonyChatApiClock())));
+        app.MapPost("/v3/sessions/{sessionId}/queued-messages", (HttpContext context, DeviceAuthService deviceAuth, string sessionId) =>
+            routes.EnqueueMessageAsync(context, deviceAuth, sessionId));
 
-        app.MapMethods("/v3/sessions/{sessionId}/queued-messages/{queueId}", ["PATCH"], async (
-            HttpContext context,
-            DeviceAuthService deviceAuth,
-            string sessionId,
-            string queueId
-        ) => RestResultHelpers.ToRouteResultAsync(ponyChatApiService.ExecuteQueueCommandAsync(
-            context,
-            deviceAuth,
-            sessionId,
-            processActiveExecutionApi: (target, command, ct) => ponyChatActiveExecutionCommandProcessor.ExecuteAsync(
-                sessionId,
-                target.ActorAccountId,
-                target.MachineId,
-                command,
-                GetRequestClock(context).UtcNow,
-                ct),
-            operationPath: "/v3/sessions/" + Uri.EscapeDataString(sessionId) + "/queued-messages/" + Uri.EscapeDataString(queueId),
-            clock: context.ResolvePonyChatApiClock())));
+        app.MapMethods("/v3/sessions/{sessionId}/queued-messages/{queueId}", ["PATCH"], (HttpContext context, DeviceAuthService deviceAuth, string sessionId, string queueId) =>
+            routes.UpdateQueuedMessageAsync(context, deviceAuth, sessionId, queueId));
 
-        app.MapDelete("/v3/sessions/{sessionId}/queued-messages/{queueId}", async (
-            HttpContext context,
-            DeviceAuthService deviceAuth,
-            string sessionId,
-            string queueId,
-            int? expectedVersion
-        ) => RestResultHelpers.ToRouteResultAsync(ponyChatApiService.ExecuteQueueCommandAsync(
-            context,
-            deviceAuth,
-            sessionId,
-            processActiveExecutionApi: (target, command, ct) => ponyChatActiveExecutionCommandProcessor.ExecuteAsync(
-                sessionId,
-                target.ActorAccountId,
-                target.MachineId,
-                command,
-                GetRequestClock(context).UtcNow,
-                ct),
-            queryExpectedVersion: expectedVersion,
-            operationPath: "/v3/sessions/" + Uri.EscapeDataString(sessionId) + "/queued-messages/" + Uri.EscapeDataString(queueId),
-            clock: context.ResolvePonyChatApiClock())));
+        app.MapDelete("/v3/sessions/{sessionId}/queued-messages/{queueId}", (HttpContext context, DeviceAuthService deviceAuth, string sessionId, string queueId, int? expectedVersion) =>
+            routes.DeleteQueuedMessageAsync(context, deviceAuth, sessionId, queueId, expectedVersion));
 
-        app.MapPost("/v3/sessions/{sessionId}/queued-messages/{queueId}/send-now", async (
-            HttpContext context,
-            DeviceAuthService deviceAuth,
-            string sessionId,
-            string queueId
-        ) => RestResultHelpers.ToRouteResultAsync(ponyChatApiService.ExecuteQueueCommandAsync(
-            context,
-            deviceAuth,
-            sessionId,
-            processActiveExecutionApi: (target, command, ct) => ponyChatActiveExecutionCommandProcessor.ExecuteAsync(
-                sessionId,
-                target.ActorAccountId,
-                target.MachineId,
-                command,
-                GetRequestClock(context).UtcNow,
-                ct),
-            operationPath: "/v3/sessions/" + Uri.EscapeDataString(sessionId) + "/queued-messages/" + Uri.EscapeDataString(queueId) + "/send-now",
-            clock: context.ResolvePonyChatApiClock())));
+        app.MapPost("/v3/sessions/{sessionId}/queued-messages/{queueId}/send-now", (HttpContext context, DeviceAuthService deviceAuth, string sessionId, string queueId) =>
+            routes.PromoteQueuedMessageAsync(context, deviceAuth, sessionId, queueId));
 
-        app.MapPost("/v3/sessions/{sessionId}/queued-messages/claim-next", async (
-            HttpContext context,
-            DeviceAuthService deviceAuth,
-            string sessionId
-        ) =>
-        {
-            var clock = GetRequestClock(context);
-            await using var coordinationLease = await blockIfCoordinationStoreActive.AcquireAsync(context.RequestAborted);
-            await using var process = ponyChatSessionMessageProcess.EnterProcessCommandScope(out var claimTarget);
-            await using var codeCoreScopeValue = codeCoreRuntimeObject.Enter();
-            claimTarget = await ResolvePonyChatApiTargetAsync(context, sessionId, deviceAuth);
-            var agentBusyReason = GetCodeAgentBusyReason(claimTarget.ActorAccountId, sessionId, clock.UtcNow);
-            var sessionActiveRunBusy = !string.IsNullOrWhiteSpace(agentBusyReason);
-            var sessionMessageProcessBusy = ponyChatSessionMessageProcess.IsBusy(sessionId);
-            var sessionTerminalActionBusy = ponyChatSessionMessageProcess.IsTerminalBusy(claimTarget.ActorAccountId, claimTarget.MachineId, sessionId);
-            var storageBusy = await TryGetPonyChatStorageBusyAsync(claimTarget.ActorAccountId, claimTarget.MachineId, context.RequestAborted);
-            var activeBusy = sessionActiveRunBusy || sessionMessageProcessBusy || sessionTerminalActionBusy;
-            var busyReason = JsonClientOrchestrator.NormalizeNullable(agentBusyReason);
-            busyReason ??= sessionMessageProcessBusy
-                ? "session_message_process"
-                : sessionTerminalActionBusy
-                    ? "terminal_action"
-                    : null;
-            var busy = busyReason is not null;
-            var claimed = busy ? null : store.ListQueuedMessages(claimTarget.ActorAccountId, sessionId).FirstOrDefault();
-            return Results.Ok(new
-            {
-                claimed,
-                busy,
-                busyReason,
-                activeBusy,
-                sessionActiveRunBusy,
-                sessionMessageProcessBusy,
-                sessionTerminalActionBusy,
-                agentBusyReason,
-                storageBusy,
-                storageMutationBusy = storageBusy,
-            });
-        });
+        app.MapPost("/v3/sessions/{sessionId}/queued-messages/claim-next", (HttpContext context, DeviceAuthService deviceAuth, string sessionId) =>
+            routes.DeliverNextQueuedMessageAsync(context, deviceAuth, sessionId));
 
-        app.MapPost("/v3/sessions/{sessionId}/stream-deltas", async (
-            HttpContext context,
-            DeviceAuthService deviceAuth,
-            string sessionId
-        ) =>
-        {
-            var actor = await RequireRestAccountAsync(context, deviceAuth);
-            await ponyChatStreamDeltaLifecycleService.ProcessAsync(
-                actor,
-                await InferStreamDeltaDeviceIdAsync(context, deviceAuth),
-                sessionId,
-                context.Request.Body,
-                GetRequestHost(context),
-                context.RequestAborted,
-                cellRunResourceCore,
-                ponyChatSessionLauncher,
-                ponyChatSessionMessageProcess);
-            return Results.Ok();
-        });
+        app.MapPost("/v3/sessions/{sessionId}/stream-deltas", (HttpContext context, DeviceAuthService deviceAuth, string sessionId) =>
+            routes.PublishStreamDeltaAsync(context, deviceAuth, sessionId));
 
-        app.MapPost("/v3/sessions/{sessionId}/notifications", async (
-            HttpContext context,
-            DeviceAuthService deviceAuth,
-            string sessionId
-        ) =>
-        {
-            var actor = await RequireRestAccountAsync(context, deviceAuth);
-            await ponyChatNotificationPublicationService.PublishShadowAsync(
-                actor,
-                await InferNotificationPublishingDeviceIdAsync(context, deviceAuth),
-                sessionId,
-                context.Request.Body,
-                GetRequestHost(context),
-                context.RequestAborted);
-            return Results.Ok();
-        });
+        app.MapPost("/v3/sessions/{sessionId}/notifications", (HttpContext context, DeviceAuthService deviceAuth, string sessionId) =>
+            routes.PublishSessionNotificationAsync(context, deviceAuth, sessionId));
 
-        app.MapPost("/v3/notifications", async (
-            HttpContext context,
-            DeviceAuthService deviceAuth
-        ) =>
-        {
-            var actor = await RequireRestAccountAsync(context, deviceAuth);
-            return await ponyChatNotificationPublicationService.PublishForAgentAsync(
-                actor,
-                await InferNotificationPublishingDeviceIdAsync(context, deviceAuth),
-                context.Request.Body,
-                GetRequestHost(context),
-                context.RequestAborted);
-        });
+        app.MapPost("/v3/notifications", (HttpContext context, DeviceAuthService deviceAuth) =>
+            routes.PublishAccountNotificationAsync(context, deviceAuth));
 
     }
 }

@@ -200,13 +200,13 @@ internal static partial class BundledLocalRuntime
             {
                 // Devices already online get the event over the control channel, so this set keeps
                 // them out of the wake pushes. Device ids compare ordinally.
-                var onlineIds = presence.Values.Where(p => p.Online).Select(p => p.DeviceId).ToHashSet(StringComparer.Ordinal);
+                var onlineIds = presence.Where(p => p.Value.Online).Select(p => p.Key).ToHashSet(StringComparer.Ordinal);
                 // Push targets are limited to the chosen device set, so a device left out of the
                 // live event gets no wake push either.
                 var targets = await auth.ListPushTargetsAsync(claims.AccountId, targetSet, http.RequestAborted);
                 var wakeMessage = new Dramenex.Code.Server.Push.PushMessage(
-                    Tag: "dramenex-session-wake",
-                    Subtitle: null,
+                    CollapseId: "dramenex-session-wake",
+                    DeepLink: $"glixocode:///sessions/{Uri.EscapeDataString(sessionId)}",
                     Title: "Dramenex Code",
                     Data: new Dictionary<string, string> { ["type"] = "wake" });
                 foreach (var pushTarget in targets)
@@ -244,11 +244,11 @@ internal static partial class BundledLocalRuntime
             var pushSender = http.RequestServices.GetService(typeof(Dramenex.Code.Server.Push.IPushSender)) as Dramenex.Code.Server.Push.IPushSender;
             if (pushSender is not null && pushSender.IsConfigured)
             {
-                var onlineIds = presence.Values.Where(p => p.Online).Select(p => p.DeviceId).ToHashSet(StringComparer.Ordinal);
+                var onlineIds = presence.Where(p => p.Value.Online).Select(p => p.Key).ToHashSet(StringComparer.Ordinal);
                 var targets = await auth.ListPushTargetsAsync(claims.AccountId, targetSet, http.RequestAborted);
                 var wakeMessage = new Dramenex.Code.Server.Push.PushMessage(
-                    Tag: "dramenex-account-wake",
-                    Subtitle: null,
+                    CollapseId: "dramenex-account-wake",
+                    DeepLink: "glixocode:///",
                     Title: "Dramenex Code",
                     Data: new Dictionary<string, string> { ["type"] = "wake" });
                 foreach (var pushTarget in targets)
@@ -297,12 +297,6 @@ internal static partial class BundledLocalRuntime
                 return Results.Json(new { error = "project_not_found" }, statusCode: StatusCodes.Status404NotFound);
             return Results.Json(new { materializations = store.ListMaterializations(claims.AccountId, projectId) }, BundledLocalRuntime.JsonOptions);
         }
-
-        /// <summary>
-        /// Forwards to the shared implementation with this route state's stores and home directory.
-        /// </summary>
-        internal Task<IResult> MaterializeProjectAsync(HttpContext http, DeviceAuthService auth, BackgroundTaskStore backgroundTasks, string projectId, BundledLocalRuntime.MaterializeWorkspaceBody body)
-            => BundledLocalRuntime.MaterializeProjectAsync(http, auth, store, coordinationStore, backgroundTasks, environmentStore, homeDir, projectId, body);
     }
 
 }

@@ -29,6 +29,7 @@ internal static partial class BundledLocalRuntime
         app.MapPost("/v1/devices/self/heartbeat", HandleDeviceHeartbeat);
         // Started by the code agent's child-session client (and, in process, the Workbench queue).
         app.MapPost("/v1/agent-sessions", (HttpContext http, StartCodeSessionBody body) => StartCodeSessionAsync(http, body));
+        MapSessionMessageRoutes(app, homeDir, store, llmProviders, storageProviders, coordinationStore, environmentStore, controlEvents);
         MapMachineExecutionRoutes(app, homeDir, store, coordinationStore, environmentStore);
         MapAccountDefaultsAndKvEndpoints(app, store);
         MapAnalyticsReadEndpoints(app, store);
