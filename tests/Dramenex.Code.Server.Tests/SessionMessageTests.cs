@@ -1,0 +1,81 @@
+using System.Net;
+using System.Text.Json;
+using Dramenex.Cell.Db;
+using Dramenex.Code.Server;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+/// <summary>
+/// The session message routes (BundledLocalRuntime.2.Messages, LocalRouteState) through the running
+/// cell. Sessions are created as BundledLocalDataStore creates them, on the cell's own database.
+/// </summary>
+public sealed class SessionMessageCell() : RunningCell();
+
+public sealed class SessionMessageTests(SessionMessageCell cell) : IClassFixture<SessionMessageCell>
+{
+    internal static string CreateSession(RunningCell cell, string accountId, string? dataEncryptionKey = null)
+    {
+        using var services = new ServiceCollection().AddDramenexCellDatabase(CellDatabaseOptions.Resolve(cell.Home)).BuildServiceProvider();
+        var store = new BundledLocalDataStore(services.GetRequiredService<CellSnapshotStore>(), cell.Home, new InstalledLlmProviderRegistry(cell.Home, includeBuiltIns: true));
+        var (session, _) = store.CreateOrLoadSession(new BundledLocalDataStore.CreateSessionInput
+        {
+            AccountId = accountId,
+            Tag = Guid.NewGuid().ToString("N"),
+            Metadata = "bWV0YQ==",
+            DataEncryptionKey = dataEncryptionKey,
+        });
+        return JsonSerializer.SerializeToElement(session).GetProperty("id").GetString()!;
+    }
+
+    // A queued message is added and listed, then claimed into the session by the client (send-now):
+    // it leaves the queue and reads back as the session's next message.
+    [Fact]
+    public async Task QueuedMessage_IsAddedListedAndClaimedIntoTheSession()
+    {
+        var ada = await cell.SignInAsync("Ada");
+        var sessionId = CreateSession(cell, ada.AccountId);
+
+        var added = await ada.PostAsync($"/v3/sessions/{sessionId}/queued-messages", new { content = "cXVldWVk", localId = "q-1" });
+        Assert.Equal(HttpStatusCode.OK, added.Status);
+        var queueId = added.Json.GetProperty("queuedMessage").GetProperty("id").GetString();
+        var listed = await ada.GetAsync($"/v3/sessions/{sessionId}/queued-messages");
+        Assert.Equal(queueId, listed.Json.GetProperty("messages")[0].GetProperty("id").GetString());
+
+        var claimed = await ada.PostAsync($"/v3/sessions/{sessionId}/queued-messages/{queueId}/send-now");
+        Assert.Equal(HttpStatusCode.OK, claimed.Status);
+        Assert.Equal(1, claimed.Json.GetProperty("message").GetProperty("seq").GetInt32());
+        Assert.Equal(0, (await ada.GetAsync($"/v3/sessions/{sessionId}/queued-messages")).Json.GetProperty("messages").GetArrayLength());
+        var message = (await ada.GetAsync($"/v3/sessions/{sessionId}/messages")).Json.GetProperty("messages")[0];
+        Assert.Equal("q-1", message.GetProperty("localId").GetString());
+        Assert.Equal("cXVldWVk", message.GetProperty("content").GetProperty("c").GetString());
+
+        // Only the session's machine takes the next queued message.
+        Assert.Equal(HttpStatusCode.Forbidden, (await ada.PostAsync($"/v3/sessions/{sessionId}/queued-messages/claim-next")).Status);
+    }
+
+    // Another account's session is refused on every message route, and nothing is stored in it.
+    [Fact]
+    public async Task AnotherAccountsSession_IsRefused()
+    {
+        var ada = await cell.SignInAsync("Ada");
+        var eve = await cell.SignInAsync("Eve");
+        var sessionId = CreateSession(cell, ada.AccountId);
+
+        Assert.Equal(HttpStatusCode.NotFound, (await eve.PostAsync($"/v3/sessions/{sessionId}/messages", new { messages = new[] { new { content = "eA==" } } })).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await eve.GetAsync($"/v3/sessions/{sessionId}/messages")).Status);
+        Assert.Equal(HttpStatusCode.Gone, (await eve.PostAsync($"/v3/sessions/{sessionId}/queued-messages", new { content = "eA==" })).Status);
+        Assert.Equal(HttpStatusCode.Gone, (await eve.GetAsync($"/v3/sessions/{sessionId}/queued-messages")).Status);
+        Assert.Equal(0, (await ada.GetAsync($"/v3/sessions/{sessionId}/messages")).Json.GetProperty("messages").GetArrayLength());
+    }
+
+    // A client may not post under a local id reserved for the session's machine.
+    [Fact]
+    public async Task ReservedLocalId_IsRefusedToAClient()
+    {
+        var ada = await cell.SignInAsync("Ada");
+        var sessionId = CreateSession(cell, ada.AccountId);
+        var refused = await ada.PostAsync($"/v3/sessions/{sessionId}/messages", new { messages = new[] { new { content = "eA==", localId = "daemon:wf-event:d1" } } });
+        Assert.Equal(HttpStatusCode.Forbidden, refused.Status);
+        Assert.Contains("reserved_local_id", refused.Body);
+    }
+}
