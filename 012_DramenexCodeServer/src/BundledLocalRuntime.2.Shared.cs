@@ -251,8 +251,17 @@ internal static partial class BundledLocalRuntime
         throw DeviceAuthException.Unauthorized("Account authorization is required.", "missing_authorization");
     }
 
-    private static Task<AccountActor> RequireRestAccountAsync(HttpContext context, DeviceAuthService deviceAuth) =>
-        Task.FromResult(RequireAccount(context, deviceAuth));
+    /// <summary>
+    /// The account behind a REST call: a client as RequireAccount signs it in, or a machine of the
+    /// account (its daemon reads and posts the sessions it runs; machine.sessions.accept).
+    /// </summary>
+    private static Task<AccountActor> RequireRestAccountAsync(HttpContext context, DeviceAuthService deviceAuth)
+    {
+        var header = context.Request.Headers.Authorization.ToString();
+        if (!string.IsNullOrWhiteSpace(header) && deviceAuth.ValidateBearer(header) is { PrincipalKind: "machine" } machine)
+            return Task.FromResult(ToActor(CreateAuthorizedContext(context.RequestServices.GetRequiredService<AccountAuthorizationPolicy>(), machine, "machine.sessions.accept")));
+        return Task.FromResult(RequireAccount(context, deviceAuth));
+    }
 
     /// <summary>Admin-only settings are answered for any account, since the account itself administers its cell; the actor is only checked to be signed in.</summary>
     private static void OptionalAdminRequest(HttpContext context, AccountActor actor)

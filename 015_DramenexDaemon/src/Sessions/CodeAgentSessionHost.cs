@@ -1,17 +1,23 @@
 using Dramenex.CodeAgent;
 using Dramenex.CodeAgent.Runtime;
 using Dramenex.Daemon.Api;
+using Dramenex.Daemon.Configuration;
 using Dramenex.Daemon.Persistence;
+using Dramenex.Daemon.Transport;
 using Dramenex.Wire;
 using Microsoft.Extensions.AI;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 
 namespace Dramenex.Daemon.Sessions;
 
 /// <summary>
 /// Runs native code-agent sessions inside the daemon: claims the session's provider credential
 /// leases, builds the chat client through the adapter registry, and runs the code agent loop as a
-/// task. The session is registered with the turn router and the envelope bus while it runs.
+/// task. The session is registered with the turn router and the envelope bus while it runs. A
+/// session the cell reserved is opened on the cell (its content key minted here) and joined through
+/// its SessionSocket: the user's messages become the agent's turns, and the agent's envelopes and
+/// stream deltas go back to the cell as the session's messages.
 /// </summary>
 public sealed class CodeAgentSessionHost : ICodeAgentSessionHost
 {
@@ -22,6 +28,9 @@ public sealed class CodeAgentSessionHost : ICodeAgentSessionHost
     private readonly CodeAgentTurnRouter _turnRouter;
     private readonly SessionEnvelopeBus _envelopeBus;
     private readonly CodeAgentCheckpointRegistry _checkpointRegistry;
+    private readonly SessionApiClient _sessionApi;
+    private readonly IOptions<DramenexOptions> _options;
+    private readonly MachineControlEventBus _controlEvents;
     private readonly ILoggerFactory _loggerFactory;
     private readonly ILogger _logger;
 
@@ -33,6 +42,9 @@ public sealed class CodeAgentSessionHost : ICodeAgentSessionHost
         CodeAgentTurnRouter turnRouter,
         SessionEnvelopeBus envelopeBus,
         CodeAgentCheckpointRegistry checkpointRegistry,
+        SessionApiClient sessionApi,
+        IOptions<DramenexOptions> options,
+        MachineControlEventBus controlEvents,
         ILoggerFactory loggerFactory)
     {
         _credentials = credentials;
@@ -42,6 +54,9 @@ public sealed class CodeAgentSessionHost : ICodeAgentSessionHost
         _turnRouter = turnRouter;
         _envelopeBus = envelopeBus;
         _checkpointRegistry = checkpointRegistry;
+        _sessionApi = sessionApi;
+        _options = options;
+        _controlEvents = controlEvents;
         _loggerFactory = loggerFactory;
         _logger = loggerFactory.CreateLogger<CodeAgentSessionHost>();
     }
@@ -79,8 +94,33 @@ public sealed class CodeAgentSessionHost : ICodeAgentSessionHost
             CreateChatClient(credential, model, integrationAccountId),
             (fresh, _) => Task.FromResult(CreateChatClient(fresh, model, integrationAccountId)));
 
-        var session = new DaemonCodeAgentSession(sessionId, envelope =>
-            _logger.LogDebug("codeAgent session {SessionId} emitted {Envelope}.", sessionId, envelope.GetType().Name));
+        var socket = await OpenSessionSocketAsync(workingDirectory, options, model, integrationAccountId, ct).ConfigureAwait(false);
+        var session = socket is null
+            ? new DaemonCodeAgentSession(sessionId, envelope =>
+                _logger.LogDebug("codeAgent session {SessionId} emitted {Envelope}.", sessionId, envelope.GetType().Name))
+            : new DaemonCodeAgentSession(
+                sessionId,
+                socket.SendEnvelope,
+                (turnId, text, thinking, deltaModel) => socket.EmitStreamDelta(turnId ?? string.Empty, text, thinking, deltaModel ?? model));
+        if (socket is not null)
+        {
+            socket.OnUserMessage += message => session.Push(new CodeAgentUserTurn(
+                message.Text,
+                message.PermissionMode,
+                message.Model,
+                message.Thinking,
+                message.AgentFlags,
+                message.AgentFlagControls,
+                FastMode: message.FastMode,
+                DeliveryStyle: message.DeliveryStyle,
+                WorkItemId: message.WorkItemId,
+                SourceMessageId: message.SourceMessageId,
+                ProjectIntelligenceReferences: message.ProjectIntelligenceReferences,
+                WorkflowEventContext: message.WorkflowEventContext,
+                IntegrationAccountId: message.IntegrationAccountId));
+            await socket.ConnectAsync(ct).ConfigureAwait(false);
+            socket.StartLiveness();
+        }
         var runOptions = new CodeAgentRunOptions
         {
             Model = model,
@@ -114,9 +154,54 @@ public sealed class CodeAgentSessionHost : ICodeAgentSessionHost
                 _envelopeBus.Unregister(sessionId);
                 _llmCache.ClearSession(sessionId);
                 chatClient.Dispose();
+                if (socket is not null) await socket.DisposeAsync().ConfigureAwait(false);
             }
         }, CancellationToken.None);
         return new NativeTrackedSession(sessionId, "daemon", cts, runner);
+    }
+
+    /// <summary>
+    /// Opens the session the cell reserved for this spawn (its pending tag) with a content key minted
+    /// here, and the SessionSocket that carries its messages; null for a spawn without a reservation.
+    /// </summary>
+    private async Task<SessionSocket?> OpenSessionSocketAsync(
+        string workingDirectory,
+        SpawnSessionOptions options,
+        string model,
+        string integrationAccountId,
+        CancellationToken ct)
+    {
+        if (string.IsNullOrWhiteSpace(options.PendingSessionTag))
+            return null;
+        var descriptor = await _sessionApi.GetOrCreateAsync(
+            _credentials,
+            workingDirectory,
+            options.MachineId ?? string.Empty,
+            providerBaseUrl: null!,
+            providerApiKey: null!,
+            model,
+            options.ReasoningEffort ?? string.Empty,
+            options.RuntimeMode ?? "none",
+            [],
+            [],
+            environmentContext: null,
+            options.WorkspaceId!,
+            options.ProjectId!,
+            integrationAccountId,
+            options.PendingSessionTag,
+            ct,
+            providerFallbackEnabled: options.ProviderFallbackEnabled,
+            sessionPurpose: options.SessionPurpose!,
+            fastMode: options.FastMode,
+            permissionMode: options.PermissionMode!).ConfigureAwait(false);
+        return new SessionSocket(
+            _credentials,
+            descriptor,
+            _httpFactory.CreateClient("CodeAgentSessionHost"),
+            _options,
+            _loggerFactory.CreateLogger<SessionSocket>(),
+            initialMessageSeq: 0,
+            _controlEvents);
     }
 
     private IChatClient CreateChatClient(LlmCredentialDto credential, string model, string integrationAccountId) =>

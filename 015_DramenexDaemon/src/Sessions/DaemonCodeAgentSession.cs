@@ -7,21 +7,26 @@ namespace Dramenex.Daemon.Sessions;
 
 /// <summary>
 /// One live code-agent session hosted by the daemon: user turns arrive through
-/// <see cref="Push"/>, envelopes leave through the sink the session was created with, and
-/// permission and plan-review questions wait in pending registries until answered.
+/// <see cref="Push"/>, envelopes and stream deltas leave through the sinks the session was created
+/// with, and permission and plan-review questions wait in pending registries until answered.
 /// </summary>
 public sealed class DaemonCodeAgentSession : ICodeAgentSession
 {
     private readonly Action<SessionEnvelope> _sendEnvelope;
+    private readonly Action<string?, string, bool, string?>? _emitStreamDelta;
     private readonly Channel<CodeAgentUserTurn> _turns = Channel.CreateUnbounded<CodeAgentUserTurn>();
     private readonly ConcurrentDictionary<string, TaskCompletionSource<PlanReviewAnswer>> _planReviews = new(StringComparer.Ordinal);
     private readonly Lock _turnLock = new();
     private CancellationTokenSource? _currentTurn;
 
-    public DaemonCodeAgentSession(string sessionId, Action<SessionEnvelope> sendEnvelope)
+    public DaemonCodeAgentSession(
+        string sessionId,
+        Action<SessionEnvelope> sendEnvelope,
+        Action<string?, string, bool, string?>? emitStreamDelta = null)
     {
         SessionId = sessionId;
         _sendEnvelope = sendEnvelope;
+        _emitStreamDelta = emitStreamDelta;
     }
 
     public string SessionId { get; }
@@ -32,6 +37,10 @@ public sealed class DaemonCodeAgentSession : ICodeAgentSession
     public string? TurnPermissionMode { get; private set; }
 
     public void SendEnvelope(SessionEnvelope envelope) => _sendEnvelope(envelope);
+
+    /// <summary>Streams in-flight answer text to the session's stream sink, when it has one.</summary>
+    public void EmitStreamDelta(string? turnId, string text, bool thinking, string? model) =>
+        _emitStreamDelta?.Invoke(turnId, text, thinking, model);
 
     /// <summary>Queues a user turn; false once the session is closed.</summary>
     public bool Push(CodeAgentUserTurn turn) => _turns.Writer.TryWrite(turn);

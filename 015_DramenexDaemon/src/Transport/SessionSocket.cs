@@ -713,7 +713,7 @@ public sealed class SessionSocket : IAsyncDisposable, IRpcSocket
             var payload = await response.Content
                 .ReadFromJsonAsync<QueuedMessageClaimResponse>(PostJson, ct)
                 .ConfigureAwait(false);
-            // A null payload or claimed=false both mean no message was promoted.
+            // A null payload or delivered=false both mean no message was promoted.
             if (payload?.Claimed != true) return false;
 
             // Set before the refresh so a refresh failure is logged as "promoted but not
@@ -1056,7 +1056,7 @@ public sealed class SessionSocket : IAsyncDisposable, IRpcSocket
     }
 
     private sealed record QueuedMessageClaimResponse(
-        [property: System.Text.Json.Serialization.JsonPropertyName("claimed")] bool Claimed);
+        [property: System.Text.Json.Serialization.JsonPropertyName("delivered")] bool Claimed);
 
     private sealed record UploadedAttachmentResponse(
         [property: System.Text.Json.Serialization.JsonPropertyName("ref")] string Ref,
