@@ -9,35 +9,11 @@ namespace Dramenex.Code.Server;
 
 /// <summary>
 /// Helpers of the session message map (BundledLocalRuntime.2.Messages) and its handler class
-/// (BundledLocalRuntime.30): delivery targets, reserved local ids, the session's machine, the
+/// (BundledLocalRuntime.30): reserved local ids, the session's machine, the
 /// message page, and the middleware run over committed messages.
 /// </summary>
 internal static partial class BundledLocalRuntime
 {
-    /// <summary>
-    /// The devices a delivery target reaches: "allDevices" every device of the account (null);
-    /// "desktopsFirst" the online desktop devices, else as "activeDevice"; "activeDevice" the
-    /// online device in front (foreground, then most recently active), else the most recently
-    /// active one. No known device: the empty set.
-    /// </summary>
-    internal static IReadOnlySet<string>? ChooseTargetDevices(IReadOnlyDictionary<string, DevicePresence> presence, string target)
-    {
-        if (string.Equals(target, "allDevices", StringComparison.Ordinal))
-            return null;
-        if (string.Equals(target, "desktopsFirst", StringComparison.Ordinal))
-        {
-            var desktops = presence.Where(p => p.Value.Online && IsDesktopPlatform(p.Value.Platform)).Select(p => p.Key).ToHashSet(StringComparer.Ordinal);
-            if (desktops.Count > 0) return desktops;
-        }
-        var online = presence.Where(p => p.Value.Online).ToList();
-        var active = (online.Count > 0 ? online : presence.ToList())
-            .OrderByDescending(p => p.Value.Foreground)
-            .ThenByDescending(p => p.Value.LastActiveAtMs)
-            .Select(p => p.Key)
-            .FirstOrDefault();
-        return active is null ? new HashSet<string>(StringComparer.Ordinal) : new HashSet<string>([active], StringComparer.Ordinal);
-    }
-
     /// <summary>
     /// Local ids beginning "daemon:" (workflow-event and workbench messages) are the session
     /// machine's: only a machine principal may post them, and only the session's own machine once
