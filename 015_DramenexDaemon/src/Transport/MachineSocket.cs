@@ -307,7 +307,8 @@ public sealed class MachineSocket : IAsyncDisposable, IRpcSocket
         }
     }
 
-    private sealed record RealtimeTokenResponse(string AccessToken, long ExpiresAt, string HubUrl);
+    private sealed record RealtimeTokenResponse(
+        [property: System.Text.Json.Serialization.JsonPropertyName("token")] string AccessToken, long ExpiresAt, string HubUrl);
 
     private sealed record ControlEventEnvelope(string Type, long Sequence, long OccurredAt, JsonElement Payload);
 
