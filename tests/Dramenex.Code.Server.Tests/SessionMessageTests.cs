@@ -27,6 +27,27 @@ public sealed class SessionMessageTests(SessionMessageCell cell) : IClassFixture
         return JsonSerializer.SerializeToElement(session).GetProperty("id").GetString()!;
     }
 
+    // A client's message is stored in the session and read back; its turn waits for the session's
+    // machine, since no machine has launched this session.
+    [Fact]
+    public async Task MessageSentToTheSession_IsStoredAndReadBack()
+    {
+        var ada = await cell.SignInAsync("Ada");
+        var sessionId = CreateSession(cell, ada.AccountId);
+
+        var sent = await ada.PostAsync($"/v3/sessions/{sessionId}/messages", new { messages = new[] { new { content = "aGVsbG8=", localId = "m-1" } } });
+        Assert.Equal(HttpStatusCode.OK, sent.Status);
+        Assert.Equal(1, sent.Json.GetProperty("messages")[0].GetProperty("seq").GetInt32());
+        Assert.Equal("pending", sent.Json.GetProperty("turn").GetProperty("status").GetString());
+        // A retried post under the same local id answers the stored message.
+        var retried = await ada.PostAsync($"/v3/sessions/{sessionId}/messages", new { messages = new[] { new { content = "aGVsbG8=", localId = "m-1" } } });
+        Assert.Equal(sent.Json.GetProperty("messages")[0].GetProperty("id").GetString(), retried.Json.GetProperty("messages")[0].GetProperty("id").GetString());
+
+        var read = (await ada.GetAsync($"/v3/sessions/{sessionId}/messages")).Json.GetProperty("messages");
+        Assert.Equal(1, read.GetArrayLength());
+        Assert.Equal(("m-1", "encrypted", "aGVsbG8="), (read[0].GetProperty("localId").GetString(), read[0].GetProperty("content").GetProperty("t").GetString(), read[0].GetProperty("content").GetProperty("c").GetString()));
+    }
+
     // A queued message is added and listed, then claimed into the session by the client (send-now):
     // it leaves the queue and reads back as the session's next message.
     [Fact]
