@@ -26,7 +26,7 @@ internal static partial class BundledLocalRuntime
             HttpContext context,
             DeviceAuthService deviceAuth,
             string sessionId,
-            int? after,
+            [Microsoft.AspNetCore.Mvc.FromQuery(Name = "after_seq")] int? after,
             int? limit) =>
         {
             var actor = RequireRestAccountAsync(context, deviceAuth).GetAwaiter().GetResult();

@@ -46,6 +46,11 @@ public sealed class SessionMessageTests(SessionMessageCell cell) : IClassFixture
         var read = (await ada.GetAsync($"/v3/sessions/{sessionId}/messages")).Json.GetProperty("messages");
         Assert.Equal(1, read.GetArrayLength());
         Assert.Equal(("m-1", "encrypted", "aGVsbG8="), (read[0].GetProperty("localId").GetString(), read[0].GetProperty("content").GetProperty("t").GetString(), read[0].GetProperty("content").GetProperty("c").GetString()));
+
+        // The session's machine reads on from the last sequence number it saw.
+        await ada.PostAsync($"/v3/sessions/{sessionId}/messages", new { messages = new[] { new { content = "YWdhaW4=", localId = "m-2" } } });
+        var after = (await ada.GetAsync($"/v3/sessions/{sessionId}/messages?after_seq=1")).Json.GetProperty("messages");
+        Assert.Equal(2, Assert.Single(after.EnumerateArray()).GetProperty("seq").GetInt32());
     }
 
     // A queued message is added and listed, then claimed into the session by the client (send-now):
