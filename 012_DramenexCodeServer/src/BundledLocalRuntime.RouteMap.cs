@@ -21,6 +21,7 @@ internal static partial class BundledLocalRuntime
         UseDeviceAuthExceptionResults(app);
         RouteHomeDir = homeDir;
         MapAccountAndMachineRoutes(app, homeDir, store, llmProviders, storageProviders, coordinationStore, environmentStore, controlEvents);
+        MapSessionMessageRoutes(app, homeDir, store, llmProviders, storageProviders, coordinationStore, environmentStore, controlEvents);
         MapAccountDefaultsAndKvEndpoints(app, store);
         MapAnalyticsReadEndpoints(app, store);
         MapProjectAndSessionRoutes(app, homeDir, store, llmProviders, storageProviders, coordinationStore, environmentStore, controlEvents);
