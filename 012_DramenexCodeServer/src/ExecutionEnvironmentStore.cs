@@ -574,7 +574,7 @@ internal sealed class ExecutionEnvironmentStore(IDbContextFactory<CellDbContext>
             environment => environment.AccountId == accountId && environment.Id == environmentId,
             cancellationToken);
         var snapshot = Map(updated);
-        return new ExecutionEnvironmentMutationResult(snapshot, operationTaskId);
+        return new ExecutionEnvironmentMutationResult(snapshot);
     }
 
     public async Task<ExecutionEnvironmentSnapshot> ApplyDaemonStateAsync(

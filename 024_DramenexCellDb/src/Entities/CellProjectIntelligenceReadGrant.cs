@@ -17,7 +17,7 @@ public sealed class CellProjectIntelligenceReadGrant
     public string SessionId { get; set; } = string.Empty;
     public bool AllowsChildSessions { get; set; }
     public string? RevocationReason { get; set; }
-    public string ClientPrincipalKind { get; set; } = string.Empty;
+    public string ClientPrincipalKind { get; set; } = "client";
 
     public CellAccount? Account { get; set; }
     public CellAuthPrincipal? ClientPrincipal { get; set; }

@@ -6,7 +6,7 @@ public sealed class CellProjectIntelligenceSessionExecutionGrant
     public string Id { get; set; } = string.Empty;
     public string AccountId { get; set; } = string.Empty;
     public string ClientPrincipalId { get; set; } = string.Empty;
-    public string ClientPrincipalKind { get; set; } = string.Empty;
+    public string ClientPrincipalKind { get; set; } = "client";
     public string ProjectId { get; set; } = string.Empty;
     public string WorkspaceId { get; set; } = string.Empty;
     public string SessionId { get; set; } = string.Empty;
