@@ -334,7 +334,7 @@ internal static partial class ProjectIntelligenceEndpoints
         });
     }
 
-    /// <summary>The process routes (ProjectIntelligenceEndpoints.Processes.cs, not in this build).</summary>
+    /// <summary>The process routes (ProjectIntelligenceEndpoints.Processes.cs).</summary>
     static partial void MapProcessRoutes(WebApplication app);
 
     private static void MapPublicationPreparationRoutes(WebApplication app)

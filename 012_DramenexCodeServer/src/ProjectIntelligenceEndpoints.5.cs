@@ -11,51 +11,6 @@ namespace Dramenex.Code.Server;
 internal static partial class ProjectIntelligenceEndpoints
 {
     /// <summary>
-    /// Requires the projects.manage scope, the dramenex-code client principal, at least one
-    /// provider with capabilities, and an active, non-archived session whose workspace resolves
-    /// locally. The run starts only after all of these checks pass.
-    /// </summary>
-    internal static async Task<IResult> StartProcessAsync(HttpContext http, DeviceAuthService auth, ProjectIntelligenceWorkflowService service, IDbContextFactory<CellDbContext> factory, WorkflowRuntimeOptions options, ProjectIntelligenceProcessStart body, string projectId, CancellationToken ct)
-    {
-        var (actor, failure) = Authorize(http, auth, projectId, "projects.manage");
-        if (failure is not null) return failure;
-        if (!actor.IsClient || actor.ApplicationId != "app.dramenex-code")
-            return Results.Json(new { error = "code_principal_required" }, statusCode: 403);
-
-        IReadOnlyList<WorkflowVNextProviderAccountChoice> providers;
-        providers = await ProcessProviders(http, actor.AccountId, ct).ConfigureAwait(false);
-        // A provider whose Capabilities is null or empty does not count, so an empty provider list
-        // is rejected with 400.
-        if (!providers.Any(p => p.Capabilities?.Any() == true))
-            return Results.Json(new { error = "authorized_workflow_model_required" }, statusCode: 400);
-
-        try
-        {
-            await using var db = await factory.CreateDbContextAsync(ct).ConfigureAwait(false);
-            // If more than one session row matches, SingleOrDefaultAsync throws
-            // InvalidOperationException, and the catch below turns that into a 400.
-            var sessionId = await db.Sessions.AsNoTracking()
-                .Where(row => row.AccountId == actor.AccountId && row.ProjectId == projectId && row.Id == body.SessionId && row.Active && !row.Archived)
-                .Select(row => row.WorkspaceId)
-                .SingleOrDefaultAsync(ct).ConfigureAwait(false);
-            // When no session matches, the resolver receives an empty string and decides whether
-            // the scope is acceptable.
-            var scoped = await ProjectIntelligenceWorkspaceScopeResolver.ResolveLocalWorkspaceAsync(
-                factory, options.HomeDir, actor.AccountId, projectId, sessionId ?? "", ct).ConfigureAwait(false);
-            if (scoped?.Ok != true)
-                return Results.Json(new { error = scoped?.Code ?? "active_project_session_required" }, statusCode: 400);
-            var result = await service.StartAsync(actor, projectId, body, ct).ConfigureAwait(false);
-            return Results.Json(result, JsonOptions);
-        }
-        catch (Exception exception) when (exception is ArgumentException or InvalidOperationException)
-        {
-            // Only "idempotency_key_reused" maps to 409. Every other ArgumentException or
-            // InvalidOperationException becomes a 400 that carries its message.
-            return Results.Json(new { error = exception.Message }, statusCode: exception.Message == "idempotency_key_reused" ? 409 : 400);
-        }
-    }
-
-    /// <summary>
     /// Builds up to 100 entries: pending approval tasks, stale AI findings, and at most one entry
     /// asking to restore file scope.
     /// </summary>

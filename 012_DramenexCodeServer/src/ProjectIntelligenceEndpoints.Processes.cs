@@ -10,9 +10,8 @@ using Microsoft.Extensions.Logging;
 
 namespace Dramenex.Code.Server;
 
-// Another version's process routes: they run on workflow instances, launch tokens and durable
-// workflow records this build does not have, and no client calls them, so this file stays out of
-// the build and MapRoutes maps no process routes.
+// The process routes, on this build's WorkflowVNext runs (ProjectIntelligenceWorkflowService) and
+// the review undo of ProjectIntelligenceEndpoints.Review.cs.
 internal static partial class ProjectIntelligenceEndpoints
 {
     /// <summary>
@@ -31,6 +30,51 @@ internal static partial class ProjectIntelligenceEndpoints
             http.RequestServices.GetRequiredService<IProviderApplicationGrantStore>(),
             DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             ct: ct);
+
+    /// <summary>
+    /// Requires the projects.manage scope, the dramenex-code client principal, at least one
+    /// provider with capabilities, and an active, non-archived session whose workspace resolves
+    /// locally. The run starts only after all of these checks pass.
+    /// </summary>
+    internal static async Task<IResult> StartProcessAsync(HttpContext http, DeviceAuthService auth, ProjectIntelligenceWorkflowService service, IDbContextFactory<CellDbContext> factory, WorkflowRuntimeOptions options, ProjectIntelligenceProcessStart body, string projectId, CancellationToken ct)
+    {
+        var (actor, failure) = Authorize(http, auth, projectId, "projects.manage");
+        if (failure is not null) return failure;
+        if (!actor.IsClient || actor.ApplicationId != "app.dramenex-code")
+            return Results.Json(new { error = "code_principal_required" }, statusCode: 403);
+
+        IReadOnlyList<WorkflowVNextProviderAccountChoice> providers;
+        providers = await ProcessProviders(http, actor.AccountId, ct).ConfigureAwait(false);
+        // A provider whose Capabilities is null or empty does not count, so an empty provider list
+        // is rejected with 400.
+        if (!providers.Any(p => p.Capabilities?.Any() == true))
+            return Results.Json(new { error = "authorized_workflow_model_required" }, statusCode: 400);
+
+        try
+        {
+            await using var db = await factory.CreateDbContextAsync(ct).ConfigureAwait(false);
+            // If more than one session row matches, SingleOrDefaultAsync throws
+            // InvalidOperationException, and the catch below turns that into a 400.
+            var sessionId = await db.Sessions.AsNoTracking()
+                .Where(row => row.AccountId == actor.AccountId && row.ProjectId == projectId && row.Id == body.SessionId && row.Active && !row.Archived)
+                .Select(row => row.WorkspaceId)
+                .SingleOrDefaultAsync(ct).ConfigureAwait(false);
+            // When no session matches, the resolver receives an empty string and decides whether
+            // the scope is acceptable.
+            var scoped = await ProjectIntelligenceWorkspaceScopeResolver.ResolveLocalWorkspaceAsync(
+                factory, options.HomeDir, actor.AccountId, projectId, sessionId ?? "", ct).ConfigureAwait(false);
+            if (scoped?.Ok != true)
+                return Results.Json(new { error = scoped?.Code ?? "active_project_session_required" }, statusCode: 400);
+            var result = await service.StartAsync(actor, projectId, body, ct).ConfigureAwait(false);
+            return Results.Json(result, JsonOptions);
+        }
+        catch (Exception exception) when (exception is ArgumentException or InvalidOperationException)
+        {
+            // Only "idempotency_key_reused" maps to 409. Every other ArgumentException or
+            // InvalidOperationException becomes a 400 that carries its message.
+            return Results.Json(new { error = exception.Message }, statusCode: exception.Message == "idempotency_key_reused" ? 409 : 400);
+        }
+    }
 
     static partial void MapProcessRoutes(WebApplication app)
     {
@@ -52,74 +96,31 @@ internal static partial class ProjectIntelligenceEndpoints
             }, JsonOptions);
         });
 
-        app.MapPost("/v1/projects/{projectId}/intelligence/processes", async (
-            HttpContext http,
-            DeviceAuthService auth,
-            ProjectIntelligenceWorkflowService workflows,
-            IDbContextFactory<CellDbContext> contextFactory,
-            WorkflowRuntimeOptions workflowOptions,
-            ProjectIntelligenceProcessStart request,
-            string projectId,
-            CancellationToken cancellationToken) =>
-        {
-            var (claims, error) = Authorize(http, auth, projectId, "projects.manage");
-            if (error is not null) return error;
-            var start = await workflows.StartAsync(claims!.AccountId, projectId, request, cancellationToken);
-            // The launch token and the durable identity are returned only when a process actually
-            // started and has an instance id.
-            if (start.Code == ProjectIntelligenceProcessStatus.Started && start.InstanceId is not null)
-            {
-                // The token binds the instance, project and account under the workflow launch
-                // secret.
-                var t = ProjectIntelligenceLaunchToken.Create(workflowOptions.WorkflowJobLaunchTokenSecret!, start.InstanceId, projectId, claims.AccountId);
-                await using var db = await contextFactory.CreateDbContextAsync(cancellationToken);
-                // The instance row is expected to exist right after a successful start.
-                // SingleAsync throws if it is missing or duplicated.
-                var instance = await db.WorkflowInstances.AsNoTracking().SingleAsync(x => x.Tenant == start.InstanceId, cancellationToken);
-                // The identity is built from the instance's template package id, version, content
-                // hash and bindings hash as stored at start.
-                var id = new ProjectIntelligenceDurableLaunchIdentity(instance.TemplatePackageId, instance.TemplatePackageVersion, instance.TemplateContentHash, instance.TemplateBindingsHash).Encode();
-                return Results.Json(new ProjectIntelligenceProcessStartResponse(true, ProjectIntelligenceProcessStatus.Started, start.InstanceId, start.WorkItemId, t, id), JsonOptions);
-            }
-            // Missing project or work item maps to 404, an unavailable command or process to 503,
-            // and every other status to 400.
-            var status = start.Code is ProjectIntelligenceProcessStatus.ProjectNotFound or ProjectIntelligenceProcessStatus.WorkItemNotFound
-                ? StatusCodes.Status404NotFound
-                : start.Code is ProjectIntelligenceProcessStatus.CommandUnavailable or ProjectIntelligenceProcessStatus.ProcessUnavailable
-                    ? StatusCodes.Status503ServiceUnavailable
-                    : StatusCodes.Status400BadRequest;
-            return Results.Json(new ProjectIntelligenceProcessStartResponse(start.Ok, start.Code), JsonOptions, statusCode: status);
-        });
+        app.MapPost("/v1/projects/{projectId}/intelligence/processes", StartProcessAsync);
 
         app.MapGet("/v1/projects/{projectId}/intelligence/processes", async (
             HttpContext http,
             DeviceAuthService auth,
             IDbContextFactory<CellDbContext> contextFactory,
-            WorkflowVNextStore workflows,
-            ProjectIntelligenceStore intelligence,
             string projectId,
             CancellationToken cancellationToken) =>
         {
             var (claims, error) = Authorize(http, auth, projectId, "projects.read");
             if (error is not null) return error;
             await using var db = await contextFactory.CreateDbContextAsync(cancellationToken);
-            var project = await db.Projects.AsNoTracking()
-                .SingleOrDefaultAsync(x => x.AccountId == claims!.AccountId && x.Id == projectId, cancellationToken);
-            if (project is null) return Results.Json(new { error = "project_not_found" }, JsonOptions, statusCode: 404);
-            // The current instance id is read from the project's metadata, not from the workflow
-            // store.
-            var ids = ProjectIntelligenceDurableWorkflow.ReadIds(project.Metadata.RootElement.GetProperty("source.projectIntelligence"));
-            var instance = ids.InstanceId is null ? null : await workflows.GetInstanceAsync(ids.InstanceId, cancellationToken);
-            var work = instance?.WorkItemId is null ? null : await intelligence.GetWorkforceItemAsync(claims!.AccountId, project.Id, instance.WorkItemId, cancellationToken);
-            // The receipt is the first entry in the work item's results whose instanceId equals
-            // the current instance. It stays null when results are not an array or nothing
-            // matches.
-            var receipt = work?.Results is not { ValueKind: JsonValueKind.Array } arr ? default(JsonElement?) : arr.EnumerateArray().FirstOrDefault(x => x.TryGetProperty("instanceId", out var id) && id.GetString() == ids.InstanceId);
-            // runId repeats instanceId.
-            return Results.Json(new { ok = true, projectId = project.Id, currentProcess = ProjectIntelligenceDurableWorkflow.CurrentProcess(ids, instance is null ? null : new(instance.State, instance.Tenant, instance.WorkItemId, null), work is null ? null : new(work.CaptureState), receipt), state = instance?.State, instanceId = ids.InstanceId, runId = ids.InstanceId, workItemId = instance?.WorkItemId }, JsonOptions);
+            if (!await db.Projects.AsNoTracking().AnyAsync(x => x.AccountId == claims!.AccountId && x.Id == projectId, cancellationToken))
+                return Results.Json(new { error = "project_not_found" }, JsonOptions, statusCode: 404);
+            // ProjectIntelligenceWorkflowService starts each process as a run caused by
+            // "project-intelligence:<mode>"; the newest run is the current process.
+            var runs = await db.WorkflowVNextRuns.AsNoTracking()
+                .Where(x => x.AccountId == claims!.AccountId && x.ProjectId == projectId && x.Cause != null && x.Cause.StartsWith("project-intelligence:"))
+                .OrderByDescending(x => x.CreatedAt).Take(50)
+                .Select(x => new { runId = x.Id, instanceId = x.InstanceId, mode = x.Cause!.Substring("project-intelligence:".Length), state = x.State, createdAt = x.CreatedAt, finishedAt = x.FinishedAt })
+                .ToListAsync(cancellationToken);
+            return Results.Json(new { ok = true, projectId, currentProcess = runs.FirstOrDefault(), processes = runs }, JsonOptions);
         });
 
-        app.MapPost("/v1/projects/{projectId}/intelligence/processes/findings/{findingId}/undo", async (
+        app.MapPost("/v1/projects/{projectId}/intelligence/processes/findings/{findingId}/undo", (
             HttpContext http,
             DeviceAuthService auth,
             ProjectIntelligenceStore store,
@@ -129,51 +130,6 @@ internal static partial class ProjectIntelligenceEndpoints
             string findingId,
             JsonElement body,
             CancellationToken cancellationToken) =>
-        {
-            var (claims, error) = Authorize(http, auth, projectId, "projects.manage");
-            if (error is not null) return error;
-            // An undo is recorded as finding feedback with the Undo action. Notes are optional and
-            // the idempotency key is read from the body.
-            var result = await maintenanceService.RecordFindingFeedbackAsync(
-                claims!.AccountId,
-                projectId,
-                new ProjectIntelligenceMaintenanceFeedbackRequest(
-                    findingId,
-                    ProjectIntelligenceFindingFeedbackAction.Undo,
-                    body.TryGetProperty("notes", out var notes) ? notes.GetString() : null,
-                    body.GetProperty("idempotencyKey").GetString() ?? string.Empty),
-                cancellationToken);
-            if (result.Ok)
-            {
-                // The work item is looked up afterwards through the action saved under the same
-                // idempotency key, with transient database failures retried. It is null when no
-                // action matches.
-                var workItemId = await contextFactory.WithTransientRetryAsync(async retryCancellationToken =>
-                {
-                    await using var db = await contextFactory.CreateDbContextAsync(retryCancellationToken);
-                    return await db.Actions.AsNoTracking()
-                        .Where(x => x.AccountId == claims.AccountId && x.IdempotencyKey == body.GetProperty("idempotencyKey").GetString())
-                        .Select(x => x.TargetWorkItemId)
-                        .SingleOrDefaultAsync(retryCancellationToken);
-                }, cancellationToken);
-                // Here a failed publish is not caught, so it surfaces as an error even though the
-                // feedback was already saved.
-                await http.RequestServices.GetRequiredService<ControlEventPublisher>().InvalidateAccountAsync(
-                    claims.AccountId,
-                    "project-intelligence",
-                    new { projectId, findingId, workItemId, sequence = result.Feedback!.Sequence },
-                    cancellationToken);
-            }
-            // Both revision and idempotency conflicts are 409. A stale resource maps to 400, the
-            // same as the default.
-            return Results.Json(result, JsonOptions, statusCode: result.Code switch
-            {
-                ProjectIntelligenceMaintenanceCodes.Saved => StatusCodes.Status200OK,
-                ProjectIntelligenceMaintenanceCodes.RevisionConflict => StatusCodes.Status409Conflict,
-                ProjectIntelligenceMaintenanceCodes.IdempotencyConflict => StatusCodes.Status409Conflict,
-                ProjectIntelligenceMaintenanceCodes.StaleResource => StatusCodes.Status400BadRequest,
-                _ => StatusCodes.Status400BadRequest,
-            });
-        });
+            ArchiveFindingAsync(http, auth, projectId, findingId, body, store, contextFactory, maintenanceService, cancellationToken));
     }
 }
