@@ -7,8 +7,7 @@ namespace Dramenex.Code.Server;
 /// Serves the daemon's native-execution store operations from the cell's DurableExecutionStore. Every
 /// operation must first be authorized for the exact native identity. With admission enforced, a
 /// renewal or completion must come from the claim that admission bound, and a terminal command's
-/// admission is released afterwards. Claiming and start intent need claim-issuing store members
-/// that the built DurableExecutionStore does not hold; they are refused.
+/// admission is released afterwards.
 /// </summary>
 internal sealed class DurableNativeExecutionStoreAdapter : IDurableNativeExecutionStore
 {
@@ -49,11 +48,24 @@ internal sealed class DurableNativeExecutionStoreAdapter : IDurableNativeExecuti
         => await AuthorizedAsync(identity, DurableNativeExecutionOperation.Continue, cancellationToken).ConfigureAwait(false)
             && await _store.ReconcileExpiredClaimAsync(identity.AccountId, identity.ExecutionId, observedClaimId, observedLeaseExpiresAt, cancellationToken).ConfigureAwait(false);
 
-    public Task<DurableNativeExecutionClaim> ClaimAsync(DurableNativeExecutionIdentity identity, TimeSpan lease, CancellationToken cancellationToken)
-        => Task.FromResult<DurableNativeExecutionClaim>(Refused<DurableNativeExecutionClaim>(nameof(ClaimAsync), identity)!);
+    public async Task<DurableNativeExecutionClaim> ClaimAsync(DurableNativeExecutionIdentity identity, TimeSpan lease, CancellationToken cancellationToken)
+    {
+        if (!await AuthorizedAsync(identity, DurableNativeExecutionOperation.Start, cancellationToken).ConfigureAwait(false)) return null!;
+        // The snapshot is read first so that a row of another target is never claimed.
+        if (ToRecord(await _store.GetAsync(identity.AccountId, identity.ExecutionId, cancellationToken).ConfigureAwait(false), identity) is null) return null!;
+        var claim = await _store.ClaimExecutionFencedAsync(identity.AccountId, identity.MachineId, identity.ExecutionId, lease, cancellationToken).ConfigureAwait(false);
+        var record = claim is null ? null : ToRecord(claim.Snapshot, identity);
+        return record is null ? null! : new DurableNativeExecutionClaim(record, claim!.ClaimId, record.ClaimLeaseExpiresAt ?? 0);
+    }
 
-    public Task<bool> MarkStartIntentAsync(DurableNativeExecutionIdentity identity, string claimId, CancellationToken cancellationToken)
-        => Task.FromResult(Refused<bool>(nameof(MarkStartIntentAsync), identity));
+    public async Task<bool> MarkStartIntentAsync(DurableNativeExecutionIdentity identity, string claimId, CancellationToken cancellationToken)
+    {
+        if (!await AuthorizedAsync(identity, DurableNativeExecutionOperation.Start, cancellationToken).ConfigureAwait(false)
+            || (_leaseBinding is not null && !await _leaseBinding.IsBoundAsync(identity, claimId, cancellationToken).ConfigureAwait(false)))
+            return false;
+        var started = await _store.TryBeginAsync(identity.AccountId, identity.ExecutionId, claimId, cancellationToken).ConfigureAwait(false);
+        return started is { Started: true } && ToRecord(started.Snapshot, identity) is not null;
+    }
 
     public async Task<bool> RenewClaimAsync(DurableNativeExecutionIdentity identity, string claimId, TimeSpan lease, CancellationToken cancellationToken)
         => await AuthorizedAsync(identity, DurableNativeExecutionOperation.Continue, cancellationToken).ConfigureAwait(false)
@@ -95,12 +107,6 @@ internal sealed class DurableNativeExecutionStoreAdapter : IDurableNativeExecuti
     {
         ArgumentNullException.ThrowIfNull(identity);
         return await _authority.IsAuthorizedAsync(identity, operation, cancellationToken).ConfigureAwait(false);
-    }
-
-    private T? Refused<T>(string operation, DurableNativeExecutionIdentity identity)
-    {
-        _logger?.LogWarning("Native execution {Operation} for {ExecutionId} is refused: the claim-issuing store is not available.", operation, identity?.ExecutionId);
-        return default;
     }
 
     /// <summary>A snapshot of another machine or target is not this identity's record.</summary>

@@ -94,7 +94,7 @@ public sealed class ExecutionTests : IDisposable
         Assert.Equal(("running", null), (running.LifecycleState, running.OperationTaskId));
 
         var stop = await store.BeginLifecycleActionAsync(client.AccountId, created.Id, "stop", false, CancellationToken.None);
-        Assert.Equal("stopping", stop.Environment.LifecycleState);
+        Assert.Equal(("stopping", null), (stop.Environment.LifecycleState, stop.BlockedReason));
         using (var db = Contexts.CreateDbContext())
             Assert.Equal("execution-environment.stop", db.Tasks.Single(task => task.Id == stop.Environment.OperationTaskId).Type);
         var busy = await Assert.ThrowsAsync<InvalidOperationException>(() => store.BeginLifecycleActionAsync(client.AccountId, created.Id, "start", false, CancellationToken.None));
@@ -127,30 +127,27 @@ public sealed class ExecutionTests : IDisposable
     }
 
     [Fact]
-    public async Task NativeMachineStoreServesOnlyTheAuthorizedIdentityOfACellExecution()
+    public async Task NativeMachineStoreClaimsStartsAndCompletesOnlyTheAuthorizedIdentityOfACellExecution()
     {
         var (client, machineId) = await ClientWithSessionOnPairedMachineAsync();
         var executions = new DurableExecutionStore(Contexts);
         var submitted = await executions.SubmitAsync(new DurableExecutionSubmit(client.AccountId, machineId, "env_1", "op-1", "ls", ".", 1000, "ses_1", "prn_1"), CancellationToken.None);
-        long startedAt;
-        using (var db = Contexts.CreateDbContext())
-        {
-            var row = db.CommandExecutions.Single();
-            (row.State, row.ClaimId, row.ClaimLeaseExpiresAt, row.StartedAt) = ("running", "clm_1", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 60_000, row.CreatedAt);
-            startedAt = row.CreatedAt;
-            db.SaveChanges();
-        }
         var store = new DurableNativeExecutionStoreAdapter(executions, null!, new FenceAuthority("fence-ok"), null, null, null, null!, null);
         var identity = new Dramenex.Daemon.Sessions.Isolation.DurableNativeExecutionIdentity(client.AccountId, machineId, "env_1", "run_1", "att_1", "op-1", submitted.Id, "fence-ok");
 
         Assert.False(store.AdmissionEnforced);
         Assert.Null(await store.GetAsync(identity with { Fence = "fence-old" }, CancellationToken.None));
-        Assert.Null(await store.GetAsync(identity with { MachineId = "mch_other" }, CancellationToken.None));
+        Assert.Null(await store.ClaimAsync(identity with { MachineId = "mch_other" }, TimeSpan.FromMinutes(1), CancellationToken.None));
+        var claim = await store.ClaimAsync(identity, TimeSpan.FromMinutes(1), CancellationToken.None);
+        Assert.Equal("dispatched", claim.Record.State);
+        Assert.Null(await store.ClaimAsync(identity, TimeSpan.FromMinutes(1), CancellationToken.None));
+        Assert.False(await store.MarkStartIntentAsync(identity, "clm_other", CancellationToken.None));
+        Assert.True(await store.MarkStartIntentAsync(identity, claim.ClaimId, CancellationToken.None));
         var record = await store.GetAsync(identity, CancellationToken.None);
-        Assert.Equal(("running", "clm_1", (long?)startedAt), (record.State, record.ClaimId, record.StartedAt));
-        Assert.True(await store.AppendOutputAsync(identity, "clm_1", "stdout", "hi", false, CancellationToken.None));
+        Assert.Equal(("running", claim.ClaimId), (record.State, record.ClaimId));
+        Assert.True(await store.AppendOutputAsync(identity, claim.ClaimId, "stdout", "hi", false, CancellationToken.None));
         Assert.False(await store.AppendOutputAsync(identity, "clm_2", "stdout", "no", false, CancellationToken.None));
-        var completed = await store.CompleteAsync(identity, "clm_1", "succeeded", 0, null, CancellationToken.None);
+        var completed = await store.CompleteAsync(identity, claim.ClaimId, "succeeded", 0, null, CancellationToken.None);
         Assert.Equal(("succeeded", (int?)0, (string?)null), (completed.State, completed.ExitCode, completed.ClaimId));
         var page = await store.ReadOutputAsync(identity, 0, CancellationToken.None);
         Assert.Equal(["hi"], page.Chunks.Select(chunk => chunk.Text));
