@@ -25,6 +25,7 @@ public sealed class ExecutionTests : IDisposable
     readonly DeviceAuthService _auth;
     readonly DeviceAuthDatabase _database;
     string? _machineToken;
+    string? _clientToken;
 
     public ExecutionTests()
     {
@@ -262,6 +263,51 @@ public sealed class ExecutionTests : IDisposable
         Assert.Equal(("linux", 2, ExecutionWorkerConnectivity.Connected), (snapshot!.OperatingSystem, snapshot.WorkerSlotCapacity, snapshot.Connectivity));
     }
 
+    // Through the cell's routes: stopping and starting a sandbox answer 202 with the operation's
+    // task, which the background-task routes list; a cancellable task is cancelled, and once its
+    // producer reports it cancelled it is cleared; an active task is not deleted.
+    [Fact]
+    public async Task EnvironmentLifecycleAnswers202WithItsTaskAndBackgroundTasksAreListedCancelledAndCleared()
+    {
+        var (client, machineId) = await ClientWithSessionOnPairedMachineAsync();
+        var clientToken = _clientToken!;
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseTestServer();
+        builder.Services.AddSingleton(_auth).AddSingleton(Contexts).AddSingleton(Events()).AddSingleton<ExecutionEnvironmentStore>().AddSingleton<BackgroundTaskStore>();
+        await using var app = builder.Build();
+        ExecutionEnvironmentEndpoints.MapRoutes(app);
+        BackgroundTaskEndpoints.MapRoutes(app);
+        await app.StartAsync();
+        var http = app.GetTestClient();
+        async Task<System.Text.Json.JsonElement> Send(HttpMethod method, string path, object? body = null, string? token = null, int status = 200)
+        {
+            using var request = new HttpRequestMessage(method, path) { Content = body is null ? null : System.Net.Http.Json.JsonContent.Create(body) };
+            request.Headers.TryAddWithoutValidation("Authorization", "DPoP " + (token ?? clientToken));
+            using var response = await http.SendAsync(request);
+            Assert.Equal(status, (int)response.StatusCode);
+            return System.Text.Json.JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.Clone();
+        }
+
+        var stop = await Send(HttpMethod.Post, "/v1/execution-environments/env_1/stop", new { }, status: 202);
+        var stopTask = stop.GetProperty("taskId").GetString()!;
+        Assert.Equal(("stopping", stopTask), (stop.GetProperty("environment").GetProperty("lifecycleState").GetString(), stop.GetProperty("environment").GetProperty("operationTaskId").GetString()));
+        await app.Services.GetRequiredService<ExecutionEnvironmentStore>().ApplyDaemonStateAsync(client.AccountId, machineId, "env_1", "stopped", "healthy", null, "/data/env_1", null, null, null, stopTask, CancellationToken.None);
+        var start = await Send(HttpMethod.Post, "/v1/execution-environments/env_1/start", new { }, status: 202);
+        Assert.Equal("starting", start.GetProperty("environment").GetProperty("lifecycleState").GetString());
+
+        var tasks = app.Services.GetRequiredService<BackgroundTaskStore>();
+        await tasks.UpsertAsync(client.AccountId, new BackgroundTaskSnapshot("task_dl", "download", null, null, null, null, null, null, "running", "Download", null, null, null, null, null, true, null, null, 1, 1, 1, null, 1), "server");
+        var listed = await Send(HttpMethod.Get, "/v1/background-tasks");
+        Assert.Equal(new[] { "task_dl", start.GetProperty("taskId").GetString()!, stopTask }.Order(), listed.GetProperty("tasks").EnumerateArray().Select(task => task.GetProperty("id").GetString()!).Order());
+        Assert.False((await Send(HttpMethod.Post, "/v1/background-tasks/cancel", new { taskId = stopTask })).GetProperty("ok").GetBoolean());
+        Assert.True((await Send(HttpMethod.Post, "/v1/background-tasks/cancel", new { taskId = "task_dl" })).GetProperty("ok").GetBoolean());
+        await Send(HttpMethod.Delete, "/v1/background-tasks/task_dl", status: 409);
+        var cancelling = (await tasks.FindAsync(client.AccountId, "task_dl"))!;
+        await tasks.UpsertAsync(client.AccountId, cancelling with { State = "cancelled", FinishedAt = 2, ProducerVersion = cancelling.ProducerVersion + 1 }, "server");
+        Assert.Equal(["task_dl"], (await Send(HttpMethod.Post, "/v1/background-tasks/clear")).GetProperty("cleared").EnumerateArray().Select(id => id.GetString()));
+        await Send(HttpMethod.Get, "/v1/background-tasks/task_dl", status: 404);
+    }
+
     static ControlEventPublisher Events() =>
         new(new ServiceCollection().AddLogging().AddSignalR().Services.BuildServiceProvider()
             .GetRequiredService<Microsoft.AspNetCore.SignalR.IHubContext<ControlHub>>());
@@ -280,6 +326,7 @@ public sealed class ExecutionTests : IDisposable
         var machineSession = await _auth.OpenDeviceSessionAsync(new DeviceSessionRequest(B64(machineKey.PublicKey), now,
             B64(PublicKeyAuth.SignDetached(Encoding.UTF8.GetBytes(message), machineKey.PrivateKey)), "dramenex-daemon", "box", DpopPublicKey: B64(dpop.PublicKey)));
         _machineToken = machineSession.AccessToken;
+        _clientToken = client.AccessToken;
         using (var db = Contexts.CreateDbContext())
         {
             db.ExecutionEnvironments.Add(new() { Id = "env_1", AccountId = client.AccountId, Name = "box", MachineId = machineSession.MachineId, CreatedAt = 1, UpdatedAt = 1 });
