@@ -308,6 +308,43 @@ public sealed class ExecutionTests : IDisposable
         await Send(HttpMethod.Get, "/v1/background-tasks/task_dl", status: 404);
     }
 
+    // A client issues a session execution grant for its session on the paired machine; the machine
+    // writes the session's todos and a decision with it, and without it both are refused.
+    [Fact]
+    public async Task SessionExecutionGrantLetsTheMachineWriteTodosAndADecision()
+    {
+        var (client, _) = await ClientWithSessionOnPairedMachineAsync();
+        using (var db = Contexts.CreateDbContext())
+        {
+            db.Projects.Single().ProjectIntelligenceEnabled = true;
+            db.Sessions.Single().Active = true;
+            db.SessionMessages.Add(new() { Id = "msg_1", AccountId = client.AccountId, SessionId = "ses_1", ContentCiphertext = "c2VhbGVk", ContentType = "text", CreatedAt = 5, UpdatedAt = 5 });
+            db.SaveChanges();
+        }
+        var services = new ServiceCollection().AddSingleton(Contexts).AddSingleton(_database).AddSingleton(new AccountAuthorizationPolicy())
+            .AddSingleton<ApplicationAuthorizationService>().AddSingleton<ProjectIntelligenceStore>().AddSingleton<ProjectIntelligenceReadGrantService>()
+            .AddSingleton<ProjectIntelligenceSessionExecutionGrantService>().BuildServiceProvider();
+        var grants = services.GetRequiredService<ProjectIntelligenceSessionExecutionGrantService>();
+        var machine = _auth.ValidateBearer("DPoP " + _machineToken);
+
+        var scope = new Dramenex.Contracts.ProjectIntelligence.ProjectIntelligenceScope(client.AccountId, "prj_1");
+        Assert.True((await services.GetRequiredService<ProjectIntelligenceStore>().WriteAsync(client, new("work_item", "w1", scope, 0, 1), System.Text.Json.JsonSerializer.SerializeToElement(
+            new Dramenex.Contracts.ProjectIntelligence.ProjectIntelligenceWorkItemRevision("w1", 1, null, scope, "Store", "task", "running", "manual", null!, [], ExecutionStatus: "running", OwnerSessionId: "ses_1"), new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web)), "w1")).Ok);
+        var issued = await grants.IssueAsync(client, "prj_1", new IssueProjectIntelligenceSessionExecutionGrantRequest("wsp_1", "ses_1", "env_1"), CancellationToken.None);
+        using (var db = Contexts.CreateDbContext())
+            Assert.Equal("client", db.ProjectIntelligenceSessionExecutionGrants.Single(grant => grant.Id == issued.GrantId).ClientPrincipalKind);
+        var todos = new ProjectIntelligenceTodoSnapshotRequest("plan_1", "guided", [new("t1", "Write the test", "in_progress")]);
+        Assert.True((await grants.PersistTodoSnapshotAsync(machine, issued.GrantToken, "ses_1", todos, CancellationToken.None)).Ok);
+        // A decision is captured against the session's work item, under a grant that supersedes the first.
+        var selected = await grants.IssueAsync(client, "prj_1", new IssueProjectIntelligenceSessionExecutionGrantRequest("wsp_1", "ses_1", "env_1", "w1", issued.GrantId), CancellationToken.None);
+        var decisions = new ProjectIntelligenceDecisionCaptureService(Contexts, services.GetRequiredService<ProjectIntelligenceStore>(), grants);
+        var decision = await decisions.RecordAsync(machine, selected.GrantToken, "ses_1", new("msg_1", "call_1", "Use SQLite", "The cell keeps one file."), CancellationToken.None);
+        Assert.Equal("accepted", decision.Code);
+
+        await Assert.ThrowsAsync<ProjectIntelligenceSessionExecutionGrantException>(() => grants.PersistTodoSnapshotAsync(machine, "", "ses_1", todos, CancellationToken.None));
+        Assert.NotEqual("accepted", (await decisions.RecordAsync(machine, "", "ses_1", new("msg_2", "call_2", "Use files", "No."), CancellationToken.None)).Code);
+    }
+
     static ControlEventPublisher Events() =>
         new(new ServiceCollection().AddLogging().AddSignalR().Services.BuildServiceProvider()
             .GetRequiredService<Microsoft.AspNetCore.SignalR.IHubContext<ControlHub>>());
