@@ -126,18 +126,107 @@ public sealed class ExecutionSourceHttpGatewayResponse
 }
 
 /// <summary>
-/// The upstream Git transport behind the anonymous source gateway, bound to validated options.
-/// AddExecutionFoundation registers it; its lease routes are not mapped yet
-/// (ExecutionSourceAnonymousGatewayEndpoints), so no caller uses more than the options.
+/// The upstream Git transport behind the anonymous source gateway, bound to validated options: it
+/// fetches the upload-pack ref advertisement and upload packs of the authorized repository, and lets
+/// a pack request want only the authorized commit.
 /// </summary>
 public sealed class ExecutionSourceHttpGateway
 {
-    public ExecutionSourceHttpGateway(ExecutionSourceHttpGatewayOptions options)
+    internal const string AdvertisementContentType = "application/x-git-upload-pack-advertisement";
+    internal const string UploadPackRequestContentType = "application/x-git-upload-pack-request";
+    internal const string UploadPackResultContentType = "application/x-git-upload-pack-result";
+    private readonly HttpClient _http;
+
+    public ExecutionSourceHttpGateway(ExecutionSourceHttpGatewayOptions options, HttpMessageHandler? handler = null)
     {
         ArgumentNullException.ThrowIfNull(options);
         options.Validate();
         Options = options;
+        _http = new HttpClient(handler ?? new SocketsHttpHandler { ConnectTimeout = options.ConnectTimeout, AllowAutoRedirect = false })
+        {
+            Timeout = options.RequestTimeout,
+        };
     }
 
     public ExecutionSourceHttpGatewayOptions Options { get; }
+
+    public async Task<ExecutionSourceHttpGatewayResponse> SendAsync(
+        ExecutionSourceHttpGatewayAuthorization authorization,
+        ExecutionSourceHttpGatewayEndpoint endpoint,
+        ReadOnlyMemory<byte> requestBody,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(authorization);
+        var baseUrl = authorization.RepositoryBaseUrl.TrimEnd('/');
+        using var request = endpoint switch
+        {
+            ExecutionSourceHttpGatewayEndpoint.InfoRefs => new HttpRequestMessage(HttpMethod.Get, baseUrl + "/info/refs?service=git-upload-pack"),
+            ExecutionSourceHttpGatewayEndpoint.UploadPack => new HttpRequestMessage(HttpMethod.Post, baseUrl + "/git-upload-pack")
+            {
+                Content = new ByteArrayContent(CheckUploadPackRequest(requestBody, authorization.AuthorizedCommitSha).ToArray())
+                {
+                    Headers = { { "Content-Type", UploadPackRequestContentType } },
+                },
+            },
+            _ => throw new ExecutionSourceHttpGatewayException("endpoint_invalid"),
+        };
+        request.Headers.TryAddWithoutValidation("Git-Protocol", "version=0");
+        if (authorization.HttpAuthorization is not null)
+            request.Headers.TryAddWithoutValidation("Authorization", authorization.HttpAuthorization);
+        using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
+        if (response.StatusCode != System.Net.HttpStatusCode.OK)
+            throw new ExecutionSourceHttpGatewayException("upstream_status", (int)response.StatusCode);
+        var expectedType = endpoint == ExecutionSourceHttpGatewayEndpoint.InfoRefs ? AdvertisementContentType : UploadPackResultContentType;
+        if (!string.Equals(response.Content.Headers.ContentType?.MediaType, expectedType, StringComparison.OrdinalIgnoreCase))
+            throw new ExecutionSourceHttpGatewayException("upstream_content_type_invalid", 200);
+        if (response.Content.Headers.ContentLength > Options.MaxResponseBytes)
+            throw new ExecutionSourceHttpGatewayException("upstream_response_too_large", 200);
+        // The body is read up to the limit, so an unsized reply cannot exceed it either.
+        await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
+        using var body = new MemoryStream();
+        var buffer = new byte[81920];
+        int read;
+        while ((read = await stream.ReadAsync(buffer, cancellationToken).ConfigureAwait(false)) > 0)
+        {
+            if (body.Length + read > Options.MaxResponseBytes)
+                throw new ExecutionSourceHttpGatewayException("upstream_response_too_large", 200);
+            body.Write(buffer, 0, read);
+        }
+        var bytes = body.ToArray();
+        bool? advertises = endpoint == ExecutionSourceHttpGatewayEndpoint.InfoRefs
+            ? System.Text.Encoding.ASCII.GetString(bytes).Contains(authorization.AuthorizedCommitSha, StringComparison.Ordinal)
+            : null;
+        return new ExecutionSourceHttpGatewayResponse(endpoint, authorization.RepositoryUri, authorization.AuthorizedCommitSha, expectedType, bytes, advertises);
+    }
+
+    /// <summary>
+    /// Reads the pkt-lines of an upload-pack request up to its first flush: every want must name
+    /// the authorized commit, and at least one must.
+    /// </summary>
+    private ReadOnlyMemory<byte> CheckUploadPackRequest(ReadOnlyMemory<byte> body, string authorizedCommitSha)
+    {
+        if (body.Length == 0 || body.Length > Options.MaxRequestBytes)
+            throw new ExecutionSourceHttpGatewayException("upload_pack_request_invalid");
+        var span = body.Span;
+        var offset = 0;
+        var wants = 0;
+        while (true)
+        {
+            if (offset + 4 > span.Length || !int.TryParse(System.Text.Encoding.ASCII.GetString(span.Slice(offset, 4)), System.Globalization.NumberStyles.HexNumber, null, out var length))
+                throw new ExecutionSourceHttpGatewayException("upload_pack_request_invalid");
+            if (length == 0) break;
+            if (length < 4 || offset + length > span.Length)
+                throw new ExecutionSourceHttpGatewayException("upload_pack_request_invalid");
+            var line = System.Text.Encoding.ASCII.GetString(span.Slice(offset + 4, length - 4));
+            if (line.StartsWith("want ", StringComparison.Ordinal))
+            {
+                if (line.Length < 45 || !string.Equals(line.Substring(5, 40), authorizedCommitSha, StringComparison.Ordinal))
+                    throw new ExecutionSourceHttpGatewayException("want_not_authorized");
+                wants++;
+            }
+            offset += length;
+        }
+        if (wants == 0) throw new ExecutionSourceHttpGatewayException("want_not_authorized");
+        return body;
+    }
 }
