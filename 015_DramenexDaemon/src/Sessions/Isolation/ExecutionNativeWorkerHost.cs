@@ -66,6 +66,8 @@ public sealed class ExecutionNativeWorkerHost
             var store = binding.Store;
             var identity = request.Identity;
             var claim = await store.ClaimAsync(identity, binding.Options.EffectiveClaimLease, cancellationToken).ConfigureAwait(false);
+            // A refused claim (not claimable, or claimed by another worker) leaves the record as it is.
+            if (claim is null) return await store.GetAsync(identity, cancellationToken).ConfigureAwait(false);
             IDurableNativeExecutionOwnedProcessScopeStarter? starter = OperatingSystem.IsWindows()
                 ? new NativeWindowsDurableExecutionProcessScopeStarter()
                 : OperatingSystem.IsLinux() ? new MxcLinuxDurableExecutionProcessScopeStarter() : null;
