@@ -25,6 +25,7 @@ public sealed class ExecutionTests : IDisposable
     readonly DeviceAuthService _auth;
     readonly DeviceAuthDatabase _database;
     string? _machineToken;
+    string? _clientToken;
 
     public ExecutionTests()
     {
@@ -94,7 +95,7 @@ public sealed class ExecutionTests : IDisposable
         Assert.Equal(("running", null), (running.LifecycleState, running.OperationTaskId));
 
         var stop = await store.BeginLifecycleActionAsync(client.AccountId, created.Id, "stop", false, CancellationToken.None);
-        Assert.Equal("stopping", stop.Environment.LifecycleState);
+        Assert.Equal(("stopping", null), (stop.Environment.LifecycleState, stop.BlockedReason));
         using (var db = Contexts.CreateDbContext())
             Assert.Equal("execution-environment.stop", db.Tasks.Single(task => task.Id == stop.Environment.OperationTaskId).Type);
         var busy = await Assert.ThrowsAsync<InvalidOperationException>(() => store.BeginLifecycleActionAsync(client.AccountId, created.Id, "start", false, CancellationToken.None));
@@ -127,30 +128,27 @@ public sealed class ExecutionTests : IDisposable
     }
 
     [Fact]
-    public async Task NativeMachineStoreServesOnlyTheAuthorizedIdentityOfACellExecution()
+    public async Task NativeMachineStoreClaimsStartsAndCompletesOnlyTheAuthorizedIdentityOfACellExecution()
     {
         var (client, machineId) = await ClientWithSessionOnPairedMachineAsync();
         var executions = new DurableExecutionStore(Contexts);
         var submitted = await executions.SubmitAsync(new DurableExecutionSubmit(client.AccountId, machineId, "env_1", "op-1", "ls", ".", 1000, "ses_1", "prn_1"), CancellationToken.None);
-        long startedAt;
-        using (var db = Contexts.CreateDbContext())
-        {
-            var row = db.CommandExecutions.Single();
-            (row.State, row.ClaimId, row.ClaimLeaseExpiresAt, row.StartedAt) = ("running", "clm_1", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 60_000, row.CreatedAt);
-            startedAt = row.CreatedAt;
-            db.SaveChanges();
-        }
         var store = new DurableNativeExecutionStoreAdapter(executions, null!, new FenceAuthority("fence-ok"), null, null, null, null!, null);
         var identity = new Dramenex.Daemon.Sessions.Isolation.DurableNativeExecutionIdentity(client.AccountId, machineId, "env_1", "run_1", "att_1", "op-1", submitted.Id, "fence-ok");
 
         Assert.False(store.AdmissionEnforced);
         Assert.Null(await store.GetAsync(identity with { Fence = "fence-old" }, CancellationToken.None));
-        Assert.Null(await store.GetAsync(identity with { MachineId = "mch_other" }, CancellationToken.None));
+        Assert.Null(await store.ClaimAsync(identity with { MachineId = "mch_other" }, TimeSpan.FromMinutes(1), CancellationToken.None));
+        var claim = await store.ClaimAsync(identity, TimeSpan.FromMinutes(1), CancellationToken.None);
+        Assert.Equal("dispatched", claim.Record.State);
+        Assert.Null(await store.ClaimAsync(identity, TimeSpan.FromMinutes(1), CancellationToken.None));
+        Assert.False(await store.MarkStartIntentAsync(identity, "clm_other", CancellationToken.None));
+        Assert.True(await store.MarkStartIntentAsync(identity, claim.ClaimId, CancellationToken.None));
         var record = await store.GetAsync(identity, CancellationToken.None);
-        Assert.Equal(("running", "clm_1", (long?)startedAt), (record.State, record.ClaimId, record.StartedAt));
-        Assert.True(await store.AppendOutputAsync(identity, "clm_1", "stdout", "hi", false, CancellationToken.None));
+        Assert.Equal(("running", claim.ClaimId), (record.State, record.ClaimId));
+        Assert.True(await store.AppendOutputAsync(identity, claim.ClaimId, "stdout", "hi", false, CancellationToken.None));
         Assert.False(await store.AppendOutputAsync(identity, "clm_2", "stdout", "no", false, CancellationToken.None));
-        var completed = await store.CompleteAsync(identity, "clm_1", "succeeded", 0, null, CancellationToken.None);
+        var completed = await store.CompleteAsync(identity, claim.ClaimId, "succeeded", 0, null, CancellationToken.None);
         Assert.Equal(("succeeded", (int?)0, (string?)null), (completed.State, completed.ExitCode, completed.ClaimId));
         var page = await store.ReadOutputAsync(identity, 0, CancellationToken.None);
         Assert.Equal(["hi"], page.Chunks.Select(chunk => chunk.Text));
@@ -265,6 +263,88 @@ public sealed class ExecutionTests : IDisposable
         Assert.Equal(("linux", 2, ExecutionWorkerConnectivity.Connected), (snapshot!.OperatingSystem, snapshot.WorkerSlotCapacity, snapshot.Connectivity));
     }
 
+    // Through the cell's routes: stopping and starting a sandbox answer 202 with the operation's
+    // task, which the background-task routes list; a cancellable task is cancelled, and once its
+    // producer reports it cancelled it is cleared; an active task is not deleted.
+    [Fact]
+    public async Task EnvironmentLifecycleAnswers202WithItsTaskAndBackgroundTasksAreListedCancelledAndCleared()
+    {
+        var (client, machineId) = await ClientWithSessionOnPairedMachineAsync();
+        var clientToken = _clientToken!;
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseTestServer();
+        builder.Services.AddSingleton(_auth).AddSingleton(Contexts).AddSingleton(Events()).AddSingleton<ExecutionEnvironmentStore>().AddSingleton<BackgroundTaskStore>();
+        await using var app = builder.Build();
+        ExecutionEnvironmentEndpoints.MapRoutes(app);
+        BackgroundTaskEndpoints.MapRoutes(app);
+        await app.StartAsync();
+        var http = app.GetTestClient();
+        async Task<System.Text.Json.JsonElement> Send(HttpMethod method, string path, object? body = null, string? token = null, int status = 200)
+        {
+            using var request = new HttpRequestMessage(method, path) { Content = body is null ? null : System.Net.Http.Json.JsonContent.Create(body) };
+            request.Headers.TryAddWithoutValidation("Authorization", "DPoP " + (token ?? clientToken));
+            using var response = await http.SendAsync(request);
+            Assert.Equal(status, (int)response.StatusCode);
+            return System.Text.Json.JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.Clone();
+        }
+
+        var stop = await Send(HttpMethod.Post, "/v1/execution-environments/env_1/stop", new { }, status: 202);
+        var stopTask = stop.GetProperty("taskId").GetString()!;
+        Assert.Equal(("stopping", stopTask), (stop.GetProperty("environment").GetProperty("lifecycleState").GetString(), stop.GetProperty("environment").GetProperty("operationTaskId").GetString()));
+        await app.Services.GetRequiredService<ExecutionEnvironmentStore>().ApplyDaemonStateAsync(client.AccountId, machineId, "env_1", "stopped", "healthy", null, "/data/env_1", null, null, null, stopTask, CancellationToken.None);
+        var start = await Send(HttpMethod.Post, "/v1/execution-environments/env_1/start", new { }, status: 202);
+        Assert.Equal("starting", start.GetProperty("environment").GetProperty("lifecycleState").GetString());
+
+        var tasks = app.Services.GetRequiredService<BackgroundTaskStore>();
+        await tasks.UpsertAsync(client.AccountId, new BackgroundTaskSnapshot("task_dl", "download", null, null, null, null, null, null, "running", "Download", null, null, null, null, null, true, null, null, 1, 1, 1, null, 1), "server");
+        var listed = await Send(HttpMethod.Get, "/v1/background-tasks");
+        Assert.Equal(new[] { "task_dl", start.GetProperty("taskId").GetString()!, stopTask }.Order(), listed.GetProperty("tasks").EnumerateArray().Select(task => task.GetProperty("id").GetString()!).Order());
+        Assert.False((await Send(HttpMethod.Post, "/v1/background-tasks/cancel", new { taskId = stopTask })).GetProperty("ok").GetBoolean());
+        Assert.True((await Send(HttpMethod.Post, "/v1/background-tasks/cancel", new { taskId = "task_dl" })).GetProperty("ok").GetBoolean());
+        await Send(HttpMethod.Delete, "/v1/background-tasks/task_dl", status: 409);
+        var cancelling = (await tasks.FindAsync(client.AccountId, "task_dl"))!;
+        await tasks.UpsertAsync(client.AccountId, cancelling with { State = "cancelled", FinishedAt = 2, ProducerVersion = cancelling.ProducerVersion + 1 }, "server");
+        Assert.Equal(["task_dl"], (await Send(HttpMethod.Post, "/v1/background-tasks/clear")).GetProperty("cleared").EnumerateArray().Select(id => id.GetString()));
+        await Send(HttpMethod.Get, "/v1/background-tasks/task_dl", status: 404);
+    }
+
+    // A client issues a session execution grant for its session on the paired machine; the machine
+    // writes the session's todos and a decision with it, and without it both are refused.
+    [Fact]
+    public async Task SessionExecutionGrantLetsTheMachineWriteTodosAndADecision()
+    {
+        var (client, _) = await ClientWithSessionOnPairedMachineAsync();
+        using (var db = Contexts.CreateDbContext())
+        {
+            db.Projects.Single().ProjectIntelligenceEnabled = true;
+            db.Sessions.Single().Active = true;
+            db.SessionMessages.Add(new() { Id = "msg_1", AccountId = client.AccountId, SessionId = "ses_1", ContentCiphertext = "c2VhbGVk", ContentType = "text", CreatedAt = 5, UpdatedAt = 5 });
+            db.SaveChanges();
+        }
+        var services = new ServiceCollection().AddSingleton(Contexts).AddSingleton(_database).AddSingleton(new AccountAuthorizationPolicy())
+            .AddSingleton<ApplicationAuthorizationService>().AddSingleton<ProjectIntelligenceStore>().AddSingleton<ProjectIntelligenceReadGrantService>()
+            .AddSingleton<ProjectIntelligenceSessionExecutionGrantService>().BuildServiceProvider();
+        var grants = services.GetRequiredService<ProjectIntelligenceSessionExecutionGrantService>();
+        var machine = _auth.ValidateBearer("DPoP " + _machineToken);
+
+        var scope = new Dramenex.Contracts.ProjectIntelligence.ProjectIntelligenceScope(client.AccountId, "prj_1");
+        Assert.True((await services.GetRequiredService<ProjectIntelligenceStore>().WriteAsync(client, new("work_item", "w1", scope, 0, 1), System.Text.Json.JsonSerializer.SerializeToElement(
+            new Dramenex.Contracts.ProjectIntelligence.ProjectIntelligenceWorkItemRevision("w1", 1, null, scope, "Store", "task", "running", "manual", null!, [], ExecutionStatus: "running", OwnerSessionId: "ses_1"), new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web)), "w1")).Ok);
+        var issued = await grants.IssueAsync(client, "prj_1", new IssueProjectIntelligenceSessionExecutionGrantRequest("wsp_1", "ses_1", "env_1"), CancellationToken.None);
+        using (var db = Contexts.CreateDbContext())
+            Assert.Equal("client", db.ProjectIntelligenceSessionExecutionGrants.Single(grant => grant.Id == issued.GrantId).ClientPrincipalKind);
+        var todos = new ProjectIntelligenceTodoSnapshotRequest("plan_1", "guided", [new("t1", "Write the test", "in_progress")]);
+        Assert.True((await grants.PersistTodoSnapshotAsync(machine, issued.GrantToken, "ses_1", todos, CancellationToken.None)).Ok);
+        // A decision is captured against the session's work item, under a grant that supersedes the first.
+        var selected = await grants.IssueAsync(client, "prj_1", new IssueProjectIntelligenceSessionExecutionGrantRequest("wsp_1", "ses_1", "env_1", "w1", issued.GrantId), CancellationToken.None);
+        var decisions = new ProjectIntelligenceDecisionCaptureService(Contexts, services.GetRequiredService<ProjectIntelligenceStore>(), grants);
+        var decision = await decisions.RecordAsync(machine, selected.GrantToken, "ses_1", new("msg_1", "call_1", "Use SQLite", "The cell keeps one file."), CancellationToken.None);
+        Assert.Equal("accepted", decision.Code);
+
+        await Assert.ThrowsAsync<ProjectIntelligenceSessionExecutionGrantException>(() => grants.PersistTodoSnapshotAsync(machine, "", "ses_1", todos, CancellationToken.None));
+        Assert.NotEqual("accepted", (await decisions.RecordAsync(machine, "", "ses_1", new("msg_2", "call_2", "Use files", "No."), CancellationToken.None)).Code);
+    }
+
     static ControlEventPublisher Events() =>
         new(new ServiceCollection().AddLogging().AddSignalR().Services.BuildServiceProvider()
             .GetRequiredService<Microsoft.AspNetCore.SignalR.IHubContext<ControlHub>>());
@@ -283,6 +363,7 @@ public sealed class ExecutionTests : IDisposable
         var machineSession = await _auth.OpenDeviceSessionAsync(new DeviceSessionRequest(B64(machineKey.PublicKey), now,
             B64(PublicKeyAuth.SignDetached(Encoding.UTF8.GetBytes(message), machineKey.PrivateKey)), "dramenex-daemon", "box", DpopPublicKey: B64(dpop.PublicKey)));
         _machineToken = machineSession.AccessToken;
+        _clientToken = client.AccessToken;
         using (var db = Contexts.CreateDbContext())
         {
             db.ExecutionEnvironments.Add(new() { Id = "env_1", AccountId = client.AccountId, Name = "box", MachineId = machineSession.MachineId, CreatedAt = 1, UpdatedAt = 1 });
