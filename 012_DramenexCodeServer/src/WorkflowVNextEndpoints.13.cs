@@ -210,7 +210,7 @@ internal static partial class WorkflowVNextEndpoints
             // The scope covers account, definition, version, moment and field, so a handle is tied
             // to exactly that combination.
             var scope = new WorkflowVNextInputSecretScope(claims.AccountId, definitionId, versionId, moment, field);
-            var reference = secrets.Put(scope, value, handle);
+            var reference = secrets.Put(scope, handle, value);
             // The response carries the handle and version but never the value.
             return Results.Json(new
             {

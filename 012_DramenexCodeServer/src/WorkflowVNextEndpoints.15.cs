@@ -152,7 +152,7 @@ internal static partial class WorkflowVNextEndpoints
                 // shape.
                 var workspaceId = workspaceParts.Count == 1 ? workspaceParts[0] ?? "" : "";
                 var authorized = Authorize(http, auth, "workflows.read", workspaceId, true,
-                    workspaceId: workspaceId);
+                    trustedWorkspaceId: workspaceId);
                 if (authorized.Failure is not null) return authorized.Failure;
                 // The duplicate check comes before the empty check, so
                 // "?workspaceId=a&workspaceId=b" reports invalid_workspace rather than
@@ -209,7 +209,7 @@ internal static partial class WorkflowVNextEndpoints
                 var workspaceParts = http.Request.Query["workspaceId"];
                 var workspaceId = workspaceParts.Count == 1 ? workspaceParts[0] ?? "" : "";
                 var authorized = Authorize(http, auth, "workflows.read", workspaceId, false,
-                    workspaceId: workspaceId);
+                    trustedWorkspaceId: workspaceId);
                 if (authorized.Failure is not null) return authorized.Failure;
                 if (workspaceParts.Count > 1)
                     return Results.Json(new { error = "invalid_workspace" }, statusCode: 400);
@@ -307,7 +307,7 @@ internal static partial class WorkflowVNextEndpoints
             {
                 // Authorization runs before the definition lookup, so a caller without access
                 // cannot learn whether a definition id exists.
-                var authorized = Authorize(http, auth, "workflows.read", definitionId, objectScoped: true);
+                var authorized = Authorize(http, auth, "workflows.read", definitionId, requireDesigner: true);
                 if (authorized.Failure is not null) return authorized.Failure;
                 var definition = await store.GetDefinitionAsync(
                     authorized.Claims!.AccountId,

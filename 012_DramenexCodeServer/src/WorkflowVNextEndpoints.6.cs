@@ -476,45 +476,6 @@ internal static partial class WorkflowVNextEndpoints
         });
     }
 
-    private static async Task<JsonObject?> ReadStrictObjectAsync(HttpContext http, CancellationToken cancellationToken)
-    {
-        // Null is returned only when the request has no positive Content-Length and no
-        // Content-Type. A chunked or typed request with an empty body reaches the parser and
-        // throws JsonException.
-        if (http.Request.ContentLength is null or <= 0 && string.IsNullOrWhiteSpace(http.Request.ContentType))
-        {
-            return null;
-        }
-
-        using var document = await JsonDocument.ParseAsync(http.Request.Body, cancellationToken: cancellationToken);
-        if (document.RootElement.ValueKind != JsonValueKind.Object)
-        {
-            // A root that is not a JSON object throws JsonException. Only the signal route turns
-            // parse failures into a 400 response.
-            throw new JsonException("Signal request must be a JSON object.");
-        }
-
-        // The tree is rebuilt from raw text because the JsonDocument is disposed when this method
-        // returns. The JsonObject handed back must not depend on that document.
-        return JsonNode.Parse(document.RootElement.GetRawText())?.AsObject();
-    }
-
-    /// <summary>
-    /// Missing properties, JSON null and non-string values all give null. An empty string is
-    /// returned as it is.
-    /// </summary>
-    private static string? ReadSignalString(JsonObject? body, string name)
-    {
-        if (body is not null &&
-            body.TryGetPropertyValue(name, out var node) &&
-            node is JsonValue value &&
-            value.TryGetValue<string>(out var text))
-        {
-            return text;
-        }
-
-        return null;
-    }
 
     /// <summary>
     /// Numbers and booleans give null here, not their text.

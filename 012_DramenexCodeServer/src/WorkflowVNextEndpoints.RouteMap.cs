@@ -39,5 +39,42 @@ internal static partial class WorkflowVNextEndpoints
         app.MapGet("/vnext/workflow/agent-event-subscriptions", ListAgentEventSubscriptionsAsync);
         app.MapGet("/vnext/workflow/agent-event-subscriptions/{subscriptionId}/deliveries", ListAgentEventDeliveriesAsync);
         app.MapDelete("/vnext/workflow/agent-event-subscriptions/{subscriptionId}", RevokeAgentEventSubscriptionAsync);
+
+        // Instances, runs, human tasks, waits and inspection: the handlers of .11, .12, .13 and .15 (and
+        // .Runs for run-now and resume, whose only forms stand in the other version), on the paths
+        // .4, .5 and .14 name.
+        app.MapGet("/vnext/workflow/instances/{instanceId}", GetInstance);
+        app.MapPut("/vnext/workflow/instances/{instanceId}", UpdateInstance);
+        app.MapDelete("/vnext/workflow/instances/{instanceId}", DeleteInstance);
+        app.MapPost("/vnext/workflow/instances/{instanceId}/migrate", MigrateInstance);
+        app.MapPost("/vnext/workflow/instances/{instanceId}/rollback", RollbackInstance);
+        app.MapPost("/vnext/workflow/instances/{instanceId}/clone", CloneInstance);
+        app.MapPost("/vnext/workflow/instances/{instanceId}/enable", EnableAsync);
+        app.MapGet("/vnext/workflow/instances/{instanceId}/runs", ListRuns);
+        app.MapPost("/vnext/workflow/instances/{instanceId}/runs", RunNowAsync);
+        app.MapPost("/vnext/workflow/instances/{instanceId}/run-inputs:validate", InputsValidateAsync);
+        app.MapPost("/api/workflow/vnext/instances/{instanceId}/pause", PauseAsync);
+        app.MapPost("/api/workflow/vnext/instances/{instanceId}/resume", ResumeAsync);
+        app.MapGet("/vnext/workflow/runs/{runId}", GetRun);
+        app.MapPost("/vnext/workflow/runs/{runId}/cancel", CancelRun);
+        app.MapGet("/vnext/workflow/runs/{runId}/waits", ListWaitsForRun);
+        app.MapPost("/vnext/workflow/runs/{runId}/retry-failed-node", RetryFailedNodeAsync);
+        app.MapGet("/vnext/workflow/instances/{instanceId}/human-tasks", ListHumanTasksAsync);
+        app.MapPost("/vnext/workflow/runs/{runId}/human-tasks", HumanTaskCreateAsync);
+        app.MapPost("/vnext/workflow/human-tasks/{taskId}/respond", HumanTaskRespondAsync);
+        app.MapPost("/vnext/workflow/definitions/{definitionId}/draft/test", TestDraftAsync);
+        app.MapGet("/vnext/workflow/definitions/{definitionId}/folders", WorkspaceFoldersAsync);
+        app.MapPut("/vnext/workflow/definitions/{definitionId}/http-credentials", SetDraftHttpCredentialAsync);
+        app.MapDelete("/vnext/workflow/definitions/{definitionId}/http-credentials", DeleteDraftHttpCredentialAsync);
+        var handlers = new Handlers();
+        app.MapGet("/vnext/workflow/runs/{runId}/attempts", handlers.ListRunAttempts);
+        app.MapGet("/vnext/workflow/instances/{instanceId}/services", handlers.ListInstanceServices);
+        app.MapGet("/vnext/workflow/services/{activationId}", handlers.GetServiceActivation);
+        app.MapGet("/vnext/workflow/instances/{instanceId}/timers", handlers.ListInstanceTimers);
+        app.MapGet("/vnext/workflow/catalogs", handlers.GetCatalogs);
+        app.MapGet("/vnext/workflow/health", handlers.GetHealth);
+        app.MapPost("/vnext/workflow/validate", handlers.ValidateDocument);
+        app.MapPost("/vnext/workflow/definitions/{definitionId}/typescript/check", handlers.CheckTypeScript);
+        app.MapPost("/vnext/workflow/instances/{instanceId}/waits/{waitId}/signal", handlers.SignalWait);
     }
 }

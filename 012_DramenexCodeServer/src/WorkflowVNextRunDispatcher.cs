@@ -43,7 +43,10 @@ internal sealed partial class WorkflowVNextRunDispatcher
         ordered = [];
         if (plan.RootNodeIds.Count != 1 || plan.Edges.Count != plan.Nodes.Count - 1
             || plan.Edges.Any(edge => edge.Port != "success")
-            || plan.Nodes.Any(node => WorkflowVNextGraphExecution.IsBranchNode(node)))
+            || plan.Nodes.Any(node => WorkflowVNextGraphExecution.IsBranchNode(node))
+            // Only the kinds the linear compile takes make a linear plan; any other chain (custom
+            // code, agents, actions) runs as a graph plan.
+            || plan.Nodes.Any(node => Kind(node) is not ("map" or "business-validation" or "log" or "workflow-extension-node" or "wait")))
             return false;
         var path = new List<JsonElement>();
         var id = plan.RootNodeIds[0];
