@@ -83,10 +83,11 @@ internal sealed partial class WorkflowVNextRunDispatcher
         {
             outcome = new(FailureOutcome(ex) == "outcome-unknown" ? "outcome-unknown" : "failed", null, ExecutionError(ex));
         }
-        // A run suspended on a human task gives up its claim and waits; answering the task queues it again.
+        // A run suspended on a human task or a signal wait gives up its claim and waits; answering the
+        // task or signalling the wait queues it again.
         if (suspended)
         {
-            logger.LogInformation("VNext run {RunId} is suspended on a human task.", run.Id);
+            logger.LogInformation("VNext run {RunId} is suspended on a human task or wait.", run.Id);
             await store.SuspendOwnedExecutionAsync(run.AccountId, run.Id, attemptId, owner, CancellationToken.None);
             return;
         }
@@ -127,6 +128,18 @@ internal sealed partial class WorkflowVNextRunDispatcher
                 invocation.SelectedPort = task.SelectedPort;
                 if (task.Suspended && task.SelectedPort is null) invocation.ScheduledGraphWaitId = task.TaskId;
                 return task.Output;
+            case "wait" when invocation.Node.TryGetProperty("wait", out var waitRule) && waitRule.ValueKind == JsonValueKind.Object
+                && waitRule.TryGetProperty("kind", out var waitKind) && waitKind.ValueKind == JsonValueKind.String && waitKind.GetString() == "signal":
+                // A signal wait parks the run until the wait is signalled; the replay after the
+                // signal passes the node's input on.
+                var wait = await store.OpenOwnedSignalWaitAsync(invocation.AccountId, invocation.RunId, invocation.ExecutionOwner, invocation.NodeId,
+                    waitRule.TryGetProperty("signal", out var signal) && signal.ValueKind == JsonValueKind.String ? signal.GetString() : null, cancellationToken);
+                if (wait.ResumedAt is null)
+                {
+                    invocation.ScheduledGraphWaitId = wait.Id;
+                    return null;
+                }
+                return invocation.Input?.DeepClone();
             case "agent" when llm is not null:
                 return (await llm.ExecuteAsync(invocation, () => { }, cancellationToken)).Output;
             case "sub-workflow" when subworkflows is not null:

@@ -203,7 +203,7 @@ internal sealed partial class WorkflowVNextStore
         }
         db.WorkflowVNextLifecycleTransitions.Add(new CellWorkflowVNextLifecycleTransition
         {
-            Id = NewId("wlife_"),
+            Id = NewId("wlct_"),
             AccountId = accountId,
             ProjectId = row.ProjectId,
             WorkspaceId = row.WorkspaceId,

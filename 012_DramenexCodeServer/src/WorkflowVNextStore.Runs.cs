@@ -155,7 +155,7 @@ internal sealed partial class WorkflowVNextStore
             WaitKind = "signal",
             ResumeTrigger = "signal",
             Signal = signal,
-            Status = "waiting",
+            Status = "scheduled",
             Timezone = "UTC",
             Clock = "wall",
             ConcurrencyPolicy = "release",

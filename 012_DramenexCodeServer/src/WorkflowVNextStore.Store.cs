@@ -19,20 +19,24 @@ namespace Dramenex.Code.Server;
 internal sealed partial class WorkflowVNextStore
 {
     private readonly IDbContextFactory<CellDbContext> _contextFactory;
+    private readonly WorkflowVNextTypeScriptPublication? _typeScript;
     private readonly TimeProvider _time;
 
     /// <summary>
-    /// Callers pass four optional collaborators after the factory (often all null); of these the
-    /// store reads only the clock, and the rest wait for the members that need them.
+    /// Callers pass optional collaborators after the factory (often all null); of these the store
+    /// reads the TypeScript publication (publish compiles TypeScript nodes through it) and the
+    /// clock, and the rest wait for the members that need them.
     /// </summary>
     public WorkflowVNextStore(
         IDbContextFactory<CellDbContext> contextFactory,
         WorkflowVNextCodeArtifactStore? codeArtifacts = null,
+        WorkflowVNextTypeScriptPublication? typeScript = null,
         WorkflowRuntimeOptions? runtimeOptions = null,
         ILogger<WorkflowVNextStore>? logger = null,
         TimeProvider? time = null)
     {
         _contextFactory = contextFactory;
+        _typeScript = typeScript;
         _time = time ?? TimeProvider.System;
     }
 
@@ -246,6 +250,23 @@ internal sealed partial class WorkflowVNextStore
             .SingleOrDefaultAsync(item => item.AccountId == accountId && item.DefinitionId == definitionId, cancellationToken)
             ?? throw new WorkflowVNextNotFoundException();
         RequireMatch(ifMatch, ETag("draft", draft.Id, draft.Revision));
+        // TypeScript custom-code nodes are compiled before the version is stored; a type error
+        // refuses the publish with the compiler's diagnostics, and the runtime carries the manifest
+        // of the stored components.
+        var graph = JsonNode.Parse(draft.GraphJson) as JsonObject ?? new JsonObject();
+        if (_typeScript is not null)
+        {
+            try { runtime = await _typeScript.PrepareAsync(accountId, graph, runtime, cancellationToken); }
+            catch (WorkflowVNextTypeScriptPublicationException exception)
+            {
+                throw new WorkflowVNextValidationException([new WorkflowDiagnostic(exception.Code, "The TypeScript nodes could not be published.", "error", "/nodes")]);
+            }
+        }
+        else if (graph["nodes"] is JsonArray graphNodes && graphNodes.OfType<JsonObject>().Any(node =>
+            node["kind"]?.GetValue<string>() == "custom-code" && node["codeLanguage"]?.GetValue<string>() == "typescript"))
+        {
+            throw new WorkflowVNextValidationException([new WorkflowDiagnostic("workflow_typescript_runtime_unavailable", "This server does not have the Workflow TypeScript toolchain installed.", "error", "/nodes")]);
+        }
         var last = await db.WorkflowVNextPublishedVersions
             .Where(row => row.AccountId == accountId && row.DefinitionId == definitionId)
             .MaxAsync(row => (long?)row.VersionNumber, cancellationToken) ?? 0;
