@@ -55,7 +55,11 @@ internal static partial class WorkflowVNextEndpoints
         app.MapPost("/vnext/workflow/instances/{instanceId}/run-inputs:validate", InputsValidateAsync);
         app.MapPost("/api/workflow/vnext/instances/{instanceId}/pause", PauseAsync);
         app.MapPost("/api/workflow/vnext/instances/{instanceId}/resume", ResumeAsync);
+        app.MapPost("/api/workflow/vnext/instances/{instanceId}/restart-service", RestartServiceAsync);
+        app.MapPost("/api/workflow/vnext/instances/{instanceId}/reconcile", ReconcileAsync);
+        app.MapGet("/api/workflow/vnext/instances/{instanceId}/lifecycle", GetLifecycleAsync);
         app.MapGet("/vnext/workflow/runs/{runId}", GetRun);
+        app.MapGet("/api/workflow/vnext/runs/{runId}/logs", ListRunLogsAsync);
         app.MapPost("/vnext/workflow/runs/{runId}/cancel", CancelRun);
         app.MapGet("/vnext/workflow/runs/{runId}/waits", ListWaitsForRun);
         app.MapPost("/vnext/workflow/runs/{runId}/retry-failed-node", RetryFailedNodeAsync);

@@ -7,9 +7,9 @@ using Microsoft.AspNetCore.Mvc;
 namespace Dramenex.Code.Server;
 
 /// <summary>
-/// The run-now and resume handlers, whose only forms stand in the other version's maps (.5's
-/// HandleInputRunAsync, found nowhere, and .14's inline resume), and the request readers that
-/// .11, .13 and .15 call.
+/// The run-now, resume, restart-service, reconcile, lifecycle-read and run-log handlers, whose only
+/// forms stand in the other version's maps (.5's HandleInputRunAsync, found nowhere, and .14's inline
+/// ones), and the request readers that .11, .13 and .15 call.
 /// </summary>
 internal static partial class WorkflowVNextEndpoints
 {
@@ -44,6 +44,74 @@ internal static partial class WorkflowVNextEndpoints
             http.Response.Headers.ETag = result.Instance.Etag;
             return Results.Json(result, JsonOptions);
         });
+    }
+
+    static async Task<IResult> RestartServiceAsync(HttpContext http, DeviceAuthService auth, [FromServices] WorkflowVNextStore store, string instanceId, CancellationToken cancellationToken)
+    {
+        var authorized = Authorize(http, auth, "workflows.manage", instanceId);
+        if (authorized.Failure is not null) return authorized.Failure;
+        return await WriteAsync(http, async () =>
+        {
+            var body = await ReadObjectAsync(http, cancellationToken);
+            var result = await store.RestartServiceAsync(authorized.Claims!.AccountId, instanceId, CommandId(body, http), cancellationToken);
+            http.Response.Headers.ETag = result.Instance.Etag;
+            return Results.Json(result, JsonOptions);
+        });
+    }
+
+    /// <summary>Reconciles from the stored instance alone; no body is read.</summary>
+    static async Task<IResult> ReconcileAsync(HttpContext http, DeviceAuthService auth, [FromServices] WorkflowVNextStore store, string instanceId, CancellationToken cancellationToken)
+    {
+        var authorized = Authorize(http, auth, "workflows.manage", instanceId);
+        if (authorized.Failure is not null) return authorized.Failure;
+        return await WriteAsync(http, async () =>
+        {
+            var result = await store.ReconcileInstanceLifecycleAsync(authorized.Claims!.AccountId, instanceId, false, cancellationToken);
+            http.Response.Headers.ETag = result.Instance.Etag;
+            return Results.Json(result, JsonOptions);
+        });
+    }
+
+    static async Task<IResult> GetLifecycleAsync(HttpContext http, DeviceAuthService auth, [FromServices] WorkflowVNextStore store, string instanceId, CancellationToken cancellationToken)
+    {
+        var authorized = Authorize(http, auth, "workflows.read", instanceId);
+        if (authorized.Failure is not null) return authorized.Failure;
+        return await WriteAsync(http, async () =>
+        {
+            var result = await store.GetLifecycleAsync(authorized.Claims!.AccountId, instanceId, cancellationToken);
+            http.Response.Headers.ETag = result.Instance.Etag;
+            return Results.Json(result, JsonOptions);
+        });
+    }
+
+    /// <summary>
+    /// A page of a run's log. The run is loaded before authorization: a draft-snapshot run is
+    /// checked against its definition, project and workspace, as the other run reads are.
+    /// </summary>
+    static async Task<IResult> ListRunLogsAsync(HttpContext http, DeviceAuthService auth, [FromServices] WorkflowVNextStore store, string runId, CancellationToken cancellationToken)
+    {
+        try
+        {
+            var (failure, claims) = Authenticate(http, auth);
+            if (failure is not null) return failure;
+            var run = await store.GetRunAsync(claims.AccountId, runId, cancellationToken);
+            if (run is null) return NotFound();
+            var source = run.ExecutionSourceKind == "draft-snapshot" ? await store.GetExecutionSourceAsync(claims.AccountId, runId, cancellationToken) : null;
+            var authorized = Authorize(http, auth, "workflows.read", source?.DefinitionId ?? runId, source is not null, source?.ProjectId, source?.WorkspaceId, claims);
+            if (authorized.Failure is not null) return authorized.Failure;
+            return Results.Json(await store.ListRunLogsAsync(claims.AccountId, runId, ReadLogQuery(http), cancellationToken), JsonOptions);
+        }
+        catch (WorkflowVNextNotFoundException) { return NotFound(); }
+        catch (Exception exception) when (IsInvalidDraftExecutionSource(exception)) { return NotFound(); }
+    }
+
+    /// <summary>The log filters of the query string; a value that does not parse is left out.</summary>
+    private static WorkflowVNextLogQuery ReadLogQuery(HttpContext http)
+    {
+        string? Text(string name) => http.Request.Query[name].ToString() is { Length: > 0 } value ? value : null;
+        long? Number(string name) => long.TryParse(Text(name), out var value) ? value : null;
+        return new WorkflowVNextLogQuery(Text("cursor"), int.TryParse(Text("limit"), out var limit) ? limit : null, Text("severity"), Text("source"),
+            Text("eventKind"), Text("nodeId"), Text("q"), Number("from"), Number("to"), Text("correlationId"), Text("applicationId"), Text("causationId"));
     }
 
     /// <summary>

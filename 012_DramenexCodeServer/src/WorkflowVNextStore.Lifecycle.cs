@@ -172,6 +172,61 @@ internal sealed partial class WorkflowVNextStore
     public Task<WorkflowVNextLifecycleSnapshot> ResumeInstanceAsync(string accountId, string instanceId, string? commandId, string? ifMatch, CancellationToken cancellationToken)
         => ApplyLifecycleAsync(accountId, instanceId, WorkflowVNextLifecycle.ResumeInstance, commandId, ifMatch, null, cancellationToken);
 
+    /// <summary>Restarts the instance's service: restart-service as the lifecycle decides, and its activations retry now.</summary>
+    public async Task<WorkflowVNextLifecycleSnapshot> RestartServiceAsync(string accountId, string instanceId, string? commandId, CancellationToken cancellationToken)
+    {
+        var snapshot = await ApplyLifecycleAsync(accountId, instanceId, WorkflowVNextLifecycle.RestartService, commandId, null, null, cancellationToken);
+        if (snapshot.Idempotent) return snapshot;
+        await using var db = await _contextFactory.CreateDbContextAsync(cancellationToken);
+        var now = Now();
+        await db.WorkflowVNextServiceActivations
+            .Where(row => row.AccountId == accountId && row.InstanceId == instanceId)
+            .ExecuteUpdateAsync(setters => setters
+                .SetProperty(row => row.DesiredState, "running")
+                .SetProperty(row => row.NextRetryAt, now)
+                .SetProperty(row => row.ReconnectAttempt, 0)
+                .SetProperty(row => row.Revision, row => row.Revision + 1)
+                .SetProperty(row => row.UpdatedAt, now), cancellationToken);
+        return snapshot;
+    }
+
+    /// <summary>The instance's lifecycle as it stands: states, holds and the latest transitions.</summary>
+    public async Task<WorkflowVNextLifecycleSnapshot> GetLifecycleAsync(string accountId, string instanceId, CancellationToken cancellationToken)
+    {
+        await using var db = await _contextFactory.CreateDbContextAsync(cancellationToken);
+        var row = await RequireInstanceAsync(db, accountId, instanceId, cancellationToken);
+        var observed = row.ObservedState ?? row.DesiredState;
+        return await SnapshotAsync(db, row, null, true, row.DesiredState, row.DesiredState, observed, observed, cancellationToken);
+    }
+
+    /// <summary>
+    /// Converges the observed state toward the desired one; the instance is at a durable boundary
+    /// when none of its runs is running. A change is recorded as a reconcile transition.
+    /// </summary>
+    public async Task<WorkflowVNextLifecycleSnapshot> ReconcileInstanceLifecycleAsync(string accountId, string instanceId, bool serviceProcessAlive, CancellationToken cancellationToken)
+    {
+        await using var db = await _contextFactory.CreateDbContextAsync(cancellationToken);
+        var row = await RequireInstanceAsync(db, accountId, instanceId, cancellationToken);
+        var observed = row.ObservedState ?? row.DesiredState;
+        var atBoundary = !await db.WorkflowVNextRuns.AnyAsync(run => run.AccountId == accountId && run.InstanceId == instanceId && run.State == "running", cancellationToken);
+        var target = WorkflowVNextLifecycle.ReconcileObserved(row.DesiredState, observed, atBoundary, serviceProcessAlive) ?? observed;
+        if (target != observed)
+        {
+            var now = Now();
+            row.ObservedState = target;
+            row.Revision++;
+            row.UpdatedAt = now;
+            db.WorkflowVNextLifecycleTransitions.Add(new CellWorkflowVNextLifecycleTransition
+            {
+                Id = NewId("wlct_"), AccountId = accountId, ProjectId = row.ProjectId, WorkspaceId = row.WorkspaceId, InstanceId = row.Id,
+                Command = "reconcile", Reason = "reconcile", LifecycleScope = "instance", FromDesired = row.DesiredState, ToDesired = row.DesiredState,
+                FromActual = observed, ToActual = target, FromObserved = observed, ToObserved = target, ConfigurationEtag = InstanceTag(row), CreatedAt = now,
+            });
+            await db.SaveChangesAsync(cancellationToken);
+        }
+        return await SnapshotAsync(db, row, "reconcile", target == observed, row.DesiredState, row.DesiredState, observed, target, cancellationToken);
+    }
+
     /// <summary>
     /// Applies one lifecycle command. A command id already applied to this instance answers with
     /// that transition again; a refused transition is a 400 with the decision's diagnostic.
@@ -226,7 +281,7 @@ internal sealed partial class WorkflowVNextStore
         return await SnapshotAsync(db, row, command, decision.Idempotent, desired, row.DesiredState, observed, row.ObservedState ?? row.DesiredState, cancellationToken);
     }
 
-    private static async Task<WorkflowVNextLifecycleSnapshot> SnapshotAsync(CellDbContext db, CellWorkflowVNextInstance row, string command, bool idempotent, string fromDesired, string toDesired, string fromObserved, string toObserved, CancellationToken cancellationToken)
+    private static async Task<WorkflowVNextLifecycleSnapshot> SnapshotAsync(CellDbContext db, CellWorkflowVNextInstance row, string? command, bool idempotent, string fromDesired, string toDesired, string fromObserved, string toObserved, CancellationToken cancellationToken)
     {
         var audit = await db.WorkflowVNextLifecycleTransitions.AsNoTracking()
             .Where(item => item.AccountId == row.AccountId && item.InstanceId == row.Id)

@@ -59,7 +59,7 @@ public class RunningCell(params (string Name, string Value)[] environment) : IAs
     }
 
     /// <summary>Creates a native account through POST /v3/auth/native/accounts and signs it in.</summary>
-    public async Task<SignedInAccount> SignInAsync(string name = "Ada")
+    public async Task<SignedInAccount> SignInAsync(string name = "Ada", string product = "dramenex-code")
     {
         var signing = PublicKeyAuth.GenerateKeyPair();
         var dpop = PublicKeyAuth.GenerateKeyPair();
@@ -75,7 +75,7 @@ public class RunningCell(params (string Name, string Value)[] environment) : IAs
             accountName = name, signingPublicKey = B64(signing.PublicKey), keyExchangePublicKey = B64(exchange),
             recoveryCredentialId = recoveryId, recoveryPublicKey = B64(recovery), recoveryVersion = 1, timestampMs = now,
             signature = B64(PublicKeyAuth.SignDetached(Encoding.UTF8.GetBytes(message), signing.PrivateKey)),
-            product = "dramenex-code", label = "laptop", dpopPublicKey = B64(dpop.PublicKey),
+            product, label = "laptop", dpopPublicKey = B64(dpop.PublicKey),
         });
         var created = JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
         Assert.True(response.IsSuccessStatusCode, created.ToString());

@@ -1,0 +1,206 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Dramenex.Cell.Db;
+using Dramenex.Cell.Db.Entities;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+/// <summary>
+/// The running cell with the systemd-run stand-in on PATH and the TypeScript toolchain stand-in
+/// (stubs/workflow-typescript, built into a temporary bundle) in DRAMENEX_WORKFLOW_TYPESCRIPT_ROOT.
+/// </summary>
+public sealed class WorkflowCell() : RunningCell(
+    ("PATH", Path.Combine(Stubs, "systemd-run") + ":" + Environment.GetEnvironmentVariable("PATH")),
+    ("DRAMENEX_WORKFLOW_TYPESCRIPT_ROOT", TypeScriptBundle()))
+{
+    private static string Stubs
+    {
+        get
+        {
+            var directory = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!Directory.Exists(Path.Combine(directory!.FullName, "stubs", "workflow-typescript"))) directory = directory.Parent;
+            return Path.Combine(directory.FullName, "stubs");
+        }
+    }
+
+    private static string TypeScriptBundle()
+    {
+        var stub = Path.Combine(Stubs, "workflow-typescript");
+        var parent = Path.Combine(Path.GetTempPath(), "dramenex-workflow-typescript-" + Guid.NewGuid().ToString("N"));
+        if (!Directory.Exists(Path.Combine(stub, "node_modules", "typescript"))) Run("npm", "ci", "--no-audit", "--no-fund", "--prefix", stub);
+        Run("node", Path.Combine(stub, "build-bundle.mjs"), parent);
+        return parent;
+    }
+
+    private static void Run(string file, params string[] arguments)
+    {
+        using var process = Process.Start(new ProcessStartInfo(file, arguments) { RedirectStandardOutput = true })!;
+        process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        Assert.Equal(0, process.ExitCode);
+    }
+
+    /// <summary>A Workflow Designer account with a project workspace seeded in the cell's database.</summary>
+    public async Task<(SignedInAccount Designer, string Workspace)> DesignerAsync()
+    {
+        var designer = await SignInAsync("Des", "dramenex-workflow-designer");
+        using var services = new ServiceCollection().AddDramenexCellDatabase(new CellDatabaseOptions
+        {
+            HomeDirectory = Home, DatabasePath = Path.Combine(Home, "dramenex.db"), Provider = CellDatabaseProviderKind.Sqlite,
+        }).BuildServiceProvider();
+        using var db = services.GetRequiredService<IDbContextFactory<CellDbContext>>().CreateDbContext();
+        var project = "proj_" + Guid.NewGuid().ToString("N");
+        db.Database.ExecuteSql($"INSERT INTO projects (Id, AccountId, Title, CreatedAt, UpdatedAt) VALUES ({project}, {designer.AccountId}, 'Project', 1, 1)");
+        db.ExecutionEnvironments.Add(new CellExecutionEnvironment { Id = "env_" + project, AccountId = designer.AccountId, Kind = "browser", Name = "Browser", CreatedAt = 1, UpdatedAt = 1 });
+        var workspace = "ws_" + project[5..];
+        db.Workspaces.Add(new CellWorkspace { Id = workspace, AccountId = designer.AccountId, ProjectId = project, Title = "Main", Cwd = "~", State = "ready", ExecutionEnvironmentId = "env_" + project, CreatedAt = 1, UpdatedAt = 1 });
+        db.SaveChanges();
+        return (designer, workspace);
+    }
+}
+
+public sealed class WorkflowRunTests(WorkflowCell cell) : IClassFixture<WorkflowCell>
+{
+    private static JsonObject Graph(params JsonObject[] nodes)
+    {
+        var edges = new JsonArray();
+        for (var index = 1; index < nodes.Length; index++)
+            edges.Add(new JsonObject { ["from"] = nodes[index - 1]["id"]!.GetValue<string>(), ["to"] = nodes[index]["id"]!.GetValue<string>(), ["port"] = nodes[index - 1]["kind"]!.GetValue<string>() == "human-approval" ? "true" : "success" });
+        return new JsonObject { ["name"] = "W", ["executionProfile"] = "job", ["trigger"] = new JsonObject { ["kind"] = "manual" }, ["nodes"] = new JsonArray(nodes), ["edges"] = edges };
+    }
+
+    private static JsonObject Node(string json) => JsonNode.Parse(json)!.AsObject();
+
+    private static JsonObject Shape => Node("""{ "id": "shape", "kind": "map", "map": { "kind": "constant", "value": { "n": 21 } } }""");
+
+    /// <summary>Creates and publishes a definition and binds a manual instance; returns (definition, instance).</summary>
+    private static async Task<(string Definition, string Instance)> PublishAsync((SignedInAccount Designer, string Workspace) account, string slug, JsonObject graph)
+    {
+        var designer = account.Designer;
+        var definition = (await designer.PostAsync("/vnext/workflow/definitions", new { workspaceId = account.Workspace, slug, name = slug, graph })).Json.GetProperty("id").GetString()!;
+        var version = await designer.PostAsync($"/vnext/workflow/definitions/{definition}/versions");
+        Assert.Equal(HttpStatusCode.Created, version.Status);
+        var instance = await designer.PostAsync("/vnext/workflow/instances", new { definitionId = definition, versionId = version.Json.GetProperty("id").GetString(), slug, trigger = new { kind = "manual" } });
+        return (definition, instance.Json.GetProperty("id").GetString()!);
+    }
+
+    private static async Task<JsonElement> RunAsync(SignedInAccount designer, string instance, params string[] until)
+    {
+        var run = await designer.PostAsync($"/vnext/workflow/instances/{instance}/runs", new { inputs = new { } });
+        Assert.Equal(HttpStatusCode.Created, run.Status);
+        return await UntilAsync(designer, run.Json.GetProperty("id").GetString()!, until);
+    }
+
+    private static async Task<JsonElement> UntilAsync(SignedInAccount designer, string run, params string[] states)
+    {
+        for (var attempt = 0; ; attempt++)
+        {
+            var read = (await designer.GetAsync($"/vnext/workflow/runs/{run}")).Json;
+            if (states.Contains(read.GetProperty("state").GetString()) || attempt == 120) return read;
+            await Task.Delay(250);
+        }
+    }
+
+    // A published instance is run now and read back with its output; another account reads it as missing.
+    [Fact]
+    public async Task RunNowRunsThePublishedInstanceAndReadsItBack()
+    {
+        var account = await cell.DesignerAsync();
+        var designer = account.Designer;
+        var (_, instance) = await PublishAsync(account, "hello", Graph(Shape, Node("""{ "id": "done", "kind": "log", "level": "info", "message": "ready" }""")));
+
+        var run = await RunAsync(designer, instance, "succeeded", "failed");
+        Assert.Equal(("succeeded", 21), (run.GetProperty("state").GetString(), run.GetProperty("result").GetProperty("n").GetInt32()));
+        var listed = (await designer.GetAsync($"/vnext/workflow/instances/{instance}/runs")).Json.GetProperty("items");
+        Assert.Equal(run.GetProperty("id").GetString(), listed[0].GetProperty("id").GetString());
+        var other = await cell.SignInAsync("Other");
+        Assert.Equal(HttpStatusCode.NotFound, (await other.GetAsync($"/vnext/workflow/runs/{run.GetProperty("id").GetString()}")).Status);
+    }
+
+    // A run waiting on a human approval resumes when the task is answered; another waiting run is cancelled.
+    [Fact]
+    public async Task AnsweredHumanTaskResumesTheRunAndAWaitingRunIsCancelled()
+    {
+        var account = await cell.DesignerAsync();
+        var designer = account.Designer;
+        var approve = Node($$"""{ "id": "approve", "kind": "human-approval", "prompt": "Ship it?", "timeoutMs": 60000, "authorized": { "accountId": "{{designer.AccountId}}", "appIds": ["app.dramenex-workflow-designer"] } }""");
+        var (_, instance) = await PublishAsync(account, "ship", Graph(approve, Node("""{ "id": "shipped", "kind": "log", "level": "info", "message": "approved" }""")));
+
+        var run = await RunAsync(designer, instance, "waiting", "failed");
+        Assert.Equal("waiting", run.GetProperty("state").GetString());
+        var task = (await designer.GetAsync($"/vnext/workflow/instances/{instance}/human-tasks")).Json.GetProperty("actions")[0].GetProperty("id").GetString();
+        Assert.Equal(HttpStatusCode.BadRequest, (await designer.PostAsync($"/vnext/workflow/human-tasks/{task}/respond", new { choiceId = "approve" })).Status);
+        Assert.True((await designer.PostAsync($"/vnext/workflow/human-tasks/{task}/respond", new { choiceId = "approve", idempotencyKey = "answer-1" })).Json.GetProperty("resumed").GetBoolean());
+        Assert.Equal("succeeded", (await UntilAsync(designer, run.GetProperty("id").GetString()!, "succeeded", "failed")).GetProperty("state").GetString());
+
+        var second = await RunAsync(designer, instance, "waiting", "failed");
+        var cancelled = await designer.PostAsync($"/vnext/workflow/runs/{second.GetProperty("id").GetString()}/cancel");
+        Assert.Equal("cancelled", cancelled.Json.GetProperty("state").GetString());
+    }
+
+    // A run parked on a signal wait resumes once the wait is signalled with an idempotency key.
+    [Fact]
+    public async Task SignalledWaitResumesTheRun()
+    {
+        var account = await cell.DesignerAsync();
+        var designer = account.Designer;
+        var (_, instance) = await PublishAsync(account, "hold", Graph(Shape, Node("""{ "id": "hold", "kind": "wait", "wait": { "kind": "signal", "signal": "resume" } }"""),
+            Node("""{ "id": "done", "kind": "log", "level": "info", "message": "resumed" }""")));
+
+        var run = (await RunAsync(designer, instance, "waiting", "failed")).GetProperty("id").GetString();
+        var wait = (await designer.GetAsync($"/vnext/workflow/runs/{run}/waits")).Json.GetProperty("items")[0].GetProperty("id").GetString();
+        var path = $"/vnext/workflow/instances/{instance}/waits/{wait}/signal";
+        Assert.Equal(HttpStatusCode.BadRequest, (await designer.PostAsync(path, new { signal = "resume" })).Status);
+        var keyed = JsonContent.Create(new { signal = "resume" });
+        keyed.Headers.TryAddWithoutValidation("Idempotency-Key", "signal-1");
+        Assert.Equal(HttpStatusCode.OK, (await designer.PostAsync(path, keyed)).Status);
+        Assert.Equal("succeeded", (await UntilAsync(designer, run!, "succeeded", "failed")).GetProperty("state").GetString());
+    }
+
+    // A TypeScript step with a type error is refused at check and at publish; a well-typed one (and
+    // an untyped custom-code step) runs.
+    [Fact]
+    public async Task TypeScriptStepIsCheckedAtPublishAndCodeStepsRun()
+    {
+        var account = await cell.DesignerAsync();
+        var designer = account.Designer;
+        JsonObject Code(string code) => Node($$"""{ "id": "calc", "kind": "custom-code", "codeLanguage": "typescript", "code": {{JsonSerializer.Serialize(code)}}, "inputSchema": { "type": "object", "properties": { "n": { "type": "number" } }, "required": ["n"] } }""");
+        var bad = Graph(Shape, Code("const n: string = input.n; return n;"));
+        var definition = (await designer.PostAsync("/vnext/workflow/definitions", new { workspaceId = account.Workspace, slug = "typed", name = "typed", graph = bad })).Json.GetProperty("id").GetString();
+
+        var check = await designer.PostAsync($"/vnext/workflow/definitions/{definition}/typescript/check", new { graph = bad, nodeId = "calc" });
+        Assert.Equal("TS2322", check.Json.GetProperty("diagnostics")[0].GetProperty("code").GetString());
+        var refused = await designer.PostAsync($"/vnext/workflow/definitions/{definition}/versions");
+        Assert.Equal((HttpStatusCode.BadRequest, "TS2322"), (refused.Status, refused.Json.GetProperty("diagnostics")[0].GetProperty("code").GetString()));
+
+        var (_, typed) = await PublishAsync(account, "typed-ok", Graph(Shape, Code("const n: number = input.n; return { doubled: n * 2 };")));
+        Assert.Equal(42, (await RunAsync(designer, typed, "succeeded", "failed")).GetProperty("result").GetProperty("doubled").GetInt32());
+        var (_, plain) = await PublishAsync(account, "plain", Graph(Shape, Node("""{ "id": "calc", "kind": "custom-code", "code": "return { tripled: input.n * 3 };" }""")));
+        Assert.Equal(63, (await RunAsync(designer, plain, "succeeded", "failed")).GetProperty("result").GetProperty("tripled").GetInt32());
+    }
+
+    // An instance is paused (no run is admitted) and resumed, cloned, and the clone deleted; a draft is tested.
+    [Fact]
+    public async Task InstanceLifecycleAndDraftTest()
+    {
+        var account = await cell.DesignerAsync();
+        var designer = account.Designer;
+        var (definition, instance) = await PublishAsync(account, "cycle", Graph(Shape));
+
+        Assert.Equal("running", (await designer.PostAsync($"/vnext/workflow/instances/{instance}/enable")).Json.GetProperty("desiredState").GetString());
+        Assert.Equal(HttpStatusCode.OK, (await designer.PostAsync($"/api/workflow/vnext/instances/{instance}/pause")).Status);
+        Assert.Equal(HttpStatusCode.Conflict, (await designer.PostAsync($"/vnext/workflow/instances/{instance}/runs")).Status);
+        var resumed = await designer.PostAsync($"/api/workflow/vnext/instances/{instance}/resume");
+        Assert.Equal("running", resumed.Json.GetProperty("instance").GetProperty("desiredState").GetString());
+        var clone = (await designer.PostAsync($"/vnext/workflow/instances/{instance}/clone", new { slug = "cycle-copy" })).Json.GetProperty("id").GetString();
+        Assert.Equal(HttpStatusCode.OK, (await designer.DeleteAsync($"/vnext/workflow/instances/{clone}")).Status);
+        Assert.Equal(HttpStatusCode.NotFound, (await designer.GetAsync($"/vnext/workflow/instances/{clone}")).Status);
+
+        var test = await designer.PostAsync($"/vnext/workflow/definitions/{definition}/draft/test", new { runInputs = new { } });
+        Assert.Equal(("workflow-draft-test", "succeeded"), (test.Json.GetProperty("documentKind").GetString(), test.Json.GetProperty("outcome").GetString()));
+    }
+}
