@@ -8,13 +8,26 @@ namespace Dramenex.Daemon.Sessions.Isolation;
 /// The daemon's native execution worker for durable native work: whether a target scope can run
 /// work here follows from the binding its binding source resolves. Work runs in an owned process
 /// scope (026 native process isolation) where this machine offers one; otherwise it fails with
-/// native_process_scope_unavailable. Proofs of process termination, at-start cleanup and live scope
-/// are answered "unavailable": this host keeps no kernel-scope evidence to prove them with.
+/// native_process_scope_unavailable. A scope that offers kernel-scope proof is retained after its
+/// process exits, under the claim that started it and an owner generation minted at start: proofs of
+/// process termination and at-start cleanup are "proven" once that retained scope is empty, a live
+/// scope is proven while its process runs, and an accepted acknowledgement releases the scope.
+/// Anything else is answered "unavailable".
 /// </summary>
 public sealed class ExecutionNativeWorkerHost
 {
     private readonly IDurableNativeExecutionBindingSource _bindings;
-    private readonly ConcurrentDictionary<string, IDurableNativeExecutionOwnedProcessScope> _running = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, OwnedScope> _running = new(StringComparer.Ordinal);
+    /// <summary>Request digests of positive proofs given, by the owner generation they named.</summary>
+    private readonly ConcurrentDictionary<string, string> _proven = new(StringComparer.Ordinal);
+
+    private sealed class OwnedScope(string claimId, IDurableNativeExecutionOwnedProcessScope process)
+    {
+        public string ClaimId { get; } = claimId;
+        public string OwnerGeneration { get; } = Guid.NewGuid().ToString("N");
+        public IDurableNativeExecutionOwnedProcessScope Process { get; } = process;
+        public volatile bool Exited;
+    }
 
     public ExecutionNativeWorkerHost(IDurableNativeExecutionBindingSource bindings) => _bindings = bindings;
 
@@ -50,8 +63,8 @@ public sealed class ExecutionNativeWorkerHost
             var record = binding.Store is IDurableNativeExecutionControllerCancellationStore controller
                 ? await controller.CancelFromControllerAsync(identity, controllerOwner, cancellationToken).ConfigureAwait(false)
                 : await binding.Store.RequestCancelAsync(identity, cancellationToken).ConfigureAwait(false);
-            if (_running.TryGetValue(identity.ExecutionId, out var process))
-                process.Terminate();
+            if (_running.TryGetValue(identity.ExecutionId, out var owned))
+                owned.Process.Terminate();
             return record;
         });
 
@@ -89,7 +102,7 @@ public sealed class ExecutionNativeWorkerHost
             foreach (var (name, value) in request.EphemeralEnvironment ?? new Dictionary<string, string>())
                 startInfo.Environment[name] = value;
             var process = starter.Start(startInfo, binding.Options.ProcessMemoryLimitBytes);
-            _running[identity.ExecutionId] = process;
+            _running[identity.ExecutionId] = new OwnedScope(claim.ClaimId, process);
             _ = Task.Run(() => SuperviseAsync(binding, request, claim.ClaimId, process));
             return claim.Record;
         });
@@ -97,62 +110,131 @@ public sealed class ExecutionNativeWorkerHost
     public async Task<ExecutionNativeProcessTerminationResponse> ObserveProcessTerminationProofAsync(
         DurableNativeExecutionTargetScope scope, ExecutionNativeProcessTerminationRequest request, CancellationToken cancellationToken)
     {
-        await GetReadinessAsync(scope, cancellationToken).ConfigureAwait(false);
+        var digest = ExecutionNativeProcessTerminationProtocol.ComputeRequestDigest(request);
+        string? owner = null;
+        try
+        {
+            ExecutionNativeProcessTerminationProtocol.RequireRequest(request, scope.AccountId, scope.MachineId, scope.TargetId);
+            if ((await GetReadinessAsync(scope, cancellationToken).ConfigureAwait(false)).IsReady)
+                owner = await ProveEmptyAsync(request.ExecutionId, request.ClaimId, digest, cancellationToken).ConfigureAwait(false);
+        }
+        catch (ArgumentException) { }
         return new()
         {
             ContractVersion = "dramenex.native-process-termination.v1", RequestNonce = request.RequestNonce,
-            RequestDigest = ExecutionNativeProcessTerminationProtocol.ComputeRequestDigest(request),
+            RequestDigest = digest,
             AccountId = request.AccountId, MachineId = request.MachineId, TargetId = request.TargetId,
             ExecutionId = request.ExecutionId, ClaimId = request.ClaimId,
-            Outcome = ExecutionNativeProcessTerminationProtocol.OutcomeUnavailable,
+            Outcome = owner is null ? ExecutionNativeProcessTerminationProtocol.OutcomeUnavailable : ExecutionNativeProcessTerminationProtocol.OutcomeProven,
+            ProofKind = owner is null ? null : ExecutionNativeProcessTerminationProtocol.ProofKindRetainedKernelScopeEmpty,
+            ObservedAtUnixMilliseconds = owner is null ? null : DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+            OwnerGeneration = owner,
         };
     }
 
     public async Task<ExecutionNativeProcessTerminationAcknowledgementResponse> AcknowledgeProcessTerminationProofAsync(
         DurableNativeExecutionTargetScope scope, ExecutionNativeProcessTerminationAcknowledgementRequest request, CancellationToken cancellationToken)
     {
-        await GetReadinessAsync(scope, cancellationToken).ConfigureAwait(false);
+        var ready = (await GetReadinessAsync(scope, cancellationToken).ConfigureAwait(false)).IsReady;
         return new()
         {
             ContractVersion = "dramenex.native-process-termination.v1", RequestNonce = request.RequestNonce,
             RequestDigest = request.RequestDigest, AccountId = request.AccountId, MachineId = request.MachineId,
             TargetId = request.TargetId, ExecutionId = request.ExecutionId, ClaimId = request.ClaimId,
-            OwnerGeneration = request.OwnerGeneration, Accepted = false,
+            OwnerGeneration = request.OwnerGeneration,
+            Accepted = ready && request.AccountId == scope.AccountId && request.MachineId == scope.MachineId && request.TargetId == scope.TargetId
+                && Acknowledge(request.ExecutionId, request.ClaimId, request.OwnerGeneration, request.RequestDigest),
         };
     }
 
     public async Task<ExecutionNativeAtStartCleanupChallengeResponse> ObserveAtStartCleanupProofAsync(
         ExecutionNativeWorkRouteBinding route, ExecutionNativeAtStartCleanupChallengeRequest request, CancellationToken cancellationToken)
     {
-        await GetReadinessAsync(ToScope(route), cancellationToken).ConfigureAwait(false);
+        var digest = ExecutionNativeAtStartCleanupProtocol.ComputeRequestDigest(request);
+        string? owner = null;
+        try
+        {
+            ExecutionNativeAtStartCleanupProtocol.RequireRequest(request, route);
+            if ((await GetReadinessAsync(ToScope(route), cancellationToken).ConfigureAwait(false)).IsReady)
+                owner = await ProveEmptyAsync(route.ExecutionId, request.Pin.ClaimId, digest, cancellationToken).ConfigureAwait(false);
+        }
+        catch (ArgumentException) { }
         return new()
         {
             ContractVersion = "dramenex.native-at-start-cleanup.v1", RequestNonce = request.RequestNonce,
-            RequestDigest = ExecutionNativeAtStartCleanupProtocol.ComputeRequestDigest(request),
+            RequestDigest = digest,
             PinDigest = request.PinDigest, AccountId = route.AccountId, MachineId = route.MachineId,
             TargetId = route.TargetId, ExecutionId = route.ExecutionId, ClaimId = request.Pin.ClaimId,
-            Outcome = ExecutionNativeAtStartCleanupProtocol.OutcomeUnavailable,
+            Outcome = owner is null ? ExecutionNativeAtStartCleanupProtocol.OutcomeUnavailable : ExecutionNativeAtStartCleanupProtocol.OutcomeProven,
+            ProofKind = owner is null ? null : ExecutionNativeAtStartCleanupProtocol.ProofKindRetainedKernelScopeEmpty,
+            ObservedAtUnixMilliseconds = owner is null ? null : DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+            OwnerGeneration = owner,
         };
     }
 
     public async Task<ExecutionNativeAtStartCleanupAcknowledgementResponse> AcknowledgeAtStartCleanupProof(
         ExecutionNativeWorkRouteBinding route, ExecutionNativeAtStartCleanupAcknowledgementRequest request, CancellationToken cancellationToken)
     {
-        await GetReadinessAsync(ToScope(route), cancellationToken).ConfigureAwait(false);
+        var ready = (await GetReadinessAsync(ToScope(route), cancellationToken).ConfigureAwait(false)).IsReady;
         return new()
         {
             ContractVersion = "dramenex.native-at-start-cleanup.v1", RequestNonce = request.RequestNonce,
             RequestDigest = request.RequestDigest, PinDigest = request.PinDigest, AccountId = request.AccountId,
             MachineId = request.MachineId, TargetId = request.TargetId, ExecutionId = request.ExecutionId,
-            ClaimId = request.ClaimId, OwnerGeneration = request.OwnerGeneration, Accepted = false,
+            ClaimId = request.ClaimId, OwnerGeneration = request.OwnerGeneration,
+            Accepted = ready && request.AccountId == route.AccountId && request.MachineId == route.MachineId
+                && request.TargetId == route.TargetId && request.ExecutionId == route.ExecutionId
+                && Acknowledge(request.ExecutionId, request.ClaimId, request.OwnerGeneration, request.RequestDigest),
         };
     }
 
+    /// <summary>
+    /// Proven while the pinned claim's process runs in a scope that offers kernel-scope proof; the
+    /// running root process is the scope's one counted process.
+    /// </summary>
     public async Task<ExecutionNativeLiveScopeResponse> ObserveLiveScopeProofAsync(
         ExecutionNativeWorkRouteBinding route, ExecutionNativeLiveScopeRequest request, CancellationToken cancellationToken)
     {
-        await GetReadinessAsync(ToScope(route), cancellationToken).ConfigureAwait(false);
-        throw new InvalidOperationException("native_live_scope_unavailable");
+        var normalized = ExecutionNativeLiveScopeProtocol.RequireDaemonRequest(request, route);
+        if (!(await GetReadinessAsync(ToScope(route), cancellationToken).ConfigureAwait(false)).IsReady
+            || !_running.TryGetValue(route.ExecutionId, out var owned) || owned.ClaimId != normalized.Pin.ClaimId
+            || owned.Exited || !owned.Process.KernelScopeProofAvailable)
+            throw new InvalidOperationException("native_live_scope_unavailable");
+        return new()
+        {
+            ContractVersion = ExecutionNativeLiveScopeProtocol.ContractVersion, RequestEcho = normalized,
+            RequestDigest = ExecutionNativeLiveScopeProtocol.ComputeRequestDigest(normalized), PinDigest = normalized.PinDigest,
+            ProofKind = ExecutionNativeLiveScopeProtocol.ProofKindLiveKernelScope, State = ExecutionNativeLiveScopeProtocol.StateLive,
+            KernelScopeProcessCount = 1, ObservedAtUnixMilliseconds = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+            OwnerGeneration = owned.OwnerGeneration,
+        };
+    }
+
+    /// <summary>
+    /// The owner generation when the claim's retained scope has exited and is empty; the request
+    /// digest is remembered for the acknowledgement.
+    /// </summary>
+    private async Task<string?> ProveEmptyAsync(string executionId, string claimId, string requestDigest, CancellationToken cancellationToken)
+    {
+        if (!_running.TryGetValue(executionId, out var owned) || owned.ClaimId != claimId || !owned.Exited
+            || !owned.Process.KernelScopeProofAvailable
+            || !await owned.Process.WaitForScopeEmptyAsync(TimeSpan.FromSeconds(5), cancellationToken).ConfigureAwait(false))
+            return null;
+        _proven[requestDigest] = owned.OwnerGeneration;
+        return owned.OwnerGeneration;
+    }
+
+    /// <summary>
+    /// Accepts a proof this host gave under the same owner generation and releases the retained
+    /// scope; a repeat of an accepted acknowledgement is accepted again.
+    /// </summary>
+    private bool Acknowledge(string executionId, string claimId, string ownerGeneration, string requestDigest)
+    {
+        if (!_proven.TryGetValue(requestDigest, out var owner) || owner != ownerGeneration) return false;
+        if (_running.TryGetValue(executionId, out var owned) && owned.OwnerGeneration == ownerGeneration && owned.ClaimId == claimId
+            && _running.TryRemove(new KeyValuePair<string, OwnedScope>(executionId, owned)))
+            owned.Process.Dispose();
+        return true;
     }
 
     private static DurableNativeExecutionTargetScope ToScope(ExecutionNativeWorkRouteBinding route) =>
@@ -232,8 +314,14 @@ public sealed class ExecutionNativeWorkerHost
         }
         finally
         {
-            _running.TryRemove(identity.ExecutionId, out _);
-            process.Dispose();
+            // A scope with kernel-scope proof stays until its termination proof is acknowledged.
+            if (_running.TryGetValue(identity.ExecutionId, out var owned) && owned.Process == process && process.KernelScopeProofAvailable)
+                owned.Exited = true;
+            else
+            {
+                _running.TryRemove(identity.ExecutionId, out _);
+                process.Dispose();
+            }
         }
     }
 
