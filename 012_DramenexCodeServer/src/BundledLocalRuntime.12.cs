@@ -165,5 +165,5 @@ internal static partial class BundledLocalRuntime
             IntegrationAccountId ?? IntegrationAccountIdCamel;
     }
 
-    private sealed partial record CreateProjectBody;
+    internal sealed partial record CreateProjectBody;
 }

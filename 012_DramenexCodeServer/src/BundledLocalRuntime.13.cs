@@ -6,7 +6,7 @@ namespace Dramenex.Code.Server;
 
 internal static partial class BundledLocalRuntime
 {
-    private sealed partial record CreateProjectBody(string? Title, string? Description, CreateWorkspaceInput? Workspace);
+    internal sealed partial record CreateProjectBody(string? Title, string? Description, CreateWorkspaceInput? Workspace);
     /// <summary>
     /// If confirmWriterTransfer is omitted, it binds as false.
     /// </summary>

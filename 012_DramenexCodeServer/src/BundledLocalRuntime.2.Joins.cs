@@ -302,7 +302,7 @@ internal static class DaemonControlRouterCommands
             if (!router.IsReachable(homeDir, accountId, machineId))
                 throw DeviceAuthException.NotFound("The machine is not connected.", "machine_unreachable");
             var body = JsonSerializer.SerializeToElement(
-                new { executionEnvironmentId = machineId, workspaceRoot = request.WorkingDirectory, method = "command.run", parameters = request },
+                new { executionEnvironmentId = machineId, workspaceRoot = request.WorkingDirectory, method = "command.run", @params = request },
                 BundledLocalRuntime.JsonOptions);
             var response = await router.PostJsonAsync(homeDir, accountId, machineId, "/machine-rpc/invoke", null, body,
                 (request.TimeoutSeconds + 10) * 1000, cancellationToken).ConfigureAwait(false);

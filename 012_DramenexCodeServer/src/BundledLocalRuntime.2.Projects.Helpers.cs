@@ -1,7 +1,9 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Dramenex.Analytics.Db;
 using Dramenex.Auth;
 using Dramenex.Extensions.Abstractions;
+using Microsoft.EntityFrameworkCore;
 
 namespace Dramenex.Code.Server;
 
@@ -177,5 +179,79 @@ internal static partial class BundledLocalRuntime
                 ? new { accepted = true, kind = row.Kind, sessionId = row.SessionId, atUnixMs = row.AtUnixMs }
                 : new { accepted = false, reason = "analytics_queue_full" });
         }
+
+        /// <summary>
+        /// The account's stored events in the request's window, newest first, each with its columns
+        /// as a payload (sessionId, projectId, workspaceId, agent, model, provider, usage); none when
+        /// analytics is disabled.
+        /// </summary>
+        public async Task<IReadOnlyList<AnalyticsEventRecord>> QueryAsync(AnalyticsRequest request, CancellationToken cancellationToken)
+        {
+            if (services.GetService<IDbContextFactory<AnalyticsDbContext>>() is not { } factory)
+                return [];
+            await using var db = await factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+            var start = request.StartUtc.ToUnixTimeMilliseconds();
+            var end = request.EndUtc.ToUnixTimeMilliseconds();
+            var rows = await db.Events.AsNoTracking()
+                .Where(row => row.AccountId == request.AccountId && row.AtUnixMs >= start && row.AtUnixMs <= end)
+                .OrderByDescending(row => row.AtUnixMs)
+                .Take(request.Limit)
+                .ToListAsync(cancellationToken).ConfigureAwait(false);
+            return rows.Select(row => new AnalyticsEventRecord(
+                row.Id,
+                row.Kind,
+                row.SessionId,
+                DateTimeOffset.FromUnixTimeMilliseconds(row.AtUnixMs),
+                new JsonObject
+                {
+                    ["sessionId"] = row.SessionId,
+                    ["projectId"] = row.ProjectId,
+                    ["workspaceId"] = row.WorkspaceId,
+                    ["serverId"] = row.MachineId,
+                    ["agent"] = row.AgentId,
+                    ["model"] = row.Model,
+                    ["source"] = row.Provider,
+                    ["usage"] = new JsonObject
+                    {
+                        ["promptTokens"] = row.PromptTokens,
+                        ["completionTokens"] = row.CompletionTokens,
+                        ["totalTokens"] = row.TotalTokens,
+                        ["costMicros"] = row.CostMicros,
+                    },
+                })).ToArray();
+        }
+    }
+
+    private sealed record AnalyticsEventRecord(long EventId, string EventKind, string EntityId, DateTimeOffset ObservedUtc, JsonObject? PayloadJson);
+
+    /// <summary>An analytics read's account, window (period "Nd", default 30d, or "all"), app filter and row cap.</summary>
+    private sealed record AnalyticsRequest(string AccountId, string Period, DateTimeOffset StartUtc, DateTimeOffset EndUtc, string? AppQuery, int Limit);
+
+    private static AnalyticsRequest ResolveAnalyticsRequest(HttpContext context, AccountActor actor, int queryLimit)
+    {
+        var period = NormalizeOptional(context.Request.Query["period"].ToString()) ?? "30d";
+        var end = GetRequestClock(context).UtcNow;
+        var start = period == "all"
+            ? DateTimeOffset.UnixEpoch
+            : end.AddDays(-(int.TryParse(period.TrimEnd('d'), out var days) && days > 0 ? days : 30));
+        return new AnalyticsRequest(actor.AccountId, period, start, end, NormalizeOptional(context.Request.Query["app"].ToString()), queryLimit);
+    }
+
+    private static string? JsonValueAt(JsonNode? json, string path) => JsonValueAt(json?.ToJsonString(), path);
+
+    private static string? Nullable(string? value) => NormalizeOptional(value);
+
+    internal sealed partial record CreateProjectBody
+    {
+        /// <summary>The project part; a body that sends only its title and workspace reads as one.</summary>
+        public ProjectCreateDraft? Project { get => field ?? (Title is null ? null : new ProjectCreateDraft(Title, Workspace)); init; }
+    }
+
+    private sealed record KvSetBody
+    {
+        public string? Key { get; init; }
+        public string? Value { get; init; }
+        public long? Size { get; init; }
+        public bool? SyncToLan { get; init; }
     }
 }

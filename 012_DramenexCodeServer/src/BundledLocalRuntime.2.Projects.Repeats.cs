@@ -537,6 +537,73 @@ internal static partial class BundledLocalRuntime
         app.MapPost("/v1/agent-sessions", async (HttpContext context, StartCodeSessionBody? body) =>
             (await httpBoundaryAdapter.Wrap(() =>
                 codeCoreRuntimeObject.ExecuteAgentSessionsApiAsync(CodeCoreRuntimeFacade.GetCodeCoreRequestActor(context, store).AccountId, () => StartAgentSessionApiAsync(context, body)))).ToResult());
+
+        app.MapGet("/v1/integrations/{id}/managed-runtime", async (HttpContext context, DeviceAuthService deviceAuth, ManagedCliProxyAccountService managedCliProxyAccounts, string id) =>
+        {
+            var actor = RequireAccount(context, deviceAuth);
+            var normalizedId = NormalizeRequired(id, nameof(id));
+            var integration = store.GetIntegration(actor.AccountId, normalizedId);
+            if (!IsManagedCliProxyIntegration(integration))
+                throw DeviceAuthException.Validation("Integration is not a managed CLIProxyAPI runtime.", "managed_runtime_required");
+
+            var observation = managedCliProxyAccounts.ObserveDbRuntime(normalizedId);
+            var runtime = BuildManagedCliProxyRuntime(normalizedId, observation.HostRuntime, observation.GuestRuntime, observation.Contracts);
+            return Results.Ok(new { ok = true, integration, runtime });
+        });
+
+        app.MapGet("/v1/llm/cliproxy/discovery", async (HttpContext context, DeviceAuthService deviceAuth, ManagedCliProxyAccountService managedCliProxyAccounts) =>
+        {
+            var actor = RequireAccount(context, deviceAuth);
+            var loaded = await managedCliProxyAccounts.LoadAsync(actor.AccountId, context.RequestAborted);
+            string? error = null;
+            try
+            {
+                var managementKey = loaded.RequiresDbDisabledReconcile
+                    ? managedCliProxyAccounts.ArmancioIntegration?.ResolveManagementKey() ?? loaded.Integration.ApiKey
+                    : loaded.Integration.ApiKey;
+                await managedCliProxyAccounts.RefreshProxyAccountsAsync(managementKey, context.RequestAborted);
+            }
+            catch (Exception ex)
+            {
+                error = ex.Message;
+            }
+
+            var providers = await managedCliProxyAccounts.BuildProvidersAsync(actor.AccountId, context.RequestAborted);
+            return Results.Ok(new
+            {
+                ok = true,
+                providers,
+                error,
+            });
+        });
+
+        app.MapPost("/v1/integrations/{id}/managed-runtime/restart", async (HttpContext context, DeviceAuthService deviceAuth, ManagedCliProxyAccountService managedCliProxyAccounts, string id) =>
+        {
+            var actor = RequireAccount(context, deviceAuth);
+            var normalizedId = NormalizeRequired(id, nameof(id));
+            var integration = store.GetIntegration(actor.AccountId, normalizedId);
+            if (!IsManagedCliProxyIntegration(integration))
+                throw DeviceAuthException.Validation("Integration is not a managed CLIProxyAPI runtime.", "managed_runtime_required");
+
+            var operation = await managedCliProxyAccounts.RestartStaticAsync(normalizedId, context.RequestAborted);
+            store.MarkIntegrationPublishState(actor.AccountId, normalizedId, "restarted");
+            var refreshed = store.GetIntegration(actor.AccountId, normalizedId) ?? integration;
+            return Results.Ok(new { ok = true, operation, integration = refreshed, runtime = refreshed.ManagedRuntime });
+        });
+
+        app.MapPost("/v1/integrations/{id}/managed-runtime/update", async (HttpContext context, DeviceAuthService deviceAuth, ManagedCliProxyAccountService managedCliProxyAccounts, string id) =>
+        {
+            var actor = RequireAccount(context, deviceAuth);
+            var normalizedId = NormalizeRequired(id, nameof(id));
+            var integration = store.GetIntegration(actor.AccountId, normalizedId);
+            if (!IsManagedCliProxyIntegration(integration))
+                throw DeviceAuthException.Validation("Integration is not a managed CLIProxyAPI runtime.", "managed_runtime_required");
+
+            var operation = await managedCliProxyAccounts.UpdateStaticAsync(normalizedId, context.RequestAborted);
+            store.MarkIntegrationPublishState(actor.AccountId, normalizedId, "updated");
+            var refreshed = store.GetIntegration(actor.AccountId, normalizedId) ?? integration;
+            return Results.Ok(new { ok = true, operation, integration = refreshed, runtime = refreshed.ManagedRuntime });
+        });
     }
 
     // Moved unchanged from BundledLocalRuntime.22: repeats the built StartCodeSessionAsync (.38).

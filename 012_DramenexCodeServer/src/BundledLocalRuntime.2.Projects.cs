@@ -35,6 +35,28 @@ internal static partial class BundledLocalRuntime
             });
         });
 
+        app.MapPost("/v1/projects", async (
+            HttpContext context,
+            DeviceAuthService deviceAuth,
+            CreateProjectBody body,
+            ProjectIntelligenceProjectStateService? projectService,
+            CancellationToken ct) =>
+        {
+            var actor = RequireAccount(context, deviceAuth);
+            if (projectService is not null)
+            {
+                var response = await projectService.CreateAsync(actor, new ProjectCreateRequest(body.Description, body.Project), ct);
+                return Results.Json(
+                    new ProjectCreateResponse(response.Project with { Device = null }),
+                    RestJsonOptions.Default,
+                    statusCode: StatusCodes.Status201Created);
+            }
+
+            return Results.Json(
+                store.CreateProject(actor.AccountId, body),
+                statusCode: StatusCodes.Status201Created);
+        });
+
         app.MapPost("/v1/projects/import/ensure", (
             HttpContext context,
             DeviceAuthService deviceAuth,
@@ -71,9 +93,29 @@ internal static partial class BundledLocalRuntime
         app.MapPost("/v1/workspaces", (HttpContext context, DeviceAuthService deviceAuth, BundledLocalDataStore.CreateWorkspaceInput input) =>
         {
             var actor = RequireAccount(context, deviceAuth);
-            return Results.Json(
-                store.CreateWorkspace(actor.AccountId, input),
-                statusCode: StatusCodes.Status201Created);
+            try
+            {
+                return Results.Json(
+                    store.CreateWorkspace(actor.AccountId, input),
+                    statusCode: StatusCodes.Status201Created);
+            }
+            catch (InvalidOperationException ex)
+            {
+                return Results.Problem(detail: ex.Message, statusCode: StatusCodes.Status404NotFound);
+            }
+        });
+
+        app.MapGet("/v1/workspaces/{workspaceId}", (HttpContext context, DeviceAuthService deviceAuth, string workspaceId) =>
+        {
+            var actor = RequireAccount(context, deviceAuth);
+            if (!store.WorkspaceExists(actor.AccountId, workspaceId))
+                return Results.NotFound();
+
+            return Results.Ok(new
+            {
+                workspace = store.GetWorkspace(actor.AccountId, workspaceId),
+                projects = store.ListProjects(actor.AccountId, workspaceId),
+            });
         });
 
         app.MapPatch("/v1/workspaces/{workspaceId}", (
@@ -165,9 +207,25 @@ internal static partial class BundledLocalRuntime
 
         app.MapDelete("/v1/integrations/{id}", accountRoutes.DeleteIntegrationAsync);
 
+        app.MapGet("/v1/integrations/{id}/managed-runtime", ManagedProviderStatus);
+
+        app.MapGet("/v1/llm/cliproxy/discovery", ManagedProviderDiscover);
+
         app.MapGet("/v1/account/defaults", accountRoutes.GetAccountDefaults);
 
         // PUT /v1/account/defaults, GET /v1/kv/{key} and GET /v1/kv: MapAccountDefaultsAndKvEndpoints (.32).
+
+        app.MapPost("/v1/kv", async (HttpContext context, DeviceAuthService deviceAuth) =>
+        {
+            var actor = RequireAccount(context, deviceAuth);
+            var body = await ReadOptionalJsonAsync<KvSetBody>(context.Request, context.RequestAborted) ?? new KvSetBody();
+            return Results.Ok(store.SetKeyValue(
+                actor.AccountId,
+                body.Key ?? "",
+                body.Value ?? "",
+                body.Size ?? 0,
+                body.SyncToLan == true));
+        });
 
         app.MapPost("/v1/usage", (HttpContext context, DeviceAuthService deviceAuth) =>
         {
@@ -181,6 +239,50 @@ internal static partial class BundledLocalRuntime
                 totalCost = 0.0,
                 sessionStart = 0,
                 sessionEnd = 0,
+            }, RestJsonOptions.Default);
+        });
+
+        app.MapGet("/v1/usage", async (HttpContext context, DeviceAuthService deviceAuth) =>
+        {
+            var actor = RequireAccount(context, deviceAuth);
+            AdvanceEffectiveRequestClock(context);
+            var analyticsRequest = ResolveAnalyticsRequest(context, actor, queryLimit: 5_000);
+            var usage = (await analyticsDb.Events.QueryAsync(analyticsRequest, context.RequestAborted))
+                .Where(record => record.EventKind == "usage.snapshot.observed")
+                .GroupBy(record => JsonValueAt(record.PayloadJson, "$.sessionId") ?? record.EntityId, StringComparer.Ordinal)
+                .Select(group =>
+                {
+                    var latest = group.OrderByDescending(record => record.ObservedUtc).First();
+                    return new
+                    {
+                        sessionId = JsonValueAt(latest.PayloadJson, "$.sessionId") ?? latest.EntityId,
+                        serverId = JsonValueAt(latest.PayloadJson, "$.serverId"),
+                        projectId = JsonValueAt(latest.PayloadJson, "$.projectId"),
+                        workspaceId = JsonValueAt(latest.PayloadJson, "$.workspaceId"),
+                        agent = JsonValueAt(latest.PayloadJson, "$.agent"),
+                        locationInfo = JsonValueAt(latest.PayloadJson, "$.locationInfo"),
+                        harness = JsonValueAt(latest.PayloadJson, "$.harness"),
+                        model = JsonValueAt(latest.PayloadJson, "$.model"),
+                        usage = latest.PayloadJson?["usage"],
+                        source = JsonValueAt(latest.PayloadJson, "$.source"),
+                        startedAt = latest.ObservedUtc,
+                        lastEventAt = latest.ObservedUtc,
+                        eventId = latest.EventId,
+                    };
+                })
+                .OrderByDescending(item => item.lastEventAt)
+                .ToArray();
+
+            return Results.Json(new
+            {
+                period = analyticsRequest.Period,
+                dateRange = new
+                {
+                    start = analyticsRequest.StartUtc.ToString("O"),
+                    end = analyticsRequest.EndUtc.ToString("O"),
+                },
+                appQuery = Nullable(analyticsRequest.AppQuery),
+                items = usage,
             }, RestJsonOptions.Default);
         });
 

@@ -1,38 +1,15 @@
-using System.Text.Json;
 using Dramenex.Auth;
-using Dramenex.Analytics.Db;
-using Dramenex.Daemon.Sessions;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Dramenex.Code.Server;
 
 // Left out of the build (NotYetBuilt): handlers moved unchanged from BundledLocalRuntime.22 whose calls stand
-// nowhere in this version: the managed CLI proxy runtime's status, discovery, restart and update (ManagedCliProxyAccountService.GetStatusAsync, DiscoverAsync,
-// RestartAsync, CheckForUpdateAsync).
+// nowhere in this version: the managed CLI proxy runtime's restart and update (ManagedCliProxyAccountService.RestartAsync,
+// CheckForUpdateAsync); the daemon has no verb that restarts or updates its CLIProxy companion (ManagedCliProxyRuntime
+// launches none), so there is nothing yet for them to do.
 internal static partial class BundledLocalRuntime
 {
-    private static async Task<IResult> ManagedProviderStatus(HttpContext http, DeviceAuthService auth, ManagedCliProxyAccountService managedCliProxyAccounts, string id)
-    {
-        var (denied, claims) = AuthorizeWithClaims(http, auth, "code:session");
-        if (denied is not null) return denied;
-
-        // A null status means no provider with this id for this account and becomes a 404.
-        var status = await managedCliProxyAccounts.GetStatusAsync(claims.AccountId, id, http.RequestAborted).ConfigureAwait(false);
-        return status is null
-            ? Results.Json(new { error = "managed_provider_not_found" }, statusCode: 404)
-            : Results.Json(status, JsonOptions);
-    }
-
-    private static async Task<IResult> ManagedProviderDiscover(HttpContext http, DeviceAuthService auth, ManagedCliProxyAccountService managedCliProxyAccounts)
-    {
-        var (denied, claims) = AuthorizeWithClaims(http, auth, "code:session");
-        if (denied is not null) return denied;
-
-        var availability = await managedCliProxyAccounts.DiscoverAsync(claims.AccountId, http.RequestAborted).ConfigureAwait(false);
-        return Results.Json(availability, JsonOptions);
-    }
-
     private static async Task<IResult> ManagedProviderRestart(HttpContext http, DeviceAuthService auth, ManagedCliProxyAccountService managedCliProxyAccounts, string id)
     {
         var (denied, claims) = AuthorizeWithClaims(http, auth, "code:session");

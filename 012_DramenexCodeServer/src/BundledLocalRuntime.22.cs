@@ -173,4 +173,25 @@ internal static partial class BundledLocalRuntime
         var totals = await readerService.CompositionAsync(claims.AccountId, workspaceId, range, http.RequestAborted);
         return Results.Json(totals, AnalyticsJsonOptions);
     }
+
+    private static async Task<IResult> ManagedProviderStatus(HttpContext http, DeviceAuthService auth, ManagedCliProxyAccountService managedCliProxyAccounts, string id)
+    {
+        var (denied, claims) = AuthorizeWithClaims(http, auth, "code:session");
+        if (denied is not null) return denied;
+
+        // A null status means no provider with this id for this account and becomes a 404.
+        var status = await managedCliProxyAccounts.GetStatusAsync(claims.AccountId, id, http.RequestAborted).ConfigureAwait(false);
+        return status is null
+            ? Results.Json(new { error = "managed_provider_not_found" }, statusCode: 404)
+            : Results.Json(status, JsonOptions);
+    }
+
+    private static async Task<IResult> ManagedProviderDiscover(HttpContext http, DeviceAuthService auth, ManagedCliProxyAccountService managedCliProxyAccounts)
+    {
+        var (denied, claims) = AuthorizeWithClaims(http, auth, "code:session");
+        if (denied is not null) return denied;
+
+        var availability = await managedCliProxyAccounts.DiscoverAsync(claims.AccountId, http.RequestAborted).ConfigureAwait(false);
+        return Results.Json(availability, JsonOptions);
+    }
 }

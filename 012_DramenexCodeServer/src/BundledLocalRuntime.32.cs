@@ -200,11 +200,11 @@ internal static partial class BundledLocalRuntime
                     })
                     .ToArray());
             // The result is typed as object, so it is serialized and parsed again to read its
-            // outcome. This relies on JsonOptions writing the property as "success". A false value
-            // turns the response into 409, and any other shape is returned as 200.
+            // outcome ("ok" as JsonOptions writes the store's Ok). A false value turns the response
+            // into 409, and any other shape is returned as 200.
             var json = JsonSerializer.Serialize<object>(result, JsonOptions);
             using var document = JsonDocument.Parse(json);
-            if (document.RootElement.TryGetProperty("success", out var success) &&
+            if (document.RootElement.TryGetProperty("ok", out var success) &&
                 success.ValueKind == JsonValueKind.False)
             {
                 return Results.Json(result, statusCode: StatusCodes.Status409Conflict);

@@ -50,4 +50,68 @@ internal sealed class ManagedCliProxyAccountService(BundledLocalDataStore store)
             && secrets.TryGetValue("baseUrl", out var baseUrl) && IsSafeLoopbackBaseUrl(baseUrl)
             && secrets.TryGetValue("apiKey", out var apiKey) && !string.IsNullOrWhiteSpace(apiKey);
     }
+
+    /// <summary>
+    /// A managed account's runtime: its machine, runtime id, the health the runtime last reported and,
+    /// where its loopback endpoint is on this host, whether it answers now. Null when the account
+    /// has no managed runtime.
+    /// </summary>
+    public async Task<ManagedProviderRuntimeStatus?> GetStatusAsync(string accountId, string integrationAccountId, CancellationToken cancellationToken = default)
+    {
+        var managed = store.GetManagedCliProxyAccount(accountId, integrationAccountId);
+        if (managed is null) return null;
+        var profile = store.GetProviderCredentialProfile(accountId, integrationAccountId);
+        var baseUrl = profile is not null && profile.Secrets.TryGetValue("baseUrl", out var url) && IsSafeLoopbackBaseUrl(url) ? url.TrimEnd('/') : null;
+        var health = store.ListIntegrationAccounts(accountId)
+            .Select(item => System.Text.Json.JsonSerializer.SerializeToElement(item, BundledLocalRuntime.JsonOptions))
+            .FirstOrDefault(item => item.TryGetProperty("id", out var id) && id.GetString() == integrationAccountId);
+        return new ManagedProviderRuntimeStatus(
+            managed.IntegrationAccountId,
+            managed.Provider,
+            managed.MachineId,
+            managed.RuntimeId,
+            health.ValueKind == System.Text.Json.JsonValueKind.Object && health.TryGetProperty("healthStatus", out var status) ? status.GetString() : null,
+            health.ValueKind == System.Text.Json.JsonValueKind.Object && health.TryGetProperty("healthDetail", out var detail) ? detail.GetString() : null,
+            baseUrl,
+            baseUrl is not null && await AnswersAsync(baseUrl, cancellationToken).ConfigureAwait(false));
+    }
+
+    /// <summary>The account's managed accounts, each with its runtime status.</summary>
+    public async Task<ManagedProviderDiscovery> DiscoverAsync(string accountId, CancellationToken cancellationToken = default)
+    {
+        var providers = new List<ManagedProviderRuntimeStatus>();
+        foreach (var managed in store.ListManagedCliProxyAccounts(accountId))
+        {
+            if (await GetStatusAsync(accountId, managed.IntegrationAccountId, cancellationToken).ConfigureAwait(false) is { } status)
+                providers.Add(status);
+        }
+        return new ManagedProviderDiscovery(true, providers);
+    }
+
+    /// <summary>A CLIProxy endpoint answers its model list with 2xx, or 401 when a key is required.</summary>
+    private static async Task<bool> AnswersAsync(string baseUrl, CancellationToken cancellationToken)
+    {
+        using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(2) };
+        try
+        {
+            using var response = await client.GetAsync(baseUrl + "/v1/models", cancellationToken).ConfigureAwait(false);
+            return response.IsSuccessStatusCode || response.StatusCode == System.Net.HttpStatusCode.Unauthorized;
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException && !cancellationToken.IsCancellationRequested)
+        {
+            return false;
+        }
+    }
 }
+
+internal sealed record ManagedProviderRuntimeStatus(
+    string Id,
+    string Provider,
+    string MachineId,
+    string RuntimeId,
+    string? HealthStatus,
+    string? HealthDetail,
+    string? BaseUrl,
+    bool Reachable);
+
+internal sealed record ManagedProviderDiscovery(bool Ok, IReadOnlyList<ManagedProviderRuntimeStatus> Providers);

@@ -12,9 +12,10 @@ namespace Dramenex.Code.Server;
 /// Server-side composition over the shared durable recorder. No caller-supplied file path
 /// participates in persistence; every method first checks the account/project boundary.
 /// </summary>
-internal sealed class ProjectIntelligenceProjectStateService(
+internal sealed partial class ProjectIntelligenceProjectStateService(
     ProjectIntelligenceStore store,
-    IDbContextFactory<CellDbContext> contextFactory)
+    IDbContextFactory<CellDbContext> contextFactory,
+    BundledLocalDataStore localData)
 {
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     /// <summary>

@@ -356,6 +356,7 @@ public sealed partial class DaemonLoopbackApiServer : global::System.IAsyncDispo
         new HashSet<string>(
             [
                 "bash",
+                "command.run",
                 "readFile",
                 "writeFile",
                 "listDirectory",

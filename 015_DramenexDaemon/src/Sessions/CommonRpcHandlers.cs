@@ -103,6 +103,15 @@ process.stdout.write(JSON.stringify({ status, numstat, branches, log, untrackedN
             "bash",
             (req, ct) => HandleBashAsync(req, workingDirectory, enforceBoundary, shellCommandExecutor, logger, ct));
 
+        rpc.RegisterHandler<CommandRunRequest, CommandRunResponse>(
+            "command.run",
+            async (req, ct) =>
+            {
+                var started = System.Diagnostics.Stopwatch.StartNew();
+                var response = await HandleBashAsync(req.ToBashRequest(), workingDirectory, enforceBoundary, shellCommandExecutor, logger, ct).ConfigureAwait(false);
+                return CommandRunResponse.From(response, started.ElapsedMilliseconds);
+            });
+
         rpc.RegisterHandler<ReadFileRequest, ReadFileResponse>(
             "readFile",
             (req, ct) => HandleReadFileAsync(req, workingDirectory, enforceBoundary, logger, ct));
