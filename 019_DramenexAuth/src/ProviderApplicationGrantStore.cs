@@ -79,8 +79,8 @@ public sealed class ProviderApplicationGrantStore : IProviderApplicationGrantSto
         }
 
         await context.SaveChangesAsync(cancellationToken);
-        // Upsert is always audited as allowed, as "disable" when it stores a disabled grant.
-        Audit(account, provider, application.Id, enabled ? "grant" : "disable", "allow");
+        // Upsert is always audited as a success, as "disable" when it stores a disabled grant.
+        Audit(account, provider, application.Id, enabled ? "grant" : "disable", "success");
         return ToRecord(row);
     }
 
@@ -113,7 +113,7 @@ public sealed class ProviderApplicationGrantStore : IProviderApplicationGrantSto
         // A null application id removes every grant on this provider account for this account.
         context.ProviderApplicationGrants.RemoveRange(rows);
         var removed = await context.SaveChangesAsync(cancellationToken);
-        Audit(accountId, providerAccountId, applicationId, "revoke", removed > 0 ? "allow" : "deny");
+        Audit(accountId, providerAccountId, applicationId, "revoke", removed > 0 ? "success" : "denied");
         return removed;
     }
 
@@ -129,9 +129,9 @@ public sealed class ProviderApplicationGrantStore : IProviderApplicationGrantSto
             && (applicationId == null || row.ApplicationId == applicationId)).ToListAsync(cancellationToken);
         foreach (var row in rows) row.Enabled = false;
         // Change tracking saves only rows whose value actually changed, so rows that were already
-        // disabled are not counted; zero is audited as deny.
+        // disabled are not counted; zero is audited as denied.
         var changed = await context.SaveChangesAsync(cancellationToken);
-        Audit(accountId, providerAccountId, applicationId, "disable", changed > 0 ? "allow" : "deny");
+        Audit(accountId, providerAccountId, applicationId, "disable", changed > 0 ? "success" : "denied");
         return changed;
     }
 
@@ -246,7 +246,7 @@ public sealed class ProviderApplicationGrantStore : IProviderApplicationGrantSto
                 cancellationToken);
         }
         if (created > 0)
-            Audit("legacy-seed", "legacy-seed", "code/os/mobile", "legacy-migrate", "allow");
+            Audit("legacy-seed", "legacy-seed", "code/os/mobile", "legacy-migrate", "success");
         return created;
     }
 

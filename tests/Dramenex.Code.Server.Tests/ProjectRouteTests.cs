@@ -93,4 +93,57 @@ public sealed class ProjectRouteTests(ProjectRouteTests.Cell cell) : IClassFixtu
         Assert.Contains(id, (await ada.GetAsync("/v1/integrations")).Body);
         Assert.DoesNotContain(id, (await bob.GetAsync("/v1/integrations")).Body);
     }
+
+    [Fact]
+    public async Task CreatedProject_IsListed_ItsWorkspaceRead_AndRefusedToAnotherAccount()
+    {
+        var ada = await cell.SignInAsync("Ada");
+        var bob = await cell.SignInAsync("Bob");
+        var environmentId = (await ada.GetAsync("/v1/execution-environments")).Json.GetProperty("rows")[0].GetProperty("id").GetString();
+        Assert.Equal(HttpStatusCode.BadRequest, (await ada.PostAsync("/v1/projects", new { title = "Lab" })).Status);
+        var created = await ada.PostAsync("/v1/projects", new { title = "Lab", description = "notes", workspace = new { cwd = "/tmp", executionEnvironmentId = environmentId } });
+        Assert.Equal(HttpStatusCode.Created, created.Status);
+        var projectId = created.Json.GetProperty("project").GetProperty("id").GetString()!;
+        var workspaceId = created.Json.GetProperty("project").GetProperty("initialWorkspaceId").GetString()!;
+
+        Assert.Contains(projectId, (await ada.GetAsync("/v1/projects")).Body);
+        Assert.Equal(projectId, (await ada.GetAsync($"/v1/workspaces/{workspaceId}")).Json.GetProperty("projects")[0].GetProperty("id").GetString());
+        Assert.Equal(HttpStatusCode.NotFound, (await bob.GetAsync($"/v1/workspaces/{workspaceId}")).Status);
+        Assert.Equal(HttpStatusCode.NotFound, (await bob.PostAsync("/v1/workspaces", new { projectId, title = "x", cwd = "/tmp", executionEnvironmentId = environmentId })).Status);
+        Assert.Equal(1, (await ada.DeleteAsync($"/v1/projects/{projectId}")).Json.GetProperty("deleted").GetProperty("projects").GetInt32());
+        Assert.DoesNotContain(projectId, (await ada.GetAsync("/v1/projects")).Body);
+    }
+
+    [Fact]
+    public async Task KeyValue_IsSetAndRead_AndAStaleMutationConflicts()
+    {
+        var ada = await cell.SignInAsync("Ada");
+        var bob = await cell.SignInAsync("Bob");
+        Assert.Equal(0, (await ada.PostAsync("/v1/kv", new { key = "theme", value = "dark" })).Json.GetProperty("version").GetInt32());
+        Assert.Equal(1, (await ada.PostAsync("/v1/kv", new { key = "theme", value = "light" })).Json.GetProperty("version").GetInt32());
+
+        Assert.Equal("light", (await ada.GetAsync("/v1/kv/theme")).Json.GetProperty("value").GetString());
+        Assert.Equal(HttpStatusCode.NotFound, (await bob.GetAsync("/v1/kv/theme")).Status);
+        Assert.Equal(HttpStatusCode.Conflict, (await ada.PostAsync("/v1/kv/mutate", new { mutations = new[] { new { key = "theme", value = "red", version = 0 } } })).Status);
+    }
+
+    [Fact]
+    public async Task UsageSnapshot_IsReadBack_ForItsAccountOnly()
+    {
+        var ada = await cell.SignInAsync("Ada");
+        var bob = await cell.SignInAsync("Bob");
+        var sessionId = await CreateSessionAsync(ada, await EnsureProjectAsync(ada, "usage-read"));
+        await ada.PostAsync("/v1/analytics/events", new { kind = "usage.snapshot.observed", sessionId, model = "gpt-test", promptTokens = 7, completionTokens = 3 });
+        CellReply usage = null!;
+        for (var attempt = 0; attempt < 40; attempt++)
+        {
+            usage = await ada.GetAsync("/v1/usage");
+            if (usage.Json.GetProperty("items").GetArrayLength() > 0) break;
+            await Task.Delay(250);
+        }
+        var item = Assert.Single(usage.Json.GetProperty("items").EnumerateArray());
+        Assert.Equal(sessionId, item.GetProperty("sessionId").GetString());
+        Assert.Equal(10, item.GetProperty("usage").GetProperty("totalTokens").GetInt64());
+        Assert.Equal(0, (await bob.GetAsync("/v1/usage")).Json.GetProperty("items").GetArrayLength());
+    }
 }

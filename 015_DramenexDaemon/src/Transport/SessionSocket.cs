@@ -1059,8 +1059,8 @@ public sealed class SessionSocket : IAsyncDisposable, IRpcSocket
         [property: System.Text.Json.Serialization.JsonPropertyName("delivered")] bool Claimed);
 
     private sealed record UploadedAttachmentResponse(
-        [property: System.Text.Json.Serialization.JsonPropertyName("ref")] string Ref,
-        [property: System.Text.Json.Serialization.JsonPropertyName("filename")] string Filename,
+        [property: System.Text.Json.Serialization.JsonPropertyName("id")] string Ref,
+        [property: System.Text.Json.Serialization.JsonPropertyName("name")] string Filename,
         [property: System.Text.Json.Serialization.JsonPropertyName("size")] long Size,
         [property: System.Text.Json.Serialization.JsonPropertyName("contentType")] string? ContentType,
         [property: System.Text.Json.Serialization.JsonPropertyName("url")] string Url,
