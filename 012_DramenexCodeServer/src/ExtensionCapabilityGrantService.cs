@@ -63,7 +63,8 @@ internal sealed class ExtensionCapabilityGrantService(
         if (!Narrows(scope, declared.Scope)) return CapabilityGrantOutcome.Refused("scope_widened");
         var row = await store.GrantCapabilityAsync(new ExtensionCapabilityGrantWrite(
             actor.AccountId, package.PackageId, package.PackageDigest, request.ContributionId, declared.Id,
-            (JsonObject)scope.DeepClone(), actor.PrincipalId, request.Temporary, request.ExpiresAt), cancellationToken).ConfigureAwait(false);
+            (JsonObject)scope.DeepClone(), actor.PrincipalId, request.Temporary, request.ExpiresAt,
+            InvocationApplicationId: actor.ApplicationId), cancellationToken).ConfigureAwait(false);
         var view = ToView(row);
         await AuditAsync(actor.AccountId, "extension.capability.granted", view, cancellationToken).ConfigureAwait(false);
         return new(true, "granted", view);

@@ -260,12 +260,11 @@ internal static partial class ExtensionCatalogEndpoints
                     "install",
                     token => InstallExtensionAsync(homeDir, http, extensionId, token),
                     ct).ConfigureAwait(false));
-            // Not mapped: PreviewUpdateAsync stands in no file of the first commit.
-            // group.MapPost("/management/installed/{extensionId}/update-preview", async (
-                // string extensionId,
-                // [FromServices] INativeDependencyApprovalRegistry approvals,
-                // CancellationToken ct) =>
-                // await PreviewUpdateAsync(homeDir, extensionId, approvals, ct).ConfigureAwait(false));
+            group.MapPost("/management/installed/{extensionId}/update-preview", async (
+                string extensionId,
+                [FromServices] INativeDependencyApprovalRegistry approvals,
+                CancellationToken ct) =>
+                await PreviewUpdateAsync(homeDir, extensionId, approvals, ct).ConfigureAwait(false));
             // Update takes an AcceptPolicyRequest in its body, so accepting policy and applying a
             // staged update happen in one request.
             group.MapPost("/management/installed/{extensionId}/update", async (

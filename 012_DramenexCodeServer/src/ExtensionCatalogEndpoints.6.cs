@@ -137,6 +137,10 @@ internal static partial class ExtensionCatalogEndpoints
             {
                 return Results.Json(new { error = "consent_required", message = "Accept required grants before the package can become active. Missing or denied grants stay installed-disabled." }, JsonOptions, statusCode: StatusCodes.Status409Conflict);
             }
+            // With consent in place the start is the consented activation: the package digest
+            // becomes the active subject its contributions are invoked under.
+            var activation = await CreateLifecycle(homeDir).ActivateAsync(extensionId, ct: ct).ConfigureAwait(false);
+            if (!activation.Succeeded) return LifecycleResult(activation);
         }
         var result = action switch
         {

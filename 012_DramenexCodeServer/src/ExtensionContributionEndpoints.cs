@@ -243,7 +243,8 @@ internal static class ExtensionContributionEndpoints
                     actor.ApplicationId,
                     actor.PrincipalKind,
                     actor.PrincipalId,
-                    "contribution-invoke")
+                    "contribution-invoke",
+                    Dramenex.Extensions.Abstractions.Context.InvokeCallingIdentity.HostSource)
                 {
                     ProjectId = body.ProjectId,
                     WorkspaceId = body.WorkspaceId
@@ -585,7 +586,8 @@ internal static class ExtensionContributionEndpoints
                 actor.ApplicationId,
                 actor.PrincipalKind,
                 actor.PrincipalId,
-                "contribution-invoke")
+                "contribution-invoke",
+                Dramenex.Extensions.Abstractions.Context.InvokeCallingIdentity.HostSource)
             {
                 ProjectId = projectId,
                 WorkspaceId = workspaceId

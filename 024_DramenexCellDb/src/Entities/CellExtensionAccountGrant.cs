@@ -19,9 +19,9 @@ public sealed class CellExtensionAccountGrant
     public string Capability { get; set; } = string.Empty;
     public string ContributionId { get; set; } = string.Empty;
     public string ExportComponentId { get; set; } = string.Empty;
-    public string ExportIdentity { get; set; } = string.Empty;
-    public string EventType { get; set; } = string.Empty;
-    public string SchemaVersions { get; set; } = string.Empty;
+    public string? ExportIdentity { get; set; }
+    public string? EventType { get; set; }
+    public string? SchemaVersions { get; set; }
     public bool Enabled { get; set; }
     public int RowVersion { get; set; }
     public long? ExpiresAt { get; set; }

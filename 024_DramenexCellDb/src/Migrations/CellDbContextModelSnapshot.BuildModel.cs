@@ -2633,7 +2633,6 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("EventType")
-                        .IsRequired()
                         .HasMaxLength(160)
                         .HasColumnType("TEXT");
 
@@ -2645,7 +2644,6 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("ExportIdentity")
-                        .IsRequired()
                         .HasMaxLength(80)
                         .HasColumnType("TEXT");
 
@@ -2689,7 +2687,6 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("SchemaVersions")
-                        .IsRequired()
                         .HasMaxLength(400)
                         .HasColumnType("TEXT");
 
