@@ -278,7 +278,8 @@ public sealed class ExtensionTests : IDisposable
     }
 }
 
-public sealed class ExtensionCell() : RunningCell();
+// The runner stand-in is laid out beside the program by the build; its unpinned layout is trusted in development.
+public sealed class ExtensionCell() : RunningCell(("DRAMENEX_EXTENSION_HOST_TRUST", "development-layout"));
 
 // Through the started `dramenex cell`, signed in as a native client with its DPoP-bound token.
 public sealed class ExtensionCellTests(ExtensionCell cell) : IClassFixture<ExtensionCell>
@@ -318,6 +319,61 @@ public sealed class ExtensionCellTests(ExtensionCell cell) : IClassFixture<Exten
         // Anonymous callers stay refused; an unknown disposition is refused before anything is removed.
         Assert.Equal(HttpStatusCode.Unauthorized, (await account.SendAsync(HttpMethod.Get, "/api/extensions/catalog", signedIn: false)).Status);
         Assert.Equal(HttpStatusCode.BadRequest, (await account.PostAsync("/api/extensions/management/installed/test.hello/uninstall", new { scopedDataDisposition = "purge" })).Status);
+    }
+
+    // A wasm-component extension (a shipped v2 manifest binding its component to the contribution world)
+    // is installed, its policy accepted and started on the runner stand-in; its action, granted to the
+    // account, runs there and answers the guest's output. Another account is not entitled to it.
+    [Fact]
+    public async Task NativeClient_InvokesAnActionOfAWasmExtensionOnTheRunner()
+    {
+        var account = await cell.SignInAsync("Eve");
+        var folder = Path.Combine(cell.Home, "wasm-catalog", "test.echo");
+        Directory.CreateDirectory(folder);
+        byte[] wasm = [0x00, 0x61, 0x73, 0x6d, 0x0d, 0x00, 0x01, 0x00];
+        const string world = "dramenex:contribution/contribution@1.0.0";
+        var component = new { id = "tool", runtime = "wasm-component", artifact = "tool/component.wasm", world,
+            digest = "sha256:" + Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(wasm)) };
+        var contributions = new { actions = new[] { new { id = "echo", component = "tool", title = "Echo" } } };
+        using (var zip = System.IO.Compression.ZipFile.Open(Path.Combine(folder, "pkg.zip"), System.IO.Compression.ZipArchiveMode.Create))
+        {
+            using (var entry = zip.CreateEntry("tool/component.wasm").Open()) entry.Write(wasm);
+            using var manifest = new StreamWriter(zip.CreateEntry("dramenex.extension.json").Open());
+            manifest.Write(JsonSerializer.Serialize(new
+            {
+                schemaVersion = 2, id = "test.echo", version = "1.0.0", components = new[] { component }, contributions,
+                permissions = new { requested = new[] { new { id = "host.action", scope = new { actions = new[] { "echo" } }, reason = "its action" } } },
+            }));
+        }
+        File.WriteAllText(Path.Combine(folder, "dramenex.module.json"), JsonSerializer.Serialize(new
+        {
+            manifestVersion = 1, id = "test.echo", name = "Echo", version = "1.0.0", kind = "extension",
+            runtime = new { kind = "wasm-component", version = world },
+            components = new[] { new { id = "tool", runtime = "wasm-component", entry = new { command = "component.wasm" } } },
+            artifacts = new[] { new { rid = "any", url = "pkg.zip", sha256 = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(Path.Combine(folder, "pkg.zip")))) } },
+        }));
+        const string extension = "/api/extensions/management/installed/test.echo";
+        Assert.Equal(HttpStatusCode.OK, (await account.PostAsync("/api/extensions/management/sources", new { name = "Wasm", url = Path.GetDirectoryName(folder) })).Status);
+        Assert.Equal(HttpStatusCode.OK, (await account.PostAsync(extension + "/install")).Status);
+        Assert.False((await account.PostAsync(extension + "/update-preview")).Json.GetProperty("updateAvailable").GetBoolean());
+        Assert.Equal(HttpStatusCode.Conflict, (await account.PostAsync(extension + "/start")).Status);
+        Assert.Equal(HttpStatusCode.OK, (await account.PostAsync(extension + "/accept-policy", new { capabilityGrants = new[] { new { capability = "host.action" } } })).Status);
+
+        var started = await account.PostAsync(extension + "/start");
+        Assert.Equal("running", started.Json.GetProperty("runtimeStatus").GetString());
+        Assert.False(System.Diagnostics.Process.GetProcessById(started.Json.GetProperty("processId").GetInt32()).HasExited);
+        var digest = (await account.GetAsync("/api/extensions/installed/test.echo/account")).Json.GetProperty("activeDigest").GetString();
+        Assert.Equal(HttpStatusCode.OK, (await account.PutAsync("/v1/extensions/capability-grants",
+            new { packageId = "test.echo", packageDigest = digest, contributionId = "echo", capability = "host.action", scope = new { actions = new[] { "echo" } } })).Status);
+        object Invoke() => new { packageId = "test.echo", contributionId = "echo", payload = new { q = 1 } };
+        var invoked = await account.PostAsync("/api/extensions/actions/echo/invoke", Invoke());
+
+        Assert.Equal(HttpStatusCode.OK, invoked.Status);
+        Assert.Equal(1, invoked.Json.GetProperty("echo").GetProperty("q").GetInt32());
+        var other = await cell.SignInAsync("Mallory");
+        Assert.Equal(HttpStatusCode.Forbidden, (await other.PostAsync("/api/extensions/actions/echo/invoke", Invoke())).Status);
+        Assert.Equal(HttpStatusCode.OK, (await account.PostAsync(extension + "/uninstall", new { scopedDataDisposition = "delete" })).Status);
+        Assert.Equal(HttpStatusCode.Forbidden, (await account.PostAsync("/api/extensions/actions/echo/invoke", Invoke())).Status);
     }
 
     // A custom (stdio) MCP server is proposed, approved with a proof made from the host's local
