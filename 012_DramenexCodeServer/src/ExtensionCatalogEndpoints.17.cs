@@ -207,12 +207,10 @@ internal static partial class ExtensionCatalogEndpoints
                 await GetInstalledExtensionAsync(homeDir, extensionId, ct).ConfigureAwait(false));
             // Preview sits outside /management and takes the same body as the install route below,
             // so a package can be inspected before installing it.
-            // Not mapped: PreviewApmPackageAsync stands in no file of the first commit.
-            // group.MapPost("/apm/preview", async (ApmPackageBody body, CancellationToken ct) =>
-                // await PreviewApmPackageAsync(homeDir, body, ct).ConfigureAwait(false));
-            // Not mapped: InstallApmPackageAsync stands in no file of the first commit.
-            // group.MapPost("/management/apm/install", async (ApmPackageBody body, CancellationToken ct) =>
-                // await InstallApmPackageAsync(homeDir, body, ct).ConfigureAwait(false));
+            group.MapPost("/apm/preview", async (ApmPackageBody body, CancellationToken ct) =>
+                await PreviewApmPackageAsync(homeDir, body, ct).ConfigureAwait(false));
+            group.MapPost("/management/apm/install", async (ApmPackageBody body, CancellationToken ct) =>
+                await InstallApmPackageAsync(homeDir, body, ct).ConfigureAwait(false));
 
             // Preview, install, and configure handlers mutate or preview
             // extensions and therefore stay desktop-only. Status and update

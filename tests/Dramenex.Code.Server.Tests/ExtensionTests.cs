@@ -376,6 +376,30 @@ public sealed class ExtensionCellTests(ExtensionCell cell) : IClassFixture<Exten
         Assert.Equal(HttpStatusCode.Forbidden, (await account.PostAsync("/api/extensions/actions/echo/invoke", Invoke())).Status);
     }
 
+    // An APM package (a git repository with apm.yml and a skill) is previewed, then installed as a module
+    // carrying its skill; a reference that names no repository is refused.
+    [Fact]
+    public async Task NativeClient_PreviewsAndInstallsAnApmPackage()
+    {
+        var account = await cell.SignInAsync("Apm");
+        var package = Path.Combine(cell.Home, "apm-review");
+        Directory.CreateDirectory(Path.Combine(package, ".apm", "skills", "review"));
+        File.WriteAllText(Path.Combine(package, "apm.yml"), "name: code-review\nversion: 1.2.0\ndependencies:\n  mcp:\n    - io.github.github/github-mcp-server\n");
+        File.WriteAllText(Path.Combine(package, ".apm", "skills", "review", "SKILL.md"), "---\nname: review\ndescription: Reviews a diff\n---\nComment on the diff.\n");
+        foreach (var git in new[] { "init -q", "add -A", "-c user.email=a@b -c user.name=a commit -qm init" })
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("git", git) { WorkingDirectory = package })!.WaitForExit();
+
+        var preview = (await account.PostAsync("/api/extensions/apm/preview", new { package })).Json;
+        Assert.Equal("review", preview.GetProperty("skills")[0].GetProperty("name").GetString());
+        Assert.Equal("io.github.github/github-mcp-server", preview.GetProperty("mcpServers")[0].GetProperty("name").GetString());
+        var installed = await account.PostAsync("/api/extensions/management/apm/install", new { package, acceptCapabilityGrants = true });
+
+        Assert.Equal(HttpStatusCode.OK, installed.Status);
+        Assert.True(File.Exists(Path.Combine(cell.Home, "modules", "apm.code-review", "1.2.0", "skills", "review", "SKILL.md")));
+        Assert.Contains("\"apm.code-review\"", (await account.GetAsync("/api/extensions/installed")).Body);
+        Assert.Equal(HttpStatusCode.BadRequest, (await account.PostAsync("/api/extensions/apm/preview", new { package = Path.Combine(cell.Home, "none") })).Status);
+    }
+
     // A custom (stdio) MCP server is proposed, approved with a proof made from the host's local
     // approval key (which the cell creates at start), adopted with the one-use ticket and listed;
     // the ticket does not serve twice.
