@@ -207,12 +207,10 @@ internal static partial class ExtensionCatalogEndpoints
                 await GetInstalledExtensionAsync(homeDir, extensionId, ct).ConfigureAwait(false));
             // Preview sits outside /management and takes the same body as the install route below,
             // so a package can be inspected before installing it.
-            // Not mapped: PreviewApmPackageAsync stands in no file of the first commit.
-            // group.MapPost("/apm/preview", async (ApmPackageBody body, CancellationToken ct) =>
-                // await PreviewApmPackageAsync(homeDir, body, ct).ConfigureAwait(false));
-            // Not mapped: InstallApmPackageAsync stands in no file of the first commit.
-            // group.MapPost("/management/apm/install", async (ApmPackageBody body, CancellationToken ct) =>
-                // await InstallApmPackageAsync(homeDir, body, ct).ConfigureAwait(false));
+            group.MapPost("/apm/preview", async (ApmPackageBody body, CancellationToken ct) =>
+                await PreviewApmPackageAsync(homeDir, body, ct).ConfigureAwait(false));
+            group.MapPost("/management/apm/install", async (ApmPackageBody body, CancellationToken ct) =>
+                await InstallApmPackageAsync(homeDir, body, ct).ConfigureAwait(false));
 
             // Preview, install, and configure handlers mutate or preview
             // extensions and therefore stay desktop-only. Status and update
@@ -260,12 +258,11 @@ internal static partial class ExtensionCatalogEndpoints
                     "install",
                     token => InstallExtensionAsync(homeDir, http, extensionId, token),
                     ct).ConfigureAwait(false));
-            // Not mapped: PreviewUpdateAsync stands in no file of the first commit.
-            // group.MapPost("/management/installed/{extensionId}/update-preview", async (
-                // string extensionId,
-                // [FromServices] INativeDependencyApprovalRegistry approvals,
-                // CancellationToken ct) =>
-                // await PreviewUpdateAsync(homeDir, extensionId, approvals, ct).ConfigureAwait(false));
+            group.MapPost("/management/installed/{extensionId}/update-preview", async (
+                string extensionId,
+                [FromServices] INativeDependencyApprovalRegistry approvals,
+                CancellationToken ct) =>
+                await PreviewUpdateAsync(homeDir, extensionId, approvals, ct).ConfigureAwait(false));
             // Update takes an AcceptPolicyRequest in its body, so accepting policy and applying a
             // staged update happen in one request.
             group.MapPost("/management/installed/{extensionId}/update", async (
