@@ -61,6 +61,13 @@ internal static partial class WorkflowVNextEndpoints
         app.MapGet("/vnext/workflow/runs/{runId}", GetRun);
         app.MapGet("/api/workflow/vnext/runs/{runId}/logs", ListRunLogsAsync);
         app.MapPost("/vnext/workflow/runs/{runId}/cancel", CancelRun);
+        app.MapPost("/api/workflow/vnext/runs/{runId}/logs", AppendRunLogAsync);
+        app.MapGet("/api/workflow/vnext/runs/{runId}/logs/export", ExportRunLogsAsync);
+        app.MapGet("/api/workflow/vnext/runs/{runId}/inspection", InspectRunAsync);
+        app.MapGet("/api/workflow/vnext/instances/{instanceId}/logs", ListInstanceLogsAsync);
+        app.MapGet("/api/workflow/vnext/instances/{instanceId}/inspection", InspectInstanceAsync);
+        app.MapGet("/api/workflow/vnext/slugs/{slug}", GetSlugAsync);
+        app.MapGet("/api/workflow/vnext/slugs/{slug}/status", GetSlugStatusAsync);
         app.MapGet("/vnext/workflow/runs/{runId}/waits", ListWaitsForRun);
         app.MapPost("/vnext/workflow/runs/{runId}/retry-failed-node", RetryFailedNodeAsync);
         app.MapGet("/vnext/workflow/instances/{instanceId}/human-tasks", ListHumanTasksAsync);

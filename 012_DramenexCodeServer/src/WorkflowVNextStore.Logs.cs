@@ -70,6 +70,15 @@ internal sealed partial class WorkflowVNextStore
         var limit = Math.Clamp(query.Limit ?? DefaultLogPageSize, 1, MaxLogPageSize);
         var rows = db.WorkflowVNextLogRecords.AsNoTracking()
             .Where(row => row.AccountId == accountId && row.RunId == runId && row.Sequence > after);
+        rows = FilterLogs(rows, query);
+        var page = await rows.OrderBy(row => row.Sequence).Take(limit + 1).ToListAsync(cancellationToken);
+        var hasMore = page.Count > limit;
+        var logs = page.Take(limit).Select(row => ToRecord(row, null)).ToArray();
+        return new WorkflowVNextLogPage(logs, logs.Length == 0 ? after.ToString(CultureInfo.InvariantCulture) : logs[^1].Cursor, hasMore);
+    }
+
+    private static IQueryable<CellWorkflowVNextLogRecord> FilterLogs(IQueryable<CellWorkflowVNextLogRecord> rows, WorkflowVNextLogQuery query)
+    {
         if (query.Severity is { } level) rows = rows.Where(row => row.Level == level);
         if (query.Source is { } source) rows = rows.Where(row => row.Source == source);
         if (query.EventKind is { } eventKind) rows = rows.Where(row => row.EventKind == eventKind);
@@ -80,10 +89,7 @@ internal sealed partial class WorkflowVNextStore
         if (query.From is { } from) rows = rows.Where(row => row.CreatedAt >= from);
         if (query.To is { } to) rows = rows.Where(row => row.CreatedAt < to);
         if (query.Query is { Length: > 0 } text) rows = rows.Where(row => row.Message.Contains(text));
-        var page = await rows.OrderBy(row => row.Sequence).Take(limit + 1).ToListAsync(cancellationToken);
-        var hasMore = page.Count > limit;
-        var logs = page.Take(limit).Select(row => ToRecord(row, null)).ToArray();
-        return new WorkflowVNextLogPage(logs, logs.Length == 0 ? after.ToString(CultureInfo.InvariantCulture) : logs[^1].Cursor, hasMore);
+        return rows;
     }
 
     private static WorkflowVNextLogRecord ToRecord(CellWorkflowVNextLogRecord row, int? attemptNumber) => new(
