@@ -121,6 +121,23 @@ public sealed class WorkflowRunTests(WorkflowCell cell) : IClassFixture<Workflow
         Assert.Equal(HttpStatusCode.NotFound, (await other.GetAsync($"/vnext/workflow/runs/{run.GetProperty("id").GetString()}")).Status);
     }
 
+    // A finished run's inspection shows its node attempts and output; a log written to it is exported; its slug resolves.
+    [Fact]
+    public async Task RunInspectionLogExportAndSlug()
+    {
+        var account = await cell.DesignerAsync();
+        var designer = account.Designer;
+        var (_, instance) = await PublishAsync(account, "seen", Graph(Shape, Node("""{ "id": "done", "kind": "log", "level": "info", "message": "ready" }""")));
+        var run = (await RunAsync(designer, instance, "succeeded", "failed")).GetProperty("id").GetString();
+
+        var inspection = (await designer.GetAsync($"/api/workflow/vnext/runs/{run}/inspection")).Json;
+        Assert.Equal(("succeeded", "succeeded", 21), (inspection.GetProperty("state").GetString(), inspection.GetProperty("nodes")[0].GetProperty("state").GetString(), inspection.GetProperty("safeOutput").GetProperty("n").GetInt32()));
+        Assert.Equal(HttpStatusCode.Created, (await designer.PostAsync($"/api/workflow/vnext/runs/{run}/logs", new { message = "noted" })).Status);
+        Assert.Contains("noted", (await designer.GetAsync($"/api/workflow/vnext/runs/{run}/logs/export?format=ndjson")).Body);
+        Assert.Equal(instance, (await designer.GetAsync($"/api/workflow/vnext/slugs/seen?workspaceId={account.Workspace}")).Json.GetProperty("instanceId").GetString());
+        Assert.Equal(HttpStatusCode.NotFound, (await (await cell.SignInAsync("Other")).GetAsync($"/api/workflow/vnext/runs/{run}/inspection")).Status);
+    }
+
     // A run waiting on a human approval resumes when the task is answered; another waiting run is cancelled.
     [Fact]
     public async Task AnsweredHumanTaskResumesTheRunAndAWaitingRunIsCancelled()
