@@ -140,6 +140,16 @@ internal sealed partial class WorkflowVNextRunDispatcher
                     return null;
                 }
                 return invocation.Input?.DeepClone();
+            case "wait" when invocation.Node.TryGetProperty("wait", out var timerRule) && timerRule.ValueKind == JsonValueKind.Object:
+                // A duration or timestamp wait parks the run until ReleaseDueWaitsAsync finds it due.
+                var timer = await store.OpenOwnedTimerWaitAsync(invocation.AccountId, invocation.RunId, invocation.ExecutionOwner, invocation.NodeId,
+                    WorkflowVNextWaits.ResolveDue(timerRule, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()), cancellationToken);
+                if (timer.ResumedAt is null)
+                {
+                    invocation.ScheduledGraphWaitId = timer.Id;
+                    return null;
+                }
+                return invocation.Input?.DeepClone();
             case "agent" when llm is not null:
                 return (await llm.ExecuteAsync(invocation, () => { }, cancellationToken)).Output;
             case "sub-workflow" when subworkflows is not null:

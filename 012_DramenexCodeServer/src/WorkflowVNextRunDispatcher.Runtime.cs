@@ -34,7 +34,7 @@ internal sealed partial class WorkflowVNextRunDispatcher(
         while (!stoppingToken.IsCancellationRequested)
         {
             var claimed = 0;
-            foreach (var pass in new Func<CancellationToken, Task<int>>[] { providers.DispatchOnceAsync, DispatchGraphOnceAsync })
+            foreach (var pass in new Func<CancellationToken, Task<int>>[] { store.ReleaseDueWaitsAsync, providers.DispatchOnceAsync, DispatchGraphOnceAsync })
             {
                 try
                 {

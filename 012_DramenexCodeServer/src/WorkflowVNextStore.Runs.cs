@@ -129,7 +129,17 @@ internal sealed partial class WorkflowVNextStore
     /// Parks a run on a signal wait for one node: the first call stores the wait; a later replay of
     /// the same node finds it and learns whether it was resumed.
     /// </summary>
-    public async Task<WorkflowVNextWaitRecord> OpenOwnedSignalWaitAsync(string accountId, string runId, string executionOwner, string nodeId, string? signal, CancellationToken cancellationToken)
+    public Task<WorkflowVNextWaitRecord> OpenOwnedSignalWaitAsync(string accountId, string runId, string executionOwner, string nodeId, string? signal, CancellationToken cancellationToken) =>
+        OpenOwnedWaitAsync(accountId, runId, executionOwner, nodeId, signal, null, cancellationToken);
+
+    /// <summary>
+    /// Parks a run on a duration or timestamp wait for one node, due when <paramref name="due"/>
+    /// says; ReleaseDueWaitsAsync resumes it then.
+    /// </summary>
+    public Task<WorkflowVNextWaitRecord> OpenOwnedTimerWaitAsync(string accountId, string runId, string executionOwner, string nodeId, WorkflowVNextWaitDue due, CancellationToken cancellationToken) =>
+        OpenOwnedWaitAsync(accountId, runId, executionOwner, nodeId, null, due, cancellationToken);
+
+    private async Task<WorkflowVNextWaitRecord> OpenOwnedWaitAsync(string accountId, string runId, string executionOwner, string nodeId, string? signal, WorkflowVNextWaitDue? due, CancellationToken cancellationToken)
     {
         await using var db = await _contextFactory.CreateDbContextAsync(cancellationToken);
         var run = await LiveOwnedRunAsync(db, accountId, runId, executionOwner, cancellationToken)
@@ -152,12 +162,13 @@ internal sealed partial class WorkflowVNextStore
             NodeId = nodeId,
             StepId = nodeId,
             AttemptId = string.Empty,
-            WaitKind = "signal",
-            ResumeTrigger = "signal",
+            WaitKind = due?.WaitKind ?? "signal",
+            ResumeTrigger = due is null ? "signal" : "timer",
+            DueAt = due?.DueAt ?? 0,
             Signal = signal,
             Status = "scheduled",
-            Timezone = "UTC",
-            Clock = "wall",
+            Timezone = due?.Timezone ?? "UTC",
+            Clock = due?.Clock ?? "wall",
             ConcurrencyPolicy = "release",
             ExecutionSourceKind = run.ExecutionSourceKind,
             ExecutionSourceId = run.ExecutionSourceId ?? string.Empty,
@@ -169,6 +180,36 @@ internal sealed partial class WorkflowVNextStore
         db.WorkflowVNextWaits.Add(wait);
         await db.SaveChangesAsync(cancellationToken);
         return ToRecord(wait);
+    }
+
+    /// <summary>
+    /// Resumes every duration and timestamp wait now due and queues the runs parked on them; the
+    /// next dispatch replays each graph and the wait node passes on. Returns how many were resumed.
+    /// </summary>
+    public async Task<int> ReleaseDueWaitsAsync(CancellationToken cancellationToken)
+    {
+        await using var db = await _contextFactory.CreateDbContextAsync(cancellationToken);
+        var now = Now();
+        var due = await db.WorkflowVNextWaits
+            .Where(row => row.WaitKind != "signal" && row.Status == "scheduled" && row.ResumedAt == null && row.CancelledAt == null && row.DueAt <= now)
+            .Take(50).ToListAsync(cancellationToken);
+        foreach (var wait in due)
+        {
+            wait.Status = "resumed";
+            wait.DueMarkedAt = now;
+            wait.ResumedAt = now;
+            wait.Released = true;
+            wait.DecisionJson = new JsonObject { ["dueAt"] = wait.DueAt, ["resumedAt"] = now }.ToJsonString();
+        }
+        await db.SaveChangesAsync(cancellationToken);
+        foreach (var wait in due)
+            await db.WorkflowVNextRuns
+                .Where(row => row.AccountId == wait.AccountId && row.Id == wait.RunId && row.State == "waiting" && row.FinishedAt == null)
+                .ExecuteUpdateAsync(setters => setters
+                    .SetProperty(row => row.State, "queued")
+                    .SetProperty(row => row.Revision, row => row.Revision + 1)
+                    .SetProperty(row => row.UpdatedAt, now), cancellationToken);
+        return due.Count;
     }
 
     private static WorkflowVNextWaitRecord ToRecord(CellWorkflowVNextWait row) => new(

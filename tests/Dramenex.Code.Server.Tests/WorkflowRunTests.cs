@@ -178,6 +178,20 @@ public sealed class WorkflowRunTests(WorkflowCell cell) : IClassFixture<Workflow
         Assert.Equal("succeeded", (await UntilAsync(designer, run!, "succeeded", "failed")).GetProperty("state").GetString());
     }
 
+    // A run parked on a duration wait resumes by itself once the wait is due, and its timer was listed while it waited.
+    [Fact]
+    public async Task DurationWaitResumesTheRunWhenDue()
+    {
+        var account = await cell.DesignerAsync();
+        var designer = account.Designer;
+        var (_, instance) = await PublishAsync(account, "pause", Graph(Shape, Node("""{ "id": "hold", "kind": "wait", "wait": { "kind": "duration", "durationMs": 3000 } }"""),
+            Node("""{ "id": "done", "kind": "log", "level": "info", "message": "later" }""")));
+
+        var run = (await RunAsync(designer, instance, "waiting", "failed")).GetProperty("id").GetString();
+        Assert.Equal("duration", (await designer.GetAsync($"/vnext/workflow/instances/{instance}/timers")).Json.GetProperty("timers")[0].GetProperty("waitKind").GetString());
+        Assert.Equal("succeeded", (await UntilAsync(designer, run!, "succeeded", "failed")).GetProperty("state").GetString());
+    }
+
     // A TypeScript step with a type error is refused at check and at publish; a well-typed one (and
     // an untyped custom-code step) runs.
     [Fact]
