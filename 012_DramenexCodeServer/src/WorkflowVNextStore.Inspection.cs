@@ -73,7 +73,7 @@ internal sealed partial class WorkflowVNextStore
             .Where(row => row.AccountId == accountId && row.InstanceId == instanceId)
             .OrderByDescending(row => row.RunNumber).Take(20).ToListAsync(cancellationToken);
         var services = await ListInstanceServicesAsync(accountId, instanceId, cancellationToken);
-        var timers = await ListInstanceTimersAsync(accountId, instanceId, "pending", cancellationToken);
+        var timers = await ListInstanceTimersAsync(accountId, instanceId, "scheduled", cancellationToken);
         var pendingTasks = await db.WorkflowVNextHumanTasks.AsNoTracking()
             .CountAsync(row => row.AccountId == accountId && row.InstanceId == instanceId && row.Status == "pending", cancellationToken);
         return new JsonObject

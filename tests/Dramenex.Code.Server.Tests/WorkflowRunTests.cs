@@ -178,7 +178,7 @@ public sealed class WorkflowRunTests(WorkflowCell cell) : IClassFixture<Workflow
         Assert.Equal("succeeded", (await UntilAsync(designer, run!, "succeeded", "failed")).GetProperty("state").GetString());
     }
 
-    // A run parked on a duration wait resumes by itself once the wait is due, and its timer was listed while it waited.
+    // A run parked on a duration wait resumes by itself once the wait is due, and the instance's inspection listed its timer meanwhile.
     [Fact]
     public async Task DurationWaitResumesTheRunWhenDue()
     {
@@ -188,7 +188,7 @@ public sealed class WorkflowRunTests(WorkflowCell cell) : IClassFixture<Workflow
             Node("""{ "id": "done", "kind": "log", "level": "info", "message": "later" }""")));
 
         var run = (await RunAsync(designer, instance, "waiting", "failed")).GetProperty("id").GetString();
-        Assert.Equal("duration", (await designer.GetAsync($"/vnext/workflow/instances/{instance}/timers")).Json.GetProperty("timers")[0].GetProperty("waitKind").GetString());
+        Assert.Equal("duration", (await designer.GetAsync($"/api/workflow/vnext/instances/{instance}/inspection")).Json.GetProperty("timers")[0].GetProperty("waitKind").GetString());
         Assert.Equal("succeeded", (await UntilAsync(designer, run!, "succeeded", "failed")).GetProperty("state").GetString());
     }
 
