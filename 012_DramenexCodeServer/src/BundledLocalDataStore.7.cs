@@ -538,6 +538,21 @@ internal sealed partial class BundledLocalDataStore : IMachineBoundIntegrationAc
         }
     }
 
+    /// <summary>Binds the account's session to the execution environment (on the given device's machine) and saves it.</summary>
+    public void ReassignSessionExecutionEnvironment(string accountId, string sessionId, string deviceId, string executionEnvironmentId)
+    {
+        lock (_gate)
+        {
+            var db = Load();
+            var session = db.Sessions.FirstOrDefault(s => string.Equals(s.Id, sessionId, StringComparison.Ordinal) && string.Equals(s.AccountId, accountId, StringComparison.Ordinal));
+            if (session is null || string.Equals(session.ExecutionEnvironmentId, executionEnvironmentId, StringComparison.Ordinal))
+                return;
+            session.ExecutionEnvironmentId = executionEnvironmentId;
+            session.UpdatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            Save(db);
+        }
+    }
+
     /// <summary>
     /// Counts child sessions that are unarchived, or archived but still carrying the pending tag
     /// prefix.

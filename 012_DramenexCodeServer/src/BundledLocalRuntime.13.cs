@@ -90,7 +90,15 @@ internal static partial class BundledLocalRuntime
 
     private sealed record ReconcileExecutionEnvironmentSessionsBody(
         [property: JsonPropertyName("activeSessionIds")]
-        IReadOnlyList<string>? ActiveSessionIds);
+        IReadOnlyList<string>? ActiveSessionIds)
+    {
+        // The machine whose environment the sessions are reconciled onto, and the sessions its daemon
+        // runs there (desiredSessionIds, as the daemon's reconcile sends them).
+        [JsonPropertyName("machineId")]
+        public string? MachineId { get; init; }
+        [JsonPropertyName("desiredSessionIds")]
+        public IReadOnlyList<string>? SessionIds { get; init; }
+    }
     private sealed partial record ImportSessionBody(
         string? Tag,
         string? Kind,

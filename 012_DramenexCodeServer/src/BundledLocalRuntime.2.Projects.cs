@@ -25,6 +25,7 @@ internal static partial class BundledLocalRuntime
         var endpoints = new EndpointHandlers(store, controlEvents, coordinationStore);
         var accountRoutes = new AccountRouteHandlers(homeDir, store, coordinationStore, environmentStore);
         var analyticsDb = new RouteAnalyticsDb(app.Services);
+        var blockIfCoordinationStoreActive = new CoordinationStoreActivityGate();
 
         app.MapGet("/v1/projects", (HttpContext context, DeviceAuthService deviceAuth) =>
         {
@@ -111,6 +112,78 @@ internal static partial class BundledLocalRuntime
             return session is null
                 ? Results.Problem(detail: "Session was not found on this server.", statusCode: StatusCodes.Status404NotFound)
                 : Results.Ok(session);
+        });
+
+        app.MapPost("/v1/execution-environments/{executionEnvironmentId}/sessions/reconcile", async (
+            HttpContext context,
+            DeviceAuthService deviceAuth,
+            string executionEnvironmentId,
+            ReconcileExecutionEnvironmentSessionsBody body) =>
+        {
+            var actor = RequireAccount(context, deviceAuth);
+            var normalizedMachineId = NormalizeRequired(body.MachineId, nameof(body.MachineId));
+            var normalizedExecutionEnvironmentId = NormalizeRequired(executionEnvironmentId, nameof(executionEnvironmentId));
+            var plan = CellSessionExecutionEnvironmentRebindPlanner.Plan(
+                GetDeviceId(context),
+                normalizedMachineId,
+                normalizedExecutionEnvironmentId);
+
+            var localControlContextProof = new
+            {
+                machineIdHeader = plan.ControlContextMachineId,
+                executionEnvironmentIdHeader = plan.ControlContextExecutionEnvironmentId,
+                deviceModeHeader = plan.ControlContextDeviceMode,
+            };
+
+            var environment = (object?)await environmentStore.FindAsync(actor.AccountId, plan.EffectiveExecutionEnvironmentId, context.RequestAborted)
+                ?? CreateControlExecutionEnvironmentProjection(
+                    actor,
+                    plan.EffectiveDeviceId,
+                    plan.EffectiveExecutionEnvironmentId);
+
+            var updatedSessionIds = new List<string>();
+            foreach (var sessionId in body.SessionIds ?? [])
+            {
+                var normalizedSessionId = sessionId.Trim();
+                var session = store.FindSession(actor.AccountId, normalizedSessionId);
+                if (session is null)
+                    continue;
+
+                if (app.GetKestrelListenPortOrDefault() == null)
+                {
+                    using var cell = BundledLocalRuntime.OpenLocalSessionMetadataDb(homeDir);
+                    await cell.UpdateSessionExecutionEnvironmentAsync(
+                        actor.AccountId,
+                        normalizedSessionId,
+                        plan.EffectiveDeviceId,
+                        plan.EffectiveExecutionEnvironmentId,
+                        context.RequestAborted);
+                    if (session.ProjectId is not null)
+                    {
+                        await cell.SetSessionProjectAsync(
+                            actor.AccountId,
+                            normalizedSessionId,
+                            session.ProjectId,
+                            plan.EffectiveDeviceId,
+                            plan.EffectiveExecutionEnvironmentId,
+                            context.RequestAborted);
+                    }
+                }
+                else
+                {
+                    await blockIfCoordinationStoreActive.WaitIfActiveAsync(context.RequestAborted);
+                    store.ReassignSessionExecutionEnvironment(actor.AccountId, normalizedSessionId, plan.EffectiveDeviceId, plan.EffectiveExecutionEnvironmentId);
+                }
+                updatedSessionIds.Add(normalizedSessionId);
+            }
+
+            return Results.Ok(new
+            {
+                deviceId = plan.EffectiveDeviceId,
+                updatedSessionIds,
+                environment,
+                localControlContextProof,
+            });
         });
 
         app.MapPost("/v1/sessions", endpoints.CreateSessionAsync);

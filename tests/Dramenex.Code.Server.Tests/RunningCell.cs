@@ -130,6 +130,8 @@ public class LinkedCell(params (string Name, string Value)[] environment) : Runn
     public SignedInAccount Bob { get; private set; } = null!;
     public string EnvironmentId { get; private set; } = "";
     public string MachineId { get; private set; } = "";
+    /// <summary>The account content key sealed to the host at approval; its daemon wraps each session's data key to it.</summary>
+    public byte[] ContentKey { get; } = SodiumCore.GetRandomBytes(32);
 
     /// <summary>The repository's root, for the stand-ins in stubs/.</summary>
     public static string Checkout { get; } = Enumerable.Range(0, 8)
@@ -142,7 +144,7 @@ public class LinkedCell(params (string Name, string Value)[] environment) : Runn
         Ada = await SignInAsync("Ada");
         Bob = await SignInAsync("Bob");
         var claim = (await Ada.PostAsync("/v3/local/machine-pairing/claim")).Json;
-        var sealedKey = Dramenex.Crypto.NaClCrypto.EncryptForPublicKey(SodiumCore.GetRandomBytes(32), Convert.FromBase64String(claim.GetProperty("keyExchangePublicKey").GetString()!));
+        var sealedKey = Dramenex.Crypto.NaClCrypto.EncryptForPublicKey(ContentKey, Convert.FromBase64String(claim.GetProperty("keyExchangePublicKey").GetString()!));
         var approved = await Ada.PostAsync($"/v3/machine-pairings/{claim.GetProperty("pairingId").GetString()}/approve",
             new { verification_code = claim.GetProperty("verificationCode").GetString(), encrypted_content_key = Convert.ToBase64String(sealedKey) });
         Assert.Equal(HttpStatusCode.OK, approved.Status);

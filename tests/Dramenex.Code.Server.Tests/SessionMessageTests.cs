@@ -105,3 +105,63 @@ public sealed class SessionMessageTests(SessionMessageCell cell) : IClassFixture
         Assert.Contains("reserved_local_id", refused.Body);
     }
 }
+
+/// <summary>
+/// A <see cref="LinkedCell"/> whose account has an openai-compatible integration on the stand-in LLM
+/// (stubs/llm/program), started here on a free port and stopped with the cell.
+/// </summary>
+public sealed class ChatCell() : LinkedCell(), IAsyncLifetime
+{
+    private System.Diagnostics.Process? _llm;
+    public string IntegrationId { get; private set; } = "";
+
+    public new async Task InitializeAsync()
+    {
+        using var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+        start.ArgumentList.Add(Path.Combine(Checkout, "stubs/llm/program/bin/Debug/net10.0/Dramenex.Stubs.Llm.dll"));
+        start.ArgumentList.Add(port.ToString());
+        _llm = System.Diagnostics.Process.Start(start)!;
+        var baseUrl = await _llm.StandardOutput.ReadLineAsync();
+        await base.InitializeAsync();
+        // The custom provider serves the model its user names.
+        Assert.Equal(HttpStatusCode.OK, (await Ada.PutAsync("/v1/llm/providers/openai-compatible/models", new { models = new[] { "stand-in" } })).Status);
+        var created = await Ada.PostAsync("/v1/integrations", new { provider = "openai-compatible", label = "stand-in", authMethodId = "endpoint", tokenPayload = JsonSerializer.Serialize(new { baseUrl, apiKey = "sk-stand-in" }) });
+        Assert.True(created.Status == HttpStatusCode.OK, created.ToString());
+        IntegrationId = created.Json.GetProperty("id").GetString()!;
+    }
+
+    public new async Task DisposeAsync()
+    {
+        if (_llm is { HasExited: false }) _llm.Kill(entireProcessTree: true);
+        await base.DisposeAsync();
+    }
+}
+
+public sealed class SessionTurnTests(ChatCell cell, Xunit.Abstractions.ITestOutputHelper output) : IClassFixture<ChatCell>
+{
+    [Fact]
+    public async Task Explore()
+    {
+        var cwd = Directory.CreateTempSubdirectory().FullName;
+        cell.AddSession("ses_chat", cwd);
+        var started = await cell.Ada.PostAsync("/v1/agent-sessions", new { execution_environment_id = cell.EnvironmentId, cwd, workspace_id = "wsp_ses_chat", project_id = "prj_ses_chat", integration_account_id = cell.IntegrationId, model = "stand-in", orchestrator = "none", permission_mode = "bypassPermissions" });
+        output.WriteLine(started.ToString());
+        var sessionId = started.Json.GetProperty("session_id").GetString()!;
+        var wrapped = Convert.FromBase64String((await cell.Ada.GetAsync($"/v1/sessions/{sessionId}")).Json.GetProperty("dataEncryptionKey").GetString()!);
+        var dataKey = Dramenex.Crypto.NaClCrypto.DecryptFromPublicKey(wrapped[1..], Dramenex.Crypto.AgentSecretDerivation.DeriveContentKeyPair(cell.ContentKey).SecretKey)!;
+        var content = Convert.ToBase64String(Dramenex.Crypto.NaClCrypto.EncryptWithDataKey(new { role = "user", content = new { type = "text", text = "Say hello" } }, dataKey));
+        var sent = await cell.Ada.PostAsync($"/v3/sessions/{sessionId}/messages", new { messages = new[] { new { content, localId = "m-1" } } });
+        output.WriteLine(sent.ToString());
+        for (var i = 0; i < 20; i++)
+        {
+            await Task.Delay(1000);
+        }
+        foreach (var m in (await cell.Ada.GetAsync($"/v3/sessions/{sessionId}/messages")).Json.GetProperty("messages").EnumerateArray())
+            output.WriteLine(m.GetProperty("seq") + " " + Dramenex.Crypto.NaClCrypto.DecryptWithDataKey<JsonElement>(Convert.FromBase64String(m.GetProperty("content").GetProperty("c").GetString()!), dataKey).ToString());
+        Assert.Fail("explore");
+    }
+}

@@ -1,9 +1,11 @@
 using Dramenex.CodeAgent;
 using Dramenex.CodeAgent.Runtime;
 using Dramenex.Daemon.Api;
+using Dramenex.Daemon.Auth;
 using Dramenex.Daemon.Configuration;
 using Dramenex.Daemon.Persistence;
 using Dramenex.Daemon.Transport;
+using Dramenex.Extensions.Abstractions.Context;
 using Dramenex.Wire;
 using Microsoft.Extensions.AI;
 using Microsoft.Extensions.Logging;
@@ -86,13 +88,17 @@ public sealed class CodeAgentSessionHost : ICodeAgentSessionHost
         var integrationAccountId = options.IntegrationAccountId ?? leases.Keys.First();
         var credential = await _llmCache.GetFreshAsync(sessionId, integrationAccountId, ct).ConfigureAwait(false);
         var model = options.Model ?? credential.Model ?? string.Empty;
+        // The provider runs under the machine's account, for this session, as the daemon's other LLM callers bind it.
+        var accountId = CoreAuthTokenContextParser.ParseToken(_credentials.Token).AccountId
+            ?? throw new InvalidOperationException("codeAgent sessions require an authenticated account context.");
+        var hostContext = ExtensionExecutionContext.FromHost(accountId, "app.dramenex-code", "session", accountId, sessionId, $"session:{sessionId}");
         var chatClient = new LlmCredentialRefreshingChatClient(
             _llmCache,
             sessionId,
             integrationAccountId,
             credential,
-            CreateChatClient(credential, model, integrationAccountId),
-            (fresh, _) => Task.FromResult(CreateChatClient(fresh, model, integrationAccountId)));
+            CreateChatClient(credential, model, integrationAccountId, hostContext),
+            (fresh, _) => Task.FromResult(CreateChatClient(fresh, model, integrationAccountId, hostContext)));
 
         var socket = await OpenSessionSocketAsync(workingDirectory, options, model, integrationAccountId, ct).ConfigureAwait(false);
         var session = socket is null
@@ -204,7 +210,7 @@ public sealed class CodeAgentSessionHost : ICodeAgentSessionHost
             _controlEvents);
     }
 
-    private IChatClient CreateChatClient(LlmCredentialDto credential, string model, string integrationAccountId) =>
+    private IChatClient CreateChatClient(LlmCredentialDto credential, string model, string integrationAccountId, ExtensionExecutionContext hostContext) =>
         _adapters.CreateChatClient(
             new ChatClientFactory.Profile(
                 credential.Provider,
@@ -217,5 +223,6 @@ public sealed class CodeAgentSessionHost : ICodeAgentSessionHost
                 NativeServiceCredentialBinding: credential.NativeServiceCredentialBinding,
                 IntegrationAccountId: integrationAccountId),
             _httpFactory,
+            hostContext,
             _logger);
 }

@@ -710,7 +710,7 @@ public sealed class ManagedExecutionEnvironmentService : BackgroundService
             {
                 try
                 {
-                    using var sessionsResponse = await http.PostAsJsonAsync(server + "/v1/execution-environments/" + Uri.EscapeDataString(row.Id) + "/sessions/reconcile", new { desiredSessionIds = Array.Empty<string>() }, Json, cancellationToken).ConfigureAwait(false);
+                    using var sessionsResponse = await http.PostAsJsonAsync(server + "/v1/execution-environments/" + Uri.EscapeDataString(row.Id) + "/sessions/reconcile", new { machineId = row.MachineId, desiredSessionIds = Array.Empty<string>() }, Json, cancellationToken).ConfigureAwait(false);
                     sessionsResponse.EnsureSuccessStatusCode();
                 }
                 catch { _sessionsReconciled.TryRemove(row.Id, out _); throw; }
