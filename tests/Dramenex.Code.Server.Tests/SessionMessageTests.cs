@@ -141,27 +141,80 @@ public sealed class ChatCell() : LinkedCell(), IAsyncLifetime
     }
 }
 
-public sealed class SessionTurnTests(ChatCell cell, Xunit.Abstractions.ITestOutputHelper output) : IClassFixture<ChatCell>
+/// <summary>
+/// A session the code agent runs on Ada's linked machine (POST /v1/agent-sessions), its LLM the stand-in:
+/// a message sent to it runs a turn whose answer reads back from its messages; an abort stops the turn.
+/// Messages are sealed with the session's data key, which the machine wraps to the account's content key.
+/// </summary>
+public sealed class SessionTurnTests(ChatCell cell) : IClassFixture<ChatCell>
 {
-    [Fact]
-    public async Task Explore()
+    private async Task<(string SessionId, byte[] DataKey, string Cwd)> StartAsync(string name)
     {
         var cwd = Directory.CreateTempSubdirectory().FullName;
-        cell.AddSession("ses_chat", cwd);
-        var started = await cell.Ada.PostAsync("/v1/agent-sessions", new { execution_environment_id = cell.EnvironmentId, cwd, workspace_id = "wsp_ses_chat", project_id = "prj_ses_chat", integration_account_id = cell.IntegrationId, model = "stand-in", orchestrator = "none", permission_mode = "bypassPermissions" });
-        output.WriteLine(started.ToString());
+        cell.AddSession(name, cwd);
+        var started = await cell.Ada.PostAsync("/v1/agent-sessions", new
+        {
+            execution_environment_id = cell.EnvironmentId, cwd, workspace_id = "wsp_" + name, project_id = "prj_" + name,
+            integration_account_id = cell.IntegrationId, model = "stand-in", orchestrator = "none", permission_mode = "bypassPermissions",
+        });
+        Assert.True(started.Status == HttpStatusCode.OK, started.ToString());
         var sessionId = started.Json.GetProperty("session_id").GetString()!;
         var wrapped = Convert.FromBase64String((await cell.Ada.GetAsync($"/v1/sessions/{sessionId}")).Json.GetProperty("dataEncryptionKey").GetString()!);
-        var dataKey = Dramenex.Crypto.NaClCrypto.DecryptFromPublicKey(wrapped[1..], Dramenex.Crypto.AgentSecretDerivation.DeriveContentKeyPair(cell.ContentKey).SecretKey)!;
-        var content = Convert.ToBase64String(Dramenex.Crypto.NaClCrypto.EncryptWithDataKey(new { role = "user", content = new { type = "text", text = "Say hello" } }, dataKey));
-        var sent = await cell.Ada.PostAsync($"/v3/sessions/{sessionId}/messages", new { messages = new[] { new { content, localId = "m-1" } } });
-        output.WriteLine(sent.ToString());
-        for (var i = 0; i < 20; i++)
+        return (sessionId, Dramenex.Crypto.NaClCrypto.DecryptFromPublicKey(wrapped[1..], Dramenex.Crypto.AgentSecretDerivation.DeriveContentKeyPair(cell.ContentKey).SecretKey)!, cwd);
+    }
+
+    private static object UserMessage(string text, byte[] dataKey) => new
+    {
+        messages = new[] { new { content = Convert.ToBase64String(Dramenex.Crypto.NaClCrypto.EncryptWithDataKey(new { role = "user", content = new { type = "text", text } }, dataKey)), localId = Guid.NewGuid().ToString("N") } },
+    };
+
+    // The agent's events of the session, decrypted, once one of them matches.
+    private async Task<List<JsonElement>> WaitForEventAsync(string sessionId, byte[] dataKey, Func<JsonElement, bool> match)
+    {
+        for (var attempt = 0; ; attempt++)
         {
-            await Task.Delay(1000);
+            var events = (await cell.Ada.GetAsync($"/v3/sessions/{sessionId}/messages")).Json.GetProperty("messages").EnumerateArray()
+                .Select(message => Dramenex.Crypto.NaClCrypto.DecryptWithDataKey<JsonElement>(Convert.FromBase64String(message.GetProperty("content").GetProperty("c").GetString()!), dataKey))
+                .Where(body => body.TryGetProperty("data", out var data) && data.TryGetProperty("ev", out _))
+                .Select(body => body.GetProperty("data").GetProperty("ev")).ToList();
+            if (events.Any(match) || attempt == 60) return events;
+            await Task.Delay(500);
         }
-        foreach (var m in (await cell.Ada.GetAsync($"/v3/sessions/{sessionId}/messages")).Json.GetProperty("messages").EnumerateArray())
-            output.WriteLine(m.GetProperty("seq") + " " + Dramenex.Crypto.NaClCrypto.DecryptWithDataKey<JsonElement>(Convert.FromBase64String(m.GetProperty("content").GetProperty("c").GetString()!), dataKey).ToString());
-        Assert.Fail("explore");
+    }
+
+    // The stand-in calls the agent's shell tool with the message's last word, then answers with its result.
+    [Fact]
+    public async Task MessageSentToTheSession_RunsTheCodeAgentsTurn_TheAnswerReadsBack_AnotherAccountIsRefused()
+    {
+        var (sessionId, dataKey, cwd) = await StartAsync("ses_chat");
+
+        var sent = await cell.Ada.PostAsync($"/v3/sessions/{sessionId}/messages", UserMessage("Show the working directory with pwd", dataKey));
+        Assert.Equal(HttpStatusCode.OK, sent.Status);
+        Assert.Equal("machine", sent.Json.GetProperty("turn").GetProperty("status").GetString());
+
+        var events = await WaitForEventAsync(sessionId, dataKey, ev => ev.GetProperty("t").GetString() == "turn-end");
+        Assert.Equal("completed", events.Last(ev => ev.GetProperty("t").GetString() == "turn-end").GetProperty("status").GetString());
+        var answer = events.Single(ev => ev.GetProperty("t").GetString() == "text").GetProperty("text").GetString();
+        Assert.StartsWith("Tool result: exit code: 0", answer);
+        Assert.Contains(cwd, answer);
+
+        Assert.Equal(HttpStatusCode.NotFound, (await cell.Bob.PostAsync($"/v3/sessions/{sessionId}/messages", UserMessage("pwd", dataKey))).Status);
+    }
+
+    // A command that is not read-only waits for the user's permission; the abort (a session.abort
+    // event to the machine) ends the running turn there. Bob may not abort Ada's session.
+    [Fact]
+    public async Task AgentSessionsTurn_IsAbortedOnTheMachine_AnotherAccountIsRefused()
+    {
+        var (sessionId, dataKey, _) = await StartAsync("ses_abort");
+        await cell.Ada.PostAsync($"/v3/sessions/{sessionId}/messages", UserMessage("Create a file with touch", dataKey));
+        await WaitForEventAsync(sessionId, dataKey, ev => ev.GetProperty("t").GetString() == "tool-call-start");
+
+        Assert.Equal(HttpStatusCode.NotFound, (await cell.Bob.PostAsync($"/v3/sessions/{sessionId}/messages", new { command = "abort" })).Status);
+        var aborted = await cell.Ada.PostAsync($"/v3/sessions/{sessionId}/messages", new { command = "abort" });
+        Assert.True(aborted.Status == HttpStatusCode.OK, aborted.ToString());
+
+        var events = await WaitForEventAsync(sessionId, dataKey, ev => ev.GetProperty("t").GetString() == "turn-end");
+        Assert.NotEqual("completed", Assert.Single(events, ev => ev.GetProperty("t").GetString() == "turn-end").GetProperty("status").GetString());
     }
 }

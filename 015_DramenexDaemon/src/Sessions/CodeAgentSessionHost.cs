@@ -138,6 +138,12 @@ public sealed class CodeAgentSessionHost : ICodeAgentSessionHost
             session, mode, runOptions, _loggerFactory.CreateLogger<CodeAgentMafRuntime>(), _checkpointRegistry, sessionId);
         _turnRouter.Register(session, runtime, turnBinding: options.WorkflowSessionTurnBinding);
         _envelopeBus.Register(sessionId, session);
+        // The cell's session.abort machine event stops this session's running turn.
+        var abortRegistration = _controlEvents.RegisterHandler("session.abort:" + sessionId, _ =>
+        {
+            _turnRouter.Abort(sessionId, "client-abort");
+            return Task.CompletedTask;
+        });
 
         var cts = new CancellationTokenSource();
         var runner = Task.Run(async () =>
@@ -158,6 +164,7 @@ public sealed class CodeAgentSessionHost : ICodeAgentSessionHost
                 session.Close();
                 _turnRouter.Unregister(session);
                 _envelopeBus.Unregister(sessionId);
+                abortRegistration.Dispose();
                 _llmCache.ClearSession(sessionId);
                 chatClient.Dispose();
                 if (socket is not null) await socket.DisposeAsync().ConfigureAwait(false);

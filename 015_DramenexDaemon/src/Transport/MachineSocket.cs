@@ -90,6 +90,17 @@ public sealed class MachineSocket : IAsyncDisposable, IRpcSocket
 
                 _ = _controlEvents.PublishAsync(sessionId.GetString()!);
             }
+            else if (string.Equals(envelope.Type, "session.abort", StringComparison.Ordinal))
+            {
+                // The cell's abort of a session: its host stops the running turn (registered under the session id).
+                if (envelope.Payload.ValueKind == JsonValueKind.Object
+                    && envelope.Payload.TryGetProperty("sessionId", out var abortedSessionId)
+                    && abortedSessionId.ValueKind == JsonValueKind.String
+                    && !string.IsNullOrWhiteSpace(abortedSessionId.GetString()))
+                {
+                    _ = _controlEvents.PublishHandlerAsync("session.abort:" + abortedSessionId.GetString());
+                }
+            }
             else if (string.Equals(envelope.Type, "execution-environment.changed", StringComparison.Ordinal)
                      || string.Equals(envelope.Type, "daemon-control.requested", StringComparison.Ordinal))
             {

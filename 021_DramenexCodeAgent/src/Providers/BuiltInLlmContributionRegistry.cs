@@ -90,8 +90,8 @@ public sealed class BuiltInLlmContributionRegistry
             transport.Models);
 
         // Contribution id equals implementation id, so built-ins resolve by the transport's id.
-        // Singleton scope means the factory's provider instance is reused rather than built per
-        // resolve.
+        // Invocation scope builds a provider per resolve: a native provider is bound to one host
+        // invocation (BindHost is one-shot), so a reused instance would refuse the next session.
         _inner.Register(new RegistryEntry<IDramenexLlmProvider>(
             ContributionId: transport.ImplementationId,
             ImplementationId: transport.ImplementationId,
@@ -102,7 +102,7 @@ public sealed class BuiltInLlmContributionRegistry
             Origin: ContributionOrigin.NativeBuiltIn,
             TrustSubject: $"builtin:{transport.ImplementationId}",
             ContractVersion: "dramenex.adapter.llm.v1",
-            Scope: FactoryScope.Singleton,
+            Scope: FactoryScope.Invocation,
             Health: HealthStatus.Unknown,
             Factory: context => new NativeChatClientLlmProvider(
                 descriptor,
