@@ -27,9 +27,9 @@ internal static partial class BundledLocalRuntime
         var analyticsDb = new RouteAnalyticsDb(app.Services);
         var blockIfCoordinationStoreActive = new CoordinationStoreActivityGate();
 
-        app.MapGet("/v1/projects", (HttpContext context, DeviceAuthService deviceAuth) =>
+        app.MapGet("/v1/projects", async (HttpContext context, DeviceAuthService deviceAuth) =>
         {
-            var actor = RequireAccount(context, deviceAuth);
+            var actor = await RequireRestAccountAsync(context, deviceAuth);
             return Results.Ok(new
             {
                 items = store.ListProjects(actor.AccountId),
@@ -60,9 +60,9 @@ internal static partial class BundledLocalRuntime
             return Results.Ok(store.ListProjectRuntimeEnvironments(actor.AccountId, projectId));
         });
 
-        app.MapGet("/v1/workspaces", (HttpContext context, DeviceAuthService deviceAuth) =>
+        app.MapGet("/v1/workspaces", async (HttpContext context, DeviceAuthService deviceAuth) =>
         {
-            var actor = RequireAccount(context, deviceAuth);
+            var actor = await RequireRestAccountAsync(context, deviceAuth);
             return Results.Ok(new
             {
                 items = store.ListWorkspaces(actor.AccountId),
@@ -96,9 +96,9 @@ internal static partial class BundledLocalRuntime
             return Results.Ok(new { workspaceId, deleted = store.DeleteWorkspace(actor.AccountId, workspaceId) });
         });
 
-        app.MapGet("/v1/sessions", (HttpContext context, DeviceAuthService deviceAuth) =>
+        app.MapGet("/v1/sessions", async (HttpContext context, DeviceAuthService deviceAuth) =>
         {
-            var actor = RequireAccount(context, deviceAuth);
+            var actor = await RequireRestAccountAsync(context, deviceAuth);
             return Results.Ok(new
             {
                 items = store.ListSessions(actor.AccountId),

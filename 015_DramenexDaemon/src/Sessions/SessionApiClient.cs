@@ -186,15 +186,15 @@ public sealed class SessionApiClient
         projectReq.AddDramenexAuthorization(credentials);
         using var projectResp = await _http.SendAsync(projectReq, ct).ConfigureAwait(false);
         projectResp.EnsureSuccessStatusCode();
-        // Projects come back as a bare array, and an empty body becomes an empty catalog list.
-        var projects = await projectResp.Content.ReadFromJsonAsync<ProjectListItem[]>(PostJson, ct)
-            .ConfigureAwait(false) ?? Array.Empty<ProjectListItem>();
+        // Projects come wrapped in an object (items), and an empty body becomes an empty catalog list.
+        var projects = (await projectResp.Content.ReadFromJsonAsync<ProjectListResponse>(PostJson, ct)
+            .ConfigureAwait(false))?.Projects ?? Array.Empty<ProjectListItem>();
 
         using var workspaceReq = new HttpRequestMessage(HttpMethod.Get, root + "/v1/workspaces");
         workspaceReq.AddDramenexAuthorization(credentials);
         using var workspaceResp = await _http.SendAsync(workspaceReq, ct).ConfigureAwait(false);
         workspaceResp.EnsureSuccessStatusCode();
-        // Workspaces come wrapped in an object, and an empty body becomes an empty list.
+        // Workspaces come wrapped in an object (items), and an empty body becomes an empty list.
         var workspaces = await workspaceResp.Content.ReadFromJsonAsync<WorkspaceListResponse>(PostJson, ct)
             .ConfigureAwait(false) ?? new WorkspaceListResponse(Array.Empty<WorkspaceListItem>());
 
@@ -552,7 +552,7 @@ public sealed class SessionApiClient
         [property: JsonPropertyName("sessionId")] string SessionId,
         [property: JsonPropertyName("created")] bool Created);
     private sealed record SessionListResponse(
-        [property: JsonPropertyName("sessions")] IReadOnlyList<SessionListRow> Sessions);
+        [property: JsonPropertyName("items")] IReadOnlyList<SessionListRow> Sessions);
     private sealed record SessionListRow(
         [property: JsonPropertyName("tag")] string Tag);
 
@@ -560,6 +560,8 @@ public sealed class SessionApiClient
         [property: JsonPropertyName("projectId")] string ProjectId,
         [property: JsonPropertyName("created")] bool Created);
 
+    private sealed record ProjectListResponse(
+        [property: JsonPropertyName("items")] ProjectListItem[] Projects);
     private sealed record ProjectListItem(
         [property: JsonPropertyName("id")] string Id,
         [property: JsonPropertyName("title")] string Title,
@@ -567,7 +569,7 @@ public sealed class SessionApiClient
         [property: JsonPropertyName("importSourceKey")] string? ImportSourceKey);
 
     private sealed record WorkspaceListResponse(
-        [property: JsonPropertyName("workspaces")] WorkspaceListItem[] Workspaces);
+        [property: JsonPropertyName("items")] WorkspaceListItem[] Workspaces);
     private sealed record WorkspaceListItem(
         [property: JsonPropertyName("id")] string Id,
         [property: JsonPropertyName("projectId")] string ProjectId,
