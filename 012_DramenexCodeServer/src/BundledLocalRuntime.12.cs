@@ -150,7 +150,7 @@ internal static partial class BundledLocalRuntime
     /// Accepts the integration account id under both snake-case and camel-case names. Read it
     /// through ResolvedIntegrationAccountId.
     /// </summary>
-    private sealed record BootstrapProjectBody(
+    private sealed partial record BootstrapProjectBody(
         [property: JsonPropertyName("executionEnvironmentId")] string ExecutionEnvironmentId,
         [property: JsonPropertyName("cwd")] string Cwd,
         [property: JsonPropertyName("integration_account_id")] string IntegrationAccountId,

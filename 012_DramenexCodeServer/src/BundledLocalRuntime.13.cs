@@ -10,7 +10,7 @@ internal static partial class BundledLocalRuntime
     /// <summary>
     /// If confirmWriterTransfer is omitted, it binds as false.
     /// </summary>
-    private sealed record MaterializeWorkspaceBody(
+    private sealed partial record MaterializeWorkspaceBody(
         [property: JsonPropertyName("executionEnvironmentId")]
         string ExecutionEnvironmentId,
         [property: JsonPropertyName("cwd")]

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
 using Dramenex.Analytics.Db;
 using Dramenex.Auth;
 using Dramenex.Extensions.Abstractions;
@@ -246,6 +247,63 @@ internal static partial class BundledLocalRuntime
         /// <summary>The project part; a body that sends only its title and workspace reads as one.</summary>
         public ProjectCreateDraft? Project { get => field ?? (Title is null ? null : new ProjectCreateDraft(Title, Workspace)); init; }
     }
+
+    /// <summary>The project bootstrap's device, canonical path, identity, project and workspace (POST /v1/projects/bootstrap).</summary>
+    private sealed partial record BootstrapProjectBody
+    {
+        [JsonPropertyName("deviceId")] public string? DeviceId { get; init; }
+        [JsonPropertyName("canonicalProjectPath")] public string? CanonicalProjectPath { get; init; }
+        [JsonPropertyName("identity")] public ProjectBootstrapIdentity? Identity { get; init; }
+        [JsonPropertyName("project")] public ProjectBootstrapDraft? Project { get; init; }
+        [JsonPropertyName("workspace")] public BundledLocalDataStore.CreateWorkspaceInput? Workspace { get; init; }
+    }
+
+    /// <summary>The target of a project materialization: a machine, a root path on it and a freshness policy.</summary>
+    private sealed partial record MaterializeWorkspaceBody
+    {
+        [JsonPropertyName("title")] public string? Title { get; init; }
+        [JsonPropertyName("targetMachineId")] public string? TargetMachineId { get; init; }
+        [JsonPropertyName("targetRootPath")] public string? TargetRootPath { get; init; }
+        [JsonPropertyName("freshnessPolicy")] public string? FreshnessPolicy { get; init; }
+    }
+
+    /// <summary>A file task: what it moves (source) where (target), with its payload as JSON.</summary>
+    private sealed class StartFileTaskBody
+    {
+        public string? Title { get; init; }
+        public required string TaskKind { get; init; }
+        public string? SourceType { get; init; }
+        public string? SourceId { get; init; }
+        public string? TargetType { get; init; }
+        public string? TargetId { get; init; }
+        public string? PayloadJson { get; init; }
+    }
+
+    /// <summary>
+    /// The device a project bootstrap is for: the one the body names; else the caller's machine; else, when the
+    /// account has a single active machine, that machine; else the calling device.
+    /// </summary>
+    private static async Task<string> InferProjectBootstrapDeviceIdAsync(HttpContext context, DeviceAuthService deviceAuth, string? deviceId)
+    {
+        var named = NormalizeOptional(deviceId);
+        if (named is not null)
+            return named;
+        var actor = RequireAccount(context, deviceAuth);
+        var machines = (await deviceAuth.ListMachinesForAccountAsync(actor.AccountId, context.RequestAborted)).Machines
+            .Where(machine => machine.RevokedAtMs is null)
+            .ToArray();
+        return machines.FirstOrDefault(machine => machine.MachineId == actor.DeviceId || machine.PrincipalId == actor.DeviceId)?.MachineId
+            ?? (machines.Length == 1 ? machines[0].MachineId : actor.DeviceId);
+    }
+
+    /// <summary>Bootstraps a project on the environment the body's workspace names (without the project state service).</summary>
+    private static object BootstrapProject(this BundledLocalDataStore store, AccountActor actor, BootstrapProjectBody body) =>
+        store.BootstrapProject(actor.AccountId, new BundledLocalDataStore.BootstrapProjectInput
+        {
+            ExecutionEnvironmentId = body.Workspace?.ExecutionEnvironmentId ?? body.ExecutionEnvironmentId,
+            Cwd = body.CanonicalProjectPath ?? body.Cwd,
+            Model = body.Workspace?.DefaultModel ?? body.Model,
+        });
 
     private sealed record KvSetBody
     {

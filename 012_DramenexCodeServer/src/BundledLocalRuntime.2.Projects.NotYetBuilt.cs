@@ -21,31 +21,6 @@ internal static partial class BundledLocalRuntime
         ExecutionEnvironmentStore environmentStore,
         ControlEventPublisher controlEvents)
     {
-        app.MapPost("/v1/projects/bootstrap", async (
-            HttpContext context,
-            DeviceAuthService deviceAuth,
-            ProjectIntelligenceProjectStateService? projectService,
-            BootstrapProjectBody body) =>
-        {
-            var actor = RequireAccount(context, deviceAuth);
-            if (projectService is not null)
-            {
-                return Results.Json(await projectService.BootstrapAsync(
-                    actor,
-                    await InferProjectBootstrapDeviceIdAsync(context, deviceAuth, body.DeviceId),
-                    body.CanonicalProjectPath,
-                    body.Identity?.FolderName ?? body.Project?.Name ?? "",
-                    body.Identity,
-                    body.Project,
-                    body.Workspace,
-                    context.RequestAborted));
-            }
-
-            return Results.Json(
-                store.BootstrapProject(actor, body),
-                statusCode: StatusCodes.Status201Created);
-        });
-
         app.MapPost("/v1/execution-environments/{executionEnvironmentId}/sessions/reconcile", async (
             HttpContext context,
             DeviceAuthService deviceAuth,
@@ -116,41 +91,6 @@ internal static partial class BundledLocalRuntime
                 environment,
                 localControlContextProof,
             });
-        });
-
-        app.MapPost("/v1/projects/{projectId}/materializations", async (
-            HttpContext context,
-            DeviceAuthService deviceAuth,
-            BackgroundTaskStore backgroundTaskStore,
-            string projectId,
-            MaterializeWorkspaceBody body) =>
-        {
-            var actor = RequireAccount(context, deviceAuth);
-            var taskBody = new StartFileTaskBody
-            {
-                Title = body.Title,
-                TaskKind = "workspace_materialization",
-                SourceType = "project",
-                SourceId = projectId,
-                TargetType = "machine",
-                TargetId = body.TargetMachineId,
-                PayloadJson = JsonSerializer.Serialize(new
-                {
-                    sourceProjectId = projectId,
-                    targetMachineId = body.TargetMachineId,
-                    targetRootPath = body.TargetRootPath,
-                    freshnessPolicy = body.FreshnessPolicy ?? "best_effort",
-                }, RestJsonOptions.Default)
-            };
-
-            try
-            {
-                return Results.Ok(await CreateMaterializationAsync(actor, backgroundTaskStore, body, taskBody));
-            }
-            catch (InvalidOperationException ex)
-            {
-                return Results.Problem(detail: ex.Message, statusCode: StatusCodes.Status404NotFound);
-            }
         });
     }
 }

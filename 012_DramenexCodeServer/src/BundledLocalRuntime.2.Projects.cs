@@ -11,7 +11,7 @@ internal static partial class BundledLocalRuntime
 {
     // The first commit's map of projects, workspaces, sessions, integrations, account defaults, kv, usage and
     // analytics (from BundledLocalRuntime.2); MapRoutes calls it. Where a handler class holds a route's handler the
-    // path goes to it (the lambdas it replaced: .2.Projects.Repeats); routes that can't stand yet: .2.Projects.NotYetBuilt.
+    // path goes to it (the lambdas it replaced: .2.Projects.Repeats); the session reconcile route: .2.Projects.NotYetBuilt.
     private static void MapProjectAndSessionRoutes(
         WebApplication app,
         string homeDir,
@@ -54,6 +54,31 @@ internal static partial class BundledLocalRuntime
 
             return Results.Json(
                 store.CreateProject(actor.AccountId, body),
+                statusCode: StatusCodes.Status201Created);
+        });
+
+        app.MapPost("/v1/projects/bootstrap", async (
+            HttpContext context,
+            DeviceAuthService deviceAuth,
+            ProjectIntelligenceProjectStateService? projectService,
+            BootstrapProjectBody body) =>
+        {
+            var actor = RequireAccount(context, deviceAuth);
+            if (projectService is not null)
+            {
+                return Results.Json(await projectService.BootstrapAsync(
+                    actor,
+                    await InferProjectBootstrapDeviceIdAsync(context, deviceAuth, body.DeviceId),
+                    body.CanonicalProjectPath,
+                    body.Identity?.FolderName ?? body.Project?.Name ?? "",
+                    body.Identity,
+                    body.Project,
+                    body.Workspace,
+                    context.RequestAborted));
+            }
+
+            return Results.Json(
+                store.BootstrapProject(actor, body),
                 statusCode: StatusCodes.Status201Created);
         });
 
@@ -197,6 +222,41 @@ internal static partial class BundledLocalRuntime
             return Results.Ok(new { items = store.ListMaterializations(actor.AccountId, projectId) });
         });
 
+        app.MapPost("/v1/projects/{projectId}/materializations", async (
+            HttpContext context,
+            DeviceAuthService deviceAuth,
+            BackgroundTaskStore backgroundTaskStore,
+            string projectId,
+            MaterializeWorkspaceBody body) =>
+        {
+            var actor = RequireAccount(context, deviceAuth);
+            var taskBody = new StartFileTaskBody
+            {
+                Title = body.Title,
+                TaskKind = "workspace_materialization",
+                SourceType = "project",
+                SourceId = projectId,
+                TargetType = "machine",
+                TargetId = body.TargetMachineId,
+                PayloadJson = JsonSerializer.Serialize(new
+                {
+                    sourceProjectId = projectId,
+                    targetMachineId = body.TargetMachineId,
+                    targetRootPath = body.TargetRootPath,
+                    freshnessPolicy = body.FreshnessPolicy ?? "best_effort",
+                }, RestJsonOptions.Default)
+            };
+
+            try
+            {
+                return Results.Ok(await CreateMaterializationAsync(actor, backgroundTaskStore, body, taskBody));
+            }
+            catch (InvalidOperationException ex)
+            {
+                return Results.Problem(detail: ex.Message, statusCode: StatusCodes.Status404NotFound);
+            }
+        });
+
         app.MapPost("/v1/sessions/{sessionId}/handoff", accountRoutes.HandOffSessionAsync);
 
         app.MapGet("/v1/integrations", accountRoutes.ListIntegrations);
@@ -318,5 +378,61 @@ internal static partial class BundledLocalRuntime
 
         // Started by the code agent's child-session client (and, in process, the Workbench queue).
         app.MapPost("/v1/agent-sessions", (HttpContext http, StartCodeSessionBody body) => StartCodeSessionAsync(http, body));
+
+        // A materialization is the project's workspace on the target environment (the one the body names, else the
+        // target machine's default), kept "preparing" until a copy lands, and a queued file task that tells of it.
+        async Task<object> CreateMaterializationAsync(AccountActor actor, BackgroundTaskStore backgroundTaskStore, MaterializeWorkspaceBody body, StartFileTaskBody taskBody)
+        {
+            var projectId = taskBody.SourceId ?? "";
+            if (!store.ProjectExists(actor.AccountId, projectId))
+                throw new InvalidOperationException("project_not_found");
+            var machineId = NormalizeOptional(taskBody.TargetId);
+            var environment = NormalizeOptional(body.ExecutionEnvironmentId) is { } environmentId
+                ? await environmentStore.ResolveAsync(actor.AccountId, environmentId, CancellationToken.None)
+                : machineId is not null && await environmentStore.HasMachineAsync(actor.AccountId, machineId, CancellationToken.None)
+                    ? (await environmentStore.ListForMachineAsync(actor.AccountId, machineId, CancellationToken.None)).FirstOrDefault()
+                        ?? throw new InvalidOperationException("execution_environment_not_found")
+                    : throw new InvalidOperationException("execution_environment_not_found");
+            var workspace = store.EnsureWorkspaceRow(actor.AccountId, new BundledLocalDataStore.EnsureWorkspaceInput
+            {
+                ProjectId = projectId,
+                ExecutionEnvironmentId = environment.Id,
+                EnvironmentName = environment.Name,
+                Cwd = body.Cwd,
+                WorkspaceRoot = NormalizeOptional(body.TargetRootPath) ?? body.WorkspaceRoot,
+            });
+            var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            var task = (await backgroundTaskStore.UpsertAsync(actor.AccountId, new BackgroundTaskSnapshot(
+                Id: "task_" + Guid.NewGuid().ToString("N"),
+                Kind: taskBody.TaskKind,
+                SourceId: taskBody.SourceId,
+                ParentTaskId: null,
+                MachineId: environment.MachineId,
+                ProjectId: projectId,
+                WorkspaceId: workspace.Id,
+                SessionId: null,
+                State: "queued",
+                Title: NormalizeOptional(taskBody.Title) ?? "Materialize workspace",
+                Summary: workspace.Cwd,
+                ProgressCurrent: null,
+                ProgressTotal: null,
+                ProgressUnit: null,
+                DeepLink: $"/projects/{projectId}",
+                CanCancel: false,
+                WarningCode: null,
+                ErrorCode: null,
+                CreatedAt: now,
+                StartedAt: null,
+                UpdatedAt: now,
+                FinishedAt: null,
+                ProducerVersion: 0,
+                ExecutionEnvironmentId: environment.Id), "server")).Task;
+            return new
+            {
+                materialization = store.GetWorkspace(actor.AccountId, workspace.Id),
+                task,
+                payload = JsonSerializer.Deserialize<JsonElement>(taskBody.PayloadJson ?? "{}"),
+            };
+        }
     }
 }
