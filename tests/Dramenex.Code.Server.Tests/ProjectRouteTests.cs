@@ -146,4 +146,41 @@ public sealed class ProjectRouteTests(ProjectRouteTests.Cell cell) : IClassFixtu
         Assert.Equal(10, item.GetProperty("usage").GetProperty("totalTokens").GetInt64());
         Assert.Equal(0, (await bob.GetAsync("/v1/usage")).Json.GetProperty("items").GetArrayLength());
     }
+
+    [Fact]
+    public async Task Bootstrap_CreatesProjectAndWorkspace_ReusesThemForThePath_AndRefusesAnotherAccountsEnvironment()
+    {
+        var ada = await cell.SignInAsync("Ada");
+        var bob = await cell.SignInAsync("Bob");
+        var environmentId = (await ada.GetAsync("/v1/execution-environments")).Json.GetProperty("rows")[0].GetProperty("id").GetString();
+        var body = new { canonicalProjectPath = "/tmp/boot-shop", identity = new { folderName = "boot-shop" }, workspace = new { executionEnvironmentId = environmentId } };
+        var created = (await ada.PostAsync("/v1/projects/bootstrap", body)).Json;
+        Assert.False(created.GetProperty("reusedWorkspace").GetBoolean());
+        var projectId = created.GetProperty("projectId").GetString()!;
+
+        var again = (await ada.PostAsync("/v1/projects/bootstrap", body)).Json;
+        Assert.True(again.GetProperty("reusedWorkspace").GetBoolean());
+        Assert.Equal(projectId, again.GetProperty("projectId").GetString());
+        Assert.Equal(created.GetProperty("workspaceId").GetString(), again.GetProperty("workspaceId").GetString());
+        Assert.Contains(projectId, (await ada.GetAsync("/v1/projects")).Body);
+        Assert.Equal(HttpStatusCode.BadRequest, (await bob.PostAsync("/v1/projects/bootstrap", body)).Status);
+    }
+
+    [Fact]
+    public async Task Materialization_IsCreatedAndListed_AndRefusedToAnotherAccount()
+    {
+        var ada = await cell.SignInAsync("Ada");
+        var bob = await cell.SignInAsync("Bob");
+        var projectId = await EnsureProjectAsync(ada, "materialize");
+        var environmentId = (await ada.GetAsync("/v1/execution-environments")).Json.GetProperty("rows")[0].GetProperty("id").GetString();
+        var body = new { executionEnvironmentId = environmentId, targetRootPath = "/tmp/materialized-shop", title = "Copy shop" };
+        var created = await ada.PostAsync($"/v1/projects/{projectId}/materializations", body);
+        Assert.Equal(HttpStatusCode.OK, created.Status);
+        var workspaceId = created.Json.GetProperty("materialization").GetProperty("id").GetString()!;
+        Assert.Equal("queued", created.Json.GetProperty("task").GetProperty("state").GetString());
+
+        var listed = Assert.Single((await ada.GetAsync($"/v1/projects/{projectId}/materializations")).Json.GetProperty("items").EnumerateArray());
+        Assert.Equal(workspaceId, listed.GetProperty("id").GetString());
+        Assert.Equal(HttpStatusCode.NotFound, (await bob.PostAsync($"/v1/projects/{projectId}/materializations", body)).Status);
+    }
 }
