@@ -87,5 +87,18 @@ internal static partial class WorkflowVNextEndpoints
         app.MapPost("/vnext/workflow/validate", handlers.ValidateDocument);
         app.MapPost("/vnext/workflow/definitions/{definitionId}/typescript/check", handlers.CheckTypeScript);
         app.MapPost("/vnext/workflow/instances/{instanceId}/waits/{waitId}/signal", handlers.SignalWait);
+        // Packages: the handlers of .8 (and the apply of .Packages), on the paths MapPackageRoutes names.
+        app.MapGet("/vnext/workflow/workspaces/{workspaceId}/package-imports", ListPackageImportsAsync);
+        app.MapPost("/vnext/workflow/workspaces/{workspaceId}/package-imports", StagePackageImportAsync);
+        app.MapGet("/vnext/workflow/workspaces/{workspaceId}/package-imports/{importId}", GetPackageImportAsync);
+        app.MapPut("/vnext/workflow/workspaces/{workspaceId}/package-imports/{importId}", UpdatePackageImportAsync);
+        app.MapPost("/vnext/workflow/workspaces/{workspaceId}/package-imports/{importId}/apply", ApplyStagedPackageImportAsync);
+        app.MapGet("/vnext/workflow/definitions/{definitionId}/draft/package-source", GetDefinitionPackageExportContextAsync);
+        app.MapGet("/vnext/workflow/versions/{versionId}/package-source", GetVersionPackageExportContextAsync);
+        app.MapPost("/vnext/workflow/definitions/{definitionId}/draft/package-export", CreateDefinitionPackageAsync);
+        app.MapPost("/vnext/workflow/versions/{versionId}/package-exports", CreateVersionPackageExportAsync);
+        app.MapGet("/vnext/workflow/workspaces/{workspaceId}/package-exports", ListPackageExportsAsync);
+        app.MapGet("/vnext/workflow/workspaces/{workspaceId}/package-exports/{exportId}", GetPackageExportAsync);
+        app.MapPost("/vnext/workflow/workspaces/{workspaceId}/package-exports/{exportId}/revoke", RevokePackageExportAsync);
     }
 }
