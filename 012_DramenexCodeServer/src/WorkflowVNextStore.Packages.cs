@@ -176,7 +176,7 @@ internal sealed partial class WorkflowVNextStore
         var now = Now();
         var row = new CellWorkflowPackageExport
         {
-            Id = NewId("wpexp_"),
+            Id = NewId("wpexport_"),
             AccountId = accountId,
             WorkspaceId = version.WorkspaceId,
             ProjectId = version.ProjectId,
@@ -279,7 +279,7 @@ internal sealed partial class WorkflowVNextStore
         var now = Now();
         var row = new CellWorkflowPackageImport
         {
-            Id = NewId("wpimp_"),
+            Id = NewId("wpimport_"),
             AccountId = accountId,
             WorkspaceId = workspace.Id,
             ProjectId = workspace.ProjectId,
@@ -334,6 +334,12 @@ internal sealed partial class WorkflowVNextStore
         row.Status = "applied";
         row.AppliedDefinitionId = created.Id;
         row.AppliedGraphJson = draft.GraphJson;
+        // The package's node ids are kept as they are in the created definition.
+        var nodeIds = new JsonObject();
+        if (graph["nodes"] is JsonArray nodes)
+            foreach (var id in nodes.OfType<JsonObject>().Select(node => node["id"]?.GetValue<string>()).OfType<string>())
+                nodeIds[id] = id;
+        row.AppliedNodeIdMapJson = nodeIds.ToJsonString();
         row.AppliedAt = DateTimeOffset.FromUnixTimeMilliseconds(now).UtcDateTime;
         row.Revision++;
         row.UpdatedAt = now;

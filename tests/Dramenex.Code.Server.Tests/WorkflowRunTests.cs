@@ -105,6 +105,35 @@ public sealed class WorkflowRunTests(WorkflowCell cell) : IClassFixture<Workflow
         }
     }
 
+    // A published version is exported as a portable package, read as a package source and imported into the workspace as a new definition; another account is refused.
+    [Fact]
+    public async Task PackageExportedAndImportedAsANewDefinition()
+    {
+        var account = await cell.DesignerAsync();
+        var designer = account.Designer;
+        var (definition, _) = await PublishAsync(account, "packed", Graph(Shape, Node("""{ "id": "done", "kind": "log", "level": "info", "message": "ready" }""")));
+        var version = (await designer.GetAsync($"/vnext/workflow/definitions/{definition}/versions")).Json.GetProperty("value")[0].GetProperty("id").GetString();
+        Assert.Equal(HttpStatusCode.OK, (await designer.GetAsync($"/vnext/workflow/versions/{version}/package-source")).Status);
+        var exported = await designer.PostAsync($"/vnext/workflow/versions/{version}/package-exports", new { packageId = "acme.packed", version = "1.0.0", exportName = "packed", interfaceVersion = 1, approvedMappings = new { } });
+        Assert.Equal(HttpStatusCode.Created, exported.Status);
+        var listed = (await designer.GetAsync($"/vnext/workflow/workspaces/{account.Workspace}/package-exports")).Json.GetProperty("items");
+        Assert.Equal(exported.Json.GetProperty("export").GetProperty("id").GetString(), listed[0].GetProperty("id").GetString());
+
+        var staged = await designer.PostAsync($"/vnext/workflow/workspaces/{account.Workspace}/package-imports", new { package = exported.Json.GetProperty("package") });
+        Assert.Equal(HttpStatusCode.Created, staged.Status);
+        var import = staged.Json.GetProperty("id").GetString();
+        var applied = await designer.PostAsync($"/vnext/workflow/workspaces/{account.Workspace}/package-imports/{import}/apply");
+        Assert.Equal(HttpStatusCode.OK, applied.Status);
+        var created = applied.Json.GetProperty("definitionId").GetString();
+        Assert.NotEqual(definition, created);
+        Assert.Equal("packed", (await designer.GetAsync($"/vnext/workflow/definitions/{created}")).Json.GetProperty("name").GetString());
+        Assert.Equal(HttpStatusCode.Conflict, (await designer.PostAsync($"/vnext/workflow/workspaces/{account.Workspace}/package-imports/{import}/apply")).Status);
+
+        var other = await cell.SignInAsync("Other", "dramenex-workflow-designer");
+        Assert.Equal(HttpStatusCode.NotFound, (await other.PostAsync($"/vnext/workflow/versions/{version}/package-exports", new { packageId = "x", version = "1.0.0", exportName = "x", interfaceVersion = 1, approvedMappings = new { } })).Status);
+        Assert.NotEqual(HttpStatusCode.OK, (await other.GetAsync($"/vnext/workflow/workspaces/{account.Workspace}/package-imports/{import}")).Status);
+    }
+
     // A published instance is run now and read back with its output; another account reads it as missing.
     [Fact]
     public async Task RunNowRunsThePublishedInstanceAndReadsItBack()
