@@ -48,6 +48,66 @@ internal static partial class WorkflowVNextEndpoints
     }
 
     /// <summary>
+    /// Checks a staged import against the workspace: the package must parse as a portable finite
+    /// job; each portable-node dependency is resolved to the workspace's active exports (composites)
+    /// or installed tools (extensions) whose descriptor identity is exactly the one the package
+    /// names; resource placeholders list their local choices. CanApply holds when every dependency
+    /// resolves and no error diagnostic remains.
+    /// </summary>
+    private static async Task<WorkflowPackageResolutionPreview> BuildImportResolutionAsync(
+        WorkflowVNextStore store,
+        IInstalledPackageDirectory packages,
+        IInstalledContributionInvoker invoker,
+        string accountId,
+        string workspaceId,
+        WorkflowPackageImportRecord import,
+        WorkflowPackageResolutionRequest request,
+        CancellationToken cancellationToken)
+    {
+        var parsed = WorkflowPortablePackageContract.TryParse(import.Package, 262144);
+        if (!parsed.IsValid)
+            return new(import.Id, import.PackageDigest, [], [], false, parsed.Diagnostics);
+        var package = parsed.Package!.Value;
+        var graph = parsed.Graph!.Value;
+        var native = NativeExecutionDeclarationDiagnostic(graph, "/definition/graph");
+        if (native is not null) return new(import.Id, import.PackageDigest, [], [], false, [native]);
+        if (!WorkflowVNextStore.IsPackageJobGraph(graph.GetRawText()) || !WorkflowVNextStore.IsPackageFiniteJobDescriptor(parsed.RootDescriptor!.Value))
+            return new(import.Id, import.PackageDigest, [], [], false, [PackageError("workflow_package_context_unsupported",
+                "Only finite job workflows with a finite composite root can be imported.", "/definition/graph/executionProfile")]);
+        var diagnostics = new List<WorkflowDiagnostic>();
+        var resolutions = new List<WorkflowPackageDependencyResolution>();
+        var exports = await store.ListPackageExportAuthorityAsync(accountId, workspaceId, cancellationToken);
+        var dependencies = graph.GetProperty("nodes").EnumerateArray()
+            .Where(node => node.ValueKind == JsonValueKind.Object && node.TryGetProperty("portableNode", out _)).ToArray();
+        var tools = dependencies.Length == 0 ? [] : await ResolveExtensionToolSelections(packages, invoker, accountId, import.DefinitionId ?? import.Id, cancellationToken);
+        foreach (var node in dependencies)
+        {
+            var nodeId = node.GetProperty("id").GetString()!;
+            var reference = node.GetProperty("portableNode");
+            var kind = reference.TryGetProperty("kind", out var rawKind) ? rawKind.GetString() ?? "" : "";
+            var identity = reference.GetProperty("identity");
+            var key = WorkflowPortablePackageContract.SerializeCanonical(identity);
+            IReadOnlyList<object> candidates = kind == "composite"
+                ? exports.Where(row => row.State == "active" && WorkflowPortablePackageContract.SerializeCanonical(ParsePackageExportIdentity(row)) == key)
+                    .Select(row => (object)new { choiceId = row.Id, definitionId = row.DefinitionId, versionId = row.VersionId }).ToArray()
+                : tools.Where(item => WorkflowPortablePackageContract.SerializeCanonical(CreateExtensionDescriptor(item.Package, item.Tool).GetProperty("identity")) == key)
+                    .Select(item => (object)new { choiceId = item.SelectionId, title = item.Tool.Title }).ToArray();
+            var selected = kind == "composite" ? request.CompositeInstances?.GetValueOrDefault(nodeId) : request.ExtensionSelections?.GetValueOrDefault(nodeId);
+            var diagnostic = candidates.Count == 0
+                ? PackageError("portable_node_unavailable", "No exact local export or installed tool matches this dependency.", $"/definition/graph/nodes/{nodeId}")
+                : candidates.Count > 1 && selected is null
+                    ? PackageError("portable_node_selection_required", "Choose one of the exact local candidates for this dependency.", $"/definition/graph/nodes/{nodeId}")
+                    : null;
+            if (diagnostic is not null) diagnostics.Add(diagnostic);
+            resolutions.Add(new(nodeId, kind, diagnostic is null ? "resolved" : candidates.Count == 0 ? "unavailable" : "requires_selection", identity.Clone(), candidates, diagnostic));
+        }
+        var resources = await BuildPackageResourcesAsync(store, package, accountId, workspaceId, request.ResourceMappings, cancellationToken);
+        foreach (var placeholder in resources.SelectMany(owner => owner.Placeholders))
+            if (placeholder.Required && placeholder.Diagnostic is not null) diagnostics.Add(placeholder.Diagnostic);
+        return new(import.Id, import.PackageDigest, resolutions, resources, diagnostics.All(item => item.Severity != "error"), diagnostics);
+    }
+
+    /// <summary>
     /// Collects every "resource-placeholder" object anywhere in the graph, keyed by name. Only
     /// objects whose kind, name and resourceKind are all strings count.
     /// </summary>

@@ -92,6 +92,7 @@ internal static partial class WorkflowVNextEndpoints
         app.MapPost("/vnext/workflow/workspaces/{workspaceId}/package-imports", StagePackageImportAsync);
         app.MapGet("/vnext/workflow/workspaces/{workspaceId}/package-imports/{importId}", GetPackageImportAsync);
         app.MapPut("/vnext/workflow/workspaces/{workspaceId}/package-imports/{importId}", UpdatePackageImportAsync);
+        app.MapPost("/vnext/workflow/workspaces/{workspaceId}/package-imports/{importId}/resolve", PreviewPackageImportResolutionAsync);
         app.MapPost("/vnext/workflow/workspaces/{workspaceId}/package-imports/{importId}/apply", ApplyStagedPackageImportAsync);
         app.MapGet("/vnext/workflow/definitions/{definitionId}/draft/package-source", GetDefinitionPackageExportContextAsync);
         app.MapGet("/vnext/workflow/versions/{versionId}/package-source", GetVersionPackageExportContextAsync);

@@ -122,6 +122,7 @@ public sealed class WorkflowRunTests(WorkflowCell cell) : IClassFixture<Workflow
         var staged = await designer.PostAsync($"/vnext/workflow/workspaces/{account.Workspace}/package-imports", new { package = exported.Json.GetProperty("package") });
         Assert.Equal(HttpStatusCode.Created, staged.Status);
         var import = staged.Json.GetProperty("id").GetString();
+        Assert.True((await designer.PostAsync($"/vnext/workflow/workspaces/{account.Workspace}/package-imports/{import}/resolve")).Json.GetProperty("canApply").GetBoolean());
         var applied = await designer.PostAsync($"/vnext/workflow/workspaces/{account.Workspace}/package-imports/{import}/apply");
         Assert.Equal(HttpStatusCode.OK, applied.Status);
         var created = applied.Json.GetProperty("definitionId").GetString();
