@@ -74,6 +74,11 @@ internal static partial class WorkflowVNextEndpoints
         app.MapPost("/vnext/workflow/runs/{runId}/human-tasks", HumanTaskCreateAsync);
         app.MapPost("/vnext/workflow/human-tasks/{taskId}/respond", HumanTaskRespondAsync);
         app.MapPost("/vnext/workflow/definitions/{definitionId}/draft/test", TestDraftAsync);
+        // Extension-node binding: the handlers of .16, on the paths MapExtensionNodeRoutes (.6) names.
+        app.MapGet("/vnext/workflow/extension-nodes", ExtensionNodeChoices);
+        app.MapPut("/vnext/workflow/definitions/{definitionId}/draft/nodes/{nodeId}/extension-binding", BindExtensionNode);
+        app.MapGet("/vnext/workflow/definitions/{definitionId}/draft/nodes/{nodeId}/extension-configuration", ExtensionNodeBinding);
+        app.MapPut("/vnext/workflow/definitions/{definitionId}/draft/nodes/{nodeId}/extension-configuration", ConfigureExtensionNode);
         app.MapGet("/vnext/workflow/definitions/{definitionId}/folders", WorkspaceFoldersAsync);
         app.MapPut("/vnext/workflow/definitions/{definitionId}/http-credentials", SetDraftHttpCredentialAsync);
         app.MapDelete("/vnext/workflow/definitions/{definitionId}/http-credentials", DeleteDraftHttpCredentialAsync);
