@@ -264,4 +264,32 @@ public sealed class WorkflowRunTests(WorkflowCell cell) : IClassFixture<Workflow
         var test = await designer.PostAsync($"/vnext/workflow/definitions/{definition}/draft/test", new { runInputs = new { } });
         Assert.Equal(("workflow-draft-test", "succeeded"), (test.Json.GetProperty("documentKind").GetString(), test.Json.GetProperty("outcome").GetString()));
     }
+    // A draft's extension node is bound (the store's bind, which the route calls once the selection resolves:
+    // the cell has no tool package installed, so the route itself finds the selection stale) and read back.
+    [Fact]
+    public async Task ExtensionNodeBindingIsSetOnTheDraftNodeAndReadBack()
+    {
+        var account = await cell.DesignerAsync();
+        var designer = account.Designer;
+        var graph = Graph(Node("""{ "id": "tool", "kind": "workflow-extension-node" }"""));
+        var definition = (await designer.PostAsync("/vnext/workflow/definitions", new { workspaceId = account.Workspace, slug = "bind", name = "bind", graph })).Json.GetProperty("id").GetString()!;
+        var path = $"/vnext/workflow/definitions/{definition}/draft/nodes/tool";
+        Assert.Equal(HttpStatusCode.Conflict, (await designer.PutAsync(path + "/extension-binding", new { selectionId = "wsel_none" })).Status);
+
+        using var services = new ServiceCollection().AddDramenexCellDatabase(new CellDatabaseOptions
+        {
+            HomeDirectory = cell.Home, DatabasePath = Path.Combine(cell.Home, "dramenex.db"), Provider = CellDatabaseProviderKind.Sqlite,
+        }).BuildServiceProvider();
+        var store = new Dramenex.Code.Server.WorkflowVNextStore(services.GetRequiredService<IDbContextFactory<CellDbContext>>());
+        var schema = JsonDocument.Parse("""{ "type": "object", "properties": { "q": { "type": "string" } } }""").RootElement;
+        var binding = await store.BindExtensionNodeAsync(designer.AccountId, definition, "tool", null, "pkg.search", "1.0.0", "sha256:d", "search", schema, schema, default);
+        var node = (await designer.GetAsync($"/vnext/workflow/definitions/{definition}/draft")).Json.GetProperty("graph").GetProperty("nodes")[0];
+        Assert.Equal(binding.BindingId, node.GetProperty("bindingId").GetString());
+        var read = await designer.GetAsync(path + "/extension-configuration");
+        Assert.Equal((binding.BindingId, "workflow_extension_package_unavailable"), (read.Json.GetProperty("bindingId").GetString(), read.Json.GetProperty("status").GetString()));
+
+        Assert.Equal(HttpStatusCode.NotFound, (await (await cell.SignInAsync("Other", "dramenex-workflow-designer")).GetAsync(path + "/extension-configuration")).Status);
+        await Assert.ThrowsAsync<Dramenex.Code.Server.WorkflowVNextNotFoundException>(() => store.BindExtensionNodeAsync(designer.AccountId, definition, "missing", null, "pkg.search", "1.0.0", "sha256:d", "search", schema, schema, default));
+        await Assert.ThrowsAsync<Dramenex.Code.Server.WorkflowVNextNotFoundException>(() => store.BindExtensionNodeAsync("acct_other", definition, "tool", null, "pkg.search", "1.0.0", "sha256:d", "search", schema, schema, default));
+    }
 }
