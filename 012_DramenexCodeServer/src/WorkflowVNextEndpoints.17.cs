@@ -1,7 +1,9 @@
+using Dramenex.Auth;
 using Dramenex.Cell.Db.Entities;
 using Dramenex.Contracts.Workflow;
 using Dramenex.Extensions.Abstractions;
 using Microsoft.AspNetCore.Http.HttpResults;
+using Microsoft.AspNetCore.Mvc;
 using System;
 using System.Buffers;
 using System.Collections.Concurrent;
@@ -30,10 +32,14 @@ internal static partial class WorkflowVNextEndpoints
     /// match local state raise conflicts carrying the import's current ETag.
     /// </summary>
     private static async Task<IResult> ImportPackageAsync(
-        HttpContext http, string workspaceId, string importId, WorkflowVNextStore store,
-        ILocalExtensionPackageService packages, IExtensionInvoker invoker, CancellationToken ct)
+        HttpContext http, string workspaceId, string importId, DeviceAuthService auth, [FromServices] WorkflowVNextStore store,
+        [FromServices] IInstalledPackageDirectory packages, [FromServices] IInstalledContributionInvoker invoker, CancellationToken ct)
     {
-        var (_, ctx) = await CodeServerAuth.GetRequiredContextAsync(http, store, ct);
+        var authorized = Authorize(http, auth, "workflows.manage", workspaceId, true);
+        if (authorized.Failure is not null) return authorized.Failure;
+        var ctx = authorized.Claims!;
+        return await WriteAsync(http, async () =>
+        {
         // The apply request body is capped at 65536, separate from the 262144 cap used when
         // re-parsing the stored package.
         var doc = await ReadPackageRequestAsync(http, ct, 65536);
@@ -50,7 +56,7 @@ internal static partial class WorkflowVNextEndpoints
                 throw new WorkflowVNextValidationException(parsed.Diagnostics);
             var graph = parsed.Graph!.Value;
             var nodes = graph.GetProperty("nodes").EnumerateArray()
-                .Where(n => n.GetProperty("kind").GetString() is "extension" or "composite")
+                .Where(n => n.GetProperty("kind").GetString() == "portable-node")
                 .ToArray();
             var graphDependencyIds = nodes.Select(n => n.GetProperty("id").GetString()!)
                 .ToHashSet(StringComparer.Ordinal);
@@ -63,7 +69,7 @@ internal static partial class WorkflowVNextEndpoints
                         "Selections may only name dependency nodes in this package.", "/dependencies")
                 ]);
             var parsedInterfaces = parsed.Package!.Value.GetProperty("interfaces").EnumerateArray()
-                .ToDictionary(value => value.GetProperty("id").GetString()!,
+                .ToDictionary(value => WorkflowPortablePackageContract.SerializeCanonical(value.GetProperty("identity")),
                     value => value, StringComparer.Ordinal);
             var extensions = await ResolveExtensionToolSelections(
                 packages, invoker, ctx.AccountId, importId, ct);
@@ -144,7 +150,7 @@ internal static partial class WorkflowVNextEndpoints
                 // Only exports in this workspace, scoped to the whole account or to this
                 // workspace, are candidates.
                 foreach (var export in composites.Where(item => item.WorkspaceId == workspaceId
-                             && (item.ScopeKey == "account" || item.ScopeKey == "workspace:" + workspaceId)))
+                             && (item.Visibility == "account" || item.Visibility == "workspace")))
                 {
                     if (!string.Equals(export.DescriptorJson, interfaceCanonical, StringComparison.Ordinal))
                         continue;
@@ -162,9 +168,9 @@ internal static partial class WorkflowVNextEndpoints
                         "workflow_package_composite_selection_stale", record.Etag);
                 dependencies.Add(id, new WorkflowPackageApplyDependency(
                     selected[0].Export.Id, kind, interfaceCanonical,
-                    CompositeDefinitionId: selected[0].Export.Id,
-                    CompositeVersionId: selected[0].Export.VersionId,
-                    CompositeInstanceId: selected[0].Instance.InstanceId));
+                    ExportId: selected[0].Export.Id,
+                    PublishedVersionId: selected[0].Export.VersionId,
+                    InstanceId: selected[0].Instance.InstanceId));
             }
             // The If-Match value drives optimistic concurrency. Missing resource mappings become
             // an empty ordinal map.
@@ -177,5 +183,6 @@ internal static partial class WorkflowVNextEndpoints
             return Results.Json(result, JsonOptions);
         }
         finally { doc.Dispose(); }
+        });
     }
 }

@@ -28,26 +28,6 @@ internal static partial class WorkflowVNextEndpoints
     /// </summary>
     private const int PackageRequestMaxBytes = 272 * 1024;
     /// <summary>
-    /// Applies a staged import: the package's definition becomes a new definition of the
-    /// workspace, and the import is marked "applied". If-Match ties the apply to the import the
-    /// client last saw.
-    /// </summary>
-    internal static async Task<IResult> ApplyStagedPackageImportAsync(HttpContext http, DeviceAuthService auth, [Microsoft.AspNetCore.Mvc.FromServices] WorkflowVNextStore store, string workspaceId, string importId, CancellationToken ct)
-    {
-        var authorized = Authorize(http, auth, "workflows.manage", workspaceId, true);
-        if (authorized.Failure is not null) return authorized.Failure;
-        return await WriteAsync(http, async () =>
-        {
-            var record = await store.GetPackageImportAsync(authorized.Claims!.AccountId, workspaceId, importId, ct);
-            if (record is null) return NotFound();
-            DemandPortableNativeExecutionDeclaration(record.Package);
-            var applied = await store.ApplyPackageImportAsync(authorized.Claims!.AccountId, workspaceId, importId, IfMatch(http), ct);
-            http.Response.Headers.ETag = applied.Etag;
-            return Results.Json(new { import = applied, definitionId = applied.DefinitionId }, JsonOptions);
-        });
-    }
-
-    /// <summary>
     /// Checks a staged import against the workspace: the package must parse as a portable finite
     /// job; each portable-node dependency is resolved to the workspace's active exports (composites)
     /// or installed tools (extensions) whose descriptor identity is exactly the one the package

@@ -92,13 +92,13 @@ internal static partial class WorkflowVNextEndpoints
         app.MapPost("/vnext/workflow/validate", handlers.ValidateDocument);
         app.MapPost("/vnext/workflow/definitions/{definitionId}/typescript/check", handlers.CheckTypeScript);
         app.MapPost("/vnext/workflow/instances/{instanceId}/waits/{waitId}/signal", handlers.SignalWait);
-        // Packages: the handlers of .8 (and the apply of .Packages), on the paths MapPackageRoutes names.
+        // Packages: the handlers of .8 (and the apply of .17), on the paths MapPackageRoutes names.
         app.MapGet("/vnext/workflow/workspaces/{workspaceId}/package-imports", ListPackageImportsAsync);
         app.MapPost("/vnext/workflow/workspaces/{workspaceId}/package-imports", StagePackageImportAsync);
         app.MapGet("/vnext/workflow/workspaces/{workspaceId}/package-imports/{importId}", GetPackageImportAsync);
         app.MapPut("/vnext/workflow/workspaces/{workspaceId}/package-imports/{importId}", UpdatePackageImportAsync);
         app.MapPost("/vnext/workflow/workspaces/{workspaceId}/package-imports/{importId}/resolve", PreviewPackageImportResolutionAsync);
-        app.MapPost("/vnext/workflow/workspaces/{workspaceId}/package-imports/{importId}/apply", ApplyStagedPackageImportAsync);
+        app.MapPost("/vnext/workflow/workspaces/{workspaceId}/package-imports/{importId}/apply", ImportPackageAsync);
         app.MapGet("/vnext/workflow/definitions/{definitionId}/draft/package-source", GetDefinitionPackageExportContextAsync);
         app.MapGet("/vnext/workflow/versions/{versionId}/package-source", GetVersionPackageExportContextAsync);
         app.MapPost("/vnext/workflow/definitions/{definitionId}/draft/package-export", CreateDefinitionPackageAsync);

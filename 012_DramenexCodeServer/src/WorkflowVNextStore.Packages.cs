@@ -311,10 +311,14 @@ internal sealed partial class WorkflowVNextStore
     }
 
     /// <summary>
-    /// Creates a new definition in the import's workspace from the package's definition (name,
-    /// description, graph) and marks the import "applied".
+    /// Creates a new definition under the request's slug in the import's workspace from the
+    /// package's definition (name, description, graph) and marks the import "applied". Each
+    /// portable node is lowered to the local target chosen for it: a composite to a sub-workflow
+    /// node calling the chosen instance at its version, an extension to a workflow-extension-node
+    /// bound to the chosen installed contribution.
     /// </summary>
-    public async Task<WorkflowPackageImportRecord> ApplyPackageImportAsync(string accountId, string workspaceId, string importId, string? ifMatch, CancellationToken cancellationToken)
+    public async Task<WorkflowPackageApplyResult> ApplyPackageImportAsync(string accountId, string workspaceId, string importId, string? ifMatch, string slug,
+        IReadOnlyDictionary<string, WorkflowPackageApplyDependency> dependencies, IReadOnlyDictionary<string, IReadOnlyDictionary<string, string>> resourceMappings, CancellationToken cancellationToken)
     {
         var current = await GetPackageImportAsync(accountId, workspaceId, importId, cancellationToken) ?? throw new WorkflowVNextNotFoundException();
         RequireMatch(ifMatch, current.Etag);
@@ -323,8 +327,20 @@ internal sealed partial class WorkflowVNextStore
         var name = definition.TryGetProperty("name", out var rawName) && rawName.ValueKind == JsonValueKind.String ? rawName.GetString()! : current.PackageName;
         var description = definition.TryGetProperty("description", out var rawDescription) && rawDescription.ValueKind == JsonValueKind.String ? rawDescription.GetString() : null;
         var graph = JsonNode.Parse(definition.GetProperty("graph").GetRawText())!;
-        var slug = "import-" + importId[^8..].ToLowerInvariant();
+        foreach (var node in (graph["nodes"] as JsonArray ?? []).OfType<JsonObject>())
+        {
+            if (node["id"]?.GetValue<string>() is not { } nodeId || !dependencies.TryGetValue(nodeId, out var dependency)) continue;
+            node.Remove("portableNode");
+            node["kind"] = dependency.Kind == "composite" ? "sub-workflow" : "workflow-extension-node";
+            if (dependency.Kind != "composite") continue;
+            node["subWorkflow"] = dependency.InstanceId;
+            node["instanceId"] = dependency.InstanceId;
+            node["versionId"] = dependency.PublishedVersionId;
+        }
         var created = await CreateDefinitionAsync(accountId, workspaceId, slug, name, description, graph, null, cancellationToken);
+        foreach (var (nodeId, dependency) in dependencies.Where(item => item.Value.Kind == "extension"))
+            await BindExtensionNodeAsync(accountId, created.Id, nodeId, null, dependency.PackageId!, dependency.PackageVersion!, dependency.PackageDigest!,
+                dependency.ContributionId!, dependency.InputSchema!.Value, dependency.OutputSchema!.Value, cancellationToken);
         await using var db = await _contextFactory.CreateDbContextAsync(cancellationToken);
         var row = await db.WorkflowPackageImports
             .SingleAsync(item => item.AccountId == accountId && item.WorkspaceId == workspaceId && item.Id == importId, cancellationToken);
@@ -345,7 +361,18 @@ internal sealed partial class WorkflowVNextStore
         row.UpdatedAt = now;
         row.ETag = ETag("package-import", row.Id, row.Revision);
         await db.SaveChangesAsync(cancellationToken);
-        return ToPackageImportRecord(row);
+        return new WorkflowPackageApplyResult(ToPackageImportRecord(row), created, ToRecord(draft));
+    }
+
+    /// <summary>The active instances in the workspace that run the given published version.</summary>
+    public async Task<IReadOnlyList<WorkflowPackageInstanceCandidate>> ListPackageInstancesAsync(string accountId, string workspaceId, string versionId, CancellationToken cancellationToken)
+    {
+        await using var db = await _contextFactory.CreateDbContextAsync(cancellationToken);
+        return await db.WorkflowVNextInstances.AsNoTracking()
+            .Where(row => row.AccountId == accountId && row.WorkspaceId == workspaceId && row.VersionId == versionId && row.LifecycleStatus == "active")
+            .OrderBy(row => row.Slug)
+            .Select(row => new WorkflowPackageInstanceCandidate(row.Id, row.VersionId, row.Slug))
+            .ToArrayAsync(cancellationToken);
     }
 
     private static WorkflowPortablePackageResult ParsePackage(JsonElement package)

@@ -105,34 +105,45 @@ public sealed class WorkflowRunTests(WorkflowCell cell) : IClassFixture<Workflow
         }
     }
 
-    // A published version is exported as a portable package, read as a package source and imported into the workspace as a new definition; another account is refused.
+    // A published version is exported as a portable package and read as a package source; a caller whose
+    // sub-workflow node maps to that export is exported too, imported and applied as a new definition whose
+    // node calls the instance chosen for it (of two; without a choice apply is refused); another account is refused.
     [Fact]
     public async Task PackageExportedAndImportedAsANewDefinition()
     {
         var account = await cell.DesignerAsync();
         var designer = account.Designer;
-        var (definition, _) = await PublishAsync(account, "packed", Graph(Shape, Node("""{ "id": "done", "kind": "log", "level": "info", "message": "ready" }""")));
+        var (definition, instance) = await PublishAsync(account, "packed", Graph(Shape, Node("""{ "id": "done", "kind": "log", "level": "info", "message": "ready" }""")));
         var version = (await designer.GetAsync($"/vnext/workflow/definitions/{definition}/versions")).Json.GetProperty("value")[0].GetProperty("id").GetString();
         Assert.Equal(HttpStatusCode.OK, (await designer.GetAsync($"/vnext/workflow/versions/{version}/package-source")).Status);
         var exported = await designer.PostAsync($"/vnext/workflow/versions/{version}/package-exports", new { packageId = "acme.packed", version = "1.0.0", exportName = "packed", interfaceVersion = 1, approvedMappings = new { } });
         Assert.Equal(HttpStatusCode.Created, exported.Status);
+        var export = exported.Json.GetProperty("export").GetProperty("id").GetString()!;
         var listed = (await designer.GetAsync($"/vnext/workflow/workspaces/{account.Workspace}/package-exports")).Json.GetProperty("items");
-        Assert.Equal(exported.Json.GetProperty("export").GetProperty("id").GetString(), listed[0].GetProperty("id").GetString());
+        Assert.Equal(export, listed[0].GetProperty("id").GetString());
 
-        var staged = await designer.PostAsync($"/vnext/workflow/workspaces/{account.Workspace}/package-imports", new { package = exported.Json.GetProperty("package") });
+        var (caller, _) = await PublishAsync(account, "caller", Graph(Node($$"""{ "id": "sub", "kind": "sub-workflow", "subWorkflow": "{{instance}}", "instanceId": "{{instance}}", "versionId": "{{version}}" }""")));
+        var callerVersion = (await designer.GetAsync($"/vnext/workflow/definitions/{caller}/versions")).Json.GetProperty("value")[0].GetProperty("id").GetString();
+        var callerPackage = await designer.PostAsync($"/vnext/workflow/versions/{callerVersion}/package-exports", new { packageId = "acme.caller", version = "1.0.0", exportName = "caller", interfaceVersion = 1, approvedMappings = new Dictionary<string, string> { ["sub"] = export } });
+        Assert.Equal(HttpStatusCode.Created, callerPackage.Status);
+        var staged = await designer.PostAsync($"/vnext/workflow/workspaces/{account.Workspace}/package-imports", new { package = callerPackage.Json.GetProperty("package") });
         Assert.Equal(HttpStatusCode.Created, staged.Status);
-        var import = staged.Json.GetProperty("id").GetString();
-        Assert.True((await designer.PostAsync($"/vnext/workflow/workspaces/{account.Workspace}/package-imports/{import}/resolve")).Json.GetProperty("canApply").GetBoolean());
-        var applied = await designer.PostAsync($"/vnext/workflow/workspaces/{account.Workspace}/package-imports/{import}/apply");
+        var import = $"/vnext/workflow/workspaces/{account.Workspace}/package-imports/{staged.Json.GetProperty("id").GetString()}";
+        Assert.True((await designer.PostAsync(import + "/resolve")).Json.GetProperty("canApply").GetBoolean());
+        Assert.Equal(HttpStatusCode.BadRequest, (await designer.PostAsync(import + "/apply", new { slug = "caller-copy" })).Status);
+        var chosen = (await designer.PostAsync("/vnext/workflow/instances", new { definitionId = definition, versionId = version, slug = "packed-two", trigger = new { kind = "manual" } })).Json.GetProperty("id").GetString();
+        var applied = await designer.PostAsync(import + "/apply", new { slug = "caller-copy", compositeInstances = new Dictionary<string, string> { ["sub"] = chosen! } });
         Assert.Equal(HttpStatusCode.OK, applied.Status);
-        var created = applied.Json.GetProperty("definitionId").GetString();
-        Assert.NotEqual(definition, created);
-        Assert.Equal("packed", (await designer.GetAsync($"/vnext/workflow/definitions/{created}")).Json.GetProperty("name").GetString());
-        Assert.Equal(HttpStatusCode.Conflict, (await designer.PostAsync($"/vnext/workflow/workspaces/{account.Workspace}/package-imports/{import}/apply")).Status);
+        var created = applied.Json.GetProperty("definition").GetProperty("id").GetString();
+        Assert.NotEqual(caller, created);
+        Assert.Equal("caller", (await designer.GetAsync($"/vnext/workflow/definitions/{created}")).Json.GetProperty("name").GetString());
+        var node = (await designer.GetAsync($"/vnext/workflow/definitions/{created}/draft")).Json.GetProperty("graph").GetProperty("nodes")[0];
+        Assert.Equal(("sub-workflow", chosen, version), (node.GetProperty("kind").GetString(), node.GetProperty("instanceId").GetString(), node.GetProperty("versionId").GetString()));
+        Assert.Equal(HttpStatusCode.Conflict, (await designer.PostAsync(import + "/apply", new { slug = "caller-again", compositeInstances = new Dictionary<string, string> { ["sub"] = instance } })).Status);
 
         var other = await cell.SignInAsync("Other", "dramenex-workflow-designer");
         Assert.Equal(HttpStatusCode.NotFound, (await other.PostAsync($"/vnext/workflow/versions/{version}/package-exports", new { packageId = "x", version = "1.0.0", exportName = "x", interfaceVersion = 1, approvedMappings = new { } })).Status);
-        Assert.NotEqual(HttpStatusCode.OK, (await other.GetAsync($"/vnext/workflow/workspaces/{account.Workspace}/package-imports/{import}")).Status);
+        Assert.NotEqual(HttpStatusCode.OK, (await other.GetAsync(import)).Status);
     }
 
     // A published instance is run now and read back with its output; another account reads it as missing.
