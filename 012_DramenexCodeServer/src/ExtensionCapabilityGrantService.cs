@@ -64,7 +64,8 @@ internal sealed class ExtensionCapabilityGrantService(
         var row = await store.GrantCapabilityAsync(new ExtensionCapabilityGrantWrite(
             actor.AccountId, package.PackageId, package.PackageDigest, request.ContributionId, declared.Id,
             (JsonObject)scope.DeepClone(), actor.PrincipalId, request.Temporary, request.ExpiresAt,
-            InvocationApplicationId: actor.ApplicationId), cancellationToken).ConfigureAwait(false);
+            InvocationApplicationId: actor.ApplicationId,
+            ToolConsentApplicationId: IsAuthenticatedWorkflowDesigner(actor) ? actor.ApplicationId : null), cancellationToken).ConfigureAwait(false);
         var view = ToView(row);
         await AuditAsync(actor.AccountId, "extension.capability.granted", view, cancellationToken).ConfigureAwait(false);
         return new(true, "granted", view);

@@ -10,12 +10,14 @@ using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 /// <summary>
-/// The running cell with the systemd-run stand-in on PATH and the TypeScript toolchain stand-in
-/// (stubs/workflow-typescript, built into a temporary bundle) in DRAMENEX_WORKFLOW_TYPESCRIPT_ROOT.
+/// The running cell with the systemd-run stand-in on PATH, the TypeScript toolchain stand-in
+/// (stubs/workflow-typescript, built into a temporary bundle) in DRAMENEX_WORKFLOW_TYPESCRIPT_ROOT and
+/// the development-layout extension host trust (as ExtensionCell) for the installed tool extension.
 /// </summary>
 public sealed class WorkflowCell() : RunningCell(
     ("PATH", Path.Combine(Stubs, "systemd-run") + ":" + Environment.GetEnvironmentVariable("PATH")),
-    ("DRAMENEX_WORKFLOW_TYPESCRIPT_ROOT", TypeScriptBundle()))
+    ("DRAMENEX_WORKFLOW_TYPESCRIPT_ROOT", TypeScriptBundle()),
+    ("DRAMENEX_EXTENSION_HOST_TRUST", "development-layout"))
 {
     private static string Stubs
     {
@@ -275,8 +277,10 @@ public sealed class WorkflowRunTests(WorkflowCell cell) : IClassFixture<Workflow
         var test = await designer.PostAsync($"/vnext/workflow/definitions/{definition}/draft/test", new { runInputs = new { } });
         Assert.Equal(("workflow-draft-test", "succeeded"), (test.Json.GetProperty("documentKind").GetString(), test.Json.GetProperty("outcome").GetString()));
     }
-    // A draft's extension node is bound (the store's bind, which the route calls once the selection resolves:
-    // the cell has no tool package installed, so the route itself finds the selection stale) and read back.
+
+    // A wasm extension declaring a read-only workflow tool is installed, accepted and started (by another account of
+    // the cell); once the designer grants its tool.invoke, the tool is listed as an extension node, bound through the
+    // route to a draft node and read back. A stale selection, an unknown node and another account are refused.
     [Fact]
     public async Task ExtensionNodeBindingIsSetOnTheDraftNodeAndReadBack()
     {
@@ -287,20 +291,46 @@ public sealed class WorkflowRunTests(WorkflowCell cell) : IClassFixture<Workflow
         var path = $"/vnext/workflow/definitions/{definition}/draft/nodes/tool";
         Assert.Equal(HttpStatusCode.Conflict, (await designer.PutAsync(path + "/extension-binding", new { selectionId = "wsel_none" })).Status);
 
-        using var services = new ServiceCollection().AddDramenexCellDatabase(new CellDatabaseOptions
+        var owner = await cell.SignInAsync("Eve");
+        var folder = Path.Combine(cell.Home, "wasm-catalog", "test.search");
+        Directory.CreateDirectory(folder);
+        byte[] wasm = [0x00, 0x61, 0x73, 0x6d, 0x0d, 0x00, 0x01, 0x00];
+        const string world = "dramenex:contribution/contribution@1.0.0";
+        var component = new { id = "tool", runtime = "wasm-component", artifact = "tool/component.wasm", world, digest = "sha256:" + Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(wasm)) };
+        var schema = new { type = "object", properties = new { q = new { type = "string" } } };
+        var tools = new[] { new { id = "search", component = "tool", title = "Search", description = "Searches", safety = "readonly", inputSchema = schema, outputSchema = schema } };
+        using (var zip = System.IO.Compression.ZipFile.Open(Path.Combine(folder, "pkg.zip"), System.IO.Compression.ZipArchiveMode.Create))
         {
-            HomeDirectory = cell.Home, DatabasePath = Path.Combine(cell.Home, "dramenex.db"), Provider = CellDatabaseProviderKind.Sqlite,
-        }).BuildServiceProvider();
-        var store = new Dramenex.Code.Server.WorkflowVNextStore(services.GetRequiredService<IDbContextFactory<CellDbContext>>());
-        var schema = JsonDocument.Parse("""{ "type": "object", "properties": { "q": { "type": "string" } } }""").RootElement;
-        var binding = await store.BindExtensionNodeAsync(designer.AccountId, definition, "tool", null, "pkg.search", "1.0.0", "sha256:d", "search", schema, schema, default);
-        var node = (await designer.GetAsync($"/vnext/workflow/definitions/{definition}/draft")).Json.GetProperty("graph").GetProperty("nodes")[0];
-        Assert.Equal(binding.BindingId, node.GetProperty("bindingId").GetString());
-        var read = await designer.GetAsync(path + "/extension-configuration");
-        Assert.Equal((binding.BindingId, "workflow_extension_package_unavailable"), (read.Json.GetProperty("bindingId").GetString(), read.Json.GetProperty("status").GetString()));
+            using (var entry = zip.CreateEntry("tool/component.wasm").Open()) entry.Write(wasm);
+            using var manifest = new StreamWriter(zip.CreateEntry("dramenex.extension.json").Open());
+            manifest.Write(JsonSerializer.Serialize(new { schemaVersion = 2, id = "test.search", version = "1.0.0", components = new[] { component }, contributions = new { tools },
+                permissions = new { requested = new[] { new { id = "tool.invoke", scope = new { tools = new[] { "search" } }, reason = "its tool" } } } }));
+        }
+        File.WriteAllText(Path.Combine(folder, "dramenex.module.json"), JsonSerializer.Serialize(new
+        {
+            manifestVersion = 1, id = "test.search", name = "Search", version = "1.0.0", kind = "extension", runtime = new { kind = "wasm-component", version = world },
+            components = new[] { new { id = "tool", runtime = "wasm-component", entry = new { command = "component.wasm" } } },
+            artifacts = new[] { new { rid = "any", url = "pkg.zip", sha256 = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(Path.Combine(folder, "pkg.zip")))) } },
+        }));
+        const string extension = "/api/extensions/management/installed/test.search";
+        Assert.Equal(HttpStatusCode.OK, (await owner.PostAsync("/api/extensions/management/sources", new { name = "Wasm", url = Path.GetDirectoryName(folder) })).Status);
+        Assert.Equal(HttpStatusCode.OK, (await owner.PostAsync(extension + "/install")).Status);
+        Assert.Equal(HttpStatusCode.OK, (await owner.PostAsync(extension + "/accept-policy", new { capabilityGrants = new[] { new { capability = "tool.invoke" } } })).Status);
+        Assert.Equal(HttpStatusCode.OK, (await owner.PostAsync(extension + "/start")).Status);
+        var digest = (await owner.GetAsync("/api/extensions/installed/test.search/account")).Json.GetProperty("activeDigest").GetString();
+        Assert.Equal(HttpStatusCode.OK, (await designer.PutAsync("/v1/extensions/capability-grants", new { packageId = "test.search", packageDigest = digest, contributionId = "search", capability = "tool.invoke", scope = new { tools = new[] { "search" } } })).Status);
 
+        var choice = (await designer.GetAsync("/vnext/workflow/extension-nodes?definitionId=" + definition)).Json.GetProperty("choices")[0];
+        Assert.Equal(("test.search", "search"), (choice.GetProperty("package_id").GetString(), choice.GetProperty("contribution_id").GetString()));
+        var bound = await designer.PutAsync(path + "/extension-binding", new { selectionId = choice.GetProperty("selection_id").GetString() });
+        Assert.Equal(HttpStatusCode.OK, bound.Status);
+        var binding = bound.Json.GetProperty("binding_id").GetString();
+        var node = (await designer.GetAsync($"/vnext/workflow/definitions/{definition}/draft")).Json.GetProperty("graph").GetProperty("nodes")[0];
+        Assert.Equal(binding, node.GetProperty("bindingId").GetString());
+        var read = await designer.GetAsync(path + "/extension-configuration");
+        Assert.Equal((binding, "search"), (read.Json.GetProperty("bindingId").GetString(), read.Json.GetProperty("contributionId").GetString()));
+
+        Assert.Equal(HttpStatusCode.NotFound, (await designer.PutAsync($"/vnext/workflow/definitions/{definition}/draft/nodes/missing/extension-binding", new { selectionId = choice.GetProperty("selection_id").GetString() })).Status);
         Assert.Equal(HttpStatusCode.NotFound, (await (await cell.SignInAsync("Other", "dramenex-workflow-designer")).GetAsync(path + "/extension-configuration")).Status);
-        await Assert.ThrowsAsync<Dramenex.Code.Server.WorkflowVNextNotFoundException>(() => store.BindExtensionNodeAsync(designer.AccountId, definition, "missing", null, "pkg.search", "1.0.0", "sha256:d", "search", schema, schema, default));
-        await Assert.ThrowsAsync<Dramenex.Code.Server.WorkflowVNextNotFoundException>(() => store.BindExtensionNodeAsync("acct_other", definition, "tool", null, "pkg.search", "1.0.0", "sha256:d", "search", schema, schema, default));
     }
 }
