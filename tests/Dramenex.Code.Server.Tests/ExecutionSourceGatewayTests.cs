@@ -75,3 +75,38 @@ public sealed class ExecutionSourceGatewayTests : IDisposable
         }
     }
 }
+
+/// <summary>
+/// The anonymous source gateway of the started cell, with the gateway switched on. No route of the
+/// cell mints a lease (README: the daemon refuses every source preparation, and no route reaches
+/// ExecutionSourceRepositoryAuthority), so a clone is tried under a lease the cell never issued.
+/// </summary>
+public sealed class ExecutionSourceGatewayCellTests(ExecutionSourceGatewayCellTests.GatewayCell cell) : IClassFixture<ExecutionSourceGatewayCellTests.GatewayCell>
+{
+    public sealed class GatewayCell() : RunningCell(("ExecutionSourceGateway__Enabled", "true"), ("ExecutionSourceGateway__Origin", "https://127.0.0.1"));
+
+    // git clone under a forged lease is told "not found", as an unknown repository is; a pack
+    // request without a lease is not found either, and only the upload-pack service is offered.
+    [Fact]
+    public async Task GatewayRefusesALeaseItNeverIssued()
+    {
+        var repository = cell.Url + ExecutionSourceAnonymousGatewayAuthorizer.RoutePrefix + "/sgl_" + new string('0', 32) + "/repo.git";
+        var target = Path.Combine(cell.Home, "clone");
+        var start = new ProcessStartInfo("git") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var arg in new[] { "-c", "http.extraHeader=Authorization: Bearer forged", "clone", repository, target })
+            start.ArgumentList.Add(arg);
+        start.Environment["GIT_TERMINAL_PROMPT"] = "0";
+        using var git = Process.Start(start)!;
+        var error = await git.StandardError.ReadToEndAsync();
+        await git.WaitForExitAsync();
+        Assert.NotEqual(0, git.ExitCode);
+        Assert.Contains("not found", error);
+        Assert.False(Directory.Exists(Path.Combine(target, ".git")));
+
+        var pack = await cell.Http.PostAsync(repository + "/git-upload-pack",
+            new ByteArrayContent(Encoding.ASCII.GetBytes("0032want " + new string('a', 40) + "\n00000009done\n")));
+        Assert.Equal(HttpStatusCode.NotFound, pack.StatusCode);
+        var push = await cell.Http.GetAsync(repository + "/info/refs?service=git-receive-pack");
+        Assert.Equal(HttpStatusCode.Forbidden, push.StatusCode);
+    }
+}
