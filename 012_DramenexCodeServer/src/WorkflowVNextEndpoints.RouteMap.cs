@@ -82,6 +82,10 @@ internal static partial class WorkflowVNextEndpoints
         app.MapGet("/vnext/workflow/definitions/{definitionId}/folders", WorkspaceFoldersAsync);
         app.MapPut("/vnext/workflow/definitions/{definitionId}/http-credentials", SetDraftHttpCredentialAsync);
         app.MapDelete("/vnext/workflow/definitions/{definitionId}/http-credentials", DeleteDraftHttpCredentialAsync);
+        // Input secrets: .13's handlers; no first-commit map names their paths, so these are formed from the handlers' parameters under the version.
+        app.MapPut("/vnext/workflow/definitions/{definitionId}/versions/{versionId}/input-secrets/{moment}", InputSecretPutAsync);
+        app.MapGet("/vnext/workflow/definitions/{definitionId}/versions/{versionId}/input-secrets/{moment}/{handle}", InputSecretMetadataAsync);
+        app.MapPost("/vnext/workflow/definitions/{definitionId}/versions/{versionId}/input-secrets/{moment}/{handle}/revoke", InputSecretRevokeAsync);
         var handlers = new Handlers();
         app.MapGet("/vnext/workflow/runs/{runId}/attempts", handlers.ListRunAttempts);
         app.MapGet("/vnext/workflow/instances/{instanceId}/services", handlers.ListInstanceServices);
