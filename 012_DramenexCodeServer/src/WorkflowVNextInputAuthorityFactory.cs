@@ -207,8 +207,14 @@ internal sealed class WorkflowVNextInputAuthorityFactory
                 continue;
             var valueKind = StringProp(spec, "x-dramenex", "valueKind");
             var widget = StringProp(spec, "x-ui", "widget");
-            // Secret inputs add no references here, whatever their valueKind or widget.
-            if (isSecret) continue;
+            // A secret input adds its handle as a secret-handle reference, whatever its valueKind
+            // or widget; the secret authority resolves it.
+            if (isSecret)
+            {
+                if (StringProp(declared, "handle") is { } handle)
+                    references.Add(new("secret-handle", handle, null));
+                continue;
+            }
             // Folder values are always recorded as incompatible, whether as provider accounts or
             // as resources. They never become available, and they block other references to the
             // same id.

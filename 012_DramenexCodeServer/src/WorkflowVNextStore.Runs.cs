@@ -387,11 +387,17 @@ internal sealed partial class WorkflowVNextStore
         var instance = await db.WorkflowVNextInstances.AsNoTracking()
             .SingleOrDefaultAsync(row => row.AccountId == accountId && row.Id == instanceId && row.LifecycleStatus == "active", cancellationToken)
             ?? throw new WorkflowVNextNotFoundException();
-        var graph = await db.WorkflowVNextPublishedVersions.AsNoTracking()
+        var version = await db.WorkflowVNextPublishedVersions.AsNoTracking()
             .Where(row => row.AccountId == accountId && row.Id == instance.VersionId)
-            .Select(row => row.GraphJson).SingleAsync(cancellationToken);
-        return WorkflowVNextInputs.EvaluateRun(Element(graph), OptionalElement(instance.InstanceInputsJson),
-            inputs is null ? null : Element(inputs.ToJsonString()), accountId, null);
+            .Select(row => new { row.DefinitionId, row.GraphJson }).SingleAsync(cancellationToken);
+        var graph = Element(version.GraphJson);
+        var instanceValues = OptionalElement(instance.InstanceInputsJson);
+        var runValues = inputs is null ? (JsonElement?)null : Element(inputs.ToJsonString());
+        // Secret handles, provider accounts and resources named by the inputs resolve through the
+        // input authority; without one every such reference reads as missing.
+        var authority = _inputAuthorities is null ? null : await _inputAuthorities.CreateAsync(
+            accountId, version.DefinitionId, instance.VersionId, graph, instanceValues, runValues, true, db, cancellationToken);
+        return WorkflowVNextInputs.EvaluateRun(graph, instanceValues, runValues, accountId, authority);
     }
 
     /// <summary>

@@ -21,11 +21,13 @@ internal sealed partial class WorkflowVNextStore
     private readonly IDbContextFactory<CellDbContext> _contextFactory;
     private readonly WorkflowVNextTypeScriptPublication? _typeScript;
     private readonly TimeProvider _time;
+    private readonly WorkflowVNextInputAuthorityFactory? _inputAuthorities;
 
     /// <summary>
     /// Callers pass optional collaborators after the factory (often all null); of these the store
-    /// reads the TypeScript publication (publish compiles TypeScript nodes through it) and the
-    /// clock, and the rest wait for the members that need them.
+    /// reads the TypeScript publication (publish compiles TypeScript nodes through it), the
+    /// clock and the input authorities (run inputs' secret handles and references resolve through
+    /// them), and the rest wait for the members that need them.
     /// </summary>
     public WorkflowVNextStore(
         IDbContextFactory<CellDbContext> contextFactory,
@@ -33,11 +35,13 @@ internal sealed partial class WorkflowVNextStore
         WorkflowVNextTypeScriptPublication? typeScript = null,
         WorkflowRuntimeOptions? runtimeOptions = null,
         ILogger<WorkflowVNextStore>? logger = null,
-        TimeProvider? time = null)
+        TimeProvider? time = null,
+        WorkflowVNextInputAuthorityFactory? inputAuthorities = null)
     {
         _contextFactory = contextFactory;
         _typeScript = typeScript;
         _time = time ?? TimeProvider.System;
+        _inputAuthorities = inputAuthorities;
     }
 
     private long Now() => _time.GetUtcNow().ToUnixTimeMilliseconds();
