@@ -264,6 +264,44 @@ public sealed class WorkflowRunTests(WorkflowCell cell) : IClassFixture<Workflow
         var test = await designer.PostAsync($"/vnext/workflow/definitions/{definition}/draft/test", new { runInputs = new { } });
         Assert.Equal(("workflow-draft-test", "succeeded"), (test.Json.GetProperty("documentKind").GetString(), test.Json.GetProperty("outcome").GetString()));
     }
+    // A secret the version's run inputs declare is put (a handle comes back, never the value), read as configured,
+    // named by a run and revoked, after which a run naming it is refused; an undeclared field and another account
+    // are refused, and the value is in none of the cell's files.
+    [Fact]
+    public async Task InputSecretIsPutNamedByARunAndRevoked()
+    {
+        var account = await cell.DesignerAsync();
+        var designer = account.Designer;
+        var graph = Graph(Shape);
+        graph["runInputSchema"] = Node("""{ "type": "object", "properties": { "token": { "type": "string", "x-secret": true } } }""");
+        var (definition, instance) = await PublishAsync(account, "keyed", graph);
+        var version = (await designer.GetAsync($"/vnext/workflow/definitions/{definition}/versions")).Json.GetProperty("value")[0].GetProperty("id").GetString();
+        var path = $"/vnext/workflow/definitions/{definition}/versions/{version}/input-secrets/run";
+        const string value = "plain-input-secret-7f3a";
+
+        var put = await designer.PutAsync(path, new { field = "token", value });
+        var handle = put.Json.GetProperty("handle").GetString();
+        Assert.Equal(("secret-handle", true), (put.Json.GetProperty("kind").GetString(), put.Json.GetProperty("configured").GetBoolean()));
+        var read = await designer.GetAsync($"{path}/{handle}?field=token");
+        Assert.Equal((true, false), (read.Json.GetProperty("configured").GetBoolean(), read.Json.GetProperty("revoked").GetBoolean()));
+        var undeclared = await designer.PutAsync(path, new { field = "other", value });
+        Assert.Equal((HttpStatusCode.BadRequest, "workflow_input_secret_field_not_declared"), (undeclared.Status, undeclared.Json.GetProperty("error").GetString()));
+        var inputs = new { inputs = new { token = new { kind = "secret-handle", handle } } };
+        var run = await designer.PostAsync($"/vnext/workflow/instances/{instance}/runs", inputs);
+        Assert.Equal(HttpStatusCode.Created, run.Status);
+        Assert.Equal("succeeded", (await UntilAsync(designer, run.Json.GetProperty("id").GetString()!, "succeeded", "failed")).GetProperty("state").GetString());
+
+        Assert.True((await designer.PostAsync($"{path}/{handle}/revoke", new { field = "token" })).Json.GetProperty("revoked").GetBoolean());
+        Assert.True((await designer.GetAsync($"{path}/{handle}?field=token")).Json.GetProperty("revoked").GetBoolean());
+        var refused = await designer.PostAsync($"/vnext/workflow/instances/{instance}/runs", inputs);
+        Assert.Equal(HttpStatusCode.BadRequest, refused.Status);
+        Assert.Contains("revoked_input_reference", refused.Body);
+        var bob = await cell.SignInAsync("Bob", "dramenex-workflow-designer");
+        Assert.Equal(HttpStatusCode.NotFound, (await bob.GetAsync($"{path}/{handle}?field=token")).Status);
+        Assert.DoesNotContain(value, put.Body + read.Body);
+        Assert.DoesNotContain(Directory.EnumerateFiles(cell.Home, "*", SearchOption.AllDirectories), file => File.ReadAllText(file).Contains(value));
+    }
+
     // A draft's extension node is bound (the store's bind, which the route calls once the selection resolves:
     // the cell has no tool package installed, so the route itself finds the selection stale) and read back.
     [Fact]
