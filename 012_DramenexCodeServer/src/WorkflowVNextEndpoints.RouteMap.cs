@@ -55,6 +55,9 @@ internal static partial class WorkflowVNextEndpoints
         app.MapPost("/vnext/workflow/instances/{instanceId}/run-inputs:validate", InputsValidateAsync);
         app.MapPost("/api/workflow/vnext/instances/{instanceId}/pause", PauseAsync);
         app.MapPost("/api/workflow/vnext/instances/{instanceId}/resume", ResumeAsync);
+        // .13's start and stop: no first-commit map names their paths; they stand beside pause and resume.
+        app.MapPost("/api/workflow/vnext/instances/{instanceId}/start", StartAsync);
+        app.MapPost("/api/workflow/vnext/instances/{instanceId}/stop", StopAsync);
         app.MapPost("/api/workflow/vnext/instances/{instanceId}/restart-service", RestartServiceAsync);
         app.MapPost("/api/workflow/vnext/instances/{instanceId}/reconcile", ReconcileAsync);
         app.MapGet("/api/workflow/vnext/instances/{instanceId}/lifecycle", GetLifecycleAsync);

@@ -244,7 +244,7 @@ public sealed class WorkflowRunTests(WorkflowCell cell) : IClassFixture<Workflow
         Assert.Equal(63, (await RunAsync(designer, plain, "succeeded", "failed")).GetProperty("result").GetProperty("tripled").GetInt32());
     }
 
-    // An instance is paused (no run is admitted) and resumed, cloned, and the clone deleted; a draft is tested.
+    // An instance is paused (no run is admitted) and resumed, stopped and started, cloned, and the clone deleted; a draft is tested.
     [Fact]
     public async Task InstanceLifecycleAndDraftTest()
     {
@@ -257,6 +257,8 @@ public sealed class WorkflowRunTests(WorkflowCell cell) : IClassFixture<Workflow
         Assert.Equal(HttpStatusCode.Conflict, (await designer.PostAsync($"/vnext/workflow/instances/{instance}/runs")).Status);
         var resumed = await designer.PostAsync($"/api/workflow/vnext/instances/{instance}/resume");
         Assert.Equal("running", resumed.Json.GetProperty("instance").GetProperty("desiredState").GetString());
+        Assert.Equal("stopped", (await designer.PostAsync($"/api/workflow/vnext/instances/{instance}/stop")).Json.GetProperty("instance").GetProperty("desiredState").GetString());
+        Assert.Equal("running", (await designer.PostAsync($"/api/workflow/vnext/instances/{instance}/start")).Json.GetProperty("instance").GetProperty("desiredState").GetString());
         var clone = (await designer.PostAsync($"/vnext/workflow/instances/{instance}/clone", new { slug = "cycle-copy" })).Json.GetProperty("id").GetString();
         Assert.Equal(HttpStatusCode.OK, (await designer.DeleteAsync($"/vnext/workflow/instances/{clone}")).Status);
         Assert.Equal(HttpStatusCode.NotFound, (await designer.GetAsync($"/vnext/workflow/instances/{clone}")).Status);
