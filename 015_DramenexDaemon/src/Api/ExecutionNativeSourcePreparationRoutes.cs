@@ -9,9 +9,9 @@ namespace Dramenex.Daemon.Api;
 /// <summary>
 /// Registers the loopback route the cell's ExecutionNativeSourcePreparationCoordinator posts to
 /// (/workflow/native-source/prepare). The request is bound to the caller, the host target and this
-/// machine as the native-work routes bind theirs, then answered with a protocol response. The
-/// daemon's source preparation host is handed no workspace materializer, so a valid request is
-/// denied "source_unavailable".
+/// machine as the native-work routes bind theirs, then answered with a protocol response: the
+/// daemon's source preparation host prepares it; a daemon registered without one (no signed-in
+/// machine services) denies it "source_unavailable".
 /// </summary>
 public static class ExecutionNativeSourcePreparationRoutes
 {
@@ -67,14 +67,16 @@ public static class ExecutionNativeSourcePreparationRoutes
                 throw new LocalHttpBadRequestException(exception.Code, exception);
             }
             var scope = request.Scope;
-            string denial = !string.Equals(scope.AccountId, accountId, StringComparison.Ordinal)
+            string? denial = !string.Equals(scope.AccountId, accountId, StringComparison.Ordinal)
                 || !string.Equals(scope.WorkspaceId, workspaceId, StringComparison.Ordinal)
                 || !string.Equals(scope.TargetId, targetId, StringComparison.Ordinal)
                 || !string.Equals(scope.MachineId, machineId, StringComparison.Ordinal)
                     ? "binding_mismatch"
-                    : "source_unavailable";
-            var response = new ExecutionNativeSourcePreparationResponse(
-                false, denial, request.Nonce, ExecutionNativeSourcePreparationProtocol.ComputeRequestDigest(request), now, null!);
+                    : preparationHost is null ? "source_unavailable" : null;
+            var response = denial is null
+                ? await preparationHost!.PrepareAsync(request, workspaceRoot, cancellationToken).ConfigureAwait(false)
+                : new ExecutionNativeSourcePreparationResponse(
+                    false, denial, request.Nonce, ExecutionNativeSourcePreparationProtocol.ComputeRequestDigest(request), now, null!);
             return JsonSerializer.Deserialize<JsonElement>(ExecutionNativeSourcePreparationProtocol.SerializeResponseJson(response));
         }, MaximumRequestBodyBytes);
     }
