@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using Dramenex.Contracts;
 using Dramenex.Contracts.Execution;
 
@@ -10,9 +9,9 @@ namespace Dramenex.Daemon.Sessions.Isolation;
 /// <summary>
 /// Prepares execution sources for native work on this machine, handed to the loopback API. A
 /// prepare request is authorized by the server (the fetch authority for the pinned commit), the
-/// commit is materialized under the declared workspace root (checked by the route), the requested toolchain is proven from
-/// the measured inventory and the target's isolation policy, and the receipt is recorded with the
-/// server as verified evidence before the accepted response goes back.
+/// commit is materialized under the declared workspace root the route checked, the requested
+/// toolchain is proven from the measured inventory and the target's isolation policy, and the
+/// receipt is recorded with the server as verified evidence before the accepted response goes back.
 /// </summary>
 public sealed class ExecutionNativeSourcePreparationHost
 {
