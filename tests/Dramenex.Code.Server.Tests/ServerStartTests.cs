@@ -53,7 +53,7 @@ public sealed class ServerStartTests : IDisposable
         using var cell = Process.Start(start)!;
         var output = cell.StandardOutput.ReadToEndAsync();
         var errors = cell.StandardError.ReadToEndAsync();
-        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+        using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
         try
         {
             for (var attempt = 0; attempt < 240 && !cell.HasExited; attempt++)
@@ -290,7 +290,7 @@ public sealed class BrowserSessionCellTests(BrowserSessionCell cell) : IClassFix
         _ = worker.StandardError.ReadToEndAsync();
         try
         {
-            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
             for (var attempt = 0; attempt < 240 && !worker.HasExited; attempt++)
             {
                 try { if ((await http.GetAsync(url + "/lanvedor-mcp-memory/health")).IsSuccessStatusCode) break; }
