@@ -77,13 +77,14 @@ internal static partial class WorkflowVNextEndpoints
         app.MapPost("/vnext/workflow/runs/{runId}/human-tasks", HumanTaskCreateAsync);
         app.MapPost("/vnext/workflow/human-tasks/{taskId}/respond", HumanTaskRespondAsync);
         app.MapPost("/vnext/workflow/definitions/{definitionId}/draft/test", TestDraftAsync);
-        // Draft debug runs and their debug session: the handlers of .11.Debug, .12.Debug and .16.Debug,
-        // on the paths MapDebugRoutes and MapDraftDebugRoutes (.5) name.
+        // Draft debug runs and their debug session: the handlers of .11.Debug, .12.Debug, .16.Debug and
+        // .18.Debug, on the paths MapDebugRoutes and MapDraftDebugRoutes (.5) name.
         app.MapPost("/vnext/workflow/definitions/{definitionId}/draft/debug", CreateDraftDebugRunAsync);
         app.MapGet("/vnext/workflow/definitions/{definitionId}/draft/debug/runs", ListDraftDebugRuns);
         app.MapGet("/vnext/workflow/runs/{runId}/debug/source", GetDraftRunDebugSource);
         app.MapGet("/vnext/workflow/runs/{runId}/debug", InspectRunDebug);
         app.MapGet("/vnext/workflow/runs/{runId}/debug/inspect", InspectTriggerIntakeDebug);
+        app.MapPost("/vnext/workflow/runs/{runId}/debug", ExecuteRunDebugCommandAsync);
         // Extension-node binding: the handlers of .16, on the paths MapExtensionNodeRoutes (.6) names.
         app.MapGet("/vnext/workflow/extension-nodes", ExtensionNodeChoices);
         app.MapPut("/vnext/workflow/definitions/{definitionId}/draft/nodes/{nodeId}/extension-binding", BindExtensionNode);
