@@ -353,7 +353,7 @@ internal sealed class WorkflowVNextProviderDispatcher : BackgroundService
         // pass, oldest update first.
         var interrupted = await context.WorkflowVNextRuns
             .Where(row => row.State == "running" &&
-                row.ExecutionSourceKind == "published-version" &&
+                (row.ExecutionSourceKind == "published-version" || row.ExecutionSourceKind == "draft-snapshot") &&
                 row.ExecutionOwner != null &&
                 row.ExecutionOwner.StartsWith("workflow-vnext:") &&
                 (row.ExecutionLeaseExpiresAt == null ||
@@ -382,13 +382,15 @@ internal sealed class WorkflowVNextProviderDispatcher : BackgroundService
     /// <summary>
     /// Queued, unfinished published-version runs whose execution source is their own version and
     /// that have no draft source. The instance must be active and neither paused nor stopping in
-    /// desired or observed state. No held or draining lifecycle hold may cover the run.
+    /// desired or observed state. No held or draining lifecycle hold may cover the run. Queued
+    /// draft-debug runs of a draft snapshot (no instance, no version, the snapshot as their
+    /// execution source) are eligible too; only the graph dispatcher takes them.
     /// </summary>
     internal static IQueryable<CellWorkflowVNextRun> EligibleQueuedRuns(CellDbContext context)
     {
         return context.WorkflowVNextRuns.Where(run =>
             run.State == "queued" && run.FinishedAt == null &&
-            run.ExecutionSourceKind == "published-version" &&
+            (run.ExecutionSourceKind == "published-version" &&
             run.InstanceId != null && run.VersionId != null &&
             run.ExecutionSourceId == run.VersionId &&
             run.DraftExecutionSourceId == null &&
@@ -400,7 +402,10 @@ internal sealed class WorkflowVNextProviderDispatcher : BackgroundService
             !context.WorkflowVNextLifecycleHolds.Any(hold =>
                 hold.AccountId == run.AccountId && hold.InstanceId == run.InstanceId &&
                 hold.WorkKind == "queued-run" && hold.WorkId == run.Id &&
-                (hold.Status == "held" || hold.Status == "draining")));
+                (hold.Status == "held" || hold.Status == "draining"))
+            || run.ExecutionSourceKind == "draft-snapshot" && run.TriggerKind == "draft-debug" &&
+            run.InstanceId == null && run.VersionId == null &&
+            run.DraftExecutionSourceId != null && run.ExecutionSourceId == run.DraftExecutionSourceId));
     }
 
     private async Task FinishFailureAsync(

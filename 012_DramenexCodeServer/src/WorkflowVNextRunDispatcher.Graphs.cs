@@ -9,9 +9,10 @@ namespace Dramenex.Code.Server;
 
 /// <summary>
 /// General graph side of the run dispatcher: claims one queued published run whose graph is not a
-/// provider job graph (those stay with the provider dispatcher) under the same timed lease, runs it
-/// through the graph runner with each node kind routed to its node executor, and records the run's
-/// terminal state on its "$graph" attempt.
+/// provider job graph (those stay with the provider dispatcher), or a draft-debug run of its draft
+/// snapshot, under the same timed lease, runs it through the graph runner with each node kind
+/// routed to its node executor, and records the run's terminal state on its "$graph" attempt. A
+/// draft-debug run passes its debug boundary before each node and waits while its debugger holds it.
 /// </summary>
 internal sealed partial class WorkflowVNextRunDispatcher
 {
@@ -29,9 +30,22 @@ internal sealed partial class WorkflowVNextRunDispatcher
             .OrderBy(run => run.CreatedAt).Take(16).ToListAsync(cancellationToken);
         foreach (var run in candidates)
         {
-            var version = await context.WorkflowVNextPublishedVersions.AsNoTracking()
-                .SingleOrDefaultAsync(row => row.AccountId == run.AccountId && row.Id == run.VersionId, cancellationToken);
-            if (version is null || WorkflowVNextDispatchRouting.CanDispatchProvider(run.TriggerKind, version.GraphJson)) continue;
+            // A published run executes its version's graph, a draft-debug run its admitted draft snapshot's.
+            string? graphJson;
+            if (run.ExecutionSourceKind == "draft-snapshot")
+            {
+                var draftSourceId = WorkflowVNextDraftExecutionIdentity.Require(run).DraftExecutionSourceId;
+                graphJson = await context.WorkflowVNextDraftExecutionSources.AsNoTracking()
+                    .Where(row => row.AccountId == run.AccountId && row.Id == draftSourceId)
+                    .Select(row => row.GraphJson).SingleOrDefaultAsync(cancellationToken);
+            }
+            else
+            {
+                graphJson = await context.WorkflowVNextPublishedVersions.AsNoTracking()
+                    .Where(row => row.AccountId == run.AccountId && row.Id == run.VersionId)
+                    .Select(row => row.GraphJson).SingleOrDefaultAsync(cancellationToken);
+            }
+            if (graphJson is null || WorkflowVNextDispatchRouting.CanDispatchProvider(run.TriggerKind, graphJson)) continue;
             await using var transaction = await context.Database.BeginTransactionAsync(cancellationToken);
             var claimed = await WorkflowVNextProviderDispatcher.EligibleQueuedRuns(context)
                 .Where(row => row.AccountId == run.AccountId && row.Id == run.Id && row.Revision == run.Revision)
@@ -53,13 +67,13 @@ internal sealed partial class WorkflowVNextRunDispatcher
             context.WorkflowVNextNodeAttempts.Add(attempt);
             await context.SaveChangesAsync(cancellationToken);
             await transaction.CommitAsync(cancellationToken);
-            await RunClaimedGraphAsync(run, version, attempt.Id, cancellationToken);
+            await RunClaimedGraphAsync(run, graphJson, attempt.Id, cancellationToken);
             return 1;
         }
         return 0;
     }
 
-    private async Task RunClaimedGraphAsync(CellWorkflowVNextRun run, CellWorkflowVNextPublishedVersion version, string attemptId, CancellationToken cancellationToken)
+    private async Task RunClaimedGraphAsync(CellWorkflowVNextRun run, string graphJson, string attemptId, CancellationToken cancellationToken)
     {
         WorkflowVNextMafRunOutcome outcome;
         var suspended = false;
@@ -68,12 +82,21 @@ internal sealed partial class WorkflowVNextRunDispatcher
             if (run.TriggerKind == "event" && (publisherEvents is null
                 || !await store.IsAuthorizedEventRunAsync(run.AccountId, run.Id, publisherEvents, cancellationToken)))
                 throw new InvalidOperationException("event_subscription_not_authorized");
-            using var graph = JsonDocument.Parse(version.GraphJson);
-            var request = new WorkflowVNextMafRunRequest(run.AccountId, run.Id, version.Id, owner, graph.RootElement.Clone(),
+            using var graph = JsonDocument.Parse(graphJson);
+            var request = new WorkflowVNextMafRunRequest(run.AccountId, run.Id, run.VersionId!, owner, graph.RootElement.Clone(),
                 JsonNode.Parse(WorkflowVNextProviderDispatcher.MergeInputs(run.InstanceInputsSnapshotJson, run.InputSnapshotJson)),
-                InstanceInput: ParseObject(run.InstanceInputsSnapshotJson), TriggerInput: ParseObject(run.InputSnapshotJson));
+                InstanceInput: ParseObject(run.InstanceInputsSnapshotJson), TriggerInput: ParseObject(run.InputSnapshotJson),
+                ExecutionSourceKind: run.ExecutionSourceKind, ExecutionSourceId: run.ExecutionSourceId);
             outcome = await runner.ExecuteInitializedRunAsync(request, async (invocation, token) =>
             {
+                // A draft-debug run held at the node's debug boundary (a breakpoint, or the node
+                // after a step) stops here and waits; resume or step queues it again.
+                if (run.TriggerKind == "draft-debug" && (await store.ObserveDebugBoundaryAsync(invocation.AccountId, invocation.RunId,
+                    invocation.ExecutionOwner, invocation.NodeId, Kind(invocation.Node), token)).Hold)
+                {
+                    suspended = true;
+                    throw new WorkflowVNextRunHeldException("workflow_run_debug_paused");
+                }
                 var output = await ExecuteNodeAsync(invocation, token);
                 suspended |= invocation.ScheduledGraphWaitId is not null;
                 return output;
@@ -83,11 +106,11 @@ internal sealed partial class WorkflowVNextRunDispatcher
         {
             outcome = new(FailureOutcome(ex) == "outcome-unknown" ? "outcome-unknown" : "failed", null, ExecutionError(ex));
         }
-        // A run suspended on a human task or a signal wait gives up its claim and waits; answering the
-        // task or signalling the wait queues it again.
+        // A run suspended on a human task, a signal wait or a debug boundary gives up its claim and
+        // waits; answering the task, signalling the wait or the debugger's resume or step queues it again.
         if (suspended)
         {
-            logger.LogInformation("VNext run {RunId} is suspended on a human task or wait.", run.Id);
+            logger.LogInformation("VNext run {RunId} is suspended on a human task, a wait or a debug boundary.", run.Id);
             await store.SuspendOwnedExecutionAsync(run.AccountId, run.Id, attemptId, owner, CancellationToken.None);
             return;
         }

@@ -146,7 +146,9 @@ internal sealed partial class WorkflowVNextStore
     /// <summary>
     /// Applies a debugger command to the run's session. A change the reducer makes (an approved
     /// command that was not a repeat, or a session that timed out or was closed by a cancelled run)
-    /// is kept as a new debug event; a refused command leaves the session as it was.
+    /// is kept as a new debug event; a refused command leaves the session as it was. An approved
+    /// step is kept as the session's step control (at the node the run is held before, if any). A
+    /// session that now releases the node its run waits before puts the run back in the queue.
     /// </summary>
     public async Task<WorkflowVNextDebugSnapshot> ExecuteDebugAsync(string accountId, string runId, WorkflowVNextDebugWrite write, CancellationToken cancellationToken)
     {
@@ -160,13 +162,94 @@ internal sealed partial class WorkflowVNextStore
             write.Ports is null ? null : JsonSerializer.SerializeToElement(write.Ports), now, write.InteractivePermission, write.RunKind, run.State == "cancelled");
         var applied = WorkflowVNextDebug.Apply(session, command);
         var next = applied.Session;
+        if (applied.Decision.Ok && !applied.Decision.Idempotent && command.Kind == WorkflowVNextDebug.Step)
+            next = next with { StepControl = new WorkflowVNextDebugStepControl(command.CommandId ?? string.Empty, command.NodeId!, "requested",
+                session.LastBoundary is { Status: "held" } held ? held.BoundaryId : null, command.AttemptState, now) };
         if (applied.Decision.Ok && !applied.Decision.Idempotent || next.State != session.State)
         {
             var debugEvent = await StageDebugEventAsync(db, accountId, next, command.Kind, write.Actor ?? write.DebuggerId, now, cancellationToken);
             await db.SaveChangesAsync(cancellationToken);
             next = next with { HistoryCursor = WorkflowVNextDebug.EncodeCursor(debugEvent.CreatedAt, debugEvent.Id) };
+            if (ReleasesHeldBoundary(next))
+                await db.WorkflowVNextRuns
+                    .Where(row => row.AccountId == accountId && row.Id == runId && row.State == "waiting" && row.FinishedAt == null)
+                    .ExecuteUpdateAsync(setters => setters
+                        .SetProperty(row => row.State, "queued")
+                        .SetProperty(row => row.Revision, row => row.Revision + 1)
+                        .SetProperty(row => row.UpdatedAt, now), cancellationToken);
         }
         return DebugSnapshot(next, applied.Decision, now);
+    }
+
+    /// <summary>
+    /// The debug boundary before a node of a draft-debug run the caller still owns (the graph runner
+    /// reaches it on every pass, and a run that was held replays its graph from the start). A node
+    /// whose boundary was released on an earlier pass goes on. The node the run is held before is
+    /// released once <see cref="ReleasesHeldBoundary"/> says so; a release by a step leaves the step
+    /// running, so the next node holds the run. Otherwise a debug-enabled, not cancelled session
+    /// holds the run before a breakpoint node or the node after a step: the session goes paused with
+    /// this boundary as its last. Each change is kept as a debug event.
+    /// </summary>
+    public async Task<WorkflowVNextDebugBoundaryResult> ObserveDebugBoundaryAsync(string accountId, string runId, string executionOwner, string nodeId, string nodeKind, CancellationToken cancellationToken)
+    {
+        await using var db = await _contextFactory.CreateDbContextAsync(cancellationToken);
+        if (await LiveOwnedRunAsync(db, accountId, runId, executionOwner, cancellationToken) is null) throw new WorkflowVNextExecutionLeaseLostException();
+        var stored = await db.DomainEvents.AsNoTracking()
+            .Where(row => row.AccountId == accountId && row.Type == WorkflowVNextDebug.EventType && row.SubjectKind == DebugSubjectKind && row.SubjectId == runId && row.Producer == DebugProducer)
+            .OrderBy(row => row.Cursor)
+            .Select(row => row.DataJson)
+            .ToListAsync(cancellationToken);
+        var sessions = stored.Select(StoredDebugSession).ToArray();
+        if (sessions.Length == 0) return new WorkflowVNextDebugBoundaryResult(false, "continue", WorkflowVNextDebug.Create(runId, WorkflowVNextDebug.Draft));
+        var session = sessions[^1];
+        if (sessions.Any(item => item.LastBoundary is { Status: "released" } released && released.NodeId == nodeId))
+            return new WorkflowVNextDebugBoundaryResult(false, "passed", session);
+        var now = Now();
+        WorkflowVNextDebugSession next;
+        if (session.LastBoundary is { Status: "held" } held && held.NodeId == nodeId)
+        {
+            if (!ReleasesHeldBoundary(session)) return new WorkflowVNextDebugBoundaryResult(true, "held", session);
+            next = session with
+            {
+                LastBoundary = held with { Status = "released", ObservedAt = now },
+                StepControl = session.StepControl is { Status: "requested" } step && step.BoundaryId == held.BoundaryId
+                    ? step with { Status = "stepping", ConsumedAt = now } : session.StepControl,
+            };
+        }
+        else if (session.DebugEnabled && session.State != WorkflowVNextDebug.Cancelled
+            && (session.PauseBeforeNodeIds.Contains(nodeId, StringComparer.Ordinal) || session.StepControl is { Status: "stepping" } or { Status: "requested", BoundaryId: null }))
+        {
+            next = session with
+            {
+                State = WorkflowVNextDebug.Paused,
+                LastBoundary = new WorkflowVNextDebugBoundaryObservation(NewId("wdbgb_"), nodeId, nodeKind, "before", "held", null, now),
+                StepControl = session.StepControl is { Status: "stepping" or "requested" } step ? step with { Status = "consumed", ConsumedAt = now } : session.StepControl,
+            };
+        }
+        else
+        {
+            return new WorkflowVNextDebugBoundaryResult(false, "continue", session);
+        }
+        var debugEvent = await StageDebugEventAsync(db, accountId, next, "boundary", null, now, cancellationToken);
+        await db.SaveChangesAsync(cancellationToken);
+        return new WorkflowVNextDebugBoundaryResult(next.LastBoundary!.Status == "held", next.LastBoundary.Status,
+            next with { HistoryCursor = WorkflowVNextDebug.EncodeCursor(debugEvent.CreatedAt, debugEvent.Id) }, debugEvent.Id);
+    }
+
+    /// <summary>
+    /// Whether the session lets go of the node its run is held before: a step asked for at that
+    /// node, or a session no longer paused by its debugger (resume, detach, cancel-debug, clearing
+    /// the last breakpoint). A paused, timed-out or disconnected session keeps the run held.
+    /// </summary>
+    private static bool ReleasesHeldBoundary(WorkflowVNextDebugSession session) =>
+        session.LastBoundary is { Status: "held" } held
+        && (session.State is WorkflowVNextDebug.Attached or WorkflowVNextDebug.Detached or WorkflowVNextDebug.Cancelled
+            || session.StepControl is { Status: "requested" } step && step.BoundaryId == held.BoundaryId);
+
+    private static WorkflowVNextDebugSession StoredDebugSession(string dataJson)
+    {
+        using var data = JsonDocument.Parse(dataJson);
+        return data.RootElement.GetProperty("session").Deserialize<WorkflowVNextDebugSession>(RecordJson)!;
     }
 
     /// <summary>The run's node attempts as the debugger shows them, oldest first, outputs and errors redacted.</summary>
