@@ -55,6 +55,9 @@ internal static partial class WorkflowVNextEndpoints
         app.MapPost("/vnext/workflow/instances/{instanceId}/run-inputs:validate", InputsValidateAsync);
         app.MapPost("/api/workflow/vnext/instances/{instanceId}/pause", PauseAsync);
         app.MapPost("/api/workflow/vnext/instances/{instanceId}/resume", ResumeAsync);
+        // .13's start and stop: no first-commit map names their paths; they stand beside pause and resume.
+        app.MapPost("/api/workflow/vnext/instances/{instanceId}/start", StartAsync);
+        app.MapPost("/api/workflow/vnext/instances/{instanceId}/stop", StopAsync);
         app.MapPost("/api/workflow/vnext/instances/{instanceId}/restart-service", RestartServiceAsync);
         app.MapPost("/api/workflow/vnext/instances/{instanceId}/reconcile", ReconcileAsync);
         app.MapGet("/api/workflow/vnext/instances/{instanceId}/lifecycle", GetLifecycleAsync);
@@ -74,6 +77,14 @@ internal static partial class WorkflowVNextEndpoints
         app.MapPost("/vnext/workflow/runs/{runId}/human-tasks", HumanTaskCreateAsync);
         app.MapPost("/vnext/workflow/human-tasks/{taskId}/respond", HumanTaskRespondAsync);
         app.MapPost("/vnext/workflow/definitions/{definitionId}/draft/test", TestDraftAsync);
+        // Draft debug runs and their debug session: the handlers of .11.Debug, .12.Debug, .16.Debug and
+        // .18.Debug, on the paths MapDebugRoutes and MapDraftDebugRoutes (.5) name.
+        app.MapPost("/vnext/workflow/definitions/{definitionId}/draft/debug", CreateDraftDebugRunAsync);
+        app.MapGet("/vnext/workflow/definitions/{definitionId}/draft/debug/runs", ListDraftDebugRuns);
+        app.MapGet("/vnext/workflow/runs/{runId}/debug/source", GetDraftRunDebugSource);
+        app.MapGet("/vnext/workflow/runs/{runId}/debug", InspectRunDebug);
+        app.MapGet("/vnext/workflow/runs/{runId}/debug/inspect", InspectTriggerIntakeDebug);
+        app.MapPost("/vnext/workflow/runs/{runId}/debug", ExecuteRunDebugCommandAsync);
         // Extension-node binding: the handlers of .16, on the paths MapExtensionNodeRoutes (.6) names.
         app.MapGet("/vnext/workflow/extension-nodes", ExtensionNodeChoices);
         app.MapPut("/vnext/workflow/definitions/{definitionId}/draft/nodes/{nodeId}/extension-binding", BindExtensionNode);
@@ -82,6 +93,10 @@ internal static partial class WorkflowVNextEndpoints
         app.MapGet("/vnext/workflow/definitions/{definitionId}/folders", WorkspaceFoldersAsync);
         app.MapPut("/vnext/workflow/definitions/{definitionId}/http-credentials", SetDraftHttpCredentialAsync);
         app.MapDelete("/vnext/workflow/definitions/{definitionId}/http-credentials", DeleteDraftHttpCredentialAsync);
+        // Input secrets: .13's handlers; no first-commit map names their paths, so these are formed from the handlers' parameters under the version.
+        app.MapPut("/vnext/workflow/definitions/{definitionId}/versions/{versionId}/input-secrets/{moment}", InputSecretPutAsync);
+        app.MapGet("/vnext/workflow/definitions/{definitionId}/versions/{versionId}/input-secrets/{moment}/{handle}", InputSecretMetadataAsync);
+        app.MapPost("/vnext/workflow/definitions/{definitionId}/versions/{versionId}/input-secrets/{moment}/{handle}/revoke", InputSecretRevokeAsync);
         var handlers = new Handlers();
         app.MapGet("/vnext/workflow/runs/{runId}/attempts", handlers.ListRunAttempts);
         app.MapGet("/vnext/workflow/instances/{instanceId}/services", handlers.ListInstanceServices);

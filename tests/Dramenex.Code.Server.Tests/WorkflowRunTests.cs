@@ -257,7 +257,7 @@ public sealed class WorkflowRunTests(WorkflowCell cell) : IClassFixture<Workflow
         Assert.Equal(63, (await RunAsync(designer, plain, "succeeded", "failed")).GetProperty("result").GetProperty("tripled").GetInt32());
     }
 
-    // An instance is paused (no run is admitted) and resumed, cloned, and the clone deleted; a draft is tested.
+    // An instance is paused (no run is admitted) and resumed, stopped and started, cloned, and the clone deleted; a draft is tested.
     [Fact]
     public async Task InstanceLifecycleAndDraftTest()
     {
@@ -270,12 +270,51 @@ public sealed class WorkflowRunTests(WorkflowCell cell) : IClassFixture<Workflow
         Assert.Equal(HttpStatusCode.Conflict, (await designer.PostAsync($"/vnext/workflow/instances/{instance}/runs")).Status);
         var resumed = await designer.PostAsync($"/api/workflow/vnext/instances/{instance}/resume");
         Assert.Equal("running", resumed.Json.GetProperty("instance").GetProperty("desiredState").GetString());
+        Assert.Equal("stopped", (await designer.PostAsync($"/api/workflow/vnext/instances/{instance}/stop")).Json.GetProperty("instance").GetProperty("desiredState").GetString());
+        Assert.Equal("running", (await designer.PostAsync($"/api/workflow/vnext/instances/{instance}/start")).Json.GetProperty("instance").GetProperty("desiredState").GetString());
         var clone = (await designer.PostAsync($"/vnext/workflow/instances/{instance}/clone", new { slug = "cycle-copy" })).Json.GetProperty("id").GetString();
         Assert.Equal(HttpStatusCode.OK, (await designer.DeleteAsync($"/vnext/workflow/instances/{clone}")).Status);
         Assert.Equal(HttpStatusCode.NotFound, (await designer.GetAsync($"/vnext/workflow/instances/{clone}")).Status);
 
         var test = await designer.PostAsync($"/vnext/workflow/definitions/{definition}/draft/test", new { runInputs = new { } });
         Assert.Equal(("workflow-draft-test", "succeeded"), (test.Json.GetProperty("documentKind").GetString(), test.Json.GetProperty("outcome").GetString()));
+    }
+    // A secret the version's run inputs declare is put (a handle comes back, never the value), read as configured,
+    // named by a run and revoked, after which a run naming it is refused; an undeclared field and another account
+    // are refused, and the value is in none of the cell's files.
+    [Fact]
+    public async Task InputSecretIsPutNamedByARunAndRevoked()
+    {
+        var account = await cell.DesignerAsync();
+        var designer = account.Designer;
+        var graph = Graph(Shape);
+        graph["runInputSchema"] = Node("""{ "type": "object", "properties": { "token": { "type": "string", "x-secret": true } } }""");
+        var (definition, instance) = await PublishAsync(account, "keyed", graph);
+        var version = (await designer.GetAsync($"/vnext/workflow/definitions/{definition}/versions")).Json.GetProperty("value")[0].GetProperty("id").GetString();
+        var path = $"/vnext/workflow/definitions/{definition}/versions/{version}/input-secrets/run";
+        const string value = "plain-input-secret-7f3a";
+
+        var put = await designer.PutAsync(path, new { field = "token", value });
+        var handle = put.Json.GetProperty("handle").GetString();
+        Assert.Equal(("secret-handle", true), (put.Json.GetProperty("kind").GetString(), put.Json.GetProperty("configured").GetBoolean()));
+        var read = await designer.GetAsync($"{path}/{handle}?field=token");
+        Assert.Equal((true, false), (read.Json.GetProperty("configured").GetBoolean(), read.Json.GetProperty("revoked").GetBoolean()));
+        var undeclared = await designer.PutAsync(path, new { field = "other", value });
+        Assert.Equal((HttpStatusCode.BadRequest, "workflow_input_secret_field_not_declared"), (undeclared.Status, undeclared.Json.GetProperty("error").GetString()));
+        var inputs = new { inputs = new { token = new { kind = "secret-handle", handle } } };
+        var run = await designer.PostAsync($"/vnext/workflow/instances/{instance}/runs", inputs);
+        Assert.Equal(HttpStatusCode.Created, run.Status);
+        Assert.Equal("succeeded", (await UntilAsync(designer, run.Json.GetProperty("id").GetString()!, "succeeded", "failed")).GetProperty("state").GetString());
+
+        Assert.True((await designer.PostAsync($"{path}/{handle}/revoke", new { field = "token" })).Json.GetProperty("revoked").GetBoolean());
+        Assert.True((await designer.GetAsync($"{path}/{handle}?field=token")).Json.GetProperty("revoked").GetBoolean());
+        var refused = await designer.PostAsync($"/vnext/workflow/instances/{instance}/runs", inputs);
+        Assert.Equal(HttpStatusCode.BadRequest, refused.Status);
+        Assert.Contains("revoked_input_reference", refused.Body);
+        var bob = await cell.SignInAsync("Bob", "dramenex-workflow-designer");
+        Assert.Equal(HttpStatusCode.NotFound, (await bob.GetAsync($"{path}/{handle}?field=token")).Status);
+        Assert.DoesNotContain(value, put.Body + read.Body);
+        Assert.DoesNotContain(Directory.EnumerateFiles(cell.Home, "*", SearchOption.AllDirectories), file => File.ReadAllText(file).Contains(value));
     }
 
     // A wasm extension declaring a read-only workflow tool is installed, accepted and started (by another account of
