@@ -36,7 +36,7 @@ internal sealed partial class WorkflowVNextStore
             db.WorkflowVNextExtensionNodeBindings.RemoveRange(earlier);
             var row = new CellWorkflowVNextExtensionNodeBinding
             {
-                Id = NewId("wxbind_"),
+                Id = NewId("wbind_"),
                 AccountId = accountId,
                 ProjectId = definition.ProjectId,
                 DefinitionId = definitionId,

@@ -319,7 +319,9 @@ public sealed class WorkflowRunTests(WorkflowCell cell) : IClassFixture<Workflow
 
     // A wasm extension declaring a read-only workflow tool is installed, accepted and started (by another account of
     // the cell); once the designer grants its tool.invoke, the tool is listed as an extension node, bound through the
-    // route to a draft node and read back. A stale selection, an unknown node and another account are refused.
+    // route to a draft node, read back and published; the draft exported as a package and imported with the tool as
+    // the node's selection gives a definition whose node is bound to it. A stale selection, an unknown node and
+    // another account are refused.
     [Fact]
     public async Task ExtensionNodeBindingIsSetOnTheDraftNodeAndReadBack()
     {
@@ -369,6 +371,14 @@ public sealed class WorkflowRunTests(WorkflowCell cell) : IClassFixture<Workflow
         var read = await designer.GetAsync(path + "/extension-configuration");
         Assert.Equal((binding, "search"), (read.Json.GetProperty("bindingId").GetString(), read.Json.GetProperty("contributionId").GetString()));
 
+        Assert.Equal(HttpStatusCode.Created, (await designer.PostAsync($"/vnext/workflow/definitions/{definition}/versions")).Status);
+
+        var selection = new Dictionary<string, string> { ["tool"] = choice.GetProperty("selection_id").GetString()! };
+        var package = (await designer.PostAsync($"/vnext/workflow/definitions/{definition}/draft/package-export", new { packageId = "acme.tool", version = "1.0.0", exportName = "tool", interfaceVersion = 1, approvedMappings = selection })).Json.GetProperty("package");
+        var import = (await designer.PostAsync($"/vnext/workflow/workspaces/{account.Workspace}/package-imports", new { package })).Json.GetProperty("id").GetString();
+        var applied = await designer.PostAsync($"/vnext/workflow/workspaces/{account.Workspace}/package-imports/{import}/apply", new { slug = "bind-copy", extensionSelections = selection });
+        var copy = applied.Json.GetProperty("definition").GetProperty("id").GetString();
+        Assert.Equal("search", (await designer.GetAsync($"/vnext/workflow/definitions/{copy}/draft/nodes/tool/extension-configuration")).Json.GetProperty("contributionId").GetString());
         Assert.Equal(HttpStatusCode.NotFound, (await designer.PutAsync($"/vnext/workflow/definitions/{definition}/draft/nodes/missing/extension-binding", new { selectionId = choice.GetProperty("selection_id").GetString() })).Status);
         Assert.Equal(HttpStatusCode.NotFound, (await (await cell.SignInAsync("Other", "dramenex-workflow-designer")).GetAsync(path + "/extension-configuration")).Status);
     }
