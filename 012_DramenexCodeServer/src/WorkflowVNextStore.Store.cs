@@ -271,6 +271,42 @@ internal sealed partial class WorkflowVNextStore
         {
             throw new WorkflowVNextValidationException([new WorkflowDiagnostic("workflow_typescript_runtime_unavailable", "This server does not have the Workflow TypeScript toolchain installed.", "error", "/nodes")]);
         }
+        // Each bound workflow-extension-node keeps a snapshot of its binding in the version graph
+        // ("publishedExtensionBindings"), so the version is read against the binding it was
+        // published with, not against later draft state.
+        var graphJson = draft.GraphJson;
+        var extensionNodes = ((graph["nodes"] as JsonArray)?.OfType<JsonObject>() ?? [])
+            .Where(node => Text(node, "kind") == "workflow-extension-node").ToArray();
+        static string? Text(JsonObject node, string property) =>
+            node[property]?.GetValueKind() == JsonValueKind.String ? node[property]!.GetValue<string>() : null;
+        var snapshots = new JsonArray();
+        foreach (var binding in await db.WorkflowVNextExtensionNodeBindings.AsNoTracking()
+            .Where(item => item.AccountId == accountId && item.DefinitionId == definitionId)
+            .OrderBy(item => item.NodeId)
+            .ToListAsync(cancellationToken))
+        {
+            if (!extensionNodes.Any(node => Text(node, "id") == binding.NodeId && Text(node, "bindingId") == binding.Id)) continue;
+            snapshots.Add(new JsonObject
+            {
+                ["nodeId"] = binding.NodeId,
+                ["bindingId"] = binding.Id,
+                ["accountId"] = binding.AccountId,
+                ["projectId"] = binding.ProjectId,
+                ["definitionId"] = binding.DefinitionId,
+                ["packageId"] = binding.PackageId,
+                ["packageVersion"] = binding.PackageVersion,
+                ["packageDigest"] = binding.PackageDigest,
+                ["contributionId"] = binding.ContributionId,
+                ["inputSchema"] = JsonNode.Parse(binding.InputSchemaJson),
+                ["outputSchema"] = JsonNode.Parse(binding.OutputSchemaJson),
+                ["configuration"] = JsonNode.Parse(binding.ConfigurationJson),
+            });
+        }
+        if (snapshots.Count > 0)
+        {
+            graph["publishedExtensionBindings"] = snapshots;
+            graphJson = graph.ToJsonString();
+        }
         var last = await db.WorkflowVNextPublishedVersions
             .Where(row => row.AccountId == accountId && row.DefinitionId == definitionId)
             .MaxAsync(row => (long?)row.VersionNumber, cancellationToken) ?? 0;
@@ -283,8 +319,8 @@ internal sealed partial class WorkflowVNextStore
             DefinitionId = definitionId,
             VersionNumber = last + 1,
             Immutable = true,
-            GraphJson = draft.GraphJson,
-            ContentHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(draft.GraphJson))).ToLowerInvariant(),
+            GraphJson = graphJson,
+            ContentHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(graphJson))).ToLowerInvariant(),
             RuntimeJson = runtime?.ToJsonString(),
             PermissionsJson = permissions?.ToJsonString(),
             CreatedAt = Now(),

@@ -371,9 +371,13 @@ public sealed class WorkflowRunTests(WorkflowCell cell) : IClassFixture<Workflow
         var read = await designer.GetAsync(path + "/extension-configuration");
         Assert.Equal((binding, "search"), (read.Json.GetProperty("bindingId").GetString(), read.Json.GetProperty("contributionId").GetString()));
 
-        Assert.Equal(HttpStatusCode.Created, (await designer.PostAsync($"/vnext/workflow/definitions/{definition}/versions")).Status);
+        var version = await designer.PostAsync($"/vnext/workflow/definitions/{definition}/versions");
+        Assert.Equal(HttpStatusCode.Created, version.Status);
 
         var selection = new Dictionary<string, string> { ["tool"] = choice.GetProperty("selection_id").GetString()! };
+        var published = await designer.PostAsync($"/vnext/workflow/versions/{version.Json.GetProperty("id").GetString()}/package-exports", new { packageId = "acme.published", version = "1.0.0", exportName = "tool", interfaceVersion = 1, approvedMappings = selection });
+        Assert.True(published.Status == HttpStatusCode.Created, published.Body);
+        Assert.Contains("test.search", published.Json.GetProperty("package").GetRawText());
         var package = (await designer.PostAsync($"/vnext/workflow/definitions/{definition}/draft/package-export", new { packageId = "acme.tool", version = "1.0.0", exportName = "tool", interfaceVersion = 1, approvedMappings = selection })).Json.GetProperty("package");
         var import = (await designer.PostAsync($"/vnext/workflow/workspaces/{account.Workspace}/package-imports", new { package })).Json.GetProperty("id").GetString();
         var applied = await designer.PostAsync($"/vnext/workflow/workspaces/{account.Workspace}/package-imports/{import}/apply", new { slug = "bind-copy", extensionSelections = selection });
