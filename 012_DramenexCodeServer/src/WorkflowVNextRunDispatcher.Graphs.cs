@@ -177,6 +177,8 @@ internal sealed partial class WorkflowVNextRunDispatcher
                 return (await llm.ExecuteAsync(invocation, () => { }, cancellationToken)).Output;
             case "sub-workflow" when subworkflows is not null:
                 return await subworkflows.ExecuteAsync(invocation, ExecuteNodeAsync, cancellationToken);
+            case "workflow-extension-node" when extensions is not null:
+                return await ExecuteExtensionNodeAsync(invocation, cancellationToken);
             case "sdk-action" or "mcp-tool" or "filesystem" or "target-command" or "command" or "notify" or "http-request" when sdkActions is not null:
                 return await sdkActions.ExecuteAsync(invocation, cancellationToken);
         }

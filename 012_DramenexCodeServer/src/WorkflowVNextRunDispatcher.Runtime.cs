@@ -25,7 +25,8 @@ internal sealed partial class WorkflowVNextRunDispatcher(
     IWorkflowVNextHumanTaskNodeExecutor? humanTasks = null,
     IWorkflowVNextLlmNodeExecutor? llm = null,
     IWorkflowVNextSubworkflowNodeExecutor? subworkflows = null,
-    IWorkflowVNextSdkActionExecutor? sdkActions = null) : BackgroundService
+    IWorkflowVNextSdkActionExecutor? sdkActions = null,
+    IInstalledContributionInvoker? extensions = null) : BackgroundService
 {
     private static readonly TimeSpan IdleDelay = TimeSpan.FromSeconds(2);
 

@@ -319,7 +319,7 @@ public sealed class WorkflowRunTests(WorkflowCell cell) : IClassFixture<Workflow
 
     // A wasm extension declaring a read-only workflow tool is installed, accepted and started (by another account of
     // the cell); once the designer grants its tool.invoke, the tool is listed as an extension node, bound through the
-    // route to a draft node, read back and published; the draft exported as a package and imported with the tool as
+    // route to a draft node, read back and published, and a run of the published version returns the tool's output; the draft exported as a package and imported with the tool as
     // the node's selection gives a definition whose node is bound to it. A stale selection, an unknown node and
     // another account are refused.
     [Fact]
@@ -373,6 +373,10 @@ public sealed class WorkflowRunTests(WorkflowCell cell) : IClassFixture<Workflow
 
         var version = await designer.PostAsync($"/vnext/workflow/definitions/{definition}/versions");
         Assert.Equal(HttpStatusCode.Created, version.Status);
+        var instance = (await designer.PostAsync("/vnext/workflow/instances", new { definitionId = definition, versionId = version.Json.GetProperty("id").GetString(), slug = "bind-run", trigger = new { kind = "manual" } })).Json.GetProperty("id").GetString()!;
+        var run = await RunAsync(designer, instance, "succeeded", "failed");
+        Assert.True(run.GetProperty("state").GetString() == "succeeded", run.GetRawText());
+        Assert.Equal("search", run.GetProperty("result").GetProperty("contributionId").GetString());
 
         var selection = new Dictionary<string, string> { ["tool"] = choice.GetProperty("selection_id").GetString()! };
         var published = await designer.PostAsync($"/vnext/workflow/versions/{version.Json.GetProperty("id").GetString()}/package-exports", new { packageId = "acme.published", version = "1.0.0", exportName = "tool", interfaceVersion = 1, approvedMappings = selection });
