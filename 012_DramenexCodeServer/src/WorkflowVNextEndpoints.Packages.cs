@@ -343,7 +343,7 @@ internal static partial class WorkflowVNextEndpoints
     }
 
     /// <summary>
-    /// Every listed snapshot property except "configuration" must be present and of the right kind.
+    /// Every listed snapshot property except "configuration" and "secretSlots" must be present and of the right kind.
     /// Otherwise GetProperty or GetString throws. A repeated nodeId keeps the last snapshot.
     /// </summary>
     private static Dictionary<string, WorkflowExtensionNodeBindingRecord> PublishedExtensionSnapshots(JsonElement graph)
@@ -373,7 +373,9 @@ internal static partial class WorkflowVNextEndpoints
                 snapshot.TryGetProperty("configuration", out var configuration)
                     ? configuration.Clone()
                     : EmptyObject(),
-                EmptyObject(),
+                snapshot.TryGetProperty("secretSlots", out var secretSlots)
+                    ? secretSlots.Clone()
+                    : EmptyObject(),
                 "",
                 0,
                 "",

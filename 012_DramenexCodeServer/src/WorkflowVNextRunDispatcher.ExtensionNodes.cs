@@ -10,7 +10,8 @@ namespace Dramenex.Code.Server;
 /// names, taking the binding the run's source was taken with (a published version's
 /// "publishedExtensionBindings" snapshot, a draft-debug run's admitted draft snapshot). The tool is
 /// invoked under the workflow runtime with the node's incoming value as input and the binding's
-/// configuration as invocation material; the tool's output is the node's output.
+/// configuration as invocation material, its secret slots' values revealed from the host secret
+/// store only here as the material's secrets; the tool's output is the node's output.
 /// </summary>
 internal sealed partial class WorkflowVNextRunDispatcher
 {
@@ -40,6 +41,18 @@ internal sealed partial class WorkflowVNextRunDispatcher
         // The version snapshot keeps the configuration as an object, the draft snapshot as its JSON text.
         var configuration = binding.TryGetProperty("configuration", out var stored) ? JsonNode.Parse(stored.GetRawText())
             : Text(binding, "configurationJson") is { Length: > 0 } text ? JsonNode.Parse(text) : null;
+        // Both snapshots keep the binding row's secret slots (the draft snapshot as their JSON text);
+        // each slot's version is revealed under the key the configuration route stored it with.
+        var slots = binding.TryGetProperty("secretSlots", out var storedSlots) ? storedSlots
+            : Text(binding, "secretSlotsJson") is { Length: > 0 } slotsText ? JsonDocument.Parse(slotsText).RootElement.Clone() : default;
+        var secretValues = new Dictionary<string, string>(StringComparer.Ordinal);
+        if (slots.ValueKind == JsonValueKind.Object)
+            foreach (var slot in slots.EnumerateObject())
+                if (secrets!.TryRevealVersion(WorkflowVNextStore.SecretKey(invocation.AccountId, Text(binding, "projectId")!, Text(binding, "definitionId")!,
+                        invocation.NodeId, bindingId!, Text(binding, "packageId")!, Text(binding, "packageDigest")!, Text(binding, "contributionId")!,
+                        slot.Value.GetProperty("configurationRevision").GetInt64(), slot.Name, slot.Value.GetProperty("slotNonce").GetString()!),
+                        slot.Value.GetProperty("version").GetInt32(), out var value))
+                    secretValues[slot.Name] = value;
 
         var caller = WorkflowAuthContext.Create(invocation.AccountId, $"workflow-run:{invocation.RunId}");
         var executionContext = ExtensionExecutionContext.FromHost(
@@ -48,7 +61,7 @@ internal sealed partial class WorkflowVNextRunDispatcher
         using var input = JsonDocument.Parse(invocation.Input?.ToJsonString() ?? "null");
         var output = await extensions!.InvokeAsync(Text(binding, "packageId")!, Text(binding, "contributionId")!, "tools", input.RootElement,
             executionContext, cancellationToken, expectedPackageDigest: Text(binding, "packageDigest"),
-            invocationMaterial: new InstalledContributionInvocationMaterial(configuration as JsonObject ?? new JsonObject(), new Dictionary<string, string>()));
+            invocationMaterial: new InstalledContributionInvocationMaterial(configuration as JsonObject ?? new JsonObject(), secretValues));
         return JsonNode.Parse(output.GetRawText());
     }
 }

@@ -26,7 +26,8 @@ internal sealed partial class WorkflowVNextRunDispatcher(
     IWorkflowVNextLlmNodeExecutor? llm = null,
     IWorkflowVNextSubworkflowNodeExecutor? subworkflows = null,
     IWorkflowVNextSdkActionExecutor? sdkActions = null,
-    IInstalledContributionInvoker? extensions = null) : BackgroundService
+    IInstalledContributionInvoker? extensions = null,
+    IHostSecretService? secrets = null) : BackgroundService
 {
     private static readonly TimeSpan IdleDelay = TimeSpan.FromSeconds(2);
 

@@ -62,7 +62,7 @@ internal sealed partial class WorkflowVNextStore
         var bindings = await db.WorkflowVNextExtensionNodeBindings.AsNoTracking()
             .Where(row => row.AccountId == accountId && row.DefinitionId == definitionId)
             .OrderBy(row => row.NodeId)
-            .Select(row => new { row.NodeId, BindingId = row.Id, row.PackageId, row.PackageVersion, row.PackageDigest, row.ContributionId, row.ConfigurationJson })
+            .Select(row => new { row.NodeId, BindingId = row.Id, row.ProjectId, row.DefinitionId, row.PackageId, row.PackageVersion, row.PackageDigest, row.ContributionId, row.ConfigurationJson, row.SecretSlotsJson })
             .ToListAsync(cancellationToken);
         var now = Now();
         var source = new CellWorkflowVNextDraftExecutionSource

@@ -300,6 +300,7 @@ internal sealed partial class WorkflowVNextStore
                 ["inputSchema"] = JsonNode.Parse(binding.InputSchemaJson),
                 ["outputSchema"] = JsonNode.Parse(binding.OutputSchemaJson),
                 ["configuration"] = JsonNode.Parse(binding.ConfigurationJson),
+                ["secretSlots"] = JsonNode.Parse(string.IsNullOrWhiteSpace(binding.SecretSlotsJson) ? "{}" : binding.SecretSlotsJson),
             });
         }
         if (snapshots.Count > 0)

@@ -319,7 +319,8 @@ public sealed class WorkflowRunTests(WorkflowCell cell) : IClassFixture<Workflow
 
     // A wasm extension declaring a read-only workflow tool is installed, accepted and started (by another account of
     // the cell); once the designer grants its tool.invoke, the tool is listed as an extension node, bound through the
-    // route to a draft node, read back and published, and a run of the published version returns the tool's output; the draft exported as a package and imported with the tool as
+    // route to a draft node, read back, its secret input configured and published, and a run of the published version returns the tool's output
+    // (the secret placeholder resolved, no plain value in the run or its logs), as does a draft-debug run; the draft exported as a package and imported with the tool as
     // the node's selection gives a definition whose node is bound to it. A stale selection, an unknown node and
     // another account are refused.
     [Fact]
@@ -339,7 +340,8 @@ public sealed class WorkflowRunTests(WorkflowCell cell) : IClassFixture<Workflow
         const string world = "dramenex:contribution/contribution@1.0.0";
         var component = new { id = "tool", runtime = "wasm-component", artifact = "tool/component.wasm", world, digest = "sha256:" + Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(wasm)) };
         var schema = new { type = "object", properties = new { q = new { type = "string" } } };
-        var tools = new[] { new { id = "search", component = "tool", title = "Search", description = "Searches", safety = "readonly", inputSchema = schema, outputSchema = schema } };
+        var input = JsonNode.Parse("""{ "type": "object", "properties": { "q": { "type": "string" }, "license": { "type": "string", "x-secret": true } } }""");
+        var tools = new[] { new { id = "search", component = "tool", title = "Search", description = "Searches", safety = "readonly", inputSchema = input, outputSchema = schema } };
         using (var zip = System.IO.Compression.ZipFile.Open(Path.Combine(folder, "pkg.zip"), System.IO.Compression.ZipArchiveMode.Create))
         {
             using (var entry = zip.CreateEntry("tool/component.wasm").Open()) entry.Write(wasm);
@@ -370,13 +372,22 @@ public sealed class WorkflowRunTests(WorkflowCell cell) : IClassFixture<Workflow
         Assert.Equal(binding, node.GetProperty("bindingId").GetString());
         var read = await designer.GetAsync(path + "/extension-configuration");
         Assert.Equal((binding, "search"), (read.Json.GetProperty("bindingId").GetString(), read.Json.GetProperty("contributionId").GetString()));
+        Assert.Equal(HttpStatusCode.OK, (await designer.PutAsync(path + "/extension-configuration", new { bindingId = binding, configuration = new { }, secrets = new { license = "plain-license-value" } })).Status);
 
         var version = await designer.PostAsync($"/vnext/workflow/definitions/{definition}/versions");
         Assert.Equal(HttpStatusCode.Created, version.Status);
         var instance = (await designer.PostAsync("/vnext/workflow/instances", new { definitionId = definition, versionId = version.Json.GetProperty("id").GetString(), slug = "bind-run", trigger = new { kind = "manual" } })).Json.GetProperty("id").GetString()!;
-        var run = await RunAsync(designer, instance, "succeeded", "failed");
+        var started = await designer.PostAsync($"/vnext/workflow/instances/{instance}/runs", new { inputs = new { license = "secret-ref:license" } });
+        Assert.True(started.Status == HttpStatusCode.Created, started.Body);
+        var run = await UntilAsync(designer, started.Json.GetProperty("id").GetString()!, "succeeded", "failed");
         Assert.True(run.GetProperty("state").GetString() == "succeeded", run.GetRawText());
-        Assert.Equal("search", run.GetProperty("result").GetProperty("contributionId").GetString());
+        // The guest gets the secret as a lease handle, so the echoed input keeps the placeholder the configured secret resolved.
+        Assert.Equal(("search", "secret-ref:license"), (run.GetProperty("result").GetProperty("contributionId").GetString(), run.GetProperty("result").GetProperty("echo").GetProperty("license").GetString()));
+        Assert.DoesNotContain("plain-license-value", run.GetRawText() + (await designer.GetAsync($"/api/workflow/vnext/runs/{run.GetProperty("id").GetString()}/logs/export?format=ndjson")).Body);
+        var debug = JsonContent.Create(new { runInputs = new { license = "secret-ref:license" }, pauseBeforeNodeIds = Array.Empty<string>(), confirmSideEffects = true });
+        debug.Headers.TryAddWithoutValidation("Idempotency-Key", "bind-debug");
+        var debugRun = await UntilAsync(designer, (await designer.PostAsync($"/vnext/workflow/definitions/{definition}/draft/debug", debug)).Json.GetProperty("run").GetProperty("id").GetString()!, "succeeded", "failed");
+        Assert.True(debugRun.GetProperty("state").GetString() == "succeeded", debugRun.GetRawText());
 
         var selection = new Dictionary<string, string> { ["tool"] = choice.GetProperty("selection_id").GetString()! };
         var published = await designer.PostAsync($"/vnext/workflow/versions/{version.Json.GetProperty("id").GetString()}/package-exports", new { packageId = "acme.published", version = "1.0.0", exportName = "tool", interfaceVersion = 1, approvedMappings = selection });
