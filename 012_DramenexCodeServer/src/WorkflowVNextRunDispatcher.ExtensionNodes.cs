@@ -25,7 +25,7 @@ internal sealed partial class WorkflowVNextRunDispatcher
             var json = await context.WorkflowVNextDraftExecutionSources.AsNoTracking()
                 .Where(row => row.AccountId == invocation.AccountId && row.Id == invocation.ExecutionSourceId)
                 .Select(row => row.ExtensionBindingsJson).SingleOrDefaultAsync(cancellationToken);
-            if (!string.IsNullOrWhiteSpace(json)) bindings = JsonDocument.Parse(json).RootElement.Clone();
+            if (!string.IsNullOrWhiteSpace(json)) bindings = JsonSerializer.Deserialize<JsonElement>(json);
         }
         else if (invocation.Graph is { } graph && graph.TryGetProperty("publishedExtensionBindings", out var snapshots))
         {
@@ -44,7 +44,7 @@ internal sealed partial class WorkflowVNextRunDispatcher
         // Both snapshots keep the binding row's secret slots (the draft snapshot as their JSON text);
         // each slot's version is revealed under the key the configuration route stored it with.
         var slots = binding.TryGetProperty("secretSlots", out var storedSlots) ? storedSlots
-            : Text(binding, "secretSlotsJson") is { Length: > 0 } slotsText ? JsonDocument.Parse(slotsText).RootElement.Clone() : default;
+            : Text(binding, "secretSlotsJson") is { Length: > 0 } slotsText ? JsonSerializer.Deserialize<JsonElement>(slotsText) : default;
         var secretValues = new Dictionary<string, string>(StringComparer.Ordinal);
         if (slots.ValueKind == JsonValueKind.Object)
             foreach (var slot in slots.EnumerateObject())

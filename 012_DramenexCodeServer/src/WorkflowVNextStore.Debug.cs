@@ -333,9 +333,7 @@ internal sealed partial class WorkflowVNextStore
             .FirstOrDefaultAsync(cancellationToken);
         if (latest is not null)
         {
-            using var data = JsonDocument.Parse(latest.DataJson);
-            var stored = data.RootElement.GetProperty("session").Deserialize<WorkflowVNextDebugSession>(RecordJson)!;
-            return (run, stored with { HistoryCursor = WorkflowVNextDebug.EncodeCursor(latest.CreatedAt, latest.Id) });
+            return (run, StoredDebugSession(latest.DataJson) with { HistoryCursor = WorkflowVNextDebug.EncodeCursor(latest.CreatedAt, latest.Id) });
         }
         var source = await ResolveExecutionSourceAsync(db, run, cancellationToken);
         return (run, WorkflowVNextDebug.Create(run.Id, run.ExecutionSourceKind == "draft-snapshot" ? WorkflowVNextDebug.Draft : WorkflowVNextDebug.Production,

@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using System.Text;
 using Dramenex.Contracts;
 using Dramenex.Contracts.Execution;
 
@@ -129,7 +128,7 @@ public sealed class ExecutionNativeSourcePreparationHost
             materialization.PinnedTreeDigest,
             closure.SourceClosureDigest,
             // The materialization digest covers where the pinned tree was laid out and what it holds.
-            Digest(string.Join('\n', materialization.OwnerRoot, materialization.WorkspacePath, closure.TreeSha, closure.SourceClosureDigest)),
+            ExecutionMeasuredToolchainInventory.Digest(string.Join('\n', materialization.OwnerRoot, materialization.WorkspacePath, closure.TreeSha, closure.SourceClosureDigest)),
             toolchain);
         try
         {
@@ -212,8 +211,6 @@ public sealed class ExecutionNativeSourcePreparationHost
 
     private static ExecutionNativeSourcePreparationResponse Denied(ExecutionNativeSourcePreparationRequest request, string code) => new(
         false, code, request.Nonce, ExecutionNativeSourcePreparationProtocol.ComputeRequestDigest(request), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), null!);
-
-    private static string Digest(string value) => "sha256:" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(value))).ToLowerInvariant();
 
     /// <summary>The fetch authority the server authorized for this one preparation.</summary>
     private sealed class AuthorizedSourceAccess(ExecutionSourceRepositoryAccess access) : IExecutionSourceRepositoryAccessResolver
