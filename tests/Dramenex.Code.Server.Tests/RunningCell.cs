@@ -82,6 +82,18 @@ public class RunningCell(params (string Name, string Value)[] environment) : IAs
         return new SignedInAccount(this, created.GetProperty("accountId").GetString()!, created.GetProperty("accessToken").GetString()!, dpop);
     }
 
+    /// <summary>
+    /// Opens the Workflow Designer on a Code account as the Code app does (admission consent, an activation with the
+    /// designer's keys, the designer's redeem of the signed nonce) and signs the designer in on that account.
+    /// </summary>
+    public async Task<SignedInAccount> SignInDesignerAsync(SignedInAccount code)
+    {
+        var activation = await DesignerActivation.StartAsync(this, code);
+        var redeemed = await activation.RedeemAsync();
+        Assert.True(redeemed.Status == HttpStatusCode.OK, redeemed.ToString());
+        return await activation.SignInAsync();
+    }
+
     public string Log() => _process is { HasExited: true } && _output is not null ? _output.Result : "";
 }
 

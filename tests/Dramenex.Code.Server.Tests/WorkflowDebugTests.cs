@@ -25,7 +25,7 @@ public sealed class WorkflowDebugTests(WorkflowCell cell) : IClassFixture<Workfl
     {
         var account = await cell.DesignerAsync();
         var designer = account.Designer;
-        var other = await cell.SignInAsync("Other", "dramenex-workflow-designer");
+        var other = (await cell.DesignerAsync()).Designer;
         var graph = JsonNode.Parse("""
             { "name": "W", "executionProfile": "job", "trigger": { "kind": "manual" },
               "nodes": [ { "id": "shape", "kind": "map", "map": { "kind": "constant", "value": { "n": 21 } } }, { "id": "mid", "kind": "log", "level": "info", "message": "mid" }, { "id": "done", "kind": "log", "level": "info", "message": "ready" } ],

@@ -3,10 +3,6 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Dramenex.Cell.Db;
-using Dramenex.Cell.Db.Entities;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 /// <summary>
@@ -17,7 +13,9 @@ using Xunit;
 public sealed class WorkflowCell() : RunningCell(
     ("PATH", Path.Combine(Stubs, "systemd-run") + ":" + Environment.GetEnvironmentVariable("PATH")),
     ("DRAMENEX_WORKFLOW_TYPESCRIPT_ROOT", TypeScriptBundle()),
-    ("DRAMENEX_EXTENSION_HOST_TRUST", "development-layout"))
+    ("DRAMENEX_EXTENSION_HOST_TRUST", "development-layout"),
+    ("DRAMENEX_SUITE_DEVELOPMENT_MODE", "1"),
+    ("DRAMENEX_INSTALLED_APPLICATIONS", "app.dramenex-code,app.dramenex-workflow-designer"))
 {
     private static string Stubs
     {
@@ -46,22 +44,20 @@ public sealed class WorkflowCell() : RunningCell(
         Assert.Equal(0, process.ExitCode);
     }
 
-    /// <summary>A Workflow Designer account with a project workspace seeded in the cell's database.</summary>
+    /// <summary>A Code account with a project workspace made through the routes, and the Workflow Designer opened on it.</summary>
     public async Task<(SignedInAccount Designer, string Workspace)> DesignerAsync()
     {
-        var designer = await SignInAsync("Des", "dramenex-workflow-designer");
-        using var services = new ServiceCollection().AddDramenexCellDatabase(new CellDatabaseOptions
-        {
-            HomeDirectory = Home, DatabasePath = Path.Combine(Home, "dramenex.db"), Provider = CellDatabaseProviderKind.Sqlite,
-        }).BuildServiceProvider();
-        using var db = services.GetRequiredService<IDbContextFactory<CellDbContext>>().CreateDbContext();
-        var project = "proj_" + Guid.NewGuid().ToString("N");
-        db.Database.ExecuteSql($"INSERT INTO projects (Id, AccountId, Title, CreatedAt, UpdatedAt) VALUES ({project}, {designer.AccountId}, 'Project', 1, 1)");
-        db.ExecutionEnvironments.Add(new CellExecutionEnvironment { Id = "env_" + project, AccountId = designer.AccountId, Kind = "browser", Name = "Browser", CreatedAt = 1, UpdatedAt = 1 });
-        var workspace = "ws_" + project[5..];
-        db.Workspaces.Add(new CellWorkspace { Id = workspace, AccountId = designer.AccountId, ProjectId = project, Title = "Main", Cwd = "~", State = "ready", ExecutionEnvironmentId = "env_" + project, CreatedAt = 1, UpdatedAt = 1 });
-        db.SaveChanges();
-        return (designer, workspace);
+        var code = await SignInAsync("Des");
+        return (await SignInDesignerAsync(code), await WorkspaceAsync(code));
+    }
+
+    /// <summary>A project of the account with its first workspace on the account's execution environment (POST /v1/projects).</summary>
+    public static async Task<string> WorkspaceAsync(SignedInAccount code)
+    {
+        var environment = (await code.GetAsync("/v1/execution-environments")).Json.GetProperty("rows")[0].GetProperty("id").GetString();
+        var project = await code.PostAsync("/v1/projects", new { title = "Project", workspace = new { cwd = "/tmp", executionEnvironmentId = environment } });
+        Assert.True(project.Status == HttpStatusCode.Created, project.ToString());
+        return project.Json.GetProperty("project").GetProperty("initialWorkspaceId").GetString()!;
     }
 }
 
@@ -143,7 +139,7 @@ public sealed class WorkflowRunTests(WorkflowCell cell) : IClassFixture<Workflow
         Assert.Equal(("sub-workflow", chosen, version), (node.GetProperty("kind").GetString(), node.GetProperty("instanceId").GetString(), node.GetProperty("versionId").GetString()));
         Assert.Equal(HttpStatusCode.Conflict, (await designer.PostAsync(import + "/apply", new { slug = "caller-again", compositeInstances = new Dictionary<string, string> { ["sub"] = instance } })).Status);
 
-        var other = await cell.SignInAsync("Other", "dramenex-workflow-designer");
+        var other = (await cell.DesignerAsync()).Designer;
         Assert.Equal(HttpStatusCode.NotFound, (await other.PostAsync($"/vnext/workflow/versions/{version}/package-exports", new { packageId = "x", version = "1.0.0", exportName = "x", interfaceVersion = 1, approvedMappings = new { } })).Status);
         Assert.NotEqual(HttpStatusCode.OK, (await other.GetAsync(import)).Status);
     }
@@ -311,7 +307,7 @@ public sealed class WorkflowRunTests(WorkflowCell cell) : IClassFixture<Workflow
         var refused = await designer.PostAsync($"/vnext/workflow/instances/{instance}/runs", inputs);
         Assert.Equal(HttpStatusCode.BadRequest, refused.Status);
         Assert.Contains("revoked_input_reference", refused.Body);
-        var bob = await cell.SignInAsync("Bob", "dramenex-workflow-designer");
+        var bob = (await cell.DesignerAsync()).Designer;
         Assert.Equal(HttpStatusCode.NotFound, (await bob.GetAsync($"{path}/{handle}?field=token")).Status);
         Assert.DoesNotContain(value, put.Body + read.Body);
         Assert.DoesNotContain(Directory.EnumerateFiles(cell.Home, "*", SearchOption.AllDirectories), file => File.ReadAllText(file).Contains(value));
@@ -399,6 +395,6 @@ public sealed class WorkflowRunTests(WorkflowCell cell) : IClassFixture<Workflow
         var copy = applied.Json.GetProperty("definition").GetProperty("id").GetString();
         Assert.Equal("search", (await designer.GetAsync($"/vnext/workflow/definitions/{copy}/draft/nodes/tool/extension-configuration")).Json.GetProperty("contributionId").GetString());
         Assert.Equal(HttpStatusCode.NotFound, (await designer.PutAsync($"/vnext/workflow/definitions/{definition}/draft/nodes/missing/extension-binding", new { selectionId = choice.GetProperty("selection_id").GetString() })).Status);
-        Assert.Equal(HttpStatusCode.NotFound, (await (await cell.SignInAsync("Other", "dramenex-workflow-designer")).GetAsync(path + "/extension-configuration")).Status);
+        Assert.Equal(HttpStatusCode.NotFound, (await ((await cell.DesignerAsync()).Designer).GetAsync(path + "/extension-configuration")).Status);
     }
 }
