@@ -353,7 +353,8 @@ internal static partial class BundledLocalRuntime
 					SiteOrOrg = body.SiteOrOrg,
 					AccountHandle = body.AccountHandle,
 					Scopes = body.Scopes,
-					TokenPayload = body.TokenPayload,
+					// A local LiteRT credential holds no values, stored as the empty object.
+					TokenPayload = BundledLocalRuntime.IsLocalLiteRtProvider(body.Provider) ? "{}" : body.TokenPayload,
 					TokenExpiresAt = body.TokenExpiresAt,
 					Transport = body.Transport,
 					MachineId = body.MachineId,
