@@ -3,6 +3,10 @@
 // the last message is the user's, it calls the first tool, filling each string parameter of its
 // schema with the last word of the user's message; after a tool result it answers
 // "Tool result: <content>"; otherwise it answers "You said: <text>". Usage counts words.
+// For a subscription account's status it also serves GET /api/oauth/usage (the share of a
+// five-hour and a seven-day word budget that the caller's bearer key has used on it, each window
+// resetting one length after its first request) and GET /api/oauth/profile (an organization id
+// derived from that key).
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -16,6 +20,9 @@ public sealed class ChatCompletionsStandIn : IDisposable
     private readonly HttpListener _listener = new();
     private readonly CancellationTokenSource _stop = new();
     private readonly List<JsonObject> _requests = [];
+    private readonly List<(string Key, DateTimeOffset At, int Tokens)> _served = [];
+    private static readonly (string Name, TimeSpan Length, int Budget)[] UsageWindows =
+        [("five_hour", TimeSpan.FromHours(5), 1_000), ("seven_day", TimeSpan.FromDays(7), 10_000)];
 
     public ChatCompletionsStandIn() : this(0)
     {
@@ -32,7 +39,7 @@ public sealed class ChatCompletionsStandIn : IDisposable
             probe.Stop();
         }
         BaseUrl = $"http://127.0.0.1:{port}/v1/";
-        _listener.Prefixes.Add(BaseUrl);
+        _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         _listener.Start();
         _ = Task.Run(ServeAsync);
     }
@@ -57,8 +64,20 @@ public sealed class ChatCompletionsStandIn : IDisposable
     private async Task HandleAsync(HttpListenerContext context)
     {
         var response = context.Response;
+        var key = context.Request.Headers["Authorization"] is { } authorization && authorization.StartsWith("Bearer ", StringComparison.Ordinal)
+            ? authorization["Bearer ".Length..]
+            : "";
         try
         {
+            if (context.Request.HttpMethod == "GET" && context.Request.Url!.AbsolutePath is "/api/oauth/usage" or "/api/oauth/profile")
+            {
+                response.StatusCode = key.Length == 0 ? 401 : 200;
+                if (key.Length == 0) return;
+                response.ContentType = "application/json";
+                var account = context.Request.Url.AbsolutePath.EndsWith("usage", StringComparison.Ordinal) ? Usage(key) : Profile(key);
+                await response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(account.ToJsonString())).ConfigureAwait(false);
+                return;
+            }
             if (context.Request.HttpMethod != "POST" || !context.Request.Url!.AbsolutePath.EndsWith("/chat/completions", StringComparison.Ordinal))
             {
                 response.StatusCode = 404;
@@ -72,6 +91,7 @@ public sealed class ChatCompletionsStandIn : IDisposable
             var promptTokens = CountWords(body["messages"]!.ToJsonString());
             var completionTokens = CountWords(text ?? toolCall?.ToJsonString() ?? "");
             var usage = new JsonObject { ["prompt_tokens"] = promptTokens, ["completion_tokens"] = completionTokens, ["total_tokens"] = promptTokens + completionTokens };
+            lock (_served) _served.Add((key, DateTimeOffset.UtcNow, promptTokens + completionTokens));
             var finish = toolCall is null ? "stop" : "tool_calls";
             if ((bool?)body["stream"] == true)
             {
@@ -122,6 +142,28 @@ public sealed class ChatCompletionsStandIn : IDisposable
             response.Close();
         }
     }
+
+    private JsonObject Usage(string key)
+    {
+        var now = DateTimeOffset.UtcNow;
+        var usage = new JsonObject();
+        foreach (var (name, length, budget) in UsageWindows)
+        {
+            List<(string Key, DateTimeOffset At, int Tokens)> inWindow;
+            lock (_served) inWindow = _served.Where(served => served.Key == key && served.At > now - length).ToList();
+            usage[name] = new JsonObject
+            {
+                ["utilization"] = Math.Min(100, Math.Round(inWindow.Sum(served => served.Tokens) * 100.0 / budget, 1)),
+                ["resets_at"] = inWindow.Count == 0 ? null : (inWindow.Min(served => served.At) + length).ToString("O"),
+            };
+        }
+        return usage;
+    }
+
+    private static JsonObject Profile(string key) => new()
+    {
+        ["organization"] = new JsonObject { ["uuid"] = new Guid(System.Security.Cryptography.MD5.HashData(Encoding.UTF8.GetBytes(key))).ToString() },
+    };
 
     private static (string? Text, JsonObject? ToolCall) Answer(JsonObject body)
     {
