@@ -28,15 +28,24 @@ internal static partial class BundledLocalRuntime {
    if (string.IsNullOrWhiteSpace(body.Metadata)) {
     return Results.Json(new { error = "metadata_required" }, statusCode: 400);
    }
-   var (session, created) = store.CreateOrLoadSession(new BundledLocalDataStore.CreateSessionInput {
-    AccountId = claims.AccountId,
-    Tag = body.Tag,
-    Metadata = body.Metadata,
-    AgentState = body.AgentState,
-    DataEncryptionKey = body.DataEncryptionKey,
-    WorkspaceId = body.WorkspaceId,
-    ProjectId = body.ProjectId,
-   });
+   object session;
+   bool created;
+   try {
+    (session, created) = store.CreateOrLoadSession(new BundledLocalDataStore.CreateSessionInput {
+     AccountId = claims.AccountId,
+     Tag = body.Tag,
+     Metadata = body.Metadata,
+     AgentState = body.AgentState,
+     DataEncryptionKey = body.DataEncryptionKey,
+     WorkspaceId = body.WorkspaceId,
+     ProjectId = body.ProjectId,
+    });
+   } catch (InvalidOperationException refused) when (refused.Message is "workspace_not_found" or "project_not_found"
+     or "workspace_project_mismatch" or "session_purpose_immutable" or "reserved_session_binding_mismatch") {
+    // The store's refusals name their error code: what the account can't see is not found, a
+    // binding that disagrees is a conflict.
+    return Results.Json(new { error = refused.Message }, statusCode: refused.Message.EndsWith("_not_found", StringComparison.Ordinal) ? 404 : 409);
+   }
    // An existing session is returned without an event, so a repeated create does not announce it
    // again.
    if (created) {

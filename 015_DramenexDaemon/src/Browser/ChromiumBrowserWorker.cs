@@ -41,7 +41,7 @@ internal sealed class ChromiumBrowserWorker : IAsyncDisposable
 
     public bool HasExited => _process.HasExited;
 
-    /// <summary>Sends one action and returns its result; a refused action throws with the engine's error.</summary>
+    /// <summary>Sends one action and returns its result; a refused action throws with the engine's error, a bad request of its caller.</summary>
     public async Task<System.Text.Json.JsonElement> CallAsync(string action, object? payload, CancellationToken ct)
     {
         await _gate.WaitAsync(ct).ConfigureAwait(false);
@@ -57,7 +57,7 @@ internal sealed class ChromiumBrowserWorker : IAsyncDisposable
             if (!response.TryGetProperty("id", out var id) || id.GetString() != request.Id)
                 throw new InvalidOperationException($"{ProgramName} answered another request.");
             if (!response.TryGetProperty("ok", out var ok) || ok.ValueKind != System.Text.Json.JsonValueKind.True)
-                throw new InvalidOperationException(response.TryGetProperty("error", out var error) ? error.GetString() : "browser_action_failed");
+                throw new Http.LocalHttpBadRequestException(response.TryGetProperty("error", out var error) ? error.GetString() ?? "browser_action_failed" : "browser_action_failed");
             return response.TryGetProperty("result", out var result) ? result.Clone() : default;
         }
         finally
