@@ -62,7 +62,8 @@ internal static class WorkflowVNextDispatchRouting
     }
 
     /// <summary>
-    /// A provider graph is a single-node "job" graph. Edges may be absent, but if present they must
+    /// A provider graph is a single-node "job" graph whose node is a provider-completion agent (a
+    /// workflow-agent node runs through the graph dispatcher). Edges may be absent, but if present they must
     /// be an array of exactly ProviderEdgeCount items.
     /// </summary>
     public static bool IsProviderGraph(JsonElement graph)
@@ -92,6 +93,7 @@ internal static class WorkflowVNextDispatchRouting
         // Prompt length is counted in UTF-16 code units and must not exceed
         // ProviderMaxPromptLength.
         if (WorkflowVNextAgents.StringProp(node, "kind") != WorkflowVNextRunnerCapabilities.ProviderNodeKind
+            || !WorkflowVNextAgents.IsProviderCompletion(node)
             || WorkflowVNextAgents.ResolveCompletion(node) != WorkflowVNextRunnerCapabilities.ProviderCompletion
             || string.IsNullOrWhiteSpace(WorkflowVNextAgents.StringProp(node, "id"))
             || string.IsNullOrWhiteSpace(WorkflowVNextAgents.StringProp(node, "providerAccountId"))

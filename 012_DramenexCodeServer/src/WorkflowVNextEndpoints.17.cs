@@ -172,10 +172,10 @@ internal static partial class WorkflowVNextEndpoints
                     PublishedVersionId: selected[0].Export.VersionId,
                     InstanceId: selected[0].Instance.InstanceId));
             }
-            // The If-Match value drives optimistic concurrency. Missing resource mappings become
-            // an empty ordinal map.
+            // The If-Match value drives optimistic concurrency. A missing slug is sent as an empty
+            // string (refused as missing_slug), and missing resource mappings become an empty ordinal map.
             var result = await store.ApplyPackageImportAsync(ctx.AccountId, workspaceId,
-                importId, IfMatch(http), request.Slug, dependencies,
+                importId, IfMatch(http), request.Slug ?? string.Empty, dependencies,
                 request.ResourceMappings ?? new Dictionary<string, IReadOnlyDictionary<string, string>>(StringComparer.Ordinal), ct);
             // The ETag header carries the updated import's version tag for the next conditional
             // request.

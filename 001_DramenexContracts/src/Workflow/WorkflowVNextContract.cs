@@ -344,6 +344,7 @@ public static class WorkflowVNextContract
         if (recordKind == "configured-instance")
         {
             WorkflowVNextInputs.ValidateInstanceRecord(document, path, diagnostics);
+            WorkflowVNextLifecycle.ValidateInstanceRecord(document, path, diagnostics);
             if (document.TryGetProperty("concurrency", out var concurrency) && concurrency.ValueKind != JsonValueKind.Undefined)
             {
                 WorkflowVNextConcurrency.ValidatePolicy(concurrency, path + "/concurrency", diagnostics);
