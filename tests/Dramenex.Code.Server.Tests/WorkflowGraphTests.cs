@@ -1,6 +1,10 @@
 using System.Net;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Dramenex.Auth;
+using Dramenex.Cell.Db;
+using Dramenex.Code.Server;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 /// <summary>
@@ -62,6 +66,68 @@ public sealed class WorkflowGraphTests(WorkflowCell cell) : IClassFixture<Workfl
         Assert.Equal(("unsupported", "pears"), (traces["approve"].GetProperty("state").GetString(), traces["approve"].GetProperty("input").GetProperty("run").GetProperty("topic").GetString()));
         Assert.Equal(("skipped", "skipped"), (traces["calc"].GetProperty("state").GetString(), traces["done"].GetProperty("state").GetString()));
         Assert.Equal(0, (await designer.GetAsync($"/vnext/workflow/definitions/{definition}/versions")).Json.GetProperty("value").GetArrayLength());
+    }
+
+    /// <summary>
+    /// The designer signs in as an account of its own, which has no Code client to make a provider account
+    /// (POST /v1/integrations) and grant it to the workflow runtime (PUT …/workflow-runtime-access) until
+    /// it signs in on the Code account (issue 31); the stand-in's provider account and that grant are put
+    /// in the designer's account as those routes store them, as DesignerAsync seeds its workspace.
+    /// </summary>
+    private async Task<string> ProviderAccountAsync(string accountId, string baseUrl)
+    {
+        var options = new CellDatabaseOptions { HomeDirectory = cell.Home, DatabasePath = Path.Combine(cell.Home, "dramenex.db"), Provider = CellDatabaseProviderKind.Sqlite };
+        using var services = new ServiceCollection().AddDramenexCellDatabase(options).BuildServiceProvider();
+        var store = new BundledLocalDataStore(services.GetRequiredService<CellSnapshotStore>(), cell.Home, new InstalledLlmProviderRegistry(cell.Home, includeBuiltIns: true));
+        var created = store.CreateIntegrationAccountWithId(accountId, new BundledLocalDataStore.CreateIntegrationAccountInput
+        {
+            Provider = "openai-compatible", AuthMethodId = "endpoint", Label = "stand-in",
+            TokenPayload = JsonSerializer.Serialize(new { baseUrl, apiKey = "sk-stand-in" }), Models = ["stand-in"],
+        });
+        await new ProviderApplicationGrantStore(options).UpsertAsync(accountId, created.Id, "app.dramenex-workflow-runtime", "app.dramenex-code");
+        return created.Id;
+    }
+
+    // A published workflow whose only node is a workflow-agent node runs through the graph dispatcher on the
+    // LLM stand-in, twice, each answer computed from that run's input.
+    [Fact]
+    public async Task LoneWorkflowAgentNodeRunsOnTheStandInLlm()
+    {
+        var (designer, workspace) = await cell.DesignerAsync();
+        var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+        start.ArgumentList.Add(Path.Combine(LinkedCell.Checkout, "stubs/llm/program/bin/Debug/net10.0/Dramenex.Stubs.Llm.dll"));
+        start.ArgumentList.Add("0");
+        using var llm = System.Diagnostics.Process.Start(start)!;
+        try
+        {
+            var baseUrl = await llm.StandardOutput.ReadLineAsync();
+            // The host's custom provider serves the model a Code client names.
+            var code = await cell.SignInAsync("Ada");
+            Assert.Equal(HttpStatusCode.OK, (await code.PutAsync("/v1/llm/providers/openai-compatible/models", new { models = new[] { "stand-in" } })).Status);
+            var provider = await ProviderAccountAsync(designer.AccountId, baseUrl!);
+
+            var agent = Node($$"""{ "id": "ask", "kind": "agent", "agent": "workflow-agent", "providerAccountId": "{{provider}}", "model": "stand-in", "prompt": "Name the topic.", "tools": [], "inputBindings": { "topic": "$.input.topic" } }""");
+            var (definition, version) = await PublishAsync(designer, workspace, "asker", Graph([agent], []));
+            var instance = (await designer.PostAsync("/vnext/workflow/instances", new { definitionId = definition, versionId = version, slug = "asker", trigger = new { kind = "manual" } })).Json.GetProperty("id").GetString();
+            foreach (var topic in new[] { "apples", "pears" })
+            {
+                var started = await designer.PostAsync($"/vnext/workflow/instances/{instance}/runs", new { inputs = new { topic } });
+                Assert.Equal(HttpStatusCode.Created, started.Status);
+                JsonElement run;
+                for (var attempt = 0; ; attempt++)
+                {
+                    run = (await designer.GetAsync($"/vnext/workflow/runs/{started.Json.GetProperty("id").GetString()}")).Json;
+                    if (run.GetProperty("state").GetString() is "succeeded" or "failed" || attempt == 120) break;
+                    await Task.Delay(250);
+                }
+                Assert.True(run.GetProperty("state").GetString() == "succeeded", run.GetRawText());
+                Assert.Contains($"\"topic\":\"{topic}\"", run.GetProperty("result").GetProperty("text").GetString());
+            }
+        }
+        finally
+        {
+            llm.Kill(entireProcessTree: true);
+        }
     }
 
     // An instance with a desiredState outside the lifecycle's states and a package import applied without a
