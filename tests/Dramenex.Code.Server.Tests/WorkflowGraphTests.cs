@@ -68,6 +68,29 @@ public sealed class WorkflowGraphTests(WorkflowCell cell) : IClassFixture<Workfl
         Assert.Equal(0, (await designer.GetAsync($"/vnext/workflow/definitions/{definition}/versions")).Json.GetProperty("value").GetArrayLength());
     }
 
+    // A parallel fork's branches are each evaluated on the fork's input and the all-join takes their outputs in
+    // stable-id order, which the log after it passes on.
+    [Fact]
+    public async Task DraftTestJoinsParallelBranches()
+    {
+        var (designer, workspace) = await cell.DesignerAsync();
+        var graph = Graph(
+            [Node("""{ "id": "fork", "kind": "parallel", "parallel": { "role": "fork", "maxConcurrency": 2 } }"""),
+             Node("""{ "id": "b", "kind": "map", "map": { "kind": "property", "property": "run" } }"""),
+             Node("""{ "id": "a", "kind": "map", "map": { "kind": "constant", "value": 7 } }"""),
+             Node("""{ "id": "join", "kind": "parallel", "parallel": { "role": "join", "forkNodeId": "fork", "joinPolicy": "all", "resultOrdering": "stable-id" } }"""),
+             Node("""{ "id": "done", "kind": "log", "level": "info", "message": "joined" }""")],
+            [Node("""{ "from": "fork", "to": "b" }"""), Node("""{ "from": "fork", "to": "a" }"""),
+             Node("""{ "from": "b", "to": "join" }"""), Node("""{ "from": "a", "to": "join" }"""), Node("""{ "from": "join", "to": "done" }""")]);
+        var definition = (await designer.PostAsync("/vnext/workflow/definitions", new { workspaceId = workspace, slug = "forked", name = "forked", graph })).Json.GetProperty("id").GetString();
+
+        var test = await designer.PostAsync($"/vnext/workflow/definitions/{definition}/draft/test", new { runInputs = new { topic = "figs" } });
+        Assert.True(test.Json.GetProperty("outcome").GetString() == "succeeded", test.Body);
+        var joined = Traces(test)["done"].GetProperty("output").GetProperty("branches");
+        Assert.Equal(("a", 7), (joined[0].GetProperty("nodeId").GetString(), joined[0].GetProperty("output").GetInt32()));
+        Assert.Equal(("b", "figs"), (joined[1].GetProperty("nodeId").GetString(), joined[1].GetProperty("output").GetProperty("topic").GetString()));
+    }
+
     /// <summary>
     /// The designer signs in as an account of its own, which has no Code client to make a provider account
     /// (POST /v1/integrations) and grant it to the workflow runtime (PUT …/workflow-runtime-access) until
