@@ -73,9 +73,9 @@ internal sealed class ProjectIntelligenceWorkflowService
         if (!JsonNode.DeepEquals(JsonNode.Parse(draft.Graph.GetRawText()), graph)) throw new InvalidOperationException("idempotency_key_reused");
         // The highest version number is the one checked and reused.
         var publishedVersion = await context.WorkflowVNextPublishedVersions.AsNoTracking().Where(row => row.AccountId == actor.AccountId && row.DefinitionId == definition.Id).OrderByDescending(row => row.VersionNumber).FirstOrDefaultAsync(ct);
-        // Serializes by default as one object with Key and Value properties, the shape compared
-        // against a stored version.
-        var permissions = JsonNode.Parse(JsonSerializer.Serialize(new[] { new KeyValuePair<string, string>("project.intelligence", projectId) }))!;
+        // One name/scope object, as WorkflowVNextAgents.ReadPermissions reads a grant, the shape
+        // compared against a stored version.
+        var permissions = JsonNode.Parse(JsonSerializer.Serialize(new[] { new { name = "project.intelligence", scope = projectId } }))!;
         var version = publishedVersion is null ? await _workflows.PublishSupportedVersionAsync(actor.AccountId, definition.Id, draft.Etag, null, permissions, ct) : await _workflows.GetVersionAsync(actor.AccountId, publishedVersion.Id, ct);
         // A reused version must carry exactly the current graph, no runtime and the single project
         // permission.

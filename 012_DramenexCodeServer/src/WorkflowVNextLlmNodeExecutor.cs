@@ -163,7 +163,8 @@ internal sealed partial class WorkflowVNextLlmNodeExecutor : IWorkflowVNextLlmNo
             ResolveModelPricing(profile.ModelCatalog, model),
             fatalFailure,
             WorkflowVNextLlmStructuredOutput.GetResponseSchema(node));
-        var providerHttpClients = new WorkflowVNextProviderHttpClientFactory(_httpClients);
+        // One provider round per iteration the budget allows.
+        var providerHttpClients = new WorkflowVNextProviderHttpClientFactory(_httpClients, workflowAgent ? WorkflowVNextAgents.ResolveMaxIterations(node) : 1);
         var effectStarted = false;
         Task BeforeProviderRequest(CancellationToken _)
         {
@@ -209,14 +210,16 @@ internal sealed partial class WorkflowVNextLlmNodeExecutor : IWorkflowVNextLlmNo
         if (Encoding.UTF8.GetByteCount(text) > MaxResponseBytes)
             throw new WorkflowVNextLlmNodeException("provider_response_too_large", "provider");
         await AppendProviderUsageReceiptAsync(invocation, providerAccountId, model, budget, null, cancellationToken).ConfigureAwait(false);
-        var output = new JsonObject
-        {
-            ["status"] = "succeeded",
-            ["completion"] = WorkflowVNextRunnerCapabilities.ProviderCompletion,
-            ["providerAccountId"] = providerAccountId,
-            ["model"] = model,
-            ["text"] = text,
-        };
+        JsonNode output = WorkflowVNextLlmStructuredOutput.GetResponseSchema(node) is { } responseSchema
+            ? WorkflowVNextLlmStructuredOutput.ParseResult(responseSchema, text)
+            : new JsonObject
+            {
+                ["status"] = "succeeded",
+                ["completion"] = WorkflowVNextRunnerCapabilities.ProviderCompletion,
+                ["providerAccountId"] = providerAccountId,
+                ["model"] = model,
+                ["text"] = text,
+            };
         return new WorkflowVNextLlmNodeResult(
             output, model, (long)System.Diagnostics.Stopwatch.GetElapsedTime(started).TotalMilliseconds,
             budget.PromptTokens, budget.CompletionTokens, budget.TotalTokens, budget.UsageEstimated, budget.CostUsd);

@@ -41,7 +41,7 @@ internal sealed class WorkflowVNextMafCheckpointStore : Microsoft.Agents.AI.Work
     }
 
     /// <summary>
-    /// Scales with the node limit. With MaxNodes = 10 this allows 24 checkpoints. Overflow throws
+    /// Scales with the node limit. With MaxNodes = 16 this allows 36 checkpoints. Overflow throws
     /// instead of wrapping.
     /// </summary>
     internal static int MaxStoredCheckpoints =>

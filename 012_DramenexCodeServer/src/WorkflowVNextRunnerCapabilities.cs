@@ -1,12 +1,13 @@
 namespace Dramenex.Code.Server;
 
 /// <summary>
-/// Limits of the graph runner. MaxNodes = 10 is the value the checkpoint store's comment states
-/// (24 checkpoints = 10 * 2 + 4).
+/// Limits of the graph runner. MaxNodes = 16 admits the program's own templates (the project
+/// intelligence onboarding has 14 nodes) and matches the published runtime's retry subgraph limit;
+/// the checkpoint store keeps 16 * 2 + 4 = 36 checkpoints.
 /// </summary>
 internal static class WorkflowVNextRunnerCapabilities
 {
-    public const int MaxNodes = 10;
+    public const int MaxNodes = 16;
     // A graph the runner takes fits in one portable workflow file.
     public const int MaxGraphBytes = Dramenex.Contracts.Workflow.WorkflowVNextPortable.MaxFileBytes;
 

@@ -1,8 +1,10 @@
 // Stand-in for an OpenAI-compatible LLM provider (POST {base}/chat/completions, plain and SSE
 // streaming). It is no model: the answer is computed from the request. When tools are offered and
 // the last message is the user's, it calls the first tool, filling each string parameter of its
-// schema with the last word of the user's message; after a tool result it answers
-// "Tool result: <content>"; otherwise it answers "You said: <text>". Usage counts words.
+// schema with the first of its enum values or else the last word of the user's message; after a tool
+// result it answers "Tool result: <content>"; otherwise it answers "You said: <text>". Asked for a
+// json_schema response_format, it answers a value of that schema whose strings hold that answer
+// (cut to their maxLength), arrays empty, numbers at their minimum. Usage counts words.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -127,8 +129,9 @@ public sealed class ChatCompletionsStandIn : IDisposable
     {
         var messages = body["messages"]!.AsArray();
         var last = messages[^1]!.AsObject();
+        var responseSchema = (string?)body["response_format"]?["type"] == "json_schema" ? body["response_format"]!["json_schema"]?["schema"] : null;
         if ((string?)last["role"] == "tool")
-            return ($"Tool result: {ContentText(last["content"])}", null);
+            return (Shaped(responseSchema, $"Tool result: {ContentText(last["content"])}"), null);
         var userText = ContentText(last["content"]);
         if (body["tools"] is JsonArray { Count: > 0 } tools)
         {
@@ -137,7 +140,7 @@ public sealed class ChatCompletionsStandIn : IDisposable
             var arguments = new JsonObject();
             if (function["parameters"]?["properties"] is JsonObject properties)
                 foreach (var (name, schema) in properties)
-                    if ((string?)schema?["type"] == "string") arguments[name] = lastWord;
+                    if ((string?)schema?["type"] == "string") arguments[name] = schema!["enum"] is JsonArray { Count: > 0 } values ? values[0]!.DeepClone() : lastWord;
             return (null, new JsonObject
             {
                 ["id"] = $"call_{messages.Count}",
@@ -145,8 +148,21 @@ public sealed class ChatCompletionsStandIn : IDisposable
                 ["function"] = new JsonObject { ["name"] = (string?)function["name"], ["arguments"] = arguments.ToJsonString() }
             });
         }
-        return ($"You said: {userText}", null);
+        return (Shaped(responseSchema, $"You said: {userText}"), null);
     }
+
+    private static string Shaped(JsonNode? schema, string text) => schema is null ? text : Instance(schema, text)?.ToJsonString() ?? "null";
+
+    private static JsonNode? Instance(JsonNode? schema, string text) => (string?)schema?["type"] switch
+    {
+        "object" => new JsonObject((schema!["properties"] as JsonObject ?? []).Select(property => KeyValuePair.Create(property.Key, Instance(property.Value, text)))),
+        "array" => new JsonArray(),
+        "integer" or "number" => schema!["minimum"]?.DeepClone() ?? 0,
+        "boolean" => false,
+        "string" when schema!["enum"] is JsonArray { Count: > 0 } values => values[0]!.DeepClone(),
+        "string" => text[..Math.Min(text.Length, (int?)schema!["maxLength"] ?? text.Length)],
+        _ => null
+    };
 
     private static string ContentText(JsonNode? content) => content switch
     {

@@ -16,6 +16,8 @@ internal sealed record ChatCompletionRequest
     public int? MaxTokens { get; init; }
     public int? MaxCompletionTokens { get; init; }
     public string? ReasoningEffort { get; init; }
+    /// <summary>OpenAI's response_format: a json_schema or json_object descriptor.</summary>
+    public object? ResponseFormat { get; init; }
     /// <summary>Provider options such as Ollama's num_ctx / num_predict.</summary>
     public ChatCompletionProviderOptions? Options { get; init; }
     public string? KeepAlive { get; init; }

@@ -547,7 +547,7 @@ public sealed class NativeChatClientLlmProvider
             {
                 // Each property is accepted once and only with the expected JSON type. Any other
                 // name, a repeat, or a wrong type throws.
-                case "kind" when !hasKind && property.Value.ValueKind == JsonValueKind.String:
+                case "type" when !hasKind && property.Value.ValueKind == JsonValueKind.String:
                     kind = property.Value.GetString();
                     hasKind = true;
                     break;

@@ -188,9 +188,22 @@ public sealed class CliProxyChatClient : IChatClient
                 ? ResolveReasoningEffort(options)
                 : null,
             Options = providerOptions,
-            KeepAlive = _requestDefaults?.KeepAlive
+            KeepAlive = _requestDefaults?.KeepAlive,
+            ResponseFormat = ToResponseFormat(options?.ResponseFormat)
         };
     }
+
+    /// <summary>A schema goes out as json_schema, plain JSON as json_object; text sends none.</summary>
+    private static object? ToResponseFormat(ChatResponseFormat? format) => format switch
+    {
+        ChatResponseFormatJson { Schema: { } schema } json => new
+        {
+            type = "json_schema",
+            json_schema = new { name = json.SchemaName ?? "structured_response", description = json.SchemaDescription, schema }
+        },
+        ChatResponseFormatJson => new { type = "json_object" },
+        _ => null
+    };
 
     private string ResolveModel(ChatOptions? options)
     {
