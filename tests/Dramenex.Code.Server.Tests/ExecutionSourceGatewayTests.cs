@@ -15,7 +15,7 @@ public sealed class ExecutionSourceGatewayTests : IDisposable
 
     public void Dispose() => Directory.Delete(_repo, recursive: true);
 
-    private static string Git(string cwd, params string[] args)
+    internal static string Git(string cwd, params string[] args)
     {
         var start = new ProcessStartInfo("git") { WorkingDirectory = cwd, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var arg in args) start.ArgumentList.Add(arg);
