@@ -187,7 +187,7 @@ internal static partial class BundledLocalRuntime
             string executionEnvironmentId,
             ReconcileExecutionEnvironmentSessionsBody body) =>
         {
-            var actor = RequireAccount(context, deviceAuth);
+            var actor = await RequireRestAccountAsync(context, deviceAuth);
             var normalizedMachineId = NormalizeRequired(body.MachineId, nameof(body.MachineId));
             var normalizedExecutionEnvironmentId = NormalizeRequired(executionEnvironmentId, nameof(executionEnvironmentId));
             var plan = CellSessionExecutionEnvironmentRebindPlanner.Plan(
