@@ -30,11 +30,12 @@ internal sealed class WorkflowRunExecutor
     private readonly IInstalledPackageDirectory? installedPackages;
     private readonly Dramenex.Extensions.Abstractions.Registry.IContributionRegistry<Dramenex.Extensions.Abstractions.Llm.IDramenexLlmProvider>? llmContributions;
     private readonly ContributionConfigurationService? contributionConfigurations;
+    private readonly DaemonControlRouter? machineRouter;
     public const int MaxCausationDepth = 8;
     public const string CustomEventPrefix = "workflow.custom.";
     private readonly Dramenex.Contracts.Workflow.WorkflowVNextAgentStore agentRuntime;
 
-    public WorkflowRunExecutor(IDbContextFactory<CellDbContext> contextFactory, WorkflowStateStore state, DomainEventStore events, DurableExecutionStore executions, SandboxedTypeScriptRuntime typescript, IWorkflowMcpInvoker mcp, IWorkflowSessionSpawner sessions, IWorkflowMachineGateway? gateway = null, IWorkflowSideEffectInterceptor? interceptor = null, WorkflowCatalogStore? catalog = null, Dramenex.CodeAgent.Runtime.AdapterRegistry? adapterRegistry = null, System.Net.Http.IHttpClientFactory? httpClientFactory = null, BundledLocalDataStore? providerProfiles = null, Dramenex.Auth.IProviderApplicationGrantStore? providerApplicationGrants = null, InstalledLlmProviderRegistry? installedLlmProviders = null, IInstalledPackageDirectory? installedPackages = null, Dramenex.Extensions.Abstractions.Registry.IContributionRegistry<Dramenex.Extensions.Abstractions.Llm.IDramenexLlmProvider>? llmContributions = null, ContributionConfigurationService? contributionConfigurations = null)
+    public WorkflowRunExecutor(IDbContextFactory<CellDbContext> contextFactory, WorkflowStateStore state, DomainEventStore events, DurableExecutionStore executions, SandboxedTypeScriptRuntime typescript, IWorkflowMcpInvoker mcp, IWorkflowSessionSpawner sessions, IWorkflowMachineGateway? gateway = null, IWorkflowSideEffectInterceptor? interceptor = null, WorkflowCatalogStore? catalog = null, Dramenex.CodeAgent.Runtime.AdapterRegistry? adapterRegistry = null, System.Net.Http.IHttpClientFactory? httpClientFactory = null, BundledLocalDataStore? providerProfiles = null, Dramenex.Auth.IProviderApplicationGrantStore? providerApplicationGrants = null, InstalledLlmProviderRegistry? installedLlmProviders = null, IInstalledPackageDirectory? installedPackages = null, Dramenex.Extensions.Abstractions.Registry.IContributionRegistry<Dramenex.Extensions.Abstractions.Llm.IDramenexLlmProvider>? llmContributions = null, ContributionConfigurationService? contributionConfigurations = null, DaemonControlRouter? machineRouter = null)
     {
         this.contextFactory = contextFactory;
         this.stateStore = state;
@@ -54,6 +55,7 @@ internal sealed class WorkflowRunExecutor
         this.installedPackages = installedPackages;
         this.llmContributions = llmContributions;
         this.contributionConfigurations = contributionConfigurations;
+        this.machineRouter = machineRouter;
         agentRuntime = WorkflowVNextAgents.CreateStore();
     }
 
@@ -72,6 +74,7 @@ internal sealed class WorkflowRunExecutor
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         row.State = "running"; row.FinishedAt = null; row.ErrorCode = null; row.UpdatedAt = now;
         await context.SaveChangesAsync(cancellationToken);
+        CellWorkflowRunNode? current = null;
         try
         {
             if (caller is null)
@@ -88,7 +91,7 @@ internal sealed class WorkflowRunExecutor
                 if (row.CancelRequested) throw new OperationCanceledException();
                 var nodeId = node.GetProperty("id").GetString()!;
                 var kind = node.GetProperty("kind").GetString()!;
-                var current = await context.WorkflowRunNodes.SingleAsync(item => item.AccountId == accountId && item.RunId == row.Id && item.NodeId == nodeId, cancellationToken);
+                current = await context.WorkflowRunNodes.SingleAsync(item => item.AccountId == accountId && item.RunId == row.Id && item.NodeId == nodeId, cancellationToken);
                 if (string.Equals(current.State, "succeeded", StringComparison.Ordinal) && !string.IsNullOrWhiteSpace(current.OutputJson)) { steps[nodeId] = JsonNode.Parse(current.OutputJson); continue; }
                 if (kind == "agent" && current.ErrorCode is "provider_call_in_flight" or "provider_outcome_unknown")
                 {
@@ -119,6 +122,8 @@ internal sealed class WorkflowRunExecutor
             };
             row.FinishedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(); row.UpdatedAt = row.FinishedAt.Value;
         }
+        // The node that was running when the run stopped ends with the run's state and error.
+        if (current is { State: "running" }) { current.State = row.State; current.ErrorCode = row.ErrorCode; current.UpdatedAt = row.UpdatedAt; }
         var persistenceToken = row.State == "cancelled" ? CancellationToken.None : cancellationToken;
         var completionEvent = await DomainEventStore.StageAsync(context, new DomainEventWrite(
             accountId,
@@ -500,10 +505,44 @@ internal sealed class WorkflowRunExecutor
             if (receipt is not null && receipt.Status is "dispatched" or "pending" && receipt.ProviderKey is { } existingExecutionId && !string.IsNullOrWhiteSpace(existingExecutionId))
             { return await WaitForCommandAsync(run, node.GetProperty("id").GetString()!, idempotency, workflow.AccountId, existingExecutionId, cancellationToken); }
         }
-        var submitted = await executionStore.SubmitAsync(new DurableExecutionSubmit(workflow.AccountId, targetId, targetId, idempotency, command, node.TryGetProperty("cwd", out var cwd) ? cwd.GetString() ?? "." : ".", 30000, null, caller?.PrincipalId), cancellationToken);
+        // The target is an execution environment: the command runs on its machine, in the workspace's folder.
+        string? machineId, workspaceRoot;
+        await using (var lookup = await contextFactory.CreateDbContextAsync(cancellationToken))
+        {
+            machineId = await lookup.ExecutionEnvironments.AsNoTracking().Where(row => row.AccountId == workflow.AccountId && row.Id == targetId).Select(row => row.MachineId).SingleOrDefaultAsync(cancellationToken);
+            workspaceRoot = await lookup.Workspaces.AsNoTracking().Where(row => row.AccountId == workflow.AccountId && row.Id == workflow.WorkspaceId).Select(row => row.Cwd).SingleOrDefaultAsync(cancellationToken);
+        }
+        if (string.IsNullOrWhiteSpace(machineId) || string.IsNullOrWhiteSpace(workspaceRoot)) throw new WorkflowAuthorizationException("missing_enumerated_resource");
+        var submitted = await executionStore.SubmitAsync(new DurableExecutionSubmit(workflow.AccountId, machineId, targetId, idempotency, command, node.TryGetProperty("cwd", out var cwd) ? cwd.GetString() ?? "." : ".", 30000, null, caller?.PrincipalId), cancellationToken);
         await UpsertReceiptAsync(run, node.GetProperty("id").GetString()!, idempotency, "dispatched", submitted.Id, $"{{\"executionId\":\"{submitted.Id}\",\"state\":\"{submitted.State}\"}}", cancellationToken);
         if (sideEffectInterceptor is not null) await sideEffectInterceptor.AfterCommandDispatchedAsync(submitted.Id, cancellationToken);
+        // Only the attempt that moves the queued row to running runs the command; another waits for its outcome.
+        if (submitted.State == DurableExecutionStates.Queued && await executionStore.TryMarkRunningAsync(workflow.AccountId, submitted.Id, cancellationToken) is { Started: true })
+            await RunCommandOnMachineAsync(submitted, Path.Combine(workspaceRoot, submitted.Cwd), cancellationToken);
         return await WaitForCommandAsync(run, node.GetProperty("id").GetString()!, idempotency, workflow.AccountId, submitted.Id, cancellationToken);
+    }
+
+    /// <summary>Runs a started execution on its machine and finishes it with the command's output; a cancel request stops it.</summary>
+    private async Task RunCommandOnMachineAsync(DurableExecutionSnapshot execution, string directory, CancellationToken cancellationToken)
+    {
+        if (machineRouter is null) throw new WorkflowAuthorizationException("workflow_machine_unavailable");
+        using var stop = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, executionStore.RegisterLiveWait(execution.Id));
+        try
+        {
+            var result = await machineRouter.RunCommandAsync(execution.AccountId, execution.MachineId, new DaemonRunCommandRequest(
+                execution.MachineId, execution.Command, directory, [], new Dictionary<string, string>(), Math.Max(1, execution.TimeoutMs / 1000)), stop.Token);
+            var state = result.TimedOut ? DurableExecutionStates.TimedOut : result.ExitCode == 0 ? DurableExecutionStates.Succeeded : DurableExecutionStates.Failed;
+            await executionStore.CompleteAsync(execution.AccountId, execution.Id, state, result.TimedOut ? null : result.ExitCode,
+                state == DurableExecutionStates.Succeeded ? null : result.TimedOut ? "timed_out" : "command_failed", result.Stdout, result.Stderr, CancellationToken.None);
+        }
+        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+        {
+            await executionStore.CompleteAsync(execution.AccountId, execution.Id, DurableExecutionStates.Cancelled, null, "cancelled", null, null, CancellationToken.None);
+        }
+        catch (Dramenex.Auth.DeviceAuthException error)
+        {
+            await executionStore.CompleteAsync(execution.AccountId, execution.Id, DurableExecutionStates.Failed, null, error.Code, null, null, CancellationToken.None);
+        }
     }
 
     private async Task<JsonElement> WaitForCommandAsync(CellWorkflowRun run, string nodeId, string idempotency, string accountId, string executionId, CancellationToken cancellationToken)
@@ -514,7 +553,13 @@ internal sealed class WorkflowRunExecutor
             var snapshot = await executionStore.GetAsync(accountId, executionId, cancellationToken);
             if (snapshot is not null && DurableExecutionStates.Terminal.Contains(snapshot.State))
             {
-                var json = $"{{\"executionId\":\"{snapshot.Id}\",\"state\":\"{snapshot.State}\",\"exitCode\":{snapshot.ExitCode?.ToString() ?? "null"}}}";
+                var output = (await executionStore.ReadOutputAsync(accountId, executionId, 0, cancellationToken)).Chunks;
+                var json = System.Text.Json.JsonSerializer.Serialize(new
+                {
+                    executionId = snapshot.Id, state = snapshot.State, exitCode = snapshot.ExitCode,
+                    stdout = string.Concat(output.Where(chunk => chunk.Stream == "stdout").Select(chunk => chunk.Text)),
+                    stderr = string.Concat(output.Where(chunk => chunk.Stream == "stderr").Select(chunk => chunk.Text)),
+                });
                 await UpsertReceiptAsync(run, nodeId, idempotency, "confirmed", snapshot.Id, json, cancellationToken);
                 if (!string.Equals(snapshot.State, "succeeded", StringComparison.Ordinal)) throw new WorkflowPayloadException(snapshot.ErrorCode ?? snapshot.State);
                 return System.Text.Json.JsonDocument.Parse(json).RootElement.Clone();

@@ -294,6 +294,8 @@ sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdkActionExe
             return await CommandOutputAsync(transition.Snapshot, cancellationToken);
         if (!transition.Started) throw Failure("command_outcome_unknown", "outcome-unknown");
 
+        // A cancel request through the execution's routes stops the call to the machine.
+        using var stop = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, durableExecutions.RegisterLiveWait(existing.Id));
         try
         {
             var response = await gateway.ExecuteCommandAsync(new
@@ -301,9 +303,10 @@ sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdkActionExe
                     authority.AccountId, authority.Workspace.Id, target.MachineId ?? target.TargetId,
                     target.TargetId, target.ExecutionEnvironmentId ?? target.TargetId,
                     authority.Workspace.Cwd, command, argv, cwd, timeoutMs, idempotencyKey,
-                    ScopedCaller(authority, "target.command")), cancellationToken);
-            // Only a literal true counts as completion. Anything else leaves the outcome unknown.
-            if (!response.TryGetProperty("completed", out var completedElement) || completedElement.ValueKind != JsonValueKind.True)
+                    ScopedCaller(authority, "target.command")), stop.Token);
+            // The daemon answers ok when the command's outcome is known (an exit code, a timeout or a
+            // cancel). Only a literal true counts as completion. Anything else leaves the outcome unknown.
+            if (!response.TryGetProperty("ok", out var completedElement) || completedElement.ValueKind != JsonValueKind.True)
                 throw Failure("command_outcome_unknown", "outcome-unknown");
             // Success needs exit code 0 with neither timedOut nor cancelled set to true. When both
             // flags are set, timed_out wins.

@@ -1,0 +1,182 @@
+using System.Diagnostics;
+using System.Net;
+using System.Text;
+using System.Text.Json;
+using Dramenex.Auth;
+using Sodium;
+using Xunit;
+
+/// <summary>
+/// Ada's linked machine with the Workflow Designer installed on the host (development mode), so the Code app opens
+/// the designer on her account; her project and workspace are made through POST /v1/projects.
+/// </summary>
+public sealed class CommandCell() : LinkedCell(
+    ("DRAMENEX_SUITE_DEVELOPMENT_MODE", "1"),
+    ("DRAMENEX_INSTALLED_APPLICATIONS", "app.dramenex-code,app.dramenex-workflow-designer"));
+
+/// <summary>Workflow steps that run a command on the linked machine: the v1 run-command node and the vNext target-command node.</summary>
+public sealed class WorkflowCommandTests(CommandCell cell) : IClassFixture<CommandCell>
+{
+    private const string Hello = "echo hello-$((6*7)); pwd";
+
+    /// <summary>A workspace of Ada's on the machine's environment, and the designer signed in on her account.</summary>
+    private async Task<(SignedInAccount Designer, string Workspace, string Folder)> WorkspaceAsync()
+    {
+        var folder = Directory.CreateTempSubdirectory("dramenex-command-").FullName;
+        var project = await cell.Ada.PostAsync("/v1/projects", new { title = "Commands", workspace = new { cwd = folder, executionEnvironmentId = cell.EnvironmentId } });
+        Assert.True(project.Status == HttpStatusCode.Created, project.ToString());
+        return (await DesignerAsync(), project.Json.GetProperty("project").GetProperty("initialWorkspaceId").GetString()!, folder);
+    }
+
+    /// <summary>The Code app opens the designer: admission consent, an activation with its keys, the signed nonce redeemed, its session.</summary>
+    private async Task<SignedInAccount> DesignerAsync()
+    {
+        if ((await cell.Ada.GetAsync("/v1/workflow-creator/admissions")).Json.GetProperty("requiresConsent").GetBoolean())
+            await cell.Ada.PostAsync("/v1/workflow-creator/admissions/consent", new { contractKind = "workflow-creator-admission-consent", consentVersion = "workflow-creator-admission-v1" });
+        var (signing, dpop) = (PublicKeyAuth.GenerateKeyPair(), PublicKeyAuth.GenerateKeyPair());
+        string Url(byte[] key) => Dramenex.Crypto.Base64Codec.EncodeUrl(key);
+        var activation = (await cell.Ada.PostAsync("/v1/workflow-creator/activations", new
+        {
+            signingPublicKey = Url(signing.PublicKey), keyExchangePublicKey = Url(PublicKeyBox.GenerateKeyPair().PublicKey),
+            dpopPublicJwk = new { kty = "OKP", crv = "Ed25519", x = Url(dpop.PublicKey) },
+        })).Json;
+        var (id, nonce, now) = (activation.GetProperty("activationId").GetString()!, activation.GetProperty("nonce").GetString()!, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+        byte[] Sign(string message) => PublicKeyAuth.SignDetached(Encoding.UTF8.GetBytes(message), signing.PrivateKey);
+        await cell.Ada.SendAsync(HttpMethod.Post, $"/v1/workflow-creator/activations/{id}/redeem",
+            new { nonce, timestampMs = now, signature = Url(Sign(DeviceSignature.BuildWorkflowCreatorActivationMessage(id, nonce, now))) }, signedIn: false);
+        const string product = "dramenex-workflow-designer";
+        var session = await cell.Ada.SendAsync(HttpMethod.Post, "/v3/auth/native/sessions", new
+        {
+            publicKey = Convert.ToBase64String(signing.PublicKey), timestampMs = now, product, label = "designer", dpopPublicKey = Convert.ToBase64String(dpop.PublicKey),
+            signature = Convert.ToBase64String(Sign(DeviceSignature.BuildCanonicalMessage(product, now, signing.PublicKey, dpop.PublicKey))),
+        }, signedIn: false);
+        Assert.True(session.Status == HttpStatusCode.OK, session.ToString());
+        return new SignedInAccount(cell, cell.Ada.AccountId, session.Json.GetProperty("accessToken").GetString()!, dpop);
+    }
+
+    /// <summary>Saves, deploys and runs a v1 workflow whose one node runs the command; returns the run's path.</summary>
+    private static async Task<string> StartV1Async(SignedInAccount designer, string workspace, string targetId, string command)
+    {
+        var slug = "cmd-" + Guid.NewGuid().ToString("N")[..8];
+        var saved = await designer.PutAsync($"/v1/workspaces/{workspace}/workflows/{slug}", new
+        {
+            name = slug, trigger = new { kind = "manual" }, edges = Array.Empty<object>(),
+            nodes = new[] { new { id = "run", kind = "dramenex-action", action = "run-command", targetId, command } },
+        });
+        Assert.True(saved.Status == HttpStatusCode.OK, saved.ToString());
+        Assert.Equal(HttpStatusCode.OK, (await designer.PostAsync($"/v1/workspaces/{workspace}/workflows/{slug}/deploy")).Status);
+        var run = await designer.PostAsync($"/v1/workspaces/{workspace}/workflows/{slug}/run", new { });
+        return $"/v1/workspaces/{workspace}/workflows/{slug}/runs/{run.Json.GetProperty("id").GetString()}";
+    }
+
+    /// <summary>Publishes a vNext definition whose target-command node runs the command (target.command granted) and runs it; returns the run's path.</summary>
+    private static async Task<string> StartVNextAsync(SignedInAccount designer, string workspace, string targetId, string command)
+    {
+        var slug = "tc-" + Guid.NewGuid().ToString("N")[..8];
+        var graph = new
+        {
+            name = slug, executionProfile = "job", trigger = new { kind = "manual" }, edges = Array.Empty<object>(),
+            nodes = new[] { new { id = "cmd", kind = "target-command", targetId, command } },
+        };
+        var definition = (await designer.PostAsync("/vnext/workflow/definitions", new { workspaceId = workspace, slug, name = slug, graph })).Json.GetProperty("id").GetString();
+        var version = await designer.PostAsync($"/vnext/workflow/definitions/{definition}/versions", new { permissions = new[] { new { name = "target.command", scope = targetId } } });
+        Assert.True(version.Status == HttpStatusCode.Created, version.ToString());
+        var instance = await designer.PostAsync("/vnext/workflow/instances", new { definitionId = definition, versionId = version.Json.GetProperty("id").GetString(), slug, trigger = new { kind = "manual" } });
+        var run = await designer.PostAsync($"/vnext/workflow/instances/{instance.Json.GetProperty("id").GetString()}/runs", new { inputs = new { } });
+        return $"/vnext/workflow/runs/{run.Json.GetProperty("id").GetString()}";
+    }
+
+    private static async Task<JsonElement> FinishedAsync(SignedInAccount designer, string run)
+    {
+        for (var attempt = 0; ; attempt++)
+        {
+            var read = (await designer.GetAsync(run)).Json;
+            if (read.GetProperty("state").GetString() is "succeeded" or "failed" or "cancelled" || attempt == 160) return read;
+            await Task.Delay(250);
+        }
+    }
+
+    /// <summary>The execution's command and output read back through GET /v1/executions/{id} and …/output.</summary>
+    private static async Task AssertExecutionAsync(SignedInAccount designer, string executionId, string folder)
+    {
+        var execution = (await designer.GetAsync($"/v1/executions/{executionId}")).Json;
+        Assert.Equal((Hello, "succeeded", 0), (execution.GetProperty("command").GetString(), execution.GetProperty("state").GetString(), execution.GetProperty("exitCode").GetInt32()));
+        var output = (await designer.GetAsync($"/v1/executions/{executionId}/output")).Json.GetProperty("chunks");
+        Assert.Equal($"hello-42\n{folder}\n", string.Concat(output.EnumerateArray().Where(chunk => chunk.GetProperty("stream").GetString() == "stdout").Select(chunk => chunk.GetProperty("text").GetString())));
+    }
+
+    // A v1 run-command node runs on the environment's machine in the workspace's folder; the node's output and
+    // the execution hold the command and its output.
+    [Fact]
+    public async Task V1RunCommandNodeRunsOnTheMachineInTheWorkspaceFolder()
+    {
+        var (designer, workspace, folder) = await WorkspaceAsync();
+        var run = await FinishedAsync(designer, await StartV1Async(designer, workspace, cell.EnvironmentId, Hello));
+
+        Assert.Equal("succeeded", run.GetProperty("state").GetString());
+        var node = JsonDocument.Parse(run.GetProperty("nodes")[0].GetProperty("outputJson").GetString()!).RootElement;
+        Assert.Equal($"hello-42\n{folder}\n", node.GetProperty("stdout").GetString());
+        await AssertExecutionAsync(designer, node.GetProperty("executionId").GetString()!, folder);
+    }
+
+    // A vNext target-command node (target.command granted at publish) runs on the machine in the workspace's folder;
+    // the run's result and the execution hold its output.
+    [Fact]
+    public async Task VNextTargetCommandNodeRunsOnTheMachineInTheWorkspaceFolder()
+    {
+        var (designer, workspace, folder) = await WorkspaceAsync();
+        var run = await FinishedAsync(designer, await StartVNextAsync(designer, workspace, cell.EnvironmentId, Hello));
+
+        Assert.True(run.GetProperty("state").GetString() == "succeeded", run.ToString());
+        var result = run.GetProperty("result");
+        Assert.Equal($"hello-42\n{folder}\n", result.GetProperty("stdout").GetString());
+        await AssertExecutionAsync(designer, result.GetProperty("commandId").GetString()!, folder);
+    }
+
+    // A running `sleep 30` cancelled through POST /v1/executions/{id}/cancel stops at once: the execution ends
+    // cancelled and its run fails.
+    [Theory]
+    [InlineData("v1")]
+    [InlineData("vnext")]
+    public async Task RunningCommandCancelledThroughItsExecutionStops(string runtime)
+    {
+        var (designer, workspace, _) = await WorkspaceAsync();
+        var run = runtime == "v1"
+            ? await StartV1Async(designer, workspace, cell.EnvironmentId, "sleep 30")
+            : await StartVNextAsync(designer, workspace, cell.EnvironmentId, "sleep 30");
+        string? executionId = null;
+        for (var attempt = 0; executionId is null && attempt < 120; attempt++, await Task.Delay(250))
+            foreach (var item in (await designer.GetAsync("/v1/events")).Json.GetProperty("events").EnumerateArray().Where(item => item.GetProperty("type").GetString() == "execution.updated"))
+            {
+                var execution = (await designer.GetAsync($"/v1/executions/{item.GetProperty("subject").GetProperty("id").GetString()}")).Json;
+                if (execution.GetProperty("command").GetString() == "sleep 30" && execution.GetProperty("state").GetString() == "running") executionId = execution.GetProperty("id").GetString();
+            }
+        Assert.NotNull(executionId);
+
+        var stopwatch = Stopwatch.StartNew();
+        Assert.Equal(HttpStatusCode.OK, (await designer.PostAsync($"/v1/executions/{executionId}/cancel")).Status);
+        var finished = await FinishedAsync(designer, run);
+
+        Assert.Equal("failed", finished.GetProperty("state").GetString());
+        Assert.Equal("cancelled", (await designer.GetAsync($"/v1/executions/{executionId}")).Json.GetProperty("state").GetString());
+        Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(15), stopwatch.Elapsed.ToString());
+    }
+
+    // An empty command is refused: a v1 run fails before any execution, a vNext version is not published.
+    [Fact]
+    public async Task EmptyCommandIsRefused()
+    {
+        var (designer, workspace, _) = await WorkspaceAsync();
+        var v1 = await FinishedAsync(designer, await StartV1Async(designer, workspace, cell.EnvironmentId, ""));
+        Assert.Equal(("failed", "missing_enumerated_resource"), (v1.GetProperty("state").GetString(), v1.GetProperty("errorCode").GetString()));
+
+        var definition = (await designer.PostAsync("/vnext/workflow/definitions", new
+        {
+            workspaceId = workspace, slug = "empty", name = "empty",
+            graph = new { name = "empty", executionProfile = "job", trigger = new { kind = "manual" }, edges = Array.Empty<object>(), nodes = new[] { new { id = "cmd", kind = "target-command", targetId = cell.EnvironmentId, command = "" } } },
+        })).Json.GetProperty("id").GetString();
+        var refused = await designer.PostAsync($"/vnext/workflow/definitions/{definition}/versions", new { permissions = new[] { new { name = "target.command", scope = cell.EnvironmentId } } });
+        Assert.Equal(HttpStatusCode.BadRequest, refused.Status);
+        Assert.Contains("missing_command", refused.Body);
+    }
+}
