@@ -27,7 +27,7 @@ public sealed partial class DeviceAuthServiceTests
             {
                 Id = "wfa_0123456789abcdef", AccountId = created.AccountId, CodePrincipalId = created.DeviceId, CodeDeviceId = created.DeviceId,
                 LaunchTicketId = "ticket-1", ApplicationId = "app.dramenex-workflow-designer", HostInstanceId = "hst_0123456789abcdefghij",
-                WorkflowSigningPublicKey = Base64Codec.EncodeUrl(signing.PublicKey), WorkflowKeyExchangePublicKey = "kx", WorkflowDpopPublicKey = "{}",
+                WorkflowSigningPublicKey = Base64Codec.EncodeUrl(signing.PublicKey), WorkflowKeyExchangePublicKey = Base64Codec.EncodeUrl(PublicKeyBox.GenerateKeyPair().PublicKey), WorkflowDpopPublicKey = "{}",
                 NonceHash = Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(nonce))),
                 State = CellWorkflowCreatorActivationStates.Pending, ExpiresAt = now + 60_000, NonceExpiresAt = now + 60_000, CreatedAt = now - 1,
             });
