@@ -1,9 +1,6 @@
 using System.Diagnostics;
 using System.Net;
-using System.Text;
 using System.Text.Json;
-using Dramenex.Auth;
-using Sodium;
 using Xunit;
 
 /// <summary>
@@ -25,33 +22,7 @@ public sealed class WorkflowCommandTests(CommandCell cell) : IClassFixture<Comma
         var folder = Directory.CreateTempSubdirectory("dramenex-command-").FullName;
         var project = await cell.Ada.PostAsync("/v1/projects", new { title = "Commands", workspace = new { cwd = folder, executionEnvironmentId = cell.EnvironmentId } });
         Assert.True(project.Status == HttpStatusCode.Created, project.ToString());
-        return (await DesignerAsync(), project.Json.GetProperty("project").GetProperty("initialWorkspaceId").GetString()!, folder);
-    }
-
-    /// <summary>The Code app opens the designer: admission consent, an activation with its keys, the signed nonce redeemed, its session.</summary>
-    private async Task<SignedInAccount> DesignerAsync()
-    {
-        if ((await cell.Ada.GetAsync("/v1/workflow-creator/admissions")).Json.GetProperty("requiresConsent").GetBoolean())
-            await cell.Ada.PostAsync("/v1/workflow-creator/admissions/consent", new { contractKind = "workflow-creator-admission-consent", consentVersion = "workflow-creator-admission-v1" });
-        var (signing, dpop) = (PublicKeyAuth.GenerateKeyPair(), PublicKeyAuth.GenerateKeyPair());
-        string Url(byte[] key) => Dramenex.Crypto.Base64Codec.EncodeUrl(key);
-        var activation = (await cell.Ada.PostAsync("/v1/workflow-creator/activations", new
-        {
-            signingPublicKey = Url(signing.PublicKey), keyExchangePublicKey = Url(PublicKeyBox.GenerateKeyPair().PublicKey),
-            dpopPublicJwk = new { kty = "OKP", crv = "Ed25519", x = Url(dpop.PublicKey) },
-        })).Json;
-        var (id, nonce, now) = (activation.GetProperty("activationId").GetString()!, activation.GetProperty("nonce").GetString()!, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-        byte[] Sign(string message) => PublicKeyAuth.SignDetached(Encoding.UTF8.GetBytes(message), signing.PrivateKey);
-        await cell.Ada.SendAsync(HttpMethod.Post, $"/v1/workflow-creator/activations/{id}/redeem",
-            new { nonce, timestampMs = now, signature = Url(Sign(DeviceSignature.BuildWorkflowCreatorActivationMessage(id, nonce, now))) }, signedIn: false);
-        const string product = "dramenex-workflow-designer";
-        var session = await cell.Ada.SendAsync(HttpMethod.Post, "/v3/auth/native/sessions", new
-        {
-            publicKey = Convert.ToBase64String(signing.PublicKey), timestampMs = now, product, label = "designer", dpopPublicKey = Convert.ToBase64String(dpop.PublicKey),
-            signature = Convert.ToBase64String(Sign(DeviceSignature.BuildCanonicalMessage(product, now, signing.PublicKey, dpop.PublicKey))),
-        }, signedIn: false);
-        Assert.True(session.Status == HttpStatusCode.OK, session.ToString());
-        return new SignedInAccount(cell, cell.Ada.AccountId, session.Json.GetProperty("accessToken").GetString()!, dpop);
+        return (await cell.SignInDesignerAsync(cell.Ada), project.Json.GetProperty("project").GetProperty("initialWorkspaceId").GetString()!, folder);
     }
 
     /// <summary>Saves, deploys and runs a v1 workflow whose one node runs the command; returns the run's path.</summary>
