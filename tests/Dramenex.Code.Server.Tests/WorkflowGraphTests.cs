@@ -1,10 +1,6 @@
 using System.Net;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Dramenex.Auth;
-using Dramenex.Cell.Db;
-using Dramenex.Code.Server;
-using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 /// <summary>
@@ -91,32 +87,13 @@ public sealed class WorkflowGraphTests(WorkflowCell cell) : IClassFixture<Workfl
         Assert.Equal(("b", "figs"), (joined[1].GetProperty("nodeId").GetString(), joined[1].GetProperty("output").GetProperty("topic").GetString()));
     }
 
-    /// <summary>
-    /// The designer signs in as an account of its own, which has no Code client to make a provider account
-    /// (POST /v1/integrations) and grant it to the workflow runtime (PUT …/workflow-runtime-access) until
-    /// it signs in on the Code account (issue 31); the stand-in's provider account and that grant are put
-    /// in the designer's account as those routes store them, as DesignerAsync seeds its workspace.
-    /// </summary>
-    private async Task<string> ProviderAccountAsync(string accountId, string baseUrl)
-    {
-        var options = new CellDatabaseOptions { HomeDirectory = cell.Home, DatabasePath = Path.Combine(cell.Home, "dramenex.db"), Provider = CellDatabaseProviderKind.Sqlite };
-        using var services = new ServiceCollection().AddDramenexCellDatabase(options).BuildServiceProvider();
-        var store = new BundledLocalDataStore(services.GetRequiredService<CellSnapshotStore>(), cell.Home, new InstalledLlmProviderRegistry(cell.Home, includeBuiltIns: true));
-        var created = store.CreateIntegrationAccountWithId(accountId, new BundledLocalDataStore.CreateIntegrationAccountInput
-        {
-            Provider = "openai-compatible", AuthMethodId = "endpoint", Label = "stand-in",
-            TokenPayload = JsonSerializer.Serialize(new { baseUrl, apiKey = "sk-stand-in" }), Models = ["stand-in"],
-        });
-        await new ProviderApplicationGrantStore(options).UpsertAsync(accountId, created.Id, "app.dramenex-workflow-runtime", "app.dramenex-code");
-        return created.Id;
-    }
-
     // A published workflow whose only node is a workflow-agent node runs through the graph dispatcher on the
     // LLM stand-in, twice, each answer computed from that run's input.
     [Fact]
     public async Task LoneWorkflowAgentNodeRunsOnTheStandInLlm()
     {
-        var (designer, workspace) = await cell.DesignerAsync();
+        var code = await cell.SignInAsync("Ada");
+        var (designer, workspace) = await cell.DesignerAsync(code);
         var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
         start.ArgumentList.Add(Path.Combine(LinkedCell.Checkout, "stubs/llm/program/bin/Debug/net10.0/Dramenex.Stubs.Llm.dll"));
         start.ArgumentList.Add("0");
@@ -124,10 +101,14 @@ public sealed class WorkflowGraphTests(WorkflowCell cell) : IClassFixture<Workfl
         try
         {
             var baseUrl = await llm.StandardOutput.ReadLineAsync();
-            // The host's custom provider serves the model a Code client names.
-            var code = await cell.SignInAsync("Ada");
+            // The host's custom provider serves the model a Code client names; the Code account makes the provider
+            // account on the stand-in and grants it to the workflow runtime.
             Assert.Equal(HttpStatusCode.OK, (await code.PutAsync("/v1/llm/providers/openai-compatible/models", new { models = new[] { "stand-in" } })).Status);
-            var provider = await ProviderAccountAsync(designer.AccountId, baseUrl!);
+            var created = await code.PostAsync("/v1/integrations", new { provider = "openai-compatible", label = "stand-in", authMethodId = "endpoint", tokenPayload = JsonSerializer.Serialize(new { baseUrl, apiKey = "sk-stand-in" }) });
+            Assert.True(created.Status == HttpStatusCode.OK, created.ToString());
+            var provider = created.Json.GetProperty("id").GetString();
+            var granted = await code.PutAsync($"/v1/integrations/{provider}/workflow-runtime-access");
+            Assert.True(granted.Status == HttpStatusCode.OK, granted.ToString());
 
             var agent = Node($$"""{ "id": "ask", "kind": "agent", "agent": "workflow-agent", "providerAccountId": "{{provider}}", "model": "stand-in", "prompt": "Name the topic.", "tools": [], "inputBindings": { "topic": "$.input.topic" } }""");
             var (definition, version) = await PublishAsync(designer, workspace, "asker", Graph([agent], []));

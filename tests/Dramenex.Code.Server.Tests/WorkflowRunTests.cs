@@ -44,10 +44,10 @@ public sealed class WorkflowCell() : RunningCell(
         Assert.Equal(0, process.ExitCode);
     }
 
-    /// <summary>A Code account with a project workspace made through the routes, and the Workflow Designer opened on it.</summary>
-    public async Task<(SignedInAccount Designer, string Workspace)> DesignerAsync()
+    /// <summary>A Code account (the one given, or a new one) with a project workspace made through the routes, and the Workflow Designer opened on it.</summary>
+    public async Task<(SignedInAccount Designer, string Workspace)> DesignerAsync(SignedInAccount? code = null)
     {
-        var code = await SignInAsync("Des");
+        code ??= await SignInAsync("Des");
         return (await SignInDesignerAsync(code), await WorkspaceAsync(code));
     }
 
