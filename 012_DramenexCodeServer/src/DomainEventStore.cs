@@ -55,6 +55,18 @@ internal sealed class DomainEventStore(IDbContextFactory<CellDbContext> contextF
         return row;
     }
 
+    /// <summary>Stages an event and the state transition that goes with it; the first is returned for publishing.</summary>
+    public static async Task<CellDomainEvent> StageAsync(
+            CellDbContext context,
+            DomainEventWrite write,
+            DomainEventWrite transition,
+            CancellationToken cancellationToken = default)
+    {
+        var row = await StageAsync(context, write, cancellationToken).ConfigureAwait(false);
+        await StageAsync(context, transition, cancellationToken).ConfigureAwait(false);
+        return row;
+    }
+
     /// <summary>
     /// Uses its own context and saves at once. The row is mapped after the save, so the envelope
     /// reflects the saved row.

@@ -5,15 +5,17 @@ namespace Dramenex.Code.Server;
 
 /// <summary>
 /// Serves the daemon's native-execution store operations from the cell's DurableExecutionStore. Every
-/// operation must first be authorized for the exact native identity. With admission enforced, a
-/// renewal or completion must come from the claim that admission bound, and a terminal command's
-/// admission is released afterwards.
+/// operation must first be authorized for the exact native identity. With admission enforced, start
+/// intent is the pinned start (the claim admitted, its at-start cleanup pin recorded, then begun
+/// under the launch guard), a renewal or completion must come from the claim that admission bound,
+/// and a terminal command's admission is released afterwards.
 /// </summary>
-internal sealed class DurableNativeExecutionStoreAdapter : IDurableNativeExecutionStore
+internal sealed class DurableNativeExecutionStoreAdapter : IDurableNativeExecutionStore, IDurableNativeExecutionPinnedStartStore
 {
     private readonly DurableExecutionStore _store;
     private readonly IDurableNativeExecutionAuthority _authority;
     private readonly ExecutionNativeAdmissionLeaseBinding? _leaseBinding;
+    private readonly IExecutionNativeAtStartCleanupPinProducer? _pinProducer;
     private readonly IExecutionNativeAtStartCleanupCoordinator? _cleanup;
     private readonly ILogger<DurableNativeExecutionStoreAdapter>? _logger;
 
@@ -30,6 +32,7 @@ internal sealed class DurableNativeExecutionStoreAdapter : IDurableNativeExecuti
         _store = store ?? throw new ArgumentNullException(nameof(store));
         _authority = authority ?? throw new ArgumentNullException(nameof(authority));
         _leaseBinding = leaseBinding;
+        _pinProducer = pinProducer;
         _cleanup = cleanup;
         _logger = logger;
         // Enforcement needs all three admission parts; a partial set counts as not enforced.
@@ -65,6 +68,26 @@ internal sealed class DurableNativeExecutionStoreAdapter : IDurableNativeExecuti
             return false;
         var started = await _store.TryBeginAsync(identity.AccountId, identity.ExecutionId, claimId, cancellationToken).ConfigureAwait(false);
         return started is { Started: true } && ToRecord(started.Snapshot, identity) is not null;
+    }
+
+    /// <summary>
+    /// The pinned start: the claim is admitted (its reservations held under a lease bound to the
+    /// command), the at-start cleanup pin is captured and stored, and the command turns running
+    /// through the launch guard. Without admission enforced there is no pinned start.
+    /// </summary>
+    public async Task<DurableNativeExecutionStartIntentResult> MarkStartIntentWithPinAsync(DurableNativeExecutionIdentity identity, string claimId, CancellationToken cancellationToken)
+    {
+        var refused = new DurableNativeExecutionStartIntentResult(false, null!);
+        if (_leaseBinding is null || _pinProducer is null
+            || !await AuthorizedAsync(identity, DurableNativeExecutionOperation.Start, cancellationToken).ConfigureAwait(false)
+            || !await _leaseBinding.AdmitAsync(identity, claimId, cancellationToken).ConfigureAwait(false))
+            return refused;
+        var pin = await _pinProducer.CaptureAtStartCleanupPinAsync(identity, claimId, cancellationToken).ConfigureAwait(false);
+        if (pin is null || !await _store.RecordStartPinAsync(identity.AccountId, identity.ExecutionId, claimId, pin, cancellationToken).ConfigureAwait(false))
+            return refused;
+        var started = await _store.TryBeginWithPinAsync(identity.AccountId, identity.ExecutionId, claimId, pin, cancellationToken).ConfigureAwait(false);
+        if (!started.Started) _logger?.LogWarning("Pinned native start of {ExecutionId} refused ({ErrorCode}).", identity.ExecutionId, started.ErrorCode ?? (started.DeniedBeforeLaunch ? "denied_before_launch" : "contention"));
+        return started.Started && ToRecord(started.Snapshot, identity) is not null ? new DurableNativeExecutionStartIntentResult(true, pin) : refused;
     }
 
     public async Task<bool> RenewClaimAsync(DurableNativeExecutionIdentity identity, string claimId, TimeSpan lease, CancellationToken cancellationToken)

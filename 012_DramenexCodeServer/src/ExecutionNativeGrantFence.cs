@@ -13,18 +13,24 @@ internal static class ExecutionNativeGrantFence
     internal static string Create(WorkflowRunNativeWorkExecutionGrantContext grant)
     {
         ArgumentNullException.ThrowIfNull(grant);
-        if (grant.Binding.WriterFencingToken < 1L
-            || !ExecutionWorkIdentityPolicy.IsDigest(grant.GrantGeneration))
+        return Create(grant.Binding.WriterFencingToken, grant.GrantGeneration);
+    }
+
+    /// <summary>The fence of a grant as issued: its writer fencing token and generation.</summary>
+    internal static string Create(long writerFencingToken, string grantGeneration)
+    {
+        if (writerFencingToken < 1L
+            || !ExecutionWorkIdentityPolicy.IsDigest(grantGeneration))
         {
-            throw new ArgumentException("The native-work grant fence is invalid.", nameof(grant));
+            throw new ArgumentException("The native-work grant fence is invalid.", nameof(grantGeneration));
         }
 
         // Formatted with the invariant culture so the fence string does not depend on locale; for
         // example, token 7 yields "native-v1:7:" followed by the generation digest.
         return string.Concat(
             "native-v1:",
-            grant.Binding.WriterFencingToken.ToString(CultureInfo.InvariantCulture),
+            writerFencingToken.ToString(CultureInfo.InvariantCulture),
             ":",
-            grant.GrantGeneration);
+            grantGeneration);
     }
 }

@@ -7,7 +7,7 @@ namespace Dramenex.Code.Server;
 /// <summary>
 /// Dispatch: the attempt's source is prepared on the target, the command is planned and submitted
 /// as a queued durable-v1 execution, its work plan is bound, and the run's native-work grant is
-/// issued for it; the target's native worker then claims and runs it, and the dispatcher waits for
+/// issued for it; the command is handed to the target's daemon, whose native worker claims and runs it, and the dispatcher waits for
 /// the durable record to reach a terminal state. Attach joins the attempt's existing execution.
 /// </summary>
 internal sealed partial class ExecutionNativeWorkflowCommandDispatcher
@@ -43,15 +43,20 @@ internal sealed partial class ExecutionNativeWorkflowCommandDispatcher
             return await WaitTerminalAsync(submitted, timeoutMs, cancellationToken).ConfigureAwait(false);
         await _plans.BindQueuedPlanAsync(workflowCaller.AccountId, submitted.Id, prepared.Invocation, prepared.ProcessDescriptor,
             cancellationToken).ConfigureAwait(false);
+        IssueWorkflowRunNativeWorkExecutionGrantResponse grant;
         try
         {
-            await _grants.IssueWorkflowRunNativeWorkAsync(workflowCaller, new WorkflowRunNativeWorkCapabilityIssueRequest(submitted.Id),
+            grant = await _grants.IssueWorkflowRunNativeWorkAsync(workflowCaller, new WorkflowRunNativeWorkCapabilityIssueRequest(submitted.Id),
                 cancellationToken).ConfigureAwait(false);
         }
         catch (ExecutionGrantException error)
         {
             throw new ExecutionNativeWorkflowDispatchException(error.Code);
         }
+        var handed = await SubmitToDaemonAsync(workflowCaller, workspaceId, workspaceRoot, target, prepared, submitted.Id, grant, cancellationToken)
+            .ConfigureAwait(false);
+        if (!handed.Accepted)
+            throw new ExecutionNativeWorkflowDispatchException(handed.UnavailableReason ?? "native_work_rejected");
         return await WaitTerminalAsync(submitted, timeoutMs, cancellationToken).ConfigureAwait(false);
     }
 

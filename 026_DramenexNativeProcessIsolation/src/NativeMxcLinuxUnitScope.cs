@@ -15,7 +15,9 @@ namespace Dramenex.NativeProcessIsolation;
 /// </summary>
 public sealed class NativeMxcLinuxUnitScope : IDisposable
 {
-    private const string SystemdRunPath = "/usr/bin/systemd-run";
+    /// <summary>The systemd-run that starts the unit: DRAMENEX_SYSTEMD_RUN when it names an absolute path, else /usr/bin/systemd-run.</summary>
+    private static string SystemdRunPath => Environment.GetEnvironmentVariable("DRAMENEX_SYSTEMD_RUN") is { } configured
+        && Path.IsPathFullyQualified(configured) ? configured : "/usr/bin/systemd-run";
     private const string SystemctlPath = "/usr/bin/systemctl";
     private static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(25);
     private static readonly TimeSpan ReadinessTimeout = TimeSpan.FromSeconds(60);

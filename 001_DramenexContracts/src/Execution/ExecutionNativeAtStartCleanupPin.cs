@@ -10,7 +10,7 @@ namespace Dramenex.Contracts.Execution;
 /// Record of a native job start that later needs cleanup. Construction checks nothing; every rule
 /// lives in RequireShape, which all protocol methods run.
 /// </summary>
-public sealed record ExecutionNativeAtStartCleanupPin
+public sealed partial record ExecutionNativeAtStartCleanupPin
 {
     public required string ContractVersion { get; init; }
     public required string AccountId { get; init; }
@@ -34,7 +34,7 @@ public sealed record ExecutionNativeAtStartCleanupPin
     public required long StartedAtUnixMilliseconds { get; init; }
 }
 
-public static class ExecutionNativeAtStartCleanupPinProtocol
+public static partial class ExecutionNativeAtStartCleanupPinProtocol
 {
     public const string ContractVersion = "dramenex.native-at-start-cleanup-pin.v1";
     public const int MaximumCanonicalJsonBytes = 32 * 1024;

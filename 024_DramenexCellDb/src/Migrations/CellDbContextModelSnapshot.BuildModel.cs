@@ -570,6 +570,33 @@ namespace Dramenex.Cell.Db.Migrations
                     b.Property<string>("RemoteManagementAuthority")
                         .HasColumnType("TEXT");
 
+                    b.Property<string>("ExecutionLockOwner")
+                        .HasColumnType("TEXT");
+
+                    b.Property<long?>("ExecutionLockOwnerExpiresAt")
+                        .HasColumnType("BIGINT");
+
+                    b.Property<int?>("StartResourceDisposition")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("StartResourceDispositionVersion")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<long?>("StartResourceTransitionAt")
+                        .HasColumnType("BIGINT");
+
+                    b.Property<bool?>("AdmissionHeldAtStart")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("RemoteDispatchTerminalCode")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("RootPrincipalId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("RequiredResourceSlotCount")
+                        .HasColumnType("INTEGER");
+
                     b.Property<string>("Id")
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");

@@ -55,7 +55,12 @@ public sealed class ExecutionNativeMachineBindingSource : IDurableNativeExecutio
             var options = new DurableNativeExecutionWorkerOptions(
                 Path.Combine(_paths.HomeDir, "native-work", authenticatedScope.TargetId),
                 new HashSet<string>(StringComparer.Ordinal),
-                MachineBindingGeneration: binding.BindingGeneration);
+                MachineBindingGeneration: binding.BindingGeneration,
+                // The target's isolation as the cell's policy names it is the binding the pinned start uses.
+                IsolationBinding: binding.TargetPolicy is { IsolationProfile.Length: > 0 } policy
+                    ? new ExecutionNativeIsolationBinding(policy.IsolationProfile, policy.IsolationPolicyRevision, policy.IsolationCapabilityDigest)
+                    : null,
+                ContainerImageDigest: binding.TargetPolicy?.ContainerImageDigest);
             return DurableNativeExecutionBindingResolution.Ready(new DurableNativeExecutionWorkerBinding(
                 authenticatedScope, binding.BindingGeneration, bound, bound, options, BindingGeneration: binding.BindingGeneration));
         }

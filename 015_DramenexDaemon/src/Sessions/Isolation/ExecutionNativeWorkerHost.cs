@@ -81,6 +81,9 @@ public sealed class ExecutionNativeWorkerHost
             var claim = await store.ClaimAsync(identity, binding.Options.EffectiveClaimLease, cancellationToken).ConfigureAwait(false);
             // A refused claim (not claimable, or claimed by another worker) leaves the record as it is.
             if (claim is null) return await store.GetAsync(identity, cancellationToken).ConfigureAwait(false);
+            // On Linux native work runs only through the pinned start, in an isolated MXC scope.
+            if (OperatingSystem.IsLinux() && store is IDurableNativeExecutionPinnedStartStore pinned)
+                return await StartPinnedAsync(binding, pinned, request, claim, cancellationToken).ConfigureAwait(false);
             IDurableNativeExecutionOwnedProcessScopeStarter? starter = OperatingSystem.IsWindows()
                 ? new NativeWindowsDurableExecutionProcessScopeStarter()
                 : OperatingSystem.IsLinux() ? new MxcLinuxDurableExecutionProcessScopeStarter() : null;
@@ -106,6 +109,70 @@ public sealed class ExecutionNativeWorkerHost
             _ = Task.Run(() => SuperviseAsync(binding, request, claim.ClaimId, process));
             return claim.Record;
         });
+
+    /// <summary>
+    /// The pinned start: the cell admits the claim, records its at-start cleanup pin and begins the
+    /// command; the process then starts in an isolated scope bound to the pin's operation identity,
+    /// its start is proven to the cell, and its execution is released. A refused start intent
+    /// leaves the record as it is; a scope that cannot start completes the command as failed.
+    /// </summary>
+    private async Task<DurableNativeExecutionRecord> StartPinnedAsync(
+        DurableNativeExecutionWorkerBinding binding, IDurableNativeExecutionPinnedStartStore pinned,
+        DurableNativeExecutionRequest request, DurableNativeExecutionClaim claim, CancellationToken cancellationToken)
+    {
+        var store = binding.Store;
+        var identity = request.Identity;
+        var intent = await pinned.MarkStartIntentWithPinAsync(identity, claim.ClaimId, cancellationToken).ConfigureAwait(false);
+        if (!intent.Accepted || intent.AtStartCleanupPin is not { } pin)
+            return await store.GetAsync(identity, cancellationToken).ConfigureAwait(false);
+        var options = binding.Options;
+        var operationDirectory = Path.Combine(options.SpoolRoot, identity.ExecutionId, claim.ClaimId);
+        var processScopeId = "mxc-" + Guid.NewGuid().ToString("N");
+        IDurableNativeExecutionOwnedProcessScope process;
+        try
+        {
+            Directory.CreateDirectory(operationDirectory);
+            var spec = new DurableNativeExecutionIsolatedProcessSpec
+            {
+                OperationIdentity = DurableNativeOperationIdentitySerializer.Serialize(identity, claim.ClaimId, pin.MachineBindingGeneration),
+                IsolationBinding = binding.IsolationBinding ?? options.IsolationBinding
+                    ?? throw new InvalidOperationException("native_isolation_binding_unavailable"),
+                RuntimeId = options.ContainerRuntimeId,
+                ExecutablePath = request.FileName,
+                WorkingDirectory = request.WorkingDirectory,
+                SourceWorkspaceDirectory = request.WorkingDirectory,
+                OwnedOperationDirectory = operationDirectory,
+                PrivateHomeDirectory = Path.Combine(operationDirectory, "home"),
+                PrivateTempDirectory = Path.Combine(operationDirectory, "tmp"),
+                Arguments = request.Arguments,
+                ToolchainDirectories = options.ToolchainDirectories ?? [],
+                Environment = request.EphemeralEnvironment ?? new Dictionary<string, string>(),
+                MemoryLimitBytes = options.ProcessMemoryLimitBytes ?? DefaultIsolatedMemoryLimitBytes,
+                TimeoutMs = request.TimeoutMs,
+                ContainerImageDigest = options.ContainerImageDigest!,
+                ProcessLimit = options.ProcessLimit,
+                CpuLimitMillicores = options.CpuLimitMillicores,
+            };
+            process = new MxcLinuxDurableExecutionProcessScopeStarter().StartIsolated(spec, processScopeId, cancellationToken);
+        }
+        catch (Exception error) when (error is InvalidOperationException or IOException or UnauthorizedAccessException
+            or PlatformNotSupportedException or ArgumentException or System.ComponentModel.Win32Exception)
+        {
+            return await store.CompleteAsync(identity, claim.ClaimId, DurableNativeExecutionState.Failed, null,
+                "native_process_scope_unavailable", cancellationToken).ConfigureAwait(false);
+        }
+        _running[identity.ExecutionId] = new OwnedScope(claim.ClaimId, process);
+        if (store is IDurableNativeExecutionStartedIsolationProofClient proofs && process.VerifiedIsolationBinding is { } actual
+            && !await proofs.RecordStartedIsolationProofAsync(identity, claim.ClaimId, pin, actual, process.ProcessScopeId!, process.ProcessId,
+                new DateTimeOffset(process.StartedAtUtc).ToUnixTimeMilliseconds(), cancellationToken, null!, process.StartedMxcScopeEvidence!).ConfigureAwait(false))
+            process.Terminate();
+        await process.ReleaseExecutionAsync(cancellationToken).ConfigureAwait(false);
+        _ = Task.Run(() => SuperviseAsync(binding, request, claim.ClaimId, process));
+        return claim.Record;
+    }
+
+    /// <summary>The isolated scope's memory when the binding names none: 1 GiB.</summary>
+    private const long DefaultIsolatedMemoryLimitBytes = 1L << 30;
 
     public async Task<ExecutionNativeProcessTerminationResponse> ObserveProcessTerminationProofAsync(
         DurableNativeExecutionTargetScope scope, ExecutionNativeProcessTerminationRequest request, CancellationToken cancellationToken)
