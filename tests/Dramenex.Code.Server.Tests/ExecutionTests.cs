@@ -17,7 +17,7 @@ namespace Dramenex.Code.Server.Tests;
 /// Machine execution authorization through MachineExecutionGrantAuthorizer (as the machine file and
 /// terminal routes call it) on a real SQLite cell database: a client's session on a paired machine.
 /// </summary>
-public sealed class ExecutionTests : IDisposable
+public sealed partial class ExecutionTests : IDisposable
 {
     readonly string _home = Directory.CreateTempSubdirectory("dramenex-x012-").FullName;
     readonly ServiceProvider _services;
