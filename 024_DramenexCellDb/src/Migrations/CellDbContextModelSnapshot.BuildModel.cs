@@ -574,7 +574,7 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<long?>("ExecutionLockOwnerExpiresAt")
-                        .HasColumnType("BIGINT");
+                        .HasColumnType("INTEGER");
 
                     b.Property<int?>("StartResourceDisposition")
                         .HasColumnType("INTEGER");
@@ -583,7 +583,7 @@ namespace Dramenex.Cell.Db.Migrations
                         .HasColumnType("INTEGER");
 
                     b.Property<long?>("StartResourceTransitionAt")
-                        .HasColumnType("BIGINT");
+                        .HasColumnType("INTEGER");
 
                     b.Property<bool?>("AdmissionHeldAtStart")
                         .HasColumnType("INTEGER");
