@@ -579,7 +579,6 @@ public static class CellWebHost
         if (options.WithDaemon)
         {
             Console.WriteLine("[dramenex-cell] daemon host: CellDaemonHostedService (membership runtimes)");
-            Console.WriteLine("[dramenex-cell] core memory MCP: supervised on http://127.0.0.1:13050/lanvedor-mcp-memory");
         }
         if (memoryMcpWorker)
             Console.WriteLine("[lanvedor-mcp-memory] worker mode: enabled at /lanvedor-mcp-memory");

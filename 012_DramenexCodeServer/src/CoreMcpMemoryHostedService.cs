@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using Dramenex.Daemon.Configuration;
@@ -30,6 +31,12 @@ public sealed class CoreMcpMemoryHostedService : IHostedService
     private static readonly Uri HealthUri = new("http://127.0.0.1:13050/lanvedor-mcp-memory/health");
     private static readonly TimeSpan ReadyTimeout = TimeSpan.FromSeconds(10);
 
+    /// <summary>
+    /// Handed to the worker this cell starts (DRAMENEX_MODULE_SECRET); its calls to the cell carry it, so the
+    /// daemon's per-call token they forward is taken without the daemon's DPoP proof (DeviceAuthServiceDpopPolicy).
+    /// </summary>
+    internal static readonly string WorkerSecret = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
+
     private readonly DramenexPaths _paths;
     private readonly IOptions<DramenexOptions> _options;
     private readonly ILogger<CoreMcpMemoryHostedService> _logger;
@@ -49,6 +56,7 @@ public sealed class CoreMcpMemoryHostedService : IHostedService
     {
         if (!ShouldStart())
         {
+            Console.WriteLine("[dramenex-cell] core memory MCP: not started (it runs in bundled local mode, Dramenex:BundledLocalMode)");
             return;
         }
 
@@ -59,6 +67,7 @@ public sealed class CoreMcpMemoryHostedService : IHostedService
             _logger.LogInformation(
                 "Core memory MCP worker already healthy at {HealthUri}.",
                 HealthUri);
+            Console.WriteLine($"[dramenex-cell] core memory MCP: not started, another worker answers at {HealthUri}");
             return;
         }
 
@@ -92,6 +101,7 @@ public sealed class CoreMcpMemoryHostedService : IHostedService
             // The child runs this same executable. If it hosts this service, the flag makes its
             // ShouldStart return false, so it spawns no further worker.
             startInfo.Environment["LANVEDOR_DISABLE_CORE_MCP_MEMORY"] = "1";
+            startInfo.Environment["DRAMENEX_MODULE_SECRET"] = WorkerSecret;
             // Honour the host's environment override if set; otherwise
             // leave child to read its own defaults.
             var aspNetCoreEnv = Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT");
@@ -197,6 +207,7 @@ public sealed class CoreMcpMemoryHostedService : IHostedService
                     "Core memory MCP worker ready at {HealthUri} (pid={Pid}).",
                     HealthUri,
                     _process?.Id);
+                Console.WriteLine($"[dramenex-cell] core memory MCP: supervised on http://127.0.0.1:13050/lanvedor-mcp-memory (pid {_process?.Id})");
                 return;
             }
             await Task.Delay(250, ct).ConfigureAwait(false);

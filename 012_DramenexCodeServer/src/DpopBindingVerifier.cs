@@ -29,9 +29,22 @@ internal sealed record DpopPolicy(bool AllowLegacyBearer, bool AllowDpopFallback
 
 internal static class DeviceAuthServiceDpopPolicy
 {
+    /// <summary>The header the memory MCP worker sends its DRAMENEX_MODULE_SECRET in (LanvedorMcpMemoryServer).</summary>
+    public const string ModuleSecretHeader = "X-Dramenex-Module-Secret";
+
     extension(DeviceAuthService service)
     {
-        public DpopPolicy Policy => DpopPolicy.Default;
+        /// <summary>
+        /// Default for every caller but the memory MCP worker this cell started (CoreMcpMemoryHostedService): it
+        /// holds the daemon's per-call token (SharedMcpServer) and not the daemon's DPoP key, so a request with
+        /// the secret the cell handed it is taken as a legacy bearer; the routes still validate the token.
+        /// </summary>
+        public DpopPolicy PolicyFor(HttpContext http) =>
+            http.Request.Headers[ModuleSecretHeader].ToString() is { Length: > 0 } secret
+            && System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(
+                Encoding.UTF8.GetBytes(secret), Encoding.UTF8.GetBytes(CoreMcpMemoryHostedService.WorkerSecret))
+                ? DpopPolicy.Default with { AllowLegacyBearer = true }
+                : DpopPolicy.Default;
     }
 }
 

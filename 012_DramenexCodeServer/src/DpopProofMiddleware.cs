@@ -8,14 +8,15 @@ internal static class DpopProofMiddleware
     public static void Use(WebApplication app) => app.Use(async (http, next) =>
     {
         var service = http.RequestServices.GetRequiredService<DeviceAuthService>();
+        var policy = service.PolicyFor(http);
         // While legacy bearer tokens are allowed, no proof is checked on any path.
-        if (!service.Policy.AllowLegacyBearer)
+        if (!policy.AllowLegacyBearer)
         {
             var contract = http.RequestServices.GetRequiredService<RelayContractOptions>();
             var authorization = http.Request.Headers.Authorization.ToString();
             // The exemption applies only when the unescaped path equals CodePath exactly, so a
             // percent-encoded spelling also matches.
-            var fallback = service.Policy.AllowDpopFallback && Uri.UnescapeDataString(http.Request.Path.Value ?? "") == contract.CodePath;
+            var fallback = policy.AllowDpopFallback && Uri.UnescapeDataString(http.Request.Path.Value ?? "") == contract.CodePath;
             if (!fallback)
             {
                 var verified = await http.RequestServices.GetRequiredService<DpopBindingVerifier>()

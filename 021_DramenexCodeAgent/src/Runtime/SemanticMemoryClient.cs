@@ -260,7 +260,7 @@ public sealed class SemanticMemoryClient(
     {
         parsedHits = [];
         if (root.ValueKind != JsonValueKind.Object ||
-            !root.TryGetProperty("hits", out var hitsNode) ||
+            !root.TryGetProperty("items", out var hitsNode) ||
             hitsNode.ValueKind != JsonValueKind.Array)
         {
             return false;
