@@ -232,7 +232,7 @@ public sealed class ProviderTests : IDisposable
     }
 
     /// <summary>The cell's PGlite sidecar package, its npm dependencies installed on first use.</summary>
-    private static string PglitePackage()
+    internal static string PglitePackage()
     {
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!Directory.Exists(Path.Combine(root.FullName, "012_DramenexCodeServer"))) root = root.Parent!;

@@ -387,10 +387,10 @@ public sealed class SemanticMemoryClient(
                 : MemorySecretFilter.Scrub(error).Trim();
 
             var ok = doc.RootElement.ValueKind == JsonValueKind.Object &&
-                     doc.RootElement.TryGetProperty("ok", out var okElement) &&
+                     doc.RootElement.TryGetProperty("saved", out var okElement) &&
                      okElement.ValueKind == JsonValueKind.True;
 
-            // A success status without "ok": true contradicts itself, so it becomes unknown rather
+            // A success status without "saved": true contradicts itself, so it becomes unknown rather
             // than success.
             if (!ok && (status is "indexed" or "pending"))
             {
