@@ -83,12 +83,12 @@ internal static partial class BundledLocalRuntime
                 statusCode: StatusCodes.Status201Created);
         });
 
-        app.MapPost("/v1/projects/import/ensure", (
+        app.MapPost("/v1/projects/import/ensure", async (
             HttpContext context,
             DeviceAuthService deviceAuth,
             BundledLocalDataStore.EnsureImportedProjectInput input) =>
         {
-            var actor = RequireAccount(context, deviceAuth);
+            var actor = await RequireRestAccountAsync(context, deviceAuth);
             return Results.Ok(store.EnsureImportedProject(actor.AccountId, input));
         });
 
@@ -172,9 +172,9 @@ internal static partial class BundledLocalRuntime
             });
         });
 
-        app.MapGet("/v1/sessions/{sessionId}", (HttpContext context, DeviceAuthService deviceAuth, string sessionId) =>
+        app.MapGet("/v1/sessions/{sessionId}", async (HttpContext context, DeviceAuthService deviceAuth, string sessionId) =>
         {
-            var actor = RequireAccount(context, deviceAuth);
+            var actor = await RequireRestAccountAsync(context, deviceAuth);
             var session = store.GetSession(actor.AccountId, sessionId);
             return session is null
                 ? Results.Problem(detail: "Session was not found on this server.", statusCode: StatusCodes.Status404NotFound)
@@ -187,7 +187,7 @@ internal static partial class BundledLocalRuntime
             string executionEnvironmentId,
             ReconcileExecutionEnvironmentSessionsBody body) =>
         {
-            var actor = RequireAccount(context, deviceAuth);
+            var actor = await RequireRestAccountAsync(context, deviceAuth);
             var normalizedMachineId = NormalizeRequired(body.MachineId, nameof(body.MachineId));
             var normalizedExecutionEnvironmentId = NormalizeRequired(executionEnvironmentId, nameof(executionEnvironmentId));
             var plan = CellSessionExecutionEnvironmentRebindPlanner.Plan(

@@ -95,6 +95,9 @@ internal static partial class BundledLocalRuntime
             return Results.NotFound(new { error = "execution_target_not_found" });
         try
         {
+            // The session's writer lease is taken before the grant, as the terminal routes take it.
+            var leaseFailure = EnsureSessionWriterLease(http.RequestServices.GetRequiredService<BundledLocalDataStore>(), http.RequestServices.GetRequiredService<CellCoordinationStore>(), client.AccountId, id);
+            if (leaseFailure is not null) return leaseFailure;
             await http.RequestServices.GetRequiredService<MachineExecutionGrantAuthorizer>()
                 .AuthorizeAsync(client, machineId, id, operation, [], http.RequestAborted).ConfigureAwait(false);
         }

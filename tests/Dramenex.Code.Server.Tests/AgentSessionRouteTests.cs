@@ -34,17 +34,17 @@ public sealed class AgentSessionRouteTests(AgentSessionRouteTests.TranscriptCell
     [Fact]
     public async Task SessionRunAndAbort_ReachTheSessionsDaemon_AnotherAccountIsRefused()
     {
-        cell.AddSession("ses_run", Directory.CreateTempSubdirectory().FullName);
+        var sessionId = (await cell.AddSessionAsync(Directory.CreateTempSubdirectory().FullName)).SessionId;
 
-        var run = await cell.Ada.PostAsync("/v1/agent-sessions/ses_run/run", Json(new { text = "Add a README" }));
+        var run = await cell.Ada.PostAsync($"/v1/agent-sessions/{sessionId}/run", Json(new { text = "Add a README" }));
         Assert.True(run.Status == HttpStatusCode.OK, run.ToString());
         Assert.Equal("running codeAgent session not found", run.Json.GetProperty("error").GetString());
-        var abort = await cell.Ada.PostAsync("/v1/agent-sessions/ses_run/abort");
+        var abort = await cell.Ada.PostAsync($"/v1/agent-sessions/{sessionId}/abort");
         Assert.Equal(HttpStatusCode.OK, abort.Status);
         Assert.False(abort.Json.GetProperty("ok").GetBoolean());
 
-        Assert.Equal(HttpStatusCode.NotFound, (await cell.Bob.PostAsync("/v1/agent-sessions/ses_run/run", Json(new { text = "x" }))).Status);
-        var refused = await cell.Bob.PostAsync("/v1/agent-sessions/ses_run/abort");
+        Assert.Equal(HttpStatusCode.NotFound, (await cell.Bob.PostAsync($"/v1/agent-sessions/{sessionId}/run", Json(new { text = "x" }))).Status);
+        var refused = await cell.Bob.PostAsync($"/v1/agent-sessions/{sessionId}/abort");
         Assert.Equal(HttpStatusCode.NotFound, refused.Status);
         Assert.Equal("session_not_found", refused.Json.GetProperty("error").GetString());
     }
@@ -53,9 +53,9 @@ public sealed class AgentSessionRouteTests(AgentSessionRouteTests.TranscriptCell
     [Fact]
     public async Task CheckpointRevert_WithoutCheckpointId_IsRefusedBeforeTheDaemon()
     {
-        cell.AddSession("ses_ckpt", Directory.CreateTempSubdirectory().FullName);
+        var sessionId = (await cell.AddSessionAsync(Directory.CreateTempSubdirectory().FullName)).SessionId;
 
-        var reply = await cell.Ada.PostAsync("/v1/agent-sessions/ses_ckpt/checkpoints/revert", Json(new { label = "x" }));
+        var reply = await cell.Ada.PostAsync($"/v1/agent-sessions/{sessionId}/checkpoints/revert", Json(new { label = "x" }));
 
         Assert.Equal(HttpStatusCode.BadRequest, reply.Status);
         Assert.Equal("checkpoint_id_required", reply.Json.GetProperty("error").GetString());

@@ -23,8 +23,8 @@ public sealed class BrowserScreenRouteTests(BrowserScreenRouteTests.DesktopCell 
     [Fact]
     public async Task BrowserSession_OpenedNavigatedAndRead_OthersRefused()
     {
-        cell.AddSession("ses_browser", Directory.CreateTempSubdirectory().FullName);
-        var target = $"?machine_id={cell.MachineId}&session_id=ses_browser";
+        var session = await cell.AddSessionAsync(Directory.CreateTempSubdirectory().FullName);
+        var target = $"?machine_id={cell.MachineId}&session_id={session.SessionId}";
         var opened = await cell.Ada.PostAsync("/api/browser/sessions" + target, Json(new { initialUrl = "https://example.test/start" }));
         Assert.True(opened.Status == HttpStatusCode.OK, opened.ToString());
         var browserSessionId = opened.Json.GetProperty("browserSessionId").GetString()!;
@@ -55,8 +55,8 @@ public sealed class BrowserScreenRouteTests(BrowserScreenRouteTests.DesktopCell 
     [Fact]
     public async Task ScreenInputAndNativeApps_ReachTheMachine_RefusedWithoutToken()
     {
-        cell.AddSession("ses_screen", Directory.CreateTempSubdirectory().FullName);
-        var target = $"?id=ses_screen&machine_id={cell.MachineId}";
+        var sessionId = (await cell.AddSessionAsync(Directory.CreateTempSubdirectory().FullName)).SessionId;
+        var target = $"?id={sessionId}&machine_id={cell.MachineId}";
         var click = await cell.Ada.PostAsync("/api/screen/click" + target, Json(new { x = 50, y = 25, frameWidth = 100, frameHeight = 100 }));
         Assert.True(click.Status == HttpStatusCode.OK, click.ToString());
         Assert.Equal((960, 270), (click.Json.GetProperty("screenX").GetInt32(), click.Json.GetProperty("screenY").GetInt32()));
@@ -64,10 +64,10 @@ public sealed class BrowserScreenRouteTests(BrowserScreenRouteTests.DesktopCell 
         Assert.True(key.Status == HttpStatusCode.OK, key.ToString());
         Assert.Equal(["[\"mousemove\", \"960\", \"270\", \"click\", \"1\"]", "[\"key\", \"ctrl+Return\"]"], File.ReadAllLines(DesktopCell.ScreenLog));
 
-        var apps = await cell.Ada.GetAsync($"/api/native-apps?machine_id={cell.MachineId}&session_id=ses_screen");
+        var apps = await cell.Ada.GetAsync($"/api/native-apps?machine_id={cell.MachineId}&session_id={sessionId}");
         Assert.True(apps.Status == HttpStatusCode.OK, apps.ToString());
         Assert.Equal(HttpStatusCode.Unauthorized, (await cell.Ada.SendAsync(HttpMethod.Post, "/api/screen/click" + target, Json(new { x = 1, y = 1, frameWidth = 1, frameHeight = 1 }), signedIn: false)).Status);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await cell.Ada.SendAsync(HttpMethod.Get, $"/api/native-apps?machine_id={cell.MachineId}&session_id=ses_screen", signedIn: false)).Status);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await cell.Ada.SendAsync(HttpMethod.Get, $"/api/native-apps?machine_id={cell.MachineId}&session_id={sessionId}", signedIn: false)).Status);
     }
 
     // The browser vault answers loopback callers only: a written document reads back unchanged, a

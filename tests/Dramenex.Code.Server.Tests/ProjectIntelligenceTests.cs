@@ -226,21 +226,21 @@ public sealed class ProjectProcessCellTests(ProjectProcessCellTests.Cell cell) :
     public async Task ProcessIsListedAsAnOptionStartedAndListedForItsAccountOnly()
     {
         var repo = Directory.CreateTempSubdirectory("dramenex-pi-").FullName;
-        cell.AddSession("ses_pi", repo);
+        var session = await cell.AddSessionAsync(repo);
         var integration = (await cell.Ada.PostAsync("/v1/integrations", new { provider = "openai", label = "work", authMethodId = "api-key", tokenPayload = "{\"apiKey\":\"sk-test\"}" })).Json;
-        var options = (await cell.Ada.GetAsync("/v1/projects/prj_ses_pi/intelligence/process-options")).Json;
+        var options = (await cell.Ada.GetAsync($"/v1/projects/{session.ProjectId}/intelligence/process-options")).Json;
         Assert.Contains(options.GetProperty("options").EnumerateArray(), option => option.GetProperty("id").GetString() == "onboarding");
         var provider = Assert.Single(options.GetProperty("providers").EnumerateArray());
 
-        var started = await cell.Ada.PostAsync("/v1/projects/prj_ses_pi/intelligence/processes", new
+        var started = await cell.Ada.PostAsync($"/v1/projects/{session.ProjectId}/intelligence/processes", new
         {
-            mode = "onboarding", sessionId = "ses_pi", operationId = "op-1",
+            mode = "onboarding", sessionId = session.SessionId, operationId = "op-1",
             providerAccountId = integration.GetProperty("id").GetString(), model = provider.GetProperty("defaultModel").GetString() ?? "gpt-5",
         });
         Assert.True(started.Status == System.Net.HttpStatusCode.OK, started.ToString());
-        var listed = (await cell.Ada.GetAsync("/v1/projects/prj_ses_pi/intelligence/processes")).Json;
+        var listed = (await cell.Ada.GetAsync($"/v1/projects/{session.ProjectId}/intelligence/processes")).Json;
         Assert.Equal(started.Json.GetProperty("id").GetString(), listed.GetProperty("currentProcess").GetProperty("runId").GetString());
         Assert.Equal("onboarding", listed.GetProperty("currentProcess").GetProperty("mode").GetString());
-        Assert.NotEqual(System.Net.HttpStatusCode.OK, (await cell.Bob.GetAsync("/v1/projects/prj_ses_pi/intelligence/processes")).Status);
+        Assert.NotEqual(System.Net.HttpStatusCode.OK, (await cell.Bob.GetAsync($"/v1/projects/{session.ProjectId}/intelligence/processes")).Status);
     }
 }

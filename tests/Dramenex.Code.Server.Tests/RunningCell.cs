@@ -109,7 +109,18 @@ public sealed class SignedInAccount(RunningCell cell, string accountId, string a
     public Task<CellReply> PutAsync(string path, object? body = null) => SendAsync(HttpMethod.Put, path, body ?? new { });
     public Task<CellReply> PatchAsync(string path, object? body = null) => SendAsync(HttpMethod.Patch, path, body ?? new { });
     public Task<CellReply> DeleteAsync(string path) => SendAsync(HttpMethod.Delete, path);
+
+    /// <summary>A session of this account (POST /v1/sessions), in the workspace and project when named; answers its id.</summary>
+    public async Task<string> CreateSessionAsync(string? workspaceId = null, string? projectId = null)
+    {
+        var created = await PostAsync("/v1/sessions", new { tag = Guid.NewGuid().ToString("N"), metadata = "bWV0YQ==", workspaceId, projectId });
+        Assert.True(created.Status == HttpStatusCode.OK, created.ToString());
+        return created.Json.GetProperty("session").GetProperty("id").GetString()!;
+    }
 }
+
+/// <summary>A project, its workspace and a session in it, made through the cell's routes.</summary>
+public sealed record LinkedSession(string ProjectId, string WorkspaceId, string SessionId);
 
 public sealed record CellReply(HttpStatusCode Status, string Body)
 {
@@ -120,9 +131,8 @@ public sealed record CellReply(HttpStatusCode Status, string Body)
 /// <summary>
 /// A <see cref="RunningCell"/> with Ada's own machine linked to her (claim, then approve with the
 /// account content key sealed to the host's exchange key), as the cell's local enrollment does, and
-/// Bob signed in beside her. AddSession stores a project, workspace and session of Ada on the
-/// machine's execution environment as the project routes store them, the project's writer lease
-/// held there.
+/// Bob signed in beside her. AddSessionAsync makes a project, workspace and session of Ada on the
+/// machine's execution environment through the project and session routes.
 /// </summary>
 public class LinkedCell(params (string Name, string Value)[] environment) : RunningCell(environment), IAsyncLifetime
 {
@@ -150,42 +160,31 @@ public class LinkedCell(params (string Name, string Value)[] environment) : Runn
         Assert.Equal(HttpStatusCode.OK, approved.Status);
         // Claiming again after the approval completes the host's enrollment.
         Assert.Equal("active", (await Ada.PostAsync("/v3/local/machine-pairing/claim")).Json.GetProperty("state").GetString());
-        using var db = Open();
-        using var environment = db.CreateCommand();
-        environment.CommandText = "SELECT Id, MachineId FROM execution_environments WHERE AccountId = $account AND LifecycleState = 'running'";
-        environment.Parameters.AddWithValue("$account", Ada.AccountId);
-        // The host's environment is recorded once its daemon runtime has started.
-        for (var attempt = 0; attempt < 120 && environment.ExecuteScalar() is not string; attempt++) await Task.Delay(250);
-        using var row = environment.ExecuteReader();
-        Assert.True(row.Read(), "the linked machine's execution environment never started");
-        (EnvironmentId, MachineId) = (row.GetString(0), row.GetString(1));
+        // The host's environment is listed running once its daemon runtime has started.
+        for (var attempt = 0; attempt < 120 && EnvironmentId == ""; attempt++)
+        {
+            var running = (await Ada.GetAsync("/v1/execution-environments")).Json.GetProperty("rows").EnumerateArray()
+                .FirstOrDefault(row => row.GetProperty("lifecycleState").GetString() == "running");
+            if (running.ValueKind == JsonValueKind.Object)
+                (EnvironmentId, MachineId) = (running.GetProperty("id").GetString()!, running.GetProperty("machineId").GetString()!);
+            else
+                await Task.Delay(250);
+        }
+        Assert.True(EnvironmentId != "", "the linked machine's execution environment never started");
     }
 
-    public void AddSession(string sessionId, string cwd)
+    /// <summary>
+    /// Ada's project with its workspace at <paramref name="cwd"/> on the machine's environment (POST
+    /// /v1/projects) and an active session in it (POST /v1/sessions, then …/active), made as a client makes them.
+    /// </summary>
+    public async Task<LinkedSession> AddSessionAsync(string cwd)
     {
-        using var db = Open();
-        using var insert = db.CreateCommand();
-        insert.CommandText = """
-            INSERT INTO projects (Id, AccountId, CreatedAt, Title, UpdatedAt, ProjectIntelligenceEnabled) VALUES ('prj_' || $id, $account, 1, 'p', 1, 0);
-            INSERT INTO workspaces (Id, AccountId, ExecutionEnvironmentId, ProjectId, CreatedAt, Cwd, State, SyncRevision, Title, UpdatedAt)
-                VALUES ('wsp_' || $id, $account, $environment, 'prj_' || $id, 1, $cwd, 'ready', 0, 'w', 1);
-            INSERT INTO sessions (Id, AccountId, ExecutionEnvironmentId, ProjectId, WorkspaceId, Active, AgentStateVersion, Archived, CreatedAt, Kind, LastActiveAt, Metadata, MetadataVersion, Seq, Tag, UpdatedAt)
-                VALUES ($id, $account, $environment, 'prj_' || $id, 'wsp_' || $id, 1, 0, 0, 1, 'code', 1, '', 0, 1, 't', 1);
-            INSERT INTO project_writer_leases (AccountId, ProjectId, ExecutionEnvironmentId, ExpiresAt, FencingToken, UpdatedAt)
-                VALUES ($account, 'prj_' || $id, $environment, $expires, (SELECT ifnull(max(FencingToken), 0) + 1 FROM project_writer_leases WHERE AccountId = $account), 1);
-            """;
-        insert.Parameters.AddWithValue("$expires", DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeMilliseconds());
-        insert.Parameters.AddWithValue("$id", sessionId);
-        insert.Parameters.AddWithValue("$account", Ada.AccountId);
-        insert.Parameters.AddWithValue("$environment", EnvironmentId);
-        insert.Parameters.AddWithValue("$cwd", cwd);
-        insert.ExecuteNonQuery();
-    }
-
-    private Microsoft.Data.Sqlite.SqliteConnection Open()
-    {
-        var db = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={Path.Combine(Home, "dramenex.db")};Pooling=false");
-        db.Open();
-        return db;
+        var created = await Ada.PostAsync("/v1/projects", new { title = "p", workspace = new { cwd, executionEnvironmentId = EnvironmentId } });
+        Assert.True(created.Status == HttpStatusCode.Created, created.ToString());
+        var project = created.Json.GetProperty("project");
+        var (projectId, workspaceId) = (project.GetProperty("id").GetString()!, project.GetProperty("initialWorkspaceId").GetString()!);
+        var sessionId = await Ada.CreateSessionAsync(workspaceId, projectId);
+        Assert.Equal(HttpStatusCode.OK, (await Ada.PostAsync($"/v1/sessions/{sessionId}/active", new { active = true })).Status);
+        return new(projectId, workspaceId, sessionId);
     }
 }

@@ -1,39 +1,22 @@
 using System.Net;
 using System.Text.Json;
-using Dramenex.Cell.Db;
-using Dramenex.Code.Server;
-using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 /// <summary>
 /// The session message routes (BundledLocalRuntime.2.Messages, LocalRouteState) through the running
-/// cell. Sessions are created as BundledLocalDataStore creates them, on the cell's own database.
+/// cell. Sessions are created through POST /v1/sessions.
 /// </summary>
 public sealed class SessionMessageCell() : RunningCell();
 
 public sealed class SessionMessageTests(SessionMessageCell cell) : IClassFixture<SessionMessageCell>
 {
-    internal static string CreateSession(RunningCell cell, string accountId, string? dataEncryptionKey = null)
-    {
-        using var services = new ServiceCollection().AddDramenexCellDatabase(CellDatabaseOptions.Resolve(cell.Home)).BuildServiceProvider();
-        var store = new BundledLocalDataStore(services.GetRequiredService<CellSnapshotStore>(), cell.Home, new InstalledLlmProviderRegistry(cell.Home, includeBuiltIns: true));
-        var (session, _) = store.CreateOrLoadSession(new BundledLocalDataStore.CreateSessionInput
-        {
-            AccountId = accountId,
-            Tag = Guid.NewGuid().ToString("N"),
-            Metadata = "bWV0YQ==",
-            DataEncryptionKey = dataEncryptionKey,
-        });
-        return JsonSerializer.SerializeToElement(session).GetProperty("id").GetString()!;
-    }
-
     // A client's message is stored in the session and read back; its turn waits for the session's
     // machine, since no machine has launched this session.
     [Fact]
     public async Task MessageSentToTheSession_IsStoredAndReadBack()
     {
         var ada = await cell.SignInAsync("Ada");
-        var sessionId = CreateSession(cell, ada.AccountId);
+        var sessionId = await ada.CreateSessionAsync();
 
         var sent = await ada.PostAsync($"/v3/sessions/{sessionId}/messages", new { messages = new[] { new { content = "aGVsbG8=", localId = "m-1" } } });
         Assert.Equal(HttpStatusCode.OK, sent.Status);
@@ -59,7 +42,7 @@ public sealed class SessionMessageTests(SessionMessageCell cell) : IClassFixture
     public async Task QueuedMessage_IsAddedListedAndClaimedIntoTheSession()
     {
         var ada = await cell.SignInAsync("Ada");
-        var sessionId = CreateSession(cell, ada.AccountId);
+        var sessionId = await ada.CreateSessionAsync();
 
         var added = await ada.PostAsync($"/v3/sessions/{sessionId}/queued-messages", new { content = "cXVldWVk", localId = "q-1" });
         Assert.Equal(HttpStatusCode.OK, added.Status);
@@ -85,7 +68,7 @@ public sealed class SessionMessageTests(SessionMessageCell cell) : IClassFixture
     {
         var ada = await cell.SignInAsync("Ada");
         var eve = await cell.SignInAsync("Eve");
-        var sessionId = CreateSession(cell, ada.AccountId);
+        var sessionId = await ada.CreateSessionAsync();
 
         Assert.Equal(HttpStatusCode.NotFound, (await eve.PostAsync($"/v3/sessions/{sessionId}/messages", new { messages = new[] { new { content = "eA==" } } })).Status);
         Assert.Equal(HttpStatusCode.BadRequest, (await eve.GetAsync($"/v3/sessions/{sessionId}/messages")).Status);
@@ -99,7 +82,7 @@ public sealed class SessionMessageTests(SessionMessageCell cell) : IClassFixture
     public async Task ReservedLocalId_IsRefusedToAClient()
     {
         var ada = await cell.SignInAsync("Ada");
-        var sessionId = CreateSession(cell, ada.AccountId);
+        var sessionId = await ada.CreateSessionAsync();
         var refused = await ada.PostAsync($"/v3/sessions/{sessionId}/messages", new { messages = new[] { new { content = "eA==", localId = "daemon:wf-event:d1" } } });
         Assert.Equal(HttpStatusCode.Forbidden, refused.Status);
         Assert.Contains("reserved_local_id", refused.Body);
@@ -146,16 +129,16 @@ public sealed class ChatCell() : LinkedCell(), IAsyncLifetime
 /// a message sent to it runs a turn whose answer reads back from its messages; an abort stops the turn.
 /// Messages are sealed with the session's data key, which the machine wraps to the account's content key.
 /// </summary>
-public sealed class SessionTurnTests(ChatCell cell) : IClassFixture<ChatCell>
+public sealed partial class SessionTurnTests(ChatCell cell) : IClassFixture<ChatCell>
 {
-    private async Task<(string SessionId, byte[] DataKey, string Cwd)> StartAsync(string name)
+    private async Task<(string SessionId, byte[] DataKey, string Cwd)> StartAsync(string permissionMode = "bypassPermissions")
     {
         var cwd = Directory.CreateTempSubdirectory().FullName;
-        cell.AddSession(name, cwd);
+        var project = await cell.AddSessionAsync(cwd);
         var started = await cell.Ada.PostAsync("/v1/agent-sessions", new
         {
-            execution_environment_id = cell.EnvironmentId, cwd, workspace_id = "wsp_" + name, project_id = "prj_" + name,
-            integration_account_id = cell.IntegrationId, model = "stand-in", orchestrator = "none", permission_mode = "bypassPermissions",
+            execution_environment_id = cell.EnvironmentId, cwd, workspace_id = project.WorkspaceId, project_id = project.ProjectId,
+            integration_account_id = cell.IntegrationId, model = "stand-in", orchestrator = "none", permission_mode = permissionMode,
         });
         Assert.True(started.Status == HttpStatusCode.OK, started.ToString());
         var sessionId = started.Json.GetProperty("session_id").GetString()!;
@@ -186,7 +169,7 @@ public sealed class SessionTurnTests(ChatCell cell) : IClassFixture<ChatCell>
     [Fact]
     public async Task MessageSentToTheSession_RunsTheCodeAgentsTurn_TheAnswerReadsBack_AnotherAccountIsRefused()
     {
-        var (sessionId, dataKey, cwd) = await StartAsync("ses_chat");
+        var (sessionId, dataKey, cwd) = await StartAsync();
 
         var sent = await cell.Ada.PostAsync($"/v3/sessions/{sessionId}/messages", UserMessage("Show the working directory with pwd", dataKey));
         Assert.Equal(HttpStatusCode.OK, sent.Status);
@@ -206,7 +189,7 @@ public sealed class SessionTurnTests(ChatCell cell) : IClassFixture<ChatCell>
     [Fact]
     public async Task AgentSessionsTurn_IsAbortedOnTheMachine_AnotherAccountIsRefused()
     {
-        var (sessionId, dataKey, _) = await StartAsync("ses_abort");
+        var (sessionId, dataKey, _) = await StartAsync();
         await cell.Ada.PostAsync($"/v3/sessions/{sessionId}/messages", UserMessage("Create a file with touch", dataKey));
         await WaitForEventAsync(sessionId, dataKey, ev => ev.GetProperty("t").GetString() == "tool-call-start");
 

@@ -3,6 +3,7 @@ using Dramenex.CodeAgent.Runtime;
 using Dramenex.Daemon.Api;
 using Dramenex.Daemon.Auth;
 using Dramenex.Daemon.Configuration;
+using Dramenex.Daemon.Http;
 using Dramenex.Daemon.Persistence;
 using Dramenex.Daemon.Transport;
 using Dramenex.Extensions.Abstractions.Context;
@@ -33,6 +34,7 @@ public sealed class CodeAgentSessionHost : ICodeAgentSessionHost
     private readonly SessionApiClient _sessionApi;
     private readonly IOptions<DramenexOptions> _options;
     private readonly MachineControlEventBus _controlEvents;
+    private readonly PermissionRoutingHub _permissionHub;
     private readonly ILoggerFactory _loggerFactory;
     private readonly ILogger _logger;
 
@@ -47,6 +49,7 @@ public sealed class CodeAgentSessionHost : ICodeAgentSessionHost
         SessionApiClient sessionApi,
         IOptions<DramenexOptions> options,
         MachineControlEventBus controlEvents,
+        PermissionRoutingHub permissionHub,
         ILoggerFactory loggerFactory)
     {
         _credentials = credentials;
@@ -59,6 +62,7 @@ public sealed class CodeAgentSessionHost : ICodeAgentSessionHost
         _sessionApi = sessionApi;
         _options = options;
         _controlEvents = controlEvents;
+        _permissionHub = permissionHub;
         _loggerFactory = loggerFactory;
         _logger = loggerFactory.CreateLogger<CodeAgentSessionHost>();
     }
@@ -112,7 +116,7 @@ public sealed class CodeAgentSessionHost : ICodeAgentSessionHost
         {
             socket.OnUserMessage += message => session.Push(new CodeAgentUserTurn(
                 message.Text,
-                message.PermissionMode,
+                message.PermissionMode ?? options.PermissionMode,
                 message.Model,
                 message.Thinking,
                 message.AgentFlags,
@@ -138,6 +142,8 @@ public sealed class CodeAgentSessionHost : ICodeAgentSessionHost
             session, mode, runOptions, _loggerFactory.CreateLogger<CodeAgentMafRuntime>(), _checkpointRegistry, sessionId);
         _turnRouter.Register(session, runtime, turnBinding: options.WorkflowSessionTurnBinding);
         _envelopeBus.Register(sessionId, session);
+        // The session's permission questions are answered through the hub (permission/pending, permission/answer).
+        var permissionLease = _permissionHub.TryRegister(sessionId, session.Permissions, session.WaitPermissionAsync);
         // The cell's session.abort machine event stops this session's running turn.
         var abortRegistration = _controlEvents.RegisterHandler("session.abort:" + sessionId, _ =>
         {
@@ -165,6 +171,7 @@ public sealed class CodeAgentSessionHost : ICodeAgentSessionHost
                 _turnRouter.Unregister(session);
                 _envelopeBus.Unregister(sessionId);
                 abortRegistration.Dispose();
+                if (permissionLease is not null) await permissionLease.DisposeAsync().ConfigureAwait(false);
                 _llmCache.ClearSession(sessionId);
                 chatClient.Dispose();
                 if (socket is not null) await socket.DisposeAsync().ConfigureAwait(false);
