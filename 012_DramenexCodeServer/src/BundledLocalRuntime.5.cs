@@ -503,7 +503,7 @@ static partial class BundledLocalRuntime
         CancellationToken cancellationToken)
     {
         var request = JsonSerializer.SerializeToElement(
-            new { executionEnvironmentId, workspaceRoot, method, parameters },
+            new { executionEnvironmentId, workspaceRoot, method, @params = parameters },
             JsonOptions);
         // Uses the proxy's default timeout. The routed overload below defaults to 60000 ms.
         return DaemonLoopbackApiProxy.PostJsonAsync(endpoint, "/machine-rpc/invoke", null, request, cancellationToken: cancellationToken);
@@ -519,7 +519,7 @@ static partial class BundledLocalRuntime
         int timeoutMs = 60000)
     {
         var request = JsonSerializer.SerializeToElement(
-            new { executionEnvironmentId, workspaceRoot, method, parameters },
+            new { executionEnvironmentId, workspaceRoot, method, @params = parameters },
             JsonOptions);
         return router.PostJsonAsync(homeDir, accountId, machineId, "/machine-rpc/invoke", null, request, timeoutMs: timeoutMs,
             cancellationToken: cancellationToken);

@@ -2,10 +2,10 @@ namespace Dramenex.Daemon.Resume;
 
 /// <summary>
 /// Decrypted metadata payload on a server session that may resume directly on this machine.
-/// Path (the working directory) is required.
+/// Path (the working directory, written as the metadata's "directory") is required.
 /// </summary>
 public sealed record ResumableMetadata(
-    string Path,
+    [property: System.Text.Json.Serialization.JsonPropertyName("directory")] string Path,
     string? Flavor = null,
     string? ClaudeSessionId = null,
     string? CodexThreadId = null,

@@ -223,11 +223,9 @@ public sealed class ResumableSessionResolver
             return null;
 
         using var doc = JsonDocument.Parse(body);
-        // A body without a "session" property yields null, which FetchRowAsync reports as an
-        // invalid row.
-        return doc.RootElement.TryGetProperty("session", out var sessionEl)
-            ? ParseRawSession(sessionEl)
-            : null;
+        // The row is the body's "session" or, as GET /v1/sessions/{id} answers it, the body itself;
+        // one without an id yields null, which FetchRowAsync reports as an invalid row.
+        return ParseRawSession(doc.RootElement.TryGetProperty("session", out var sessionEl) ? sessionEl : doc.RootElement);
     }
 
     private static RawSession? ParseRawSession(JsonElement item)

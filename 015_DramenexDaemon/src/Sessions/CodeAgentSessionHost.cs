@@ -142,6 +142,8 @@ public sealed class CodeAgentSessionHost : ICodeAgentSessionHost
             session, mode, runOptions, _loggerFactory.CreateLogger<CodeAgentMafRuntime>(), _checkpointRegistry, sessionId);
         _turnRouter.Register(session, runtime, turnBinding: options.WorkflowSessionTurnBinding);
         _envelopeBus.Register(sessionId, session);
+        // The mode saves and restores the session's checkpoints (checkpoints/list, save, revert).
+        if (mode is ICodeAgentCheckpointControl checkpoints) _checkpointRegistry.Register(sessionId, checkpoints);
         // The session's permission questions are answered through the hub (permission/pending, permission/answer).
         var permissionLease = _permissionHub.TryRegister(sessionId, session.Permissions, session.WaitPermissionAsync);
         // The cell's session.abort machine event stops this session's running turn.
@@ -170,6 +172,7 @@ public sealed class CodeAgentSessionHost : ICodeAgentSessionHost
                 session.Close();
                 _turnRouter.Unregister(session);
                 _envelopeBus.Unregister(sessionId);
+                _checkpointRegistry.Unregister(sessionId);
                 abortRegistration.Dispose();
                 if (permissionLease is not null) await permissionLease.DisposeAsync().ConfigureAwait(false);
                 _llmCache.ClearSession(sessionId);

@@ -723,20 +723,28 @@ public sealed class ManagedExecutionEnvironmentService : BackgroundService
                 ? value with { HealthStatus = "unhealthy" }
                 : value;
 
-            if (row.Kind == "host")
+            if (row.Kind == "host" && row.LifecycleState is ("stopping" or "stopped"))
+            {
+                // A host runs no container: its stop completes at once, and a stopped host runs nothing
+                // until it is started.
+                if (row.LifecycleState == "stopping")
+                    await ReportStateAsync(http, server, row.Id, "stopped", "healthy", null, value.LocalRoot, null, new { features = Array.Empty<string>() }, row.OperationTaskId, cancellationToken).ConfigureAwait(false);
+                _known[row.Id] = value with { LifecycleState = "stopped", HealthStatus = "healthy" };
+            }
+            else if (row.Kind == "host")
             {
                 var nowMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                 // Example: with the last report at 100,000 ms and now at 125,000 ms, the report is
                 // skipped while the server already says healthy; at 130,000 ms it is sent again. A
                 // host not yet reported in this run always reports.
-                if (row.HealthStatus != "healthy" || !_hostReportedAt.TryGetValue(row.Id, out var previousReportMs) || (nowMs - previousReportMs) >= 30_000)
+                if (row.OperationTaskId is not null || row.HealthStatus != "healthy" || !_hostReportedAt.TryGetValue(row.Id, out var previousReportMs) || (nowMs - previousReportMs) >= 30_000)
                 {
                     // A host environment is healthy as long as the daemon process
-                    // is alive. Re-report only when the persisted state is not
-                    // already healthy or every 30 s, with the platform features and
-                    // sandbox prerequisites.
+                    // is alive. Re-report only when a start or repair waits, the persisted
+                    // state is not already healthy or every 30 s, with the platform features
+                    // and sandbox prerequisites.
                     var prerequisites = InspectSandboxPrerequisites();
-                    await ReportStateAsync(http, server, row.Id, "running", "healthy", null, value.LocalRoot, null, new { features = HostFeatures(AndroidTarget.IsEnabled, NativePtyBackend.IsAvailable()), sandboxPrerequisites = prerequisites }, null, cancellationToken).ConfigureAwait(false);
+                    await ReportStateAsync(http, server, row.Id, "running", "healthy", null, value.LocalRoot, null, new { features = HostFeatures(AndroidTarget.IsEnabled, NativePtyBackend.IsAvailable()), sandboxPrerequisites = prerequisites }, row.OperationTaskId, cancellationToken).ConfigureAwait(false);
                     _hostReportedAt[row.Id] = nowMs;
                 }
                 // The in-memory state becomes running and healthy even when the report was
