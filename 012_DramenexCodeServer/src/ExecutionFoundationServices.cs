@@ -42,7 +42,7 @@ internal static class ExecutionFoundationServices
         services.TryAddSingleton<ExecutionNativePublishedPermissionAuthority>();
         services.TryAddSingleton<ExecutionNativeSourcePreparationReceiptStore>();
         services.TryAddSingleton<ExecutionNativeSourcePreparationContextAuthority>();
-        services.TryAddSingleton<IExecutionNativePublishedWorkPlanRuntimeEvidenceAuthority, UnavailableExecutionNativePublishedWorkPlanRuntimeEvidenceAuthority>();
+        services.TryAddSingleton<IExecutionNativePublishedWorkPlanRuntimeEvidenceAuthority, ExecutionNativePublishedWorkPlanRuntimeEvidenceAuthority>();
         services.TryAddSingleton<IExecutionNativeWorkPlanQualificationAuthority, ExecutionNativePublishedWorkPlanQualificationAuthority>();
         services.TryAddSingleton<IExecutionSourceCurrentPlannerRequestedSourceAuthority, ExecutionSourcePublishedRequestedRevisionAuthority>();
         services.TryAddSingleton<IExecutionSourceRequestAuthority, ExecutionSourceCurrentScopeAuthority>();
