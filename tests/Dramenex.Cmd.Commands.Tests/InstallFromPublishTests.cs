@@ -21,7 +21,9 @@ public sealed class InstallFromPublishTests
 
         var published = await RunAsync("dotnet", home, "publish", Path.Combine(checkout.FullName, "012_DramenexCodeServer"), "-c", "Release",
             "-r", RuntimeInformation.RuntimeIdentifier, "--self-contained", "-p:PublishSingleFile=true",
-            "-p:IncludeNativeLibrariesForSelfExtract=true", "-o", publish);
+            "-p:IncludeNativeLibrariesForSelfExtract=true", "-o", publish,
+            // Its own bin and obj, so the publish's restore leaves the checkout's build of the other tests alone.
+            "--artifacts-path", Directory.CreateTempSubdirectory("dramenex-publish-artifacts-").FullName);
         Assert.True(published.Code == 0, published.Output);
         var installed = await RunAsync(Path.Combine(publish, "dramenex"), home, "install", "--source", publish, "--install-dir", installDir, "--apply");
         Assert.True(installed.Code == 0, installed.Output);
