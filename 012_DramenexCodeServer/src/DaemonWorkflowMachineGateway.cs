@@ -12,14 +12,16 @@ namespace Dramenex.Code.Server;
 /// router (loopback first, then the remote control broker), on the daemon's /workflow/* routes.
 /// Requests that name a machine go there; workspace-scoped MCP calls go to the machine of the
 /// workspace's execution environment. Bodies are the requests in web JSON, so the caller authority
-/// travels as "caller". The legacy shapes that no daemon route accepts (a caller without a vNext
-/// principal, or no workspace) fail with a gateway exception instead of being sent.
+/// travels as "caller". The v1 shapes, whose caller has no vNext principal, go as the machine's own
+/// calls (a file stat as its statPath call on the workspace's environment) or, for a notification
+/// that names no machine, as the run's event; a workspace-less MCP call fails with a gateway exception.
 /// </summary>
 internal sealed class DaemonWorkflowMachineGateway(
     DaemonControlRouter router,
     WorkflowRuntimeOptions options,
     IDbContextFactory<CellDbContext> contextFactory,
-    UserMcpServerService serverConfigurations) : IWorkflowMachineGateway
+    UserMcpServerService serverConfigurations,
+    DomainEventStore events) : IWorkflowMachineGateway
 {
     private const int DefaultTimeoutMs = 30_000;
     private const string RuntimeApplicationId = "app.dramenex-workflow-runtime";
@@ -74,11 +76,35 @@ internal sealed class DaemonWorkflowMachineGateway(
     public Task<WorkflowSessionSpawn> SpawnSessionAsync(string accountId, string projectId, string targetId, CancellationToken cancellationToken = default) =>
         Task.FromException<WorkflowSessionSpawn>(new WorkflowMachineGatewayException("workflow_session_admission_unavailable", "denied"));
 
-    public Task<JsonElement> ExecuteFileAsync(WorkflowFileRequest request, CancellationToken cancellationToken = default) =>
-        Task.FromException<JsonElement>(new WorkflowMachineGatewayException("workflow_file_workspace_required", "denied"));
+    /// <summary>A v1 file operation (stat) on a path of the target workspace's folder, as the machine's file call on the workspace's environment.</summary>
+    public async Task<JsonElement> ExecuteFileAsync(WorkflowFileRequest request, CancellationToken cancellationToken = default)
+    {
+        if (request.Operation != "stat") throw new WorkflowMachineGatewayException("unsupported_file_action", "denied");
+        await using var context = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        var workspace = await context.Workspaces.AsNoTracking()
+            .Where(row => row.AccountId == request.AccountId && row.Id == request.TargetId)
+            .Select(row => new { row.ExecutionEnvironmentId, row.ExecutionEnvironment!.MachineId, row.Cwd })
+            .SingleOrDefaultAsync(cancellationToken).ConfigureAwait(false)
+            ?? throw new WorkflowMachineGatewayException("workflow_file_workspace_required", "denied");
+        var response = await PostAsync(request.AccountId, workspace.MachineId ?? "", "/machine-rpc/invoke", new
+        {
+            executionEnvironmentId = workspace.ExecutionEnvironmentId, workspaceRoot = workspace.Cwd, method = "statPath", @params = new { path = request.Path },
+        }, DefaultTimeoutMs, cancellationToken).ConfigureAwait(false);
+        if (response.TryGetProperty("success", out var success) && success.ValueKind == JsonValueKind.True) return response;
+        var code = response.TryGetProperty("error", out var error) || response.TryGetProperty("code", out error) ? error.GetString() : null;
+        throw new WorkflowMachineGatewayException(code ?? "workflow_file_failed", "failed");
+    }
 
-    public Task<JsonElement> NotifyAsync(WorkflowNotifyRequest request, CancellationToken cancellationToken = default) =>
-        Task.FromException<JsonElement>(new WorkflowMachineGatewayException("workflow_notification_machine_required", "denied"));
+    /// <summary>A v1 notification names no machine: it is recorded for the account as the run's workflow.notification event.</summary>
+    public async Task<JsonElement> NotifyAsync(WorkflowNotifyRequest request, CancellationToken cancellationToken = default)
+    {
+        await using var context = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        var slug = await context.Workflows.AsNoTracking().Where(row => row.AccountId == request.AccountId && row.Id == request.WorkflowId)
+            .Select(row => row.Slug).SingleOrDefaultAsync(cancellationToken).ConfigureAwait(false);
+        var envelope = await events.AppendAsync(new DomainEventWrite(request.AccountId, "workflow.notification", new DomainEventSubject("workflow-run", request.RunId),
+            "workflow:" + slug + ":" + request.RunId, new { workflowId = request.WorkflowId, runId = request.RunId, message = request.Message }), cancellationToken).ConfigureAwait(false);
+        return JsonSerializer.SerializeToElement(new { notified = true, eventId = envelope.EventId, cursor = envelope.Cursor });
+    }
 
     public Task<JsonElement> ExecuteVNextFileAsync(WorkflowVNextFileActionRequest request, CancellationToken cancellationToken = default) =>
         PostAsync(request.AccountId, request.MachineId, "/workflow/files/execute", request, DefaultTimeoutMs, cancellationToken);
