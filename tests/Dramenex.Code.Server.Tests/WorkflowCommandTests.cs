@@ -104,23 +104,24 @@ public sealed class WorkflowCommandTests(CommandCell cell) : IClassFixture<Comma
         await AssertExecutionAsync(designer, result.GetProperty("commandId").GetString()!, folder);
     }
 
-    // A running `sleep 30` cancelled through POST /v1/executions/{id}/cancel stops at once: the execution ends
-    // cancelled and its run fails.
+    // A running command cancelled through POST /v1/executions/{id}/cancel stops at once: the execution ends
+    // cancelled, its run fails and the process on the machine is gone (it never touches its marker).
     [Theory]
     [InlineData("v1")]
     [InlineData("vnext")]
     public async Task RunningCommandCancelledThroughItsExecutionStops(string runtime)
     {
-        var (designer, workspace, _) = await WorkspaceAsync();
+        var (designer, workspace, folder) = await WorkspaceAsync();
+        const string Command = "sleep 3; touch cancelled-marker";
         var run = runtime == "v1"
-            ? await StartV1Async(designer, workspace, cell.EnvironmentId, "sleep 30")
-            : await StartVNextAsync(designer, workspace, cell.EnvironmentId, "sleep 30");
+            ? await StartV1Async(designer, workspace, cell.EnvironmentId, Command)
+            : await StartVNextAsync(designer, workspace, cell.EnvironmentId, Command);
         string? executionId = null;
         for (var attempt = 0; executionId is null && attempt < 120; attempt++, await Task.Delay(250))
             foreach (var item in (await designer.GetAsync("/v1/events")).Json.GetProperty("events").EnumerateArray().Where(item => item.GetProperty("type").GetString() == "execution.updated"))
             {
                 var execution = (await designer.GetAsync($"/v1/executions/{item.GetProperty("subject").GetProperty("id").GetString()}")).Json;
-                if (execution.GetProperty("command").GetString() == "sleep 30" && execution.GetProperty("state").GetString() == "running") executionId = execution.GetProperty("id").GetString();
+                if (execution.GetProperty("command").GetString() == Command && execution.GetProperty("state").GetString() == "running") executionId = execution.GetProperty("id").GetString();
             }
         Assert.NotNull(executionId);
 
@@ -131,6 +132,8 @@ public sealed class WorkflowCommandTests(CommandCell cell) : IClassFixture<Comma
         Assert.Equal("failed", finished.GetProperty("state").GetString());
         Assert.Equal("cancelled", (await designer.GetAsync($"/v1/executions/{executionId}")).Json.GetProperty("state").GetString());
         Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(15), stopwatch.Elapsed.ToString());
+        await Task.Delay(TimeSpan.FromSeconds(5));
+        Assert.False(File.Exists(Path.Combine(folder, "cancelled-marker")));
     }
 
     // An empty command is refused: a v1 run fails before any execution, a vNext version is not published.

@@ -248,7 +248,15 @@ public sealed class LocalHttpServer : IAsyncDisposable
                 return;
             }
 
-            var result = await route.Handler(body, ct).ConfigureAwait(false);
+            // HttpListener does not watch the connection while a handler runs, so a caller that hung up
+            // (its side closed, ours left in CLOSE_WAIT) is looked for in the TCP table once a second
+            // and cancels the handler's token.
+            using var requestCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            var handling = route.Handler(body, requestCts.Token);
+            while (!handling.IsCompleted && !requestCts.IsCancellationRequested)
+                if (await Task.WhenAny(handling, Task.Delay(1000, ct)).ConfigureAwait(false) != handling && CallerHungUp(req))
+                    requestCts.Cancel();
+            var result = await handling.ConfigureAwait(false);
             resp.StatusCode = (int)HttpStatusCode.OK;
             // A null handler result is sent as {}.
             await WriteJsonAsync(resp, result ?? new { }, ct).ConfigureAwait(false);
@@ -300,6 +308,11 @@ public sealed class LocalHttpServer : IAsyncDisposable
             try { resp.Close(); } catch { /* response already closed */ }
         }
     }
+
+    private bool CallerHungUp(HttpListenerRequest req) =>
+        System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Any(connection =>
+            connection.State == System.Net.NetworkInformation.TcpState.CloseWait
+            && connection.LocalEndPoint.Port == Port && connection.RemoteEndPoint.Port == req.RemoteEndPoint?.Port);
 
     private static async Task WriteJsonAsync(HttpListenerResponse resp, object body, CancellationToken ct)
     {
