@@ -41,13 +41,13 @@ public sealed class WorkflowCommandTests(CommandCell cell) : IClassFixture<Comma
     }
 
     /// <summary>Publishes a vNext definition whose target-command node runs the command (target.command granted) and runs it; returns the run's path.</summary>
-    private static async Task<string> StartVNextAsync(SignedInAccount designer, string workspace, string targetId, string command)
+    private static async Task<string> StartVNextAsync(SignedInAccount designer, string workspace, string targetId, string command, int? timeoutMs = null)
     {
         var slug = "tc-" + Guid.NewGuid().ToString("N")[..8];
         var graph = new
         {
             name = slug, executionProfile = "job", trigger = new { kind = "manual" }, edges = Array.Empty<object>(),
-            nodes = new[] { new { id = "cmd", kind = "target-command", targetId, command } },
+            nodes = new[] { timeoutMs is null ? new { id = "cmd", kind = "target-command", targetId, command } : (object)new { id = "cmd", kind = "target-command", targetId, command, timeoutMs } },
         };
         var definition = (await designer.PostAsync("/vnext/workflow/definitions", new { workspaceId = workspace, slug, name = slug, graph })).Json.GetProperty("id").GetString();
         var version = await designer.PostAsync($"/vnext/workflow/definitions/{definition}/versions", new { permissions = new[] { new { name = "target.command", scope = targetId } } });
@@ -134,6 +134,18 @@ public sealed class WorkflowCommandTests(CommandCell cell) : IClassFixture<Comma
         Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(15), stopwatch.Elapsed.ToString());
         await Task.Delay(TimeSpan.FromSeconds(5));
         Assert.False(File.Exists(Path.Combine(folder, "cancelled-marker")));
+    }
+
+    // A target-command node's timeoutMs reaches the machine: the command is killed when it runs out and the run fails.
+    [Fact]
+    public async Task VNextTargetCommandStopsAtItsTimeout()
+    {
+        var (designer, workspace, folder) = await WorkspaceAsync();
+        var run = await FinishedAsync(designer, await StartVNextAsync(designer, workspace, cell.EnvironmentId, "sleep 4; touch timeout-marker", timeoutMs: 1000));
+
+        Assert.Equal("failed", run.GetProperty("state").GetString());
+        await Task.Delay(TimeSpan.FromSeconds(5));
+        Assert.False(File.Exists(Path.Combine(folder, "timeout-marker")));
     }
 
     // An empty command is refused: a v1 run fails before any execution, a vNext version is not published.

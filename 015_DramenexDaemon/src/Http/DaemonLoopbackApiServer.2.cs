@@ -556,7 +556,7 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
                 // Each of command and every argv item is limited to 16_384 UTF-8 bytes.
                 if (Encoding.UTF8.GetByteCount(command ?? "") > 16_384 || argv?.Any(argument =>
                     Encoding.UTF8.GetByteCount(argument) > 16_384) == true) throw new LocalHttpPayloadTooLargeException();
-                var rpcPayload = JsonSerializer.SerializeToElement(new { command, cwd, timeoutMs, argv });
+                var rpcPayload = JsonSerializer.SerializeToElement(new { command, cwd, timeout = timeoutMs, argv });
                 var response = await _executionEnvironments
                     .HandleRpcAsync(environmentId, root, "bash", rpcPayload, ct).ConfigureAwait(false);
                 // exitCode stays null when the field is missing or does not fit in Int32.
