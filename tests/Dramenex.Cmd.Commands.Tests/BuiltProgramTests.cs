@@ -93,7 +93,7 @@ public sealed class BuiltProgramTests
         using var started = Start(new() { ["DRAMENEX_HOME_DIR"] = home, [portSetting] = port }, "platform-service", "start", "-m", moduleId);
         Assert.Equal(0, await ExitAsync(started));
         var state = Path.Combine(home, "platform-services", moduleId + ".json");
-        await WaitAsync(() => Task.FromResult(File.Exists(state)));
+        await WaitAsync(() => Task.FromResult(File.Exists(state) && new FileInfo(state).Length > 0));
         using var process = Process.GetProcessById(Json(File.ReadAllText(state)).GetProperty("pid").GetInt32());
         process.Kill();
         await process.WaitForExitAsync();

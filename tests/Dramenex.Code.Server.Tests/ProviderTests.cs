@@ -237,14 +237,20 @@ public sealed class ProviderTests : IDisposable
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!Directory.Exists(Path.Combine(root.FullName, "012_DramenexCodeServer"))) root = root.Parent!;
         var package = Path.Combine(root.FullName, "012_DramenexCodeServer", "packages", "lanvedor-pglite");
-        if (!Directory.Exists(Path.Combine(package, "node_modules")))
+        // The memory worker's cell asks for it too: one npm ci at a time.
+        lock (NpmInstall)
         {
-            using var npm = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("npm", "ci --no-audit --no-fund")
-                { WorkingDirectory = package })!;
-            npm.WaitForExit();
+            if (!Directory.Exists(Path.Combine(package, "node_modules")))
+            {
+                using var npm = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("npm", "ci --no-audit --no-fund")
+                    { WorkingDirectory = package })!;
+                npm.WaitForExit();
+            }
         }
         return package;
     }
+
+    private static readonly object NpmInstall = new();
 
     private static int FreePort()
     {

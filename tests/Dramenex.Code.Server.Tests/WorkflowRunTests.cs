@@ -31,10 +31,16 @@ public sealed class WorkflowCell() : RunningCell(
     {
         var stub = Path.Combine(Stubs, "workflow-typescript");
         var parent = Path.Combine(Path.GetTempPath(), "dramenex-workflow-typescript-" + Guid.NewGuid().ToString("N"));
-        if (!Directory.Exists(Path.Combine(stub, "node_modules", "typescript"))) Run("npm", "ci", "--no-audit", "--no-fund", "--prefix", stub);
-        Run("node", Path.Combine(stub, "build-bundle.mjs"), parent);
+        // Several test classes share this cell kind: one npm ci at a time, or one wipes node_modules under another's build.
+        lock (NpmInstall)
+        {
+            if (!Directory.Exists(Path.Combine(stub, "node_modules", "typescript"))) Run("npm", "ci", "--no-audit", "--no-fund", "--prefix", stub);
+            Run("node", Path.Combine(stub, "build-bundle.mjs"), parent);
+        }
         return parent;
     }
+
+    private static readonly object NpmInstall = new();
 
     private static void Run(string file, params string[] arguments)
     {
