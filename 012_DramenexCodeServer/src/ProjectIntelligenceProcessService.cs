@@ -130,7 +130,7 @@ internal sealed class ProjectIntelligenceProcessService(IDbContextFactory<CellDb
                 // Coverage is keyed by run and source id, not revision, and written once. The
                 // first recorded outcome for a source in a run stays, even if a later retry would
                 // classify it differently.
-                var coverage = new ProjectIntelligenceMappingCoverageRevision(Key(workflow.RunId, "coverage", file.SourceId), 1, null, workflow.RunId, file.SourceId, file.SourceRevision.Value, scope, complete ? "complete" : "partial", complete ? null : result.OmittedObservationCount > 0 ? "observation_budget_exceeded" : (outcome?.Detail ?? file.ExclusionReason ?? "source_not_fully_interpreted"), file.Path, observedAt);
+                var coverage = new ProjectIntelligenceMappingCoverageRevision(Key(workflow.RunId, "coverage", file.SourceId), 1, null, workflow.RunId, file.SourceId, file.SourceRevision.Value, scope, complete ? "complete" : "partial", complete ? null : result.OmittedObservationCount > 0 ? "observation_budget_exceeded" : (new[] { outcome?.Detail, file.ExclusionReason }.FirstOrDefault(reason => !string.IsNullOrWhiteSpace(reason)) ?? "source_not_fully_interpreted"), file.Path, observedAt);
                 await WriteOnce(actor, projectId, "mapping_coverage", coverage.CoverageId, scope, coverage, ct);
             }
         }

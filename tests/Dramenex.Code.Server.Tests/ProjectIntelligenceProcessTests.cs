@@ -4,7 +4,7 @@ using Xunit;
 
 /// <summary>
 /// Project intelligence processes from the started cell, on the LLM stand-in: a project (its folder
-/// holding a README, a git repository), workspace and session of Ada's linked machine made through the routes, project
+/// holding a README and a Makefile, a git repository), workspace and session of Ada's linked machine made through the routes, project
 /// intelligence enabled and the workflow runtime granted the stand-in integration, as a client does.
 /// </summary>
 public sealed class ProjectIntelligenceProcessTests(ChatCell cell) : IClassFixture<ChatCell>
@@ -13,6 +13,7 @@ public sealed class ProjectIntelligenceProcessTests(ChatCell cell) : IClassFixtu
     {
         var folder = Directory.CreateTempSubdirectory("dramenex-pi-").FullName;
         await File.WriteAllTextAsync(Path.Combine(folder, "README.md"), "# Shop\nA small shop for sellers. Build it with make.\n");
+        await File.WriteAllTextAsync(Path.Combine(folder, "Makefile"), "all:\n\ttrue\n");
         // Project intelligence reads the folder as a repository on its branch.
         ExecutionSourceGatewayTests.Git(folder, "init", "-q", "-b", "main");
         ExecutionSourceGatewayTests.Git(folder, "add", ".");
@@ -95,7 +96,8 @@ public sealed class ProjectIntelligenceProcessTests(ChatCell cell) : IClassFixtu
 
         Assert.True(run.GetProperty("state").GetString() == "succeeded", run.ToString());
         var mapping = Assert.Single(await RecordsAsync(projectId, "mapping_run"));
-        Assert.Equal("completed", mapping.GetProperty("status").GetString());
+        // The Makefile is read but not interpreted, so its coverage, and with it the mapping run, stays partial.
+        Assert.Equal("partial", mapping.GetProperty("status").GetString());
         Assert.Equal(["discover", "review"], (await RecordsAsync(projectId, "mapping_stage")).Select(stage => stage.GetProperty("stageId").GetString()).Order());
         var activity = (await cell.Ada.GetAsync($"/v1/projects/{projectId}/intelligence/activity")).Json.GetProperty("items").EnumerateArray();
         Assert.Contains(activity, item => item.GetProperty("kind").GetString() == "source_captured");
