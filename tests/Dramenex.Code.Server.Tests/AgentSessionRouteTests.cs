@@ -5,24 +5,31 @@ using Xunit;
 /// <summary>
 /// The cell's session-control and import routes, through the running cell with its own machine linked
 /// to Ada (claim, then approve with the account content key sealed to the host's exchange key): each
-/// call goes on to the machine's daemon. The user home the daemon scans holds one Claude Code transcript.
+/// call goes on to the machine's daemon. The user home the daemon scans holds two Claude Code transcripts,
+/// in /tmp/demo and in its shop folder.
 /// </summary>
 public sealed class AgentSessionRouteTests(AgentSessionRouteTests.TranscriptCell cell) : IClassFixture<AgentSessionRouteTests.TranscriptCell>
 {
     public sealed class TranscriptCell() : LinkedCell(("HOME", UserHome)), IAsyncLifetime
     {
         internal static readonly string UserHome = Path.Combine(Path.GetTempPath(), "dramenex-user-" + Guid.NewGuid().ToString("N"));
+        internal static readonly string Shop = Directory.CreateDirectory(Path.Combine(UserHome, "shop")).FullName;
 
         public new async Task InitializeAsync()
         {
-            var transcripts = Directory.CreateDirectory(Path.Combine(UserHome, ".claude", "projects", "-tmp-demo")).FullName;
-            var sessionId = "11111111-2222-3333-4444-555555555555";
+            Transcript("/tmp/demo", "11111111-2222-3333-4444-555555555555");
+            Transcript(Shop, "66666666-2222-3333-4444-555555555555");
+            await base.InitializeAsync();
+        }
+
+        static void Transcript(string cwd, string sessionId)
+        {
+            var transcripts = Directory.CreateDirectory(Path.Combine(UserHome, ".claude", "projects", cwd.Replace('/', '-'))).FullName;
             File.WriteAllLines(Path.Combine(transcripts, sessionId + ".jsonl"),
             [
-                $$$"""{"type":"user","sessionId":"{{{sessionId}}}","cwd":"/tmp/demo","timestamp":"2026-12-01T10:00:00Z","uuid":"u1","message":{"role":"user","content":"Add a README"}}""",
-                $$$"""{"type":"assistant","sessionId":"{{{sessionId}}}","cwd":"/tmp/demo","timestamp":"2026-12-01T10:00:05Z","uuid":"a1","parentUuid":"u1","message":{"role":"assistant","content":[{"type":"text","text":"Done."}]}}""",
+                $$$"""{"type":"user","sessionId":"{{{sessionId}}}","cwd":"{{{cwd}}}","timestamp":"2026-12-01T10:00:00Z","uuid":"u1","message":{"role":"user","content":"Add a README"}}""",
+                $$$"""{"type":"assistant","sessionId":"{{{sessionId}}}","cwd":"{{{cwd}}}","timestamp":"2026-12-01T10:00:05Z","uuid":"a1","parentUuid":"u1","message":{"role":"assistant","content":[{"type":"text","text":"Done."}]}}""",
             ]);
-            await base.InitializeAsync();
         }
     }
 
@@ -72,5 +79,44 @@ public sealed class AgentSessionRouteTests(AgentSessionRouteTests.TranscriptCell
         var refused = await cell.Bob.PostAsync("/v1/import/scan");
         Assert.Equal(HttpStatusCode.ServiceUnavailable, refused.Status);
         Assert.Equal("daemon_unreachable", refused.Json.GetProperty("error").GetString());
+    }
+
+    // An import run of both candidates: /tmp/demo's into a project it creates (an imported project has no
+    // workspace), shop's into Ada's project whose workspace is that folder; each session lists under its project.
+    [Fact]
+    public async Task ImportRun_IntoACreatedProjectAndAnExistingOne_EachSessionListsUnderItsProject()
+    {
+        var shop = (await cell.Ada.PostAsync("/v1/projects", new { title = "Shop", workspace = new { cwd = TranscriptCell.Shop, executionEnvironmentId = cell.EnvironmentId } })).Json.GetProperty("project");
+        var scan = (await cell.Ada.PostAsync("/v1/import/scan")).Json;
+        var groups = scan.GetProperty("projects").EnumerateArray().ToArray();
+        Assert.Equal(2, groups.Length);
+        string GroupOf(string sourceId) => groups.Single(g => g.GetProperty("observations").EnumerateArray()
+            .Any(o => o.GetProperty("sessionKeys").EnumerateArray().Any(key => key.GetString() == "claude::" + sourceId))).GetProperty("id").GetString()!;
+        var start = await cell.Ada.PostAsync("/v1/import/run/start", Json(new
+        {
+            createMissingProjects = true,
+            selection = scan.GetProperty("sessions").EnumerateArray().Select(s => new
+            {
+                tool = "claude", sourceId = s.GetProperty("sourceId").GetString(), cwd = s.GetProperty("cwd").GetString(), projectGroupId = GroupOf(s.GetProperty("sourceId").GetString()!),
+            }),
+            projectDecisions = groups.Select(g => new
+            {
+                groupId = g.GetProperty("id").GetString(), sourceKey = g.GetProperty("sourceKey").GetString(), title = g.GetProperty("name").GetString(),
+                selected = true, createProject = true, existingProjectId = g.TryGetProperty("matchedProjectId", out var matched) ? matched.GetString() : null,
+            }),
+        }));
+        var runId = new { runId = start.Json.GetProperty("runId").GetString() };
+        var status = (await cell.Ada.PostAsync("/v1/import/run/status", Json(runId))).Json;
+        for (var attempt = 0; attempt < 100 && !status.GetProperty("finished").GetBoolean(); attempt++, await Task.Delay(200))
+            status = (await cell.Ada.PostAsync("/v1/import/run/status", Json(runId))).Json;
+        Assert.True(status.GetProperty("imported").GetInt32() == 2, status.ToString());
+
+        var sessions = (await cell.Ada.GetAsync("/v1/sessions")).Json.GetProperty("items").EnumerateArray().ToArray();
+        JsonElement Imported(string sourceId) => sessions.Single(s => s.GetProperty("tag").GetString()!.EndsWith(sourceId));
+        var created = (await cell.Ada.GetAsync("/v1/projects")).Json.GetProperty("items").EnumerateArray().Single(p => p.GetProperty("origin").GetString() == "import");
+        Assert.Equal(created.GetProperty("id").GetString(), Imported("11111111-2222-3333-4444-555555555555").GetProperty("projectId").GetString());
+        Assert.Equal(JsonValueKind.Null, Imported("11111111-2222-3333-4444-555555555555").GetProperty("workspaceId").ValueKind);
+        Assert.Equal(shop.GetProperty("id").GetString(), Imported("66666666-2222-3333-4444-555555555555").GetProperty("projectId").GetString());
+        Assert.Equal(shop.GetProperty("initialWorkspaceId").GetString(), Imported("66666666-2222-3333-4444-555555555555").GetProperty("workspaceId").GetString());
     }
 }

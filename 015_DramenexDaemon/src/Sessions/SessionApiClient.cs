@@ -252,7 +252,7 @@ public sealed class SessionApiClient
         NormalizedSession session,
         ImportCaps caps,
         string machineId,
-        string workspaceId,
+        string? workspaceId,
         string projectId,
         CancellationToken ct)
     {
@@ -317,7 +317,7 @@ public sealed class SessionApiClient
         => $"import:{ImportFlavor(tool)}:{sourceId}";
 
     private static JsonElement BuildImportMetadata(
-        NormalizedSession session, string flavor, string machineId, string workspaceId)
+        NormalizedSession session, string flavor, string machineId, string? workspaceId)
     {
         // A blank source title becomes, for example, "Imported claude session".
         var title = string.IsNullOrWhiteSpace(session.Title)
