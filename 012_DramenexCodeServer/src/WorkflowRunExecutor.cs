@@ -75,6 +75,8 @@ internal sealed class WorkflowRunExecutor
         row.State = "running"; row.FinishedAt = null; row.ErrorCode = null; row.UpdatedAt = now;
         await context.SaveChangesAsync(cancellationToken);
         CellWorkflowRunNode? current = null;
+        // The cancel route flags the stored run, so the flag is read there, not on the row loaded when the run began.
+        Task<bool> CancelRequestedAsync() => context.WorkflowRuns.AnyAsync(item => item.AccountId == accountId && item.Id == row.Id && item.CancelRequested, cancellationToken);
         try
         {
             if (caller is null)
@@ -88,7 +90,7 @@ internal sealed class WorkflowRunExecutor
             foreach (var node in document.RootElement.GetProperty("nodes").EnumerateArray())
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                if (row.CancelRequested) throw new OperationCanceledException();
+                if (await CancelRequestedAsync()) throw new OperationCanceledException();
                 var nodeId = node.GetProperty("id").GetString()!;
                 var kind = node.GetProperty("kind").GetString()!;
                 current = await context.WorkflowRunNodes.SingleAsync(item => item.AccountId == accountId && item.RunId == row.Id && item.NodeId == nodeId, cancellationToken);
@@ -106,6 +108,7 @@ internal sealed class WorkflowRunExecutor
                 current.OutputJson = output.GetRawText(); current.State = "succeeded"; current.UpdatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                 steps[nodeId] = JsonNode.Parse(output.GetRawText());
             }
+            if (await CancelRequestedAsync()) throw new OperationCanceledException();
             row.State = "succeeded"; row.FinishedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(); row.UpdatedAt = row.FinishedAt.Value;
         }
         catch (OperationCanceledException) { row.State = "cancelled"; row.ErrorCode = "cancelled"; row.FinishedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(); row.UpdatedAt = row.FinishedAt.Value; }

@@ -25,14 +25,14 @@ public sealed class WorkflowCommandTests(CommandCell cell) : IClassFixture<Comma
         return (await cell.SignInDesignerAsync(cell.Ada), project.Json.GetProperty("project").GetProperty("initialWorkspaceId").GetString()!, folder);
     }
 
-    /// <summary>Saves, deploys and runs a v1 workflow whose one node runs the command; returns the run's path.</summary>
+    /// <summary>Saves, deploys and runs a v1 workflow whose first node runs the command and whose next node ("then") maps a constant; returns the run's path.</summary>
     private static async Task<string> StartV1Async(SignedInAccount designer, string workspace, string targetId, string command)
     {
         var slug = "cmd-" + Guid.NewGuid().ToString("N")[..8];
         var saved = await designer.PutAsync($"/v1/workspaces/{workspace}/workflows/{slug}", new
         {
             name = slug, trigger = new { kind = "manual" }, edges = Array.Empty<object>(),
-            nodes = new[] { new { id = "run", kind = "dramenex-action", action = "run-command", targetId, command } },
+            nodes = new object[] { new { id = "run", kind = "dramenex-action", action = "run-command", targetId, command }, new { id = "then", kind = "map", map = new { kind = "constant", value = 1 } } },
         });
         Assert.True(saved.Status == HttpStatusCode.OK, saved.ToString());
         Assert.Equal(HttpStatusCode.OK, (await designer.PostAsync($"/v1/workspaces/{workspace}/workflows/{slug}/deploy")).Status);
@@ -105,11 +105,14 @@ public sealed class WorkflowCommandTests(CommandCell cell) : IClassFixture<Comma
     }
 
     // A running command cancelled through POST /v1/executions/{id}/cancel stops at once: the execution ends
-    // cancelled, its run fails and the process on the machine is gone (it never touches its marker).
+    // cancelled, its run fails and the process on the machine is gone (it never touches its marker). A v1 run
+    // cancelled through POST …/runs/{id}/cancel stops cooperatively: its command ends, its next node never runs
+    // and the run ends cancelled.
     [Theory]
-    [InlineData("v1")]
-    [InlineData("vnext")]
-    public async Task RunningCommandCancelledThroughItsExecutionStops(string runtime)
+    [InlineData("v1", "execution")]
+    [InlineData("vnext", "execution")]
+    [InlineData("v1", "run")]
+    public async Task RunningCommandCancelledStops(string runtime, string through)
     {
         var (designer, workspace, folder) = await WorkspaceAsync();
         const string Command = "sleep 3; touch cancelled-marker";
@@ -126,8 +129,13 @@ public sealed class WorkflowCommandTests(CommandCell cell) : IClassFixture<Comma
         Assert.NotNull(executionId);
 
         var stopwatch = Stopwatch.StartNew();
-        Assert.Equal(HttpStatusCode.OK, (await designer.PostAsync($"/v1/executions/{executionId}/cancel")).Status);
+        Assert.Equal(HttpStatusCode.OK, (await designer.PostAsync(through == "run" ? run + "/cancel" : $"/v1/executions/{executionId}/cancel")).Status);
         var finished = await FinishedAsync(designer, run);
+        if (through == "run")
+        {
+            Assert.Equal(("cancelled", "cancelled"), (finished.GetProperty("state").GetString(), finished.GetProperty("nodes")[1].GetProperty("state").GetString()));
+            return;
+        }
 
         Assert.Equal("failed", finished.GetProperty("state").GetString());
         Assert.Equal("cancelled", (await designer.GetAsync($"/v1/executions/{executionId}")).Json.GetProperty("state").GetString());
