@@ -108,15 +108,17 @@ public sealed class CodeAgentSessionHost : ICodeAgentSessionHost
         var session = socket is null
             ? new DaemonCodeAgentSession(sessionId, envelope =>
                 _logger.LogDebug("codeAgent session {SessionId} emitted {Envelope}.", sessionId, envelope.GetType().Name))
+            { LaunchPermissionMode = options.PermissionMode }
             : new DaemonCodeAgentSession(
                 sessionId,
                 socket.SendEnvelope,
-                (turnId, text, thinking, deltaModel) => socket.EmitStreamDelta(turnId ?? string.Empty, text, thinking, deltaModel ?? model));
+                (turnId, text, thinking, deltaModel) => socket.EmitStreamDelta(turnId ?? string.Empty, text, thinking, deltaModel ?? model))
+            { LaunchPermissionMode = options.PermissionMode };
         if (socket is not null)
         {
             socket.OnUserMessage += message => session.Push(new CodeAgentUserTurn(
                 message.Text,
-                message.PermissionMode ?? options.PermissionMode,
+                message.PermissionMode,
                 message.Model,
                 message.Thinking,
                 message.AgentFlags,

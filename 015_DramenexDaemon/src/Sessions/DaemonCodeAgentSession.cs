@@ -42,8 +42,12 @@ public sealed class DaemonCodeAgentSession : ICodeAgentSession
     public void EmitStreamDelta(string? turnId, string text, bool thinking, string? model) =>
         _emitStreamDelta?.Invoke(turnId, text, thinking, model);
 
-    /// <summary>Queues a user turn; false once the session is closed.</summary>
-    public bool Push(CodeAgentUserTurn turn) => _turns.Writer.TryWrite(turn);
+    /// <summary>The permission mode the session was launched under.</summary>
+    public string? LaunchPermissionMode { get; init; }
+
+    /// <summary>Queues a user turn, under the launch mode when it names none; false once the session is closed.</summary>
+    public bool Push(CodeAgentUserTurn turn) =>
+        _turns.Writer.TryWrite(turn.PermissionMode is null ? turn with { PermissionMode = LaunchPermissionMode } : turn);
 
     public Task<CodeAgentUserTurn> NextUserTurnAsync(CancellationToken ct) => _turns.Reader.ReadAsync(ct).AsTask();
 
