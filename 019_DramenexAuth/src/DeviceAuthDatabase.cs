@@ -911,15 +911,20 @@ public sealed partial class DeviceAuthDatabase(IDbContextFactory<CellDbContext> 
         {
             await using var db = await OpenAsync(cancellationToken);
             var operation = record.Operation.Length > 100 ? record.Operation[..100] : record.Operation;
+            // An actor naming no principal row of the account (e.g. "provider-grant") is stored as
+            // the system, its principal id and kind kept in the metadata.
+            var principal = await db.AuthPrincipals.AnyAsync(p => p.AccountId == record.AccountId && p.Id == record.PrincipalId, cancellationToken);
             db.SecurityAuditEvents.Add(new CellSecurityAuditEvent
             {
                 Id = NewId("aud_"),
                 AccountId = record.AccountId,
-                ActorKind = record.PrincipalKind,
-                ActorPrincipalId = record.PrincipalId,
+                ActorKind = principal ? record.PrincipalKind : "system",
+                ActorPrincipalId = principal ? record.PrincipalId : null,
                 CreatedAt = DateTimeOffset.UtcNow,
                 EventType = "authorization." + operation,
-                MetadataJson = JsonSerializer.Serialize(new { applicationId = record.ApplicationId, errorCode = record.ErrorCode }),
+                MetadataJson = principal
+                    ? JsonSerializer.Serialize(new { applicationId = record.ApplicationId, errorCode = record.ErrorCode })
+                    : JsonSerializer.Serialize(new { applicationId = record.ApplicationId, errorCode = record.ErrorCode, principalId = record.PrincipalId, principalKind = record.PrincipalKind }),
                 Outcome = record.Outcome,
                 ResourceKind = record.ResourceKind,
                 ResourceIdHash = record.ResourceIdHash,

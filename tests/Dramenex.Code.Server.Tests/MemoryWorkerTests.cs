@@ -10,11 +10,12 @@ using Xunit;
 
 /// <summary>
 /// The memory MCP worker a cell started in bundled local mode supervises on 127.0.0.1:13050
-/// (CoreMcpMemoryHostedService), called as the daemon calls it: SharedMcpServer's context and the daemon's per-call token.
+/// (CoreMcpMemoryHostedService), called as the daemon calls it: SharedMcpServer's context and the daemon's per-call token;
+/// and the session digest of the cell's linked machine, whose accepted facts its daemon writes to the account memory.
 /// </summary>
 public sealed class MemoryWorkerTests(MemoryWorkerTests.Cell cell) : IClassFixture<MemoryWorkerTests.Cell>
 {
-    public sealed class Cell() : RunningCell(("Dramenex__BundledLocalMode", "true"),
+    public sealed class Cell() : LinkedCell(("Dramenex__BundledLocalMode", "true"),
         ("LANVEDOR_PGLITE_PACKAGE_DIR", Dramenex.Code.Server.Tests.ProviderTests.PglitePackage()));
 
     private const string WorkerUrl = "http://127.0.0.1:13050/lanvedor-mcp-memory";
@@ -53,6 +54,28 @@ public sealed class MemoryWorkerTests(MemoryWorkerTests.Cell cell) : IClassFixtu
         var refused = await cell.Http.SendAsync(bare);
         Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
         Assert.Contains("dpop_proof_required", await refused.Content.ReadAsStringAsync());
+    }
+
+    // The cell maps no path to its session-digest forwarders (.35), so the digest is driven on the daemon's loopback
+    // API that its state file names to local clients: run, get, then accept, which the daemon writes through the cell.
+    [Fact]
+    public async Task A_session_digest_candidate_accepted_on_the_daemon_is_indexed_in_the_account_memory()
+    {
+        var cwd = Directory.CreateTempSubdirectory("dramenex-digest-ws-").FullName;
+        var session = await cell.AddSessionAsync(cwd);
+        var state = JsonDocument.Parse(File.ReadAllText(Directory.GetFiles(Path.Combine(cell.Home, "machine-memberships"), "daemon.state.json", SearchOption.AllDirectories).Single())).RootElement;
+        using var loopback = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{state.GetProperty("daemonLoopbackApiPort").GetInt32()}") };
+        loopback.DefaultRequestHeaders.Authorization = new("Bearer", state.GetProperty("daemonLoopbackApiBearerToken").GetString());
+        var body = new Dictionary<string, object> { ["sessionId"] = session.SessionId, ["workspaceId"] = session.WorkspaceId, ["executionEnvironmentId"] = cell.EnvironmentId, ["cwd"] = cwd };
+        async Task<JsonElement> DigestAsync(string action) =>
+            await (await loopback.PostAsJsonAsync("/memory/session-digest/" + action, body)).Content.ReadFromJsonAsync<JsonElement>();
+
+        body["turns"] = new[] { new { turnId = "t1", seq = 1, user = "How are versions pinned?", assistant = "Every package version is pinned in Directory.Packages.props." } };
+        await DigestAsync("run");
+        body["candidateId"] = (await DigestAsync("get")).GetProperty("digest").GetProperty("candidates")[0].GetProperty("id").GetString()!;
+        var accepted = await DigestAsync("accept");
+        Assert.True(accepted.GetProperty("writeResults")[0].GetProperty("status").GetString() == "indexed", accepted.ToString());
+        Assert.Contains("Directory.Packages.props", (await cell.Ada.GetAsync($"/v1/memory/search?workspaceId={session.WorkspaceId}&query=versions%20pinned")).Body);
     }
 
     /// <summary>Links a machine to the account as `dramenex machine link` does and returns its daemon's access token.</summary>

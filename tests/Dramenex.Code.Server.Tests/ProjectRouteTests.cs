@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.Json;
+using Dramenex.Cell.Db;
 using Xunit;
 
 /// <summary>The cell's project, workspace, session, analytics and integration routes (BundledLocalRuntime.2.Projects), through the running cell.</summary>
@@ -92,6 +93,10 @@ public sealed class ProjectRouteTests(ProjectRouteTests.Cell cell) : IClassFixtu
 
         Assert.Contains(id, (await ada.GetAsync("/v1/integrations")).Body);
         Assert.DoesNotContain(id, (await bob.GetAsync("/v1/integrations")).Body);
+        // The provider grant's audit event, whose actor names no principal row, is stored as the system's.
+        using var db = new CellDbContext(CellDbContextFactory.CreateOptions(CellDatabaseOptions.Resolve(cell.Home)));
+        for (var attempt = 0; attempt < 40 && !db.SecurityAuditEvents.Any(row => row.AccountId == ada.AccountId && row.EventType == "authorization.grant"); attempt++) await Task.Delay(250);
+        Assert.Equal("system", db.SecurityAuditEvents.Single(row => row.AccountId == ada.AccountId && row.EventType == "authorization.grant").ActorKind);
     }
 
     [Fact]

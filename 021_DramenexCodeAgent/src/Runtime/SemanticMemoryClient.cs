@@ -464,15 +464,15 @@ public sealed class SemanticMemoryClient(
             using var doc = await JsonDocument.ParseAsync(stream, cancellationToken: ct).ConfigureAwait(false);
             var root = doc.RootElement;
             var provider = MemorySecretFilter.Scrub(ReadString(root, "provider") ?? "account").Trim();
-            var providerId = ReadString(root, "id");
+            var providerId = ReadString(root, "eventId");
             providerId = providerId is null ? null : MemorySecretFilter.Scrub(providerId).Trim();
-            // A missing or unrecognised claimStatus maps to "outcome_unknown".
-            var status = MapClaimStatusToWriteStatus(ReadString(root, "claimStatus"));
+            // A missing or unrecognised claim status maps to "outcome_unknown".
+            var status = MapClaimStatusToWriteStatus(ReadString(root, "status"));
             var error = ReadString(root, "error");
             error = error is null ? null : MemorySecretFilter.Scrub(error).Trim();
 
             var ok = root.ValueKind == JsonValueKind.Object &&
-                     root.TryGetProperty("ok", out var okElement) &&
+                     root.TryGetProperty("accepted", out var okElement) &&
                      okElement.ValueKind == JsonValueKind.True;
 
             if (!ok && (status is "indexed" or "pending"))
