@@ -14,14 +14,17 @@ namespace Dramenex.Code.Server;
 /// workspace's execution environment. Bodies are the requests in web JSON, so the caller authority
 /// travels as "caller". The v1 shapes, whose caller has no vNext principal, go as the machine's own
 /// calls (a file stat as its statPath call on the workspace's environment) or, for a notification
-/// that names no machine, as the run's event; a workspace-less MCP call fails with a gateway exception.
+/// that names no machine, as the run's event; a workspace-less MCP call fails with a gateway exception. A v1
+/// session spawn is created in the cell's session store, as POST /v1/sessions creates one.
 /// </summary>
 internal sealed class DaemonWorkflowMachineGateway(
     DaemonControlRouter router,
     WorkflowRuntimeOptions options,
     IDbContextFactory<CellDbContext> contextFactory,
     UserMcpServerService serverConfigurations,
-    DomainEventStore events) : IWorkflowMachineGateway
+    DomainEventStore events,
+    BundledLocalDataStore sessions,
+    ControlEventPublisher controlEvents) : IWorkflowMachineGateway
 {
     private const int DefaultTimeoutMs = 30_000;
     private const string RuntimeApplicationId = "app.dramenex-workflow-runtime";
@@ -73,8 +76,21 @@ internal sealed class DaemonWorkflowMachineGateway(
         await PostAsync(request.AccountId, machineId, "/workflow/mcp/stop-observation", request, DefaultTimeoutMs, cancellationToken).ConfigureAwait(false);
     }
 
-    public Task<WorkflowSessionSpawn> SpawnSessionAsync(string accountId, string projectId, string targetId, CancellationToken cancellationToken = default) =>
-        Task.FromException<WorkflowSessionSpawn>(new WorkflowMachineGatewayException("workflow_session_admission_unavailable", "denied"));
+    /// <summary>A v1 session spawn: the session is created, as POST /v1/sessions creates one, in the project's workspace on the target (its execution environment, or the workspace itself).</summary>
+    public async Task<WorkflowSessionSpawn> SpawnSessionAsync(string accountId, string projectId, string targetId, CancellationToken cancellationToken = default)
+    {
+        await using var context = await contextFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+        var workspaceId = await context.Workspaces.AsNoTracking()
+            .Where(row => row.AccountId == accountId && row.ProjectId == projectId && (row.ExecutionEnvironmentId == targetId || row.Id == targetId))
+            .OrderBy(row => row.CreatedAt).Select(row => row.Id).FirstOrDefaultAsync(cancellationToken).ConfigureAwait(false)
+            ?? throw new WorkflowMachineGatewayException("workflow_session_workspace_required", "denied");
+        var (session, _) = sessions.CreateOrLoadSession(new BundledLocalDataStore.CreateSessionInput
+        {
+            AccountId = accountId, Tag = "workflow-" + Guid.NewGuid().ToString("N"), WorkspaceId = workspaceId, ProjectId = projectId,
+        });
+        await controlEvents.PublishAccountAsync(accountId, "sync.update", new { body = new { t = "new-session" } }, cancellationToken).ConfigureAwait(false);
+        return new WorkflowSessionSpawn(JsonSerializer.SerializeToElement(session).GetProperty("id").GetString()!);
+    }
 
     /// <summary>A v1 file operation (stat) on a path of the target workspace's folder, as the machine's file call on the workspace's environment.</summary>
     public async Task<JsonElement> ExecuteFileAsync(WorkflowFileRequest request, CancellationToken cancellationToken = default)

@@ -2,7 +2,7 @@ using System.Net;
 using System.Text.Json;
 using Xunit;
 
-/// <summary>v1 dramenex-action nodes carried by the machine gateway: notify and files (stat) in Ada's workspace on her linked machine.</summary>
+/// <summary>v1 dramenex-action nodes carried by the machine gateway: notify, files (stat) and spawn-session in Ada's workspace on her linked machine.</summary>
 public sealed class WorkflowActionNodeTests(CommandCell cell) : IClassFixture<CommandCell>
 {
     /// <summary>Saves, deploys and runs a v1 workflow with the one action node in a new workspace of Ada's; returns the finished run and the folder.</summary>
@@ -58,5 +58,18 @@ public sealed class WorkflowActionNodeTests(CommandCell cell) : IClassFixture<Co
 
         var (_, missing, _) = await RunAsync(new { id = "stat", kind = "dramenex-action", action = "files", path = "absent.txt" });
         Assert.Equal("failed", missing.GetProperty("state").GetString());
+    }
+
+    // A spawn-session node whose target is the machine's environment creates a session in the workflow's project
+    // on the project's workspace there, which reads back through GET /v1/sessions/{id}.
+    [Fact]
+    public async Task SpawnSessionNodeCreatesASessionInTheProject()
+    {
+        var (designer, run, _) = await RunAsync(new { id = "spawn", kind = "dramenex-action", action = "spawn-session", targetId = cell.EnvironmentId });
+
+        var output = NodeOutput(run);
+        var session = await designer.GetAsync($"/v1/sessions/{output.GetProperty("sessionId").GetString()}");
+        Assert.True(session.Status == HttpStatusCode.OK, session.ToString());
+        Assert.Equal((output.GetProperty("projectId").GetString(), cell.EnvironmentId), (session.Json.GetProperty("projectId").GetString(), session.Json.GetProperty("executionEnvironmentId").GetString()));
     }
 }
