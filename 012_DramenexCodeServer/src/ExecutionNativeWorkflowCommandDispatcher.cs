@@ -41,16 +41,18 @@ internal sealed partial class ExecutionNativeWorkflowCommandDispatcher
     }
 
     /// <summary>
-    /// The workflow caller as the daemon checks it: the same account, principal, kind, application
-    /// and allowed actions and resource kinds, without the device, machine or credential versions.
+    /// The workflow caller as the daemon's native-work routes check it: the same account, principal,
+    /// kind and application, narrowed to the terminal action on the workspace and target kinds (what
+    /// it holds of them; the daemon refuses any other set), without the device, machine or
+    /// credential versions.
     /// </summary>
     internal static AuthorizedAccountContext CreateNarrowCaller(AuthorizedAccountContext workflowCaller)
     {
         ArgumentNullException.ThrowIfNull(workflowCaller);
         return new AuthorizedAccountContext(
             workflowCaller.AccountId, workflowCaller.PrincipalId, workflowCaller.PrincipalKind, null!, null!, 1, 1, 1,
-            new HashSet<string>(workflowCaller.AllowedActions, StringComparer.Ordinal),
+            new HashSet<string>(workflowCaller.AllowedActions.Where(action => action == "machine.terminal.use"), StringComparer.Ordinal),
             workflowCaller.ApplicationId, workflowCaller.ApplicationProfile, workflowCaller.ApplicationAudience,
-            workflowCaller.AllowedResourceKinds is null ? null : new HashSet<string>(workflowCaller.AllowedResourceKinds, StringComparer.Ordinal));
+            new HashSet<string>(new[] { "workspace", "target" }.Where(workflowCaller.ResourceKinds.Contains), StringComparer.Ordinal));
     }
 }

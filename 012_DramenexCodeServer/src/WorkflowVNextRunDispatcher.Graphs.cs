@@ -97,8 +97,17 @@ internal sealed partial class WorkflowVNextRunDispatcher
                     suspended = true;
                     throw new WorkflowVNextRunHeldException("workflow_run_debug_paused");
                 }
-                var output = await ExecuteNodeAsync(invocation, token);
+                var nodeAttemptId = await BeginNodeAttemptAsync(invocation, token);
+                JsonNode? output;
+                try { output = await ExecuteNodeAsync(invocation, token); }
+                catch (Exception ex)
+                {
+                    await FinishNodeAttemptAsync(invocation.AccountId, nodeAttemptId, FailureOutcome(ex), null, ExecutionError(ex));
+                    throw;
+                }
                 suspended |= invocation.ScheduledGraphWaitId is not null;
+                await FinishNodeAttemptAsync(invocation.AccountId, nodeAttemptId, invocation.ScheduledGraphWaitId is null ? invocation.CompletedOutcome ?? "success" : null,
+                    output, invocation.CompletedError);
                 return output;
             }, cancellationToken, cancellationToken);
         }
@@ -189,6 +198,37 @@ internal sealed partial class WorkflowVNextRunDispatcher
         invocation.CompletedOutcome = result.Outcome;
         invocation.CompletedError = result.Error;
         return result.Output;
+    }
+
+    /// <summary>
+    /// Records the attempt of a node the graph runs, as the provider dispatcher records its node's:
+    /// running while it runs (a node replayed after a wait runs its row again), then its end.
+    /// </summary>
+    private async Task<string> BeginNodeAttemptAsync(WorkflowVNextMafNodeInvocation invocation, CancellationToken cancellationToken)
+    {
+        await using var context = await contextFactory.CreateDbContextAsync(cancellationToken);
+        var attempt = await context.WorkflowVNextNodeAttempts.SingleOrDefaultAsync(row => row.AccountId == invocation.AccountId
+            && row.RunId == invocation.RunId && row.NodeId == invocation.NodeId && row.AttemptNumber == invocation.AttemptNumber, cancellationToken);
+        if (attempt is null)
+            context.WorkflowVNextNodeAttempts.Add(attempt = new CellWorkflowVNextNodeAttempt
+            {
+                Id = $"wattempt_{Guid.NewGuid():N}", AccountId = invocation.AccountId, RunId = invocation.RunId, NodeId = invocation.NodeId,
+                AttemptNumber = invocation.AttemptNumber, CreatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
+            });
+        (attempt.State, attempt.Outcome, attempt.OutputJson, attempt.ErrorJson, attempt.FinishedAt) = ("running", null, null, null, null);
+        await context.SaveChangesAsync(cancellationToken);
+        return attempt.Id;
+    }
+
+    /// <summary>A node's end: its outcome (none while it waits) with its output or error.</summary>
+    private async Task FinishNodeAttemptAsync(string accountId, string attemptId, string? outcome, JsonNode? output, JsonNode? error)
+    {
+        var (state, outputJson, errorJson, now) = (outcome == null ? "waiting" : outcome == "success" ? "succeeded" : outcome,
+            output?.ToJsonString(), error?.ToJsonString(), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+        await using var context = await contextFactory.CreateDbContextAsync();
+        await context.WorkflowVNextNodeAttempts.Where(row => row.AccountId == accountId && row.Id == attemptId).ExecuteUpdateAsync(setters => setters
+            .SetProperty(row => row.State, state).SetProperty(row => row.Outcome, outcome).SetProperty(row => row.OutputJson, outputJson)
+            .SetProperty(row => row.ErrorJson, errorJson).SetProperty(row => row.FinishedAt, now));
     }
 
     private static JsonObject? ParseObject(string? json) =>

@@ -9,7 +9,12 @@ using Xunit;
 /// </summary>
 public sealed class CommandCell() : LinkedCell(
     ("DRAMENEX_SUITE_DEVELOPMENT_MODE", "1"),
-    ("DRAMENEX_INSTALLED_APPLICATIONS", "app.dramenex-code,app.dramenex-workflow-designer"));
+    ("DRAMENEX_INSTALLED_APPLICATIONS", "app.dramenex-code,app.dramenex-workflow-designer"),
+    ("ASPNETCORE_CONTENTROOT", Settings))
+{
+    /// <summary>The cell's content root, whose appsettings.json the cell reads (and reads again when it changes).</summary>
+    public static string Settings { get; } = Directory.CreateTempSubdirectory("dramenex-settings-").FullName;
+}
 
 /// <summary>Workflow steps that run a command on the linked machine: the v1 run-command node and the vNext target-command node.</summary>
 public sealed class WorkflowCommandTests(CommandCell cell) : IClassFixture<CommandCell>
@@ -146,6 +151,55 @@ public sealed class WorkflowCommandTests(CommandCell cell) : IClassFixture<Comma
         Assert.Equal("failed", run.GetProperty("state").GetString());
         await Task.Delay(TimeSpan.FromSeconds(5));
         Assert.False(File.Exists(Path.Combine(folder, "timeout-marker")));
+    }
+
+    // A durable-v1 target.command node bound to one pinned source, run while a session's terminal holds the project's
+    // writer lease on the machine's environment (a linux-mxc-bwrap-v1 host in the cell's settings): its attempt "build" 1
+    // is the current source-preparation context, so the machine's source preparation asks the cell to authorize the
+    // pinned fetch; the cell refuses it (the pin names no registered https repository on port 443 with a DNS host) and
+    // the run fails source_preparation_denied, its node attempt denied with it.
+    [Fact]
+    public async Task NativeCommandStepReachesTheMachinesSourcePreparation()
+    {
+        var folder = Directory.CreateTempSubdirectory("dramenex-native-").FullName;
+        var session = await cell.AddSessionAsync(folder);
+        var terminal = await cell.Ada.PostAsync($"/v1/machines/{cell.MachineId}/pty-start", new { sessionId = session.SessionId, workspaceId = session.WorkspaceId, cwd = folder, windowId = "w1" });
+        Assert.True(terminal.Status == HttpStatusCode.OK, terminal.ToString());
+        File.WriteAllText(Path.Combine(CommandCell.Settings, "appsettings.json"), JsonSerializer.Serialize(new { ExecutionNativeHostPolicy = new { Targets = new[] { new
+        {
+            ExplicitEnabled = true, AllowsHostProcess = true, AccountId = cell.Ada.AccountId, cell.MachineId, TargetId = cell.EnvironmentId,
+            TargetOperatingSystem = "linux", IsolationProfile = "linux-mxc-bwrap-v1", ContainerRuntimeId = "mxc-bwrap",
+            ExpectedToolchainDigest = "sha256:" + new string('0', 64), ProcessMemoryLimitBytes = 1L << 30, AllowedCanonicalDirectories = new[] { "/bin" },
+            ClaimLeaseMilliseconds = 30_000, HeartbeatIntervalMilliseconds = 10_000, MaximumOutputBytesPerStream = 65_536,
+        } } } }));
+        var designer = await cell.SignInDesignerAsync(cell.Ada);
+        const string Commit = "0123456789abcdef0123456789abcdef01234567";
+        var empty = new { type = "object", properties = new { }, additionalProperties = false };
+        var graph = new
+        {
+            name = "native", executionProfile = "job", trigger = new { kind = "manual" }, edges = Array.Empty<object>(),
+            nodes = new[] { new { id = "build", kind = "sdk-action", operation = "target.command", targetId = cell.EnvironmentId, executionProfile = "durable-v1", argv = new[] { "/bin/sh", "-c", "echo native-$((6*7))" } } },
+            nativeExecution = new
+            {
+                contractVersion = 1,
+                recipes = new[] { new { id = "sh", version = "1", content = new { executable = "sh", argv = new[] { "-c", "echo native-$((6*7))" }, workingDirectory = ".", timeoutMs = 60_000, toolchainRef = new { id = "sh", version = "1" }, outputs = new { }, resources = Array.Empty<object>() } } },
+                graphInterfaces = new[] { new { id = "io", version = "1", content = new { inputs = empty, outputs = empty } } },
+                sourcePins = new[] { new { repositoryId = "repo", commitSha = Commit, submodulePolicy = "deny", lfsPolicy = "deny" } },
+                stages = new[] { new { id = "run", version = "1", jobRef = new { id = "ci", version = "1" }, recipeRef = new { id = "sh", version = "1" }, interfaceRef = new { id = "io", version = "1" }, sourcePins = new[] { new { repositoryId = "repo", commitSha = Commit } } } },
+                jobs = new[] { new { id = "ci", version = "1", stageRefs = new[] { new { id = "run", version = "1" } } } },
+                bindings = new[] { new { nodeId = "build", jobRef = new { id = "ci", version = "1" }, stageRef = new { id = "run", version = "1" } } },
+            },
+        };
+        var definition = (await designer.PostAsync("/vnext/workflow/definitions", new { workspaceId = session.WorkspaceId, slug = "native", name = "native", graph })).Json.GetProperty("id").GetString();
+        var version = await designer.PostAsync($"/vnext/workflow/definitions/{definition}/versions", new { permissions = new[] { new { name = "target.command", scope = cell.EnvironmentId } } });
+        Assert.True(version.Status == HttpStatusCode.Created, version.ToString());
+        var instance = await designer.PostAsync("/vnext/workflow/instances", new { definitionId = definition, versionId = version.Json.GetProperty("id").GetString(), slug = "native", trigger = new { kind = "manual" } });
+        var path = $"/vnext/workflow/runs/{(await designer.PostAsync($"/vnext/workflow/instances/{instance.Json.GetProperty("id").GetString()}/runs", new { inputs = new { } })).Json.GetProperty("id").GetString()}";
+        var run = await FinishedAsync(designer, path);
+
+        Assert.True(run.GetProperty("state").GetString() == "failed" && run.GetProperty("error").GetProperty("code").GetString() == "source_preparation_denied", run.ToString());
+        var attempt = (await designer.GetAsync(path + "/attempts")).Json.GetProperty("attempts").EnumerateArray().Single(row => row.GetProperty("nodeId").GetString() == "build");
+        Assert.Equal((1, "denied", "source_preparation_denied"), (attempt.GetProperty("attemptNumber").GetInt32(), attempt.GetProperty("state").GetString(), attempt.GetProperty("error").GetProperty("code").GetString()));
     }
 
     // An empty command is refused: a v1 run fails before any execution, a vNext version is not published.

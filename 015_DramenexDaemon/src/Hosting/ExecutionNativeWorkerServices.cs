@@ -64,13 +64,15 @@ public static class ExecutionNativeWorkerServices
     }
 
     /// <summary>
-    /// Matches exact service types only; an implementation registered under another interface does
-    /// not count, and one missing type disables the whole authenticated path.
+    /// Matches exact service types only (a closed generic also by the open generic AddOptions
+    /// registers it under); an implementation registered under another interface does not count,
+    /// and one missing type disables the whole authenticated path.
     /// </summary>
     private static bool HasAuthenticatedBindingDependencies(IServiceCollection services)
     {
         bool Has(IServiceCollection collection, Type serviceType) =>
-            collection.Any(descriptor => descriptor.ServiceType == serviceType);
+            collection.Any(descriptor => descriptor.ServiceType == serviceType
+                || serviceType.IsConstructedGenericType && descriptor.ServiceType == serviceType.GetGenericTypeDefinition());
 
         return Has(services, typeof(ServerAuthTokenSource))
             && Has(services, typeof(SettingsStore))
