@@ -11,7 +11,8 @@ namespace Dramenex.Code.Server;
 /// General graph side of the run dispatcher: claims one queued published run whose graph is not a
 /// provider job graph (those stay with the provider dispatcher), or a draft-debug run of its draft
 /// snapshot, under the same timed lease, runs it through the graph runner with each node kind
-/// routed to its node executor, and records the run's terminal state on its "$graph" attempt. A
+/// routed to its node executor, records each node's own attempt and the run's terminal state on
+/// its "$graph" attempt. A
 /// draft-debug run passes its debug boundary before each node and waits while its debugger holds it.
 /// </summary>
 internal sealed partial class WorkflowVNextRunDispatcher
