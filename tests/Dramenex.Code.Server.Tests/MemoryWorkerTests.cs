@@ -13,6 +13,7 @@ using Xunit;
 /// (CoreMcpMemoryHostedService), called as the daemon calls it: SharedMcpServer's context and the daemon's per-call token;
 /// and the session digest of the cell's linked machine, whose accepted facts its daemon writes to the account memory.
 /// </summary>
+[Collection("PGlite sidecar")]
 public sealed class MemoryWorkerTests(MemoryWorkerTests.Cell cell) : IClassFixture<MemoryWorkerTests.Cell>
 {
     public sealed class Cell() : LinkedCell(("Dramenex__BundledLocalMode", "true"),

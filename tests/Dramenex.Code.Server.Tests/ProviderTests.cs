@@ -15,6 +15,9 @@ using Xunit;
 
 namespace Dramenex.Code.Server.Tests;
 
+// Its PGlite sidecar test and the memory worker's cell each start a sidecar: one class at a time, or a start under load
+// outlasts the sidecar's ready timeout.
+[Collection("PGlite sidecar")]
 public sealed class ProviderTests : IDisposable
 {
     private readonly string _home = Directory.CreateTempSubdirectory("dramenex-provider-").FullName;
