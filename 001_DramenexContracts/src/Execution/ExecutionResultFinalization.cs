@@ -33,9 +33,9 @@ public static class ExecutionResultManifestPolicy
     /// The first character must be alphanumeric, and total length is 1 to 256 characters.
     /// </summary>
     private static readonly Regex SafeToken =
-        new("^[A-Za-z0-9][A-Za-z0-9._:@+-]{0,255}$", RegexOptions.CultureInvariant);
+        new("^[A-Za-z0-9][A-Za-z0-9._:@+-]{0,255}\\z", RegexOptions.CultureInvariant);
     private static readonly Regex SafeDigest =
-        new("^sha256:[a-f0-9]{64}$", RegexOptions.CultureInvariant);
+        new("^sha256:[a-f0-9]{64}\\z", RegexOptions.CultureInvariant);
     private static readonly HashSet<string> ProcessOutcomes = new(StringComparer.Ordinal)
     {
         "succeeded",
