@@ -982,7 +982,7 @@ public static class DramenexExtReleaseUpdate
     }
 
     private static bool KnownDigest(DramenexExtReleaseUpdateStore store, string digest) =>
-        store.Releases.ContainsKey(digest) || store.History.Contains(digest);
+        store.Releases.ContainsKey(digest) && store.History.Contains(digest);
 
     private static void RememberHistory(DramenexExtReleaseUpdateStore store, string digest)
     {
