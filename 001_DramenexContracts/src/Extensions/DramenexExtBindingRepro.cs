@@ -263,7 +263,7 @@ public static class DramenexExtBindingRepro
                 mismatches.Add("command");
             if (expected.TryGetProperty("status", out var status) && result.Status != status.GetString())
                 mismatches.Add("status");
-            var jsonMatched = true;
+            var jsonMatched = false;
             if (expected.TryGetProperty("json", out var expectedJson) && expectedJson.ValueKind == JsonValueKind.Object)
             {
                 jsonMatched = DramenexExtCli.CanonicalJson(JsonNode.Parse(result.Json.GetRawText())!) ==
@@ -653,7 +653,7 @@ public static class DramenexExtBindingRepro
             return Deny(store, built.Code!, built.Pointer, argvIncludesJson: flags.Json, command: "check");
         var root = store.LastRoot is not null && store.LastPackageId == packageId
             ? store.LastRoot
-            : BindingRoot(packageId, store.LastDigest ?? built.Digest!);
+            : BindingRoot(packageId, (store.LastPackageId == packageId ? store.LastDigest : null) ?? built.Digest!);
         var tree = FilesUnder(store, root);
         if (tree.Count == 0)
             return Deny(store, "not_generated", "/tree", argvIncludesJson: flags.Json, command: "check");
