@@ -744,7 +744,15 @@ public static class DramenexExtBuild
                     return ("command_injection", pointer + "/" + i);
             return null;
         }
-        if (value is JsonObject) return WalkCommands(value, pointer);
+        if (value is JsonObject children)
+        {
+            foreach (var (key, child) in children)
+            {
+                var hit = InspectCommandValue(child, pointer + "/" + key);
+                if (hit is not null) return hit;
+            }
+            return null;
+        }
         // Numbers, booleans and JSON null under a command key are all reported as injection. Only
         // strings, arrays of strings and objects are accepted.
         return ("command_injection", pointer);
