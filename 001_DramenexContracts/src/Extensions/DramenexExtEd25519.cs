@@ -159,7 +159,7 @@ internal static class DramenexExtEd25519
 
         // x = 0 with the sign bit set is refused, because only the encoding with the sign bit
         // clear is accepted for that point.
-        return sign && x.IsZero ? null : (Mod(x), y);
+        return sign && Mod(x).IsZero ? null : (Mod(x), y);
     }
 
     private static bool IsOnCurve(BigInteger x, BigInteger y)
