@@ -738,7 +738,8 @@ public static class DramenexExtHostTrust
         // The order of these branches decides the code when several checks fail. Tampered wins
         // over unsigned_required, then expired, then revoked, then incompatible. For example,
         // `--tampered --revoked` is denied as tampered with exit 2.
-        if (flags.Tampered || !evaluated.DigestOk || !evaluated.ArchiveOk)
+        if (flags.Tampered || !evaluated.DigestOk || !evaluated.ArchiveOk
+            || (flags.Digest is not null && flags.Digest != evaluated.Digest))
         {
             denyCode = "tampered";
             pointer = "/digest";
@@ -885,12 +886,11 @@ public static class DramenexExtHostTrust
             ?? "unknown";
 
         var finalizedDigest = StringProperty(finalized.Json, "digest") ?? digest;
-        // The digest passes only if it is non-empty, the published digest equals the finalized
-        // one, and it equals --digest when that flag is given. For example, `--digest abc` against
-        // a release whose digest is anything else is denied as tampered.
+        // The digest passes only if it is non-empty and the published digest equals the finalized
+        // one. The --digest flag is compared on every call in EvaluateTrust. For example,
+        // `--digest abc` against a release whose digest is anything else is denied as tampered.
         var digestOk = digest.Length > 0
-            && digest == finalizedDigest
-            && (flags.Digest is null || flags.Digest == digest);
+            && digest == finalizedDigest;
         // A path that is absent at any level counts as a pass; only an explicit JSON false fails
         // the check.
         var archiveOk = NestedNotFalse(finalized.Json, "validation", "archiveSafety", "ok");
