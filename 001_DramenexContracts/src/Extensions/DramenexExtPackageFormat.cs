@@ -412,7 +412,9 @@ public static class DramenexExtPackageFormat
                 {
                     // Seed files are merged into Inputs, and non-string values are stored as their
                     // raw JSON text. Seed entries, by contrast, replace the previous list.
-                    store.Inputs[pair.Name] = pair.Value.GetString() ?? pair.Value.GetRawText();
+                    store.Inputs[pair.Name] = pair.Value.ValueKind == JsonValueKind.String
+                        ? pair.Value.GetString() ?? ""
+                        : pair.Value.GetRawText();
                 }
             }
 
@@ -1916,7 +1918,7 @@ public static class DramenexExtPackageFormat
         // own size.
         if (item.TryGetProperty("uncompressedSize", out var uncompressed) && uncompressed.ValueKind == JsonValueKind.Number)
         {
-            file.UncompressedSize = uncompressed.GetInt32();
+            file.UncompressedSize = uncompressed.TryGetInt32(out var declared) ? declared : int.MaxValue;
         }
 
         // Only a literal JSON true marks an entry executable.
