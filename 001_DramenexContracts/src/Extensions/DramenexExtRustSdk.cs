@@ -389,6 +389,7 @@ namespace Dramenex.Contracts.Extensions
             var world = WorldFor(ctx.Kind, ctx.Profile);
             var root = flags.Output ?? SdkRoot(ctx.Profile, packageId);
             if (!root.StartsWith("dramenex-ext://", StringComparison.Ordinal)) return Deny(store, "host_path_forbidden", "/flags/output", flags.Json, "sdk");
+            if (!root.EndsWith('/')) root += "/";
             var collides = store.Files.Keys.Any(path => path.StartsWith(root, StringComparison.Ordinal));
             if (collides && !flags.Force && !flags.DryRun) return Deny(store, "invalid_usage", "/output", flags.Json, "sdk");
             var wizard = DramenexExtNew.Run(store.Wizard, new[]
@@ -538,7 +539,8 @@ namespace Dramenex.Contracts.Extensions
             var packageId = flags.PackageId ?? store.LastPackageId;
             var profile = flags.Profile ?? store.LastProfile ?? ctx.Profile;
             if (packageId == null) return StepResult.Fail(Deny(store, "not_scaffolded", "/packageId", flags.Json, "sdk"));
-            var root = flags.Output ?? store.LastRoot ?? SdkRoot(profile, packageId);
+            var root = flags.Output ?? (packageId == store.LastPackageId ? store.LastRoot : null) ?? SdkRoot(profile, packageId);
+            if (!root.EndsWith('/')) root += "/";
             var exists = store.Files.Keys.Any(path => path.StartsWith(root, StringComparison.Ordinal));
             if (!exists) return StepResult.Fail(Deny(store, "not_scaffolded", "/tree", flags.Json, "sdk"));
             return StepResult.Pass(packageId, profile, root);
