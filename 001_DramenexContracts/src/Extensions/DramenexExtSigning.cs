@@ -480,7 +480,9 @@ public static class DramenexExtSigning
                 foreach (var file in files.EnumerateObject())
                 {
                     // Non-string file values are kept as their raw JSON text.
-                    store.Packages.Inputs[file.Name] = file.Value.GetString() ?? file.Value.GetRawText();
+                    store.Packages.Inputs[file.Name] = file.Value.ValueKind == JsonValueKind.String
+                        ? file.Value.GetString()!
+                        : file.Value.GetRawText();
                 }
             }
 
@@ -1226,12 +1228,12 @@ public static class DramenexExtSigning
             ? signatureText["ed25519:".Length..]
             : signatureText;
 
-        // The public key is taken from the envelope first. The local record is used only when the
-        // envelope has no string publicKey.
-        var publicKey = envelope["publicKey"] is JsonValue pkv && pkv.TryGetValue<string>(out var pkText)
-            ? pkText
-            : store.Records.TryGetValue(keyId, out var localRecord)
-                ? localRecord.PublicKey
+        // The public key is taken from the local record first. The envelope's string publicKey is
+        // used only when the store has no record for the key id.
+        var publicKey = store.Records.TryGetValue(keyId, out var localRecord)
+            ? localRecord.PublicKey
+            : envelope["publicKey"] is JsonValue pkv && pkv.TryGetValue<string>(out var pkText)
+                ? pkText
                 : null;
 
         if (string.IsNullOrEmpty(publicKey))
