@@ -324,4 +324,15 @@ public class ContractsTests
         Assert.Equal(3, store.HttpCalls);
         Assert.Equal("confirmation_required", DramenexExtTestServices.Run(store, ["--json", "reset"]).Code);
     }
+
+    [Fact]
+    public void Template_update_keeps_an_author_edit_to_an_owned_file_the_template_leaves_unchanged()
+    {
+        var store = DramenexExtTemplateUpdate.CreateStore();
+        DramenexExtTemplateUpdate.SeedDefaultProject(store);
+        store.Files[DramenexExtTemplateUpdate.Root("LICENSE")] = "Apache-2.0\n";
+        var updated = DramenexExtTemplateUpdate.Run(store, ["--json", "update"]);
+        Assert.True(updated.Ok, updated.Code + updated.Pointer);
+        Assert.Equal("Apache-2.0\n", store.Files[DramenexExtTemplateUpdate.Root("LICENSE")]);
+    }
 }

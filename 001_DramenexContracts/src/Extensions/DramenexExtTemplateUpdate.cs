@@ -547,6 +547,7 @@ public static class DramenexExtTemplateUpdate
             // If the project already holds the new content, the path is not listed at all, even
             // when it differs from the baseline.
             if (current == newContent) continue;
+            if (before == newContent) continue;
             // Three-way rule per owned path. If the project still holds the old rendered content,
             // the file is a plain change. Any other content is an author edit that the new
             // template also changes, so it becomes a conflict. Example: baseline "x", project "y",
