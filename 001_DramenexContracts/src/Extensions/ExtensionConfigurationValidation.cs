@@ -111,7 +111,7 @@ public static class ExtensionConfigurationValidation
             return new ExtensionContractDiagnostic(false, "not_object", "/", "configuration declaration must be an object");
         }
 
-        if (!document.TryGetProperty("id", out var id) || string.IsNullOrWhiteSpace(id.GetString()))
+        if (!document.TryGetProperty("id", out var id) || id.ValueKind != JsonValueKind.String || string.IsNullOrWhiteSpace(id.GetString()))
         {
             return new ExtensionContractDiagnostic(false, "invalid_id", "/id", "configuration id is required");
         }
@@ -176,7 +176,7 @@ public static class ExtensionConfigurationValidation
             return new ConfigurationBindingEvaluation(false, "missing_contribution", "/contribution", "contribution binding is required");
         }
 
-        var bound = contribution.TryGetProperty("configuration", out var configurationRef) ? configurationRef.GetString() : null;
+        var bound = contribution.TryGetProperty("configuration", out var configurationRef) && configurationRef.ValueKind == JsonValueKind.String ? configurationRef.GetString() : null;
         if (string.IsNullOrWhiteSpace(bound))
         {
             return new ConfigurationBindingEvaluation(false, "dangling_configuration", "/contribution/configuration", "contribution must reference a configuration id");
@@ -386,7 +386,7 @@ public static class ExtensionConfigurationValidation
                     // version is 0 when unconfigured, 1 by default, or else the non-negative Int32
                     // from vector.secretVersions. For example, {"token":3} reports 3 only when
                     // token is configured.
-                    if (vector.TryGetProperty("secretVersions", out var versions) && versions.ValueKind == JsonValueKind.Object && versions.TryGetProperty(property.Name, out var knownVersion) && knownVersion.TryGetInt32(out var parsed) && parsed >= 0)
+                    if (vector.TryGetProperty("secretVersions", out var versions) && versions.ValueKind == JsonValueKind.Object && versions.TryGetProperty(property.Name, out var knownVersion) && knownVersion.ValueKind == JsonValueKind.Number && knownVersion.TryGetInt32(out var parsed) && parsed >= 0)
                     {
                         version = parsed;
                     }
