@@ -274,13 +274,13 @@ public static class ExtensionContractValidation
                 }
             }
 
-            var kind = entry.GetProperty("kind").GetString();
+            var kind = entry.TryGetProperty("kind", out var kindElement) ? kindElement.GetString() : null;
             if (kind is null || !SourceTreeKinds.Contains(kind))
             {
                 return Fail("unknown_kind", $"{pointer}/kind", $"unknown kind {kind}");
             }
 
-            var path = entry.GetProperty("path").GetString();
+            var path = entry.TryGetProperty("path", out var pathElement) ? pathElement.GetString() : null;
             if (path is null || !PathPattern.IsMatch(path))
             {
                 return Fail("unsafe_path", $"{pointer}/path", "path must be a safe relative contract path");
@@ -291,7 +291,7 @@ public static class ExtensionContractValidation
                 return Fail("invalid_schema_version", $"{pointer}/schemaVersion", "schemaVersion must be >= 1");
             }
 
-            var ownerTask = entry.GetProperty("ownerTask").GetString();
+            var ownerTask = entry.TryGetProperty("ownerTask", out var ownerTaskElement) ? ownerTaskElement.GetString() : null;
             if (ownerTask is null || !TaskPattern.IsMatch(ownerTask))
             {
                 return Fail("invalid_owner_task", $"{pointer}/ownerTask", "ownerTask must look like 01-01 or 02.5-02");
