@@ -495,6 +495,8 @@ public static class ExtensionDiagnostics
         // also falls back to the event below.
         if (code != null && !ErrorCodePattern.IsMatch(code))
             code = ev;
+        if (code != null && SecretKeys.Contains(code))
+            return Blocked("secret_in_diagnostics", "/code", "Diagnostics payloads cannot contain secrets.");
         // LogSeq keeps growing when old records are trimmed. After 65 logs the buffer holds seqs 2
         // to 65.
         subject.LogSeq += 1;
@@ -592,6 +594,8 @@ public static class ExtensionDiagnostics
         var code = Str(document, "code");
         if (code == null || !ErrorCodePattern.IsMatch(code))
             return Blocked("unknown_field", "/code", "Error code must be a bounded token.");
+        if (SecretKeys.Contains(code))
+            return Blocked("secret_in_diagnostics", "/code", "Diagnostics payloads cannot contain secrets.");
 
         subject.Errors.Add(new DiagnosticsErrorRecord
         {
@@ -636,13 +640,38 @@ public static class ExtensionDiagnostics
         {
             return Blocked("unknown_field", "/health", "Health composition requires a 15-06 command.");
         }
+        if (HealthRunsAsOperator(raw))
+            return Blocked("unauthorized", "/health", "Health commands cannot run with operator authority.");
         var healthStore = ReplayHealth(subject.HealthCommands);
+        var healthCount = subject.HealthCommands.Count;
         if (!TryApplyHealthDocuments(raw, principal, catalog, healthStore, subject.HealthCommands, out var snapshot, out var error))
+        {
+            subject.HealthCommands.RemoveRange(healthCount, subject.HealthCommands.Count - healthCount);
             return error!.Value;
+        }
         subject.HealthSnapshot = snapshot;
 
         Commit(store, subject, "health", document, now);
         return Success(subject, "health-composed", Obj(("healthComposed", true)));
+    }
+
+    private static bool HealthRunsAsOperator(JsonElement raw)
+    {
+        var documents = raw.ValueKind == JsonValueKind.Array
+            ? raw.EnumerateArray().ToArray()
+            : new[] { raw };
+        foreach (var document in documents)
+        {
+            if (document.ValueKind != JsonValueKind.Object)
+                continue;
+            var command = Str(document, "command");
+            var kind = document.TryGetProperty("actor", out var actorEl) && actorEl.ValueKind == JsonValueKind.Object
+                ? Str(actorEl, "kind")
+                : (command == "inspect" || command == "clear-quarantine" || command == "retry" ? "operator" : "host");
+            if (kind == "operator")
+                return true;
+        }
+        return false;
     }
 
     private static ExtensionDiagnosticsResult Trace(
@@ -866,7 +895,7 @@ public static class ExtensionDiagnostics
                     : HostActor(principal));
             // A missing or non-integer "now" in a health document becomes 0. The outer request's
             // "now" is not inherited.
-            var now = document.TryGetProperty("now", out var nowEl) && nowEl.TryGetInt32(out var nowInt)
+            var now = document.TryGetProperty("now", out var nowEl) && nowEl.ValueKind == JsonValueKind.Number && nowEl.TryGetInt32(out var nowInt)
                 ? nowInt : 0;
             var request = HealthCommand(command ?? "", principal, catalog, actor, now, document);
             var result = ExtensionHealth.Apply(healthStore, request);
@@ -1235,7 +1264,7 @@ public static class ExtensionDiagnostics
     /// cause concurrent_update.
     /// </summary>
     private static bool RevisionMismatch(JsonElement document, DiagnosticsSubjectState subject) =>
-        document.TryGetProperty("expectedRevision", out var value) && value.TryGetInt32(out var expected) && expected != subject.Revision;
+        document.TryGetProperty("expectedRevision", out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var expected) && expected != subject.Revision;
 
     private static bool CrashPoint(JsonElement document)
     {
