@@ -557,7 +557,6 @@ namespace Dramenex.Contracts.Extensions
             // kept in MigrateSnapshot after success, holding one level only, so a second migrate
             // replaces the earlier snapshot.
             var snapshot = CloneRecords(ns.Records, ns.SchemaVersion);
-            ns.MigrateSnapshot = snapshot;
             ns.Journal = new JournalState { Phase = "migrating", Snapshot = snapshot };
             if (CrashPoint(document))
             {
@@ -565,7 +564,10 @@ namespace Dramenex.Contracts.Extensions
                 return Blocked("crash_injected", "/", "Command stopped before commit to simulate a crash.");
             }
             if (!TryApplyMapping(ns.Records, mapping, out var next, out var mapError))
+            {
+                ns.Journal = null;
                 return mapError!.Value;
+            }
             if (!TryQuota(ns.Quota, next, out var quotaError))
             {
                 // Restores the pre-migration records and schema version and clears the journal, so
@@ -577,6 +579,7 @@ namespace Dramenex.Contracts.Extensions
             ns.Records = next;
             // The version advances only after mapping and quota both pass.
             ns.SchemaVersion = to;
+            ns.MigrateSnapshot = snapshot;
             ns.Journal = null;
             ns.Revision += 1;
             return Success(ns, Obj(("migrated", true), ("schemaVersion", ns.SchemaVersion)));
