@@ -409,17 +409,17 @@ public static class ExtensionLifecycleCrashConsistency
         // A repeat install is idempotent only for a clean, consistent record. A record with the
         // same digest but a leftover lock, journal or staged copy is sent back through the
         // pipeline.
-        if (DigestOf(record?.Authority) == pkg.Digest && record is not null && IsClean(record) && ConsistentPackage(record))
+        if (DigestOf(record?.Authority) == content?.Digest && record is not null && IsClean(record) && ConsistentPackage(record))
         {
             // Same digest already committed: install is idempotent and
             // touches no layer, so an installed digest is never replaced.
-            return Succeeded("installed", state, ViewFor(state, record, pkg.Digest, idempotent: true), now,
-                Audit(actor, reason, "install", accountId, pkg.PackageId, pkg.Digest));
+            return Succeeded("installed", state, ViewFor(state, record, content!.Digest, idempotent: true), now,
+                Audit(actor, reason, "install", accountId, pkg.PackageId, content.Digest));
         }
         string? installed = DigestOf(record?.Authority);
         // A record whose authority is null, such as one left empty after a removal or a
         // rolled-back install, may be installed again.
-        if (installed is not null && installed != pkg.Digest)
+        if (installed is not null && installed != content!.Digest)
         {
             return Blocked("package_already_installed", "/package/digest",
                 "Use update to replace an installed digest.");
@@ -436,10 +436,10 @@ public static class ExtensionLifecycleCrashConsistency
         {
             return Blocked("package_not_installed", "/package", "Update requires an installed package.");
         }
-        if (DigestOf(record!.Authority) == pkg.Digest && IsClean(record) && ConsistentPackage(record))
+        if (DigestOf(record!.Authority) == content!.Digest && IsClean(record) && ConsistentPackage(record))
         {
-            return Succeeded("updated", state, ViewFor(state, record, pkg.Digest, idempotent: true), now,
-                Audit(actor, reason, "update", accountId, pkg.PackageId, pkg.Digest));
+            return Succeeded("updated", state, ViewFor(state, record, content.Digest, idempotent: true), now,
+                Audit(actor, reason, "update", accountId, pkg.PackageId, content.Digest));
         }
         return RunPipeline("update", request, state, record, accountId, pkg, content!, actor, reason, commandId, now,
             fromDigest: DigestOf(record.Authority));
@@ -539,7 +539,7 @@ public static class ExtensionLifecycleCrashConsistency
         // The snapshot is taken after the lock was set but records lock as null, so restoring it
         // never leaves a stale holder behind.
         var preOp = CommittedSnapshot(record);
-        string? toDigest = command == "remove" ? null : pkg.Digest;
+        string? toDigest = command == "remove" ? null : content!.Digest;
         // GC targets differ by command: remove always targets the digest being removed; install
         // targets nothing; update targets the old digest only when it differs. For example, an
         // update from digest A to digest B gives [A], and an update from A to A gives [].
