@@ -100,6 +100,8 @@ public class ContractsTests
         Assert.Equal((false, "changed_digest"), (changed.Ok, changed.Code));
         var otherHost = ExtensionPermissionPolicy.Evaluate(Input("sha256:1", "evil.example.com"));
         Assert.Equal("scope_mismatch", otherHost.Code);
+        var redirect = ExtensionPermissionPolicy.Evaluate(Json("""{"declaration":{"id":"net.http","digest":"sha256:1","scope":{"hosts":["api.example.com"],"redirects":false}},"grant":{"digest":"sha256:1"},"operation":{"host":"api.example.com","redirect":true}}"""));
+        Assert.Equal("redirect", redirect.Code);
     }
 
     [Fact]

@@ -22,8 +22,8 @@ public static class ExtensionPermissionPolicy
  // The host must equal a listed entry exactly, case included, and a missing or non-array hosts
  // list denies.
  if(hasOpT&&op.TryGetProperty("host",out var host)&&(!decl.TryGetProperty("scope",out var scope)||!scope.TryGetProperty("hosts",out var hosts)||!HostAllowed(host.GetString(),hosts)))return new(false,"scope_mismatch");
- // Only the presence of scope.redirects is checked, not its value.
- if(hasOpT&&op.TryGetProperty("redirect",out var red)&&red.ValueKind==JsonValueKind.True&&(!decl.TryGetProperty("scope",out var s)||!s.TryGetProperty("redirects",out _)))return new(false,"redirect");
+ // A redirect is allowed only when scope.redirects is present and true.
+ if(hasOpT&&op.TryGetProperty("redirect",out var red)&&red.ValueKind==JsonValueKind.True&&(!decl.TryGetProperty("scope",out var s)||!s.TryGetProperty("redirects",out var rd)||rd.ValueKind!=JsonValueKind.True))return new(false,"redirect");
  if(decl.TryGetProperty("id",out var id)&&(id.GetString()?.Contains('*')??false))return new(false,"wildcard");
  return new(true,"allow");}
  private static bool HostAllowed(string? host,JsonElement hosts){if(host==null||hosts.ValueKind!=JsonValueKind.Array)return false;foreach(var h in hosts.EnumerateArray())if(h.GetString()==host)return true;return false;}
