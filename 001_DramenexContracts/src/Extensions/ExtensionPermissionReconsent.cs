@@ -608,6 +608,7 @@ public static class ExtensionPermissionReconsent
         var existing = GrantsFor(state, ctx.Caller.AccountId, ctx.Package.PackageId).FirstOrDefault(grant => Str(grant, "permissionId") == patch.PermissionId);
         var record = UpsertGrantRecord(ctx, declared, requested, "granted", existing);
         ReplaceGrant(state, record);
+        AffectWork(state, ctx, record, declared.Family);
         AppendAudit(state, ctx, new List<string> { patch.PermissionId }, "applied", null);
         // The diff baseline is the earlier record only while it was granted. Its digest is passed
         // even when it was denied or revoked, so a digest change still marks the grant as
@@ -1761,7 +1762,17 @@ public static class ExtensionPermissionReconsent
                 if (publisherText != null) publisher = publisherText;
                 if (entry.TryGetProperty("publisherKinds", out var kindArray) && kindArray.ValueKind == JsonValueKind.Array)
                 {
+                    if (kindArray.EnumerateArray().Any(node => node.ValueKind is not (JsonValueKind.String or JsonValueKind.Null)))
+                    {
+                        error = Blocked("unknown_field", entryPointer + "/publisherKinds", "publisherKinds must be strings.");
+                        return false;
+                    }
                     kinds.AddRange(kindArray.EnumerateArray().Select(node => node.GetString() ?? ""));
+                }
+                if (entry.TryGetProperty("schemaVersion", out var schemaKind) && schemaKind.ValueKind != JsonValueKind.Number)
+                {
+                    error = Blocked("unknown_field", entryPointer + "/schemaVersion", "schemaVersion must be an integer.");
+                    return false;
                 }
                 if (entry.TryGetProperty("schemaVersion", out var schemaElement) && schemaElement.TryGetInt32(out var schema))
                 {
@@ -1799,6 +1810,11 @@ public static class ExtensionPermissionReconsent
         if (!raw.TryGetProperty("applications", out var array) || array.ValueKind != JsonValueKind.Array)
         {
             error = Blocked("not_object", pointer + "/applications", "visibility.applications must be an array.");
+            return false;
+        }
+        if (array.EnumerateArray().Any(node => node.ValueKind is not (JsonValueKind.String or JsonValueKind.Null)))
+        {
+            error = Blocked("unknown_field", pointer + "/applications", "visibility.applications must hold strings.");
             return false;
         }
         item = new PermissionItem(
