@@ -337,4 +337,16 @@ public class ContractsTests
         Assert.True(updated.Ok, updated.Code + updated.Pointer);
         Assert.Equal("Apache-2.0\n", store.Files[DramenexExtTemplateUpdate.Root("LICENSE")]);
     }
+
+    [Fact]
+    public void Resource_handle_list_replies_with_the_callers_handles_only()
+    {
+        var store = new ExtensionResourceHandleStore();
+        JsonElement Request(string command, string account) => Json("""{"command":"COMMAND","package":{"packageId":"dev.example.notes","version":"1.0.0","digest":"DIGEST"},"caller":{"accountId":"ACCOUNT","applicationId":"app.notes","contributionId":"notes.panel","placement":"host","actor":"ada","reason":"open notes"},"resource":{"kind":"file","scope":{"label":"notes"}}}""".Replace("COMMAND", command).Replace("ACCOUNT", account).Replace("DIGEST", D));
+        Assert.True(store.Apply(Request("issue", "acct-a")).Ok);
+        Assert.True(store.Apply(Request("issue", "acct-b")).Ok);
+        var listed = store.Apply(Request("list", "acct-a"));
+        Assert.Equal(1, listed.Store!.Value.GetProperty("handles").GetArrayLength());
+        Assert.DoesNotContain("acct-b", listed.Store.Value.GetRawText());
+    }
 }

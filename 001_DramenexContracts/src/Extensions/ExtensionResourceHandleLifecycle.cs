@@ -672,7 +672,7 @@ public static class ExtensionResourceHandleLifecycle
             {
                 if (prop.Value.ValueKind != JsonValueKind.Array || prop.Value.GetArrayLength() == 0)
                 { error = Blocked("invalid_scope", $"{pointer}/{prop.Name}", $"{prop.Name} must be a non-empty string array."); return false; }
-                var items = prop.Value.EnumerateArray().Select(node => node.GetString() ?? "").ToList();
+                var items = prop.Value.EnumerateArray().Select(node => node.ValueKind == JsonValueKind.String ? node.GetString() ?? "" : "").ToList();
                 if (items.Any(string.IsNullOrEmpty))
                 { error = Blocked("invalid_scope", $"{pointer}/{prop.Name}", $"{prop.Name} must be a non-empty string array."); return false; }
                 if (prop.Name == "names" && items.Any(item => !SecretNamePattern.IsMatch(item)))
@@ -1042,6 +1042,7 @@ public static class ExtensionResourceHandleLifecycle
         var guestHandleElement = El(guestHandle);
         var guestStoreElement = El(guestStore);
         var guestHandlesElement = El(ToArray(handles));
+        var callerStoreElement = El(new JsonObject { ["handles"] = ToArray(handles), ["audit"] = ToArray(audit), ["seq"] = store.Seq });
         if (GuestViewExposesHostMaterial(guestHandleElement) || GuestViewExposesHostMaterial(guestStoreElement) || GuestViewExposesHostMaterial(guestHandlesElement))
             return Blocked("path_in_guest", "/guest", "Guest state cannot include raw host paths.");
         if (ContainsSecret(guestHandle) || ContainsSecret(guestStore))
@@ -1059,7 +1060,7 @@ public static class ExtensionResourceHandleLifecycle
             record?.SideEffects,
             record?.Generation,
             record?.HandleId,
-            guestStoreElement
+            callerStoreElement
         );
     }
 
