@@ -366,7 +366,7 @@ public static class ExtensionSharedServiceScope
             var index = 0;
             foreach (var item in raws.EnumerateArray())
             {
-                var app = item.GetString();
+                var app = item.ValueKind == JsonValueKind.String ? item.GetString() : null;
                 // Only exact app ids are accepted. The pattern already excludes wildcards, and a
                 // JSON null entry is blocked.
                 if (app is null || !AppIdPattern.IsMatch(app) || app.Contains('*')) { error = Blocked("invalid_application_id", $"{pointer}/targetApplications/{index}", "targetApplications must be exact app.* identifiers."); return false; }
