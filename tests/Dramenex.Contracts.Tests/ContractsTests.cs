@@ -349,4 +349,16 @@ public class ContractsTests
         Assert.Equal(1, listed.Store!.Value.GetProperty("handles").GetArrayLength());
         Assert.DoesNotContain("acct-b", listed.Store.Value.GetRawText());
     }
+
+    [Fact]
+    public void Theme_with_a_packaged_svg_wallpaper_validates_and_a_variant_keeps_its_built_in_colours()
+    {
+        var theme = Json("""{"contractKind":"theme-tokens","schemaVersion":1,"id":"dev.example.dusk","defaultVariant":"dark","variants":{"dark":{"inheritsFrom":"built-in:ubuntu","tokens":{"color":{"accent":"#C04A22"}}}},"assets":[{"id":"wall","role":"wallpaper","path":"assets/wall.svg","digest":"DIGEST","policy":"packaged-only","mediaType":"image/svg+xml","width":1920,"height":1080}]}""".Replace("DIGEST", D));
+        var svg = Json("""{"assets/wall.svg":"<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"1920\" height=\"1080\"><rect width=\"1920\" height=\"1080\" fill=\"#1B1014\"/></svg>"}""");
+        var validated = ExtensionThemeValidation.ValidateDocument(theme, svg);
+        Assert.True(validated.Ok, validated.Code + validated.Pointer);
+        var session = ExtensionThemeValidation.CreateSession();
+        Assert.True(ExtensionThemeValidation.ApplyOrRecover(session, theme, "dark").Ok);
+        Assert.Equal(("#C04A22", "#1B1014"), (session.LiveTokens.Color["accent"], session.LiveTokens.Color["surface"]));
+    }
 }

@@ -127,7 +127,7 @@ public static class ExtensionThemeValidation
             return Fail("css_js_injection", document.TryGetProperty("title", out _) ? "/title" : "/id", "theme identifiers cannot contain CSS or script");
         if (document.TryGetProperty("title", out var title))
         {
-            var titleText = title.GetString();
+            var titleText = title.ValueKind == JsonValueKind.String ? title.GetString() : null;
             if (titleText is null || titleText.Length is < 1 or > 80) return Fail("invalid_id", "/title", "title must be a short string");
         }
         var inheritsFrom = Text(document, "inheritsFrom");
@@ -508,8 +508,8 @@ public static class ExtensionThemeValidation
             if (asset.TryGetProperty("bytes", out _) && (!TryInt(asset, "bytes", out var bytes) || bytes < 1 || bytes > 1048576))
                 return Fail("invalid_asset", pointer + "/bytes", "asset bytes must be 1-1048576");
             // Contents are looked up by the asset path, and only string contents are scanned. This
-            // uses the same Injection pattern plus inline onload/onerror handlers.
-            if (assetContents.ValueKind == JsonValueKind.Object && assetContents.TryGetProperty(path!, out var content) && content.GetString() is { } text && (Injection.IsMatch(text) || Regex.IsMatch(text, "<script|onload\\s*=|onerror\\s*=", RegexOptions.IgnoreCase)))
+            // uses the Injection constructs, except bare angle brackets, plus inline onload/onerror handlers.
+            if (assetContents.ValueKind == JsonValueKind.Object && assetContents.TryGetProperty(path!, out var content) && content.GetString() is { } text && Regex.IsMatch(text, "(<script|javascript:|expression\\(|@import|behavior:|</style|data:text/(html|javascript)|url\\s*\\(|[\\{\\};]|--[a-zA-Z])|onload\\s*=|onerror\\s*=", RegexOptions.IgnoreCase))
                 return Fail("css_js_injection", pointer + "/path", "packaged SVG/font must not contain script");
             index++;
         }
@@ -544,7 +544,7 @@ public static class ExtensionThemeValidation
             }
             var variants = document.GetProperty("variants");
             if (!variants.TryGetProperty(current, out var variant)) return new(false, "unknown_variant", "/variants/" + current);
-            inheritance.Add(ReadTokens(variant.TryGetProperty("tokens", out var tokens) ? tokens : default, BuiltIn(SafeThemeId)));
+            inheritance.Add(ReadTokens(variant.TryGetProperty("tokens", out var tokens) ? tokens : default, new ThemeTokenSet()));
             // A variant without its own inheritsFrom follows the document-level inheritsFrom, then
             // built-in:windows. So if the document says "dark" and the dark variant names no
             // parent, dark points back to itself and the walk reports inherit_cycle.
@@ -697,8 +697,8 @@ public static class ExtensionThemeValidation
         return element.TryGetProperty(name, out var item) && item.ValueKind == JsonValueKind.Number && item.TryGetInt32(out value);
     }
     /// <summary>
-    /// Returns null for a missing key, a JSON null, or a receiver that is not an object.
+    /// Returns null for a missing key, a non-string value, or a receiver that is not an object.
     /// </summary>
-    private static string? Text(JsonElement document, string name) => document.ValueKind == JsonValueKind.Object && document.TryGetProperty(name, out var value) ? value.GetString() : null;
+    private static string? Text(JsonElement document, string name) => document.ValueKind == JsonValueKind.Object && document.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
     private static ExtensionContractDiagnostic Fail(string code, string pointer, string message) => new(false, code, pointer, message);
 }
