@@ -65,7 +65,7 @@ public static class CronSchedule
         if (string.Equals(misfire, "skip", StringComparison.Ordinal))
         {
             var next = NextUtc(cron, timezone, nowUtc.AddMinutes(-1));
-            return next is not null && next <= nowUtc ? Array.Empty<DateTimeOffset>() : Array.Empty<DateTimeOffset>();
+            return next is not null && next <= nowUtc ? new[] { next.Value } : Array.Empty<DateTimeOffset>();
         }
         // The extra minute leaves out the last run itself, and the extra millisecond makes nowUtc
         // inclusive.
