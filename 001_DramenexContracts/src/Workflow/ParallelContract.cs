@@ -35,6 +35,8 @@ public sealed class InMemoryParallelAttemptStore
     }
     public ParallelEffectClaim ClaimEffect(string key, string fencingToken)
     {
+        lock (_effects)
+        {
         if (_effects.TryGetValue(key, out var existing))
         {
             // Once completed, every later claim returns the stored output and token with Skipped
@@ -47,9 +49,12 @@ public sealed class InMemoryParallelAttemptStore
         var claim = new ParallelEffectClaim("claimed", false, FencingToken: fencingToken);
         _effects[key] = claim;
         return claim;
+        }
     }
     public ParallelEffectClaim CompleteEffect(string key, string fencingToken, JsonElement? output)
     {
+        lock (_effects)
+        {
         if (_effects.TryGetValue(key, out var existing))
         {
             if (existing.Status == "completed") return existing with { Skipped = true };
@@ -60,6 +65,7 @@ public sealed class InMemoryParallelAttemptStore
         var completed = new ParallelEffectClaim("completed", false, output?.Clone(), fencingToken);
         _effects[key] = completed;
         return completed;
+        }
     }
     private static bool StringEquals(JsonElement row, string name, string expected) => row.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String && string.Equals(value.GetString(), expected, StringComparison.Ordinal);
 }
