@@ -57,6 +57,9 @@ public class ContractsTests
         var result = SandboxedTypeScript.Evaluate(new SandboxedTypeScript.Request("return input.count + 1;", Json("""{"input":{"count":41}}""")));
         Assert.True(result.Ok, result.Code);
         Assert.Equal(42, result.Value!.Value.GetInt32());
+        var both = SandboxedTypeScript.Evaluate(new SandboxedTypeScript.Request("return input.count === 41 && input.name === 'a-b';", Json("""{"input":{"count":41,"name":"a-b"}}""")));
+        Assert.True(both.Ok, both.Code);
+        Assert.True(both.Value!.Value.GetBoolean());
         Assert.Equal("forbidden_construct", SandboxedTypeScript.Evaluate(new SandboxedTypeScript.Request("require('fs')", Json("{}"))).Code);
         Assert.Equal("unbounded_loop", SandboxedTypeScript.Evaluate(new SandboxedTypeScript.Request("while (true) {}", Json("{}"))).Code);
     }

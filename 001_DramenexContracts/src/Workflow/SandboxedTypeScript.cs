@@ -10,7 +10,7 @@ public static class SandboxedTypeScript
 {
     public const string RuntimeId = "dramenex-workflow-ts";
     public const string RuntimeVersion = "1.0.0";
-    public const string IsolateReadyMarker = "\x1eDRAMENEX_WORKFLOW_ISOLATE_READY";
+    public const string IsolateReadyMarker = "\u001eDRAMENEX_WORKFLOW_ISOLATE_READY";
     public const int MaxCodeBytes = 16 * 1024;
     public const int MaxPayloadBytes = 256 * 1024;
     public const int MaxOutputBytes = 64 * 1024;
@@ -184,23 +184,23 @@ public static class SandboxedTypeScript
             expr = expr.Trim();
             if (expr.Length == 0) return null;
             if (IsWrappedByParentheses(expr)) return Eval(expr[1..^1]);
-            // Only a boolean true operand yields false here. A number, string, null or object all
-            // negate to true, unlike IsTruthy.
-            if (expr.StartsWith('!') && !expr.StartsWith("!=")) return !(Eval(expr[1..]) is JsonValue value && value.TryGetValue<bool>(out var truthy) && truthy);
             var ternary = SplitTernary(expr);
-            // Example: "a ? b : c ? d : e" splits at the first top-level '?' and the first ':'
+            // Example: "a ? b : c ? d : e" splits at the first top-level '?' and the matching ':'
             // after it. That gives condition "a", true branch "b" and false branch "c ? d : e".
             if (ternary is not null) return Eval(IsTruthy(Eval(ternary.Value.Condition)) ? ternary.Value.WhenTrue : ternary.Value.WhenFalse);
 
             // Longer operators come before their prefixes so "===" is not split as "==" plus "=".
             // && and || precede == and !=, so "a == b && c" splits at &&.
-            foreach (var op in new[] { "===", "!==", "<=", ">=", "&&", "||", "==", "!=", "<", ">" })
+            foreach (var op in new[] { "||", "&&", "===", "!==", "==", "!=", "<=", ">=", "<", ">" })
                 if (TrySplit(expr, op, out var left, out var right)) return Compare(Eval(left), op, Eval(right));
             // When the whole expression starts with '-', subtraction is skipped so "-5" falls
             // through and parses as a number.
             foreach (var op in new[] { "+", "-", "*", "/" })
                 if (op != "-" || !expr.StartsWith('-'))
                     if (TrySplit(expr, op, out var left, out var right)) return Arithmetic(Eval(left), op, Eval(right));
+            // Only a boolean true operand yields false here. A number, string, null or object all
+            // negate to true, unlike IsTruthy.
+            if (expr.StartsWith('!') && !expr.StartsWith("!=")) return !(Eval(expr[1..]) is JsonValue value && value.TryGetValue<bool>(out var truthy) && truthy);
 
             // Any path starting with "actions." is refused. Preview mode reports a distinct code.
             if (expr.StartsWith("actions.", StringComparison.Ordinal))
@@ -507,12 +507,19 @@ public static class SandboxedTypeScript
             var depth = 0;
             // The scan runs right to left, so the last top-level occurrence splits first and "a -
             // b - c" groups as "(a - b) - c". Index 0 is never a split point.
-            for (var i = expr.Length - op.Length; i >= 1; i--)
+            var quote = '\0';
+            for (var i = expr.Length - 1; i >= 1; i--)
             {
                 var ch = expr[i];
+                if (quote != '\0')
+                {
+                    if (ch == quote && !IsEscaped(expr, i)) quote = '\0';
+                    continue;
+                }
+                if (ch is '"' or '\'') { quote = ch; continue; }
                 if (ch is ')' or ']' or '}') depth++;
                 else if (ch is '(' or '[' or '{') depth--;
-                if (depth == 0 && expr.AsSpan(i, op.Length).SequenceEqual(op) && !IsPartOfIdent(expr, i, op.Length))
+                if (depth == 0 && i + op.Length <= expr.Length && expr.AsSpan(i, op.Length).SequenceEqual(op) && !IsPartOfIdent(expr, i, op.Length))
                 {
                     left = expr[..i];
                     right = expr[(i + op.Length)..];
@@ -527,26 +534,55 @@ public static class SandboxedTypeScript
         {
             var depth = 0;
             var question = -1;
+            var nested = 0;
+            var quote = '\0';
+            var escaped = false;
             for (var i = 0; i < expr.Length; i++)
             {
                 var ch = expr[i];
+                if (quote != '\0')
+                {
+                    if (escaped) escaped = false;
+                    else if (ch == '\\') escaped = true;
+                    else if (ch == quote) quote = '\0';
+                    continue;
+                }
+                if (ch is '"' or '\'') { quote = ch; continue; }
                 if (ch is '(' or '[' or '{') { depth++; continue; }
                 if (ch is ')' or ']' or '}') { depth--; continue; }
                 if (depth != 0) continue;
-                if (ch == '?' && question < 0) question = i;
-                else if (ch == ':' && question >= 0) return (expr[..question], expr[(question + 1)..i], expr[(i + 1)..]);
+                if (ch == '?') { if (question < 0) question = i; else nested++; }
+                else if (ch == ':' && question >= 0)
+                {
+                    if (nested > 0) nested--;
+                    else return (expr[..question], expr[(question + 1)..i], expr[(i + 1)..]);
+                }
             }
             return null;
         }
 
-        private static bool IsPartOfIdent(string expr, int index, int length) =>
-            (index > 0 && char.IsLetterOrDigit(expr[index - 1])) || (index + length < expr.Length && char.IsLetterOrDigit(expr[index + length]));
+        private static bool IsEscaped(string expr, int index)
+        {
+            var count = 0;
+            for (var j = index - 1; j >= 0 && expr[j] == '\\'; j--) count++;
+            return count % 2 == 1;
+        }
+
+        private static bool IsPartOfIdent(string expr, int index, int length)
+        {
+            if (length != 1 || expr[index] is not ('+' or '-')) return false;
+            // A sign right after another operator is unary, as in "a * -1", and one after a digit's
+            // "e" belongs to the number, as in "1e-5".
+            var before = expr[..index].TrimEnd();
+            return before.Length == 0 || "+-*/<>=!&|?:(,".Contains(before[^1]) || (index >= 2 && expr[index - 1] is 'e' or 'E' && char.IsDigit(expr[index - 2]));
+        }
 
         private static bool IsTruthy(JsonNode? node) => node switch
         {
             null => false,
             JsonValue value when value.TryGetValue<bool>(out var boolean) => boolean,
             JsonValue value when value.TryGetValue<double>(out var number) => number != 0,
+            JsonValue value when value.TryGetValue<int>(out var count) => count != 0,
             JsonValue value when value.TryGetValue<string>(out var text) => text.Length > 0,
             JsonArray values => values.Count > 0,
             JsonObject values => values.Count > 0,
