@@ -127,7 +127,7 @@ public static class WorkflowContract
         var index = 0;
         // When no node has a string id, ids is empty and edge endpoints are not checked against
         // nodes at all. A missing from or to is still reported.
-        foreach (var edge in edges.EnumerateArray()) { var path = $"/edges/{index}"; var from = RequireString(edge, "from", diagnostics, $"{path}/from"); var to = RequireString(edge, "to", diagnostics, $"{path}/to"); if (from is not null && ids.Count > 0 && !ids.Contains(from)) diagnostics.Add(Error("unknown_edge_from", $"Edge from '{from}' does not match a node.", path)); if (to is not null && ids.Count > 0 && !ids.Contains(to)) diagnostics.Add(Error("unknown_edge_to", $"Edge to '{to}' does not match a node.", path)); index++; }
+        foreach (var edge in edges.EnumerateArray()) { var path = $"/edges/{index}"; if (edge.ValueKind != JsonValueKind.Object) { diagnostics.Add(Error("invalid_edge", "Each edge must be an object.", path)); index++; continue; } var from = RequireString(edge, "from", diagnostics, $"{path}/from"); var to = RequireString(edge, "to", diagnostics, $"{path}/to"); if (from is not null && ids.Count > 0 && !ids.Contains(from)) diagnostics.Add(Error("unknown_edge_from", $"Edge from '{from}' does not match a node.", path)); if (to is not null && ids.Count > 0 && !ids.Contains(to)) diagnostics.Add(Error("unknown_edge_to", $"Edge to '{to}' does not match a node.", path)); index++; }
     }
 
     private static void ValidateTypedValue(JsonElement value, string path, List<WorkflowDiagnostic> diagnostics)

@@ -117,7 +117,7 @@ public static class WorkflowGraph
         {
             var path = $"/edges/{edgeIndex}";
             edgeIndex++;
-            if (!edge.TryGetProperty("from", out var fromProp) || !edge.TryGetProperty("to", out var toProp))
+            if (edge.ValueKind != JsonValueKind.Object || !edge.TryGetProperty("from", out var fromProp) || !edge.TryGetProperty("to", out var toProp))
             {
                 continue;
             }
