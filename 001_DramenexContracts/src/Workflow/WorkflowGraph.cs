@@ -45,7 +45,13 @@ public static class WorkflowGraph
                 continue;
             }
 
-            nodeIds.Add(id);
+            // A repeated id is reported as duplicate_node_id by WorkflowContract; it joins the graph
+            // once.
+            if (!nodeIds.Contains(id))
+            {
+                nodeIds.Add(id);
+            }
+
             var kind = node.TryGetProperty("kind", out var kindProp) ? kindProp.GetString() ?? "" : "";
             nodeKinds[id] = kind;
             if (kind == "variable")
@@ -122,8 +128,8 @@ public static class WorkflowGraph
                 continue;
             }
 
-            var from = fromProp.GetString();
-            var to = toProp.GetString();
+            var from = fromProp.ValueKind == JsonValueKind.String ? fromProp.GetString() : null;
+            var to = toProp.ValueKind == JsonValueKind.String ? toProp.GetString() : null;
             // Edges naming unknown or skipped ids are ignored rather than reported.
             if (from is null || to is null || !incoming.ContainsKey(from) || !incoming.ContainsKey(to))
             {
