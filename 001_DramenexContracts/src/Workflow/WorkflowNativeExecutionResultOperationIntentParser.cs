@@ -107,6 +107,12 @@ public static class WorkflowNativeExecutionResultOperationIntentParser
             Add(diagnostics, "result_intent_depth", "Result operation intent exceeds the supported JSON depth.", "");
             return Result(false, null, diagnostics);
         }
+        catch (InvalidOperationException)
+        {
+            // A string value or property name that cannot be read as valid UTF-16 text.
+            Add(diagnostics, "result_intent_string", "Result operation intent strings must be valid UTF-16 text.", "");
+            return Result(false, null, diagnostics);
+        }
 
         var root = ReadProperties(value, "", diagnostics);
         if (root is null)
