@@ -103,6 +103,9 @@ public sealed class WorkflowVNextNotificationActionStore
                 row.SourceApplicationId == producer.ApplicationId &&
                 string.Equals(row.IdempotencyKey, idempotencyKey, StringComparison.Ordinal));
             if (existing is not null) return MapFull(existing);
+            if (!string.IsNullOrWhiteSpace(id) && notifications.ContainsKey(id!))
+                throw new WorkflowVNextNotificationActionException(
+                    "notification_id_conflict", "Notification id is already in use.");
 
             var row = new NotificationRow
             {
