@@ -63,6 +63,7 @@ public static class WorkflowOperators
         if (WorkflowValues.TryGetNumber(left, out var leftNumber) && WorkflowValues.TryGetNumber(right, out var rightNumber)) return leftNumber.Equals(rightNumber);
         if (IsBoolean(left) && IsBoolean(right)) return left.GetBoolean() == right.GetBoolean();
         if (left.ValueKind == JsonValueKind.Null && right.ValueKind == JsonValueKind.Null) return true;
+        if (left.ValueKind == JsonValueKind.Undefined || right.ValueKind == JsonValueKind.Undefined) return left.ValueKind == right.ValueKind;
         // Objects and arrays are equal only when their raw JSON text is identical, including
         // whitespace and key order.
         return string.Equals(left.GetRawText(), right.GetRawText(), StringComparison.Ordinal);
