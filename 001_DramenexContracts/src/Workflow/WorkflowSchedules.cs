@@ -103,7 +103,7 @@ public sealed class WorkflowVNextScheduleStore
             // or edit of such a row lands in "paused".
             foreach (var row in rows.Values.Where(item => item.InstanceId == instanceId && item.Status != "disabled"))
             {
-                row.Status = paused ? "paused" : "enabled";
+                row.Status = paused || row.Normalized.Paused ? "paused" : "enabled";
                 // No time is passed in, so the entry reuses the row's last UpdatedAt, which stays
                 // unchanged.
                 row.Audit.Add(new(row.UpdatedAt, paused ? "schedule-paused" : "schedule-resumed", row.Id, null));
@@ -117,7 +117,7 @@ public sealed class WorkflowVNextScheduleStore
         {
             if (!rows.TryGetValue(id, out var row)) throw new WorkflowVNextScheduleException("schedule_not_found", "Schedule was not found.");
             row.Normalized = row.Normalized with { Enabled = enabled };
-            row.Status = enabled ? pausedInstances.Contains(row.InstanceId) ? "paused" : "enabled" : "disabled";
+            row.Status = enabled ? pausedInstances.Contains(row.InstanceId) || row.Normalized.Paused ? "paused" : "enabled" : "disabled";
             row.UpdatedAt = now;
             row.Audit.Add(new(now, enabled ? "schedule-enabled" : "schedule-disabled", row.Id, null));
             return Map(row);
@@ -142,7 +142,7 @@ public sealed class WorkflowVNextScheduleStore
             row.InFlight = false;
             row.LeaseOwner = null;
             row.LeaseExpiresAt = null;
-            row.Status = normalized.Enabled ? pausedInstances.Contains(row.InstanceId) ? "paused" : "enabled" : "disabled";
+            row.Status = normalized.Enabled ? pausedInstances.Contains(row.InstanceId) || normalized.Paused ? "paused" : "enabled" : "disabled";
             row.UpdatedAt = now;
             row.Audit.Add(new(now, "schedule-edited", row.Id, definitionHash));
             return Map(row);
@@ -222,7 +222,7 @@ public sealed class WorkflowVNextScheduleStore
         if (row.Normalized.TzdataVersion != WorkflowVNextSchedules.RuntimeTzdataVersion())
             throw new WorkflowVNextScheduleException("tzdata_mismatch", "Schedule tzdata version does not match the runtime pin.");
         var schedule = WorkflowVNextSchedules.ToJson(row.Normalized);
-        var next = WorkflowVNextSchedules.ScanNextCivil(row.Normalized, now - 1);
+        var next = row.NextFireAt ?? WorkflowVNextSchedules.ScanNextCivil(row.Normalized, now - 1);
         // With no earlier fire, or a skip misfire policy, at most one fire is returned and missed
         // ones are not replayed.
         if (row.LastFireAt is null || row.Normalized.Misfire == "skip")
