@@ -149,11 +149,11 @@ public static class WorkflowVNextAgents
         foreach (var permission in parent ?? Array.Empty<AgentPermission>())
         {
             // A broad parent permission or a "*" parent scope empties the whole result instead of
-            // granting everything. Each parent adds both its "name:scope" key and its bare name,
-            // so a child matches on either one.
+            // granting everything. Each parent adds its "name:scope" key, and only an unscoped
+            // parent adds its bare name, so only it grants a child any scope of that name.
             if (IsBroadPermission(permission.Name) || (!String.IsNullOrWhiteSpace(permission.Scope) && permission.Scope == "*")) return Array.Empty<AgentPermission>();
             parentSet.Add(PermissionKey(permission));
-            parentSet.Add(permission.Name);
+            if (String.IsNullOrWhiteSpace(permission.Scope)) parentSet.Add(permission.Name);
         }
         var result = new List<AgentPermission>();
         foreach (var permission in child ?? Array.Empty<AgentPermission>())
@@ -176,7 +176,6 @@ public static class WorkflowVNextAgents
         // IntersectPermissions gives in that case.
         if (parent.Any(item => IsBroadPermission(item.Name) || item.Scope == "*")) return false;
         var set = new HashSet<string>(parent.Select(PermissionKey), StringComparer.Ordinal);
-        foreach (var item in parent) set.Add(item.Name);
         foreach (var permission in child)
             if (!set.Contains(PermissionKey(permission)) && !set.Contains(permission.Name)) return false;
         return true;
