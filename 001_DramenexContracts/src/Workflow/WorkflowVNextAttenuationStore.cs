@@ -157,6 +157,7 @@ public sealed class WorkflowVNextAttenuationStore
             if (expiresAt is { } due && now > due) return WorkflowVNextAttenuation.Deny("expired_handle");
 
             var grantId = string.IsNullOrWhiteSpace(input.GrantId) ? $"wgrant_{NextSeq():D8}" : input.GrantId!.Trim();
+            if (_grants.ContainsKey(grantId)) return WorkflowVNextAttenuation.Deny("invalid_scoped_ref");
             var handles = new List<AttenuationHandle>();
             var parameters = new Dictionary<string, AttenuationScopedRef>(StringComparer.Ordinal);
             var seen = new HashSet<string>(StringComparer.Ordinal);
@@ -187,6 +188,8 @@ public sealed class WorkflowVNextAttenuationStore
                     if (WorkflowVNextAttenuation.ValueCopyKeys.Contains(property.Name) || WorkflowVNextOutcomes.IsForbiddenErrorField(property.Name)) return WorkflowVNextAttenuation.Deny("secret_in_input");
                     var parameterRef = WorkflowVNextAttenuation.TryReadRef(property.Value);
                     if (parameterRef is null) return WorkflowVNextAttenuation.Deny("invalid_scoped_ref");
+                    var parameterResource = new AttenuationResource(parameterRef.Kind, parameterRef.SourceId, parameterRef.ResourceKind);
+                    if (!parentKeys.Contains(WorkflowVNextAttenuation.RefKey(parameterRef)) && !parentResourceKeys.Contains(WorkflowVNextAttenuation.ResourceKey(parameterResource))) return WorkflowVNextAttenuation.Deny("parent_escalation");
                     var handle = Emit(parameterRef);
                     // Parameters point at the handle id, never the source id, so the child never
                     // sees the underlying resource id through them.
@@ -245,7 +248,7 @@ public sealed class WorkflowVNextAttenuationStore
             var handleResourceKey = WorkflowVNextAttenuation.ResourceKey(new AttenuationResource(handle.Kind, handle.SourceId, handle.ResourceKind));
             // A grant with no allowed resources skips this check. A refusal is reported as parent
             // escalation when the resource belongs to the parent grant.
-            if (allowedResourceKeys.Count > 0 && !allowedResourceKeys.Contains(resourceKey) && !allowedResourceKeys.Contains(handleResourceKey))
+            if (allowedResourceKeys.Count > 0 && !allowedResourceKeys.Contains(resourceKey) && !(allowedResourceKeys.Contains(handleResourceKey) && resource.Kind == handle.Kind && resource.Id == handle.SourceId))
                 return WorkflowVNextAttenuation.Deny(ResourceOwnedByParent(grant, resource) ? "parent_escalation" : "undelegated_resource");
             if (input.Capability is { } capability)
             {
