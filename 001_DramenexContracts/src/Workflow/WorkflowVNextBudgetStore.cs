@@ -64,7 +64,7 @@ public sealed class WorkflowVNextBudgetStore
         {
             if (WorkflowVNextBudgets.LooksLikeSecret(accountId))
             {
-                return Deny("rejected", "secret_in_counter", now, accountId : accountId);
+                return Deny("rejected", "secret_in_counter", now);
             }
 
             var diagnostics = new List<WorkflowDiagnostic>();
@@ -305,7 +305,7 @@ public sealed class WorkflowVNextBudgetStore
                     warnings.Add(dimension);
                 }
             }
-            return new BudgetInspect(accountId, instanceId, runId, limits, used, WorkflowVNextBudgets.Remaining(limits, used),
+            return new BudgetInspect(accountId, instanceId, runId, limits, used, TightestRemaining(chain),
                 warnings, runId != null && _parents.TryGetValue(runId, out var parent) ? parent : null,
                 runId != null ? _kinds.GetValueOrDefault(runId) : null);
         }
@@ -662,8 +662,15 @@ public sealed class WorkflowVNextBudgetStore
 
     private IReadOnlyDictionary<string, long> TightestRemaining(List<ScopePolicy> chain)
     {
-        var limits = TightestLimits(chain);
-        return WorkflowVNextBudgets.Remaining(limits, TightestUsed(chain, limits));
+        var remaining = new Dictionary<string, long>(StringComparer.Ordinal);
+        foreach (var scope in chain)
+        {
+            foreach (var (dimension, left) in WorkflowVNextBudgets.Remaining(scope.Limits, UsedOf(scope.Key)))
+            {
+                if (!remaining.TryGetValue(dimension, out var existing) || left < existing) remaining[dimension] = left;
+            }
+        }
+        return remaining;
     }
 
     private ScopePolicy TightestScope(List<ScopePolicy> chain, string dimension)
@@ -722,7 +729,8 @@ public sealed class WorkflowVNextBudgetStore
         ReleaseOne(RunKey(runId), runId);
         // Walks every ancestor. Removing an id that a set does not hold changes nothing.
         var current = runId;
-        while (_parents.TryGetValue(current, out var parent))
+        var seen = new HashSet<string>(StringComparer.Ordinal) { runId };
+        while (_parents.TryGetValue(current, out var parent) && seen.Add(parent))
         {
             ReleaseOne(RunKey(parent), runId);
             current = parent;
@@ -745,7 +753,7 @@ public sealed class WorkflowVNextBudgetStore
         {
             if (WorkflowVNextBudgets.LooksLikeSecret(value))
             {
-                denied = Deny("rejected", "secret_in_counter", now, accountId, instanceId, runId, invokeKind : invokeKind);
+                denied = Deny("rejected", "secret_in_counter", now);
                 return true;
             }
         }
