@@ -324,7 +324,7 @@ public static class WorkflowVNextClient
             if (IsWildcardValue(StringProp(request, field))) return true;
         if (IsWildcardValue(StringProp(request, "endpoint")) || IsWildcardValue(StringProp(request, "url")) || IsWildcardValue(StringProp(request, "baseUrl"))) return true;
         JsonElement scopes;
-        if (request.TryGetProperty("scopes", out scopes) && scopes.ValueKind == JsonValueKind.Array && scopes.EnumerateArray().Any(item => item.GetString() is "*" or "*/*"))
+        if (request.TryGetProperty("scopes", out scopes) && scopes.ValueKind == JsonValueKind.Array && scopes.EnumerateArray().Any(item => item.ValueKind == JsonValueKind.String && item.GetString() is "*" or "*/*"))
             return true;
         return LooksLikeWildcardUrl(StringProp(request, "endpoint")) || LooksLikeWildcardUrl(StringProp(request, "url")) || LooksLikeWildcardUrl(StringProp(request, "proxyUrl"));
     }
