@@ -645,7 +645,14 @@ public static class WorkflowVNextCompensation
             // after the last acknowledged step.
             if (StringProp(existing, "effectStatus") == "completed")
             {
-                continue;
+                // An effect whose compensation has begun stops the forward loop, so the run does
+                // not report success over an undone step.
+                if (StringProp(existing, "compensationStatus") is null or "none")
+                {
+                    continue;
+                }
+                failedReason = "effect-compensated";
+                break;
             }
             // An effect left claimed by an earlier call may or may not have reached its target. It
             // is not executed again, only marked unknown and visible. The forward loop then stops,
