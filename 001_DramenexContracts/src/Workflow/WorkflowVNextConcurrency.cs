@@ -45,7 +45,7 @@ public static class WorkflowVNextConcurrency
     /// </summary>
     static readonly Regex Handle = new("^[A-Za-z0-9._:-]+$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
     static readonly Regex SecretShape = new(
-        "github_pat_[A-Za-z0-9_]+|ghp_[A-Za-z0-9]+|sk_live_[A-Za-z0-9]+|sk-[A-Za-z0-9]+|bearer\\s+",
+        "github_pat_[A-Za-z0-9_]+|ghp_[A-Za-z0-9]+|sk_live_[A-Za-z0-9]+|(?<![A-Za-z0-9])sk-[A-Za-z0-9]+|bearer\\s+",
         RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
     public static bool IsKind(string kind) => string.Equals(kind, RecordKind, StringComparison.Ordinal);
@@ -123,9 +123,9 @@ public static class WorkflowVNextConcurrency
     {
         if (string.IsNullOrEmpty(value)) return false;
         // These literal checks are case-sensitive and run before the case-insensitive pattern. Any
-        // value containing "sk-" is flagged, even with nothing after it.
+        // value starting with "sk-" is flagged, even with nothing after it.
         if (value.Contains("github_pat_20_03_NEVER", StringComparison.Ordinal)
-            || value.Contains("sk-", StringComparison.Ordinal)) return true;
+            || value.StartsWith("sk-", StringComparison.Ordinal)) return true;
         // "bearer" followed by whitespace matches anywhere in the value, in any case.
         return SecretShape.IsMatch(value);
     }
