@@ -149,11 +149,17 @@ public sealed class WorkflowVNextConcurrencyStore
                 return new ConcurrencyFenceResult(false, "missing_owner");
             }
 
-            // Only a held lease that has not yet expired blocks takeover.
+            // A held lease that has not yet expired blocks takeover, and so does a full scope.
             if (lease.Status == "held" && lease.ExpiresAt > now)
             {
                 WriteAudit(now, "stale-rejected", leaseId, owner, lease.Generation, null, "lease_not_expired");
                 return new ConcurrencyFenceResult(false, "lease_not_expired", lease);
+            }
+
+            if (ActiveLeases(lease.ScopeKey, now).Count >= lease.MaxConcurrency)
+            {
+                WriteAudit(now, "rejected", leaseId, owner, lease.Generation, null, "overlap_rejected", lease.ScopeKey);
+                return new ConcurrencyFenceResult(false, "overlap_rejected", lease);
             }
 
             var ttl = ttlMs is > 0 ? ttlMs.Value : 30_000L;
