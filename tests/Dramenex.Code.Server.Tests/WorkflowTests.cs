@@ -260,6 +260,8 @@ public sealed partial class WorkflowTests : IDisposable
         Assert.Equal("yes", plan.TrueLog.GetProperty("id").GetString());
         Assert.Equal("true", WorkflowVNextRunDispatcher.EvaluateCondition(plan.Condition, new JsonObject { ["status"] = "ok" }).Port);
         Assert.Equal("false", WorkflowVNextRunDispatcher.EvaluateCondition(plan.Condition, new JsonObject { ["status"] = "down" }).Port);
+        using var coerced = System.Text.Json.JsonDocument.Parse("""{"condition":{"op":"lt","ref":"$.input.code","value":"300","coercion":"string"}}""");
+        Assert.Equal("true", WorkflowVNextRunDispatcher.EvaluateCondition(coerced.RootElement, new JsonObject { ["code"] = 200 }).Port);
     }
     // A schedule trigger gets its schedule row on the first pass and queues one run once its cron
     // time has passed; the next pass before the following minute queues nothing.

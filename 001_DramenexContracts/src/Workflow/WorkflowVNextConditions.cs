@@ -802,7 +802,13 @@ public static class WorkflowVNextConditions
         if (left.Value is not { } l) return true;
         if (op is "in" or "not_in") return r.ValueKind == JsonValueKind.Array;
         if (op is "contains" or "not_contains") return l.ValueKind is JsonValueKind.Array or JsonValueKind.String;
-        if (IsRelational(op)) return TryCompareNone(l, r, out _);
+        if (IsRelational(op))
+        {
+            var cl = l;
+            var cr = r;
+            TryCoerce(ref cl, ref cr, coercion);
+            return TryCompareNone(cl, cr, out _);
+        }
         if (l.ValueKind is JsonValueKind.Object or JsonValueKind.Array &&
             r.ValueKind is JsonValueKind.Object or JsonValueKind.Array) return op is "eq" or "neq";
         return true;
