@@ -583,6 +583,7 @@ public static class WorkflowVNextDataflow
         var currentOptional = inheritedOptional;
         foreach (var segment in path)
         {
+            if (current.ValueKind != JsonValueKind.Object) return SchemaPathState.Unknown;
             var container = ShapeFromSchema(current, currentOptional);
             if (container.IsMany) return SchemaPathState.Invalid;
             if (container.TypeKnown && container.Types.Count > 0 && container.Types.All(type => type != "object")) return SchemaPathState.Invalid;
@@ -596,7 +597,7 @@ public static class WorkflowVNextDataflow
         }
         shape = ShapeFromSchema(current, currentOptional);
         // An object schema with "properties" but no "type" still counts as Known.
-        return shape.TypeKnown || current.TryGetProperty("properties", out _) ? SchemaPathState.Known : SchemaPathState.Unknown;
+        return shape.TypeKnown || (current.ValueKind == JsonValueKind.Object && current.TryGetProperty("properties", out _)) ? SchemaPathState.Known : SchemaPathState.Unknown;
     }
 
     private static SchemaPathState TryResolveChildShape(ValueShape source, IReadOnlyList<string> path, out ValueShape shape)
@@ -679,7 +680,7 @@ public static class WorkflowVNextDataflow
         {
             var at = $"{nodePath}/switch/cases/{caseIndex++}/value";
             // Null cases are not type-checked.
-            if (item.TryGetProperty("value", out var typedValue) && typedValue.ValueKind is not (JsonValueKind.Object or JsonValueKind.Array or JsonValueKind.Null))
+            if (item.ValueKind == JsonValueKind.Object && item.TryGetProperty("value", out var typedValue) && typedValue.ValueKind is not (JsonValueKind.Object or JsonValueKind.Array or JsonValueKind.Null))
             {
                 var caseType = WorkflowValues.InferValueType(typedValue);
                 if (source.TypeKnown && !source.Types.Any(sourceType => IsTypeAssignable(sourceType, caseType)))
