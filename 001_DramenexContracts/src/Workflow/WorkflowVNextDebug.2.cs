@@ -444,8 +444,9 @@ public static class WorkflowVNextDebug
 
     private static WorkflowVNextDebugDecision EvaluateEnable(WorkflowVNextDebugSession session, WorkflowVNextDebugCommand command)
     {
-        // A kind carried on the command overrides the session's kind, and Reduce persists it.
-        var kind = NormalizeRunKind(command.RunKind ?? session.RunKind);
+        // A kind carried on the command overrides the session's kind, and Reduce persists it,
+        // except that a production session stays production.
+        var kind = session.RunKind == Production ? Production : NormalizeRunKind(command.RunKind ?? session.RunKind);
         if (kind == Production)
         {
             if (!command.InteractivePermission)
@@ -703,7 +704,7 @@ public static class WorkflowVNextDebug
     private static WorkflowVNextDebugSession Reduce(WorkflowVNextDebugSession session, WorkflowVNextDebugCommand command, WorkflowVNextDebugDecision decision)
     {
         var pauses = decision.PauseNodeIds;
-        var runKind = NormalizeRunKind(command.RunKind ?? session.RunKind);
+        var runKind = session.RunKind == Production ? Production : NormalizeRunKind(command.RunKind ?? session.RunKind);
         // After Reduce, DebugEnabled is true exactly when the resulting mode is interactive,
         // except that disable and cancel always clear it.
         var enabled = decision.ObservationMode == Interactive && command.Kind is not (DisableDebug or CancelDebug);
