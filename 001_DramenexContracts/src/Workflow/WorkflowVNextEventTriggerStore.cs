@@ -517,9 +517,9 @@ public sealed class WorkflowVNextEventTriggerStore
         {
             var decision = DeliverOne(sub, evt, accountId!, now, profile);
             last = decision;
-            // Filtered events do not stop the batch, but a parked outcome does. Events delivered
-            // before it keep their deliveries and runs, and only the last decision is returned.
-            if (decision.Parked && decision.Reason != "filtered")
+            // Filtered events do not stop the batch, but a parked or denied outcome does. Events
+            // delivered before it keep their deliveries and runs, and only the last decision is returned.
+            if ((decision.Parked && decision.Reason != "filtered") || !decision.Ok)
             {
                 return decision;
             }
@@ -1261,7 +1261,7 @@ public sealed class WorkflowVNextEventTriggerStore
 
     private static void CopySubscription(SubscriptionRow row, SubscriptionRow value, string accountId, long now, SubscriptionRow? existing)
     {
-        row.SubscriptionId = value.SubscriptionId;
+        row.SubscriptionId = existing?.SubscriptionId ?? value.SubscriptionId;
         row.InstanceId = value.InstanceId;
         row.AccountId = accountId;
         row.SourceId = value.SourceId;
