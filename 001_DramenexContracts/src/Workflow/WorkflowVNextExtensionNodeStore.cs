@@ -493,6 +493,11 @@ public sealed class WorkflowVNextExtensionNodeStore
             return WorkflowVNextExtensionNodes.Denied("missing_pin", "Pinned contribution digest is not retained.", "/digest");
         }
 
+        if (package.Status == "revoked" || package.Quarantined)
+        {
+            return WorkflowVNextExtensionNodes.Denied(package.Quarantined ? "quarantined" : "contribution_unavailable", "Package is revoked or quarantined.", "/packageId");
+        }
+
         var contribution = version.Contribution;
         var spi = WorkflowVNextExtensionNodes.Str(contribution, "spi")!;
         var sidecar = WorkflowVNextExtensionNodes.Str(contribution, "sidecarBinding")!;
