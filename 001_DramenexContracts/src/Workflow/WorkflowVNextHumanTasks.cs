@@ -822,7 +822,7 @@ public static class WorkflowVNextHumanTasks
             // Empty enum entries are dropped, so ["a", "", "b"] becomes ["a", "b"].
             IReadOnlyList<string>? enumValues =
                 item.TryGetProperty("enumValues", out var enumElement) && enumElement.ValueKind == JsonValueKind.Array
-                    ? enumElement.EnumerateArray().Select(el => el.GetString() ?? "")
+                    ? enumElement.EnumerateArray().Select(el => el.ValueKind == JsonValueKind.String ? el.GetString() ?? "" : "")
                         .Where(text => text.Length > 0).ToArray()
                     : null;
             result.Add(new WorkflowVNextHumanChoice(id, label, valueKind ?? "string", value.Clone(), enumValues, inputSchema));
