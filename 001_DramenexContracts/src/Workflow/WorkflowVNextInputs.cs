@@ -586,14 +586,15 @@ public static class WorkflowVNextInputs
         var redactionState = "none-required";
         var bound = new JsonObject();
 
-        // Only names from "required" are checked. A required name with a schema default counts as
-        // satisfied even when absent.
+        // Only names from "required" are checked. A required name with a non-secret schema default
+        // counts as satisfied even when absent.
         foreach (var name in requiredNames)
         {
             var present = ids is { ValueKind: JsonValueKind.Object } v && v.TryGetProperty(name, out _);
             var hasDefault = properties is { ValueKind: JsonValueKind.Object } p
                 && p.TryGetProperty(name, out var spec)
-                && spec.TryGetProperty("default", out _);
+                && spec.TryGetProperty("default", out _)
+                && !IsSecretKind(spec);
             // The required flag suppresses only missing-field errors. Supplied values are still
             // type-, enum- and authority-checked in a draft.
             if (required && !present && !hasDefault)
@@ -986,12 +987,12 @@ public static class WorkflowVNextInputs
                 }
                 // Length counts UTF-16 code units, so a character outside the BMP counts as 2
                 // toward minLength and maxLength.
-                if (spec.TryGetProperty("minLength", out var minLength) && minLength.TryGetInt32(out var minLen) && text.Length < minLen)
+                if (spec.TryGetProperty("minLength", out var minLength) && minLength.ValueKind == JsonValueKind.Number && minLength.TryGetInt32(out var minLen) && text.Length < minLen)
                 {
                     diagnostics.Add(Error("invalid_input_constraint",
                         "Input '" + name + "' is shorter than minLength.", path));
                 }
-                if (spec.TryGetProperty("maxLength", out var maxLength) && maxLength.TryGetInt32(out var maxLen) && text.Length > maxLen)
+                if (spec.TryGetProperty("maxLength", out var maxLength) && maxLength.ValueKind == JsonValueKind.Number && maxLength.TryGetInt32(out var maxLen) && text.Length > maxLen)
                 {
                     diagnostics.Add(Error("invalid_input_constraint",
                         "Input '" + name + "' is longer than maxLength.", path));
@@ -1149,8 +1150,8 @@ public static class WorkflowVNextInputs
 
         var length = value.GetArrayLength();
         // minItems and maxItems share one diagnostic; a non-Int32 bound is ignored.
-        if ((schema.TryGetProperty("minItems", out var minItems) && minItems.TryGetInt32(out var min) && length < min)
-            || (schema.TryGetProperty("maxItems", out var maxItems) && maxItems.TryGetInt32(out var max) && length > max))
+        if ((schema.TryGetProperty("minItems", out var minItems) && minItems.ValueKind == JsonValueKind.Number && minItems.TryGetInt32(out var min) && length < min)
+            || (schema.TryGetProperty("maxItems", out var maxItems) && maxItems.ValueKind == JsonValueKind.Number && maxItems.TryGetInt32(out var max) && length > max))
         {
             diagnostics.Add(Error("invalid_input_constraint", "Input array violates its declared item-count bounds.", path));
         }
@@ -1341,7 +1342,7 @@ public static class WorkflowVNextInputs
         };
         // version is kept only when it is an Int32 of 1 or more. 0, negatives and non-integers are
         // silently omitted.
-        if (value.TryGetProperty("version", out var version) && version.TryGetInt32(out var n) && n >= 1)
+        if (value.TryGetProperty("version", out var version) && version.ValueKind == JsonValueKind.Number && version.TryGetInt32(out var n) && n >= 1)
         {
             bound["version"] = n;
         }
