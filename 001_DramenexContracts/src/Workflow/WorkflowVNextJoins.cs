@@ -300,11 +300,16 @@ public static class WorkflowVNextJoins
 
         var itemType = StringProp(join, "itemType");
         // Collect, union, first and index need an item type, as does a reducer whose operator does
-        // not fix its own result type. Operators that do fix it waive the requirement.
+        // not fix its own result type. Operators that do fix it, or a reducer naming its own
+        // itemType, waive the requirement.
         if (NeedsItemType(merge, ObjectProp(join, "reducer")))
         {
             if ((itemType is null || !ValueTypes.Contains(itemType))
-                && !ImpliedReducerType(ObjectProp(join, "reducer") is { } r ? StringProp(r, "operator") : null))
+                && !ImpliedReducerType(ObjectProp(join, "reducer") is { } r ? StringProp(r, "operator") : null)
+                && !(merge == "reducer"
+                     && ObjectProp(join, "reducer") is { } ri
+                     && StringProp(ri, "itemType") is { } reducerItemType
+                     && ValueTypes.Contains(reducerItemType)))
             {
                 diagnostics.Add(new WorkflowDiagnostic(
                     "missing_join_item_type",
