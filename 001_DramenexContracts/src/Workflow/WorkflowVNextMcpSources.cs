@@ -1800,16 +1800,17 @@ public static class WorkflowVNextMcpSources
             return Nondeterministic(state, now);
         }
         var currentHashes = SnapshotHashes(current);
+        var tickSuffix = "@" + now.ToString(CultureInfo.InvariantCulture);
         var events = new List<WorkflowVNextMcpObservedEvent>();
         foreach (var (id, payload) in current)
         {
             if (!state.Snapshot.ContainsKey(id))
             {
-                events.Add(MakeEvent(collection, id, "item_added", payload, id));
+                events.Add(MakeEvent(collection, id, "item_added", payload, id + tickSuffix));
             }
             else if (state.Snapshot[id] != currentHashes[id])
             {
-                events.Add(MakeEvent(collection, id, "item_updated", payload, id));
+                events.Add(MakeEvent(collection, id, "item_updated", payload, id + tickSuffix));
             }
         }
         foreach (var previous in state.Snapshot.Keys)
@@ -1820,7 +1821,7 @@ public static class WorkflowVNextMcpSources
                 // payloads are not stored.
                 events.Add(MakeEvent(collection, previous, "item_removed",
                     System.Text.Json.JsonSerializer.Deserialize<JsonElement>(
-                        new JsonObject { ["id"] = previous }), previous));
+                        new JsonObject { ["id"] = previous }), previous + tickSuffix));
             }
         }
         state.Established = true;
