@@ -1,5 +1,6 @@
 namespace Dramenex.Contracts.Workflow;
 
+using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 
 using static WorkflowVNextModules;
@@ -143,7 +144,7 @@ public sealed class WorkflowVNextModuleStore
         IReadOnlyList<ModuleLock> locks = LocksFromGraph(graph);
         foreach (ModuleLock item in locks)
         {
-            if (!_versions.TryGetValue(item.VersionId, out ModuleVersionRecord? record))
+            if (!TryGetVersion(item.VersionId, out ModuleVersionRecord? record))
             {
                 diagnostics.Add(Error("unknown_module", "Locked module version is missing.", "/graph"));
                 continue;
@@ -188,7 +189,7 @@ public sealed class WorkflowVNextModuleStore
         string? id = StringProp(envelope, "versionId");
         // "digest" takes precedence over "lockedDigest".
         string expected = NormalizeDigest(StringProp(envelope, "digest") ?? StringProp(envelope, "lockedDigest"));
-        if (!_versions.TryGetValue(id!, out ModuleVersionRecord? record))
+        if (!TryGetVersion(id!, out ModuleVersionRecord? record))
         {
             throw new WorkflowVNextModuleException("unknown_module", [Error("unknown_module", "Imported module version is missing.", "/import/versionId")]);
         }
@@ -208,14 +209,14 @@ public sealed class WorkflowVNextModuleStore
 
     public ModuleUpdatePreview PreviewUpdate(string parentVersionId, string moduleId)
     {
-        if (!_parentLocks.TryGetValue(parentVersionId, out IReadOnlyList<ModuleLock>? locks))
+        if (!TryGetParentLocks(parentVersionId, out IReadOnlyList<ModuleLock>? locks))
         {
             throw new WorkflowVNextModuleException("unknown_module", [Error("unknown_module", "Parent has no locked modules.", "/parent")]);
         }
 
         ModuleLock locked = locks.FirstOrDefault(item => item.ModuleId == moduleId)
             ?? throw new WorkflowVNextModuleException("unknown_module", [Error("unknown_module", "Parent does not lock this module.", "/moduleId")]);
-        if (!_versions.TryGetValue(locked.VersionId, out ModuleVersionRecord? lockedVersion))
+        if (!TryGetVersion(locked.VersionId, out ModuleVersionRecord? lockedVersion))
         {
             throw new WorkflowVNextModuleException("unknown_module", [Error("unknown_module", "Locked module version is missing.", "/versionId")]);
         }
@@ -263,7 +264,7 @@ public sealed class WorkflowVNextModuleStore
 
         // Parent locks constrain only when the parent has registered locks that include this
         // module; otherwise the node's own pin is used as given.
-        if (!string.IsNullOrWhiteSpace(request.ParentPublishedVersionId) && _parentLocks.TryGetValue(request.ParentPublishedVersionId, out IReadOnlyList<ModuleLock>? locks))
+        if (!string.IsNullOrWhiteSpace(request.ParentPublishedVersionId) && TryGetParentLocks(request.ParentPublishedVersionId, out IReadOnlyList<ModuleLock>? locks))
         {
             ModuleLock? lockedParent = locks.FirstOrDefault(item => item.ModuleId == moduleId);
             if (lockedParent is not null && (lockedParent.VersionId != versionId || lockedParent.LockedDigest != lockedDigest))
@@ -272,7 +273,7 @@ public sealed class WorkflowVNextModuleStore
             }
         }
 
-        if (!_versions.TryGetValue(versionId, out ModuleVersionRecord? version))
+        if (!TryGetVersion(versionId, out ModuleVersionRecord? version))
         {
             return Fail("unknown_module", "denied", "not-found");
         }
@@ -463,6 +464,7 @@ public sealed class WorkflowVNextModuleStore
                     ParentRunId = child2.ChildRunId ?? request.ParentRunId,
                     ParentNodeId = StringProp(sub, "id") ?? request.ParentNodeId,
                     PinPolicy = "locked",
+                    Input = null,
                 });
             if (nestedResult.Outcome != "success")
             {
@@ -610,6 +612,22 @@ public sealed class WorkflowVNextModuleStore
     {
         // A module with no published version is treated as forbid.
         return Latest(moduleId)?.RecursionPolicy ?? "forbid";
+    }
+
+    private bool TryGetVersion(string id, [NotNullWhen(true)] out ModuleVersionRecord? record)
+    {
+        lock (_gate)
+        {
+            return _versions.TryGetValue(id, out record);
+        }
+    }
+
+    private bool TryGetParentLocks(string parentVersionId, [NotNullWhen(true)] out IReadOnlyList<ModuleLock>? locks)
+    {
+        lock (_gate)
+        {
+            return _parentLocks.TryGetValue(parentVersionId, out locks);
+        }
     }
 
     private static JsonElement? ResolveInput(JsonElement? requestInput, JsonElement control)
