@@ -400,7 +400,7 @@ public static class WorkflowVNextParallel
                     StateForOutcome(joined.Outcome), joined.Outcome, clock(), fencingToken,
                     StringProp(existing, "idempotencyKey") ?? SideEffectKey(runId, forkNodeIdValue, forkNodeIdValue + ":join"),
                     joined.Outcome == "success" ? "completed" : StringProp(existing, "effectStatus"), joined.Error,
-                    IntProp(existing, "createdAt") ?? clock(), clock(), null));
+                    LongProp(existing, "createdAt") ?? clock(), clock(), null));
             }
             return ToExecution(joined, attemptStore, runId, true, null, peakActive, peakBranch);
         }
@@ -550,7 +550,7 @@ public static class WorkflowVNextParallel
     {
         var existing = store.Get(id);
         // createdAt is kept from the existing record when it can be read.
-        var created = existing is { } value ? IntProp(value, "createdAt") ?? now() : now();
+        var created = existing is { } value ? LongProp(value, "createdAt") ?? now() : now();
         // finishedAt is set when the state is terminal or an outcome is given, so a running record
         // has none.
         var finished = WorkflowVNext.TerminalRunStates.Contains(state) || outcome is not null ? now() : (long?)null;
@@ -628,6 +628,9 @@ public static class WorkflowVNextParallel
         string? unhandledFailurePolicy,
         IReadOnlyList<ParallelBranchEvalResultRow> ordered)
     {
+        // With no rows at all, the join fails with a generic branch error.
+        if (ordered.Count == 0)
+            return new ParallelJoinResult("failed", OutputArray(ordered), TypedError("execution", "parallel_branch_failed"), ordered, false, null);
         // The dominant row is the first failure, then the first cancellation, then the first row.
         var dominant = failures.Count > 0 ? failures[0] : cancelled.Count > 0 ? cancelled[0] : ordered[0];
         // Specific failure outcomes such as timed-out are kept. The "continue" policy only turns a
@@ -783,5 +786,9 @@ public static class WorkflowVNextParallel
 
     private static int? IntProp(JsonElement document, string name)
         => document.ValueKind == JsonValueKind.Object && document.TryGetProperty(name, out var value) && value.TryGetInt32(out var result)
+            ? result : null;
+
+    private static long? LongProp(JsonElement document, string name)
+        => document.ValueKind == JsonValueKind.Object && document.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var result)
             ? result : null;
 }
