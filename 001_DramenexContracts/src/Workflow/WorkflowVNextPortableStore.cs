@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -28,7 +29,7 @@ public sealed class WorkflowVNextPortableStore
         _accountId = accountId;
         _applicationId = applicationId;
         _profile = profile;
-        _keys["wk_portable_demo"] = "0123456789abcdef0123456789abcdef0123456789abcdef0123456789abcdef";
+        _keys["wk_portable_demo"] = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
     }
 
     public int PersistGeneration { get { lock (_gate) return _persistGeneration; } }
@@ -57,10 +58,9 @@ public sealed class WorkflowVNextPortableStore
 
     private PortableDecision Dispatch(string operation, JsonElement request)
     {
-        // Profile and applicationId in the request override the store's own, and the permission
-        // checks below use the overridden values.
-        var profile = StringProp(request, "profile") ?? _profile;
-        var application = StringProp(request, "applicationId") ?? _applicationId;
+        // Permission checks below use the store's own profile and applicationId.
+        var profile = _profile;
+        var application = _applicationId;
         // Diff and validate need "read"; export and import need "manage".
         var action = operation is "diff" or "validate" ? "read" : "manage";
         var denial = WorkflowVNextClient.ProfileDenial(profile, application);
