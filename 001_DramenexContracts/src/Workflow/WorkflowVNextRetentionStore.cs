@@ -98,6 +98,11 @@ public sealed class WorkflowVNextRetentionStore
             }
 
             var applied = WorkflowVNextRetention.TightenBounds(account.Bounds, bounds);
+            if (FindForeign(accountId, "instance", instanceId) ||
+                (_policies.TryGetValue(InstanceKey(instanceId), out var prior) && prior.AccountId != accountId))
+            {
+                return WorkflowVNextRetention.Deny("foreign_tenant");
+            }
             _policies[InstanceKey(instanceId)] = new StoredPolicy(
                 accountId,
                 instanceId,
@@ -140,8 +145,12 @@ public sealed class WorkflowVNextRetentionStore
             }
 
             // A hold is not checked against existing records, so it can be placed before the
-            // records it will cover. Reusing a hold id replaces that hold.
+            // records it will cover. Reusing a hold id of the same account replaces that hold.
             var holdId = string.IsNullOrWhiteSpace(req.HoldId) ? NextId("whold_") : req.HoldId.Trim();
+            if (_holds.TryGetValue(holdId, out var priorHold) && priorHold.AccountId != req.AccountId)
+            {
+                return WorkflowVNextRetention.Deny("foreign_tenant");
+            }
             _holds[holdId] = new StoredHold(holdId, req.AccountId, req.TargetKind, req.TargetId, reason, req.Now);
             Audit(req.Now, "held");
             return WorkflowVNextRetention.Allow("held", holdId: holdId);
@@ -625,7 +634,7 @@ public sealed class WorkflowVNextRetentionStore
             // removed ids are reported along with the target's.
             if (action == "delete")
             {
-                foreach (var orphan in FindOrphans(req.AccountId).ToArray())
+                foreach (var orphan in FindOrphans(req.AccountId).Where(o => !IsHeld(o)).ToArray())
                 {
                     _records.Remove(orphan.Id);
                     affected.Add(orphan.Id);
@@ -916,11 +925,12 @@ public sealed class WorkflowVNextRetentionStore
 
     private List<StoredRecord> FindOrphans(string accountId)
     {
-        // Orphans are non-run-history records whose RunId names no run-history record id in the
-        // same account. A record without a RunId is never an orphan.
+        // Orphans are non-run-history records whose RunId names neither the id nor the RunId of any
+        // run-history record in the same account. A record without a RunId is never an orphan.
         var runs = _records.Values
             .Where(row => row.AccountId == accountId && row.Class == "run-history")
-            .Select(row => row.Id).ToHashSet(StringComparer.Ordinal);
+            .SelectMany(row => row.RunId is null ? new[] { row.Id } : new[] { row.Id, row.RunId })
+            .ToHashSet(StringComparer.Ordinal);
         return _records.Values
             .Where(row => row.AccountId == accountId && row.Class != "run-history" &&
                          row.RunId is not null && !runs.Contains(row.RunId))
@@ -940,7 +950,7 @@ public sealed class WorkflowVNextRetentionStore
             // was supplied. Orphans this job already processed are not removed here.
             if (orphan.RunId == row.Id || orphan.RunId == row.RunId)
             {
-                if (!job.ProcessedIds.Contains(orphan.Id))
+                if (!job.ProcessedIds.Contains(orphan.Id) && !IsHeld(orphan) && !IsActive(orphan))
                 {
                     _records.Remove(orphan.Id);
                     job.Progress.Deleted += 1;
