@@ -199,7 +199,7 @@ public static class WorkflowVNextRetry
             return new RetryDecision("exhausted", attemptNumber, "max-attempts", routing);
 
         // Only an integer retryAfter on the error is used; strings or fractions are ignored.
-        long? ra = error is { ValueKind: JsonValueKind.Object } e0 && e0.TryGetProperty("retryAfter", out var raProp) && raProp.TryGetInt64(out var raVal) ? raVal : null;
+        long? ra = error is { ValueKind: JsonValueKind.Object } e0 && e0.TryGetProperty("retryAfter", out var raProp) && raProp.ValueKind == JsonValueKind.Number && raProp.TryGetInt64(out var raVal) ? raVal : null;
         var delay = ComputeDelay(p, attemptNumber, now, ra, random);
 
         // The deadline counts from the first attempt, not the current one. Example: first at 0,
@@ -393,7 +393,7 @@ public static class WorkflowVNextRetry
             var i = 0;
             foreach (var item in statuses.EnumerateArray())
             {
-                if (!item.TryGetInt32(out var code) || code < 100 || code > 599)
+                if (item.ValueKind != JsonValueKind.Number || !item.TryGetInt32(out var code) || code < 100 || code > 599)
                     diagnostics.Add(Error("invalid_http_status", "httpStatuses must be HTTP statuses.", $"{path}/httpStatuses/{i}"));
                 i++;
             }
@@ -409,10 +409,11 @@ public static class WorkflowVNextRetry
         var adj = new Dictionary<string, List<string>>(StringEquality.Ordinal);
         if (nodes.ValueKind == JsonValueKind.Array)
             foreach (var n in nodes.EnumerateArray())
-                if (StringProp(n, "id") is { } id) adj[id] = new List<string>();
+                if (n.ValueKind == JsonValueKind.Object && StringProp(n, "id") is { } id) adj[id] = new List<string>();
         if (edges is { ValueKind: JsonValueKind.Array } ea)
             foreach (var e in ea.EnumerateArray())
             {
+                if (e.ValueKind != JsonValueKind.Object) continue;
                 var from = StringProp(e, "from");
                 var to = StringProp(e, "to");
                 if (from is null || to is null) continue;
@@ -465,9 +466,9 @@ public static class WorkflowVNextRetry
         if (m.TryGetProperty("codes", out var ks) && ks.ValueKind == JsonValueKind.Array)
             foreach (var x in ks.EnumerateArray()) if (x.ValueKind == JsonValueKind.String && x.GetString() == code) return true;
         // The error's httpStatus must be an integer to be compared.
-        if (error.TryGetProperty("httpStatus", out var hs) && hs.TryGetInt32(out var status) &&
+        if (error.TryGetProperty("httpStatus", out var hs) && hs.ValueKind == JsonValueKind.Number && hs.TryGetInt32(out var status) &&
             m.TryGetProperty("httpStatuses", out var hx) && hx.ValueKind == JsonValueKind.Array)
-            foreach (var x in hx.EnumerateArray()) if (x.TryGetInt32(out var v) && v == status) return true;
+            foreach (var x in hx.EnumerateArray()) if (x.ValueKind == JsonValueKind.Number && x.TryGetInt32(out var v) && v == status) return true;
         return false;
     }
 
