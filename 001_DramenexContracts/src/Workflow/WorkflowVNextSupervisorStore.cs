@@ -217,6 +217,7 @@ public sealed class WorkflowVNextSupervisorStore
             if (activation.DesiredState == "paused") return Fail("rejected", "paused", activation, now);
             if (activation.DesiredState is "stopped" or "stopping") return Fail("rejected", "stopped", activation, now);
             if (activation.NextRetryAt is { } due && due > now) return Fail("rejected", "not_due", activation, now);
+            if (activation.DegradationReason == "auth_expired") return Fail("rejected", "auth_expired", activation, now);
             // Without a live fence, a recorded lease is taken over by the caller, and the takeover
             // decides whether that is allowed. With no lease ever recorded, the call falls through
             // to Start.
@@ -259,8 +260,8 @@ public sealed class WorkflowVNextSupervisorStore
             if (!fence.Ok) return fence;
             var normalized = NormalizeError(error, now);
             var reason = normalized.Category;
-            // Auth expiry leaves NextRetryAt null, so the not_due gate in Reconnect and Tick does
-            // not apply.
+            // Auth expiry leaves NextRetryAt null, and Reconnect and Tick are held back by the
+            // auth_expired reason instead of the not_due gate.
             if (reason == "auth_expired")
             {
                 // Credential expiry is not crash recovery. Waiting here would
