@@ -109,7 +109,7 @@ public sealed class WorkflowVNextWaitStore
                 ResumeToken = token,
                 Signal = StringProp(effective, "signal"),
                 ConditionJson = ObjectJson(effective, "condition"),
-                Released = true,
+                Released = !holds,
                 ConsumesConcurrencySlot = holds,
                 ConcurrencyPolicy = policy,
                 CreatedAt = now,
