@@ -232,6 +232,7 @@ public class ContractsTests
         var store = new WorkflowVNextWebhookStore();
         var bound = store.BindEndpoint(new WebhookBindRequest("wwhk_orders", "acct", "inst", "hmac", "key-one", SecretHandle: "vault.orders", Now: 1_000));
         Assert.True(bound.Ok);
+        Assert.True(store.BindEndpoint(new WebhookBindRequest("wwhk_billing", "acct-two", "inst-two", "hmac", "key-other", SecretHandle: "vault.orders", Now: 1_000)).Ok);
         const string body = "{\"order\":1}";
         WebhookAcceptRequest Delivery(string key, string? idempotency = null) => new("wwhk_orders", "acct", "inst",
             Signature: WorkflowVNextWebhooks.HmacSignature(key, 2_000, body), IdempotencyKey: idempotency, Timestamp: 2_000, Body: body, Now: 2_000);

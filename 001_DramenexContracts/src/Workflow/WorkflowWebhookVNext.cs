@@ -73,7 +73,8 @@ public sealed class WorkflowVNextWebhookStore
                 || WorkflowVNextWebhooks.LooksLikeSecret(input.ApiKeyHandle)
                 || WorkflowVNextWebhooks.LooksLikeSecret(input.OauthHandle)
                 || input.Material?.Contains("sk_live_dramenex2501canaryNEVER", StringComparison.Ordinal) == true)
-                return DenyAndLog(input.EndpointId, input.AccountId, input.InstanceId, "secret_in_webhook", now, "ack");
+                return DenyAndLog(WorkflowVNextWebhooks.LooksLikeSecret(input.EndpointId) ? "redacted" : input.EndpointId, input.AccountId,
+                    WorkflowVNextWebhooks.LooksLikeSecret(input.InstanceId) ? "redacted" : input.InstanceId, "secret_in_webhook", now, "ack");
 
             var id = input.EndpointId?.Trim() ?? "";
             var acct = input.AccountId?.Trim() ?? "";
@@ -124,8 +125,8 @@ public sealed class WorkflowVNextWebhookStore
                 ResponseMode: mode, Status: "active", CreatedAt: now, ExpiresAt: input.ExpiresAt,
                 DisabledAt: null, RevokedAt: null, RotatedAt: null);
             _endpoints[id] = endpoint;
-            // The vault is keyed by credential handle, not endpoint id. Endpoints bound with the
-            // same handle share one entry, and a later bind or rotation replaces it.
+            // The vault is keyed by account and credential handle, not endpoint id. Endpoints of one
+            // account bound with the same handle share one entry, and a later bind or rotation replaces it.
             PutVault(HandleOf(endpoint), material, 1, null);
             var log = AppendLog(id, acct, inst, "bound", null, false, now);
             return WorkflowVNextWebhooks.Allow("bound", null, false, endpoint, log,
@@ -348,15 +349,15 @@ public sealed class WorkflowVNextWebhookStore
     }
 
     /// <summary>
-    /// Any mode other than hmac or api-key reads the OAuth handle. A missing handle maps to the
-    /// empty key.
+    /// Any mode other than hmac or api-key reads the OAuth handle. Keys are scoped to the
+    /// endpoint's account, and a missing handle maps to that account's empty key.
     /// </summary>
-    private static string HandleOf(WebhookEndpoint endpoint) => endpoint.AuthMode switch
+    private static string HandleOf(WebhookEndpoint endpoint) => endpoint.AccountId + "\u001f" + (endpoint.AuthMode switch
     {
         "hmac" => endpoint.SecretHandle ?? "",
         "api-key" => endpoint.ApiKeyHandle ?? "",
         _ => endpoint.OauthHandle ?? "",
-    };
+    });
 
     private bool IsRateLimited(WebhookEndpoint endpoint, long now)
     {
