@@ -162,6 +162,9 @@ public class ContractsTests
         Assert.Equal(("nightly", "Nightly", "d"), ((string?)migrated["slug"], (string?)migrated["name"], (string?)migrated["description"]));
         Assert.True((bool?)migrated["extensions"]!["legacyFlag"]);
         Assert.Equal(WorkflowYamlMigrator.MigrationId, (string?)migrated["extensions"]!["migratedFrom"]);
+
+        var again = WorkflowYamlMigrator.MigrateJson(migrated.ToJsonString(), "nightly");
+        Assert.True((bool?)again["extensions"]!["legacyFlag"]);
     }
 
     [Fact]

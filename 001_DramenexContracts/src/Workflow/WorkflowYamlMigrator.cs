@@ -15,7 +15,7 @@ public static class WorkflowYamlMigrator
         // A source that is not an object migrates like an empty one, so slug and name fall back to
         // slugHint and then to "workflow".
         var root = source as JsonObject ?? new JsonObject();
-        var extensions = root["extensions"] as JsonObject ?? new JsonObject();
+        var extensions = (root["extensions"] as JsonObject)?.DeepClone() as JsonObject ?? new JsonObject();
 
         var migrated = new JsonObject
         {
@@ -187,7 +187,6 @@ public static class WorkflowYamlMigrator
         // Rewriting works on the copied values, so the source step keeps its original text.
         RewriteLegacyTemplates(node, "when", extensions);
         RewriteLegacyTemplates(node, "prompt", extensions);
-        RewriteLegacyTemplates(node, "code", extensions);
 
         switch (kind)
         {
@@ -228,6 +227,7 @@ public static class WorkflowYamlMigrator
                 break;
             case "custom-code":
                 node["code"] = FirstString(step, "code") ?? FirstString(step, "mapCode") ?? "return items;";
+                RewriteLegacyTemplates(node, "code", extensions);
                 break;
             case "mcp-action":
                 node["tool"] = FirstString(step, "tool") ?? FirstString(step, "mcpTool") ?? "unknown";
