@@ -44,11 +44,12 @@ public sealed class ExtensionHostSession : IDisposable
     {
         var id = Guid.NewGuid().ToString("N");
         var inv = Register(id, invoke, bundle);
+        var completed = false;
         try
         {
             await WritePreparedAsync(HostMessage.Start(id, Account, Session, prompt, inv.Identity), inv, ct).ConfigureAwait(false);
             var start = await ReadInvocationAsync(inv, ct).ConfigureAwait(false);
-            if (start.Type == "error") throw ToException(start);
+            if (start.Type == "error") { completed = true; throw ToException(start); }
             if (start.Type != "start-ack") throw new InvalidOperationException("expected start-ack, got " + start.Type);
             // A zero credit count falls back to a window of 8. After start-ack, one window is
             // granted, and another of the same size is granted each time that many events have
@@ -70,16 +71,16 @@ public sealed class ExtensionHostSession : IDisposable
                     continue;
                 }
                 if (message.Type == "end" && message.Id == id)
-                { if (string.Equals(message.Finish, "cancelled", StringComparison.OrdinalIgnoreCase)) throw new OperationCanceledException("cancelled"); yield break; }
-                if (message.Type == "error") throw ToException(message);
+                { completed = true; if (string.Equals(message.Finish, "cancelled", StringComparison.OrdinalIgnoreCase)) throw new OperationCanceledException("cancelled"); yield break; }
+                if (message.Type == "error") { completed = true; throw ToException(message); }
             }
         }
         finally
         {
             // This also runs when the enumerator is disposed early. The cancel goes out with
-            // CancellationToken.None because ct is already cancelled at this point and would
+            // CancellationToken.None because ct may already be cancelled at this point and would
             // otherwise abort the cancel write itself.
-            if (ct.IsCancellationRequested) await _slot.CancelInvocationAsync(id, CancellationToken.None).ConfigureAwait(false);
+            if (ct.IsCancellationRequested || !completed) await _slot.CancelInvocationAsync(id, CancellationToken.None).ConfigureAwait(false);
             _slot.Forget(id);
         }
     }
