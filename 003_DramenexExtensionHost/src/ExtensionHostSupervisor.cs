@@ -18,6 +18,8 @@ public sealed class ExtensionHostSupervisor : IAsyncDisposable
     private readonly Dictionary<PackageKey, ProcessSlot> _slots = new();
     private readonly List<ProcessSlot> _unresolved = [];
     private readonly List<string> _diagnostics = [];
+    private readonly HashSet<string> _evictedAccounts = new(StringComparer.Ordinal);
+    private readonly HashSet<(string Account, string Package, string? Digest)> _evictedGrants = new();
     private readonly object _gate = new(), _shutdownGate = new();
     private bool _ended;
     public ExtensionHostSupervisor(ExtensionHostOptions options) => _options = options;
@@ -65,13 +67,13 @@ public sealed class ExtensionHostSupervisor : IAsyncDisposable
         slot.Attach(value);
         return value;
     }
-    public void EvictAccount(string accountId) { ArgumentException.ThrowIfNullOrWhiteSpace(accountId); lock (_gate) foreach (var slot in _slots.Values) slot.EvictAccount(accountId); }
-    public void AdmitAccount(string accountId) { ArgumentException.ThrowIfNullOrWhiteSpace(accountId); lock (_gate) foreach (var slot in _slots.Values) slot.AdmitAccount(accountId); }
+    public void EvictAccount(string accountId) { ArgumentException.ThrowIfNullOrWhiteSpace(accountId); lock (_gate) { _evictedAccounts.Add(accountId); foreach (var slot in _slots.Values) slot.EvictAccount(accountId); } }
+    public void AdmitAccount(string accountId) { ArgumentException.ThrowIfNullOrWhiteSpace(accountId); lock (_gate) { _evictedAccounts.Remove(accountId); foreach (var slot in _slots.Values) slot.AdmitAccount(accountId); } }
     /// <summary>
     /// Only slots of the named package record the revocation.
     /// </summary>
-    public void EvictPackageGrant(string accountId, string packageId, string? digest = null) { ArgumentException.ThrowIfNullOrWhiteSpace(accountId); ArgumentException.ThrowIfNullOrWhiteSpace(packageId); lock (_gate) foreach (var slot in _slots.Values) if (string.Equals(slot.Package.Id, packageId, StringComparison.Ordinal)) slot.EvictPackageGrant(accountId, packageId, digest); }
-    public void AdmitPackageGrant(string accountId, string packageId, string? digest = null) { ArgumentException.ThrowIfNullOrWhiteSpace(accountId); ArgumentException.ThrowIfNullOrWhiteSpace(packageId); lock (_gate) foreach (var slot in _slots.Values) slot.AdmitPackageGrant(accountId, packageId, digest); }
+    public void EvictPackageGrant(string accountId, string packageId, string? digest = null) { ArgumentException.ThrowIfNullOrWhiteSpace(accountId); ArgumentException.ThrowIfNullOrWhiteSpace(packageId); lock (_gate) { _evictedGrants.Add((accountId, packageId, digest)); foreach (var slot in _slots.Values) if (string.Equals(slot.Package.Id, packageId, StringComparison.Ordinal)) slot.EvictPackageGrant(accountId, packageId, digest); } }
+    public void AdmitPackageGrant(string accountId, string packageId, string? digest = null) { ArgumentException.ThrowIfNullOrWhiteSpace(accountId); ArgumentException.ThrowIfNullOrWhiteSpace(packageId); lock (_gate) { _evictedGrants.Remove((accountId, packageId, digest)); foreach (var slot in _slots.Values) slot.AdmitPackageGrant(accountId, packageId, digest); } }
     public Task InjectInboundAsync(HostMessage message, CancellationToken ct) { ProcessSlot slot; lock (_gate) slot = GetOrCreateSlot(); return slot.InjectInboundAsync(message, ct); }
     internal void BumpGenerationKeepInvocations() { lock (_gate) GetOrCreateSlot().BumpGeneration(); }
     internal void MarkTerminalKeepRegistered(string id) { lock (_gate) GetOrCreateSlot().MarkTerminalKeepRegistered(id, "test-terminal"); }
@@ -222,6 +224,8 @@ public sealed class ExtensionHostSupervisor : IAsyncDisposable
             // per-package limit counts versions of the same id.
             if (_slots.Count >= _options.MaxGlobalProcesses || _slots.Keys.Count(k => k.Id == packageId) >= _options.MaxProcessesPerPackage) throw new InvalidOperationException("extension-host process limit reached");
             ProcessSlot slot = new(key) { Broker = _options.Broker, NativeServiceDispatcher = _options.NativeServiceDispatcher, Audit = _options.DispatcherAudit ?? (_options.Broker as ExtensionCapabilityBroker)?.Audit, InboxBound = _options.InvocationInboxBound, MaxFrame = _options.MaxFrame };
+            foreach (var account in _evictedAccounts) slot.EvictAccount(account);
+            foreach (var grant in _evictedGrants) if (string.Equals(grant.Package, packageId, StringComparison.Ordinal)) slot.EvictPackageGrant(grant.Account, grant.Package, grant.Digest);
             _slots[key] = slot;
             return slot;
         }

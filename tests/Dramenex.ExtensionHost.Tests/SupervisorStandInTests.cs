@@ -62,6 +62,19 @@ public sealed class SupervisorStandInTests : IDisposable
         Assert.Equal("handshake_rejected", refusal.Code);
     }
 
+    // An account evicted while its package has no runner slot (none yet, or ended idle) gets no
+    // session from the slot made next.
+    [Fact]
+    public async Task An_evicted_account_gets_no_session_from_a_slot_made_later()
+    {
+        await using var supervisor = new ExtensionHostSupervisor(Layout());
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        supervisor.EvictAccount("acct-a");
+
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => supervisor.GetSessionAsync("acct-a", "sess-1", timeout.Token));
+        Assert.Equal($"{InvokeContextIdentity.AccountEvicted}:acct-a", refused.Message);
+    }
+
     // A component is prepared on the runner (its digest checked there) and a contribution invoked
     // against the preparation answers the guest's output; an unknown preparation is refused.
     [Fact]
