@@ -43,6 +43,11 @@ public static class HostPipe
             }
             catch when (DateTime.UtcNow - deadline < timeout)
             {
+                unixSocket.Dispose();
+                unixSocket = new System.Net.Sockets.Socket(
+                    System.Net.Sockets.AddressFamily.Unix,
+                    System.Net.Sockets.SocketType.Stream,
+                    System.Net.Sockets.ProtocolType.IP);
                 Thread.Sleep(20);
             }
         }
