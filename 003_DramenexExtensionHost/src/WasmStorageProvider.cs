@@ -598,6 +598,7 @@ public sealed partial class WasmStorageProvider : IDramenexStorageProvider, IHos
         var secretName = string.IsNullOrWhiteSpace(_binding.SecretHandle) ? "oauth" : _binding.SecretHandle;
         if (!_lease.TryGet(secretName, out var value) || string.IsNullOrWhiteSpace(value) || LooksLikeSecretRef(value))
         {
+            _issuedSecretHandle = null;
             return;
         }
         if (value.StartsWith("pcl_", StringComparison.Ordinal))
