@@ -99,8 +99,8 @@ internal sealed class BrokerHttpSpec
         if (!BrokerHttpDestination.TryValidateAbsoluteHttps(Url, out var template, out code)) return false;
         // Only the path and query are expanded, so a host that still holds a brace is rejected.
         if (template.IdnHost.Contains('{', StringComparison.Ordinal)) return false;
-        var path = template.AbsolutePath;
-        var query = template.Query.TrimStart('?');
+        var path = template.AbsolutePath.Replace("%7B", "{", StringComparison.OrdinalIgnoreCase).Replace("%7D", "}", StringComparison.OrdinalIgnoreCase);
+        var query = template.Query.TrimStart('?').Replace("%7B", "{", StringComparison.OrdinalIgnoreCase).Replace("%7D", "}", StringComparison.OrdinalIgnoreCase);
         if (!TryReplace(path, out path) || !TryReplace(query, out query)) return false;
         var builder = new UriBuilder(template) { Path = path, Query = MergeQuery(query, Query), UserName = "", Password = "" };
         uri = builder.Uri;
@@ -191,7 +191,7 @@ internal sealed class BrokerHttpSpec
             if (document.RootElement.ValueKind != JsonValueKind.Object) { document.Dispose(); return null; }
             // "contractKind" takes precedence over "kind". An overlay of any other kind is ignored
             // entirely.
-            var kind = document.RootElement.TryGetProperty("contractKind", out var contractKind) ? contractKind.GetString() : document.RootElement.TryGetProperty("kind", out var value) ? value.GetString() : null;
+            var kind = document.RootElement.TryGetProperty("contractKind", out var contractKind) ? (contractKind.ValueKind == JsonValueKind.String ? contractKind.GetString() : null) : document.RootElement.TryGetProperty("kind", out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
             if (!string.Equals(kind, "http-request", StringComparison.Ordinal)) { document.Dispose(); return null; }
             return document;
         }
@@ -219,11 +219,11 @@ internal sealed class BrokerHttpSpec
     private static string? ReadNestedString(JsonDocument? document, string parent, string name) =>
         document is not null && document.RootElement.TryGetProperty(parent, out var parentElement) && parentElement.ValueKind == JsonValueKind.Object && parentElement.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
     private static int? ReadInt(JsonDocument? document, string name) =>
-        document is not null && document.RootElement.TryGetProperty(name, out var value) && value.TryGetInt32(out var parsed) ? parsed : null;
+        document is not null && document.RootElement.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var parsed) ? parsed : null;
     private static int? ReadLimit(JsonDocument? document, string name) =>
-        document is not null && document.RootElement.TryGetProperty("limits", out var limits) && limits.ValueKind == JsonValueKind.Object && limits.TryGetProperty(name, out var value) && value.TryGetInt32(out var parsed) ? parsed : null;
+        document is not null && document.RootElement.TryGetProperty("limits", out var limits) && limits.ValueKind == JsonValueKind.Object && limits.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var parsed) ? parsed : null;
     private static int? ReadAccepted(JsonDocument? document, string name) =>
-        document is not null && document.RootElement.TryGetProperty("acceptedStatus", out var accepted) && accepted.ValueKind == JsonValueKind.Object && accepted.TryGetProperty(name, out var value) && value.TryGetInt32(out var parsed) ? parsed : null;
+        document is not null && document.RootElement.TryGetProperty("acceptedStatus", out var accepted) && accepted.ValueKind == JsonValueKind.Object && accepted.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var parsed) ? parsed : null;
     private static string? HeaderValue(IReadOnlyDictionary<string, string>? headers, string name) => headers is not null && headers.TryGetValue(name, out var value) ? value : null;
     private static string? FirstNonEmpty(params string?[] values) => values.FirstOrDefault(value => !string.IsNullOrWhiteSpace(value));
     private static int Clamp(int value, int min, int max) => Math.Clamp(value, min, max);

@@ -89,4 +89,17 @@ public sealed class CapabilityBrokerTests
 
         Assert.Empty(sender.Sent);
     }
+
+    [Fact]
+    public void A_url_template_placeholder_is_expanded_from_the_request_variables()
+    {
+        var (broker, sender, handle) = Create();
+        var bundle = CapabilityBundle.AllowHttpSecretAndLog(Host, "api-token");
+
+        var result = broker.Evaluate(Fetch(bundle, $"https://{Host}/v1/items/{{id}}", handle) with { UrlVariables = new Dictionary<string, string> { ["id"] = "42" } });
+
+        Assert.True(result.Allow, result.Code);
+        Assert.Equal("/v1/items/42", Assert.Single(sender.Sent).Uri.AbsolutePath);
+    }
+
 }
