@@ -71,7 +71,7 @@ public sealed partial class ExtensionCapabilityBroker
                 // plus a separator, so ".." escapes and the root itself fail.
                 if (relative.Length > 1024 || Path.IsPathRooted(relative)) return Finish(false, "path_forbidden", request, execution, operation);
                 var target = Path.GetFullPath(Path.Combine(root, relative));
-                if (!target.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return Finish(false, "path_forbidden", request, execution, operation);
+                if (!target.StartsWith(root + Path.DirectorySeparatorChar, OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal)) return Finish(false, "path_forbidden", request, execution, operation);
                 ContributionWorkspaceHandles.RejectLinks(target);
                 // Example: declaration 100000, grant 65536 and request 200000 give 65536.
                 var maximum = Math.Min(Math.Min(allowedBytes, requested), 128 * 1024);
