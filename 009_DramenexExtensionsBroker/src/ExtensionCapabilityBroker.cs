@@ -696,7 +696,7 @@ public sealed partial class ExtensionCapabilityBroker : IExtensionCapabilityBrok
     public BrokerAuditRecord Unregister(string packageId, string? digest, string reason)
     {
         CancelHttpStreams(packageId: packageId, digest: digest);
-        _authoritative.TryRemove(SubjectKey(packageId, digest), out _);
+        RemoveAuthoritative(packageId, digest);
         // The revoked mark is per package id, so it covers every digest until the next Activate.
         _revoked[packageId] = 1;
         _secrets.RevokeMatching(packageId: packageId, digest: digest);
@@ -716,7 +716,7 @@ public sealed partial class ExtensionCapabilityBroker : IExtensionCapabilityBrok
     public BrokerAuditRecord Quarantine(string packageId, string? digest, string reason)
     {
         CancelHttpStreams(packageId: packageId, digest: digest);
-        _authoritative.TryRemove(SubjectKey(packageId, digest), out _);
+        RemoveAuthoritative(packageId, digest);
         _revoked[packageId] = 1;
         _secrets.RevokeMatching(packageId: packageId, digest: digest);
         _localHttpEndpoints.RevokePackage(packageId, digest);
@@ -740,6 +740,21 @@ public sealed partial class ExtensionCapabilityBroker : IExtensionCapabilityBrok
     /// only a subject stored with an empty digest.
     /// </summary>
     private static string SubjectKey(string packageId, string? digest) => packageId + "\n" + digest;
+
+    /// <summary>
+    /// A null digest removes every authoritative digest of the package.
+    /// </summary>
+    private void RemoveAuthoritative(string packageId, string? digest)
+    {
+        if (digest is not null)
+        {
+            _authoritative.TryRemove(SubjectKey(packageId, digest), out _);
+            return;
+        }
+        foreach (var entry in _authoritative.ToArray())
+            if (string.Equals(entry.Value.PackageId, packageId, StringComparison.OrdinalIgnoreCase))
+                _authoritative.TryRemove(entry.Key, out _);
+    }
 
     /// <summary>
     /// Evaluates a caller-supplied policy input directly, with no bundle or lifecycle checks, and
@@ -1237,7 +1252,7 @@ public sealed partial class ExtensionCapabilityBroker : IExtensionCapabilityBrok
                 return false;
             if (doc.RootElement.TryGetProperty("pagination", out var pg))
             {
-                var kind = pg.GetString();
+                var kind = pg.ValueKind == JsonValueKind.String ? pg.GetString() : null;
                 if (kind is not ("none" or "page" or "cursor" or "stream")) return false;
             }
             return true;

@@ -102,4 +102,15 @@ public sealed class CapabilityBrokerTests
         Assert.Equal("/v1/items/42", Assert.Single(sender.Sent).Uri.AbsolutePath);
     }
 
+    [Fact]
+    public void Unregistering_a_package_without_a_digest_ends_its_active_digest()
+    {
+        var (broker, _, _) = Create();
+        var digest = "sha256:" + new string('a', 64);
+        broker.Activate(new AuthoritativePackageSubject("ext-echo", digest, ["http.fetch"]));
+
+        broker.Unregister("ext-echo", null, "uninstalled");
+
+        Assert.False(broker.IsAuthoritative("ext-echo", digest));
+    }
 }
