@@ -184,7 +184,7 @@ public sealed class ExtensionFilesystemWatchStore
         // An expired watch is removed lazily, on the first notification after expiry.
         if (IsExpired(watch.ExpiresAt))
         {
-            _watches.TryRemove(watchId, out _);
+            if (_watches.TryRemove(watchId, out _)) DetachOsObserver(watchId);
             return false;
         }
         if (!string.IsNullOrWhiteSpace(applicationId) && !SameOptional(watch.ApplicationId, applicationId)) return false;
