@@ -67,7 +67,7 @@ public sealed class ExtensionTargetMaterializationStore
     public bool TryRollback(string deploymentId,string accountId,string packageId,out ExtensionTargetDeployment? deployment)
     {
         deployment=null;
-        if(!TryGet(deploymentId,accountId,packageId,out var current) || string.IsNullOrWhiteSpace(current!.PreviousDigest))return false;
+        if(!TryGet(deploymentId,accountId,packageId,out var current) || current!.State=="disconnected" || string.IsNullOrWhiteSpace(current.PreviousDigest))return false;
         // Digests are swapped, so a second rollback returns to the newer digest.
         deployment=current with{Digest=current.PreviousDigest,PreviousDigest=current.Digest,State="rolled-back"};
         _deployments[deploymentId]=deployment;
