@@ -73,6 +73,9 @@ public static class EventPrincipals
         if (string.Equals(producer, PlatformId, StringComparison.Ordinal))
             return ForPlatform();
 
+        if (string.Equals(producer, FilesystemServiceId, StringComparison.Ordinal))
+            return ForFilesystemService();
+
         if (producer.StartsWith("workflow:", StringComparison.Ordinal))
             return new EventPrincipal("workflow", producer, null);
 
