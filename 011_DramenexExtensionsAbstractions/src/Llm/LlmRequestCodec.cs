@@ -65,6 +65,11 @@ public static class LlmRequestCodec
                 return false;
             }
         }
+        if (IsNonString(obj["request-id"]) || IsNonString(obj["model"]))
+        {
+            failure = Fail("invalid_request", "Request id and model must be strings.");
+            return false;
+        }
         var requestId = obj["request-id"]?.GetValue<string>() ?? "req";
         var model = obj["model"]?.GetValue<string>() ?? "";
         JsonElement? extensions = null;
@@ -85,6 +90,12 @@ public static class LlmRequestCodec
         if (obj["messages"] is JsonArray messagesNode)
             foreach (var messageObject in messagesNode.OfType<JsonObject>())
             {
+                if (IsNonString(messageObject["role"]) || IsNonString(messageObject["author-name"])
+                    || (messageObject["parts"] is not JsonArray && (IsNonString(messageObject["text"]) || (messageObject["text"] is null && IsNonString(messageObject["content"])))))
+                {
+                    failure = Fail("invalid_request", "Message role, text, content and author name must be strings.");
+                    return false;
+                }
                 // A missing or null role defaults to "user".
                 var role = messageObject["role"]?.GetValue<string>() ?? "user";
                 if (!AllowedRoles.Contains(role))
@@ -235,6 +246,8 @@ public static class LlmRequestCodec
     /// Failures always carry request id "req", not the id from the body, because they can occur
     /// before it is read.
     /// </summary>
+    private static bool IsNonString(JsonNode? node) => node is not null && node.GetValueKind() != JsonValueKind.String;
+
     private static ProviderEvent Fail(string code, string message) => new(
         "req", null, null, new FinishReason.Error(), null,
         new TypedError(code, message, false, null), null, null);
