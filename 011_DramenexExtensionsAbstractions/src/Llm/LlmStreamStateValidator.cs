@@ -10,6 +10,7 @@ public sealed class LlmStreamStateValidator
 {
     private readonly List<LlmStreamViolation> _violations = [];
     private readonly HashSet<string> _openTools = [];
+    private bool _sawToolCall;
     private bool _terminal;
     private DateTime? _lastObservedUtc;
 
@@ -45,11 +46,13 @@ public sealed class LlmStreamStateValidator
         {
             case ContentPart.ToolCallDetails { Complete: false } open:
                 _openTools.Add(open.Id);
+                _sawToolCall = true;
                 break;
             case ContentPart.ToolCallDetails { Complete: true } complete:
                 _openTools.Remove(complete.Id);
+                _sawToolCall = true;
                 break;
-            case ContentPart.ToolResult { Value: var value } when string.IsNullOrWhiteSpace(value) && _openTools.Count == 0:
+            case ContentPart.ToolResult { Value: var value } when !string.IsNullOrWhiteSpace(value) && !_sawToolCall:
                 Add(LlmStreamViolationKind.InvalidOrdering, "Tool result arrived without a tool call.");
                 break;
         }
