@@ -195,6 +195,7 @@ public sealed class ContributionRegistry<T> : IContributionRegistry<T>, IAsyncDi
                 $"Contribution '{contributionId}' factory returned null.");
         }
         List<object>? orphaned = null;
+        RetirementBatch? superseded = null;
         T cachedWinner = default!;
         var retired = false;
         var usedCache = false;
@@ -221,6 +222,7 @@ public sealed class ContributionRegistry<T> : IContributionRegistry<T>, IAsyncDi
             }
             else if (scopeKey is not null)
             {
+                superseded = TakeCachedWhere(item => item.Key == new CacheKey(contributionId, scopeKey));
                 _cache[new CacheKey(contributionId, scopeKey)] =
                     new CachedInstance(instance, incarnation, generation, lifetime);
             }
@@ -238,6 +240,7 @@ public sealed class ContributionRegistry<T> : IContributionRegistry<T>, IAsyncDi
                     new WeakReference(instance)));
             }
         }
+        superseded?.Retire();
         // The token is cancelled before the instance is disposed, so work tied to it stops before
         // teardown.
         if (orphaned is not null)
