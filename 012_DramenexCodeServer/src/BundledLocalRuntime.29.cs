@@ -77,11 +77,11 @@ internal static partial class BundledLocalRuntime {
    };
    // Blank-content messages are dropped before indexing, so a missing or non-positive Seq falls
    // back to the position among kept messages. For example, Seq values 0, 0 and 7 become 1, 2 and
-   // 7. The Id fallback uses the supplied Seq, not the derived one.
+   // 7. The Id fallback uses the derived Seq, not the supplied one.
    var messages = (body.Messages ?? Enumerable.Empty<ImportSessionMessageItem>())
     .Where(message => !string.IsNullOrWhiteSpace(message.Content))
     .Select((message, index) => new ResumeBundleMessage {
-     Id = string.IsNullOrWhiteSpace(message.LocalId) ? $"imp_{message.Seq}" : message.LocalId,
+     Id = string.IsNullOrWhiteSpace(message.LocalId) ? $"imp_{(message.Seq > 0 ? message.Seq : index + 1)}" : message.LocalId,
      Seq = message.Seq > 0 ? message.Seq : index + 1,
      LocalId = message.LocalId,
      ContentCiphertext = message.Content,
