@@ -1147,7 +1147,7 @@ public sealed class CorePgliteSidecarHostedService : IHostedService
     uri.AbsolutePath is "" or "/" &&
     uri.Port == capability.Port!.Value &&
     string.Equals(
-      uri.Host,
+      uri.Host.Trim('[', ']'),
       capability.Host.Trim('[', ']'),
       StringComparison.OrdinalIgnoreCase);
 
