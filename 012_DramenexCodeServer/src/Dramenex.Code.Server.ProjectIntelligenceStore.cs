@@ -102,10 +102,14 @@ internal sealed partial class ProjectIntelligenceStore
             new Dictionary<(string ReferenceId, long ReferenceRevision), string>();
         foreach (var row in rows)
         {
+            if (!references.Contains((row.RecordId, row.Revision)))
+            {
+                continue;
+            }
+
             var evidence = Deserialize<ProjectIntelligenceEvidenceRevision>(row.PayloadJson);
             if (evidence.EvidenceId != row.RecordId
-                || evidence.Revision != row.Revision
-                || !references.Contains((row.RecordId, row.Revision)))
+                || evidence.Revision != row.Revision)
             {
                 throw new InvalidDataException("A verified evidence record changed identity.");
             }
