@@ -75,7 +75,7 @@ internal sealed partial class DurableExecutionStore
                 // These are candidates only, at most 64, oldest first. Each one is still taken
                 // through the conditional update below, because another claimer may lease it in
                 // the meantime.
-                var claimable = await db.CellCommandExecutions
+                var claimable = await db.CellCommandExecutions.AsNoTracking()
                     .Where(item => item.AccountId == accountId && sessions.Contains(item.SessionId) && item.LogicalClaimConsumed == 0)
                     .Where(item => item.State == "created" || item.State == "queued")
                     .OrderBy(item => item.CreatedAt)
@@ -319,7 +319,7 @@ internal sealed partial class DurableExecutionStore
 
         var now = timeProvider.GetUtcNow().ToUnixTimeMilliseconds();
         await using IDbContextTransaction tx = await db.Database.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
-        CellCommandExecution? execution = await db.CellCommandExecutions
+        CellCommandExecution? execution = await db.CellCommandExecutions.AsNoTracking()
             .SingleOrDefaultAsync(item => item.AccountId == accountId && item.ExecutionId == executionId, cancellationToken)
             .ConfigureAwait(false);
         // Interrupted counts as final here too, so a repeated interrupt returns null and records
