@@ -21,7 +21,7 @@ internal sealed partial class DurableExecutionStore
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         var payloadHash = HashPayload(submit);
         await using var db = await _contextFactory.CreateDbContextAsync(cancellationToken);
-        var existing = await db.CommandExecutions.SingleOrDefaultAsync(row => row.AccountId == submit.AccountId && row.IdempotencyKey == submit.IdempotencyKey, cancellationToken);
+        var existing = await db.CommandExecutions.SingleOrDefaultAsync(row => row.AccountId == submit.AccountId && row.IdempotencyKey == submit.IdempotencyKey.Trim(), cancellationToken);
         if (existing is not null)
         {
             // A reused key is accepted only with the same payload hash and profile. A matching
@@ -56,7 +56,7 @@ internal sealed partial class DurableExecutionStore
         {
             // A failed save may mean a concurrent request inserted this key first. The no-tracking
             // re-read returns that row from the database.
-            var raced = await db.CommandExecutions.AsNoTracking().SingleOrDefaultAsync(item => item.AccountId == submit.AccountId && item.IdempotencyKey == submit.IdempotencyKey, cancellationToken);
+            var raced = await db.CommandExecutions.AsNoTracking().SingleOrDefaultAsync(item => item.AccountId == submit.AccountId && item.IdempotencyKey == submit.IdempotencyKey.Trim(), cancellationToken);
             if (raced is null) throw new InvalidOperationException("Failed to submit the durable execution.", exception);
             if (!string.Equals(raced.PayloadHash, payloadHash, StringComparison.Ordinal) || raced.ExecutionProfile != submit.ExecutionProfile)
                 throw new DurableExecutionConflictException("idempotency_payload_conflict");
