@@ -21,8 +21,8 @@ sealed partial class DurableExecutionStore
         ArgumentNullException.ThrowIfNull(pin);
         await using Dramenex.Cell.Db.CellDbContext db = await dbFactory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
         await using IDbContextTransaction transaction = await db.Database.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
-        // One timestamp serves every lease check and every written time, so they agree within this
-        // call.
+        // One timestamp serves every lease check and every written time other than the pinned start
+        // time, so they agree within this call.
         long now = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         CellCommandExecution? row = await db.CommandExecutions
             .SingleOrDefaultAsync(item => item.AccountId == accountId && item.Id == executionId, cancellationToken)
@@ -132,7 +132,7 @@ sealed partial class DurableExecutionStore
                 item.CanonicalWorkPlanDigest == row.CanonicalWorkPlanDigest)
             .ExecuteUpdateAsync(set => set
                 .SetProperty(item => item.State, Dramenex.Cell.Db.DurableExecutionStates.Running)
-                .SetProperty(item => item.StartedAt, now)
+                .SetProperty(item => item.StartedAt, pin.StartedAtUnixMilliseconds)
                 .SetProperty(item => item.AtStartCleanupPinJson, pinJson)
                 .SetProperty(item => item.AtStartCleanupPinDigest, pinDigest),
                 cancellationToken).ConfigureAwait(false);
