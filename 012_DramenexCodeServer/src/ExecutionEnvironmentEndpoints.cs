@@ -100,7 +100,9 @@ internal static class ExecutionEnvironmentEndpoints
         {
             var (authError, claims) = Authorize(http, auth, "code:session");
             if (authError is not null) { return authError; }
-            var body = await http.Request.ReadFromJsonAsync<LifecycleBody>(JsonOptions, cancellationToken);
+            var body = http.Request.HasJsonContentType() && http.Request.ContentLength != 0
+                ? await http.Request.ReadFromJsonAsync<LifecycleBody>(JsonOptions, cancellationToken)
+                : null;
             try
             {
                 // Only the daemon route passes a caller-chosen force flag. An absent body or

@@ -306,6 +306,10 @@ public sealed partial class ExecutionTests : IDisposable
         await tasks.UpsertAsync(client.AccountId, cancelling with { State = "cancelled", FinishedAt = 2, ProducerVersion = cancelling.ProducerVersion + 1 }, "server");
         Assert.Equal(["task_dl"], (await Send(HttpMethod.Post, "/v1/background-tasks/clear")).GetProperty("cleared").EnumerateArray().Select(id => id.GetString()));
         await Send(HttpMethod.Get, "/v1/background-tasks/task_dl", status: 404);
+
+        // A lifecycle action posted without a body is taken without force.
+        await app.Services.GetRequiredService<ExecutionEnvironmentStore>().ApplyDaemonStateAsync(client.AccountId, machineId, "env_1", "running", "healthy", null, "/data/env_1", null, null, null, start.GetProperty("taskId").GetString(), CancellationToken.None);
+        await Send(HttpMethod.Post, "/v1/execution-environments/env_1/stop", status: 202);
     }
 
     // A client issues a session execution grant for its session on the paired machine; the machine
