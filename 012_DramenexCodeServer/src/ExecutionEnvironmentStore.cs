@@ -182,13 +182,20 @@ internal sealed class ExecutionEnvironmentStore(IDbContextFactory<CellDbContext>
         {
             usedColors.Add(tracked.Entity.Color);
         }
+        var defaultNameTaken = makeDefault && await context.ExecutionEnvironments.AnyAsync(
+            environment => environment.AccountId == accountId
+                && environment.MachineId == machineId
+                && environment.Kind == "sandbox"
+                && environment.Name == "Default sandbox",
+            cancellationToken
+        );
         var row = new CellExecutionEnvironment
         {
             Id = id,
             AccountId = accountId,
             MachineId = machineId,
             Kind = "sandbox",
-            Name = Optional(request.Name, 200) ?? (makeDefault ? "Default sandbox" : $"Sandbox {existingCount + 1}"),
+            Name = Optional(request.Name, 200) ?? (makeDefault && !defaultNameTaken ? "Default sandbox" : $"Sandbox {existingCount + 1}"),
             IsDefault = makeDefault,
             Backend = ResolveBackend(machine.Platform),
             LifecycleState = "provisioning",
@@ -289,7 +296,9 @@ internal sealed class ExecutionEnvironmentStore(IDbContextFactory<CellDbContext>
             return await ListForMachineAsync(accountId, machineId, cancellationToken);
         }
 
-        var storageIds = markerVerified.Select(static candidate => candidate.Id).ToArray();
+        // Sandboxes created here store their storage id as "dramenex-" plus the id the agent
+        // reports, so both forms match an existing row.
+        var storageIds = markerVerified.SelectMany(static candidate => new[] { candidate.Id, "dramenex-" + candidate.Id }).ToArray();
         var existingById = await context.ExecutionEnvironments
             .Where(environment => environment.AccountId == accountId
                 && environment.MachineId == machineId
@@ -313,7 +322,7 @@ internal sealed class ExecutionEnvironmentStore(IDbContextFactory<CellDbContext>
         foreach (var candidate in markerVerified)
         {
             // Storage that already has a sandbox row is never adopted twice.
-            if (existingById.ContainsKey(candidate.Id))
+            if (existingById.ContainsKey(candidate.Id) || existingById.ContainsKey("dramenex-" + candidate.Id))
             {
                 continue;
             }
@@ -350,8 +359,7 @@ internal sealed class ExecutionEnvironmentStore(IDbContextFactory<CellDbContext>
             environment => environment.AccountId == accountId
                 && environment.MachineId == machineId
                 && environment.Kind == "sandbox"
-                && environment.IsDefault
-                && environment.OperationTaskId == null,
+                && environment.IsDefault,
             cancellationToken);
         if (adopted.Count > 0 && !hasDefaultBefore)
         {

@@ -100,6 +100,10 @@ public sealed partial class ExecutionTests : IDisposable
             Assert.Equal("execution-environment.stop", db.Tasks.Single(task => task.Id == stop.Environment.OperationTaskId).Type);
         var busy = await Assert.ThrowsAsync<InvalidOperationException>(() => store.BeginLifecycleActionAsync(client.AccountId, created.Id, "start", false, CancellationToken.None));
         Assert.Equal("invalid_environment_lifecycle_transition", busy.Message);
+
+        // A new default sandbox without a name, while "Default sandbox" is taken, gets a numbered name.
+        var second = await store.CreateSandboxAsync(client.AccountId, new CreateExecutionEnvironmentRequest(machineId, null, true, null), CancellationToken.None);
+        Assert.Equal(("Sandbox 2", true), (second.Name, second.IsDefault));
     }
 
     [Fact]
