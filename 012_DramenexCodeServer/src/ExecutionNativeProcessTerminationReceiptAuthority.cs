@@ -212,7 +212,31 @@ internal sealed class ExecutionNativeProcessTerminationReceiptAuthority
             .ConfigureAwait(false);
         if (found is null)
         {
-            return null;
+            var pendingDigest = ExecutionNativeProcessTerminationProtocol
+                .ComputeRequestDigest(request);
+            context.ExecutionNativeProcessTerminationReceipts.Add(ToReceipt(
+                request,
+                evidenceDigest,
+                pendingDigest,
+                _timeProvider.GetUtcNow().ToUnixTimeMilliseconds()));
+            try
+            {
+                await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+            }
+            catch (DbUpdateException exception) when (IsUniqueConstraint(exception))
+            {
+                // A concurrent caller created the row first; the re-read below uses it.
+            }
+            found = await context.ExecutionNativeProcessTerminationReceipts
+                .AsNoTracking()
+                .SingleOrDefaultAsync(
+                    row => row.EvidenceDigest == evidenceDigest,
+                    cancellationToken)
+                .ConfigureAwait(false);
+            if (found is null)
+            {
+                return null;
+            }
         }
         // A proven row is returned whatever the current time is. Its validity rests on when it was
         // consumed, not on when it is read.
