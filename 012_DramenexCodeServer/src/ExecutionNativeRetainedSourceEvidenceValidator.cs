@@ -65,7 +65,7 @@ internal static class ExecutionNativeRetainedSourceEvidenceValidator
         var latest = await context.Set<CellWorkflowVNextNodeAttempt>().AsNoTracking()
             .Where(row => row.AccountId == identity.AccountId && row.ExecutionId == identity.RunId && row.NodeId == identity.NodeId)
             .OrderByDescending(row => row.AttemptNumber).ThenByDescending(row => row.AssignedAt)
-            .ThenBy(row => row.AttemptId, StringComparer.Ordinal).Select(row => new { row.AttemptId, row.AttemptNumber })
+            .ThenBy(row => row.AttemptId).Select(row => new { row.AttemptId, row.AttemptNumber })
             .Take(1).ToArrayAsync(cancellationToken).ConfigureAwait(false);
         // Writer authority holds only while this attempt is the single newest row and its facts
         // still pass admission. A cancelled, superseded, preempted or lease-expired command also
@@ -156,6 +156,7 @@ internal static class ExecutionNativeRetainedSourceEvidenceValidator
         if (!string.Equals(receipt.RepositoryUrl, repository.RuntimeRepositoryUrl, StringComparison.Ordinal) ||
             receipt.MachineCredentialVersion != repository.ActiveMachineCredentialVersion ||
             receipt.SourceClosureDigest != repository.ClosureDigest ||
+            receipt.PinnedTreeDigest != repository.PinnedTreeDigest ||
             repository.MinimumRebindFencingToken != receipt.Scope.WriterFencingToken ||
             !string.Equals(repository.RebindOwnerId, receipt.Scope.OriginalExecutionOwner, StringComparison.Ordinal))
         { throw new ExecutionNativeReplayBlockedException(ExecutionNativeReplayBlockingReason.ScopeMismatch); }
