@@ -87,6 +87,9 @@ internal sealed partial class ExecutionWorkerAdmission
         if (!EvidenceBindsRequest(request, evidence))
             return (null, ExecutionWorkerAdmissionQueueReason.Unauthorized);
 
+        if (!evidence.Target.Online)
+            return (evidence, ExecutionWorkerAdmissionQueueReason.Offline);
+
         var snapshot = evidence.Capabilities;
         var now = _timeProvider.GetUtcNow();
         if (!string.Equals(snapshot.TargetId, request.TargetId, StringComparison.Ordinal)
