@@ -1014,8 +1014,8 @@ internal sealed class ExtensionAccountGrantStore : IExtensionAccountGrantStore
         {
             ContributionId = alias,
             SchemaVersions = versions,
-            PublisherPackageId = write.PublisherPackageId ?? match.PublisherPackageId,
-            PublisherKinds = write.PublisherKinds ?? match.PublisherKinds,
+            PublisherPackageId = string.IsNullOrWhiteSpace(write.PublisherPackageId) ? match.PublisherPackageId : write.PublisherPackageId,
+            PublisherKinds = write.PublisherKinds is { Count: > 0 } ? write.PublisherKinds : match.PublisherKinds,
             ComponentId = string.IsNullOrWhiteSpace(write.ComponentId) ? match.ComponentId : write.ComponentId,
             ExportIdentity = string.IsNullOrWhiteSpace(write.ExportIdentity) ? match.ExportIdentity : write.ExportIdentity,
         };
