@@ -1078,7 +1078,7 @@ internal sealed class ExtensionAccountGrantStore : IExtensionAccountGrantStore
                     return state;
                 }
             }
-            catch (JsonException)
+            catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
             {
             }
         }

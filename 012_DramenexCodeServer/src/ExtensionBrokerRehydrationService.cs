@@ -258,7 +258,7 @@ internal sealed class ExtensionBrokerRehydrationService : IHostedService
             // A file containing JSON null deserializes to null and is treated as unreadable.
             return state is not null;
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
         {
             return false;
         }
