@@ -162,12 +162,13 @@ internal static partial class ExtensionCatalogEndpoints
                 // or "installed".
                 var deployed = target.Enabled && target.Status is "running" or "installed";
 
-                // Every component with this id is replaced, whatever its cell, matched
+                // Only the component with this id in the "target" cell is replaced, matched
                 // case-insensitively.
                 state = state with
                 {
                     Components = state.Components
                         .Select(candidate => string.Equals(candidate.ComponentId, component.ComponentId, StringComparison.OrdinalIgnoreCase)
+                            && string.Equals(candidate.Cell, "target", StringComparison.OrdinalIgnoreCase)
                             ? updated
                             : candidate)
                         .ToArray()
