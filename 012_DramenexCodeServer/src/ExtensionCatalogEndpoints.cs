@@ -554,7 +554,7 @@ internal static partial class ExtensionCatalogEndpoints
                 var manifest = JsonSerializer.Deserialize<JsonElement>(await File.ReadAllTextAsync(manifestPath, ct));
                 var logo = ExtensionDisplayMetadata.ChatLogoAssetPath(manifest);
                 if (string.IsNullOrWhiteSpace(logo) || !logo.Equals(assetPath, StringComparison.Ordinal)) return Results.NotFound();
-                return Results.File(await File.ReadAllBytesAsync(manifestPath), "image/webp");
+                return Results.File(await File.ReadAllBytesAsync(Path.Combine(Path.GetDirectoryName(manifestPath) ?? "", logo), ct), "image/webp");
             }
             catch (FileNotFoundException) { return Results.NotFound(); }
         });
