@@ -80,7 +80,8 @@ internal sealed class ExtensionEventSubscriptionMaterializer : IExtensionSubscri
             // A grant without an application id is stored under "app.dramenex-code".
             var applicationId = string.IsNullOrWhiteSpace(grant.ApplicationId) ? "app.dramenex-code" : grant.ApplicationId!;
             desired.Add((grant.AccountId, grant.ContributionId, grant.EventType, applicationId));
-            var row = context.ExtensionEventConsumers.SingleOrDefault(row => row.AccountId == grant.AccountId && row.PackageDigest == subject.Digest && row.ContributionId == grant.ContributionId && row.EventType == grant.EventType && row.ApplicationId == applicationId);
+            var row = context.ExtensionEventConsumers.Local.SingleOrDefault(row => row.AccountId == grant.AccountId && row.PackageDigest == subject.Digest && row.ContributionId == grant.ContributionId && row.EventType == grant.EventType && row.ApplicationId == applicationId)
+                ?? context.ExtensionEventConsumers.SingleOrDefault(row => row.AccountId == grant.AccountId && row.PackageDigest == subject.Digest && row.ContributionId == grant.ContributionId && row.EventType == grant.EventType && row.ApplicationId == applicationId);
             // Cursors are read across every digest of the package, not just this one, so a new
             // digest resumes at the highest earlier cursor instead of replaying from 0.
             var cursors = context.ExtensionEventConsumers.Where(row => row.AccountId == grant.AccountId && row.PackageId == subject.PackageId && row.ContributionId == grant.ContributionId && row.EventType == grant.EventType && row.ApplicationId == applicationId).Select(row => row.Cursor).ToList();
