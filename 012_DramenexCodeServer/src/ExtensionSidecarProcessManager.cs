@@ -146,18 +146,24 @@ internal sealed class ExtensionSidecarProcessManager(
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(accountId);
         ArgumentException.ThrowIfNullOrWhiteSpace(packageId);
-        CancellationTokenSource? cancel = null;
+        List<CancellationTokenSource> cancels = [];
         lock (_gate)
         {
             // A null or blank digest blocks the whole package for the account, because leases
             // check both the exact and the package-wide key.
             _blockedGrants.Add(GrantKey(accountId, packageId, digest));
-            if (_grantCancels.Remove(GrantKey(accountId, packageId, digest), out CancellationTokenSource? grantCancel)) cancel = grantCancel;
+            if (_grantCancels.Remove(GrantKey(accountId, packageId, digest), out CancellationTokenSource? grantCancel)) cancels.Add(grantCancel);
+            if (string.IsNullOrWhiteSpace(digest))
+            {
+                // Leases register digest-specific keys, so every digest of the package is cancelled.
+                string prefix = GrantKey(accountId, packageId, null);
+                foreach (KeyValuePair<string, CancellationTokenSource> item in _grantCancels.Where(item => item.Key.StartsWith(prefix, StringComparison.Ordinal)).ToArray()) { _grantCancels.Remove(item.Key); cancels.Add(item.Value); }
+            }
             foreach (Slot slot in _slots.Values)
                 if (string.Equals(slot.PackageId, packageId, StringComparison.Ordinal) && (string.IsNullOrWhiteSpace(digest) || string.Equals(slot.Digest, digest, StringComparison.Ordinal)))
                     slot.Supervisor.EvictPackageGrant(accountId, packageId, digest);
         }
-        cancel?.Cancel(); cancel?.Dispose();
+        foreach (CancellationTokenSource cancel in cancels) { cancel.Cancel(); cancel.Dispose(); }
     }
 
     public void AdmitPackageGrant(string accountId, string packageId, string? digest)
