@@ -126,10 +126,14 @@ internal sealed class HostContributionSecretStore : IHostSecretService
             {
                 return false;
             }
-            // Revoked is not checked here, so any stored version, current or archived, can be read
+            // Revoked is checked only for the current version; archived versions can still be read
             // by number.
             if (payload.Version == version)
             {
+                if (payload.Revoked)
+                {
+                    return false;
+                }
                 value = Unprotect(payload);
                 return value is not null;
             }

@@ -69,13 +69,15 @@ internal sealed class MemoryHostSecretService : IHostSecretService
     }
 
     /// <summary>
-    /// Unlike TryReveal, this ignores Revoked and can return any stored version.
+    /// Unlike TryReveal, this can return any stored version; Revoked is checked only for the
+    /// current version.
     /// </summary>
     public bool TryRevealVersion(string key, int version, out string? value)
     {
         lock (_gate)
         {
             if (_secrets.TryGetValue(key, out var history) &&
+                !(history.Revoked && version == history.Current) &&
                 history.Versions.TryGetValue(version, out var found))
             {
                 value = found;
