@@ -26,7 +26,7 @@ internal sealed class MemoryHostSecretService : IHostSecretService
     private readonly object _gate = new();
     private readonly Dictionary<string, SlotHistory> _secrets = new(StringComparer.Ordinal);
     /// <summary>
-    /// Copied target key to its operation id, until finalize, rollback or a Put on that key.
+    /// Copied target key to its operation id, until finalize, rollback or a Put or Delete on that key.
     /// </summary>
     private readonly Dictionary<string, string> _copyOwners = new(StringComparer.Ordinal);
 
@@ -98,7 +98,11 @@ internal sealed class MemoryHostSecretService : IHostSecretService
 
     public bool Delete(string key)
     {
-        lock (_gate) return _secrets.Remove(key);
+        lock (_gate)
+        {
+            _copyOwners.Remove(key);
+            return _secrets.Remove(key);
+        }
     }
 
     public bool Revoke(string key)
