@@ -60,7 +60,7 @@ internal sealed class InstalledBackgroundServiceCatalog(string homeDirectory) : 
         if (!declaration.TryGetProperty("schedule", out var schedule) || schedule.ValueKind != JsonValueKind.Object || !schedule.TryGetProperty("intervalMs", out var intervalValue) || !intervalValue.TryGetInt32(out var interval) || interval is < 1000 or > 86_400_000) return false;
         // The timeout defaults to 5000 ms when absent or not an Int32, then is clamped to
         // 1..30000. For example, 60000 becomes 30000 and 0 becomes 1.
-        var timeout = declaration.TryGetProperty("timeoutMs", out var timeoutValue) && timeoutValue.TryGetInt32(out var configured) ? configured : 5000; timeout = Math.Clamp(timeout, 1, 30000);
+        var timeout = declaration.TryGetProperty("timeoutMs", out var timeoutValue) && timeoutValue.ValueKind == JsonValueKind.Number && timeoutValue.TryGetInt32(out var configured) ? configured : 5000; timeout = Math.Clamp(timeout, 1, 30000);
         // Clone detaches the declaration from the document it was read from, so it stays usable
         // after that document is gone.
         service = new InstalledBackgroundService(authority.State.ModuleId, authority.State.PackageDigest, id, componentId, component.AbsolutePath, interval, timeout, declaration.Clone(), authority);

@@ -129,10 +129,10 @@ internal sealed class InstalledMessageMiddlewareResolver(
                 resolved.Add(new InstalledMessageMiddleware(
                     moduleId, contributionId, componentId, authority.State.Version,
                     authority.State.PackageDigest, operations,
-                    contribution.TryGetProperty("order", out var ordering) && ordering.TryGetInt32(out var order) ? order : 0,
+                    contribution.TryGetProperty("order", out var ordering) && ordering.ValueKind == JsonValueKind.Number && ordering.TryGetInt32(out var order) ? order : 0,
                     failurePolicy.Value,
-                    contribution.TryGetProperty("timeoutMs", out var timeout) && timeout.TryGetInt32(out var timeoutValue) ? timeoutValue : 750,
-                    contribution.TryGetProperty("maxBytes", out var maximum) && maximum.TryGetInt32(out var maximumValue) ? maximumValue : 65536,
+                    contribution.TryGetProperty("timeoutMs", out var timeout) && timeout.ValueKind == JsonValueKind.Number && timeout.TryGetInt32(out var timeoutValue) ? timeoutValue : 750,
+                    contribution.TryGetProperty("maxBytes", out var maximum) && maximum.ValueKind == JsonValueKind.Number && maximum.TryGetInt32(out var maximumValue) ? maximumValue : 65536,
                     grants));
             }
         }
