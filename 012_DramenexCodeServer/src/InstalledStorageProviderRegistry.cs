@@ -102,7 +102,8 @@ internal sealed class InstalledStorageProviderRegistry
     try
     {
       return Directory.EnumerateFiles(_modulesRoot, "module-install-state.json", SearchOption.AllDirectories)
-        .OrderBy(path => path, StringComparer.OrdinalIgnoreCase);
+        .OrderBy(path => path, StringComparer.OrdinalIgnoreCase)
+        .ToArray();
     }
     catch
     {
