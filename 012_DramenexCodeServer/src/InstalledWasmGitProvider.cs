@@ -261,6 +261,7 @@ internal sealed class InstalledWasmGitProvider : IDramenexGitProvider
         // A nextPage that is missing, non-integer or not positive becomes null. A nextCursor
         // longer than 4096 characters is dropped rather than failing the page.
         int? nextPage = response.TryGetProperty("nextPage", out var nextPageValue) &&
+            nextPageValue.ValueKind == JsonValueKind.Number &&
             nextPageValue.TryGetInt32(out var value) && value > 0 ? value : null;
         string? nextCursor = response.TryGetProperty("nextCursor", out var nextCursorValue) &&
             nextCursorValue.ValueKind == JsonValueKind.String &&
@@ -412,6 +413,7 @@ internal sealed class InstalledWasmGitProvider : IDramenexGitProvider
     private async Task<JsonElement> InvokeAsync(string operation, GitProviderConnection connection,
         GitProviderCredentialProfile credentials, object arguments, CancellationToken cancellationToken)
     {
+        DemandCurrentAuthority();
         ValidateConnection(connection);
         // This must succeed before anything is serialized or sent. Only Item1 of the accepted
         // context is passed to the invoker.
