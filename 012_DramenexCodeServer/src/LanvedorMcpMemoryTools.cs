@@ -74,6 +74,7 @@ internal sealed class LanvedorMcpMemoryTools
         CancellationToken cancellationToken)
         => services.GetRequiredService<LanvedorMcpMemoryService>().GetWorkspaceMemoryAsync(section, request.Params.Arguments, cancellationToken);
 
+    [McpServerTool(Name = "getProjectIntelligenceCurrentClaims", Title = "Get Project Intelligence Current Claims", ReadOnly = true, OpenWorld = false)]
     [Description("Read the server-selected current Project Intelligence claims and rules for this session's workspace. Requires a live, client-issued read grant token; denies closed if none is present, or it has expired, been revoked, or does not match this exact session/workspace/machine.")]
     public static Task<string> GetProjectIntelligenceCurrentClaimsAsync(
         RequestContext<CallToolRequestParams> request,
