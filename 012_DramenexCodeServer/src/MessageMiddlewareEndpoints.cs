@@ -41,7 +41,19 @@ internal static class MessageMiddlewareEndpoints
             IMessageMiddlewarePipelineFactory pipelines,
             CancellationToken ct) =>
         {
-            AuthorizedAccountContext actor = AuthorizeBridge(http);
+            AuthorizedAccountContext actor;
+            try
+            {
+                actor = AuthorizeBridge(http);
+            }
+            catch (DeviceAuthException denied)
+            {
+                return Results.Json(new { error = denied.Code }, statusCode: StatusCodes.Status401Unauthorized);
+            }
+            catch (AccountAuthorizationException denied)
+            {
+                return Results.Json(new { error = denied.Code }, statusCode: StatusCodes.Status403Forbidden);
+            }
             // Missing and foreign sessions both return session_not_found, so the response does not
             // show whether another account's session exists.
             if (string.IsNullOrWhiteSpace(sessionId)
@@ -180,8 +192,7 @@ internal static class MessageMiddlewareEndpoints
         DeviceAuthClaims claims,
         ApplicationAuthorizationService authorization)
     {
-        // Invoke reports this as 401 missing_authorization. The hooks endpoint has no catch, so
-        // the exception leaves that handler.
+        // Both the hooks and invoke endpoints report this as 401 missing_authorization.
         if (string.IsNullOrWhiteSpace(claims.AccountId))
         {
             throw new DeviceAuthException("missing_authorization", "Account authorization is required.");
