@@ -95,12 +95,19 @@ internal static class PgliteOwnerLeaseFiles
         }
         catch
         {
-            stream.Dispose();
             try
             {
-                // The coordination handle is still open here, so the under-coordination variant is
-                // used. It removes the file only if its content equals `receipt`.
-                DeleteIfExactUnderCoordination(path, receipt);
+                try
+                {
+                    // Flushing the rest of a failed write can throw again; the handle still closes.
+                    stream.Dispose();
+                }
+                finally
+                {
+                    // The coordination handle is still open and this call created the file with
+                    // CreateNew, so a partly written receipt is removed without parsing it.
+                    File.Delete(path);
+                }
             }
             catch (Exception cleanupFailure)
                 when (cleanupFailure is IOException
