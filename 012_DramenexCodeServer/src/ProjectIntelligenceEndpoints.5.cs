@@ -127,7 +127,7 @@ internal static partial class ProjectIntelligenceEndpoints
             // [].
             var gates = "["
                 + (body.TryGetProperty("wethaalGate", out var wethaal) && wethaal.ValueKind == JsonValueKind.Object ? "\"wethaal-proposal-gate\"" : "")
-                + (!string.Equals(ProjectIntelligenceStore.LogicalRootFor(projectId, actor.AccountId), null, StringComparison.Ordinal) ? (body.TryGetProperty("wethaalGate", out _) ? "," : "") + "\"filesystem-transaction-precommit\"" : "")
+                + (!string.Equals(ProjectIntelligenceStore.LogicalRootFor(projectId, actor.AccountId), null, StringComparison.Ordinal) ? (body.TryGetProperty("wethaalGate", out var gate) && gate.ValueKind == JsonValueKind.Object ? "," : "") + "\"filesystem-transaction-precommit\"" : "")
                 + "]";
             var workflow = JsonSerializer.Serialize(new { kind = ProjectIntelligenceStore.FindingApprovalRecordKind, subject = new { scopeHash = ProjectIntelligenceStore.ScopeHash(projectId, actor.AccountId, null), findingId, findingRevisionId = finding.FindingRevisionId, findingRevisionHash = finding.FindingRevisionHash, operationReceiptId = receipt.ReceiptId, operationReceiptHash = receipt.ReceiptHash }, state, finalHash, humanAssertion = "explicit-finding-approval", requiredGates = JsonDocument.Parse(gates).RootElement, operationReceipt = new { operationId = receipt.OperationId, establishedAtUtc = receipt.EstablishedAtUtc } });
             ProjectIntelligenceWriteResult result;
