@@ -68,7 +68,7 @@ internal sealed partial class ProjectIntelligenceStore
                 // estimate, unless its lifecycle already counts as done.
                 var topFeature = closure.Count == 0 && item.RecordKind == "feature" && features.TryGetValue(item.RecordId, out top)
                     && top.Lifecycle is not ("available" or "removed" or "deprecated");
-                if (topFeature)
+                if (topFeature && !jobs.Any(job => job.Key == "feature:" + item.RecordId))
                 {
                     var expanded = top!.Estimate;
                     jobs.Add(("feature:" + item.RecordId, "feature",
