@@ -211,6 +211,10 @@ internal static class WorkflowEndpoints
             {
                 return Results.Json(new { error = ex.Message }, statusCode: 400);
             }
+            catch (JsonException)
+            {
+                return Results.Json(new { error = "invalid_json" }, statusCode: 400);
+            }
             catch (WorkflowNotFoundException)
             {
                 return NotFound();
