@@ -22,6 +22,7 @@ internal static class WorkflowExtensionNodeSecrets
                 !properties.TryGetProperty(slot.Name, out var input) ||
                 !input.TryGetProperty("x-secret", out var secretMarker) ||
                 secretMarker.ValueKind != JsonValueKind.True ||
+                slot.Value.ValueKind != JsonValueKind.Object ||
                 !slot.Value.TryGetProperty("configurationRevision", out var revision) ||
                 !revision.TryGetInt64(out var secretRevision) ||
                 !slot.Value.TryGetProperty("version", out var version) ||
@@ -62,7 +63,7 @@ internal static class WorkflowExtensionNodeSecrets
         foreach (var input in properties.EnumerateObject())
         {
             if (!input.Value.TryGetProperty("x-secret", out var marker) || marker.ValueKind != JsonValueKind.True) continue;
-            if (slots.ValueKind != JsonValueKind.Object || !slots.TryGetProperty(input.Name, out var slot) || !slot.TryGetProperty("configurationRevision", out var revision) || !revision.TryGetInt64(out var secretRevision) || !slot.TryGetProperty("version", out var version) || !version.TryGetInt32(out var versionNumber)) { result[input.Name] = new { configured = false, version = (int?)null, revoked = false }; continue; }
+            if (slots.ValueKind != JsonValueKind.Object || !slots.TryGetProperty(input.Name, out var slot) || slot.ValueKind != JsonValueKind.Object || !slot.TryGetProperty("configurationRevision", out var revision) || !revision.TryGetInt64(out var secretRevision) || !slot.TryGetProperty("version", out var version) || !version.TryGetInt32(out var versionNumber)) { result[input.Name] = new { configured = false, version = (int?)null, revoked = false }; continue; }
             // A slot with a version but no usable nonce is reported revoked and keeps its stored
             // version.
             if (!slot.TryGetProperty("slotNonce", out var nonce) || nonce.ValueKind != JsonValueKind.String || string.IsNullOrWhiteSpace(nonce.GetString())) { result[input.Name] = new { configured = false, version = (int?)versionNumber, revoked = true }; continue; }
