@@ -22,7 +22,8 @@ internal sealed class WorkflowStateStore(IDbContextFactory<CellDbContext> contex
     public async Task<CellWorkflowStateNamespace> InitializeAsync(string accountId, string workspaceId, string workflowId, int schemaVersion, JsonElement schema, CancellationToken cancellationToken = default)
     {
         await using var context = await contextFactory.CreateDbContextAsync(cancellationToken);
-        var existing = await context.WorkflowStateNamespaces.SingleOrDefaultAsync(row => row.AccountId == accountId && row.WorkspaceId == workspaceId && row.WorkflowId == workflowId && row.SchemaVersion == schemaVersion, cancellationToken);
+        // Version 0 is stored as 1, so the lookup uses the stored version too.
+        var existing = await context.WorkflowStateNamespaces.SingleOrDefaultAsync(row => row.AccountId == accountId && row.WorkspaceId == workspaceId && row.WorkflowId == workflowId && row.SchemaVersion == Math.Max(1, schemaVersion), cancellationToken);
         // An existing row is returned unchanged, and the schema passed in is not stored again.
         if (existing is not null) return existing;
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
@@ -59,7 +60,7 @@ internal sealed class WorkflowStateStore(IDbContextFactory<CellDbContext> contex
     public async Task<JsonElement?> GetAsync(string accountId, string workspaceId, string workflowId, string key, CancellationToken cancellationToken = default)
     {
         await using var context = await contextFactory.CreateDbContextAsync(cancellationToken);
-        var ns = await context.WorkflowStateNamespaces.AsNoTracking().SingleOrDefaultAsync(row => row.AccountId == accountId && row.WorkspaceId == workspaceId && row.WorkflowId == workflowId, cancellationToken);
+        var ns = await context.WorkflowStateNamespaces.AsNoTracking().Where(row => row.AccountId == accountId && row.WorkspaceId == workspaceId && row.WorkflowId == workflowId).OrderByDescending(row => row.SchemaVersion).FirstOrDefaultAsync(cancellationToken);
         if (ns is null) return null;
         var item = await context.WorkflowStateItems.AsNoTracking().SingleOrDefaultAsync(row => row.AccountId == accountId && row.NamespaceId == ns.Id && row.Key == key, cancellationToken);
         return item is null ? null : JsonDocument.Parse(item.ValueJson).RootElement.Clone();
@@ -67,18 +68,17 @@ internal sealed class WorkflowStateStore(IDbContextFactory<CellDbContext> contex
     public async Task<JsonObject> QueryAsync(string accountId, string workspaceId, string workflowId, CancellationToken cancellationToken = default)
     {
         await using var context = await contextFactory.CreateDbContextAsync(cancellationToken);
-        var ns = await context.WorkflowStateNamespaces.AsNoTracking().SingleOrDefaultAsync(row => row.AccountId == accountId && row.WorkspaceId == workspaceId && row.WorkflowId == workflowId, cancellationToken);
+        var ns = await context.WorkflowStateNamespaces.AsNoTracking().Where(row => row.AccountId == accountId && row.WorkspaceId == workspaceId && row.WorkflowId == workflowId).OrderByDescending(row => row.SchemaVersion).FirstOrDefaultAsync(cancellationToken);
         var result = new JsonObject();
         if (ns is null) return result;
         foreach (var item in await context.WorkflowStateItems.AsNoTracking().Where(row => row.AccountId == accountId && row.NamespaceId == ns.Id).ToListAsync(cancellationToken)) result[item.Key] = JsonNode.Parse(item.ValueJson);
         return result;
     }
     /// <summary>
-    /// Matches without schema version, so SingleOrDefault throws if a workflow has more than one
-    /// namespace row.
+    /// Put, Get and Query use the workflow's namespace of the highest schema version.
     /// </summary>
     private static async Task<CellWorkflowStateNamespace> RequireNamespaceAsync(CellDbContext context, string accountId, string workspaceId, string workflowId, CancellationToken cancellationToken)
-        => await context.WorkflowStateNamespaces.SingleOrDefaultAsync(row => row.AccountId == accountId && row.WorkspaceId == workspaceId && row.WorkflowId == workflowId, cancellationToken) ?? throw new WorkflowStateQuotaException("state_not_initialized");
+        => await context.WorkflowStateNamespaces.Where(row => row.AccountId == accountId && row.WorkspaceId == workspaceId && row.WorkflowId == workflowId).OrderByDescending(row => row.SchemaVersion).FirstOrDefaultAsync(cancellationToken) ?? throw new WorkflowStateQuotaException("state_not_initialized");
     /// <summary>
     /// Case-sensitive match on the quoted word anywhere in the raw text, so a property named
     /// "token" or a string value "token" is refused, but "Token" passes.

@@ -371,6 +371,27 @@ public sealed partial class WorkflowTests : IDisposable
         Assert.Equal("approved", db.WorkflowVNextLogRecords.Single(item => item.RunId == run.Id && item.NodeId == "shipped").Message);
     }
 
+    // A workflow whose state schema moves to version 2 keeps its state working in the new namespace.
+    [Fact]
+    public async Task WorkflowStateIsKeptInTheNamespaceOfTheNewSchemaVersion()
+    {
+        var ct = CancellationToken.None;
+        var factory = _services.GetRequiredService<IDbContextFactory<CellDbContext>>();
+        var workflow = await new WorkflowCatalogStore(factory).SaveAsync("acct_1", "ws_one", "counter", JsonNode.Parse("""
+            { "name": "Counter", "trigger": { "kind": "manual" }, "nodes": [ { "id": "shape", "kind": "map", "map": { "kind": "constant", "value": 1 } } ], "edges": [] }
+            """)!, null, null, ct);
+        var state = new WorkflowStateStore(factory);
+        using var schema = System.Text.Json.JsonDocument.Parse("""{ "type": "object" }""");
+        await state.InitializeAsync("acct_1", "ws_one", workflow.Id, 1, schema.RootElement, ct);
+        var second = await state.InitializeAsync("acct_1", "ws_one", workflow.Id, 2, schema.RootElement, ct);
+        using var value = System.Text.Json.JsonDocument.Parse("3");
+
+        await state.PutAsync("acct_1", "ws_one", workflow.Id, "count", value.RootElement, ct);
+
+        Assert.Equal(2, second.SchemaVersion);
+        Assert.Equal(3, (await state.GetAsync("acct_1", "ws_one", workflow.Id, "count", ct))!.Value.GetInt32());
+    }
+
     // A workflow event matching an active subscription's pinned source becomes one pending delivery;
     // replaying the same events adds no second delivery, and the cursor moves past every event.
     [Fact]
