@@ -550,7 +550,7 @@ internal sealed class WorkflowRunExecutor
 
     private async Task<JsonElement> WaitForCommandAsync(CellWorkflowRun run, string nodeId, string idempotency, string accountId, string executionId, CancellationToken cancellationToken)
     {
-        for (var attempt = 0; attempt < 200; attempt++)
+        for (var attempt = 0; attempt < 30000 / 25; attempt++)
         {
             cancellationToken.ThrowIfCancellationRequested();
             var snapshot = await executionStore.GetAsync(accountId, executionId, cancellationToken);
@@ -563,8 +563,8 @@ internal sealed class WorkflowRunExecutor
                     stdout = string.Concat(output.Where(chunk => chunk.Stream == "stdout").Select(chunk => chunk.Text)),
                     stderr = string.Concat(output.Where(chunk => chunk.Stream == "stderr").Select(chunk => chunk.Text)),
                 });
-                await UpsertReceiptAsync(run, nodeId, idempotency, "confirmed", snapshot.Id, json, cancellationToken);
                 if (!string.Equals(snapshot.State, "succeeded", StringComparison.Ordinal)) throw new WorkflowPayloadException(snapshot.ErrorCode ?? snapshot.State);
+                await UpsertReceiptAsync(run, nodeId, idempotency, "confirmed", snapshot.Id, json, cancellationToken);
                 return System.Text.Json.JsonDocument.Parse(json).RootElement.Clone();
             }
             await Task.Delay(25, cancellationToken);
