@@ -291,13 +291,12 @@ internal sealed class WorkflowTriggerRuntime
         trigger.ConsentedAt = now.ToUnixTimeMilliseconds();
         // A new subscription starts at the account watermark and is never
         // backfilled from historical events.
-        var watermark = _domainEvents is null
-            ? new DomainEventWatermarkSnapshot(workflow.AccountId, 1, 1)
-            : await _domainEvents.GetWatermarkAsync(workflow.AccountId, cancellationToken);
+        var watermark = await (_domainEvents ?? new DomainEventStore(_contextFactory))
+            .GetWatermarkAsync(workflow.AccountId, cancellationToken);
         // The stored cursor is the last position counted as already seen: one below the
         // watermark's next cursor, and never below 0. Example: a NextCursor of 42 stores "41", so
-        // replay starts after 41 and nothing at or below it is ever delivered. Without an event
-        // store the default snapshot has NextCursor 1, which stores "0".
+        // replay starts after 41 and nothing at or below it is ever delivered. Without an injected
+        // event store the watermark is read through a new store, the same one replay reads from.
         trigger.CursorJson = Math.Max(0L, watermark.NextCursor - 1L)
             .ToString(CultureInfo.InvariantCulture);
         trigger.SnapshotJson = null;
@@ -416,7 +415,7 @@ internal sealed class WorkflowTriggerRuntime
                 }
                 // The key includes the item cursor. The same item seen again under a new cursor
                 // starts a new run, while a replay of the same observation does not.
-                var deliveryKey = $"{trigger.SourceId}|{trigger.Collection}|{item.Identity}|{item.ChangeKind}|{item.Cursor}";
+                var deliveryKey = $"{trigger.Id}|{trigger.SourceId}|{trigger.Collection}|{item.Identity}|{item.ChangeKind}|{item.Cursor}";
                 var run = await TryDeliverAsync(context, trigger, deliveryKey, now, cancellationToken, item.Payload);
                 if (run is not null)
                 {
@@ -516,7 +515,7 @@ internal sealed class WorkflowTriggerRuntime
                 {
                     continue;
                 }
-                var deliveryKey = $"platform|{envelope.Type}|{envelope.EventId}";
+                var deliveryKey = $"platform|{trigger.Id}|{envelope.Type}|{envelope.EventId}";
                 var input = await WrapPlatformInputAsync(context, envelope, cancellationToken);
                 var run = await TryDeliverAsync(context, trigger, deliveryKey, now, cancellationToken, input);
                 if (run is not null)

@@ -371,6 +371,31 @@ public sealed partial class WorkflowTests : IDisposable
         Assert.Equal("approved", db.WorkflowVNextLogRecords.Single(item => item.RunId == run.Id && item.NodeId == "shipped").Message);
     }
 
+    // Two deployed workflows of one account that watch the same platform event type each start a run
+    // when that event is replayed.
+    [Fact]
+    public async Task PlatformEventStartsARunOfEachWorkflowWatchingIt()
+    {
+        var ct = CancellationToken.None;
+        var factory = _services.GetRequiredService<IDbContextFactory<CellDbContext>>();
+        var catalog = new WorkflowCatalogStore(factory);
+        var triggers = new WorkflowTriggerRuntime(factory, catalog, new EmptyWorkflowMcpInventory());
+        foreach (var slug in new[] { "billing", "ledger" })
+        {
+            await catalog.SaveAsync("acct_1", "ws_one", slug, JsonNode.Parse("""
+                { "name": "Paid", "trigger": { "kind": "event", "source": { "kind": "platform", "id": "dramenex", "collection": "workflow.custom.invoice_paid", "observation": "native_event" } },
+                  "nodes": [ { "id": "shape", "kind": "map", "map": { "kind": "constant", "value": { "done": true } } } ], "edges": [] }
+                """)!, null, null, ct);
+            await triggers.RegisterFromWorkflowAsync(await catalog.DeployAsync("acct_1", "ws_one", slug, ct), DateTimeOffset.UtcNow, ct);
+        }
+        await new DomainEventStore(factory).AppendAsync(new DomainEventWrite("acct_1", "workflow.custom.invoice_paid",
+            new DomainEventSubject("invoice", "inv_1"), "app.dramenex-workflow-designer", new { amount = 5 }), ct);
+
+        var started = await triggers.ReplayPlatformEventsAsync("acct_1", 0, DateTimeOffset.UtcNow, ct);
+
+        Assert.Equal(["billing", "ledger"], started.Select(run => run.Slug).Order());
+    }
+
     // A workflow whose state schema moves to version 2 keeps its state working in the new namespace.
     [Fact]
     public async Task WorkflowStateIsKeptInTheNamespaceOfTheNewSchemaVersion()
