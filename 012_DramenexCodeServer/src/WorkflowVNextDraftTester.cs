@@ -37,10 +37,13 @@ internal static partial class WorkflowVNextDraftTester
         var nodes = ReadNodes(graph);
         var redaction = new RedactionState();
         // Every node starts as "not_started". Node ids must be unique, and nodes without an id all
-        // share "unknown"; ToDictionary throws ArgumentException on a repeated id.
+        // share "unknown"; a repeated id is reported as a diagnostic.
         var traces = nodes.Select(node => NewTrace(node, "not_started", redaction)).ToList();
-        var traceById = traces.ToDictionary(item => item.NodeId, StringComparer.Ordinal);
+        var traceById = new Dictionary<string, WorkflowVNextDraftTestNodeTrace>(StringComparer.Ordinal);
+        foreach (var trace in traces) traceById.TryAdd(trace.NodeId, trace);
         var diagnostics = new List<WorkflowDiagnostic>();
+        if (traceById.Count != traces.Count)
+            diagnostics.Add(Error("invalid_draft_test_graph", "Draft test nodes must have unique ids.", "/nodes"));
         var branches = new List<WorkflowVNextDraftTestBranch>();
         string? currentNodeId = null;
         var evaluated = 0;
