@@ -163,9 +163,9 @@ internal static partial class WorkflowVNextEndpoints
                         sawResolved = true;
                 }
 
-                // This scans every row, not just this workspace, matching on identity alone; it
+                // This scans rows of other workspaces only, matching on identity alone; it
                 // only decides the state when no exact descriptor matched in this workspace.
-                var differentWorkspace = compositeRows.Any(item => WorkflowPortablePackageContract.SerializeCanonical(ParsePackageExportDescriptor(item).GetProperty("identity")) == identityKey);
+                var differentWorkspace = compositeRows.Any(item => item.WorkspaceId != workspaceId && WorkflowPortablePackageContract.SerializeCanonical(ParsePackageExportDescriptor(item).GetProperty("identity")) == identityKey);
                 // Precedence: any active export with instances resolves the node, even if another
                 // matching version is revoked; otherwise revoked beats unavailable.
                 resolutionState = sawResolved ? "resolved" : sawExport
