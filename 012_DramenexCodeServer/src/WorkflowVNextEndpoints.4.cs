@@ -567,7 +567,7 @@ internal static partial class WorkflowVNextEndpoints
                     }
                     if (!validConsent && string.Equals(runtimeSource.Scope, "installation", StringComparison.Ordinal)
                         && runtimeSource.PackageId.StartsWith("app.dramenex.", StringComparison.Ordinal)
-                        && publisherEvents.CanConfigureInstance(eventId)
+                        && publisherEvents.CanConfigureInstance(runtimeSource.EventType)
                         && await mcp.AuthorizeAsync(http, "publisher-event-consent", "standard_mutation", ct)
                             is (var mcpStatus, var mcpFinding, var mcpPrincipal) && mcpStatus == StoreWriteStatus.Stored
                             && mcpPrincipal is not null && mcpPrincipal.AccountId == claims.AccountId
