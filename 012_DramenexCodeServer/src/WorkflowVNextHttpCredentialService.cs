@@ -166,7 +166,7 @@ internal sealed class WorkflowVNextHttpCredentialService(
                 "workflow_http_credential_host_invalid");
         // IdnHost turns Unicode labels into their ASCII form, and lowercasing makes "Example.COM"
         // and "example.com" map to the same secret key.
-        var canonical = uri.IdnHost.ToLowerInvariant();
+        var canonical = uri.IdnHost.ToLowerInvariant().TrimEnd('.');
         if (string.IsNullOrWhiteSpace(canonical) ||
             canonical.Contains('%') ||
             canonical.Equals("localhost", StringComparison.Ordinal) ||

@@ -134,7 +134,7 @@ public static class WorkflowVNextHttp
         // IdnHost is the ASCII (punycode) form, so Unicode host names are compared against the
         // ASCII suffixes below. Any address that parses as an IP literal is rejected, public ones
         // included.
-        var host = uri.IdnHost;
+        var host = uri.IdnHost.TrimEnd('.');
         if (string.IsNullOrWhiteSpace(host)
             || IPAddress.TryParse(host, out _)
             || host.Equals("localhost", StringComparison.OrdinalIgnoreCase)
