@@ -421,7 +421,19 @@ internal sealed partial class WorkflowVNextLlmNodeExecutor : IWorkflowVNextLlmNo
                 }
                 foreach (var property in obj.ToArray())
                 {
-                    StripPromptMetadata(property.Value);
+                    // Keys of these maps are parameter or definition names, not keywords.
+                    if (property.Key is "properties" or "patternProperties" or "$defs" or "definitions"
+                        && property.Value is JsonObject map)
+                    {
+                        foreach (var entry in map.ToArray())
+                        {
+                            StripPromptMetadata(entry.Value);
+                        }
+                    }
+                    else
+                    {
+                        StripPromptMetadata(property.Value);
+                    }
                 }
             }
             else if (node is JsonArray array)
