@@ -101,6 +101,15 @@ internal sealed class WorkflowVNextProviderDispatcher : BackgroundService
             // skipped, not failed, and stays queued.
             if (graph is null || !WorkflowVNextDispatchRouting.CanDispatchProvider(
                 possible.TriggerKind, graph)) continue;
+            // A run whose snapshots fail identity validation is skipped too, so it cannot hold back later runs.
+            CellWorkflowVNextRun possibleRun = await context.WorkflowVNextRuns.AsNoTracking()
+                .SingleAsync(row => row.AccountId == possible.AccountId && row.Id == possible.Id, cancellationToken);
+            try { WorkflowVNextPublishedRunIdentity.Require(possibleRun); }
+            catch (Exception ex)
+            {
+                logger.LogWarning("VNext queued run skipped: run={RunId} exceptionType={ExceptionType}.", possible.Id, ex.GetType().Name);
+                continue;
+            }
             candidate = (possible.AccountId, possible.Id, possible.VersionId, possible.TriggerKind);
             break;
         }
