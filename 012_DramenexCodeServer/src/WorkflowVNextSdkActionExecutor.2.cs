@@ -310,7 +310,7 @@ sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdkActionExe
                 throw Failure("command_outcome_unknown", "outcome-unknown");
             // Success needs exit code 0 with neither timedOut nor cancelled set to true. When both
             // flags are set, timed_out wins.
-            var succeeded = response.TryGetProperty("exitCode", out var exit) && exit.TryGetInt32(out var exitCode) && exitCode == 0
+            var succeeded = response.TryGetProperty("exitCode", out var exit) && exit.ValueKind == JsonValueKind.Number && exit.TryGetInt32(out var exitCode) && exitCode == 0
                 && (!response.TryGetProperty("timedOut", out var timedOutFlag) || timedOutFlag.ValueKind != JsonValueKind.True)
                 && (!response.TryGetProperty("cancelled", out var cancelFlag) || cancelFlag.ValueKind != JsonValueKind.True);
             var state = succeeded ? "succeeded"
@@ -319,7 +319,7 @@ sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdkActionExe
             // Uses CancellationToken.None so the record is finalized even if the caller cancels. A
             // failure with no reported error is stored as "command_failed".
             await durableExecutions.CompleteAsync(authority.AccountId, existing.Id, state,
-                response.TryGetProperty("exitCode", out var finalExit) && finalExit.TryGetInt32(out var finalCode) ? finalCode : null,
+                response.TryGetProperty("exitCode", out var finalExit) && finalExit.ValueKind == JsonValueKind.Number && finalExit.TryGetInt32(out var finalCode) ? finalCode : null,
                 response.TryGetProperty("error", out var error) ? error.GetString() : succeeded ? null : "command_failed",
                 response.TryGetProperty("stdout", out var stdout) ? stdout.GetString() : null,
                 response.TryGetProperty("stderr", out var stderr) ? stderr.GetString() : null, CancellationToken.None);
