@@ -82,7 +82,7 @@ public sealed class CiRunsController
         var runId = Text("runId"); if (requireRunId && (string.IsNullOrWhiteSpace(runId) || runId.Length > 64 || runId.Any(c => !char.IsAsciiDigit(c)))) throw new CiRunOperationException("invalid_run_id", "A numeric run id is required.");
         // Missing or non-integer limits default to 20; others are clamped, so 0 becomes 1 and 500
         // becomes 50.
-        var limit = body.TryGetProperty("limit", out var l) && l.TryGetInt32(out var n) ? Math.Clamp(n, 1, 50) : 20;
+        var limit = body.TryGetProperty("limit", out var l) && l.ValueKind == JsonValueKind.Number && l.TryGetInt32(out var n) ? Math.Clamp(n, 1, 50) : 20;
         // Any unknown or absent policy falls back to "terminal".
         var notificationPolicy = Text("notificationPolicy")?.ToLowerInvariant(); if (notificationPolicy is not ("off" or "failures" or "terminal")) notificationPolicy = "terminal";
         return new CiRequest(provider!, repository, Text("ref"), runId, limit, notificationPolicy);

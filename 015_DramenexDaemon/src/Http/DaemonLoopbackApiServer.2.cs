@@ -559,8 +559,8 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
                 var rpcPayload = JsonSerializer.SerializeToElement(new { command, cwd, timeout = timeoutMs, argv });
                 var response = await _executionEnvironments
                     .HandleRpcAsync(environmentId, root, "bash", rpcPayload, ct).ConfigureAwait(false);
-                // exitCode stays null when the field is missing or does not fit in Int32.
-                int? exitCode = response.TryGetProperty("exitCode", out var exit) && exit.TryGetInt32(out var code) ? code : null;
+                // exitCode stays null when the field is missing, not a number or does not fit in Int32.
+                int? exitCode = response.TryGetProperty("exitCode", out var exit) && exit.ValueKind == JsonValueKind.Number && exit.TryGetInt32(out var code) ? code : null;
                 var timedOut = response.TryGetProperty("timedOut", out var timeout) && timeout.ValueKind == JsonValueKind.True;
                 var cancelled = response.TryGetProperty("cancelled", out var cancelledElement)
                     && cancelledElement.ValueKind == JsonValueKind.True;
