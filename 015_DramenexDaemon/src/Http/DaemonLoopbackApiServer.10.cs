@@ -266,7 +266,7 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
                 return new
                 {
                     runId = RunId,
-                    checkpointRunId = RunId,
+                    checkpointRunId = CheckpointRunId,
                     workflowSlug = Slug,
                     status,
                     executionMode = "runner",
