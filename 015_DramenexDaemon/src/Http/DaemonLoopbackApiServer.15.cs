@@ -77,7 +77,14 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
 
         /// <summary>Supplies no further user turns because its prompt is supplied once during creation.</summary>
         public Task<CodeAgentUserTurn> NextUserTurnAsync(CancellationToken ct)
-            => Task.FromCanceled<CodeAgentUserTurn>(ct);
+            => WaitUntilCanceledAsync(ct);
+
+        /// <summary>Stays pending until ct is cancelled, then completes as cancelled.</summary>
+        private static async Task<CodeAgentUserTurn> WaitUntilCanceledAsync(CancellationToken ct)
+        {
+            await Task.Delay(Timeout.Infinite, ct).ConfigureAwait(false);
+            throw new OperationCanceledException(ct);
+        }
 
         /// <summary>Creates an independently cancellable workflow agent turn.</summary>
         public CodeAgentTurnCancellationScope BeginTurn(CancellationToken hostToken) =>
