@@ -54,8 +54,11 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
         /// <summary>
         /// A workflow session has no typed user input, so a user turn is never returned.
         /// </summary>
-        public Task<CodeAgentUserTurn> NextUserTurnAsync(CancellationToken ct)
-            => Task.FromCanceled<CodeAgentUserTurn>(ct);
+        public async Task<CodeAgentUserTurn> NextUserTurnAsync(CancellationToken ct)
+        {
+            await Task.Delay(Timeout.Infinite, ct);
+            throw new OperationCanceledException(ct);
+        }
 
         /// <summary>
         /// The turn token is linked to hostToken, so cancelling the host also cancels the turn.
