@@ -361,16 +361,18 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
                     return new { baseline = default(JsonElement?), unavailable = true, reason = "typed_mcp_source_required" };
                 var request = JsonSerializer.Deserialize<WorkflowMcpObserveRequest>(body.GetRawText(), new JsonSerializerOptions(JsonSerializerDefaults.Web))
                     ?? throw new InvalidOperationException("empty_body");
+                var activationId = RequireString(body, "activationId");
                 RequireWorkflowActivationCaller(
                     body,
                     request.AccountId,
                     request.WorkspaceId,
                     RequireString(body, "workflowId"),
                     RequireString(body, "instanceId"),
-                    RequireString(body, "activationId"),
+                    activationId,
                     RequireString(body, "versionId"));
+                // The observation is keyed by the same activation id that was checked.
                 var (baseline, reason, changed) = await _mcpHost
-                    .ObserveWorkflowSourceAsync(request, ct)
+                    .ObserveWorkflowSourceAsync(request with { ActivationId = activationId }, ct)
                     .ConfigureAwait(false);
                 // isBaseline is true only when the observation is an object whose "baseline"
                 // property is the JSON literal true. The string "true" does not count.
@@ -395,9 +397,9 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
                 var activationId = RequireString(body, "activationId");
                 var versionId = RequireString(body, "versionId");
                 // The check uses the ids read directly from the body, and the stop call uses the
-                // deserialized AccountId and ActivationId.
+                // deserialized AccountId and the same activation id that was checked.
                 RequireWorkflowActivationCaller(body, request.AccountId, workspaceId, workflowId, instanceId, activationId, versionId);
-                await _mcpHost.StopWorkflowObservationAsync(request.AccountId, request.ActivationId, ct).ConfigureAwait(false);
+                await _mcpHost.StopWorkflowObservationAsync(request.AccountId, activationId, ct).ConfigureAwait(false);
                 return new { ok = true };
             });
             _server.Post("/workflow/files/execute", async (body, ct) =>
