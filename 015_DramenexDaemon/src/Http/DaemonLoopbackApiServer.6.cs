@@ -132,7 +132,7 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
             launchedLog = new FileStream(logPath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
             var startInfo = new ProcessStartInfo
             {
-                FileName = ResolveTargetExtensionCommand(descriptor.Command, descriptor.WorkingDirectory, descriptor.PackageDirectory, _paths.HomeDir),
+                FileName = ResolveTargetExtensionCommand(descriptor.Command, string.IsNullOrWhiteSpace(descriptor.WorkingDirectory) ? descriptor.PackageDirectory : descriptor.WorkingDirectory, descriptor.PackageDirectory, _paths.HomeDir),
                 WorkingDirectory = string.IsNullOrWhiteSpace(descriptor.WorkingDirectory) ? descriptor.PackageDirectory : descriptor.WorkingDirectory,
                 UseShellExecute = false,
                 CreateNoWindow = true,
@@ -204,6 +204,12 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
         var statusPath = Path.Combine(deploymentDirectory, "target-deployment-status.json");
         var now = DateTimeOffset.UtcNow;
         var existing = await TryReadTargetExtensionStatusAsync(statusPath, ct).ConfigureAwait(false);
+        // Corrupt status is not overwritten with a fresh record; the check is refused.
+        if (File.Exists(statusPath) && existing is null)
+        {
+            var unreadableStatus = UnreadableTargetExtensionStatus();
+            return TargetExtensionDeploymentResponse(false, unreadableStatus, unreadableStatus.Message, descriptorPath);
+        }
         // The descriptor file is not ownership of the recorded PID/start-time tuple.
         // A caller-supplied working directory could otherwise make a new descriptor
         // claim another (P,S) without proving that the daemon started that process.
@@ -231,6 +237,12 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
         var statusPath = Path.Combine(deploymentDirectory, "target-deployment-status.json");
         var now = DateTimeOffset.UtcNow;
         var existing = await TryReadTargetExtensionStatusAsync(statusPath, ct).ConfigureAwait(false);
+        // Corrupt status is not treated as "no process"; the stop is refused.
+        if (File.Exists(statusPath) && existing is null)
+        {
+            var unreadableStatus = UnreadableTargetExtensionStatus();
+            return TargetExtensionDeploymentResponse(false, unreadableStatus, unreadableStatus.Message, descriptorPath);
+        }
         var wasRunning = false;
         if (existing?.ProcessId is int pid)
         {
