@@ -57,7 +57,7 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
         return new
         {
             ok = true,
-            targets = results.ToDictionary(
+            targets = results.DistinctBy(item => $"{item.Target.Host}:{item.Target.Port}", StringComparer.OrdinalIgnoreCase).ToDictionary(
                 item => $"{item.Target.Host}:{item.Target.Port}",
                 item => new
                 {
@@ -405,7 +405,7 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
     /// "a//b" passes.
     /// </summary>
     private static bool IsWorkspaceRelativePath(string path, bool allowCurrentDirectory = false) =>
-        !string.IsNullOrWhiteSpace(path) && !Path.IsPathRooted(path) && !path.Contains('\0') &&
+        !string.IsNullOrWhiteSpace(path) && !Path.IsPathRooted(path) && path[0] is not ('/' or '\\') && !path.Contains('\0') &&
         ((allowCurrentDirectory && path == ".") ||
         path.Split(['/', '\\'], StringSplitOptions.RemoveEmptyEntries)
             .All(segment => segment != "." && segment != ".."));
