@@ -59,6 +59,48 @@ public class LoopbackApiServerTests
         }
     }
 
+    [Fact]
+    public async Task SettingsPatch_OnAMalformedConfigFile_LeavesTheFileAsItWas()
+    {
+        var home = Directory.CreateTempSubdirectory("dramenex-loopback-").FullName;
+        try
+        {
+            var configuration = new ConfigurationBuilder()
+                .AddInMemoryCollection(new Dictionary<string, string?> { ["Dramenex:DaemonLoopbackApiPort"] = "0" })
+                .Build();
+            var services = new ServiceCollection().AddLogging();
+            services.AddSingleton<IHostApplicationLifetime>(new Lifetime());
+            services.AddDramenexDaemonCore(configuration, null, false, homeDir: home);
+            await using var sp = services.BuildServiceProvider();
+            var creds = new Credentials { Token = "test-token", PublicKey = new byte[32], MachineKey = new byte[32] };
+            await using var runtime = ActivatorUtilities.CreateInstance<DaemonRuntimeScope>(sp, creds, MachineMembershipRegistration.Create(creds, "machine-1"));
+            var emitter = ActivatorUtilities.CreateInstance<AccountNotificationEmitter>(sp, creds);
+            await using var loopbackApi = ActivatorUtilities.CreateInstance<DaemonLoopbackApiServer>(
+                sp, runtime.Sessions, runtime.Spawner, runtime.PermissionHub, emitter, new DaemonAccountContext("account-1"));
+            await loopbackApi.StartAsync(CancellationToken.None);
+
+            // A trailing comma is enough to make the file unreadable as JSON.
+            var configPath = Path.Combine(home, "config.json");
+            const string config = "{ \"serverUrl\": \"https://dramenex.example\", \"cliProxyApiKey\": \"kept-key\", }";
+            File.WriteAllText(configPath, config);
+
+            using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{loopbackApi.Port}/") };
+            using var request = new HttpRequestMessage(HttpMethod.Post, "settings/config")
+            {
+                Content = new StringContent("{\"forcePolling\":true}")
+            };
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", loopbackApi.BearerToken);
+            using var answer = await http.SendAsync(request);
+            using var json = JsonDocument.Parse(await answer.Content.ReadAsStringAsync());
+            Assert.False(json.RootElement.GetProperty("ok").GetBoolean());
+            Assert.Equal(config, File.ReadAllText(configPath));
+        }
+        finally
+        {
+            Directory.Delete(home, recursive: true);
+        }
+    }
+
     private sealed class Lifetime : IHostApplicationLifetime
     {
         public CancellationToken ApplicationStarted => CancellationToken.None;

@@ -278,9 +278,10 @@ public sealed partial class DaemonLoopbackApiServer : global::System.IAsyncDispo
         }
         catch (Exception ex)
         {
-            // After this, the caller writes only the patched keys, so everything in an unreadable
-            // or non-object config.json is replaced.
-            _logger.LogWarning(ex, "Failed to parse {Path} for patching; starting fresh.", configPath);
+            // The failure is passed on, so an unreadable or non-object config.json is never
+            // replaced by only the patched keys.
+            _logger.LogWarning(ex, "Failed to parse {Path} for patching.", configPath);
+            throw;
         }
 
         return output;
