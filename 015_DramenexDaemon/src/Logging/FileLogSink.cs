@@ -203,16 +203,26 @@ internal sealed class FileLogSink : IAsyncDisposable
         {
             try { await _currentStream.DisposeAsync().ConfigureAwait(false); } catch { }
         }
-        Directory_CreateForFile(newPath);
-        // Append resumes an existing file after a restart. FileShare.Read lets tail tools read it
-        // but not write.
-        _currentStream = new FileStream(
-            newPath,
-            FileMode.Append,
-            FileAccess.Write,
-            FileShare.Read,
-            bufferSize: 4096,
-            useAsync: true);
+        try
+        {
+            Directory_CreateForFile(newPath);
+            // Append resumes an existing file after a restart. FileShare.Read lets tail tools read it
+            // but not write.
+            _currentStream = new FileStream(
+                newPath,
+                FileMode.Append,
+                FileAccess.Write,
+                FileShare.Read,
+                bufferSize: 4096,
+                useAsync: true);
+        }
+        catch
+        {
+            // File could not be opened — drop the stream and let the next batch retry.
+            _currentStream = null;
+            _currentFilePath = null;
+            return;
+        }
         _currentFilePath = newPath;
         // Starting from the existing length lets size rotation carry on across restarts.
         _currentFileSize = _currentStream.Length;
