@@ -83,11 +83,24 @@ public static class NetProxyService
         try
         {
             var current = uri;
+            var sendBody = true;
+            var sendCredentials = true;
             // At most 8 requests, the original plus 7 redirects. An eighth redirect ends in "too
             // many redirects".
             for (var hop = 0; hop < 8; hop++)
             {
                 using var message = BuildRequest(current, method, request);
+                if (!sendBody)
+                {
+                    message.Content?.Dispose();
+                    message.Content = null;
+                }
+
+                if (!sendCredentials)
+                {
+                    message.Headers.Remove("Authorization");
+                    message.Headers.Remove("Cookie");
+                }
                 using var response = await client.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
 
                 var status = (int)response.StatusCode;
@@ -112,13 +125,26 @@ public static class NetProxyService
                         return Fail("blocked_address", blocked);
                     }
 
+                    // A 303 continues as a GET without the request body.
+                    if (status == 303 && method != "HEAD")
+                    {
+                        method = "GET";
+                        sendBody = false;
+                    }
+
+                    // Credentials are not carried to a different host.
+                    if (!string.Equals(next.Host, current.Host, StringComparison.OrdinalIgnoreCase))
+                    {
+                        sendCredentials = false;
+                    }
+
                     current = next;
                     continue;
                 }
 
                 var body = await ReadBodyAsync(response.Content, maxBytes, ct).ConfigureAwait(false);
                 var headers = SanitizeResponseHeaders(response.Headers, response.Content.Headers);
-                var bodyTruncated = body.Length >= maxBytes && response.Content.Headers.ContentLength is null;
+                var bodyTruncated = body.Length >= maxBytes && (response.Content.Headers.ContentLength is null || response.Content.Headers.ContentLength > maxBytes);
 
                 return new NetProxyFetchResponse(
                     Ok: true,
@@ -161,12 +187,12 @@ public static class NetProxyService
                 }
 
                 // Cookie and Authorization from caller headers pass only with a credentialRef.
-                if (key.Equals("Cookie", StringComparison.OrdinalIgnoreCase) && string.IsNullOrWhiteSpace(request.CredentialRef))
+                if (key.Trim().Equals("Cookie", StringComparison.OrdinalIgnoreCase) && string.IsNullOrWhiteSpace(request.CredentialRef))
                 {
                     continue;
                 }
 
-                if (key.Equals("Authorization", StringComparison.OrdinalIgnoreCase) && string.IsNullOrWhiteSpace(request.CredentialRef))
+                if (key.Trim().Equals("Authorization", StringComparison.OrdinalIgnoreCase) && string.IsNullOrWhiteSpace(request.CredentialRef))
                 {
                     continue;
                 }
@@ -405,6 +431,17 @@ public static class NetProxyService
             if (bytes[0] == 192 && bytes[1] == 168) return true;
             if (bytes[0] == 127) return !allowLoopback;
             if (bytes[0] == 0) return true;
+        }
+
+        // IPv4-compatible (including ::), NAT64 (64:ff9b::/96) and 6to4 (2002::/16) forms are
+        // checked against the rules for the IPv4 address they carry.
+        if (address.AddressFamily == AddressFamily.InterNetworkV6)
+        {
+            var v6 = address.GetAddressBytes();
+            var embedsAtEnd = v6.Take(12).All(b => b == 0) ||
+                (v6[0] == 0x00 && v6[1] == 0x64 && v6[2] == 0xFF && v6[3] == 0x9B && v6.Skip(4).Take(8).All(b => b == 0));
+            if (embedsAtEnd && IsBlockedIp(new IPAddress(v6[12..16]), allowLoopback)) return true;
+            if (v6[0] == 0x20 && v6[1] == 0x02 && IsBlockedIp(new IPAddress(v6[2..6]), allowLoopback)) return true;
         }
 
         // In the unique-local check, 0xFC & 0xFE and 0xFD & 0xFE both equal 0xFC, so both prefixes
