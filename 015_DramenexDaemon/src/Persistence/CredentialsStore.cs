@@ -330,7 +330,23 @@ public sealed class CredentialsStore
         // 32 bytes selects AES-256.
         var generatedKey = RandomNumberGenerator.GetBytes(LocalAesGcmKeyBytes);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, Convert.ToBase64String(generatedKey));
+        if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+        {
+            File.WriteAllText(path, Convert.ToBase64String(generatedKey));
+        }
+        else
+        {
+            // An existing file would keep its old mode, so it is removed and created owner-only.
+            File.Delete(path);
+            using var keyStream = new FileStream(path, new FileStreamOptions
+            {
+                Mode = FileMode.CreateNew,
+                Access = FileAccess.Write,
+                UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite,
+            });
+            using var keyWriter = new StreamWriter(keyStream);
+            keyWriter.Write(Convert.ToBase64String(generatedKey));
+        }
         TryRestrictSecretFile(path);
         return generatedKey;
     }
