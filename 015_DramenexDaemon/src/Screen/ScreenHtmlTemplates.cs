@@ -212,9 +212,9 @@ internal static class ScreenHtmlTemplates
                   stopBtn.disabled         = true;
                   audioToggle.disabled     = false;
                   ingestToggle.disabled    = false;
-                  for (const [, pc] of peers) { try { pc.close(); } catch (_) {} }
-                  peers.clear();
                   pendingViewers.clear();
+                  for (const [viewerId, pc] of peers) { try { pc.close(); } catch (_) {} pendingViewers.add(viewerId); }
+                  peers.clear();
                   setStatus('Sharing stopped');
                 }
 
@@ -223,7 +223,7 @@ internal static class ScreenHtmlTemplates
                   try {
                     const msg = JSON.parse(event.data);
                     if (msg.type === 'viewer-joined') { makePeer(msg.viewerId); return; }
-                    if (msg.type === 'viewer-left') { const pc = peers.get(msg.viewerId); if (pc) { try { pc.close(); } catch (_) {} peers.delete(msg.viewerId); } return; }
+                    if (msg.type === 'viewer-left') { pendingViewers.delete(msg.viewerId); const pc = peers.get(msg.viewerId); if (pc) { try { pc.close(); } catch (_) {} peers.delete(msg.viewerId); } return; }
                     if (msg.type === 'answer') { const pc = peers.get(msg.viewerId); if (pc && msg.sdp) await pc.setRemoteDescription(msg.sdp); return; }
                     if (msg.type === 'candidate') { const pc = peers.get(msg.viewerId); if (pc && msg.candidate) await pc.addIceCandidate(msg.candidate); return; }
                   } catch (err) { console.error(err); }
