@@ -546,7 +546,18 @@ process.stdout.write(JSON.stringify({ status, numstat, branches, log, untrackedN
         }
 
         var children = new List<TreeNode>();
-        foreach (string entry in Directory.EnumerateFileSystemEntries(path))
+        List<string> entries;
+        try
+        {
+            entries = Directory.EnumerateFileSystemEntries(path).ToList();
+        }
+        catch (Exception ex) when (currentDepth > 0 && ex is UnauthorizedAccessException or IOException)
+        {
+            // An unreadable subfolder is listed without children; an unreadable root still fails.
+            entries = new List<string>();
+        }
+
+        foreach (string entry in entries)
         {
             try
             {
