@@ -36,7 +36,7 @@ public static class CredentialFreeRemoteUrl
         if (queryStart >= 0 && UriQueryContainsCredential(query)) { Credential(out error); return false; }
         // The fragment is also read as name=value pairs, so "repo.git#token=x" is rejected too.
         if (value.Contains('#') && UriQueryContainsCredential(value[(value.IndexOf('#') + 1)..])) { Credential(out error); return false; }
-        if (Uri.TryCreate(value, UriKind.Absolute, out var uri))
+        if (Uri.TryCreate(value, UriKind.Absolute, out var uri) && (value.Contains("://") || !uri.Scheme.Contains('.')))
         {
             if (uri.Scheme is not ("https" or "http" or "ssh") || !uri.IsWellFormedOriginalString() || !IsSafeHost(uri.IdnHost)) return false;
             try
