@@ -308,7 +308,8 @@ public sealed class ExtensionContributionResolver
         IEnumerable<string> stateFiles;
         try
         {
-            stateFiles = Directory.EnumerateFiles(_modulesRoot, "module-install-state.json", SearchOption.AllDirectories);
+            stateFiles = Directory.EnumerateFiles(_modulesRoot, "module-install-state.json",
+                new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }).ToList();
         }
         catch (Exception ex)
         {
