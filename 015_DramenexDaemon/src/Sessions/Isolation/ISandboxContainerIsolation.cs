@@ -230,7 +230,13 @@ send({ ready: true });
             // Re-checked under the gate because another caller may have restarted the broker while
             // this one waited.
             if (current is not null && !current.HasExited && _ready.Task.IsCompletedSuccessfully) return;
+            // Commands still waiting on the old broker are failed before it is replaced, since its
+            // later exit event is ignored once another process is current.
+            if (current is not null)
+                FailAll(current, new InvalidOperationException(
+                    $"Sandbox command broker exited {SafeExitCode(current)}: {SingleLine(_lastError)}"));
             StopProcess(_process);
+            _process = null;
             // A fresh source per start, so a handshake or failure from the previous process cannot
             // complete this one.
             _ready = NewReadySource();
@@ -367,6 +373,12 @@ send({ ready: true });
             // Any malformed line or missing field stops this reader and fails the handshake and
             // every pending command.
             FailAll(process, ex);
+            // Without a reader no response can arrive, so the process is ended and the next call
+            // starts a new one.
+            if (ReferenceEquals(_process, process))
+            {
+                try { process.Kill(entireProcessTree: true); } catch { }
+            }
         }
     }
 
