@@ -174,10 +174,10 @@ public sealed class LinuxSandboxSetupService
                     "--network", "none",
                     image,
                     "sh", "-lc",
-                    "dramenex-agent-tools --check; " +
-                    "command -v Xvfb >/dev/null; " +
-                    "command -v dramenex-sandbox-shell >/dev/null; " +
-                    "test -x /dramenex/dramenex; " +
+                    "dramenex-agent-tools --check && " +
+                    "command -v Xvfb >/dev/null && " +
+                    "command -v dramenex-sandbox-shell >/dev/null && " +
+                    "test -x /dramenex/dramenex && " +
                     "printf dramenex-linux-sandbox-ready"),
                 TimeSpan.FromMinutes(3),
                 cancellationToken).ConfigureAwait(false);
