@@ -348,8 +348,11 @@ public sealed class ManagedExecutionEnvironmentService : BackgroundService
             var source = Path.GetFullPath(request.SourcePath);
             ValidateMaterializationPath(sourceEnvironment, source);
             if (!Directory.Exists(source)) throw new InvalidOperationException("source_materialization_unavailable");
-            // Equality is case-insensitive on Windows. Only an identical path is refused here.
+            // Equality is case-insensitive on Windows. An identical path, or a target inside the source, is refused here.
             if (string.Equals(source, target, PathComparison())) throw new InvalidOperationException("source_and_target_match");
+            var targetRelative = Path.GetRelativePath(source, target);
+            if (!targetRelative.StartsWith("..", StringComparison.Ordinal) && !Path.IsPathRooted(targetRelative))
+                throw new InvalidOperationException("invalid_materialization_path");
             Directory.CreateDirectory(target);
             await CopyDirectoryAsync(source, target, cancellationToken).ConfigureAwait(false);
         }
