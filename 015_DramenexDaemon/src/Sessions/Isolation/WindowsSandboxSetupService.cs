@@ -107,7 +107,7 @@ public sealed class WindowsSandboxSetupService
         var result = await RunWslPodmanAsync(
                 wslPath,
                 preflight,
-                ["run", "--rm", "--pull=never", "--read-only", "--cap-drop", "ALL", "--security-opt", "no-new-privileges", "--user", "65534:65534", imageRef, "sh", "-lc", "dramenex-agent-tools --check; command -v Xvfb >/dev/null; command -v dramenex-sandbox-shell >/dev/null; test -x /dramenex/dramenex; printf dramenex-sandbox-ready"],
+                ["run", "--rm", "--pull=never", "--read-only", "--cap-drop", "ALL", "--security-opt", "no-new-privileges", "--user", "65534:65534", imageRef, "sh", "-lc", "dramenex-agent-tools --check && command -v Xvfb >/dev/null && command -v dramenex-sandbox-shell >/dev/null && test -x /dramenex/dramenex && printf dramenex-sandbox-ready"],
                 TimeSpan.FromMinutes(2),
                 cancellationToken)
             .ConfigureAwait(false);
