@@ -607,14 +607,16 @@ public sealed class Wsl2PodmanSandboxRuntime : IContainerSessionIsolationRuntime
                 return [];
             }
 
-            // Stdout is drained before waiting so that a full pipe cannot stall wsl.exe. ReadToEnd
-            // blocks until output closes, so the 5000 ms limit applies only after that.
-            var output = process.StandardOutput.ReadToEnd();
-            if (!process.WaitForExit(milliseconds: 5000))
+            // Stdout is drained asynchronously so that a full pipe cannot stall wsl.exe. Both the
+            // exit and the end of output are each limited to 5000 ms.
+            var outputTask = process.StandardOutput.ReadToEndAsync();
+            if (!process.WaitForExit(milliseconds: 5000) || !outputTask.Wait(millisecondsTimeout: 5000))
             {
                 try { process.Kill(entireProcessTree: true); } catch { /* best effort */ }
                 return [];
             }
+
+            var output = outputTask.Result;
 
             // Splitting on both CR and LF with empty entries removed handles CRLF. Stray NULs left
             // over from UTF-16 output are trimmed per line.
