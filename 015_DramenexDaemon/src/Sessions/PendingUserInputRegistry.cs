@@ -202,6 +202,9 @@ public sealed class PendingUserInputRegistry
             ownedPersistence?.TrySetResult(false);
             return false;
          }
+         // A waiter may have attached during the durable write, so the current one is taken here.
+         waiter = entry.Waiter;
+         registration = entry.Registration;
          entry.Answer = normalized;
          entry.PersistenceInFlight = false;
          entry.PersistenceCompletion = null;
