@@ -261,9 +261,9 @@ internal sealed class WorkflowVNextSessionTurnLedger
                 }
 
                 // After a restart nobody knows whether these turns ran or how they ended, so they
-                // are fenced to outcome-unknown. Failed, rejected and outcome-unknown entries are
-                // kept as stored.
-                var normalized = entry.Status is "accepted" or "started" or "completed" or "cancelled"
+                // are fenced to outcome-unknown. Completed, cancelled, failed, rejected and
+                // outcome-unknown entries are kept as stored.
+                var normalized = entry.Status is "accepted" or "started"
                     ? entry with
                     {
                         Status = "outcome-unknown",
