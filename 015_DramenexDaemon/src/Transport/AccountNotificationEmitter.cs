@@ -62,7 +62,7 @@ public sealed class AccountNotificationEmitter : IAccountNotificationEmitter
             var payload = new
             {
                 notificationId = Guid.NewGuid().ToString("N"),
-                createdAtMs = 0,
+                createdAtMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
                 category = notification.Category,
                 title = notification.Title,
                 body = notification.Body,
