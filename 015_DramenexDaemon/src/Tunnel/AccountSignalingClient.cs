@@ -86,7 +86,7 @@ public sealed class AccountSignalingClient : IExactPeerSignalingClient, IAsyncDi
             // Set only after the handshake succeeds, and before the receive loop starts, because
             // ReceiveLoopAsync reads _socket without a null check.
             _socket = socket;
-            _receiveCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            _receiveCts = new CancellationTokenSource();
             // Keep inbound ICE/signaling dispatch decoupled from WebRTC/control-plane callbacks.
             _receiveLoop = Task.Run(() => ReceiveLoopAsync(_receiveCts.Token), CancellationToken.None);
 

@@ -177,9 +177,9 @@ public sealed class PairedAccountSignalingClient : IExactPeerSignalingClient, IA
         var hello = new PairedHelloFrame(handshake, _deviceId, identity, identitySignature);
         await SendFrameAsync(hello, ct).ConfigureAwait(false);
 
-        // The receive token is linked to the connect token, so cancelling the caller's token later
-        // also stops the receive loop.
-        _receiveCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        // The receive token is not linked to the connect token, so a connect timeout that fires
+        // later does not stop the receive loop; CloseAsync stops it.
+        _receiveCts = new CancellationTokenSource();
         // CancellationToken.None makes sure the loop always starts. Cancellation is handled inside
         // the loop.
         _receiveLoop = Task.Run(() => ReceiveLoopAsync(_receiveCts.Token), CancellationToken.None);
