@@ -173,6 +173,10 @@ public sealed class ProtectedTunnelChannel : IAsyncDisposable, ITunnelDataChanne
 
         lock (state.SendGate)
         {
+            if (state.Disposed)
+            {
+                throw new InvalidOperationException("The target peer has not completed the Auth V3 protected-channel handshake.");
+            }
             // Sequences start at 1, which matches the receiver's rejection of zero and negative
             // values and its ReceiveSequence starting at 0.
             var sequence = ++state.SendSequence;
@@ -348,14 +352,13 @@ public sealed class ProtectedTunnelChannel : IAsyncDisposable, ITunnelDataChanne
                     // A repeated hello replaces the earlier state. Its keys and buffered frames
                     // are zeroed, and both sequence counters restart at zero.
                     var state = CreateState(sharedSecret, clientNonce, serverNonce);
+                    PeerState? previous;
                     lock (_gate)
                     {
-                        if (_peers.Remove(peerId, out var previous))
-                        {
-                            previous.Dispose();
-                        }
+                        _peers.Remove(peerId, out previous);
                         _peers.Add(peerId, state);
                     }
+                    previous?.Dispose();
                     // The welcome MAC covers both nonces, which lets the client confirm the server
                     // nonce it will mix into the session keys.
                     var welcomeMac = HMACSHA256.HashData(macKey, HandshakeBytes("welcome", clientNonce, serverNonce));
@@ -591,14 +594,13 @@ public sealed class ProtectedTunnelChannel : IAsyncDisposable, ITunnelDataChanne
 
     private void HandlePeerClosed(string peerId)
     {
+        PeerState? state;
         lock (_gate)
         {
             // Closing a peer discards its keys, so a reconnecting client must send a new hello.
-            if (_peers.Remove(peerId, out var state))
-            {
-                state.Dispose();
-            }
+            _peers.Remove(peerId, out state);
         }
+        state?.Dispose();
         OnPeerClosed?.Invoke(peerId);
     }
 
@@ -654,6 +656,10 @@ public sealed class ProtectedTunnelChannel : IAsyncDisposable, ITunnelDataChanne
         /// </summary>
         public long SendSequence;
         /// <summary>
+        /// This is only changed and read under SendGate.
+        /// </summary>
+        public bool Disposed;
+        /// <summary>
         /// Decrypted frames held while waiting for delayed lower sequence
         /// numbers. They are zeroized when this peer state is disposed.
         /// </summary>
@@ -671,7 +677,11 @@ public sealed class ProtectedTunnelChannel : IAsyncDisposable, ITunnelDataChanne
             }
             PendingReceiveFrames.Clear();
             CryptographicOperations.ZeroMemory(ReceiveKey);
-            CryptographicOperations.ZeroMemory(SendKey);
+            lock (SendGate)
+            {
+                Disposed = true;
+                CryptographicOperations.ZeroMemory(SendKey);
+            }
         }
     }
 
