@@ -337,7 +337,7 @@ public sealed class TunnelBridge : IAsyncDisposable
 				// so on the other queue End could leave before the chunks it follows.
 				await SendTerminalAsync(new EndFrame(_req.Id), ct, prioritizeBody).ConfigureAwait(false);
 			}
-			catch (OperationCanceledException)
+			catch (OperationCanceledException) when (ct.IsCancellationRequested)
 			{
 				_bridge._logger.LogDebug("Exchange {Id} for {Device} cancelled.", _req.Id, _deviceId);
 				// No frame is sent here, because either the peer cancelled or the bridge is
@@ -360,6 +360,10 @@ public sealed class TunnelBridge : IAsyncDisposable
 		private HttpRequestMessage BuildRequest()
 		{
 			var baseUri = new Uri(_bridge._localBaseUrl, _req.Path.StartsWith('/') ? _req.Path[1..] : _req.Path);
+			if (!_bridge._localBaseUrl.IsBaseOf(baseUri))
+			{
+				throw new InvalidOperationException("Request path is outside the local control plane.");
+			}
 			var request = new HttpRequestMessage(new HttpMethod(_req.Method), baseUri);
 			var requestContentHeaders = new List<KeyValuePair<string, string>>();
 			foreach (var (name, value) in _req.Headers)
