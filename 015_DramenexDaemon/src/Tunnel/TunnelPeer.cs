@@ -337,11 +337,11 @@ public sealed class TunnelPeer : IAsyncDisposable, ITunnelDataChannel, IProtecte
                 return;
             }
 
-            // An offer arriving while the connection is stable, or over a failed
-            // or disconnected transport, is treated as a re-dial: replace the pc
+            // An offer arriving while the connection is stable after a completed negotiation, or
+            // over a failed or disconnected transport, is treated as a re-dial: replace the pc
             // instead of answering on the existing one.
             var connectionState = state.Pc.connectionState;
-            if (state.Pc.signalingState == RTCSignalingState.stable
+            if ((state.Pc.signalingState == RTCSignalingState.stable && state.Pc.remoteDescription is not null)
                 || connectionState is RTCPeerConnectionState.failed or RTCPeerConnectionState.disconnected)
             {
                 _logger.LogDebug(
