@@ -37,11 +37,18 @@ public static class DesktopDaemonPolicy
             }
         }
 
-        if (OperatingSystem.IsLinux() || OperatingSystem.IsMacOS())
+        if (OperatingSystem.IsMacOS())
+        {
+            // macOS desktops use Quartz rather than X11/Wayland; a remote SSH login counts as headless.
+            return string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("SSH_CONNECTION"))
+                && string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("SSH_TTY"));
+        }
+
+        if (OperatingSystem.IsLinux())
         {
             var display = Environment.GetEnvironmentVariable("DISPLAY");
             var wayland = Environment.GetEnvironmentVariable("WAYLAND_DISPLAY");
-            // On Linux and macOS, a set X11 or Wayland display is the only sign of a GUI session.
+            // On Linux, a set X11 or Wayland display is the only sign of a GUI session.
             return !string.IsNullOrWhiteSpace(display) || !string.IsNullOrWhiteSpace(wayland);
         }
 
