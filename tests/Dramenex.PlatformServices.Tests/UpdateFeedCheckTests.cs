@@ -34,6 +34,12 @@ public sealed class UpdateFeedCheckTests : IDisposable
         Assert.True(status.UpdateAvailable);
         Assert.Equal("2.0.0", status.LatestVersion);
         Assert.Equal("update-available", status.State);
+
+        // A later check that fails (the feed answers no release list) keeps the known update.
+        File.WriteAllText(Path.Combine(channel, "releases.linux.json"), "not json");
+        status = await service.CheckForUpdatesAsync();
+        Assert.Equal("update-available", status.State);
+        Assert.Equal("2.0.0", status.LatestVersion);
     }
 
     public void Dispose()

@@ -120,10 +120,10 @@ public sealed class UpdateStatusService
         }
         catch (Exception ex)
         {
-            // A failed check is cached as up-to-date with a fresh timestamp, so status shows
-            // "up-to-date" rather than an error until the next check.
-            _log.LogWarning(ex, "Feed check failed; treating as up-to-date.");
-            probe = UpdateProbeResult.UpToDate;
+            // A failed check leaves the cached probe and timestamp as they were, so status shows
+            // the last known result rather than an error until the next check.
+            _log.LogWarning(ex, "Feed check failed; keeping last known status.");
+            return GetStatus();
         }
 
         var checkedUtc = DateTime.UtcNow;
