@@ -142,6 +142,8 @@ public sealed class VelopackUpdateApplier : IUpdateApplier
             string clearGuardian = CreateGuardianApplyEnvironmentCommand(null);
             string script =
                 "@echo off\r\n" +
+                // Read the rest of this UTF-8 runner in the UTF-8 codepage so non-ASCII paths stay intact.
+                "chcp 65001 >nul\r\n" +
                 $">\"{applyLogPath}\" echo Dramenex Code update {targetVersion} started at %date% %time%\r\n" +
                 (string.IsNullOrEmpty(appRoot) ? "" : $"cd /d \"{appRoot}\"\r\n") +
                 "ping 127.0.0.1 -n 2 >nul\r\n" +
@@ -188,7 +190,8 @@ public sealed class VelopackUpdateApplier : IUpdateApplier
             // Doubled quotes are VBScript's escape for a quote inside a string.
             string vbs =
                 $"CreateObject(\"Wscript.Shell\").Run \"cmd /c \"\"{runnerPath}\"\"\", 0, True\r\n";
-            File.WriteAllText(vbsPath, vbs);
+            // UTF-16 with a byte-order mark is read as Unicode by wscript.
+            File.WriteAllText(vbsPath, vbs, System.Text.Encoding.Unicode);
 
             string taskName = "DramenexCodeUpdateApply";
             bool ok = TryCreateAndRunBatteryTolerantTask(taskName, vbsPath);
