@@ -14,7 +14,7 @@ public static class GitProviderContributionReader
     /// Only HTTP token characters are allowed, with a length of 1 to 256, so a header name cannot
     /// contain spaces, colons or line breaks.
     /// </summary>
-    private static readonly Regex HeaderNamePattern = new("^[!#$%&'*+.^_`|~0-9A-Za-z-]{1,256}$", RegexOptions.CultureInvariant);
+    private static readonly Regex HeaderNamePattern = new("^[!#$%&'*+.^_`|~0-9A-Za-z-]{1,256}\\z", RegexOptions.CultureInvariant);
     private static readonly HashSet<string> V2ReferenceProperties = new(StringComparer.Ordinal)
     {
         "id", "label", "description", "contractId", "implementationId", "authMethods",

@@ -2074,7 +2074,7 @@ public static class ExtensionContractValidation
 
             // The class is the HTTP token character set, so "Authorization" and "X-Api-Key" pass,
             // while a space or ':' fails. Length is 1 to 256.
-            if (!TryGetString(binding, "headerName", out var headerName) || !Regex.IsMatch(headerName, "^[!#$%&'*+.^_`|~0-9A-Za-z-]{1,256}$", RegexOptions.CultureInvariant))
+            if (!TryGetString(binding, "headerName", out var headerName) || !Regex.IsMatch(headerName, "^[!#$%&'*+.^_`|~0-9A-Za-z-]{1,256}\\z", RegexOptions.CultureInvariant))
             {
                 return Fail("invalid_git_provider_mcp_header", $"{bindingPointer}/headerName", "headerName must be a valid HTTP token");
             }
