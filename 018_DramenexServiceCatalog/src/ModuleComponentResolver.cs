@@ -172,6 +172,6 @@ public static class ModuleComponentResolver
         // Invalid file-name characters become '-', for example "a/b" becomes "a-b". A result that
         // is empty after trimming becomes "component".
         var safe = new string(value.Select(ch => Path.GetInvalidFileNameChars().Contains(ch) ? '-' : ch).ToArray()).Trim();
-        return string.IsNullOrWhiteSpace(safe) ? "component" : safe;
+        return string.IsNullOrWhiteSpace(safe) || safe.All(ch => ch == '.') ? "component" : safe;
     }
 }
