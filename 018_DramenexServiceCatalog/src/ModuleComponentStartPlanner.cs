@@ -167,7 +167,7 @@ internal static class ModuleComponentStartPlanner
             args,
             workingDirectory,
             component.HealthPath,
-            state.Permissions,
+            component.Requires,
             steps,
             warnings,
             errors,
