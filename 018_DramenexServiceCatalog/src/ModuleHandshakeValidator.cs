@@ -92,9 +92,10 @@ public sealed class ModuleHandshakeValidator
             var dot = req.IndexOf('.');
             var root = dot < 0 ? req : req.Substring(0, dot);
             var suffix = dot < 0 ? string.Empty : req.Substring(dot + 1);
-            // Only the root "capability", in any case, grants anything. A requirement under
-            // "capabilities." passes through the table and is neither checked nor granted.
-            if (string.Equals(root, "capability", StringComparison.OrdinalIgnoreCase))
+            // Only the roots "capability" and "capabilities", in any case, grant anything. Both are
+            // checked against the host capabilities here.
+            if (string.Equals(root, "capability", StringComparison.OrdinalIgnoreCase) ||
+                string.Equals(root, "capabilities", StringComparison.OrdinalIgnoreCase))
             {
                 if (suffix.Length == 0)
                 {
