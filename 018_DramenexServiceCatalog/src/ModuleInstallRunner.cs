@@ -1412,6 +1412,7 @@ public sealed class ModuleInstallRunner
                         }
                         var targetError = ValidateInstallTargetPath(moduleRootFull, recoveryJournal.InstallDirectory);
                         if (targetError is not null) throw new InvalidOperationException(targetError);
+                        EnsureInsideDirectory(stagingRoot, recoveryJournal.StagingDirectory, "staging directory");
 
                         var packageStateLock = await AcquirePackageStateLockAsync(moduleRootFull, ct)
                             .ConfigureAwait(false);
