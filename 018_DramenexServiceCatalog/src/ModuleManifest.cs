@@ -37,7 +37,7 @@ public sealed record ModuleManifest
     public string Version { get; init; } = "";
 
     [JsonPropertyName("kind")]
-    public string Kind { get; init; }
+    public string Kind { get; init; } = "";
 
     /// <summary>
     /// A manifest without protocolVersion reads as "0".
