@@ -73,7 +73,7 @@ internal static class ModuleRuntimeEnvironmentInjector
         // Relative paths resolve against the current directory. ".../x/modules" gives ".../x",
         // ".../x/modules/mail" gives ".../x", and ".../x/other/mail" gives ".../x/other". A
         // filesystem root has no parent and yields null.
-        var full = Path.GetFullPath(installDirectory);
+        var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(installDirectory));
         var moduleParent = Directory.GetParent(full)?.FullName;
         if (moduleParent is null)
         {
