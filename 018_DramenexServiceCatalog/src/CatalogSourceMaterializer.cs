@@ -254,7 +254,7 @@ public sealed class CatalogSourceMaterializer : ICatalogSourceMaterializer
             + Path.DirectorySeparatorChar;
         var normalizedPath = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
             + Path.DirectorySeparatorChar;
-        return normalizedPath.StartsWith(normalizedRoot, StringComparison.OrdinalIgnoreCase);
+        return normalizedPath.StartsWith(normalizedRoot, OperatingSystem.IsWindows() || OperatingSystem.IsMacOS() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
     }
 
     private async Task DownloadCappedAsync(Uri uri, string zipPath, CancellationToken ct)

@@ -3124,7 +3124,8 @@ public sealed class ModuleInstallRunner
 
     /// <summary>
     /// A separator is appended to both paths before the prefix test, so "/m/a" is not inside
-    /// "/m/ab". A path equal to the root counts as inside. The comparison ignores case.
+    /// "/m/ab". A path equal to the root counts as inside. The comparison ignores case only on
+    /// Windows and macOS, whose file systems do.
     /// </summary>
     private static bool IsInsideDirectory(string root, string path)
     {
@@ -3132,7 +3133,7 @@ public sealed class ModuleInstallRunner
         if (!fullRoot.EndsWith(Path.DirectorySeparatorChar)) fullRoot += Path.DirectorySeparatorChar;
         var fullPath = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         if (!fullPath.EndsWith(Path.DirectorySeparatorChar)) fullPath += Path.DirectorySeparatorChar;
-        return fullPath.StartsWith(fullRoot, StringComparison.OrdinalIgnoreCase);
+        return fullPath.StartsWith(fullRoot, OperatingSystem.IsWindows() || OperatingSystem.IsMacOS() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
     }
 
     /// <summary>
