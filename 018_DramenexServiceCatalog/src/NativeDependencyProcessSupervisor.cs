@@ -130,6 +130,7 @@ public sealed class NativeDependencyProcessSupervisor : IAsyncDisposable
                 throw;
             }
 
+            state.Gate.Release();
             return new NativeDependencySupervisedService(
                 _lifecycleGate,
                 state,
@@ -356,8 +357,18 @@ public sealed class NativeDependencyProcessSupervisor : IAsyncDisposable
                 return new NativeDependencyRentedReadOnlyStream(
                     new Func<CancellationToken, ValueTask<byte[]>>((_) => new ValueTask<byte[]>(response)),
                     response.Length,
-                    (_, _) => FinishStreamingAsync(
-                        state, session, sourceLifetime, cancellationRegistration, failed: false, chargeRestart: true));
+                    async (_, _) =>
+                    {
+                        try
+                        {
+                            await FinishStreamingAsync(
+                                state, session, sourceLifetime, cancellationRegistration, failed: false, chargeRestart: true).ConfigureAwait(false);
+                        }
+                        finally
+                        {
+                            ownerRegistration?.Dispose();
+                        }
+                    });
             }
             catch (Exception exception)
             {
@@ -367,6 +378,7 @@ public sealed class NativeDependencyProcessSupervisor : IAsyncDisposable
                 // Releases the binding gate and, because failed is true, disposes the session.
                 await FinishStreamingAsync(
                     state, session, sourceLifetime, cancellationRegistration, failed: true, chargeRestart).ConfigureAwait(false);
+                ownerRegistration?.Dispose();
                 bool activeLifetimeCancelled = exception is OperationCanceledException &&
                     object.ReferenceEquals(sourceLifetime, Volatile.Read(ref state.ActiveStreamLifetime)) &&
                     sourceLifetime.IsCancellationRequested && !token.IsCancellationRequested;
