@@ -385,7 +385,8 @@ public sealed class NativeServiceHandleStore
                 "Request body exceeds this handle's byte budget.");
 
         // §5.4 step 5: the graph revision must still be the one the handle was minted for.
-        if (!string.Equals(lease.GraphDigest, currentGraphDigest, StringComparison.Ordinal))
+        if (!PackageDigest.TryParse(currentGraphDigest, out var currentDigest) ||
+            !string.Equals(lease.GraphDigest, currentDigest.Value, StringComparison.Ordinal))
             return NativeServiceAuthorization.Deny("graph_digest_stale",
                 "The native-dependency graph has moved on since this handle was minted; re-mint is required.");
         if (!string.Equals(lease.GraphGenerationId, currentGraphGenerationId, StringComparison.Ordinal))
