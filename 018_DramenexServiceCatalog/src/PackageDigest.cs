@@ -32,7 +32,7 @@ public readonly record struct PackageDigest
     public string Value { get; }
 
     /// <summary>The 64 lowercase hex characters without the prefix.</summary>
-    public string Hex => Value.Length > Prefix.Length ? Value[Prefix.Length..] : "";
+    public string Hex => Value is not null && Value.Length > Prefix.Length ? Value[Prefix.Length..] : "";
 
     /// <summary>
     /// The constructor is private, so every Value passes the pattern or FromHex.
