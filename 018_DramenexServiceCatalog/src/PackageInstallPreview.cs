@@ -175,9 +175,9 @@ public sealed class PackageInstallPreviewPlanner
         ICollection<string> errors,
         CancellationToken ct)
     {
-        // GetDirectoryName returns null for a root path, so the current directory is used as the
-        // base instead.
-        var manifestDirectory = Path.GetDirectoryName(manifestPath) ?? Directory.GetCurrentDirectory();
+        // GetDirectoryName returns null for a root path and "" for a bare file name, so the
+        // current directory is used as the base instead.
+        var manifestDirectory = Path.GetDirectoryName(manifestPath) is { Length: > 0 } directory ? directory : Directory.GetCurrentDirectory();
         var sourceKind = DetermineSourceKind(artifact.Url);
         string? localPath = null;
         long? sizeBytes = null;
