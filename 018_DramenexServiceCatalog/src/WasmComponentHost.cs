@@ -111,23 +111,31 @@ public sealed class ExtensionHostWasmComponentHost : IWasmComponentHost
                 startAuthorization: request.ProcessStartAuthorization));
         // The session is disposed on return; the descriptor keeps only the process id, UTC start
         // ticks, endpoint and a release handle.
-        using (var session = await supervisor.GetSessionAsync(
-            "install",
-            request.ComponentId,
-            request.PackageId,
-            request.PackageVersion,
-            ct,
-            invocationIdentity: InvokeContextIdentity.ForExtensionHost(
-                null, "broker-call", request.PackageId, packageDigest)).ConfigureAwait(false))
+        try
         {
-            return new WasmComponentSession(
-                PackageId: request.PackageId,
-                PackageDigest: packageDigest,
-                ComponentId: request.ComponentId,
-                ProcessId: supervisor.ActiveProcess?.Id,
-                StartTimeUtcTicks: supervisor.ActiveProcess?.StartTime.ToUniversalTime().Ticks,
-                Endpoint: supervisor.ActiveEndpoint,
-                Handle: new SidecarClaim(_sidecars, packageDigest, sidecarOwner));
+            using (var session = await supervisor.GetSessionAsync(
+                "install",
+                request.ComponentId,
+                request.PackageId,
+                request.PackageVersion,
+                ct,
+                invocationIdentity: InvokeContextIdentity.ForExtensionHost(
+                    null, "broker-call", request.PackageId, packageDigest)).ConfigureAwait(false))
+            {
+                return new WasmComponentSession(
+                    PackageId: request.PackageId,
+                    PackageDigest: packageDigest,
+                    ComponentId: request.ComponentId,
+                    ProcessId: supervisor.ActiveProcess?.Id,
+                    StartTimeUtcTicks: supervisor.ActiveProcess?.StartTime.ToUniversalTime().Ticks,
+                    Endpoint: supervisor.ActiveEndpoint,
+                    Handle: new SidecarClaim(_sidecars, packageDigest, sidecarOwner));
+            }
+        }
+        catch
+        {
+            await _sidecars.ReleaseAsync(packageDigest, sidecarOwner).ConfigureAwait(false);
+            throw;
         }
     }
 
