@@ -614,7 +614,7 @@ public sealed class DeviceAuthService
     {
         try
         {
-            var token = ExtractBearer(bearerToken!);
+            var token = ExtractBearer(bearerToken ?? throw new ArgumentException("bearer token is required.", nameof(bearerToken)));
             var claims = _jwt.ValidateAccessToken(token);
             // Revocation is checked against the database after signature validation. An unexpired
             // token stops working as soon as its principal is no longer active.
