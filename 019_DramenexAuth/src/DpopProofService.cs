@@ -279,7 +279,7 @@ public sealed class DpopProofService(DeviceAuthDatabase database)
 
         // Registration runs last so that only proofs passing every other check use a replay slot.
         // The signature bytes are the key, and a repeated registration reports false.
-        var retainUntil = now.Add(ProofClockSkew);
+        var retainUntil = (issued > now ? issued : now).Add(ProofClockSkew);
         var registered = await database.TryRegisterSignatureAsync(
             signature,
             retainUntil,
