@@ -33,8 +33,11 @@ public static class DeviceSignature
   {
     // The product is trimmed and lowercased here, so the client must sign the lowercased form.
     // Without a DPoP key the message ends in a trailing empty field, that is, a final '\n'.
+    string normalizedProduct = product.Trim().ToLowerInvariant();
+    if (string.Equals(normalizedProduct, "dramenex-initial-client-enrollment", StringComparison.Ordinal))
+      throw new DeviceAuthException("invalid_product", "product uses a reserved message tag.");
     return string.Join('\n',
-      product.Trim().ToLowerInvariant(),
+      normalizedProduct,
       timestampMs.ToString(CultureInfo.InvariantCulture),
       Base64Codec.Encode(publicKey),
       dpopPublicKey is null ? string.Empty : Base64Codec.Encode(dpopPublicKey));
