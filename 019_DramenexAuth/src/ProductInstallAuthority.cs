@@ -428,6 +428,10 @@ public sealed class ProductInstallAuthority
     {
       throw new AccountAuthorizationException("untrusted_signer", "The receipt signer is not trusted.");
     }
+    if (receipt.Origin is not ("product" or "extension-package"))
+    {
+      throw new AccountAuthorizationException("unknown_application", "Origin must be product or extension-package.");
+    }
     // Check order decides which error code a caller sees. Reserved ids are accepted only as
     // product origin, and product origin requires a registered id.
     if (RegisteredApplications.IsReserved(receipt.ApplicationId) && receipt.Origin != "product")
