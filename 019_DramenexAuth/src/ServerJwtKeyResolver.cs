@@ -183,7 +183,11 @@ public static class ServerJwtKeyResolver
         var staging = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
-            File.WriteAllText(staging, Convert.ToBase64String(protectedBytes));
+            var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
+            if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+                options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+            using (var writer = new StreamWriter(staging, options))
+                writer.Write(Convert.ToBase64String(protectedBytes));
             // Mode is set before the move and applied again after it.
             TryRestrict(staging);
             File.Move(staging, path, overwrite: true);
