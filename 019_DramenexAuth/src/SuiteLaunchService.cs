@@ -232,7 +232,7 @@ public sealed class SuiteLaunchService
         {
             Id = "stk_" + Guid.NewGuid().ToString("N")[..16], AccountId = caller.AccountId, CallerApplicationId = string.IsNullOrWhiteSpace(caller.ApplicationId) ? targetApplicationId : caller.ApplicationId,
             TargetApplicationId = targetApplicationId, PrincipalId = caller.PrincipalId, Action = "launch", Route = policy.Route,
-            ResourcesJson = JsonSerializer.Serialize(bindings), HostInstanceId = caller.HostInstanceId, LifecycleGeneration = installed.UpdatedAt,
+            ResourcesJson = JsonSerializer.Serialize(bindings.Select(item => new { kind = item.Kind, referenceId = item.ReferenceId })), HostInstanceId = caller.HostInstanceId, LifecycleGeneration = installed.UpdatedAt,
             TargetOrigin = launchTarget?.Origin, TargetPackageId = launchTarget?.PackageId, TargetArtifactDigest = launchTarget?.ArtifactDigest,
             TargetProductVersion = launchTarget?.ProductVersion, TargetLaunchEntryPointId = launchTarget?.LaunchEntryPointId,
             TargetHandoffProtocol = launchTarget?.HandoffProtocol, TargetIdentityDigest = launchTarget?.IdentityDigest,
