@@ -283,11 +283,11 @@ public sealed class SuiteNotificationStore
                 (row.Type == EventType || row.Type == StateEventType))
             .OrderBy(row => row.Cursor)
             .ToListAsync(cancellationToken).ConfigureAwait(false);
-        var byId = new Dictionary<string, SuiteNotificationRecord>(StringComparer.Ordinal);
+        var byId = new Dictionary<(string, string), SuiteNotificationRecord>();
         foreach (var row in rows)
         {
             var record = System.Text.Json.JsonSerializer.Deserialize<SuiteNotificationRecord>(row.DataJson);
-            if (record is not null) byId[record.Id] = record;
+            if (record is not null) byId[(record.SourceApplicationId, record.Id)] = record;
         }
         return byId.Values.Where(item =>
                 applicationId is null || item.SourceApplicationId == applicationId)
