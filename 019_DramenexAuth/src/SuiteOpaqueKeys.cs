@@ -4,9 +4,9 @@ namespace Dramenex.Auth;
 
 public static class SuiteOpaqueKeys
 {
-    private static readonly Regex Opaque = new("^[a-z0-9][a-z0-9._:-]{1,199}$",
+    private static readonly Regex Opaque = new("^[a-z0-9][a-z0-9._:-]{1,199}\\z",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
-    private static readonly Regex ApplicationId = new("^app\\.[a-z0-9][a-z0-9.-]{1,127}$",
+    private static readonly Regex ApplicationId = new("^app\\.[a-z0-9][a-z0-9.-]{1,127}\\z",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     public static string RequireOpaque(string? value, string code, string message)

@@ -26,7 +26,7 @@ public sealed partial class SuiteResourceReferenceService
     /// and "A1" do not.
     /// </summary>
     private static readonly Regex OpaqueId = new(
-        "^[a-z0-9][a-z0-9._:-]{1,199}$",
+        "^[a-z0-9][a-z0-9._:-]{1,199}\\z",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>
