@@ -18,7 +18,7 @@ public static class MemorySecretFilter
     /// single token of at least four characters.
     /// </summary>
     private static readonly Regex KeyValuePattern = new(
-        @"(?i)\b([A-Za-z0-9_\-]*(?:secret|password|passwd|token|api[_\-]?key|apikey|access[_\-]?key|private[_\-]?key|client[_\-]?secret|credential|bearer|auth)[A-Za-z0-9_\-]*)\s*[:=]\s*(""?)([^\s""']{4,})\2",
+        @"(?i)\b([A-Za-z0-9_\-]*(?:secret|password|passwd|token|api[_\-]?key|apikey|access[_\-]?key|private[_\-]?key|client[_\-]?secret|credential|bearer|auth)[A-Za-z0-9_\-]*)\s*[:=]\s*([""']?)([^\s""']{4,})\2",
         RegexOptions.Compiled);
 
     /// <summary>
