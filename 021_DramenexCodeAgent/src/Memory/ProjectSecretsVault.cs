@@ -131,7 +131,7 @@ public sealed class ProjectSecretsVault
 
         lock (_gate)
         {
-            var store = ReadStoreUnlocked();
+            var store = ReadStoreForWriteUnlocked();
             // Each Set re-encrypts, and the local scheme draws a fresh nonce every time.
             store.Secrets[key] = ProtectUtf8(value);
             WriteStoreUnlocked(store);
@@ -145,7 +145,7 @@ public sealed class ProjectSecretsVault
 
         lock (_gate)
         {
-            var store = ReadStoreUnlocked();
+            var store = ReadStoreForWriteUnlocked();
             if (!store.Secrets.Remove(name.Trim()))
                 return false;
             WriteStoreUnlocked(store);
@@ -195,7 +195,7 @@ public sealed class ProjectSecretsVault
 
             lock (_gate)
             {
-                var store = ReadStoreUnlocked();
+                var store = ReadStoreForWriteUnlocked();
                 var changed = false;
                 foreach (var (key, value) in legacy)
                 {
@@ -289,7 +289,8 @@ public sealed class ProjectSecretsVault
 
     /// <summary>
     /// A missing or unparsable vault reads as empty. The next write then replaces it with only the
-    /// entries present at that point.
+    /// entries present at that point. Writes read through <see cref="ReadStoreForWriteUnlocked"/>,
+    /// which throws when the file cannot be read instead of treating it as empty.
     /// </summary>
     private VaultStore ReadStoreUnlocked()
     {
@@ -300,14 +301,42 @@ public sealed class ProjectSecretsVault
         {
             var json = File.ReadAllText(VaultFilePath);
             var store = JsonSerializer.Deserialize<VaultStore>(json, JsonOptions) ?? new VaultStore();
-            // Covers a file that has "secrets": null.
-            store.Secrets ??= new(StringComparer.OrdinalIgnoreCase);
+            // Keeps name lookups case-insensitive, and covers a file that has "secrets": null.
+            store.Secrets = WithIgnoreCase(store.Secrets);
             return store;
         }
         catch
         {
             return new VaultStore();
         }
+    }
+
+    private VaultStore ReadStoreForWriteUnlocked()
+    {
+        if (!File.Exists(VaultFilePath))
+            return new VaultStore();
+        var json = File.ReadAllText(VaultFilePath);
+        try
+        {
+            var store = JsonSerializer.Deserialize<VaultStore>(json, JsonOptions) ?? new VaultStore();
+            store.Secrets = WithIgnoreCase(store.Secrets);
+            return store;
+        }
+        catch (JsonException)
+        {
+            return new VaultStore();
+        }
+    }
+
+    private static Dictionary<string, ProtectedPayload> WithIgnoreCase(Dictionary<string, ProtectedPayload> source)
+    {
+        var result = new Dictionary<string, ProtectedPayload>(StringComparer.OrdinalIgnoreCase);
+        if (source != null)
+        {
+            foreach (var (k, v) in source)
+                result[k] = v;
+        }
+        return result;
     }
 
     private void WriteStoreUnlocked(VaultStore store)
