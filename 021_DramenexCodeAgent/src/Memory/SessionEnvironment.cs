@@ -38,13 +38,15 @@ public static class SessionEnvironment
         // Trimming first keeps surrounding whitespace from turning into leading or trailing
         // underscores.
         var s = SessionIdSanitize.Replace(sessionId.Trim(), "_");
-        if (string.IsNullOrWhiteSpace(s))
+        // Cap the length to avoid Windows path-length issues.
+        s = s.Length <= 120 ? s : s[..120];
+        // A name made only of dots would resolve to a parent directory, not a session folder.
+        if (string.IsNullOrWhiteSpace(s) || s.Trim('.').Length == 0)
         {
             throw new ArgumentException("sessionId sanitizes to empty.", nameof(sessionId));
         }
 
-        // Cap the length to avoid Windows path-length issues.
-        return s.Length <= 120 ? s : s[..120];
+        return s;
     }
 
     /// <summary>
