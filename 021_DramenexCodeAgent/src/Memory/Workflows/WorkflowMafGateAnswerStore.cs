@@ -97,10 +97,10 @@ public sealed class WorkflowMafGateAnswerStore
             return JsonSerializer.Deserialize<WorkflowMafGateAnswerFile>(File.ReadAllText(_filePath), JsonOptions)
                    ?? new WorkflowMafGateAnswerFile([]);
         }
-        catch
+        catch (JsonException)
         {
-            // Any read or parse failure also counts as an empty document, so the next save
-            // replaces the file's contents.
+            // A parse failure also counts as an empty document, so the next save
+            // replaces the file's contents. Read failures are passed to the caller.
             return new WorkflowMafGateAnswerFile([]);
         }
     }
