@@ -36,6 +36,29 @@ public sealed class WorkflowGateTests
         }
     }
 
+    [Fact]
+    public async Task CancellingARunWhileAGateWaitsCancelsTheRun()
+    {
+        var home = Directory.CreateTempSubdirectory("dramenex-wf-").FullName;
+        try
+        {
+            var pack = new WorkspaceMemoryPack(WorkspaceMemoryRoot.Resolve("ws", null, "user", home));
+            using var cts = new CancellationTokenSource();
+            var runner = new WorkflowRunner(pack, new WorkflowRunnerOptions(new NoAgents(), null, new CancelledWhileWaiting(cts)), NullLogger.Instance);
+            var spec = new WorkflowSpec("release", "Release", "", new Dictionary<string, WorkflowInputSpec>(), new Dictionary<string, WorkflowOutputSpec>(),
+                [Gate("review", WorkflowGateOnDeny.Halt)]);
+
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(async () =>
+            {
+                await foreach (var _ in runner.RunAsync(spec, new Dictionary<string, string>(), "", cts.Token)) { }
+            });
+        }
+        finally
+        {
+            Directory.Delete(home, recursive: true);
+        }
+    }
+
     private static WorkflowStepSpec Gate(string id, WorkflowGateOnDeny onDeny) =>
         new(id, WorkflowStepKind.Gate, null, null, null, null, null, null, null, null, null, "Approve " + id + "?", null, null, onDeny);
 
@@ -47,6 +70,16 @@ public sealed class WorkflowGateTests
         {
             Asked.Add(request.GateId);
             return Task.FromResult(new WorkflowGateAnswer(false, "no"));
+        }
+    }
+
+    private sealed class CancelledWhileWaiting(CancellationTokenSource cts) : IWorkflowGateBroker
+    {
+        public async Task<WorkflowGateAnswer> WaitForAnswerAsync(WorkflowGateRequestedEvent request, CancellationToken ct)
+        {
+            cts.Cancel();
+            await Task.Delay(Timeout.Infinite, ct);
+            return new WorkflowGateAnswer(true, null);
         }
     }
 

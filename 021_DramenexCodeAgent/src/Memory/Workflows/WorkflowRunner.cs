@@ -502,7 +502,7 @@ public sealed class WorkflowRunner
         {
             return (false, null, "Gate cancelled before answer.");
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return (false, null, ex.Message);
         }
