@@ -54,9 +54,11 @@ internal static class AgentFlagHandoffSupport
         while (start < markdown.Length && (markdown[start] == '\r' || markdown[start] == '\n'))
             start++;
 
-        // The prompt runs up to the next line that starts with "## ", or to the end of the text if
-        // there is none.
-        var end = markdown.IndexOf("\n## ", start, StringComparison.Ordinal);
+        // The prompt runs up to the last "## Continuation Checklist" heading written after it. Without
+        // that heading, it runs up to the next line that starts with "## ", or to the end of the text.
+        var end = markdown.LastIndexOf("\n## Continuation Checklist", StringComparison.Ordinal);
+        if (end < start)
+            end = markdown.IndexOf("\n## ", start, StringComparison.Ordinal);
         if (end < 0)
             end = markdown.Length;
 
