@@ -25,8 +25,8 @@ internal static partial class AgentFlagScheduleSupport
         CancellationToken cancellationToken)
     {
         var intent = turn.AgentFlagState?.ScheduleIntent ?? turn.Text;
-        // UtcNow has a zero offset, so a clock time such as "at 14:30" is read as 14:30 UTC.
-        var dueAt = ParseDueAt(intent, DateTimeOffset.UtcNow);
+        // Now carries the local offset, so a clock time such as "at 14:30" is read as local time.
+        var dueAt = ParseDueAt(intent, DateTimeOffset.Now);
         var command = ExtractCommand(intent);
         var directory = Path.Combine(options.WorkingDirectory, ".dramenex", "schedules");
         Directory.CreateDirectory(directory);
