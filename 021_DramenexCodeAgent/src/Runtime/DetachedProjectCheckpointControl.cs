@@ -4,8 +4,8 @@ namespace Dramenex.CodeAgent.Runtime;
 
 /// <summary>
 /// Checkpoint control used without a live agent. It reads the session's latest durable checkpoint
-/// once, at creation. Agent history can only be restored or persisted in runtime mode "none";
-/// "magentic" and "group" get code-only checkpoints.
+/// at creation, and again on each save. Agent history can only be restored or persisted in runtime
+/// mode "none"; "magentic" and "group" get code-only checkpoints.
 /// </summary>
 public sealed class DetachedProjectCheckpointControl : ICodeAgentCheckpointControl
 {
@@ -109,9 +109,10 @@ public sealed class DetachedProjectCheckpointControl : ICodeAgentCheckpointContr
         var currentState = _latestAgentState;
         // The state is reloaded so the new checkpoint copies what is stored now, not what was read
         // at creation. A load failure here propagates.
-        if (_latestAgentCheckpointId is not null)
+        var storedLatestId = await _store.FindLatestForSessionAsync(ct).ConfigureAwait(false);
+        if (storedLatestId is not null)
         {
-            currentState = await _store.LoadAgentCheckpointStateAsync(_latestAgentCheckpointId, ct).ConfigureAwait(false);
+            currentState = await _store.LoadAgentCheckpointStateAsync(storedLatestId, ct).ConfigureAwait(false);
         }
 
         // Outside mode "none", every agent field is null, so only code is captured.
@@ -178,6 +179,12 @@ public sealed class DetachedProjectCheckpointControl : ICodeAgentCheckpointContr
         // Agent state is loaded before files are restored, so a failed load leaves the code
         // untouched.
         var state = await _store.LoadAgentCheckpointStateAsync(checkpointId, ct).ConfigureAwait(false);
+        var listed = await _store.ListCheckpointsAsync(ct).ConfigureAwait(false);
+        if (!listed.Checkpoints.Any(checkpoint =>
+            string.Equals(checkpoint.Id, checkpointId, StringComparison.Ordinal) && checkpoint.HasAgentState))
+        {
+            throw new InvalidOperationException("checkpoint does not contain restorable agent state for this session");
+        }
         var codeResult = await _store.RestoreAsync(checkpointId, ct).ConfigureAwait(false);
         var persisted = await PersistRestoredAgentStateAsync(
             checkpointId,
