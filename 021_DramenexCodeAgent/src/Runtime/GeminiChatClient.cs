@@ -236,7 +236,8 @@ public sealed class GeminiChatClient : IChatClient
 
             if (contents.Count > 0)
             {
-                sawVisibleAnswer = true;
+                sawVisibleAnswer |= contents.Any(content => content is FunctionCallContent
+                    || content is TextContent text && !string.IsNullOrWhiteSpace(text.Text));
                 yield return new ChatResponseUpdate
                 {
                     Role = ChatRole.Assistant,
@@ -254,8 +255,8 @@ public sealed class GeminiChatClient : IChatClient
             throw new IOException("Gemini stream ended before a candidate finishReason was received.");
         }
 
-        // Any non-empty update counts as an answer, so this path runs only when the stream yielded
-        // no content at all.
+        // Only text or a function call counts as an answer, so this path runs when the stream
+        // yielded reasoning alone or no content at all.
         if (!sawVisibleAnswer)
         {
             _logger.LogWarning(
@@ -302,7 +303,7 @@ public sealed class GeminiChatClient : IChatClient
                         .OfType<FunctionCallContent>()
                         .Any();
                     terminalFinishReason = retryResponse.FinishReason;
-                    sawVisibleAnswer = true;
+                    sawVisibleAnswer = HasVisibleAnswer(retryResponse);
                 }
             }
 
