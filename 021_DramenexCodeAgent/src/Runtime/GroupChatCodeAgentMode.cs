@@ -26,7 +26,7 @@ public sealed class GroupChatCodeAgentMode : ICodeAgentMode, ICodeAgentCheckpoin
 {
     public CodeAgentCheckpointCapabilities Capabilities { get; } = new(
         CanSave: true,
-        CanRevertCode: false,
+        CanRevertCode: true,
         CanRevertAgentState: false,
         CanRevertBoth: false);
     private const string CoderOneAgentId = "agent_coder_1";
