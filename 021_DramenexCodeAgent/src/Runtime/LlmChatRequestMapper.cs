@@ -330,7 +330,9 @@ internal static class LlmChatRequestMapper
             call.Name,
             ParseArguments),
         ContentPart.ToolResult result => ReadToolResult(result.Value),
-        ContentPart.MediaRef media => new UriContent(new Uri(media.Value), null),
+        ContentPart.MediaRef media => media.Value.StartsWith("data:", StringComparison.OrdinalIgnoreCase)
+            ? new DataContent(media.Value)
+            : (AIContent)new UriContent(new Uri(media.Value), "application/octet-stream"),
         _ => throw new NotSupportedException($"Unsupported LLM history part: {part.GetType().Name}.")
     };
 
