@@ -60,6 +60,7 @@ internal static class ProjectIntelligenceQuickWorkItemWriter
         // work revision, or any malformed step, rejects the completion.
         if (input.ValueKind != JsonValueKind.Object
             || !input.TryGetProperty("expectedWorkRevision", out var revisionElement)
+            || revisionElement.ValueKind != JsonValueKind.Number
             || !revisionElement.TryGetInt64(out var expectedWorkRevision)
             || expectedWorkRevision < 1
             || !TryReadCompletionSteps(input, out var steps))
@@ -155,6 +156,7 @@ internal static class ProjectIntelligenceQuickWorkItemWriter
                 || !TryReadBoundedString(item, "stepId", 160, out var stepId)
                 || !seen.Add(stepId)
                 || !item.TryGetProperty("expectedRevision", out var revisionElement)
+                || revisionElement.ValueKind != JsonValueKind.Number
                 || !revisionElement.TryGetInt64(out var expectedRevision)
                 || expectedRevision < 1
                 || !item.TryGetProperty("evidence", out var evidenceArray)
@@ -172,6 +174,7 @@ internal static class ProjectIntelligenceQuickWorkItemWriter
                 if (reference.ValueKind != JsonValueKind.Object
                     || !TryReadBoundedString(reference, "evidenceId", MaxTodoWorkItems, out var evidenceId)
                     || !reference.TryGetProperty("evidenceRevision", out var evidenceRevisionElement)
+                    || evidenceRevisionElement.ValueKind != JsonValueKind.Number
                     || !evidenceRevisionElement.TryGetInt64(out var evidenceRevision)
                     || evidenceRevision < 1
                     || !evidenceRevisions.Add((evidenceId, evidenceRevision)))
