@@ -4,6 +4,7 @@ using Dramenex.CodeAgent.Runtime;
 using Dramenex.CodeAgent.Tools;
 using Dramenex.Stubs.Llm;
 using Dramenex.Wire;
+using Microsoft.Extensions.AI;
 using Xunit;
 
 namespace Dramenex.CodeAgent.Tests;
@@ -39,6 +40,29 @@ public sealed class SingleAgentTurnTests
     }
 
     [Fact]
+    public async Task Plan_revise_without_guidance_ends_the_turn_before_execution()
+    {
+        var workspace = Directory.CreateTempSubdirectory("dramenex-plan-").FullName;
+        try
+        {
+            await File.WriteAllTextAsync(Path.Combine(workspace, "Notes.cs"), "class Notes { }");
+            var options = new CodeAgentRunOptions { Model = "plan-model", WorkingDirectory = workspace, SessionId = "session-1" };
+            var session = new TestSession(planAnswer: new PlanReviewAnswer(PlanReviewDecision.Revise));
+            var mode = CodeAgentModeFactory.Create(session, options, new PlanAnswerClient(), [ReadFileTool.Build()]);
+
+            var events = new List<CodeAgentRuntimeEvent>();
+            await foreach (var evt in mode.RunTurnAsync(new CodeAgentTurn("turn-1", "Plan a tidy of Notes.cs", PermissionMode: "plan"), CancellationToken.None))
+                events.Add(evt);
+
+            Assert.Equal("plan.guidance-required", Assert.IsType<CodeAgentServiceEvent>(events.Last()).Code);
+        }
+        finally
+        {
+            Directory.Delete(workspace, recursive: true);
+        }
+    }
+
+    [Fact]
     public async Task Shell_tool_runs_a_writing_command_only_after_permission()
     {
         var workspace = Directory.CreateTempSubdirectory("dramenex-bash-").FullName;
@@ -66,7 +90,28 @@ public sealed class SingleAgentTurnTests
     private static ToolCallContext Context(string workspace, ICodeAgentSession session)
         => new() { WorkingDirectory = workspace, Session = session, CancellationToken = CancellationToken.None };
 
-    private sealed class TestSession(PermissionDecision decision = PermissionDecision.Deny) : ICodeAgentSession
+    /// <summary>Answers every request with the same grounded plan for Notes.cs.</summary>
+    private sealed class PlanAnswerClient : IChatClient
+    {
+        private const string Plan = "# Tidy Notes\n## Goal and scope\n- Tidy `Notes.cs`.\n## What I found\n- `Notes.cs:1` declares the class.\n"
+            + "## Proposed design\n- Keep one class.\n## Milestones\n1. Edit the class.\n## Files and changes\n1. `Notes.cs`: tidy the class.\n"
+            + "## Verification and acceptance\n- Build the project.\n## Risks and recovery\n- Revert the edit.\n## Decision log\n- Keep the name.\n";
+
+        public Task<ChatResponse> GetResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null, CancellationToken cancellationToken = default)
+            => Task.FromResult(new ChatResponse(new ChatMessage(ChatRole.Assistant, Plan)));
+
+        public async IAsyncEnumerable<ChatResponseUpdate> GetStreamingResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null,
+            [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken = default)
+        {
+            await Task.Yield();
+            yield return new ChatResponseUpdate(ChatRole.Assistant, Plan) { FinishReason = ChatFinishReason.Stop };
+        }
+
+        public object? GetService(Type serviceType, object? serviceKey = null) => null;
+        public void Dispose() { }
+    }
+
+    private sealed class TestSession(PermissionDecision decision = PermissionDecision.Deny, PlanReviewAnswer? planAnswer = null) : ICodeAgentSession
     {
         public List<PermissionRequest> PermissionRequests { get; } = [];
         public CancellationToken CurrentTurnToken => CancellationToken.None;
@@ -76,7 +121,8 @@ public sealed class SingleAgentTurnTests
             PermissionRequests.Add(request);
             return Task.FromResult(new PermissionAnswer(decision));
         }
-        public Task<PlanReviewAnswer> WaitPlanReviewAsync(PlanReviewRequest request, CancellationToken ct) => throw new NotSupportedException();
+        public Task<PlanReviewAnswer> WaitPlanReviewAsync(PlanReviewRequest request, CancellationToken ct)
+            => planAnswer is null ? throw new NotSupportedException() : Task.FromResult(planAnswer);
         public void SetTurnPermissionMode(string permissionMode) { }
         public Task<CodeAgentUserTurn> NextUserTurnAsync(CancellationToken ct) => throw new NotSupportedException();
         public CodeAgentTurnCancellationScope BeginTurn(CancellationToken hostToken) => new(CancellationTokenSource.CreateLinkedTokenSource(hostToken));

@@ -176,8 +176,8 @@ public sealed class SingleAgentChatMode : ICodeAgentMode, ICodeAgentCheckpointCo
 
                 // The plan outcome is read from the last collected event. AcceptPlanAsync adds
                 // nothing to the list, so an approved plan leaves it empty and falls through to
-                // execution. The text match covers the cancel milestone and the "Stopped after N
-                // plan revisions." warning.
+                // execution. The text match covers the cancel milestone, the "Stopped after N
+                // plan revisions." warning and the revise-without-guidance warning.
                 if (collectedPlanEvents.LastOrDefault() is CodeAgentPlanWorkspaceRequiredEvent)
                 {
                     yield break;
@@ -185,7 +185,8 @@ public sealed class SingleAgentChatMode : ICodeAgentMode, ICodeAgentCheckpointCo
 
                 if (collectedPlanEvents.LastOrDefault() is CodeAgentServiceEvent service &&
                     (service.Text.Contains("cancelled", StringComparison.OrdinalIgnoreCase) ||
-                     service.Text.Contains("revisions", StringComparison.OrdinalIgnoreCase)))
+                     service.Text.Contains("revisions", StringComparison.OrdinalIgnoreCase) ||
+                     service.Text.Contains("without guidance", StringComparison.OrdinalIgnoreCase)))
                 {
                     yield break;
                 }
