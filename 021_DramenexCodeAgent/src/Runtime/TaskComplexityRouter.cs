@@ -90,7 +90,7 @@ public sealed class TaskComplexityRouter
                 // An unparseable reply is treated like a failure and also ends at the default.
                 if (fromClassifier.HasValue) return Decision(fromClassifier.Value, "classifier");
             }
-            catch (OperationCanceledException) { throw; }
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { throw; }
             catch { /* fall through to the default below */ }
         }
 
