@@ -87,6 +87,23 @@ public sealed class SingleAgentTurnTests
         }
     }
 
+    [Fact]
+    public async Task Write_tool_permission_request_shows_json_content_as_sent()
+    {
+        var workspace = Directory.CreateTempSubdirectory("dramenex-write-").FullName;
+        try
+        {
+            using var input = JsonDocument.Parse("""{"path":"package.json","content":"{\"name\":\"demo\"}"}""");
+            var denying = new TestSession(PermissionDecision.Deny);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => WriteFileTool.Build().Execute(input.RootElement, Context(workspace, denying)));
+            Assert.Equal("""{"name":"demo"}""", Assert.Single(denying.PermissionRequests).Input["content"]);
+        }
+        finally
+        {
+            Directory.Delete(workspace, recursive: true);
+        }
+    }
+
     private static ToolCallContext Context(string workspace, ICodeAgentSession session)
         => new() { WorkingDirectory = workspace, Session = session, CancellationToken = CancellationToken.None };
 

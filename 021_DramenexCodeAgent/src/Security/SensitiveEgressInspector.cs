@@ -111,6 +111,7 @@ public static class SensitiveEgressInspector
             ArrayBufferWriter<byte> output = new();
             using Utf8JsonWriter writer = new(output);
             WriteRedactedJson(document.RootElement, writer, new ScanBudget(), 0, false);
+            writer.Flush();
             return Encoding.UTF8.GetString(output.WrittenSpan);
         }
         catch (InspectionBudgetException)
