@@ -21,8 +21,8 @@ public static partial class SensitiveValueDetector
         SlackTokenRegex(),
         JwtRegex(),
         BearerTokenRegex(),
-        AssignedSecretRegex(),
-        PrivateKeyRegex()
+        PrivateKeyRegex(),
+        AssignedSecretRegex()
     ];
 
     /// <summary>
