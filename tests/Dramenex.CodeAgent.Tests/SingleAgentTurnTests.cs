@@ -88,6 +88,23 @@ public sealed class SingleAgentTurnTests
     }
 
     [Fact]
+    public async Task Shell_tool_asks_before_a_git_command_that_creates_a_branch()
+    {
+        var workspace = Directory.CreateTempSubdirectory("dramenex-bash-").FullName;
+        try
+        {
+            using var input = JsonDocument.Parse("""{"command":"git branch topic"}""");
+            var denying = new TestSession(PermissionDecision.Deny);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => BashTool.Build().Execute(input.RootElement, Context(workspace, denying)));
+            Assert.Single(denying.PermissionRequests);
+        }
+        finally
+        {
+            Directory.Delete(workspace, recursive: true);
+        }
+    }
+
+    [Fact]
     public async Task Write_tool_permission_request_shows_json_content_as_sent()
     {
         var workspace = Directory.CreateTempSubdirectory("dramenex-write-").FullName;

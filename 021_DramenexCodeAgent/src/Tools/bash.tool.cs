@@ -268,7 +268,7 @@ public static class BashTool
         var trimmed = command.Trim();
         // A shell control character rules a command out before any prefix check, so "cat a > b"
         // and "ls; make" both need permission.
-        if (ContainsShellControl(trimmed)) return false;
+        if (ContainsShellControl(trimmed) || IsMutatingGitCommand(trimmed)) return false;
         return ReadOnlyPrefixes.Any(p => trimmed.Equals(p, StringComparison.Ordinal)
             || trimmed.StartsWith(p + " ", StringComparison.Ordinal));
     }
@@ -279,4 +279,25 @@ public static class BashTool
     /// </summary>
     private static bool ContainsShellControl(string command) =>
         command.IndexOfAny(['&', '|', ';', '>', '<', '`', '\n']) >= 0 || command.Contains("$(", StringComparison.Ordinal);
+
+    /// <summary>
+    /// Flags git branch, remote, diff, log and show forms that change repository state or write files.
+    /// </summary>
+    private static bool IsMutatingGitCommand(string command)
+    {
+        var args = command.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+        if (args.Length < 3 || args[0] != "git") return false;
+        var rest = args.Skip(2);
+        return args[1] switch
+        {
+            "branch" => rest.Any(a => !a.StartsWith('-')
+                || a.StartsWith("--set", StringComparison.Ordinal)
+                || a.StartsWith("--unset", StringComparison.Ordinal)
+                || a.StartsWith("--edit", StringComparison.Ordinal)),
+            "remote" => rest.Any(a => !a.StartsWith('-')),
+            "diff" => rest.Any(a => a.StartsWith("--o", StringComparison.Ordinal)),
+            "log" or "show" => rest.Any(a => a.StartsWith("--output", StringComparison.Ordinal)),
+            _ => false
+        };
+    }
 }
