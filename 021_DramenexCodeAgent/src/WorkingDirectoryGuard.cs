@@ -35,9 +35,12 @@ public static class WorkingDirectoryGuard
         // test for the root "/work".
         var prefix = rootFull + Path.DirectorySeparatorChar;
 
-        // The comparison ignores case on every platform.
-        if (!candidateFull.Equals(rootFull, StringComparison.OrdinalIgnoreCase) &&
-            !candidateFull.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+        // The comparison ignores case only on platforms whose file systems are usually case-insensitive.
+        var comparison = OperatingSystem.IsWindows() || OperatingSystem.IsMacOS()
+            ? StringComparison.OrdinalIgnoreCase
+            : StringComparison.Ordinal;
+        if (!candidateFull.Equals(rootFull, comparison) &&
+            !candidateFull.StartsWith(prefix, comparison))
         {
             throw new UnauthorizedAccessException($"Refusing to operate outside the session working directory: {resolved}");
         }
