@@ -371,6 +371,7 @@ public sealed class WindowsTaskSchedulerAutostartRegistrar : IDurableAutostartRe
       writer.WriteStartElement("Triggers");
       writer.WriteStartElement("LogonTrigger");
       writer.WriteElementString("Enabled", "true");
+      writer.WriteElementString("UserId", userId);
       writer.WriteEndElement();
       writer.WriteEndElement();
 
