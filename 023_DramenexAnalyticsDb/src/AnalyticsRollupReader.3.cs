@@ -579,9 +579,10 @@ public sealed partial class AnalyticsRollupReader(AnalyticsDbContext dbContext, 
             return ([], [], [], []);
         }
 
-        // A row is kept only if some sync level passes the caller's level filter, falls in the day
-        // range and has the same day, grain and sequence. Days are compared as ordinal strings, so
+        // A row is kept only if some sync level passes the caller's level filter and level count,
+        // falls in the day range and has the same day, grain and sequence. Days are compared as ordinal strings, so
         // range checks order correctly only while all days share one fixed-width format.
+        var recentLevels = GetRecentLevelsQuery(accountId, workspaceId, sinceDay, levelDateFilter, levelCount);
         IQueryable<SourceUsageBreakdownRow> query = GetFilteredSourceUsageQuery(
                 accountId,
                 workspaceId,
@@ -596,7 +597,8 @@ public sealed partial class AnalyticsRollupReader(AnalyticsDbContext dbContext, 
                 String.Compare(level.Day, sinceDay, StringComparison.Ordinal) >= 0 &&
                 String.Compare(level.Day, toDay, StringComparison.Ordinal) <= 0 &&
                 level.GrainMs == x.GrainMs &&
-                level.BriefSeq == x.BriefSeq));
+                level.BriefSeq == x.BriefSeq &&
+                recentLevels.Any(recent => recent.Day == level.Day && recent.GrainMs == level.GrainMs && recent.BriefSeq == level.BriefSeq)));
 
         List<SourceUsageBreakdownRow> rows = await query.ToListAsync(ct);
 
@@ -662,6 +664,7 @@ public sealed partial class AnalyticsRollupReader(AnalyticsDbContext dbContext, 
             int? levelCount,
             ProjectAnalyticsInsightFilters? filters,
             CancellationToken ct) {
+        var recentLevels = GetRecentLevelsQuery(accountId, workspaceId, sinceDay, levelDateFilter, levelCount);
         return await GetFilteredConsumptionQuery(
                 accountId,
                 workspaceId,
@@ -675,7 +678,8 @@ public sealed partial class AnalyticsRollupReader(AnalyticsDbContext dbContext, 
                 String.Compare(level.Day, sinceDay, StringComparison.Ordinal) >= 0 &&
                 String.Compare(level.Day, toDay, StringComparison.Ordinal) <= 0 &&
                 level.GrainMs == x.GrainMs &&
-                level.BriefSeq == x.BriefSeq))
+                level.BriefSeq == x.BriefSeq &&
+                recentLevels.Any(recent => recent.Day == level.Day && recent.GrainMs == level.GrainMs && recent.BriefSeq == level.BriefSeq)))
             .Select(x => new ProviderModelDuration(x.Provider, x.Model, x.DurationMs))
             .ToListAsync(ct);
     }
@@ -699,6 +703,7 @@ public sealed partial class AnalyticsRollupReader(AnalyticsDbContext dbContext, 
         // Take is applied to the day, work, provider and model groups ordered by total duration
         // across all items. Only the largest MaxWorkIds groups survive, so an item whose groups
         // all fall outside that cut has no duration entry.
+        var recentLevels = GetRecentLevelsQuery(accountId, workspaceId, sinceDay, levelDateFilter, levelCount);
         ItemUsageDuration[] usageDurations = await GetFilteredConsumptionQuery(
                 accountId,
                 workspaceId,
@@ -713,7 +718,8 @@ public sealed partial class AnalyticsRollupReader(AnalyticsDbContext dbContext, 
                 String.Compare(level.Day, sinceDay, StringComparison.Ordinal) >= 0 &&
                 String.Compare(level.Day, toDay, StringComparison.Ordinal) <= 0 &&
                 level.GrainMs == x.GrainMs &&
-                level.BriefSeq == x.BriefSeq))
+                level.BriefSeq == x.BriefSeq &&
+                recentLevels.Any(recent => recent.Day == level.Day && recent.GrainMs == level.GrainMs && recent.BriefSeq == level.BriefSeq)))
             .GroupBy(x => new { x.Day, x.WorkId, x.Provider, x.Model })
             .OrderByDescending(x => x.Sum(y => y.DurationMs))
             .ThenBy(x => x.Key.Provider)
@@ -733,7 +739,9 @@ public sealed partial class AnalyticsRollupReader(AnalyticsDbContext dbContext, 
                     group.First().Model,
                     group.Sum(x => x.DurationMs)))
                 .ToDictionary(x => ItemUsageKey(x.Day, x.WorkId), StringComparer.Ordinal),
-            usageDurations.ToDictionary(x => ItemUsageKey(x.Day, x.WorkId), StringComparer.Ordinal));
+            usageDurations
+                .GroupBy(x => ItemUsageKey(x.Day, x.WorkId), StringComparer.Ordinal)
+                .ToDictionary(group => group.Key, group => group.First(), StringComparer.Ordinal));
     }
 
     private async Task<Dictionary<string, LocalToolUsageTotals>> GetMatchingLocalToolUsageTotalsAsync(
@@ -752,6 +760,7 @@ public sealed partial class AnalyticsRollupReader(AnalyticsDbContext dbContext, 
             return [];
         }
 
+        var recentLevels = GetRecentLevelsQuery(accountId, workspaceId, sinceDay, levelDateFilter, levelCount);
         IQueryable<SourceToolUsageBreakdownRow> query = GetFilteredLocalToolUsageQuery(
                 accountId,
                 workspaceId,
@@ -766,7 +775,8 @@ public sealed partial class AnalyticsRollupReader(AnalyticsDbContext dbContext, 
                 String.Compare(level.Day, sinceDay, StringComparison.Ordinal) >= 0 &&
                 String.Compare(level.Day, toDay, StringComparison.Ordinal) <= 0 &&
                 level.GrainMs == x.GrainMs &&
-                level.BriefSeq == x.BriefSeq));
+                level.BriefSeq == x.BriefSeq &&
+                recentLevels.Any(recent => recent.Day == level.Day && recent.GrainMs == level.GrainMs && recent.BriefSeq == level.BriefSeq)));
 
         SourceToolUsageBreakdownRow[] rows = await query.ToArrayAsync(ct);
 
