@@ -201,6 +201,40 @@ public sealed partial class CellDbContext : DbContext
             })
                 .IsUnique()
                 .HasDatabaseName("IX_app_entitlements_Account_App_Package_Capability");
+            // NULLs never collide in a unique index, so rows lacking PackageDigest or
+            // ContributionId are kept unique by the filtered companions below.
+            entity.HasIndex(row => new
+            {
+                row.AccountId,
+                row.ApplicationId,
+                row.PackageId,
+                row.Capability,
+                row.ContributionId
+            })
+                .IsUnique()
+                .HasFilter("\"PackageDigest\" IS NULL AND \"ContributionId\" IS NOT NULL")
+                .HasDatabaseName("IX_app_entitlements_Account_App_Package_Capability_NoDigest");
+            entity.HasIndex(row => new
+            {
+                row.AccountId,
+                row.ApplicationId,
+                row.PackageId,
+                row.PackageDigest,
+                row.Capability
+            })
+                .IsUnique()
+                .HasFilter("\"PackageDigest\" IS NOT NULL AND \"ContributionId\" IS NULL")
+                .HasDatabaseName("IX_app_entitlements_Account_App_Package_Capability_NoContribution");
+            entity.HasIndex(row => new
+            {
+                row.AccountId,
+                row.ApplicationId,
+                row.PackageId,
+                row.Capability
+            })
+                .IsUnique()
+                .HasFilter("\"PackageDigest\" IS NULL AND \"ContributionId\" IS NULL")
+                .HasDatabaseName("IX_app_entitlements_Account_App_Package_Capability_NoDigestNoContribution");
             // Deleting an account deletes its entitlements with it.
             entity.HasOne(row => row.Account)
                 .WithMany()

@@ -153,6 +153,31 @@ public sealed class CellDatabaseEnsureTests : IDisposable
             Assert.Empty(context.Database.GetPendingMigrations());
         }
     }
+
+    // An entitlement without a package digest or contribution id is unique like any other, so a
+    // second identical row is refused.
+    [Fact]
+    public void Ensure_KeepsAnEntitlementWithoutDigestOrContributionUnique()
+    {
+        var options = new CellDatabaseOptions
+        {
+            HomeDirectory = _home,
+            DatabasePath = Path.Combine(_home, "dramenex.db"),
+            Provider = CellDatabaseProviderKind.Sqlite,
+        };
+        CellDatabaseBootstrap.Ensure(options);
+        using var context = new CellDbContext(CellDbContextFactory.CreateOptions(options));
+        context.Accounts.Add(new Dramenex.Cell.Db.Entities.CellAccount { Id = "acct_1", DisplayName = "A", CreatedAt = DateTimeOffset.UnixEpoch });
+        foreach (var id in new[] { "aet_1", "aet_2" })
+        {
+            context.AppEntitlements.Add(new Dramenex.Cell.Db.Entities.CellAppEntitlement
+            {
+                Id = id, AccountId = "acct_1", ApplicationId = "app.a", PackageId = "pkg", Capability = "workflows.read",
+            });
+        }
+
+        Assert.Throws<DbUpdateException>(() => context.SaveChanges());
+    }
 }
 
 public sealed class CellDatabasePostgresTests : IDisposable

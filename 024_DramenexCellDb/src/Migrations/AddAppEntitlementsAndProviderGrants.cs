@@ -87,13 +87,34 @@ namespace Dramenex.Cell.Db.Migrations
                 });
 
             // Both SQLite and PostgreSQL treat NULLs as distinct in unique indexes. Rows whose
-            // PackageDigest or ContributionId is NULL therefore never collide here, even when
-            // every other column matches.
+            // PackageDigest or ContributionId is NULL therefore never collide here, and the
+            // filtered indexes below keep those rows unique.
             migrationBuilder.CreateIndex(
                 name: "IX_app_entitlements_Account_App_Package_Capability",
                 table: "app_entitlements",
                 columns: new[] { "AccountId", "ApplicationId", "PackageId", "PackageDigest", "Capability", "ContributionId" },
                 unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_app_entitlements_Account_App_Package_Capability_NoDigest",
+                table: "app_entitlements",
+                columns: new[] { "AccountId", "ApplicationId", "PackageId", "Capability", "ContributionId" },
+                unique: true,
+                filter: "\"PackageDigest\" IS NULL AND \"ContributionId\" IS NOT NULL");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_app_entitlements_Account_App_Package_Capability_NoContribution",
+                table: "app_entitlements",
+                columns: new[] { "AccountId", "ApplicationId", "PackageId", "PackageDigest", "Capability" },
+                unique: true,
+                filter: "\"PackageDigest\" IS NOT NULL AND \"ContributionId\" IS NULL");
+
+            migrationBuilder.CreateIndex(
+                name: "IX_app_entitlements_Account_App_Package_Capability_NoDigestNoContribution",
+                table: "app_entitlements",
+                columns: new[] { "AccountId", "ApplicationId", "PackageId", "Capability" },
+                unique: true,
+                filter: "\"PackageDigest\" IS NULL AND \"ContributionId\" IS NULL");
 
             // This allows one grant per account, provider and application. All three columns are
             // non-null, so every duplicate is rejected.

@@ -167,6 +167,21 @@ namespace Dramenex.Cell.Db.Migrations
                         .IsUnique()
                         .HasDatabaseName("IX_app_entitlements_Account_App_Package_Capability");
 
+                    b.HasIndex("AccountId", "ApplicationId", "PackageId", "Capability", "ContributionId")
+                        .IsUnique()
+                        .HasDatabaseName("IX_app_entitlements_Account_App_Package_Capability_NoDigest")
+                        .HasFilter("\"PackageDigest\" IS NULL AND \"ContributionId\" IS NOT NULL");
+
+                    b.HasIndex("AccountId", "ApplicationId", "PackageId", "PackageDigest", "Capability")
+                        .IsUnique()
+                        .HasDatabaseName("IX_app_entitlements_Account_App_Package_Capability_NoContribution")
+                        .HasFilter("\"PackageDigest\" IS NOT NULL AND \"ContributionId\" IS NULL");
+
+                    b.HasIndex("AccountId", "ApplicationId", "PackageId", "Capability")
+                        .IsUnique()
+                        .HasDatabaseName("IX_app_entitlements_Account_App_Package_Capability_NoDigestNoContribution")
+                        .HasFilter("\"PackageDigest\" IS NULL AND \"ContributionId\" IS NULL");
+
                     b.ToTable("app_entitlements", null, t =>
                         {
                             t.HasCheckConstraint("CK_app_entitlements_flags", "\"Enabled\" IN (0, 1) AND \"CreatedAt\" >= 0 AND \"UpdatedAt\" >= \"CreatedAt\" AND (\"ExpiresAt\" IS NULL OR \"ExpiresAt\" >= \"CreatedAt\") AND (\"PackageDigest\" IS NULL OR (length(\"PackageDigest\") = 71 AND substr(\"PackageDigest\", 1, 7) = 'sha256:'))");
