@@ -106,7 +106,7 @@ public class CellDbContext : DbContext
             // while that delegation row exists.
             entity.HasOne(d => d.ApprovingPrincipal).WithMany().HasForeignKey(d => new { d.AccountId, d.ApprovingPrincipalId, d.ApprovingPrincipalKind }).OnDelete(DeleteBehavior.Restrict);
             entity.HasOne(d => d.RootPrincipal).WithMany().HasForeignKey(d => new { d.AccountId, d.RootPrincipalId, d.RootPrincipalKind }).OnDelete(DeleteBehavior.Restrict);
-            entity.HasOne(d => d.ApprovedPrincipal).WithMany().HasForeignKey(d => new { d.AccountId, d.ApprovedPrincipalId }).OnDelete(DeleteBehavior.Restrict);
+            entity.HasOne(d => d.ApprovedPrincipal).WithMany().HasForeignKey(d => new { d.AccountId, d.ApprovedPrincipalId, d.ApprovedPrincipalKind }).OnDelete(DeleteBehavior.Restrict);
         });
 
         modelBuilder.Entity<AuthOwnedIdentity>(entity =>
