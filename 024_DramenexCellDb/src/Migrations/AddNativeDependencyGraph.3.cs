@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Dramenex.Cell.Db.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(CellDbContext))]
-    [Migration("20260925050420_AddNativeDependencyGraph")]
     public partial class AddNativeDependencyGraph : Migration
     {
         /// <inheritdoc />
