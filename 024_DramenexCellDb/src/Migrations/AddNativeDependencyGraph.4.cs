@@ -38,6 +38,7 @@ namespace Dramenex.Cell.Db.Migrations
                 constraints: table =>
                 {
                     _ = table.PrimaryKey("PK_native_dependency_graph_generations", x => x.Id);
+                    _ = table.UniqueConstraint("AK_native_dependency_graph_generations_AccountId_Id", x => new { x.AccountId, x.Id });
                     // The prefixes are 6 characters, so a minimum length of 7 leaves at least one
                     // character after 'ndgen_' or 'ndrev_'. AccountId must be at least 5
                     // characters and cannot be the single '*'.
@@ -54,7 +55,7 @@ namespace Dramenex.Cell.Db.Migrations
                     // of prefix plus 64 after it.
                     _ = table.CheckConstraint(
                         "CK_native_dependency_graph_generations_digest",
-                        "length(\"Digest\") = 71 AND substr(\"Digest\", 1, 7) = 'sha256:' AND substr(replace(replace(replace(replace(replace(replace(replace(replace(replace(replace(replace(replace(replace(replace(replace(lower(\"Digest\"), '0', ''), '1', ''), '2', ''), '3', ''), '4', ''), '5', ''), '6', ''), '7', ''), '8', ''), '9', ''), 'a', ''), 'b', ''), 'c', ''), 'd', ''), 'e', ''), 'f', '') = ''");
+                        "length(\"Digest\") = 71 AND substr(\"Digest\", 1, 7) = 'sha256:' AND replace(replace(replace(replace(replace(replace(replace(replace(replace(replace(replace(replace(replace(replace(replace(replace(lower(substr(\"Digest\", 8)), '0', ''), '1', ''), '2', ''), '3', ''), '4', ''), '5', ''), '6', ''), '7', ''), '8', ''), '9', ''), 'a', ''), 'b', ''), 'c', ''), 'd', ''), 'e', ''), 'f', '') = ''");
                     // Two characters is the smallest possible object, "{}". After leading spaces
                     // are trimmed, the first character must open a JSON object. At most 1,000,000
                     // characters are allowed.
