@@ -14,7 +14,7 @@ namespace Dramenex.Cell.Db.Migrations;
 /// </summary>
 [DbContext(typeof(CellDbContext))]
 [Migration("20261009120000_AddWorkflowPackagePersistence")]
-public sealed class AddWorkflowPackagePersistence : Migration
+public sealed partial class AddWorkflowPackagePersistence : Migration
 {
     /// <inheritdoc />
     protected override void Up(MigrationBuilder migrationBuilder)
