@@ -72,7 +72,7 @@ public sealed class AddWorkflowRunNumbers : Migration
                 WHERE run."ExecutionSourceKind" = 'draft-snapshot'
             )
             UPDATE "workflow_vnext_runs"
-            SET "RunNumber" = (SELECT "Number" FROM numbered WHERE numbered."Id" = "workflow_vnext_runs"."Id")
+            SET "RunNumber" = COALESCE((SELECT "Number" FROM numbered WHERE numbered."Id" = "workflow_vnext_runs"."Id"), 0)
             WHERE "ExecutionSourceKind" = 'draft-snapshot';
             """);
         migrationBuilder.Sql(
