@@ -28,6 +28,7 @@ namespace Dramenex.Cell.Db.Migrations
                 type: "int",
                 nullable: false,
                 defaultValue: 0)
+                .Annotation("SqlServer:Identity", "1, 1")
                 .Annotation("Sqlite:Autoincrement", true);
 
             // The Up alterations on state, last_host, claim_owner, reclaim_policy and
