@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Dramenex.Cell.Db.Migrations;
 
 /// <inheritdoc />
-[DbContext(typeof(CellDbContext))]
-[Migration("20261002223256_AddWorkflowVNextDraftSourceForeignKeyIndexes")]
 public partial class AddWorkflowVNextDraftSourceForeignKeyIndexes : Migration
 {
     /// <inheritdoc />
