@@ -29,8 +29,8 @@ namespace Dramenex.Cell.Db.Migrations
                     EnvironmentId = table.Column<string>(type: "text", nullable: true),
                     IdempotencyKey = table.Column<string>(type: "text", nullable: false),
                     DefinitionFingerprint = table.Column<string>(type: "text", nullable: false),
-                    StartedAt = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: false),
-                    CompletedAt = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: true),
+                    StartedAt = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: false),
+                    CompletedAt = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: true),
                     RollbackRepairPlanId = table.Column<string>(type: "text", nullable: true)
                 },
                 constraints: table =>
@@ -49,7 +49,7 @@ namespace Dramenex.Cell.Db.Migrations
                     State = table.Column<string>(type: "text", nullable: false),
                     ClosedBy = table.Column<string>(type: "text", nullable: false),
                     ClosedByActorId = table.Column<string>(type: "text", nullable: true),
-                    ClosedAtUtc = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: true),
+                    ClosedAtUtc = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: true),
                     RequestHash = table.Column<string>(type: "text", nullable: false),
                     ExecutionRevision = table.Column<long>(type: "bigint", nullable: false),
                     ReducerCheckpointId = table.Column<string>(type: "text", nullable: false),
@@ -64,7 +64,7 @@ namespace Dramenex.Cell.Db.Migrations
                     TerminalCausesHash = table.Column<string>(type: "text", nullable: false),
                     FacetsHash = table.Column<string>(type: "text", nullable: false),
                     DecisionReasonsHash = table.Column<string>(type: "text", nullable: false),
-                    EvaluatedAtUtc = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: false),
+                    EvaluatedAtUtc = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: false),
                     DecisionReasonsJson = table.Column<string>(type: "text", nullable: true),
                     FacetsJson = table.Column<string>(type: "text", nullable: true),
                     CorrelationId = table.Column<string>(type: "text", nullable: true)
@@ -91,7 +91,7 @@ namespace Dramenex.Cell.Db.Migrations
                     AccessMode = table.Column<string>(type: "text", nullable: false),
                     RequiredForCompletion = table.Column<bool>(type: "boolean", nullable: false),
                     SnapshotHash = table.Column<string>(type: "text", nullable: false),
-                    CapturedAtUtc = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: false),
+                    CapturedAtUtc = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: false),
                     FrozenAggregateVersion = table.Column<long>(type: "bigint", nullable: false)
                 },
                 constraints: table =>
@@ -138,12 +138,12 @@ namespace Dramenex.Cell.Db.Migrations
                     ResponseRecallMode = table.Column<string>(type: "text", nullable: true),
                     EffectTimeoutObservability = table.Column<string>(type: "text", nullable: true),
                     DangerousEffectPolicy = table.Column<string>(type: "text", nullable: true),
-                    ClaimedAtUtc = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: false),
-                    RenewBy = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: false),
-                    DeadlineAt = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: false),
+                    ClaimedAtUtc = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: false),
+                    RenewBy = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: false),
+                    DeadlineAt = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: false),
                     State = table.Column<string>(type: "text", nullable: false),
-                    ExpiredAtUtc = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: true),
-                    AbandonedAtUtc = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: true),
+                    ExpiredAtUtc = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: true),
+                    AbandonedAtUtc = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: true),
                     AbandonReasonCodesJson = table.Column<string>(type: "text", nullable: true),
                     RepairReleaseState = table.Column<string>(type: "text", nullable: true),
                     RepairReleaseCode = table.Column<string>(type: "text", nullable: true),
@@ -157,8 +157,8 @@ namespace Dramenex.Cell.Db.Migrations
                     BrokerAdmissionIdempotencyKey = table.Column<string>(type: "text", nullable: true),
                     BrokerAdmissionId = table.Column<string>(type: "text", nullable: true),
                     WorkerDispatchLedgerEntryId = table.Column<string>(type: "text", nullable: true),
-                    BrokerAdmittedAtUtc = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: true),
-                    WorkerDispatchedAtUtc = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: true)
+                    BrokerAdmittedAtUtc = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: true),
+                    WorkerDispatchedAtUtc = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: true)
                 },
                 constraints: table =>
                 {
@@ -169,7 +169,7 @@ namespace Dramenex.Cell.Db.Migrations
                 name: "cell_protocol_heartbeats",
                 columns: table => new
                 {
-                    Sequence = table.Column<long>(type: "bigint", nullable: false)
+                    Sequence = table.Column<long>(type: "bigserial", nullable: false)
                         .Annotation("SqlServer:Identity", "1, 1"),
                     ProtocolHeartbeatId = table.Column<string>(type: "text", nullable: false),
                     StepAttemptId = table.Column<string>(type: "text", nullable: false),
@@ -177,9 +177,9 @@ namespace Dramenex.Cell.Db.Migrations
                     WorkerRunRegistrationVersion = table.Column<long>(type: "bigint", nullable: false),
                     ProtocolClaimId = table.Column<string>(type: "text", nullable: false),
                     HeartbeatSequence = table.Column<long>(type: "bigint", nullable: false),
-                    ObservedAtUtc = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: false),
-                    RenewBy = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: false),
-                    DeadlineAt = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: false),
+                    ObservedAtUtc = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: false),
+                    RenewBy = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: false),
+                    DeadlineAt = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: false),
                     CapabilityAssignmentVersion = table.Column<long>(type: "bigint", nullable: false),
                     PluginVersionFingerprint = table.Column<string>(type: "text", nullable: false),
                     AssignmentPolicyVersion = table.Column<long>(type: "bigint", nullable: false),
@@ -201,14 +201,14 @@ namespace Dramenex.Cell.Db.Migrations
                 name: "cell_protocol_receipts",
                 columns: table => new
                 {
-                    Sequence = table.Column<long>(type: "bigint", nullable: false)
+                    Sequence = table.Column<long>(type: "bigserial", nullable: false)
                         .Annotation("SqlServer:Identity", "1, 1"),
                     ProtocolReceiptId = table.Column<string>(type: "text", nullable: false),
                     StepAttemptId = table.Column<string>(type: "text", nullable: false),
                     ProtocolClaimId = table.Column<string>(type: "text", nullable: false),
                     ProtocolMessageId = table.Column<string>(type: "text", nullable: false),
                     ResultId = table.Column<string>(type: "text", nullable: false),
-                    AcknowledgedAtUtc = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: false),
+                    AcknowledgedAtUtc = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: false),
                     PayloadSha256 = table.Column<string>(type: "text", nullable: false),
                     ExpectedHashSetFingerprint = table.Column<string>(type: "text", nullable: false),
                     VerifiedHashSetFingerprint = table.Column<string>(type: "text", nullable: false),
@@ -229,13 +229,13 @@ namespace Dramenex.Cell.Db.Migrations
                     StateId = table.Column<string>(type: "text", nullable: false),
                     ExecutionId = table.Column<string>(type: "text", nullable: false),
                     Reason = table.Column<string>(type: "text", nullable: false),
-                    QuarantinedAtUtc = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: false),
+                    QuarantinedAtUtc = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: false),
                     PayloadHash = table.Column<string>(type: "text", nullable: false),
                     ReleaseStatus = table.Column<string>(type: "text", nullable: true),
                     InspectionCode = table.Column<string>(type: "text", nullable: true),
                     InspectionDetail = table.Column<string>(type: "text", nullable: true),
-                    ReleasedAtUtc = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: true),
-                    TurnedIntoRepairAtUtc = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: true)
+                    ReleasedAtUtc = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: true),
+                    TurnedIntoRepairAtUtc = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: true)
                 },
                 constraints: table =>
                 {
@@ -259,7 +259,7 @@ namespace Dramenex.Cell.Db.Migrations
                     AssignmentPolicyVersion = table.Column<long>(type: "bigint", nullable: false),
                     BrokerPolicyVersion = table.Column<long>(type: "bigint", nullable: false),
                     AssignmentProofJson = table.Column<string>(type: "text", nullable: true),
-                    AdmittedAtUtc = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: false)
+                    AdmittedAtUtc = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: false)
                 },
                 constraints: table =>
                 {
@@ -281,11 +281,11 @@ namespace Dramenex.Cell.Db.Migrations
                     RepairCapabilityId = table.Column<string>(type: "text", nullable: true),
                     RepairCapabilityVersionId = table.Column<string>(type: "text", nullable: true),
                     RequiredCapabilityVersion = table.Column<string>(type: "text", nullable: true),
-                    BudgetDeadlineUtc = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: false),
+                    BudgetDeadlineUtc = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: false),
                     MaxCount = table.Column<int>(type: "integer", nullable: false),
                     MaxDepth = table.Column<int>(type: "integer", nullable: false),
                     ForbiddenPayloadSignaturesJson = table.Column<string>(type: "text", nullable: true),
-                    RecordedAtUtc = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: false)
+                    RecordedAtUtc = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: false)
                 },
                 constraints: table =>
                 {
@@ -310,8 +310,8 @@ namespace Dramenex.Cell.Db.Migrations
                     ReducerCheckpointChangePermission = table.Column<string>(type: "text", nullable: false),
                     MaxCount = table.Column<int>(type: "integer", nullable: false),
                     MaxDepth = table.Column<int>(type: "integer", nullable: false),
-                    PerRepairDeadline = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: false),
-                    AggregateDeadline = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: false),
+                    PerRepairDeadline = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: false),
+                    AggregateDeadline = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: false),
                     ForbiddenSpawnRulesJson = table.Column<string>(type: "text", nullable: true),
                     ForbiddenPayloadSignaturesJson = table.Column<string>(type: "text", nullable: true)
                 },
@@ -333,7 +333,7 @@ namespace Dramenex.Cell.Db.Migrations
                     ProtocolClaimId = table.Column<string>(type: "text", nullable: false),
                     ProofClass = table.Column<string>(type: "text", nullable: false),
                     ExpectedEffectSetFingerprint = table.Column<string>(type: "text", nullable: false),
-                    StartedAtUtc = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: true),
+                    StartedAtUtc = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: true),
                     TerminalReasonCode = table.Column<string>(type: "text", nullable: false),
                     ProvenOutcome = table.Column<string>(type: "text", nullable: false),
                     ExecutionRevision = table.Column<long>(type: "bigint", nullable: false),
@@ -372,7 +372,7 @@ namespace Dramenex.Cell.Db.Migrations
                     StepAttemptId = table.Column<string>(type: "text", nullable: false),
                     DependencyReferenceId = table.Column<string>(type: "text", nullable: false),
                     SnapshotHash = table.Column<string>(type: "text", nullable: false),
-                    GrantedAtUtc = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: false),
+                    GrantedAtUtc = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: false),
                     ClaimSequence = table.Column<long>(type: "bigint", nullable: true)
                 },
                 constraints: table =>
@@ -398,7 +398,7 @@ namespace Dramenex.Cell.Db.Migrations
                 name: "cell_effect_external_reference_opinions",
                 columns: table => new
                 {
-                    Sequence = table.Column<long>(type: "bigint", nullable: false)
+                    Sequence = table.Column<long>(type: "bigserial", nullable: false)
                         .Annotation("SqlServer:Identity", "1, 1"),
                     OpinionId = table.Column<string>(type: "text", nullable: false),
                     StepAttemptId = table.Column<string>(type: "text", nullable: false),
@@ -409,7 +409,7 @@ namespace Dramenex.Cell.Db.Migrations
                     ProviderGenerationOrEpoch = table.Column<string>(type: "text", nullable: false),
                     TransportGeneration = table.Column<string>(type: "text", nullable: false),
                     EvidenceKind = table.Column<string>(type: "text", nullable: false),
-                    ObservedAtUtc = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: false),
+                    ObservedAtUtc = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: false),
                     PayloadHash = table.Column<string>(type: "text", nullable: false),
                     ObservationPrincipalFingerprint = table.Column<string>(type: "text", nullable: false),
                     ObservationAuthorityFingerprint = table.Column<string>(type: "text", nullable: false),
@@ -463,7 +463,7 @@ namespace Dramenex.Cell.Db.Migrations
                     ParticipantId = table.Column<string>(type: "text", nullable: false),
                     ObservedAggregateVersion = table.Column<long>(type: "bigint", nullable: false),
                     QuiesceToken = table.Column<string>(type: "text", nullable: false),
-                    ObservedAtUtc = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: false)
+                    ObservedAtUtc = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: false)
                 },
                 constraints: table =>
                 {
@@ -485,11 +485,11 @@ namespace Dramenex.Cell.Db.Migrations
                 name: "cell_administrative_state_transitions",
                 columns: table => new
                 {
-                    Sequence = table.Column<long>(type: "bigint", nullable: false)
+                    Sequence = table.Column<long>(type: "bigserial", nullable: false)
                         .Annotation("SqlServer:Identity", "1, 1"),
                     FromState = table.Column<string>(type: "text", nullable: true),
                     ToState = table.Column<string>(type: "text", nullable: false),
-                    RecordedAtUtc = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: false),
+                    RecordedAtUtc = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: false),
                     OperationId = table.Column<string>(type: "text", nullable: false)
                 },
                 constraints: table =>
@@ -560,7 +560,7 @@ namespace Dramenex.Cell.Db.Migrations
                     ReplayGuardStateFingerprint = table.Column<string>(type: "text", nullable: false),
                     State = table.Column<string>(type: "text", nullable: false),
                     PayloadMediaType = table.Column<string>(type: "text", nullable: false),
-                    ExpiresAtUtc = table.Column<DateTime>(type: "datetime2(3)", precision: 3, nullable: false),
+                    ExpiresAtUtc = table.Column<DateTime>(type: "timestamp(3) with time zone", precision: 3, nullable: false),
                     CorrelationId = table.Column<string>(type: "text", nullable: true)
                 },
                 constraints: table =>
