@@ -9,7 +9,7 @@ namespace Dramenex.Cell.Db.Migrations
 {
     [DbContext(typeof(CellDbContext))]
     [Migration("20260914213754_AddWorkflowVNextPersistence")]
-    public class AddWorkflowVNextPersistence : Migration
+    public partial class AddWorkflowVNextPersistence : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)
         {
