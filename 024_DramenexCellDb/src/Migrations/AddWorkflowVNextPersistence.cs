@@ -1,4 +1,5 @@
 using Dramenex.Cell.Db;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
@@ -18,7 +19,9 @@ namespace Dramenex.Cell.Db.Migrations
             // IF EXISTS lets the rollback continue on a database where the trigger was never
             // created.
             migrationBuilder.Sql(
-                "DROP TRIGGER IF EXISTS TR_workflow_vnext_published_versions_immutable;");
+                migrationBuilder.IsNpgsql()
+                    ? "DROP TRIGGER IF EXISTS TR_workflow_vnext_published_versions_immutable ON workflow_vnext_published_versions;"
+                    : "DROP TRIGGER IF EXISTS TR_workflow_vnext_published_versions_immutable;");
 
             // Tables are dropped dependents first, ending with published versions and then
             // definitions. Any table added later that refers to these must be dropped above them.
