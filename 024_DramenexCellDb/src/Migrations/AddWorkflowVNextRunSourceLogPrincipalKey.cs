@@ -34,14 +34,17 @@ namespace Dramenex.Cell.Db.Migrations
 
             // Restore the immutability trigger that the SQLite-rebuild path
             // would have cascade-dropped alongside the original table.
-            migrationBuilder.Sql(
-                """
-                CREATE TRIGGER IF NOT EXISTS TR_workflow_vnext_log_records_immutable
-                BEFORE UPDATE ON workflow_vnext_log_records
-                BEGIN
-                    SELECT RAISE(ABORT, 'log_record_immutable');
-                END;
-                """);
+            if (migrationBuilder.ActiveProvider == "Microsoft.EntityFrameworkCore.Sqlite")
+            {
+                migrationBuilder.Sql(
+                    """
+                    CREATE TRIGGER IF NOT EXISTS TR_workflow_vnext_log_records_immutable
+                    BEFORE UPDATE ON workflow_vnext_log_records
+                    BEGIN
+                        SELECT RAISE(ABORT, 'log_record_immutable');
+                    END;
+                    """);
+            }
         }
     }
 }
