@@ -5,8 +5,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Dramenex.Cell.Db.Migrations
 {
-    [DbContext(typeof(CellDbContext))]
-    [Migration("20261002167000_AllowWorkflowVNextSubworkflowRunOrigin")]
     public partial class AllowWorkflowVNextSubworkflowRunOrigin : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)
