@@ -180,6 +180,8 @@ public sealed class NativeDependencyGraphRepository
         }
         catch (DbUpdateConcurrencyException)
         {
+            // Detach the rejected pointer so later reads and saves on this context start fresh.
+            _context.Entry(pointer).State = EntityState.Detached;
             // The current pointer was not read, so the active id is null, the phase is "unknown"
             // and the revision echoes the caller's value.
             return new NativeDependencyCasResult(NativeDependencyCasOutcome.Stale, null, "unknown", expectedRevision, "Concurrent update; pointer is stale.");
@@ -218,7 +220,7 @@ public sealed class NativeDependencyGraphRepository
 
         // The binding row is saved in the same SaveChangesAsync as the pointer update, so both
         // persist or neither does.
-        _context.NativeDependencyGenerationBindings.Add(new CellNativeDependencyGenerationBinding
+        var binding = _context.NativeDependencyGenerationBindings.Add(new CellNativeDependencyGenerationBinding
         {
             Id = NewBindingId(),
             AccountId = accountId,
@@ -235,6 +237,8 @@ public sealed class NativeDependencyGraphRepository
         }
         catch (DbUpdateConcurrencyException)
         {
+            binding.State = EntityState.Detached;
+            _context.Entry(pointer).State = EntityState.Detached;
             return new NativeDependencyCasResult(NativeDependencyCasOutcome.Stale, null, "unknown", expectedRevision, "A concurrent promotion won the race; this attempt is stale.");
         }
         return new NativeDependencyCasResult(NativeDependencyCasOutcome.Applied, candidateGenerationId, "active", pointer.Revision, "Promoted.");

@@ -178,6 +178,35 @@ public sealed class CellDatabaseEnsureTests : IDisposable
 
         Assert.Throws<DbUpdateException>(() => context.SaveChanges());
     }
+
+    // A promotion that lost the race on one context can be retried there with the current
+    // revision; the lost attempt leaves nothing behind to save again.
+    [Fact]
+    public async Task PromotionRetriedAfterALostRace_IsApplied()
+    {
+        var options = new CellDatabaseOptions
+        {
+            HomeDirectory = _home,
+            DatabasePath = Path.Combine(_home, "dramenex.db"),
+            Provider = CellDatabaseProviderKind.Sqlite,
+        };
+        CellDatabaseBootstrap.Ensure(options);
+        using var first = new CellDbContext(CellDbContextFactory.CreateOptions(options));
+        using var second = new CellDbContext(CellDbContextFactory.CreateOptions(options));
+        first.Accounts.Add(new Dramenex.Cell.Db.Entities.CellAccount { Id = "acct_1", DisplayName = "A", CreatedAt = DateTimeOffset.UnixEpoch });
+        await first.SaveChangesAsync();
+        var mine = new NativeDependencyGraphRepository(first);
+        var theirs = new NativeDependencyGraphRepository(second);
+        var generation = await theirs.CreateCandidateGenerationAsync("acct_1", "app", [], 1, 1);
+        var revision = (await mine.GetOrCreatePointerAsync("acct_1", "app", 1)).Revision;
+
+        Assert.Equal(NativeDependencyCasOutcome.Applied, (await theirs.TryPromoteGenerationAsync("acct_1", "app", generation.Id, revision, 2)).Outcome);
+        Assert.Equal(NativeDependencyCasOutcome.Stale, (await mine.TryPromoteGenerationAsync("acct_1", "app", generation.Id, revision, 3)).Outcome);
+        var retry = await mine.TryPromoteGenerationAsync("acct_1", "app", generation.Id, revision + 1, 4);
+
+        Assert.Equal(NativeDependencyCasOutcome.Applied, retry.Outcome);
+        Assert.Equal(2, await second.NativeDependencyGenerationBindings.CountAsync());
+    }
 }
 
 public sealed class CellDatabasePostgresTests : IDisposable
