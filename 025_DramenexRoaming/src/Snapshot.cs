@@ -250,7 +250,7 @@ public static class WorkspaceSnapshotter
     }
 
     /// <summary>
-    /// A snapshot is thin only when the revision is already present on a remote-tracking branch;
+    /// A snapshot is thin only when the revision is already on a tracking branch of the first remote;
     /// otherwise any locally committed revision must travel as a bundle in thick mode.
     /// </summary>
     private static async Task<(WorkspaceSnapshotMode Mode, string? RemoteUrl)> ResolveModeAsync(
@@ -278,9 +278,9 @@ public static class WorkspaceSnapshotter
             ? urlResult.Stdout.Trim()
             : null;
 
-        // Remote-tracking branches of every remote are checked as last fetched, but the URL comes
-        // from the first remote only. A thick result still carries that URL.
-        var branchMatch = await GitCli.RunAsync(workingDirectory, ["branch", "-r", "--contains", headSha], ct).ConfigureAwait(false);
+        // Only the first remote's tracking branches are checked, as last fetched, since the URL
+        // comes from that remote. A thick result still carries that URL.
+        var branchMatch = await GitCli.RunAsync(workingDirectory, ["branch", "-r", "--contains", headSha, "--list", firstRemote + "/*"], ct).ConfigureAwait(false);
         return branchMatch.Success
                && !string.IsNullOrWhiteSpace(branchMatch.Stdout)
                && remoteUrl != null

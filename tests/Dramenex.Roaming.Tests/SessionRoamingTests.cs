@@ -53,6 +53,30 @@ public sealed class SessionRoamingTests : IDisposable
         Assert.Contains("staged.txt", Git(writer.Workspace, "diff", "--cached", "--name-only"));
     }
 
+    [Fact]
+    public async Task HeadOnlyOnSecondRemoteTravelsThickAndRestores()
+    {
+        var source = Directory.CreateDirectory(Path.Combine(root, "source")).FullName;
+        Git(source, "init", "-q");
+        foreach (var (remote, file) in new[] { ("a", "one.txt"), ("b", "two.txt") })
+        {
+            File.WriteAllText(Path.Combine(source, file), file);
+            Git(source, "add", file);
+            Git(source, "-c", "user.name=t", "-c", "user.email=t@example.com", "commit", "-qm", file);
+            Git(root, "init", "-q", "--bare", remote + ".git");
+            Git(source, "remote", "add", remote, Path.Combine(root, remote + ".git"));
+            Git(source, "push", "-q", remote, "HEAD:refs/heads/main");
+        }
+
+        var reader = new Reader(new RoamingSessionData { Session = new ResumeBundleSession { Metadata = "m", Kind = "code" }, Messages = [], WorkspaceCwd = source, ProjectId = "p1", ProjectTitle = "P" });
+        var roaming = new SessionRoamingService();
+        var exported = Path.Combine(root, "bundle-out");
+        Assert.Equal(WorkspaceSnapshotMode.Thick, (await roaming.ExportAsync(reader, "s1", exported, 1700000000000, CancellationToken.None)).Mode);
+        var writer = new Writer(Path.Combine(root, "target"));
+        await roaming.ImportAsync(writer, exported, CancellationToken.None);
+        Assert.Equal("two.txt", File.ReadAllText(Path.Combine(writer.Workspace, "two.txt")));
+    }
+
     private static string Git(string cwd, params string[] args)
     {
         var info = new ProcessStartInfo("git") { WorkingDirectory = cwd, RedirectStandardOutput = true };
