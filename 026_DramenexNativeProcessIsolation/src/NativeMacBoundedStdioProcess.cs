@@ -162,10 +162,10 @@ public sealed class NativeMacBoundedStdioProcess : INativeBoundedStdioProcess
 
                 var argvList = new List<string> { executablePath };
                 argvList.AddRange(arguments);
-                var argv = argvList.ToArray();
+                var argv = argvList.Append(null!).ToArray();
                 // The list becomes the child's whole environment; only the variables listed here
                 // reach it.
-                var envp = environment.Select(kv => kv.Key + "=" + kv.Value).ToArray();
+                var envp = environment.Select(kv => kv.Key + "=" + kv.Value).Append(null!).ToArray();
 
                 // This is the last point where cancellation can stop the launch; after posix_spawn
                 // returns, the token is ignored.
