@@ -39,7 +39,7 @@ internal sealed class NativeMxcLinuxAppendTailStream(SafeFileHandle handle, Func
                 if (read > 0) { _offset += read; return read; }
             }
             var status = readStatus(cancellationToken);
-            if (status.State is "completed" or "failed") return 0;
+            if (status.State is "completed" or "failed") { if (RandomAccess.GetLength(handle) > _offset) continue; return 0; }
             // Only ready-gated and released mean still running; any other state is an error.
             if (status.State is not "ready-gated" and not "released") throw new IOException("mxc_status_state_invalid");
             if (readEmptyDocument() is not null) return 0;
