@@ -71,8 +71,8 @@ public static partial class NativeMxcLinuxSupervisor
         var currentGroupMapPath = $"/proc/{supervisorPid}/gid_map";
         var currentUserId = TranslateCurrentId(Getuid(), currentUserMapPath, "uid");
         var currentGroupId = TranslateCurrentId(Getgid(), currentGroupMapPath, "gid");
-        VerifyEffectiveStatusId(status, "Uid", currentUserId, 1, "uid");
-        VerifyEffectiveStatusId(status, "Gid", currentGroupId, 1, "gid");
+        VerifyEffectiveStatusId(status, "Uid", Getuid(), 1, "uid");
+        VerifyEffectiveStatusId(status, "Gid", Getgid(), 1, "gid");
         VerifyTargetIdMap($"/proc/{pid}/uid_map", obs.UserId, currentUserId, currentUserMapPath, "uid");
         VerifyTargetIdMap($"/proc/{pid}/gid_map", obs.GroupId, currentGroupId, currentGroupMapPath, "gid");
 
