@@ -1,5 +1,5 @@
 // Stand-in for the SIPSorcery WebRTC library, which no package registry here serves. It holds only
-// the members the daemon's tunnel (015 Tunnel/TunnelPeer.cs) calls. Offers and answers are plain
+// the members the daemon's tunnel (Dramenex.Daemon Tunnel/TunnelPeer.cs) calls. Offers and answers are plain
 // SDP without transport, no ICE candidate is gathered, and no peer connection or data channel
 // ever opens: connectionState stays "new", readyState stays "connecting", and send reports
 // "not connected". The tunnel therefore runs its signaling but carries no data.

@@ -10,12 +10,12 @@ using Xunit;
 namespace Dramenex.Cmd.Commands.Tests;
 
 /// <summary>
-/// Runs the built <c>dramenex</c> (012's output folder) as a user would: a started cell, a native
+/// Runs the built <c>dramenex</c> (Dramenex.Code.Server's output folder) as a user would: a started cell, a native
 /// account that approves the pairing, and each verb with its own DRAMENEX_HOME_DIR.
 /// </summary>
 public sealed class BuiltProgramTests
 {
-    private static readonly string Bin = Path.Combine(FindCheckout(), "012_DramenexCodeServer", "bin", "Debug", "net10.0");
+    private static readonly string Bin = Path.Combine(FindCheckout(), "Dramenex.Code.Server", "bin", "Debug", "net10.0");
 
     [Fact]
     public async Task LinkedMachineRunsItsDaemonOnTheCellsHub()

@@ -5,7 +5,7 @@ using Xunit;
 namespace Dramenex.Cmd.Commands.Tests;
 
 /// <summary>
-/// The README's install: 012 published as one self-contained file, `dramenex install --apply` from that publish, then
+/// The README's install: Dramenex.Code.Server published as one self-contained file, `dramenex install --apply` from that publish, then
 /// the installed `dramenex doctor`.
 /// </summary>
 public sealed class InstallFromPublishTests
@@ -19,7 +19,7 @@ public sealed class InstallFromPublishTests
         var installDir = Path.Combine(Directory.CreateTempSubdirectory("dramenex-install-").FullName, "bin");
         var home = Directory.CreateTempSubdirectory("dramenex-install-home-").FullName;
 
-        var published = await RunAsync("dotnet", home, "publish", Path.Combine(checkout.FullName, "012_DramenexCodeServer"), "-c", "Release",
+        var published = await RunAsync("dotnet", home, "publish", Path.Combine(checkout.FullName, "Dramenex.Code.Server"), "-c", "Release",
             "-r", RuntimeInformation.RuntimeIdentifier, "--self-contained", "-p:PublishSingleFile=true",
             "-p:IncludeNativeLibrariesForSelfExtract=true", "-o", publish,
             // Its own bin and obj, so the publish's restore leaves the checkout's build of the other tests alone.

@@ -238,8 +238,8 @@ public sealed class ProviderTests : IDisposable
     internal static string PglitePackage()
     {
         var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(root.FullName, "012_DramenexCodeServer"))) root = root.Parent!;
-        var package = Path.Combine(root.FullName, "012_DramenexCodeServer", "packages", "lanvedor-pglite");
+        while (!Directory.Exists(Path.Combine(root.FullName, "Dramenex.Code.Server"))) root = root.Parent!;
+        var package = Path.Combine(root.FullName, "Dramenex.Code.Server", "packages", "lanvedor-pglite");
         // The memory worker's cell asks for it too: one npm ci at a time.
         lock (NpmInstall)
         {
