@@ -8,7 +8,7 @@ using Dramenex.Extensions.Abstractions.Filesystem;
 namespace Dramenex.Extensions.Broker;
 
 /// <summary>
-/// Phase 79: broker-owned filesystem watch registry (signal-only).
+/// Broker-owned filesystem watch registry (signal-only).
 /// Emits at most the metadata kind + relative path in the event payload — never file contents.
 /// </summary>
 public sealed record ExtensionFilesystemWatchChange(string WatchId, string Handle, string ExtensionId, string AccountId, string Root, string Path, string Kind, string? OldPath = null);
@@ -52,8 +52,8 @@ public sealed class ExtensionFilesystemWatchStore
         return handle;
     }
 
-    // Phase 81.8: re-bind after an optional broker restart for the sidecar's own tokens. Requires the
-    // observing install digest to still match the handle — the phase-81.8 re-validation refusal.
+    // Re-bind after an optional broker restart for the sidecar's own tokens. Requires the
+    // observing install digest to still match the handle — otherwise the re-validation refuses it.
     public bool TryBindExisting(string handle, string extensionId, string accountId, string root, string? applicationId = null, string? principalId = null, string? digest = null, string? contributionId = null, string? resourceGrantId = null, long? expiresAt = null)
     {
         if (string.IsNullOrWhiteSpace(handle) || !ExtensionFilesystemPaths.TryNormalize(root, out var normalizedRoot)) return false;
@@ -105,7 +105,7 @@ public sealed class ExtensionFilesystemWatchStore
     }
 
     /// <summary>
-    /// Phase 80.86/80.96: attach a bounded host-OS file watcher that drives the same
+    /// Attach a bounded host-OS file watcher that drives the same
     /// logical notification pipeline as TryNotify. Logical paths never expose the absolute
     /// scope root to extensions; macOS is reported unsupported.
     /// </summary>
@@ -136,7 +136,7 @@ public sealed class ExtensionFilesystemWatchStore
         return removed;
     }
 
-    // Phase 79 broker lifecycle hooks: drop watches/handles on uninstall/stop or TTL-expire.
+    // Broker lifecycle hooks: drop watches/handles on uninstall/stop or TTL-expire.
     public int Evict(string? accountId = null, string? packageId = null, string? digest = null)
     {
         var evicted = 0;
@@ -192,7 +192,7 @@ public sealed class ExtensionFilesystemWatchStore
         if (!string.IsNullOrWhiteSpace(digest) && !SameOptional(watch.Digest, digest)) return false;
         if (!ExtensionFilesystemPaths.IsAllowedWatchKind(kind)) return false;
         if (!ExtensionFilesystemPaths.IsWithinRoot(path, watch.Root)) return false;
-        // Phase 80.90: grant-lint defense in depth — even a watch on the install root must not observe
+        // Grant-lint defense in depth — even a watch on the install root must not observe
         // infra/control paths from the account root.
         if (watch.AuthorizedRoots is { Count: > 0 } && !ExtensionFilesystemPaths.IsWithinAny(path, watch.AuthorizedRoots)) return false;
         if (!watch.Recursive && !ExtensionFilesystemPaths.IsDirectChildOrSelf(path, watch.Root)) return false;
@@ -240,7 +240,7 @@ public sealed class ExtensionFilesystemWatchStore
         return count;
     }
 
-    // Phase 79 notification flood protection: fixed one-minute window per (account, extension).
+    // Notification flood protection: fixed one-minute window per (account, extension).
     bool TryAdmitNotifyRate(string accountId, string packageId)
     {
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
@@ -276,7 +276,7 @@ public sealed class ExtensionFilesystemWatchStore
 }
 
 /// <summary>
-/// Phase 80.86/80.96: a per-watch native filesystem observer (via <see cref="FileSystemWatcher"/>).
+/// A per-watch native filesystem observer (via <see cref="FileSystemWatcher"/>).
 /// It feeds only the logical relative event into <see cref="ExtensionFilesystemWatchStore.TryNotify"/>:
 /// the digest/handle/grant/authorized-root checks and 120/min rate limiting stay behind that store path,
 /// while same-kind·path/time coalescing happens here, so the observer never enables broad read or

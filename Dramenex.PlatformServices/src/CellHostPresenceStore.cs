@@ -3,7 +3,7 @@ using System.Text.Json;
 
 namespace Dramenex.PlatformServices;
 
-/// <summary>Filesystem-backed liveness for the cell host (#1037). Primary: heartbeat file.</summary>
+/// <summary>Filesystem-backed liveness for the cell host. Primary: heartbeat file.</summary>
 public sealed class CellHostPresenceStore : IDisposable
 {
     public static readonly TimeSpan HeartbeatInterval = TimeSpan.FromSeconds(5);

@@ -2,7 +2,7 @@ using System.Diagnostics;
 
 namespace Dramenex.PlatformServices;
 
-/// <summary>Interactive GUI session → cell host must own the daemon (#1023, #1036).</summary>
+/// <summary>Interactive GUI session → cell host must own the daemon.</summary>
 public static class DesktopDaemonPolicy
 {
     public const string GuardViolationMessage =

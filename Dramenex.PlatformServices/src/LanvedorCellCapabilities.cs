@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace Dramenex.PlatformServices;
 
-/// <summary>Client-side reader for pgvector memory backend capability (ADR #1023).</summary>
+/// <summary>Client-side reader for pgvector memory backend capability.</summary>
 public static class LanvedorCellCapabilities
 {
     public const string PgliteCapabilityFileName = ".pglite-capability";

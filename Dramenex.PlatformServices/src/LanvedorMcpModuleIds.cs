@@ -2,7 +2,7 @@ namespace Dramenex.PlatformServices;
 
 /// <summary>
 /// Well-known system-core MCP module slugs and stable mcp.json server names/routes.
-/// Route prefix uses hyphens (not dots) to avoid ASP.NET subdomain host binding (#1045).
+/// Route prefix uses hyphens (not dots) to avoid ASP.NET subdomain host binding.
 /// </summary>
 public static class LanvedorMcpModuleIds
 {
@@ -14,7 +14,7 @@ public static class LanvedorMcpModuleIds
     /// </summary>
     public const string MemoryRoutePrefix = "/" + MemoryServerName;
 
-    /// <summary>System-core MCP slugs expected on dramenex cell (#842).</summary>
+    /// <summary>System-core MCP slugs expected on dramenex cell.</summary>
     public static IReadOnlyList<string> All { get; } =
     [
         Memory
