@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 namespace Dramenex.Roaming;
 
 /// <summary>
-/// Reads and writes a resume bundle on disk (spec section 2.6):
+/// Reads and writes a resume bundle on disk:
 /// <c>manifest.json</c>, <c>session.json</c>, <c>messages.jsonl</c> and the
 /// <c>snapshot/</c> workspace directory, all inside one self-contained,
 /// transferable folder.

@@ -1,7 +1,7 @@
 namespace Dramenex.Roaming;
 
 /// <summary>
-/// Application-level session roaming (spec section 7.2): exports a native
+/// Application-level session roaming: exports a native
 /// session into a self-contained resume bundle directory and imports one back
 /// into the native store.
 /// </summary>

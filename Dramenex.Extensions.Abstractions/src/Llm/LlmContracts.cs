@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 namespace Dramenex.Extensions.Abstractions.Llm;
 
 /// <summary>
-/// One normalized message: a role plus ordered typed content parts (M1-001).
+/// One normalized message: a role plus ordered typed content parts.
 /// </summary>
 public sealed record LlmMessage(
     string Role,

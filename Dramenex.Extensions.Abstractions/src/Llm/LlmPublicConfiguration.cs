@@ -1,7 +1,7 @@
 namespace Dramenex.Extensions.Abstractions.Llm;
 
 /// <summary>
-/// Public configuration for LLM providers (M1-009). Provider API keys are never written here;
+/// Public configuration for LLM providers. Provider API keys are never written here;
 /// only secret references are.
 /// </summary>
 public static class LlmPublicConfiguration
@@ -10,7 +10,7 @@ public static class LlmPublicConfiguration
     public const string SecretRefPrefix = "secret-ref:";
 
     /// <summary>
-    /// Builds the safe public configuration document for an LLM provider (M1-009): a flat JSON
+    /// Builds the safe public configuration document for an LLM provider: a flat JSON
     /// object mapping every required key to its opaque <c>secret-ref:</c> identifier, so reading
     /// configuration can never reveal a raw key.
     /// </summary>

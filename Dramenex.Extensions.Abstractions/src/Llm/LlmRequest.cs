@@ -2,7 +2,7 @@ namespace Dramenex.Extensions.Abstractions.Llm;
 
 /// <summary>
 /// Normalized request frame owned by an Abstractions-only downstream consumer such as an Agent
-/// module (M1-003). The provider-agnostic payload a consumer hands to the LLM service.
+/// module. The provider-agnostic payload a consumer hands to the LLM service.
 /// </summary>
 public sealed record LlmRequest(
     string RequestId,

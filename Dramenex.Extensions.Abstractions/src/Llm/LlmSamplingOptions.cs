@@ -1,7 +1,7 @@
 namespace Dramenex.Extensions.Abstractions.Llm;
 
 /// <summary>
-/// Provider-neutral sampling controls (M1-003). Every value is nullable: an unset value defers
+/// Provider-neutral sampling controls. Every value is nullable: an unset value defers
 /// to the provider's own default.
 /// </summary>
 public sealed record LlmSamplingOptions(
