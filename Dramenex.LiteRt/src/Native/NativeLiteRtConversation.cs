@@ -94,9 +94,8 @@ internal sealed class NativeLiteRtConversation : IDisposable
             // handle now owns.
             rawConversation = 0;
             ownsEngineReference = false;
-            var conversation = new NativeLiteRtConversation(
+            return new NativeLiteRtConversation(
                 api, handle, contextTokenLimit, request.MaxOutputTokens, isGpuBackend, payload.CurrentMessageJson, onDisposed);
-            return conversation;
         }
         catch
         {

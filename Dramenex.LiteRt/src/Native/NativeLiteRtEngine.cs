@@ -122,8 +122,7 @@ public sealed class NativeLiteRtEngine : ILocalLiteRtEngine, ILocalLiteRtStructu
             // The raw result is wrapped right away so it is freed even if reading the count
             // throws.
             using var result = new SafeTokenizeResultHandle(api, rawResult);
-            var tokenCount = api.TokenizeResultGetNumTokens(result.DangerousGetHandle());
-            return tokenCount;
+            return api.TokenizeResultGetNumTokens(result.DangerousGetHandle());
         }
         finally
         {
