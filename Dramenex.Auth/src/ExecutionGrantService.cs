@@ -623,11 +623,11 @@ public sealed class ExecutionGrantService(
         try{var current=await authority.ResolveForIssueAsync(workflowCaller,selector,cancellationToken).ConfigureAwait(false);stillCurrent=current is not null&&IsValidResultConsumerBinding(workflowCaller,selector,current)&&SameResultConsumerBinding(record.Binding,current)&&await authority.IsCurrentAsync(current,cancellationToken).ConfigureAwait(false);}catch(OperationCanceledException) when(cancellationToken.IsCancellationRequested){throw;}catch{return null;}
         // A definite mismatch revokes the grant before returning null.
         if(!stillCurrent){await database.RevokeWorkflowRunResultConsumerExecutionGrantAsync(record.Binding.AccountId,record.Binding.RunId,record.Id,record.GrantGeneration,"workflow-authority-revoked",DateTimeOffset.UtcNow,CancellationToken.None).ConfigureAwait(false);return null;}
-        var now=DateTimeOffset.UtcNow;var current2=await database.GetActiveWorkflowRunResultConsumerExecutionGrantByIdAsync(workflowCaller,record.Id,now,cancellationToken).ConfigureAwait(false);
+        var now=DateTimeOffset.UtcNow;var currentRecord=await database.GetActiveWorkflowRunResultConsumerExecutionGrantByIdAsync(workflowCaller,record.Id,now,cancellationToken).ConfigureAwait(false);
         // Re-read and require the whole row unchanged, so a concurrent revoke, renewal or reissue
         // is noticed.
-        if(current2 is null||!IsResultConsumerRecord(workflowCaller,current2,operation,expectedTokenHash,suppliedFence,now)||!SameResultConsumerRecord(record,current2))return null;
-        return new("result-consumer",current2.Id,current2.GrantGeneration,current2.Binding,current2.ExpiresAt,current2.AccountSecurityVersion,current2.PolicyVersion,current2.MachineCredentialVersion);
+        if(currentRecord is null||!IsResultConsumerRecord(workflowCaller,currentRecord,operation,expectedTokenHash,suppliedFence,now)||!SameResultConsumerRecord(record,currentRecord))return null;
+        return new("result-consumer",currentRecord.Id,currentRecord.GrantGeneration,currentRecord.Binding,currentRecord.ExpiresAt,currentRecord.AccountSecurityVersion,currentRecord.PolicyVersion,currentRecord.MachineCredentialVersion);
     }
     private async Task RevokeUnreturnedResultConsumerGrantAsync(WorkflowRunResultConsumerCapabilityBinding binding,string tokenHash,string nonceHash,string reason)
     {

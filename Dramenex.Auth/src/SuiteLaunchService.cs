@@ -73,19 +73,19 @@ public sealed class SuiteLaunchService
             if (target is null || !MatchesInstalledApplication(target, installed)) return Result(intent, false, "application_launch_target_unavailable");
             // The slot is assigned before the ticket is written. A failure in IssueTicketAsync
             // therefore happens after slot assignment.
-            var slot2 = await slots.ForApplicationAsync(homeDirectory, targetApplicationId, cancellationToken).ConfigureAwait(false);
+            var targetSlot = await slots.ForApplicationAsync(homeDirectory, targetApplicationId, cancellationToken).ConfigureAwait(false);
             await slots.ShellAsync(homeDirectory, cancellationToken).ConfigureAwait(false);
-            var ticket2 = await IssueTicketAsync(homeDirectory, caller, targetApplicationId, policy, bindings ?? [], installed, target, cancellationToken).ConfigureAwait(false);
-            var result2 = Result(intent, true, "allow", slot2.SlotId);
-            result2["ticketId"] = ticket2;
-            result2["callerApplicationId"] = caller.ApplicationId;
-            result2["targetApplicationId"] = targetApplicationId;
-            result2["route"] = policy.Route;
+            var targetTicket = await IssueTicketAsync(homeDirectory, caller, targetApplicationId, policy, bindings ?? [], installed, target, cancellationToken).ConfigureAwait(false);
+            var targetResult = Result(intent, true, "allow", targetSlot.SlotId);
+            targetResult["ticketId"] = targetTicket;
+            targetResult["callerApplicationId"] = caller.ApplicationId;
+            targetResult["targetApplicationId"] = targetApplicationId;
+            targetResult["route"] = policy.Route;
             // UpdatedAt serves as the installation generation. RedeemAsync and ClaimTargetAsync
             // compare tickets against it.
-            result2["lifecycleGeneration"] = installed.UpdatedAt;
-            result2["launchTarget"] = new JsonObject { ["applicationId"] = target.ApplicationId, ["entryPointId"] = target.LaunchEntryPointId, ["handoffProtocol"] = target.HandoffProtocol, ["identityDigest"] = target.IdentityDigest };
-            return result2;
+            targetResult["lifecycleGeneration"] = installed.UpdatedAt;
+            targetResult["launchTarget"] = new JsonObject { ["applicationId"] = target.ApplicationId, ["entryPointId"] = target.LaunchEntryPointId, ["handoffProtocol"] = target.HandoffProtocol, ["identityDigest"] = target.IdentityDigest };
+            return targetResult;
         }
         var slot = await slots.ForApplicationAsync(homeDirectory, targetApplicationId, cancellationToken).ConfigureAwait(false);
         await slots.ShellAsync(homeDirectory, cancellationToken).ConfigureAwait(false);

@@ -282,8 +282,8 @@ public sealed partial class ExtensionCapabilityBroker : IExtensionCapabilityBrok
         var permission = string.IsNullOrEmpty(http!.EndpointHandle) ? "http.client" : "http.connection";
         // The authoritative subject's capability list must also contain the permission, in
         // addition to the bundle declaration and grant checked below.
-        if (_authoritative.TryGetValue(SubjectKey(execution.ExtensionId, execution.PackageDigest), out var authoritative2) &&
-            !authoritative2.GrantedCapabilities.Contains(permission, StringComparer.OrdinalIgnoreCase))
+        if (_authoritative.TryGetValue(SubjectKey(execution.ExtensionId, execution.PackageDigest), out var authoritativeSubject) &&
+            !authoritativeSubject.GrantedCapabilities.Contains(permission, StringComparer.OrdinalIgnoreCase))
             return BrokerResult.Denied("missing_grant");
         // The denial code separates "never declared" from "declared but not granted to this
         // account".
@@ -490,13 +490,13 @@ public sealed partial class ExtensionCapabilityBroker : IExtensionCapabilityBrok
         }
         // 32 random bytes rendered as 64 lowercase hex characters after the "hps_" prefix.
         var handle = "hps_" + Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
-        var active2 = new ActiveHttpResponse(stream, cancellation, request.Cancellation, execution,
+        var activeResponse = new ActiveHttpResponse(stream, cancellation, request.Cancellation, execution,
             request.Bundle.ExtensionId, request.Digest, handle, CloseHttpStream, CapabilityBundle.GrantExpiresAtUnixMilliseconds(grant), timeoutMs);
         // A key clash is not resolved by replacing the existing entry. The new stream is closed
         // and the start is denied.
-        if (!_httpStreams.TryAdd(handle, active2))
+        if (!_httpStreams.TryAdd(handle, activeResponse))
         {
-            active2.Dispose(); return BrokerResult.Denied("unsupported");
+            activeResponse.Dispose(); return BrokerResult.Denied("unsupported");
         }
         var audit = new BrokerAuditRecord("http", "allow", request.Operation, permission, execution.AccountId,
             execution.ExtensionId, host, null, null, true, execution.CallingApplicationId);
@@ -1936,13 +1936,13 @@ public sealed partial class ExtensionCapabilityBroker : IExtensionCapabilityBrok
     {
         // A top-level version wins over one inside scope.
         if (declaration.TryGetProperty("schemaVersion", out var top) &&
-            top.TryGetInt32(out var topV))
-            return topV == schemaVersion;
+            top.TryGetInt32(out var topVersion))
+            return topVersion == schemaVersion;
         if (declaration.TryGetProperty("scope", out var scope) &&
             scope.ValueKind == JsonValueKind.Object &&
             scope.TryGetProperty("schemaVersion", out var nested) &&
-            nested.TryGetInt32(out var nestedV))
-            return nestedV == schemaVersion;
+            nested.TryGetInt32(out var nestedVersion))
+            return nestedVersion == schemaVersion;
         // Unversioned declarations must still be v1 at least.
         return schemaVersion >= 1;
     }

@@ -44,11 +44,11 @@ internal static class PortableProductVersion
             {
                 MaxDepth = 32,
             });
-            var root_ = document.RootElement;
-            if (root_.ValueKind != JsonValueKind.Object
-                || !root_.TryGetProperty("id", out var id)
+            var rootElement = document.RootElement;
+            if (rootElement.ValueKind != JsonValueKind.Object
+                || !rootElement.TryGetProperty("id", out var id)
                 || id.ValueKind != JsonValueKind.String
-                || !root_.TryGetProperty("version", out var version)
+                || !rootElement.TryGetProperty("version", out var version)
                 || version.ValueKind != JsonValueKind.String)
                 return null;
             var productId = id.GetString();
