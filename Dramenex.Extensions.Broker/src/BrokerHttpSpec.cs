@@ -15,10 +15,10 @@ internal sealed class BrokerHttpSpec
     public Dictionary<string, string> Query { get; } = new(StringComparer.Ordinal);
     public Dictionary<string, string> Headers { get; } = new(StringComparer.OrdinalIgnoreCase);
     public Dictionary<string, string> UrlVariables { get; } = new(StringComparer.Ordinal);
-    public int TimeoutMs { get; private init; } = 15_000;
+    public int TimeoutMs { get; private init; } = BrokerHttpDestination.DefaultTimeoutMs;
     public int MaxResponseBytes { get; private init; }
-    public int AcceptedMin { get; private init; } = 200;
-    public int AcceptedMax { get; private init; } = 299;
+    public int AcceptedMin { get; private init; } = BrokerHttpDestination.DefaultAcceptedMin;
+    public int AcceptedMax { get; private init; } = BrokerHttpDestination.DefaultAcceptedMax;
     public string ResponseMode { get; private init; } = "json";
     public string IdempotencyPolicy { get; private init; } = "optional";
     public string? IdempotencyKey { get; private init; }
@@ -46,13 +46,13 @@ internal sealed class BrokerHttpSpec
         // Request value, then overlay, then 15000, capped by the wall-time budget. For example,
         // 60000 with a 10000 budget gives 10000. A budget of 0 or less still gives an upper bound
         // of 1, so Math.Clamp never sees max below min.
-        var timeout = Clamp(request.TimeoutMs ?? ReadInt(document, "timeoutMs") ?? 15_000, 1, Math.Max(1, budgets.WallTimeMs));
+        var timeout = Clamp(request.TimeoutMs ?? ReadInt(document, "timeoutMs") ?? BrokerHttpDestination.DefaultTimeoutMs, 1, Math.Max(1, budgets.WallTimeMs));
         var maxBytes = Math.Max(1, budgets.MaxHttpResponseBytes);
         // Defaults to the full response budget. Whatever is asked for stays within 1 to that
         // budget.
         var maxResponse = Clamp(request.MaxResponseBytes ?? ReadLimit(document, "maxResponseBytes") ?? maxBytes, 1, maxBytes);
-        var acceptedMin = request.AcceptedStatusMin ?? ReadAccepted(document, "min") ?? 200;
-        var acceptedMax = request.AcceptedStatusMax ?? ReadAccepted(document, "max") ?? 299;
+        var acceptedMin = request.AcceptedStatusMin ?? ReadAccepted(document, "min") ?? BrokerHttpDestination.DefaultAcceptedMin;
+        var acceptedMax = request.AcceptedStatusMax ?? ReadAccepted(document, "max") ?? BrokerHttpDestination.DefaultAcceptedMax;
         // Both bounds must lie in 100–599 with min not above max. 200–299 applies when neither
         // side is given.
         if (acceptedMin is < 100 or > 599 || acceptedMax is < 100 or > 599 || acceptedMin > acceptedMax) return false;

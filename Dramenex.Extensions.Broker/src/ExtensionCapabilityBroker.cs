@@ -432,11 +432,11 @@ public sealed partial class ExtensionCapabilityBroker : IExtensionCapabilityBrok
         var maxResponseBytes = Math.Clamp(http.MaxResponseBytes ?? effective.MaxHttpResponseBytes, 1,
             Math.Min(MaxHttpStreamResponseBytes, Math.Max(1, effective.MaxHttpResponseBytes)));
         // Defaults to 15 s and never exceeds the budget's wall time.
-        var timeoutMs = Math.Clamp(http.TimeoutMs ?? 15_000, 1, Math.Clamp(effective.WallTimeMs, 1, int.MaxValue));
+        var timeoutMs = Math.Clamp(http.TimeoutMs ?? BrokerHttpDestination.DefaultTimeoutMs, 1, Math.Clamp(effective.WallTimeMs, 1, int.MaxValue));
         // The default accepted range is 200 to 299. Anything outside it is denied once the
         // response status is known.
-        var minStatus = http.AcceptedStatusMin ?? 200;
-        var maxStatus = http.AcceptedStatusMax ?? 299;
+        var minStatus = http.AcceptedStatusMin ?? BrokerHttpDestination.DefaultAcceptedMin;
+        var maxStatus = http.AcceptedStatusMax ?? BrokerHttpDestination.DefaultAcceptedMax;
         if (minStatus is < 100 or > 599 || maxStatus is < 100 or > 599 || minStatus > maxStatus)
         {
             ZeroSecret(injectedSecret);
@@ -540,7 +540,7 @@ public sealed partial class ExtensionCapabilityBroker : IExtensionCapabilityBrok
         code = "schema_invalid";
         // The limit is measured on the UTF-8 JSON text before base64 decoding: 1048576 + 65536 =
         // 1114112 bytes. A null or blank value reports payload_too_large.
-        if (string.IsNullOrWhiteSpace(json) || Encoding.UTF8.GetByteCount(json) > 1_048_576 + 65_536)
+        if (string.IsNullOrWhiteSpace(json) || Encoding.UTF8.GetByteCount(json) > MaxHttpRequestBodyBytes + 65_536)
         {
             code = "payload_too_large";
             return false;
@@ -929,7 +929,7 @@ public sealed partial class ExtensionCapabilityBroker : IExtensionCapabilityBrok
 
         // Measured in UTF-8 bytes and capped at 16000 even when the budget allows more.
         var payloadBytes = Encoding.UTF8.GetByteCount(publish.DataJson);
-        if (payloadBytes > budgets.MaxEventPayloadBytes || payloadBytes > 16_000)
+        if (payloadBytes > budgets.MaxEventPayloadBytes || payloadBytes > SandboxBudgets.CeilingEventPayloadBytes)
             return Finish(false, "payload_too_large", request, execution, permission);
         if (!TryValidatePayloadJson(publish.DataJson))
             return Finish(false, "schema_invalid", request, execution, permission);

@@ -90,7 +90,7 @@ public sealed class ExtensionFilesystemWatchStore
         if (authorizedRoots is { Count: > 0 } && !ExtensionFilesystemPaths.IsWithinAny(normalizedRoot, authorizedRoots)) throw new InvalidOperationException("path_forbidden");
         // The caps are 64 watches per account and 16 per extension within that account, counted
         // before the new watch is added.
-        if (CountWatches(accountId) >= 64 || CountWatches(accountId, extensionId) >= 16) throw new QuotaExceededException("watch_quota");
+        if (CountWatches(accountId) >= ExtensionFilesystemLimits.MaxWatchesPerAccount || CountWatches(accountId, extensionId) >= ExtensionFilesystemLimits.MaxWatchesPerPackage) throw new QuotaExceededException("watch_quota");
         var watchId = "w_" + Convert.ToHexString(RandomNumberGenerator.GetBytes(12)).ToLowerInvariant();
         // Values passed here override the handle's, and omitted ones, expiry included, are
         // inherited from the handle.
@@ -256,7 +256,7 @@ public sealed class ExtensionFilesystemWatchStore
         if (_notifyWindow.Count > 256)
             foreach (var key in _notifyWindow.Keys.ToArray())
                 if (long.TryParse(key.Split('\n').LastOrDefault(), out var old) && old < now / 60000 - 1) _notifyWindow.TryRemove(key, out _);
-        return count <= 120;
+        return count <= ExtensionFilesystemLimits.MaxNotifyPerMinute;
     }
 
     static bool Matches(string accountId, string packageId, string? digest, string? wantAccount, string? wantPackage, string? wantDigest)

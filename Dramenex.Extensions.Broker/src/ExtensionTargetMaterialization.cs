@@ -29,7 +29,7 @@ public sealed class ExtensionTargetMaterializationStore
         if(string.IsNullOrWhiteSpace(accountId) || string.IsNullOrWhiteSpace(packageId))throw new InvalidOperationException("schema_invalid");
         if(!DigestPattern.IsMatch(digest))throw new InvalidOperationException("schema_invalid");
         // At most 32 deployments per account.
-        if(Count(accountId)>=32)throw new QuotaExceededException("quota_exceeded");
+        if(Count(accountId)>=ExtensionTargetLimits.MaxDeploymentsPerAccount)throw new QuotaExceededException("quota_exceeded");
         // Compatible cells keep the requested order and drop duplicates, cells outside the allowed
         // set, and cells the target does not offer.
         var compatible=IntersectCells(requestedCells,targetCells);
