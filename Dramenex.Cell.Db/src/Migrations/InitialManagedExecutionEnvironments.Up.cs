@@ -8,7 +8,7 @@ namespace Dramenex.Cell.Db.Migrations;
 
 /// <summary>
 /// The baseline's Up: the tables, indexes and foreign keys of its target model
-/// (InitialManagedExecutionEnvironments.2.Designer.cs), written out from that model.
+/// (InitialManagedExecutionEnvironments.TargetModel.Designer.cs), written out from that model.
 /// </summary>
 public partial class InitialManagedExecutionEnvironments
 {
