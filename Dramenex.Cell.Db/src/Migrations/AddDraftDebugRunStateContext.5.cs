@@ -1,8 +1,0 @@
-using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Migrations;
-
-namespace Dramenex.Cell.Db.Migrations;
-
-public partial class AddDraftDebugRunStateContext : Migration
-{
-}

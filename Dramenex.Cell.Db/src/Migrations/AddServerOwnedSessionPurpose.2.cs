@@ -1,9 +1,0 @@
-using Microsoft.EntityFrameworkCore.Migrations;
-
-#nullable disable
-
-namespace Dramenex.Cell.Db.Migrations;
-
-public partial class AddServerOwnedSessionPurpose : Migration
-{
-}

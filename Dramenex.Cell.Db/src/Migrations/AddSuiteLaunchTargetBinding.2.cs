@@ -1,7 +1,0 @@
-using Microsoft.EntityFrameworkCore.Migrations;
-
-namespace Dramenex.Cell.Db.Migrations;
-
-public partial class AddSuiteLaunchTargetBinding : Migration
-{
-}

@@ -1,7 +1,0 @@
-#nullable disable
-using Microsoft.EntityFrameworkCore.Migrations;
-namespace Dramenex.Cell.Db.Migrations;
-
-public sealed partial class AddWorkflowPackagePersistence : Migration
-{
-}
