@@ -8,7 +8,7 @@ namespace Dramenex.Cell.Db.Migrations
 {
     [DbContext(typeof(CellDbContext))]
     [Migration("20260923211627_Wn14WorkflowVNextEventRuntime")]
-    public partial class Wn14WorkflowVNextEventRuntime : Migration
+    public partial class WorkflowVNextEventRuntime : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)
         {

@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Dramenex.Cell.Db.Migrations
 {
     /// <summary>
-    /// WN-14 — aggiunge a <c>workflow_triggers</c> le colonne, tutte nullable, del consenso
+    /// Aggiunge a <c>workflow_triggers</c> le colonne, tutte nullable, del consenso
     /// (applicazione, istante e principal che ha dato il consenso), della revisione deployata
     /// e del contratto del publisher (tipo di evento, package, versione di schema e scope).
     /// </summary>
@@ -15,7 +15,7 @@ namespace Dramenex.Cell.Db.Migrations
     [Migration("20260923175729_Wn14WorkflowExtensionEventConsent")]
     [SuppressMessage("Style", "IDE0161:Convert to file-scoped namespace",
         Justification = "Il modulo Migration di Entity Framework c'e' bisogno di la.")]
-    public partial class Wn14WorkflowExtensionEventConsent : Migration
+    public partial class WorkflowExtensionEventConsent : Migration
     {
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)

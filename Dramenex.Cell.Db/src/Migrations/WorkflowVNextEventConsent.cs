@@ -12,7 +12,7 @@ namespace Dramenex.Cell.Db.Migrations
     /// </summary>
     [DbContext(typeof(CellDbContext))]
     [Migration("20260923201000_Wn14WorkflowVNextEventConsent")]
-    public sealed class Wn14WorkflowVNextEventConsent : Migration
+    public sealed class WorkflowVNextEventConsent : Migration
     {
         /// <summary>
         /// Every new column is nullable, so trigger rows that already exist stay valid without a

@@ -7,17 +7,17 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Dramenex.Cell.Db.Migrations
 {
     /// <summary>
-    /// Migration registering the WN14 run input snapshot column on workflow_vnext_runs.
+    /// Migration registering the run input snapshot column on workflow_vnext_runs.
     /// The column stores a serialized snapshot of the run's workflow inputs.
     /// </summary>
     [DbContext(typeof(CellDbContext))]
     [Migration("20260923212215_Wn14WorkflowVNextRunInputSnapshots")]
-    public partial class Wn14WorkflowVNextRunInputSnapshots : Migration
+    public partial class WorkflowVNextRunInputSnapshots : Migration
     {
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
         {
-            // WN14 column — nullable, backward compatible for pre-WN14 rows.
+            // Nullable column, backward compatible for rows written before this migration.
             migrationBuilder.AddColumn<string>(
                 name: "InstanceInputsSnapshotJson",
                 table: "workflow_vnext_runs",

@@ -8,7 +8,7 @@ namespace Dramenex.Cell.Db.Migrations
     /// <inheritdoc />
     [DbContext(typeof(CellDbContext))]
     [Migration("20260923211627_Wn14WorkflowVNextEventRuntime")]
-    public partial class Wn14WorkflowVNextEventRuntime : Migration
+    public partial class WorkflowVNextEventRuntime : Migration
     {
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
