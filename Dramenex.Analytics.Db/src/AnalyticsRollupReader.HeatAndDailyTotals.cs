@@ -18,10 +18,10 @@ public sealed partial class AnalyticsRollupReader
             .Select(g => new HeatDay(
                 "",
                 g.Key,
-                (long)g.Sum(r => r.TotalTokens),
-                (long)g.Sum(r => r.CostKnown ? r.CostMicros : 0),
-                (long)g.LongCount(r => r.CostKnown),
-                (long)g.LongCount(r => !r.CostKnown)))
+                g.Sum(r => r.TotalTokens),
+                g.Sum(r => r.CostKnown ? r.CostMicros : 0),
+                g.LongCount(r => r.CostKnown),
+                g.LongCount(r => !r.CostKnown)))
             .ToListAsync(ct).ConfigureAwait(false);
 
         // Sorting runs in memory after the grouped query returns.
@@ -40,10 +40,10 @@ public sealed partial class AnalyticsRollupReader
             .Select(g => new
             {
                 Day = g.Key,
-                TotalTokens = (long)g.Sum(r => r.TotalTokens),
-                CostMicros = (long)g.Sum(r => r.CostKnown ? r.CostMicros : 0),
-                KnownCostCalls = (long)g.LongCount(r => r.CostKnown),
-                UnknownCostCalls = (long)g.LongCount(r => !r.CostKnown),
+                TotalTokens = g.Sum(r => r.TotalTokens),
+                CostMicros = g.Sum(r => r.CostKnown ? r.CostMicros : 0),
+                KnownCostCalls = g.LongCount(r => r.CostKnown),
+                UnknownCostCalls = g.LongCount(r => !r.CostKnown),
             })
             .ToListAsync(ct).ConfigureAwait(false);
         // Active time comes only from turn-end events whose message type is null or "turn". A
@@ -52,7 +52,7 @@ public sealed partial class AnalyticsRollupReader
             .Where(row => row.AccountId == accountId && row.Kind == TurnEndKind
                 && (row.MessageType == null || row.MessageType == "turn") && string.Compare(row.Day, since) >= 0)
             .GroupBy(row => row.Day)
-            .Select(g => new { Day = g.Key, ActiveTimeMs = (long)g.Sum(r => r.DurationMs ?? 0) })
+            .Select(g => new { Day = g.Key, ActiveTimeMs = g.Sum(r => r.DurationMs ?? 0) })
             .ToListAsync(ct).ConfigureAwait(false);
         // GroupBy leaves one row per day, so ToDictionary sees no duplicate keys. Usage days
         // without turn-end rows get 0 active time.
