@@ -188,7 +188,7 @@ public sealed class PublicProjectIntelligenceFeatureWorkReferenceDto
     public Dictionary<string, JsonElement>? ExtensionData { get; set; }
 }
 
-/// <summary>Immutable feature revision exchanged with slice 3.</summary>
+/// <summary>Immutable feature revision.</summary>
 /// <remarks>Canon source: `Feature Revision` and `Platform-Specific Feature, Initiative, and Work Summary Record`.</remarks>
 /// <example asset="feature-revision.valid">
 /// 'See GoOfy_Json_Wire_Contracts_v1.md "Feature Revision", platform-summary entity sections, and the bundled feature-revision assets for the exact public wire shape.'

@@ -9,7 +9,7 @@ using System.Text.RegularExpressions;
 
 namespace Dramenex.Contracts.Extensions;
 
-/// <summary>Contract-only dramenex-ext dist/update parity (task 40-02). Not shipping.</summary>
+/// <summary>Contract-only dramenex-ext dist/update parity. Not shipping.</summary>
 public static class DramenexExtDist
 {
     public const string Contract = "dramenex.extensions.cli";

@@ -640,7 +640,7 @@ public static class DramenexExtTest
 
     private static DramenexExtCliResult Seal(DramenexExtCliResult result, DramenexExtTestStore store)
     {
-        // SEC-03: no credential-shaped value in any guest-visible view.
+        // No credential-shaped value in any guest-visible view.
         var combined = result.Stdout + "\n" + result.Stderr + "\n" + DramenexExtCli.CanonicalJson(JsonNode.Parse(result.Json.GetRawText())!);
         if (DramenexExtCli.GuestViewExposesSensitiveMaterial(combined) || ScanText(combined) is not null)
         {

@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 namespace Dramenex.Contracts.Workflow;
 
 /// <summary>
-/// P12 — Best-effort, durable, replayable, observable saga compensation.
+/// Best-effort, durable, replayable, observable saga compensation.
 ///
 /// Compensation is the *inverse* of acknowledged side effects: a persisted
 /// acknowledged-effect receipt plus a node-owned compensator action. Groups

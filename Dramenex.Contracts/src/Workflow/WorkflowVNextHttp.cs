@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 namespace Dramenex.Contracts.Workflow;
 
 /// <summary>
-/// vNEXT wave 4 — http-request node validation, the forbidden-header deny-list and the header-injection
+/// Http-request node validation, the forbidden-header deny-list and the header-injection
 /// and secret-material helpers used by that validation.
 /// </summary>
 public static class WorkflowVNextHttp

@@ -8,7 +8,7 @@ using Dramenex.Contracts.Extensions;
 namespace Dramenex.Contracts.Workflow;
 
 /// <summary>
-/// VA-10-12A [LLD-60] — structured workflow input schemas, secret/resource
+/// Structured workflow input schemas, secret/resource
 /// selectors, immutable instance/run bindings, and deterministic business
 /// validation.
 /// </summary>
@@ -114,7 +114,7 @@ public static class WorkflowVNextInputs
 
     /// <summary>
     /// Reads the run input schema from runInputSchema or, for manual triggers
-    /// persisted before VA-10-12A, from trigger.inputSchema.
+    /// persisted before structured input schemas, from trigger.inputSchema.
     /// </summary>
     public static JsonElement? MigrateManualInputSchema(JsonElement graph)
     {
@@ -142,7 +142,7 @@ public static class WorkflowVNextInputs
     }
 
     /// <summary>
-    /// VA-10-12A migration-back for upgraded manual triggers. This does not
+    /// Migration-back for upgraded manual triggers. This does not
     /// upgrade arbitrary historical graphs. It reads the V2 run input schema,
     /// preferring emitted runInputSchema and otherwise the legacy manual
     /// trigger slot, so the 10-11 upgrade chain can place it under trigger.
@@ -341,7 +341,7 @@ public static class WorkflowVNextInputs
 
         if (!graph.TryGetProperty("instanceInputSchema", out var schema) || schema.ValueKind != JsonValueKind.Object)
         {
-            // Legacy instances remain readable. VA-10-12A does not infer new
+            // Legacy instances remain readable. Structured inputs do not infer new
             // authority state for them from arbitrary graph documents.
             return;
         }
@@ -451,7 +451,7 @@ public static class WorkflowVNextInputs
         IWorkflowVNextInputAuthority? authority)
     {
         // Compatibility path for callers and fixtures that do not have an
-        // exact VA-10-12A typed graph. A structured run snapshot may be
+        // exact structured-input typed graph. A structured run snapshot may be
         // resolved at start/approval time against this adapter, but the kernel
         // does not infer new required inputs from arbitrary older graphs.
         if (!HasTypedInputSchemas(graph))
@@ -706,7 +706,7 @@ public static class WorkflowVNextInputs
     }
 
     /// <summary>
-    /// VA-10-12A business-validation executor. A failed schema check returns
+    /// Business-validation executor. A failed schema check returns
     /// no payload; predicate and expression kinds pass the payload through.
     /// </summary>
     public static JsonElement? ExecuteBusinessValidation(JsonElement node, JsonElement payload)

@@ -295,8 +295,8 @@ public sealed record SpawnSessionOptions
     public bool ProviderFallbackEnabled { get; init; } = true;
 
     /// <summary>
-    /// TeamRun spawn spec. When set, this session is the TeamRunSessionV1 coordinator
-    /// (Wave 2). Team execution happens inside the session — no daemon ownership.
+    /// TeamRun spawn spec. When set, this session is the TeamRunSessionV1 coordinator.
+    /// Team execution happens inside the session — no daemon ownership.
     /// The session drives each TeamSection as a sub-worker (provider or TeamRun) until
     /// the team completes or fails.
     /// </summary>
