@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.IO;
-using Ns = System.StringComparison;
 
 public static partial class WorkflowVNextReceipts
 {
@@ -45,7 +44,7 @@ public static partial class WorkflowVNextReceipts
     /// <summary>
     /// Null, empty or blank strings are never treated as secrets.
     /// </summary>
-    public static bool LooksLikeSecret(string? value) => !string.IsNullOrWhiteSpace(value) && (value!.Contains(SecretCanary, Ns.Ordinal) || WorkflowVNextInputs.LooksLikePlaintextSecret(value));
+    public static bool LooksLikeSecret(string? value) => !string.IsNullOrWhiteSpace(value) && (value!.Contains(SecretCanary, StringComparison.Ordinal) || WorkflowVNextInputs.LooksLikePlaintextSecret(value));
 
     /// <summary>
     /// Method names compare case-sensitively, so "get" is not treated as a safe method. A safe
@@ -260,8 +259,8 @@ public static partial class WorkflowVNextReceipts
         {
             if (!ReceiptSchemaFields.Contains(item.Name))
             {
-                var normalized = item.Name.Replace("-", "", Ns.Ordinal).Replace("_", "", Ns.Ordinal).ToLowerInvariant();
-                if (SecretKeys.Any(part => normalized.Contains(part, Ns.Ordinal)) || WorkflowVNextOutcomes.IsForbiddenErrorField(item.Name)) return true;
+                var normalized = item.Name.Replace("-", "", StringComparison.Ordinal).Replace("_", "", StringComparison.Ordinal).ToLowerInvariant();
+                if (SecretKeys.Any(part => normalized.Contains(part, StringComparison.Ordinal)) || WorkflowVNextOutcomes.IsForbiddenErrorField(item.Name)) return true;
             }
             if (ContainsSecretValue(item.Value)) return true;
         }

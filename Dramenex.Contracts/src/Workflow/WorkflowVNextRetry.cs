@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Text.Json.Nodes;
-using StringEquality = System.StringComparer;
 
 namespace Dramenex.Contracts.Workflow;
 
@@ -219,7 +218,7 @@ public static class WorkflowVNextRetry
     /// <summary>
     /// A retry node may not target these kinds. A target with no kind is treated as an action.
     /// </summary>
-    private static readonly HashSet<string> ControlNodeKinds = new(StringEquality.Ordinal)
+    private static readonly HashSet<string> ControlNodeKinds = new(StringComparer.Ordinal)
     {
         "retry", "condition", "switch", "wait", "human-approval", "human-choice", "foreach", "parallel", "join",
     };
@@ -227,7 +226,7 @@ public static class WorkflowVNextRetry
     public static void ValidateGraph(JsonElement graph, string path, List<WorkflowDiagnostic> diagnostics)
     {
         if (graph.ValueKind != JsonValueKind.Object) return;
-        var byId = new Dictionary<string, JsonElement>(StringEquality.Ordinal);
+        var byId = new Dictionary<string, JsonElement>(StringComparer.Ordinal);
         if (graph.TryGetProperty("nodes", out var nodes) && nodes.ValueKind == JsonValueKind.Array)
         {
             // All ids are collected before validation so a retry node can name a target listed
@@ -406,7 +405,7 @@ public static class WorkflowVNextRetry
     /// </summary>
     private static bool HasDirectedCycle(JsonElement nodes, JsonElement? edges)
     {
-        var adj = new Dictionary<string, List<string>>(StringEquality.Ordinal);
+        var adj = new Dictionary<string, List<string>>(StringComparer.Ordinal);
         if (nodes.ValueKind == JsonValueKind.Array)
             foreach (var n in nodes.EnumerateArray())
                 if (n.ValueKind == JsonValueKind.Object && StringProp(n, "id") is { } id) adj[id] = new List<string>();
@@ -422,8 +421,8 @@ public static class WorkflowVNextRetry
                 if (!adj.TryGetValue(from, out var list)) { list = new List<string>(); adj[from] = list; }
                 list.Add(to);
             }
-        var visiting = new HashSet<string>(StringEquality.Ordinal);
-        var visited = new HashSet<string>(StringEquality.Ordinal);
+        var visiting = new HashSet<string>(StringComparer.Ordinal);
+        var visited = new HashSet<string>(StringComparer.Ordinal);
         bool Visit(string id)
         {
             if (visited.Contains(id)) return false;
