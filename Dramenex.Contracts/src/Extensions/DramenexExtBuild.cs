@@ -429,8 +429,7 @@ public static class DramenexExtBuild
             ["supportTier"] = project.SupportTier,
             ["telemetry"] = TelemetryView(store)
         };
-        var sealed_ = Succeed(store, flags, document, $"dramenex-ext build: {project.Id} sealed (spawn=false)\n", "build");
-        return sealed_;
+        return Succeed(store, flags, document, $"dramenex-ext build: {project.Id} sealed (spawn=false)\n", "build");
     }
 
     private static DramenexExtCliResult InspectSchema(DramenexExtBuildStore store, FlagState flags)

@@ -34,13 +34,11 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
         {
             _server.Post("/llm/openai-oauth/connect", async (_, ct) =>
             {
-                var credentialsJson = await OpenAiOAuthConnectAsync(ct).ConfigureAwait(false);
-                return credentialsJson;
+                return await OpenAiOAuthConnectAsync(ct).ConfigureAwait(false);
             });
             _server.Post("/llm/gemini-oauth/connect", async (_, ct) =>
             {
-                var credentialsJson = await GeminiOAuthConnectAsync(ct).ConfigureAwait(false);
-                return credentialsJson;
+                return await GeminiOAuthConnectAsync(ct).ConfigureAwait(false);
             });
             _server.Post("/llm/cliproxy/gemini/connect", async (_, ct) =>
                 await ManagedCliProxyConnectAsync(ManagedCliProxyProvider.Gemini, ct).ConfigureAwait(false));
@@ -135,8 +133,7 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
                 var json = body.GetRawText();
                 var options = JsonSerializer.Deserialize<Dramenex.Daemon.Sessions.SpawnSessionOptions>(json, new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                 Dramenex.Daemon.Sessions.SpawnSessionOptions spawnOptions = options ?? new Dramenex.Daemon.Sessions.SpawnSessionOptions();
-                var result = await _spawner.SpawnAsync(spawnOptions, ct).ConfigureAwait(false);
-                return result;
+                return await _spawner.SpawnAsync(spawnOptions, ct).ConfigureAwait(false);
             });
             _server.Post("/agent-sessions/abort", (body, _ct) =>
             {
@@ -893,8 +890,7 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
             });
             _server.Post("/import/scan", async (_body, ct) =>
             {
-                var result = await _importer.ScanAsync(ct).ConfigureAwait(false);
-                return result;
+                return await _importer.ScanAsync(ct).ConfigureAwait(false);
             });
             _server.Post("/import/scan/start", async (_body, _ct) =>
             {
@@ -947,8 +943,7 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
             _server.Post("/import/distill/commit", async (body, ct) =>
             {
                 var request = ParseDistillCommitRequest(body);
-                var result = await _distiller.CommitAsync(request, ct).ConfigureAwait(false);
-                return result;
+                return await _distiller.CommitAsync(request, ct).ConfigureAwait(false);
             });
             _server.Post("/workspaces/memory-pack/status", (body, _ct) =>
             {
