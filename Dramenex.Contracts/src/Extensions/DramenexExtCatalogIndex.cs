@@ -8,8 +8,8 @@ using System.Text.RegularExpressions;
 namespace Dramenex.Contracts.Extensions;
 
 /// <summary>
-/// 40-06 — publish signed immutable catalog/index and channel pointers.
-/// Composes the 40-01..40-05 stages in memory. No host reads/writes. Release bytes
+/// Publish signed immutable catalog/index and channel pointers.
+/// Composes the earlier author-CLI stages in memory. No host reads/writes. Release bytes
 /// and metadata are immutable forever; pointers are mutable with
 /// preconditioned ETag, rollback, audit, and CDN/cache semantics.
 /// </summary>
@@ -625,7 +625,7 @@ public static class DramenexExtCatalogIndex
             "status");
     }
 
-    // ---- Chained 40-01..40-05 stages ----
+    // ---- Chained earlier stages ----
 
     private static StageResult StageIndex(DramenexExtCatalogIndexStore store, FlagState flags, string command)
     {

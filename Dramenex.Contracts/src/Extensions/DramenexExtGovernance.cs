@@ -870,7 +870,7 @@ public static class DramenexExtGovernance
         };
     }
 
-    /// <summary>Compose 40-01 first and summarize stable-relative results.</summary>
+    /// <summary>Compose `dramenex-ext new/inspect/profile` first and summarize stable-relative results.</summary>
     private static JsonObject Compose(DramenexExtGovernanceStore store)
     {
         // Compose runs once per store. Later runs reuse the cached object, so changes made to

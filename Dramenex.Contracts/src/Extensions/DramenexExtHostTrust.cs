@@ -7,13 +7,13 @@ using System.Text.RegularExpressions;
 
 namespace Dramenex.Contracts.Extensions;
 
-/// <summary>Managed `dramenex-ext host-trust` library for the 40-04 verify
+/// <summary>Managed `dramenex-ext host-trust` library for the verify
 /// and install operator surface, rooted at `dramenex-ext://host-trust/` in a
 /// brokered in-memory tree.
 ///
-/// `verify`, `install`, `stage` and `explain` first compose 40-01
-/// (`dramenex-ext new/inspect/profile`), 20-09 finalize, 20-10
-/// publish/channel, 20-11 signing verify and 20-12 auth
+/// `verify`, `install`, `stage` and `explain` first compose
+/// `dramenex-ext new/inspect/profile`, finalize,
+/// publish/channel, signing verify and auth
 /// register/authorize through the same store.
 /// Trust is established from catalog and release signatures,
 /// digest/archive safety, contracts, compatibility, expiry, key

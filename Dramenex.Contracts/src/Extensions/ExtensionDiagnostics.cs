@@ -970,7 +970,7 @@ public static class ExtensionDiagnostics
     }
 
     /// <summary>
-    /// `health` object for guest payloads and bundles from a 15-06 `inspect`
+    /// `health` object for guest payloads and bundles from an `inspect`
     /// guest, normalized to `{layers, storage, status, quarantined, disabled,
     /// digest, generation}`.
     /// </summary>

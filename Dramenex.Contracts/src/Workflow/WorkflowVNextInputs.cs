@@ -145,7 +145,7 @@ public static class WorkflowVNextInputs
     /// Migration-back for upgraded manual triggers. This does not
     /// upgrade arbitrary historical graphs. It reads the V2 run input schema,
     /// preferring emitted runInputSchema and otherwise the legacy manual
-    /// trigger slot, so the 10-11 upgrade chain can place it under trigger.
+    /// trigger slot, so the upgrade chain can place it under trigger.
     /// </summary>
     public static string? MigratedRunInputSchemaJson(JsonObject graph)
     {
@@ -221,7 +221,7 @@ public static class WorkflowVNextInputs
         }
     }
 
-    /// <summary>Validate the closed 10-12A semantics of one business-validation node.</summary>
+    /// <summary>Validate the closed semantics of one business-validation node.</summary>
     public static void ValidateNode(JsonElement node, string path, List<WorkflowDiagnostic> diagnostics)
     {
         // A missing validation and an explicit null are reported the same way.
@@ -743,7 +743,7 @@ public static class WorkflowVNextInputs
     }
 
     /// <summary>
-    /// Declaration-time checks use the existing 10-07 JSON Schema subset plus
+    /// Declaration-time checks use the existing JSON Schema subset plus
     /// closed selector/value vocabularies; they do not claim to become a full
     /// JSON Schema implementation.
     /// </summary>
@@ -1104,7 +1104,7 @@ public static class WorkflowVNextInputs
         }
 
         // A deliberately tiny recursive walk: all generic schema keywords stay
-        // in the 10-07 subset, while selectors remain typed and immutable.
+        // in the JSON Schema subset, while selectors remain typed and immutable.
         if (properties.ValueKind == JsonValueKind.Object)
         {
             foreach (var prop in properties.EnumerateObject())
