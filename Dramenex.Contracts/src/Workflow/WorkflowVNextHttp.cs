@@ -17,7 +17,7 @@ public static class WorkflowVNextHttp
     public static readonly IReadOnlySet<string> IdempotencyPolicies = new HashSet<string>(new[] { "none", "optional", "required", "forbidden" }, StringComparer.Ordinal);
     public static readonly IReadOnlySet<string> AuthSchemes = new HashSet<string>(new[] { "bearer", "header", "basic" }, StringComparer.Ordinal);
 
-    /// <summary>wave-4-http-model §4.2 / §10.6 — reserved framing, proxy, cookie and identity headers.</summary>
+    /// <summary>Reserved framing, proxy, cookie and identity headers.</summary>
     public static readonly IReadOnlySet<string> ForbiddenHeaderNames = new HashSet<string>(new[]
     {
         "host", "content-length", "transfer-encoding", "connection", "keep-alive", "upgrade", "te", "trailer",
@@ -91,7 +91,7 @@ public static class WorkflowVNextHttp
     public static bool IsForbiddenHeaderName(string? name) =>
         !string.IsNullOrWhiteSpace(name) && ForbiddenHeaderNames.Contains(name.Trim());
 
-    /// <summary>CR, LF or NUL header or path injection (§10.7).</summary>
+    /// <summary>CR, LF or NUL header or path injection.</summary>
     public static bool HasHeaderInjection(string? value) => !string.IsNullOrEmpty(value) && value.IndexOfAny(['\r', '\n', '\0']) >= 0;
 
     /// <summary>Coarse controlled-secret tripwire: contract-level debug/persistence code must never carry secrets.</summary>
@@ -296,7 +296,7 @@ public static class WorkflowVNextHttp
     private static WorkflowDiagnostic Error(string code, string message, string path) => new(code, message, "error", path);
 }
 
-/// <summary>One entry of a decision gate's runtime choice set (the §7 selection object).</summary>
+/// <summary>One entry of a decision gate's runtime choice set (the selection object).</summary>
 public sealed record WorkflowVNextHumanChoice(
     string Id,
     string Label,

@@ -206,7 +206,7 @@ public sealed partial class DaemonLoopbackApiServer : IAsyncDisposable
     /// <summary>
     /// Daemon's <see cref="IWorkflowSubInvoker"/>. Resolves the sub-workflow
     /// from the project's memory pack (same authoring root + index-time
-    /// project id as the outer workflow, per spec §8.3), constructs a
+    /// project id as the outer workflow), constructs a
     /// fresh <see cref="WorkflowRunner"/>, and collects the inner run's
     /// <see cref="WorkflowFinishedEvent.Outcome"/> so the parent step
     /// persists it in its metadata block.
