@@ -2,7 +2,7 @@ using Dramenex.Cell.Db.Snapshot;
 
 namespace Dramenex.Code.Server;
 
-/// <summary>Store members the first commit's project, workspace and kv routes (.2.Projects) call.</summary>
+/// <summary>Store members the first commit's project, workspace and kv routes (BundledLocalRuntime.ProjectAndSessionRoutes) call.</summary>
 internal sealed partial class BundledLocalDataStore
 {
     public bool WorkspaceExists(string accountId, string workspaceId) =>

@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.StaticFiles;
 namespace Dramenex.Code.Server;
 
 /// <summary>
-/// What the account and machine routes of BundledLocalRuntime.2 and their handler classes (.24, .25,
+/// What the account and machine routes of BundledLocalRuntime.AccountAndMachineRoutes and their handler classes (.EndpointRoutes, .LocalRuntimeEndpoints,
 /// .LlmProviders) call and this version had nowhere: the account checks of the bootstrap, the
 /// attachment files, the storage OAuth settings, the machine rows and the command run.
 /// </summary>

@@ -7,10 +7,10 @@ using Microsoft.Extensions.Options;
 
 namespace Dramenex.Code.Server;
 
-// Left out of the build: these maps of BundledLocalRuntime.2 (moved here unchanged) repeat handlers
-// of this version's classes (EndpointRoutes .24, LocalRuntimeEndpoints .25, BundledLocalClientRouteApplication
-// .LlmProviders, BundledLocalDataStoreHolder .MachineBrowse, akg .26/.27/.PtyCleanup, and the static handlers of .21,
-// .Routes and .22.FileSystemEvent); MapAccountAndMachineRoutes maps their paths to those handlers.
+// Left out of the build: these maps of BundledLocalRuntime.AccountAndMachineRoutes (moved here unchanged) repeat handlers
+// of this version's classes (EndpointRoutes .EndpointRoutes, LocalRuntimeEndpoints .LocalRuntimeEndpoints, BundledLocalClientRouteApplication
+// .LlmProviders, BundledLocalDataStoreHolder .MachineBrowse, akg .MachineFileHandlers/.GitAndPtyHandlers/.PtyCleanup, and the static handlers of .MemoryAndBrandHandlers,
+// .Routes and .FileSystemEvents); MapAccountAndMachineRoutes maps their paths to those handlers.
 internal static partial class BundledLocalRuntime
 {
     private static void MapAccountAndMachineRouteRepeats(

@@ -6,7 +6,7 @@ using Dramenex.Cell.Db;
 namespace Dramenex.Code.Server;
 
 /// <summary>
-/// What the browser (.23) and screen (.36) routes call: the request body, the client's execution
+/// What the browser (.BrowserControlRoutes) and screen (.ScreenAndBrowserVaultRoutes) routes call: the request body, the client's execution
 /// target and grant, and the bodies forwarded to the machine's daemon.
 /// </summary>
 internal static partial class BundledLocalRuntime

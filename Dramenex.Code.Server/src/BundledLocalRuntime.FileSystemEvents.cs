@@ -5,7 +5,7 @@ using Dramenex.Daemon.Sessions;
 namespace Dramenex.Code.Server;
 
 // The machine's file-change report (POST /v3/machines/{machineId}/filesystem-events), moved out of
-// BundledLocalRuntime.22 unchanged, and the machine's terminal report (/pty-events).
+// BundledLocalRuntime.AnalyticsHandlers unchanged, and the machine's terminal report (/pty-events).
 internal static partial class BundledLocalRuntime
 {
     private static async Task<IResult> FileSystemEvent(HttpContext http, DeviceAuthService auth, ControlEventPublisher controlEvents, string machineId)
@@ -62,7 +62,7 @@ internal static partial class BundledLocalRuntime
     }
 
     /// <summary>
-    /// Machine agents report PTY output and exit (the relay of BundledLocalRuntime.28's
+    /// Machine agents report PTY output and exit (the relay of BundledLocalRuntime.RuntimeMachineRoutes's
     /// /api/runtime-machine/local/pty/event). The bearer must have sessions:write and own the route machine.
     /// </summary>
     private static async Task<IResult> PtyEvent(HttpContext http, DeviceAuthService auth, ControlEventPublisher controlEvents, string machineId)

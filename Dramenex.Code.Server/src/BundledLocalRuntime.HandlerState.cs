@@ -1,8 +1,8 @@
 namespace Dramenex.Code.Server;
 
 /// <summary>
-/// The state of the handler classes MapAccountAndMachineRoutes (BundledLocalRuntime.2) maps its
-/// paths to: EndpointRoutes (.24), LocalRuntimeEndpoints (.25) and BundledLocalClientRouteApplication
+/// The state of the handler classes MapAccountAndMachineRoutes (BundledLocalRuntime.AccountAndMachineRoutes) maps its
+/// paths to: EndpointRoutes (.EndpointRoutes), LocalRuntimeEndpoints (.LocalRuntimeEndpoints) and BundledLocalClientRouteApplication
 /// (.LlmProviders). Each is created once, when the map runs, over the host's directory and stores.
 /// </summary>
 internal static partial class BundledLocalRuntime

@@ -3,7 +3,7 @@ namespace Dramenex.Code.Server;
 internal static partial class BundledLocalRuntime
 {
     /// <summary>
-    /// The stores and publishers the runtime's handler class (BundledLocalRuntime.30) answers its
+    /// The stores and publishers the runtime's handler class (BundledLocalRuntime.QueueAndNotifications) answers its
     /// routes with.
     /// </summary>
     private sealed partial class LocalRouteState

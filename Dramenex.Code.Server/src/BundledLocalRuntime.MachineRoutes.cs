@@ -9,8 +9,8 @@ namespace Dramenex.Code.Server;
 
 /// <summary>
 /// The machine browse, file, Git, search and terminal routes whose handlers stand in
-/// BundledLocalDataStoreHolder (BundledLocalRuntime.MachineBrowse) and akg (BundledLocalRuntime.26/.27);
-/// MapAccountAndMachineRoutes (BundledLocalRuntime.2) hands them the host's directory and stores.
+/// BundledLocalDataStoreHolder (BundledLocalRuntime.MachineBrowse) and akg (BundledLocalRuntime.MachineFileHandlers/.GitAndPtyHandlers);
+/// MapAccountAndMachineRoutes (BundledLocalRuntime.AccountAndMachineRoutes) hands them the host's directory and stores.
 /// </summary>
 internal static partial class BundledLocalRuntime
 {

@@ -4,7 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Dramenex.Code.Server;
 
-// Left out of the build (NotYetBuilt): handlers moved unchanged from BundledLocalRuntime.22 whose calls stand
+// Left out of the build (NotYetBuilt): handlers moved unchanged from BundledLocalRuntime.AnalyticsHandlers whose calls stand
 // nowhere in this version: the managed CLI proxy runtime's restart and update (ManagedCliProxyAccountService.RestartAsync,
 // CheckForUpdateAsync); the daemon has no verb that restarts or updates its CLIProxy companion (ManagedCliProxyRuntime
 // launches none), so there is nothing yet for them to do.

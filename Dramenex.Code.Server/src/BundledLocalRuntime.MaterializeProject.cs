@@ -1,6 +1,6 @@
-// Left out of the build (NotYetBuilt): moved unchanged from BundledLocalRuntime.30 (LocalRouteState).
+// Left out of the build (NotYetBuilt): moved unchanged from BundledLocalRuntime.QueueAndNotifications (LocalRouteState).
 // It forwards to a static BundledLocalRuntime.MaterializeProjectAsync that stands nowhere; the
-// project materialization route (BundledLocalRuntime.2.Projects) keeps its inline handler.
+// project materialization route (BundledLocalRuntime.ProjectAndSessionRoutes) keeps its inline handler.
 namespace Dramenex.Code.Server;
 
 internal static partial class BundledLocalRuntime

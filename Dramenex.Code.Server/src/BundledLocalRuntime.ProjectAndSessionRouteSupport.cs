@@ -9,8 +9,8 @@ using Microsoft.EntityFrameworkCore;
 namespace Dramenex.Code.Server;
 
 /// <summary>
-/// What the map of projects, sessions and integrations (BundledLocalRuntime.2.Projects) and its handler
-/// classes (.29 EndpointHandlers, .31 AccountRouteHandlers, .LlmProviders BundledLocalClientRouteApplication)
+/// What the map of projects, sessions and integrations (BundledLocalRuntime.ProjectAndSessionRoutes) and its handler
+/// classes (.SessionHandlers EndpointHandlers, .IntegrationHandlers AccountRouteHandlers, .LlmProviders BundledLocalClientRouteApplication)
 /// use and that stood nowhere.
 /// </summary>
 internal static partial class BundledLocalRuntime

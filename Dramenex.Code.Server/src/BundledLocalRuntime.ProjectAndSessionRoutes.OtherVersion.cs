@@ -9,10 +9,10 @@ namespace Dramenex.Code.Server;
 
 internal static partial class BundledLocalRuntime
 {
-    // Left out of the build (NotYetBuilt): handlers of the first commit's map (BundledLocalRuntime.2.Projects), moved
+    // Left out of the build (NotYetBuilt): handlers of the first commit's map (BundledLocalRuntime.ProjectAndSessionRoutes), moved
     // here unchanged, that repeat the handlers MapProjectAndSessionRoutes now routes their paths to: EndpointHandlers
-    // (.29), AccountRouteHandlers (.31), the analytics and managed-provider handlers (.22), the account defaults,
-    // kv and analytics maps of .32, HandleDeviceHeartbeat and StartCodeSessionAsync (.38).
+    // (.SessionHandlers), AccountRouteHandlers (.IntegrationHandlers), the analytics and managed-provider handlers (.AnalyticsHandlers), the account defaults,
+    // kv and analytics maps of .AccountDefaultsAndAnalyticsRoutes, HandleDeviceHeartbeat and StartCodeSessionAsync (.StartCodeSession).
     private static void MapProjectAndSessionRouteRepeats(
         WebApplication app,
         string homeDir,
@@ -606,7 +606,7 @@ internal static partial class BundledLocalRuntime
         });
     }
 
-    // Moved unchanged from BundledLocalRuntime.22: repeats the built StartCodeSessionAsync (.38).
+    // Moved unchanged from BundledLocalRuntime.AnalyticsHandlers: repeats the built StartCodeSessionAsync (.StartCodeSession).
     private static Task<IResult> StartCodeSessionAsync(
         HttpContext http,
         StartCodeSessionBody body)

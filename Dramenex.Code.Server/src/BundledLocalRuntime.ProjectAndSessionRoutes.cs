@@ -10,8 +10,8 @@ namespace Dramenex.Code.Server;
 internal static partial class BundledLocalRuntime
 {
     // The first commit's map of projects, workspaces, sessions, integrations, account defaults, kv, usage and
-    // analytics (from BundledLocalRuntime.2); MapRoutes calls it. Where a handler class holds a route's handler the
-    // path goes to it (the lambdas it replaced: .2.Projects.Repeats); the session reconcile route: .2.Projects.NotYetBuilt.
+    // analytics (from BundledLocalRuntime.AccountAndMachineRoutes); MapRoutes calls it. Where a handler class holds a route's handler the
+    // path goes to it (the lambdas it replaced: .ProjectAndSessionRoutes.OtherVersion); the session reconcile route: .2.Projects.NotYetBuilt.
     private static void MapProjectAndSessionRoutes(
         WebApplication app,
         string homeDir,
@@ -346,7 +346,7 @@ internal static partial class BundledLocalRuntime
 
         app.MapGet("/v1/account/defaults", accountRoutes.GetAccountDefaults);
 
-        // PUT /v1/account/defaults, GET /v1/kv/{key} and GET /v1/kv: MapAccountDefaultsAndKvEndpoints (.32).
+        // PUT /v1/account/defaults, GET /v1/kv/{key} and GET /v1/kv: MapAccountDefaultsAndKvEndpoints (.AccountDefaultsAndAnalyticsRoutes).
 
         app.MapPost("/v1/kv", async (HttpContext context, DeviceAuthService deviceAuth) =>
         {
@@ -447,7 +447,7 @@ internal static partial class BundledLocalRuntime
         app.MapGet("/v1/analytics/composition", AnalyticsComposition);
 
         // GET /v1/projects/{projectId}/analytics, /v1/analytics/agents and the session breakdown
-        // (/v1/analytics/sessions/{sessionId}/breakdown): MapAnalyticsReadEndpoints (.32).
+        // (/v1/analytics/sessions/{sessionId}/breakdown): MapAnalyticsReadEndpoints (.AccountDefaultsAndAnalyticsRoutes).
 
         // Started by the code agent's child-session client (and, in process, the Workbench queue).
         app.MapPost("/v1/agent-sessions", (HttpContext http, StartCodeSessionBody body) => StartCodeSessionAsync(http, body));

@@ -5,8 +5,8 @@ using Dramenex.Auth;
 namespace Dramenex.Code.Server;
 
 /// <summary>
-/// ConnectProviderAuthorizationAsync, which EndpointRoutes.AuthorizeProviderAsync (.24) forwards to:
-/// it joins the sign-in pieces of BundledLocalRuntime.5 and .ProviderOAuth by the method's protocol.
+/// ConnectProviderAuthorizationAsync, which EndpointRoutes.AuthorizeProviderAsync (.EndpointRoutes) forwards to:
+/// it joins the sign-in pieces of BundledLocalRuntime.ProviderAuthorization and .ProviderOAuth by the method's protocol.
 /// The account's daemon host signs in (OpenAI and Google accounts through its loopback OAuth, the
 /// managed CLIProxy accounts through its native flow); a Google account with several Cloud
 /// projects is kept as a continuation until the client picks one (action "select").

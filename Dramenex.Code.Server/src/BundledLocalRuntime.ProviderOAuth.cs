@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace Dramenex.Code.Server;
 
 /// <summary>
-/// Provider sign-in state that BundledLocalRuntime.5 continues and completes.
+/// Provider sign-in state that BundledLocalRuntime.ProviderAuthorization continues and completes.
 /// </summary>
 internal static partial class BundledLocalRuntime
 {

@@ -10,7 +10,7 @@ internal static partial class BundledLocalRuntime
     {
         /// <summary>
         /// Terminates or signals PTYs, proxied to the owning daemon, which matches by identity (the
-        /// handler of BundledLocalRuntime.28's other-version /api/runtime-machine/local/pty/cleanup,
+        /// handler of BundledLocalRuntime.RuntimeMachineRoutes's other-version /api/runtime-machine/local/pty/cleanup,
         /// for POST /v1/machines/{machineId}/pty-cleanup).
         /// </summary>
         internal async Task<IResult> HandlePtyCleanupAsync(HttpContext http, DeviceAuthService auth, AccountAuthorizationPolicy policy, MachineExecutionGrantAuthorizer executionAuthorizer, string machineId, PtyCleanupBody body)

@@ -5,8 +5,8 @@ using Dramenex.Daemon.Sessions;
 namespace Dramenex.Code.Server;
 
 /// <summary>
-/// What the terminal input socket (GET /v1/machines/{machineId}/pty-input, BundledLocalRuntime.2)
-/// calls: a ticket from pty-input-ticket (.27) or a bearer allowed to execute on the machine opens
+/// What the terminal input socket (GET /v1/machines/{machineId}/pty-input, BundledLocalRuntime.AccountAndMachineRoutes)
+/// calls: a ticket from pty-input-ticket (.GitAndPtyHandlers) or a bearer allowed to execute on the machine opens
 /// it, and each message goes to the daemon's terminal as pty.write.
 /// </summary>
 internal static partial class BundledLocalRuntime

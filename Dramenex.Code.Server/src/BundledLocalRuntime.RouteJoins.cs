@@ -4,8 +4,8 @@ namespace Dramenex.Code.Server;
 
 internal static partial class BundledLocalRuntime
 {
-    // MapRoutes names these maps; their routes stand in BundledLocalRuntime.23 (/api/browser) and
-    // .36 (/api/screen, /api/browser-vault, /api/native-apps). The relays and the lease store live
+    // MapRoutes names these maps; their routes stand in BundledLocalRuntime.BrowserControlRoutes (/api/browser) and
+    // .ScreenAndBrowserVaultRoutes (/api/screen, /api/browser-vault, /api/native-apps). The relays and the lease store live
     // for the whole host, one each.
     private static readonly ScreenStreamLocalRelay ScreenRelay = new();
     private static readonly RemoteControlLeaseStore BrowserControlLeases = new();

@@ -2,8 +2,8 @@ namespace Dramenex.Code.Server;
 
 /// <summary>
 /// The cell's own runtime routes, mapped by CellWebHost. The first commit's map stands in
-/// BundledLocalRuntime.2 (MapAccountAndMachineRoutes), .2.Projects (MapProjectAndSessionRoutes) and
-/// .2.Messages (MapSessionMessageRoutes); where one of this version's handler classes holds a
+/// BundledLocalRuntime.AccountAndMachineRoutes (MapAccountAndMachineRoutes), .ProjectAndSessionRoutes (MapProjectAndSessionRoutes) and
+/// .SessionMessageRoutes (MapSessionMessageRoutes); where one of this version's handler classes holds a
 /// route's handler, the path goes to it.
 /// </summary>
 internal static partial class BundledLocalRuntime

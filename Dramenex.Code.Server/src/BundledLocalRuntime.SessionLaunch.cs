@@ -6,7 +6,7 @@ using Dramenex.Daemon.Sessions;
 namespace Dramenex.Code.Server;
 
 /// <summary>
-/// Helpers of the agent-session launch (StartCodeSessionAsync, BundledLocalRuntime.38): setup
+/// Helpers of the agent-session launch (StartCodeSessionAsync, BundledLocalRuntime.StartCodeSession): setup
 /// answers, orchestrator and team-run resolution, provider routes and model hints for the daemon
 /// spawn request.
 /// </summary>

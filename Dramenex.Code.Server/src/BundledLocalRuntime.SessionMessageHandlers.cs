@@ -15,8 +15,8 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
-// ListSessionMessages and PostSessionMessagesAsync, moved unchanged from BundledLocalRuntime.29 so that the
-// session handlers there build without the message list and append (mapped by .2.Messages).
+// ListSessionMessages and PostSessionMessagesAsync, moved unchanged from BundledLocalRuntime.SessionHandlers so that the
+// session handlers there build without the message list and append (mapped by .SessionMessageRoutes).
 internal static partial class BundledLocalRuntime {
  private sealed partial class EndpointHandlers {
   internal IResult ListSessionMessages(HttpContext http, DeviceAuthService auth, string sessionId, int? after_seq, int? limit) {

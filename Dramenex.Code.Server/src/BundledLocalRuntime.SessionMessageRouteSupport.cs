@@ -8,8 +8,8 @@ using Dramenex.Extensions.Abstractions.Middleware;
 namespace Dramenex.Code.Server;
 
 /// <summary>
-/// Helpers of the session message map (BundledLocalRuntime.2.Messages) and its handler class
-/// (BundledLocalRuntime.30): reserved local ids, the session's machine, the
+/// Helpers of the session message map (BundledLocalRuntime.SessionMessageRoutes) and its handler class
+/// (BundledLocalRuntime.QueueAndNotifications): reserved local ids, the session's machine, the
 /// message page, and the middleware run over committed messages.
 /// </summary>
 internal static partial class BundledLocalRuntime

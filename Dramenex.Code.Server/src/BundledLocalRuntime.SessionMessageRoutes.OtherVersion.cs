@@ -1,5 +1,5 @@
-// Left out of the build (NotYetBuilt). The inline handlers of BundledLocalRuntime.2.Messages whose
-// paths go to the runtime's handler class LocalRouteState (BundledLocalRuntime.30), moved here
+// Left out of the build (NotYetBuilt). The inline handlers of BundledLocalRuntime.SessionMessageRoutes whose
+// paths go to the runtime's handler class LocalRouteState (BundledLocalRuntime.QueueAndNotifications), moved here
 // unchanged: queued messages (list, add, patch, delete, send-now, claim-next), stream deltas and the
 // session and account notifications.
 namespace Dramenex.Code.Server;

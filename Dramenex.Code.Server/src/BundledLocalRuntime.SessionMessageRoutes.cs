@@ -9,7 +9,7 @@ namespace Dramenex.Code.Server;
 
 internal static partial class BundledLocalRuntime
 {
-    // Moved unchanged from BundledLocalRuntime.2 (its map of session messages, queued messages, stream
+    // Moved unchanged from BundledLocalRuntime.AccountAndMachineRoutes (its map of session messages, queued messages, stream
     // deltas and notifications); MapRoutes calls it.
     private static void MapSessionMessageRoutes(
         WebApplication app,

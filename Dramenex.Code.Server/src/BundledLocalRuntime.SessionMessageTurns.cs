@@ -4,7 +4,7 @@ using Dramenex.Cell.Db.Snapshot;
 namespace Dramenex.Code.Server;
 
 /// <summary>
-/// What the session message map (BundledLocalRuntime.2.Messages) runs a message with: the
+/// What the session message map (BundledLocalRuntime.SessionMessageRoutes) runs a message with: the
 /// account's session and transcript (cellSessionsCore), the message command that stores the
 /// posted messages, passes them through the message middleware and hands a user's message to the
 /// session's turn (ponyChatApiService), the turn router that wakes the machine running the

@@ -7,9 +7,9 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Dramenex.Code.Server;
 
 /// <summary>
-/// The state the session route handlers of .33 (AgentSessionRouteHandlers) and .34
+/// The state the session route handlers of .AgentSessionRouteHandlers (AgentSessionRouteHandlers) and .ResumeCodeSession
 /// (CodeSessionEndpoints) share, and the forwarders MapDaemonCodeSessionRoutes, MapMemoryPackRoutes
-/// and .35 call.
+/// and .WorkflowRunAndMemoryForwarding call.
 /// </summary>
 internal static partial class BundledLocalRuntime
 {

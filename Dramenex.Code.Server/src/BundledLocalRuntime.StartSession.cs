@@ -42,7 +42,7 @@ using Npgsql;
 
 namespace Dramenex.Code.Server;
 
-/// <summary>Another version of the session start (in-process agent pool); the cell starts sessions through StartCodeSessionAsync (.38).</summary>
+/// <summary>Another version of the session start (in-process agent pool); the cell starts sessions through StartCodeSessionAsync (.StartCodeSession).</summary>
 internal static partial class BundledLocalRuntime
 {
     /// <summary>Consume one WorkItem-owned launch and return the existing Code Server start semantics.</summary>
