@@ -9,7 +9,7 @@ namespace Dramenex.Code.Server;
 
 // Left out of the build: these maps of BundledLocalRuntime.AccountAndMachineRoutes (moved here unchanged) repeat handlers
 // of this version's classes (EndpointRoutes .EndpointRoutes, LocalRuntimeEndpoints .LocalRuntimeEndpoints, BundledLocalClientRouteApplication
-// .LlmProviders, BundledLocalDataStoreHolder .MachineBrowse, akg .MachineFileHandlers/.GitAndPtyHandlers/.PtyCleanup, and the static handlers of .MemoryAndBrandHandlers,
+// .LlmProviders, BundledLocalDataStoreHolder .MachineBrowse, MachineRouteHandlers .MachineFileHandlers/.GitAndPtyHandlers/.PtyCleanup, and the static handlers of .MemoryAndBrandHandlers,
 // .Routes and .FileSystemEvents); MapAccountAndMachineRoutes maps their paths to those handlers.
 internal static partial class BundledLocalRuntime
 {

@@ -12,7 +12,7 @@ namespace Dramenex.Code.Server;
 
 internal static partial class BundledLocalRuntime
 {
-    private sealed partial class akg
+    private sealed partial class MachineRouteHandlers
     {
         /// <summary>
         /// Returns a git diff for one file inside the granted workspace, read with files.read

@@ -24,10 +24,10 @@ namespace Dramenex.Code.Server;
 
 internal static partial class BundledLocalRuntime
 {
-    private sealed partial class akg
+    private sealed partial class MachineRouteHandlers
     {
         /// <returns>A task that represents the asynchronous operation.</returns>
-        internal async Task<IResult> ukt(HttpContext http, DeviceAuthService auth, AccountAuthorizationPolicy policy, MachineExecutionGrantAuthorizer executionAuthorizer, string machineId, GetDirectoryTreeBody body)
+        internal async Task<IResult> HandleGetDirectoryTreeAsync(HttpContext http, DeviceAuthService auth, AccountAuthorizationPolicy policy, MachineExecutionGrantAuthorizer executionAuthorizer, string machineId, GetDirectoryTreeBody body)
         {
             // Lists a directory tree on the machine. The caller is checked first, then the machine
             // route, and only then the body. An unauthorized request therefore gets the
@@ -98,7 +98,7 @@ internal static partial class BundledLocalRuntime
         }
 
         /// <returns>A task that represents the asynchronous operation.</returns>
-        internal async Task<IResult> uku(HttpContext http, DeviceAuthService auth, AccountAuthorizationPolicy policy, MachineExecutionGrantAuthorizer executionAuthorizer, string machineId, ReadFileBody body)
+        internal async Task<IResult> HandleReadFileAsync(HttpContext http, DeviceAuthService auth, AccountAuthorizationPolicy policy, MachineExecutionGrantAuthorizer executionAuthorizer, string machineId, ReadFileBody body)
         {
             // Reads a file through the agent and returns it in the shape built by
             // BuildMachineFileReadResult.
@@ -184,7 +184,7 @@ internal static partial class BundledLocalRuntime
         }
 
         /// <returns>A task that represents the asynchronous operation.</returns>
-        internal async Task<IResult> ukv(HttpContext http, DeviceAuthService auth, AccountAuthorizationPolicy policy, MachineExecutionGrantAuthorizer executionAuthorizer, string machineId, WriteFileBody body)
+        internal async Task<IResult> HandleWriteFileAsync(HttpContext http, DeviceAuthService auth, AccountAuthorizationPolicy policy, MachineExecutionGrantAuthorizer executionAuthorizer, string machineId, WriteFileBody body)
         {
             // Writes a file. Content is decoded before the writer lease and grant checks, so bad
             // content is rejected with 400 without touching either.
@@ -270,7 +270,7 @@ internal static partial class BundledLocalRuntime
         }
 
         /// <returns>A task that represents the asynchronous operation.</returns>
-        internal async Task<IResult> ukw(HttpContext http, DeviceAuthService auth, AccountAuthorizationPolicy policy, MachineExecutionGrantAuthorizer executionAuthorizer, string machineId, FileWatchBody body)
+        internal async Task<IResult> HandleFileWatchAsync(HttpContext http, DeviceAuthService auth, AccountAuthorizationPolicy policy, MachineExecutionGrantAuthorizer executionAuthorizer, string machineId, FileWatchBody body)
         {
             // Starts a filesystem watch and records it, so a later unwatch can be checked against
             // the same account, machine, session and environment.
@@ -335,7 +335,7 @@ internal static partial class BundledLocalRuntime
         }
 
         /// <returns>A task that represents the asynchronous operation.</returns>
-        internal async Task<IResult> ukx(HttpContext http, DeviceAuthService auth, AccountAuthorizationPolicy policy, MachineExecutionGrantAuthorizer executionAuthorizer, string machineId, FileUnwatchBody body)
+        internal async Task<IResult> HandleFileUnwatchAsync(HttpContext http, DeviceAuthService auth, AccountAuthorizationPolicy policy, MachineExecutionGrantAuthorizer executionAuthorizer, string machineId, FileUnwatchBody body)
         {
             // Stops a watch registered by the watch endpoint.
             var (error, client) = AuthorizeClientExecution(http, auth, policy);
@@ -398,7 +398,7 @@ internal static partial class BundledLocalRuntime
         }
 
         /// <returns>A task that represents the asynchronous operation.</returns>
-        internal async Task<IResult> uky(HttpContext http, DeviceAuthService auth, AccountAuthorizationPolicy policy, MachineExecutionGrantAuthorizer executionAuthorizer, string machineId, GitStatusBody body)
+        internal async Task<IResult> HandleGitStatusAsync(HttpContext http, DeviceAuthService auth, AccountAuthorizationPolicy policy, MachineExecutionGrantAuthorizer executionAuthorizer, string machineId, GitStatusBody body)
         {
             // Reports version-control status for a directory in the workspace.
             var (error, client) = AuthorizeClientExecution(http, auth, policy);

@@ -9,7 +9,7 @@ namespace Dramenex.Code.Server;
 
 /// <summary>
 /// The machine browse, file, Git, search and terminal routes whose handlers stand in
-/// BundledLocalDataStoreHolder (BundledLocalRuntime.MachineBrowse) and akg (BundledLocalRuntime.MachineFileHandlers/.GitAndPtyHandlers);
+/// BundledLocalDataStoreHolder (BundledLocalRuntime.MachineBrowse) and MachineRouteHandlers (BundledLocalRuntime.MachineFileHandlers/.GitAndPtyHandlers);
 /// MapAccountAndMachineRoutes (BundledLocalRuntime.AccountAndMachineRoutes) hands them the host's directory and stores.
 /// </summary>
 internal static partial class BundledLocalRuntime
@@ -25,7 +25,7 @@ internal static partial class BundledLocalRuntime
 
     private static readonly FileExtensionContentTypeProvider MachineFileContentTypes = new();
 
-    private sealed partial class akg
+    private sealed partial class MachineRouteHandlers
     {
         public string homeDir = null!;
 

@@ -6,7 +6,7 @@ namespace Dramenex.Code.Server;
 
 internal static partial class BundledLocalRuntime
 {
-    private sealed partial class akg
+    private sealed partial class MachineRouteHandlers
     {
         /// <summary>
         /// Terminates or signals PTYs, proxied to the owning daemon, which matches by identity (the
