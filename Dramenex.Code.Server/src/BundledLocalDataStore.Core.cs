@@ -249,7 +249,7 @@ internal sealed partial class BundledLocalDataStore
     /// <summary>
     /// An id field of a workbench recovery intent: present and at most 200 characters.
     /// </summary>
-    private static bool kox(string? value) => !string.IsNullOrWhiteSpace(value) && value.Length <= 200;
+    private static bool IsValidIntentId(string? value) => !string.IsNullOrWhiteSpace(value) && value.Length <= 200;
 
     /// <summary>
     /// The workbench policy bound to a session, from the account's internal KV space.

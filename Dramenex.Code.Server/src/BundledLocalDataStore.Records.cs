@@ -28,9 +28,9 @@ internal sealed partial class BundledLocalDataStore
 
     internal sealed partial record WorkspaceDeletionResult
     {
-        private int sgp = Workspaces;
-        private int sgq = Sessions;
-        private int sgr = Messages;
+        private int _workspaces = Workspaces;
+        private int _sessions = Sessions;
+        private int _messages = Messages;
     }
 }
 

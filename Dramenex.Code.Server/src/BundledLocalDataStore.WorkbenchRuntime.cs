@@ -311,12 +311,12 @@ internal sealed partial class BundledLocalDataStore : IMachineBoundIntegrationAc
         // OriginalReviewedWorkRevision may not be long.MaxValue, so the + 1 cannot overflow. The
         // current revision must be exactly one ahead, for example 5 then 6. Step ids must be
         // unique under ordinal comparison.
-        if (!kox(intent.AccountId)
-            || !kox(intent.ProjectId)
-            || !kox(intent.WorkspaceId)
-            || !kox(intent.ExecutionEnvironmentId)
-            || !kox(intent.SessionId)
-            || !kox(intent.WorkItemId)
+        if (!IsValidIntentId(intent.AccountId)
+            || !IsValidIntentId(intent.ProjectId)
+            || !IsValidIntentId(intent.WorkspaceId)
+            || !IsValidIntentId(intent.ExecutionEnvironmentId)
+            || !IsValidIntentId(intent.SessionId)
+            || !IsValidIntentId(intent.WorkItemId)
             || intent.OriginalReviewedWorkRevision is < 1 or long.MaxValue
             || intent.CurrentWorkRevision != intent.OriginalReviewedWorkRevision + 1
             || intent.PlanRevision < 1
@@ -332,7 +332,7 @@ internal sealed partial class BundledLocalDataStore : IMachineBoundIntegrationAc
             || intent.ScopeDigest.Any(char.IsWhiteSpace)
             || intent.StepHeads is null
             || intent.StepHeads.Count > WorkbenchRecoveryMaxStepHeads
-            || intent.StepHeads.Any(step => step is null || !kox(step.StepId) || step.Revision < 1)
+            || intent.StepHeads.Any(step => step is null || !IsValidIntentId(step.StepId) || step.Revision < 1)
             || intent.StepHeads.Select(step => step.StepId).Distinct(StringComparer.Ordinal).Count() != intent.StepHeads.Count
             || string.IsNullOrWhiteSpace(intent.LaunchSettingsJson)
             || intent.LaunchSettingsJson.Length > WorkbenchRecoveryMaxLaunchSettingsLength)

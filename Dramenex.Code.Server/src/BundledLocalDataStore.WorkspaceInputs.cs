@@ -11,9 +11,9 @@ internal sealed partial class BundledLocalDataStore : IMachineBoundIntegrationAc
 {
     internal sealed partial record WorkspaceDeletionResult
     {
-        public int Workspaces { get => sgp; init => sgp = value; }
-        public int Sessions { get => sgq; init => sgq = value; }
-        public int Messages { get => sgr; init => sgr = value; }
+        public int Workspaces { get => _workspaces; init => _workspaces = value; }
+        public int Sessions { get => _sessions; init => _sessions = value; }
+        public int Messages { get => _messages; init => _messages = value; }
 
         /// <summary>
         /// This record is not positional, so the compiler generates no deconstructor. This one
