@@ -843,7 +843,7 @@ internal static partial class BundledLocalRuntime
             DaemonControlRouter daemonControlRouter,
             string machineId) =>
         {
-            var authorizedRequest = await accountAuthorization.RequireMachineOperentContextAsync(context.Request.Headers["Authorization"].ToString(), machineId);
+            var authorizedRequest = await accountAuthorization.RequireMachineOperatorContextAsync(context.Request.Headers["Authorization"].ToString(), machineId);
             var actor = authorizedRequest.Account;
             var existingRows = await ResolveDeviceRowsForAccountAsync(db, actor.AccountId);
 
@@ -901,7 +901,7 @@ internal static partial class BundledLocalRuntime
             string executionEnvironmentId,
             ExecutionEnvironmentControlContextBody body) =>
         {
-            var authorizedRequest = await accountAuthorization.RequireMachineOperentContextAsync(context.Request.Headers["Authorization"].ToString(), body.MachineId);
+            var authorizedRequest = await accountAuthorization.RequireMachineOperatorContextAsync(context.Request.Headers["Authorization"].ToString(), body.MachineId);
             var actor = authorizedRequest.Account;
             var existingRows = await ResolveDeviceRowsForAccountAsync(db, actor.AccountId);
 

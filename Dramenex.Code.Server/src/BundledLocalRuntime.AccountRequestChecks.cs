@@ -104,7 +104,7 @@ internal static class AccountAuthorizationPolicyRouteChecks
             RequireMachineContextAsync(policy, authorizationHeader, machineId, "machines.read");
 
         /// <summary>A caller that operates a machine (its control frame): it manages the machine, which must be the account's.</summary>
-        public Task<AuthorizedMachineRequest> RequireMachineOperentContextAsync(string authorizationHeader, string machineId) =>
+        public Task<AuthorizedMachineRequest> RequireMachineOperatorContextAsync(string authorizationHeader, string machineId) =>
             RequireMachineContextAsync(policy, authorizationHeader, machineId, "machines.manage");
     }
 
