@@ -39,8 +39,8 @@ internal static partial class BundledLocalRuntime
             string? machineId,
             bool? refresh)
         {
-            var (fail0, claims) = AuthorizeWithClaims(http, auth, "code:session");
-            if (fail0 != null) return fail0;
+            var (err, claims) = AuthorizeWithClaims(http, auth, "code:session");
+            if (err != null) return err;
 
             // The snake_case query names win over the camelCase ones when both are sent.
             var integration = integration_account_id ?? integrationAccountId;
