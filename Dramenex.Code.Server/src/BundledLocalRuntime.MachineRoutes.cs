@@ -9,8 +9,8 @@ namespace Dramenex.Code.Server;
 
 /// <summary>
 /// The machine browse, file, Git, search and terminal routes whose handlers stand in
-/// BundledLocalDataStoreHolder (BundledLocalRuntime.MachineBrowse) and akg (BundledLocalRuntime.26/.27);
-/// MapAccountAndMachineRoutes (BundledLocalRuntime.2) hands them the host's directory and stores.
+/// BundledLocalDataStoreHolder (BundledLocalRuntime.MachineBrowse) and MachineRouteHandlers (BundledLocalRuntime.MachineFileHandlers/.GitAndPtyHandlers);
+/// MapAccountAndMachineRoutes (BundledLocalRuntime.AccountAndMachineRoutes) hands them the host's directory and stores.
 /// </summary>
 internal static partial class BundledLocalRuntime
 {
@@ -25,7 +25,7 @@ internal static partial class BundledLocalRuntime
 
     private static readonly FileExtensionContentTypeProvider MachineFileContentTypes = new();
 
-    private sealed partial class akg
+    private sealed partial class MachineRouteHandlers
     {
         public string homeDir = null!;
 

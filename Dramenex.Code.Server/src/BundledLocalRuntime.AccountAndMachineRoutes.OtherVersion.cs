@@ -7,10 +7,10 @@ using Microsoft.Extensions.Options;
 
 namespace Dramenex.Code.Server;
 
-// Left out of the build: these maps of BundledLocalRuntime.2 (moved here unchanged) repeat handlers
-// of this version's classes (EndpointRoutes .24, LocalRuntimeEndpoints .25, BundledLocalClientRouteApplication
-// .LlmProviders, BundledLocalDataStoreHolder .MachineBrowse, akg .26/.27/.PtyCleanup, and the static handlers of .21,
-// .Routes and .22.FileSystemEvent); MapAccountAndMachineRoutes maps their paths to those handlers.
+// Left out of the build: these maps of BundledLocalRuntime.AccountAndMachineRoutes (moved here unchanged) repeat handlers
+// of this version's classes (EndpointRoutes .EndpointRoutes, LocalRuntimeEndpoints .LocalRuntimeEndpoints, BundledLocalClientRouteApplication
+// .LlmProviders, BundledLocalDataStoreHolder .MachineBrowse, MachineRouteHandlers .MachineFileHandlers/.GitAndPtyHandlers/.PtyCleanup, and the static handlers of .MemoryAndBrandHandlers,
+// .Routes and .FileSystemEvents); MapAccountAndMachineRoutes maps their paths to those handlers.
 internal static partial class BundledLocalRuntime
 {
     private static void MapAccountAndMachineRouteRepeats(
@@ -843,7 +843,7 @@ internal static partial class BundledLocalRuntime
             DaemonControlRouter daemonControlRouter,
             string machineId) =>
         {
-            var authorizedRequest = await accountAuthorization.RequireMachineOperentContextAsync(context.Request.Headers["Authorization"].ToString(), machineId);
+            var authorizedRequest = await accountAuthorization.RequireMachineOperatorContextAsync(context.Request.Headers["Authorization"].ToString(), machineId);
             var actor = authorizedRequest.Account;
             var existingRows = await ResolveDeviceRowsForAccountAsync(db, actor.AccountId);
 
@@ -901,7 +901,7 @@ internal static partial class BundledLocalRuntime
             string executionEnvironmentId,
             ExecutionEnvironmentControlContextBody body) =>
         {
-            var authorizedRequest = await accountAuthorization.RequireMachineOperentContextAsync(context.Request.Headers["Authorization"].ToString(), body.MachineId);
+            var authorizedRequest = await accountAuthorization.RequireMachineOperatorContextAsync(context.Request.Headers["Authorization"].ToString(), body.MachineId);
             var actor = authorizedRequest.Account;
             var existingRows = await ResolveDeviceRowsForAccountAsync(db, actor.AccountId);
 
