@@ -5,7 +5,7 @@ using Dramenex.ServiceCatalog;
 
 namespace Dramenex.Code.Server;
 
-// What the native dependency handlers of ExtensionCatalogEndpoints.2 call, written from their calls.
+// What the native dependency handlers of ExtensionCatalogEndpoints.NativeDependencyHandlers.cs call, written from their calls.
 internal static partial class ExtensionCatalogEndpoints
 {
     /// <summary>One gate per account and calling application, shared by activate, rollback and revoke.</summary>

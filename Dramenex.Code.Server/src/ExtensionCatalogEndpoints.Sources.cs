@@ -6,7 +6,7 @@ namespace Dramenex.Code.Server;
 
 /// <summary>
 /// Catalog, source-registry and installed-list handlers and the shared helpers that the route
-/// table (ExtensionCatalogEndpoints.17) and the other pieces call and that no piece holds.
+/// table (ExtensionCatalogEndpoints.Routes.cs) and the other pieces call and that no piece holds.
 /// </summary>
 internal static partial class ExtensionCatalogEndpoints
 {

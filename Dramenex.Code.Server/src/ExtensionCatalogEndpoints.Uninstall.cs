@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging;
 
 namespace Dramenex.Code.Server;
 
-// Uninstall handlers of the extension catalog, gathered from .5, .18 and TargetLifecycle; the other
+// Uninstall handlers of the extension catalog, gathered from PolicyAndGrants, SidecarsAndRebuild and TargetLifecycle; the other
 // version (backup path) stands in ExtensionCatalogEndpoints.Uninstall.OtherVersion.cs, left out.
 internal static partial class ExtensionCatalogEndpoints
 {
