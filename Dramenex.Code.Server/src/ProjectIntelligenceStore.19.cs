@@ -1,5 +1,0 @@
-namespace Dramenex.Code.Server;
-
-internal sealed partial class ProjectIntelligenceStore
-{
-}
