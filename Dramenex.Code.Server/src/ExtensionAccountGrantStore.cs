@@ -18,11 +18,11 @@ namespace Dramenex.Code.Server;
 /// </summary>
 internal sealed class ExtensionAccountGrantStore : IExtensionAccountGrantStore
 {
-    private readonly IDbContextFactory<CellDbContext> mqf;
-    private readonly string mqg;
-    private readonly IExtensionCapabilityBroker? mqh;
-    private readonly ExtensionEventSubscriptionMaterializer? mqi;
-    private readonly IExtensionSidecarProcessManager? mqj;
+    private readonly IDbContextFactory<CellDbContext> _contextFactory;
+    private readonly string _homeDir;
+    private readonly IExtensionCapabilityBroker? _broker;
+    private readonly ExtensionEventSubscriptionMaterializer? _materializer;
+    private readonly IExtensionSidecarProcessManager? _sidecars;
 
     /// <summary>
     /// The broker, materializer and sidecar manager are optional, and each side effect that needs
@@ -35,11 +35,11 @@ internal sealed class ExtensionAccountGrantStore : IExtensionAccountGrantStore
         ExtensionEventSubscriptionMaterializer? materializer = null,
         IExtensionSidecarProcessManager? sidecars = null)
     {
-        mqf = contextFactory;
-        mqg = homeDir;
-        mqh = broker;
-        mqi = materializer;
-        mqj = sidecars;
+        _contextFactory = contextFactory;
+        _homeDir = homeDir;
+        _broker = broker;
+        _materializer = materializer;
+        _sidecars = sidecars;
     }
 
     public async Task<CellExtensionAccountGrant> GrantAsync(ExtensionAccountGrantWrite write, CancellationToken cancellationToken = default)
@@ -49,7 +49,7 @@ internal sealed class ExtensionAccountGrantStore : IExtensionAccountGrantStore
         ArgumentException.ThrowIfNullOrWhiteSpace(write.PackageId);
         ArgumentException.ThrowIfNullOrWhiteSpace(write.PackageDigest);
         ArgumentException.ThrowIfNullOrWhiteSpace(write.EventType);
-        await using var context = await mqf.CreateDbContextAsync(cancellationToken);
+        await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         var capability = string.IsNullOrWhiteSpace(write.Capability) ? "events.subscribe" : write.Capability;
         var contribution = string.IsNullOrWhiteSpace(write.ContributionId) ? write.EventType : write.ContributionId;
@@ -121,7 +121,7 @@ internal sealed class ExtensionAccountGrantStore : IExtensionAccountGrantStore
         }
         await context.SaveChangesAsync(cancellationToken);
         // The sidecar admission happens only after the row is persisted.
-        mqj?.AdmitPackageGrant(write.AccountId, write.PackageId, write.PackageDigest);
+        _sidecars?.AdmitPackageGrant(write.AccountId, write.PackageId, write.PackageDigest);
 
         // the newest admissible activation loads the change into the warm process — registration IS activation
         Rematerialize(write.PackageId, write.PackageDigest);
@@ -145,7 +145,7 @@ internal sealed class ExtensionAccountGrantStore : IExtensionAccountGrantStore
         {
             throw new InvalidOperationException("use_event_grant");
         }
-        await using var context = await mqf.CreateDbContextAsync(cancellationToken);
+        await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         // An empty scope is stored as null, so re-granting without a scope clears the earlier one.
         var scopeJson = write.Scope is { Count: > 0 }
@@ -607,7 +607,7 @@ internal sealed class ExtensionAccountGrantStore : IExtensionAccountGrantStore
         ArgumentException.ThrowIfNullOrWhiteSpace(accountId);
         ArgumentException.ThrowIfNullOrWhiteSpace(packageId);
         ArgumentException.ThrowIfNullOrWhiteSpace(revokedBy);
-        await using var context = await mqf.CreateDbContextAsync(cancellationToken);
+        await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         // Only enabled capability rows are taken; event subscriptions go through RevokeAsync. Each
         // blank filter below is dropped, so a blank capability revokes every capability of the
@@ -660,13 +660,13 @@ internal sealed class ExtensionAccountGrantStore : IExtensionAccountGrantStore
         foreach (var materialized in rows.Select(row => row.PackageDigest).Distinct(StringComparer.Ordinal))
         {
             // the durable grant dies first, so a restart cannot resurrect it; the warm process is then cancelled too
-            if (ExtensionSidecarRegistries.ForHome(mqg).TryGet(materialized, out var supervisor))
+            if (ExtensionSidecarRegistries.ForHome(_homeDir).TryGet(materialized, out var supervisor))
             {
                 supervisor.CancelMatchingInvocations(accountId, packageId, materialized);
             }
             // Secrets, local endpoints and workspace handles are released only when the broker is
             // the concrete ExtensionCapabilityBroker.
-            if (mqh is ExtensionCapabilityBroker broker)
+            if (_broker is ExtensionCapabilityBroker broker)
             {
                 broker.Secrets.RevokeMatching(
                     accountId,
@@ -691,7 +691,7 @@ internal sealed class ExtensionAccountGrantStore : IExtensionAccountGrantStore
 
     public async Task<int> RevokeAsync(string accountId, string packageId, string? digest = null, string? eventType = null, string? contributionId = null, CancellationToken cancellationToken = default, string? applicationId = null)
     {
-        await using var context = await mqf.CreateDbContextAsync(cancellationToken);
+        await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         var query = context.ExtensionAccountGrants.Where(row => row.AccountId == accountId && row.PackageId == packageId);
         if (!string.IsNullOrWhiteSpace(digest)) query = query.Where(row => row.PackageDigest == digest);
@@ -733,25 +733,25 @@ internal sealed class ExtensionAccountGrantStore : IExtensionAccountGrantStore
             now,
             cancellationToken);
         await context.SaveChangesAsync(cancellationToken);
-        if (mqi is not null)
+        if (_materializer is not null)
         {
-            await mqi.DisableAccountAsync(accountId, packageId, digest, "account_grant_revoked", cancellationToken, applicationId);
+            await _materializer.DisableAccountAsync(accountId, packageId, digest, "account_grant_revoked", cancellationToken, applicationId);
         }
-        mqj?.EvictPackageGrant(accountId, packageId, digest);
+        _sidecars?.EvictPackageGrant(accountId, packageId, digest);
         foreach (var materialized in rows.Select(row => row.PackageDigest).Distinct(StringComparer.Ordinal))
         {
-            if (ExtensionSidecarRegistries.ForHome(mqg).TryGet(materialized, out var supervisor))
+            if (ExtensionSidecarRegistries.ForHome(_homeDir).TryGet(materialized, out var supervisor))
             {
                 supervisor.CancelMatchingInvocations(accountId, packageId, materialized);
             }
-            if (mqh is ExtensionCapabilityBroker broker)
+            if (_broker is ExtensionCapabilityBroker broker)
             {
                 broker.Secrets.RevokeMatching(accountId, packageId, materialized, null, null, null);
                 broker.LocalHttpEndpoints.RevokeGrant(accountId, packageId, materialized);
                 broker.WorkspaceHandles.RevokeMatching(accountId, packageId, materialized);
             }
         }
-        if (mqh is ExtensionCapabilityBroker authorityBroker)
+        if (_broker is ExtensionCapabilityBroker authorityBroker)
         {
             authorityBroker.EvictFilesystemWatches(accountId, packageId, digest);
         }
@@ -766,7 +766,7 @@ internal sealed class ExtensionAccountGrantStore : IExtensionAccountGrantStore
 
     public async Task<int> RevokeAccountAsync(string accountId, CancellationToken cancellationToken = default)
     {
-        await using var context = await mqf.CreateDbContextAsync(cancellationToken);
+        await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         // Every row of the account is taken, including ones already disabled; the ?? below keeps
         // their first revocation record.
@@ -802,30 +802,30 @@ internal sealed class ExtensionAccountGrantStore : IExtensionAccountGrantStore
             now,
             cancellationToken);
         await context.SaveChangesAsync(cancellationToken);
-        if (mqi is not null)
+        if (_materializer is not null)
         {
-            await mqi.DisableAccountAsync(accountId, null, null, "account_session_revoked", cancellationToken);
+            await _materializer.DisableAccountAsync(accountId, null, null, "account_session_revoked", cancellationToken);
         }
-        mqj?.EvictAccount(accountId);
+        _sidecars?.EvictAccount(accountId);
         // Invocations and local endpoints are released per package and digest; secrets and
         // workspace handles are released once for the account below.
         foreach (var package in rows.GroupBy(row => new { row.PackageId, row.PackageDigest }))
         {
-            if (ExtensionSidecarRegistries.ForHome(mqg).TryGet(package.Key.PackageDigest, out var supervisor))
+            if (ExtensionSidecarRegistries.ForHome(_homeDir).TryGet(package.Key.PackageDigest, out var supervisor))
             {
                 supervisor.CancelMatchingInvocations(accountId, package.Key.PackageId, package.Key.PackageDigest);
             }
-            if (mqh is ExtensionCapabilityBroker broker)
+            if (_broker is ExtensionCapabilityBroker broker)
             {
                 broker.LocalHttpEndpoints.RevokeGrant(accountId, package.Key.PackageId, package.Key.PackageDigest);
             }
         }
-        if (mqh is ExtensionCapabilityBroker accountBroker)
+        if (_broker is ExtensionCapabilityBroker accountBroker)
         {
             accountBroker.Secrets.RevokeMatching(accountId, null, null, null, null, null);
             accountBroker.WorkspaceHandles.RevokeMatching(accountId, null, null);
         }
-        if (mqh is ExtensionCapabilityBroker authorityBroker)
+        if (_broker is ExtensionCapabilityBroker authorityBroker)
         {
             authorityBroker.EvictFilesystemWatches(accountId);
         }
@@ -838,7 +838,7 @@ internal sealed class ExtensionAccountGrantStore : IExtensionAccountGrantStore
         string? packageId = null,
         CancellationToken cancellationToken = default)
     {
-        await using var context = await mqf.CreateDbContextAsync(cancellationToken);
+        await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
         // Rows are read without tracking, and with both filters blank every grant is returned.
         var query = context.ExtensionAccountGrants.AsNoTracking().AsQueryable();
         if (!string.IsNullOrWhiteSpace(accountId)) query = query.Where(row => row.AccountId == accountId);
@@ -848,7 +848,7 @@ internal sealed class ExtensionAccountGrantStore : IExtensionAccountGrantStore
 
     public async Task<int> SweepExpiredAsync(long now, CancellationToken cancellationToken = default)
     {
-        await using var context = await mqf.CreateDbContextAsync(cancellationToken);
+        await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
         // Expiry is inclusive: a row whose ExpiresAt equals now is swept. HasActiveGrant and the
         // reconciles treat that same instant as inactive.
         var rows = await context.ExtensionAccountGrants
@@ -893,11 +893,11 @@ internal sealed class ExtensionAccountGrantStore : IExtensionAccountGrantStore
         var count = rows.Count;
         foreach (var row in rows.GroupBy(item => (item.AccountId, item.PackageId, item.PackageDigest)))
         {
-            if (ExtensionSidecarRegistries.ForHome(mqg).TryGet(row.Key.PackageDigest, out var supervisor))
+            if (ExtensionSidecarRegistries.ForHome(_homeDir).TryGet(row.Key.PackageDigest, out var supervisor))
             {
                 supervisor.CancelMatchingInvocations(row.Key.AccountId, row.Key.PackageId, row.Key.PackageDigest);
             }
-            if (mqh is ExtensionCapabilityBroker broker)
+            if (_broker is ExtensionCapabilityBroker broker)
             {
                 broker.Secrets.RevokeMatching(row.Key.AccountId, row.Key.PackageId, row.Key.PackageDigest, null, null, null);
                 broker.LocalHttpEndpoints.RevokeGrant(
@@ -910,22 +910,22 @@ internal sealed class ExtensionAccountGrantStore : IExtensionAccountGrantStore
         // From here on only event subscriptions are handled: capability rows skip subscription
         // disabling, sidecar eviction and watch eviction.
         rows = rows.Where(row => row.EventType is not null).ToList();
-        if (mqi is not null)
+        if (_materializer is not null)
         {
             // arrival at the limit is eligibility's own natural edge: expired subscriptions stop producing op candidates
             foreach (var row in rows.GroupBy(item => (item.AccountId, item.PackageId, item.PackageDigest)))
             {
-                await mqi.DisableAccountAsync(row.Key.AccountId, row.Key.PackageId, row.Key.PackageDigest, "account_grant_expired", cancellationToken);
+                await _materializer.DisableAccountAsync(row.Key.AccountId, row.Key.PackageId, row.Key.PackageDigest, "account_grant_expired", cancellationToken);
             }
         }
-        if (mqj is not null)
+        if (_sidecars is not null)
         {
             foreach (var row in rows.GroupBy(item => (item.AccountId, item.PackageId, item.PackageDigest)))
             {
-                mqj.EvictPackageGrant(row.Key.AccountId, row.Key.PackageId, row.Key.PackageDigest);
+                _sidecars.EvictPackageGrant(row.Key.AccountId, row.Key.PackageId, row.Key.PackageDigest);
             }
         }
-        if (mqh is ExtensionCapabilityBroker authorityBroker)
+        if (_broker is ExtensionCapabilityBroker authorityBroker)
         {
             foreach (var row in rows.GroupBy(item => (item.AccountId, item.PackageId, item.PackageDigest)))
             {
@@ -944,14 +944,14 @@ internal sealed class ExtensionAccountGrantStore : IExtensionAccountGrantStore
         ArgumentException.ThrowIfNullOrWhiteSpace(accountId);
         // Only the sidecar admission is restored here; revoked grant rows stay disabled until they
         // are granted again.
-        mqj?.AdmitAccount(accountId);
+        _sidecars?.AdmitAccount(accountId);
     }
 
     public bool HasActiveGrant(string accountId, string packageId, string digest, string eventType, long now, string? contributionId = null)
     {
         // This is a synchronous query. It relies on Enabled and does not look at RevokedAt, and a
         // grant that ends exactly at now counts as inactive.
-        using var context = mqf.CreateDbContext();
+        using var context = _contextFactory.CreateDbContext();
         var query = context.ExtensionAccountGrants.AsNoTracking().Where(row =>
             row.AccountId == accountId &&
             row.PackageId == packageId &&
@@ -967,8 +967,8 @@ internal sealed class ExtensionAccountGrantStore : IExtensionAccountGrantStore
     private ExtensionAccountGrantWrite NarrowToSignedSubscription(ExtensionAccountGrantWrite write, string contribution)
     {
         // without an authoritative signed subscription list the write is left as it is
-        if (mqh is null || !string.Equals(write.Capability, "events.subscribe", StringComparison.Ordinal)
-            || !mqh.TryGetAuthoritative(write.PackageId, write.PackageDigest, out var subject)
+        if (_broker is null || !string.Equals(write.Capability, "events.subscribe", StringComparison.Ordinal)
+            || !_broker.TryGetAuthoritative(write.PackageId, write.PackageDigest, out var subject)
             || subject?.Subscriptions is not { Count: > 0 })
         {
             return write;
@@ -1041,25 +1041,25 @@ internal sealed class ExtensionAccountGrantStore : IExtensionAccountGrantStore
     private void Rematerialize(string packageId, string digest)
     {
         // only the broker's active-AND-authoritative state may load — a feed-reachable but unadmitted publisher stays precluded
-        if (mqh is null || mqi is null || !mqh.IsAuthoritative(packageId, digest))
+        if (_broker is null || _materializer is null || !_broker.IsAuthoritative(packageId, digest))
         {
             return;
         }
         // An authoritative package without a subject in the broker is activated from its install
         // state on disk, and nothing happens when no matching state file exists.
-        if (!mqh.TryGetAuthoritative(packageId, digest, out var subject) || subject is null)
+        if (!_broker.TryGetAuthoritative(packageId, digest, out var subject) || subject is null)
         {
             var state = TryReadState(packageId, digest);
             if (state is null) return;
-            ModulePackageLifecycle.ActivateOnBroker(mqh, state);
+            ModulePackageLifecycle.ActivateOnBroker(_broker, state);
             return;
         }
-        mqi.OnActivated(subject);
+        _materializer.OnActivated(subject);
     }
 
     private ModuleInstallState? TryReadState(string packageId, string digest)
     {
-        var modules = Path.Combine(mqg, "modules");
+        var modules = Path.Combine(_homeDir, "modules");
         if (!Directory.Exists(modules)) return null;
         // Every install state under the modules folder is scanned, and the first one that matches
         // wins.
