@@ -455,7 +455,7 @@ internal sealed class ExecutionNativeSourcePreparationContextAuthority
         string machineId,
         CancellationToken cancellationToken = default)
     {
-        var context = await ResolveCurrentContextCoreAsync(
+        return await ResolveCurrentContextCoreAsync(
                 accountId,
                 runId,
                 nodeId,
@@ -467,7 +467,6 @@ internal sealed class ExecutionNativeSourcePreparationContextAuthority
                 allowDetachedController: false,
                 cancellationToken)
             .ConfigureAwait(false);
-        return context;
     }
 
     /// <summary>
@@ -477,18 +476,16 @@ internal sealed class ExecutionNativeSourcePreparationContextAuthority
         ExecutionNativePublishedWorkPlanRuntimeEvidenceRequest request,
         CancellationToken cancellationToken = default)
     {
-        var context = await ResolveRetainedEvidenceContextAsync(request, cancellationToken)
+        return await ResolveRetainedEvidenceContextAsync(request, cancellationToken)
             .ConfigureAwait(false);
-        return context;
     }
 
     internal async Task<ExecutionNativeSourcePreparationCurrentContext?> ResolveRetainedContinuationContextAsync(
         ExecutionNativePublishedWorkPlanRuntimeEvidenceRequest request,
         CancellationToken cancellationToken = default)
     {
-        var context = await ResolveRetainedEvidenceContextAsync(request, cancellationToken)
+        return await ResolveRetainedEvidenceContextAsync(request, cancellationToken)
             .ConfigureAwait(false);
-        return context;
     }
 
     /// <summary>

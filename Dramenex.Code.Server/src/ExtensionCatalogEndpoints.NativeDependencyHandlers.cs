@@ -86,9 +86,8 @@ internal static partial class ExtensionCatalogEndpoints
     NativeDependencyGraphConsentRequest request,
     CancellationToken cancellationToken)
   {
-    var result = await MutateNativeDependencyGraphAsync(
+    return await MutateNativeDependencyGraphAsync(
       homeDir, http, extensionId, request, null, cancellationToken).ConfigureAwait(false);
-    return result;
   }
 
   private static async Task<IResult> RollbackNativeDependencyGraphAsync(
@@ -101,10 +100,9 @@ internal static partial class ExtensionCatalogEndpoints
     // A rollback must name the generation to return to. Whitespace alone counts as missing.
     if (string.IsNullOrWhiteSpace(request.TargetGenerationId))
       return Results.Json(new { error = "rollback_generation_required" }, JsonOptions, statusCode: 400);
-    var result = await MutateNativeDependencyGraphAsync(
+    return await MutateNativeDependencyGraphAsync(
       homeDir, http, extensionId, request.Consent, request.TargetGenerationId, cancellationToken)
       .ConfigureAwait(false);
-    return result;
   }
 
   private static async Task<IResult> MutateNativeDependencyGraphAsync(

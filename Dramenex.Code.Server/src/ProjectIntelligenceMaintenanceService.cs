@@ -171,9 +171,8 @@ internal sealed partial class ProjectIntelligenceMaintenanceService(
         // stored receipt.
         ProjectIntelligenceMaintenanceOperationReceipt receipt = await WriteAsync(
             actor, request, work, expectedRevision: 0, changed, undoAvailable: true, cancellationToken).ConfigureAwait(false);
-        ProjectIntelligenceMaintenanceOperationReceipt completed = await FinishCreatedWorkAsync(
+        return await FinishCreatedWorkAsync(
             actor, projectId, request, work, receipt, cancellationToken).ConfigureAwait(false);
-        return completed;
     }
 
     private async Task<ProjectIntelligenceMaintenanceOperationReceipt> UpdateAsync(

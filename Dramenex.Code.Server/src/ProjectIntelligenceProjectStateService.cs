@@ -108,7 +108,7 @@ internal sealed partial class ProjectIntelligenceProjectStateService(
         var defaultProjectDescription = metadataRow == null
             ? await GetDefaultProjectDescriptionAsync(actor.AccountId, projectId, cancellationToken)
             : null;
-        var snapshot = new ProjectIntelligenceProjectStateSnapshot(
+        return new ProjectIntelligenceProjectStateSnapshot(
             actor.AccountId,
             projectId,
             metadata,
@@ -119,7 +119,6 @@ internal sealed partial class ProjectIntelligenceProjectStateService(
             relations,
             defaultProjectDescription,
             DateTimeOffset.UtcNow);
-        return snapshot;
     }
 
     async Task<string?> GetDefaultProjectDescriptionAsync(
@@ -1003,7 +1002,7 @@ internal sealed partial class ProjectIntelligenceProjectStateService(
         if (!validation.IsValid)
             return new ProjectIntelligenceWriteResult(false, "validation_failed", 0, Issues: validation.Issues);
 
-        var result = await WriteAsync(
+        return await WriteAsync(
             actor,
             projectId,
             "release",
@@ -1012,7 +1011,6 @@ internal sealed partial class ProjectIntelligenceProjectStateService(
             value,
             request.IdempotencyKey,
             cancellationToken);
-        return result;
     }
 
     public async Task<ProjectIntelligenceWriteResult> UpdateReleaseAsync(
@@ -1067,7 +1065,7 @@ internal sealed partial class ProjectIntelligenceProjectStateService(
         if (!validation.IsValid)
             return new ProjectIntelligenceWriteResult(false, "validation_failed", current.Revision, Issues: validation.Issues);
 
-        var result = await WriteAsync(
+        return await WriteAsync(
             actor,
             projectId,
             "release",
@@ -1076,7 +1074,6 @@ internal sealed partial class ProjectIntelligenceProjectStateService(
             value,
             request.IdempotencyKey,
             cancellationToken);
-        return result;
     }
 
     public async Task<ProjectIntelligenceWriteResult> CreateReleaseRelationAsync(
@@ -1131,7 +1128,7 @@ internal sealed partial class ProjectIntelligenceProjectStateService(
         if (!validation.IsValid)
             return new ProjectIntelligenceWriteResult(false, "validation_failed", 0, Issues: validation.Issues);
 
-        var result = await WriteAsync(
+        return await WriteAsync(
             actor,
             projectId,
             "release_relation",
@@ -1140,7 +1137,6 @@ internal sealed partial class ProjectIntelligenceProjectStateService(
             value,
             request.IdempotencyKey,
             cancellationToken);
-        return result;
     }
 
     /// <summary>
@@ -1163,13 +1159,12 @@ internal sealed partial class ProjectIntelligenceProjectStateService(
             ProjectScope(actor, projectId),
             expectedRevision,
             expectedRevision + 1);
-        var result = await store.WriteAsync(
+        return await store.WriteAsync(
             actor,
             transition,
             JsonSerializer.SerializeToElement(record, JsonOptions),
             idempotencyKey,
             cancellationToken);
-        return result;
     }
 
     async Task<IReadOnlyList<ProjectIntelligencePhaseHistoryEntry>> GetPhaseHistoryAsync(

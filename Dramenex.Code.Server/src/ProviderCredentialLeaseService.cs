@@ -494,12 +494,11 @@ internal sealed class ProviderCredentialLeaseService(
         {
             throw InvalidLease();
         }
-        var renewed = await RenewTargetAsync(
+        return await RenewTargetAsync(
             issuer,
             target,
             request.LeaseId,
             cancellationToken).ConfigureAwait(false);
-        return renewed;
     }
 
     /// <summary>
