@@ -2,7 +2,7 @@ using Dramenex.ExtensionHost;
 
 namespace Dramenex.Code.Server;
 
-/// <summary>The binding status and configuration view of an extension node, moved unchanged from WorkflowVNextEndpoints.6.</summary>
+/// <summary>The binding status and configuration view of an extension node, moved unchanged from WorkflowVNextEndpoints.StatusAndExtensionNodeRoutes.OtherVersion.</summary>
 internal static partial class WorkflowVNextEndpoints
 {
     private static async Task<object> BindingConfigurationDtoAsync(

@@ -5,8 +5,8 @@ using Microsoft.AspNetCore.Mvc;
 namespace Dramenex.Code.Server;
 
 /// <summary>
-/// .14's run-log write and export, run and instance inspection, instance-log and slug handlers,
-/// whose only forms are .14's inline ones (that map stays out: its other routes are built here).
+/// .LifecycleAndLogRoutes.OtherVersion's run-log write and export, run and instance inspection, instance-log and slug handlers,
+/// whose only forms are .LifecycleAndLogRoutes.OtherVersion's inline ones (that map stays out: its other routes are built here).
 /// Run reads are authenticated, the run loaded, then authorized against a draft run's source.
 /// </summary>
 internal static partial class WorkflowVNextEndpoints

@@ -5,9 +5,9 @@ namespace Dramenex.Code.Server;
 internal static partial class WorkflowVNextEndpoints
 {
     /// <summary>
-    /// The reader PreviewDraftDebugAsync (.12.Debug) hands its request to: the node runs of a run as
+    /// The reader PreviewDraftDebugAsync (.DraftDebugRuns) hands its request to: the node runs of a run as
     /// the debugger shows them, read with the run's read permission (a draft-snapshot run's against
-    /// its draft's definition), as the debug reads of .11.Debug check it.
+    /// its draft's definition), as the debug reads of .RunDebugInspection check it.
     /// </summary>
     private static class WorkflowVNextNodeRunReader
     {

@@ -7,7 +7,7 @@ namespace Dramenex.Code.Server;
 
 /// <summary>
 /// Request readers and reply shapes of the vNext handlers, moved unchanged out of the other
-/// version's maps (WorkflowVNextEndpoints.4, .5 and .6), which stay out of the build.
+/// version's maps (WorkflowVNextEndpoints.RouteMap.OtherVersion, .DraftDebugAndInputRoutes.OtherVersion and .StatusAndExtensionNodeRoutes.OtherVersion), which stay out of the build.
 /// </summary>
 internal static partial class WorkflowVNextEndpoints
 {

@@ -2,8 +2,8 @@ namespace Dramenex.Code.Server;
 
 /// <summary>
 /// The vNext workflow routes, mapped by CellWebHost. Each path (as the first commit's API names
-/// it: WorkflowVNextClient's operations and the maps of WorkflowVNextEndpoints.3 and .4) goes to the handler of this
-/// version, which works on the built WorkflowVNextStore. WorkflowVNextEndpoints.4 holds another
+/// it: WorkflowVNextClient's operations and the maps of WorkflowVNextEndpoints.AgentEventAndCatalogRoutes.OtherVersion and .RouteMap.OtherVersion) goes to the handler of this
+/// version, which works on the built WorkflowVNextStore. WorkflowVNextEndpoints.RouteMap.OtherVersion holds another
 /// version of this map whose inline handlers call a store and services that the program does not
 /// have, so it stays out of the build.
 /// </summary>
@@ -25,7 +25,7 @@ internal static partial class WorkflowVNextEndpoints
         app.MapGet("/vnext/workflow/instances", ListInstancesAsync);
         app.MapPost("/vnext/workflow/instances", CreateInstanceAsync);
 
-        // The authoring catalogs and agent-event subscriptions of .9, on the paths .3 and .4 name.
+        // The authoring catalogs and agent-event subscriptions of .CatalogHandlers, on the paths .AgentEventAndCatalogRoutes.OtherVersion and .RouteMap.OtherVersion name.
         app.MapGet("/vnext/workflow/capabilities", GetCapabilities);
         app.MapGet("/vnext/workflow/provider-accounts", ListProviderAccountsAsync);
         app.MapGet("/vnext/workflow/extension-event-sources", ListPublisherEventSourcesAsync);
@@ -40,9 +40,9 @@ internal static partial class WorkflowVNextEndpoints
         app.MapGet("/vnext/workflow/agent-event-subscriptions/{subscriptionId}/deliveries", ListAgentEventDeliveriesAsync);
         app.MapDelete("/vnext/workflow/agent-event-subscriptions/{subscriptionId}", RevokeAgentEventSubscriptionAsync);
 
-        // Instances, runs, human tasks, waits and inspection: the handlers of .11, .12, .13 and .15 (and
+        // Instances, runs, human tasks, waits and inspection: the handlers of .InstanceHandlers, .DraftTestFoldersAndCredentials, .InstanceActionHandlers and .StatusHandlers (and
         // .Runs for run-now and resume, whose only forms stand in the other version), on the paths
-        // .4, .5 and .14 name.
+        // .RouteMap.OtherVersion, .DraftDebugAndInputRoutes.OtherVersion and .LifecycleAndLogRoutes.OtherVersion name.
         app.MapGet("/vnext/workflow/instances/{instanceId}", GetInstance);
         app.MapPut("/vnext/workflow/instances/{instanceId}", UpdateInstance);
         app.MapDelete("/vnext/workflow/instances/{instanceId}", DeleteInstance);
@@ -55,7 +55,7 @@ internal static partial class WorkflowVNextEndpoints
         app.MapPost("/vnext/workflow/instances/{instanceId}/run-inputs:validate", InputsValidateAsync);
         app.MapPost("/api/workflow/vnext/instances/{instanceId}/pause", PauseAsync);
         app.MapPost("/api/workflow/vnext/instances/{instanceId}/resume", ResumeAsync);
-        // .13's start and stop: no first-commit map names their paths; they stand beside pause and resume.
+        // .InstanceActionHandlers' start and stop: no first-commit map names their paths; they stand beside pause and resume.
         app.MapPost("/api/workflow/vnext/instances/{instanceId}/start", StartAsync);
         app.MapPost("/api/workflow/vnext/instances/{instanceId}/stop", StopAsync);
         app.MapPost("/api/workflow/vnext/instances/{instanceId}/restart-service", RestartServiceAsync);
@@ -77,15 +77,15 @@ internal static partial class WorkflowVNextEndpoints
         app.MapPost("/vnext/workflow/runs/{runId}/human-tasks", HumanTaskCreateAsync);
         app.MapPost("/vnext/workflow/human-tasks/{taskId}/respond", HumanTaskRespondAsync);
         app.MapPost("/vnext/workflow/definitions/{definitionId}/draft/test", TestDraftAsync);
-        // Draft debug runs and their debug session: the handlers of .11.Debug, .12.Debug, .16.Debug and
-        // .18.Debug, on the paths MapDebugRoutes and MapDraftDebugRoutes (.5) name.
+        // Draft debug runs and their debug session: the handlers of .RunDebugInspection, .DraftDebugRuns, .DraftDebugRunList and
+        // .DebugCommandRequest, on the paths MapDebugRoutes and MapDraftDebugRoutes (.DraftDebugAndInputRoutes.OtherVersion) name.
         app.MapPost("/vnext/workflow/definitions/{definitionId}/draft/debug", CreateDraftDebugRunAsync);
         app.MapGet("/vnext/workflow/definitions/{definitionId}/draft/debug/runs", ListDraftDebugRuns);
         app.MapGet("/vnext/workflow/runs/{runId}/debug/source", GetDraftRunDebugSource);
         app.MapGet("/vnext/workflow/runs/{runId}/debug", InspectRunDebug);
         app.MapGet("/vnext/workflow/runs/{runId}/debug/inspect", InspectTriggerIntakeDebug);
         app.MapPost("/vnext/workflow/runs/{runId}/debug", ExecuteRunDebugCommandAsync);
-        // Extension-node binding: the handlers of .16, on the paths MapExtensionNodeRoutes (.6) names.
+        // Extension-node binding: the handlers of .ExtensionNodeBindingHandlers, on the paths MapExtensionNodeRoutes (.StatusAndExtensionNodeRoutes.OtherVersion) names.
         app.MapGet("/vnext/workflow/extension-nodes", ExtensionNodeChoices);
         app.MapPut("/vnext/workflow/definitions/{definitionId}/draft/nodes/{nodeId}/extension-binding", BindExtensionNode);
         app.MapGet("/vnext/workflow/definitions/{definitionId}/draft/nodes/{nodeId}/extension-configuration", ExtensionNodeBinding);
@@ -93,7 +93,7 @@ internal static partial class WorkflowVNextEndpoints
         app.MapGet("/vnext/workflow/definitions/{definitionId}/folders", WorkspaceFoldersAsync);
         app.MapPut("/vnext/workflow/definitions/{definitionId}/http-credentials", SetDraftHttpCredentialAsync);
         app.MapDelete("/vnext/workflow/definitions/{definitionId}/http-credentials", DeleteDraftHttpCredentialAsync);
-        // Input secrets: .13's handlers; no first-commit map names their paths, so these are formed from the handlers' parameters under the version.
+        // Input secrets: .InstanceActionHandlers' handlers; no first-commit map names their paths, so these are formed from the handlers' parameters under the version.
         app.MapPut("/vnext/workflow/definitions/{definitionId}/versions/{versionId}/input-secrets/{moment}", InputSecretPutAsync);
         app.MapGet("/vnext/workflow/definitions/{definitionId}/versions/{versionId}/input-secrets/{moment}/{handle}", InputSecretMetadataAsync);
         app.MapPost("/vnext/workflow/definitions/{definitionId}/versions/{versionId}/input-secrets/{moment}/{handle}/revoke", InputSecretRevokeAsync);
@@ -107,7 +107,7 @@ internal static partial class WorkflowVNextEndpoints
         app.MapPost("/vnext/workflow/validate", handlers.ValidateDocument);
         app.MapPost("/vnext/workflow/definitions/{definitionId}/typescript/check", handlers.CheckTypeScript);
         app.MapPost("/vnext/workflow/instances/{instanceId}/waits/{waitId}/signal", handlers.SignalWait);
-        // Packages: the handlers of .8 (and the apply of .17), on the paths MapPackageRoutes names.
+        // Packages: the handlers of .PackageHandlers (and the apply of .PackageImport), on the paths MapPackageRoutes names.
         app.MapGet("/vnext/workflow/workspaces/{workspaceId}/package-imports", ListPackageImportsAsync);
         app.MapPost("/vnext/workflow/workspaces/{workspaceId}/package-imports", StagePackageImportAsync);
         app.MapGet("/vnext/workflow/workspaces/{workspaceId}/package-imports/{importId}", GetPackageImportAsync);

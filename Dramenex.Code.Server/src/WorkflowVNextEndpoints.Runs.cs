@@ -8,8 +8,8 @@ namespace Dramenex.Code.Server;
 
 /// <summary>
 /// The run-now, resume, restart-service, reconcile, lifecycle-read and run-log handlers, whose only
-/// forms stand in the other version's maps (.5's HandleInputRunAsync, found nowhere, and .14's inline
-/// ones), and the request readers that .11, .13 and .15 call.
+/// forms stand in the other version's maps (.DraftDebugAndInputRoutes.OtherVersion's HandleInputRunAsync, found nowhere, and .LifecycleAndLogRoutes.OtherVersion's inline
+/// ones), and the request readers that .InstanceHandlers, .InstanceActionHandlers and .StatusHandlers call.
 /// </summary>
 internal static partial class WorkflowVNextEndpoints
 {

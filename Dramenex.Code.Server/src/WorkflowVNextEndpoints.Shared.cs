@@ -11,7 +11,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Dramenex.Code.Server;
 
 /// <summary>
-/// The helpers that this version's handlers (WorkflowVNextEndpoints.10 and the route map) share,
+/// The helpers that this version's handlers (WorkflowVNextEndpoints.DefinitionHandlers and the route map) share,
 /// moved unchanged out of the pieces whose routes stay out of the build.
 /// </summary>
 internal static partial class WorkflowVNextEndpoints

@@ -9,7 +9,7 @@ using Microsoft.EntityFrameworkCore;
 namespace Dramenex.Code.Server;
 
 /// <summary>
-/// The reads of .14's inspection, instance-log, log-export and slug routes, over the run, attempt,
+/// The reads of WorkflowVNextEndpoints.LifecycleAndLogRoutes.OtherVersion's inspection, instance-log, log-export and slug routes, over the run, attempt,
 /// wait, human-task, service-activation and log tables.
 /// </summary>
 internal sealed partial class WorkflowVNextStore

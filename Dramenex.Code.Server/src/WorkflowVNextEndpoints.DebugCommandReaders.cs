@@ -4,7 +4,7 @@ using Microsoft.AspNetCore.Http;
 namespace Dramenex.Code.Server;
 
 /// <summary>
-/// How a debugger command's body is read (moved out of .5, whose handlers call a store the
+/// How a debugger command's body is read (moved out of .DraftDebugAndInputRoutes.OtherVersion, whose handlers call a store the
 /// program does not have; DebugCommandRequest reads its command with these).
 /// </summary>
 internal static partial class WorkflowVNextEndpoints

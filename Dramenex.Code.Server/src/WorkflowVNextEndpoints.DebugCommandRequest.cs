@@ -6,7 +6,7 @@ internal static partial class WorkflowVNextEndpoints
 {
     /// <summary>
     /// A debugger command on a run (attach, step, resume, breakpoints, cancel-debug, ...), as
-    /// DebugCommandRequest (moved unchanged out of .18) answers it.
+    /// DebugCommandRequest (moved unchanged out of .LambdaScopes.OtherVersion) answers it.
     /// </summary>
     public static Task<IResult> ExecuteRunDebugCommandAsync(HttpContext http, DeviceAuthService auth, [FromServices] WorkflowVNextStore store, string runId, CancellationToken cancellationToken) =>
         WriteAsync(http, () => new DebugCommandRequest { http = http, auth = auth, store = store, runId = runId, cancellationToken = cancellationToken }.ExecuteAsync());
