@@ -596,8 +596,7 @@ internal sealed class WorkflowRunExecutor
     private async Task<JsonElement> SaveStateAsync(CellWorkflow workflow, JsonElement node, JsonElement trigger, JsonObject steps, CancellationToken cancellationToken)
     {
         var key = node.TryGetProperty("key", out var value) ? value.GetString() : "value";
-        var output = await stateStore.PutAsync(workflow.AccountId, workflow.WorkspaceId, workflow.Id, key!, LastValue(steps, trigger), cancellationToken);
-        return output;
+        return await stateStore.PutAsync(workflow.AccountId, workflow.WorkspaceId, workflow.Id, key!, LastValue(steps, trigger), cancellationToken);
     }
 
     private async Task<JsonElement> ReadStateAsync(CellWorkflow workflow, JsonElement node, CancellationToken cancellationToken)
