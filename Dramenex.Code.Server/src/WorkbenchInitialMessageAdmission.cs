@@ -73,8 +73,8 @@ internal static class WorkbenchInitialMessageAdmission
             revision.IdempotencyKey != admissionKey ||
             localIds[0] != ProjectIntelligenceWorkbenchInitialMessage.CreateLocalId(policy.WorkItemId, predecessorRevision)) return null;
 
-        var rw = await db.ProjectIntelligenceIdempotencyReceipts.AsNoTracking().SingleOrDefaultAsync(row => row.AccountId == claims.AccountId && row.ProjectId == policy.ProjectId && row.IdempotencyKey == admissionKey, cancellationToken).ConfigureAwait(false);
-        var json = rw?.ResultJson;
+        var receipt = await db.ProjectIntelligenceIdempotencyReceipts.AsNoTracking().SingleOrDefaultAsync(row => row.AccountId == claims.AccountId && row.ProjectId == policy.ProjectId && row.IdempotencyKey == admissionKey, cancellationToken).ConfigureAwait(false);
+        var json = receipt?.ResultJson;
         if (string.IsNullOrWhiteSpace(json)) return null;
         ProjectIntelligenceWriteResult? result;
         try { result = JsonSerializer.Deserialize<ProjectIntelligenceWriteResult>(json, JsonOptions); }
@@ -82,6 +82,6 @@ internal static class WorkbenchInitialMessageAdmission
 
         // The receipt must report success for this exact revision, and its stored Status must
         // equal the result's Code.
-        return result?.Ok == true && result.Revision == revision.Revision && rw!.Status == result.Code ? claims.MachineId : null;
+        return result?.Ok == true && result.Revision == revision.Revision && receipt!.Status == result.Code ? claims.MachineId : null;
     }
 }

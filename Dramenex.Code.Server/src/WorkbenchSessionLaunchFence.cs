@@ -68,9 +68,9 @@ internal sealed class WorkbenchSessionLaunchFence{
    foreach(var head in plan.Steps){var row=await pi.GetAsync(actor,original.Scope.ProjectId,"work_step",head.StepId,cancellationToken).ConfigureAwait(false);if(row?.Revision!=head.Revision)return false;}
   }
   if(queueRevision is not null){var queue=sessions.GetWorkbenchQueue(actor.AccountId,original.Scope.ProjectId);if(queue is null||queue.Status!="running"||queue.Revision!=queueRevision)return false;}
-  var current=await pi.GetAsync(actor,original.Scope.ProjectId,"work_item",original.WorkItemId,cancellationToken).ConfigureAwait(false);var row2=current is null?null:JsonSerializer.Deserialize<ProjectIntelligenceWorkItemRevision>(current.Payload,JsonOptions);
+  var current=await pi.GetAsync(actor,original.Scope.ProjectId,"work_item",original.WorkItemId,cancellationToken).ConfigureAwait(false);var liveItem=current is null?null:JsonSerializer.Deserialize<ProjectIntelligenceWorkItemRevision>(current.Payload,JsonOptions);
   // This must match the ownership test in AdmitAsync. The item must also not be archived.
-  return row2 is not null&&row2.Revision==original.Revision+1&&!row2.Archived&&row2.OwnerSessionId==reservation.Id&&(row2.ExecutionStatus??row2.Status)=="running";
+  return liveItem is not null&&liveItem.Revision==original.Revision+1&&!liveItem.Archived&&liveItem.OwnerSessionId==reservation.Id&&(liveItem.ExecutionStatus??liveItem.Status)=="running";
  }
  /// <summary>
  /// Replayed admissions did not write the item, so there is nothing to undo.

@@ -478,8 +478,8 @@ internal sealed class WorkflowRunExecutor
         if (result.HandleId is not null) writer.WriteString("handleId", result.HandleId);
         writer.WriteString("status", result.Status);
         writer.WriteString("completion", result.Completion);
-        var child2 = childRunId ?? result.ChildRunId;
-        if (child2 is not null) writer.WriteString("childRunId", child2);
+        var resolvedChildRunId = childRunId ?? result.ChildRunId;
+        if (resolvedChildRunId is not null) writer.WriteString("childRunId", resolvedChildRunId);
         if (result.InputSnapshot is { } input) { writer.WritePropertyName("inputSnapshot"); input.WriteTo(writer); }
         if (result.AuthoritySnapshot is { } authority) { writer.WritePropertyName("authoritySnapshot"); authority.WriteTo(writer); }
         writer.WriteEndObject();

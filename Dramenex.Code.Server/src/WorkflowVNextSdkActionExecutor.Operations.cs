@@ -142,7 +142,7 @@ sealed partial class WorkflowVNextSdkActionExecutor : IWorkflowVNextSdkActionExe
         var target = await ResolveTargetAsync(authority, "filesystem", cancellationToken);
         var path = RequiredString(input, "path", "file path");
         DemandFileActionPath(path, operation);
-        string? content = input.TryGetProperty("content", out var value2) && value2.ValueKind == JsonValueKind.String ? value2.GetString() : null;
+        string? content = input.TryGetProperty("content", out var contentValue) && contentValue.ValueKind == JsonValueKind.String ? contentValue.GetString() : null;
         // Write needs string content, and an empty string counts as content. Content is ignored
         // for the other operations.
         if (operation == "filesystem.write" && content is null) throw Failure("file_content_required", "failed");
