@@ -1,7 +1,7 @@
 #pragma warning disable CS1591, CA1068
 
 // The older supervisor entry (chroot/cgroup protocol), moved here from NativeMxcLinuxSupervisor.cs.
-// RunAsync in NativeMxcLinuxSupervisor.6.cs (the --request protocol) replaces it; this file stays
+// RunAsync in NativeMxcLinuxSupervisor.RunAsync.cs (the --request protocol) replaces it; this file stays
 // out of the build.
 
 using System;
