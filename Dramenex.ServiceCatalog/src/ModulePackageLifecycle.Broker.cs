@@ -6,7 +6,7 @@ using Dramenex.Extensions.Broker;
 namespace Dramenex.ServiceCatalog;
 
 // Broker activation and the v2 contract check of ModulePackageLifecycle: they need
-// IExtensionCapabilityBroker (009) and ExtensionContractDiagnostic (001).
+// IExtensionCapabilityBroker (Dramenex.Extensions.Broker) and ExtensionContractDiagnostic (Dramenex.Contracts).
 public static partial class ModulePackageLifecycle
 {
     public static void ActivateOnBroker(

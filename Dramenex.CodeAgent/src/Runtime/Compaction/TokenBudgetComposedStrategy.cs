@@ -5,7 +5,7 @@ namespace Dramenex.CodeAgent.Runtime.Compaction;
 /// the projection), short-circuiting once the included token count fits <see cref="TokenBudget"/>. Mirrors MAF's
 /// TokenBudgetComposedStrategy with the same conservative fallback: non-system groups first, then system groups.
 ///
-/// Bucket B composes against an <see cref="ITokenizer"/> abstraction —
+/// The strategy composes against an <see cref="ITokenizer"/> abstraction —
 /// the LLM client supplies one matched to the provider (TiktokenTokenizer for OpenAI-compatible, a
 /// character-estimate fallback for Claude). The mitigation for the cross-provider divergence is the existing
 /// per-iteration <c>EnforceContextBudgetAsync</c> reactive 400-overflow compaction in the loop body — when the

@@ -5,7 +5,7 @@ using Microsoft.ML.Tokenizers;
 namespace Dramenex.CodeAgent.Runtime.Compaction;
 
 /// <summary>
-/// Bucket B Phase 1 — character-estimate fallback ported from MAF
+/// Character-estimate fallback ported from MAF
 /// (<c>Microsoft.Agents.AI/Compaction/CharacterEstimatorTokenizer.cs</c>):
 /// <c>Math.Max(1, text.Length * 1000 / 3500)</c>. Rounds shorter inputs to
 /// the floor and applies a per-character weight calibrated against
@@ -23,7 +23,7 @@ public sealed class CharacterEstimatorTokenizer : ITokenizer
 }
 
 /// <summary>
-/// Bucket B Phase 1 — o200k_base tokenizer via Microsoft.ML.Tokenizers'
+/// o200k_base tokenizer via Microsoft.ML.Tokenizers'
 /// <see cref="TiktokenTokenizer"/>. The encoding bundle is loaded lazily
 /// on first <see cref="CountTokens"/> call and cached thereafter; if the
 /// .tiktoken pair is missing from the runtime output the constructor
