@@ -31,7 +31,7 @@ public static class HostPipe
             System.Net.Sockets.ProtocolType.IP);
         // Marks the start of the retry window; the time elapsed since here is compared with
         // timeout.
-        var deadline = DateTime.UtcNow;
+        var retryStart = DateTime.UtcNow;
         while (true)
         {
             try
@@ -41,7 +41,7 @@ public static class HostPipe
                 unixSocket.Connect(unixSocketEndpoint);
                 return new System.Net.Sockets.NetworkStream(unixSocket, ownsSocket: true);
             }
-            catch when (DateTime.UtcNow - deadline < timeout)
+            catch when (DateTime.UtcNow - retryStart < timeout)
             {
                 unixSocket.Dispose();
                 unixSocket = new System.Net.Sockets.Socket(

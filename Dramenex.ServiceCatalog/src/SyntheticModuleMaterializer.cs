@@ -43,10 +43,10 @@ public sealed class SyntheticModuleMaterializer
                 [$"Manifest protocol {manifest.ProtocolVersion} is not supported."]);
         }
 
-        var g = SafeSegment(manifest.Id);
-        var v = SafeSegment(manifest.Version);
+        var idSegment = SafeSegment(manifest.Id);
+        var versionSegment = SafeSegment(manifest.Version);
         
-        var finalInstallDir = Path.Combine(request.ModulesRoot, g, v);
+        var finalInstallDir = Path.Combine(request.ModulesRoot, idSegment, versionSegment);
         // The staging folder sits next to the final folder under the same parent, and the GUID
         // suffix keeps concurrent installs of the same id and version apart.
         var stagingDir = finalInstallDir + $".installing-{Guid.NewGuid():N}";

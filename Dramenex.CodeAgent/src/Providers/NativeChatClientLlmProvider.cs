@@ -358,13 +358,13 @@ public sealed class NativeChatClientLlmProvider
                 providerRequestId ??= update.ResponseId;
                 providerResponseId ??= update.ResponseId;
 
-                var update_usage = MapUsage(update);
+                var updateUsage = MapUsage(update);
                 // The latest non-null usage and finish reason win.
-                if (update_usage is not null) usage = update_usage;
+                if (updateUsage is not null) usage = updateUsage;
                 var finishReason = MapFinish(update.FinishReason);
                 if (finishReason is not null) finish = finishReason;
 
-                foreach (var part in MapUpdate(requestId, update, update_usage, providerRequestId, providerResponseId))
+                foreach (var part in MapUpdate(requestId, update, updateUsage, providerRequestId, providerResponseId))
                 {
                     yield return part;
                 }

@@ -802,7 +802,7 @@ public sealed class GeminiChatClient : IChatClient
                     {
                         continue;
                     }
-                    var expendedProperty = ExpandFunctionSchemaReferences(
+                    var expandedProperty = ExpandFunctionSchemaReferences(
                         property.Value.DeepClone(),
                         definitions,
                         activeReferences,
@@ -810,7 +810,7 @@ public sealed class GeminiChatClient : IChatClient
                         ref visitedNodes);
                     if (existingProperties.TryGetPropertyValue(property.Key, out var existingProperty))
                     {
-                        if (!JsonNode.DeepEquals(existingProperty, expendedProperty))
+                        if (!JsonNode.DeepEquals(existingProperty, expandedProperty))
                         {
                             throw new InvalidOperationException(
                                 "Gemini function schema reference has conflicting property definitions.");
@@ -818,7 +818,7 @@ public sealed class GeminiChatClient : IChatClient
                     }
                     else
                     {
-                        existingProperties[property.Key] = expendedProperty;
+                        existingProperties[property.Key] = expandedProperty;
                     }
                 }
                 continue;

@@ -480,8 +480,8 @@ public sealed class WorkflowRunner
     {
         // A fresh 32-hex-digit id ("N" format, no hyphens) per prompt ties each answer to the
         // request that asked for it.
-        var corr = Guid.NewGuid().ToString("N");
-        return new WorkflowGateRequestedEvent(id, path, label, corr, risk, effect);
+        var correlationId = Guid.NewGuid().ToString("N");
+        return new WorkflowGateRequestedEvent(id, path, label, correlationId, risk, effect);
     }
 
     /// <summary>

@@ -110,7 +110,7 @@ public static class AnthropicAccountStatusParser
                 var scope = TryObjectProperty(limitItem, "scope");
                 var model = TryObjectProperty(scope, "model");
                 var modelId = TryStringProperty(model, "id");
-                var model_display = TryStringProperty(model, "display_name");
+                var modelDisplayName = TryStringProperty(model, "display_name");
                 var kind = TryStringProperty(limitItem, "kind");
                 var groupType = TryStringProperty(limitItem, "group");
                 var (utilization, resetsAt) = ParseUsageWindow(limitItem, "percent");
@@ -128,7 +128,7 @@ public static class AnthropicAccountStatusParser
                     .Select(part => Uri.EscapeDataString(part!))
                     .ToArray();
                 var qualifier = scopeParts.Length == 0 ? "limit-" + scopedIndex.ToString(CultureInfo.InvariantCulture) : string.Join('.', scopeParts);
-                var display = model_display ?? Humanize(kind ?? groupType ?? "Scoped usage");
+                var display = modelDisplayName ?? Humanize(kind ?? groupType ?? "Scoped usage");
                 // Only the weekly_scoped group gets a session length: 604800 seconds. Other groups
                 // leave it null.
                 long? sessionSeconds = string.Equals(groupType, "weekly_scoped", StringComparison.Ordinal) ? 7L * 24L * 60L * 60L : null;
