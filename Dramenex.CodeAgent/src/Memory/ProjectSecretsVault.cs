@@ -459,8 +459,7 @@ public sealed class ProjectSecretsVault
         aes.Encrypt(nonce, plaintext, ciphertext, tag, AssociatedData);
         // Bundle layout is nonce(12) | ciphertext | tag(16), and Decrypt slices in exactly this
         // order. A 5-byte secret gives 33 bytes, which is 44 base64 chars.
-        byte[] bundle = [.. nonce, .. ciphertext, .. tag];
-        return bundle;
+        return [.. nonce, .. ciphertext, .. tag];
     }
 
     private static byte[] Decrypt(byte[] bundle, byte[] key)
