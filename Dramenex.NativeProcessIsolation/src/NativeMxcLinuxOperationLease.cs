@@ -17,7 +17,7 @@ internal sealed class NativeMxcLinuxOperationLease : IDisposable
     {
         WriteIndented = false
     };
-    private const int FileMode0600 = unchecked((int)0b110_000_000);
+    private const int FileMode0600 = 0b110_000_000;
     private const int LockExclusiveNonBlocking = 6;
     private const int LockUnlock = 8;
     private const int RenameNoReplace = 0x1;

@@ -3098,7 +3098,7 @@ public sealed class ModuleInstallRunner
             // ZIP external attributes store the POSIX mode in the upper 16 bits. A symlink entry can
             // redirect a later normal entry outside the canonical destination even when the entry
             // name itself is contained, so reject it.
-            const int PosixFileTypeMask = unchecked((int)0xF000);
+            const int PosixFileTypeMask = 0xF000;
             const int PosixSymlink = 0xA000;
             // For example, a symlink stored with mode 0120777 has external attributes 0xA1FF0000.
             // Shifting by 16 gives 0xA1FF, and masking with 0xF000 leaves 0xA000.

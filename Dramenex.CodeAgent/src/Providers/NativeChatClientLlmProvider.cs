@@ -184,7 +184,7 @@ public sealed class NativeChatClientLlmProvider
         var options = new ChatOptions
         {
             ModelId = model,
-            MaxOutputTokens = request.MaxOutputTokens is null ? null : checked((int)request.MaxOutputTokens.Value),
+            MaxOutputTokens = request.MaxOutputTokens is null ? null : request.MaxOutputTokens.Value,
             Temperature = request.Temperature is null ? null : (float)request.Temperature.Value,
             TopP = request.TopP is null ? null : (float)request.TopP.Value,
             Instructions = request.System,

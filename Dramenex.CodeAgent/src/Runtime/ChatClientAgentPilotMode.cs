@@ -232,7 +232,7 @@ public sealed class ChatClientAgentPilotMode : ICodeAgentMode
         var callId = $"chatclient_{Interlocked.Increment(ref _toolCallSequence)}";
         var argsElement = JsonSerializer.SerializeToElement(arguments.ToDictionary(
             pair => pair.Key,
-            pair => (object?)pair.Value));
+            pair => pair.Value));
         var argsMap = JsonSchemas.ToDictionary(argsElement);
         _session.SendEnvelope(SessionEnvelopeFactory.Create(SessionRole.Agent, new SessionToolCallStartEvent(
             callId,

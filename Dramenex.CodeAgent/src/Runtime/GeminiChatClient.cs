@@ -487,7 +487,7 @@ public sealed class GeminiChatClient : IChatClient
                 "low" => "low",
                 "medium" => "medium",
                 "high" or "xhigh" or "max" => "high",
-                _ => (string?)null
+                _ => null
             };
             return new GeminiThinkingConfig(IncludeThoughts: true, ThinkingLevel: thinkingLevel);
         }

@@ -332,7 +332,7 @@ internal static class LlmChatRequestMapper
         ContentPart.ToolResult result => ReadToolResult(result.Value),
         ContentPart.MediaRef media => media.Value.StartsWith("data:", StringComparison.OrdinalIgnoreCase)
             ? new DataContent(media.Value)
-            : (AIContent)new UriContent(new Uri(media.Value), "application/octet-stream"),
+            : new UriContent(new Uri(media.Value), "application/octet-stream"),
         _ => throw new NotSupportedException($"Unsupported LLM history part: {part.GetType().Name}.")
     };
 

@@ -121,7 +121,7 @@ internal sealed class LocalLiteRtChatClient : IChatClient, IChatRequestBudgetPro
                 throw new InvalidOperationException("The local LiteRT tokenizer returned a negative token count.");
             succeeded = true;
             return new ChatRequestBudget(
-                checked((int)tokenCount),
+                tokenCount,
                 request.ContextTokenLimit,
                 request.MaximumOutputTokens,
                 0);

@@ -19,9 +19,9 @@ internal sealed class ProjectIntelligenceMessageAIContextProvider : MessageAICon
         ILogger logger,
         Func<CodeAgentServiceEvent, CancellationToken, ValueTask>? emitServiceNotice = null)
         : base(
-            (Func<IEnumerable<ChatMessage>, IEnumerable<ChatMessage>>?)null,
-            (Func<IEnumerable<ChatMessage>, IEnumerable<ChatMessage>>?)null,
-            (Func<IEnumerable<ChatMessage>, IEnumerable<ChatMessage>>?)null)
+            null,
+            null,
+            null)
     {
         _options = options ?? throw new ArgumentNullException(nameof(options));
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));

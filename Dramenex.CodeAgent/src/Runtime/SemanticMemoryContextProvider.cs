@@ -15,9 +15,9 @@ internal sealed class SemanticMemoryContextProvider : MessageAIContextProvider
 
     public SemanticMemoryContextProvider(SemanticMemoryClient memory, ILogger logger)
         : base(
-            (Func<IEnumerable<ChatMessage>, IEnumerable<ChatMessage>>?)null,
-            (Func<IEnumerable<ChatMessage>, IEnumerable<ChatMessage>>?)null,
-            (Func<IEnumerable<ChatMessage>, IEnumerable<ChatMessage>>?)null)
+            null,
+            null,
+            null)
     {
         _memory = memory ?? throw new ArgumentNullException(nameof(memory));
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));

@@ -141,7 +141,7 @@ public sealed class TaskComplexityRouter
         {
             // The digit is cast directly to the enum, so TaskComplexity's numeric values must line
             // up with the 1 to 4 scale in ClassifierSystemPrompt.
-            if (ch is >= '1' and <= '4') return (TaskComplexity)(int)(ch - '0');
+            if (ch is >= '1' and <= '4') return (TaskComplexity)(ch - '0');
         }
 
         // Label fallback for a model that ignored the "digit only" instruction.

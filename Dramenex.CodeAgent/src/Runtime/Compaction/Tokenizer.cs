@@ -53,7 +53,7 @@ public sealed class TiktokenizerAdapter : ITokenizer
 
     public TiktokenizerAdapter(ILogger? logger = null)
     {
-        _logger = logger as ILogger ?? NullLogger.Instance;
+        _logger = logger ?? NullLogger.Instance;
     }
 
     public int CountTokens(string text)
