@@ -544,7 +544,7 @@ internal static partial class BundledLocalRuntime
     };
 
     /// <summary>
-    /// The route's handler is GitOperationEndpoint (Program.cs): it binds the operation to the
+    /// The route's handler is GitOperationEndpoint (BundledLocalRuntime.DeviceHeartbeatAndGitOperation.cs): it binds the operation to the
     /// session's project, seals the provider credential for the machine and asks the daemon for
     /// "git.operation", the Git RPC the daemon serves.
     /// </summary>
