@@ -6,10 +6,10 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Dramenex.Cell.Db.Migrations;
 
 /// <summary>
-/// command_executions as piece .3 creates it, then the output table and the indexes as the model
-/// holds them (less what later migrations add, and the claim lease index: piece .3 has no
+/// command_executions as `.CommandExecutionsTable` creates it, then the output table and the indexes as the model
+/// holds them (less what later migrations add, and the claim lease index: `.CommandExecutionsTable` has no
 /// ClaimLeaseExpiresAt). The .cs piece creates both tables in another
-/// version; .2 repeats the Down.
+/// version; `.Down.OtherVersion` repeats the Down.
 /// </summary>
 public partial class AddCommandExecutions
 {

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Dramenex.Cell.Db.Migrations;
 
 /// <summary>
-/// The Up the model implies: the draft state namespaces as piece .6 creates them, then the draft state items no migration creates.
+/// The Up the model implies: the draft state namespaces as `.DraftStateNamespacesTable` creates them, then the draft state items no migration creates.
 /// </summary>
 public partial class AddDraftDebugRunStateContext
 {

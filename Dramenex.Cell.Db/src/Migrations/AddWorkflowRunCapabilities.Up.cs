@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Dramenex.Cell.Db.Migrations;
 
 /// <summary>
-/// The Up its Down implies: the two run capability tables it drops, as the model holds them less what later migrations add. Piece .2 creates another product's tables.
+/// The Up its Down implies: the two run capability tables it drops, as the model holds them less what later migrations add. `.AgentCapabilityColumns.OtherVersion` creates another product's tables.
 /// </summary>
 public partial class AddWorkflowRunCapabilities
 {

@@ -25,7 +25,7 @@ public partial class AddWorkflowVNextDraftExecutionSources : Migration
             table: "workflow_vnext_drafts",
             columns: new[] { "AccountId", "Id", "DefinitionId" });
 
-        // The snapshot table as piece .5 creates it; the one first written here is another version.
+        // The snapshot table as `.DraftExecutionSourcesTable` creates it; the one first written here is another version.
         CreateDraftExecutionSources(migrationBuilder);
 
         // A second snapshot with the same account, principal and admission command is rejected.

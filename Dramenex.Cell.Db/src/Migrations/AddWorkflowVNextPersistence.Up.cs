@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Dramenex.Cell.Db.Migrations;
 
 /// <summary>
-/// The Up its Down implies: the eleven tables it drops, as the model holds them less what later migrations add, and the run-time workflow tables (service activations and events, log records and windows, retry schedules) that no checked-in migration creates and later ones alter. Pieces .4-.6 create three of the tables in another version, .3 creates another product's tables.
+/// The Up its Down implies: the eleven tables it drops, as the model holds them less what later migrations add, and the run-time workflow tables (service activations and events, log records and windows, retry schedules) that no checked-in migration creates and later ones alter. `.InstanceVersionBindings.OtherVersion`, `.StateNamespaces.OtherVersion` and `.StateItems.OtherVersion` create three of the tables in another version, `.CellProtocolTables.OtherVersion` creates another product's tables.
 /// </summary>
 public partial class AddWorkflowVNextPersistence
 {

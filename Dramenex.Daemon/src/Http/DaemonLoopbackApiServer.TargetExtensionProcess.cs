@@ -4,7 +4,7 @@ using System.Diagnostics;
 namespace Dramenex.Daemon.Http;
 
 /// <summary>
-/// Path, segment and process helpers of the target-extension deployment routes (.5, .6).
+/// Path, segment and process helpers of the target-extension deployment routes (`.TargetExtensionPushInstall`, `.TargetExtensionDeployments`).
 /// </summary>
 public sealed partial class DaemonLoopbackApiServer
 {
