@@ -4,7 +4,7 @@ using System.Text;
 using Dramenex.Crypto;
 using Xunit;
 
-/// <summary>The cell's own account and machine routes (BundledLocalRuntime.2), through the running cell.</summary>
+/// <summary>The cell's own account and machine routes (BundledLocalRuntime.AccountAndMachineRoutes), through the running cell.</summary>
 public sealed class AccountAndMachineRouteTests(AccountAndMachineRouteTests.Cell cell) : IClassFixture<AccountAndMachineRouteTests.Cell>
 {
     public sealed class Cell() : RunningCell();

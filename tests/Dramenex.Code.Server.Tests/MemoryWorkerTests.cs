@@ -57,7 +57,7 @@ public sealed class MemoryWorkerTests(MemoryWorkerTests.Cell cell) : IClassFixtu
         Assert.Contains("dpop_proof_required", await refused.Content.ReadAsStringAsync());
     }
 
-    // The cell maps no path to its session-digest forwarders (.35), so the digest is driven on the daemon's loopback
+    // The cell maps no path to its session-digest forwarders (.WorkflowRunAndMemoryForwarding), so the digest is driven on the daemon's loopback
     // API that its state file names to local clients: run, get, then accept, which the daemon writes through the cell.
     [Fact]
     public async Task A_session_digest_candidate_accepted_on_the_daemon_is_indexed_in_the_account_memory()

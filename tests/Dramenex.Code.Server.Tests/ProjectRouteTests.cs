@@ -3,7 +3,7 @@ using System.Text.Json;
 using Dramenex.Cell.Db;
 using Xunit;
 
-/// <summary>The cell's project, workspace, session, analytics and integration routes (BundledLocalRuntime.2.Projects), through the running cell.</summary>
+/// <summary>The cell's project, workspace, session, analytics and integration routes (BundledLocalRuntime.ProjectAndSessionRoutes), through the running cell.</summary>
 public sealed class ProjectRouteTests(ProjectRouteTests.Cell cell) : IClassFixture<ProjectRouteTests.Cell>
 {
     public sealed class Cell() : RunningCell();

@@ -3,7 +3,7 @@ using System.Text.Json;
 using Xunit;
 
 /// <summary>
-/// The session message routes (BundledLocalRuntime.2.Messages, LocalRouteState) through the running
+/// The session message routes (BundledLocalRuntime.SessionMessageRoutes, LocalRouteState) through the running
 /// cell. Sessions are created through POST /v1/sessions.
 /// </summary>
 public sealed class SessionMessageCell() : RunningCell();
