@@ -34,7 +34,7 @@ internal sealed partial class WorkflowVNextMafGraphRunner
         // The session id is derived only from the request identity, so a repeated request with the
         // same identity lands on the same session and checkpoint store.
         var sessionId = CreateStableSessionId(request.AccountId, request.RunId, request.ExecutionSourceKind, request.ResolvedExecutionSourceId);
-        var store = new WorkflowVNextMafCheckpointStore(pie, request.AccountId, request.RunId, request.ExecutionSourceKind, request.ResolvedExecutionSourceId, request.ExecutionOwner, sessionId);
+        var store = new WorkflowVNextMafCheckpointStore(_contextFactory, request.AccountId, request.RunId, request.ExecutionSourceKind, request.ResolvedExecutionSourceId, request.ExecutionOwner, sessionId);
         await using var nativeRun = await InProcessExecution
             .RunStreamingAsync(plan.Workflow, RunHerd.Input(request.Graph), sessionId, true, store, cancellationToken)
             .ConfigureAwait(false);

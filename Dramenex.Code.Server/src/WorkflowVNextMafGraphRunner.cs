@@ -19,7 +19,7 @@ using Microsoft.Agents.AI.Workflows;
 namespace Dramenex.Code.Server;
 internal sealed partial class WorkflowVNextMafGraphRunner
 {
-    private IDbContextFactory<CellDbContext> pie;
+    private IDbContextFactory<CellDbContext> _contextFactory;
 
     /// <summary>
     /// These property names are shared by executor envelopes and the returned result, so renaming
@@ -33,7 +33,7 @@ internal sealed partial class WorkflowVNextMafGraphRunner
 
     public WorkflowVNextMafGraphRunner(IDbContextFactory<CellDbContext> contextFactory)
     {
-        pie = contextFactory;
+        _contextFactory = contextFactory;
     }
 
     public async Task<JsonNode> ExecuteAsync(WorkflowVNextMafRunRequest request, WorkflowVNextMafNodeHandler nodeHandler, CancellationToken cancellationToken)
@@ -58,7 +58,7 @@ internal sealed partial class WorkflowVNextMafGraphRunner
         // The session id is derived only from the request identity, so a repeated request with the
         // same identity lands on the same session and checkpoint store.
         var sessionId = CreateStableSessionId(request.AccountId, request.RunId, request.ExecutionSourceKind, request.ResolvedExecutionSourceId);
-        var store = new WorkflowVNextMafCheckpointStore(pie, request.AccountId, request.RunId, request.ExecutionSourceKind, request.ResolvedExecutionSourceId, request.ExecutionOwner, sessionId);
+        var store = new WorkflowVNextMafCheckpointStore(_contextFactory, request.AccountId, request.RunId, request.ExecutionSourceKind, request.ResolvedExecutionSourceId, request.ExecutionOwner, sessionId);
         await using var nativeRun = await InProcessExecution
             .RunStreamingAsync(plan.Workflow, CreateEnvelope(request.Input), CheckpointManager.CreateJson(store), sessionId, cancellationToken)
             .ConfigureAwait(false);
@@ -155,7 +155,7 @@ internal sealed partial class WorkflowVNextMafGraphRunner
             throw new InvalidOperationException("maf_run_identity_invalid");
         }
         var sessionId = CreateStableSessionId(request.AccountId, request.RunId, request.ExecutionSourceKind, request.ResolvedExecutionSourceId);
-        var store = new WorkflowVNextMafCheckpointStore(pie, request.AccountId, request.RunId, request.ExecutionSourceKind, request.ResolvedExecutionSourceId, request.ExecutionOwner, sessionId);
+        var store = new WorkflowVNextMafCheckpointStore(_contextFactory, request.AccountId, request.RunId, request.ExecutionSourceKind, request.ResolvedExecutionSourceId, request.ExecutionOwner, sessionId);
         return await store.GetLatestCheckpointInfoAsync(cancellationToken).ConfigureAwait(false) is not null;
     }
 
