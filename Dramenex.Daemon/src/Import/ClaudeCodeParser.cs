@@ -13,7 +13,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 namespace Dramenex.Daemon.Import;
 
 /// <summary>
-/// (#636) Source parser for Claude Code session transcripts (<c>~/.claude/projects/**</c>), used by the
+/// Source parser for Claude Code session transcripts (<c>~/.claude/projects/**</c>), used by the
 /// Archive manager's "Import from…" flow. Claude Code writes one <c>&lt;uuid&gt;.jsonl</c> transcript per
 /// session; this reads those files and normalizes each root <c>user</c>/<c>assistant</c> event into a
 /// <see cref="NormalizedSession"/>.
