@@ -157,7 +157,7 @@ internal static partial class BundledLocalRuntime
         });
     }
 
-    /// <summary>The analytics database (023) as the map's handlers reach it.</summary>
+    /// <summary>The analytics database (Dramenex.Analytics.Db) as the map's handlers reach it.</summary>
     private sealed class RouteAnalyticsDb(IServiceProvider services)
     {
         public RouteAnalyticsEvents Events { get; } = new(services);

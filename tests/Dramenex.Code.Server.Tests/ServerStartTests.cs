@@ -123,7 +123,7 @@ public sealed class ServerStartTests : IDisposable
     public async Task DpopMiddleware_RequiresAFreshProofForABoundToken()
     {
         // The schema comes from the model: the migrations do not create machine_memberships.Kind
-        // yet, which account creation reads (024).
+        // yet, which account creation reads (Dramenex.Cell.Db).
         Directory.CreateDirectory(_home);
         var options = new CellDatabaseOptions { HomeDirectory = _home, DatabasePath = Path.Combine(_home, "dramenex.db"), Provider = CellDatabaseProviderKind.Sqlite };
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
