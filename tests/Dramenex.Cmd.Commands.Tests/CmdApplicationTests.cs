@@ -111,7 +111,9 @@ public sealed class CmdApplicationTests
         try
         {
             var code = await CmdApplication.RunAsync(args);
-            return (code, output.ToString(), error.ToString());
+            // Console.SetOut wraps the writers in a writer that locks itself on each write; install's
+            // progress lines can still be written from the thread pool after the verb returns.
+            lock (Console.Out) lock (Console.Error) return (code, output.ToString(), error.ToString());
         }
         finally
         {
