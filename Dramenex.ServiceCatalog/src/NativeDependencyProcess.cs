@@ -620,8 +620,8 @@ internal sealed class NativeDependencySupervisorReadStream : Stream
                 // over reporting a spurious caller cancellation.
                 try
                 {
-                    // The retry sends no pull and uses no token, so it takes only a frame the
-                    // helper already sent for the last pull.
+                    // The retry sends no pull and uses no token, so it takes only the helper's
+                    // answer to the last pull, which a caller stop cannot cut off.
                     var response = await ReadResponseAsync(
                         sendPull: false,
                         CancellationToken.None).ConfigureAwait(false);
@@ -792,7 +792,9 @@ internal sealed class NativeDependencySupervisorReadStream : Stream
                 _request.Operation,
                 Array.Empty<byte>(),
                 NativeDependencyLocalIpcFrameKind.StreamPull);
-            await _session.Ipc.WriteAuthenticatedFrameAsync(pull, cancellationToken)
+            // The pull is bounded by the host lifetime only, so a caller stop never leaves the
+            // helper without the pull whose answer a later read waits for.
+            await _session.Ipc.WriteAuthenticatedFrameAsync(pull, _lifetimeToken)
                 .ConfigureAwait(false);
         }
 
