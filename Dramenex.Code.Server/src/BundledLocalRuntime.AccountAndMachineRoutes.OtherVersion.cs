@@ -186,7 +186,9 @@ internal static partial class BundledLocalRuntime
             if (!IsBearerAuthenticatedRequest(context))
                 throw DeviceAuthException.Forbidden("Bearer authentication is required.");
 
-            var witnesses = deviceAuth.ListAgentLaunchWitnessesAsync(deviceId, agent).GetAwaiter().GetResult();
+            var actor = RequireAccount(context, deviceAuth);
+            var witnesses = deviceAuth.ListAgentLaunchWitnessesAsync(deviceId, agent).GetAwaiter().GetResult()
+                .Where(witness => string.Equals(witness.AccountId, actor.AccountId, StringComparison.Ordinal));
             return Results.Ok(new
             {
                 witnesses = witnesses.Select(witness => new
