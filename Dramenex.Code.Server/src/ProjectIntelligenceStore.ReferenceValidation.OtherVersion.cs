@@ -42,7 +42,11 @@ internal sealed partial class ProjectIntelligenceStore
                     AddIssue(issues, "latest_review_finding_not_found", "latestReviewFindingId", "The latest review finding must exist in the authorized project.");
                 }
 
-                await ValidateBrowserTodoBindingAsync(context, accountId, projectId, work, issues, cancellationToken).ConfigureAwait(false);
+                if (string.Equals(work.Target, BrowserTodoTarget, StringComparison.Ordinal))
+                {
+                    await ValidateBrowserTodoBindingAsync(context, accountId, projectId, work, issues, cancellationToken).ConfigureAwait(false);
+                }
+
                 // Each missing id adds its own issue under the same path, so a repeated missing id
                 // is reported once per occurrence.
                 foreach (var claimId in work.ClaimIds)
