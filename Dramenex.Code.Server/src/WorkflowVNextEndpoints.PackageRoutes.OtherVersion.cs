@@ -234,7 +234,7 @@ internal static partial class WorkflowVNextEndpoints
         if (!WorkflowVNextStore.IsPackageJobGraph(graph.GetRawText()))
         {
             return new(import.TrustState, "blocked", [], import.PackageDigest,
-                0, [PackageError(
+                1, [PackageError(
                     "workflow_package_import_unsupported_shape",
                     "Trusted imports currently project finite job workflows only.",
                     "/definition/graph/executionProfile")], string.Empty);
