@@ -190,6 +190,9 @@ internal sealed partial class WorkflowVNextMafGraphRunner
                         var eligible = new List<JsonElement>();
                         foreach (var item in pending)
                         {
+                            // A node not yet run takes the current envelope as its context until
+                            // its own result replaces it.
+                            nodes.TryAdd(RunHerd.Id(item), (JsonObject)envelope.DeepClone());
                             var join = IsJoinNode(item);
                             var eligibilityKey = join
                                 ? (plan.NodesById.TryGetValue(nodes[RunHerd.Id(item)].GetPredecessorNodeId(), out var incoming)
