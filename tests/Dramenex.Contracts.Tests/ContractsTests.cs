@@ -230,6 +230,18 @@ public class ContractsTests
     }
 
     [Fact]
+    public void Rbac_tighten_accepts_a_narrower_role_and_refuses_a_broader_one()
+    {
+        var store = new WorkflowVNextRbacStore();
+        var policy = store.BindPolicy(new RbacBindRequest("ada", "operator", "acct", Now: 1)).Policy!;
+
+        Assert.Equal("role_escalation", store.TightenPolicy(policy.PolicyId, "admin", "owner", 2).Reason);
+        Assert.Equal("operator", store.GetPolicy(policy.PolicyId)!.Role);
+        Assert.True(store.TightenPolicy(policy.PolicyId, "viewer", "owner", 3).Ok);
+        Assert.Equal("viewer", store.GetPolicy(policy.PolicyId)!.Role);
+    }
+
+    [Fact]
     public void Webhook_endpoint_bound_accepts_a_signed_delivery_and_refuses_forged_and_retired_signatures()
     {
         var store = new WorkflowVNextWebhookStore();

@@ -96,7 +96,12 @@ public sealed class WorkflowVNextRbacStore
             {
                 return DenyAndAudit(actor ?? policy.PrincipalId, "administer", ResourceOf(policy.AccountId, policy.ProjectId), null, WorkflowVNextRbac.IsWildcardToken(role) ? "wildcard_role" : "unknown_role", now);
             }
-            // Only known, non-wildcard roles are accepted here, and the status becomes tightened.
+            if (WorkflowVNextRbac.RoleCommands(role).Except(WorkflowVNextRbac.RoleCommands(policy.Role)).Any())
+            {
+                return DenyAndAudit(actor ?? policy.PrincipalId, "administer", ResourceOf(policy.AccountId, policy.ProjectId), null, "role_escalation", now);
+            }
+            // Only known, non-wildcard roles that carry no command beyond the current role's are
+            // accepted here, and the status becomes tightened.
             policy = policy with { Role = role, Status = "tightened", TightenedAt = now };
             _policies[policyId] = policy;
             var audit = AppendAudit(actor ?? policy.PrincipalId, "administer", ResourceOf(policy.AccountId, policy.ProjectId), null, "allowed", "tightened", now);
