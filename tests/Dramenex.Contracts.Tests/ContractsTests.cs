@@ -242,6 +242,17 @@ public class ContractsTests
     }
 
     [Fact]
+    public void Receipt_restore_refused_for_a_secret_keeps_the_prior_receipts()
+    {
+        var store = new WorkflowVNextReceiptStore([Json("""{"operationKey":"run-1:node-1:1:effect","runId":"run-1","accountId":"acct"}""")]);
+
+        var denied = store.RestoreSnapshot(Json($$"""{"recordKind":"receipt-snapshot","receipts":[{"operationKey":"run-2:node-1:1:effect","externalRef":"{{WorkflowVNextReceipts.SecretCanary}}"}]}"""));
+
+        Assert.Equal("secret_in_receipt", denied.Reason);
+        Assert.NotNull(store.Get("run-1:node-1:1:effect"));
+    }
+
+    [Fact]
     public void Webhook_endpoint_bound_accepts_a_signed_delivery_and_refuses_forged_and_retired_signatures()
     {
         var store = new WorkflowVNextWebhookStore();

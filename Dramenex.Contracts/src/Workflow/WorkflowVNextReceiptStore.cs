@@ -467,6 +467,17 @@ public sealed class WorkflowVNextReceiptStore
                 return WorkflowVNextReceipts.Deny("invalid_receipt");
             }
 
+            // Secret-looking receipts and accounts are refused before any table is emptied, so a
+            // denied restore keeps the prior state.
+            if ((snapshot.TryGetProperty("receipts", out var checkedReceipts) && checkedReceipts.ValueKind == JsonValueKind.Array &&
+                    checkedReceipts.EnumerateArray().Any(receipt => !string.IsNullOrWhiteSpace(WorkflowVNextReceipts.StringProp(receipt, "operationKey")) &&
+                        (WorkflowVNextReceipts.ContainsSecretValue(receipt) || WorkflowVNextReceipts.LooksLikeSecret(WorkflowVNextReceipts.StringProp(receipt, "operationKey"))))) ||
+                (snapshot.TryGetProperty("runAccounts", out var checkedAccounts) && checkedAccounts.ValueKind == JsonValueKind.Object &&
+                    checkedAccounts.EnumerateObject().Any(property => WorkflowVNextReceipts.LooksLikeSecret(property.Name) || WorkflowVNextReceipts.LooksLikeSecret(property.Value.GetString()))))
+            {
+                return WorkflowVNextReceipts.Deny("secret_in_receipt");
+            }
+
             // Every table is emptied before the snapshot is read, so the restore replaces state
             // instead of merging it. The audit trail is kept.
             _receipts.Clear();
