@@ -78,7 +78,10 @@ public sealed class CapabilityBundle
         CallingPrincipalKind: CallingPrincipalKind,
         CallingPrincipalId: CallingPrincipalId,
         InvocationKind: InvocationKind,
-        IdentitySource: string.IsNullOrWhiteSpace(CallingApplicationId) ? null : Abstractions.Context.InvokeCallingIdentity.HostSource);
+        IdentitySource: string.IsNullOrWhiteSpace(CallingApplicationId) ? null : Abstractions.Context.InvokeCallingIdentity.HostSource)
+    {
+        ExtensionId = ExtensionId,
+    };
 
     /// <summary>
     /// Sets calling application and principal fields.

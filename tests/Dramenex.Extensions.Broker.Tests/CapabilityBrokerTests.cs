@@ -91,6 +91,14 @@ public sealed class CapabilityBrokerTests
     }
 
     [Fact]
+    public void A_bundle_execution_context_carries_the_bundle_extension_id()
+    {
+        var bundle = CapabilityBundle.AllowHttpSecretAndLog(Host, "api-token");
+
+        Assert.Equal("ext-echo", bundle.ExecutionContext("inv-1").ExtensionId);
+    }
+
+    [Fact]
     public void A_url_template_placeholder_is_expanded_from_the_request_variables()
     {
         var (broker, sender, handle) = Create();
