@@ -498,7 +498,7 @@ internal sealed class WorkflowRunExecutor
         }
         if (caller is not null)
         {
-            caller.Demand("executions.read");
+            caller.Demand("machine.terminal.use");
             caller.DemandResource(Dramenex.Auth.AuthorizationResource.ForTarget(workflow.AccountId, targetId));
         }
         var command = string.Join(' ', argv.EnumerateArray().Select(item => item.GetString())); var idempotency = run.Id + ":1:" + node.GetProperty("id").GetString();
