@@ -304,10 +304,6 @@ internal static partial class BundledLocalRuntime
                 }
                 else
                 {
-                    await http.RequestServices.GetRequiredService<ProjectIntelligenceReadGrantService>().RevokeAsync(
-                        clientContext,
-                        readGrant.GrantId,
-                        CancellationToken.None).ConfigureAwait(false);
                     resumedWorkbenchReadGrant = readGrant;
                 }
             }
