@@ -86,11 +86,11 @@ internal sealed partial class DurableExecutionStore(IDbContextFactory<CellDbCont
                     && item.ClaimLeaseExpiresAt == null
                     && item.CancelRequested)
                 .ExecuteUpdateAsync(settings => settings
-                    .SetProperty(item => item.State, "canceled")
+                    .SetProperty(item => item.State, "cancelled")
                     .SetProperty(item => item.CompletedAt, now), cancellationToken);
             if (canceled == 1)
             {
-                // Reloaded so the event and result carry the canceled state and CompletedAt.
+                // Reloaded so the event and result carry the cancelled state and CompletedAt.
                 db.ChangeTracker.Clear();
                 execution = await db.CommandExecutions.SingleAsync(
                     item => item.AccountId == accountId && item.Id == executionId,
