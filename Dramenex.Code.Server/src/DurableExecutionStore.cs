@@ -103,9 +103,9 @@ internal sealed partial class DurableExecutionStore
             return Map(existing);
         }
 
-        // The parent must exist in the same account; otherwise the call throws with
-        // invalid_parent_execution.
-        bool parentExists = await context.CommandExecutions.AnyAsync(item =>
+        // A given parent must exist in the same account; otherwise the call throws with
+        // invalid_parent_execution. A root submission has no parent to check.
+        bool parentExists = submit.ParentExecutionId is null || await context.CommandExecutions.AnyAsync(item =>
             item.AccountId == submit.AccountId && item.Id == submit.ParentExecutionId, cancellationToken);
         if (!parentExists)
         {
