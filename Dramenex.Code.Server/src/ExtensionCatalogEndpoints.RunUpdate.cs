@@ -148,7 +148,8 @@ internal static partial class ExtensionCatalogEndpoints
                             // flag was cleared. The flag stays set, so a later same-version call
                             // retries.
                             if (!start.Succeeded) throw new LocalRuntimeUpdateRestoreException(current);
-                            return await SetLocalRuntimeUpdateIntentAsync(current, false, ct).ConfigureAwait(false);
+                            // Details are reread so the state the supervisor recorded is kept.
+                            return await SetLocalRuntimeUpdateIntentAsync(await CreateLifecycle(homeDir).GetDetailsAsync(current.State.ModuleId, null, ct).ConfigureAwait(false) ?? current, false, ct).ConfigureAwait(false);
                         },
                         async current =>
                         {

@@ -160,6 +160,48 @@ public sealed class ExtensionTests : IDisposable
             Assert.Contains(context.BackgroundTasks.ToList(), task => task.Kind == "extension.install" && task.State == "succeeded");
     }
 
+    // A same-version update that finds the local runtime still wanted from an earlier update starts
+    // it again; the install state then keeps the started process and no longer asks for a restart.
+    [Fact]
+    public async Task CatalogRoutes_SameVersionUpdate_KeepsTheRestartedRuntimeInItsState()
+    {
+        Seed();
+        using var zip = new MemoryStream();
+        using (var archive = new System.IO.Compression.ZipArchive(zip, System.IO.Compression.ZipArchiveMode.Create, leaveOpen: true))
+        using (var entry = new StreamWriter(archive.CreateEntry("main.js").Open())) entry.Write("setTimeout(() => {}, 60000)");
+        var sha256 = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(zip.ToArray()));
+        var folder = WriteLocalCatalog(new ModuleManifest
+        {
+            Id = "test.hello", Name = "Hello", Version = "1.0.0", Kind = "extension", Runtime = new ModuleRuntime { Kind = "node" },
+            Entry = new ModuleEntry { Command = "node", Args = ["main.js"] },
+            Artifacts = [new ModuleArtifact { Rid = "any", Url = "pkg.zip", Sha256 = sha256 }],
+        }, ("pkg.zip", zip.ToArray()));
+        var (app, client) = await StartCatalogRoutesAsync();
+        await using var _ = app;
+        const string extension = "/api/extensions/management/installed/test.hello";
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/extensions/management/sources", new { name = "Local", url = folder })).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync(extension + "/install", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync(extension + "/accept-policy", new { capabilityGrants = Array.Empty<object>() })).StatusCode);
+        var statePath = Directory.EnumerateFiles(Path.Combine(_home, "modules", "test.hello"), "module-install-state.json", SearchOption.AllDirectories).Single();
+        ModuleInstallState State() => JsonSerializer.Deserialize<ModuleInstallState>(ModuleInstallStateFile.ReadAllText(statePath), Dramenex.ControlPlane.ControlPlaneJson.Options)!;
+        await ModuleInstallStateFile.WriteAsync(statePath, State() with { UpdateLocalRuntimeDesiredRunning = true }, default);
+
+        var updated = await client.PostAsJsonAsync(extension + "/update", new { capabilityGrants = Array.Empty<object>() });
+
+        try
+        {
+            Assert.True(updated.StatusCode == HttpStatusCode.OK, await updated.Content.ReadAsStringAsync());
+            var state = State();
+            Assert.False(state.UpdateLocalRuntimeDesiredRunning);
+            Assert.Equal("running", state.RuntimeState.Status);
+            Assert.NotNull(state.RuntimeState.ProcessId);
+        }
+        finally
+        {
+            await client.PostAsync(extension + "/stop", null);
+        }
+    }
+
     // An operator skips the event that poisoned a quarantined consumer: the consumer resumes past
     // the dead letter's cursor, the dead letter is resolved, and the change is audited.
     [Fact]
