@@ -1446,7 +1446,7 @@ internal sealed class ContributionConfigurationService
 
             var secretNamespace = SecretKey(actor.AccountId, new ContributionConfigurationWrite(
                 source.PackageId,
-                installed.PackageDigest,
+                source.PackageDigest,
                 source.ContributionId,
                 source.ConfigurationId,
                 source.Scope,
@@ -1468,7 +1468,7 @@ internal sealed class ContributionConfigurationService
                     return ContributionConfigurationResult.Fail("secret_slot_metadata_invalid");
                 }
 
-                var sourcePrefix = $"{Uri.EscapeDataString(secretNamespace)}/";
+                var sourcePrefix = $"{secretNamespace}|";
                 var requests = new List<HostSecretSlotCopyRequest>();
                 foreach (var property in sourceAsset.Schema.GetProperty("properties").EnumerateObject())
                 {
@@ -1499,7 +1499,7 @@ internal sealed class ContributionConfigurationService
                         actor.AccountId,
                         target,
                         property.Name);
-                    var sourceKey = $"{sourcePrefix}{Uri.EscapeDataString(property.Name)}";
+                    var sourceKey = $"{sourcePrefix}{property.Name}";
                     var request = new HostSecretSlotCopyRequest(sourceKey, propertyTargetKey, _secrets.Metadata(sourceKey).Version);
                     requests.Add(request);
                     copiedSecretNames.Add(property.Name);
