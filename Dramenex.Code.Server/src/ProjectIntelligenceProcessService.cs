@@ -311,6 +311,7 @@ internal sealed class ProjectIntelligenceProcessService(IDbContextFactory<CellDb
         // A manifest left by an earlier attempt is reused only if it covers exactly the approved
         // claim revisions in this run's scope.
         if (manifest is not null && !BaselineManifestMatches(manifest, run.Scope, approvedClaimRevisions)) throw new InvalidOperationException("baseline_publication_review_subject_changed");
+        if (draft.ClaimIds.Count == 0) throw new InvalidOperationException("baseline_support_required");
         var responder = result.ResponderUserId ?? result.ResponderAppId;
         foreach (var claim in approvedClaims)
         {
@@ -344,7 +345,6 @@ internal sealed class ProjectIntelligenceProcessService(IDbContextFactory<CellDb
             var areaScope = new ProjectIntelligenceScope(actor.AccountId, projectId);
             await WriteOnce(actor, projectId, "area", areaId, areaScope, new ProjectIntelligenceAreaRevision(areaId, 1, null, areaScope, name, Text(area, "description"), "active", [], Items(area, "paths", 32).Select(item => item.GetString()!).ToArray(), null, null, null), ct);
         }
-        if (draft.ClaimIds.Count == 0) throw new InvalidOperationException("baseline_support_required");
         if (manifest is null)
         {
             // Publishes only on the first successful attempt. PublishedAtUtc comes from the answer
