@@ -4,7 +4,9 @@ using Dramenex.CodeAgent.Runtime;
 using Dramenex.CodeAgent.Tools;
 using Dramenex.Stubs.Llm;
 using Dramenex.Wire;
+using Microsoft.Agents.AI.Workflows;
 using Microsoft.Extensions.AI;
+using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace Dramenex.CodeAgent.Tests;
@@ -121,6 +123,31 @@ public sealed class SingleAgentTurnTests
         }
     }
 
+    [Fact]
+    public async Task Tool_dispatch_reports_a_read_that_finished_as_no_error()
+    {
+        var workspace = Directory.CreateTempSubdirectory("dramenex-dispatch-").FullName;
+        try
+        {
+            await File.WriteAllTextAsync(Path.Combine(workspace, "notes.txt"), "alpha beta gamma");
+            var options = new CodeAgentRunOptions { Model = "stand-in-model", WorkingDirectory = workspace, SessionId = "session-1" };
+            var executor = new SingleAgentToolDispatchExecutor("dispatch", new StaticCodeAgentToolProvider([ReadFileTool.Build()]),
+                new TestSession(), options, NullLogger<SingleAgentToolDispatchExecutor>.Instance);
+            var context = new SentMessages();
+
+            await executor.HandleAsync(new SingleAgentToolDispatchRequest("call-1", "code_read_file", """{"path":"notes.txt"}""",
+                new CodeAgentTurn("turn-1", "Please read notes.txt")), context, CancellationToken.None);
+
+            var result = Assert.Single(context.Sent.OfType<SingleAgentToolDispatchResult>());
+            Assert.Contains("alpha beta gamma", result.ResultText);
+            Assert.False(result.IsError);
+        }
+        finally
+        {
+            Directory.Delete(workspace, recursive: true);
+        }
+    }
+
     private static ToolCallContext Context(string workspace, ICodeAgentSession session)
         => new() { WorkingDirectory = workspace, Session = session, CancellationToken = CancellationToken.None };
 
@@ -143,6 +170,27 @@ public sealed class SingleAgentTurnTests
 
         public object? GetService(Type serviceType, object? serviceKey = null) => null;
         public void Dispose() { }
+    }
+
+    /// <summary>Keeps the messages an executor sends; events and state are dropped.</summary>
+    private sealed class SentMessages : IWorkflowContext
+    {
+        public List<object> Sent { get; } = [];
+        public IReadOnlyDictionary<string, string>? TraceContext => null;
+        public bool ConcurrentRunsEnabled => false;
+        public ValueTask AddEventAsync(WorkflowEvent workflowEvent, CancellationToken cancellationToken = default) => default;
+        public ValueTask SendMessageAsync(object message, string? targetId, CancellationToken cancellationToken = default)
+        {
+            Sent.Add(message);
+            return default;
+        }
+        public ValueTask YieldOutputAsync(object output, CancellationToken cancellationToken = default) => default;
+        public ValueTask RequestHaltAsync() => default;
+        public ValueTask<T?> ReadStateAsync<T>(string key, string? scopeName = null, CancellationToken cancellationToken = default) => default;
+        public ValueTask<T> ReadOrInitStateAsync<T>(string key, Func<T> initialStateFactory, string? scopeName = null, CancellationToken cancellationToken = default) => new(initialStateFactory());
+        public ValueTask<HashSet<string>> ReadStateKeysAsync(string? scopeName = null, CancellationToken cancellationToken = default) => new([]);
+        public ValueTask QueueStateUpdateAsync<T>(string key, T? value, string? scopeName = null, CancellationToken cancellationToken = default) => default;
+        public ValueTask QueueClearScopeAsync(string? scopeName = null, CancellationToken cancellationToken = default) => default;
     }
 
     private sealed class TestSession(PermissionDecision decision = PermissionDecision.Deny, PlanReviewAnswer? planAnswer = null) : ICodeAgentSession

@@ -70,7 +70,7 @@ public sealed class SingleAgentToolDispatchExecutor : Executor<SingleAgentToolDi
             await context.SendMessageAsync(
                 new SingleAgentToolDispatchResult(
                     request.ToolCallId, request.ToolName, unknown,
-                    IsError: false, Mutating: false, TestCommand: false),
+                    IsError: true, Mutating: false, TestCommand: false),
                 cancellationToken).ConfigureAwait(false);
             return;
         }
@@ -252,7 +252,7 @@ public sealed class SingleAgentToolDispatchExecutor : Executor<SingleAgentToolDi
                     artifacts.Select(artifact => $"- {artifact.MediaType}: {artifact.FilePath}"));
         }
 
-        var effectiveSuccess = userCancelled || !success || toolCtx.ErrorSink.IsError;
+        var isError = userCancelled || !success || toolCtx.ErrorSink.IsError;
         _logger.LogInformation(
             "singleAgent tool call completed: tool={Tool} call={Call} success={Success} cancelled={Cancelled} resultChars={Chars}.",
             tool.Name,
@@ -267,7 +267,7 @@ public sealed class SingleAgentToolDispatchExecutor : Executor<SingleAgentToolDi
 
         if (tool.Silent)
         {
-            var silentDisplay = effectiveSuccess
+            var silentDisplay = isError
                 ? CodeAgentServiceEvent.Error(
                     resultText, "tool.silent-failed", tool.Name + " failed")
                 : string.Equals(tool.Name, "code_remember", StringComparison.Ordinal)
@@ -285,7 +285,7 @@ public sealed class SingleAgentToolDispatchExecutor : Executor<SingleAgentToolDi
                 request.ToolCallId,
                 tool.Name,
                 resultText,
-                effectiveSuccess,
+                isError,
                 artifacts)), emitToken).ConfigureAwait(false);
         }
 
@@ -300,7 +300,7 @@ public sealed class SingleAgentToolDispatchExecutor : Executor<SingleAgentToolDi
                 request.ToolCallId,
                 request.ToolName,
                 resultText,
-                !effectiveSuccess,
+                isError,
                 isMutating,
                 isTestCommand,
                 artifacts),
