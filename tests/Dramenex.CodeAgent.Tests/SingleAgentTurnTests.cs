@@ -148,6 +148,35 @@ public sealed class SingleAgentTurnTests
         }
     }
 
+    [Fact]
+    public async Task Group_chat_turn_gives_the_word_to_coder_1_coder_2_and_the_reviewer_in_turn()
+    {
+        var workspace = Directory.CreateTempSubdirectory("dramenex-group-").FullName;
+        try
+        {
+            var options = new CodeAgentRunOptions { Model = "group-model", WorkingDirectory = workspace, SessionId = "session-1", RuntimeMode = "group" };
+            var mode = CodeAgentModeFactory.Create(new TestSession(), options, new PlanAnswerClient(), [ReadFileTool.Build()]);
+
+            var events = new List<CodeAgentRuntimeEvent>();
+            await foreach (var evt in mode.RunTurnAsync(new CodeAgentTurn("turn-1", "Tidy the notes"), CancellationToken.None))
+                events.Add(evt);
+
+            Assert.Equal(
+                ["agent_coder_1", "agent_coder_2", "agent_reviewer", "agent_coder_1", "agent_coder_2", "agent_reviewer"],
+                events.OfType<CodeAgentTextEvent>().Select(evt => evt.AgentId));
+        }
+        finally
+        {
+            // The turn writes its last checkpoint under the workspace in the background, so the
+            // folder may still be filling when the turn has ended.
+            for (var attempt = 0; ; attempt++)
+            {
+                try { Directory.Delete(workspace, recursive: true); break; }
+                catch (IOException) when (attempt < 50) { await Task.Delay(100); }
+            }
+        }
+    }
+
     private static ToolCallContext Context(string workspace, ICodeAgentSession session)
         => new() { WorkingDirectory = workspace, Session = session, CancellationToken = CancellationToken.None };
 

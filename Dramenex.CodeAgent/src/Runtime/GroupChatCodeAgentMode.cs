@@ -833,14 +833,13 @@ public sealed class GroupChatCodeAgentMode : ICodeAgentMode, ICodeAgentCheckpoin
 
         protected override ValueTask<AIAgent> SelectNextAgentAsync(IReadOnlyList<ChatMessage> history, CancellationToken cancellationToken = default)
         {
-            // After the first two rounds, even counts go to the reviewer and odd counts to
-            // coder_1. The order therefore runs coder_1, coder_2, reviewer, coder_1, reviewer,
-            // coder_1, and so on, and coder_2 is picked only when IterationCount is 1.
-            var selected = IterationCount switch
+            // The order repeats every three rounds: coder_1, coder_2, reviewer, coder_1, coder_2,
+            // reviewer, and so on.
+            var selected = (IterationCount % 3) switch
             {
                 0 => Find("coder_1"),
                 1 => Find("coder_2"),
-                _ => IterationCount % 2 == 0 ? Find("reviewer") : Find("coder_1"),
+                _ => Find("reviewer"),
             };
             return new ValueTask<AIAgent>(selected);
         }
