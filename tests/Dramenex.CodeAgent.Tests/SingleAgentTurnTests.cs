@@ -65,6 +65,28 @@ public sealed class SingleAgentTurnTests
     }
 
     [Fact]
+    public async Task Magentic_plan_approved_with_edits_runs_the_team_with_the_edits()
+    {
+        var workspace = Directory.CreateTempSubdirectory("dramenex-magentic-").FullName;
+        try
+        {
+            await File.WriteAllTextAsync(Path.Combine(workspace, "Notes.cs"), "class Notes { }");
+            var options = new CodeAgentRunOptions { Model = "plan-model", WorkingDirectory = workspace, SessionId = "session-1", RuntimeMode = "magentic", EphemeralDelegation = true };
+            var session = new TestSession(planAnswer: new PlanReviewAnswer(PlanReviewDecision.ApproveWithEdits, "Also rename Notes to Journal."));
+            var client = new PlanAnswerClient();
+            var mode = CodeAgentModeFactory.Create(session, options, client, [ReadFileTool.Build()]);
+
+            await foreach (var _ in mode.RunTurnAsync(new CodeAgentTurn("turn-1", "Plan a tidy of Notes.cs", PermissionMode: "plan"), CancellationToken.None)) { }
+
+            Assert.Contains(client.Requests, request => request.Contains("Also rename Notes to Journal.", StringComparison.Ordinal));
+        }
+        finally
+        {
+            Directory.Delete(workspace, recursive: true);
+        }
+    }
+
+    [Fact]
     public async Task Shell_tool_runs_a_writing_command_only_after_permission()
     {
         var workspace = Directory.CreateTempSubdirectory("dramenex-bash-").FullName;
@@ -180,21 +202,36 @@ public sealed class SingleAgentTurnTests
     private static ToolCallContext Context(string workspace, ICodeAgentSession session)
         => new() { WorkingDirectory = workspace, Session = session, CancellationToken = CancellationToken.None };
 
-    /// <summary>Answers every request with the same grounded plan for Notes.cs.</summary>
+    /// <summary>
+    /// Answers every request with the same grounded plan for Notes.cs, and a progress question
+    /// with a ledger that calls the request done. Keeps the text of each request.
+    /// </summary>
     private sealed class PlanAnswerClient : IChatClient
     {
+        private const string Done = """{"is_request_satisfied":{"reason":"done","answer":true},"is_in_loop":{"reason":"no","answer":false},"is_progress_being_made":{"reason":"yes","answer":true},"next_speaker":{"reason":"none","answer":"coder_1"},"instruction_or_question":{"reason":"none","answer":"Finish."}}""";
+        public List<string> Requests { get; } = [];
+
+        private string Answer(IEnumerable<ChatMessage> messages)
+        {
+            var list = messages.ToList();
+            lock (Requests)
+                Requests.Add(string.Join("\n", list.Select(message => message.Text)));
+            return list.Count > 0 && list[^1].Text.Contains("is_request_satisfied", StringComparison.Ordinal) ? Done : Plan;
+        }
+
         private const string Plan = "# Tidy Notes\n## Goal and scope\n- Tidy `Notes.cs`.\n## What I found\n- `Notes.cs:1` declares the class.\n"
             + "## Proposed design\n- Keep one class.\n## Milestones\n1. Edit the class.\n## Files and changes\n1. `Notes.cs`: tidy the class.\n"
             + "## Verification and acceptance\n- Build the project.\n## Risks and recovery\n- Revert the edit.\n## Decision log\n- Keep the name.\n";
 
         public Task<ChatResponse> GetResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null, CancellationToken cancellationToken = default)
-            => Task.FromResult(new ChatResponse(new ChatMessage(ChatRole.Assistant, Plan)));
+            => Task.FromResult(new ChatResponse(new ChatMessage(ChatRole.Assistant, Answer(messages))));
 
         public async IAsyncEnumerable<ChatResponseUpdate> GetStreamingResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null,
             [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken = default)
         {
+            var answer = Answer(messages);
             await Task.Yield();
-            yield return new ChatResponseUpdate(ChatRole.Assistant, Plan) { FinishReason = ChatFinishReason.Stop };
+            yield return new ChatResponseUpdate(ChatRole.Assistant, answer) { FinishReason = ChatFinishReason.Stop };
         }
 
         public object? GetService(Type serviceType, object? serviceKey = null) => null;

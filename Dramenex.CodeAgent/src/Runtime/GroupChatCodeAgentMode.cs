@@ -368,7 +368,8 @@ public sealed class GroupChatCodeAgentMode : ICodeAgentMode, ICodeAgentCheckpoin
                     // the turn's mode through ToolCallContext.PermissionMode.
                     _session.SetTurnPermissionMode("acceptEdits");
                     var executionTurn = turn with { PermissionMode = "acceptEdits" };
-                    var acceptedPlan = SingleAgentChatHelpers.BuildApprovedPlanExecutionContext(request.Id, request.Plan, request.Steps);
+                    var acceptedPlan = SingleAgentChatHelpers.BuildApprovedPlanExecutionContext(request.Id, request.Plan, request.Steps,
+                        decision == PlanReviewDecision.ApproveWithEdits ? reviewAnswer.Guidance : null);
                     // Stream the approved execution.
                     await foreach (var executionEvent in ExecuteGroupChatWorkflowAsync(executionTurn, collected, acceptedPlan, ct).WithCancellation(ct).ConfigureAwait(false))
                     {

@@ -309,7 +309,8 @@ public sealed class MagenticCodeAgentMode : ICodeAgentMode, ICodeAgentCheckpoint
             // The wait may return after cancellation, so the token is checked again before acting
             // on the answer.
             ct.ThrowIfCancellationRequested();
-            var acceptedPlan = SingleAgentChatHelpers.BuildApprovedPlanExecutionContext(request.Id, request.Plan, request.Steps);
+            var acceptedPlan = SingleAgentChatHelpers.BuildApprovedPlanExecutionContext(request.Id, request.Plan, request.Steps,
+                answer.Decision == PlanReviewDecision.ApproveWithEdits ? answer.Guidance : null);
 
             switch (answer.Decision)
             {

@@ -232,13 +232,16 @@ internal static class SingleAgentChatHelpers
         plan.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).FirstOrDefault(line => line.StartsWith("# ", StringComparison.Ordinal))?[2..].Trim()
         is { Length: > 0 } title ? title : "Plan ready";
 
-    public static string BuildApprovedPlanExecutionContext(string planId, string plan, IReadOnlyList<string> steps)
+    /// <summary>
+    /// The user's edits, when given, follow the plan and take precedence over it.
+    /// </summary>
+    public static string BuildApprovedPlanExecutionContext(string planId, string plan, IReadOnlyList<string> steps, string? edits = null)
     {
         // Empty steps give one generic milestone, so the approved list is never empty.
         var milestones = steps.Count > 0
             ? string.Join('\n', steps.Select((step, index) => $"{index + 1}. {step}"))
             : "1. Execute the approved design and verify its acceptance criteria.";
-        return $"""
+        var context = $"""
         The user approved this implementation plan (`{planId}`). Treat its scope and decisions as binding for this execution turn.
 
         Before any mutable tool, call TodoWrite with planId `{planId}` and the complete approved milestone list below. Give each task a stable ID such as `step-1`; preserve IDs and completed tasks in every later snapshot; keep exactly one task `in_progress` while actionable work remains.
@@ -253,6 +256,9 @@ internal static class SingleAgentChatHelpers
         Approved plan:
         {plan.Trim()}
         """;
+        return string.IsNullOrWhiteSpace(edits)
+            ? context
+            : context + "\n\nUser edits to the approved plan (they take precedence over it):\n" + edits.Trim();
     }
 
     /// <summary>

@@ -470,7 +470,7 @@ public sealed class SingleAgentChatMode : ICodeAgentMode, ICodeAgentCheckpointCo
                     // The permission mode is switched on the session here, and on the turn itself
                     // in RunTurnAsync.
                     _session.SetTurnPermissionMode("acceptEdits");
-                    await AcceptPlanAsync(turn, request, ct).ConfigureAwait(false);
+                    await AcceptPlanAsync(turn, request, answer.Decision == PlanReviewDecision.ApproveWithEdits ? answer.Guidance : null, ct).ConfigureAwait(false);
                     yield break;
 
                 case PlanReviewDecision.Revise:
@@ -529,7 +529,7 @@ public sealed class SingleAgentChatMode : ICodeAgentMode, ICodeAgentCheckpointCo
         return await _planResearcher.BuildAsync(snapshot, turn, guidance, previousPlan, ct).ConfigureAwait(false);
     }
 
-    private async Task AcceptPlanAsync(CodeAgentTurn turn, PlanReviewRequest request, CancellationToken ct)
+    private async Task AcceptPlanAsync(CodeAgentTurn turn, PlanReviewRequest request, string? edits, CancellationToken ct)
     {
         await _historyLock.WaitAsync(ct).ConfigureAwait(false);
         try
@@ -537,7 +537,7 @@ public sealed class SingleAgentChatMode : ICodeAgentMode, ICodeAgentCheckpointCo
             _persistentHistory.Add(ImageAttachmentResolver.BuildUserMessage(turn.Text, _options.AttachmentAccountId));
             _persistentHistory.Add(new ChatMessage(
                 ChatRole.System,
-                SingleAgentChatHelpers.BuildApprovedPlanExecutionContext(request.Id, request.Plan, request.Steps)));
+                SingleAgentChatHelpers.BuildApprovedPlanExecutionContext(request.Id, request.Plan, request.Steps, edits)));
         }
         finally
         {
