@@ -220,7 +220,7 @@ internal sealed class MagenticOrchestrator : ChatProtocolExecutor
         _roundIndex++;
 
         _progressLedger = await _manager.CreateProgressLedgerAsync(_magenticContext.Clone(deep: true), cancellationToken).ConfigureAwait(false);
-        await AddEventAsync(context, MagenticOrchestratorEventType.Completed, _progressLedger, cancellationToken).ConfigureAwait(false);
+        await AddEventAsync(context, MagenticOrchestratorEventType.ProgressLedgerUpdated, _progressLedger, cancellationToken).ConfigureAwait(false);
 
         if (_progressLedger.IsRequestSatisfied.Answer)
         {
