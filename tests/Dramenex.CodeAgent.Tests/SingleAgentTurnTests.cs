@@ -4,7 +4,9 @@ using Dramenex.CodeAgent.Runtime;
 using Dramenex.CodeAgent.Tools;
 using Dramenex.Stubs.Llm;
 using Dramenex.Wire;
+using Microsoft.Agents.AI.Workflows;
 using Microsoft.Extensions.AI;
+using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace Dramenex.CodeAgent.Tests;
@@ -55,6 +57,28 @@ public sealed class SingleAgentTurnTests
                 events.Add(evt);
 
             Assert.Equal("plan.guidance-required", Assert.IsType<CodeAgentServiceEvent>(events.Last()).Code);
+        }
+        finally
+        {
+            Directory.Delete(workspace, recursive: true);
+        }
+    }
+
+    [Fact]
+    public async Task Magentic_plan_approved_with_edits_runs_the_team_with_the_edits()
+    {
+        var workspace = Directory.CreateTempSubdirectory("dramenex-magentic-").FullName;
+        try
+        {
+            await File.WriteAllTextAsync(Path.Combine(workspace, "Notes.cs"), "class Notes { }");
+            var options = new CodeAgentRunOptions { Model = "plan-model", WorkingDirectory = workspace, SessionId = "session-1", RuntimeMode = "magentic", EphemeralDelegation = true };
+            var session = new TestSession(planAnswer: new PlanReviewAnswer(PlanReviewDecision.ApproveWithEdits, "Also rename Notes to Journal."));
+            var client = new PlanAnswerClient();
+            var mode = CodeAgentModeFactory.Create(session, options, client, [ReadFileTool.Build()]);
+
+            await foreach (var _ in mode.RunTurnAsync(new CodeAgentTurn("turn-1", "Plan a tidy of Notes.cs", PermissionMode: "plan"), CancellationToken.None)) { }
+
+            Assert.Contains(client.Requests, request => request.Contains("Also rename Notes to Journal.", StringComparison.Ordinal));
         }
         finally
         {
@@ -121,28 +145,118 @@ public sealed class SingleAgentTurnTests
         }
     }
 
+    [Fact]
+    public async Task Tool_dispatch_reports_a_read_that_finished_as_no_error()
+    {
+        var workspace = Directory.CreateTempSubdirectory("dramenex-dispatch-").FullName;
+        try
+        {
+            await File.WriteAllTextAsync(Path.Combine(workspace, "notes.txt"), "alpha beta gamma");
+            var options = new CodeAgentRunOptions { Model = "stand-in-model", WorkingDirectory = workspace, SessionId = "session-1" };
+            var executor = new SingleAgentToolDispatchExecutor("dispatch", new StaticCodeAgentToolProvider([ReadFileTool.Build()]),
+                new TestSession(), options, NullLogger<SingleAgentToolDispatchExecutor>.Instance);
+            var context = new SentMessages();
+
+            await executor.HandleAsync(new SingleAgentToolDispatchRequest("call-1", "code_read_file", """{"path":"notes.txt"}""",
+                new CodeAgentTurn("turn-1", "Please read notes.txt")), context, CancellationToken.None);
+
+            var result = Assert.Single(context.Sent.OfType<SingleAgentToolDispatchResult>());
+            Assert.Contains("alpha beta gamma", result.ResultText);
+            Assert.False(result.IsError);
+        }
+        finally
+        {
+            Directory.Delete(workspace, recursive: true);
+        }
+    }
+
+    [Fact]
+    public async Task Group_chat_turn_gives_the_word_to_coder_1_coder_2_and_the_reviewer_in_turn()
+    {
+        var workspace = Directory.CreateTempSubdirectory("dramenex-group-").FullName;
+        try
+        {
+            var options = new CodeAgentRunOptions { Model = "group-model", WorkingDirectory = workspace, SessionId = "session-1", RuntimeMode = "group" };
+            var mode = CodeAgentModeFactory.Create(new TestSession(), options, new PlanAnswerClient(), [ReadFileTool.Build()]);
+
+            var events = new List<CodeAgentRuntimeEvent>();
+            await foreach (var evt in mode.RunTurnAsync(new CodeAgentTurn("turn-1", "Tidy the notes"), CancellationToken.None))
+                events.Add(evt);
+
+            Assert.Equal(
+                ["agent_coder_1", "agent_coder_2", "agent_reviewer", "agent_coder_1", "agent_coder_2", "agent_reviewer"],
+                events.OfType<CodeAgentTextEvent>().Select(evt => evt.AgentId));
+        }
+        finally
+        {
+            // The turn writes its last checkpoint under the workspace in the background, so the
+            // folder may still be filling when the turn has ended.
+            for (var attempt = 0; ; attempt++)
+            {
+                try { Directory.Delete(workspace, recursive: true); break; }
+                catch (IOException) when (attempt < 50) { await Task.Delay(100); }
+            }
+        }
+    }
+
     private static ToolCallContext Context(string workspace, ICodeAgentSession session)
         => new() { WorkingDirectory = workspace, Session = session, CancellationToken = CancellationToken.None };
 
-    /// <summary>Answers every request with the same grounded plan for Notes.cs.</summary>
+    /// <summary>
+    /// Answers every request with the same grounded plan for Notes.cs, and a progress question
+    /// with a ledger that calls the request done. Keeps the text of each request.
+    /// </summary>
     private sealed class PlanAnswerClient : IChatClient
     {
+        private const string Done = """{"is_request_satisfied":{"reason":"done","answer":true},"is_in_loop":{"reason":"no","answer":false},"is_progress_being_made":{"reason":"yes","answer":true},"next_speaker":{"reason":"none","answer":"coder_1"},"instruction_or_question":{"reason":"none","answer":"Finish."}}""";
+        public List<string> Requests { get; } = [];
+
+        private string Answer(IEnumerable<ChatMessage> messages)
+        {
+            var list = messages.ToList();
+            lock (Requests)
+                Requests.Add(string.Join("\n", list.Select(message => message.Text)));
+            return list.Count > 0 && list[^1].Text.Contains("is_request_satisfied", StringComparison.Ordinal) ? Done : Plan;
+        }
+
         private const string Plan = "# Tidy Notes\n## Goal and scope\n- Tidy `Notes.cs`.\n## What I found\n- `Notes.cs:1` declares the class.\n"
             + "## Proposed design\n- Keep one class.\n## Milestones\n1. Edit the class.\n## Files and changes\n1. `Notes.cs`: tidy the class.\n"
             + "## Verification and acceptance\n- Build the project.\n## Risks and recovery\n- Revert the edit.\n## Decision log\n- Keep the name.\n";
 
         public Task<ChatResponse> GetResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null, CancellationToken cancellationToken = default)
-            => Task.FromResult(new ChatResponse(new ChatMessage(ChatRole.Assistant, Plan)));
+            => Task.FromResult(new ChatResponse(new ChatMessage(ChatRole.Assistant, Answer(messages))));
 
         public async IAsyncEnumerable<ChatResponseUpdate> GetStreamingResponseAsync(IEnumerable<ChatMessage> messages, ChatOptions? options = null,
             [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken = default)
         {
+            var answer = Answer(messages);
             await Task.Yield();
-            yield return new ChatResponseUpdate(ChatRole.Assistant, Plan) { FinishReason = ChatFinishReason.Stop };
+            yield return new ChatResponseUpdate(ChatRole.Assistant, answer) { FinishReason = ChatFinishReason.Stop };
         }
 
         public object? GetService(Type serviceType, object? serviceKey = null) => null;
         public void Dispose() { }
+    }
+
+    /// <summary>Keeps the messages an executor sends; events and state are dropped.</summary>
+    private sealed class SentMessages : IWorkflowContext
+    {
+        public List<object> Sent { get; } = [];
+        public IReadOnlyDictionary<string, string>? TraceContext => null;
+        public bool ConcurrentRunsEnabled => false;
+        public ValueTask AddEventAsync(WorkflowEvent workflowEvent, CancellationToken cancellationToken = default) => default;
+        public ValueTask SendMessageAsync(object message, string? targetId, CancellationToken cancellationToken = default)
+        {
+            Sent.Add(message);
+            return default;
+        }
+        public ValueTask YieldOutputAsync(object output, CancellationToken cancellationToken = default) => default;
+        public ValueTask RequestHaltAsync() => default;
+        public ValueTask<T?> ReadStateAsync<T>(string key, string? scopeName = null, CancellationToken cancellationToken = default) => default;
+        public ValueTask<T> ReadOrInitStateAsync<T>(string key, Func<T> initialStateFactory, string? scopeName = null, CancellationToken cancellationToken = default) => new(initialStateFactory());
+        public ValueTask<HashSet<string>> ReadStateKeysAsync(string? scopeName = null, CancellationToken cancellationToken = default) => new([]);
+        public ValueTask QueueStateUpdateAsync<T>(string key, T? value, string? scopeName = null, CancellationToken cancellationToken = default) => default;
+        public ValueTask QueueClearScopeAsync(string? scopeName = null, CancellationToken cancellationToken = default) => default;
     }
 
     private sealed class TestSession(PermissionDecision decision = PermissionDecision.Deny, PlanReviewAnswer? planAnswer = null) : ICodeAgentSession
