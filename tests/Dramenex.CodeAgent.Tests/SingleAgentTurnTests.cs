@@ -37,7 +37,7 @@ public sealed class SingleAgentTurnTests
         }
         finally
         {
-            Directory.Delete(workspace, recursive: true);
+            await DeleteTurnWorkspaceAsync(workspace);
         }
     }
 
@@ -60,7 +60,7 @@ public sealed class SingleAgentTurnTests
         }
         finally
         {
-            Directory.Delete(workspace, recursive: true);
+            await DeleteTurnWorkspaceAsync(workspace);
         }
     }
 
@@ -82,7 +82,7 @@ public sealed class SingleAgentTurnTests
         }
         finally
         {
-            Directory.Delete(workspace, recursive: true);
+            await DeleteTurnWorkspaceAsync(workspace);
         }
     }
 
@@ -189,13 +189,20 @@ public sealed class SingleAgentTurnTests
         }
         finally
         {
-            // The turn writes its last checkpoint under the workspace in the background, so the
-            // folder may still be filling when the turn has ended.
-            for (var attempt = 0; ; attempt++)
-            {
-                try { Directory.Delete(workspace, recursive: true); break; }
-                catch (IOException) when (attempt < 50) { await Task.Delay(100); }
-            }
+            await DeleteTurnWorkspaceAsync(workspace);
+        }
+    }
+
+    /// <summary>
+    /// A mode's turn writes its last checkpoint under the workspace in the background, so the
+    /// folder may still be filling when the turn has ended.
+    /// </summary>
+    private static async Task DeleteTurnWorkspaceAsync(string workspace)
+    {
+        for (var attempt = 0; ; attempt++)
+        {
+            try { Directory.Delete(workspace, recursive: true); return; }
+            catch (IOException) when (attempt < 50) { await Task.Delay(100); }
         }
     }
 
