@@ -180,6 +180,8 @@ public sealed class WorkflowCommandTests(CommandCell cell) : IClassFixture<Comma
             ExpectedToolchainDigest = "sha256:" + new string('0', 64), ProcessMemoryLimitBytes = 1L << 30, AllowedCanonicalDirectories = new[] { "/bin" },
             ClaimLeaseMilliseconds = 30_000, HeartbeatIntervalMilliseconds = 10_000, MaximumOutputBytesPerStream = 65_536,
         } } } }));
+        // The cell reads the file again when its watcher sees it change, or at its next poll (every 4 s) where it polls.
+        await Task.Delay(TimeSpan.FromSeconds(6));
         var designer = await cell.SignInDesignerAsync(cell.Ada);
         const string Commit = "0123456789abcdef0123456789abcdef01234567";
         var empty = new { type = "object", properties = new { }, additionalProperties = false };
