@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Dramenex.Cell.Db;
 using Microsoft.Data.Sqlite;
 using Xunit;
@@ -114,6 +115,32 @@ public sealed class CellDatabaseMigrationTests : IDisposable
             Assert.Empty(context.Database.GetPendingMigrations());
             context.Database.Migrate();
         }
+    }
+
+    // The artifact collection receipts that AddExecutionNativeAuthority creates take a content
+    // digest of 64 hex characters, the length of its column.
+    [Fact]
+    public void ArtifactCollectionReceipt_AfterAddExecutionNativeAuthority_TakesA64HexContentDigest()
+    {
+        var database = new CellDatabaseOptions { HomeDirectory = _home, DatabasePath = Path.Combine(_home, "dramenex.db"), Provider = CellDatabaseProviderKind.Sqlite };
+        using (var context = new CellDbContext(CellDbContextFactory.CreateOptions(database)))
+        {
+            context.GetService<Microsoft.EntityFrameworkCore.Migrations.IMigrator>().Migrate("20261010074454_AddExecutionNativeAuthority");
+        }
+
+        string[] text = ["Id", "AccountId", "ExecutionId", "TargetId", "WorkId", "AttemptId", "ResultId", "SourceId", "AdmissionLeaseId", "ClaimId", "GrantExecutionOwner", "OperationKey", "RegistrationId", "UploadReceiptId", "RelativePath", "StorageObjectId", "StoredSha256"];
+        string[] numbers = ["ArtifactOrdinal", "ClaimFencingToken", "SizeBytes", "UploadEpoch", "CollectedAtUnixMilliseconds", "ConsumedAtUnixMilliseconds"];
+        string[] digests = ["InvocationDigest", "WorkIdentityDigest", "PlanDigest", "CollectionDigest", "DigestManifestDigest", "UploadVisibilityCookieDigest"];
+        var columns = text.Concat(numbers).Concat(digests).Append("ContentDigest").Append("DigestMode").Select(column => "\"" + column + "\"");
+        var values = text.Select(_ => "'x1234'").Concat(numbers.Select(_ => "1")).Concat(digests.Select(_ => "$digest")).Append("$content").Append("'stored-sha256'");
+        using var connection = new SqliteConnection("Data Source=" + database.DatabasePath + ";Foreign Keys=False");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = $"INSERT INTO execution_artifact_collection_receipts ({string.Join(", ", columns)}) VALUES ({string.Join(", ", values)})";
+        command.Parameters.AddWithValue("$digest", "sha256:" + new string('a', 64));
+        command.Parameters.AddWithValue("$content", new string('a', 64));
+
+        Assert.Equal(1, command.ExecuteNonQuery());
     }
 }
 
