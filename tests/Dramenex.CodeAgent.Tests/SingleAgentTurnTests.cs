@@ -146,6 +146,25 @@ public sealed class SingleAgentTurnTests
     }
 
     [Fact]
+    public async Task Search_with_a_per_file_max_count_says_when_its_output_is_capped()
+    {
+        var workspace = Directory.CreateTempSubdirectory("dramenex-grep-").FullName;
+        try
+        {
+            for (var i = 0; i < 401; i++)
+                await File.WriteAllTextAsync(Path.Combine(workspace, $"f{i}.txt"), "needle");
+            using var input = JsonDocument.Parse("""{"pattern":"needle","max_count":1}""");
+            var output = await RipgrepTool.Build().Execute(input.RootElement, Context(workspace, new TestSession()));
+
+            Assert.Contains("— narrow", output);
+        }
+        finally
+        {
+            Directory.Delete(workspace, recursive: true);
+        }
+    }
+
+    [Fact]
     public async Task Tool_dispatch_reports_a_read_that_finished_as_no_error()
     {
         var workspace = Directory.CreateTempSubdirectory("dramenex-dispatch-").FullName;

@@ -263,11 +263,11 @@ internal static class ManagedSearch
                 }
 
                 matchesInFile++;
-                // maxCount is per file. Null means no limit.
-                if (matchesInFile >= (maxCount ?? int.MaxValue)) break;
                 // Checked after a whole block was added, so the list can overshoot. The Take below
                 // trims it.
                 if (lines.Count >= maxOutputLines) { truncated = true; break; }
+                // maxCount is per file. Null means no limit.
+                if (matchesInFile >= (maxCount ?? int.MaxValue)) break;
             }
 
             if (fileHit) matchedFiles.Add(rel);
