@@ -182,8 +182,8 @@ public sealed class PlatformServiceConfigStore
 
     /// <summary>
     /// Read-modify-write of the whole file: keys not in the patch survive, and a null value removes
-    /// its key. If config.json is malformed it reads as empty, so the rewrite keeps only the
-    /// patched keys.
+    /// its key. If config.json cannot be read or parsed, the failure is passed on and the file is
+    /// left as it was.
     /// </summary>
     private void PatchGlobalConfig(IReadOnlyDictionary<string, object?> patch)
     {
@@ -239,7 +239,8 @@ public sealed class PlatformServiceConfigStore
         }
         catch
         {
-            return new Dictionary<string, object?>(StringComparer.Ordinal);
+            // Passed on, so an unreadable config.json is never replaced by only the patched keys.
+            throw;
         }
     }
 
