@@ -391,4 +391,10 @@ public class ContractsTests
         Assert.True(ExtensionThemeValidation.ApplyOrRecover(session, theme, "dark").Ok);
         Assert.Equal(("#C04A22", "#1B1014"), (session.LiveTokens.Color["accent"], session.LiveTokens.Color["surface"]));
     }
-}
+
+    [Fact]
+    public void Sub_workflow_runs_an_instance_whose_version_is_not_registered()
+    {
+        var store = new WorkflowVNextAgentStore().RegisterInstance("inst-1", "acct", "ws", "ver-none");
+        Assert.Equal("succeeded", store.InvokeSubWorkflow(Json("""{"kind":"sub-workflow","id":"n1","instanceId":"inst-1"}"""), new AgentExecuteRequest("acct")).Status);
+    }}

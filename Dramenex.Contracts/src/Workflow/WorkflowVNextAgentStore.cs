@@ -283,8 +283,8 @@ public sealed class WorkflowVNextAgentStore
         }
 
         // The instance's permissions replace the version's only when the instance lists at least
-        // one.
-        var childPermissions = instance?.Permissions is { Count: > 0 } instancePermissions ? instancePermissions : version!.Permissions;
+        // one. An instance whose version is not registered keeps its own empty list.
+        var childPermissions = instance?.Permissions is { Count: > 0 } instancePermissions ? instancePermissions : version?.Permissions ?? instance!.Permissions;
         var parentPermissions = request.ParentPermissions ?? Array.Empty<AgentPermission>();
         // An empty child permission list skips the grant check.
         if (childPermissions.Count > 0 && !WorkflowVNextAgents.ChildPermissionsGranted(parentPermissions, [.. childPermissions]))
