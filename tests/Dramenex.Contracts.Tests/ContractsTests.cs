@@ -392,9 +392,20 @@ public class ContractsTests
         Assert.Equal(("#C04A22", "#1B1014"), (session.LiveTokens.Color["accent"], session.LiveTokens.Color["surface"]));
     }
 
+    private sealed class OpenAuthority : IWorkflowVNextInputAuthority { public WorkflowVNextInputRefResolution Resolve(string accountId, string kind, string id) => new(WorkflowVNextInputRefState.Authorized, accountId); }
+
     [Fact]
     public void Sub_workflow_runs_an_instance_whose_version_is_not_registered()
     {
         var store = new WorkflowVNextAgentStore().RegisterInstance("inst-1", "acct", "ws", "ver-none");
         Assert.Equal("succeeded", store.InvokeSubWorkflow(Json("""{"kind":"sub-workflow","id":"n1","instanceId":"inst-1"}"""), new AgentExecuteRequest("acct")).Status);
+    }
+
+    [Fact]
+    public void Agent_complete_after_a_timeout_keeps_the_timeout()
+    {
+        var store = new WorkflowVNextAgentStore();
+        var spawned = store.SpawnAgent(Json("""{"kind":"agent","id":"a1","agent":"coder","completion":"async","projectId":"p1","workspaceId":"w1","targetId":"t1"}"""), new AgentExecuteRequest("acct", new OpenAuthority()));
+        store.Timeout(spawned.HandleId!, 5);
+        Assert.Equal("timed-out", store.Complete(spawned.HandleId!, Json("{}"), 6).Outcome);
     }}

@@ -392,6 +392,10 @@ public sealed class WorkflowVNextAgentStore
         {
             if (!_handles.TryGetValue(handleId, out var handle))
                 return WorkflowVNextAgents.Fail("agent", "failed", "unknown_handle", true, null, "not-found", "sync", false);
+            // A handle that already timed out or was cancelled is returned unchanged instead of
+            // being marked succeeded.
+            if (handle.Outcome is "timed-out" or "cancelled")
+                return ToResult(handle);
             // The output is cloned so it outlives the caller's document.
             handle = handle with { Status = "succeeded", Outcome = "success", Output = output.Clone() };
             _handles[handleId] = handle;
