@@ -408,4 +408,12 @@ public class ContractsTests
         var spawned = store.SpawnAgent(Json("""{"kind":"agent","id":"a1","agent":"coder","completion":"async","projectId":"p1","workspaceId":"w1","targetId":"t1"}"""), new AgentExecuteRequest("acct", new OpenAuthority()));
         store.Timeout(spawned.HandleId!, 5);
         Assert.Equal("timed-out", store.Complete(spawned.HandleId!, Json("{}"), 6).Outcome);
+    }
+
+    [Fact]
+    public void Mcp_snapshot_checkpoint_over_the_cap_is_no_longer_established()
+    {
+        var snapshot = string.Join(",", Enumerable.Range(0, 200).Select(i => $"\"item-{i}\":\"h{i}\""));
+        var persisted = WorkflowVNextMcpSources.PersistCheckpoint(Json("""{"observation":"snapshot","established":true,"snapshot":{""" + snapshot + "}}"));
+        Assert.False(persisted.GetProperty("established").GetBoolean());
     }}

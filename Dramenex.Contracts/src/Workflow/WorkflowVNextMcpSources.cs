@@ -2993,10 +2993,12 @@ public static class WorkflowVNextMcpSources
         StripSecrets(output);
         var json = output.ToJsonString();
         // The cap counts UTF-16 characters of the serialized JSON. Only the snapshot is given up;
-        // cursor, hash, timers and reason stay, and the result may still exceed the cap.
+        // cursor, hash, timers and reason stay, and the result may still exceed the cap. A
+        // snapshot collection has no baseline without its snapshot, so it is no longer established.
         if (json.Length > MaxCheckpointChars)
         {
             output["snapshot"] = new JsonObject();
+            if (state.Observation == "snapshot") output["established"] = false;
             json = output.ToJsonString();
         }
         // If the text still trips the secret scanner, every progress field is cleared and the
