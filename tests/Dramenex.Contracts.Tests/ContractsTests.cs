@@ -416,4 +416,12 @@ public class ContractsTests
         var snapshot = string.Join(",", Enumerable.Range(0, 200).Select(i => $"\"item-{i}\":\"h{i}\""));
         var persisted = WorkflowVNextMcpSources.PersistCheckpoint(Json("""{"observation":"snapshot","established":true,"snapshot":{""" + snapshot + "}}"));
         Assert.False(persisted.GetProperty("established").GetBoolean());
+    }
+
+    [Fact]
+    public async Task Foreach_cancelled_before_any_item_is_not_a_success()
+    {
+        var result = await WorkflowVNextForeach.ExecuteAsync("run-1", Json("""{"kind":"foreach","id":"f1"}"""), [Json("1"), Json("2")],
+            (_, _) => Task.FromResult(new ForeachItemEvalResult("success")), cancellationToken: new CancellationToken(true));
+        Assert.Equal(("cancelled", "cancelled"), (result.Outcome, result.Reason));
     }}

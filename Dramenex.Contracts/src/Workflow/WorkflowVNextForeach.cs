@@ -650,6 +650,8 @@ public static class WorkflowVNextForeach
         {
             if (results[index] is null)
             {
+                // A caller cancellation that no item reported is the stop reason of the step.
+                stopReason ??= cancellationToken.IsCancellationRequested ? "cancelled" : null;
                 // A time stop records timed-out with foreach_max_time and a break records skipped
                 // with foreach_break. Any other stop, an item failure or caller cancellation,
                 // records skipped with foreach_remaining_skipped.
@@ -957,9 +959,23 @@ public static class WorkflowVNextForeach
                 stopReason);
         }
 
-        // Precedence in Join: a time stop wins, then the continue policy, then any failure, then
-        // success. Under continue the step succeeds even with failed items, and the flag before
-        // stopReason is true when any item failed.
+        // A caller cancellation is the step's outcome, whatever the item error policy.
+        if (stopReason == "cancelled")
+        {
+            return new ForeachExecutionResult(
+                "cancelled",
+                output,
+                TypedError("cancelled", "cancelled"),
+                ordered,
+                checkpoint,
+                attempts,
+                successes.Length > 0,
+                stopReason);
+        }
+
+        // Precedence in Join: a time stop wins, then a cancellation, then the continue policy,
+        // then any failure, then success. Under continue the step succeeds even with failed items,
+        // and the flag before stopReason is true when any item failed.
         if (itemErrorPolicy == "continue")
         {
             return new ForeachExecutionResult(
