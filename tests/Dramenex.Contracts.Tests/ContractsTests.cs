@@ -424,4 +424,14 @@ public class ContractsTests
         var result = await WorkflowVNextForeach.ExecuteAsync("run-1", Json("""{"kind":"foreach","id":"f1"}"""), [Json("1"), Json("2")],
             (_, _) => Task.FromResult(new ForeachItemEvalResult("success")), cancellationToken: new CancellationToken(true));
         Assert.Equal(("cancelled", "cancelled"), (result.Outcome, result.Reason));
-    }}
+    }
+
+    [Fact]
+    public void Receipt_begin_denied_by_the_fence_binds_no_account()
+    {
+        var store = new WorkflowVNextReceiptStore();
+        store.SetFence("run-1", "fence-a");
+        Assert.Equal("fencing_mismatch", store.Begin(new ReceiptBeginRequest("intruder", "run-1", "n1", FencingToken: "wrong")).Reason);
+        Assert.True(store.Begin(new ReceiptBeginRequest("acct", "run-1", "n1", FencingToken: "fence-a")).Ok);
+    }
+}

@@ -156,11 +156,6 @@ public sealed class WorkflowVNextReceiptStore
                 return WorkflowVNextReceipts.Deny("foreign_tenant");
             }
 
-            if (!string.IsNullOrWhiteSpace(accountId) && !_runAccounts.ContainsKey(runId))
-            {
-                _runAccounts[runId] = accountId;
-            }
-
             var (hashOk, requestHash, hashError) = WorkflowVNextReceipts.RequestHash(
                 input.Payload ?? WorkflowVNextReceipts.RequestPayload(kind, input.Node));
             if (!hashOk)
@@ -181,6 +176,13 @@ public sealed class WorkflowVNextReceiptStore
                 {
                     return WorkflowVNextReceipts.Deny("fencing_mismatch");
                 }
+            }
+
+            // The account is bound only after the hash and fence checks pass, so a caller they deny
+            // binds nothing.
+            if (!string.IsNullOrWhiteSpace(accountId) && !_runAccounts.ContainsKey(runId))
+            {
+                _runAccounts[runId] = accountId;
             }
 
             // The same operation key was begun before. Account, run and fence are compared with
