@@ -391,4 +391,47 @@ public class ContractsTests
         Assert.True(ExtensionThemeValidation.ApplyOrRecover(session, theme, "dark").Ok);
         Assert.Equal(("#C04A22", "#1B1014"), (session.LiveTokens.Color["accent"], session.LiveTokens.Color["surface"]));
     }
+
+    private sealed class OpenAuthority : IWorkflowVNextInputAuthority { public WorkflowVNextInputRefResolution Resolve(string accountId, string kind, string id) => new(WorkflowVNextInputRefState.Authorized, accountId); }
+
+    [Fact]
+    public void Sub_workflow_runs_an_instance_whose_version_is_not_registered()
+    {
+        var store = new WorkflowVNextAgentStore().RegisterInstance("inst-1", "acct", "ws", "ver-none");
+        Assert.Equal("succeeded", store.InvokeSubWorkflow(Json("""{"kind":"sub-workflow","id":"n1","instanceId":"inst-1"}"""), new AgentExecuteRequest("acct")).Status);
+    }
+
+    [Fact]
+    public void Agent_complete_after_a_timeout_keeps_the_timeout()
+    {
+        var store = new WorkflowVNextAgentStore();
+        var spawned = store.SpawnAgent(Json("""{"kind":"agent","id":"a1","agent":"coder","completion":"async","projectId":"p1","workspaceId":"w1","targetId":"t1"}"""), new AgentExecuteRequest("acct", new OpenAuthority()));
+        store.Timeout(spawned.HandleId!, 5);
+        Assert.Equal("timed-out", store.Complete(spawned.HandleId!, Json("{}"), 6).Outcome);
+    }
+
+    [Fact]
+    public void Mcp_snapshot_checkpoint_over_the_cap_is_no_longer_established()
+    {
+        var snapshot = string.Join(",", Enumerable.Range(0, 200).Select(i => $"\"item-{i}\":\"h{i}\""));
+        var persisted = WorkflowVNextMcpSources.PersistCheckpoint(Json("""{"observation":"snapshot","established":true,"snapshot":{""" + snapshot + "}}"));
+        Assert.False(persisted.GetProperty("established").GetBoolean());
+    }
+
+    [Fact]
+    public async Task Foreach_cancelled_before_any_item_is_not_a_success()
+    {
+        var result = await WorkflowVNextForeach.ExecuteAsync("run-1", Json("""{"kind":"foreach","id":"f1"}"""), [Json("1"), Json("2")],
+            (_, _) => Task.FromResult(new ForeachItemEvalResult("success")), cancellationToken: new CancellationToken(true));
+        Assert.Equal(("cancelled", "cancelled"), (result.Outcome, result.Reason));
+    }
+
+    [Fact]
+    public void Receipt_begin_denied_by_the_fence_binds_no_account()
+    {
+        var store = new WorkflowVNextReceiptStore();
+        store.SetFence("run-1", "fence-a");
+        Assert.Equal("fencing_mismatch", store.Begin(new ReceiptBeginRequest("intruder", "run-1", "n1", FencingToken: "wrong")).Reason);
+        Assert.True(store.Begin(new ReceiptBeginRequest("acct", "run-1", "n1", FencingToken: "fence-a")).Ok);
+    }
 }

@@ -283,8 +283,8 @@ public sealed class WorkflowVNextAgentStore
         }
 
         // The instance's permissions replace the version's only when the instance lists at least
-        // one.
-        var childPermissions = instance?.Permissions is { Count: > 0 } instancePermissions ? instancePermissions : version!.Permissions;
+        // one. An instance whose version is not registered keeps its own empty list.
+        var childPermissions = instance?.Permissions is { Count: > 0 } instancePermissions ? instancePermissions : version?.Permissions ?? instance!.Permissions;
         var parentPermissions = request.ParentPermissions ?? Array.Empty<AgentPermission>();
         // An empty child permission list skips the grant check.
         if (childPermissions.Count > 0 && !WorkflowVNextAgents.ChildPermissionsGranted(parentPermissions, [.. childPermissions]))
@@ -392,6 +392,10 @@ public sealed class WorkflowVNextAgentStore
         {
             if (!_handles.TryGetValue(handleId, out var handle))
                 return WorkflowVNextAgents.Fail("agent", "failed", "unknown_handle", true, null, "not-found", "sync", false);
+            // A handle that already timed out or was cancelled is returned unchanged instead of
+            // being marked succeeded.
+            if (handle.Outcome is "timed-out" or "cancelled")
+                return ToResult(handle);
             // The output is cloned so it outlives the caller's document.
             handle = handle with { Status = "succeeded", Outcome = "success", Output = output.Clone() };
             _handles[handleId] = handle;
