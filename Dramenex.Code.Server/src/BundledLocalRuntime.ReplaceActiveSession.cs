@@ -259,7 +259,7 @@ internal static partial class BundledLocalRuntime
             if (recoverySnapshot is null)
             {
                 var readGrant = await http.RequestServices.GetRequiredService<ProjectIntelligenceReadGrantService>().IssueAsync(
-                    new IssueProjectIntelligenceReadGrantRequest(ProjectId: sessionId),
+                    new IssueProjectIntelligenceReadGrantRequest(ProjectId: projectId),
                     clientContext,
                     http.RequestAborted).ConfigureAwait(false);
                 var clientAssertion = PayloadValue(spawnPayload, "dramenexClientAuthorityAssertion").DeserializeDurableValue<string>();
@@ -269,7 +269,7 @@ internal static partial class BundledLocalRuntime
                     sessionGrant = await http.RequestServices.GetRequiredService<ProjectIntelligenceSessionExecutionGrantService>().IssueAsync(
                         new IssueProjectIntelligenceSessionExecutionGrantRequest(
                             clientAuthorityAssertion: clientAssertion,
-                            ProjectId: sessionId),
+                            ProjectId: projectId),
                         clientContext,
                         tunnelContext,
                         http.RequestAborted).ConfigureAwait(false);
