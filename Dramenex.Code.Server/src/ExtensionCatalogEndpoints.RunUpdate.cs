@@ -356,8 +356,20 @@ internal static partial class ExtensionCatalogEndpoints
             refreshed = restored.Details;
         }
         if (!result.Succeeded && refreshed is not null && targetSelections.Count > 0)
-            refreshed = await ApplyTargetDeploymentSelectionsAsync(
-                homeDir, remoteDeploymentRequestContext, refreshed, targetSelections, ct).ConfigureAwait(false);
+        {
+            try
+            {
+                refreshed = await ApplyTargetDeploymentSelectionsAsync(
+                    homeDir, remoteDeploymentRequestContext, refreshed, targetSelections, ct).ConfigureAwait(false);
+            }
+            catch (InvalidOperationException)
+            {
+                // The failed target state is already saved; the response below reports the failed
+                // update with the details reread from disk.
+                refreshed = await CreateLifecycle(homeDir).GetDetailsAsync(
+                    resolved.Item.Id, null, ct).ConfigureAwait(false) ?? refreshed;
+            }
+        }
         // The merged grants are persisted before anything restarts, so local and target runtimes
         // start under the new policy. If persisting fails, both stay stopped and the intent flag
         // stays set for a retry.
@@ -405,8 +417,26 @@ internal static partial class ExtensionCatalogEndpoints
             var restorationAuthority = await ValidateTargetRuntimePolicyAsync(refreshed, ct).ConfigureAwait(false);
             if (restorationAuthority is not null)
                 return restorationAuthority;
-            refreshed = await ApplyTargetDeploymentSelectionsAsync(
-                homeDir, remoteDeploymentRequestContext, refreshed, targetSelections, ct).ConfigureAwait(false);
+            try
+            {
+                refreshed = await ApplyTargetDeploymentSelectionsAsync(
+                    homeDir, remoteDeploymentRequestContext, refreshed, targetSelections, ct).ConfigureAwait(false);
+            }
+            catch (InvalidOperationException)
+            {
+                // As in the same-version path: state is reread from disk, and a later same-version
+                // call retries the targets still pending.
+                var stranded = await CreateLifecycle(homeDir).GetDetailsAsync(
+                    resolved.Item.Id, null, ct).ConfigureAwait(false) ?? refreshed;
+                return Results.Json(new ExtensionUpdateOperationResponse(
+                    false,
+                    "Extension files were updated, but one or more target deployments still require retry.",
+                    installed.State.Version,
+                    preview.Version,
+                    preview,
+                    ToInstalledExtension(stranded),
+                    new[] { "target_update_deployment_failed" }), JsonOptions, statusCode: StatusCodes.Status409Conflict);
+            }
         }
 
         // installed still holds the pre-update version here, so the message reads old to new.

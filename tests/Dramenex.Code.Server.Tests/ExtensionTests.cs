@@ -202,6 +202,51 @@ public sealed class ExtensionTests : IDisposable
         }
     }
 
+    // An update whose files land but whose running target cannot be redeployed (this machine's
+    // daemon, a stand-in here, refuses the new package) answers 409 with the target failure, not a
+    // server error.
+    [Fact]
+    public async Task CatalogRoutes_UpdateWhoseTargetRedeployFails_AnswersConflict()
+    {
+        Seed();
+        var daemonBuilder = WebApplication.CreateBuilder();
+        daemonBuilder.WebHost.UseUrls("http://127.0.0.1:0");
+        await using var daemon = daemonBuilder.Build();
+        daemon.MapPost("/{**path}", () => Microsoft.AspNetCore.Http.Results.Json(new { ok = false, status = "failed", message = "refused" }));
+        await daemon.StartAsync();
+        var port = new Uri(daemon.Urls.Single()).Port;
+        File.WriteAllText(Path.Combine(_home, "settings.json"), "{\"machineId\": \"m1\"}");
+        File.WriteAllText(Path.Combine(_home, "daemon.state.json"), JsonSerializer.Serialize(new { httpPort = port, daemonLoopbackApiPort = port, daemonLoopbackApiBearerToken = "t" }));
+        string Publish(string version)
+        {
+            using var zip = new MemoryStream();
+            using (var archive = new System.IO.Compression.ZipArchive(zip, System.IO.Compression.ZipArchiveMode.Create, leaveOpen: true))
+            using (var entry = new StreamWriter(archive.CreateEntry("agent/main.js").Open())) entry.Write(version);
+            return WriteLocalCatalog(new ModuleManifest
+            {
+                Id = "test.hello", Name = "Hello", Version = version, Kind = "extension", Runtime = new ModuleRuntime { Kind = "node" }, UpdateChannels = [Dramenex.ControlPlane.UpdateChannel.Stable],
+                Components = [new ModuleComponentDeclaration { Id = "agent", Cell = "target", Runtime = "node", Entry = new ModuleEntry { Command = "node", Args = ["main.js"] } }],
+                Artifacts = [new ModuleArtifact { Rid = "any", Url = "pkg.zip", Sha256 = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(zip.ToArray())) }],
+            }, ("pkg.zip", zip.ToArray()));
+        }
+        var folder = Publish("1.0.0");
+        var (app, client) = await StartCatalogRoutesAsync();
+        await using var _ = app;
+        const string extension = "/api/extensions/management/installed/test.hello";
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/extensions/management/sources", new { name = "Local", url = folder })).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync(extension + "/install", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync(extension + "/accept-policy", new { capabilityGrants = Array.Empty<object>() })).StatusCode);
+        var statePath = Directory.EnumerateFiles(Path.Combine(_home, "modules", "test.hello"), "module-install-state.json", SearchOption.AllDirectories).Single();
+        var state = JsonSerializer.Deserialize<ModuleInstallState>(ModuleInstallStateFile.ReadAllText(statePath), Dramenex.ControlPlane.ControlPlaneJson.Options)!;
+        await ModuleInstallStateFile.WriteAsync(statePath, state with { Components = [state.Components.Single() with { Enabled = true, TargetMachines = [new() { MachineId = "m1", Enabled = true, Status = "running" }] }] }, default);
+        Publish("1.1.0");
+
+        var updated = await client.PostAsJsonAsync(extension + "/update", new { capabilityGrants = Array.Empty<object>() });
+
+        var body = await updated.Content.ReadAsStringAsync();
+        Assert.True(updated.StatusCode == HttpStatusCode.Conflict && body.Contains("target_update_deployment_failed"), body);
+    }
+
     // An operator skips the event that poisoned a quarantined consumer: the consumer resumes past
     // the dead letter's cursor, the dead letter is resolved, and the change is audited.
     [Fact]
