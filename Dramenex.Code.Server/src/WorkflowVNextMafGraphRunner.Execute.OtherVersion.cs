@@ -143,9 +143,9 @@ internal sealed partial class WorkflowVNextMafGraphRunner
                 },
             };
         }
-        // Once a checkpoint exists, the output comes from RunHerd.Output over the graph and
-        // trigger, and the collected node results are not used.
-        var finalOutput = FinalizeNodeOutput(nativeRun.LastCheckpoint is null ? ResultForSource(plan, results, pausedPort) ?? RunHerd.Output(request.Graph, request.TriggerInput) : RunHerd.Output(request.Graph, request.TriggerInput));
+        // The output comes from the collected node results and the wait ports read from the
+        // checkpoints, falling back to RunHerd.Output over the graph and trigger.
+        var finalOutput = FinalizeNodeOutput(ResultForSource(plan, results, pausedPort) ?? RunHerd.Output(request.Graph, request.TriggerInput));
         // The plain output is returned when a checkpoint exists, any node reported success false,
         // or the run is dispatched to the control plane. Only otherwise are node contexts, trigger
         // and cleaned payload wrapped together.
