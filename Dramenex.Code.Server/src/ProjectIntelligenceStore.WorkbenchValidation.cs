@@ -180,14 +180,16 @@ internal sealed partial class ProjectIntelligenceStore
         string? maintenanceActionType, CancellationToken cancellationToken)
     {
         // pause_all, or all three automation switches being off, forces the fully off state.
-        // Running and verifying work items get a new row with ExecutionStatus cleared. When the
-        // inventory exceeds the bound they are left as they are, but the plan is still paused.
+        // Running and verifying work items get a new revision with ExecutionStatus cleared, or set to
+        // paused when their Status is itself running or verifying; the old revision stops being
+        // current first. When the inventory exceeds the bound they are left as they are, but the
+        // plan is still paused.
         if (string.Equals(maintenanceActionType, "pause_all", StringComparison.Ordinal)
             || (string.Equals(plan.RepositoryMode, "manual", StringComparison.Ordinal)
                 && string.Equals(plan.AggressivenessMode, "off", StringComparison.Ordinal)
                 && plan.Strategy.AutomaticModelSelection == false))
         {
-            var rows = await context.ProjectIntelligenceRevisions.AsNoTracking().Where(row => row.AccountId == plan.Scope.AccountId && row.ProjectId == plan.Scope.ProjectId && row.RecordKind == "work_item" && row.IsCurrent).Take(MaxWorkDependencyGraphNodes + 1).ToListAsync(cancellationToken).ConfigureAwait(false);
+            var rows = await context.ProjectIntelligenceRevisions.Where(row => row.AccountId == plan.Scope.AccountId && row.ProjectId == plan.Scope.ProjectId && row.RecordKind == "work_item" && row.IsCurrent).Take(MaxWorkDependencyGraphNodes + 1).ToListAsync(cancellationToken).ConfigureAwait(false);
             if (rows.Count <= MaxWorkDependencyGraphNodes)
             {
                 foreach (var row in rows)
@@ -195,7 +197,9 @@ internal sealed partial class ProjectIntelligenceStore
                     var work = Deserialize<ProjectIntelligenceWorkItemRevision>(row.PayloadJson);
                     if ((work.ExecutionStatus ?? work.Status) is "running" or "verifying")
                     {
-                        work = work with { ExecutionStatus = null };
+                        work = work with { Revision = work.Revision + 1, PredecessorRevision = work.Revision, ExecutionStatus = work.Status is "running" or "verifying" ? "paused" : null };
+                        row.IsCurrent = false;
+                        await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
                         context.ProjectIntelligenceRevisions.Add(BuildRecordRow("work_item", work.WorkItemId, work.Revision, work.PredecessorRevision, work.Scope, work));
                     }
                 }

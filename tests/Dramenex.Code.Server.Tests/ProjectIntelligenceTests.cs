@@ -110,6 +110,21 @@ public sealed class ProjectIntelligenceTests : IDisposable
     }
 
     [Fact]
+    public async Task TurningEveryAutomationSwitchOffPausesRunningWork()
+    {
+        await WriteWork("w1", 0, "running");
+        var plan = new ProjectIntelligenceWorkbenchPlanRevision("workbench", 1, null, _scope, [],
+            new ProjectIntelligenceWorkbenchStrategy("single", 1, 1, false), new ProjectIntelligenceWorkbenchVersions(), [], null, 1.5M, null,
+            RepositoryMode: "manual", AggressivenessMode: "off");
+
+        var written = await _store.WriteAsync(_actor, new("workbench_plan", "workbench", _scope, 0, 1), JsonSerializer.SerializeToElement(plan, Json), "plan-off");
+        var work = await _store.GetAsync(_actor, "prj_1", "work_item", "w1");
+
+        Assert.True(written.Ok, written.Code);
+        Assert.Equal((2L, "paused"), (work!.Revision, work.Payload.GetProperty("executionStatus").GetString()));
+    }
+
+    [Fact]
     public async Task ProgressAndCurrentContextShowTheSelectedWork()
     {
         await WriteWork("w1", 0, "proposed");
