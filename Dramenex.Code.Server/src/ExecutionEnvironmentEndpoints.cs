@@ -439,8 +439,8 @@ internal static class ExecutionEnvironmentEndpoints
     }
 
     /// <summary>
-    /// Finishes every task on this object whose kind starts with "environment.", including ones
-    /// already finished. At most 50 tasks are read per call.
+    /// Finishes the task of this object named by its OperationTaskId, if its kind starts with
+    /// "environment."; a report without a task id finishes none. At most 50 tasks are read per call.
     /// </summary>
     private static async Task CompleteEnvironmentTaskAsync(
         BackgroundTaskStore tasks,
@@ -452,7 +452,7 @@ internal static class ExecutionEnvironmentEndpoints
             ExecutionEnvironmentId: environment.Id,
             Limit: 50), cancellationToken)).Where(task => task.ExecutionEnvironmentId == environment.Id);
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-        foreach (var task in records.Where(task => task.Kind.StartsWith("environment.", StringComparison.Ordinal)))
+        foreach (var task in records.Where(task => task.Id == environment.OperationTaskId && task.Kind.StartsWith("environment.", StringComparison.Ordinal)))
         {
             // Only the "failed" lifecycle state fails the task. Every other state counts as
             // success.

@@ -316,6 +316,38 @@ public sealed partial class ExecutionTests : IDisposable
         await Send(HttpMethod.Post, "/v1/execution-environments/env_1/stop", status: 202);
     }
 
+    // Through the routes: the machine's report of a failed start fails only the start's task; the
+    // finished stop task keeps its outcome.
+    [Fact]
+    public async Task DaemonStateReportFinishesOnlyTheTaskItNames()
+    {
+        var (client, _) = await ClientWithSessionOnPairedMachineAsync();
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseTestServer();
+        builder.Services.AddSingleton(_auth).AddSingleton(Contexts).AddSingleton(Events()).AddSingleton<ExecutionEnvironmentStore>().AddSingleton<BackgroundTaskStore>();
+        await using var app = builder.Build();
+        ExecutionEnvironmentEndpoints.MapRoutes(app);
+        await app.StartAsync();
+        var http = app.GetTestClient();
+        async Task<string?> Post(string path, object body, string token)
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = System.Net.Http.Json.JsonContent.Create(body) };
+            request.Headers.TryAddWithoutValidation("Authorization", "DPoP " + token);
+            using var response = await http.SendAsync(request);
+            var json = System.Text.Json.JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
+            Assert.True(response.IsSuccessStatusCode, json.ToString());
+            return json.TryGetProperty("taskId", out var taskId) ? taskId.GetString() : null;
+        }
+
+        var stopTask = await Post("/v1/execution-environments/env_1/stop", new { }, _clientToken!);
+        await Post("/v1/execution-environments/daemon/env_1/state", new { lifecycleState = "stopped", healthStatus = "healthy", persistentRoot = "/data/env_1", operationTaskId = stopTask }, _machineToken!);
+        var startTask = await Post("/v1/execution-environments/env_1/start", new { }, _clientToken!);
+        await Post("/v1/execution-environments/daemon/env_1/state", new { lifecycleState = "failed", healthStatus = "unhealthy", persistentRoot = "/data/env_1", operationTaskId = startTask }, _machineToken!);
+
+        var tasks = app.Services.GetRequiredService<BackgroundTaskStore>();
+        Assert.Equal(("succeeded", "failed"), ((await tasks.FindAsync(client.AccountId, stopTask!))!.State, (await tasks.FindAsync(client.AccountId, startTask!))!.State));
+    }
+
     // A client issues a session execution grant for its session on the paired machine; the machine
     // writes the session's todos and a decision with it, and without it both are refused.
     [Fact]
