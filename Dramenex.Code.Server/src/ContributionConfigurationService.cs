@@ -1439,7 +1439,7 @@ internal sealed class ContributionConfigurationService
                 Origin = NormalizeOrigin(source.Origin, source.PackageId),
                 Revision = 1,
                 ETag = "rev:1",
-                ValidationState = "valid",
+                ValidationState = "pending-migration",
                 CreatedAt = now,
                 UpdatedAt = now
             };
@@ -1508,6 +1508,7 @@ internal sealed class ContributionConfigurationService
                         return ContributionConfigurationResult.Fail("secret_slot_unavailable");
                     }
                 }
+                context.ContributionConfigurations.Add(target);
                 if (requests.Count > 0)
                 {
                     // Durable copies are still explicit restorable revision
@@ -1517,7 +1518,6 @@ internal sealed class ContributionConfigurationService
                     // rows are deliberately left untouched at this point so an
                     // earlier failed or still-racing migration for the same
                     // package/configuration remains retryable and traceable.
-                    context.ContributionConfigurations.Add(target);
                     await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
                     // The copy checks every request before it writes, so a source that changed
                     // since its version was read copies nothing.
@@ -1527,6 +1527,9 @@ internal sealed class ContributionConfigurationService
                     }
                     catch (InvalidOperationException)
                     {
+                        _secrets.RollbackCopiedSlots(target.Id);
+                        context.ContributionConfigurations.Remove(target);
+                        await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
                         return ContributionConfigurationResult.Fail("secret_slot_unavailable");
                     }
                 }
@@ -1562,7 +1565,8 @@ internal sealed class ContributionConfigurationService
             }
 
             // Each matching row is marked superseded with a revision entry of its own.
-            // Pending-migration markers are left for recovery.
+            // Pending-migration markers, the new target among them, are not matched; the target turns
+            // valid only in the commit below.
             foreach (var previous in context.ContributionConfigurations.Where(item =>
                          item.AccountId == actor.AccountId
                          && item.PackageId == source.PackageId
@@ -1575,6 +1579,7 @@ internal sealed class ContributionConfigurationService
                 previous.UpdatedAt = now;
                 await AppendRevisionAsync(context, previous, actor.PrincipalId, cancellationToken);
             }
+            target.ValidationState = "valid";
             await AppendRevisionAsync(context, target, actor.PrincipalId, cancellationToken);
             await AuditAsync(context, actor, "extension_configuration.rebind", target, cancellationToken);
             await context.SaveChangesAsync(cancellationToken);
