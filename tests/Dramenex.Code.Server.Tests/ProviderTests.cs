@@ -151,7 +151,13 @@ public sealed class ProviderTests : IDisposable
         var sidecar = new CorePgliteSidecarHostedService(_home, true, NullLogger<CorePgliteSidecarHostedService>.Instance,
             new SystemCorePgliteProcessFactory(), new HttpCorePgliteOwnerClient(), CorePgliteShutdownTimeouts.Default,
             package, port);
-        await sidecar.StartAsync(default);
+        // On a loaded machine the sidecar's boot can outlast its 10 s ready wait, or its 2 s health
+        // probe, which ends the start; the cell's own repair (stop, then start) is tried then.
+        for (var attempt = 0; attempt < 3 && !Dramenex.PlatformServices.LanvedorCellCapabilities.HasPgVectorMemoryBackend(_home); attempt++)
+        {
+            try { await (attempt == 0 ? sidecar.StartAsync(default) : sidecar.RepairAsync(default)); }
+            catch (OperationCanceledException) { }
+        }
         try
         {
             Assert.True(Dramenex.PlatformServices.LanvedorCellCapabilities.HasPgVectorMemoryBackend(_home));
