@@ -91,6 +91,13 @@ public sealed class CellNpgsqlMigrationsSqlGenerator : NpgsqlMigrationsSqlGenera
                 case AddCheckConstraintOperation check:
                     check.Sql = Translate(check.Sql);
                     break;
+                case AddColumnOperation column:
+                    AsBoolean(column, column);
+                    break;
+                case AlterColumnOperation column:
+                    AsBoolean(column.OldColumn, column);
+                    AsBoolean(column, column);
+                    break;
                 case CreateIndexOperation index:
                     index.Name = Fit(index.Name);
                     break;
@@ -106,6 +113,7 @@ public sealed class CellNpgsqlMigrationsSqlGenerator : NpgsqlMigrationsSqlGenera
                         check.Sql = Translate(check.Sql);
                     }
 
+                    table.Columns.ForEach(column => AsBoolean(column, column));
                     table.ForeignKeys.RemoveAll(foreignKey => !IsCellTable(foreignKey.PrincipalTable));
                     break;
             }
@@ -139,6 +147,21 @@ public sealed class CellNpgsqlMigrationsSqlGenerator : NpgsqlMigrationsSqlGenera
         name.Length <= 63
             ? name
             : name[..54] + "_" + Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(name)))[..8];
+
+    /// <summary>
+    /// SQLite keeps a bool in an INTEGER column; on PostgreSQL it is boolean, as the provider reads
+    /// it, unless the model stores that property as a 0/1 integer (HasConversion&lt;int&gt;).
+    /// </summary>
+    private void AsBoolean(ColumnOperation column, ColumnOperation named)
+    {
+        if ((Nullable.GetUnderlyingType(column.ClrType) ?? column.ClrType) == typeof(bool)
+            && string.Equals(column.ColumnType, "INTEGER", StringComparison.OrdinalIgnoreCase)
+            && Dependencies.CurrentContext.Context.Model.GetRelationalModel()
+                .FindTable(named.Table, null)?.FindColumn(named.Name)?.ProviderClrType != typeof(int))
+        {
+            column.ColumnType = "boolean";
+        }
+    }
 
     private bool IsCellTable(string table) =>
         Dependencies.CurrentContext.Context.Model.GetRelationalModel().FindTable(table, null) is not null;

@@ -267,4 +267,32 @@ public sealed class CellDatabasePostgresTests : IDisposable
         Assert.Empty(context.Database.GetPendingMigrations());
         Assert.False(File.Exists(options.DatabasePath));
     }
+
+    // The migrations declare bool columns as SQLite's INTEGER; on PostgreSQL they must be boolean,
+    // or the provider can neither write nor read a row that holds a bool.
+    [PostgresFact]
+    public void Ensure_OnPostgres_StoresABoolPropertyThatReadsBack()
+    {
+        using var cluster = new PostgresCluster();
+        var options = new CellDatabaseOptions
+        {
+            HomeDirectory = _home,
+            DatabasePath = Path.Combine(_home, "dramenex.db"),
+            Provider = CellDatabaseProviderKind.Postgres,
+            PostgresConnectionString = cluster.CreateDatabase(),
+        };
+        CellDatabaseBootstrap.Ensure(options);
+
+        using (var context = new CellDbContext(CellDbContextFactory.CreateOptions(options)))
+        {
+            context.Accounts.Add(new Dramenex.Cell.Db.Entities.CellAccount
+            {
+                Id = "acct_bool", DisplayName = "Ada", ProviderFallbackEnabled = false, CreatedAt = DateTimeOffset.UnixEpoch,
+            });
+            context.SaveChanges();
+        }
+
+        using var reader = new CellDbContext(CellDbContextFactory.CreateOptions(options));
+        Assert.False(reader.Accounts.Single(account => account.Id == "acct_bool").ProviderFallbackEnabled);
+    }
 }
