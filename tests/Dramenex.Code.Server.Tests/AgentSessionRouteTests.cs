@@ -6,11 +6,12 @@ using Xunit;
 /// The cell's session-control and import routes, through the running cell with its own machine linked
 /// to Ada (claim, then approve with the account content key sealed to the host's exchange key): each
 /// call goes on to the machine's daemon. The user home the daemon scans holds two Claude Code transcripts,
-/// in /tmp/demo and in its shop folder.
+/// in /tmp/demo and in its shop folder, each holding one decision.
 /// </summary>
+[Collection("PGlite sidecar")]
 public sealed class AgentSessionRouteTests(AgentSessionRouteTests.TranscriptCell cell) : IClassFixture<AgentSessionRouteTests.TranscriptCell>
 {
-    public sealed class TranscriptCell() : LinkedCell(("HOME", UserHome)), IAsyncLifetime
+    public sealed class TranscriptCell() : LinkedCell(("HOME", UserHome), ("LANVEDOR_PGLITE_PACKAGE_DIR", Dramenex.Code.Server.Tests.ProviderTests.PglitePackage())), IAsyncLifetime
     {
         internal static readonly string UserHome = Path.Combine(Path.GetTempPath(), "dramenex-user-" + Guid.NewGuid().ToString("N"));
         internal static readonly string Shop = Directory.CreateDirectory(Path.Combine(UserHome, "shop")).FullName;
@@ -27,7 +28,7 @@ public sealed class AgentSessionRouteTests(AgentSessionRouteTests.TranscriptCell
             var transcripts = Directory.CreateDirectory(Path.Combine(UserHome, ".claude", "projects", cwd.Replace('/', '-'))).FullName;
             File.WriteAllLines(Path.Combine(transcripts, sessionId + ".jsonl"),
             [
-                $$$"""{"type":"user","sessionId":"{{{sessionId}}}","cwd":"{{{cwd}}}","timestamp":"2026-12-01T10:00:00Z","uuid":"u1","message":{"role":"user","content":"Add a README"}}""",
+                $$$"""{"type":"user","sessionId":"{{{sessionId}}}","cwd":"{{{cwd}}}","timestamp":"2026-12-01T10:00:00Z","uuid":"u1","message":{"role":"user","content":"We decided to add a README with React."}}""",
                 $$$"""{"type":"assistant","sessionId":"{{{sessionId}}}","cwd":"{{{cwd}}}","timestamp":"2026-12-01T10:00:05Z","uuid":"a1","parentUuid":"u1","message":{"role":"assistant","content":[{"type":"text","text":"Done."}]}}""",
             ]);
         }
@@ -79,6 +80,33 @@ public sealed class AgentSessionRouteTests(AgentSessionRouteTests.TranscriptCell
         var refused = await cell.Bob.PostAsync("/v1/import/scan");
         Assert.Equal(HttpStatusCode.ServiceUnavailable, refused.Status);
         Assert.Equal("daemon_unreachable", refused.Json.GetProperty("error").GetString());
+    }
+
+    // A distill of the demo transcript lists its facts highest confidence first: the decision its message
+    // states, then the stack its title names; the decision committed to a workspace stays in that workspace.
+    [Fact]
+    public async Task DistillRun_ListsFactsHighestConfidenceFirst_ACommittedFactStaysInItsWorkspace()
+    {
+        var sourceId = (await cell.Ada.PostAsync("/v1/import/scan")).Json.GetProperty("sessions").EnumerateArray()
+            .Select(s => s.GetProperty("sourceId").GetString()!).Single(id => id.EndsWith("11111111-2222-3333-4444-555555555555"));
+        var start = await cell.Ada.PostAsync("/v1/import/distill/start", Json(new { sources = new[] { new { tool = "claude", sourceId } } }));
+        var runId = new { runId = start.Json.GetProperty("runId").GetString() };
+        var status = (await cell.Ada.PostAsync("/v1/import/distill/status", Json(runId))).Json;
+        for (var attempt = 0; attempt < 100 && !status.GetProperty("finished").GetBoolean(); attempt++, await Task.Delay(200))
+            status = (await cell.Ada.PostAsync("/v1/import/distill/status", Json(runId))).Json;
+
+        var facts = status.GetProperty("draft").GetProperty("facts").EnumerateArray().Select(f => f.GetProperty("kind").GetString() + ":" + f.GetProperty("confidence").GetString());
+        Assert.True(facts.SequenceEqual(["decision:high", "stack:low"]), status.ToString());
+
+        // Committed to one workspace's memory, the decision is found there and not in another workspace.
+        var workspaces = new[] { "Alpha", "Beta" }.Select(title => cell.Ada.PostAsync("/v1/projects", new { title, workspace = new { cwd = Directory.CreateTempSubdirectory().FullName, executionEnvironmentId = cell.EnvironmentId } }).Result
+            .Json.GetProperty("project").GetProperty("initialWorkspaceId").GetString()).ToArray();
+        for (var attempt = 0; attempt < 120 && !(await cell.Ada.GetAsync("/v1/memory/health")).Body.Contains("\"healthy\":true"); attempt++) await Task.Delay(500);
+        var decision = status.GetProperty("draft").GetProperty("facts")[0].GetProperty("id").GetString();
+        var commit = await cell.Ada.PostAsync("/v1/import/distill/commit", Json(new { runId.runId, workspaceId = workspaces[0], facts = new[] { new { id = decision, status = "accepted" } } }));
+        Assert.True(commit.Json.GetProperty("written").GetInt32() == 1, commit.ToString());
+        Assert.Contains("We decided to add a README", (await cell.Ada.GetAsync($"/v1/memory/search?workspaceId={workspaces[0]}&query=README%20React")).Body);
+        Assert.DoesNotContain("We decided to add a README", (await cell.Ada.GetAsync($"/v1/memory/search?workspaceId={workspaces[1]}&query=README%20React")).Body);
     }
 
     // An import run of both candidates: /tmp/demo's into a project it creates (an imported project has no

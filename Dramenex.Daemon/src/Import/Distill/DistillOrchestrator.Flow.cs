@@ -440,7 +440,7 @@ public sealed partial class DistillOrchestrator
                 id,
                 kind = "import-fact",
                 text,
-                workspace = workspaceId
+                workspaceId
             })
         };
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearerToken);

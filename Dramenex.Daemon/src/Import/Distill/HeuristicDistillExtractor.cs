@@ -162,7 +162,7 @@ public sealed class HeuristicDistillExtractor : IDistillExtractor
         // The order is highest confidence first, then kind name. The cap is applied after dedupe
         // across all sessions.
         return byNorm.Values
-            .OrderByDescending(f => f.Confidence)
+            .OrderBy(f => f.Confidence)
             .ThenBy(f => f.Kind.ToString(), StringComparer.Ordinal)
             .Take(Math.Max(1, caps.MaxFacts))
             .ToArray();
