@@ -93,10 +93,13 @@ public sealed class CellNpgsqlMigrationsSqlGenerator : NpgsqlMigrationsSqlGenera
                     break;
                 case AddColumnOperation column:
                     AsBoolean(column, column);
+                    AsBigint(column);
                     break;
                 case AlterColumnOperation column:
                     AsBoolean(column.OldColumn, column);
                     AsBoolean(column, column);
+                    AsBigint(column.OldColumn);
+                    AsBigint(column);
                     break;
                 case CreateIndexOperation index:
                     index.Name = Fit(index.Name);
@@ -114,6 +117,7 @@ public sealed class CellNpgsqlMigrationsSqlGenerator : NpgsqlMigrationsSqlGenera
                     }
 
                     table.Columns.ForEach(column => AsBoolean(column, column));
+                    table.Columns.ForEach(AsBigint);
                     table.ForeignKeys.RemoveAll(foreignKey => !IsCellTable(foreignKey.PrincipalTable));
                     break;
             }
@@ -160,6 +164,19 @@ public sealed class CellNpgsqlMigrationsSqlGenerator : NpgsqlMigrationsSqlGenera
                 .FindTable(named.Table, null)?.FindColumn(named.Name)?.ProviderClrType != typeof(int))
         {
             column.ColumnType = "boolean";
+        }
+    }
+
+    /// <summary>
+    /// SQLite's INTEGER holds 64 bits; on PostgreSQL integer holds 32, so a long column declared
+    /// INTEGER (a Unix-millisecond time, say) is bigint.
+    /// </summary>
+    private static void AsBigint(ColumnOperation column)
+    {
+        if ((Nullable.GetUnderlyingType(column.ClrType) ?? column.ClrType) == typeof(long)
+            && string.Equals(column.ColumnType, "INTEGER", StringComparison.OrdinalIgnoreCase))
+        {
+            column.ColumnType = "bigint";
         }
     }
 

@@ -271,7 +271,7 @@ public sealed class CellDatabasePostgresTests : IDisposable
     // The migrations declare bool columns as SQLite's INTEGER; on PostgreSQL they must be boolean,
     // or the provider can neither write nor read a row that holds a bool.
     [PostgresFact]
-    public void Ensure_OnPostgres_StoresABoolPropertyThatReadsBack()
+    public void Ensure_OnPostgres_StoresABoolPropertyThatReadsBack_AndGivesLongTimeColumnsBigint()
     {
         using var cluster = new PostgresCluster();
         var options = new CellDatabaseOptions
@@ -294,5 +294,16 @@ public sealed class CellDatabasePostgresTests : IDisposable
 
         using var reader = new CellDbContext(CellDbContextFactory.CreateOptions(options));
         Assert.False(reader.Accounts.Single(account => account.Id == "acct_bool").ProviderFallbackEnabled);
+
+        // Their long time columns, INTEGER too, must be bigint: a Unix-millisecond time overflows integer.
+        var connection = reader.Database.GetDbConnection();
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT table_name || '.' || column_name FROM information_schema.columns WHERE table_schema = 'public' AND data_type = 'integer'";
+        var integers = new HashSet<string>();
+        using (var rows = command.ExecuteReader())
+            while (rows.Read()) integers.Add(rows.GetString(0));
+        Assert.Empty(reader.Model.GetRelationalModel().Tables.SelectMany(table => table.Columns
+            .Where(column => column.ProviderClrType == typeof(long) && column.Name.EndsWith("At")).Select(column => table.Name + "." + column.Name)).Where(integers.Contains));
     }
 }
