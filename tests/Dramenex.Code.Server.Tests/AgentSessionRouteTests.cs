@@ -99,8 +99,9 @@ public sealed class AgentSessionRouteTests(AgentSessionRouteTests.TranscriptCell
         Assert.True(facts.SequenceEqual(["decision:high", "stack:low"]), status.ToString());
 
         // Committed to one workspace's memory, the decision is found there and not in another workspace.
-        var workspaces = new[] { "Alpha", "Beta" }.Select(title => cell.Ada.PostAsync("/v1/projects", new { title, workspace = new { cwd = Directory.CreateTempSubdirectory().FullName, executionEnvironmentId = cell.EnvironmentId } }).Result
-            .Json.GetProperty("project").GetProperty("initialWorkspaceId").GetString()).ToArray();
+        async Task<string> WorkspaceAsync(string title) => (await cell.Ada.PostAsync("/v1/projects", new { title, workspace = new { cwd = Directory.CreateTempSubdirectory().FullName, executionEnvironmentId = cell.EnvironmentId } }))
+            .Json.GetProperty("project").GetProperty("initialWorkspaceId").GetString()!;
+        var workspaces = new[] { await WorkspaceAsync("Alpha"), await WorkspaceAsync("Beta") };
         for (var attempt = 0; attempt < 120 && !(await cell.Ada.GetAsync("/v1/memory/health")).Body.Contains("\"healthy\":true"); attempt++) await Task.Delay(500);
         var decision = status.GetProperty("draft").GetProperty("facts")[0].GetProperty("id").GetString();
         var commit = await cell.Ada.PostAsync("/v1/import/distill/commit", Json(new { runId.runId, workspaceId = workspaces[0], facts = new[] { new { id = decision, status = "accepted" } } }));
